@@ -1,0 +1,10 @@
+namespace Pelbenia.Core.Audio
+{
+    public enum RangeAction
+    {
+        Play,
+        Silent,
+        Park,
+        Stop
+    }
+}

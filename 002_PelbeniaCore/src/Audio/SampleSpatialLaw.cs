@@ -1,0 +1,8 @@
+namespace Pelbenia.Core.Audio
+{
+    public enum SampleSpatialLaw
+    {
+        MilesFast2D,
+        Miles9Speakers
+    }
+}

@@ -1,0 +1,10 @@
+namespace Pelbenia.Core.Audio
+{
+    public enum SoundBlockerKind
+    {
+        Wall,
+        Placeable,
+        Door,
+        Other
+    }
+}

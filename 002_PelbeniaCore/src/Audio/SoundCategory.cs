@@ -1,0 +1,9 @@
+namespace Pelbenia.Core.Audio
+{
+    public enum SoundCategory
+    {
+        Effects,
+        Music,
+        Voice
+    }
+}

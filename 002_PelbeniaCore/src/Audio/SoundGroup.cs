@@ -1,0 +1,33 @@
+namespace Pelbenia.Core.Audio
+{
+    public enum SoundGroup
+    {
+        Unmaskable,
+        MusicStingers,
+        Music,
+        OneShotStreams,
+        AreaWideAmbient,
+        PositionalAmbient,
+        LoopingPlayer,
+        LoopingNonPlayer,
+        PlayerChat,
+        NonPlayerChat,
+        ScriptedPlaySound,
+        Gui,
+        AreaSpellEffects,
+        NormalSpellEffects,
+        Projectile,
+        Combat,
+        LargeCreatureVocals,
+        SmallCreatureVocals,
+        LargeCreatureFootsteps,
+        PlayerFootsteps,
+        SmallCreatureFootsteps,
+        SingleShotGlobal,
+        SingleShotPositional,
+        Default,
+        MiniGameEnemy,
+        RoomSounds,
+        BarkBubbles
+    }
+}

@@ -1,0 +1,9 @@
+namespace Pelbenia.Core.Automation
+{
+    public enum DialogRouteState
+    {
+        Going,
+        Reached,
+        Failed
+    }
+}

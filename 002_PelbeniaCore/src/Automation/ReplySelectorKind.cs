@@ -1,0 +1,11 @@
+namespace Pelbenia.Core.Automation
+{
+    public enum ReplySelectorKind
+    {
+        Position,
+        Last,
+        ReplyIndex,
+        Text,
+        Route
+    }
+}

@@ -1,0 +1,9 @@
+namespace Pelbenia.Core.Automation
+{
+    public enum ReplyStepKind
+    {
+        Pick,
+        Reached,
+        Failed
+    }
+}

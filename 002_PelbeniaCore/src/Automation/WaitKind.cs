@@ -1,0 +1,30 @@
+namespace Pelbenia.Core.Automation
+{
+    public enum WaitKind
+    {
+        Loaded,
+        Conversation,
+        NoConversation,
+        Replies,
+        Idle,
+        Near,
+        Door,
+        Paused,
+        Unpaused,
+        Time,
+        Frames,
+        Log,
+        Prompt,
+        NoPrompt,
+        Perceived,
+        View,
+        Drawn,
+        Global,
+        MiniGame,
+        Entry,
+        Line,
+        Route,
+        Real,
+        Property
+    }
+}

@@ -1,0 +1,8 @@
+namespace Pelbenia.Core.Formats.Audio
+{
+    public enum SoundEncoding
+    {
+        Pcm,
+        Mp3
+    }
+}

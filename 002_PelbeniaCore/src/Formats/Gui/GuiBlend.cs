@@ -1,0 +1,9 @@
+namespace Pelbenia.Core.Formats.Gui
+{
+    public enum GuiBlend
+    {
+        Normal,
+        Additive,
+        Punchthrough
+    }
+}

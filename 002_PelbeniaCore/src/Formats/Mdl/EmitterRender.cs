@@ -1,0 +1,13 @@
+namespace Pelbenia.Core.Formats.Mdl
+{
+    public enum EmitterRender
+    {
+        Normal,
+        Linked,
+        BillboardToLocalZ,
+        BillboardToWorldZ,
+        AlignedToWorldZ,
+        AlignedToParticleDir,
+        MotionBlur
+    }
+}

@@ -1,0 +1,9 @@
+namespace Pelbenia.Core.Formats.Mdl
+{
+    public enum SaberTrailState
+    {
+        Frozen,
+        Static,
+        Trail
+    }
+}

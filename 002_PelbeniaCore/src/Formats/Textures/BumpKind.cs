@@ -1,0 +1,9 @@
+namespace Pelbenia.Core.Formats.Textures
+{
+    public enum BumpKind
+    {
+        Invalid,
+        AsStored,
+        Height
+    }
+}

@@ -1,0 +1,9 @@
+namespace Pelbenia.Core.Formats.Textures
+{
+    public enum TextureLayout
+    {
+        Single,
+        CubeMap,
+        Frames
+    }
+}

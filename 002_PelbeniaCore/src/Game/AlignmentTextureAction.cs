@@ -1,0 +1,9 @@
+namespace Pelbenia.Core.Game
+{
+    public enum AlignmentTextureAction
+    {
+        Keep,
+        Restore,
+        Replace
+    }
+}

@@ -1,0 +1,8 @@
+namespace Pelbenia.Core.Game;
+
+public enum CaptureResult
+{
+    Ignored,
+    Cancelled,
+    Assigned
+}

@@ -1,0 +1,8 @@
+namespace Pelbenia.Core.Game
+{
+    public enum FireEffectsMode
+    {
+        Original,
+        Enhanced
+    }
+}

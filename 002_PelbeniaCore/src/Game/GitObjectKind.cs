@@ -1,0 +1,15 @@
+namespace Pelbenia.Core.Game
+{
+    public enum GitObjectKind
+    {
+        Creature,
+        Door,
+        Placeable,
+        Waypoint,
+        Trigger,
+        Sound,
+        Store,
+        Encounter,
+        Item
+    }
+}

@@ -1,0 +1,9 @@
+namespace Pelbenia.Core.Game
+{
+    public enum KeyHalf
+    {
+        Single,
+        A,
+        B
+    }
+}

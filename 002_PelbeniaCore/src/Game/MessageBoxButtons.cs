@@ -1,0 +1,9 @@
+namespace Pelbenia.Core.Game
+{
+    public enum MessageBoxButtons
+    {
+        None,
+        OkOnly,
+        OkCancel
+    }
+}

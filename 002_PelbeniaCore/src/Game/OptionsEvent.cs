@@ -1,0 +1,13 @@
+namespace Pelbenia.Core.Game;
+
+public enum OptionsEvent
+{
+    HubClosed,
+    SubScreenClosed,
+    TabSwitched,
+    LoadGame,
+    SaveGame,
+    QuitGame,
+    MovieResolved,
+    ApplicationExit
+}

@@ -1,0 +1,7 @@
+namespace Pelbenia.Core.Game;
+
+public enum PelbeniaOptionsView
+{
+    Pelbenia,
+    Original
+}

@@ -1,0 +1,10 @@
+namespace Pelbenia.Core.Game
+{
+    public enum ShadowsLevel
+    {
+        High,
+        Medium,
+        Low,
+        Off
+    }
+}

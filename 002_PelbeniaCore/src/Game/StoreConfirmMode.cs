@@ -1,0 +1,9 @@
+namespace Pelbenia.Core.Game
+{
+    public enum StoreConfirmMode
+    {
+        Vanilla,
+        Expensive,
+        Never
+    }
+}

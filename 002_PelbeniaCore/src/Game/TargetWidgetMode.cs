@@ -1,0 +1,9 @@
+namespace Pelbenia.Core.Game
+{
+    public enum TargetWidgetMode
+    {
+        Dynamic,
+        Floating,
+        Cornered
+    }
+}

@@ -1,0 +1,8 @@
+namespace Pelbenia.Core.Game
+{
+    public enum WaterMode
+    {
+        Original,
+        Enhanced
+    }
+}

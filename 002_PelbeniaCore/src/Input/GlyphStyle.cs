@@ -1,0 +1,11 @@
+namespace Pelbenia.Core.Input
+{
+    public enum GlyphStyle
+    {
+        Auto,
+        Xbox,
+        PlayStation,
+        Nintendo,
+        SteamDeck
+    }
+}

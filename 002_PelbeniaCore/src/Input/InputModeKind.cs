@@ -1,0 +1,8 @@
+namespace Pelbenia.Core.Input
+{
+    public enum InputModeKind
+    {
+        MouseKeyboard,
+        Pad
+    }
+}

@@ -1,0 +1,11 @@
+namespace Pelbenia.Core.Input
+{
+    public enum PadFamily
+    {
+        Generic,
+        Xbox,
+        PlayStation,
+        Nintendo,
+        SteamDeck
+    }
+}

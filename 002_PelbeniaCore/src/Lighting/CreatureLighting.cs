@@ -1,0 +1,94 @@
+using System.Numerics;
+using Pelbenia.Core.Render;
+
+namespace Pelbenia.Core.Lighting;
+
+/// <summary>Lighting of creatures by scene lights: light classes, attenuated light terms and luma-based colour scaling.</summary>
+public static class CreatureLighting
+{
+	/// <summary>
+	/// These constants take no part in the methods shown here.
+	/// </summary>
+	public const float StaticLightShare = 0.25f;
+	public const float BandLow = 0.9f;
+	public const float VertexFloor = 1f;
+	public const float BandHigh = 1.25f;
+	public const float XboxFactor = 1f;
+	public const float HueShare = 0.5f;
+	public const float IsotropicDiffuse = 0.25f;
+
+	/// <summary>How a scene light contributes: Baked static lights, Live static lights of dynamic type 1, and Effect lights, which are not static.</summary>
+	public enum LightClass { Baked, Effect, Live }
+
+	/// <summary>A light as the creature lighting takes it.</summary>
+	public readonly record struct Light(Vector3 Position, float Radius, Vector3 Colour, bool AmbientOnly, LightClass Class, float Shadow = 1f);
+
+	/// <summary>The parts of one creature lighting evaluation and its lit colour.</summary>
+	public readonly record struct Result(Vector3 Baked, Vector3 StaticLights, Vector3 EffectLights, Vector3 Reference, float Ratio, float Scale, Vector3 Lit);
+
+	/// <summary>ITU-R BT.601 luma weights.</summary>
+	public static readonly Vector3 Luma = new(0.299f, 0.587f, 0.114f);
+
+	public static float Y(Vector3 c) => Vector3.Dot(c, Luma);
+
+	/// <summary>Moves the colour toward its own <see cref="Y"/> grey by <paramref name="amount"/>.</summary>
+	public static Vector3 Desaturate(Vector3 c, float amount) => Vector3.Lerp(c, new(Y(c)), amount);
+
+	/// <summary>The factor that brings the ratio <paramref name="yStatic"/>/<paramref name="yRef"/> into <paramref name="lo"/>..<paramref name="hi"/>, or 1 when either luma is near zero.</summary>
+	public static float BandScale(float yStatic, float yRef, float lo = 0.9f, float hi = 1.25f)
+	{
+		// Near-black lighting on either side would make the ratio blow up or vanish, so no scaling
+		// is applied.
+		if (yRef <= 1e-4f || yStatic <= 1e-4f)
+		{
+			return 1f;
+		}
+
+		float s = yStatic / yRef;
+
+		// The result multiplies the static colour so that the ratio lands inside the band. For
+		// example, a ratio of 2 gives 1.25/2 = 0.625, and a ratio inside the band gives 1.
+		return Math.Clamp(s, lo, hi) / s;
+	}
+
+	/// <summary>
+	/// Only static lights can be Live; every non-static light is an Effect regardless of its
+	/// dynamic type.
+	/// </summary>
+	public static LightClass ClassOf(SceneLight light) => light.Static
+		? (light.DynamicType == 1 ? LightClass.Live : LightClass.Baked)
+		: LightClass.Effect;
+
+	/// <summary>One light's term at a point: attenuated by <c>1/(1+k*d^2)</c> with k from <see cref="SceneLight.QuadraticFactor"/>; ambient-only lights scale <paramref name="ka"/>, others <paramref name="kd"/> by the clamped cosine to the normal, zero at the light's own centre.</summary>
+	public static Vector3 Term(in Light light, Vector3 point, Vector3 normal, Vector3 ka, Vector3 kd)
+	{
+		Vector3 l = light.Position - point;
+		float d2 = l.LengthSquared();
+
+		// Attenuation is 1 at the light and falls smoothly with distance, without the hard cutoff
+		// of the radius.
+		float attn = 1f / (1f + SceneLight.QuadraticFactor(light.Radius) * d2);
+
+		if (light.AmbientOnly)
+		{
+			return attn * light.Colour * ka;
+		}
+
+		// Dividing by the length normalizes l; at zero distance the direction is undefined, so the
+		// diffuse is 0.
+		float n = d2 > 1e-8f ? MathF.Max(Vector3.Dot(normal, l / MathF.Sqrt(d2)), 0f) : 0f;
+
+		return attn * light.Colour * kd * n;
+	}
+
+	/// <summary>The same attenuation without the normal: ambient-only lights scale <paramref name="ka"/>, others a quarter of <paramref name="kd"/>.</summary>
+	public static Vector3 IsotropicTerm(in Light light, Vector3 point, Vector3 ka, Vector3 kd)
+	{
+		float d2 = (light.Position - point).LengthSquared();
+
+		float attn = 1f / (1f + SceneLight.QuadraticFactor(light.Radius) * d2);
+
+		// A quarter matches IsotropicDiffuse and stands in for the average cosine over directions.
+		return attn * light.Colour * (light.AmbientOnly ? ka : kd * 0.25f);
+	}
+}

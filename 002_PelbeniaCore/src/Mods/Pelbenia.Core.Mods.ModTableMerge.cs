@@ -1,0 +1,720 @@
+using Pelbenia.Core.Formats.TwoDA;
+
+namespace Pelbenia.Core.Mods;
+
+public static class ModTableMerge
+{
+    private sealed class Builder
+    {
+        private List<string> _columns;
+
+        private readonly List<string> _labels;
+
+        private readonly List<string> _cells;
+
+        private readonly Dictionary<string, int> _index;
+
+        private readonly List<string[]> _rows;
+
+        public Builder(List<string> columns)
+        {
+            _columns = columns;
+            _labels = new List<string>();
+            _cells = new List<string>();
+            // Column lookup ignores case, and when a name appears twice the first position wins.
+            _index = columns.Select((string c, int i) => new
+            {
+                c,
+                i
+            }).GroupBy(p => p.c, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First().i, StringComparer.OrdinalIgnoreCase);
+            _rows = new List<string[]>();
+        }
+
+        public int ColumnIndex(string column)
+        {
+            if (!_index.TryGetValue(column, out var value))
+            {
+                return -1;
+            }
+            return value;
+        }
+
+        /// <summary>
+        /// cell is called once per column, in column order; the row array that comes back stays
+        /// live, so callers may overwrite cells before Build.
+        /// </summary>
+        public string[] Add(string label, Func<string, string> cell)
+        {
+            string[] array = new string[_columns.Count];
+            for (int i = 0; i < array.Length; i++)
+            {
+                array[i] = cell(_columns[i]);
+            }
+            _labels.Add(label);
+            _rows.Add(array);
+            return array;
+        }
+
+        public void AddAll(TwoDATable table)
+        {
+            for (int r = 0; r < table.RowCount; r++)
+            {
+                int row = r;
+                Add(table.RowLabels[r], (string c) => table.ColumnIndex(c) switch
+                {
+                    var num when num < 0 => "",
+                    var index => ModTableMerge.Raw(table, row, index),
+                });
+            }
+        }
+
+        /// <summary>
+        /// Rows are flattened in the order they were added, and the table takes its default value
+        /// and game from like.
+        /// </summary>
+        public TwoDATable Build(TwoDATable like)
+        {
+            foreach (string[] item in _rows)
+            {
+                _cells.AddRange(item);
+            }
+            // Build adds to _cells, so calling it a second time would duplicate the cells.
+            return new TwoDATable(_columns, _labels, _cells.ToArray(), like.DefaultValue, convert: false, like.Game);
+        }
+    }
+
+    /// <summary>
+    /// Cells are stored row-major; "****" stands for an empty cell and is returned as "".
+    /// </summary>
+    internal static string Raw(TwoDATable table, int row, int column)
+    {
+        string text = table.Cells[row * table.Columns.Count + column];
+        if (!(text == "****"))
+        {
+            return text;
+        }
+        return "";
+    }
+
+    internal static string Raw(TwoDATable table, int row, string column)
+    {
+        int num;
+        // A row past the end or an unknown column reads as "", never as an error.
+        return (row >= table.RowCount || (num = table.ColumnIndex(column)) < 0) ? "" : Raw(table, row, num);
+    }
+
+    private static string? Label(TwoDATable table, int row)
+    {
+        return Raw(table, row, "label");
+    }
+
+    public static bool IsDisabledLabel(string label)
+    {
+        return label.StartsWith("XXX", StringComparison.OrdinalIgnoreCase);
+    }
+
+    private static bool DisabledThere(TwoDATable vanilla, TwoDATable foreign, int row)
+    {
+        if (row < vanilla.RowCount && row < foreign.RowCount && IsDisabledLabel(Label(foreign, row) ?? ""))
+        {
+            // This only counts when the sequel disabled a row that the original table had live;
+            // rows both games disable are not reported.
+            return !IsDisabledLabel(Label(vanilla, row) ?? "");
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// Returns the first reason the edit cannot apply, or null; the checks run in order from
+    /// columns to rows, so only the first failure is reported.
+    /// </summary>
+    public static string? Problem(ModTableFrom edit, TwoDATable found, TwoDATable foreign)
+    {
+        foreach (string column in edit.Strings.Concat(edit.Scripts))
+        {
+            if (foreign.ColumnIndex(column) < 0)
+            {
+                return $"tsl:{edit.Source} has no column {column}";
+            }
+        }
+        // AddColumns edits only need the columns in the sequel, because the modded table does not
+        // have them yet.
+        if (edit.Rows == ModFromRows.AddColumns)
+        {
+            string text = edit.Columns.FirstOrDefault((string c) => foreign.ColumnIndex(c) < 0);
+            if (text != null)
+            {
+                return $"tsl:{edit.Source} has no column {text}";
+            }
+            return null;
+        }
+        foreach (string column2 in edit.Columns)
+        {
+            if (foreign.ColumnIndex(column2) < 0)
+            {
+                return $"tsl:{edit.Source} has no column {column2}";
+            }
+            if (found.ColumnIndex(column2) < 0)
+            {
+                return $"{edit.File} has no column {column2}";
+            }
+        }
+        if (edit.Rows != ModFromRows.Listed)
+        {
+            return null;
+        }
+        foreach (int row in edit.Listed)
+        {
+            if (row >= foreign.RowCount)
+            {
+                return $"tsl:{edit.Source} has no row {row}";
+            }
+            if (row >= found.RowCount)
+            {
+                return $"{edit.File} has no row {row}";
+            }
+            // A listed row must carry the same label in both tables, compared without regard to
+            // case, so that cells are not copied onto an unrelated row.
+            if (!string.Equals(Label(found, row), Label(foreign, row), StringComparison.OrdinalIgnoreCase))
+            {
+                return $"{edit.File} row {row} label is \"{Label(found, row)}\", TSL's is \"{Label(foreign, row)}\"";
+            }
+        }
+        return null;
+    }
+
+    public static IEnumerable<int> CandidateRows(ModTableFrom edit, TwoDATable vanilla, TwoDATable foreign)
+    {
+        switch (edit.Rows)
+        {
+            case ModFromRows.All:
+                for (int r = 0; r < foreign.RowCount; r++)
+                {
+                    // Kept and left-out rows are not candidates, because MergeAll takes the modded
+                    // row or a blank for them.
+                    if (!edit.Keep.Contains(r) && !edit.LeaveOut.Contains(r))
+                    {
+                        yield return r;
+                    }
+                }
+                break;
+            case ModFromRows.Missing:
+                if (edit.ByLabel)
+                {
+                    HashSet<string> labels = new(vanilla.RowLabels, StringComparer.OrdinalIgnoreCase);
+                    for (int r = 0; r < foreign.RowCount; r++)
+                    {
+                        if (!labels.Contains(foreign.RowLabels[r]))
+                        {
+                            yield return r;
+                        }
+                    }
+                }
+                else
+                {
+                    // Missing by index yields every sequel row past the original table's end; Keep
+                    // is not checked here.
+                    for (int r = vanilla.RowCount; r < foreign.RowCount; r++)
+                    {
+                        if (!edit.LeaveOut.Contains(r))
+                        {
+                            yield return r;
+                        }
+                    }
+                }
+                break;
+            case ModFromRows.Listed:
+                {
+                    // Listed rows past the sequel's end are skipped without a note; Problem
+                    // reports them.
+                    foreach (int item in edit.Listed.Where((int r) => r < foreign.RowCount))
+                    {
+                        yield return item;
+                    }
+                    break;
+                }
+        }
+    }
+
+    public static TwoDATable Merge(ModTableFrom edit, TwoDATable found, TwoDATable vanilla, TwoDATable foreign, Func<string, string, string> map, Action<string> note, Func<string, string, string>? asWritten = null)
+    {
+        asWritten ??= map;
+        // Worked out once before dispatch, since every row of an index-placed merge depends on it
+        // and the answer must not change partway through.
+        bool num = HoldsMerge(edit, found, vanilla, foreign);
+        return edit.Rows switch
+        {
+            ModFromRows.All => MergeAll(edit, found, vanilla, foreign, map, asWritten, num, note),
+            ModFromRows.Missing => edit.ByLabel ? MissingByLabel(edit, found, vanilla, foreign, map, note) : MissingByIndex(edit, found, vanilla, foreign, map, asWritten, num, note),
+            ModFromRows.AddColumns => AddColumns(edit, found, foreign, map, note),
+            _ => MergeListed(edit, found, vanilla, foreign, map, note),
+        };
+    }
+
+    private static TwoDATable AddColumns(ModTableFrom edit, TwoDATable found, TwoDATable foreign, Func<string, string, string> map, Action<string> note)
+    {
+        List<string> list = found.Columns.ToList();
+        List<string> list2 = new();
+        foreach (string column in edit.Columns)
+        {
+            // A column that is already present keeps the mod's cells and is never filled from the
+            // sequel.
+            if (found.ColumnIndex(column) >= 0)
+            {
+                note($"{edit.File}: column {column} is there already (a K1 mod's): its cells are kept");
+                continue;
+            }
+            list.Add(column);
+            list2.Add(column);
+        }
+        Builder builder = new(list);
+        List<int> list3 = new List<int>();
+        for (int i = 0; i < found.RowCount; i++)
+        {
+            int r = i;
+            // New columns are filled from the sequel only where the row at that index has the same
+            // label in both tables; any other row gets "".
+            bool matches = i < foreign.RowCount && string.Equals(Label(found, i), Label(foreign, i), StringComparison.OrdinalIgnoreCase);
+            if (!matches)
+            {
+                list3.Add(i);
+            }
+            builder.Add(found.RowLabels[i], delegate (string c)
+            {
+                int num5 = found.ColumnIndex(c);
+                if (num5 < 0)
+                {
+                    int num6;
+                    if (!matches || (num6 = foreign.ColumnIndex(c)) < 0)
+                    {
+                        return "";
+                    }
+                    string arg3 = Raw(foreign, r, num6);
+                    return map(c, arg3);
+                }
+                return Raw(found, r, num5);
+            });
+        }
+        if (list3.Count > 0 && list2.Count > 0)
+        {
+            note($"{edit.File}: rows {string.Join(", ", list3)} aren't TSL's row of that index (a K1 mod's, or past TSL's end): " + "their " + string.Join(", ", list2) + " cells are left empty");
+        }
+        return builder.Build(found);
+    }
+
+    public static bool PlacesRowsByIndex(ModTableFrom edit)
+    {
+        if (edit.Rows == ModFromRows.All)
+        {
+            return true;
+        }
+        if (edit.Rows != ModFromRows.Missing)
+        {
+            return false;
+        }
+        return !edit.ByLabel;
+    }
+
+    public static bool HoldsMerge(ModTableFrom edit, TwoDATable found, TwoDATable vanilla, TwoDATable foreign)
+    {
+        // Only index-placed edits can hold a merge, and the sequel must have grown past the
+        // original table; an empty original table never holds.
+        if (!PlacesRowsByIndex(edit) || vanilla.RowCount == 0 || foreign.RowCount <= vanilla.RowCount)
+        {
+            return false;
+        }
+        int num = 0;
+        for (int i = vanilla.RowCount; i < found.RowCount && i < foreign.RowCount; i++)
+        {
+            if (IsTslRowThere(found, foreign, i))
+            {
+                num++;
+            }
+        }
+        // The tally only covers rows past the original table's end, so one match out of one extra
+        // row holds (1*2 > 1), while 2 of 4 do not (4 > 4 is false).
+        return num * 2 > foreign.RowCount - vanilla.RowCount;
+    }
+
+    private static bool IsTslRowThere(TwoDATable found, TwoDATable foreign, int row)
+    {
+        // An empty label never counts as a match, so blank rows in both tables are not taken for
+        // the sequel's row.
+        if (row < found.RowCount && row < foreign.RowCount && Label(found, row) is string text && text.Length > 0)
+        {
+            return string.Equals(text, Label(foreign, row), StringComparison.OrdinalIgnoreCase);
+        }
+        return false;
+    }
+
+    private static TwoDATable MergeAll(ModTableFrom edit, TwoDATable found, TwoDATable vanilla, TwoDATable foreign, Func<string, string, string> map, Func<string, string, string> asWritten, bool holds, Action<string> note)
+    {
+        // Columns follow the sequel's order, and any columns only the mod has are added at the
+        // end; the match ignores case.
+        List<string> list = foreign.Columns.ToList();
+        foreach (string column in found.Columns)
+        {
+            if (!list.Contains(column, StringComparer.OrdinalIgnoreCase))
+            {
+                list.Add(column);
+            }
+        }
+        Builder builder = new(list);
+        // The result runs to the longer of the two tables, so modded rows past the sequel's end
+        // and the sequel's extra rows both survive.
+        int num = Math.Max(foreign.RowCount, found.RowCount);
+        
+        int row;
+        
+        for (row = 0; row < num; row++)
+        {
+            if (row < vanilla.RowCount && row < found.RowCount)
+            {
+                bool flag = DisabledThere(vanilla, foreign, row);
+                // The note is skipped when the edit already decided the row by Keep, LeaveOut or
+                // Disabled, so only rows nobody chose get reported.
+                if (flag && !edit.Disabled.Contains(row) && !edit.Keep.Contains(row) && !edit.LeaveOut.Contains(row))
+                {
+                    note($"{edit.File} row {row}: TSL disabled it (\"{Label(foreign, row)}\") and the mod hasn't followed it: K1's row \"{Label(found, row)}\" kept");
+                }
+                if (edit.Keep.Contains(row) || edit.LeaveOut.Contains(row) || row >= foreign.RowCount || (flag && !edit.Disabled.Contains(row)))
+                {
+                    builder.Add(found.RowLabels[row], delegate (string c)
+                    {
+                        int num2 = found.ColumnIndex(c);
+                        if (num2 < 0)
+                        {
+                            int num3;
+                            if (row >= foreign.RowCount || (num3 = foreign.ColumnIndex(c)) < 0)
+                            {
+                                return "";
+                            }
+                            string arg3 = Raw(foreign, row, num3);
+                            return map(c, arg3);
+                        }
+                        return Raw(found, row, num2);
+                    });
+                }
+                else
+                {
+                    string[] array = builder.Add(foreign.RowLabels[row], delegate (string c)
+                    {
+                        int num2 = foreign.ColumnIndex(c);
+                        if (num2 < 0)
+                        {
+                            return "";
+                        }
+                        string arg4 = Raw(foreign, row, num2);
+                        return map(c, arg4);
+                    });
+                    // With a holding merge, the mod's cells are compared against the sequel's row;
+                    // otherwise they are compared against the original table, and only cells that
+                    // differ from it count as the mod's changes.
+                    if (holds)
+                    {
+                        OnTsl(edit, found, vanilla, foreign, row, builder, array, asWritten, labelOnly: false, edit.Disabled.Contains(row), note);
+                    }
+                    else
+                    {
+                        OnTop(edit, found, vanilla, foreign, row, builder, array, edit.Disabled.Contains(row), note);
+                    }
+                }
+            }
+            else if (row < found.RowCount && holds && IsTslRowThere(found, foreign, row))
+            {
+                bool leaveOut = edit.LeaveOut.Contains(row);
+                string[] array2 = ((!leaveOut) ? builder.Add(foreign.RowLabels[row], delegate (string c)
+                {
+                    int num2 = foreign.ColumnIndex(c);
+                    if (num2 < 0)
+                    {
+                        return "";
+                    }
+                    string arg5 = Raw(foreign, row, num2);
+                    return map(c, arg5);
+                }) : builder.Add(foreign.RowLabels[row], (string c) => string.Equals(c, "label", StringComparison.OrdinalIgnoreCase) ? (Label(foreign, row) ?? "") : ""));
+                // labelOnly is passed as leaveOut, so every non-label cell the mod has set counts
+                // as a change against the row that was blanked.
+                OnTsl(edit, found, vanilla, foreign, row, builder, array2, asWritten, leaveOut, dropped: false, note);
+            }
+            else if (row < found.RowCount)
+            {
+                if (row < foreign.RowCount && !edit.LeaveOut.Contains(row))
+                {
+                    note(Clash(edit, row, Label(found, row) ?? "", Label(foreign, row) ?? ""));
+                }
+                builder.Add(found.RowLabels[row], delegate (string c)
+                {
+                    int num2 = found.ColumnIndex(c);
+                    if (num2 < 0)
+                    {
+                        return "";
+                    }
+                    string text = Raw(found, row, num2);
+                    return text;
+                });
+            }
+            else if (edit.LeaveOut.Contains(row))
+            {
+                builder.Add(foreign.RowLabels[row], (string c) => string.Equals(c, "label", StringComparison.OrdinalIgnoreCase) ? (Label(foreign, row) ?? "") : "");
+            }
+            else
+            {
+                builder.Add(foreign.RowLabels[row], delegate (string c)
+                {
+                    int num2 = foreign.ColumnIndex(c);
+                    if (num2 < 0)
+                    {
+                        return "";
+                    }
+                    string arg2 = Raw(foreign, row, num2);
+                    return map(c, arg2);
+                });
+            }
+        }
+        return builder.Build(found);
+    }
+
+    private static string Clash(ModTableFrom edit, int row, string modLabel, string tslLabel)
+    {
+        return $"{edit.File} row {row}: a K1 mod's row \"{modLabel}\" sits past K1's end, where the merge puts TSL's \"{tslLabel}\": " + "the mod's row is kept and TSL's left out (installer.md \"Policy for conflicts\" 6)";
+    }
+
+    private static void OnTop(ModTableFrom edit, TwoDATable found, TwoDATable vanilla, TwoDATable foreign, int row, Builder builder, string[] cells, bool dropped, Action<string> note)
+    {
+        List<string> list = new List<string>();
+        for (int c = 0; c < found.Columns.Count; c++)
+        {
+            string text = found.Columns[c];
+            string text2 = Raw(found, row, c);
+            // Only columns the edit takes are carried over; a column the original table lacks is
+            // copied as it stands, because there is nothing to compare it against.
+            if (!edit.Takes(text))
+            {
+                continue;
+            }
+            int num = builder.ColumnIndex(text);
+            int num2 = vanilla.ColumnIndex(text);
+            if (num2 < 0)
+            {
+                if (!dropped)
+                {
+                    cells[num] = text2;
+                }
+                continue;
+            }
+            string text3 = Raw(vanilla, row, num2);
+            string text4 = Raw(foreign, row, text);
+            if (!string.Equals(text2, text3, StringComparison.OrdinalIgnoreCase))
+            {
+                // With TslWins, the sequel's cell stays, and the mod's change is noted only when
+                // it differs from the sequel's value.
+                if (edit.TslWins)
+                {
+                    if (!string.Equals(text2, text4, StringComparison.OrdinalIgnoreCase))
+                    {
+                        list.Add($"{text} TSL's \"{text4}\" over the mod's \"{text2}\" (K1's \"{text3}\")");
+                    }
+                }
+                else
+                {
+                    list.Add(Change(text, text2, text4, text3));
+                    // A dropped row still lists the change for the note but does not write the
+                    // cell.
+                    if (!dropped)
+                    {
+                        cells[num] = text2;
+                    }
+                }
+            }
+        }
+        if (edit.TslWins && list.Count > 0)
+        {
+            note($"{edit.File} row {row} (\"{Label(vanilla, row)}\"): TSL's cells win over a K1 mod's: {string.Join(", ", list)}");
+        }
+        else
+        {
+            NoteChanges(edit, vanilla, row, list, dropped, note);
+        }
+    }
+
+    private static void OnTsl(ModTableFrom edit, TwoDATable found, TwoDATable vanilla, TwoDATable foreign, int row, Builder builder, string[] cells, Func<string, string, string> asWritten, bool labelOnly, bool dropped, Action<string> note)
+    {
+        List<string> list = new List<string>();
+        for (int c = 0; c < found.Columns.Count; c++)
+        {
+            string text = found.Columns[c];
+            string text2 = Raw(found, row, c);
+            int num = builder.ColumnIndex(text);
+            int num2 = foreign.ColumnIndex(text);
+            if (num2 < 0)
+            {
+                if (!dropped)
+                {
+                    cells[num] = text2;
+                }
+                continue;
+            }
+            string text3 = Raw(foreign, row, num2);
+            // For a left-out row, the only non-label value left is "", so any non-empty modded
+            // cell counts as a change.
+            string text4 = ((labelOnly && !string.Equals(text, "label", StringComparison.OrdinalIgnoreCase)) ? "" : asWritten(text, text3));
+            if (!string.Equals(text2, text4, StringComparison.OrdinalIgnoreCase))
+            {
+                int num3;
+                // Rows past the original table's end, or columns it lacks, have no original value,
+                // so the note compares against the sequel's value only.
+                list.Add((row >= vanilla.RowCount || (num3 = vanilla.ColumnIndex(text)) < 0) ? ($"{text} \"{text2}\" over TSL's \"{text3}\"") : Change(text, text2, text3, Raw(vanilla, row, num3)));
+                if (!dropped)
+                {
+                    cells[num] = text2;
+                }
+            }
+        }
+        // Rows past the original table's end take their label from the sequel for the note.
+        NoteChanges(edit, (row >= vanilla.RowCount) ? foreign : vanilla, row, list, dropped, note);
+    }
+
+    private static string Change(string column, string mine, string tsl, string k1)
+    {
+        if (!string.Equals(tsl, k1, StringComparison.OrdinalIgnoreCase))
+        {
+            return $"{column} \"{mine}\" over TSL's \"{tsl}\" (written against K1's \"{k1}\")";
+        }
+        return $"{column} \"{mine}\" (TSL's and K1's \"{k1}\")";
+    }
+
+    private static void NoteChanges(ModTableFrom edit, TwoDATable labels, int row, List<string> changes, bool dropped, Action<string> note)
+    {
+        if (changes.Count != 0)
+        {
+            note((!dropped) ? $"{edit.File} row {row} (\"{Label(labels, row)}\"): a K1 mod's cells on TSL's row: {string.Join(", ", changes)}" : $"{edit.File} row {row} (\"{Label(labels, row)}\"): TSL disabled the row, so a K1 mod's cells there are left out: {string.Join(", ", changes)}");
+        }
+    }
+
+    private static TwoDATable MissingByIndex(ModTableFrom edit, TwoDATable found, TwoDATable vanilla, TwoDATable foreign, Func<string, string, string> map, Func<string, string, string> asWritten, bool holds, Action<string> note)
+    {
+        // When the modded table has no columns, the sequel's columns are used instead.
+        Builder builder = new((found.Columns.Count > 0) ? found.Columns.ToList() : foreign.Columns.ToList());
+        for (int i = 0; i < found.RowCount; i++)
+        {
+            int r = i;
+            if (i >= vanilla.RowCount && i < foreign.RowCount && holds && IsTslRowThere(found, foreign, i))
+            {
+                string[] array = builder.Add(foreign.RowLabels[i], delegate (string c)
+                {
+                    int num3 = foreign.ColumnIndex(c);
+                    if (num3 < 0)
+                    {
+                        return "";
+                    }
+                    string arg3 = Raw(foreign, r, num3);
+                    return map(c, arg3);
+                });
+                OnTsl(edit, found, vanilla, foreign, i, builder, array, asWritten, labelOnly: false, dropped: false, note);
+                continue;
+            }
+            if (i >= vanilla.RowCount && i < foreign.RowCount)
+            {
+                note(Clash(edit, i, Label(found, i) ?? "", Label(foreign, i) ?? ""));
+            }
+            builder.Add(found.RowLabels[i], delegate (string c)
+            {
+                int num2 = found.ColumnIndex(c);
+                if (num2 < 0)
+                {
+                    return "";
+                }
+                string text = Raw(found, r, num2);
+                return text;
+            });
+        }
+        // Sequel rows past the modded table's end are appended in order; left-out rows keep only
+        // their label.
+        for (int j = found.RowCount; j < foreign.RowCount; j++)
+        {
+            int r = j;
+            builder.Add(foreign.RowLabels[j], edit.LeaveOut.Contains(j) ? ((Func<string, string>)((string c) => string.Equals(c, "label", StringComparison.OrdinalIgnoreCase) ? (Label(foreign, r) ?? "") : "")) : delegate (string c)
+            {
+                int num = foreign.ColumnIndex(c);
+                if (num < 0)
+                {
+                    return "";
+                }
+                string arg2 = Raw(foreign, r, num);
+                return map(c, arg2);
+            });
+        }
+        return builder.Build(found);
+    }
+
+    private static TwoDATable MissingByLabel(ModTableFrom edit, TwoDATable found, TwoDATable vanilla, TwoDATable foreign, Func<string, string, string> map, Action<string> note)
+    {
+        Builder builder = new((found.Columns.Count > 0) ? found.Columns.ToList() : foreign.Columns.ToList());
+        builder.AddAll(found);
+        // Labels are matched without regard to case; rows that the mod and the original table
+        // share are already in the result, so only clashes with rows the mod added are noted.
+        HashSet<string> hashSet = new(found.RowLabels, StringComparer.OrdinalIgnoreCase);
+        HashSet<string> hashSet2 = new(vanilla.RowLabels, StringComparer.OrdinalIgnoreCase);
+        for (int i = 0; i < foreign.RowCount; i++)
+        {
+            string text = foreign.RowLabels[i];
+            if (!hashSet.Contains(text))
+            {
+                builder.Add(text, delegate (string c)
+                {
+                    int num = foreign.ColumnIndex(c);
+                    if (num < 0)
+                    {
+                        return "";
+                    }
+                    string arg2 = Raw(foreign, i, num);
+                    return map(c, arg2);
+                });
+            }
+            else if (!hashSet2.Contains(text))
+            {
+                // This assumes FindRow finds the label, since hashSet holds it.
+                note($"{edit.File} row {text}: a K1 mod's row \"{Label(found, found.FindRow(text))}\" has an id TSL's \"{Label(foreign, i)}\" has too: the mod's row is kept and TSL's isn't taken");
+            }
+        }
+        return builder.Build(found);
+    }
+
+    private static TwoDATable MergeListed(ModTableFrom edit, TwoDATable found, TwoDATable vanilla, TwoDATable foreign, Func<string, string, string> map, Action<string> note)
+    {
+        Builder builder = new(found.Columns.ToList());
+        for (int i = 0; i < found.RowCount; i++)
+        {
+            // Unlisted rows are copied whole; each column of the builder comes from found's own
+            // columns, so the lookup is never -1.
+            if (!edit.Listed.Contains(i))
+            {
+                builder.Add(found.RowLabels[i], delegate (string c)
+                {
+                    int num = found.ColumnIndex(c);
+                    return Raw(found, i, num);
+                });
+                continue;
+            }
+            string[] array = builder.Add(found.RowLabels[i], delegate (string c)
+            {
+                int num2;
+                if (edit.Takes(c) && (num2 = foreign.ColumnIndex(c)) >= 0)
+                {
+                    string arg2 = Raw(foreign, i, num2);
+                    return map(c, arg2);
+                }
+                int num = found.ColumnIndex(c);
+                return Raw(found, i, num);
+            });
+            // Rows past the original table's end get no comparison or note: the listed row's taken
+            // cells simply come from the sequel.
+            if (i < vanilla.RowCount)
+            {
+                OnTop(edit, found, vanilla, foreign, i, builder, array, dropped: false, note);
+            }
+        }
+        return builder.Build(found);
+    }
+}

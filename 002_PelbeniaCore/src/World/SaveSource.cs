@@ -1,0 +1,12 @@
+namespace Pelbenia.Core.World;
+
+/// <summary>Where one save came from, in the load list's ownership colours.</summary>
+public enum SaveSource
+{
+    /// <summary>
+    /// Pelbenia is zero, the default owner colour.
+    /// </summary>
+    Pelbenia,
+    Install,
+    Mod,
+}

@@ -1,0 +1,10 @@
+namespace Pelbenia.Core.World;
+
+public enum StoreMode
+{
+    /// <summary>
+    /// Buy is zero, the default mode.
+    /// </summary>
+    Buy,
+    Sell,
+}
