@@ -45,8 +45,8 @@ public static class DialogAnimations
         // just past its 128 bodies.
         int set = (id - FirstCutsceneClip) / 200;
         int body = (id - FirstCutsceneClip) % 200;
-        // In Kernsteiner, body 28 (the cut029 clips) has no clip in any set.
-        if (body >= 128 || (body == 28 && game == GameKind.Kernsteiner))
+        // In TSL, body 28 (the cut029 clips) has no clip in any set.
+        if (body >= 128 || (body == 28 && game == GameKind.TSL))
         {
             return null;
         }

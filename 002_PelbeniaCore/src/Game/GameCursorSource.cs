@@ -66,7 +66,7 @@ public sealed class GameCursorSource
 
     /// <summary>Every id the set provides, in order.</summary>
     public IEnumerable<int> Ids => _resources != null
-        ? _resources.Ids(PeResources.TypeCursorGroup)
+        ? _resources.Ids(PeResources.GroupCursor)
         : _names!.Keys.Where(id => PathUtil.ResolveCaseInsensitive(_folder!, _names![id]) != null).Order();
 
     /// <summary>

@@ -360,7 +360,7 @@ public sealed class GameData
         Dictionary<string, string> index = new(StringComparer.OrdinalIgnoreCase);
         void Add(string dir, bool installed)
             => StreamFiles.AddFolder(index, dir, SearchOption.AllDirectories, mp3: true,
-                key: file => Path.ChangeExtension(Path.GetRelativePath(dir, file), null).Replace(Path.DirectorySeparatorChar, '/'),
+                keyOf: file => Path.ChangeExtension(Path.GetRelativePath(dir, file), null).Replace(Path.DirectorySeparatorChar, '/'),
                 // Only the installation's visible files count.
                 installed ? Install.IsVisible : null);
         string folder = VoicePath.Folder(Install.Game);

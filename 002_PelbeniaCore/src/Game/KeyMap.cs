@@ -432,7 +432,7 @@ public sealed class KeyMap
 				Contexts: contexts,
 				Default: table.GetInt(row, column),
 				Language0: table.GetInt(row, "language0"),
-				ShadowedBy: table.GetInt(row, "eventtype") ?? 0,
+				EventType: table.GetInt(row, "eventtype") ?? 0,
 				Repeat: repeat,
 				Scale: scale));
 		}

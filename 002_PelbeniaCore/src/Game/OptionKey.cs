@@ -57,6 +57,11 @@ public sealed record OptionKey(
 	public IReadOnlySet<int> TranslatedChoices { get; init; }
 
 	/// <summary>
+	/// Which choices the option offers now, by index; null offers every one.
+	/// </summary>
+	public Func<int, bool> Offered { get; init; }
+
+	/// <summary>
 	/// Whether this element's text is translated.
 	/// </summary>
 	public bool IsChoiceTranslated(int index) =>ChoicesTranslated || TranslatedChoices?.Contains(index) == true;

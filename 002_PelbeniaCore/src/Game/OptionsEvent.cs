@@ -9,5 +9,7 @@ public enum OptionsEvent
     SaveGame,
     QuitGame,
     MovieResolved,
-    ApplicationExit
+    ApplicationExit,
+    Back,
+    ResetToDefaults
 }

@@ -1,7 +1,6 @@
 using System.Reflection;
 using Pelbenia.Core.Ui;
 using Pelbenia.Core.Localization;
-using Pelbenia.Core.Data;
 namespace Pelbenia.Core.Game;
 
 /// <summary>
@@ -27,7 +26,7 @@ public static class OptionsSchema
     /// <summary>
     /// Autopause entries are always Flag, written with the default Save writer.
     /// </summary>
-    static OptionKey A(string key, double def) => new OptionKey(AutopauseSection, key, OptionKind.Flag, def);
+    static OptionKey A(string key, double def) => new OptionKey(AutopauseSection, key, OptionKind.Flag, def, OptionWriter.Save);
     static OptionKey Gr(string key, OptionKind kind, double def, OptionWriter writer = OptionWriter.Save)
         => new OptionKey(GraphicsSection, key, kind, def, writer);
     static OptionKey S(string key, OptionKind kind, double def, OptionWriter writer = OptionWriter.Save,
@@ -155,7 +154,7 @@ public static class OptionsSchema
     /// defaulting to 0.
     /// </summary>
     public static readonly IReadOnlyList<OptionKey> MoviesShown = Enumerable.Range(0, MovieShownBytes)
-        .Select(i => new OptionKey(MoviesShownSection, MovieShownKey(i), OptionKind.Byte, 0)).ToArray();
+        .Select(i => new OptionKey(MoviesShownSection, MovieShownKey(i), OptionKind.Byte, 0, OptionWriter.Save)).ToArray();
 
     // ---- Keymapping --------------------------------------------------------
     public static string KeymappingKey(int inputEvent, char? axis = null) => $"Action{inputEvent}{axis}";
@@ -233,7 +232,7 @@ public static class OptionsSchema
     {
         GraphicsPage = true, Label = "Grass Distance",
         Choices = ["Low", "High"],
-        ChoiceWords = new() { [0] = GameWords.Low, [1] = GameWords.High },
+        ChoiceWords = new Dictionary<int, GameStrRef> { [0] = GameWords.Low, [1] = GameWords.High },
         Description = "Controls the distance where grass fades into view. Performance impact: moderate.",
     };
     /// <summary>
@@ -276,7 +275,7 @@ public static class OptionsSchema
     /// Only choice 0 maps to a game word. The Dyslexic-friendly label has no game word.
     /// </summary>
     public static readonly OptionKey InterfaceFont = new OptionKey(PelbeniaSection, "Interface Font", OptionKind.Int, 0, OptionWriter.Pelbenia, 0, 1)
-        { Label = "Interface Font", Choices = ["Default", "Dyslexic-friendly"], ChoiceWords = new() { [0] = GameWords.Default }, Description = "The font of Pelbenia's interface." };
+        { Label = "Interface Font", Choices = ["Default", "Dyslexic-friendly"], ChoiceWords = new Dictionary<int, GameStrRef> { [0] = GameWords.Default }, Description = "The font of Pelbenia's interface." };
     /// <summary>
     /// The range is 0 to 1252, but only the values in ChoiceValues are offered: 0 means Auto, and
     /// the rest match the Windows code page numbers for the named alphabets. Live is false, so a
@@ -301,7 +300,7 @@ public static class OptionsSchema
         Label = "Interface Language",
         Choices = Localization.InterfaceLanguages.ChoiceLabels(),
         ChoicesTranslated = false,
-        TranslatedChoices = new() { 0 },
+        TranslatedChoices = new HashSet<int> { 0 },
         Description = "The language of Pelbenia's own menus and messages. Auto uses the game's language.",
         Live = false,
     };
@@ -354,6 +353,24 @@ public static class OptionsSchema
         ChoiceValues = [5, 10, 15, 20, 25, 30],
         Description = "Ports the Xbox feature that controls how far away neutral targets can be selected.",
     };
+    public static readonly OptionKey ShowFps = new OptionKey(PelbeniaSection, "Show FPS", OptionKind.Bool, 0, OptionWriter.Pelbenia)
+        { Label = "Show FPS", Description = "Shows the frame rate in a corner of the screen." };
+    public static readonly OptionKey HideWeaponsWhenSeated = new OptionKey(PelbeniaSection, "Hide Weapons When Seated", OptionKind.Bool, 1, OptionWriter.Pelbenia)
+        { Label = "Hide Weapons When Seated", Description = "Characters who sit down don't show their weapons." };
+    public static readonly OptionKey ChooseMedicalTarget = new OptionKey(PelbeniaSection, "Choose Medical Target", OptionKind.Bool, 1, OptionWriter.Pelbenia)
+        { Label = "Choose Medical Target", Description = "Using a medical item asks which party member it is for.", OnlyIn = GameKind.TSL };
+    /// <summary>
+    /// Surround is offered only while the output device is not reported to lack it.
+    /// </summary>
+    public static readonly OptionKey SpeakerSetup = new OptionKey(PelbeniaSection, "Speaker Setup", OptionKind.Int, 0, OptionWriter.Pelbenia, 0, 3)
+    {
+        Label = "Speaker Setup",
+        Choices = ["Auto", "Headphones", "Stereo", "Surround"],
+        Offered = choice => Audio.SpeakerSetupRules.Offered((Audio.SpeakerSetup)choice, Audio.SpeakerSetupRules.DeviceSurround),
+        Description = "How sound is mixed for your speakers. Auto follows the output device.",
+    };
+    public static readonly OptionKey MonoAudio = new OptionKey(PelbeniaSection, "Mono Audio", OptionKind.Bool, 0, OptionWriter.Pelbenia)
+        { Label = "Mono Audio", Description = "Mixes all sound into one channel." };
     public static readonly OptionKey StoreConfirmations = new OptionKey(PelbeniaSection, "Store Confirmations", OptionKind.Int, 0, OptionWriter.Pelbenia, 0, 2)
         { Label = "Store Confirmations", Choices = ["Vanilla", "Expensive Items", "Never"], Description = "Asks before you buy or sell a costly item. Expensive Items asks only for the costliest ones." };
     /// <summary>
@@ -429,6 +446,7 @@ public static class OptionsSchema
         Interface, UiScale, TargetWidget, GlyphStyle, InterfaceFont, TextEncoding,
         PadInvertCameraY, DisableVerticalCamera, PadCameraSpeed, PadDeadZone, ControllerScheme, ControllerVibration,
         ScreenEdgeTurning, TargetRange, StoreConfirmations, SavesFolder,
+        ShowFps, HideWeaponsWhenSeated, ChooseMedicalTarget, SpeakerSetup, MonoAudio,
     ];
 
     static OptionsSchema()

@@ -1,5 +1,3 @@
-using Pelbenia.Core.Engine;
-
 namespace Pelbenia.Core.Game;
 
 /// <summary>The StrRefs and GUI names of the stock Options interface as KOTOR 1

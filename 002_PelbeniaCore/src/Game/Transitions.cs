@@ -181,4 +181,8 @@ public static class Transitions
         }
         return null;
     }
+
+    /// <summary>Whether the segment from <paramref name="from"/> to <paramref name="to"/> crosses the footprint's edge.</summary>
+    public static bool SegmentCrossesPolygon(System.ReadOnlySpan<System.Numerics.Vector2> polygon,
+        System.Numerics.Vector2 from, System.Numerics.Vector2 to) => TriggerHit(polygon, from, to - from) is not null;
 }

@@ -8,6 +8,7 @@ namespace Pelbenia.Core.Input
         WheelUp,
         WheelDown,
         Wheel,
-        Move
+        Move,
+        None
     }
 }

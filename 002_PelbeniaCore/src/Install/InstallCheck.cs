@@ -51,6 +51,9 @@ public sealed class InstallCheck
     /// <summary>The game the folder contains, or null.</summary>
     public GameKind? Game { get; }
 
+    /// <summary>Whether the folder contains a game at all.</summary>
+    public bool IsGame => Game is not null;
+
     /// <summary>
     /// The closest release when at least <see cref="MatchThreshold"/> of its
     /// data files match, or null.

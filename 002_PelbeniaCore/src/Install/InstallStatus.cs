@@ -52,9 +52,9 @@ public sealed record InstallStatus(
 
         if (differing > 0 || missing > 0 || extras > 0)
         {
-            // Changed or missing files mark the install as Modified. Extra files alone give
-            // ModNewFiles. Both states use the Modified summary text.
-            var state = differing > 0 || missing > 0 ? InstallState.Modified : InstallState.ModNewFiles;
+            // Changed or missing files mark the install as Changed. Extra files alone give
+            // Modded. Both states use the Modified summary text.
+            var state = differing > 0 || missing > 0 ? InstallState.Changed : InstallState.Modded;
             return new InstallStatus(state, extras, differing, missing) { PatchIds = patches };
         }
 

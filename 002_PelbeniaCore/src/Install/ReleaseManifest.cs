@@ -174,7 +174,7 @@ public sealed class ReleaseManifest
     {
         // Only files classified as Data are hashed; everything else under the folder stays out of
         // the manifest.
-        var data = InstallFiles.Enumerate(root).Where(f => InstallFiles.Classify(f.Relative) == InstallFileClass.Data).ToArray();
+        var data = InstallFiles.Enumerate(root).Where(f => InstallFiles.Classify(f.RelativePath) == InstallFileClass.Data).ToArray();
         // Each worker writes only its own index, so no locking is needed and order matches the
         // enumeration, not completion.
         var files = new ManifestFile[data.Length];
@@ -190,7 +190,7 @@ public sealed class ReleaseManifest
                 using var file = new FileStream(data[i].FullPath, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, FileOptions.SequentialScan);
                 using var sha = SHA256.Create();
                 // Size is the length at open time, taken from the same handle that is hashed.
-                files[i] = new ManifestFile(data[i].Relative, file.Length, sha.ComputeHash(file));
+                files[i] = new ManifestFile(data[i].RelativePath, file.Length, sha.ComputeHash(file));
             });
         return new ReleaseManifest(game, id, name, source, files);
     }

@@ -23,14 +23,14 @@ public static class BumpShading
 	/// Bumped reflection needs all three: a cube environment, a bump map and tangent-space data.
 	/// </summary>
 	public static bool BumpedReflection(bool cubeEnv, BumpKind bump, bool tangentSpace)
-		=> cubeEnv && bump != BumpKind.None && tangentSpace;
+		=> cubeEnv && bump != BumpKind.Invalid && tangentSpace;
 
 	/// <summary>
 	/// Dot3 never applies once bumped reflection is chosen; a lightmapped mesh takes it only when
 	/// skinned.
 	/// </summary>
 	public static bool Dot3(bool bumpedReflection, BumpKind bump, bool tangentSpace, bool lightmapped, bool skinned)
-		=> !bumpedReflection && (skinned || !lightmapped) && bump != BumpKind.None && tangentSpace;
+		=> !bumpedReflection && (skinned || !lightmapped) && bump != BumpKind.Invalid && tangentSpace;
 
 	/// <summary>The skinned dot3 pass is drawn for every game.</summary>
 	public static bool SkinnedDot3Drawn(GameKind game) => true;

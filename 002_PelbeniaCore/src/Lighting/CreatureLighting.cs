@@ -1,5 +1,4 @@
 using System.Numerics;
-using Pelbenia.Core.Render;
 
 namespace Pelbenia.Core.Lighting;
 

@@ -1,4 +1,4 @@
-using Pelbenia.Core.Render; using Pelbenia.Core.Formats.Textures;
+using Pelbenia.Core.Formats.Textures;
 
 namespace Pelbenia.Core.Lighting;
 

@@ -1,9 +1,7 @@
 using System.Diagnostics;
 using System.Numerics;
 
-using Pelbenia.Core.Formats.Kotor;
 using Pelbenia.Core.Formats.Textures;
-using Pelbenia.Core.Lighting.Gpu;
 
 namespace Pelbenia.Core.Lighting;
 

@@ -287,7 +287,7 @@ public sealed class SceneLight {
 		// A colour controller with fewer than three columns cannot supply RGB and is read as
 		// black, which leaves HasColor false and the light shading nothing.
 		var colour = node.GetController(MdlControllerType.LightColor) is {RowCount: > 0} c
-			&& c.Columns >= 3 ? c.RowVector3() : Vector3.Zero;
+			&& c.Columns >= 3 ? c.RowVector3(0) : Vector3.Zero;
 		// Each controller is read only when it has a row, and only its first value is taken, so
 		// any later keyframe rows are ignored here. A missing radius is zero, which
 		// QuadraticFactor raises to its 0.1 floor.

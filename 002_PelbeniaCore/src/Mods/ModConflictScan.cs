@@ -154,7 +154,7 @@ public sealed class ModConflictScan : IDisposable
     {
         // A copy below installed priority isn't checked here, and a found copy with no conflict
         // still lets the module archives be checked below.
-        if (_resources.Find(file) is { } found && found.Priority >= ResourcePriority.Installed
+        if (_resources.Find(file) is { } found && found.Priority >= ResourcePriority.Module
             && found.Source.TryRead(file) is { } theirs
             && conflict(theirs, _resources.TryReadVanilla(file) ?? InstalledCopy(file)) is { } overriden)
         {

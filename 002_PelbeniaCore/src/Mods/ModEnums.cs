@@ -6,6 +6,7 @@ public enum BlockedBy {
     GameFiles,
     ModFiles,
     ThisBuild,
+    Mod,
 }
 
 public enum ModFromRows {

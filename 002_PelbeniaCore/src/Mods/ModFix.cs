@@ -1,4 +1,5 @@
 using Pelbenia.Core.Game;
+using Pelbenia.Core.World;
 
 namespace Pelbenia.Core.Mods;
 
@@ -28,6 +29,8 @@ public sealed record ModFix(
     public IReadOnlyList<ModFeatGroup> FeatGroups { get; init; } = [];
 
     public int? LevelCap { get; init; }
+
+    public ArchetypeDataEdit? CompanionArchetypes { get; init; }
 
     public IReadOnlyList<ModDrop> Drops { get; init; } = [];
 

@@ -22,9 +22,9 @@ public static partial class ModInstaller
 {
     /// <summary>Stands back from an archive that would unpack to more than this.</summary>
     internal static readonly ExtractLimits Limits = new(
-        MaximumFiles: 200_000,
-        MaximumFileBytes: 4L << 30,
-        MaximumTotalBytes: 64L << 30,
+        MaxEntries: 200_000,
+        MaxEntryBytes: 4L << 30,
+        MaxTotalBytes: 64L << 30,
         KeepFree);
 
     /// <summary>
@@ -82,7 +82,7 @@ public static partial class ModInstaller
     /// <summary>Throws an install away, when it is being abandoned.</summary>
     public static void Discard(ModInstallPlan plan) => TryDelete(plan.Staging);
 
-    private static ModInstallPlan Read(string unpacked, string staging, string archive,
+    internal static ModInstallPlan Read(string unpacked, string staging, string archive,
         ModCatalog catalog, GameKind game, string? version = null,
         IReadOnlyList<string>? skipped = null)
     {

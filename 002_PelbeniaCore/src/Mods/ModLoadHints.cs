@@ -24,6 +24,9 @@ public static class ModLoadHints
             ? at
             : null;
 
+    // The early mods are the base the rest of the load order builds on.
+    public static bool IsBase(string id) => Rank(id) is not null;
+
     public static int InsertAt(IReadOnlyList<string> order, string id)
     {
         if (Rank(id) is not { } early)

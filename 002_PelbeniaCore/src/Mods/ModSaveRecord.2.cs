@@ -325,7 +325,7 @@ public static class ModSaveRecord
 			parts.Add("made without " + string.Join(", ", difference.Added) +
 				", on now");
 		if (difference.Changed.Count > 0)
-			parts.Add(string.Join(", ", difference.Changed.Select(c => $"{c.Saved} now {c.Now.State}")));
+			parts.Add(string.Join(", ", difference.Changed.Select(c => $"{c.Was} now {c.Now.State}")));
 		return "save: mods differ: " + string.Join("; ", parts);
 	}
 }

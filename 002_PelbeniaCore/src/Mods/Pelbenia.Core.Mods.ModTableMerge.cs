@@ -79,7 +79,7 @@ public static class ModTableMerge
                 _cells.AddRange(item);
             }
             // Build adds to _cells, so calling it a second time would duplicate the cells.
-            return new TwoDATable(_columns, _labels, _cells.ToArray(), like.DefaultValue, convert: false, like.Game);
+            return new TwoDATable(_columns, _labels, _cells.ToArray(), like.DefaultValue, isBinary: false, like.Game);
         }
     }
 

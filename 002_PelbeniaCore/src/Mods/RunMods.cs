@@ -24,8 +24,8 @@ public sealed record RunModsRequest(
 public sealed record RunModsList(
     RunModsSource Source,
     IReadOnlyList<Mod> Mods,
-    Func<string, bool> Installed,
-    GameSourceRecord? Record)
+    Func<string, bool> Installed = null,
+    GameSourceRecord? Record = null)
 {
     // The release a run names: the one given in place, else the recorded one when
     // the list is the player's own.

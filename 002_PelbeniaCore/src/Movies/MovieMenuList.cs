@@ -1,6 +1,5 @@
 using Pelbenia.Core.Formats.TwoDA;
 using Pelbenia.Core.Game;
-using Pelbenia.Core.Paths;
 
 namespace Pelbenia.Core.Movies;
 
@@ -49,7 +48,7 @@ public sealed class MovieMenuList
         List<MovieMenuRow> rows = [];
         int header = 0;
 
-        if (game is GameKind.KOTOR)
+        if (game is GameKind.K1)
         {
             rows.Add(new MovieMenuRow(MovieMenuRowKind.Credits, null!, text(CreditsStrRef), 0));
             header = 1;

@@ -1,5 +1,4 @@
 using Pelbenia.Core.Scripting;
-using Pelbenia.Core.Scripting.Ncs;
 using Pelbenia.Core.World;
 
 namespace Pelbenia.Core.Resources;

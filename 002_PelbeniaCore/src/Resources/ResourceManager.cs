@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 using Pelbenia.Core.Formats.Erf;
 using Pelbenia.Core.Formats.Rim;
 using Pelbenia.Core.Formats.Tlk;
-using Pelbenia.Core.Formats.Twoda;
+using Pelbenia.Core.Formats.TwoDA;
 using Pelbenia.Core.Game;
 using Pelbenia.Core.IO;
 using Pelbenia.Core.Mods;

@@ -1,5 +1,4 @@
 using System.Numerics;
-using Pelbenia.Core.NwScript;
 
 namespace Pelbenia.Core.Scripting;
 

@@ -312,9 +312,9 @@ public sealed class NcsProgram
             NcsOpcode.Nop => "NOP",
             _ => $"OP_{(byte)i.Opcode:X2}"
         };
-        // Void and Action qualifiers print nothing; any other qualifier is appended by its enum
+        // None and Direct qualifiers print nothing; any other qualifier is appended by its enum
         // name.
-        var qualifier = i.Type is NcsType.Void or NcsType.Action ? "" : $" {i.Type}";
+        var qualifier = i.Type is NcsType.None or NcsType.Direct ? "" : $" {i.Type}";
         var operands = i.Opcode switch
         {
             NcsOpcode.CopyDownSP or NcsOpcode.CopyTopSP or NcsOpcode.CopyDownBP or NcsOpcode.CopyTopBP

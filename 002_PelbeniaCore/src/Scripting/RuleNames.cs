@@ -1,6 +1,6 @@
 using Pelbenia.Core.Game;
 using Pelbenia.Core.World;
-using Pelbenia.Core.World.SneakAttacks;
+using static Pelbenia.Core.World.SneakAttacks;
 
 namespace Pelbenia.Core.Scripting;
 

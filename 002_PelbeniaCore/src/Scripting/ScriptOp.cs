@@ -27,7 +27,7 @@ internal readonly struct ScriptOp
   /// For this op, A carries the slot count and B carries the action count, rather than the sp and
   /// bp meanings listed above.
   /// </summary>
-  public static ScriptOp Dropped(int slots, int actions) => new(ScriptOpCode.Dropped, slots, actions);
+  public static ScriptOp Dropped(int slots, int actions) => new(ScriptOpCode.DropCall, slots, actions);
 
   // One op per instruction in the same order, plus one closing op past the
   // end so the frame runs off the flat array
@@ -39,7 +39,7 @@ internal readonly struct ScriptOp
     for (int i = 0; i < code.Length; i++)
       ops[i] = (i + 1 < code.Length ? Pair(in code[i], in code[i + 1], jumpIndices[i + 1]) : null)
         ?? Compile(in code[i], jumpIndices[i]);
-    ops[code.Length] = new ScriptOp(ScriptOpCode.End);
+    ops[code.Length] = new ScriptOp(ScriptOpCode.PastEnd);
     return ops;
   }
 
@@ -51,15 +51,15 @@ internal readonly struct ScriptOp
     if (first.Opcode == NcsOpcode.CopyTopSP && Slots(first.Operand2) == 1 && secondJumpIndex >= 0)
     {
       if (second.Opcode == NcsOpcode.JumpIfZero)
-        return new ScriptOp(ScriptOpCode.JumpIfNotAddress, Slots(first.Operand1), secondJumpIndex);
+        return new ScriptOp(ScriptOpCode.TestZeroSP, Slots(first.Operand1), secondJumpIndex);
       if (second.Opcode == NcsOpcode.JumpIfNotZero)
-        return new ScriptOp(ScriptOpCode.JumpIfAddress, Slots(first.Operand1), secondJumpIndex);
+        return new ScriptOp(ScriptOpCode.TestNotZeroSP, Slots(first.Operand1), secondJumpIndex);
     }
     // The operator's opcode byte is stored in A and the constant in B. For example, Constant 5
     // followed by Add IntInt gives A = (byte)Add and B = 5.
     if (first.Opcode == NcsOpcode.Constant && first.Type == NcsType.Int && second.Type == NcsType.IntInt &&
         second.Opcode is >= NcsOpcode.LogicalAnd and <= NcsOpcode.Modulus)
-      return new ScriptOp(ScriptOpCode.ConstIntComparison, (byte)second.Opcode, first.Operand1);
+      return new ScriptOp(ScriptOpCode.IntConst, (byte)second.Opcode, first.Operand1);
     return null;
   }
 
@@ -92,8 +92,8 @@ internal readonly struct ScriptOp
         _ => ScriptOpCode.JumpSubroutine
       }, jumpIndex),
     NcsOpcode.Return => new ScriptOp(ScriptOpCode.Return),
-    NcsOpcode.SaveBP => new ScriptOp(ScriptOpCode.SaveBpAsBottom),
-    NcsOpcode.RestoreBP => new ScriptOp(ScriptOpCode.RestoreBp),
+    NcsOpcode.SaveBP => new ScriptOp(ScriptOpCode.SaveBP),
+    NcsOpcode.RestoreBP => new ScriptOp(ScriptOpCode.RestoreBP),
     NcsOpcode.DecrementSP => new ScriptOp(ScriptOpCode.IncrementSP, Slots(i.Operand1), -1),
     NcsOpcode.IncrementSP => new ScriptOp(ScriptOpCode.IncrementSP, Slots(i.Operand1), 1),
     NcsOpcode.DecrementBP => new ScriptOp(ScriptOpCode.IncrementBP, Slots(i.Operand1), -1),
@@ -102,17 +102,17 @@ internal readonly struct ScriptOp
     NcsOpcode.Nop => new ScriptOp(ScriptOpCode.Nop),
     >= NcsOpcode.LogicalAnd and <= NcsOpcode.Modulus => i.Type switch
       {
-        NcsType.IntInt => new ScriptOp(ScriptOpCode.BinaryInt, (byte)i.Opcode),
+        NcsType.IntInt => new ScriptOp(ScriptOpCode.IntInt, (byte)i.Opcode),
         // IntFloat and FloatInt run the same arithmetic arms and the shared
         // comparison arms, so one case per opcode class holds all three types
         NcsType.FloatFloat or NcsType.IntFloat or NcsType.FloatInt when i.Opcode
-          is >= NcsOpcode.Equal and <= NcsOpcode.LessThanOrEqual or >= NcsOpcode.Add and <= NcsOpcode.Divide => new ScriptOp(
-            ScriptOpCode.BinaryFloat, (byte)i.Opcode, i.Type == NcsType.IntFloat ? 1 : i.Type == NcsType.FloatInt ? 2 : 0),
+          is >= NcsOpcode.Equal and <= NcsOpcode.LessOrEqual or >= NcsOpcode.Add and <= NcsOpcode.Divide => new ScriptOp(
+            ScriptOpCode.FloatFloat, (byte)i.Opcode, i.Type == NcsType.IntFloat ? 1 : i.Type == NcsType.FloatInt ? 2 : 0),
         NcsType.ObjectObject or NcsType.EffectEffect or NcsType.EventEvent or NcsType.LocationLocation or
           NcsType.TalentTalent when i.Opcode is NcsOpcode.Equal or NcsOpcode.NotEqual =>
-          new ScriptOp(ScriptOpCode.BinaryObject, (byte)i.Opcode),
+          new ScriptOp(ScriptOpCode.SlotEquality, (byte)i.Opcode),
         NcsType.StringString when i.Opcode is NcsOpcode.Equal or NcsOpcode.NotEqual =>
-          new ScriptOp(ScriptOpCode.BinaryString, (byte)i.Opcode),
+          new ScriptOp(ScriptOpCode.StringEquality, (byte)i.Opcode),
         _ => GeneralOp
       },
     _ => GeneralOp

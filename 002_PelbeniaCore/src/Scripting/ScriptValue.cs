@@ -15,7 +15,7 @@ public readonly struct ScriptValue : IEquatable<ScriptValue>
   /// <summary>
   /// Only the field chosen by Kind has meaning; the others are left at zero or null.
   /// </summary>
-  internal ScriptValue(NwType type, int i, float f, object r)
+  internal ScriptValue(NwType type, int i, float f, object r = null)
   {
     Kind = type;
     RawInt = i;

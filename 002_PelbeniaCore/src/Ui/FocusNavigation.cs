@@ -154,7 +154,7 @@ public static class FocusNavigation
 
 		// Shift every other widget one whole grid along the pressed direction and search
 		// again: the nearest one beyond the edge is where the wrap lands.
-		int rows = (count + columns - 1) / columns;
+		float rows = (count + columns - 1) / columns;
 		(float shiftX, float shiftY) = direction switch
 		{
 			FocusDirection.Up => (0f, -rows),

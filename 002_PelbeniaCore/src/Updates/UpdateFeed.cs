@@ -181,7 +181,7 @@ public sealed class UpdateFeed(Uri feedUrl, HttpClient? http = null, byte[]? pub
 
     /// Same-or-older is UpToDate, so a republished feed or a rollback offers nothing, by design.
     public static UpdateCheck Compare(UpdateRelease latest, SemanticVersion running)
-        => new(latest.Version > running ? UpdateStatus.UpdateAvailable : UpdateStatus.UpToDate, running, latest);
+        => new(latest.Version > running ? UpdateStatus.Available : UpdateStatus.UpToDate, running, latest);
 
     /// The whole check: fetch, parse, compare. Network/parse failures propagate, so the caller reports them.
     public async Task<UpdateCheck> CheckAsync(SemanticVersion? running = null, CancellationToken cancel = default)

@@ -52,7 +52,7 @@ public static class AbilitiesTabRules
     /// <summary>Whether the character's most recent class is a Jedi class.</summary>
     public static bool LastClassIsJedi(GameData data, CreatureObject creature) =>
         creature.Classes.Count > 0 &&
-        LevelRules.IsJediClass(data, creature.Classes[^1].ClassId);
+        LevelRules.IsJediClass(data, creature.Classes[^1].Class);
 
     /// <summary>
     ///     The power chains whose first power the character knows; a later

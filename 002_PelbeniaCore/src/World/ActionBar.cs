@@ -380,7 +380,7 @@ public static class ActionBar
         // The known powers and the last class.
         hash.Add(ForcePowerLists.Signature(world, leader, leader));
         // -1 stands for a creature with no classes.
-        hash.Add(leader.Classes.Count > 0 ? leader.Classes[^1].ClassId : -1);
+        hash.Add(leader.Classes.Count > 0 ? leader.Classes[^1].Class : -1);
         // Mod rows feed the hash under the same condition that appends them in Items.
         if (world.Data.Resources.Patcher is { ActionEntries.Count: > 0 } patcher)
         {

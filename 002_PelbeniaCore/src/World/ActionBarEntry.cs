@@ -29,6 +29,9 @@ public sealed record ActionBarEntry(ItemObject Item, string Label, bool Usable, 
     /// <summary>Whether the entry is checked only when it is used.</summary>
     public bool CheckedAtUse { get; init; }
 
+    /// <summary>Whether using the entry picks the party member it is used on.</summary>
+    public bool PicksMember { get; init; }
+
     /// <summary>The caption: the label, with the stack count when there is more than one.</summary>
     public string Caption =>
         Count > 1 ? Label + " (" + Count.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")"

@@ -75,10 +75,10 @@ internal sealed class ActionClip
     }
 
     public static ActionClip Start(
-        GameWorld world, CreatureObject creature, int id, float speed, float duration,
+        GameWorld world, CreatureObject creature, int id, float intervalSeconds, float endSeconds,
         System.Func<string, bool>? looping = null)
     {
-        var (clip, endTick, fireForget) = Plan(world, creature, id, speed, duration);
+        var (clip, endTick, fireForget) = Plan(world, creature, id, intervalSeconds, endSeconds);
 
         creature.Motion = CreatureMotion.Idle;
 
@@ -117,16 +117,16 @@ internal sealed class ActionClip
         if (Clip != null && _fireForget && world.ShowsFlourish(creature))
         {
             creature.ServerAnimation = shown;
-            world.QueueOneShot(creature, Clip, shown, looping: false, relative: false);
+            world.QueueOneShot(creature, Clip, shown, false, false);
             return;
         }
 
         if (Clip != null)
         {
             creature.PlayAnimation(
-                Clip, loops: ClipLoops(Clip), overlay: Pelbenia.Core.Game.AnimationIds.IsOverlay(shown),
-                requestedRate: 1f, actionTimeout: null, actionSituation: shown, sample: !cut,
-                resent: resent);
+                Clip, loop: ClipLoops(Clip), overlay: Pelbenia.Core.Game.AnimationIds.IsOverlay(shown),
+                rate: 1f, duration: null, id: shown, allowOverlap: !cut,
+                fromClient: resent);
         }
         else
         {

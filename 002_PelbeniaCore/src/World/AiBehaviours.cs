@@ -141,7 +141,7 @@ public static class AiBehaviours
             string name = stringRef > 0
                 ? GameText.Display(game, data.Tlk.GetString((uint)stringRef))
                 : row.Label;
-            entries.Add(new ActionBarEntry(null, name)
+            entries.Add(new ActionBarEntry(null, name, true, 0)
             {
                 AiState = state,
                 Icon = Icon(state, jedi),

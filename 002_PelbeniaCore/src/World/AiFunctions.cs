@@ -14,7 +14,7 @@ public static class AiFunctions
         // The int is truncated to 16 bits, so 65537 is stored as 1 and a negative value wraps.
         r.Register("SetNPCAIStyle", c => { var o = ScriptArgs.CreatureArg(w, c, 0); if (o != null) o.AiStyle = (ushort)c.GetInt(1); return EngineResult.Void; });
         r.Register("SetHealTarget", c => { var o = ScriptArgs.CreatureArg(w, c, 0); if (o != null) o.HealTarget = c.GetObject(1); return EngineResult.Void; });
-        r.Register("GetHealTarget", c => { var o = ScriptArgs.CreatureArg(w, c, 0); return EngineResult.OfObject(o?.HealTarget ?? ObjectIds.Invalid); });
+        r.Register("GetHealTarget", c => { var o = ScriptArgs.CreatureArg(w, c, 0); return EngineResult.OfObject(o?.HealTarget ?? ScriptObjects.Invalid); });
         // The AI level calls are accepted and ignored so scripts calling them still run.
         r.Register("SetCreatureAILevel", _ => EngineResult.Void);
         r.Register("ResetCreatureAILevel", _ => EngineResult.Void);

@@ -1,6 +1,5 @@
 namespace Pelbenia.Core.World;
 
-using Pelbenia.Core.Data;
 using Pelbenia.Core.Formats;
 using Pelbenia.Core.Formats.Gff;
 using Pelbenia.Core.Game;
@@ -367,6 +366,6 @@ public static class ArchetypeOrders
     }
 
     /// <summary>The first list without repeats, then what of the own list it lacks; the own list alone when there is no first.</summary>
-    public static IEnumerable<int> Then(IReadOnlyList<int>? first, IEnumerable<int> own) =>
+    public static IEnumerable<int> Then(this IReadOnlyList<int>? first, IEnumerable<int> own) =>
         first is null ? own : first.Distinct().Concat(own.Where(v => !first.Contains(v)));
 }

@@ -365,10 +365,10 @@ public static class AreaPopulator
         if (world.IsTsl)
         {
             // -1 marks the field unset: the base alignment falls back to GoodEvil
-            int tag = utc.GetInt(BaseAlignmentLabel, -1);
+            int baseAlignment = utc.GetInt(BaseAlignmentLabel, -1);
             // The base alignment is kept within -1 to 100; a GoodEvil of 50 with no base field
             // gives a base of 50.
-            creature.BaseAlignment = Math.Clamp(tag == -1 ? creature.GoodEvil : tag, -1, 100);
+            creature.BaseAlignment = Math.Clamp(baseAlignment == -1 ? creature.GoodEvil : baseAlignment, -1, 100);
         }
         creature.SoundSet = utc.GetInt("SoundSetFile");
         creature.SkillPoints = utc.GetInt("SkillPoints");
@@ -646,7 +646,7 @@ public static class AreaPopulator
     {
         var player = NewPlayerCreature(world, appearance, name);
         // The TSL player takes its stats from the class's quick template as a level-one character.
-        var character = new NewCharacter(world.Data, new ClassSlot(0, classId, gender));
+        var character = new NewCharacter(world.Data, new ClassSlot(0, classId, gender, 0, 0), ObjectAppearance.PlayerPortrait(world.Data, appearance));
         character.ApplyQuickTemplate();
         var state = character.ToCreatureState();
         state.Abilities.CopyTo(player.Abilities, 0);

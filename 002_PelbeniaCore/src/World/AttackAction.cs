@@ -84,7 +84,7 @@ public sealed class AttackAction(ScheduledAttack attack) : CreatureAction
 
         // Close toward the point the engagement reserved on a situated target.
         var engageAim = target is SituatedObject situatedTarget
-            ? world.ApproachPoint(creature, target, true).Aim
+            ? world.ApproachPoint(creature, target, true).Point
             : target.Position;
         var distance = Vector2.Distance(new Vector2(creature.Position.X, creature.Position.Y),
             new Vector2(engageAim.X, engageAim.Y));

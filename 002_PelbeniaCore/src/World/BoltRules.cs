@@ -46,6 +46,11 @@ public static class BoltRules
         _ => BoltPath.Single,
     };
 
+    /// <summary>Whether the bolt flies a second leg, deflected away or back, long enough to
+    /// try the deflect reaction again in it</summary>
+    public static bool RetriesInLeg2(BoltFired bolt) =>
+        bolt.Path is BoltPath.DeflectAway or BoltPath.DeflectBack && bolt.Leg2Seconds > 0f;
+
     /// <summary>Whether the result is a damage effect carried by the
     /// volley rather than one placed on a node of the target</summary>
     public static bool StrikesTarget(int result) => result is 1

@@ -304,7 +304,7 @@ public sealed class Campaign
 
         ReadGlobals(campaign.Globals, save.Globals);
         if (MissedForceChainRepair.Repair(
-                data, campaign.Globals,
+                campaign.Globals,
                 (controlled != -1 ? campaign.SwappedOutPlayer : null) ?? player))
         {
             notes.Add(

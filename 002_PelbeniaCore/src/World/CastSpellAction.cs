@@ -37,18 +37,18 @@ public sealed class CastSpellAction : CreatureAction
     internal const string ConjureLabel = "BrConjEndPend";
     internal const string SentLabel = "BrSent";
 
-    internal override int ActionId => ActionTypes.CastSpell;
-    internal override uint TargetObject => _cast.Target?.Id ?? GameWorld.Invalid;
+    internal override int ActionId => GameWorld.ActionCastSpell;
+    internal override uint TargetObject => _cast.Target?.Id ?? Scripting.ScriptObjects.Invalid;
 
     public SpellCast Cast => _cast;
 
     // Schema: %i,i,i,i,i,o,f,f,f,i,i,i.
     // Fake and Instant share the path-type slot's high bits; the low bits are
     // the engine's own path-type value.
-    internal override SavedAction Save(GameWorld world) => Node(ActionTypes.CastSpell, ProgressLabels(world),
+    internal override SavedAction Save(GameWorld world) => Node(GameWorld.ActionCastSpell, ProgressLabels(world),
         ActionParameter.Int(_cast.Spell), ActionParameter.Int(_cast.ClassSlot),
         ActionParameter.Int(_cast.DomainLevel), ActionParameter.Int(_cast.MetaMagic),
-        ActionParameter.Int(_cast.Spontaneous == true ? 1 : 0), ActionParameter.Object(_cast.Target?.Id ?? GameWorld.Invalid),
+        ActionParameter.Int(_cast.Spontaneous == true ? 1 : 0), ActionParameter.Object(_cast.Target?.Id ?? Scripting.ScriptObjects.Invalid),
         ActionParameter.Float(_cast.Point.X), ActionParameter.Float(_cast.Point.Y),
         ActionParameter.Float(_cast.Point.Z),
         ActionParameter.Int(_cast.PathType | (_cast.Fake ? FakeFlag : 0) | (_cast.Instant ? InstantFlag : 0)),

@@ -267,6 +267,15 @@ public static class CharacterCreation
     public static bool InClassFeatTable(GameData data, int classId, int feat)
         => FeatList(data, classId, feat) is int list && list >= 0 && list <= 3;
 
+    /// Whether the feat is in any class's feat table.
+    public static bool InAnyClassFeatTable(GameData data, int feat)
+    {
+        int classes = data.Get2DA("classes").RowCount;
+        for (int classId = 0; classId < classes; classId++)
+            if (InClassFeatTable(data, classId, feat)) return true;
+        return false;
+    }
+
     /// The class level the class grants a feat at, or null where the class does not grant it.
     public static int? GrantedLevel(GameData data, int classId, int feat)
         => FeatList(data, classId, feat) == 3 && data.Get2DA("feat").GetInt(feat, Table(data, classId, "featstable") + "_granted") is int granted && granted >= 1

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Pelbenia.Core.Formats.Common;
 using Pelbenia.Core.Ui;
 
 namespace Pelbenia.Core.World;
@@ -90,7 +89,7 @@ public static class CharacterScreenRules
     {
         // A creature with no classes gets no Force row; otherwise only the last class decides
         // whether it counts as a Jedi.
-        if (creature.Classes.Count == 0 || !LevelRules.IsJediClass(world.Data, creature.Classes[^1].ClassId)) return null;
+        if (creature.Classes.Count == 0 || !LevelRules.IsJediClass(world.Data, creature.Classes[^1].Class)) return null;
         var temporary = creature.TemporaryForcePoints;
         // Temporary points count double: 10 current, 3 temporary and a maximum of 20 read "16/20".
         return new StatText($"{creature.CurrentForcePoints + 2 * temporary}/{creature.MaxForcePoints}",

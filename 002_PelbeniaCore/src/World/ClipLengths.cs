@@ -49,7 +49,7 @@ public sealed class ClipLengths
         int appearance = creature.AppearanceType;
         // A creature with nothing on its body slot uses -1 as the body item, which keys the
         // unarmoured body apart from every worn item.
-        int bodyItem = creature.Equipment.TryGetValue(InventorySlot.Body, out var worn) ? worn.BaseItem : -1;
+        int bodyItem = creature.Equipment.TryGetValue(InventorySlots.Body, out var worn) ? worn.BaseItem : -1;
         // The cached body is reused only while appearance and body item are unchanged; swapping
         // armour or appearance measures again.
         if (_bodies.TryGetValue(creature, out var cached) && cached.Appearance == appearance && cached.BodyItem == bodyItem)

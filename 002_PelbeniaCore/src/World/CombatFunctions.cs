@@ -84,7 +84,7 @@ public static class CombatFunctions
         });
         r.Register("TouchAttackMelee", c =>
         {
-            var attacker = w.Get(c.Caller);
+            var attacker = w.Get<CreatureObject>(c.Caller);
             // The target argument is only read once the caller exists. Either one missing yields 0
             // without rolling.
             var target = attacker != null ? ScriptArgs.ObjectArg(w, c, 0) : null;
@@ -94,7 +94,7 @@ public static class CombatFunctions
         });
         r.Register("TouchAttackRanged", c =>
         {
-            var attacker = w.Get(c.Caller);
+            var attacker = w.Get<CreatureObject>(c.Caller);
             var target = attacker != null ? ScriptArgs.ObjectArg(w, c, 0) : null;
             return EngineResult.Of(attacker != null && target != null
                 ? CombatRules.TouchAttack(w, attacker, target, true, c.GetInt(1) != 0)
@@ -113,9 +113,9 @@ public static class CombatFunctions
         {
             var creature = ScriptArgs.CreatureArg(w, c, 0);
             // With a nonzero second argument, a creature counts as in combat only while it is in
-            // the fake out-of-combat mode. With one argument or zero, InCombat alone decides.
+            // the fake out-of-combat mode (2). With one argument or zero, InCombat alone decides.
             return ScriptArgs.Bool(creature != null && creature.InCombat
-                && (c.ArgumentCount < 2 || c.GetInt(1) == 0 || creature.CombatStateMode == CreatureObject.CombatMode.FakeOutOfCombat));
+                && (c.ArgumentCount < 2 || c.GetInt(1) == 0 || creature.CombatStateMode == 2));
         });
         r.Register("SetFakeCombatState", c =>
         {
@@ -131,7 +131,7 @@ public static class CombatFunctions
             if (ScriptArgs.CreatureArg(w, c, 0) is { } creature && !creature.Destroyed)
             {
                 // The flourish variant depends on whether the leader is moving at that moment.
-                w.FlourishWeapon(creature, w.Leader is { DriveSpeed: > 0f });
+                w.FlourishWeapon(creature, w.Leader is { DriveSpeed: > 0f }, false);
             }
 
             return EngineResult.Void;
@@ -390,7 +390,7 @@ public static class CombatFunctions
                 break;
 
             case 2: // CREATURE_TYPE_CLASS
-                matches = candidate.Classes.Any(k => k.ClassId == value);
+                matches = candidate.Classes.Any(k => k.Class == value);
                 break;
             case 3: // CREATURE_TYPE_REPUTATION
                 matches = value switch

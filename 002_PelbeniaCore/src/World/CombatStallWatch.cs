@@ -1,5 +1,4 @@
 using System.Text;
-using Pelbenia.Core.Nwn;
 
 namespace Pelbenia.Core.World;
 
@@ -184,7 +183,7 @@ public sealed class CombatStallWatch
         var now = _world.Time;
         // The conversation test is true when there is no conversation or it has ended.
         var watched = !creature.IsDead && creature.InCombat && !ReferenceEquals(creature, _world.Leader)
-            && creature.Motion == Motion.None && _world.Conversation is not { Ended: false };
+            && creature.Motion == CreatureMotion.Idle && _world.Conversation is not { Ended: false };
         if (!watched)
         {
             // Not in a state that can stall: restart the clock, and once out of combat or dead

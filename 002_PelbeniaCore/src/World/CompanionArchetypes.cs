@@ -438,14 +438,14 @@ public sealed class CompanionArchetypes(GameWorld world)
             if (npc.RejoinSplit != null)
             {
                 // A rejoin split takes the place of auto-level, so the two never run together.
-                new CompanionRejoin(world).CompleteSplit(slot, creature, onField: present != null);
+                new CompanionRejoin(world).CompleteSplit(slot, creature, showText: present != null);
             }
             else if (autoLevel && LevelRules.CanLevelUp(world, creature))
             {
-                world.AutoLevelUp(creature, onField: present != null);
+                world.AutoLevelUp(creature, showText: present != null);
             }
             // Gear is checked after the rebuild and any level-up, against the new build.
-            CompanionRejoin.ReleaseUnusableGear(world, creature, onField: present != null);
+            CompanionRejoin.ReleaseUnusableGear(world, creature, live: present != null);
             RaiseApplied(slot, creature, companion.Template, source);
             // The event is raised before the save.
             world.SaveNpcState(slot, creature);

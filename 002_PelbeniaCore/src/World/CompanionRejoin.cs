@@ -174,7 +174,7 @@ public sealed class CompanionRejoin
             waiting.RejoinSplit = split;
             // While the archetype choice is pending, the split stays on the roster for
             // CompleteSplit to apply later. Here it is only described.
-            refitted = world.Archetypes.IsPending(slot) ? $"{ClassText(rebuilt.Classes[0].ClassId, split.Value.FirstLevel)} / {ClassText(split.Value.JediClass, 0)} after the archetype choice"
+            refitted = world.Archetypes.IsPending(slot) ? $"{ClassText(rebuilt.Classes[0].Class, split.Value.FirstLevel)} / {ClassText(split.Value.JediClass, 0)} after the archetype choice"
                 : CompleteSplit(slot, rebuilt, standing);
         }
         // The state is saved before a detached rebuild is destroyed below. That is why the result
@@ -195,7 +195,7 @@ public sealed class CompanionRejoin
         if (previous.Classes.Count < 2) return null;
         bool singleClass = world.Data.TryReadGff(template, ResourceType.Utc) is { } utc && utc.Root.GetList("ClassList").Count == 1;
         // This records the level of the first class and the id of the second class.
-        return singleClass ? new RejoinSplit(previous.Classes[0].Level, previous.Classes[1].ClassId) : null;
+        return singleClass ? new RejoinSplit(previous.Classes[0].Level, previous.Classes[1].Class) : null;
     }
 
     /// <summary>Re-splits a companion rebuilt from a single-class template: auto-levels it in its first class up to the
@@ -222,7 +222,7 @@ public sealed class CompanionRejoin
                 && creature.Experience >= LevelRules.ExperienceNeeded(world.Data, LevelRules.TotalLevel(creature))
                 && LevelRules.LevelUp(world, creature, AutoLevelRules.BuildRecord(world.Data, creature, world)))
                 initialLevels++;
-            int initialClass = creature.Classes[0].ClassId;
+            int initialClass = creature.Classes[0].Class;
             int initialLevel = creature.Classes[0].Level;
             if (initialLevels > 0)
                 world.Log($"[level] {creature} auto-levels to {ClassText(initialClass, initialLevel)} for its rejoin's split{(showText ? "" : " (not in the area)")}");

@@ -43,8 +43,8 @@ internal static class SimulatedItemEffects
 {
     public static void TakeOff(CreatureObject creature, bool damage, ItemObject? first, ItemObject? second = null) =>
         creature.Effects.RemoveAll(e =>
-            (e.Type is EffectType.AttackIncrease or EffectType.AttackDecrease
-                || (damage && e.Type is EffectType.DamageIncrease or EffectType.DamageDecrease))
+            (e.Type is EffectTypes.AttackIncrease or EffectTypes.AttackDecrease
+                || (damage && e.Type is EffectTypes.DamageIncrease or EffectTypes.DamageDecrease))
             && ((first != null && e.Creator == first.Id) || (second != null && e.Creator == second.Id)));
 
     public static void PutOn(GameWorld world, CreatureObject creature, ItemObject weapon,
@@ -56,8 +56,8 @@ internal static class SimulatedItemEffects
             {
                 // Effects that would not apply to this creature are skipped, the same as any other
                 // type.
-                if (!(effect.Type is EffectType.AttackIncrease or EffectType.AttackDecrease
-                        || damage && effect.Type is EffectType.DamageIncrease or EffectType.DamageDecrease)
+                if (!(effect.Type is EffectTypes.AttackIncrease or EffectTypes.AttackDecrease
+                        || damage && effect.Type is EffectTypes.DamageIncrease or EffectTypes.DamageDecrease)
                     || !effect.WouldApply(world, creature))
                     continue;
                 // Sorted insertion goes after the last effect of the same or lower type, keeping

@@ -1,6 +1,6 @@
 using System.Numerics;
 using Pelbenia.Core.Game;
-using Pelbenia.Core.Script;
+using Pelbenia.Core.Scripting;
 
 namespace Pelbenia.Core.World;
 

@@ -437,7 +437,7 @@ public sealed partial class CreatureObject : GameObject
 
     internal (DoorObject Door, System.Numerics.Vector3 Position)? WalkStoppedByDoor { get; set; }
 
-    internal (long PursuedObjectId, double StoppedAt, CreatureObject? Obstacle)? LastApproachAbort { get; set; }
+    internal (long Tick, double StoppedAt, CreatureObject? Blocker)? LastApproachAbort { get; set; }
 
     internal EscortState? Escort { get; set; }
     public bool IgnoreCrePath { get; set; }
@@ -558,6 +558,7 @@ public sealed partial class CreatureObject : GameObject
     internal ItemObject? HandClipLeftBefore { get; set; }
     internal bool HandClipEligible { get; set; }
     internal bool HandClipFromPick { get; set; }
+    internal bool HandClipInConversation { get; set; }
 
     internal ItemObject? KeptRight { get; set; }
     internal ItemObject? KeptLeft { get; set; }
@@ -681,6 +682,47 @@ public sealed partial class CreatureObject : GameObject
 
         _leadIn = null;
         Apply(request.Name, true, request.Overlay, request.Rate, request.Duration, request.Id);
+    }
+
+    /// <summary>Whether a pose's transition rows are playing ahead of the loop that was asked for.</summary>
+    public bool LeadInPlaying => _leadIn is not null;
+
+    /// <summary>Whether the creature lies in a pose it can only leave through a get-up.</summary>
+    internal bool LiesInExitLoop() =>
+        World is { } world && LoopTransitions.LeadIn(LoopAnimationId, null, VisualTurning.IsHumanoid(world, this)) is not null;
+
+    /// <summary>
+    /// Plays a clip, or with no name goes back to the idle loop. A loop that changes the pose first
+    /// plays the pose's transition rows (a fall, a get-up) when <paramref name="allowOverlap"/> lets
+    /// them lead in, then the loop itself. A request from the client side is not reported as a loop
+    /// request.
+    /// </summary>
+    public void PlayAnimation(string? name = null, bool loop = true, bool overlay = false, float rate = 1f,
+        float? duration = null, int? id = null, bool allowOverlap = true, bool isPlotResetAnimation = false,
+        bool fromClient = false)
+    {
+        if (!fromClient) NoteLoopRequest(name, id);
+        // A new request replaces any lead-in still playing; its timer finds the token changed.
+        _leadIn = null;
+        _leadInThen = null;
+        _leadInToken++;
+        var from = LoopAnimationId;
+        if (loop) LoopAnimationId = LoopTransitions.RequestId(name, id);
+        if (loop && allowOverlap && World is { } world
+            && LoopTransitions.LeadIn(from, LoopAnimationId, VisualTurning.IsHumanoid(world, this)) is { } transition
+            && TransitionClip(world, transition.First) is { } first)
+        {
+            _leadIn = new LoopRequest(name, overlay, rate, duration, id);
+            _leadInThen = transition.Then is { } then ? TransitionClip(world, then) : null;
+            _leadInFrom = from;
+            _leadInKnockdown = LoopTransitions.IsKnockdownLoop(LoopAnimationId);
+            Apply(first, false, false, 1f, null, LoopAnimationId);
+            var token = _leadInToken;
+            world.After(world.CreatureAnimationLength(this, first), () => EndLeadIn(token));
+            return;
+        }
+
+        Apply(name, loop, overlay, rate, duration, id);
     }
 
     internal bool GettingUp() =>
@@ -986,6 +1028,8 @@ public sealed partial class CreatureObject : GameObject
     }
 
     public List<(int Class, int Level)> Classes { get; }
+    /// <summary>The companion archetype the creature was built to; null when none was chosen.</summary>
+    public string? Archetype { get; set; }
     public int SubRace { get; set; }
 
     public int Race { get; set; }
@@ -1138,6 +1182,8 @@ public sealed partial class CreatureObject : GameObject
         Motion != CreatureMotion.Idle || DriveSpeed > 0f || LeaderPathMoving;
 
     public bool LeaderPathMoving { get; set; }
+    /// <summary>Whether the creature walks a path the leader ordered.</summary>
+    internal bool LeaderPathOrder { get; set; }
     public bool MovingAtRun => Moving && (Motion == CreatureMotion.Running ||
                                (LeaderPathMoving && PathStepRuns) ||
                                (Motion == CreatureMotion.Idle && DriveSpeed > 0f && DriveRunning));
@@ -1223,8 +1269,17 @@ public sealed partial class CreatureObject : GameObject
         PathRequestStopped = false;
     }
 
+    /// <summary>Puts back a path request taken aside, as it stood.</summary>
+    internal void RestorePathRequest(Vector3? destination, bool stopped)
+    {
+        PathRequestDestination = destination;
+        PathRequestStopped = stopped;
+    }
+
     internal List<GameObject> Subareas { get; }
     internal Vector3? SubareaTestedAt { get; set; }
+    /// <summary>Path corners still to be tested against the subareas; null when there are none.</summary>
+    internal List<Vector2>? SubareaCorners { get; set; }
 
     internal bool SubareaPlaced { get; set; }
 
@@ -1232,6 +1287,9 @@ public sealed partial class CreatureObject : GameObject
     internal float SubareaRepeatCredit { get; set; }
 
     internal void Placed() => SubareaPlaced = true;
+
+    /// <summary>The script run the creature arrived in; 0 when none.</summary>
+    internal long ArrivalRun { get; set; }
 
     internal void ResetPathRequest()
     {

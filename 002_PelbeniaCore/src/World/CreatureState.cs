@@ -256,7 +256,7 @@ public sealed class CreatureState
         if (FuryDamageBonus is { } fury) c.FuryDamageBonus = fury;
         if (CurrentForm is { } form) c.CurrentForm = form;
         // Effects are restored last, after equipment and flags are in place.
-        world.RestoreEffects(c, Effects, reapply: true);
+        world.RestoreEffects(c, Effects, true);
     }
 }
 

@@ -1,6 +1,5 @@
 using Pelbenia.Core.Game;
 using Pelbenia.Core.Resources;
-using Pelbenia.Core.World.Savegame;
 
 namespace Pelbenia.Core.World;
 
@@ -117,7 +116,7 @@ public sealed record EquipSlot(
 public sealed record EquipRow(ItemObject Item, EquipRowState State)
 {
     /// <summary>Whether the row's item can be equipped.</summary>
-    public bool CanEquip => State is EquipRowState.Ready or EquipRowState.Unmet;
+    public bool CanEquip => State is EquipRowState.Usable or EquipRowState.Equipped;
 }
 
 /// <summary>

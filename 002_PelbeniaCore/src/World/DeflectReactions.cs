@@ -1,5 +1,3 @@
-using Pelbenia.Core.Derived;
-
 namespace Pelbenia.Core.World;
 
 /// <summary>

@@ -80,7 +80,7 @@ public sealed class DialogueShot
     {
         const float standOff = 0.1f;
         ShotCastResult hit = cast(aim, eye);
-        if (hit.Hit == ShotHit.Nothing)
+        if (hit.Hit == ShotHit.None)
             return eye;
 
         // Fraction scales the aim-to-eye segment, so a hit halfway gives the midpoint.
@@ -163,7 +163,7 @@ public sealed class DialogueShot
     }
 
     private static bool Hits(Cast cast, Vector3 from, Vector3 to)
-        => cast(from, to).Hit != ShotHit.Nothing;
+        => cast(from, to).Hit != ShotHit.None;
 
     /// <summary>
     /// Pick the side whose shots are blocked less: 1 when side 2 has more hits, otherwise 2.

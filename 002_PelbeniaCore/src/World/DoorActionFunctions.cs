@@ -84,7 +84,7 @@ public static class DoorActionFunctions
         {
             case Open:   // open normal
                 if (obj is DoorObject toOpen)
-                    caller.Actions.AddFirst(new DoorAction(toOpen));
+                    caller.Actions.AddFirst(new DoorAction(toOpen, true));
                 else
                     world.LogOnce("DoPlaceableObjectAction OPEN isn't built");
                 break;
@@ -93,7 +93,7 @@ public static class DoorActionFunctions
             // door action. Swapping the two calls would try to open before unlocking.
             case Unlock: // unlock first and then open
                 if (obj is DoorObject toUnlock)
-                    caller.Actions.AddFirst(new DoorAction(toUnlock));
+                    caller.Actions.AddFirst(new DoorAction(toUnlock, true));
 
                 caller.Actions.AddFirst(new SecurityAction(obj));
                 break;

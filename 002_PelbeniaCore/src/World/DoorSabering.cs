@@ -139,7 +139,7 @@ public static class DoorSabering
 
         // The door swings to the side the actor stands on.
         world.OpenDoor(door, actor, door.OpenSideFor(actor.Position));
-        world.UnlockResultBark(actor, forced: true);
+        world.UnlockResultBark(actor, true);
         return true;
     }
 

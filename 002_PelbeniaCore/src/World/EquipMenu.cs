@@ -171,8 +171,8 @@ public static class EquipRules
             bool canEquip = CanEquipItem(world, creature, item, slot);
             if (!canEquip && hideUnequippable)
                 continue;
-            var state = canEquip ? EquipRowState.Usable : EquipRowState.Unable;
-            // Incompatible overrides Unable, so a row refused for both reasons shows and refuses
+            var state = canEquip ? EquipRowState.Usable : EquipRowState.CantEquip;
+            // Incompatible overrides CantEquip, so a row refused for both reasons shows and refuses
             // as incompatible.
             if (IncompatibleWeapon(world, creature, item, slot))
                 state = EquipRowState.Incompatible;

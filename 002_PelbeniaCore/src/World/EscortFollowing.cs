@@ -290,10 +290,11 @@ public sealed class EscortFollowing
 		if (!state.OnTrail) state.TrailAfter = Math.Max(state.TrailAfter, _world.Time + RetryAfterFailure);
 		float stop = anchor.Who == leader ? LegStop : FollowerLegStop;
 		var move = new MoveAction(anchor.Point, true, stop,
-			state.OnTrail ? null : anchor.Who, null, (w, c) => Speed(w, c, state));
-		move.KeepsSpeedOnPlan = true;
-		if (state.OnTrail)
-			move.GivenPath = _route.ToList();
+			state.OnTrail ? null : anchor.Who, null, (w, c) => Speed(w, c, state))
+		{
+			KeepsSpeedOnPlan = true,
+			GivenPath = state.OnTrail ? _route.ToList() : null,
+		};
 		state.Leg = move;
 		state.LegLeader = leader;
 
@@ -350,7 +351,7 @@ public sealed class EscortFollowing
 
 		// The straight run to the join point must be unblocked, or the trail can't be reached.
 		if (index < -1 || _world.Following.Line(creature, creature.Position, impact,
-				creature.PersonalSpace, _noBlockers) != MoveStatus.Unblocked)
+				creature.PersonalSpace, _noBlockers) != FollowLine.Clear)
 			return false;
 
 		// The joining point, then every trail point on the way to the anchor.

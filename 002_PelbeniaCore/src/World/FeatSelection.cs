@@ -36,12 +36,12 @@ public sealed class FeatSelection
       _listNormalSlots = _listBonusSlots = Remaining + 1;
       // The normal chains, then the bonus chains whose roots are not among them, in root order.
       var onOwnPass = CharacterCreation.FeatChains(character.Data, character.ClassId,
-        owned, bonusOnly: false, character.Tag);
+        owned, bonusMode: false, character.Tag);
       var roots = onOwnPass.Select(r => r.Root).ToHashSet();
       // Duplicate roots are dropped so a chain offered by both lists shows once; sorting by root
       // merges the two lists in id order.
       var rows = onOwnPass.Concat(CharacterCreation.FeatChains(character.Data, character.ClassId,
-            owned, bonusOnly: true, character.Tag).Where(r => !roots.Contains(r.Root)))
+            owned, bonusMode: true, character.Tag).Where(r => !roots.Contains(r.Root)))
         .OrderBy(r => r.Root).ToList();
       Rows = groups.Arrange(rows, group);
     }

@@ -29,7 +29,7 @@ public static class FloorItems
     {
         var area = world.Area;
         // The area is checked first, so no item is created when there's nowhere to put it.
-        if (area is null || ItemRules.Create(world, templateResRef) is not { } item)
+        if (area is null || ItemRules.Create(world, templateResRef, 0, null) is not { } item)
             return null;
         PutDown(item, area.Id, position, facing);
         // Spawn is raised only here; items loaded from a GIT don't raise it.
@@ -43,7 +43,7 @@ public static class FloorItems
     {
         var item = saved
             ? ItemRules.FromInstance(world, instance.Data, instance.TemplateResRef)
-            : ItemRules.Create(world, instance.TemplateResRef);
+            : ItemRules.Create(world, instance.TemplateResRef, 0, null);
         if (item is null)
             return null;
         PutDown(item, areaId, instance.Position, instance.Facing);
@@ -67,7 +67,7 @@ public static class FloorItems
     /// names none.</summary>
     public static FloorItemLook? Look(GameData data, ItemObject item)
     {
-        string? model = ItemRules.ClientModel(data, item.BaseItem, item.ModelVariation);
+        string? model = ItemRules.ClientModel(data, item.BaseItem, item.ModelVariation, false);
         if (model is null)
             return null;
         var baseitems = data.Get2DA("baseitems");

@@ -155,7 +155,7 @@ public sealed class FollowWalkAction : CreatureAction
 
         var mesh = world.Walkmesh;
         // Keep walking straight there if the line is clear at our personal space distance.
-        if (mesh == null || world.Following.Line(creature, creature.Position, target, MathF.Max(0f, creature.PersonalSpace - 0.1f), _noBlockers) == default (SegmentBlocker))
+        if (mesh == null || world.Following.Line(creature, creature.Position, target, MathF.Max(0f, creature.PersonalSpace - 0.1f), _noBlockers) == default (FollowLine))
         {
             _move.SwitchRoute(world, creature, target, [target]);
             Destination = target;

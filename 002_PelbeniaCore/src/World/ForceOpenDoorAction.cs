@@ -57,7 +57,7 @@ public sealed class ForceOpenDoorAction : CreatureAction
 
         // Blades and combat state are set on every update, also while the creature is still
         // approaching.
-        world.SetHandBladesPowered(creature, powered: true, retire: false, persistent: true, stealthPersistent: false);
+        world.SetHandBladesPowered(creature, true, false, true, false);
         world.SetCombatState(creature, true, 2, false);
 
         if (_clip == null)

@@ -1,22 +1,13 @@
 using System.Numerics;
 using Pelbenia.Core.Audio;
 using Pelbenia.Core.Game;
-using Pelbenia.Core.Formats.Are;
-using Pelbenia.Core.Formats.Git;
-using Pelbenia.Core.Formats.Dlg;
+using Pelbenia.Core.Formats.Dialog;
 using Pelbenia.Core.Formats.Gff;
-using Pelbenia.Core.Formats.Lip;
+using Pelbenia.Core.Formats.Audio;
 using Pelbenia.Core.Formats.Mdl;
-using Pelbenia.Core.Formats.Ncs;
 using Pelbenia.Core.Formats.Ssf;
 using Pelbenia.Core.Formats.Tlk;
-using Pelbenia.Core.Formats.Uti;
-using Pelbenia.Core.Formats.Utc;
-using Pelbenia.Core.Formats.Utd;
-using Pelbenia.Core.Formats.Utt;
-using Pelbenia.Core.Formats.Utw;
 using Pelbenia.Core.Resources;
-using Pelbenia.Core.Scripts;
 
 namespace Pelbenia.Core.World;
 

@@ -2,18 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using Pelbenia.Core.Combat;
-using Pelbenia.Core.Combat.Facing;
-using Pelbenia.Core.Dialogue;
 using Pelbenia.Core.Formats.Gff;
-using Pelbenia.Core.Formats.Lyt;
+using Pelbenia.Core.Formats.Layout;
 using Pelbenia.Core.Formats.Walkmesh;
 using Pelbenia.Core.Formats.TwoDA;
-using Pelbenia.Core.Formats.Vis;
 using Pelbenia.Core.Game;
-using Pelbenia.Core.Items;
 using Pelbenia.Core.Scripting;
-using Pelbenia.Core.Scripting.Actions;
 
 namespace Pelbenia.Core.World;
 

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Numerics;
 using Pelbenia.Core.Formats.TwoDA;
 using Pelbenia.Core.Game;
-using Pelbenia.Core.Game.Rules;
 using Pelbenia.Core.World.MiniGames;
 
 namespace Pelbenia.Core.World;

@@ -1,10 +1,6 @@
 using Pelbenia.Core.Audio;
-using Pelbenia.Core.Formats.Are;
-using Pelbenia.Core.Formats.Generic;
 using Pelbenia.Core.Formats.Walkmesh;
 using Pelbenia.Core.Game;
-using Pelbenia.Core.Render;
-using Pelbenia.Core.Save.Deltas;
 using Pelbenia.Core.Scripting;
 using System.Numerics;
 

@@ -4,10 +4,7 @@ using Pelbenia.Core.Formats.Erf;
 using Pelbenia.Core.Formats.TwoDA;
 using Pelbenia.Core.Game;
 using Pelbenia.Core.World;
-using Pelbenia.Core.Combat;
 using Pelbenia.Core.Formats.Tlk;
-using Pelbenia.Core.Services;
-using Pelbenia.Core.Node;
 
 namespace Pelbenia.Core.World;
 

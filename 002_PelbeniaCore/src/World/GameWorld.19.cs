@@ -209,8 +209,6 @@ public sealed partial class GameWorld
     private readonly Dictionary<(uint, uint), SightCacheEntry> _sightCache = new();
     private readonly Dictionary<int, (float, float)> _perceptionRanges = new();
     private readonly Dictionary<int, int> _perceptionDistances = new();
-    private readonly List<(int, GameObject, int, Audio.SoundBlockerKind)> _soundObstacles = new();
-    private long _soundObstaclesVersion = -1;
     public bool FrameBufferEffects { get; private set; } = true;
     public Autosave Autosave { get; set; } = new Autosave(null);
     public List<string> RestoreReport { get; } = new();

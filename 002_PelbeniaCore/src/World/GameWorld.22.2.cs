@@ -232,15 +232,6 @@ public sealed partial class GameWorld
         effects.Add(copy);
     }
 
-    private int HookedAmount(int amount, int sign, bool hooked, ItemObject item, ItemProperty property,
-        int slot, CreatureObject wearer)
-    {
-        // Unhooked properties keep their raw amount; only hooked ones go through the property
-        // hook.
-        if (!hooked) return amount;
-        return HookedPropertyAmount(item, property, slot, wearer, amount, sign);
-    }
-
     private void PostPerceptionNotice(CreatureObject perceiver, GameObject other, bool sawIt = false,
         bool heardIt = false, bool vanished = false, bool inaudible = false)
     {
@@ -282,18 +273,5 @@ public sealed partial class GameWorld
         public string? DamageTerms { get; init; } = DamageTerms;
         public bool CoupDeGrace { get; init; } = CoupDeGrace;
         public bool SneakAttack { get; init; } = SneakAttack;
-    }
-
-    private readonly record struct UnsentSwing(CreatureObject Attacker, int Serial, bool Grunt, bool Visual,
-        int Feat, int WeaponClass, bool Ranged, bool Ended)
-    {
-        public CreatureObject Attacker { get; init; } = Attacker;
-        public int Serial { get; init; } = Serial;
-        public bool Grunt { get; init; } = Grunt;
-        public bool Visual { get; init; } = Visual;
-        public int Feat { get; init; } = Feat;
-        public int WeaponClass { get; init; } = WeaponClass;
-        public bool Ranged { get; init; } = Ranged;
-        public bool Ended { get; init; } = Ended;
     }
 }

@@ -3,17 +3,8 @@ using System.Collections;
 using System.IO.Compression;
 using System.Numerics;
 using System.Text;
-using Pelbenia.Compilation;
-using Pelbenia.Core.Collision;
-using Pelbenia.Core.Combat;
-using Pelbenia.Core.Crypto;
-using Pelbenia.Core.Formulas;
-using Pelbenia.Core.Io;
-using Pelbenia.Crpg;
-using Pelbenia.Core.Location;
-using Pelbenia.Core.Script;
+using Pelbenia.Core.IO;
 using Pelbenia.Core.World;
-using NLayer;
 
 namespace Pelbenia.Core.World;
 

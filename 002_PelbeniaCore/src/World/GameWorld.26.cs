@@ -476,8 +476,8 @@ public sealed partial class GameWorld
         return creature != null
             && RestrictMode == StealthRestrictMode.Unrestricted
             && CharacterRules.HasSkill(this, creature, Skill.Stealth)
-            && (IsStealthUnit(creature.Equipment.GetValueOrDefault(EquipmentSlot.Ks1Stealth))
-                || IsStealthUnit(creature.Equipment.GetValueOrDefault(EquipmentSlot.Belt))
+            && (IsStealthUnit(creature.Equipment.GetValueOrDefault(InventorySlots.CreatureHide))
+                || IsStealthUnit(creature.Equipment.GetValueOrDefault(InventorySlots.Belt))
                 || HasTslCloak(this, creature));
     }
 

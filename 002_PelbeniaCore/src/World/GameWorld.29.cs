@@ -95,16 +95,6 @@ public sealed partial class GameWorld
             public void Dispose() => _values.Dispose();
         }
     }
-    internal readonly struct LoadAcquireHold : IDisposable
-    {
-        private readonly GameWorld _world;
-        public LoadAcquireHold(GameWorld world) => _world = world;
-        /// <summary>
-        /// Clears the flag outright instead of restoring a saved value, so an inner hold's disposal
-        /// also ends any outer hold.
-        /// </summary>
-        public void Dispose() => _world._holdingLoadAcquires = false;
-    }
     internal readonly struct HandChangeScope : IDisposable
     {
         private readonly GameWorld _world;

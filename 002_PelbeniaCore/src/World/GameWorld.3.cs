@@ -1,13 +1,7 @@
 using Pelbenia.Core.Audio;
 using Pelbenia.Core.Diagnostics;
-using Pelbenia.Core.Formats.Are;
-using Pelbenia.Core.Formats.Common;
-using Pelbenia.Core.Formats.Cursors;
-using Pelbenia.Core.Formats.Factions;
 using Pelbenia.Core.Formats.Gff;
 using Pelbenia.Core.Formats.Mdl;
-using Pelbenia.Core.Formats.Nss;
-using Pelbenia.Core.Formats.Resources;
 using Pelbenia.Core.Formats.Walkmesh;
 using Pelbenia.Core.Game;
 using Pelbenia.Core.Scripting;

@@ -4,8 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using Pelbenia.Core.Abilities;
-using Pelbenia.Core.Content;
 using Pelbenia.Core.Formats;
 using Pelbenia.Core.Formats.Walkmesh;
 using Pelbenia.Core.Game;

@@ -1064,31 +1064,6 @@ public sealed partial class GameWorld
         }
     }
 
-    /// <summary>Wipe the party once every member is down.</summary>
-    private void CheckWholePartyDown()
-    {
-        if (GameOver || Loading || Leader == null)
-        {
-            return;
-        }
-
-        IReadOnlyList<CreatureObject> party = PartyMembers;
-        if (party.Count == 0)
-        {
-            return;
-        }
-
-        foreach (CreatureObject member in party)
-        {
-            if (member.CurrentHitPoints >= 1)
-            {
-                return;
-            }
-        }
-
-        WipeParty();
-    }
-
     /// <summary>Per-creature perception gates on an attack launch: a non-party creature can't open attacks on a target
     /// that is invisible to it, or unseen while in a stealth mode. Party members are exempt.</summary>
     internal bool AttackRefusedByPerception(CreatureObject attacker, CreatureObject target)

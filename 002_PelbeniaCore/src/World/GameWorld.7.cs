@@ -1,7 +1,6 @@
 using Pelbenia.Core.Formats.Dialog;
 using Pelbenia.Core.Formats.Gff;
 using Pelbenia.Core.Game;
-using Pelbenia.Core.Game.Godot;
 using Pelbenia.Core.Resources;
 
 namespace Pelbenia.Core.World;

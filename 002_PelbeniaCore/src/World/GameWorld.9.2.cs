@@ -199,21 +199,6 @@ public sealed partial class GameWorld
 		MoveToSafeSpot(creature);
 	}
 
-	public void ApplyAlignmentDisguise(CreatureObject creature, int row)
-	{
-		if (creature.AppearanceType == row)
-			return;
-		if (!creature.DisguisedFrom.HasValue)
-		{
-			PutOnDisguise(creature, row);
-			return;
-		}
-		if (Trace)
-			Log($"[trace] {creature}: alignment disguise {creature.AppearanceType} → {row} (true {creature.DisguisedFrom})");
-		SetAppearance(creature, row);
-		MoveToSafeSpot(creature);
-	}
-
 	public void ChangeAppearancePermanently(CreatureObject creature, int row)
 	{
 		// Skipped while disguised, since TakeOffDisguise would later put the old DisguisedFrom

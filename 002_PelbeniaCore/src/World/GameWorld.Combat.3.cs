@@ -2,20 +2,14 @@ using System.Diagnostics;
 using System.Linq;
 using System.Numerics;
 using Pelbenia.Core.Animation;
-using Pelbenia.Core.Assets;
-using Pelbenia.Core.AreaData;
 using Pelbenia.Core.Audio;
-using Pelbenia.Core.Content;
 using Pelbenia.Core.Formats.TwoDA;
 using Pelbenia.Core.Diagnostics;
-using Pelbenia.Core.Formats.Room;
-using Pelbenia.Core.Formats.Template;
 using Pelbenia.Core.Game;
-using Pelbenia.Core.Formats.Lyt;
+using Pelbenia.Core.Formats.Layout;
 using Pelbenia.Core.Resources;
 using Pelbenia.Core.Scripting;
-using Pelbenia.Core.Walkmesh;
-using JetBrains.Annotations;
+using Pelbenia.Core.Formats.Walkmesh;
 
 namespace Pelbenia.Core.World;
 

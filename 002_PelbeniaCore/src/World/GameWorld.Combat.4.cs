@@ -1,6 +1,4 @@
 using System.Numerics;
-using Pelbenia.Core.Ai;
-using Pelbenia.Core.Data.TwoDa;
 using Pelbenia.Core.Game;
 
 namespace Pelbenia.Core.World;

@@ -3,11 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Pelbenia.Core.Audio;
-using Pelbenia.Core.Combat;
-using Pelbenia.Core.Dialogue;
 using Pelbenia.Core.Game;
-using Pelbenia.Core.Logic;
-using Pelbenia.Core.Spells;
 
 namespace Pelbenia.Core.World;
 

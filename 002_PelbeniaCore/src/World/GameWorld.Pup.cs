@@ -1,6 +1,4 @@
 using System.Numerics;
-using Pelbenia.Core.Conversations;
-using Pelbenia.Core.Data.Install;
 using Pelbenia.Core.Formats.Gff;
 using Pelbenia.Core.Game;
 

@@ -6,6 +6,9 @@ namespace Pelbenia.Core.World;
 
 /// <summary>The game world: objects, area simulation and scripting.</summary>
 public sealed partial class GameWorld {
+  /// <summary>The id no object has: OBJECT_INVALID.</summary>
+  public const uint Invalid = 0x7F000000;
+
   /// <summary>The strref of "Failed - security system."</summary>
   public const int SecurityStrRef = 329;
 
@@ -921,21 +924,11 @@ public sealed partial class GameWorld {
 
   private ForceJumpLanding? _jumpLandings;
 
-  private KnockdownEffect? _knockdowns;
-
-  private HasteSlowEffect? _hasteSlow;
-
-  private StateScripts? _stateScripts;
-
-  private ConversationHost? _conversations;
-
   /// <summary>How long into the fade the screen is black, merging both units. TSL shows
   /// the bar at once and blacks early; K1 waits 0.1s to follow the gap between the two.</summary>
   public const float FadeStartElapsed = 0.1f;
 
   private bool _fadedOut;
-
-  private float[]? _fractionalCrMins;
 
   /// <summary>How far out a combat round's tally counts.</summary>
   public const float EncounterTallyRange = 30f;
@@ -1224,12 +1217,6 @@ public sealed partial class GameWorld {
   private long _lastObstacles;
 
   private long _objectsVersion;
-
-  private bool[]? _lineOfSightMaterials;
-
-  private Func<int, bool>? _blocksSight;
-
-  private Pelbenia.Core.Formats.Walkmesh.AreaWalkmesh? _soundObstaclesWalkmesh;
 
   public const int StealthInCombatStrRef = 1452;
   public const int CannotUseSkillStrRef = 1435;

@@ -47,7 +47,7 @@ public sealed class GiveItemAction : CreatureAction
         {
             // Run to within 2.5 of the container (K1/TSL Action_GiveItem), and keep running once started,
             // the range being tested on the ground plane.
-            _approach ??= new MoveAction(_container.Position, run: true, dist: 2.5f, null, null, null, false, false);
+            _approach ??= new MoveAction(_container.Position, run: true, stopDistance: 2.5f, null, null, null, false, false);
             if (!_approach.Update(world, creature, dt))
             {
                 return false;

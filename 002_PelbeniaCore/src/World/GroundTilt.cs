@@ -1,5 +1,4 @@
 using System.Numerics;
-using Pelbenia.Core.Content;
 using Pelbenia.Core.Formats.Walkmesh;
 
 namespace Pelbenia.Core.World;
@@ -147,9 +146,9 @@ public sealed class GroundTiltState
         if (world.Trace && target != _previousTarget)
         {
             world.Log(FormattableString.Invariant(
-                $"[trace] tilt: {creature} up ({up.X:0.000}, {up.Y:0.000}, {up.Z:0.000}) "
-                + $"{90f - GroundTilt.Elevation(up):0.0} deg{(deadCase ? " (dead)" : "")} "
-                + $"at ({position.X:0.00}, {position.Y:0.00}, {position.Z:0.00})"));
+                $"[trace] tilt: {creature} up ({up.X:0.000}, {up.Y:0.000}, {up.Z:0.000}) ")
+                + FormattableString.Invariant($"{90f - GroundTilt.Elevation(up):0.0} deg{(deadCase ? " (dead)" : "")} ")
+                + FormattableString.Invariant($"at ({position.X:0.00}, {position.Y:0.00}, {position.Z:0.00})"));
         }
 
         return Advance(target, dt);

@@ -15,7 +15,7 @@ public static class HeadItems
     /// <summary>The model of the creature's equipped head item, shown for the B-type head <paramref name="appearance"/> names; see its overload for the cases.</summary>
     public static string? ModelName(GameData data, CreatureObject creature, ObjectModel? appearance)
     {
-        if (!creature.Equipment.TryGetValue(EquipmentSlot.Head, out ItemObject? head)) return null;
+        if (!creature.Equipment.TryGetValue(InventorySlots.Head, out ItemObject? head)) return null;
         // The creature's own tag, appearance type and gender feed the shared rules, so this
         // overload and direct callers agree.
         return ModelName(data, head.BaseItem, head.ModelVariation, creature.Tag, creature.AppearanceType,
@@ -38,8 +38,8 @@ public static class HeadItems
         // The TSL exclusions apply after the B-type check, so an excluded companion in a non-B
         // appearance returns null either way.
         if (data.IsTsl && TslExcludes(tag, appearanceType)) return null;
-        // Any gender other than male takes the female model variant.
-        return ItemRules.ClientModel(data, baseItem, modelVariation, gender != Gender.Male);
+        // Any gender other than male (0) takes the female model variant.
+        return ItemRules.ClientModel(data, baseItem, modelVariation, gender != 0);
     }
 
     /// <summary>

@@ -1,6 +1,6 @@
 using System;
 using System.Numerics;
-using Pelbenia.Core.Formats.GFF;
+using Pelbenia.Core.Formats.Gff;
 using Pelbenia.Core.Formats.TwoDA;
 using Pelbenia.Core.Scripting;
 

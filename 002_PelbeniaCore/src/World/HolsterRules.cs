@@ -53,10 +53,10 @@ public static class HolsterRules
     {
         // The option gates everything; a right hand that is empty or holds a non-holsterable
         // weapon fails at once.
-        if (!world.Data.Options.Pelbenia.HolsterWeapons || !creature.Equipment.TryGetValue(EquipmentSlot.RightHand, out ItemObject? weapon) ||
+        if (!world.Data.Options.Pelbenia.HolsterWeapons || !creature.Equipment.TryGetValue(InventorySlots.RightWeapon, out ItemObject? weapon) ||
             !Holsterable(world, weapon)) return false;
         // An empty left hand passes, but anything held there must itself holster.
-        if (creature.Equipment.TryGetValue(EquipmentSlot.LeftHand, out ItemObject? shield) && !Holsterable(world, shield)) return false;
+        if (creature.Equipment.TryGetValue(InventorySlots.LeftWeapon, out ItemObject? shield) && !Holsterable(world, shield)) return false;
         if (CombatRules.IsNonHumanoid(world, creature)) return false;
         return !Disguised(creature);
     }

@@ -49,7 +49,8 @@ public sealed class IdleLeaderFacing
 
         //-- a dialogue camera bearing the leader's other party member busies the leader's body (movement.md 2b)
         if (_world.Conversation is { Ended: false } conversation
-            && (conversation.InPair(creature) || (_world.IsTsl && conversation.DialogCameraUp)))
+            && (ReferenceEquals(conversation.Speaker, creature) || ReferenceEquals(conversation.Listener, creature)
+                || (_world.IsTsl && conversation.CameraOnHook)))
         {
             // In TSL, any raised dialogue camera releases the hold, even when the leader is not in
             // the conversation's pair.

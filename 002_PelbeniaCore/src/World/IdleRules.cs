@@ -3,19 +3,6 @@ using Pelbenia.Core.Formats.TwoDA;
 
 namespace Pelbenia.Core.World;
 
-/// <summary>Which play path chooses a character's idle animation.</summary>
-public enum IdleRole
-{
-    /// <summary>A party member other than the leader: keeps its idle.</summary>
-    Follower,
-
-    /// <summary>The keyboard-piloted leader: the hold decides ready versus pause.</summary>
-    Keyboard,
-
-    /// <summary>Every other character: the new-idle gate's rules.</summary>
-    Other
-}
-
 /// <summary>The engine's idle/animation arithmetic: state-to-idle mapping, idle selection,
 /// the dialog-animation predicate, and the idle fidget: pure rules over 2DA data and
 /// per-frame intent.</summary>

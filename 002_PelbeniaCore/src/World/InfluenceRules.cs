@@ -79,7 +79,7 @@ public static class InfluenceRules
         // Only the first two class slots are searched for the prestige class.
         for (int slot = 0; slot < Math.Min(2, leader.Classes.Count); slot++)
         {
-            if (leader.Classes[slot].ClassId == sought)
+            if (leader.Classes[slot].Class == sought)
             {
                 // Each prestige tier adds 20 percent: level 12 is tier 3, giving a 1.6 multiplier.
                 // Only the low byte of the level is used.

@@ -1,5 +1,3 @@
-using bine;
-
 namespace Pelbenia.Core.World;
 
 /// <summary>

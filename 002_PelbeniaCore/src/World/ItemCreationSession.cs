@@ -1,5 +1,4 @@
 using System.Globalization;
-using Pelbenia.Core.Data;
 
 namespace Pelbenia.Core.World;
 
@@ -43,8 +42,8 @@ public sealed class ItemCreationSession
         // A lab reads the labels it may create; other stations read the labels excluded from or
         // allowed in breakdown, from the tutorial table when overridden.
         _labTags = kind == ItemStationKind.Lab
-            ? ItemCreationRules.LabLabels(world.Data, "chemicalcreate", forCreating: true)
-            : ItemCreationRules.LabLabels(world.Data, TableOverridden ? "tutchemcreate" : "chemicalcreate", forCreating: false);
+            ? ItemCreationRules.LabLabels(world.Data, "chemicalcreate", skipHiddenGroup: true)
+            : ItemCreationRules.LabLabels(world.Data, TableOverridden ? "tutchemcreate" : "chemicalcreate", skipHiddenGroup: false);
         // `CreateItem::Enter()`: a counter with no value yet starts at zero (its owner's, so a
         // workbench reached while joined to a party counts the party's pool rather than the seat's).
         if (CounterOwner is { } owner && Counter < 0)
@@ -363,13 +362,13 @@ public sealed class ItemCreationSession
         SetCounter(owner, Counter - cost);
 
         ItemObject result = ItemRules.Copy(_world, row.Item, row.Item.StackSize);
-        ItemRules.AddToInventory(result, leader, silent: true, manageBVC: false);
+        ItemRules.AddToInventory(result, leader);
         // The acquisition notice is raised here only when the leader does not use the party
         // repository.
         if (!_world.UsesPartyRepository(leader))
             _world.ItemAcquired(result);
         if (_world.Trace) _world.Log($"[trace] item creation: {row.Item.Tag} created for {cost} {(Kind == ItemStationKind.Lab ? "chemicals" : "components")} (left {Counter})");
-        Performed?.Invoke(new(ItemCreationMode.Create, Result: result, BrokenDown: null, Counter: -cost,
+        Performed?.Invoke(new(ItemCreationMode.Create, Created: result, BrokenDown: null, CounterChange: -cost,
                               Sound: "gui_invadd"));
     }
 
@@ -402,8 +401,8 @@ public sealed class ItemCreationSession
         // The list is rebuilt after every breakdown because the item, or one of its stack, is
         // gone; the position is kept so the player stays near the same place.
         Show(Mode, keepIndex: true);
-        Performed?.Invoke(new(ItemCreationMode.Breakdown, Result: null, BrokenDown: item,
-                              Counter: yield, Sound: "gui_invdrop"));
+        Performed?.Invoke(new(ItemCreationMode.Breakdown, Created: null, BrokenDown: item,
+                              CounterChange: yield, Sound: "gui_invdrop"));
     }
 
     // `CreateItem::Exit()`: the recipe previews die with the screen.

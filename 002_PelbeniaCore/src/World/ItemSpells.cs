@@ -1,5 +1,4 @@
 using System.Numerics;
-using Pelbenia.Core.Data;
 using Pelbenia.Core.Formats.Gff;
 
 namespace Pelbenia.Core.World;

@@ -302,6 +302,7 @@ public sealed class LevelUpSession : IFeatSubject
 
     public IReadOnlyList<(int ClassId, int Levels)> Classes => LevelRules.RaisedLast(Creature.Classes, Plan.Slot);
 
+    IReadOnlyList<(int, int)> IFeatSubject.Classes => Classes;
     IReadOnlyList<int> IFeatSubject.Abilities => Creature.Abilities;
     IReadOnlyList<int> IFeatSubject.Skills => Creature.Skills;
     IReadOnlyCollection<int> IFeatSubject.Feats => Creature.Feats;

@@ -1,4 +1,3 @@
-using Pelbenia.Core.Ai;
 using Pelbenia.Core.Scripting;
 
 namespace Pelbenia.Core.World;

@@ -1,6 +1,5 @@
 using Pelbenia.Core.Game;
 using Pelbenia.Core.Scripting;
-using Pelbenia.Core.Video;
 
 namespace Pelbenia.Core.World;
 

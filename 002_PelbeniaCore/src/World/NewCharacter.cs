@@ -318,6 +318,8 @@ public sealed class NewCharacter : IFeatSubject
         };
     }
 
+    IReadOnlyList<(int, int)> IFeatSubject.Classes => Classes;
+
     IReadOnlyList<int> IFeatSubject.Abilities => Abilities;
 
     IReadOnlyList<int> IFeatSubject.Skills => Skills;

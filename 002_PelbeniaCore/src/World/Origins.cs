@@ -1,6 +1,5 @@
 using System;
 using Pelbenia.Core;
-using Pelbenia.Data;
 
 namespace Pelbenia.Core.World;
 
@@ -31,7 +30,7 @@ public sealed record ArchetypeChoiceRequest(int Slot, CompanionArchetypeSet Comp
     /// <summary>
     /// Reads the companion's menu on every access rather than storing its own.
     /// </summary>
-    public System.Collections.Generic.IReadOnlyList<Data.ArchetypeChoice> Menu
+    public System.Collections.Generic.IReadOnlyList<ArchetypeChoice> Menu
         => Companion.Menu;
 }
 

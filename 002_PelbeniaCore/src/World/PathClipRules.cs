@@ -92,8 +92,6 @@ public static class PathClipRules
     }
 }
 
-public enum PathStepStatus { Start, Continue, Stop }
-
 public readonly record struct PathStep(
     Vector3 Position,
     Vector2 Direction,

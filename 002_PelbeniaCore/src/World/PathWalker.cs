@@ -320,7 +320,7 @@ public sealed class PathWalker
                 _index++;
             }
         }
-        return new PathStep(position, direction, _index >= _points.Count ? PathStepStatus.Done : PathStepStatus.Moving);
+        return new PathStep(position, direction, _index >= _points.Count ? PathStepStatus.Arrived : PathStepStatus.Moving);
     }
 
     /// <summary>Plans the rest of the route again round the mines now known, from where the creature stands, when a mine blocks

@@ -44,4 +44,7 @@ public enum PauseSource
     TutorialHold = 1 << 14,
     Report = 1 << 15,
     MessageBox = 1 << 16,
+
+    /// <summary>Companion archetype window hold.</summary>
+    Archetype = 1 << 17,
 }

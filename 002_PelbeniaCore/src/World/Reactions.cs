@@ -1,5 +1,5 @@
 using System.Numerics;
-using Pelbenia.Core.Formats.GFF;
+using Pelbenia.Core.Formats.Gff;
 using Pelbenia.Core.Formats.TwoDA;
 
 namespace Pelbenia.Core.World;

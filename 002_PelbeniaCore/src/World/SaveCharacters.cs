@@ -58,7 +58,7 @@ public static class SaveCharacters
     /// Opens the selector on <paramref name="current"/> where it has a key, else on the first
     /// group.
     /// </summary>
-    public static (List<SaveGroup> groups, int index) Open(IEnumerable<SaveEntry> rows, SaveGroup? current)
+    public static (List<SaveGroup> Groups, int Index) Open(IEnumerable<SaveEntry> rows, SaveGroup? current)
     {
         var groups = Groups(rows);
         // A current group with an empty key cannot be matched, so the selector opens on index 0.

@@ -463,19 +463,19 @@ namespace Pelbenia.Core.World
             // for a row with no folder on disk.
             if (entry.IsNewSlot || entry.Corrupt)
                 return new(
-                    Location: "", Description: "", Portrait0: "", Portrait1: "", Portrait2: "",
-                    ScreenshotPath: null, Caption: "", Notice: tlk(NewSlotStrRef),
+                    Planet: "", Area: "", CentrePortrait: "", LeftPortrait: "", RightPortrait: "",
+                    ScreenFile: null, ScreenTexture: "", ScreenText: tlk(NewSlotStrRef),
                     false, false, !entry.Exists, liveNotice);
             var (location, description) = SplitAreaName(entry.AreaName);
             var autosave = (entry.Flags & (SaveRowFlags.RebootAutosave | SaveRowFlags.PcAutosave)) != 0;
             var cheat = (entry.Flags & SaveRowFlags.CheatUsed) != 0;
             return new(
-                Location: location, Description: description,
-                Portrait0: entry.Portrait0, Portrait1: entry.Portrait1, Portrait2: entry.Portrait2,
+                Planet: location, Area: description,
+                CentrePortrait: entry.Portrait0, LeftPortrait: entry.Portrait1, RightPortrait: entry.Portrait2,
                 // An autosave shows its screenshot caption; only a manual save's thumbnail shows.
-                ScreenshotPath: autosave ? null : PathUtil.FileIn(entry.Folder, "Screen.tga"),
-                Caption: autosave ? entry.Screenshot : "",
-                Notice: cheat ? ExeWords.OnPage(page, static () => ExeWords.CheatUsed) : "",
+                ScreenFile: autosave ? null : PathUtil.FileIn(entry.Folder, "Screen.tga"),
+                ScreenTexture: autosave ? entry.Screenshot : "",
+                ScreenText: cheat ? ExeWords.OnPage(page, static () => ExeWords.CheatUsed) : "",
                 cheat, entry.Deletable, false, liveNotice);
         }
 

@@ -22,7 +22,7 @@ namespace Pelbenia.Core.World
             var plan = campaign.PendingLoad;
             // Module names compare without case, so a plan for "danm13" serves a build of
             // "DANM13".
-            return plan != null && plan.Kind == SaveResume.Normal
+            return plan != null && plan.Kind == SaveKind.Normal
                 && plan.Module.Equals(module, StringComparison.OrdinalIgnoreCase) ? plan : null;
         }
 

@@ -166,7 +166,7 @@ public static class SaveMigration
     /// <summary>The time a save was made — falling back to the folder's file time.</summary>
     private static ulong Stamp(string folder)
     {
-        SaveEntry entry = SaveList.ReadEntry(folder, SaveSource.Pelbenia, null, pcEnabled: false, GameKind.K1, null, null);
+        SaveEntry entry = SaveList.ReadEntry(folder, SaveSource.Pelbenia, null, deriveNames: false, GameKind.K1, null, null);
         // A zero timestamp means none was read, so the folder's file time is used instead.
         return entry.Timestamp != 0 ? entry.Timestamp : SaveList.FileStamp(folder);
     }

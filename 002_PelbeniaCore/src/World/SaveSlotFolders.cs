@@ -91,7 +91,7 @@ public static class SaveSlotFolders
             .OrderBy(f => string.Equals(Path.GetFileName(f), plain, StringComparison.OrdinalIgnoreCase) ? 0 : 1)
             .ThenBy(f => Path.GetFileName(f), StringComparer.OrdinalIgnoreCase))
         {
-            var entry = SaveList.ReadEntry(folder, SaveSource.Pelbenia, tlk, withGui: true, game);
+            var entry = SaveList.ReadEntry(folder, SaveSource.Pelbenia, tlk, deriveNames: true, game);
             // A folder without a save file loses its group, so neither Find nor ForWrite claims it
             // for a campaign.
             intact.Add((folder, entry.Corrupt || !Loadable(folder) ? "" : entry.Group, entry.Timestamp));

@@ -9,4 +9,8 @@ public enum SaveSource
     Pelbenia,
     Install,
     Mod,
+    /// <summary>A backup copy; listed read-only.</summary>
+    Backup,
+    /// <summary>A Steam emulator's save folder; listed read-only.</summary>
+    Goldberg,
 }

@@ -96,12 +96,12 @@ public sealed class SavedAction
             var type = (int)p.GetInteger("Type", 0);
             parameters.Add(type switch
             {
-                (int)ActionParameterType.None => ActionParameter.None,
-                (int)ActionParameterType.Int => ActionParameter.Int(p.GetInt("Value", 0)),
-                (int)ActionParameterType.Float => ActionParameter.Float(p.GetFloat("Value", 0)),
-                (int)ActionParameterType.ObjectId => ActionParameter.Object((uint)p.GetInteger("Value", 0)),
-                (int)ActionParameterType.String => ActionParameter.String(p.GetString("Value", "")),
-                (int)ActionParameterType.Situation => ActionParameter.Situation(p.GetStruct("Value") ?? new GffStruct(2)),
+                ActionParameter.NoType => ActionParameter.None,
+                ActionParameter.IntType => ActionParameter.Int(p.GetInt("Value", 0)),
+                ActionParameter.FloatType => ActionParameter.Float(p.GetFloat("Value", 0)),
+                ActionParameter.ObjectType => ActionParameter.Object((uint)p.GetInteger("Value", 0)),
+                ActionParameter.StringType => ActionParameter.String(p.GetString("Value", "")),
+                ActionParameter.SituationType => ActionParameter.Situation(p.GetStruct("Value") ?? new GffStruct(2)),
                 _ => throw new InvalidDataException($"Action {s.GetInteger("ActionId", 0)} has a parameter of type {type}.")
             });
         }
@@ -154,7 +154,7 @@ public sealed class SavedAction
                 default:
                     // A null value is only accepted for a None parameter; any other unmatched
                     // value throws.
-                    if (parameter.Value != null || parameter.Type != ActionParameterType.None)
+                    if (parameter.Value != null || parameter.Type != ActionParameter.NoType)
                         throw new InvalidOperationException($"Action parameter value {parameter.Value}.");
                     break;
             }

@@ -67,10 +67,9 @@ public static class SavingThrows
             result = Immune;
         if (world.Trace)
             world.Log($"[trace] save: {saver} kind {kind} type {saveType} vs DC {dc}: roll {roll} + base {@base} + bonus {bonus} = {total} → {result}");
-        // Feedback only when the leader saves or is the opponent, and it bypasses the feedback
-        // filter.
+        // Feedback only when the leader saves or is the opponent.
         if (ReferenceEquals(saver, world.Leader) || versus != null && ReferenceEquals(versus, world.Leader))
-            world.CombatFeedback(Line(world, saver, kind, roll, @base, bonus, dc), filterable: false);
+            world.CombatFeedback(Line(world, saver, kind, roll, @base, bonus, dc));
         return result;
     }
 

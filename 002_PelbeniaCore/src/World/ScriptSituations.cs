@@ -84,7 +84,7 @@ public static class ScriptSituations
             byte[]? saved;
             // Embedded code is preferred so the resume address points into the exact bytes that
             // were suspended; the named script is used only when no code was saved.
-            program = codeSize > 0 && (saved = s.Get<byte[]>("Code")) != null
+            program = codeSize > 0 && (saved = s.Get<byte[]>("Code", null)) != null
                 ? SavedProgram(saved, name, functionsByName?.Invoke(name))
                 : scriptByName(name)!;
         }

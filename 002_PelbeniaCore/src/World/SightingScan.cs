@@ -96,7 +96,7 @@ public sealed class SightingScan
             for (int i = 0; i < size; i++)
             {
                 SightingKind kind = list.KindAt(i);
-                if (kind == SightingKind.Unrecorded || !list.InSightAt(i))
+                if (kind == SightingKind.None || !list.InSightAt(i))
                 {
                     continue;
                 }

@@ -119,8 +119,8 @@ public static class SneakAttacks
     }
 
     private static RuleInputs Inputs(GameWorld world, CreatureObject attacker, GameObject? target, bool offHand, bool ranged, int feat) =>
-        new RuleInputs().Object("attacker", attacker.Id).Object("target", target?.Id ?? ObjectId.Invalid)
-            .Object("weapon", CombatRules.AttackWeapon(world, attacker, offHand)?.Id ?? ObjectId.Invalid)
+        new RuleInputs().Object("attacker", attacker.Id).Object("target", target?.Id ?? GameWorld.Invalid)
+            .Object("weapon", CombatRules.AttackWeapon(world, attacker, offHand)?.Id ?? GameWorld.Invalid)
             .Int("offHand", offHand ? 1 : 0).Int("ranged", ranged ? 1 : 0)
             .Int("feat", feat > 0 ? feat : -1).Int("round", GameWorld.RoundNumber(attacker));
 }
@@ -134,7 +134,7 @@ public sealed class SurrenderAction : CreatureAction
     public override bool Update(GameWorld world, CreatureObject creature, float dt)
     {
         // Player characters are ignored, but the action still reports itself finished.
-        if (!creature.IsPC) world.Surrender(creature);
+        if (!creature.IsPC) world.Surrender(creature, false);
         return true;
     }
 }

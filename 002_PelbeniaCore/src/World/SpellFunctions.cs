@@ -1,5 +1,5 @@
 using System.Numerics;
-using Pelbenia.Core.Formats.TwoDa;
+using Pelbenia.Core.Formats.TwoDA;
 using Pelbenia.Core.Scripting;
 
 namespace Pelbenia.Core.World;

@@ -512,5 +512,5 @@ public sealed class StatusSummaryBlock
     private static string Token(string text, string value) => text.Replace("<CUSTOM0>", value, StringComparison.Ordinal);
 }
 
-public readonly record struct StatusSummaryRow(int Index, string? Text, bool NetShiftIsLight = false,
+public readonly record struct StatusSummaryRow(int Index, string? Text = null, bool NetShiftIsLight = false,
     IReadOnlyList<string>? Names = null);

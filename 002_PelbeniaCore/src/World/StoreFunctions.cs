@@ -11,7 +11,7 @@ public static class StoreFunctions
     /// A missing item is worth 0.
     /// </summary>
     private static int PieceValue(GameWorld w, EngineCall c) =>
-        w.Get<ItemObject>(WorldFunctions.TargetOrSelf(c)) is { } item ? StoreRules.Value(w.Data, item) : 0;
+        w.Get<ItemObject>(c.GetObject(0)) is { } item ? StoreRules.Value(w.Data, item) : 0;
 
     public static EngineFunctionRegistry RegisterStores(this EngineFunctionRegistry r, GameWorld w)
     {

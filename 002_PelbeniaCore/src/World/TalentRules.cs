@@ -328,7 +328,7 @@ public static class TalentRules
         // classes are not pooled in, and best CR is compared within one class only.
         for (int slot = 0; slot < creature.Classes.Count; slot++)
         {
-            int classId = creature.Classes[slot].ClassId;
+            int classId = creature.Classes[slot].Class;
             if (!LevelRules.IsJediClass(world.Data, classId) || !creature.KnownPowers.TryGetValue(classId, out List<int>? powers))
             {
                 continue;

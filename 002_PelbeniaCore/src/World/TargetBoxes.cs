@@ -74,9 +74,9 @@ public static class TargetBoxes
 		TriggerObject                                       => TargetMemoryCategory.Mine,
 		DoorObject                                          => TargetMemoryCategory.DoorOrContainer,
 		PlaceableObject p                                   =>
-			p.Template.HasInventory ? TargetMemoryCategory.DoorOrContainer : TargetMemoryCategory.Creature,
+			p.Template.HasInventory ? TargetMemoryCategory.DoorOrContainer : TargetMemoryCategory.Other,
 		CreatureObject                                      =>
-			hostile ? TargetMemoryCategory.CreatureHostile : TargetMemoryCategory.Creature,
+			hostile ? TargetMemoryCategory.Hostile : TargetMemoryCategory.Other,
 		_                                                   => TargetMemoryCategory.None,
 	};
 
@@ -85,8 +85,8 @@ public static class TargetBoxes
 		null                       => HudTargetKind.None,
 		TriggerObject              => HudTargetKind.Mine,
 		DoorObject                 => HudTargetKind.Door,
-		PlaceableObject p          => p.Template.HasInventory ? HudTargetKind.Placeable : HudTargetKind.Useable,
-		CreatureObject             => hostile ? HudTargetKind.Creature : HudTargetKind.Friendly,
+		PlaceableObject p          => p.Template.HasInventory ? HudTargetKind.Container : HudTargetKind.Placeable,
+		CreatureObject             => hostile ? HudTargetKind.Hostile : HudTargetKind.Creature,
 		_                          => HudTargetKind.Other,
 	};
 

@@ -30,7 +30,7 @@ public static class TrapFunctions
         registry.Register("GetTrapOneShot", context =>
             EngineResult.Of(TrapOf(world, context.GetObject(0))?.TrapOneShot is true ? 1 : 0));
         registry.Register("GetTrapCreator", context =>
-            EngineResult.OfObject(TrapOf(world, context.GetObject(0))?.CreatorId ?? GameObject.InvalidId));
+            EngineResult.OfObject(TrapOf(world, context.GetObject(0))?.CreatorId ?? GameWorld.Invalid));
         // A trigger's key name takes precedence, even when it is empty. Doors and placeables give
         // their template's key name.
         registry.Register("GetTrapKeyTag", context
@@ -55,14 +55,14 @@ public static class TrapFunctions
                     : 0));
         // Detection events are never recorded, so this always returns the invalid object.
         registry.Register("GetLastTrapDetected", _
-            => EngineResult.OfObject(GameObject.InvalidId));
+            => EngineResult.OfObject(GameWorld.Invalid));
         registry.Register("GetIsTrapped", context => EngineResult.Of(Flag(
             world.Get<TriggerObject>(context.GetObject(0)) is { } trigger
                 ? trigger.IsTrap
                 : TrapTargetOf(world, context.GetObject(0))?.TrapFlag)));
         registry.Register("GetNearestTrapToObject", context
             => EngineResult.OfObject(world.NearestTrap(world.Get(context.GetObject(0)), context.GetInt(1))?.Id
-                ?? GameObject.InvalidId));
+                ?? GameWorld.Invalid));
         // It returns 1 only when the first operand is a trigger and the second is a creature.
         registry.Register("SetTrapDetectedBy", context =>
         {
@@ -154,7 +154,7 @@ public static class TrapFunctions
                 // it completely.
                 adjusted = world.RunRuleHook("ReflexAdjustedDamage", new RuleInputs()
                     .Object("creature", target.Id)
-                    .Object("versus", versus?.Id ?? GameObject.InvalidId)
+                    .Object("versus", versus?.Id ?? GameWorld.Invalid)
                     .Int("damage", damage)
                     .Int("dc", context.GetInt(2))
                     .Int("saveType", context.GetInt(3))

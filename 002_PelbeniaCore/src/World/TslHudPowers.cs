@@ -123,7 +123,7 @@ public static class TslHudPowers
         string name = AbilityText.Text(world.Data, "spells", spell, "name", spells.GetString(spell, "label") ?? "");
         string icon = (AbilityText.PowerIcon(world.Data, spell) ?? "").ToLowerInvariant();
         // An unaffordable power is still listed, flagged with 1 instead of 0.
-        bool affords = ForcePowers.ForceCost(world, leader, spell, inCombat: true) <= ForcePowerLists.Points(leader);
+        bool affords = ForcePowers.ForceCost(world, leader, spell, partyMember: true) <= ForcePowerLists.Points(leader);
         return new ForcePowerEntry(spell, name, icon, affords, affords ? 0 : 1);
     }
 

@@ -13,6 +13,8 @@ public enum TslUpgradePick
     Removed,
     ColourChanged,
     Incompatible,
+    /// <summary>An incompatible candidate picked: nothing fitted, the list stays open.</summary>
+    Closed,
 }
 
 /// One candidate for one point. <c>Item == null</c> is the "(None)" entry. <c>Incompatible</c>
@@ -466,7 +468,7 @@ public sealed class TslUpgradeSession
         {
             return null;
         }
-        (ItemObject working, UpgradeHold hold) = UpgradeHold.TakeOut(world, source, requireOwner: true);
+        (ItemObject working, UpgradeHold hold) = UpgradeHold.TakeOut(world, source, twoWeapon: true);
         return new TslUpgradeSession(world, working, category, hold);
     }
 

@@ -439,7 +439,7 @@ public static class UpgradeRules
     public static void GiveBack(GameWorld world, ItemObject item)
     {
         ItemRules.Detach(item, world);
-        ItemRules.AddToParty(world, item);
+        ItemRules.AddToParty(world, item, null, false, false, true);
     }
 }
 

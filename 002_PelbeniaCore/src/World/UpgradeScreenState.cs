@@ -244,7 +244,7 @@ public sealed class UpgradeScreenState
     public UpgradeRowOpen OpenRow(int index)
     {
         if (Level != UpgradeLevel.Items || index < 0 || index >= _rows.Count) return UpgradeRowOpen.Ignored;
-        var session = UpgradeSession.Open(World, _rows[index], Category, openedFromList: true);
+        var session = UpgradeSession.Open(World, _rows[index], Category);
         if (session == null) return UpgradeRowOpen.Refused;
         ShowSession(session);
         return UpgradeRowOpen.Opened;

@@ -61,7 +61,7 @@ namespace Pelbenia.Core.World
                     world.Log($"[trace] {world.Time:0.00}s {creature} use {_placeable}: out of range "
                         + $"(at ({creature.Position.X:0.00}, {creature.Position.Y:0.00}, {creature.Position.Z:0.00}), "
                         + $"{distance:0.00} m, line {line}), moving to "
-                        + $"({point.X:0.00}, {point.Y:0.00}, {point.Z:0.00}) range {aim.StopDistance:0.00}");
+                        + $"({point.X:0.00}, {point.Y:0.00}, {point.Z:0.00}) range {aim.Range:0.00}");
                 }
                 // Five actions are pushed in reverse: move to the point, move to the object, face
                 // it, wait, then retry the use.
@@ -69,8 +69,8 @@ namespace Pelbenia.Core.World
                 // The face and wait steps take group 65534, not the use's own group.
                 creature.Actions.AddFirst(new WaitAction(UseWait) { GroupRequest = 65534 });
                 creature.Actions.AddFirst(new FaceTowardAction(_placeable.Position, _placeable) { GroupRequest = 65534 });
-                creature.Actions.AddFirst(new MoveToObjectAction(_placeable, true, aim.StopDistance) { GroupRequest = GroupId, UseProgress = Progress });
-                creature.Actions.AddFirst(new MoveAction(point, true, aim.StopDistance, _placeable, null, null, false,
+                creature.Actions.AddFirst(new MoveToObjectAction(_placeable, true, aim.Range) { GroupRequest = GroupId, UseProgress = Progress });
+                creature.Actions.AddFirst(new MoveAction(point, true, aim.Range, _placeable, null, null, false,
                     false) { GroupRequest = GroupId, UseProgress = Progress });
                 return true;
             }

@@ -119,11 +119,6 @@ internal enum CombatTrailKind : byte {
     Attacked,
 }
 
-public enum ContainerMode {
-    Take,
-    Give,
-}
-
 internal enum CreatureForm {
     Area,
     Player,

@@ -1,7 +1,6 @@
 using Pelbenia.Core.Formats.Gff;
 using Pelbenia.Core.Formats.Ssf;
 using Pelbenia.Core.Formats.TwoDA;
-using Pelbenia.Core.Formats.Utc;
 using Pelbenia.Core.Game;
 using Pelbenia.Core.Resources;
 using Pelbenia.Core.Scripting;

@@ -8,7 +8,7 @@ namespace Pelbenia.Core.Formats.Gui
         Invalid = -1,
         Panel = 2,
         Label = 4,
-        LabelHilight = 5,
+        ProtoItem = 5,
         Button = 6,
         CheckBox = 7,
         Slider = 8,

@@ -180,4 +180,6 @@ public static partial class EmitterCulling
     }
 
     private static void Swap(Span<int> a, int i, int j) => (a[i], a[j]) = (a[j], a[i]);
+
+    private static int Cmp(ReadOnlySpan<EmitterDrawEntry> entries, Span<int> a, int i, int j) => Compare(entries[a[i]], entries[a[j]]);
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Buffers.Binary;
-using Pelbenia.Core.Media;
 
 namespace Pelbenia.Core.Formats.Pe;
 

@@ -25,9 +25,9 @@ public static class BumpMaps
         // their format exactly.
         if (data.IsTpc)
             return bump != 0
-                ? (data.Format == TextureFormat.Greyscale ? BumpKind.Height : BumpKind.AsStored)
+                ? (data.Format == TextureFormat.L8 ? BumpKind.Height : BumpKind.AsStored)
                 : BumpKind.Invalid;
-        if (bump == 1 && data.Format == TextureFormat.Greyscale) return BumpKind.Height;
+        if (bump == 1 && data.Format == TextureFormat.L8) return BumpKind.Height;
         if (bump == 2 && data.Format == TextureFormat.Rgba8) return BumpKind.AsStored;
         return BumpKind.Invalid;
     }

@@ -54,6 +54,47 @@ public static class DxtDecoder
         return (min, sum, clear, solid);
     }
 
+    /// <summary>A DXT1 or DXT5 image as RGBA, four bytes a texel.</summary>
+    public static byte[] Decode(byte[] data, int width, int height, TextureFormat format)
+    {
+        var rgba = new byte[width * height * 4];
+        int blockSize = format == TextureFormat.Dxt1 ? 8 : 16;
+        int blocksWide = Math.Max(1, (width + 3) / 4), blocksHigh = Math.Max(1, (height + 3) / 4);
+        Span<byte> texels = stackalloc byte[16 * 4];
+        for (int by = 0; by < blocksHigh; by++)
+            for (int bx = 0; bx < blocksWide; bx++)
+            {
+                var block = data.AsSpan(((by * blocksWide) + bx) * blockSize, blockSize);
+                // DXT5 keeps its colour in the block's second half, always in four-colour mode.
+                DecodeColor(block[(blockSize - 8)..], texels, format == TextureFormat.Dxt1);
+                if (format != TextureFormat.Dxt1) DecodeAlpha(block[..8], texels);
+                for (int y = 0; y < 4 && by * 4 + y < height; y++)
+                    for (int x = 0; x < 4 && bx * 4 + x < width; x++)
+                        texels.Slice((y * 4 + x) * 4, 4).CopyTo(rgba.AsSpan(((by * 4 + y) * width + bx * 4 + x) * 4));
+            }
+        return rgba;
+    }
+
+    /// <summary>Decodes a colour block: two 565 endpoints and a two-bit index per texel. A DXT1
+    /// block whose first endpoint is not the larger has three colours and transparent black.</summary>
+    private static void DecodeColor(ReadOnlySpan<byte> src, Span<byte> block, bool dxt1)
+    {
+        Span<byte> palette = stackalloc byte[16];
+        ushort c0 = (ushort)(src[0] | src[1] << 8), c1 = (ushort)(src[2] | src[3] << 8);
+        Unpack565(c0, palette);
+        Unpack565(c1, palette[4..]);
+        bool four = !dxt1 || c0 > c1;
+        for (int i = 0; i < 3; i++)
+        {
+            palette[8 + i] = (byte)(four ? (2 * palette[i] + palette[4 + i]) / 3 : (palette[i] + palette[4 + i]) / 2);
+            palette[12 + i] = (byte)(four ? (palette[i] + 2 * palette[4 + i]) / 3 : 0);
+        }
+        palette[11] = 255;
+        palette[15] = (byte)(four ? 255 : 0);
+        uint indices = (uint)(src[4] | src[5] << 8 | src[6] << 16 | src[7] << 24);
+        for (int i = 0; i < 16; i++) palette.Slice((int)(indices >> (2 * i) & 3) * 4, 4).CopyTo(block[(i * 4)..]);
+    }
+
     /// <summary>Decodes a DXT5 block's sixteen alpha values into the alpha byte of each
     /// texel.</summary>
     private static void DecodeAlpha(ReadOnlySpan<byte> src, Span<byte> block)

@@ -92,6 +92,6 @@ public static class TgaReader
                 }
             }
         }
-        return new TextureData(width, height, format, [output], layout: TextureLayout.Single);
+        return new TextureData(width, height, format, [[output]], layout: TextureLayout.Single);
     }
 }

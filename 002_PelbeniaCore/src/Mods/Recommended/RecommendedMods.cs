@@ -247,7 +247,7 @@ public static class RecommendedMods
         "4778ae5e2f5facc2bb6449cf7ffa3720e35a5b0f",
         "https://github.com/KOTORCommunityPatches/K1_Community_Patch/archive/4778ae5e2f5facc2bb6449cf7ffa3720e35a5b0f.zip",
         "sha256:1676cdba58179d30aba407777e18a898bf1ec13ddd9756def554dbec6f92dbeb",
-        PelbeniaModOutput.Description("k1-community-patch"))
+        PelbeniaModOutput.Description("k1-community-patch", ""))
     {
         ApproximateBytes = 75_000_000,
         PageUrl = "https://deadlystream.com/files/file/1258-kotor-1-community-patch/",

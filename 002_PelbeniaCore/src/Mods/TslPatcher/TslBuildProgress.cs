@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 using Pelbenia.Core.Game;
-using Pelbenia.Core.Models;
-using Pelbenia.Core.Utils;
 
 namespace Pelbenia.Core.Mods.TslPatcher;
 

@@ -111,7 +111,7 @@ internal static partial class TslCompileList
         }
 
         sources.StartTracking(name);
-        NssCompileResult result = NwScriptCompiler.Compile(source, name, nwscript, sources, includesChanged: true);
+        NssCompileResult result = NwScriptCompiler.Compile(source, name, nwscript, sources);
         var unset = sources.StopTracking();
 
         foreach (NssDiagnostic diagnostic in result.Diagnostics.Where(d => d.Severity == NssSeverity.Warning))
@@ -154,9 +154,9 @@ internal static partial class TslCompileList
             destination,
             output,
             replace: replace,
-            backup: null,
-            content: result.Code!,
-            label: "compile");
+            copyFrom: null,
+            data: result.Code!,
+            counter: "compile");
     }
 
     /// <summary>The [CompileList] sources, with the memory tokens substituted into them.</summary>

@@ -726,7 +726,7 @@ public static class TslPatchCache
                 SourceHash = hash,
                 SourceFingerprint = fingerprint,
                 InstallFingerprint = installFingerprint,
-                EarlierMods = new(earlier.ToArray()),
+                EarlierMods = [.. earlier],
                 TableMerge = MergeOf(source, option),
             });
         }

@@ -1,6 +1,6 @@
 using Pelbenia.Core.Formats.Erf;
 using Pelbenia.Core.Formats.Gff;
-using Pelbenia.Core.Formats.TwoDa;
+using Pelbenia.Core.Formats.TwoDA;
 using Pelbenia.Core.Game;
 using Pelbenia.Core.Resources;
 

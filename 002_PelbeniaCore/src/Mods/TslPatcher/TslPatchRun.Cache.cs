@@ -1,6 +1,4 @@
 using Pelbenia.Core.Game;
-using Pelbenia.Core.Models;
-using Pelbenia.Core.Utils;
 
 namespace Pelbenia.Core.Mods.TslPatcher;
 

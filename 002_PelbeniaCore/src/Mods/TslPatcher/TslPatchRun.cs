@@ -139,7 +139,7 @@ public static partial class TslPatchRun {
             string changes = PathUtil.ResolveCaseInsensitive(folder, ChangesIniName)
                 ?? throw new TslPatchException(() => Strings.T("launcher.tslpatch.no_changes_ini_in", folder));
             // Without rule-sets, the root and the data folder are the same folder.
-            return new TslPatchSource(folder, folder, changes);
+            return new TslPatchSource(folder, folder, changes, "");
         }
 
         TslNamespace chosen;

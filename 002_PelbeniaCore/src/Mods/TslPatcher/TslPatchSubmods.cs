@@ -102,7 +102,7 @@ public static class TslPatchSubmods
                 TslNamespace = option.Key,
                 RequiredFiles = required,
                 RequiredMessage = string.IsNullOrEmpty(settings?.Get("RequiredMsg")) ? null : settings!.Get("RequiredMsg"),
-                WrittenFiles = Writes(namespaceIni[i], false),
+                InstalledFiles = Writes(namespaceIni[i], false),
                 ReplacedFiles = Writes(namespaceIni[i], true)
             });
         }

@@ -273,7 +273,7 @@ public sealed class WorkshopLibrary
         // update when either the latest or the subscribed manifest is set and differs from the
         // installed one.
         var state = folder is null || entry.Installed is null ? WorkshopItemState.NotDownloaded
-            : (latestM is { Length: > 0 } && latestM != installed) || (subscribedM is { Length: > 0 } && subscribedM != installed) ? WorkshopItemState.PendingUpdate
+            : (latestM is { Length: > 0 } && latestM != installed) || (subscribedM is { Length: > 0 } && subscribedM != installed) ? WorkshopItemState.UpdateWaiting
             : WorkshopItemState.Installed;
         // Clearing the folder also blanks the installed manifest, time and size below.
         if (state == WorkshopItemState.NotDownloaded) folder = null!; // a folder without an install record is a leftover, not an install

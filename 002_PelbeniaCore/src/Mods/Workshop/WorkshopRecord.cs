@@ -198,7 +198,7 @@ public sealed class WorkshopRecord
                 _passed[item.Id] = PendingVersion(item);
     }
 
-    private sealed class Stored
+    internal sealed class Stored
     {
         public Dictionary<string, WorkshopTitle>? Titles { get; set; }
         public Dictionary<string, string>? Seen { get; set; }

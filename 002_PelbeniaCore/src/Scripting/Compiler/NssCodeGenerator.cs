@@ -333,7 +333,7 @@ public sealed class NssCodeGenerator
             NssVariable variable = declarator.Variable;
 
             // Globals were allocated their places by the script structure itself.
-            if (variable.Kind != NssVariable.Storage.Global || _globalsAsLocals)
+            if (variable.Kind != NssVariableKind.Global || _globalsAsLocals)
                 _slots[variable] = _depth;
 
             Reserve(variable.Type);
@@ -596,7 +596,7 @@ public sealed class NssCodeGenerator
     /// everything else lives wherever the stack pointer has left it.
     /// </summary>
     private bool ThroughBP(NssVariable variable)
-        => variable.Kind == NssVariable.Storage.Global && !_globalsAsLocals;
+        => variable.Kind == NssVariableKind.Global && !_globalsAsLocals;
 
     private void ReadVariable(NssVariable variable, int offset, int size)
     {

@@ -513,10 +513,10 @@ public sealed class NssParser
                 return new NssLiteral(NssValue.OfString(token.StringValue!), token.File, token.Line);
             case NssTokenKind.ObjectSelf:
                 Advance();
-                return new NssLiteral(NssValue.OfObject(NssObjectId.Self), token.File, token.Line);
+                return new NssLiteral(NssValue.OfObject((int)ScriptObjects.Self), token.File, token.Line);
             case NssTokenKind.ObjectInvalid:
                 Advance();
-                return new NssLiteral(NssValue.OfObject(NssObjectId.Invalid), token.File, token.Line);
+                return new NssLiteral(NssValue.OfObject((int)ScriptObjects.Invalid), token.File, token.Line);
             case NssTokenKind.LeftBracket:
                 return ParseVectorLiteral();
             case NssTokenKind.LeftParen:

@@ -215,6 +215,9 @@ namespace Pelbenia.Core.Scripting.Compiler
     // 'action f(...)' in an expression.
     public sealed class NssActionExpr : NssExpr
     {
+        public NssActionExpr(NssCallExpr call)
+            : base(call.File, call.Line) => Call = call;
+
         public NssCallExpr Call { get; }
     }
 }

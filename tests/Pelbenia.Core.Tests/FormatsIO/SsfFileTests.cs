@@ -3,7 +3,7 @@ using System.Text;
 using Pelbenia.Core.Formats.Ssf;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.Formats;
+namespace Pelbenia.Core.Tests.FormatsIO;
 
 public class SsfFileTests {
     [Fact]

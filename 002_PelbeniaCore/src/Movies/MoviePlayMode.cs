@@ -1,0 +1,6 @@
+namespace Pelbenia.Core.Movies;
+
+public enum MoviePlayMode {
+    Blocking,
+    Transition,
+}

@@ -1,0 +1,5 @@
+namespace Pelbenia.Core.Scripting;
+
+public interface IScriptEngine {
+    EngineResult Call(EngineCall call);
+}

@@ -1,0 +1,31 @@
+namespace Pelbenia.Core.Updates;
+
+/// <summary>
+/// What the update channels are called and which feed lane each one reads. There are two lanes,
+/// Stable and Rc; the Beta channel reads the Rc lane's feed.
+/// </summary>
+public static class UpdateChannels
+{
+    /// <summary>
+    /// The channel of a build with none chosen: a beta build's is Beta, any other pre-release's Rc,
+    /// a release's Stable.
+    /// </summary>
+    public static UpdateChannel BuildDefault { get; } = DefaultFor(PelbeniaVersion.Current);
+
+    private static UpdateChannel DefaultFor(string version) =>
+        !SemanticVersion.TryParse(version, out var parsed) || parsed.PreRelease.Count == 0 ? UpdateChannel.Stable
+        : string.Equals(parsed.PreRelease[0], "beta", StringComparison.OrdinalIgnoreCase) ? UpdateChannel.Beta
+        : UpdateChannel.Rc;
+
+    /// <summary>The channel's name in file names and logs: "stable", "beta", "rc".</summary>
+    public static string Name(UpdateChannel channel) => channel.ToString().ToLowerInvariant();
+
+    /// <summary>The lane whose feed and keys the channel reads.</summary>
+    public static UpdateChannel Lane(UpdateChannel channel) => channel == UpdateChannel.Stable ? UpdateChannel.Stable : UpdateChannel.Rc;
+
+    /// <summary>Whether a channel was chosen at all.</summary>
+    public static bool Honours(UpdateChannel? chosen) => chosen is not null;
+
+    /// <summary>The chosen channel, else the fallback.</summary>
+    public static UpdateChannel Effective(UpdateChannel? chosen, UpdateChannel fallback) => Honours(chosen) ? chosen!.Value : fallback;
+}

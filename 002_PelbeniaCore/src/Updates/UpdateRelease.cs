@@ -1,0 +1,15 @@
+namespace Pelbenia.Core.Updates;
+
+/// <summary>
+/// The release an update feed offers: its version, the Windows installer (url, size, SHA-256), the
+/// notes and publication date as the feed gives them ("" when absent), and the Linux package when
+/// the feed has one.
+/// </summary>
+public sealed record UpdateRelease(
+    SemanticVersion Version,
+    Uri Url,
+    long Size,
+    string Sha256,
+    string Notes,
+    string Published,
+    UpdateAsset? Linux);

@@ -1,0 +1,6 @@
+namespace Pelbenia.Core.World;
+
+public enum ContainerMode {
+    Take,
+    Give,
+}

@@ -1,0 +1,3 @@
+namespace Pelbenia.Core.World;
+
+public enum PathStepStatus { Start, Continue, Stop }
