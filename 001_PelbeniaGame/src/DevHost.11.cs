@@ -1,16 +1,8 @@
 using System.Numerics;
 using Pelbenia.Core.Automation;
-using Pelbenia.Core.Common;
-using Pelbenia.Core.Dialogue;
-using Pelbenia.Core.Dialogue.Runtime;
 using Pelbenia.Core.Game;
-using Pelbenia.Core.Game.AreaTransition;
-using Pelbenia.Core.Gff;
-using Pelbenia.Core.Ids;
 using Pelbenia.Core.Input;
 using Pelbenia.Core.Lighting;
-using Pelbenia.Core.Placeable;
-using Pelbenia.Core.Render;
 using Pelbenia.Core.Ui;
 using Pelbenia.Core.World;
 using Pelbenia.Core.World.Commands;

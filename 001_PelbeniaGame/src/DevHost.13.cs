@@ -15,8 +15,6 @@ namespace Pelbenia.Game;
 
 internal sealed partial class DevHost
 {
-    private sealed record ControlCommand(string Usage, string Help, Action<ControlLine, ControlReply> Run);
-
     static void AddCommand(Dictionary<string, ControlCommand> commands, string name, string usage, string help,
         Action<ControlLine, ControlReply> run) => commands[name] = new ControlCommand(usage, help, run);
 

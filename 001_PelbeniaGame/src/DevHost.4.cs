@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Net.Sockets;
 using Pelbenia.Core.Automation;
-using Pelbenia.Core.Data;
 using Pelbenia.Core.Game;
 using Pelbenia.Core.World;
 using Pelbenia.Game.Automation;

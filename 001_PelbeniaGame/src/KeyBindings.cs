@@ -20,7 +20,7 @@ public sealed class KeyBindings
 
     public KeyMap Map => _keys;
 
-    public bool Is(InputEventKey key, string action, InputContexts context = InputContexts.World)
+    public bool Is(InputEventKey key, string action, InputContexts context = InputContexts.PC)
     {
         // The key must map to a known id and pass the Alt chord filter before the binding is
         // compared.
@@ -35,7 +35,7 @@ public sealed class KeyBindings
     // True for any key bound in a context.
     public bool IsBound(InputEventKey key, InputContexts context) => _table.IdOf(key) is { } id && _keys.UsesKey(id, context);
 
-    public bool IsHeld(string action, InputContexts context = InputContexts.World)
+    public bool IsHeld(string action, InputContexts context = InputContexts.PC)
     {
         // _held is refilled on each call, so this is not reentrant and the class is not for use
         // from more than one thread at once.

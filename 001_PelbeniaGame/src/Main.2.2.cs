@@ -8,27 +8,17 @@ using Pelbenia.Core.Movies;
 using Pelbenia.Core.Mods;
 using Pelbenia.Core.Install;
 using Pelbenia.Core.Localization;
-using Pelbenia.Game.Diagnostics;
 using Pelbenia.Game.Gui;
-using Pelbenia.Game.Gui.Character;
 using Pelbenia.Game.Gui.Options;
-using Pelbenia.Game.Gui.Panels;
 using Pelbenia.Game.Gui.Prompts;
-using Pelbenia.Game.Gui.View;
-using Pelbenia.Game.Interaction;
 using Pelbenia.Game.Launcher;
 using Pelbenia.Game.Movies;
 using Pelbenia.Game.Rendering;
 using Pelbenia.Core.Resources;
-using Pelbenia.Game.Rendering.Effects;
-using Pelbenia.Game.Rendering.Material;
-using Pelbenia.Game.UI.HoloPnp;
 using Pelbenia.Core.Updates;
 using Pelbenia.Core.World;
 using Pelbenia.Core.World.Commands;
 using Pelbenia.Game.World;
-using Pelbenia.Game.World.Entities;
-using Pelbenia.Game.World.Scripting;
 
 namespace Pelbenia.Game
 {

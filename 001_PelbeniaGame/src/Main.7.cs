@@ -217,18 +217,6 @@ public partial class Main
         }
     }
 
-    // the startup movies, on a plain launch or with --startup
-    private bool PlayStartupMovies(Action then)
-    {
-        if (!IsPlainLaunch && !_args.ContainsKey("startup"))
-        {
-            return false;
-        }
-        var game = _install.Game;
-        _movies.PlayStartup(then, game);
-        return true;
-    }
-
     // the legal screen, shown until it finishes
     private void ShowStartupStill(Action then)
     {

@@ -43,6 +43,11 @@ public sealed partial class DialogRouter
     public DialogNodeRef? ReachedAt { get; private set; }
 
     /// <summary>
+    /// Whether the conversation has reached the route's target.
+    /// </summary>
+    public bool Reached => ReachedAt is not null;
+
+    /// <summary>
     /// Where the conversation has gone off the route, one line each.
     /// </summary>
     public IReadOnlyList<string> Detours => _detours;
@@ -85,7 +90,7 @@ public sealed partial class DialogRouter
         // With no earlier node the entry must have come straight from the dialog's starting links.
         if (previous == null)
         {
-            if (Routes.FollowedLinks(dialog.Starting, starting: false)
+            if (Routes.FollowedLinks(dialog.Starting, fromEntry: false)
                     .Any(l => l.Index == node.Index && Routes.StartReaches(l)))
                 ReachedAt = node;
             return;
@@ -96,7 +101,7 @@ public sealed partial class DialogRouter
         if (previous is not { IsEntry: false } from) return;
         var fromNode = from.Node(dialog);
         if (fromNode == null) return;
-        var taken = Routes.FollowedLinks(fromNode.Links, starting: false).FirstOrDefault(l => l.Index == node.Index);
+        var taken = Routes.FollowedLinks(fromNode.Links, fromEntry: false).FirstOrDefault(l => l.Index == node.Index);
         if (taken != null && Routes.Reaches(from, taken))
         {
             ReachedAt = node;

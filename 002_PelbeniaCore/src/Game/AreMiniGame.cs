@@ -1,4 +1,5 @@
 using Pelbenia.Core.Formats.Gff;
+using Pelbenia.Core.World.MiniGames;
 
 namespace Pelbenia.Core.Game;
 

@@ -58,8 +58,8 @@ public sealed class GameInstall
     /// <summary>Which game a folder holds: by its executable, else by TSL's voice folder.</summary>
     public static GameKind DetectGame(string folder)
     {
-        if (File.Exists(SteamLaunch.ExePath(folder, GameKind.TSL))) return GameKind.TSL;
-        if (File.Exists(SteamLaunch.ExePath(folder, GameKind.K1))) return GameKind.K1;
+        if (PathUtil.ResolveCaseInsensitive(folder, SteamLaunch.ExeName(GameKind.TSL)) is not null) return GameKind.TSL;
+        if (PathUtil.ResolveCaseInsensitive(folder, SteamLaunch.ExeName(GameKind.K1)) is not null) return GameKind.K1;
         return PathUtil.ResolveCaseInsensitive(folder, VoicePath.Folder(GameKind.TSL)) is { } voice && Directory.Exists(voice)
             ? GameKind.TSL : GameKind.K1;
     }

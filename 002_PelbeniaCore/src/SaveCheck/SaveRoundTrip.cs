@@ -228,9 +228,9 @@ public static class SaveRoundTrip
     private static CreatureObject AsStored(GameWorld world, GffStruct s)
     {
         var c = new CreatureObject(0, s.GetString("Tag")) { World = world, Race = s.GetInt("Race"), BaseForcePoints = s.GetInt("ForcePoints"), BonusForcePoints = s.GetInt("BonusForcePoints"), MultiplierSet = s.GetInt("MultiplierSet"), PCLevelAtSpawn = s.GetInt("PCLevelAtSpawn") };
-        c.Abilities[(int)Ability.Wis] = s.GetInt("Wis", 10);
-        c.Abilities[(int)Ability.Cha] = s.GetInt("Cha", 10);
-        c.Abilities[(int)Ability.Con] = s.GetInt("Con", 10);
+        c.Abilities[(int)Ability.Wisdom] = s.GetInt("Wis", 10);
+        c.Abilities[(int)Ability.Charisma] = s.GetInt("Cha", 10);
+        c.Abilities[(int)Ability.Constitution] = s.GetInt("Con", 10);
         c.Classes.AddRange(s.GetList("ClassList").Select(x => (x.GetInt("Class"), x.GetInt("ClassLevel"))));
         return c;
     }

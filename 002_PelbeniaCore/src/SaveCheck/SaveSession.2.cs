@@ -129,7 +129,7 @@ public class SaveSession : IDisposable
 		Campaign.PendingLoad = null;
 		var world = Build(Save.LastModule);
 		var player = AreaPopulator.RestorePlayer(world, Campaign.Player);
-		(player.Position, player.Facing) = _built!.ArrivalSpot(player, new(Save.LastModule, Plan.StartWaypoint));
+		(player.Position, player.Facing) = _built!.ArrivalSpot(player, new(Save.LastModule, Plan.StartWaypoint, 0));
 		beforeArrival?.Invoke(world);
 		var before = WatchArrival(world);
 		_built.Arrive(player);

@@ -1,3 +1,5 @@
+using Pelbenia.Core.Localization;
+
 namespace Pelbenia.Core.Updates;
 
 /// <summary>
@@ -19,6 +21,12 @@ public static class UpdateChannels
 
     /// <summary>The channel's name in file names and logs: "stable", "beta", "rc".</summary>
     public static string Name(UpdateChannel channel) => channel.ToString().ToLowerInvariant();
+
+    /// <summary>The channel's name as the launcher shows it on its own.</summary>
+    public static string Title(UpdateChannel channel) => Strings.T("launcher.updates.channel_" + Name(channel));
+
+    /// <summary>The channel's name as the launcher shows it inside a sentence.</summary>
+    public static string TitleInSentence(UpdateChannel channel) => Strings.T("launcher.updates.channel_" + Name(channel) + "_in_sentence");
 
     /// <summary>The lane whose feed and keys the channel reads.</summary>
     public static UpdateChannel Lane(UpdateChannel channel) => channel == UpdateChannel.Stable ? UpdateChannel.Stable : UpdateChannel.Rc;

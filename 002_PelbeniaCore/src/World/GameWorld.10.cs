@@ -92,7 +92,7 @@ public sealed partial class GameWorld
     /// <summary>Plays a queued combat clip as an overlay, cut the same way as a flinch.</summary>
     private void PlayQueuedOverlay(CreatureObject creature, string clip, int id, float? duration = null)
     {
-        creature.PlayAnimation(clip, false, overlay: true, duration: duration, serverAnimation: id);
+        creature.PlayAnimation(clip, false, overlay: true, duration: duration, id: id);
         if (creature.Animation == clip &&
             CutFlinchOverlay(creature, clip, duration) is { } capped) creature.CutOverlayAfter(capped);
     }
@@ -145,10 +145,10 @@ public sealed partial class GameWorld
         foreach (Effect e in target.Effects)
             if (e.Ints[0] == damageType)
             {
-                if (e.Type == EffectType.DamageImmunityIncrease) percent += e.Ints[1];
-                else if (e.Type == EffectType.DamageImmunityDecrease) percent -= e.Ints[1];
+                if (e.Type == EffectTypes.DamageImmunityIncrease) percent += e.Ints[1];
+                else if (e.Type == EffectTypes.DamageImmunityDecrease) percent -= e.Ints[1];
             }
-        if (removed.Type == EffectType.DamageImmunityDecrease) percent -= 2 * removed.Ints[1];
+        if (removed.Type == EffectTypes.DamageImmunityDecrease) percent -= 2 * removed.Ints[1];
         SetDamageImmunity(target, damageType, percent);
     }
 
@@ -167,8 +167,8 @@ public sealed partial class GameWorld
         if (!noFeedback && percent > 0)
         {
             if (Trace) Log($"[trace] damage immunity: {target} {percent}% to 0x{mask:x}, {damage} → {damage - reduced}");
-            if (ImmunityTypes.FeedbackLine(Data.Tlk, ImmunityTypes.RawResistance, target.Name, DamageTypes.Word(Data.Tlk, mask)) is { } line)
-                DamageFeedback(line, target, attacker, hitFeedback, ImmunityTypes.IsCombatFeedback(ImmunityTypes.RawResistance));
+            if (ImmunityTypes.FeedbackLine(Data.Tlk, ImmunityTypes.DamageImmunityFeedback, target.Name, DamageTypes.Word(Data.Tlk, mask)) is { } line)
+                DamageFeedback(line, target, attacker, hitFeedback, ImmunityTypes.IsCombatFeedback(ImmunityTypes.DamageImmunityFeedback));
         }
         return damage - reduced;
     }
@@ -182,7 +182,7 @@ public sealed partial class GameWorld
         Effect? effect = null;
         int hits = 0;
         foreach (Effect e in target.Effects)
-            if (e.Type == EffectType.DamageResistance)
+            if (e.Type == EffectTypes.DamageResistance)
             {
                 if ((e.Ints[0] & mask) != 0 && (effect is null || e.Ints[1] > effect.Ints[1])) effect = e;
                 // One matching effect is enough to set this. Several matching effects still add
@@ -286,7 +286,7 @@ public sealed partial class GameWorld
     {
         Effect? effect = null;
         foreach (Effect e in target.Effects)
-            if (e.Type == EffectType.DamageReduction && (effect is null || e.Ints[0] > effect.Ints[0]))
+            if (e.Type == EffectTypes.DamageReduction && (effect is null || e.Ints[0] > effect.Ints[0]))
                 effect = e;
         if (effect is null)
             return target is CreatureObject ? Math.Max(0, damage) : damage;
@@ -315,7 +315,7 @@ public sealed partial class GameWorld
             // The hook receives the default reduction and may lower or raise it. Its result is
             // floored at 0.
             reduction = Math.Max(0, RunRuleHook("DamageReduction", new RuleInputs()
-                .Object("target", target.Id).Object("attacker", attacker?.Id ?? Identifiers.Invalid)
+                .Object("target", target.Id).Object("attacker", attacker?.Id ?? Invalid)
                 .Int("damage", damage).Int("power", power & 0xff).Int("level", level).Int("limit", limit)
                 .Int("reduction", reduction), reduction));
             // A hook that zeroes the reduction returns the full damage and prints no line.
@@ -379,7 +379,7 @@ public sealed partial class GameWorld
     public bool GrantSpell(CreatureObject creature, int row)
     {
         if (row < 0 || row >= (int)Data.Get2DA("spells").RowCount || creature.Classes.Count == 0) return false;
-        int lastClass = creature.Classes[^1].ClassId;
+        int lastClass = creature.Classes[^1].Class;
         // Only the player needs a Jedi last class; other creatures may gain powers under any
         // class.
         if (creature.IsPC && !LevelRules.IsJediClass(Data, lastClass)) return false;
@@ -415,7 +415,7 @@ public sealed partial class GameWorld
     private static void RemoveFury(CreatureObject creature)
     {
         foreach (Effect effect in creature.Effects)
-            if (effect.Type == EffectType.Rage) return;
+            if (effect.Type == EffectTypes.Fury) return;
         // -1 is the off marker that FuryDamage and CountFuryRound test. Any remaining Rage effect
         // returns above and keeps the fury.
         creature.FuryDamageBonus = -1;
@@ -497,14 +497,14 @@ public sealed partial class GameWorld
     internal void PlayPointEffectAt(GameObject anchor, int row, string node)
     {
         if (Trace) Log($"[trace] {Time:0.00}s point effect {row} at {node} of {anchor}");
-        RaiseVisualEffect(new(0, row, anchor, anchor.Position, false, null, 0, false, Node: node, Location: true));
+        RaiseVisualEffect(new(0, row, anchor, anchor.Position, false, null, 0, false, Node: node, Point: true));
     }
 
     /// <summary>A one-point visual effect at a world position, with no anchor object.</summary>
     internal void PlayPointEffectAt(Vector3 position, int row)
     {
         if (Trace) Log($"[trace] {Time:0.00}s point effect {row} at {position}");
-        RaiseVisualEffect(new(0, row, null, position, false, null, 0, false, Location: true));
+        RaiseVisualEffect(new(0, row, null, position, false, null, 0, false, Point: true));
     }
 
     /// <summary>The victim's side of a hit: a one-shot flinch the same frame the damage lands,
@@ -578,8 +578,8 @@ public sealed partial class GameWorld
     private void TryPartyMemberDownTutorial()
     {
         // A solo party never sees this tutorial, and it is shown at most once per campaign.
-        if (!Campaign.TutorialsShown.Contains(Pelbenia.Core.Game.Tutorial.PartyMemberDown) && PartyMembers.Count > 1)
-            ShowTutorial(Pelbenia.Core.Game.Tutorial.PartyMemberDown);
+        if (!Campaign.TutorialsShown.Contains(PartyMemberDiesTutorial) && PartyMembers.Count > 1)
+            ShowTutorial(PartyMemberDiesTutorial);
     }
 
     /// <summary>Passes control to the next standing member.</summary>
@@ -707,17 +707,17 @@ public sealed partial class GameWorld
         switch (creature.GoodEvil)
         {
             case 0:  // fully dark
-                RemoveMastery(creature, EffectType.LightSideAlignmentMastery);
+                RemoveMastery(creature, EffectTypes.LightSideMastery);
                 // Re-applying a mastery already held replaces it with a fresh one.
-                ApplyMastery(creature, EffectType.DarkSideAlignmentMastery);
+                ApplyMastery(creature, EffectTypes.DarkSideMastery);
                 break;
             case 100:  // fully light
-                RemoveMastery(creature, EffectType.DarkSideAlignmentMastery);
-                ApplyMastery(creature, EffectType.LightSideAlignmentMastery);
+                RemoveMastery(creature, EffectTypes.DarkSideMastery);
+                ApplyMastery(creature, EffectTypes.LightSideMastery);
                 break;
             default:  // the middle keeps no mastery
-                RemoveMastery(creature, EffectType.LightSideAlignmentMastery);
-                RemoveMastery(creature, EffectType.DarkSideAlignmentMastery);
+                RemoveMastery(creature, EffectTypes.LightSideMastery);
+                RemoveMastery(creature, EffectTypes.DarkSideMastery);
                 break;
         }
     }
@@ -736,7 +736,7 @@ public sealed partial class GameWorld
         foreach (Effect effect in creature.Effects)
             if (effect.Type == type)                    // removing the first match
             {
-                if (Trace) Log($"[trace] {creature}: remove {(type == EffectType.LightSideAlignmentMastery ? "light" : "dark")} side mastery #{effect.Id}");
+                if (Trace) Log($"[trace] {creature}: remove {(type == EffectTypes.LightSideMastery ? "light" : "dark")} side mastery #{effect.Id}");
                 RemoveEffect(creature, effect.Id);
                 break;
             }
@@ -748,7 +748,7 @@ public sealed partial class GameWorld
     {
         // A non-creature accepts the effect without any change.
         if (target is not CreatureObject creature) return true;
-        bool light = mastery.Type == EffectType.LightSideAlignmentMastery;
+        bool light = mastery.Type == EffectTypes.LightSideMastery;
         bool restoring = _restoring is not null;
         bool restored = restoring && _restoringPointsIncluded;
         if (!light)
@@ -773,7 +773,7 @@ public sealed partial class GameWorld
             foreach ((int classId, _) in creature.Classes)
             {
                 if (light) ApplyLightMasteryClass(creature, mastery, MasteryGroup(classId));
-                else ApplyDarkMasteryClass(creature, mastery, MasteryGroup(classId), addPoints: !restored);
+                else ApplyDarkMasteryClass(creature, mastery, MasteryGroup(classId), addForcePoints: !restored);
             }
         Effect visual = MasteryChild(mastery, EffectType.Ability);  // the visual, never classes
         // The visual depends on the side of the mastery and, for the dark side, on whether the

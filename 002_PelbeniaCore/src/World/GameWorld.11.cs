@@ -294,7 +294,7 @@ public sealed partial class GameWorld
                     Log($"[trace] {damaged} OnDamaged ({damage} from {creator})");
                 }
                 FireEvent(damaged, "OnDamaged",
-                    new EventContext { LastDamager = creator?.Id ?? GffValue.InvalidObjectId });
+                    new EventContext { LastDamager = creator?.Id ?? Invalid });
             }
         });
         if (creatorCreature is not null && CombatLogReaches(creatorCreature))
@@ -397,7 +397,7 @@ public sealed partial class GameWorld
             {
                 Log($"[trace] {Time:0.00}s {placeable} breaks: it dies");
             }
-            var death = new Effect(19) { Creator = creator?.Id ?? GffValue.InvalidObjectId };
+            var death = new Effect(19) { Creator = creator?.Id ?? Invalid };
             death.Ints[1] = 1;
             ApplyEffect(placeable, death, EffectDuration.Instant, 0);
         }
@@ -480,11 +480,11 @@ public sealed partial class GameWorld
             if (TransitionTarget(dying) is DoorObject other
                 && !other.IsDestroyedState && !ReferenceEquals(other, dying))
             {
-                var chained = new Effect(19) { Creator = creator?.Id ?? GffValue.InvalidObjectId };
+                var chained = new Effect(19) { Creator = creator?.Id ?? Invalid };
                 ApplyEffect(other, chained, EffectDuration.Instant, 0);
             }
         }
-        var killer = creator?.Id ?? GffValue.InvalidObjectId;
+        var killer = creator?.Id ?? Invalid;
         Defer(() =>
         {
             if (target.Destroyed)
@@ -593,7 +593,7 @@ public sealed partial class GameWorld
                     dc = Math.Max(0, RunRuleHook("OnHitSaveDc",
                         OnHitInputs(attacker, target, weapon, property, offHand).Int("dc", dc).Int("saveKind", row.SaveKind).Int("saveType", row.SaveType), dc));
                 }
-                lastSave = SavingThrows.Roll(this, target, row.SaveKind, dc, row.SaveType, attacker, saveSource: ModRuleTerms.SaveSource.OnHit);
+                lastSave = SavingThrows.Roll(this, target, row.SaveKind, dc, row.SaveType, attacker, source: ModRuleTerms.SaveSource.OnHit);
                 // Any non-zero save result skips the property. lastSave keeps the last roll made
                 // for the caller.
                 if (lastSave != 0)
@@ -813,13 +813,13 @@ public sealed partial class GameWorld
     /// </summary>
     public PlaceableObject? BodyBagOf(CreatureObject corpse)
     {
-        if (corpse.BodyBag == GffValue.InvalidObjectId)
+        if (corpse.BodyBag == Invalid)
         {
             return null;
         }
         var bag = Get<PlaceableObject>(corpse.BodyBag);
         // A bag that is no longer placed in an area counts as none.
-        return bag is { AreaId: not GffValue.InvalidObjectId } ? bag : null;
+        return bag is { AreaId: not Invalid } ? bag : null;
     }
 
     /// <summary>
@@ -853,7 +853,7 @@ public sealed partial class GameWorld
                 // only when scripted.
                 if (!IsPartyMember(creature) && creature.IsDead)
                 {
-                    creature.BodyBag = SpawnBodyBag(creature)?.Id ?? GffValue.InvalidObjectId;
+                    creature.BodyBag = SpawnBodyBag(creature)?.Id ?? Invalid;
                     KeepCorpse(creature, scripted);
                 }
                 else if (scripted is { NoFade: false } sc)
@@ -983,13 +983,13 @@ public sealed partial class GameWorld
 
     private void Evict(CreatureObject corpse)
     {
-        if (corpse.BodyBag != GffValue.InvalidObjectId)
+        if (corpse.BodyBag != Invalid)
         {
             Get<PlaceableObject>(corpse.BodyBag)?.Show();
         }
         if (Trace)
         {
-            Log($"[trace] {Time:0.00}s corpse {corpse} leaves the ring{(corpse.BodyBag != GffValue.InvalidObjectId ? ", its bag shown" : "")}");
+            Log($"[trace] {Time:0.00}s corpse {corpse} leaves the ring{(corpse.BodyBag != Invalid ? ", its bag shown" : "")}");
         }
         // The evicted corpse fades after one second, over two seconds.
         CorpseFading?.Invoke(new CorpseFade(corpse, 1f, 2f));

@@ -27,7 +27,7 @@ public sealed partial class GameWorld
     /// </summary>
     public PlaceableObject? SpawnBodyBag(GameObject source)
     {
-        if (source.AreaId == Omni.ObjectInvalid || Area == null)
+        if (source.AreaId == Invalid || Area == null)
         {
             return null;
         }
@@ -86,7 +86,7 @@ public sealed partial class GameWorld
             Description = Data.Tlk.GetString(38612u),
             IsBodyBag = true,
             IsCorpse = corpse,
-            Corpse = creatureSource?.Id ?? Omni.ObjectInvalid
+            Corpse = creatureSource?.Id ?? Invalid
         });
         // A missing or negative strref is stored as -1, which the cast wraps to uint.MaxValue.
         bag.Source = new GffStruct().Set("LocName", GffFieldType.LocString, new LocString
@@ -115,7 +115,7 @@ public sealed partial class GameWorld
         bag.Facing = source.Facing;
         // The bag starts outside any area. AddBodyBagToArea later sets the area on the bag and on
         // every item in it.
-        bag.AreaId = Omni.ObjectInvalid;
+        bag.AreaId = Invalid;
         foreach (ItemObject item in items)
         {
             if (creatureSource != null)
@@ -134,9 +134,9 @@ public sealed partial class GameWorld
                 // Each item is detached from the creature before it goes into the bag, so it never
                 // has two owners.
                 creatureSource.Inventory.Remove(item);
-                item.Possessor = Omni.ObjectInvalid;
+                item.Possessor = Invalid;
             }
-            ItemRules.AddToInventory(item, bag, stack: false, strict: false, ignoreMax: true, ignoreStackable: false);
+            ItemRules.AddToInventory(item, bag, merge: false);
         }
         if (gold > 0 && creatureSource != null)
         {
@@ -144,7 +144,7 @@ public sealed partial class GameWorld
             if (credits != null)
             {
                 credits.StackSize = gold;
-                ItemRules.AddToInventory(credits, bag, stack: false, strict: false, ignoreMax: true, ignoreStackable: false);
+                ItemRules.AddToInventory(credits, bag, merge: false);
             }
             creatureSource.Gold = 0;
         }
@@ -197,7 +197,7 @@ public sealed partial class GameWorld
         if (bag.IsBodyBag && _objects.TryGetValue(bag.Corpse, out var owner) && owner is CreatureObject creature
             && creature.BodyBag == bag.Id)
         {
-            creature.BodyBag = Omni.ObjectInvalid;
+            creature.BodyBag = Invalid;
         }
     }
     public bool Simulating => _simulating > 0;
@@ -253,7 +253,7 @@ public sealed partial class GameWorld
         foreach (CreatureObject creature in CreaturesByFaction(self, from, to))
         {
             JoinFaction(creature, to);
-            SetCombatState(creature, combatState: false, 1);
+            SetCombatState(creature, false, 1);
             ClearAllActions(creature);
             BreakCombatWithAll(creature);
         }
@@ -300,9 +300,24 @@ public sealed partial class GameWorld
             {
                 continue;
             }
-            SetCombatState(other, combatState: false, 1);
+            SetCombatState(other, false, 1);
             RemoveActionsTargeting(other, creature);
         }
+    }
+
+    /// <summary>Forgets whom the creature attacks and casts at, and whom it only tried to.</summary>
+    public void ClearCombatTargets(CreatureObject creature)
+    {
+        creature.AttackTarget = creature.AttemptedAttackTarget = null;
+        creature.SpellTarget = creature.AttemptedSpellTarget = null;
+    }
+
+    /// <summary>Ends the creature's fight: its actions, its combat state and its targets.</summary>
+    private void CancelCombat(CreatureObject creature)
+    {
+        ClearAllActions(creature);
+        SetCombatState(creature, false, 1);
+        ClearCombatTargets(creature);
     }
 
     /// <summary>
@@ -587,7 +602,7 @@ public sealed partial class GameWorld
             death.Ints[0] = drain;
             death.Ints[1] = 16;
             death.Ints[6] = 1;
-            ApplyEffect(foe, death, EffectDuration.Instant);
+            ApplyEffect(foe, death, EffectDuration.Instant, 0f);
         }
     }
     public bool WeaponSetsEnabled => IsTsl || Data.Features.WeaponSets;
@@ -707,7 +722,7 @@ public sealed partial class GameWorld
             Log($"[trace] {Time:0.000}s {creature}: weapon swap: hands {primary?.TemplateResRef ?? "-"}/{secondary?.TemplateResRef ?? "-"}, set 2 {feat?.TemplateResRef ?? "-"}/{power?.TemplateResRef ?? "-"}");
         }
         bool playerIsMoving = feat != null || power != null || (Leader?.DriveSpeed > 0f);
-        using (HandChanges(playerIsMoving ? HandChange.PlayerIsMoving : HandChange.NoChange))
+        using (HandChanges(playerIsMoving ? HandChange.SkipClip : HandChange.None))
         {
             UnequipForSwap(creature, power);
             UnequipForSwap(creature, feat);
@@ -830,7 +845,7 @@ public sealed partial class GameWorld
                 }
                 return;
             }
-            creature.PlayAnimation(null, loop: true, fireWhenFinished: false, 1f);
+            creature.PlayAnimation(null, loop: true, overlay: false, 1f);
             creature.IdleState.Interrupt();
             creature.HeldPoseState = state;
         }

@@ -92,7 +92,7 @@ public sealed partial class GameWorld
                     member.Placed();
                 }
             }
-        RaiseFade(fadeIn: true, 0f, 0.75f, Vector3.Zero);
+        RaiseFade(false, 0f, 0.75f, Vector3.Zero);
         SetDevicesActive(false);
         HoldFadeIn();
         if (IsDowned(player))
@@ -219,7 +219,7 @@ public sealed partial class GameWorld
         if (!HoldFade) return;
         HoldFade = false;
         if (Trace) Log($"[trace] hold fade released at {Time:0.00} s");
-        RaiseFade(fadeIn: false, hold: 0f, duration: 1f, Vector3.Zero);
+        RaiseFade(true, 0f, 1f, Vector3.Zero);
     }
 
     public int ConversationsBegun
@@ -581,7 +581,7 @@ public sealed partial class GameWorld
         // Dialog state set here blocks further talk clicks until the queued start runs or a
         // refusal clears it.
         SetDialogState(true);
-        leader.Actions.AddLast(new StartConversationAction("", creature.Id, startAsPrivate: false, isControlled: false, copyAsType: 1, 0x7F000000u));
+        leader.Actions.AddLast(new StartConversationAction("", creature.Id, false, false, 1, 0x7F000000u));
     }
 
     /// <summary>
@@ -747,7 +747,7 @@ public sealed partial class GameWorld
 
     public VideoEffect ActiveVideoEffect { get; private set; }
 
-    public bool ForceSightSceneOn => ForceSightScene.On(ActiveVideoEffect);
+    public bool ForceSightSceneOn => ForceSightScene.On(IsTsl, ActiveVideoEffect);
 
     public event Action? VideoEffectChanged;
 }

@@ -196,12 +196,12 @@ public sealed partial class GameWorld
 		switch (effect.Type)
 		{
 			// Instant Force point damage, counted against the temporary Force points too.
-			case EffectTypes.ForcePointsDamage:
+			case EffectTypes.DamageForcePoints:
 				if (creature != null)
 					creature.CurrentForcePoints = Math.Max(0, creature.CurrentForcePoints + creature.TemporaryForcePoints - effect.Ints[0]);
 				return false;
 			// Instant Force point healing, up to the maximum, with feedback to the creature.
-			case EffectTypes.ForcePointsHeal:
+			case EffectTypes.HealForcePoints:
 				if (creature != null)
 				{
 					// Example: 10 current, 5 temporary, a maximum of 20 and a heal of 3 gives 18;
@@ -211,7 +211,7 @@ public sealed partial class GameWorld
 				}
 				return false;
 			// A resisted power shows its visual on the target, and a resisting creature blocks.
-			case EffectTypes.Resisted:
+			case EffectTypes.ForceResisted:
 				Effect resisted = new(TslXpTableMaxRow) { DurationType = EffectDuration.Instant, Creator = target.Id, Id = effect.Id };
 				resisted.Ints[0] = ForceResistedVisual;
 				resisted.Objects[0] = effect.Objects[0];
@@ -220,7 +220,7 @@ public sealed partial class GameWorld
 					RequestForceBlock(creature);
 				return false;
 			// A fizzled power only shows its visual.
-			case EffectTypes.GoodnessCheck:
+			case EffectTypes.ForceFizzle:
 				Effect fizzle = new(TslXpTableMaxRow) { DurationType = EffectDuration.Instant, Creator = effect.Creator, Id = effect.Id };
 				fizzle.Ints[0] = ForceFizzleVisual;
 				ApplyCore(target, fizzle);
@@ -248,7 +248,7 @@ public sealed partial class GameWorld
 				if (creature != null)
 					creature.BodyFuel = true;
 				return true;
-			case EffectTypes.Attacks:
+			case EffectTypes.ModifyAttacks:
 				if (creature != null)
 					creature.EffectAttacks += effect.Ints[0];
 				return true;
@@ -271,7 +271,7 @@ public sealed partial class GameWorld
 			case EffectTypes.BodyFuel:
 				creature.BodyFuel = false;
 				break;
-			case EffectTypes.Attacks:
+			case EffectTypes.ModifyAttacks:
 				creature.EffectAttacks -= effect.Ints[0];
 				break;
 		}
@@ -483,7 +483,7 @@ public sealed partial class GameWorld
 		Effect visualPart = ShieldPart(effect, creature, TslXpTableMaxRow);
 		visualPart.Ints[0] = visual;
 		ApplyCore(creature, visualPart);
-		Effect resistance = ShieldPart(effect, creature, EffectTypes.Resist);
+		Effect resistance = ShieldPart(effect, creature, EffectTypes.DamageResistance);
 		resistance.Subtype = 8;
 		// The resistance's damage types, resistance, amount and bypass flags from the row.
 		resistance.Ints[0] = Cell("damageflags");
@@ -519,7 +519,7 @@ public sealed partial class GameWorld
 		foreach (Effect shield in obj.Effects)
 			if (shield.Type == EffectTypes.ForceShield)
 			{
-				Effect? resistance = obj.Effects.Find(e => e.Id == shield.Id && e.Type == EffectTypes.Resist);
+				Effect? resistance = obj.Effects.Find(e => e.Id == shield.Id && e.Type == EffectTypes.DamageResistance);
 				int amount;
 				TwoDATable table = Data.Get2DA("forceshields");
 				// A row outside the table shows an amount of 0.

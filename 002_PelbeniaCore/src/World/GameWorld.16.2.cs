@@ -506,8 +506,8 @@ public sealed partial class GameWorld
         // The listener is preferred over the leader. With neither there is no rumble.
         if (pattern is not { } found || (rumble.Listener ?? Leader?.Position) is not { } listener) return;
         // The sound's cutoff range (prioritygroups.minvolumedist), falling back to the group default.
-        var silentDistance = (float?)Data.TryGet2DA("prioritygroups")?.GetFloat((int)group,
-            SoundGroupInfo.Column("minvolumedist", Data.Install.Game)) ?? SoundGroupInfo.Defaults.SilentDistance;
+        var silentDistance = (Data.TryGet2DA("prioritygroups") is { } groups
+            ? groups.GetFloat((int)group, SoundGroupInfo.Column(groups, "minvolumedist")) : null) ?? SoundGroupInfo.Defaults.SilentDistance;
         if (Rumble.FootstepAudible(creature.Position, listener, silentDistance))
             rumble.QueueNear(found.Item1, found.Item2, creature.Position, RumbleReference(), "a footstep");
     }

@@ -90,10 +90,10 @@ public sealed partial class GameWorld
         if (target is not CreatureObject creature) return true;
         if (Refuses(creature, effect, 10, 144) || creature.Plot) return false;
         ClearAllActions(creature);
-        var attack = DerivedEffect(effect, (int)EffectType.AttackDecrease, 2, 0);
+        var attack = DerivedEffect(effect, EffectTypes.AttackDecrease, 2, 0);
         attack.Ints[2] = NumRaces;
         ApplyCore(creature, attack);
-        ApplyCore(creature, DerivedEffect(effect, (int)EffectType.AbilityDecrease, 1, 4));
+        ApplyCore(creature, DerivedEffect(effect, EffectTypes.AbilityDecrease, 1, 4));
         ApplyCore(creature, DerivedEffect(effect, PartyPuppetFaction, -3, 0));
         return true;
     }
@@ -112,7 +112,7 @@ public sealed partial class GameWorld
         // A restored poison only marks the creature again.
         if (ReferenceEquals(effect, _restoring))
         {
-            var restoredVisual = new Effect((int)EffectType.Visual) { Creator = effect.Creator };
+            var restoredVisual = new Effect(EffectTypes.Visual) { Creator = effect.Creator };
             restoredVisual.Ints[0] = PoisonVisual;
             ApplyEffect(creature, restoredVisual, EffectDuration.Instant, 0f, false);
             creature.Poisoned = true;
@@ -140,7 +140,7 @@ public sealed partial class GameWorld
             // nonzero save drops the poison.
             if (save == 1 && effect.SpellId is 7 or PlagueSpell)
             {
-                var resisted = new Effect((int)EffectType.ForceResisted) { Creator = effect.Creator, SpellId = effect.SpellId };
+                var resisted = new Effect(EffectTypes.ForceResisted) { Creator = effect.Creator, SpellId = effect.SpellId };
                 resisted.Objects[0] = effect.Creator;
                 ApplyEffect(creature, resisted, EffectDuration.Instant, 0f, false);
             }
@@ -174,7 +174,7 @@ public sealed partial class GameWorld
         // This duration is set without reference to the table.
         effect.DurationType = EffectDuration.Temporary;
         effect.Duration = 30000f;
-        var visual = new Effect((int)EffectType.Visual) { Creator = effect.Creator };
+        var visual = new Effect(EffectTypes.Visual) { Creator = effect.Creator };
         visual.Ints[0] = PoisonVisual;
         ApplyEffect(creature, visual, EffectDuration.Instant, 0f, false);
         creature.Poisoned = true;
@@ -196,7 +196,7 @@ public sealed partial class GameWorld
         Effect? poison = null;
         foreach (var effect in creature.Effects)
         {
-            if (effect.Type == (int)EffectType.Poison && effect.Id == creature.PoisonEffectId)
+            if (effect.Type == EffectTypes.Poison && effect.Id == creature.PoisonEffectId)
             {
                 poison = effect;
                 break;
@@ -243,7 +243,7 @@ public sealed partial class GameWorld
         if (hitPoints > 0)
         {
             if (Trace) Log($"[trace] {creature}: poison tick {tick}: {hitPoints}");
-            var damage = new Effect((int)EffectType.Damage) { Creator = poison.Creator };
+            var damage = new Effect(EffectTypes.Damage) { Creator = poison.Creator };
             damage.Ints[0] = hitPoints;
             damage.Ints[1] = PoisonDamageType;
             damage.Ints[7] = 1;
@@ -254,7 +254,7 @@ public sealed partial class GameWorld
         int forcePoints = table.GetInt(row, "dam_fp").GetValueOrDefault();
         if (forcePoints > 0)
         {
-            var drain = new Effect((int)EffectType.DamageForcePoints) { Creator = poison.Creator, SpellId = poison.SpellId };
+            var drain = new Effect(EffectTypes.DamageForcePoints) { Creator = poison.Creator, SpellId = poison.SpellId };
             drain.Ints[0] = forcePoints;
             ApplyEffect(creature, drain, EffectDuration.Instant, 0f, false);
         }
@@ -267,7 +267,7 @@ public sealed partial class GameWorld
         {
             int amount = table.GetInt(row, PoisonAbilityColumns[ability]).GetValueOrDefault();
             if (amount <= 0) continue;
-            var decrease = DerivedEffect(poison, (int)EffectType.AbilityDecrease, ability, amount * tick);
+            var decrease = DerivedEffect(poison, EffectTypes.AbilityDecrease, ability, amount * tick);
             decrease.DurationType = EffectDuration.Temporary;
             decrease.Duration = remaining;
             // In AbilitySide, decreases from one spell add up. The previous tick's decrease for
@@ -283,7 +283,7 @@ public sealed partial class GameWorld
         for (int i = 0; i < creature.Effects.Count; i++)
         {
             var effect = creature.Effects[i];
-            if (effect.Type == (int)EffectType.AbilityDecrease && effect.SpellId == spell && effect.Ints[0] == ability)
+            if (effect.Type == EffectTypes.AbilityDecrease && effect.SpellId == spell && effect.Ints[0] == ability)
                 RemoveEffectCore(creature, effect);
         }
     }
@@ -314,7 +314,7 @@ public sealed partial class GameWorld
             // Defer, not during this update.
             if (!wasDead && creature.IsDead || !wasDowned && IsDowned(creature))
             {
-                var death = new Effect((int)EffectType.Death) { Creator = changed.Creator };
+                var death = new Effect(EffectTypes.Death) { Creator = changed.Creator };
                 death.Ints[1] = 1;
                 Defer(() => ApplyEffect(creature, death, EffectDuration.Instant, 0f, false));
             }
@@ -354,10 +354,10 @@ public sealed partial class GameWorld
     }
 
     private static bool EndsWithTheModule(CreatureObject creature, Effect effect) =>
-        (effect.Type == (int)EffectType.AbilityIncrease || effect.Type == (int)EffectType.AbilityDecrease)
+        (effect.Type == EffectTypes.AbilityIncrease || effect.Type == EffectTypes.AbilityDecrease)
         && !CarriedEffect.Kept(effect) && effect.DurationType != EffectDuration.Equipped
         && !creature.Effects.Exists(e => e.Id == effect.Id
-            && (e.Type == (int)EffectType.Persistent || e.Type == (int)EffectType.PersistentTsl));
+            && (e.Type == EffectTypes.LightSideMastery || e.Type == EffectTypes.DarkSideMastery));
 
     private bool IsDowned(CreatureObject creature) => creature.CurrentHitPoints < 1 && IsPartyMember(creature);
 
@@ -370,8 +370,8 @@ public sealed partial class GameWorld
         {
             // Caps apply to each side before netting. For example, increases of 25 and decreases
             // of 12 give 20 - 12 = 8.
-            int increase = Math.Min(20, AbilitySide(effects, isItem, (int)EffectType.AbilityIncrease, ability));
-            int decrease = Math.Min(30, AbilitySide(effects, isItem, (int)EffectType.AbilityDecrease, ability));
+            int increase = Math.Min(20, AbilitySide(effects, isItem, EffectTypes.AbilityIncrease, ability));
+            int decrease = Math.Min(30, AbilitySide(effects, isItem, EffectTypes.AbilityDecrease, ability));
             into[ability] = increase - decrease;
         }
     }
@@ -401,7 +401,7 @@ public sealed partial class GameWorld
             // For one spell, increases of +2 and +4 count as 4, while decreases of 2 and 3 count
             // as 5.
             stacked[key] = !stacked.TryGetValue(key, out var previous) ? amount
-                : type == (int)EffectType.AbilityDecrease ? previous + amount : Math.Max(previous, amount);
+                : type == EffectTypes.AbilityDecrease ? previous + amount : Math.Max(previous, amount);
         }
         if (stacked is not null)
             foreach (var value in stacked.Values) sum += value;
@@ -431,7 +431,7 @@ public sealed partial class GameWorld
     private static void RemoveIcon(CreatureObject creature, Effect effect)
     {
         foreach (var other in creature.Effects)
-            if (other.Type == (int)EffectType.Icon && (byte)other.Ints[0] == (byte)effect.Ints[0]) return;
+            if (other.Type == EffectTypes.Icon && (byte)other.Ints[0] == (byte)effect.Ints[0]) return;
         // The version rises only when an entry was actually removed.
         if (creature.Presentation.EffectIcons.Remove((short)effect.Ints[0]))
             creature.Presentation.EffectIconsVersion++;
@@ -515,7 +515,7 @@ public sealed partial class GameWorld
         var table = ForceRegenTableTsl();
         int form = Forms.Current(this, creature);
         // A creature in the Initiative combat mode still uses the out-of-combat base.
-        bool inCombat = creature.InCombat && creature.CombatStateMode != CombatState.Initiative;
+        bool inCombat = creature.InCombat && creature.CombatStateMode != 2;
         float outCombat = (float)Regeneration(table, "outofcombatfpbase")!;
         float fpBase = !inCombat ? outCombat
             : form == FormSaberNiman && Forms.IsWieldingLightsaber(creature) ? outCombat * 0.3f
@@ -526,7 +526,7 @@ public sealed partial class GameWorld
             fpBase += 0.25f;
 
         foreach (var effect in creature.Effects)
-            if (effect.Type == (int)EffectType.RegenerateForcePoints) fpBase += effect.Ints[0] / 100f; // raw percents
+            if (effect.Type == EffectTypes.ForceRegenModifier) fpBase += effect.Ints[0] / 100f; // raw percents
         if (form == FormForceFocus) fpBase += 0.5f;
 
         // The lift is a percentage of the base after all bonuses. A base of 2 in a room rated 10
@@ -576,7 +576,7 @@ public sealed partial class GameWorld
     {
         // Any kind other than 1, 2 or 4 gets the type-0 effect, not an invisibility.
         if (kind is not (1 or 2 or 4)) return new Effect(0);
-        var effect = new Effect((int)EffectType.Invisibility) { Creator = creator };
+        var effect = new Effect(EffectTypes.Invisibility) { Creator = creator };
         effect.Ints[0] = kind;
         effect.Ints[1] = NumRaces;
         return effect;
@@ -597,15 +597,15 @@ public sealed partial class GameWorld
         if (target is not CreatureObject creature) return true;
         creature.VisionFlags |= effect.Type switch
         {
-            (int)EffectType.SeeInvisible => 1,
-            (int)EffectType.SeeInDarkness => 2,
+            EffectTypes.SeeInvisible => 1,
+            EffectTypes.Ultravision => 2,
             _ => 4,
         };
-        if (effect.Type != (int)EffectType.SeeInvisible)
+        if (effect.Type != EffectTypes.SeeInvisible)
             for (int i = 0; i < creature.Effects.Count; i++)
             {
                 var child = creature.Effects[i];
-                if (child.Type == (int)EffectType.Vision && child.Ints[0] == 8
+                if (child.Type == EffectTypes.Blindness && child.Ints[0] == 8
                     && RemoveBlindnessChildren(creature, child)) i = -1;
             }
         return true;
@@ -623,13 +623,13 @@ public sealed partial class GameWorld
         if (kind != 8 && kind != 16) return false;
         // Precedence reads as (kind 16 and immune) or Plot. Plot creatures refuse both kinds, but
         // only kind 16 consults immunity and sends feedback.
-        if (kind == 16 && Refuses(creature, effect, (int)GeneralPerceptionImmunity.Blindness, 139) || creature.Plot) return false;
+        if (kind == 16 && Refuses(creature, effect, ImmunityTypes.Blindness, 139) || creature.Plot) return false;
         // Flag bits 2 or 4 (see in darkness, true seeing) void darkness. The effect still reports
         // success and stays, so ReapplyBlindness can apply it again once those flags are gone.
         if (kind == 8 && (creature.VisionFlags & 6) != 0) return true;
-        ApplyCore(creature, DerivedEffect(effect, (int)EffectType.MissChance, 50, kind == 8 ? 1 : 0));
-        ApplyCore(creature, DerivedEffect(effect, (int)EffectType.IgnoreCreatureImmunity, 4, 0));
-        ApplyCore(creature, DerivedEffect(effect, (int)EffectType.Visual, BlindnessVisual, 0));
+        ApplyCore(creature, DerivedEffect(effect, EffectTypes.MissChance, 50, kind == 8 ? 1 : 0));
+        ApplyCore(creature, DerivedEffect(effect, EffectTypes.Discarded69, 4, 0));
+        ApplyCore(creature, DerivedEffect(effect, EffectTypes.Visual, BlindnessVisual, 0));
         creature.VisionFlags |= kind;
         return true;
     }
@@ -637,16 +637,16 @@ public sealed partial class GameWorld
     private bool ApplyDarkness(GameObject target, Effect effect)
     {
         if (target is not CreatureObject creature) return true;
-        Effect stealth = DerivedEffect(effect, (int)EffectType.Invisibility, 2, NumRaces);
+        Effect stealth = DerivedEffect(effect, EffectTypes.Invisibility, 2, NumRaces);
         ApplyCore(creature, stealth);
-        ApplyCore(creature, DerivedEffect(effect, (int)EffectType.Vision, 8, 0));
+        ApplyCore(creature, DerivedEffect(effect, EffectTypes.Blindness, 8, 0));
         return true;
     }
 
     private bool ApplySilence(GameObject target, Effect effect)
     {
         if (target is not CreatureObject creature) return true;
-        if (Refuses(creature, effect, (int)SpeechImmunity.Silence, 145) || creature.Plot) return false;
+        if (Refuses(creature, effect, ImmunityTypes.Silence, 145) || creature.Plot) return false;
         ApplyCore(creature, DerivedEffect(effect, PartyPuppetFaction, -9, 0));
         creature.Silenced = true;
         return true;
@@ -655,7 +655,7 @@ public sealed partial class GameWorld
     private bool ApplyDeaf(GameObject target, Effect effect)
     {
         if (target is not CreatureObject creature) return true;
-        if (Refuses(creature, effect, (int)SpeechImmunity.Deaf, 140) || creature.Plot) return false;
+        if (Refuses(creature, effect, ImmunityTypes.Deafness, 140) || creature.Plot) return false;
         ApplyCore(creature, DerivedEffect(effect, PartyPuppetFaction, -17, 0));
         ApplyCore(creature, DerivedEffect(effect, OnHitCostTable, 20, 0));
         return true;
@@ -665,34 +665,34 @@ public sealed partial class GameWorld
     {
         switch (effect.Type)
         {
-            case (int)EffectType.Invisibility: case (int)EffectType.Sanctuary:
+            case EffectTypes.Invisibility: case EffectTypes.Sanctuary:
                 // The creature stays on the invisibility list while any invisibility or sanctuary
                 // effect remains.
-                if (!HasEffect(creature, (int)EffectType.Invisibility) && !HasEffect(creature, (int)EffectType.Sanctuary)) _invisibleCreatures.Remove(creature.Id);
+                if (!HasEffect(creature, EffectTypes.Invisibility) && !HasEffect(creature, EffectTypes.Sanctuary)) _invisibleCreatures.Remove(creature.Id);
                 break;
-            case (int)EffectType.SeeInvisible:
-                if (!HasEffect(creature, (int)EffectType.SeeInvisible)) creature.VisionFlags &= ~1;
+            case EffectTypes.SeeInvisible:
+                if (!HasEffect(creature, EffectTypes.SeeInvisible)) creature.VisionFlags &= ~1;
                 break;
-            case (int)EffectType.SeeInDarkness:
-                if (!HasEffect(creature, (int)EffectType.SeeInDarkness)) creature.VisionFlags &= ~2;
+            case EffectTypes.Ultravision:
+                if (!HasEffect(creature, EffectTypes.Ultravision)) creature.VisionFlags &= ~2;
                 ReapplyBlindness(creature);
                 break;
-            case (int)EffectType.TrueSeeing:
+            case EffectTypes.TrueSeeing:
                 // The bit is recomputed from the effects left, so it can be set here as well as
                 // cleared.
-                if (HasEffect(creature, (int)EffectType.TrueSeeing)) creature.VisionFlags |= 4;
+                if (HasEffect(creature, EffectTypes.TrueSeeing)) creature.VisionFlags |= 4;
                 else creature.VisionFlags &= ~4;
                 ReapplyBlindness(creature);
                 break;
-            case (int)EffectType.Vision:
+            case EffectTypes.Blindness:
                 // The removed kind's bits are cleared, then every bit that a Vision effect in the
                 // list carries is set again.
                 int flags = creature.VisionFlags & ~effect.Ints[0];
                 foreach (var other in creature.Effects)
-                    if (other.Type == (int)EffectType.Vision) flags |= other.Ints[0];
+                    if (other.Type == EffectTypes.Blindness) flags |= other.Ints[0];
                 creature.VisionFlags = flags;
                 break;
-            case (int)EffectType.Silence: creature.Silenced = false; break;
+            case EffectTypes.Silence: creature.Silenced = false; break;
         }
     }
 
@@ -714,8 +714,8 @@ public sealed partial class GameWorld
             // Only the miss chance and the blindness visual sharing this Id are removed. Exposed
             // entries and the immunity-bypass child stay.
             if (child.Id != blindness.Id || child.Exposed) continue;
-            if (child.Type != (int)EffectType.MissChance
-                && (child.Type != (int)EffectType.Visual || child.Ints[0] != BlindnessVisual)) continue;
+            if (child.Type != EffectTypes.MissChance
+                && (child.Type != EffectTypes.Visual || child.Ints[0] != BlindnessVisual)) continue;
             RemoveEffectCore(creature, child);
             any = true;
         }
@@ -728,7 +728,7 @@ public sealed partial class GameWorld
         // list.
         List<Effect>? blindness = null;
         foreach (var effect in creature.Effects)
-            if (effect.Type == (int)EffectType.Vision) (blindness ??= []).Add(effect);
+            if (effect.Type == EffectTypes.Blindness) (blindness ??= []).Add(effect);
         if (blindness is null) return;
         foreach (var original in blindness)
         {
@@ -750,7 +750,7 @@ public sealed partial class GameWorld
         int racial = NumRaces;
         foreach (var effect in target.Effects)
         {
-            if (effect.Type != (int)EffectType.Invisibility) continue;
+            if (effect.Type != EffectTypes.Invisibility) continue;
             // Race NumRaces, as InvisibilityEffect sets it, matches every perceiver. An alignment
             // of 0 matches every alignment.
             if (effect.Ints[1] != perceiver.Race && effect.Ints[1] != racial) continue;
@@ -783,7 +783,7 @@ public sealed partial class GameWorld
             if (i >= creature.Effects.Count) continue;
             var effect = creature.Effects[i];
             // Only kind-1 invisibility and sanctuary break. Other kinds of invisibility stay.
-            if (!(effect.Type == (int)EffectType.Invisibility && effect.Ints[0] == 1 || effect.Type == (int)EffectType.Sanctuary))
+            if (!(effect.Type == EffectTypes.Invisibility && effect.Ints[0] == 1 || effect.Type == EffectTypes.Sanctuary))
                 continue;
             if (Trace) Log($"[trace] {creature} breaks its invisibility ({effect})");
             RemoveEffect(creature, effect.Id);

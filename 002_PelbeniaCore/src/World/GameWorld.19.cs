@@ -218,7 +218,7 @@ public sealed partial class GameWorld
     /// <summary>
     /// InvalidId until a player death is recorded.
     /// </summary>
-    public uint LastPlayerDied { get; private set; } = GameObject.InvalidId;
+    public uint LastPlayerDied { get; private set; } = Invalid;
     private float _screenFadeLength = -1f;
     public List<string> FeedbackLog { get; } = new();
     public MessageLog Messages { get; set; } = new();
@@ -275,7 +275,7 @@ public sealed partial class GameWorld
         // pending.
         ForcedId = 0;
         // The module belongs to no area, hence InvalidId as its area.
-        Module = Add(id => new GameObject(id, ObjectKind.Module, "") { AreaId = GameObject.InvalidId });
+        Module = Add(id => new GameObject(id, ObjectKind.Module, "") { AreaId = Invalid });
     }
 
     // ── Static tables ───────────────────────────────────────────────────────────────────────
@@ -338,7 +338,7 @@ public sealed partial class GameWorld
 
     /// The engine OBJECT_SELF for loose script invocations: the player's id, else the
     /// campaign's player record, or InvalidId when neither is available.
-    public uint FirstPcId => Player?.Id ?? (LoadingFromSave ? GameObject.InvalidId : Campaign.PlayerRecordId ?? GameObject.InvalidId);
+    public uint FirstPcId => Player?.Id ?? (LoadingFromSave ? Invalid : Campaign.PlayerRecordId ?? Invalid);
 
     public AreaWalkmesh? Walkmesh { get; set; }
     public PthFile? PathPoints { get; set; }

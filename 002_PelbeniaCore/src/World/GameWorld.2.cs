@@ -324,7 +324,7 @@ public sealed partial class GameWorld
         {
             SendFeedback(user, Data.Tlk.GetString(1431), false);
             ShowSecurityResult(target, user, SecurityResult.Impossible);
-            PlaySoundSet(user, ItemPropertyImmunity);
+            PlaySoundSet(user, ItemPropertyImmunity, SoundSetSource.Server);
             FailToOpenEvent(target, user);
             return;
         }
@@ -336,7 +336,7 @@ public sealed partial class GameWorld
         var dc = Math.Max(1, OpenLockDC(target));
         var success = roll + skill >= dc;
         var result = success
-            ? SecurityResult.Succeeded
+            ? SecurityResult.Success
             : user.InCombat
                 ? SecurityResult.FailedInCombat
                 : dc >= 60
@@ -795,10 +795,8 @@ public sealed partial class GameWorld
 
     public void SetAreaFogColor(Vector3 color)
     {
-        var fog = Fog;
         // Each channel is held to 0..1.
-        fog.Color = Vector3.Clamp(color, Vector3.Zero, Vector3.One);
-        Fog = fog;
+        Fog = Fog with { Color = Vector3.Clamp(color, Vector3.Zero, Vector3.One) };
     }
 
     /// <summary>Whether a transition is waiting out its fade before the module change.</summary>

@@ -271,7 +271,7 @@ public sealed partial class GameWorld
     /// window while the party isn't in combat.
     /// </summary>
     public bool CutsceneUp =>
-        DialogState || HoldFade || FadeCovers || FadeLocked || (Time < NoClicksUntil && !CutsceneSpeed.PartyInCombat(this));
+        DialogState || HoldFade || FadeCovers || FadeLocked || (Time < NoClicksUntil && !PartyEngagedInCombat());
 
     private void Index(GameObject obj)
     {
@@ -328,8 +328,10 @@ public sealed partial class GameWorld
             // The clock starts only after its calendar and pause are in place.
             ModuleClock.Start(ms);
         }
+        else if (Campaign.TimeSnapshot is { } snapshot)
+            ModuleClock.Load(snapshot, ms);
         else
-            ModuleClock.Load(Campaign.TimeSnapshot, ms);
+            ModuleClock.Start(ms);
     }
 
     /// <summary>The campaign's journal.</summary>
@@ -753,7 +755,7 @@ public sealed partial class GameWorld
             return;
 
         // In TSL a cleared day or time skips the reset.
-        if (IsTsl && (encounter.LastSpawn.Day == 0u || encounter.LastSpawn.Time == 0u))
+        if (IsTsl && (encounter.LastSpawn.Item1 == 0u || encounter.LastSpawn.Item2 == 0u))
             return;
 
         (long day, long timeOfDay) = ModuleClock.Now(ModuleClock.WorldMs(Time));

@@ -21,7 +21,7 @@ public sealed partial class GameWorld
     internal void SetItemPossessor(ItemObject item, CreatureObject possessor, bool feedback, bool events = false,
         GameObject from = null, bool sameEvent = false)
     {
-        uint newId = possessor?.Id ?? GameObject.InvalidId;
+        uint newId = possessor?.Id ?? Invalid;
         // When the possessor is unchanged, no feedback or loss is reported. Only the acquired
         // event is replayed, and only when sameEvent is set.
         if (item.Possessor == newId)
@@ -213,6 +213,17 @@ public sealed partial class GameWorld
         {
             return hooked ? HookedPropertyAmount(item, property, slot, wearer, amount, sign) : amount;
         }
+
+        // Each effect the property grants is the item's own, held while it is equipped.
+        Effect Add(Effect effect)
+        {
+            effect.Creator = item.Id;
+            effect.DurationType = EffectDuration.Equipped;
+            effects.Add(effect);
+            return effect;
+        }
+
+        Effect Make(int type) => Add(new Effect(type));
 
         switch (property.Property)
         {
@@ -515,7 +526,7 @@ public sealed partial class GameWorld
             .Int("property", property.Property).Int("subtype", property.Subtype)
             .Int("costValue", property.CostValue).Int("param1Value", property.Param1Value)
             .Int("slot", slot).Int("amount", amount)
-            .Object("item", item.Id).Object("creature", wearer?.Id ?? GameObject.InvalidId), amount);
+            .Object("item", item.Id).Object("creature", wearer?.Id ?? Invalid), amount);
         // The hook result is clamped to the direction of the property. A bonus hooked to -3
         // becomes 0, and a penalty hooked to +2 becomes 0. Callers then skip the effect when the
         // amount is 0.

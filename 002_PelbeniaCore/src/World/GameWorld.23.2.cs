@@ -12,6 +12,14 @@ public sealed partial class GameWorld
 {
     private readonly partial struct OnHitRow : IEquatable<OnHitRow>
     {
+        private readonly bool fsm;
+        private readonly int fsn, fso;
+
+        public OnHitRow(bool Timed, int SaveKind, int SaveType) => (fsm, fsn, fso) = (Timed, SaveKind, SaveType);
+
+        public bool Timed => fsm;
+        public int SaveKind => fsn;
+        public int SaveType => fso;
         /// <summary>
         /// Renders as "OnHitRow { Timed = …, SaveKind = …, SaveType = … }". There is a single space
         /// before the closing brace because PrintMembers always reports that it wrote members.

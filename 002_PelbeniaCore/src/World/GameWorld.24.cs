@@ -192,7 +192,7 @@ public sealed partial class GameWorld {
         if (!anyAlive) return;
         foreach (var member in members) {
             if (member.CurrentHitPoints > 0) continue;
-            var revive = new Effect((int)EffectType.Resurrection) { Creator = caller.Id };
+            var revive = new Effect(EffectTypes.Resurrection) { Creator = caller.Id };
             revive.Ints[0] = 2;
             ApplyEffect(member, revive, EffectDuration.Instant, 0f, healing: false);
         }
@@ -497,7 +497,7 @@ public sealed partial class GameWorld {
         if (npc != -1) return SetPartyLeader(npc);
         foreach (var member in PartyMembers.ToList()) {
             if (member.PartyMemberFlag && member.IsPC && member.IsDead)
-                ApplyEffect(member, new Effect((int)EffectType.Resurrection), EffectDuration.Instant, 0f, false);
+                ApplyEffect(member, new Effect(EffectTypes.Resurrection), EffectDuration.Instant, 0f, false);
         }
         SetPartyLeader(-1);
         return true;
@@ -559,7 +559,7 @@ public sealed partial class GameWorld {
         TakePlayerFaction(spawned);
         // A dead member restored from save is revived, except while a save game is loading.
         if (fromSave && !LoadingFromSave && spawned.IsDead)
-            ApplyEffect(spawned, new Effect((int)EffectType.Resurrection), EffectDuration.Instant, 0f, false);
+            ApplyEffect(spawned, new Effect(EffectTypes.Resurrection), EffectDuration.Instant, 0f, false);
         CatchUpExperience(slot, spawned);
         CatchUpCompanionFeats(spawned);
         RecomputeCompanionAlignment(spawned);

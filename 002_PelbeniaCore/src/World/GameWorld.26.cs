@@ -320,7 +320,7 @@ public sealed partial class GameWorld
                 continue;
             }
             // Slow-stealth DisappearAppear effects are left alone.
-            bool stealthField = effect.Type == EffectType.DisappearAppear && !HasteSlowEffect.IsSlowStealth(effect);
+            bool stealthField = effect.Type == EffectTypes.Stealth && !HasteSlowEffect.IsSlowStealth(effect);
             // Only concealment the creature created on itself counts.
             bool forcedCamouflage = effect.Type == EffectType.Concealment && effect.Creator == creature.Id;
             if (stealthField || forcedCamouflage)
@@ -333,7 +333,7 @@ public sealed partial class GameWorld
         {
             return;
         }
-        var stealth = new Effect(EffectType.DisappearAppear)
+        var stealth = new Effect(EffectTypes.Stealth)
         {
             Creator = creature.Id,
             Exposed = false
@@ -365,7 +365,7 @@ public sealed partial class GameWorld
         bool held = false;
         foreach (var remaining in creature.Effects)
         {
-            held |= remaining.Type == EffectType.DisappearAppear;
+            held |= remaining.Type == EffectTypes.Stealth;
         }
         // A creature covered twice keeps the overlay until both run out.
         creature.StealthEffectActive = held;

@@ -624,18 +624,18 @@ public sealed partial class GameWorld
 
     private static readonly OnHitRow[] OnHitRows =
     [
-        new(true, CombatCost.Kinetic, 10),
-        new(true, CombatCost.Kinetic, 10),
-        new(true, CombatCost.Cold, 18),
-        new(true, CombatCost.Kinetic, 10),
-        new(true, CombatCost.Kinetic, 8),
-        new(true, CombatCost.Kinetic, 0),
-        new(false, CombatCost.Electromagnetic, 0),
-        new(false, CombatCost.None, 0),
-        new(false, CombatCost.Cold, 4),
-        new(false, CombatCost.Cold, 4),
-        new(false, CombatCost.None, 0),
-        new(false, CombatCost.Cold, 0),
+        new(true, 3, 10),
+        new(true, 3, 10),
+        new(true, 1, 18),
+        new(true, 3, 10),
+        new(true, 3, 8),
+        new(true, 3, 0),
+        new(false, 2, 0),
+        new(false, 0, 0),
+        new(false, 1, 4),
+        new(false, 1, 4),
+        new(false, 0, 0),
+        new(false, 1, 0),
     ];
 
     private static readonly string[] PoisonAbilityColumns = ["dam_str", "dam_dex", "dam_con", "dam_int", "dam_wis", "dam_chr"];

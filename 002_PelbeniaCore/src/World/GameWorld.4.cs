@@ -43,7 +43,7 @@ public sealed partial class GameWorld
         if (at is { } spot && !JumpAction.Jump(this, leader, spot, facing, 20f, true))
             return false;
         if (facing is { } turn) leader.SnapFacing(turn);
-        Following.ModuleStarted(fromContinue: true);
+        Following.ModuleStarted(true);
         PlaceMembersInFormation(leader);
         return true;
     }

@@ -546,7 +546,7 @@ public sealed partial class GameWorld
         // A creature whose X is below every member's X minus that member's largest perception
         // range cannot be in range of any of them; members at X 20 and 50 with ranges 15 and 30
         // give a threshold of 5.
-        foreach (var member in members) threshold = System.Math.Min(threshold, member.Position.X - PerceptionRanges(member).Max);
+        foreach (var member in members) threshold = System.Math.Min(threshold, member.Position.X - PerceptionRanges(member) switch { var (primary, secondary) => System.Math.Max(primary, secondary) });
         foreach (var o in _objects.Values) {
             // Only creatures in the current area count.
             if (o is not CreatureObject creature || creature.Destroyed || creature.AreaId != Area?.Id || creature.Position.X < threshold) continue;
@@ -556,7 +556,7 @@ public sealed partial class GameWorld
         return false;
     }
 
-    public void RunReturnScript() => RunGuiScript(ReturnScript);
+    public void RunReturnScript() => RunGuiScript(ReturnScript, 0x7F000000u);
 
     /// <summary>Raised for every sound the scene requests.</summary>
     public event System.Action<SoundAtPosition> SoundPlayed;

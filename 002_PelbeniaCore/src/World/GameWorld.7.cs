@@ -216,7 +216,7 @@ public sealed partial class GameWorld
 	/// <returns><paramref name="amount"/> less the penalty; unchanged with fewer than two such classes</returns>
 	public int K1MulticlassExperience(CreatureObject creature, int amount)
 	{
-		var classes = creature.Classes.Where(c => !TslRules.IsPrestigeClass(c.ClassId)).ToList();
+		var classes = creature.Classes.Where(c => !TslRules.IsPrestigeClass(c.Class)).ToList();
 		// With fewer than two non-prestige classes there is no penalty.
 		if (classes.Count < 2)
 		{
@@ -247,8 +247,8 @@ public sealed partial class GameWorld
 		// DefaultIfEmpty covers a creature whose only non-prestige classes are all the favoured
 		// one. Example: favoured 5, scout 4, scoundrel 2 gives top 4 and one trailing class, so 99
 		// XP becomes 79 after truncation.
-		int topLevel = classes.Where(c => c.ClassId != favoured).Select(c => c.Level).DefaultIfEmpty(0).Max();
-		int trailing = classes.Count(c => c.ClassId != favoured && c.Level <= topLevel - 2);
+		int topLevel = classes.Where(c => c.Class != favoured).Select(c => c.Level).DefaultIfEmpty(0).Max();
+		int trailing = classes.Count(c => c.Class != favoured && c.Level <= topLevel - 2);
 		return trailing == 0 ? amount : (int)(amount * (1.0 - 0.2 * trailing));
 	}
 
@@ -283,7 +283,7 @@ public sealed partial class GameWorld
 				if (classes[i].Level > best)
 				{
 					best = classes[i].Level;
-					favoured = classes[i].ClassId;
+					favoured = classes[i].Class;
 				}
 			}
 		}
@@ -658,7 +658,7 @@ public sealed partial class GameWorld
 		}
 
 		var companionFeats = AddMissingFeats(CharacterCreation.CompanionFeatsThrough(Data, creature.Tag,
-			creature.Classes[^1].ClassId, level));
+			creature.Classes[^1].Class, level));
 		if (companionFeats is not null)
 		{
 			Log($"[party] {creature} catches up companion feats {string.Join(", ", companionFeats)} (level {level})");
@@ -691,7 +691,7 @@ public sealed partial class GameWorld
 			if (!CombatRules.KnowsPower(creature, power))
 			{
 				// Caught-up powers go to the creature's last class.
-				LevelRules.PowersOf(creature, creature.Classes[^1].ClassId).Add(power);
+				LevelRules.PowersOf(creature, creature.Classes[^1].Class).Add(power);
 				(gained ??= new List<int>()).Add(power);
 			}
 		}
@@ -720,7 +720,7 @@ public sealed partial class GameWorld
 		{
 			return;
 		}
-		LevelRules.PowersOf(creature, creature.Classes[^1].ClassId).AddRange(missed);
+		LevelRules.PowersOf(creature, creature.Classes[^1].Class).AddRange(missed);
 		Log($"[party] {creature} catches up forms {string.Join(", ", missed)} " +
 			$"(Jedi level {FormLearning.JediLevel(Data, creature.Classes)})");
 	}
@@ -737,7 +737,7 @@ public sealed partial class GameWorld
 		if (bondFeats.Count == 0
 			|| Player is not { } player || ReferenceEquals(player, companion)
 			|| !LevelRules.IsMainCharacter(player)
-			|| !player.Classes.Any(c => LevelRules.IsJediClass(Data, c.ClassId)))
+			|| !player.Classes.Any(c => LevelRules.IsJediClass(Data, c.Class)))
 		{
 			return;
 		}

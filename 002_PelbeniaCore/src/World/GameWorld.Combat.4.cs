@@ -15,9 +15,9 @@ public sealed partial class GameWorld
         SubScreen = subScreen;
         if (firstScreen)
         {
-            RunScript("k_sup_guiopen", NoObject);
+            RunScript("k_sup_guiopen", Invalid);
         }
-        RunScript("k_pend_screenchg", NoObject);
+        RunScript("k_pend_screenchg", Invalid);
     }
 
     public void MenuClosed() => SubScreen = (int)SubScreenKind.None;
@@ -101,7 +101,7 @@ public sealed partial class GameWorld
             return;
         }
         var pending = new PendingSpellImpact(Time + seconds, caster.Id, spell,
-            target?.Id ?? NoObject, point, item?.Id ?? NoObject, script, NextEventSeq())
+            target?.Id ?? Invalid, point, item?.Id ?? Invalid, script, NextEventSeq())
         {
             Live = (caster, target, item),
             FinalForceCost = forceCost

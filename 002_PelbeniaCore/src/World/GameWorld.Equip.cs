@@ -21,7 +21,7 @@ public sealed partial class GameWorld
         {
             return false;
         }
-        var combatEquip = creature.InCombat && creature.CombatStateMode == CombatState.Weapon;
+        var combatEquip = creature.InCombat && creature.CombatStateMode == 1;
         // Slot 1 cannot change while fighting in weapon mode; the player gets feedback instead.
         if (slot == 1 && combatEquip)
         {
@@ -95,7 +95,7 @@ public sealed partial class GameWorld
         {
             return;
         }
-        SetCombatState(creature, true, CombatState.Equip, false);
+        SetCombatState(creature, true, 2, false);
     }
 
     public bool AddUnequipItemAction(CreatureObject creature, ItemObject item,
@@ -105,7 +105,7 @@ public sealed partial class GameWorld
         {
             return false;
         }
-        var combatUnequip = creature.InCombat && creature.CombatStateMode == CombatState.Weapon;
+        var combatUnequip = creature.InCombat && creature.CombatStateMode == 1;
         if (combatUnequip && ReferenceEquals(creature.Equipment.GetValueOrDefault(1), item))
         {
             SendFeedback(creature, Data.Tlk.GetString(ArmourUnequipInCombatStrRef), false);
@@ -202,7 +202,7 @@ public sealed partial class GameWorld
         // The displaced weapons are unequipped first, so the target finds its slot empty.
         if (weaponClass is 3 or 4)
         {
-            using var _ = HandChanges(instant ? HandChange.Instant : HandChange.Normal);
+            using var _ = HandChanges(instant ? HandChange.Instant : HandChange.None);
             foreach (var other in weaponClass == 3 ? HandSlots : SecondSetSlots)
             {
                 if (creature.Equipment.GetValueOrDefault(other) is { } displaced &&
@@ -263,7 +263,7 @@ public sealed partial class GameWorld
             return;
         }
         // This scope covers the whole unequip, including the move of the off-hand item below.
-        using var _ = HandChanges(instant ? HandChange.Instant : HandChange.Normal);
+        using var _ = HandChanges(instant ? HandChange.Instant : HandChange.None);
         // Unequipping the right hand moves a weapon held in the left hand over
         // to the right one.
         var shieldInRight = false;
@@ -691,7 +691,7 @@ public sealed partial class GameWorld
         }
         // The scope's flags and this call's own instant flag combine. Instant or SkipClip
         // suppresses the clip; AiPick marks the change as pick-driven instead of eligible.
-        var context = HandChangeContext | (instant ? HandChange.Instant : HandChange.Normal);
+        var context = HandChangeContext | (instant ? HandChange.Instant : HandChange.None);
         KeepHandItem(creature, bit, removed, (context & HandChange.AiPick) != 0);
         if (destroyed || (context & (HandChange.Instant | HandChange.SkipClip)) != 0)
         {

@@ -140,7 +140,7 @@ public sealed partial class GameWorld
             // never is.
             if (resurrect && pup.CurrentHitPoints < 1)
             {
-                ApplyEffect(pup, new Effect(Effect.EffectType.Resurrection),
+                ApplyEffect(pup, new Effect(EffectTypes.Resurrection),
                     EffectDuration.Instant, 0f, false);
             }
             _pupObjects[slot] = pup;
@@ -391,7 +391,7 @@ public sealed partial class GameWorld
     {
         SetSoloMode(!Party.SoloMode);
         // Runs after the flag flips, so the script sees the new mode.
-        RunScript(SoloToggleScript, NoObject);
+        RunScript(SoloToggleScript, Invalid);
     }
 
     public bool CanShowSoloModeQuery()
@@ -586,9 +586,9 @@ public sealed partial class GameWorld
 
     private void EnterAreaAsSwitched(CreatureObject creature)
     {
-        // With no area, AreaId becomes NoObject and no enter event fires, but placement still
+        // With no area, AreaId becomes Invalid and no enter event fires, but placement still
         // happens.
-        creature.AreaId = Area?.Id ?? NoObject;
+        creature.AreaId = Area?.Id ?? Invalid;
         PlaceWithoutSubareaEvents(creature);
         if (Area != null)
         {

@@ -372,6 +372,21 @@ public sealed partial class GameWorld {
 
   private System.Func<CreatureObject, string, bool>? _creatureHasAnimation;
 
+  /// <summary>Each creature body's clip lengths, measured once a model.</summary>
+  public ClipLengths ClipLengths => _clipLengths ??= new ClipLengths(this);
+
+  /// <summary>How long a creature's body plays a clip, as the game reads it; a host may answer instead.</summary>
+  public System.Func<CreatureObject, string, float> CreatureAnimationLength {
+    get => _creatureAnimationLength ??= ClipLengths.GameLength;
+    set => _creatureAnimationLength = value;
+  }
+
+  /// <summary>Whether a creature's body has a clip; a host may answer instead.</summary>
+  public System.Func<CreatureObject, string, bool> CreatureHasAnimation {
+    get => _creatureHasAnimation ??= ClipLengths.GameHas;
+    set => _creatureHasAnimation = value;
+  }
+
   /// <summary>The strref of "Dual Strike."</summary>
   public const uint DualStrikeTerm = 48201;
 

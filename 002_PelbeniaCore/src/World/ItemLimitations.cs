@@ -381,7 +381,7 @@ public static class ItemLimitations
         return !MeetsAlignment(creature, item) || !MeetsClass(creature, item) || !MeetsRace(world, creature, item)
             ? UseRefusedStrRef
             : NoHealingNeeded(world, creature, item)
-            ? ActionBar.ReasonStrRef(ActionBar.Reason.NoHealingNeeded)
+            ? ActionBar.ReasonStrRef(ActionBar.FullHealthReason)
             : !MeetsFeat(creature, item) || !MeetsGender(creature, item) || !MeetsCompanion(world, creature, item) || MeetsAbility(world, creature, item)
             ? UseRefusedStrRef
             : (int)AbilityRefusal(world.Data);

@@ -36,7 +36,7 @@ public static class ItemRules
 
     /// <summary>An item built from a blueprint; null if it has none.</summary>
     public static ItemObject? Create(GameWorld world, string resRef, int stackSize,
-                                     GameObject? owner, bool isNew = false)
+                                     GameObject? owner = null, bool isNew = false)
     {
         // An empty resref returns null without a resource lookup.
         if (resRef.Length == 0 || world.Data.TryReadGff(resRef, ResourceType.Uti) is not { } uti) return null;
@@ -483,7 +483,7 @@ public static class ItemRules
         creature.RaiseEquipmentChanged();
         // Forfeits apply only to the first set, and only when `power` is true.
         if (power && !InventorySlots.IsSecondSet(target)) world.ForfeitOnEquip(creature, item, target);
-        if (target == 1) BodyItemAppearance.Equipped(world, creature, item, instant: !power);
+        if (target == 1) BodyItemAppearance.Equipped(world, creature, item, loading: !power);
         return true;
     }
 
@@ -656,8 +656,8 @@ public static class ItemRules
             foreach (var (set2, set2slot) in secondSetHand) RestoreSecondSetItem(world, creature, set2, set2slot, toInventory: true);
         var body = creature.Equipment.GetValueOrDefault(1);
         // The body appearance is applied only when the save records no true appearance.
-        if (body != null && ModuleSave.SavedTrueAppearance(template) is null) BodyItemAppearance.Equipped(world, creature, body, instant: true);    // party-inventory.md 10
-        world.SyncEquippedItemEffects(creature, instant: true);          // the merged effects behind the loaded equipment
+        if (body != null && ModuleSave.SavedTrueAppearance(template) is null) BodyItemAppearance.Equipped(world, creature, body, loading: true);    // party-inventory.md 10
+        world.SyncEquippedItemEffects(creature, loading: true);          // the merged effects behind the loaded equipment
     }
 
     /// <summary>A non-creature holder's loaded item is acquired like any arrival; when it merges
@@ -733,7 +733,7 @@ public static class ItemRules
     {
         // Limitations are checked before the slot. FitWeaponSlot may rewrite `slot` before
         // FitsSlot tests it against the mask.
-        if (item.NonEquippable || !ItemLimitations.CanEquip(world, creature, item, whileLoading: true)) return false;
+        if (item.NonEquippable || !ItemLimitations.CanEquip(world, creature, item)) return false;
         return FitWeaponSlot(world, creature, item, ref slot) != 0 && FitsSlot(world, item, slot);
     }
 

@@ -85,7 +85,7 @@ public static class ModRuleTerms
         var inputs = new RuleInputs()
             .Object("creature", creature.Id)
             .Int("total", total)
-            .Object("attacker", attacker?.Id ?? ObjectId.Invalid)
+            .Object("attacker", attacker?.Id ?? GameWorld.Invalid)
             .Int("round", GameWorld.RoundNumber(attacker));
         return world.RunRuleHook("Defense", inputs, 0);
     }
@@ -98,7 +98,7 @@ public static class ModRuleTerms
         var inputs = new RuleInputs()
             .Object("creature", creature.Id)
             .Int("skill", (int)skill)
-            .Object("versus", versus?.Id ?? ObjectId.Invalid)
+            .Object("versus", versus?.Id ?? GameWorld.Invalid)
             .Int("total", total);
         return world.RunRuleHook("SkillBonus", inputs, 0);
     }
@@ -143,7 +143,7 @@ public static class ModRuleTerms
         if (!world.RuleHooked("SavingThrow")) return 0;
         var inputs = new RuleInputs()
             .Object("creature", creature.Id)
-            .Object("versus", versus?.Id ?? ObjectId.Invalid)
+            .Object("versus", versus?.Id ?? GameWorld.Invalid)
             .Int("kind", kind).Int("dc", dc).Int("saveType", saveType)
             .Int("spell", spell).Int("spellSide", ForcePowers.SpellSide(world.Data, spell))
             .Int("source", (int)source)
@@ -155,8 +155,8 @@ public static class ModRuleTerms
         bool offHand, bool ranged, bool sheet, int feat)
     {
         return new RuleInputs().Object("attacker", attacker.Id)
-            .Object("target", target?.Id ?? ObjectId.Invalid)
-            .Object("weapon", weapon?.Id ?? ObjectId.Invalid)
+            .Object("target", target?.Id ?? GameWorld.Invalid)
+            .Object("weapon", weapon?.Id ?? GameWorld.Invalid)
             .Int("offHand", offHand ? 1 : 0).Int("ranged", ranged ? 1 : 0).Int("sheet", sheet ? 1 : 0)
             .Int("feat", feat > 0 ? feat : -1)
             .Int("round", sheet ? 0 : GameWorld.RoundNumber(attacker));

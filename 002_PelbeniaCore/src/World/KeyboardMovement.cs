@@ -474,7 +474,7 @@ public sealed class KeyboardMovement
     {
         // Any key, motion state, path walk or frozen turning leaves facing to other code.
         if (!combatCamera || input != Vector2.Zero || Active || walkingPath
-            || Actions.VisualTurning.Frozen(leader))
+            || VisualTurning.Frozen(leader))
         {
             return null;
         }
@@ -494,7 +494,7 @@ public sealed class KeyboardMovement
         Vector2 delta = new(
             focus.Position.X - leader.Position.X,
             focus.Position.Y - leader.Position.Y);
-        Actions.TurnStep turn = Actions.VisualTurning.CombatStep(
+        TurnStep turn = VisualTurning.CombatStep(
             facing, delta, MathF.Min(dt, MaxFrame) * 1000f);
         return turn.Side != 0 ? turn.Facing : null;
     }

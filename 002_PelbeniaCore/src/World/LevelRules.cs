@@ -432,7 +432,7 @@ public static class LevelRules
         classLevel++;
         int total = TotalLevel(creature) + 1;
         // The LevelUpPoints hook has to sit at every point lookup -- here, and in LevelRules.LevelPoints below it.
-        var hook = world is null ? null : new LevelPointsFor(world, creature, total, LevelPointPath.LevelUp);
+        LevelPointsFor? hook = world is null ? null : new LevelPointsFor(world, creature, total, LevelPointPath.LevelUp);
         // Skill points use the base score, not the effective one.
         int baseIntelligence = creature.Abilities[(int)Ability.Intelligence];
         int Points(LevelPointKind kind) => LevelPoints(data, classId, classLevel, total, kind, baseIntelligence, hook);
@@ -736,6 +736,9 @@ public static class LevelRules
 
     /// <summary>The player character, unless it is swapped out of the party.</summary>
     public static bool IsMainCharacter(CreatureObject creature) => creature.IsPC && creature.World is not { Party.PlayerSwappedOut: true };
+
+    /// <summary>The character the player made: its <c>PlayerCreated</c> field where it has one, else whether it is the PC.</summary>
+    public static bool IsPlayerCreated(CreatureObject creature) => creature.PlayerCreated is { } flag ? flag != 0 : creature.IsPC;
 
     public static int MaxHitPoints(GameData data, CreatureObject creature) => MaxHitPoints(data.Install.Game, creature, Level(data, creature));
 

@@ -73,7 +73,7 @@ public sealed class LevelUpSession : IFeatSubject
     public CreatureObject Creature { get; }
     public LevelUpPlan Plan { get; }
     public bool IsPC => LevelRules.IsMainCharacter(Creature);
-    public bool IsDroid => Creature.Race == CreatureRace.Droid;
+    public bool IsDroid => Creature.Race == LevelRules.DroidRace;
 
     public IReadOnlyList<LevelUpStep> Steps { get; }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Pelbenia.Core.Game;
 using Pelbenia.Core.Mods;
 using Pelbenia.Core.Scripting;
 
@@ -61,7 +62,7 @@ namespace Pelbenia.Core.World
                     entry.NameStrRef is { } strref
                         ? GameText.Display(world.Data.Install.Game, world.Data.Tlk.GetString(strref))
                         : entry.NameText ?? entry.Id,
-                    state == Shown)
+                    state == Shown, 0)
                 {
                     Icon = entry.Icon ?? "i_useitemm",
                     ModEntry = modEntry

@@ -17,7 +17,7 @@ public static class ModMovementSpeed
     public const double RefreshSeconds = 1;
 
     public static readonly HookEnum Kinds = new("movement-speed-kinds", "MovementSpeed kinds",
-        [(Walk, "walk"), (Run, "run"), (StealthWalk, "stealth walk")], exact: true);
+        [(Walk, "walk"), (Run, "run"), (StealthWalk, "stealth walk")], true);
 
     public static float Apply(CreatureObject creature, int kind, float speed)
     {

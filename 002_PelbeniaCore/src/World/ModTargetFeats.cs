@@ -65,7 +65,7 @@ public static class ModTargetFeats
         if (world.RuleFrameRunning(FeatUseName, "feat", feat))
             return false;
         var inputs = new RuleInputs()
-            .Object("user", user.Id).Object("target", target?.Id ?? ObjectId.Invalid)
+            .Object("user", user.Id).Object("target", target?.Id ?? GameWorld.Invalid)
             .Int("feat", feat).Int("source", source);
         // A dispatch that does not run counts as not handled, and nothing is logged.
         if (!world.RunModDispatch(FeatUseName, inputs, user.Id, script, module, file))

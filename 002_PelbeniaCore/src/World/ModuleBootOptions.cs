@@ -9,12 +9,12 @@ namespace Pelbenia.Core.World;
 public sealed record ModuleBootOptions
 {
     /// <summary>The campaign the module is booted in.</summary>
-    public required Campaign Campaign { get; init; }
+    public Campaign? Campaign { get; init; }
 
     /// <summary>
-    /// A debug start: the area and position to place the active creature at.
+    /// A debug start: the PC level and alignment a fresh campaign starts with.
     /// </summary>
-    public (int Area, int Position)? DebugStart { get; init; }
+    public (int Level, int GoodEvil)? DebugStart { get; init; }
 
     /// <summary>Progress lines.</summary>
     public Action<string>? Log { get; init; }

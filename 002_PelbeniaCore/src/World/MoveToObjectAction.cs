@@ -140,7 +140,7 @@ namespace Pelbenia.Core.World
             if (attack is not null)
             {
                 var point = _target is SituatedObject
-                    ? world.ApproachPoint(creature, _target, placedPosture: true).Point
+                    ? world.ApproachPoint(creature, _target, forAttack: true).Point
                     : _target.Position;
                 // Gives up at once when the creature aborted an approach within the last 8 grid
                 // ticks.
@@ -191,7 +191,7 @@ namespace Pelbenia.Core.World
         {
             if (target.AreaId != mover.AreaId)
                 return false;
-            float radius = world.ApproachPoint(mover, target).StopDistance;
+            float radius = world.ApproachPoint(mover, target).Range;
             // The stop distance is taken off the range, clamped at zero, so a range under it needs
             // touching.
             return world.InRangeOfObject(mover, target, MathF.Max(range - radius, 0f));

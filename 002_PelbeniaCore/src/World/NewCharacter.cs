@@ -130,7 +130,7 @@ public sealed class NewCharacter : IFeatSubject
         int cost = SkillCost(skill);
         // Refusal comes first so a capped or unaffordable skill changes neither the rank nor the
         // points.
-        if (CharacterCreation.SkillRaiseRefusal(skill, creationCapped: true, onlyClassSkills: false, Skills[(int)skill], SkillCap(skill),
+        if (CharacterCreation.SkillRaiseRefusal(skill, isPC: true, isDroid: false, Skills[(int)skill], SkillCap(skill),
                 cost, UnspentSkillPoints, IsClassSkill(skill)) is { } refusal)
             return refusal;
         Skills[(int)skill]++;
@@ -158,7 +158,7 @@ public sealed class NewCharacter : IFeatSubject
         // from the full level-1 pool.
         BeginSkills();
         UnspentSkillPoints = CharacterCreation.SpendRecommendedSkills(Data, ClassId, Skills,
-            UnspentSkillPoints, Level, onSpend: null, IsClassSkill);
+            UnspentSkillPoints, Level, usable: null, IsClassSkill);
     }
 
     /// <summary>Drops every rank: untrained at zero, as the page's Cancel leaves the character.</summary>

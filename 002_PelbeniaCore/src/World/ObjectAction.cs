@@ -29,7 +29,7 @@ public abstract class ObjectAction
     internal bool ContinuesPass { get; set; }
 
     /// <summary>The object this action targets; the invalid sentinel for an action without one.</summary>
-    internal virtual uint TargetObject => ObjectIds.Invalid;
+    internal virtual uint TargetObject => GameWorld.Invalid;
 
     /// <summary>The action id a saved record carries, or -1 for an action with no record.</summary>
     internal virtual int ActionId => -1;

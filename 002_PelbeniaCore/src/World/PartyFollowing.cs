@@ -323,7 +323,7 @@ public sealed partial class PartyFollowing(GameWorld world)
         if (!settleMembers) return;
         foreach (FollowEntry entry in Followers)
             if (world.Get<CreatureObject>(entry.Id) is { } member && !Standable(member, member.Position, out _))
-            { member.Position = world.SafeLocation(member.Position, member.Size, member, PlacementSafeRange, avoidColliders: false); member.Placed(); }
+            { member.Position = world.SafeLocation(member.Position, member.Size, member, PlacementSafeRange); member.Placed(); }
     }
 
     /// <summary>
@@ -481,13 +481,13 @@ public sealed partial class PartyFollowing(GameWorld world)
         Vector3 slot = noTrail
             ? LeaderTrail.Offset(leader.Position, Degrees(leader.Facing), entry.Offset)
             : LeaderTrail.Offset(point, Trail[index].Heading, entry.Offset);
-        Vector3 spot = world.SafeLocation(Floor(slot), member.Size, member, PlacementSafeRange, avoidColliders: false);
+        Vector3 spot = world.SafeLocation(Floor(slot), member.Size, member, PlacementSafeRange);
         // If a wall lies between the leader and the slot spot, the member is placed by the trail
         // point or the leader instead.
         if (Line(member, leader.Position, spot, member.PersonalSpace, CreatureCollision.Blockers(world, member)) == FollowLine.Wall)
         {
             Vector3 fallback = noTrail ? leader.Position : Trail[index].Position;
-            spot = world.SafeLocation(fallback, member.Size, member, PlacementSafeRange, avoidColliders: false);
+            spot = world.SafeLocation(fallback, member.Size, member, PlacementSafeRange);
         }
         return spot;
     }
@@ -499,7 +499,7 @@ public sealed partial class PartyFollowing(GameWorld world)
         Vector3 point = entry is { Index: > 0 } && entry.T != Vector3.Zero
             ? entry.T
             : LeaderTrail.Offset(leader.Position, Degrees(leader.Facing), entry?.Offset ?? Slot1Offset);
-        return world.SafeLocation(point, member.Size, member, PlacementSafeRange, avoidColliders: false);
+        return world.SafeLocation(point, member.Size, member, PlacementSafeRange);
     }
 
     /// <summary>Where a member is placed on a swap: its slot beside its target, or beside the leader.</summary>
@@ -840,7 +840,7 @@ public sealed partial class PartyFollowing(GameWorld world)
         }
         else
         {
-            target = world.SafeLocation(entry.T, s.Creature.Size, s.Creature, 3f, avoidColliders: false);
+            target = world.SafeLocation(entry.T, s.Creature.Size, s.Creature, 3f);
             if (world.SpotOffMines(s.Creature, target, s.Mines) is { } offMines) target = offMines;
             entry.State = 7;
         }
@@ -921,6 +921,11 @@ public sealed partial class PartyFollowing(GameWorld world)
         }
         return false;
     }
+
+    /// <summary>Whether the way from one point to another is held short: something stands on the line, or it closes on a mine.</summary>
+    private bool HeldShort(StepContext s, Vector3 from, Vector3 to)
+        => Line(s.Creature, from, to, MathF.Max(0f, s.Creature.PersonalSpace - 0.1f), s.Blockers) != FollowLine.Clear
+            || OnMine(s, from, to);
 
     private bool LeaveTrail(StepContext s)
     {
@@ -1120,7 +1125,7 @@ public sealed partial class PartyFollowing(GameWorld world)
         // The run animation is chosen when the step length reaches 60% of the run speed.
         bool run = metres >= 0.6f * creature.EffectiveRunSpeed;
         DriveParameters drive = DriveOf(creature);
-        creature.SetMotion(metres <= 0f ? CreatureMotion.Idle : run ? CreatureMotion.Run : CreatureMotion.Walk,
+        creature.SetMotion(metres <= 0f ? CreatureMotion.Idle : run ? CreatureMotion.Running : CreatureMotion.Walking,
             metres, run ? drive.AnimRun : drive.AnimWalk);
     }
 
@@ -1148,7 +1153,7 @@ public sealed partial class PartyFollowing(GameWorld world)
     {
         // Drive parameters are loaded once per appearance type. A load failure caches the
         // defaults, so it is not retried each frame.
-        if (!_drives.TryGetValue(creature.AppearanceType, out DriveParameters? drive))
+        if (!_drives.TryGetValue(creature.AppearanceType, out DriveParameters drive))
         {
             try
             {

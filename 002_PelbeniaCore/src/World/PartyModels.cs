@@ -231,7 +231,7 @@ public sealed class PartySelection
         // block is searched from -1.
         if (!InRange(from))
             return Pelbenia.Core.Ui.FocusNavigation.NextInGrid(_slots.Length, columns, -1, Pelbenia.Core.Ui.FocusDirection.Right,
-                IsAvailable, forward: true);
+                IsAvailable, wrap: true);
 
         if (dx == 0 && dy == 0)
             return -1;

@@ -380,7 +380,7 @@ public sealed class PathWalker
                 return true;
             }
             if (blockers.Count > 0
-                && CreatureCollision.Test(blockers, flat, next, mover, null, testHostility: false) is not null)
+                && CreatureCollision.Test(blockers, flat, next, mover, null) is not null)
             {
                 return true;
             }
@@ -535,11 +535,11 @@ public sealed class PathWalker
     /// <summary>The creature in the way is asked to move aside once; returns the collision still facing the walk, if any.</summary>
     private static CreatureHit? BlockedAfterPush(GameWorld world, List<CreatureObject> blockers, CreatureObject mover, Vector3 from, Vector2 to)
     {
-        var hit = CreatureCollision.Test(blockers, GameGeometry.Flat(from), to, mover, testHostility: false);
+        var hit = CreatureCollision.Test(blockers, GameGeometry.Flat(from), to, mover);
         // The collision is tested again only when the bumped creature actually moved aside.
         if (hit is not null && world.BumpCreature(mover, hit.Value.Blocker, to, GameGeometry.Flat(from)))
         {
-            hit = CreatureCollision.Test(blockers, GameGeometry.Flat(from), to, mover, testHostility: false);
+            hit = CreatureCollision.Test(blockers, GameGeometry.Flat(from), to, mover);
         }
         return hit;
     }
@@ -858,8 +858,7 @@ public sealed class PathWalker
                     return (0, null);
                 }
             }
-            if (CreatureCollision.Test(blockers, GameGeometry.Flat(points[i - 1]), GameGeometry.Flat(points[i]), mover, target,
-                    testHostility: true) is { } hit)
+            if (CreatureCollision.Test(blockers, GameGeometry.Flat(points[i - 1]), GameGeometry.Flat(points[i]), mover, target) is { } hit)
             {
                 return (1, hit.Blocker);
             }

@@ -10,13 +10,13 @@ public static class PelbeniaFunctions
 {
     public static EngineFunctionRegistry RegisterPelbenia(this EngineFunctionRegistry r, GameWorld world)
     {
-        // Holds a creature in the ranged pose (1) or in none.
+        // Holds a creature in the disabled pose (1) or in none.
         r.Register("PelbeniaSetHeldPose", c =>
         {
             if (world.Get<CreatureObject>(c.GetObject(0)) is { } member)
             {
                 // Any value other than 1 clears the held pose.
-                world.HoldPose(member, c.GetInt(1) == 1 ? Aim.Ranged : Aim.None);
+                world.HoldPose(member, c.GetInt(1) == 1 ? PelbeniaScriptFunctions.PoseDisabled : PelbeniaScriptFunctions.PoseNone);
             }
             return EngineResult.Void;
         });
@@ -31,7 +31,7 @@ public static class PelbeniaFunctions
             var frame = world.CurrentRule;
             // An invalid object is returned outside a rule hook, and also when the hook fired
             // without that input.
-            return EngineResult.OfObject(frame == null ? Objects.Invalid : frame.Inputs.GetObject(c.GetString(0)));
+            return EngineResult.OfObject(frame == null ? GameWorld.Invalid : frame.Inputs.GetObject(c.GetString(0)));
         });
         r.Register("PelbeniaGetRuleString", c => EngineResult.Of(world.CurrentRule?.Inputs.GetString(c.GetString(0)) ?? ""));
         // A float rule's value truncates toward zero, so 2.9 reads as 2.

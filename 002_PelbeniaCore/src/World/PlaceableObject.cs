@@ -13,7 +13,7 @@ public sealed class PlaceableObject : SituatedObject
     /// </summary>
     public const int AnimationDamage = 10014;
 
-    public PlaceableObject(uint id, string tag) : base(id, ObjectKind.Placeable, tag)
+    public PlaceableObject(uint id, string tag) : base(id, ObjectKind.Placeable, tag, 1)
     {
     }
 

@@ -46,7 +46,7 @@ public sealed class RuleInputs
 
     public int GetInt(string name) => Find(_ints, name, 0);
     public float GetFloat(string name) => Find(_floats, name, 0f);
-    public uint GetObject(string name) => Find(_objects, name, Objects.Invalid);
+    public uint GetObject(string name) => Find(_objects, name, GameWorld.Invalid);
 
     /// <summary>The first fired input the hook point doesn't declare with its
     /// type, or null when all are declared.</summary>

@@ -44,7 +44,7 @@ public sealed class ScenarioItem
             && Template.Length > 0
             && ItemTemplateIndex.ReadModuleTemplate(world.Data.Install, templateModule, Template) is { } template) {
             // TemplateModule is kept lowercase so a later Of writes the same Module back.
-            item = ItemRules.Create(world, Template, template, Stack);
+            item = ItemRules.Create(world, Template, template, Stack, null);
             item.TemplateModule = templateModule.ToLowerInvariant();
         }
         if (item == null) {

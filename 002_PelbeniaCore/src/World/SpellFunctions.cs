@@ -102,7 +102,7 @@ public static class SpellFunctions
             // A non-location origin ends the search with an invalid object.
             if (c.GetEngine(2) is not ScriptLocation origin) return EngineResult.OfObject(invalid);
             return ScriptArgs.LiveObject(w.ObjectInShape(first, c.GetInt(0), c.GetFloat(1),
-                origin.Position, c.GetInt(4), c.GetVector(5), objectSelf: c.Caller));
+                origin.Position, c.GetInt(4), c.GetVector(5), self: c.Caller));
         }
 
         r.Register("GetFirstObjectInShape", c => ShapeSearch(c, first: true));

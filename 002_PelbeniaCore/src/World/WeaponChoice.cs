@@ -267,9 +267,9 @@ public static class WeaponChoice
             // Effects are swapped only when the weapon differs from what the slot already holds.
             if (!ReferenceEquals(previous, weapon))
             {
-                SimulatedItemEffects.TakeOff(creature, isRightHand: true, previous: previous, leftHand: null);
+                SimulatedItemEffects.TakeOff(creature, damage: true, first: previous, second: null);
                 SimulatedItemEffects.PutOn(world, creature, weapon, slot,
-                    isRightHand: true, hasLightsaber: true);
+                    damage: true, sorted: true);
             }
 
             int score = CombatRules.RollDamage(world, creature, slot is (int)EquipSlots.LeftHand,
@@ -286,7 +286,7 @@ public static class WeaponChoice
             else
             {
                 int detail = -1;
-                bonus = (score + DamageEffects.TotalBonus(world, creature, (int)DamageType.Bludgeoning,
+                bonus = (score + DamageEffects.TotalBonus(world, creature, DamageTypes.Bludgeoning,
                     true, versus, 0, false, false, ref detail, out int _));
             }
             return bonus;
@@ -328,9 +328,9 @@ public static class WeaponChoice
         var keep = effects.ToList();
         try
         {
-            SimulatedItemEffects.TakeOff(creature, isRightHand: false, previous: previous, leftHand: offHand);
+            SimulatedItemEffects.TakeOff(creature, damage: false, first: previous, second: offHand);
             SimulatedItemEffects.PutOn(world, creature, weapon, (int)EquipSlots.RightHand,
-                isRightHand: false, hasLightsaber: false);
+                damage: false, sorted: false);
             return CombatRules.AttackModifier(world, creature, versus, forEquip: false);
         }
         finally

@@ -3,7 +3,6 @@ namespace Pelbenia.Core.World.Commands;
 using System.Numerics;
 using Pelbenia.Core.Game;
 using Pelbenia.Core.Formats.Mdl;
-using Pelbenia.Core.Game.TwoDA;
 using Pelbenia.Core.Scripting;
 using Pelbenia.Core.World.MiniGames;
 
@@ -105,7 +104,7 @@ public static class CheatCommands
             return;
         }
         string line;
-        if (ConsoleRegistry.ResolveSlot(world, c.Argument) is not { } slot)
+        if (!ConsoleRegistry.SlotNames(world).TryGetValue(ConsoleRegistry.NormalizeSlotName(c.Argument), out int slot))
         {
             // An empty argument gets a usage hint rather than a lookup failure.
             line = c.Argument.Length == 0 ? "respec: name a companion (respec mandalore)" : "respec: no companion '" + c.Argument + "'";
@@ -132,7 +131,7 @@ public static class CheatCommands
             return;
         }
         // The heal effect is applied even to a dead leader.
-        world.ApplyEffect(leader, new Effect(EffectType.Heal), EffectDuration.Instant, 0f, false);
+        world.ApplyEffect(leader, new Effect(EffectTypes.Heal), EffectDuration.Instant, 0f, false);
         // Only a living leader gets its hit points back; force points are restored regardless.
         if (!leader.IsDead)
         {
@@ -207,7 +206,7 @@ public static class CheatCommands
         {
             return false;
         }
-        world.StartNewModule(world.ModuleName, "");
+        world.StartNewModule(world.ModuleName, "", []);
         return true;
     }
 
@@ -278,7 +277,7 @@ public static class CheatCommands
         }
     }
 
-    private static void Warp(CheatCall c) => c.World?.StartNewModule(c.Word, "");
+    private static void Warp(CheatCall c) => c.World?.StartNewModule(c.Word, "", []);
 
     private static void WhereAmI(CheatCall c)
     {

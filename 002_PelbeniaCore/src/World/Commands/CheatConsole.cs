@@ -388,7 +388,7 @@ public sealed class CheatConsole
         if (CheatsEnabled(world, options))
         {
             // A command that takes no argument gets an empty one whatever follows the verb.
-            command.Run(new CheatCall(this, world, command.Argument == CheatArg.None ? "" : rest));
+            command.Run(new CheatCall(this, world, command.Argument == CheatArgument.None ? "" : rest));
         }
 
         // A command's own output goes through the CheatCall, not this return value, so a bracket

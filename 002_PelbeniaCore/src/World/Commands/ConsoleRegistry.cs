@@ -246,8 +246,8 @@ public sealed class ConsoleRegistry
             if (world == null)
                 return _handles.ContainsKey(target) ? Fail("no module loaded") : null!;
 
-            var obj = ResolveObject(world, target, line.ForceTag);
-            if (obj == null)
+            var found = ResolveObject(world, target, line.ForceTag);
+            if (found == null)
             {
                 return line.ForceTag || line.Quoted || !_handles.ContainsKey(target)
                     ? (line.ForceTag || line.Quoted ? Fail($"nothing tagged '{target}'") : null!)
@@ -259,7 +259,7 @@ public sealed class ConsoleRegistry
             if (hasArgs || line.Assigned != null)
                 return Fail($"{target} takes no arguments: its members are {target}.MEMBER (help {target}.)");
 
-            return new ConsoleResult(string.Join("\n", Properties(world, obj).Select(p => $"{p.Key}={p.Value}")));
+            return new ConsoleResult(string.Join("\n", Properties(world, found).Select(p => $"{p.Key}={p.Value}")));
         }
 
         var member = line.Member;
@@ -847,9 +847,9 @@ public sealed class ConsoleRegistry
     ///     Declares an object member for the given kinds; one of the same name and kinds is replaced, one
     ///     overlapping other kinds throws.
     /// </summary>
-    public MemberBuilder Member(ObjectKinds kinds, string name, string usage, string help)
+    public MemberBuilder Member(ObjectKinds kinds, string name, string usage = "", string help = "", string? helpText = null)
     {
-        var member = new ConsoleMember { Name = name, Kinds = kinds, Usage = usage, Help = help };
+        var member = new ConsoleMember { Name = name, Kinds = kinds, Usage = usage, Help = helpText ?? help };
         if (!_objectMembers.TryGetValue(name, out var list))
             _objectMembers[name] = list = new List<ConsoleMember>();
 
@@ -987,7 +987,7 @@ public sealed class ConsoleRegistry
         // The enum's default value means "no rule of its own". Cheats, NoCheat and CheatsWhen set
         // an explicit one.
         if (member.Cheat != default)
-            return member.Cheat;
+            return member.Cheat.Value;
 
         // A root member without its own rule is never a cheat unless its root sets MembersCheat.
         // An unknown root counts as not cheating.

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text;
-using Pelbenia.Core.Data.Formats;
 
 namespace Pelbenia.Core.World.Commands;
 
@@ -38,7 +37,7 @@ public static partial class WorldConsole
                     world.Player, null, ItemStationOrigin.Script);
                 // show: false opens the request without raising a screen. A false return means
                 // that station's screen is already up and nothing has changed.
-                if (!world.OpenItemStation(request, show: false))
+                if (!world.OpenItemStation(request, requireView: false))
                     return "refused (that station's screen is up)";
                 return StationState(world);
             });
@@ -114,7 +113,7 @@ public static partial class WorldConsole
                 // A null CurrentSkill marks a breakdown row. Otherwise it reports whether the
                 // leader meets the rank.
                 string skill = session.CurrentSkill(session.SelectedRow) is var s && s != null
-                    ? $"current skill {s.Value.Name} ({s.Value.Rank}) {(s.Value.Met ? "met" : "red")}"
+                    ? $"current skill {s.Value.Name} ({s.Value.Rank}) {(s.Value.Enabled ? "met" : "red")}"
                     : "breakdown row";
                 return $"selected {session.Selected}: " + skill;
             });

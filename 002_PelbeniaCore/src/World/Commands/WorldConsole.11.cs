@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Pelbenia.Core.Automation;
-using Pelbenia.Core.World.Combat;
 
 
 namespace Pelbenia.Core.World.Commands;
@@ -375,7 +374,7 @@ public static partial class WorldConsole {
             "ITEM (an item's tag) and GetInventoryDisturbType (default removed), " +
             "stored on the placeable first as the event does, so later scripts read " +
             "them too (world.md \"The disturbance is object state\"); no item moves",
-            DisturbedEvent),
+            InvDisturbed),
         new("enter", ObjectKinds.Trigger | ObjectKinds.Area, "[WHO]",
             "a trigger's entered event (T.enter WHO), or the area's OnEnter with " +
             "GetEnteringObject WHO (the area's last enterer set first)",

@@ -1,21 +1,10 @@
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using Pelbenia.Core.Audio;
-using Pelbenia.Core.Effects;
 using Pelbenia.Core.Formats.Dialog;
-using Pelbenia.Core.Formats.GFF;
-using Pelbenia.Core.Formats.TLK;
 using Pelbenia.Core.Formats.TwoDA;
-using Pelbenia.Core.Rendering;
-using Pelbenia.Core.Rendering.BSP;
-using Pelbenia.Core.Rendering.Models;
 using Pelbenia.Core.Resources;
-using Pelbenia.Core.World.Combat;
-using Pelbenia.Core.World.Inventory;
 using Pelbenia.Core.World.MiniGames;
-using Pelbenia.Core.World.Module;
-using Pelbenia.Core.World.Objects;
-using Pelbenia.Core.World.Player;
 
 namespace Pelbenia.Core.World.Commands;
 

@@ -1,9 +1,7 @@
 using System.Globalization;
 using Pelbenia.Core.Automation;
-using Pelbenia.Core.Coordinates;
 using Pelbenia.Core.Formats;
 using Pelbenia.Core.Game;
-using Pelbenia.Core.World.Rules;
 
 namespace Pelbenia.Core.World.Commands;
 
@@ -93,7 +91,7 @@ public static partial class WorldConsole
              // "module" is checked before resolving an object, so the word is never looked up as a
              // tag.
              var killer = c.Is(0, "module") ? c.World.Module.Id : c.Object(0).Id;
-             c.World.ApplyEffect(target, new Effect((int)EffectType.Death) { Creator = killer },
+             c.World.ApplyEffect(target, new Effect((int)EffectTypes.Death) { Creator = killer },
                  EffectDuration.Instant);
              return "kill " + c.Target;
          });
@@ -136,7 +134,7 @@ public static partial class WorldConsole
              {
                  // New powers go under the last class slot's id; the slot's list is created on
                  // first use.
-                 var slotClass = who.Classes[^1].ClassId;
+                 var slotClass = who.Classes[^1].Class;
                  if (!who.KnownPowers.TryGetValue(slotClass, out var list))
                      who.KnownPowers[slotClass] = list = [];
                  if (!list.Contains(row))
@@ -170,10 +168,10 @@ public static partial class WorldConsole
              var level = c.Int(1, 1);
              // Only one slot per class id is allowed; the check returns early so the level
              // argument can't overwrite an existing slot.
-             if (who.Classes.Any(x => x.ClassId == cls))
+             if (who.Classes.Any(x => x.Class == cls))
                  return $"{who} already has class {cls}";
              who.Classes.Add((cls, level));
-             return $"{who}: classes [{string.Join(", ", who.Classes.Select(x => $"{x.ClassId}:{x.Level}"))}]";
+             return $"{who}: classes [{string.Join(", ", who.Classes.Select(x => $"{x.Class}:{x.Level}"))}]";
          });
         r.Member(ObjectKinds.Creature, "class.levels", "CLASS COUNT",
             "COUNT levels of a class taken as level records with no choices: a new class's slot as AddMultiClass " +
@@ -195,11 +193,11 @@ public static partial class WorldConsole
              // The slot is added only when the class is missing; each ApplyLevel then builds a
              // fresh level record for that class, so `class.levels 4 3` on a soldier gives three
              // records worth of hit and Force dice.
-             if (who.Classes.All(x => x.ClassId != cls))
+             if (who.Classes.All(x => x.Class != cls))
                  LevelRules.AddClassSlot(who, cls);
              for (var level = 0; level < count; level++)
                  LevelRules.ApplyLevel(c.World.Data, who, LevelRecord.ForClass(c.World.Data, cls));
-             return $"{who}: classes [{string.Join(", ", who.Classes.Select(x => $"{x.ClassId}:{x.Level}"))}], " +
+             return $"{who}: classes [{string.Join(", ", who.Classes.Select(x => $"{x.Class}:{x.Level}"))}], " +
                  $"HP {who.CurrentHitPoints}/{who.MaxHitPoints}, FP {who.CurrentForcePoints}/{who.MaxForcePoints}";
          });
         r.Member(ObjectKinds.Creature, "skill", "SKILL RANK",
@@ -260,7 +258,7 @@ public static partial class WorldConsole
          {
              var target = c.Creature();
              var source = c.Has(2) ? c.Object(2) : null;
-             var damage = new Effect((int)EffectType.Damage)
+             var damage = new Effect((int)EffectTypes.Damage)
              {
                  Creator = source?.Id ?? 0x7F000000u,
              };
@@ -268,7 +266,7 @@ public static partial class WorldConsole
              // takes them.
              damage.Ints[0] = c.Int(0);
              damage.Ints[1] = c.Int(1);
-             c.World.ApplyEffect(target, damage, EffectDuration.Instant);
+             c.World.ApplyEffect(target, damage, EffectDuration.Instant, 0f);
              return $"{target}: EffectDamage({c.Int(0)}, {c.Int(1)}) by {source?.ToString() ?? "nothing"}";
          });
         r.Member(ObjectKinds.Creature, "alignment", "N",
@@ -329,7 +327,7 @@ public static partial class WorldConsole
              // The immunity's creator is set after the world builds the effect, so the leader
              // (c.Creator) owns it.
              immunity.Creator = c.Creator;
-             c.World.ApplyEffect(who, immunity, EffectDuration.Permanent);
+             c.World.ApplyEffect(who, immunity, EffectDuration.Permanent, 0f);
              return $"{who}: immune to type {c.Int(0)}";
          });
         r.Member(ObjectKinds.Creature, "state", "STATE [SECONDS]",
@@ -341,12 +339,12 @@ public static partial class WorldConsole
          .Runs(c =>
          {
              var who = c.Creature();
-             var state = new Effect((int)EffectType.SetState) { Creator = c.Creator };
+             var state = new Effect((int)EffectTypes.SetState) { Creator = c.Creator };
              state.Ints[0] = c.Int(0);
              c.World.ApplyEffect(who, state, EffectDuration.Temporary, c.Float(1, 6f));
              // The effect list is checked after applying because an immunity can refuse the state
              // silently; the answer reports applied or refused from that check.
-             var applied = who.Effects.Exists(e => e.Type == (int)EffectType.SetState
+             var applied = who.Effects.Exists(e => e.Type == (int)EffectTypes.SetState
                  && e.Ints[0] == c.Int(0));
              return $"{who}: state {c.Int(0)} {(applied ? "applied" : "refused")}";
          });
@@ -364,12 +362,12 @@ public static partial class WorldConsole
                  // The disguise effects are copied to a list first, because RemoveEffect changes
                  // the collection being enumerated.
                  foreach (var disguise in who.Effects
-                     .Where(e => e.Type == (int)EffectType.Disguise).ToList())
+                     .Where(e => e.Type == (int)EffectTypes.Disguise).ToList())
                      c.World.RemoveEffect(who, disguise.Id);
                  return $"{who}: appearance {who.AppearanceType}";
              }
 
-             var effect = new Effect((int)EffectType.Disguise) { Creator = c.Creator };
+             var effect = new Effect((int)EffectTypes.Disguise) { Creator = c.Creator };
              effect.Ints[0] = c.Int(0);
              // ApplyTimed takes SECONDS from argument 1: permanent without it, temporary with it.
              ApplyTimed(c, who, effect, 1);
@@ -388,12 +386,12 @@ public static partial class WorldConsole
              // Ids are taken Distinct before removal so an id seen twice isn't removed twice.
              if (c.Is(0, "off"))
                  foreach (var id in who.Effects
-                     .Where(e => e.Type == (int)EffectType.VisualEffect)
+                     .Where(e => e.Type == (int)EffectTypes.Visual)
                      .Select(e => e.Id).Distinct().ToList())
                      c.World.RemoveEffect(who, id);
              else
              {
-                 var effect = new Effect((int)EffectType.VisualEffect) { Creator = c.Creator };
+                 var effect = new Effect((int)EffectTypes.Visual) { Creator = c.Creator };
                  effect.Ints[0] = c.Int(0);
                  ApplyTimed(c, who, effect, 1);
              }
@@ -411,16 +409,16 @@ public static partial class WorldConsole
              // A percent of 0 means remove rather than apply a zero-strength effect; it clears
              // both increase and decrease.
              if (c.Int(0) == 0)
-                 foreach (var id in who.Effects.Where(e => e.Type is (int)EffectType.MovementSpeedIncrease
-                     or (int)EffectType.MovementSpeedDecrease).Select(e => e.Id).Distinct().ToList())
+                 foreach (var id in who.Effects.Where(e => e.Type is (int)EffectTypes.MovementSpeedIncrease
+                     or (int)EffectTypes.MovementSpeedDecrease).Select(e => e.Id).Distinct().ToList())
                      c.World.RemoveEffect(who, id);
              else
              {
                  // The sign picks the effect type and the magnitude goes into Ints[0], so -30
                  // applies a 30 percent decrease.
                  var effect = new Effect((int)(c.Int(0) > 0
-                     ? EffectType.MovementSpeedIncrease
-                     : EffectType.MovementSpeedDecrease)) { Creator = c.Creator };
+                     ? EffectTypes.MovementSpeedIncrease
+                     : EffectTypes.MovementSpeedDecrease)) { Creator = c.Creator };
                  effect.Ints[0] = Math.Abs(c.Int(0));
                  ApplyTimed(c, who, effect, 1);
              }
@@ -437,15 +435,15 @@ public static partial class WorldConsole
              var who = c.Creature();
              // Existing deflection effects are always removed first, so switching modes never
              // stacks two; off just stops after this step.
-             foreach (var existing in who.Effects.Where(e => e.Type == (int)EffectType.AssuredDeflection).ToList())
+             foreach (var existing in who.Effects.Where(e => e.Type == (int)EffectTypes.AssuredDeflection).ToList())
                  c.World.RemoveEffect(who, existing.Id);
              if (c.Is(0, "off"))
                  return $"{who}: no assured deflection";
-             var effect = new Effect((int)EffectType.AssuredDeflection) { Creator = c.Creator };
+             var effect = new Effect((int)EffectTypes.AssuredDeflection) { Creator = c.Creator };
              // Ints[0] is 1 for reverse and 0 for plain deflection; any other word counts as
              // plain.
              effect.Ints[0] = c.Is(0, "reverse") ? 1 : 0;
-             c.World.ApplyEffect(who, effect, EffectDuration.Permanent);
+             c.World.ApplyEffect(who, effect, EffectDuration.Permanent, 0f);
              return $"{who}: assured deflection{(who.AssuredDeflectionReverse ? " (reverse)" : "")}";
          });
         r.Member(ObjectKinds.Creature, "knockdown", "[SECONDS|off]",
@@ -458,12 +456,12 @@ public static partial class WorldConsole
          {
              var who = c.Creature();
              if (c.Is(0, "off"))
-                 foreach (var id in who.Effects.Where(e => e.Type == (int)EffectType.Knockdown)
+                 foreach (var id in who.Effects.Where(e => e.Type == (int)EffectTypes.Knockdown)
                      .Select(e => e.Id).Distinct().ToList())
                      c.World.RemoveEffect(who, id);
              else
              {
-                 var effect = new Effect((int)EffectType.Knockdown) { Creator = c.Creator };
+                 var effect = new Effect((int)EffectTypes.Knockdown) { Creator = c.Creator };
                  // With SECONDS the knockdown is temporary; without it the instant form is used,
                  // which the help text says is kept until off.
                  var seconds = c.Has(0);
@@ -472,7 +470,7 @@ public static partial class WorldConsole
              }
              // The answer reads the effect list back rather than trusting the apply, so a refused
              // knockdown reports not knocked down.
-             return who.Effects.Any(e => e.Type == (int)EffectType.Knockdown)
+             return who.Effects.Any(e => e.Type == (int)EffectTypes.Knockdown)
                  ? $"{who}: knocked down ({who.ServerAnimation}), commandable {(who.Commandable ? 1 : 0)}"
                  : $"{who}: not knocked down";
          });

@@ -40,14 +40,14 @@ public static partial class WorldConsole
         var world = c.World;
         int type = c.Arg(0).ToLowerInvariant() switch
         {
-            "invisible" => (int)EffectType.Invisibility,
-            "seeinvisible" => (int)EffectType.SeeInvisible,
-            "ultravision" => (int)EffectType.Ultravision,
-            "trueseeing" => (int)EffectType.TrueSeeing,
-            "blind" => (int)EffectType.Blind,
-            "darkness" => (int)EffectType.Darkness,
-            "silence" => (int)EffectType.Silence,
-            "deaf" => (int)EffectType.Deaf,
+            "invisible" => (int)EffectTypes.Invisibility,
+            "seeinvisible" => (int)EffectTypes.SeeInvisible,
+            "ultravision" => (int)EffectTypes.Ultravision,
+            "trueseeing" => (int)EffectTypes.TrueSeeing,
+            "blind" => (int)EffectTypes.Blindness,
+            "darkness" => (int)EffectTypes.Darkness,
+            "silence" => (int)EffectTypes.Silence,
+            "deaf" => (int)EffectTypes.Deaf,
             _ => -1,
         };
         if (type < 0)
@@ -67,15 +67,15 @@ public static partial class WorldConsole
             }
             return $"{cr} effects cleared";
         }
-        bool timed = type is (int)EffectType.Invisibility or (int)EffectType.Blind;
+        bool timed = type is (int)EffectTypes.Invisibility or (int)EffectTypes.Blindness;
         // Only invisibility and blind take a level from argument 1, which pushes their seconds to
         // argument 2. Without a level, blind uses 16 and the others use 1.
         int argument = timed && c.Has(1) ? c.Int(1)
-            : type == (int)EffectType.Blind ? 16 : 1;
-        var effect = type != (int)EffectType.Invisibility
+            : type == (int)EffectTypes.Blindness ? 16 : 1;
+        var effect = type != (int)EffectTypes.Invisibility
             ? new Effect(type) { Creator = c.Creator }
             : world.InvisibilityEffect(argument, c.Creator);
-        if (type == (int)EffectType.Blind)
+        if (type == (int)EffectTypes.Blindness)
         {
             effect.Ints[0] = argument;
         }

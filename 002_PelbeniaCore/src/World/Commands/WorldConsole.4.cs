@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Pelbenia.Core.Automation;
-using Pelbenia.Core.Combat;
-using Pelbenia.Core.Data;
 using Pelbenia.Core.Scripting;
 
 namespace Pelbenia.Core.World.Commands;
@@ -326,7 +324,7 @@ public static partial class WorldConsole
         Talk(r, "active", "1 while a conversation runs (not ended)", t => Bool(t is not null));
         Talk(r, "resref", "the running conversation's DLG ResRef (empty with none)", t => t?.ResRef ?? "");
         Talk(r, "entry", "the DLG EntryList index of the entry shown (empty on a reply list or with none)",
-            t => t?.EntryIndex?.ToString(Inv) ?? "");
+            t => EntryIndex(t));
         Talk(r, "node", "the node shown, as a selector: E7 an entry, R12 a reply (empty with none)",
             t => t is null ? "" : DialogNodeRef.Current(t)?.ToString() ?? "");
         Talk(r, "owner", "the conversation owner's tag (OBJECT_SELF of its scripts; empty for the player)",

@@ -1,7 +1,4 @@
 using System.Globalization;
-using Pelbenia.Core.Mod;
-using Pelbenia.Core.Plot;
-using Pelbenia.Core.Save;
 
 namespace Pelbenia.Core.World.Commands;
 

@@ -122,7 +122,7 @@ public static partial class WorldConsole
                 var (duration, seconds) = c.Has(1)
                     ? c.Is(1, "perm") ? (EffectDuration.Permanent, 0f) : (EffectDuration.Temporary, c.Float(1))
                     : (EffectDuration.Instant, 0f);
-                c.World.ApplyEffect(c.Object(), e, duration, seconds, runScripts: false);
+                c.World.ApplyEffect(c.Object(), e, duration, seconds, fromScript: false);
                 return "visual effect " + c.Arg(0);
             });
         r.Member(ObjectKinds.Placed, "beam", "ROW OTHER [SECONDS] [NODE]", "EffectBeam(ROW, this object, NODE, FALSE) applied temporary to OTHER, made by this object (k_sp1_generic's call); e.g. 2038 Force Lightning, 2029 Drain Life").Arg("ROW", "a beam row (2026-2029, 2037, 2038, 2049-2053, 2061, 2065, 2066)").Arg("OTHER", "the object the beam goes to").Arg("SECONDS", "its duration", "3").Arg("NODE", "the BODY_NODE it starts from", "0, the hand").Answers("`beam ROW from TAG to OTHER for S s`").Cites("effects.md 3, 6")
@@ -143,7 +143,7 @@ public static partial class WorldConsole
                 // Without a third argument the beam lasts 3 seconds, so "beam 2038 OTHER" equals
                 // "beam 2038 OTHER 3".
                 var seconds = c.Float(2, 3f);
-                c.World.ApplyEffect(to, e, EffectDuration.Temporary, seconds, runScripts: false);
+                c.World.ApplyEffect(to, e, EffectDuration.Temporary, seconds, fromScript: false);
                 return $"beam {c.Arg(0)} from {from} to {to} for {seconds} s";
             });
         Area(r);

@@ -1,6 +1,4 @@
 using Pelbenia.Core.Audio;
-using Pelbenia.Core.Creatures;
-using Pelbenia.Core.Items;
 using Pelbenia.Core.Scripting;
 using VMath = System.Numerics;
 

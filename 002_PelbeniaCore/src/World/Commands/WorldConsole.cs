@@ -54,7 +54,7 @@ public static partial class WorldConsole
     }
 
     /// <summary>An attack roll's value the way a forced roll's setting and a record's readback print it.</summary>
-    static string AttackRollName(ForcedAttackRoll forced) => forced switch
+    static string AttackRollName(ForcedAttackRoll? forced) => forced switch
     {
         ForcedAttackRoll.Hit => "hit",
         ForcedAttackRoll.Miss => "miss",
@@ -193,7 +193,7 @@ public static partial class WorldConsole
         // The class slots and ability scores, what a check's character creation asserts
         // (research/control-channel.md 16.1).
         creature = r.Member(ObjectKinds.Creature, "classes", helpText: "its class slots as CLASS:LEVEL (classes.2da rows), comma-separated (e.g. 0:1, a level-1 soldier): asserts a start's class and level")
-            .Reads(c => string.Join(",", c.Creature().Classes.Select(x => $"{x.ClassId}:{x.Level}")));
+            .Reads(c => string.Join(",", c.Creature().Classes.Select(x => $"{x.Class}:{x.Level}")));
         creature = r.Member(ObjectKinds.Creature, "abilities", helpText: "its base ability scores, Str,Dex,Con,Int,Wis,Cha (no effects; e.g. 16,14,14,10,12,10): asserts a start's attributes")
             .Reads(c => string.Join(",", c.Creature().Abilities.Select(a => a.ToString(Inv))));
 

@@ -93,7 +93,7 @@ public abstract class TrackFollower : MiniGameObject
         // Track playback rate is speed scaled by 0.01, so a speed of 100 plays the clip at normal
         // rate; a single loop plays once, any other count loops.
         if (Running)
-            TrackModel.Play("track", speed * 0.01f, ClipFlags.Continuous | (NumLoops == 1 ? ClipFlags.Once : ClipFlags.Loop));
+            TrackModel.Play("track", speed * 0.01f, ClipFlags.NoBlend | (NumLoops == 1 ? ClipFlags.FireAndForget : ClipFlags.LoopEvent));
     }
 
     // Places the hook, the models and the guns.

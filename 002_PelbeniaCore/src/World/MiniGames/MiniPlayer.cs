@@ -46,7 +46,7 @@ public sealed class MiniPlayer : TrackFollower
 
     // Aim rotation and transform.
     public Matrix4x4 AimRotation =>
-        Game.Type is MiniGameType.TSL ? TurretRotation(Offset) : Matrix4x4.Identity;
+        Game.Type is (int)MiniGameType.TSL ? TurretRotation(Offset) : Matrix4x4.Identity;
     /// <summary>
     /// In TSL the offset holds turret angles in degrees rather than a translation.
     /// </summary>
@@ -90,7 +90,7 @@ public sealed class MiniPlayer : TrackFollower
             return Matrix4x4.CreateTranslation(HookWorld.Translation);
         // Rotating models follow the aim transform in this game type,
         // else the player offset.
-        if (Game.Type == MiniGameType.TSL)
+        if (Game.Type == (int)MiniGameType.TSL)
             return AimWorld;
         // Outside TSL the offset moves the model within the hook's frame.
         return Matrix4x4.CreateTranslation(Offset) * HookWorld;
@@ -115,7 +115,7 @@ public sealed class MiniPlayer : TrackFollower
             return value;
         }
         // Infinite axes wrap around a full turn in this game type.
-        if (Game.Type == MiniGameType.TSL)
+        if (Game.Type == (int)MiniGameType.TSL)
         {
             // Wrapping shifts by only one turn: 370 becomes 10, while 730 stays above 359 until
             // the next call.
