@@ -106,21 +106,21 @@ public sealed class AreaScreens
             loaded.Root.AddChild(FrameOrder.Place(tutorial, 1180));
             // Keeps the tutorial's own input live while the tree is paused; it sits under the area
             // root, so it goes when the area is torn down.
-            tutorial.ProcessMode = ProcessModeEnum.Always;
+            tutorial.ProcessMode = Node.ProcessModeEnum.Always;
             tutorial.Initialize(world, s.Gui, s.Ui);
             tutorial.AutoClose = s.TutorialAutoClose;
 
             var datapads = Datapads = new DatapadWindow { Name = "Datapads" };
             loaded.Root.AddChild(FrameOrder.Place(datapads, 1190));
             // Always, like the tutorial, so datapads can be read while paused.
-            datapads.ProcessMode = ProcessModeEnum.Always;
+            datapads.ProcessMode = Node.ProcessModeEnum.Always;
             datapads.Initialize(world, s.Gui, s.Ui);
 
             // A script-opened transmission / diary letter — the in-game reader.
             var scriptMessage = ScriptMessage = new ScriptMessageWindow { Name = "ScriptMessage" };
             loaded.Root.AddChild(FrameOrder.Place(scriptMessage, 1195));
             // Always, so a script can show a message while the tree is paused.
-            scriptMessage.ProcessMode = ProcessModeEnum.Always;
+            scriptMessage.ProcessMode = Node.ProcessModeEnum.Always;
             scriptMessage.Initialize(world, s.Gui, s.Ui);
 
             var credits = Credits = new CreditsScreen { Name = "Credits" };
@@ -210,7 +210,7 @@ public sealed class AreaScreens
 
             // Runs while the tree is paused, so numbers already on screen keep moving and fading
             // under the pause screen.
-            var floatingText = FloatingText = new FloatingTextLayer { Name = "FloatingText", ProcessMode = ProcessModeEnum.Always };
+            var floatingText = FloatingText = new FloatingTextLayer { Name = "FloatingText", ProcessMode = Node.ProcessModeEnum.Always };
             s.Ui.AddChild(floatingText);
             // Index 1 keeps floating numbers just above the world layer and below every window
             // added to the UI canvas.

@@ -55,10 +55,10 @@ public static class ConsoleLog
     /// <summary>Block until every queued line has been written or the timeout passes.</summary>
     public static void Flush(int timeoutMs = 2000)
     {
-        var deadline = Environment.TickCount64 + timeoutMs;
+        var deadline = System.Environment.TickCount64 + timeoutMs;
         // TickCount64 does not wrap, so the deadline holds, and Flush gives up after the timeout
         // even if lines remain.
-        while (Volatile.Read(ref _pending) > 0 && Environment.TickCount64 < deadline)
+        while (Volatile.Read(ref _pending) > 0 && System.Environment.TickCount64 < deadline)
             Thread.Sleep(1);
     }
 }

@@ -152,11 +152,11 @@ internal sealed partial class DevHost
         Caption(root, "Tab strip: Pad (bumper glyphs) / mouse and keyboard", x, y, 600f);
         y += 28f;
         var padStrip = Place(root, new UiTabStrip { Align = HorizontalAlignment.Left, Current = 0,
-                                                    Glyphs = GalleryGlyphs(InputModeKind.Controller, PadFamily.Xbox) }, x, y, 600f, 72f);
+                                                    Glyphs = GalleryGlyphs(InputModeKind.Pad, PadFamily.Xbox) }, x, y, 600f, 72f);
         padStrip.SetTabs(tabIcons);
         y += 80f;
         var mouseStrip = Place(root, new UiTabStrip { Align = HorizontalAlignment.Left, Current = 2,
-                                                      Glyphs = GalleryGlyphs(InputModeKind.KeyboardMouse, null) }, x, y, 600f, 72f);
+                                                      Glyphs = GalleryGlyphs(InputModeKind.MouseKeyboard, null) }, x, y, 600f, 72f);
         mouseStrip.SetTabs(tabIcons);
         y += 96f;
 
@@ -164,14 +164,14 @@ internal sealed partial class DevHost
         y += 28f;
         Prompt[] prompts =
         {
-            new("Equip", PadButton.A, "DefaultAction", InputContexts.Gameplay) { Disabled = true },
-            new("Exit", PadButton.Start, Context: InputContexts.Inventory, Esc: "ESC"),
+            new("Equip", PadButton.South, "DefaultAction", InputContexts.PC) { Disabled = true },
+            new("Exit", PadButton.Start, Context: InputContexts.PCGUI, Esc: "ESC"),
         };
         (InputModeKind? Mode, PadFamily? Family)[] modes =
         {
-            (InputModeKind.Controller, PadFamily.Xbox),
-            (InputModeKind.Controller, PadFamily.PlayStation),
-            (InputModeKind.KeyboardMouse, null),
+            (InputModeKind.Pad, PadFamily.Xbox),
+            (InputModeKind.Pad, PadFamily.PlayStation),
+            (InputModeKind.MouseKeyboard, null),
             (null, null),
         };
         foreach ((InputModeKind? mode, PadFamily? family) in modes)
@@ -210,7 +210,7 @@ internal sealed partial class DevHost
                  + "its balance is poor but the edge holds. Damage 4-9, slashing. "
                  + "Upgrades: an energy cell and an edge. The text continues past the panel's " +
                    "bottom so the scroll prompt shows.",
-            Glyphs = GalleryGlyphs(InputModeKind.Controller, PadFamily.Xbox),
+            Glyphs = GalleryGlyphs(InputModeKind.Pad, PadFamily.Xbox),
         }, x, y, 600f, 180f);
 
         return root;
@@ -234,13 +234,13 @@ internal sealed partial class DevHost
     private void FillGalleryShell(UiMenuShell shell, UiIcons icons)
     {
         // Glyphs are set first so the tabs and prompts assigned next use the Xbox pad glyphs.
-        shell.UseGlyphs(GalleryGlyphs(InputModeKind.Controller, PadFamily.Xbox));
+        shell.UseGlyphs(GalleryGlyphs(InputModeKind.Pad, PadFamily.Xbox));
         shell.TabName.Text = "EQUIP";
         shell.Header.Title = "Left Weapon";
         shell.Tabs.SetTabs(UiTabIcons.Order);
         shell.Tabs.Current = 0;
-        shell.Prompts.SetPrompts(new[] { new Prompt("Equip", PadButton.A, Context: InputContexts.Inventory) { Disabled = true },
-                                         new Prompt("Exit", PadButton.Start, Context: InputContexts.Inventory) });
+        shell.Prompts.SetPrompts(new[] { new Prompt("Equip", PadButton.South, Context: InputContexts.PCGUI) { Disabled = true },
+                                         new Prompt("Exit", PadButton.Start, Context: InputContexts.PCGUI) });
 
         Texture2D p1 = FirstTexture(icons, "po_pcarth", "po_patton");
         Texture2D p2 = FirstTexture(icons, "po_pbastila", "po_pkreia");
@@ -291,8 +291,8 @@ internal sealed partial class DevHost
         Place(content, new UiText { Text = "+3", FontSize = 26, ColorRole = UiColorRole.BodyText }, ax + 380f, ay + 410f, 110f, 34f);
 
         // The prompt bar, bottom.
-        var prompt = Place(content, new UiPromptBar { Vertical = false, Glyphs = GalleryGlyphs(InputModeKind.Controller, PadFamily.Xbox) }, ax + 40f, ay + 500f, 400f, 44f);
-        prompt.SetPrompts(new[] { new Prompt("Switch Weapons", PadButton.X, Context: InputContexts.Inventory) });
+        var prompt = Place(content, new UiPromptBar { Vertical = false, Glyphs = GalleryGlyphs(InputModeKind.Pad, PadFamily.Xbox) }, ax + 40f, ay + 500f, 400f, 44f);
+        prompt.SetPrompts(new[] { new Prompt("Switch Weapons", PadButton.West, Context: InputContexts.PCGUI) });
     }
 
     // Checks for overflow: walks every visible UiRoot for controls that stick

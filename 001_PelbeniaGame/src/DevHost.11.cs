@@ -237,26 +237,26 @@ internal sealed partial class DevHost
     /// <summary>The button prompts the inspect window checks, in request order.</summary>
     private static readonly Prompt[] CheckPrompts =
     [
-        new("Select", PadButton.A, mouse: MouseInput.Left, contexts: InputContexts.Gui),
-        new("Back", PadButton.B, contexts: InputContexts.Gui, keyboardOverride: "ESC"),
-        new("Use (DefaultAction)", PadButton.X, "DefaultAction"),
-        new("Party (ChangeChar)", PadButton.Y, "ChangeChar"),
-        new("Prev target", PadButton.LC, "SelectPrev"),
-        new("Next target", PadButton.RC, "SelectNext"),
-        new("Prev tab", PadButton.LT, contexts: InputContexts.Gui, keyboardOverride: "LEFT_ARROW"),
-        new("Next tab", PadButton.RT, contexts: InputContexts.Gui, keyboardOverride: "RIGHT_ARROW"),
-        new("Move", PadButton.Left, "ActionUp"),
-        new("Camera", PadButton.Down, contexts: InputContexts.Gui,
+        new("Select", PadButton.South, mouse: MouseInput.Left, contexts: InputContexts.PCGUI),
+        new("Back", PadButton.East, contexts: InputContexts.PCGUI, keyboardOverride: "ESC"),
+        new("Use (DefaultAction)", PadButton.West, "DefaultAction"),
+        new("Party (ChangeChar)", PadButton.North, "ChangeChar"),
+        new("Prev target", PadButton.LeftStickPress, "SelectPrev"),
+        new("Next target", PadButton.RightStickPress, "SelectNext"),
+        new("Prev tab", PadButton.LeftTrigger, contexts: InputContexts.PCGUI, keyboardOverride: "LEFT_ARROW"),
+        new("Next tab", PadButton.RightTrigger, contexts: InputContexts.PCGUI, keyboardOverride: "RIGHT_ARROW"),
+        new("Move", PadButton.DpadLeft, "ActionUp"),
+        new("Camera", PadButton.DpadDown, contexts: InputContexts.PCGUI,
             mouse: MouseInput.Right),
-        new("Unbound action (L3)", PadButton.LS, "NoSuchAction"),
-        new("Stealth (R3)", PadButton.RS, contexts: InputContexts.Gui, keyboardOverride: "NUMPAD4"),
-        new("Scroll", PadButton.Up, contexts: InputContexts.Gui, mouse: MouseInput.WheelUp),
-        new("D-pad", PadButton.DpadUp, contexts: InputContexts.Gui, keyboardOverride: "UP_ARROW"),
-        new("Up", PadButton.DpadRight, contexts: InputContexts.Gui, keyboardOverride: "PAGEUP"),
+        new("Unbound action (L3)", PadButton.LeftStick, "NoSuchAction"),
+        new("Stealth (R3)", PadButton.RightStick, contexts: InputContexts.PCGUI, keyboardOverride: "NUMPAD4"),
+        new("Scroll", PadButton.DpadUp, contexts: InputContexts.PCGUI, mouse: MouseInput.WheelUp),
+        new("D-pad", PadButton.DpadUp, contexts: InputContexts.PCGUI, keyboardOverride: "UP_ARROW"),
+        new("Up", PadButton.DpadRight, contexts: InputContexts.PCGUI, keyboardOverride: "PAGEUP"),
         new("Equip", PadButton.DpadLeft, "Equip"),
         new("Menu", PadButton.Start, "GUI"),
-        new("Map", PadButton.Back, "Map"),
-        new("Disabled", PadButton.A, contexts: InputContexts.Gui, keyboardOverride: "SPACE") { Disabled = true },
+        new("Map", PadButton.Select, "Map"),
+        new("Disabled", PadButton.South, contexts: InputContexts.PCGUI, keyboardOverride: "SPACE") { Disabled = true },
     ];
 
     /// <summary>
@@ -337,8 +337,8 @@ internal sealed partial class DevHost
         {
             var theme = c.Arg(0).ToLowerInvariant() switch
             {
-                "k1" => GameKind.Kotor,
-                "tsl" => GameKind.TheSithLords,
+                "k1" => GameKind.K1,
+                "tsl" => GameKind.TSL,
                 _ => throw c.Usage(),
             };
             // The override is kept so that later reports show it ahead of the install's game.
@@ -348,7 +348,7 @@ internal sealed partial class DevHost
 
         // Precedence runs from the console override, to the install's game, to K1 when neither is
         // present.
-        return "theme: " + (_uiTheme ?? _main._install?.Game ?? GameKind.Kotor);
+        return "theme: " + (_uiTheme ?? _main._install?.Game ?? GameKind.K1);
     }
 
     /// <summary>The live dialogue UI's dump.</summary>

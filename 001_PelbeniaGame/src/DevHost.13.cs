@@ -203,7 +203,7 @@ internal sealed partial class DevHost
             input.Force(call.Arg(0).ToLowerInvariant() switch
             {
                 "pad" => InputModeKind.Pad,
-                "mouse" => InputModeKind.Mouse,
+                "mouse" => InputModeKind.MouseKeyboard,
                 _ => throw call.Usage(),
             });
         }

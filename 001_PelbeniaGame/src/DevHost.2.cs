@@ -203,7 +203,7 @@ internal sealed partial class DevHost
                 // The game options are written as well as the live flag, so the choice is kept in
                 // the options and not only in this session. The flag is still set when no game
                 // data is loaded.
-                if (_main._data is { } fireData) fireData.Options.Pelbenia.FireEffects = enhanced ? FireEffectsMode.Pelbenia : FireEffectsMode.Original;
+                if (_main._data is { } fireData) fireData.Options.Pelbenia.FireEffects = enhanced ? FireEffectsMode.Enhanced : FireEffectsMode.Original;
                 FireVolume.Enabled = enhanced;
             }
             return FireVolume.Describe();

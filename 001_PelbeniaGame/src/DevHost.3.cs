@@ -391,7 +391,7 @@ internal sealed partial class DevHost
         if (_main._area?.World is not { } world)
             throw new ConsoleException("no module loaded");
         // Any install that is not K2, including none at all, is saved as K1.
-        var scenario = Scenario.Capture(world, _main._area.ModuleName, _main._install?.Game == Pelbenia.Core.Game.GameKind.K2 ? "TSL" : "K1");
+        var scenario = Scenario.Capture(world, _main._area.ModuleName, _main._install?.Game == Pelbenia.Core.Game.GameKind.TSL ? "TSL" : "K1");
         Directory.CreateDirectory(ScenarioDirectory());
         // The name is used as given; saving under an existing name overwrites that file.
         var path = Path.Combine(ScenarioDirectory(), name + ".jsonc");
@@ -459,7 +459,7 @@ internal sealed partial class DevHost
                 mode.Pinned = Pelbenia.Core.Input.InputModeKind.Pad;
                 break;
             case "mouse":
-                mode.Pinned = Pelbenia.Core.Input.InputModeKind.Mouse;
+                mode.Pinned = Pelbenia.Core.Input.InputModeKind.MouseKeyboard;
                 break;
             // An unrecognised word gives null; no argument falls through and only reports.
             case not null:

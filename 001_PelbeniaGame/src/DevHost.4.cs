@@ -465,7 +465,7 @@ internal sealed partial class DevHost
                 reply.Lines.Add(DescribeWait(spec)+" ok");
             };
         });
-        Add("use","use TAG","acts on the object as clicking it does (focus, path, use or attack); replies at once, or once Pelbenia's hold after a conversation is over",ControlUse);
+        Add("use","use TAG","acts on the object as clicking it does (focus, path, use or attack); replies at once, or once Pelbenia's hold after a conversation is over",RunUseCommand);
         Add("focus","focus TAG","makes the object the leader's focus as a click on it does, with no order (its name group and target boxes show); replies at once",(line,reply)=>
         {
             ExpectArgs(line,1,1,"focus TAG");
@@ -483,7 +483,7 @@ internal sealed partial class DevHost
         });
         Add("reply","reply N|last|R<index>|\"REGEX\"|route:TARGET",
             "picks a reply of the list waiting now (wait replies first): the Nth shown (1-based), the last (the usual \"I'll be going now.\"), the DLG's ReplyList index, the first whose text matches REGEX (case-insensitive), or the one on the shortest route to TARGET (E7, R12, SCRIPT); no match: error listing the replies shown (docs/control-channel.md \"Dialogue selectors and routes\")",
-            ControlPickReply);
+            ReplyCommand);
         Add("skip","skip","skips the current conversation line's hold (as a click does, skippable or not)",(line,reply)=>
         {
             if(!_main.SkipConversationLine(allowAdvance:true)) reply.Fail("no conversation line is shown");
@@ -534,40 +534,40 @@ internal sealed partial class DevHost
         });
         Add("mouse","mouse BUTTONS HOLD [X Y [DX DY]]",
             "presses l/r (d a double click's second, ^/v one wheel notch up/down each, - = a move only) at window pixel X,Y (default the centre) and releases them HOLD game-clock seconds later, last first (as --automouse); with DX DY, a mouse motion of DX,DY pixels on every frame while held (a right-button drag turns the camera by mouse look); replies after the release",
-            ControlMouse);
+            RunMouseCommand);
         Add("click","click [GUI/]TAG[#N]|world/TAG [BUTTONS] [HOLD]",
             "clicks the shown GUI control with that .gui tag (topmost first; GUI/ and #N pick among several) at the centre of its live screen rect, or the world object world/TAG at a point the world pick gives it at (checked hovered first), through the mouse command's input path: BUTTONS as mouse (default l), HOLD game-clock seconds (default 0.05); replies with the control, rect, point and the release after it",
-            ControlClick);
+            RunClickLikeCommand);
         Add("hover","hover [GUI/]TAG[#N]|world/TAG [HOLD]",
             "moves the pointer onto the shown GUI control or the world object world/TAG (as click, no button) and replies HOLD game-clock seconds later (default 0.1)",
-            ControlHover);
+            RunHoverCommand);
         Add("drag","drag [GUI/]TAG[#N]|X,Y [GUI/]TAG[#N]|X,Y [HOLD]",
             "drags the first shown GUI control (or window point X,Y: a scroll thumb) onto the second (GuiControlNode.Draggable: the pazaak cards): the primary button goes down at the first's centre, the pointer moves to the second's centre in 8 frames with the button held, and comes up there; replies with both controls and points after the drop, or with HOLD (game-clock seconds) at once on arrival, the release HOLD seconds later (a screenshot of the card at the pointer)",
-            ControlDrag);
+            RunDragCommand);
         Add("key","key [Alt+]NAME [HOLD]",
             "holds a physical key (Godot Key name, e.g. W, Space, Escape) for HOLD real seconds (default 0.1; as --holdkey); replies after the release. Alt+ sends it with Alt held, as an Alt chord (Alt+F4: no Quicksave; the window isn't closed)",
-            ControlKey);
+            RunKeyCommand);
         Add("keydown","keydown NAME",
             "presses a physical key and leaves it held (Godot Key name); replies at once: release it with keyup",
-            ControlKeyDown);
+            RunKeyDownCommand);
         Add("keyup","keyup NAME",
             "releases a key keydown held; replies at once",
-            ControlKeyUp);
+            RunKeyUpCommand);
         Add("pad","pad stick left|right X Y [HOLD] | pad button NAME [HOLD | bounce MS] | pad",
             "the virtual pad (device 15, the only pad check runs read unless --realpads) through Godot's input: stick sets a stick to X,Y (each -1..1, x right and y UP positive) and leaves it there, or for HOLD real seconds and then centres it, replying after; button presses and releases NAME as the console's ui.pad (a b x y lb rb start back up down left right lt rt l3 r3), or with HOLD (not lt rt) lets it go HOLD real seconds later, as a real press, replying after, or with bounce MS presses it for 0.1 s and again MS ms after its release, as a bouncing real switch, on the pad that goes through the real pads' bounce filter (device 14; research/gamepad.md 12.9), replying after; alone, the sticks as the world reads them (PadSticks)",
-            ControlPad);
+            RunPadCommand);
         Add("mousemove","mousemove DX DY FRAMES",
             "moves the mouse DX,DY window pixels (y down positive) on each of the next FRAMES frames: in a mini-game the turret's pointer from the centre, as the pointer read before the recentring (the turret's aim, turret-minigame.md 4.3); in freelook a mouse motion event of that size (its look about, camera.md 12j); works unfocused; replies after the last",
-            ControlMouseMove);
+            RunMouseMoveCommand);
         Add("screenshot","screenshot PATH [X Y W H]",
             "saves the next drawn frame as a PNG, or only the window-pixel rectangle X,Y,W,H of it (relative paths: the working directory); replies once written",
-            ControlScreenshot);
+            RunScreenshotCommand);
         Add("sheet","sheet PATH [COLUMNS] [WIDTH]",
             "tiles every screenshot this run's commands saved, in order (left to right, then down), each scaled to WIDTH px (default 640; 3 columns), into one PNG",
-            ControlSheet);
+            RunSheetCommand);
         Add("failon","failon REGEX",
             "in a probe file: fails the probe (exit 1) at the first output line from now on that matches REGEX (case-insensitive, e.g. failon script error); no effect otherwise",
-            ControlFailOn);
+            RunFailOnCommand);
         Add("timescale","timescale X","runs the game X times as fast (as --timescale)",(line,reply)=>
         {
             ExpectArgs(line,1,1,"timescale X");

@@ -144,8 +144,8 @@ internal sealed partial class DevHost
         var (cached, cpu) = TextureCache.Retained();
         reply.Add(string.Create(CultureInfo.InvariantCulture, $"tex_cached={cached} tex_cpu_retained_mb={cpu / 1048576.0:0.0}"));
         // Upload kinds are listed largest first, each with its count and its size in MB.
-        foreach (var (kind, t) in TextureCache.UploadStats.OrderByDescending(p => p.Value.bytes))
-            reply.Add(string.Create(CultureInfo.InvariantCulture, $"tex_upload={kind.Replace(' ', '_')} n={t.count} mb={t.bytes / 1048576.0:0.0}"));
+        foreach (var (kind, t) in TextureCache.UploadStats.OrderByDescending(p => p.Value.Bytes))
+            reply.Add(string.Create(CultureInfo.InvariantCulture, $"tex_upload={kind.Replace(' ', '_')} n={t.Count} mb={t.Bytes / 1048576.0:0.0}"));
         var root = ((SceneTree)Godot.Engine.GetMainLoop()).Root;
         reply.Add(_main.RootView.Describe());
         reply.Add($"vp_root size={root.Size} msaa={root.Msaa3D} ssaa={root.ScreenSpaceAA} scale3d={root.Scaling3DScale} disable3d={root.Disable3D} hdr2d={root.UseHdr2D} posatlas={root.PositionalShadowAtlasSize} dirshadow={ProjectSettings.GetSetting("rendering/lights_and_shadows/directional_shadow/size")}");

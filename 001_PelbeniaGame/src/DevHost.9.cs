@@ -115,7 +115,7 @@ r.BindRead("ui.transitexit", ui => TransitExitMember(_main));
         string[] tokens = arg.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         // When both "tsl" and "k1" are given, "tsl" wins. With neither, the installed game's
         // palette is used.
-        GameKind game = tokens.Contains("tsl", StringComparer.OrdinalIgnoreCase) ? GameKind.Tsl
+        GameKind game = tokens.Contains("tsl", StringComparer.OrdinalIgnoreCase) ? GameKind.TSL
             : tokens.Contains("k1", StringComparer.OrdinalIgnoreCase) ? GameKind.K1 : _main._install.Game;
         Ui.Components.UiStyle.Use(game);
         var icons = new UiIcons(_main._data.Resources);

@@ -112,7 +112,7 @@ internal static class ExitGuard
     Volatile.Write(ref _exiting, 1);
 
     // Lets the drain be switched off.
-    if (Environment.GetEnvironmentVariable("PELBENIA_EXIT_DRAIN") == "0")
+    if (System.Environment.GetEnvironmentVariable("PELBENIA_EXIT_DRAIN") == "0")
     {
       return true;
     }
@@ -160,7 +160,7 @@ internal static class ExitGuard
   /// </summary>
   private static void SlowOnPurpose()
   {
-    var spec = Environment.GetEnvironmentVariable("PELBENIA_EXIT_SLOW");
+    var spec = System.Environment.GetEnvironmentVariable("PELBENIA_EXIT_SLOW");
     // An unset, non-numeric, zero or negative value adds no delay.
     if (!int.TryParse(spec, System.Globalization.NumberStyles.Integer,
           System.Globalization.CultureInfo.InvariantCulture, out var ms)
@@ -180,7 +180,7 @@ internal static class ExitGuard
   /// </summary>
   public static void StartWatchdog(bool drained)
   {
-    if (Environment.GetEnvironmentVariable("PELBENIA_EXIT_WATCHDOG") == "0")
+    if (System.Environment.GetEnvironmentVariable("PELBENIA_EXIT_WATCHDOG") == "0")
     {
       return;
     }

@@ -34,6 +34,18 @@ public static class HeldInput
             FlushedButtons.Remove(mouse.ButtonIndex);
     }
 
+    // Records every key and button the state reads as down, so each answers up until seen again.
+    public static void Flush()
+    {
+        _allKeys ??= System.Enum.GetValues<Key>();
+        foreach (Key key in _allKeys)
+            if (key != Key.None && Input.IsPhysicalKeyPressed(key))
+                FlushedKeys.Add(key);
+        foreach (MouseButton button in System.Enum.GetValues<MouseButton>())
+            if (button != MouseButton.None && Input.IsMouseButtonPressed(button))
+                FlushedButtons.Add(button);
+    }
+
     public static bool KeyHeld(Key key)
     {
         if (TextFocus)

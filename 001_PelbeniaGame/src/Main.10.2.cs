@@ -145,7 +145,7 @@ public partial class Main : Node3D
         var orbit = _cameras.Orbit;
         KeyBindings? keys = orbit?.Keys;
         if (keys == null || _area?.World == null) return false;
-        var contexts = _cameras.InFreeLook ? InputContexts.InFreeLook : InputContexts.Normal;
+        var contexts = _cameras.InFreeLook ? InputContexts.FreeLook : InputContexts.PC;
         bool onSave = keys.Is(key, "Quicksave", contexts);
         // A key bound to both actions counts as a quicksave only.
         bool onLoad = !onSave && keys.Is(key, "QUICKLOAD", contexts);
@@ -386,7 +386,7 @@ public partial class Main : Node3D
                 _pendingCampaign = campaign;
                 plan = campaign.PendingLoad!;
             }
-            if (plan.Kind == SaveKind.InGame)
+            if (plan.Kind == SaveKind.Normal)
             {
                 // Clearing PendingLoad marks the plan as consumed; the next scene takes its state
                 // from _pendingCampaign instead.

@@ -495,7 +495,7 @@ public partial class Main : Node3D
         {
             var tutorialsShown = charGen.TutorialsShown.ToList();
             // For games other than K2 the new game starts on the next idle frame with no wait.
-            if (_data.Install.Game != GameKind.K2)
+            if (_data.Install.Game != GameKind.TSL)
             {
                 Callable.From(() => StartNewGame(player, tutorialsShown)).CallDeferred();
                 return;
@@ -523,7 +523,7 @@ public partial class Main : Node3D
         CloseFrontEnd();
         // Only for K2 is the menu music stopped here; otherwise its track is handed on to the load
         // screen below.
-        if (_data!.Install.Game == GameKind.K2)
+        if (_data!.Install.Game == GameKind.TSL)
         {
             _menuMusic?.Stop();
         }
@@ -556,7 +556,7 @@ public partial class Main : Node3D
     private void LogStartGlobals(string kind, Campaign campaign)
     {
         // The start globals are logged only for K2.
-        if (_data!.Install.Game != GameKind.K2)
+        if (_data!.Install.Game != GameKind.TSL)
         {
             return;
         }
@@ -597,7 +597,7 @@ public partial class Main : Node3D
             [
                 new ReplySelector(ReplySelectorKind.Route, 0, null, target)
             ]);
-            _controlRouteStatus = new DialogRouteStatus(target, DialogRouteState.Pending, "set");
+            _controlRouteStatus = new DialogRouteStatus(target, DialogRouteState.Going, "set");
             ConsoleLog.Print($"dialog route: going to {target}");
         }
         _dev.ControlState.Route = _controlRouteStatus;
@@ -615,8 +615,8 @@ public partial class Main : Node3D
         var state = step.Kind switch
         {
             ReplyStepKind.Reached => DialogRouteState.Reached,
-            ReplyStepKind.Abandoned => DialogRouteState.Failed,
-            _ => _controlRoute!.Count == 0 ? DialogRouteState.Reached : DialogRouteState.Pending,
+            ReplyStepKind.Failed => DialogRouteState.Failed,
+            _ => _controlRoute!.Count == 0 ? DialogRouteState.Reached : DialogRouteState.Going,
         };
         var message = state switch
         {
@@ -629,13 +629,13 @@ public partial class Main : Node3D
         _dev.ControlState.Route = _controlRouteStatus;
         // Once reached or failed, the route is dropped, so later conversations fall through to the
         // scripted replies.
-        if (state != DialogRouteState.Pending)
+        if (state != DialogRouteState.Going)
         {
             _controlRoute = null;
         }
         // Only a Choose step picks a reply; any other step leaves the choice to the usual
         // handling.
-        if (step.Kind != ReplyStepKind.Choose)
+        if (step.Kind != ReplyStepKind.Pick)
         {
             return false;
         }
@@ -674,7 +674,7 @@ public partial class Main : Node3D
             return false;
         }
         ConsoleLog.Print("replies: " + step.Message);
-        if (step.Kind != ReplyStepKind.Choose)
+        if (step.Kind != ReplyStepKind.Pick)
         {
             return false;
         }

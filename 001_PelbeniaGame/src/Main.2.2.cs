@@ -160,7 +160,7 @@ namespace Pelbenia.Game
         /// Only TSL gets its own icon; any other game keeps the one set at startup.
         private static void SetGameIcon(GameKind game)
         {
-            if (game != GameKind.TheSithLords) return;
+            if (game != GameKind.TSL) return;
             NativeWindow.SetIcon("res://icon-tsl.ico");
             // The TSL build carries its own application identity, which stops the two games
             // sharing a taskbar button.
@@ -194,7 +194,7 @@ namespace Pelbenia.Game
                 _resources.Patcher = modPatcher;
                 if (modPatcher is not null) Pelbenia.Core.Mods.ModConflictScan.Run(modPatcher, _install, _resources);
                 _data = new GameData(_install, _resources) { Log = ConsoleLog.Print };
-                Pelbenia.Core.Localization.GameStrings.Use(Strings.TlkOrEmpty, _install.Game == GameKind.TheSithLords);
+                Pelbenia.Core.Localization.GameStrings.Use(Strings.TlkOrEmpty, _install.Game == GameKind.TSL);
                 if (_data.TslLayerProblem is { } tslWarning) ConsoleLog.Print(tslWarning);
                 else if (_resources.TslLayer is { } layer) ConsoleLog.Print($"TSL layer: {layer.Install.RootPath} (base data; {layer.ServedScripts.Count} scripts as tsl_*)");
                 // Building the indexes now spends that time during startup, not in the intro's
@@ -233,7 +233,7 @@ namespace Pelbenia.Game
             WatchOptions();
             _modules = _install.ListModules();
             // With no module switch, the first run starts in the game's default opening module.
-            var initial = _args.GetValueOrDefault("module") ?? (_install.Game == GameKind.KotorI ? "end_m01aa" : "001ebo");
+            var initial = _args.GetValueOrDefault("module") ?? (_install.Game == GameKind.K1 ? "end_m01aa" : "001ebo");
             int found = System.Linq.Enumerable.ToList(_modules).FindIndex(s => s.Equals(initial, System.StringComparison.OrdinalIgnoreCase));
             // A check run quits when a requested module is missing. An interactive run falls back
             // to the first module, since a FindIndex of -1 clamps to 0.

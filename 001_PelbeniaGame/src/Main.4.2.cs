@@ -49,7 +49,7 @@ public partial class Main : Node3D
         if (@event is not InputEventKey key || !key.Pressed || key.Echo) { return; }
         // The game-over prompt: its menu keys are checked before the gameplay keys.
         if (_area is { World: { GameOver: true } dying } && _cameras.Orbit?.Keys is { } menuKeys
-            && Array.Exists(GameMenu.Tabs, tab => menuKeys.Is(key, tab.Key, InputContexts.InGameMenu)))
+            && Array.Exists(GameMenu.Tabs, tab => menuKeys.Is(key, tab.Key, InputContexts.PCGUI)))
         {
             // While the game-over prompt is up, menu-tab keys never fall through to gameplay keys,
             // even when the prompt declines them.
@@ -66,17 +66,17 @@ public partial class Main : Node3D
             // Each binding counts as consumed only when its handler returns true; a declined Pause
             // falls through to the next test.
             if (keys is not null
-                && ((keys.Is(key, "Pause", InputContexts.Gameplay) && PauseKey($"key {key.Keycode}"))
-                    || (keys.Is(key, "PartyActive", InputContexts.Gameplay) && PartyActiveKey())
-                    || (keys.Is(key, "ChangeChar", InputContexts.Gameplay) && ChangeCharKey(false))))
+                && ((keys.Is(key, "Pause", InputContexts.PC) && PauseKey($"key {key.Keycode}"))
+                    || (keys.Is(key, "PartyActive", InputContexts.PC) && PartyActiveKey())
+                    || (keys.Is(key, "ChangeChar", InputContexts.PC) && ChangeCharKey(false))))
             {
                 // Consumed by the handler.
             }
-            else if (keys?.Is(key, "Freelook", InputContexts.Gameplay) == true)
+            else if (keys?.Is(key, "Freelook", InputContexts.PC) == true)
             {
                 _cameras.EnterFreeLook("Freelook key");
             }
-            else if (keys?.Is(key, "STEALTH", InputContexts.Gameplay) == true
+            else if (keys?.Is(key, "STEALTH", InputContexts.PC) == true
                      && _area is { World: { } stealthWorld }
                      && stealthWorld.Conversation is not { Ended: false }
                      && _screens?.Menu is null or { IsOpen: false, LevelUpOpen: false }
@@ -260,7 +260,7 @@ public partial class Main : Node3D
         {
             _dev.ForgetConsoleWorld(world);
         }
-        _notifications.Reset(_install?.Game == GameKind.Swkotor);
+        _notifications.Reset(_install?.Game == GameKind.K1);
         StopAndQueueFree(_interaction);
         _interaction = null;
         StopAndQueueFree(_dialogue);
@@ -309,7 +309,7 @@ public partial class Main : Node3D
         if (_pipelineQueue != null || _install == null) { return; }
         // The compatibility renderer gets no pipeline prebuilding.
         if (RenderPath.Compatibility) { return; }
-        string gkind = _install.Game == GameKind.Swkotor2 ? "tsl" : "k1";
+        string gkind = _install.Game == GameKind.TSL ? "tsl" : "k1";
         string userDir = UserDirectory();
         _pipelineJournal = new PipelineJournal(GetTree(), userDir, gkind, PipelineSeedLists.For(gkind));
         _pipelineJournal.Connect();

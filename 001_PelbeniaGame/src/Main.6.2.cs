@@ -140,8 +140,8 @@ public partial class Main : Node3D
                 bool styleRequested = style.Equals("pelbenia", StringComparison.OrdinalIgnoreCase);
                 // With --shadowstyle= given, the saved style is ignored: only "pelbenia" picks
                 // volumetric, any other value picks blobs, soft or sharp by --softshadows=.
-                if (shadows) return styleRequested ? ShadowsLevel.Volumetric : soft ? ShadowsLevel.BlobsSoft : ShadowsLevel.BlobsSharp;
-                return ShadowsLevel.None;
+                if (shadows) return styleRequested ? ShadowsLevel.High : soft ? ShadowsLevel.Medium : ShadowsLevel.Low;
+                return ShadowsLevel.Off;
             }
             return ShadowsLevels.From(shadows, soft, _data.Options.Pelbenia.ShadowStyle);
         }

@@ -193,7 +193,7 @@ public partial class Main : Node3D
 					MiniGamePress(world, MiniGameButton.PadB);
 					break;
 				case JoyButton.RightShoulder:
-					MiniGamePress(world, MiniGameButton.PadShoulder);
+					MiniGamePress(world, MiniGameButton.PadRightShoulder);
 					break;
 				case JoyButton.Start:
 				case JoyButton.LeftShoulder:
@@ -243,21 +243,21 @@ public partial class Main : Node3D
 			case InputEventMouseMotion:
 				return true;
 			case InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left }:
-				MiniGamePress(world, MiniGameButton.Primary);
+				MiniGamePress(world, MiniGameButton.MouseLeft);
 				return true;
 			case InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Right }:
-				MiniGamePress(world, MiniGameButton.Secondary);
+				MiniGamePress(world, MiniGameButton.MouseRight);
 				return true;
 			case InputEventKey { Pressed: true, Echo: false } key:
 				// The game-context Pause key is checked first, and only while PausedBy has one of
 				// the bits in mask 9, so the same key can resume as well as pause. Every other key
 				// press is consumed whether or not it matched a binding.
-				if (((int)world.PausedBy & 9) != 0 && keys.Is(key, "Pause", InputContexts.Game))
+				if (((int)world.PausedBy & 9) != 0 && keys.Is(key, "Pause", InputContexts.PC))
 					world.MiniGamePause();
 				else if (keys.Is(key, "MGshoot", InputContexts.MiniGame))
-					MiniGamePress(world, MiniGameButton.Shoot);
+					MiniGamePress(world, MiniGameButton.MGshoot);
 				else if (keys.Is(key, "MGActionUp", InputContexts.MiniGame) || keys.Is(key, "ArrowUp", InputContexts.MiniGame))
-					MiniGamePress(world, MiniGameButton.ActionUp);
+					MiniGamePress(world, MiniGameButton.AccelerateKey);
 				else if (keys.Is(key, "Pause", InputContexts.MiniGame) || keys.Is(key, "PauseMinigame", InputContexts.MiniGame))
 					world.MiniGamePause();
 				else if (keys.Is(key, "CancleCombat", InputContexts.MiniGame))
@@ -406,17 +406,17 @@ public partial class Main : Node3D
 
 	/// <summary>Fire effects, never on the compatibility renderer.</summary>
 	private void ApplyFireEffectsOption() => FireVolume.Enabled
-		= _data.Options.Pelbenia.FireEffects == FireEffectsMode.On && !RenderPath.Compatibility;
+		= _data.Options.Pelbenia.FireEffects == FireEffectsMode.Enhanced && !RenderPath.Compatibility;
 
 	/// <summary>Haze, never on the compatibility renderer.</summary>
 	private void ApplyHazeOption() => HazeVolume.Enabled
-		= _data.Options.Pelbenia.Haze == HazeMode.On && !RenderPath.Compatibility;
+		= _data.Options.Pelbenia.Haze == HazeMode.Enhanced && !RenderPath.Compatibility;
 
 	/// <summary>The additional-lighting option switches the room lamps, saber lights and bolt lights together.</summary>
 	private void ApplyAdditionalLightingOption()
 	{
 		bool detail = _data.Options.Pelbenia.AdditionalLighting;
-		RoomLampView.Set(detail ? RoomLampMode.Both : RoomLampMode.None, RoomLampView.Evaluation);
+		RoomLampView.Set(detail ? RoomLampMode.All : RoomLampMode.Off, RoomLampView.Evaluation);
 		SaberLightView.Enabled = detail;
 		BoltLightView.Enabled = detail;
 		ConsoleLog.Print("options: lamp lighting " + (detail ? "on" : "off"));
@@ -554,7 +554,7 @@ public partial class Main : Node3D
 		SoundSettings sound = _data.Options.Sound;
 		_mixer.SetCategoryVolume(SoundCategory.Music, sound.MusicVolume * 0.01f);
 		_mixer.SetCategoryVolume(SoundCategory.Voice, sound.VoiceoverVolume * 0.01f);
-		_mixer.SetCategoryVolume(SoundCategory.Effect, sound.SoundEffectsVolume * 0.01f);
+		_mixer.SetCategoryVolume(SoundCategory.Effects, sound.SoundEffectsVolume * 0.01f);
 		ConsoleLog.Print($"options: volumes music {sound.MusicVolume}, voice {sound.VoiceoverVolume}, effects {sound.SoundEffectsVolume}");
 	}
 

@@ -299,7 +299,7 @@ public partial class Main
                 GD.PushWarning($"--ui={ui}: expected original or pelbenia");
         }
         var tslOptions = _data!.Options;
-        if (tslOptions is not null && tslOptions.GameKind == GameKind.K2)
+        if (tslOptions is not null && tslOptions.GameKind == GameKind.TSL)
         {
             // The capture runs on every save and reads whichever world is current at that moment,
             // not the one present when the hook was added.
@@ -425,7 +425,7 @@ public partial class Main
         var interaction = (_interaction is { TakesInput: true } ? _interaction : null)!;
         switch (action)
         {
-            case WorldPadAction.Primary when interaction is not null && _screens?.Hud is { } hud:
+            case WorldPadAction.Use when interaction is not null && _screens?.Hud is { } hud:
                 {
                     var used = hud.PadUse(false) switch
                     {
@@ -438,31 +438,31 @@ public partial class Main
                         world.Unpause(PauseSource.SigmerMenu);
                     return used;
                 }
-            case WorldPadAction.Secondary when interaction is not null:
+            case WorldPadAction.Queue when interaction is not null:
                 return _screens?.Hud?.PadUse(true) is HudPadUse.Used or HudPadUse.NothingThere;
-            case WorldPadAction.Tertiary when interaction is not null:
+            case WorldPadAction.FlourishOrUnqueue when interaction is not null:
                 return world.InCombatMode ? interaction.ClearOneKey() : interaction.FlourishKey();
-            case WorldPadAction.Quaternary when interaction is not null:
+            case WorldPadAction.Cancel when interaction is not null:
                 // Cancels both pending orders and combat, and always counts as handled.
                 interaction.CancelOrders(); interaction.CancelCombatKey(); return true;
-            case WorldPadAction.TargetPrev when interaction is not null:
+            case WorldPadAction.PrevTarget when interaction is not null:
                 interaction.CycleTarget(false); return true;
-            case WorldPadAction.TargetNext when interaction is not null:
+            case WorldPadAction.NextTarget when interaction is not null:
                 interaction.CycleTarget(true); return true;
             case WorldPadAction.Pause:
                 return PauseKey("pad LB");
-            case WorldPadAction.CyclePartyPrev:
+            case WorldPadAction.PrevLeader:
                 return ChangeCharKey();
-            case WorldPadAction.CyclePartyNext:
+            case WorldPadAction.ChangeLeader:
                 return ChangeCharKey(back: true);
-            case WorldPadAction.Party:
+            case WorldPadAction.Solo:
                 return PartyActiveKey();
             case WorldPadAction.Menu:
                 return OpenMenuFromPad();
-            case WorldPadAction.HudUp when interaction is not null:
-            case WorldPadAction.HudDown when interaction is not null:
-            case WorldPadAction.HudLeft when interaction is not null:
-            case WorldPadAction.HudRight when interaction is not null:
+            case WorldPadAction.BarUp when interaction is not null:
+            case WorldPadAction.BarDown when interaction is not null:
+            case WorldPadAction.BarLeft when interaction is not null:
+            case WorldPadAction.BarRight when interaction is not null:
                 return (_screens?.Hud?.PadStep(action) ?? false);
             default:
                 return false;
@@ -535,19 +535,19 @@ public partial class Main
 
     static PadButton? PadButtonOf(JoyButton button) => button switch
     {
-        JoyButton.A => PadButton.A,
-        JoyButton.B => PadButton.B,
-        JoyButton.X => PadButton.X,
-        JoyButton.Y => PadButton.Y,
-        JoyButton.Back => PadButton.Back,
+        JoyButton.A => PadButton.South,
+        JoyButton.B => PadButton.East,
+        JoyButton.X => PadButton.West,
+        JoyButton.Y => PadButton.North,
+        JoyButton.Back => PadButton.Select,
         JoyButton.Start => PadButton.Start,
         JoyButton.LeftStick => PadButton.LeftStick,
-        JoyButton.LeftShoulder => PadButton.LeftShoulder,
-        JoyButton.RightShoulder => PadButton.RightShoulder,
-        JoyButton.DpadUp => PadButton.Up,
-        JoyButton.DpadDown => PadButton.Down,
-        JoyButton.DpadLeft => PadButton.Left,
-        JoyButton.DpadRight => PadButton.Right,
+        JoyButton.LeftShoulder => PadButton.LeftBumper,
+        JoyButton.RightShoulder => PadButton.RightBumper,
+        JoyButton.DpadUp => PadButton.DpadUp,
+        JoyButton.DpadDown => PadButton.DpadDown,
+        JoyButton.DpadLeft => PadButton.DpadLeft,
+        JoyButton.DpadRight => PadButton.DpadRight,
         _ => null,
     };
 

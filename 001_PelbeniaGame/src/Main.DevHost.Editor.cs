@@ -247,7 +247,7 @@ internal sealed partial class DevHost
 
     private string ScenarioDirectory() => Path.GetFullPath(Path.Combine(
             ProjectSettings.GlobalizePath("res://"), "..", "..", "scenarios",
-            _main._install?.Game == GameKind.KotorII ? "tsl" : "k1"));
+            _main._install?.Game == GameKind.TSL ? "tsl" : "k1"));
 
         /// <summary>
         /// An existing file path is used as given. Otherwise the name is tried in the scenario
@@ -288,7 +288,7 @@ internal sealed partial class DevHost
                     ? ItemTemplateIndex.ForInstall(_main._install, _main._resources)
                     : null;
                 scenario = OriginalSave.ToScenario(name,
-                    _main._install?.Game == GameKind.KotorII ? "TSL" : "K1", partyTemplate, itemTemplates,
+                    _main._install?.Game == GameKind.TSL ? "TSL" : "K1", partyTemplate, itemTemplates,
                     message => ConsoleLog.Print(message), _main._resources?.TextPage);
             }
             else
@@ -433,11 +433,11 @@ internal sealed partial class DevHost
             // Keyboard and mouse, then each pad family, one column each.
             foreach (var (caption, mode, family) in new[]
             {
-                ("Keyboard & mouse", InputModeKind.KeyboardMouse, default(PadFamily)),
-                ("Xbox", InputModeKind.Gamepad, PadFamily.Xbox),
-                ("PlayStation", InputModeKind.Gamepad, PadFamily.PlayStation),
-                ("Nintendo", InputModeKind.Gamepad, PadFamily.Nintendo),
-                ("Steam Deck", InputModeKind.Gamepad, PadFamily.SteamDeck),
+                ("Keyboard & mouse", InputModeKind.MouseKeyboard, default(PadFamily)),
+                ("Xbox", InputModeKind.Pad, PadFamily.Xbox),
+                ("PlayStation", InputModeKind.Pad, PadFamily.PlayStation),
+                ("Nintendo", InputModeKind.Pad, PadFamily.Nintendo),
+                ("Steam Deck", InputModeKind.Pad, PadFamily.SteamDeck),
             })
             {
                 // The overrides force each column's input mode and pad family regardless of the

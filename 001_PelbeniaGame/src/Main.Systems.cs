@@ -12,7 +12,7 @@ namespace Pelbenia.Game;
 public partial class Main
 {
         /// <summary>Writes the GPU and CPU save pictures side by side and logs how far they differ; a GPU picture that takes over two seconds counts as missing.</summary>
-        private static async Task WriteSaveShot(Task<byte[]> gpuTask, byte[] cpu, string dir)
+        private static async Task FinishSaveShotCheck(Task<byte[]> gpuTask, byte[] cpu, string dir)
         {
             var first = await Task.WhenAny(gpuTask, Task.Delay(2000));
             byte[] gpu = first == gpuTask ? gpuTask.Result : null;
@@ -41,7 +41,7 @@ public partial class Main
         }
 
         /// <summary>Autosaves behind the saving screen, then releases the arrival if the world is still the current one.</summary>
-        private async Task AutosaveOnArrival(GameWorld world)
+        private async Task RunScriptAutosave(GameWorld world)
         {
             var picture = RequestSaveShot();
             // Read before the await, so the release uses the setting the save started with.

@@ -113,7 +113,7 @@ public sealed partial class PadRumble : Node
         // with both strengths at zero is "silent".
         string? why =
             Enabled?.Invoke() != true ? "off" :
-            InputMode.Instance?.Mode != InputModeKind.Gamepad ? "mouse-keyboard" :
+            InputMode.Instance?.Mode != InputModeKind.Pad ? "mouse-keyboard" :
             !_focused ? "unfocused" :
             device < 0 ? "no-pad" :
             !PadDevices.Counts(device) ? "ignored" :

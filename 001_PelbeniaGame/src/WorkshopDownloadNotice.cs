@@ -158,7 +158,7 @@ public partial class WorkshopDownloadNotice : Node
             SizeFlagsHorizontal = Control.SizeFlags.ShrinkCenter
         };
         panel.AddThemeStyleboxOverride("panel", LauncherTheme.Box(
-            new Color(0.04f, 0.05f, 0.07f, 0.82f), LauncherTheme.Border, cornerRadius: 8, margin: 12, borderWidth: 1));
+            new Color(0.04f, 0.05f, 0.07f, 0.82f), LauncherTheme.Border, radius: 8, margin: 12, border: 1));
         Label label = LauncherTheme.Label(text, 15, LauncherTheme.Text);
         label.MouseFilter = Control.MouseFilterEnum.Ignore;
         panel.AddChild(label);

@@ -1,4 +1,5 @@
 using Godot;
+using Pelbenia.Game.Launcher;
 using Pelbenia.Game.Ui;
 
 namespace Pelbenia.Game.Workshop;
@@ -27,7 +28,7 @@ internal static class WorkshopTheme
         var theme = new Theme
         {
             DefaultFontSize = 16,
-            DefaultFont = UiAssets.Font(500),
+            DefaultFont = LauncherAssets.Font(500),
         };
 
         theme.SetColor("font_color", "Label", Text);
@@ -102,7 +103,7 @@ internal static class WorkshopTheme
             button.AddThemeColorOverride(color, AccentText);
         }
 
-        button.AddThemeFontOverride("font", UiAssets.Font(600));
+        button.AddThemeFontOverride("font", LauncherAssets.Font(600));
     }
 
     // Alpha-composite a translucent stroke over the fill so a washed-out border
@@ -167,7 +168,7 @@ internal static class WorkshopTheme
         // A weight of 0 keeps the theme's weight-500 default font.
         if (weight > 0)
         {
-            label.AddThemeFontOverride("font", UiAssets.Font(weight));
+            label.AddThemeFontOverride("font", LauncherAssets.Font(weight));
         }
 
         if (wrap)
@@ -183,7 +184,7 @@ internal static class WorkshopTheme
         return new Button
         {
             Text = text,
-            Icon = UiAssets.Icon(icon, iconSize),
+            Icon = LauncherAssets.Icon(icon, iconSize),
         };
     }
 }

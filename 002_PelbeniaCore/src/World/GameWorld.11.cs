@@ -531,6 +531,23 @@ public sealed partial class GameWorld
         victim.LastHostileActor = creature;
     }
 
+    /// <summary>The same memory on a creature victim.</summary>
+    internal void SetHostileActor(CreatureObject victim, GameObject? actor)
+    {
+        if (victim.Plot)
+        {
+            victim.LastHostileActor = null;
+            return;
+        }
+        if (actor is null || actor.Destroyed)
+        {
+            return;
+        }
+        victim.LastHostileActor = actor is CreatureObject creature && !creature.IsDead
+            && !(creature.CurrentHitPoints < 1 && IsPartyMember(creature)) ? creature : null;
+    }
+
+
     /// <summary>
     /// The attacker's on-hit properties for one hit on target: every installed on-hit property of the
     /// weapon that passes its chance and the target's save adds its effects. Returns null when

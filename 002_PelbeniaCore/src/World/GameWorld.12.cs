@@ -653,7 +653,7 @@ public sealed partial class GameWorld
         // At most 4 scheduled attacks. Further swap requests are dropped rather than queued.
         if (creature.ScheduledAttacks.Count < 4)
         {
-            creature.ScheduledAttacks.Add(new ScheduledAttack(creature, null, null, null, -1, null, null, null, participate: true));
+            creature.ScheduledAttacks.Add(new ScheduledAttack(creature, null, null, null, -1, null, null, null, SwitchWeapons: true));
         }
         else if (Trace)
         {
@@ -781,7 +781,7 @@ public sealed partial class GameWorld
                     Log($"[trace] {Time:0.000}s {creature}: weapon swap re-attacks its attacker {attacker} with a step in ({range:0.00} m, max {maxRange:0.00}), {last} out of reach");
                 }
                 creature.LastHostileTarget = attacker;
-                return new ScheduledAttack(attacker, null, null, null, -1, null, null, null, participate: false, attacker);
+                return new ScheduledAttack(attacker, null, null, null, -1, null, null, null, SwitchWeapons: false, attacker);
             }
         }
         if (Trace)

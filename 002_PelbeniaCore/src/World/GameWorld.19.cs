@@ -27,7 +27,7 @@ public sealed partial class GameWorld
     private readonly List<GameObject> _subareaInside = new();
     private readonly List<GameObject> _subareaOld = new();
     private readonly List<GameObject> _subareaCrossed = new();
-    private readonly List<(GameObject, Vector3, float)> _exitBuffer = new();
+    private readonly List<(GameObject Exit, Vector3 Point, float Distance)> _exitBuffer = new();
     private readonly List<Action> _loadWindowEvents = new();
     private readonly List<CreatureObject> _loadWindowFirstUpdates = new();
     private readonly Queue<CreatureObject> _pendingSpawns = new();
@@ -52,7 +52,7 @@ public sealed partial class GameWorld
     public SightingScan Sighting { get; } = new();
     private readonly Dictionary<int, CreatureObject> _spawnedNpcs = new();
     public string ModuleName { get; set; } = "";
-    private readonly List<(CreatureObject, float, int)> _nearestEnemyScratch = new();
+    private readonly List<(CreatureObject Creature, float AbsDx, int Index)> _nearestEnemyScratch = new();
     private readonly List<Effect> _temporaryHpScratch = new();
     private readonly List<CreatureObject> _downScratch = new();
     internal bool ExchangeClipsCutAtDeath { get; set; } = true;
@@ -178,7 +178,7 @@ public sealed partial class GameWorld
     public float SpeedBlurRatio { get; set; } = 0.75f;
     private readonly List<CreatureObject> _clearedLoops = new();
     private readonly Dictionary<int, (string, float)?> _rollingSounds = new();
-    private readonly Dictionary<uint, (CreatureObject, int, RollSpeed)> _rollStates = new();
+    private readonly Dictionary<uint, (CreatureObject Creature, int Appearance, RollSpeed Speed)> _rollStates = new();
     private readonly List<uint> _rollGone = new();
     private readonly Dictionary<int, string[]> _footstepColumns = new();
     private readonly List<TriggerObject> _bumpMines = new();

@@ -149,7 +149,7 @@ public sealed partial class GameWorld
                 user.Actions.AddFirst(new MoveToObjectAction(target, true, range) { GroupRequest = 65534, ExactRange = true, CastApproach = true, RepushedSlots = (0, 1), CastReach = reach });
             }
             else user.Actions.AddFirst(new MoveToPointCheckAction(aim, user.AreaId, true, range, true) { GroupRequest = 65534, CastReach = reach });
-            user.Actions.AddFirst(new MoveAction(aim, true, range, Target: target) { GroupRequest = 65534, CastApproach = true, CastReach = reach });
+            user.Actions.AddFirst(new MoveAction(aim, true, range, target) { GroupRequest = 65534, CastApproach = true, CastReach = reach });
             CastClosingStatus(user, Vector3.DistanceSquared(user.Position, aim));
         }
     }
@@ -168,9 +168,9 @@ public sealed partial class GameWorld
         if (ItemSpells.IsGrenade(this, ItemSpells.ItemType(this, use.Item))) engage = master = true;
         if (Trace) Log($"[trace] {Time:0.000}s item use round: {user} vs {use.Target?.ToString() ?? "a point"}, engaged {engage}, master {master}");
         // A point-only use starts its round against the user itself.
-        StartRound(user, use.Target ?? user, engage, master);
-        MarkCastRound(user);
-        Pause(round, user, total);
+        StartRound(user, use.Target ?? user, engage, master, false);
+        MarkCastRound(user, use.Spell);
+        Pause(round, user, total, false);
         ShrinkRound(round, total);
     }
     /// <summary>The item's display name for the combat log, its resref or tag.</summary>

@@ -842,7 +842,7 @@ public sealed partial class GameWorld
         {
             // A hit reaction that found its creature alive (t.md 24.4): a one-shot overlay over
             // whatever plays now, the creature's combat idle loop, running through its own timer.
-            creature.PlayAnimation(clip, loop: false, overlay: true, duration: plays, stateId: id, overOwnLoop: true);
+            creature.PlayAnimation(clip, loop: false, overlay: true, duration: plays, id: id, fromClient: true);
             // The flinch is only cut when the clip actually took over.
             if (creature.Animation == clip)
             {
@@ -857,7 +857,7 @@ public sealed partial class GameWorld
             // The clip is sped up to fit the remaining time. 1.2 s over 0.7 s gives a rate of
             // about 1.71; a clip of zero or unknown length plays at 1.
             float rate = full > 0 ? full / plays : 1f;
-            creature.PlayAnimation(clip, loop: false, rate: rate, duration: plays, stateId: id, overOwnLoop: true);
+            creature.PlayAnimation(clip, loop: false, rate: rate, duration: plays, id: id, fromClient: true);
 
             if (CastSounds.IsConjureClip(id) && creature.Actions.First?.Value is CastSpellAction conjuring)
             {
@@ -924,7 +924,7 @@ public sealed partial class GameWorld
         {
             if (Trace)
             {
-                Log($"[trace] {Time:0.000}s {creature}: loop {id} empties the queue ({flourishes} flourish or draw, {shots} one-shot, flinch {creature.Presentation.QueuedFlinch?.Clip ?? "none"})");
+                Log($"[trace] {Time:0.000}s {creature}: loop {id} empties the queue ({flourishes} flourish or draw, {shots} one-shot, flinch {creature.QueuedFlinch?.Clip ?? "none"})");
             }
 
             creature.Presentation.QueuedFlourishes.Clear();
@@ -953,7 +953,7 @@ public sealed partial class GameWorld
         for (int i = queue.Count; i > 0; i--)
         {
             var queued = queue.Dequeue();
-            if (queued.ClipId != HandChangeClipId)
+            if (queued.Item2 != HandChangeClipId)
             {
                 queue.Enqueue(queued);
             }
@@ -1076,7 +1076,7 @@ public sealed partial class GameWorld
 
                     // Actions are cleared first, so the run becomes the only action.
                     ClearAllActions(other);
-                    var move = new MoveAction(world, run: true);
+                    var move = new MoveAction(world, true, 0f);
                     var entry = Following.EntryOf(other);
                     // A straight single-point path is only given to followers behind the head of
                     // the line (Index > 0), and only when Line reports nothing in the way. The
@@ -1084,7 +1084,7 @@ public sealed partial class GameWorld
                     if (entry != null && entry.Index > 0
                         && Following.Line(other, other.Position, world, MathF.Max(0f, other.PersonalSpace - 0.1f), _noBumpBlockers) == 0)
                     {
-                        move.GivenPath = [world];
+                        move = new MoveAction(world, true, 0f) { GivenPath = [world] };
                     }
 
                     other.Actions.AddFirst(move);

@@ -90,7 +90,7 @@ public sealed partial class GameWorld {
         // The refresh runs only for a new nonzero mode. Assigning 0 or the current mode just
         // stores it.
         if (mode != 0 && mode != RestrictMode) {
-            RefreshPartyMembers(followerOnly: true);
+            RefreshPartyMembers(true);
         }
         RestrictMode = mode;
     }
@@ -194,7 +194,7 @@ public sealed partial class GameWorld {
             if (member.CurrentHitPoints > 0) continue;
             var revive = new Effect(EffectTypes.Resurrection) { Creator = caller.Id };
             revive.Ints[0] = 2;
-            ApplyEffect(member, revive, EffectDuration.Instant, 0f, healing: false);
+            ApplyEffect(member, revive, EffectDuration.Instant, 0f, false);
         }
     }
 
@@ -224,11 +224,11 @@ public sealed partial class GameWorld {
         // With no saved state the member goes to the origin, facing the player's way.
         if (src is null) return (Vector3.Zero, Player!.Facing);
         var position = new Vector3(
-            GffFieldLookup.GetFloat(src, "XPosition"),
-            GffFieldLookup.GetFloat(src, "YPosition"),
-            GffFieldLookup.GetFloat(src, "ZPosition"));
-        var x = GffFieldLookup.GetFloat(src, "XOrientation");
-        var y = GffFieldLookup.GetFloat(src, "YOrientation");
+            src.GetFloat("XPosition"),
+            src.GetFloat("YPosition"),
+            src.GetFloat("ZPosition"));
+        var x = src.GetFloat("XOrientation");
+        var y = src.GetFloat("YOrientation");
         // A zero orientation vector has no direction, so the player's facing is used.
         return (position, x != 0 || y != 0 ? GitFile.FacingFromVector(x, y) : Player!.Facing);
     }
@@ -576,7 +576,7 @@ public sealed partial class GameWorld {
         // With no room under the point, the creature goes to the origin rather than being searched
         // for a spot.
         creature.Position = walkmesh != null && walkmesh.HasRoomUnder(point)
-            ? SafeLocation(point, creature.Size, creature, personalSpace: 20f, broadSearch: false)
+            ? SafeLocation(point, creature.Size, creature, 20f, false)
             : Vector3.Zero;
         creature.AreaId = Area?.Id ?? 0x7F000000u;
         creature.Placed();
@@ -704,7 +704,7 @@ public sealed partial class GameWorld {
         var walkmesh = Walkmesh;
         // A 20-unit personal space is used for the spot search.
         if (walkmesh != null && walkmesh.HasRoomUnder(position))
-            return SafeLocation(position, creature.Size, creature, personalSpace: 20f, broadSearch: false);
+            return SafeLocation(position, creature.Size, creature, 20f, false);
         if (!quiet)
             Log($"save load: no walkmesh under party member {creature} at {position}: placed at (0, 0, 0) (0x004bb600)");
         return Vector3.Zero;

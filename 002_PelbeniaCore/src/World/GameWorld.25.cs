@@ -175,7 +175,7 @@ public sealed partial class GameWorld
         // over is 2.5, which truncates to -0.
         float over = distance / 3;
         return new DetectionTerms(
-            AwarenessRank: EffectiveAwareness(perceiver, target),
+            Awareness: EffectiveAwareness(perceiver, target),
             Roll: perceiver.SpotRoll,
             StealthRank: stealthRank,
             StealthRoll: target.StealthSpotRoll,
@@ -184,11 +184,12 @@ public sealed partial class GameWorld
             Distance: over > 2 ? -(int)(over - 2) : 0,
             RearArc: rearArc,
             Combat: perceiver.InCombat ? -10 : 0,
-            Debug: 0);
+            Area: 0,
+            Size: 0);
     }
 
     public DetectionTerms ListenTerms(CreatureObject perceiver, CreatureObject target, int stealthRank, float distance, int wall = 0) =>
-        new(AwarenessRank: EffectiveAwareness(perceiver, target),
+        new(Awareness: EffectiveAwareness(perceiver, target),
             Roll: perceiver.ListenRoll,
             StealthRank: stealthRank,
             StealthRoll: target.StealthListenRoll,
@@ -197,8 +198,8 @@ public sealed partial class GameWorld
             Distance: (int)(-distance / 3),
             RearArc: 0,
             Combat: perceiver.InCombat ? -10 : 0,
-            Debug: ModListenCheck,
-            SizeListenModifier: SizeListenModifier(CharacterSheet.CreatureSize(this, target)),
+            Area: ModListenCheck,
+            Size: SizeListenModifier(CharacterSheet.CreatureSize(this, target)),
             Wall: wall);
 
     /// <summary>The listen modifier for the size of the creature being listened to.</summary>

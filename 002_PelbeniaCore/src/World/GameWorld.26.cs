@@ -55,7 +55,7 @@ public sealed partial class GameWorld
             else
             {
                 // Other speakers: the listener's own hearing range rules.
-                float hearing = PerceptionRanges(listener).Hearing;
+                float hearing = PerceptionRanges(listener).secondary;
                 // Squared here as well; a 20 m hearing range compares against 400.
                 if (dist2 > hearing * hearing)
                 {
@@ -474,7 +474,7 @@ public sealed partial class GameWorld
     {
         // The belt slot counts as well as the dedicated stealth slot.
         return creature != null
-            && RestrictMode == StealthRestrictMode.Unrestricted
+            && RestrictMode == 0
             && CharacterRules.HasSkill(this, creature, Skill.Stealth)
             && (IsStealthUnit(creature.Equipment.GetValueOrDefault(InventorySlots.CreatureHide))
                 || IsStealthUnit(creature.Equipment.GetValueOrDefault(InventorySlots.Belt))
@@ -582,7 +582,7 @@ public sealed partial class GameWorld
             var clip = CombatRules.Clip(this, creature, 10136);
             if (clip != null && CreatureHasAnimation(creature, clip))
             {
-                QueueOneShot(creature, clip, 10136, restartSameAnim: false, resume: false);
+                QueueOneShot(creature, clip, 10136, false, false);
             }
         }
         // Set last, after both the creature and the pup are updated.
@@ -618,12 +618,12 @@ public sealed partial class GameWorld
             var looks = creature.Presentation.StealthLooks;
             for (int i = 0; i < looks.Count; i++)
             {
-                if (looks[i].Row != previous)
+                if (looks[i].look != previous)
                 {
                     continue;
                 }
                 // The old handle is ended before its slot is reused with a new handle.
-                VisualEffectEnded?.Invoke(looks[i].Id, creature);
+                VisualEffectEnded?.Invoke(looks[i].id, creature);
                 long handle = _nextEffectId++;
                 looks[i] = (handle, next);
                 RaiseVisualEffect(new VisualEffectPlayed(handle, next, creature, creature.Position, true));
@@ -637,11 +637,11 @@ public sealed partial class GameWorld
         // The list is walked backwards so RemoveAt doesn't skip entries.
         for (int i = looks.Count - 1; i >= 0; i--)
         {
-            if (looks[i].Row != row)
+            if (looks[i].look != row)
             {
                 continue;
             }
-            long handle = looks[i].Id;
+            long handle = looks[i].id;
             // The entry is removed before VisualEffectEnded is raised, so handlers already see the
             // list without it.
             looks.RemoveAt(i);
@@ -720,7 +720,7 @@ public sealed partial class GameWorld
             Log($"[trace] {leader}: quick slot {entry.Item?.TemplateResRef ?? $"spell {entry.Spell}"} "
                 + $"({(view ? "combat mode" : "out of combat mode")})");
         }
-        QuickSlotOutcome outcome = view ? QuickSlotOutcome.QueuedForCombat : QuickSlotOutcome.Sent;
+        QuickSlotOutcome outcome = view ? QuickSlotOutcome.UsedInCombat : QuickSlotOutcome.UsedOutOfCombat;
         // Kinds are tried in this order: form, AI state, mod entry, medical pick, item, spell. The
         // first match wins.
         if (entry.IsForm)
@@ -737,7 +737,7 @@ public sealed partial class GameWorld
         if (entry.ModEntry is { } modEntry)
         {
             ModActionEntries.Use(this, leader, modEntry);
-            return new QuickSlotResult(shift, outcome);
+            return new QuickSlotResult(shift, outcome, 0);
         }
         // Pad use skips the medical pick and uses the item directly.
         if (entry.Item is { } pickable && !pad && MedicalItemPick.Applies(this, entry))
@@ -754,9 +754,9 @@ public sealed partial class GameWorld
             // The tutorial's resume goes through the round wait as well.
             Action<int, Action>? deferred = tutorial == null ? null
                 : (row, resume) => tutorial(row, () => FreeOfRound(leader, resume));
-            FreeOfRound(leader, () => OrderForcePower(leader, entry.Spell, leader, defer: deferred));
+            FreeOfRound(leader, () => OrderForcePower(leader, entry.Spell, leader, false, deferred));
         }
-        return new QuickSlotResult(shift, outcome);
+        return new QuickSlotResult(shift, outcome, 0);
     }
 
     // Runs the order; out of combat mode, the attacks it schedules don't

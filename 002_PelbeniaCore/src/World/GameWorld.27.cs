@@ -231,7 +231,7 @@ public sealed partial class GameWorld
     public NotificationHearing NotificationHearing { get; internal set; }
 
     public void HoldNotificationsForArrival(bool saveLoad)
-        => NotificationHearing = saveLoad ? NotificationHearing.SaveLoad : NotificationHearing.JournalOnly;
+        => NotificationHearing = saveLoad ? NotificationHearing.None : NotificationHearing.JournalOnly;
 
     public void EndArrivalNotificationHold() => NotificationHearing = NotificationHearing.Live;
 
@@ -261,7 +261,7 @@ public sealed partial class GameWorld
             Notify(NotificationType.ItemReceived);
             return;
         }
-        if (Notify(NotificationType.ItemReceived)) StatusSummary.AddReceivedName(item.Name, amount, puppetCheated);
+        if (Notify(NotificationType.ItemReceived, 0, false)) StatusSummary.AddReceivedName(item.Name, amount, puppetCheated);
     }
 
     internal void NotifyJournal(NotificationType type) => Notify(type, 0, true);
@@ -270,6 +270,10 @@ public sealed partial class GameWorld
 
     // Row count of the hint text file's two-dimensional array, the rows carrying the hint strings
     public static int TutorialRowCount(GameKind game) => game == GameKind.TSL ? TslTutorialRows : TutorialRows;
+
+    // A tutorial opens while pop-ups are on and no dialog runs, for a row of the game's table not shown before
+    internal static bool TutorialAllowed(GameData data, bool popups, HashSet<int> shown, bool dialog, int row)
+        => popups && !dialog && row >= 0 && row < TutorialRowCount(data.Install.Game) && !shown.Contains(row);
 
     public static int TutorialSeenBytes(GameKind game) => game == GameKind.TSL ? 33 : 6;
 
@@ -286,10 +290,10 @@ public sealed partial class GameWorld
     public bool TutorialOpen { get; private set; }
 
     /// <summary>
-    /// If the game is already paused, the window uses Script2 so it doesn't take over that pause.
+    /// If the game is already paused, the window uses TutorialHold so it doesn't take over that pause.
     /// Close releases the same source, and repeated calls do nothing.
     /// </summary>
-    public void TutorialWindowOpened() { if (TutorialOpen) return; TutorialOpen = true; _tutorialPause = IsPaused ? PauseSource.Script2 : PauseSource.Script1; Pause(_tutorialPause, PausedStrRef); }
+    public void TutorialWindowOpened() { if (TutorialOpen) return; TutorialOpen = true; _tutorialPause = IsPaused ? PauseSource.TutorialHold : PauseSource.Tutorial; Pause(_tutorialPause, PausedStrRef); }
     public void TutorialWindowClosed() { if (!TutorialOpen) return; TutorialOpen = false; Unpause(_tutorialPause); }
 
     // Every opener runs this test first, so a tutorial that would repeat is refused before any window opens
@@ -530,7 +534,7 @@ public sealed partial class GameWorld
     public int RunRuleHook(string rule, RuleInputs inputs, int value)
     {
         if (!RuleHooked(rule)) return value;
-        RuleFrame frame = new(rule, inputs) { IntValue = value };
+        RuleFrame frame = new(rule, inputs, false) { IntValue = value };
         RunRuleHooks(frame);
         return frame.IntValue;
     }
@@ -549,7 +553,7 @@ public sealed partial class GameWorld
     public void RaiseModEvent(string name, RuleInputs inputs)
     {
         if (!RuleHooked(name)) return;
-        RunRuleHooks(new RuleFrame(name, inputs) { IsEvent = true });
+        RunRuleHooks(new RuleFrame(name, inputs, false) { IsEvent = true });
     }
 
     private void RunRuleHooks(RuleFrame frame)
@@ -586,12 +590,12 @@ public sealed partial class GameWorld
 
     // Per-definition dispatch: one mod script run as an event on the given object
     internal bool RunModDispatch(string name, RuleInputs inputs, uint self, string script,
-        string mod, string fix) => RunModScript(new RuleFrame(name, inputs) { IsEvent = true, ModId = mod, FixId = fix }, self, script);
+        string mod, string fix) => RunModScript(new RuleFrame(name, inputs, false) { IsEvent = true, ModId = mod, FixId = fix }, self, script);
 
     internal int? RunModValue(string name, RuleInputs inputs, uint self, string script,
         string mod, string fix, int value)
     {
-        RuleFrame frame = new(name, inputs) { IntValue = value, ModId = mod, FixId = fix };
+        RuleFrame frame = new(name, inputs, false) { IntValue = value, ModId = mod, FixId = fix };
         return RunModScript(frame, self, script) ? frame.IntValue : null;
     }
 

@@ -276,7 +276,7 @@ public sealed partial class GameWorld {
     }
     // The walk range is never less than the object's own approach range.
     range = MathF.Max(range, ApproachPoint(self, target).Range);
-    self.Actions.AddLast(new MoveAction(target.Position, run, range, destination: target,
+    self.Actions.AddLast(new MoveAction(target.Position, run, range, target,
       forceTimeout, null, false, true));
     self.Actions.AddLast(new MoveToObjectAction(target, run, range){GroupRequest = 65534});
   }

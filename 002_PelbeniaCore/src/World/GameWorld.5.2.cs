@@ -162,7 +162,7 @@ public sealed partial class GameWorld
             // block.
             return ShotObstruction(source, direction, shooter, aimedAt) ?? direction;
         }
-        _lastShotBlock = TraceLine(source, direction, shooter.Id, aimedAt.Id, tryGround: false);
+        _lastShotBlock = TraceLine(source, direction, shooter.Id, aimedAt.Id, false);
         return _lastShotBlock?.Point ?? direction;
     }
 
@@ -318,7 +318,7 @@ public sealed partial class GameWorld
             newRound.Ints[1] = extraAttacks;
             newRound.Ints[2] = NumRaces;
             newRound.Ints[5] = 16391;
-            ApplyEffect(attacker, newRound, EffectDuration.Temporary, 3f, wearOff: false);
+            ApplyEffect(attacker, newRound, EffectDuration.Temporary, 3f, false);
         }
         if (!criticalStrike || !CombatRules.Hits(outcome.Result) || target is not CreatureObject victim)
         {
@@ -368,11 +368,11 @@ public sealed partial class GameWorld
         // damage step.
         if (target is CreatureObject creatureTarget && !creatureTarget.IsDead)
         {
-            Damage(creatureTarget, outcome.Damage, attacker, range: false, combatMessage: true, surface: false, damageType: CombatRules.WeaponDamageType(this, attacker, outcome.OffHand), dicePerType: outcome.DamageList);
+            Damage(creatureTarget, outcome.Damage, attacker, false, true, false, CombatRules.WeaponDamageType(this, attacker, outcome.OffHand), outcome.DamageList);
         }
         else if (target is SituatedObject obstacle && outcome.Damage > 0)
         {
-            DamageObject(obstacle, outcome.Damage, CombatRules.WeaponDamageType(this, attacker, outcome.OffHand), attacker);
+            DamageObject(obstacle, outcome.Damage, CombatRules.WeaponDamageType(this, attacker, outcome.OffHand), attacker, true);
         }
         if (!beforeDamage && outcome.OnHit is { } onHit)
         {
@@ -390,7 +390,7 @@ public sealed partial class GameWorld
     {
         for (int i = 0; i < effects.Count; i++)
         {
-            ApplyEffect(target, effects[i], effects[i].DurationType, effects[i].Duration, wearOff: false);
+            ApplyEffect(target, effects[i], effects[i].DurationType, effects[i].Duration, false);
         }
     }
 
@@ -482,7 +482,7 @@ public sealed partial class GameWorld
         // the old round.
         if (engaged && !master && round.Started)
         {
-            EndRound(creature, showSpeed: true);
+            EndRound(creature, true);
         }
         creature.CastRound = false;
         creature.FakeCastRound = false;
@@ -739,7 +739,7 @@ public sealed partial class GameWorld
             }
             if (creature.InCombatSeconds <= 0)
             {
-                SetCombatState(creature, false, creature.CombatStateMode, showSpeed: false);
+                SetCombatState(creature, false, creature.CombatStateMode, false);
             }
         }
     }
@@ -777,7 +777,7 @@ public sealed partial class GameWorld
             // A round whose target is dead or down ends.
             if (creature.LastAttackTarget is CreatureObject endedTarget && IsDeadOrDown(endedTarget))
             {
-                EndRound(creature, showSpeed: true);
+                EndRound(creature, true);
             }
         }
         else
@@ -805,7 +805,7 @@ public sealed partial class GameWorld
             return false;
         }
         round.Master = null;
-        EndRound(creature, showSpeed: true);
+        EndRound(creature, true);
         return true;
     }
 }

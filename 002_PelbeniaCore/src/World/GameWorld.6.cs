@@ -25,7 +25,7 @@ public sealed partial class GameWorld
         if (Trace) Log($"[trace] {Time:0.00}s sound {resRef} ({group}) {why}{(source == null ? "" : $" for {source}")}{(file == null ? ": missing" : $", {file.Duration:0.000} s")}" +
                                                       $" at ({position.X:0.00}, {position.Y:0.00}, {position.Z:0.00}){(hook == null ? "" : " or " + hook)}{(variance == null ? "" : $", variance {variance:0.##}")}");
         if (file == null) return 0;
-        SoundPlayed?.Invoke(new SoundAtPosition(resRef, file, position, group, source, twoD, hook, variance));
+        SoundPlayed?.Invoke(new SoundAtPosition(resRef, file, position, group, source, twoD, hook));
         // The duration lets callers wait for the sound. An empty or missing sound yields 0.
         return file.Duration;
     }
@@ -72,7 +72,7 @@ public sealed partial class GameWorld
     {
         if (obj.Destroyed || !obj.TrapFlag) return;
         // Immunity is checked before force, so force never overrides it.
-        if (caller is CreatureObject creature && IsImmune(creature, 5))
+        if (caller is CreatureObject creature && IsImmune(creature, 5, null))
             return;
 
         // Without force, a caller with reputation 90 or more or a shared faction is spared.
@@ -542,13 +542,13 @@ public sealed partial class GameWorld
     /// </summary>
     public bool TrapAffects(TriggerObject trap, CreatureObject creature, bool force = false)
     {
-        if (IsImmune(creature, 5)) return false;
+        if (IsImmune(creature, 5, null)) return false;
         // The mine-immunity feat alone spares a creature. The point guard feat only spares party
         // members, and only when the leader has it.
         if (IsTsl && (creature.HasFeat(MineImmunityFeat) || IsPartyMember(creature) && Leader is { } point && point.HasFeat(PointGuardFeat)))
             return false;
         // If the creator is not a live creature, reputation is taken toward the trap itself.
-        GameObject owner = Get<CreatureObject>(trap.CreatorId) ?? trap;
+        GameObject owner = (GameObject?)Get<CreatureObject>(trap.CreatorId) ?? trap;
         // Force skips the faction and reputation test but not the immunity checks above. Only
         // reputation of 10 or below is affected here.
         return force || trap.Faction != Factions.FactionOf(this, creature) && Factions.Reputation(this, creature, owner) <= 10;
@@ -585,7 +585,7 @@ public sealed partial class GameWorld
             // The trap leaves the detection list before its deferred destruction.
             _traps.Remove(trap);
             ExplodeOnDelete(trap);
-            PostDestroyEvent(trap, caller: trap.Id);
+            PostDestroyEvent(trap, 0f, trap.Id);
             return;
         }
 
@@ -596,7 +596,7 @@ public sealed partial class GameWorld
         if (trap.TrapOneShot)
         {
             ExplodeOnDelete(trap);
-            PostDestroyEvent(trap, caller: trap.Id);
+            PostDestroyEvent(trap, 0f, trap.Id);
         }
     }
 
@@ -624,7 +624,7 @@ public sealed partial class GameWorld
         if (trigger.Destroyed) return;
         if (Trace) Log($"[trace] DetonateMine: {trigger}");
         ExplodeOnDelete(trigger);
-        PostDestroyEvent(trigger, caller: caller);
+        PostDestroyEvent(trigger, 0f, caller);
     }
 
     /// <summary>ranges.2da/primaryrange[17] — the radial explosion's radius.</summary>

@@ -674,7 +674,7 @@ public sealed partial class GameWorld
 			{
 				return null;
 			}
-			creature.Feats.AddRange(lacking);
+			creature.Feats.UnionWith(lacking);
 			return lacking;
 		}
 	}
@@ -998,7 +998,7 @@ public sealed partial class GameWorld
 			+ " " + entry.Name, false);
 		Journal.SortResetPending = true;   // the journal re-sorts on its next open
 		NotifyJournal(NotificationType.Journal);
-		NotifyJournal(entry.End ? NotificationType.EndJournalEntry : NotificationType.UpdateJournalEntry);
+		NotifyJournal(entry.End ? NotificationType.QuestCompleteSound : NotificationType.QuestSound);
 	}
 
 	/// <summary>Resends the whole journal.</summary>

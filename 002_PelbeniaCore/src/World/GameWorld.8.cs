@@ -371,7 +371,7 @@ public sealed partial class GameWorld {
 			attacker.ServerAnimation=-1;
 		else
 		{
-			attacker.PlayAnimation(clip,looping:false,overlay:false,clipRate,maximumBlendTime:1.5f);
+			attacker.PlayAnimation(clip,false,false,clipRate);
 			if(!attacker.HeldByAnimatedCut) AttackEndsDraws(attacker,true);
 		}
 		var arrival=BeginUnsentSwing(attacker,splitMode.Item2,CombatRules.WeaponClass(this,attacker),
@@ -399,15 +399,18 @@ public sealed partial class GameWorld {
 		return true;
 	}
 
+	/// <summary>The object while it is still there, else null.</summary>
+	private static GameObject? SomeObject(GameObject? obj) => obj is { Destroyed: false } ? obj : null;
+
 	/// <summary>Whether the defender can be engaged by the attacker: the leader only when its attack,
 	/// spell and ordered targets all point at the attacker (or are unset), others when they have no
 	/// attack target or target the attacker; never while debilitated.</summary>
 	internal bool Engageable(CreatureObject attacker,CreatureObject defender)
 	{
 		if(defender.IsDead) return false;
-		var defenderTarget=bia(defender.AttemptedAttackTarget);
-		var defenderSpell=bia(SpellTargetInPass(defender));
-		var defenderOrder=bia(defender.OrderedAttackTarget);
+		var defenderTarget=SomeObject(defender.AttemptedAttackTarget);
+		var defenderSpell=SomeObject(SpellTargetInPass(defender));
+		var defenderOrder=SomeObject(defender.OrderedAttackTarget);
 		return (ReferenceEquals(defender,Leader)
 			? (ReferenceEquals(defenderTarget,attacker)||(defenderTarget==null&&ReferenceEquals(defenderSpell,attacker)))
 				&&(defenderSpell==null||ReferenceEquals(defenderSpell,attacker))
@@ -521,7 +524,7 @@ public sealed partial class GameWorld {
 						:"";
 					Face(defender,attacker);
 					int serial=defender.AnimationSerial;
-					defender.PlayAnimation(clip,looping:false,overlay:false,clipRate,maximumBlendTime:1.5f);
+					defender.PlayAnimation(clip,false,false,clipRate);
 					// The return and ReactsTo run only when the clip actually started.
 					if(defender.AnimationSerial!=serial)
 					{

@@ -52,7 +52,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
         int index = -1;
         // At most one hit is sent per call: the first due one in list order.
         for (int i = 0; i < round.PendingHits.Count; i++) {
-            if (HitDue(round.PendingHits[i].ScheduledMs, round.PauseMs)) {
+            if (HitDue(round.PendingHits[i].At, round.PauseMs)) {
                 index = i;
                 break;
             }
@@ -62,7 +62,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
             return;
         }
 
-        Action send = round.PendingHits[index].Send;
+        Action send = round.PendingHits[index].Fire;
         // Removed before sending, so a callback that changes the list cannot send the same hit
         // twice.
         round.PendingHits.RemoveAt(index);
@@ -80,8 +80,8 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
         using var _ = Profiler.Scope("Combat.Land");
         // Unlike HitDue the bound here is inclusive. Due hits are copied and removed before any is
         // sent, so callbacks may change the list.
-        List<(float ScheduledMs, Action Send)> due = (from h in round.PendingHits where h.ScheduledMs <= elapsedMs select h).ToList();
-        round.PendingHits.RemoveAll(h => h.ScheduledMs <= elapsedMs);
+        List<(float ScheduledMs, Action Send)> due = (from h in round.PendingHits where h.At <= elapsedMs select h).ToList();
+        round.PendingHits.RemoveAll(h => h.At <= elapsedMs);
         foreach ((float _, Action send) in due) {
             send();
         }
@@ -120,6 +120,9 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
             round.AttacksStarted = 0;
         }
     }
+
+    /// <summary>A target the round's end forgets: gone, or a creature dead or down.</summary>
+    private bool ForgetsTarget(GameObject? target) => target is { Destroyed: true } || target is CreatureObject creature && IsDeadOrDown(creature);
 
     /// <summary>Ends the creatures round: clears its stale targets, timer and unsent hits, then hands the leader on to its next
     /// attack or fires the end of round script.</summary>
@@ -161,23 +164,23 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
 
         RequestIdle(creature, false);
         EndUnsentSwings(creature);
-        if (bie(creature.AttemptedAttackTarget)) {
+        if (ForgetsTarget(creature.AttemptedAttackTarget)) {
             creature.AttemptedAttackTarget = null;
         }
 
-        if (bie(creature.AttackTarget)) {
+        if (ForgetsTarget(creature.AttackTarget)) {
             creature.AttackTarget = null;
         }
 
-        if (creature.GoingToBeAttackedBy != null && bie(creature.GoingToBeAttackedBy)) {
+        if (creature.GoingToBeAttackedBy != null && ForgetsTarget(creature.GoingToBeAttackedBy)) {
             creature.GoingToBeAttackedBy = null;
         }
 
-        if (bie(creature.AttemptedSpellTarget)) {
+        if (ForgetsTarget(creature.AttemptedSpellTarget)) {
             creature.AttemptedSpellTarget = null;
         }
 
-        if (bie(creature.SpellTarget)) {
+        if (ForgetsTarget(creature.SpellTarget)) {
             creature.SpellTarget = null;
         }
 
@@ -205,14 +208,14 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
         }
 
         // The first matching reason wins, in the same order as the checks below.
-        Stalls.RoundEnded(creature, !normalEnd ? CombatStall.FakeCastRoundEnd :
-            creature.IsDead ? CombatStall.Dead :
-            cutsceneRound ? CombatStall.CutsceneRound :
-            creature == Leader ? CombatStall.Leader :
-            creature.Actions.First?.Value is MoveAction ? CombatStall.GaveGround :
-            creature.FakeCastRound ? CombatStall.FakeCastRound :
-            creature.Script("ScriptEndRound") == null ? CombatStall.NoEndRoundScript :
-            CombatStall.None);
+        Stalls.RoundEnded(creature, !normalEnd ? CombatStallWatch.RoundEndNotNormal :
+            creature.IsDead ? CombatStallWatch.RoundEndDead :
+            cutsceneRound ? CombatStallWatch.RoundEndCutscene :
+            creature == Leader ? CombatStallWatch.RoundEndLeader :
+            creature.Actions.First?.Value is MoveAction ? CombatStallWatch.RoundEndWalking :
+            creature.FakeCastRound ? CombatStallWatch.RoundEndFakeCast :
+            creature.Script("ScriptEndRound") == null ? CombatStallWatch.RoundEndNoScript :
+            CombatStallWatch.RoundEndScript);
         // The leader picks its next attack itself. Other creatures run ScriptEndRound unless they
         // are moving or in a fake cast round.
         if (normalEnd && !creature.IsDead && !cutsceneRound) {
@@ -361,7 +364,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
     }
 
     private void AddAttackAction(CreatureObject attacker, GameObject target) {
-        ScheduleAttack(attacker, target);
+        ScheduleAttack(attacker, target, null);
         if (attacker.OrderedAttackTarget == target) {
             attacker.OrderedAttackTarget = null;
         }
@@ -812,7 +815,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
         foreach (var member in down) {
             member.Position = SafeLocation(member.Position, member.Size, member, 5f);
             member.Placed();
-            ApplyEffect(member, new Effect(4), EffectDuration.Instant);
+            ApplyEffect(member, new Effect(4), EffectDuration.Instant, 0f);
         }
 
         // Solo mode skips pulling the others in.

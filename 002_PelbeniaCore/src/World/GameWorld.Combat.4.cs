@@ -11,7 +11,7 @@ public sealed partial class GameWorld
     {
         // k_sup_guiopen runs only when opening from no screen. k_pend_screenchg runs on every
         // change, including the first.
-        bool firstScreen = SubScreen == (int)SubScreenKind.None;
+        bool firstScreen = SubScreen == 0;
         SubScreen = subScreen;
         if (firstScreen)
         {
@@ -20,7 +20,7 @@ public sealed partial class GameWorld
         RunScript("k_pend_screenchg", Invalid);
     }
 
-    public void MenuClosed() => SubScreen = (int)SubScreenKind.None;
+    public void MenuClosed() => SubScreen = 0;
 
     internal IReadOnlyList<PendingEffectEvent> PendingEffectEvents => _effectEvents;
 

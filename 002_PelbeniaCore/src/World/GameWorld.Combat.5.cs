@@ -76,13 +76,13 @@ public sealed partial class GameWorld
         {
             bool swingOffHand = swings[i];
             SneakAttacks.Test sneak = SneakAttacks.Resolve(this, attacker, target, swingOffHand,
-                isRanged: ranged, i == 0 ? feats.First : feats.Second);
+                ranged, i == 0 ? feats.First : feats.Second);
             sneakRecord |= sneak.Sets;
 
             if (sneak.Immune)
                 sneakFeedback.Add(0x86);
 
-            if (Trace && sneak.Path != SneakAttacks.Path.None)
+            if (Trace && sneak.Path != SneakAttacks.SneakPath.None)
             {
                 Log($"[trace] sneak attack: {attacker} on {target}: {sneak.Path}{
                     (sneak.Immune ? ", immune (feedback 0x86)" : sneak.Sets ? "" : ", refused")}");
@@ -369,7 +369,7 @@ public sealed partial class GameWorld
 
     /// <summary>Whether a swing at this target counts as a coup de grace.</summary>
     internal bool CoupDeGraceApplies(GameObject target) =>
-        !IsTsl && target is CreatureObject c && c.HighestState != AiState.Idle && LevelRules.Level(Data, c) < 5 && !IsPartyMember(c);
+        !IsTsl && target is CreatureObject c && c.HighestState != 0 && LevelRules.Level(Data, c) < 5 && !IsPartyMember(c);
 
     private static AttackOutcome CoupDeGraceOutcome(CreatureObject attacker, GameObject target, AttackOutcome outcome, List<Effect> onHit)
     {
@@ -378,9 +378,7 @@ public sealed partial class GameWorld
         if (CombatRules.Hits(outcome.Result) && target is CreatureObject)
             onHit.Add(OnHitDeath(attacker));
 
-        var o = outcome;
-        o.CoupDeGrace = true;
-        return o;
+        return outcome with { CoupDeGrace = true };
     }
 
     /// <summary>When a hit's on-hit list lands on a creature: sends its log lines, applies its
@@ -395,12 +393,7 @@ public sealed partial class GameWorld
             SendAttackLog(attacker, target, outcome);
             ApplyOnHit(target, onHit);
 
-            var done = outcome;
-            done.Line = null;
-            done.Breakdowns = null;
-            done.DeflectionLine = null;
-            done.OnHit = null;
-            return done;
+            return outcome with { Line = null, Breakdowns = null, DeflectionLine = null, OnHit = null };
         }
 
         return outcome;
@@ -526,16 +519,19 @@ public sealed partial class GameWorld
             // Sent straight back: the second leg is as long as the first.
             seconds2 = seconds;
         }
-        var fired = new BoltFired(attacker, target, destination, ammunition.GetValueOrDefault(), seconds, BoltRules.HitFlag(result)) { Result = result };
-        fired.Homing = struck ? target : null;
-        fired.Node = struck ? BoltRules.TargetNode(target, result) : "";
-        fired.Path = path;
-        fired.Leg2End = leg2End;
-        fired.Leg2Seconds = seconds2;
-        fired.ShieldRadius = path == BoltPath.Shield && target is CreatureObject shieldBearer
-            ? BoltRules.ShieldRadius(Data.Get2DA("forceshields"), ForceShieldRow(shieldBearer), shieldBearer.AppearanceType) : 0;
-        fired.Columns = BoltRules.Columns(feat);
-        fired.LeftHand = leftHand;
+        var fired = new BoltFired(attacker, target, destination, ammunition.GetValueOrDefault(), seconds, BoltRules.HitFlag(result))
+        {
+            Result = result,
+            Homing = struck ? target : null,
+            Node = struck ? BoltRules.TargetNode(target, result) : "",
+            Path = path,
+            Leg2End = leg2End,
+            Leg2Seconds = seconds2,
+            ShieldRadius = path == BoltPath.Shield && target is CreatureObject shieldBearer
+                ? BoltRules.ShieldRadius(Data.Get2DA("forceshields"), ForceShieldRow(shieldBearer), shieldBearer.AppearanceType) : 0,
+            Columns = BoltRules.Columns(feat),
+            LeftHand = leftHand,
+        };
 
         if (Trace)
         {

@@ -732,7 +732,7 @@ public sealed partial class GameWorld
         // with the amount, and an amount of 0 counts as gained.
         if (LevelRules.IsPlayerCreated(creature) && value != before)
         {
-            Notify(value > before ? NotificationType.ForcePointsGained : NotificationType.ForcePointsLost, value);
+            Notify(value > before ? NotificationType.MaxForceGained : NotificationType.MaxForceLost, value);
         }
 
         StoreBonusForcePoints(creature, value);
@@ -743,7 +743,7 @@ public sealed partial class GameWorld
         StoreBonusForcePoints(creature, creature.BonusForcePoints + amount);
         if (LevelRules.IsPlayerCreated(creature))
         {
-            Notify(amount < 0 ? NotificationType.ForcePointsLost : NotificationType.ForcePointsGained, amount);
+            Notify(amount < 0 ? NotificationType.MaxForceLost : NotificationType.MaxForceGained, amount);
         }
     }
 

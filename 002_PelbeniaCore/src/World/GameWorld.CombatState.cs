@@ -60,7 +60,7 @@ public sealed partial class GameWorld
             ?? LivingHostile(member.AttackTarget, member)
             ?? LivingHostile(member.AttemptedSpellTarget, member)
             ?? wantedBy
-            ?? NearestEnemy(member, 30f);
+            ?? NearestEnemy(member, 30f, null, null);
     }
 
     /// `obj` if it is a living creature other than `member` and hostile to it, else null.
@@ -161,6 +161,9 @@ public sealed partial class GameWorld
     private bool IsDeadOrDown(CreatureObject creature)
         => !creature.Destroyed && (creature.IsDead
             || creature.CurrentHitPoints < 1 && IsPartyMember(creature));
+
+    /// <summary>Whether the leader is in combat mode.</summary>
+    public bool InCombatMode => Leader is { CombatMode: true };
 
     public void EnterCombatMode(CreatureObject member)
     {
@@ -595,7 +598,7 @@ public sealed partial class GameWorld
             return;
         creature.ExcitedMs = (uint)duration;
         // Battle music starts only for the leader, and only with an enemy within 30.
-        if (ReferenceEquals(creature, Leader) && Music != null && NearestEnemy(creature, 30f) != null)
+        if (ReferenceEquals(creature, Leader) && Music != null && NearestEnemy(creature, 30f, null, null) != null)
             SetBattlePlaying(true, "excited");
     }
 
@@ -816,7 +819,7 @@ public sealed partial class GameWorld
         if (FlinchShowable(creature) is bool showNow)
         {
             if (showNow)
-                PlayFlinch(creature, clip);
+                PlayFlinch(creature, clip, null);
             return;
         }
         CreaturePresentation presentation = creature.Presentation;

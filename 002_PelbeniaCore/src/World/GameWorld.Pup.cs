@@ -59,9 +59,9 @@ public sealed partial class GameWorld
             return false;
         }
 
-        // Only the first tuple element changes; Initial is carried over. Faction and MovementRate
+        // Only the first tuple element changes; AI is carried over. Faction and MovementRate
         // are set before PuppetEntry so that the stored record includes them.
-        Campaign.AvailablePuppets[slot] = (1, Campaign.AvailablePuppets[slot].Initial);
+        Campaign.AvailablePuppets[slot] = (1, Campaign.AvailablePuppets[slot].AI);
         creature.Faction = PartyPuppetFaction;
         creature.MovementRate = 6;
         Campaign.PuppetFiles[slot] = PuppetEntry(creature);
@@ -76,7 +76,7 @@ public sealed partial class GameWorld
         }
         // The creature exists only to be snapshotted. It is dropped whether or not the add
         // succeeded, and the puppet is later respawned from PuppetFiles.
-        var made = AreaPopulator.TransientNpc(this, template);
+        var made = AreaPopulator.TransientNpc(this, template, null);
         if (made == null)
         {
             return false;
@@ -153,10 +153,10 @@ public sealed partial class GameWorld
 
     private static (Vector3 Position, float Facing) StoredPlacement(GffStruct s)
     {
-        Vector3 position = new(s.GetFloat(GitFields.XPosition), s.GetFloat(GitFields.YPosition),
-            s.GetFloat(GitFields.ZPosition));
-        float orientationX = s.GetFloat(GitFields.XOrientation);
-        float orientationY = s.GetFloat(GitFields.YOrientation);
+        Vector3 position = new(s.GetFloat("XPosition"), s.GetFloat("YPosition"),
+            s.GetFloat("ZPosition"));
+        float orientationX = s.GetFloat("XOrientation");
+        float orientationY = s.GetFloat("YOrientation");
         // A zero orientation vector has no direction, so facing falls back to 0 instead of being
         // derived from it.
         float facing = orientationX == 0f && orientationY == 0f
@@ -382,7 +382,7 @@ public sealed partial class GameWorld
         // Members are refreshed only when turning solo mode off, and before the flag flips.
         if (!on && refresh)
         {
-            RefreshPartyMembers(expected: false);
+            RefreshPartyMembers(false);
         }
         Party.SoloMode = on;
     }
@@ -762,10 +762,10 @@ public sealed partial class GameWorld
     }
 
     /// <summary>
-    /// Depends on enum order: every trigger up to EnemyLocation ends the activation hold.
+    /// Depends on enum order: every trigger up to EnemySighted ends the activation hold.
     /// </summary>
     internal static bool EndsActivationHold(AutoPauseTrigger trigger) =>
-        trigger <= AutoPauseTrigger.EnemyLocation;
+        trigger <= AutoPauseTrigger.EnemySighted;
 
     public float AutoPauseDoorWindow { get; private set; }
 

@@ -445,6 +445,11 @@ public sealed partial class GameWorld
         current.Ints[0] = state;
         ApplyCore(creature, current);
 
+        // The state's parts share its duration and id: an effect of a type with two ints, and a visual.
+        Effect Overlay(int type, int int0, int int1) => DerivedEffect(setState, type, int0, int1);
+        Effect Visual(int row) => DerivedEffect(setState, EffectTypes.Visual, row);
+
+
         // Stun-like states and case 15 depend on TslRules.Powers, while tslTutorial in
         // StateRefused uses IsTsl.
         bool stunLike = state == 4 || (TslRules.Powers(Data) && state is FeatsTutorial or PowersTutorial);

@@ -1310,7 +1310,7 @@ public sealed partial class GameWorld {
   public const int TslTutorialRows = 256;
 
   /// <summary>A tutorial message's own gate on the time scale.</summary>
-  private PauseSource? _tutorialPause;
+  private PauseSource _tutorialPause;
 
   /// <summary>The row that opens the rest menu's character sheet.</summary>
   public const int AttributesTutorial = 16;

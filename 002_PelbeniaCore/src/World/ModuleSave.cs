@@ -1,6 +1,7 @@
 using Pelbenia.Core.Formats.Erf;
 using Pelbenia.Core.Formats.Gff;
 using Pelbenia.Core.Formats.TwoDA;
+using Pelbenia.Core.Game;
 using Pelbenia.Core.Resources;
 
 namespace Pelbenia.Core.World;
@@ -90,6 +91,7 @@ public static class ModuleSave
         }
         foreach (var (list, entries) in lists)
             git.Set(list, GffFieldType.List, entries);
+        git.Set("SWVarTable", GffFieldType.Struct, Locals(area));
 
         var areaName = area.TemplateResRef;
         var sav = ErfWriter.Write("SAV ",
@@ -246,7 +248,7 @@ public static class ModuleSave
                 .Set("CostTable", GffFieldType.Byte, (byte)p.CostTable).Set("CostValue", GffFieldType.Word, (ushort)p.CostValue)
                 .Set("Param1", GffFieldType.Byte, (byte)p.Param1).Set("Param1Value", GffFieldType.Byte, (byte)p.Param1Value)
                 .Set("Useable", GffFieldType.Byte, Flag(p.Useable))
-                .Set("UpgradeType", GffFieldType.Byte, (byte)p.UpgradeType).Set("PropUpgrade", GffFieldType.Byte, (byte)p.PropUpgrade)))));
+                .Set("UpgradeType", GffFieldType.Byte, (byte)p.UpgradeType).Set("PropUpgrade", GffFieldType.Byte, (byte)p.PropUpgrade))));
         if (world.IsTsl)
         {
             s.Set("UpgradeLevel", GffFieldType.Byte, (byte)item.UpgradeLevel);
@@ -404,14 +406,14 @@ public static class ModuleSave
 
     // ---------- restoring ----------
 
-    /// <summary>Opens a module restore: the world loads from a save, and the IFO's next effect id is kept.</summary>
+    /// <summary>Opens a module restore: the world starts with its exact objects, and the module's locals come back from the IFO.</summary>
     public static void BeginRestore(GameWorld world, GffStruct ifo)
     {
-        world.LoadingFromSave = true;
+        world.RestoredFromSave = true;
         Locals(world.Module, ifo);
     }
 
-    /// <summary>The area's own saved state: its locals, and the module's, from the saved IFO.</summary>
+    /// <summary>The area's own saved state: its locals, from the saved GIT's root.</summary>
     public static void RestoreArea(GameWorld world, GameObject area, GffStruct ifo, GffStruct git)
     {
         Locals(area, git);

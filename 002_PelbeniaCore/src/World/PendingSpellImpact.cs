@@ -10,7 +10,7 @@ namespace Pelbenia.Core.World;
 public sealed record PendingSpellImpact(double Time, uint CasterId, int Spell, uint TargetId, Vector3 Point,
     uint ItemId, string? Script, long Seq)
 {
-    public (CreatureObject Caster, GameObject? Target, ItemObject? Item)? Live { get; init; }
+    public (GameObject Caster, GameObject? Target, ItemObject? Item)? Live { get; init; }
 
     /// <summary>The force points the impact takes, worked out when it was posted.</summary>
     public int FinalForceCost { get; init; }

@@ -231,11 +231,13 @@ public static class SaveGameWriter
         var lastModule = autosave?.Destination ?? module;
         var files = new SaveFiles();
 
-        // The live module's state joins those kept from earlier visits.
-        if (ModuleSave.IncludeInSave(data, module) && ModuleSave.Write(world, module) is { } live)
-            campaign.ModuleStates[module] = live;
+        // The live module's state joins those kept from earlier visits, in place of a kept one.
+        var live = ModuleSave.IncludeInSave(data, module) ? ModuleSave.Write(world, module) : null;
         foreach (var (resRef, state) in campaign.ModuleStates)
-            files.Entries.Add(new ErfEntry(resRef, ResourceType.Sav, state.Sav));
+            if (live is null || !resRef.Equals(module, StringComparison.OrdinalIgnoreCase))
+                files.Entries.Add(new ErfEntry(resRef, ResourceType.Sav, state.Sav));
+        if (live is not null)
+            files.Entries.Add(new ErfEntry(module, ResourceType.Sav, live.Sav));
 
         var player = world.Player;
         var items = new GffList(InventoryRules.PartyItems(world).Where(i => !i.Destroyed)
@@ -272,6 +274,8 @@ public static class SaveGameWriter
             .Set("StampModule", GffFieldType.String, lastModule)
             .Set("CampaignClock", GffFieldType.Double, world.CampaignTime)
             .Set("DialogLocks", GffFieldType.List, DialogLocks(world));
+        Mods.ModSaveRecord.Write(pelbenia, data.Resources.Patcher);
+        Install.InstallSaveRecord.Write(pelbenia, data.Install.Fingerprint);
         if (!world.IsTsl)
             pelbenia.Set("CombatView", GffFieldType.List, Messages(world.Messages.Combat))
                 .Set("FeedbackView", GffFieldType.List, Messages(world.Messages.NonCombatFeedback));
@@ -286,8 +290,7 @@ public static class SaveGameWriter
                 new GffList([ModuleSave.PlayerEntry(world, player).Set("Mod_IsPrimaryPlr", GffFieldType.Byte, (byte)1)]));
             files.Files["pifo.ifo"] = new GffFile("IFO ", pifo).Write(data.TextPage);
         }
-        campaign.LastSaveScreenSlot = campaignSlot;
-        files.Notes.Add($"{campaign.ModuleStates.Count} module states, last module {lastModule}");
+        files.Notes.Add($"{files.Entries.Count(e => e.Type == ResourceType.Sav)} module states, last module {lastModule}, the Save screen's slot {campaignSlot}");
         return files;
     }
 

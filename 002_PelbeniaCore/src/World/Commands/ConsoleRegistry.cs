@@ -873,7 +873,7 @@ public sealed class ConsoleRegistry
     }
 
     /// <summary>Declares a root's member; one of the same name is replaced.</summary>
-    public MemberBuilder Member(string root, string name, string usage, string help)
+    public MemberBuilder Member(string root, string name, string usage = "", string help = "")
     {
         // Declaring a root member creates the root if needed, with empty help until Root is called
         // with text.

@@ -419,7 +419,7 @@ public static partial class WorldConsole {
 
     /// <summary>Events the system has with no on-demand fire, as refusals
     /// naming their dispatch (docs/world-state.md S7e).</summary>
-    private static readonly (string Name, string Why)[] RefusedEvents = [
+    private static readonly (string Name, string Reason)[] RefusedEvents = [
         ("unlock", "Pelbenia dispatches no OnUnlock (nothing runs it yet)"),
         ("perception", "use X.perceive OTHER [seen|heard|vanished|inaudible]"),
         ("notice", "use X.perceive OTHER [seen|heard|vanished|inaudible]"),

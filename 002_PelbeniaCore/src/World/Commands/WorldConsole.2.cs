@@ -92,7 +92,7 @@ public static partial class WorldConsole
              // tag.
              var killer = c.Is(0, "module") ? c.World.Module.Id : c.Object(0).Id;
              c.World.ApplyEffect(target, new Effect((int)EffectTypes.Death) { Creator = killer },
-                 EffectDuration.Instant);
+                 EffectDuration.Instant, 0f);
              return "kill " + c.Target;
          });
         r.Member(ObjectKinds.Creature | ObjectKinds.Door | ObjectKinds.Placeable, "resurrect", "",
@@ -593,7 +593,7 @@ public static partial class WorldConsole
              // equipped.
              if (c.Is(1, "queued"))
              {
-                 if (ItemRules.Create(world, template, owner: who) is not { } queued)
+                 if (ItemRules.Create(world, template, 1, owner: who) is not { } queued)
                      return $"no item '{template}'";
                  return ItemRules.AllowedSlots(world, queued).FirstOrDefault(-1) is var slot and >= 0
                      && world.AddEquipItemAction(who, queued, slot, false, false, false, false)
@@ -603,10 +603,10 @@ public static partial class WorldConsole
 
              // The direct path creates an ownerless item and destroys it when Equip refuses, so a
              // failed equip leaves no stray item in the world.
-             var created = ItemRules.Create(world, template);
+             var created = ItemRules.Create(world, template, 1);
              if (created == null)
                  return $"no item '{template}'";
-             if (ItemRules.Equip(world, who, created, noSound: true))
+             if (ItemRules.Equip(world, who, created))
                  return $"{who} equips {created.Name}";
              world.Destroy(created);
              return $"{template} can't be equipped";
@@ -624,8 +624,8 @@ public static partial class WorldConsole
              var world = c.World;
              // The melee pick runs only when no ranged weapon was picked, so a ranged request that
              // finds nothing falls back to melee.
-             var ranged = c.Is(0, "ranged") && WeaponChoice.EquipMostDamagingRanged(world, who) != 0;
-             var melee = ranged ? null : WeaponChoice.EquipMostDamagingMelee(world, who);
+             var ranged = c.Is(0, "ranged") && WeaponChoice.EquipMostDamagingRanged(world, who, null) != 0;
+             var melee = ranged ? null : WeaponChoice.EquipMostDamagingMelee(world, who, null, false);
              // Slot 4 is the right hand, read after the pick so the answer shows the hands as they
              // ended up.
              var right = who.Equipment.GetValueOrDefault(4)?.Tag ?? "empty";
@@ -665,7 +665,7 @@ public static partial class WorldConsole
          .Arg("COUNT", "the stack size", "1")
          .Answers("`gave NAME`, or `no item 'TEMPLATE'`").Cites("party-inventory.md")
          .Runs(c =>
-             ItemRules.Create(c.World, c.Arg(0), c.Int(1, 1), c.Creature(), fromNothing: true) is { } gave
+             ItemRules.Create(c.World, c.Arg(0), c.Int(1, 1), c.Creature(), isNew: true) is { } gave
                  ? $"gave {gave.Name}"
                  : $"no item '{c.Arg(0)}'");
         r.Member(ObjectKinds.Creature, "item.create", "TEMPLATE [COUNT] [HIDE]",
@@ -755,7 +755,7 @@ public static partial class WorldConsole
              var target = new System.Numerics.Vector3(c.Float(0), c.Float(1), who.Position.Z);
              // AddFirst puts the jump ahead of anything queued, so it runs before the creature's
              // current orders.
-             who.Actions.AddFirst(new JumpAction(target));
+             who.Actions.AddFirst(new JumpAction(target, null));
              return $"{who} jumps to {target}";
          });
         r.Member(ObjectKinds.Creature, "moveto", "X Y [run]",
@@ -771,7 +771,7 @@ public static partial class WorldConsole
              var who = c.Creature();
              var target = new System.Numerics.Vector3(c.Float(0), c.Float(1), who.Position.Z);
              // Only the exact lowercase word "run" makes a run; anything else walks.
-             who.Actions.AddFirst(new MoveAction(target, c.Has(2) && c.Arg(2) == "run"));
+             who.Actions.AddFirst(new MoveAction(target, c.Has(2) && c.Arg(2) == "run", 0f));
              return $"{who} moves to {target}";
          });
         r.Member(ObjectKinds.Creature, "face", "DEGREES | toward OTHER [DEGREES]",
@@ -840,7 +840,7 @@ public static partial class WorldConsole
              // -1 means no feat, so only a row of 0 or more is reported as a special attack.
              var feat = c.Int(1, -1);
              c.World.OrderAttack(who, target,
-                 new ScheduledAttack(target, SpecialAttackFeat: feat));
+                 new ScheduledAttack(target, Feat: feat));
              // Combat mode is entered after the order is given, as the HUD does it.
              c.World.EnterCombatMode(who);
              return $"{who} attacks {target}{(feat >= 0 ? $" with feat {feat}" : "")}";

@@ -139,7 +139,7 @@ public static partial class WorldConsole
         var slot = item.Properties.FirstOrDefault();
         // Only the first property is checked here, unlike Throw, which accepts a cast-spell
         // property at any position.
-        if (slot is not { Property: (int)ItemPropertyType.CastSpell })
+        if (slot is not { Property: ItemSpells.CastSpellProperty })
         {
             return $"{itemName(item)}'s first property casts no spell";
         }
@@ -169,7 +169,7 @@ public static partial class WorldConsole
         {
             return $"no item '{template}'";
         }
-        var slot = item.Properties.Find(p => p.Property == (int)ItemPropertyType.CastSpell);
+        var slot = item.Properties.Find(p => p.Property == ItemSpells.CastSpellProperty);
         if (slot == null)
         {
             return $"{item.Name} casts no spell";

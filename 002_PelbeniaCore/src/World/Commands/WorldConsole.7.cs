@@ -198,7 +198,7 @@ public static partial class WorldConsole {
 				var w = c.World;
 				var leader = c.Leader;
 				// A negative N lowers the counter, floored at 0, with no feedback line.
-				w.AddItemComponents(leader, c.Int(0));
+				w.AddItemComponents(leader, c.Int(0), true);
 				return $"{w.ComponentsOf(leader)} components";
 			});
 		r.Member("party", "chemicals", "N",
@@ -213,7 +213,7 @@ public static partial class WorldConsole {
 			.Runs(c => {
 				var w = c.World;
 				var leader = c.Leader;
-				w.AddItemChemicals(leader, c.Int(0));
+				w.AddItemChemicals(leader, c.Int(0), true);
 				return $"{w.ChemicalsOf(leader)} chemicals";
 			});
 		r.Member("party", "grenades", "[COUNT]",

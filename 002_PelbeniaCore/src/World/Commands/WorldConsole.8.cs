@@ -118,7 +118,7 @@ public static partial class WorldConsole
                     throw c.Usage();
                 // WAIT and LENGTH default to 0 when omitted. With both 0 the panel goes straight
                 // to its end state.
-                var wait = c.Float(1), length = c.Float(2);
+                float wait = c.Float(1), length = c.Float(2);
                 // Vector3.Zero is the fade colour, black, as the script functions use it.
                 c.World.RaiseFade(fadeOut, wait, length, Vector3.Zero);
                 // Inv keeps the decimal point fixed whatever the machine's culture. With 0.##, a

@@ -347,7 +347,7 @@ public static partial class WorldConsole
         if (words.Count != at + 1) throw c.Usage();
         // A sub-call over the trimmed words lets LocalIndex read the index by position, without
         // the "=" and value shifting it.
-        var sub = new ConsoleCall(c.Registry, c.World, c.Member, obj, c.Target, c.MemberName, words, "");
+        var sub = new ConsoleCall(c.Registry, c.World, c.Member, obj, c.Target, c.MemberName, words, "", null);
 
         if (set == null)
         {

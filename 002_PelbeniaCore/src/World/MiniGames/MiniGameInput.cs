@@ -8,9 +8,9 @@ namespace Pelbenia.Core.World.MiniGames;
 public static class MiniGamePad
 {
     // Adds the stick position to the direction.
-    public static MiniGameInput AddStick(MiniGameInput input, MiniGameType type, Vector2 stick)
+    public static MiniGameInput AddStick(MiniGameInput input, int type, Vector2 stick)
     {
-        if (type is MiniGameType.TSL)
+        if (type is (int)MiniGameType.TSL)
         {
             // In TSL the stick adds to the existing input and each axis is clamped to -1..1, e.g.
             // steer 0.8 plus 0.5 gives 1.
@@ -32,7 +32,7 @@ public static class MiniGamePad
 public static class MiniGameButtons
 {
     // Action notified for a pressed mouse button or keyboard key.
-    public static MiniGameAction ActionOf(GameKind game, MiniGameType type, MiniGameButton button)
+    public static MiniGameAction ActionOf(GameKind game, int type, MiniGameButton button)
     {
         // Outside the TSL game kind the shoulder and trigger fire only in a TSL-type mini game.
         if (game != GameKind.TSL)
@@ -40,13 +40,13 @@ public static class MiniGameButtons
             return button switch
             {
                 MiniGameButton.MouseLeft or MiniGameButton.MGshoot or MiniGameButton.PadA => MiniGameAction.Fire,
-                MiniGameButton.PadRightShoulder or MiniGameButton.PadTrigger when type == MiniGameType.TSL => MiniGameAction.Fire,
+                MiniGameButton.PadRightShoulder or MiniGameButton.PadTrigger when type == (int)MiniGameType.TSL => MiniGameAction.Fire,
                 _ => MiniGameAction.None,
             };
         }
 
         // In a TSL-type game under TSL, every mapped button fires.
-        if (type == MiniGameType.TSL)
+        if (type == (int)MiniGameType.TSL)
         {
             return button switch
             {

@@ -70,6 +70,15 @@ public sealed class MiniGameWorld
     /// <summary>Width over height of the view the camera draws into, for culling the bolts.</summary>
     public float ViewAspect { get; set; } = 4f / 3f;
 
+    /// <summary>Whether bolts are also tested against the area's objects; the host then sets <see cref="BodySegmentTest"/>.</summary>
+    public bool WorldBoltTests { get; set; }
+
+    /// <summary>Where along a bolt's step (0 to 1) it meets an area object's body, or null where it does not.</summary>
+    public Func<GameObject, Vector3, Vector3, float?>? BodySegmentTest { get; set; }
+
+    /// <summary>Whether the fire input fires: the player carries a gun bank.</summary>
+    public bool FiresOnFireInput => Player is { GunBanks.Count: > 0 };
+
     public event Action<MiniBolt>? BoltSpawned;
     public event Action<MiniGameSound>? SoundRequested;
 
@@ -77,16 +86,16 @@ public sealed class MiniGameWorld
     public bool Load(LytFile layout)
     {
         if (Data.Player is not { } playerData || Track(layout, playerData.Track) is not { } playerTrack)
-        {
             return false;
-        }
         var player = new MiniPlayer(this, _objects.Count, playerData, playerTrack.Model, playerTrack.Position);
         Player = player;
         _objects.Add(player);
+        Equip(player, playerData);
         if (NewModel(playerData.Camera, playerData.CameraRotate) is { } camera)
         {
             CameraModel = camera;
-            // The turret's camera turns with the aim apart from the models; the race's rides among them.
+            // The turret's camera turns with the aim apart from the models; the race's rides among them, after the
+            // vehicle, so the player's position stays the vehicle's.
             if (Type == (int)MiniGameType.TSL)
             {
                 player.TurretCamera = camera;
@@ -96,8 +105,8 @@ public sealed class MiniGameWorld
             {
                 Fit(player, camera);
             }
+            player.Settle();
         }
-        Equip(player, playerData);
 
         foreach (MiniGameFollowerData enemyData in Data.Enemies)
         {
@@ -116,9 +125,7 @@ public sealed class MiniGameWorld
         {
             LytPoint? point = layout.Obstacles.FirstOrDefault(o => o.Name.Equals(obstacleData.Name, StringComparison.OrdinalIgnoreCase));
             if (point is null || NewModel(point.Name, true) is not { } model)
-            {
                 continue;
-            }
             model.World = Matrix4x4.CreateTranslation(point.Position);
             var obstacle = new MiniObstacle(this, _objects.Count, model, ObstacleHitMesh.Build(model.Model, model.World));
             // Its script slots are filled from the struct as far as they reach.
@@ -129,9 +136,7 @@ public sealed class MiniGameWorld
         }
 
         foreach (MiniModel model in _models)
-        {
             model.CapturePose();
-        }
         return true;
     }
 
@@ -139,20 +144,16 @@ public sealed class MiniGameWorld
     public void RunCreateScripts()
     {
         foreach (MiniGameObject obj in _objects.ToArray())
-        {
             obj.Run(MiniGameScript.OnCreate);
-        }
     }
 
     /// <summary>Sets every follower off along its track with its engine running.</summary>
     public void Start()
     {
         if (Started)
-        {
             return;
-        }
         Started = true;
-        foreach (TrackFollower follower in Followers())
+        foreach (TrackFollower follower in Followers().ToArray())
         {
             follower.Running = true;
             // The racer starts at its lowest speed; everyone else rides the track at its own rate.
@@ -165,17 +166,13 @@ public sealed class MiniGameWorld
     /// <summary>Play goes on after a conversation: the tracks are asked again and the player's drift is dropped.</summary>
     public void Resume()
     {
-        foreach (TrackFollower follower in Followers())
+        foreach (TrackFollower follower in Followers().ToArray())
         {
             if (follower.Running)
-            {
                 follower.SetSpeed(follower.Speed);
-            }
         }
         if (Player is { } player)
-        {
             player.LateralVelocity = Vector3.Zero;
-        }
     }
 
     /// <summary>Whether the id is one of the game's objects that is not deleted.</summary>
@@ -191,9 +188,7 @@ public sealed class MiniGameWorld
         target.HitPoints += change;
         target.Run(MiniGameScript.OnDamage);
         if (target.HitPoints > 0 || target.Dead)
-        {
             return;
-        }
         target.Dead = true;
         target.Running = false;
         Sound(target, target.EngineSound, MiniGameSoundKind.EngineStop);
@@ -213,17 +208,13 @@ public sealed class MiniGameWorld
     public string ForceTriggerHit()
     {
         if (Player is not { } player)
-        {
             return "boost: no player";
-        }
         Vector3 ahead = new(player.HookWorld.M21, player.HookWorld.M22, player.HookWorld.M23);
         float Along(MiniEnemy e) => Vector3.Dot(e.Position - player.Position, ahead);
         List<MiniEnemy> pads = _enemies.Where(e => e.Trigger && !e.Dead).ToList();
         MiniEnemy? pad = pads.Where(e => Along(e) < 0).MaxBy(Along) ?? pads.Where(e => Along(e) >= 0).MinBy(Along);
         if (pad is null)
-        {
             return "boost: no pad";
-        }
         ForcedPad = pad;
         return "boost: " + pad.Name;
     }
@@ -232,9 +223,7 @@ public sealed class MiniGameWorld
     public void Step(float dt, MiniGameInput input, bool paused)
     {
         if (!Started || paused || dt <= 0)
-        {
             return;
-        }
         MiniPlayer? player = Player is { Dead: false } alive ? alive : null;
         if (player != null)
         {
@@ -243,19 +232,17 @@ public sealed class MiniGameWorld
             Speed(player, dt);
         }
 
+        // Followers are taken as a copy: a script a model's event starts may end one.
+        TrackFollower[] followers = Followers().ToArray();
         var previous = new Dictionary<TrackFollower, Vector3>();
-        foreach (TrackFollower follower in Followers())
+        foreach (TrackFollower follower in followers)
         {
             previous[follower] = follower.Position;
             if (follower.Running)
-            {
                 follower.TrackModel.Advance(dt);
-            }
             follower.InvulnerabilityTimer = Math.Max(0, follower.InvulnerabilityTimer - dt);
             foreach (MiniGunBank bank in follower.GunBanks)
-            {
                 bank.Cooldown = Math.Max(0, bank.Cooldown - dt);
-            }
         }
         foreach (MiniModel model in _models)
         {
@@ -265,25 +252,19 @@ public sealed class MiniGameWorld
                 model.Advance(dt);
             }
         }
-        foreach (TrackFollower follower in Followers())
-        {
+        foreach (TrackFollower follower in followers)
             follower.PlaceModels();
-        }
 
         if (player != null)
         {
             Collide(player, previous);
             if (input.Fire && FireBanks(player, null))
-            {
                 player.Run(MiniGameScript.OnFire);
-            }
         }
         foreach (MiniEnemy enemy in _enemies.ToArray())
         {
             if (enemy.Running && player != null && FireBanks(enemy, player.Position))
-            {
                 enemy.Run(MiniGameScript.OnFire);
-            }
         }
         StepBolts(dt);
 
@@ -294,31 +275,23 @@ public sealed class MiniGameWorld
             foreach (MiniGameObject obj in _objects.ToArray())
             {
                 if (!obj.DeleteFlag && obj is not TrackFollower { Dead: true })
-                {
                     obj.Run(MiniGameScript.OnHeartbeat);
-                }
             }
         }
 
         foreach (MiniModel model in _models)
         {
             if (!model.Removed)
-            {
                 model.CapturePose();
-            }
         }
     }
 
     private IEnumerable<TrackFollower> Followers()
     {
         if (Player != null)
-        {
             yield return Player;
-        }
         foreach (MiniEnemy enemy in _enemies)
-        {
             yield return enemy;
-        }
     }
 
     // The layout track of that name, loaded, with its place.
@@ -357,9 +330,7 @@ public sealed class MiniGameWorld
         foreach ((string name, bool rotating) in data.Models)
         {
             if (NewModel(name, rotating) is { } model)
-            {
                 Fit(follower, model);
-            }
         }
         foreach (MiniGameGunBankData bankData in data.GunBanks)
         {
@@ -376,22 +347,16 @@ public sealed class MiniGameWorld
             MiniModel? gun = NewModel(bankData.GunModel, true);
             follower.AddBank(new MiniGunBank(follower, bankData, gun, attachModel, attachNode));
             if (gun != null)
-            {
                 Join(follower, gun);
-            }
         }
         // The track's own events: each lap, and the end of a single one, is the follower's OnTrackLoop.
         follower.TrackModel.EventSink = (_, name) =>
         {
             bool done = name.Equals("donetrack", StringComparison.OrdinalIgnoreCase);
             if (!done && !name.Equals("looptrack", StringComparison.OrdinalIgnoreCase))
-            {
                 return;
-            }
             if (done)
-            {
                 follower.Running = false;
-            }
             follower.Run(MiniGameScript.OnTrackLoop);
         };
         follower.Settle();
@@ -428,41 +393,29 @@ public sealed class MiniGameWorld
     {
         Span<float> axes = stackalloc float[3];
         if (Data.MouseAxisX is >= 0 and <= 2)
-        {
             axes[Data.MouseAxisX] += (Data.MouseFlipX ? -delta.X : delta.X) * MouseScale;
-        }
         if (Data.MouseAxisY is >= 0 and <= 2)
-        {
             axes[Data.MouseAxisY] += (Data.MouseFlipY ? -delta.Y : delta.Y) * MouseScale;
-        }
         return new Vector3(axes[0], axes[1], axes[2]);
     }
 
     private static void Drive(MiniPlayer player, MiniGameInput input)
     {
         if (input.Accelerate)
-        {
             player.Run(MiniGameScript.OnAccelerate);
-        }
         if (input.Brake)
-        {
             player.Run(MiniGameScript.OnBrake);
-        }
     }
 
     // In the race the player gathers speed from its lowest to its highest over Acceleration seconds.
     private void Speed(MiniPlayer player, float dt)
     {
         if (Type != (int)MiniGameType.Race || player.MaxSpeed <= 0 || !player.Running)
-        {
             return;
-        }
         float rate = player.Acceleration > 0 ? (player.MaxSpeed - player.MinSpeed) / player.Acceleration : player.MaxSpeed;
         float speed = Math.Clamp(player.Speed + rate * dt, player.MinSpeed, player.MaxSpeed);
         if (speed != player.Speed)
-        {
             player.SetSpeed(speed);
-        }
     }
 
     // The player against the obstacles it crossed and the enemies it passed through this step.
@@ -476,9 +429,7 @@ public sealed class MiniGameWorld
             foreach (MiniObstacle obstacle in _obstacles)
             {
                 if (obstacle.DeleteFlag || obstacle.Hitbump is not { } mesh || !mesh.Crossed(from, to))
-                {
                     continue;
-                }
                 player.LastObstacleHit = obstacle.Id;
                 player.Bumped = true;
                 obstacle.LastFollowerHit = player.Id;
@@ -499,15 +450,11 @@ public sealed class MiniGameWorld
             }
             // Bump enemies count only while obstacle hits are on; pads always trigger.
             if (!_touching.Add(enemy) && !forced || !enemy.Trigger && !DebugObstacleHits)
-            {
                 continue;
-            }
             player.LastFollowerHit = enemy.Id;
             enemy.LastFollowerHit = player.Id;
             if (!enemy.Trigger)
-            {
                 Bump(player, enemy.BumpDamage);
-            }
             player.Run(MiniGameScript.OnHitFollower);
             enemy.Run(MiniGameScript.OnHitFollower);
         }
@@ -518,9 +465,7 @@ public sealed class MiniGameWorld
     private void Bump(TrackFollower follower, int damage)
     {
         if (follower.IsInvulnerable || damage == 0)
-        {
             return;
-        }
         Damage(follower, -damage);
         follower.InvulnerabilityTimer = follower.InvincePeriod;
     }
@@ -533,28 +478,20 @@ public sealed class MiniGameWorld
         {
             bank.InArc = false;
             if (bank.Cooldown > 0 || target is { } point && !Aim(shooter, bank, point))
-            {
                 continue;
-            }
             Matrix4x4 gun = shooter.GunWorld(bank);
             var muzzles = new List<Vector3>();
             for (int n = 0; n < 4; n++)
             {
                 if (bank.BulletHook(n) is { } hook)
-                {
                     muzzles.Add((HookPose.RestWorld(hook) * gun).Translation);
-                }
             }
             if (muzzles.Count == 0)
-            {
                 muzzles.Add(gun.Translation);
-            }
             foreach (Vector3 muzzle in muzzles)
             {
                 if (NewModel(bank.BulletModel, true) is not { } model)
-                {
                     break;
-                }
                 // The spread turns the shot about the gun's own up and right axes; its forward is +Y.
                 float h = Spread(bank.HorizontalSpread) * Geometry.Deg2Rad;
                 float v = Spread(bank.VerticalSpread) * Geometry.Deg2Rad;
@@ -582,14 +519,10 @@ public sealed class MiniGameWorld
         Matrix4x4 basis = shooter.GunBase(bank);
         Vector3 toward = point - basis.Translation;
         if (toward.Length() > bank.SensingRadius)
-        {
             return false;
-        }
         basis.Translation = Vector3.Zero;
         if (!Matrix4x4.Invert(basis, out Matrix4x4 inverse))
-        {
             return false;
-        }
         Vector3 local = Vector3.TransformNormal(toward, inverse);
         bank.AimHeading = MathF.Atan2(-local.X, local.Y) / Geometry.Deg2Rad + Spread(2 * bank.Inaccuracy);
         bank.AimPitch = MathF.Atan2(local.Z, MathF.Sqrt(local.X * local.X + local.Y * local.Y)) / Geometry.Deg2Rad + Spread(2 * bank.Inaccuracy);
@@ -621,7 +554,8 @@ public sealed class MiniGameWorld
             bolt.Model.PreviousPosition = from;
             bolt.Model.World = MiniBolt.BoltFacing(heading, to);
             bolt.Model.Advance(dt);
-            Strike(bolt, from, to);
+            if (!Strike(bolt, from, to))
+                StrikeWorld(bolt, from, to);
             if (!bolt.Seen && camera is { } view)
             {
                 ModelSphere sphere = Sphere(bolt.Model.Model);
@@ -632,7 +566,7 @@ public sealed class MiniGameWorld
     }
 
     // The first follower the bolt may hurt that its path crosses takes the hit.
-    private void Strike(MiniBolt bolt, Vector3 from, Vector3 to)
+    private bool Strike(MiniBolt bolt, Vector3 from, Vector3 to)
     {
         foreach (TrackFollower target in Followers().ToArray())
         {
@@ -654,12 +588,36 @@ public sealed class MiniGameWorld
             target.LastBulletHitPart = part;
             Sound(target, bolt.CollisionSound, MiniGameSoundKind.Impact, point);
             if (!target.IsInvulnerable)
-            {
                 Damage(target, -bolt.Damage);
-            }
             target.Run(MiniGameScript.OnHitBullet);
-            return;
+            return true;
         }
+        return false;
+    }
+
+    // With the world tests on, the nearest area object the step crosses stops the bolt: the shooter's OnHitWorld.
+    private void StrikeWorld(MiniBolt bolt, Vector3 from, Vector3 to)
+    {
+        if (BodySegmentTest is not { } test)
+            return;
+        GameObject? struck = null;
+        float nearest = float.MaxValue;
+        foreach (GameObject obj in World.Objects)
+        {
+            if (!obj.Destroyed && test(obj, from, to) is { } t && t < nearest)
+                (struck, nearest) = (obj, t);
+        }
+        if (struck is null)
+            return;
+        Vector3 point = Vector3.Lerp(from, to, nearest);
+        Vector3 normal = from != to ? Vector3.Normalize(from - to) : Vector3.UnitZ;
+        bolt.State = MiniBoltState.Exploding;
+        bolt.HitPoint = point;
+        bolt.HitNormal = normal;
+        bolt.HitObject = struck.Id;
+        bolt.Model.World = MiniBolt.ExplosionFacing(normal, point);
+        Sound(bolt.Owner, bolt.CollisionSound, MiniGameSoundKind.Impact, point);
+        bolt.Owner.Run(MiniGameScript.OnHitWorld);
     }
 
     private static bool Hurts(int targetType, TrackFollower target) => (MiniGameKind)targetType switch
@@ -678,9 +636,7 @@ public sealed class MiniGameWorld
         foreach (MiniModel model in target.Models)
         {
             if (model.Removed || model == CameraModel || HitMesh(model.Model) is not { } mesh)
-            {
                 continue;
-            }
             meshes = true;
             if (mesh.Hit(from, to, model.World, out point, out normal))
             {
@@ -690,9 +646,7 @@ public sealed class MiniGameWorld
         }
         Vector3 centre = target.Position;
         if (meshes || target.SphereRadius <= 0 || !MiniGameGeometry.SegmentNearOrigin(from - centre, to - centre, target.SphereRadius))
-        {
             return false;
-        }
         Vector3 d = to - from;
         point = from + d * Math.Clamp(Vector3.Dot(centre - from, d) / d.LengthSquared(), 0, 1);
         normal = point != centre ? Vector3.Normalize(point - centre) : Vector3.UnitZ;
@@ -702,18 +656,14 @@ public sealed class MiniGameWorld
     private BulletHitMesh? HitMesh(MdlModel model)
     {
         if (!_hitMeshes.TryGetValue(model, out BulletHitMesh? mesh))
-        {
             _hitMeshes[model] = mesh = BulletHitMesh.Build(model);
-        }
         return mesh;
     }
 
     private ModelSphere Sphere(MdlModel model)
     {
         if (!_spheres.TryGetValue(model, out ModelSphere sphere))
-        {
             _spheres[model] = sphere = ModelSphere.Of(model);
-        }
         return sphere;
     }
 
@@ -721,18 +671,14 @@ public sealed class MiniGameWorld
     private Matrix4x4? CameraWorld()
     {
         if (CameraModel is not { } camera)
-        {
             return null;
-        }
         return camera.Model.FindNode("camerahook") is { } hook ? HookPose.RestWorld(hook) * camera.World : camera.World;
     }
 
     private void Sound(TrackFollower owner, string? resRef, MiniGameSoundKind kind, Vector3? at = null)
     {
         if (string.IsNullOrEmpty(resRef))
-        {
             return;
-        }
         SoundGroup group = owner is MiniEnemy ? SoundGroup.MiniGameEnemy
             : kind is MiniGameSoundKind.EngineStart or MiniGameSoundKind.EngineStop ? SoundGroup.LoopingPlayer
             : SoundGroup.SingleShotPositional;

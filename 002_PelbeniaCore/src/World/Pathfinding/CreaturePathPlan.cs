@@ -61,6 +61,11 @@ public sealed partial class CreaturePathPlan
         public MineField Field { get; set; }
 
         private bool OnMine(Vector3 from, Vector2 to) => Mines?.Blocks(GameGeometry.Flat(from), to) == true;
+
+        // Whether a creature of the step's blockers stands on the stretch walked.
+        private bool IsCreatureOnPart(Vector2 from, Vector2 to) =>
+            CreatureCollision.Test(_blockers, from, to, mover, target) != null;
+
         public void BeginStep()
         {
             // The lifted objects stay off the mesh until EndStep disposes them, so every line test

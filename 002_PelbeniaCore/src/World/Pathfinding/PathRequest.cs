@@ -133,7 +133,7 @@ public sealed class PathRequest
 			// The shortened destination and the straight line result are computed once and reused
 			// by every later Step.
 			_shortened = ShortenedDestination();
-			_straight = _host.LineTest(Start, _shortened.Flat(), _perspace, false);
+			_straight = _host.LineTest(Start, GameGeometry.Flat(_shortened), _perspace, false);
 		}
 
 		var straight = _straight;
@@ -225,14 +225,14 @@ public sealed class PathRequest
 		if (_range <= 0.001f || _flags.HasFlag(PathRequestFlags.KeepDestination))
 			return Destination;
 
-		var distance = Vector2.Distance(Start.Flat(), Destination.Flat());
+		var distance = Vector2.Distance(GameGeometry.Flat(Start), GameGeometry.Flat(Destination));
 		if (distance <= _range)
 			return Start;
 
 		// The factor leaves the end just under range of the original destination: with range 3 and
 		// distance 10, t is 0.2999, so the end lies 2.999 from the destination along the line.
 		var lerped = Vector3.Lerp(Destination, Start, (_range - 0.001f) / distance);
-		return lerped with { Z = _host.Floor(lerped.Flat(), lerped.Z) };
+		return lerped with { Z = _host.Floor(GameGeometry.Flat(lerped), lerped.Z) };
 	}
 
 	/// <summary>
@@ -249,8 +249,8 @@ public sealed class PathRequest
 		do
 		{
 			var position = Vector3.Lerp(from, to, fraction);
-			var flat = new Vector3(position.X, position.Y, _host.Floor(position.Flat(), position.Z));
-			if (_host.LineClear(from, flat.Flat(), _perspace, false))
+			var flat = new Vector3(position.X, position.Y, _host.Floor(GameGeometry.Flat(position), position.Z));
+			if (_host.LineClear(from, GameGeometry.Flat(flat), _perspace, false))
 			{
 				closest = flat;
 				fraction += tolerance;
@@ -303,7 +303,7 @@ public sealed class PathRequest
 							var safe = _host.SafeSpot(Start, SafeSpotRange);
 							// The mover is moved only when the safe spot differs horizontally from
 							// the start.
-							if (Vector2.DistanceSquared(safe.Flat(), Start.Flat()) > 1e-10f)
+							if (Vector2.DistanceSquared(GameGeometry.Flat(safe), GameGeometry.Flat(Start)) > 1e-10f)
 							{
 								_host.MoveMover(safe);
 								Start = safe;
@@ -316,7 +316,7 @@ public sealed class PathRequest
 						}
 						else
 						{
-							var d = Destination with { Z = _host.Floor(Destination.Flat(), Destination.Z) };
+							var d = Destination with { Z = _host.Floor(GameGeometry.Flat(Destination), Destination.Z) };
 							Destination = d;
 						}
 
@@ -426,7 +426,7 @@ public sealed class PathRequest
 		// The waiver is cleared so the leg tests use only LegIgnoresCreatures, not an earlier
 		// SetStepFlags request.
 		_ignoreCreatures = false;
-		if (_host.LineClear(Start, nextStart.Flat(), _perspace, LegIgnoresCreatures))
+		if (_host.LineClear(Start, GameGeometry.Flat(nextStart), _perspace, LegIgnoresCreatures))
 		{
 			_startLeg = [Start, nextStart];
 			return PathStatus.Ready;
@@ -463,7 +463,7 @@ public sealed class PathRequest
 		var nextEnd = ChainPoint(_chain!.Count - 1, Destination.Z);
 		_ignoreCreatures = false;
 		// A result of -3 from the destination side is also taken as a usable straight end leg.
-		if (_host.LineTest(Destination, nextEnd.Flat(), _perspace, LegIgnoresCreatures) is 1 or -3)
+		if (_host.LineTest(Destination, GameGeometry.Flat(nextEnd), _perspace, LegIgnoresCreatures) is 1 or -3)
 		{
 			_endLeg = [nextEnd, Destination];
 			return PathStatus.Ready;

@@ -28,4 +28,7 @@ public enum PathRequestFlags
     /// destination and the game's cure is to search away from it instead.
     /// </summary>
     Reverse = 1 << 4,
+
+    /// <summary>bit5: the approach of a cast (MoveAction's CastApproach); it plans as a plain request.</summary>
+    CastApproach = 1 << 5,
 }

@@ -32,7 +32,7 @@ public static class PathSmoothing
 	}
 
 	private static bool Clear(IPathPlanningHost host, Vector3 from, Vector3 to, float radius)
-		=> host.LineClear(from, to.Flat(), radius, false);
+		=> host.LineClear(from, GameGeometry.Flat(to), radius, false);
 
 	/// <summary>One smoothing pass run to completion: optionally skips ahead to the farthest line-clear input point, and
 	/// optionally splits legs at least threshold long into 1m steps.</summary>
@@ -105,8 +105,8 @@ public static class PathSmoothing
 	/// CornerCosine, or when no diagonal is clear.</summary>
 	public static (Vector3 Start, Vector3 End)? CutCorner(IPathPlanningHost host, Vector3 previous, Vector3 corner, Vector3 next, float perspace)
 	{
-		var incoming = corner.Flat() - previous.Flat();
-		var outgoing = next.Flat() - corner.Flat();
+		var incoming = GameGeometry.Flat(corner) - GameGeometry.Flat(previous);
+		var outgoing = GameGeometry.Flat(next) - GameGeometry.Flat(corner);
 		var incomingLength = incoming.Length();
 		var outgoingLength = outgoing.Length();
 		if (incomingLength < 0.0001f || outgoingLength < 0.0001f)
@@ -127,8 +127,8 @@ public static class PathSmoothing
 
 		do
 		{
-			var back = corner.Flat() - incomingDirection * (fraction * reach);
-			var forward = corner.Flat() + outgoingDirection * (fraction * reach);
+			var back = GameGeometry.Flat(corner) - incomingDirection * (fraction * reach);
+			var forward = GameGeometry.Flat(corner) + outgoingDirection * (fraction * reach);
 			var start = new Vector3(back, host.Floor(back, corner.Z));
 			if (host.LineClear(start, forward, perspace, false))
 			{
@@ -258,7 +258,7 @@ public static class PathSmoothing
 
 				if (_subdivide && fromInput)
 				{
-					var offset = next.Flat() - from.Flat();
+					var offset = GameGeometry.Flat(next) - GameGeometry.Flat(from);
 					var length = offset.Length();
 					if (length >= _threshold)
 					{
@@ -270,7 +270,7 @@ public static class PathSmoothing
 						for (var metres = 1; length - metres > 0; metres++)
 						{
 							var distance = length - metres;
-							var point = from.Flat() + direction * distance;
+							var point = GameGeometry.Flat(from) + direction * distance;
 							// Each point's height is interpolated along the leg and then floored
 							// from there.
 							_pending.Push(new Vector3(point, host.Floor(point, from.Z + (next.Z - from.Z) * (distance / length))));

@@ -146,7 +146,7 @@ public sealed class PazaakSession {
         }
         return true;
     }
-    private void OpenPrompt(PazaakPrompt prompt) { Prompt = prompt; Emit(PazaakEventKind.PromptOpened, strRef: (int)prompt); }
+    private void OpenPrompt(PazaakPrompt prompt) { Prompt = prompt; Emit(PazaakEventKind.Prompt, strRef: (int)prompt); }
     private void End(bool win, int wager) {
         if (Stage == PazaakStage.Ended) return;
         // All covers are cleared so Covered is false once the session has ended.
@@ -154,12 +154,12 @@ public sealed class PazaakSession {
         SetStage(PazaakStage.Ended); Emit(PazaakEventKind.Ended, slot: Result);
         _onEnd?.Invoke(win, wager);
     }
-    private void ShowTutorial(PazaakTutorialBox box) { TutorialBox = box; Emit(PazaakEventKind.TutorialOpened, strRef: box.StrRef); }
+    private void ShowTutorial(PazaakTutorialBox box) { TutorialBox = box; Emit(PazaakEventKind.TutorialBox, strRef: box.StrRef); }
     private PazaakTutorialBox? CloseTutorial() { PazaakTutorialBox? box = TutorialBox; TutorialBox = null; Emit(PazaakEventKind.TutorialClosed, strRef: box?.StrRef ?? -1); UncoverTable(); return box; }
     public bool TutorialContinue() {
         PazaakTutorialBox? box = TutorialBox;
         if (box == null) return false;
-        if (box.Kind == PazaakTutorialKind.Pages && box.Page < box.Pages.Count - 1) { box.Page++; Emit(PazaakEventKind.TutorialOpened, strRef: box.StrRef); return true; }
+        if (box.Kind == PazaakTutorialKind.Pages && box.Page < box.Pages.Count - 1) { box.Page++; Emit(PazaakEventKind.TutorialBox, strRef: box.StrRef); return true; }
         CloseTutorial();
         // On a tied set count the player does not win.
         if (box.Kind == PazaakTutorialKind.MatchOver) End(Game.Opponent.SetsWon < Game.Player.SetsWon, Game.Wager);
@@ -169,7 +169,7 @@ public sealed class PazaakSession {
     public bool TutorialBack() {
         PazaakTutorialBox? box = TutorialBox;
         if (box is not { ShowsBack: true }) return false;
-        box.Page--; Emit(PazaakEventKind.TutorialOpened, strRef: box.StrRef); return true;
+        box.Page--; Emit(PazaakEventKind.TutorialBox, strRef: box.StrRef); return true;
     }
     public bool TutorialCancel() {
         PazaakTutorialBox? box = TutorialBox;
@@ -237,7 +237,7 @@ public sealed class PazaakSession {
     private void Unchoose(int slot) { int kind = _chosen[slot]; _chosen[slot] = -1; _available[kind]++; Emit(PazaakEventKind.SideDeckChanged); }
     public bool PlaySideDeck() {
         if (!SideDeckInput) return false;
-        GuiSound(GuiClick); OpenPrompt(SideDeckComplete ? PazaakPrompt.ConfirmSideDeck : PazaakPrompt.UnusedSideDeck); return true;
+        GuiSound(GuiClick); OpenPrompt(SideDeckComplete ? PazaakPrompt.ConfirmSideDeck : PazaakPrompt.NeedTenCards); return true;
     }
     public void AutoFillSideDeck() {
         // Each empty slot takes the lowest-indexed kind with copies left. Filling stops when none
@@ -318,11 +318,11 @@ public sealed class PazaakSession {
                     else if (player.Total == 20 && (_tutorialFlags & TwentyFlag) == 0) { _tutorialFlags |= TwentyFlag; ShowTutorial(new([38646], PazaakTutorialKind.Pages)); } }
                 // The assignment inside the condition sets State to 8 and yields true, so the set
                 // check runs in the same pass when the set is already decided.
-                return Game.CheckSet() != PazaakSetResult.None ? (State = 8) == 8 : OpponentTurnStart();
+                return Game.CheckSet() != PazaakSetResult.NotOver ? (State = 8) == 8 : OpponentTurnStart();
             case 6: return OpponentTurnStart();
             case 7: return OpponentStep();
             case 8: return SetCheck();
-            case 9: if (_queuedResultSound != null) Sound(_queuedResultSound); _queuedResultSound = null; ResultStrRef = _queuedResultStrRef; State = 10; Emit(PazaakEventKind.ResultBoxOpened, strRef: ResultStrRef); return false;
+            case 9: if (_queuedResultSound != null) Sound(_queuedResultSound); _queuedResultSound = null; ResultStrRef = _queuedResultStrRef; State = 10; Emit(PazaakEventKind.ResultBox, strRef: ResultStrRef); return false;
             case 10: return false;
             case 11: Game.StartSet(); _tutorialFlags &= ~TwentyFlag; State = 0; Emit(PazaakEventKind.SetStarted); return false;
             case 12: End(player.SetsWon > opponent.SetsWon, Game.Wager); return false;
@@ -348,7 +348,7 @@ public sealed class PazaakSession {
                 // is taken from the pre-move hand snapshot.
                 int boardSlot = opponent.BoardCount > boardCount ? opponent.BoardCount - 1 : -1;
                 if (result == PazaakAiResult.Drew) {
-                    Emit(PazaakEventKind.CardDrawn, PazaakSide.Opponent, boardSlot, boardSlot < 0 ? default : opponent.Board[boardSlot]); Sound(DrawMainSound);
+                    Emit(PazaakEventKind.CardPlaced, PazaakSide.Opponent, boardSlot, boardSlot < 0 ? default : opponent.Board[boardSlot]); Sound(DrawMainSound);
                     if (opponent.Total > 20) Sound(WarnBustSound);
                 } else {
                     PazaakCard played = boardSlot >= 0 ? opponent.Board[boardSlot] : _handBefore[handSlot];
@@ -370,7 +370,7 @@ public sealed class PazaakSession {
     }
     private bool SetCheck() {
         // If no set result is reached, play returns to the player's turn start at state 1.
-        PazaakSetResult setResult = Game.CheckSet(); if (setResult == PazaakSetResult.None) { State = 1; return false; } Game.AwardSet(setResult);
+        PazaakSetResult setResult = Game.CheckSet(); if (setResult == PazaakSetResult.NotOver) { State = 1; return false; } Game.AwardSet(setResult);
         bool matchOver = Game.MatchOver;
         (int strRef, string? sound) = setResult switch {
             PazaakSetResult.Player => (matchOver ? WinMatchStrRef : WinSetStrRef, matchOver ? WinMatchSound : WinSetSound),
