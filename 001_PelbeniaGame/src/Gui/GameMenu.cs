@@ -6,8 +6,6 @@ using Pelbenia.Core.Game;
 using Pelbenia.Core.Input;
 using Pelbenia.Core.Ui;
 using Pelbenia.Core.World;
-using Pelbenia.Core.World.Abilities;
-using Pelbenia.Core.World.AiBrain;
 using Pelbenia.Core.World.Commands;
 using Pelbenia.Game.Rendering;
 using Pelbenia;
@@ -16,8 +14,6 @@ using Pelbenia.Game.Gui.Options;
 using Pelbenia.Game.Platform;
 using Pelbenia.Game.Ui;
 using Pelbenia.Game.Ui.Menu;
-using Pelbenia.Game.Ui.Options;
-using Pelbenia.Game.World.Ai;
 using Godot;
 
 namespace Pelbenia.Game.Gui;

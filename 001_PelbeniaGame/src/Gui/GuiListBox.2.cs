@@ -1,7 +1,6 @@
 namespace Pelbenia.Game.Gui;
 
 using Pelbenia.Core.Formats.Gui;
-using Pelbenia.Game.Resources;
 using Pelbenia.Game.Ui.Components;
 using Godot;
 

@@ -1,20 +1,11 @@
 using System.Numerics;
-using Pelbenia.Core.Combat;
-using Pelbenia.Core.Data;
-using Pelbenia.Core.Party;
 using Pelbenia.Core.Scripting;
 using Pelbenia.Core.World;
 using Pelbenia.Game.Audio;
-using Pelbenia.Game.Datafiles;
-using Pelbenia.Game.Effects.Texture;
 using Pelbenia.Game.Ui;
-using Pelbenia.Game.Ui.Screen;
 using Pelbenia.Game.World;
 using Godot;
-using Pelbenia.Game.Ani;
 using Pelbenia.Game.Ui.Components;
-using Pelbenia.Game.Ui.Layout;
-using Pelbenia.Game.World.Places;
 
 namespace Pelbenia.Game.Gui;
 /// <summary>

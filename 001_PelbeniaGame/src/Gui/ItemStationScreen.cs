@@ -993,7 +993,7 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
         TslUpgradeRules.PreviewAlpha(_world!, item);
     string? IUpgradeModel.EmptyIcon(UpgradeCategory category, int slot) => TslUpgradeRules.Slot(category, slot).EmptyIcon;
     string? IUpgradeModel.EmptyArt(UpgradeCategory category, int slot) => UiWorkbenchArt.TslName(category, slot);
-    (string Picture, float Alpha, bool Blank) IUpgradeModel.SessionSlot(int slot)
+    (string Icon, float Alpha, bool Empty) IUpgradeModel.SessionSlot(int slot)
     {
         var session = Upgrade.Session!;
         var entry = session.Slots[slot];

@@ -1,5 +1,4 @@
 using Pelbenia.Core.World;
-using Pelbenia.Core.Formats.Town;
 using Godot;
 
 namespace Pelbenia.Game.Gui;

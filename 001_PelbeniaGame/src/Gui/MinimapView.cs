@@ -1,6 +1,5 @@
 using Pelbenia.Core.World;
 using Pelbenia.Core.Formats.Gui;
-using Pelbenia.Core.Formats.Town;
 using Godot;
 
 namespace Pelbenia.Game.Gui;

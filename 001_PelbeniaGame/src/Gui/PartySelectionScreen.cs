@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Pelbenia.Core.Formats.Gui;
 using Pelbenia.Core.Input;
-using Pelbenia.Core.Locations;
 using Pelbenia.Game.Gui.Prompts;
 using Pelbenia.Game.Ui;
 using Pelbenia.Game.Ui.Components;

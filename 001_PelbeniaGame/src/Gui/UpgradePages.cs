@@ -12,7 +12,6 @@ using Pelbenia.Core.Ui;
 using Pelbenia.Core.World;
 
 using Pelbenia.Game.Rendering;
-using Pelbenia.Game.Scripting;
 using Pelbenia.Game.Ui.Components;
 using Pelbenia.Game.Ui.Menu;
 using Pelbenia.Game.World;

@@ -1565,7 +1565,7 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
     string IUpgradeModel.UpgradeItemLabel => _upgradeItemLabel;
     string IUpgradeModel.CloseLabel => _closeLabel;
 
-    (string Label, bool Disabled) IUpgradeModel.ActHint()
+    (string Label, bool Active) IUpgradeModel.ActHint()
     {
         var state = _world.UpgradeScreen;
         var session = state.Session;

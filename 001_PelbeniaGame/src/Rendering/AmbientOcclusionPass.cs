@@ -46,7 +46,7 @@ public partial class AmbientOcclusionPass : CompositorEffect
 
     /// <summary>The mask's resolution: with Half or HalfObjects the prep also matches the 2×2 mask texels around
     /// each pixel.</summary>
-    public AmbientOcclusionMaskResolution MaskResolution { get; set; } = AmbientOcclusionMaskResolution.Native;
+    public AmbientOcclusionMaskResolution MaskResolution { get; set; } = AmbientOcclusionMaskResolution.HalfObjects;
 
     /// <summary>Whether a conversation is running.</summary>
     public bool InConversation { get; set; }

@@ -1,7 +1,6 @@
 using Godot;
 using Pelbenia.Core.Formats.Mdl;
 using Pelbenia.Core.Scene;
-using Pelbenia.Game.Props;
 
 namespace Pelbenia.Game.Rendering;
 

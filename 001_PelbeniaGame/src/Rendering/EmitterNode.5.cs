@@ -6,7 +6,7 @@ namespace Pelbenia.Game.Rendering
 {
 	public partial class EmitterNode : MultiMeshInstance3D
 	{
-		private readonly partial struct LifeCurves
+		private readonly partial record struct LifeCurves
 		{
 			/// <summary>
 			/// Lets callers unpack all nine curve values in one tuple-style assignment, in

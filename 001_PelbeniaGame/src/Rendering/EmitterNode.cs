@@ -5,7 +5,6 @@ using Pelbenia.Core.Diagnostics;
 using Pelbenia.Core.Formats.Mdl;
 using Pelbenia.Core.Lighting;
 using Pelbenia.Core.Scene;
-using Pelbenia.Game.Console;
 using Godot;
 using Vector3 = System.Numerics.Vector3;
 

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Text;
 using Godot;
 using Pelbenia.Core.Lighting;
-using Pelbenia.Core.Models;
 
 // A fire look: a flame, a blast or a burning body, drawn by a shader that marches a proxy sphere round it
 // (premultiplied emission and absorption over folded 3D noise). A burning body's flames hug the capsules of its

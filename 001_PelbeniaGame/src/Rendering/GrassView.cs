@@ -7,7 +7,6 @@ using Pelbenia.Core.Diagnostics;
 using Pelbenia.Core.Scene;
 using Pelbenia.Core.World;
 using Pelbenia.Core.Formats.Mdl;
-using Pelbenia.Core.Engine.RuntimeResources;
 using Pelbenia.Core.Formats.Textures;
 using Godot;
 using NVector2 = System.Numerics.Vector2;

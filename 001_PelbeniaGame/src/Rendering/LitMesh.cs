@@ -1,5 +1,3 @@
-using Pelbenia.Core.Models;
-using Pelbenia.Core.World.Lin;
 
 namespace Pelbenia.Game.Rendering;
 

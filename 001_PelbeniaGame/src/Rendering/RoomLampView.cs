@@ -575,7 +575,7 @@ public partial class RoomLampView : Node
             var use = IgnoreVerdict ? RoomLampUse.Full : verdict.Use;
             // An Off use scales to zero. Otherwise the strength is multiplied by the cap scale
             // when the estimate left a result, or by 1 when it did not.
-            var scale = use == RoomLampUse.Off ? 0f : parameters.LampStrength * (verdict.Result is { } result ? RoomLamps.CapScale(result, light.Color * light.Multiplier, light.Radius, parameters.Cap) : 1f);
+            var scale = use == RoomLampUse.None ? 0f : parameters.LampStrength * (verdict.Result is { } result ? RoomLamps.CapScale(result, light.Color * light.Multiplier, light.Radius, parameters.Cap) : 1f);
 
             // The table is written only for lights whose use or scale actually changed.
             if (use != light.RoomLampUse || scale != light.RoomLampScale)
@@ -607,7 +607,7 @@ public partial class RoomLampView : Node
         foreach (var light in _lighting.Lights)
             if (light.MovingLamp)
                 movers.Add(light);
-            else if (light.RoomLamp ? !pulse : !lamps || light.RoomLampUse == RoomLampUse.Off || light.RoomLampScale <= 0 || !_verdicts.ContainsKey(light))
+            else if (light.RoomLamp ? !pulse : !lamps || light.RoomLampUse == RoomLampUse.None || light.RoomLampScale <= 0 || !_verdicts.ContainsKey(light))
                 continue;
             else
             {

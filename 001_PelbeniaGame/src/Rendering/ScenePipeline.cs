@@ -4,6 +4,7 @@ using Pelbenia.Core.World;
 using Pelbenia.Core.World.Commands;
 using Pelbenia.Game.World;
 using Godot;
+using Environment = Godot.Environment;
 
 namespace Pelbenia.Game.Rendering;
 
@@ -100,11 +101,11 @@ public sealed class ScenePipeline
 		AmbientOcclusionOpaque = new(AmbientOcclusion) { Enabled = false };
 		AmbientOcclusionApply = new(AmbientOcclusion) { Enabled = false };
 		AmbientOcclusionApplyBeforeBlur = new(AmbientOcclusion) { Enabled = false };
-		_objectMask = new(AmbientOcclusion, emissiveOnly: false, area) { Name = "AmbientOcclusionMaskObjects" };
+		_objectMask = new(AmbientOcclusion, emissive: false, area) { Name = "AmbientOcclusionMaskObjects" };
 		// The two masks sit at 120 and 121, ahead of the WorldEnvironment at 130. The brightness
 		// overlay later goes to 160, after it.
 		host.AddChild(FrameOrder.Place(_objectMask, 120));
-		_lightMask = new(AmbientOcclusion, emissiveOnly: true, area) { Name = "AmbientOcclusionMaskEmissive" };
+		_lightMask = new(AmbientOcclusion, emissive: true, area) { Name = "AmbientOcclusionMaskEmissive" };
 		host.AddChild(FrameOrder.Place(_lightMask, 121));
 		// Effects at the same callback stage run in array order. The opaque capture precedes the
 		// occlusion pass. One apply runs before the speed and motion blurs, the other after Glow.

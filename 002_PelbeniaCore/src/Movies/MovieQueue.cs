@@ -86,9 +86,9 @@ public sealed class MovieQueue
                       MoviesShown? shown = null)
     {
         _find = find;
-        // Without options, movies are on at full volume with no subtitles.
-        Options = options ?? new MovieOptions(Disabled: false, SoundVolume: 100, Subtitles: false);
-        Shown = shown ?? new MoviesShown();
+        // Without options, movies are on at full volume.
+        Options = options ?? new MovieOptions(Disabled: false, Volume: 100);
+        Shown = shown ?? new MoviesShown(null);
     }
 
     /// No video support: nothing resolves.

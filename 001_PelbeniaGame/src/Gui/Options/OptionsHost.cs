@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Pelbenia.Core.Game;
-using Pelbenia.Game.Gui.Options.Panels;
 using Pelbenia.Game.Ui;
 using Godot;
 

@@ -1,7 +1,6 @@
 using System.Linq;
 using Pelbenia.Core.Formats.Gui;
 using Pelbenia.Core.Game;
-using Pelbenia.Game.Gui.Options.Panels;
 using static Pelbenia.Core.Game.OptionsHubs;
 
 namespace Pelbenia.Game.Gui.Options;

@@ -5,7 +5,6 @@ using Pelbenia.Core.Formats.Gui;
 using Pelbenia.Core.Game;
 using Pelbenia.Core.Localization;
 using Pelbenia.Core.Ui;
-using Pelbenia.Game.Gui.Menus;
 using Pelbenia.Game.Rendering;
 using Godot;
 

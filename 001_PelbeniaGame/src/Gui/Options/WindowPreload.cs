@@ -21,6 +21,9 @@ public static partial class WindowPreload
 	// Saving and deleting the file only happen while this is on.
 	public static bool Enabled { get; set; }
 
+	// Whether Godot started the window from the stored file: its window override settings carry a size.
+	private static bool Preloaded => (int)ProjectSettings.GetSetting(Width, 0) > 0 && (int)ProjectSettings.GetSetting(Height, 0) > 0;
+
 	// The stored size and, when the file gives one, the stored position; null without a file or
 	// without a usable size.
 	public static (Vector2I Size, Vector2I? Position)? Stored()

@@ -1,6 +1,5 @@
 using System.Globalization;
 using Pelbenia.Core.Formats.Gui;
-using Pelbenia.Core.Math;
 using Pelbenia.Core.World;
 using Pelbenia.Core.World.Pazaak;
 using Godot;
