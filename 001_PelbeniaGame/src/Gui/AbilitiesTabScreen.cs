@@ -206,7 +206,7 @@ public sealed class AbilitiesTabScreen : MenuScreen
             if (_chains is not null)
             {
                 // Every slot is drawn as learned, and the icon lookup follows the current view.
-                _chains.SetRows(rows, _ => FeatSlotState.Learned,
+                _chains.SetRows(rows, _ => FeatSlotState.Known,
                                 view == AbilitiesView.Powers ? PowerIcon : FeatIcon,
                                 keepScroll: false);
                 // The remembered highlight is restored before ShowChainInfo reads it through the
@@ -230,7 +230,7 @@ public sealed class AbilitiesTabScreen : MenuScreen
             string icon = AbilityText.SkillIcon(_world.Data, i);
             // Skills with no icon get the "inone" texture.
             string artFile = icon is { Length: > 0 } ? icon : "inone";
-            rows.Add(new GuiRow(SkillName(i), _gui.Texture(artFile), null, selected: i == _session.Skill, null, null, false, false, false));
+            rows.Add(new GuiRow(SkillName(i), _gui.Texture(artFile), null, Selected: i == _session.Skill, null, null, false, false, false));
         }
         _list.SetRows(rows, keepScroll);
     }
@@ -287,9 +287,9 @@ public sealed class AbilitiesTabScreen : MenuScreen
             if (power < 0 || _session.Shown is not { } caster) return;
             var cost = AbilitiesTabRules.PowerCost(_world, caster, power);
             SetText(_view, "LBL_BONUS", cost.Label(_gui.String));
-            CharacterScreen.SetStat(_view, "LBL_RANKVAL", new StatText(AbilitiesTabRules.Number(cost.BaseCost), StatColor.White));
+            CharacterScreen.SetStat(_view, "LBL_RANKVAL", new StatText(AbilitiesTabRules.Number(cost.BaseCost), StatColor.Plain));
             CharacterScreen.SetStat(_view, "LBL_BONUSVAL", cost.AdjustmentText);
-            CharacterScreen.SetStat(_view, "LBL_TOTALVAL", new StatText(AbilitiesTabRules.Number(cost.CostPerUse), StatColor.White));
+            CharacterScreen.SetStat(_view, "LBL_TOTALVAL", new StatText(AbilitiesTabRules.Number(cost.CostPerUse), StatColor.Plain));
         }
         else
         {
@@ -346,7 +346,7 @@ public sealed class AbilitiesTabScreen : MenuScreen
         else
         {
             // The change key always moves by one and redraws even when the leader did not change.
-            _world.ChangeLeaderFromMenu(1, silent: false);
+            _world.ChangeLeaderFromMenu(1, picked: false);
             Show(_world.Leader);
         }
         ShowPartyButtons();

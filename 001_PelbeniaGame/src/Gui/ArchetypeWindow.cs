@@ -127,7 +127,7 @@ public partial class ArchetypeWindow : Node, IModalPrompt, IModalPadPrompt
 		_selected = 0;
 		_nav.Reset();
 		// Close and _ExitTree undo this pause through the same source.
-		_world.Pause(PauseSource.GoldChoice, 1508);
+		_world.Pause(PauseSource.Archetype, 1508);
 
 		PartySelectionNpc? Info = _world.PartySelectionInfo(request.Slot);
 		View.Portrait.Portrait = Info?.Portrait is { Length: > 0 } P ? _gui.Texture(P) : null;
@@ -138,7 +138,7 @@ public partial class ArchetypeWindow : Node, IModalPrompt, IModalPadPrompt
 		ShowSelection();
 
 		_hints.Clear();
-		_hints.Add(new Prompt(Strings.T("ui.archetype.choose"), PadButton.A, null, InputContexts.Gui, "RETURN"));
+		_hints.Add(new Prompt(Strings.T("ui.archetype.choose"), PadButton.South, null, InputContexts.PCGUI, "RETURN"));
 		View.SetPrompts(_hints);
 
 		_root.Visible = true;
@@ -253,7 +253,7 @@ public partial class ArchetypeWindow : Node, IModalPrompt, IModalPadPrompt
 		_nav.Reset();
 		ModalPrompts.Closed(this);
 		OpenPrompts.Closed(this);
-		_world.Unpause(PauseSource.GoldChoice);
+		_world.Unpause(PauseSource.Archetype);
 		GuiControlNode.PlaySound(GuiClose);
 	}
 
@@ -393,7 +393,7 @@ public partial class ArchetypeWindow : Node, IModalPrompt, IModalPadPrompt
 		if (_open)
 		{
 			_open = false;
-			_world.Unpause(PauseSource.GoldChoice);
+			_world.Unpause(PauseSource.Archetype);
 		}
 		ModalPrompts.Closed(this);
 		OpenPrompts.Closed(this);

@@ -118,7 +118,7 @@ namespace Pelbenia.Game.Gui
             string text = _preview ?? GameWorld.TransitionPanelText(_exit);
             bool gathered = _world.IsPartyGathered();
             // The reworked panel is used when its interface covers this screen, the original gui otherwise.
-            _pelbenia = _pelbeniaView != null && Ui.PelbeniaUi.Uses(Pelbenia.Core.Ui.UiScreen.ScreenTransit);
+            _pelbenia = _pelbeniaView != null && Ui.PelbeniaUi.Uses(Pelbenia.Core.Ui.UiScreen.AreaTransition);
             if (_pelbenia) ShowPelbenia(text, gathered, BarkRect());
             else ShowOriginal(text, gathered, BarkBottom());
             SetShown(true);

@@ -231,18 +231,18 @@ public partial class BarkBubble : Node
         var stream = SoundStreams.From(voice);
         if (stream == null) return false;
 
-        var group = Mixer?.Group(SoundGroup.Voice);
+        var group = Mixer?.Group(SoundGroup.BarkBubbles);
         var player = new PositionalStreamPlayer
         {
             Name = "BarkVoice",
             ReverbSend = ReverbSendKind.None,
             Stream = stream,
-            Gain = Mixer?.StreamGain(SoundGroup.Voice, 127) ?? 1f,
+            Gain = Mixer?.StreamGain(SoundGroup.BarkBubbles, 127) ?? 1f,
             FullVolumeDistance = group?.FullVolumeDistance ?? 10f,
             SilentDistance = Math.Max(group?.FullVolumeDistance ?? 10f, group?.SilentDistance ?? 20f),
             Obstruction = Mixer?.Obstruction,
             Looping = false,
-            Voice = Mixer == null ? null : new StreamVoiceHandle(Mixer.Voices, SoundGroup.Voice),
+            Voice = Mixer == null ? null : new StreamVoiceHandle(Mixer.Voices, SoundGroup.BarkBubbles),
         };
         if (_world.Trace)
         {
@@ -261,7 +261,7 @@ public partial class BarkBubble : Node
         };
         _voice = player;
         if (Mixer != null)
-            SoundModeGate.Track(player, SoundGroup.Voice, Mixer.Modes);
+            SoundModeGate.Track(player, SoundGroup.BarkBubbles, Mixer.Modes);
         player.Start();
         // A voice that fails to start, or whose Finished handler already cleared _voice during
         // Start, counts as not started, so the bark falls back to its text-length timer.
@@ -273,15 +273,15 @@ public partial class BarkBubble : Node
         var stream = SoundStreams.From(voice);
         if (stream == null) return false;
         _voice2D!.Stream = stream;
-        _voice2D.VolumeDb = Mixer != null ? SoundStreams.Db(Mixer.StreamGain(SoundGroup.Voice, 127)) : 0f;
+        _voice2D.VolumeDb = Mixer != null ? SoundStreams.Db(Mixer.StreamGain(SoundGroup.BarkBubbles, 127)) : 0f;
         // PlayIn may fail for lack of a free stream voice; then the bark counts as unvoiced.
-        _voice2DActive = _voice2D.PlayIn(Mixer, SoundGroup.Voice);
+        _voice2DActive = _voice2D.PlayIn(Mixer, SoundGroup.BarkBubbles);
         if (!_voice2DActive)
         {
             if (_world.Trace) ConsoleLog.Print("[trace] bark voice (2D) not started: no free stream voice");
             return false;
         }
-        SoundModeGate.Started(_voice2D, SoundGroup.Voice, Mixer?.Modes);
+        SoundModeGate.Started(_voice2D, SoundGroup.BarkBubbles, Mixer?.Modes);
         if (_world.Trace) ConsoleLog.Print($"[trace] bark voice (2D) started ({voice!.Duration:0.00} s, {_voice2D.VolumeDb:0.0} dB)");
         return true;
     }

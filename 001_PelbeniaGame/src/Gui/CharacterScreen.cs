@@ -82,7 +82,7 @@ public sealed class CharacterScreen(GameWorld world, GuiResources gui,
             level.Clicked += _ =>
             {
                 var target = CharacterScreenRules.LevelUpTarget(world, world.Campaign.Menu);
-                if (target != null) menu.OpenLevelUp(target, overHub: true);
+                if (target != null) menu.OpenLevelUp(target, fromCharacterScreen: true);
             };
 
         // The alignment pips are not used.

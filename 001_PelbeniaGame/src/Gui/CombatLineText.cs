@@ -16,9 +16,9 @@ internal static class CombatLineText
     /// </summary>
     public static Prompt DisengagePrompt(PadScheme scheme) =>
         new("Disengage",
-            PadSchemes.ButtonFor(scheme, WorldPadAction.CancleCombat),
+            PadSchemes.ButtonFor(scheme, WorldPadAction.Cancel),
             "CancleCombat",
-            InputContexts.Foreground);
+            InputContexts.PC);
 
     /// <summary>
     /// The StrRef to show for the line: once the line has been engaged at its

@@ -149,7 +149,7 @@ public partial class ComputerPanel : Control
             SkillName(Skill.Repair, 328), _gui.String(PartsStrRef));
         // Under TSL the camera screen's own LBL_RETURN text is used when non-empty; otherwise
         // StrRef 48226.
-        _pelbeniaView.SetReturnText(_gui.Data.Install.Game == Core.Game.GameKind.Tsl
+        _pelbeniaView.SetReturnText(_gui.Data.Install.Game == Core.Game.GameKind.TSL
             && _return?.Text is { Length: > 0 } tslBack
             ? tslBack
             : _gui.String(48226));
@@ -188,7 +188,7 @@ public partial class ComputerPanel : Control
     /// </summary>
     private void UpdateView(bool force = false)
     {
-        bool pelbenia = PelbeniaUi.Uses(UiScreen.Computer);
+        bool pelbenia = PelbeniaUi.Uses(UiScreen.ComputerPanel);
         if (pelbenia == _pelbenia && !force)
         {
             return;
@@ -247,7 +247,7 @@ public partial class ComputerPanel : Control
 
         // Only a sheet texture yields several frames; any other layout gives one frame from layer
         // 0.
-        int count = data.Layout == TextureLayout.Sheet ? data.Layers.Count : 1;
+        int count = data.Layout == TextureLayout.Frames ? data.Layers.Count : 1;
         Texture2D[] frames = new Texture2D[count];
         for (int layer = 0; layer < count; layer++)
         {
@@ -378,7 +378,7 @@ public partial class ComputerPanel : Control
         {
             // Play2D can return null. `_loop` then stays null and the next UpdateLoop tries again,
             // without re-reading the sample.
-            _loop = Samples.Play2D(this, _loopSound, Mixer, SoundGroup.Radio, LoopVolume, LoopSample, true);
+            _loop = Samples.Play2D(this, _loopSound, Mixer, SoundGroup.Gui, LoopVolume, LoopSample, true);
             if (_loop != null)
             {
                 ConsoleLog.Print("computer panel: " + LoopSample + " loop started");

@@ -15,7 +15,7 @@ public partial class ConfirmDialog : Node, IModalPrompt, IModalPadPrompt, IModal
 {
   #region settings
 
-  public UiScreen Screen { get; set; } = UiScreen.Confirm;
+  public UiScreen Screen { get; set; } = UiScreen.MessageBox;
   public string LayoutName { get; set; } = "confirm";
   public bool DatapadMode { get; set; }
   public int? MessageAlignment { get; set; }
@@ -106,7 +106,7 @@ public partial class ConfirmDialog : Node, IModalPrompt, IModalPadPrompt, IModal
 
     // The dialog's icon at 32px, added to the loaded layout.
     _icon = _view.AddControl(new GuiControl
-      { Type = GuiControlType.Icon, Tag = "LBL_ICON", Id = -1, Extent = new GuiRect(0, 10, 32, 32) });
+      { Type = GuiControlType.Label, Tag = "LBL_ICON", Id = -1, Extent = new GuiRect(0, 10, 32, 32) });
     _icon.Clickable = false;
     _icon.Visible = false;
 
@@ -166,13 +166,13 @@ public partial class ConfirmDialog : Node, IModalPrompt, IModalPadPrompt, IModal
     if (_view != null) _view.Visible = false;
     var ok = okText ?? _okText ?? _gui.String(0x062c);
     var buttons = new List<UiDialogBox.ButtonSpec>
-      { new UiDialogBox.ButtonSpec(ok, new Prompt(ok, PadButton.Cross,
-        Context: InputContexts.Modal, KeyHint: ReturnCancels ? null : "RETURN")) };
+      { new UiDialogBox.ButtonSpec(ok, new Prompt(ok, PadButton.South,
+        Context: InputContexts.PCGUI, Key: ReturnCancels ? null : "RETURN")) };
     if (withCancel)
     {
       var no = cancelText ?? _cancelText ?? _gui.String(0x062d);
-      buttons.Add(new UiDialogBox.ButtonSpec(no, new Prompt(no, PadButton.Square,
-        Context: InputContexts.Modal, KeyHint: "ESC")));
+      buttons.Add(new UiDialogBox.ButtonSpec(no, new Prompt(no, PadButton.West,
+        Context: InputContexts.PCGUI, Key: "ESC")));
     }
     _pelbeniaRoot.Visible = true;
     _pelbeniaRoot.GetParent()?.MoveChild(_pelbeniaRoot, -1);
@@ -328,7 +328,7 @@ public partial class ConfirmDialog : Node, IModalPrompt, IModalPadPrompt, IModal
     int lineHeight = font == null ? _base.Message.Height
       : (int)MathF.Ceiling(MathF.Max(font.Height < 16 ? font.Height + 1 : font.Height,
         font.Height + font.SpacingBottom) / glyphsPerDesign);
-    var buttons = withCancel ? MessageBoxButtons.Both : MessageBoxButtons.Ok;
+    var buttons = withCancel ? MessageBoxButtons.OkCancel : MessageBoxButtons.OkOnly;
 
     var ok = _view.Find("BTN_OK");
     var cancel = _view.Find("BTN_CANCEL");
@@ -340,7 +340,7 @@ public partial class ConfirmDialog : Node, IModalPrompt, IModalPadPrompt, IModal
       : pad
       ? MessageBoxLayout.LayPad(_base, icon, buttons, lineHeight, width => _message.LineCount(text, width * glyphsPerDesign))
       : MessageBoxLayout.Lay(_base, icon, buttons, lineHeight, width => _message.LineCount(text, width * glyphsPerDesign),
-    sharedTags: shared);
+    buttonWidths: shared);
 
     _view.Move(_message, laid.Message);
     // Scrolling needs the list control. Without it the plain message is clipped to the panel
@@ -393,7 +393,7 @@ public partial class ConfirmDialog : Node, IModalPrompt, IModalPadPrompt, IModal
     // restores nothing.
     if (InputMode.PadInUse) return;
     GuiPointer.Save(GetViewport(), saved);
-    GuiPointer.WarpOnto(GetViewport(), ok, modal: true);
+    GuiPointer.WarpOnto(GetViewport(), ok, silent: true);
     _pointerSaved = true;
     ConsoleLog.Print($"{Name}: pointer warped onto BTN_OK");
   }

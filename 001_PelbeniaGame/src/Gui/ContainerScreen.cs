@@ -583,8 +583,8 @@ public partial class ContainerScreen : Node, IModalPrompt, IModalPadPrompt, IOri
             rows.Add( new GuiRow(
                 _world.DisplayText( ContainerRules.RowName( item ) ),
                 _gui.Texture( ItemRules.Icon( _world, item ) ?? "" ),
-                selected: i == session.Selected,
-                data: item
+                Selected: i == session.Selected,
+                Data: item
             ) );
         }
         _items.SetRows( rows, keepScroll );
@@ -600,7 +600,7 @@ public partial class ContainerScreen : Node, IModalPrompt, IModalPadPrompt, IOri
 
         bool enabled = _session?.RowsEnabled ?? false;
         view.Bind(
-            EquipRowState.Ordinary,
+            EquipRowState.Usable,
             item.StackSize,
             enabled ? 1f : 0f,
             false,
@@ -656,8 +656,8 @@ public partial class ContainerScreen : Node, IModalPrompt, IModalPadPrompt, IOri
         _modes.OffsetBottom = PelbeniaSwitchHeight;
         _modes.SetSegments( new[] { _gui.String( ContainerRules.OkStrRef( ContainerMode.Give ) ), _gui.String( ContainerRules.OkStrRef( ContainerMode.Take ) ) } );
         _modes.SetPrompts(
-            new Prompt( "", instance: PadButton.LeftSpecial, keyboard: "TAB", context: InputContexts.Menu ),
-            new Prompt( "", instance: PadButton.RightSpecial, context: InputContexts.Menu ) );
+            new Prompt( "", Pad: PadButton.LeftBumper, Key: "TAB", Context: InputContexts.PCGUI ),
+            new Prompt( "", Pad: PadButton.RightBumper, Context: InputContexts.PCGUI ) );
         _modes.ViewPressed += ModePressed;
         _content.AddChild( _modes );
 
@@ -748,8 +748,8 @@ public partial class ContainerScreen : Node, IModalPrompt, IModalPadPrompt, IOri
             string cancel = !string.IsNullOrEmpty( cancelText ) ? cancelText : "Close";
             var buttons = new List<UiDialogBox.ButtonSpec>
             {
-                new( ok, new Prompt( ok, instance: PadButton.A, keyboard: "RETURN", context: InputContexts.Menu ) ),
-                new( cancel, new Prompt( cancel, instance: PadButton.B, keyboard: "ESC", context: InputContexts.Menu ) ),
+                new( ok, new Prompt( ok, Pad: PadButton.South, Key: "RETURN", Context: InputContexts.PCGUI ) ),
+                new( cancel, new Prompt( cancel, Pad: PadButton.East, Key: "ESC", Context: InputContexts.PCGUI ) ),
             };
             // The dialog keeps at least PelbeniaMinRows rows of height even when it is empty. With
             // RowHeight h and Gap g, zero or one item give 50 + 18 + 2h + g.

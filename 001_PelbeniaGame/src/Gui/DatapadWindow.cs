@@ -37,7 +37,7 @@ public partial class DatapadWindow : Node
         _world = world;
         _gui = gui;
         // TSL draws its datapads in a layout of their own.
-        bool tsl = world.Data.Install.Game == GameKind.Tsl;
+        bool tsl = world.Data.Install.Game == GameKind.TSL;
         _box = new ConfirmDialog
         {
             Name = "DatapadBox",

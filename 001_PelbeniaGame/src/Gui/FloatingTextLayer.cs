@@ -96,9 +96,9 @@ public partial class FloatingTextLayer : Control
         FloatingTextKind.Heal => (value.ToString(), new Color(0.28f, 0.92f, 0.11f), 1.5f),
         FloatingTextKind.Miss => (_gui.Data.Tlk.GetString(MissStrRef), new Color(1f, 1f, 1f), 1.5f),
         FloatingTextKind.Experience => ($"{_gui.Data.Tlk.GetString(XpStrRef)} {value}", new Color(0.95f, 0f, 0.85f), 3f),
-        FloatingTextKind.OutsideEffect =>
+        FloatingTextKind.Level =>
             ($"{_gui.Data.Tlk.GetString(32154u)} {value}", new Color(0.98f, 0.45f, 0f), 3f),
-        FloatingTextKind.CriticalHit => (_gui.Data.Tlk.GetString(1391u), new Color(1f, 1f, 1f), 1.5f),
+        FloatingTextKind.SneakAttack => (_gui.Data.Tlk.GetString(1391u), new Color(1f, 1f, 1f), 1.5f),
         _ => (_gui.Data.Tlk.GetString(42403u), new Color(1f, 1f, 1f), 1.5f),
     };
 

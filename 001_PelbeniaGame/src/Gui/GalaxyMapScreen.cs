@@ -168,8 +168,8 @@ public partial class GalaxyMapScreen : Node, IModalPrompt, IModalPadPrompt
         galaxy?.Play("default", true);
         _pelbeniaPlanet = UiGalaxyMapScreen.AddView(_pelbeniaView.PreviewHost, 36f);
         _hints.Clear();
-        _hints.Add(new Prompt(_travelLabel, PadButton.A, null, InputContexts.List, "RETURN"));
-        _hints.Add(new Prompt(_cancelLabel, PadButton.B, null, InputContexts.List, "ESC"));
+        _hints.Add(new Prompt(_travelLabel, PadButton.South, null, InputContexts.PCGUI, "RETURN"));
+        _hints.Add(new Prompt(_cancelLabel, PadButton.East, null, InputContexts.PCGUI, "ESC"));
         _pelbeniaView.SetPrompts(_hints);
         ModalPrompts.Opened(this);
     }
@@ -402,7 +402,7 @@ public partial class GalaxyMapScreen : Node, IModalPrompt, IModalPadPrompt
         FramePlanet();
         // In controller mode a leftover mouse hover is cleared so it doesn't compete with the
         // selection.
-        if (_glyphs?.Mode == InputModeKind.Controller &&
+        if (_glyphs?.Mode == InputModeKind.Pad &&
             _pelbeniaView?.Markers is { Hovered: >= 0 } markers)
             markers.Hovered = -1;
         if (_nav.Tick(delta) is { } command and not UiNavCommand.None)

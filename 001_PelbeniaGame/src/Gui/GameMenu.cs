@@ -28,7 +28,7 @@ public partial class GameMenu : Node, IOriginalPadHost
 
     public static readonly MenuTab[] Tabs =
     [
-        new("EQU", "equip", "Equip", 1, MenuTabId.Equipment, UiScreen.Equipment),
+        new("EQU", "equip", "Equip", 1, MenuTabId.Equip, UiScreen.Equip),
         new("INV", "inventory", "Inventory", 2, MenuTabId.Inventory, UiScreen.Inventory),
         new("CHAR", "character", "Character", 3, MenuTabId.Character, UiScreen.Character, "CHA"),
         new("ABI", "abilities", "SkillsAndFeats", 4, MenuTabId.Abilities, UiScreen.Abilities),
@@ -36,7 +36,7 @@ public partial class GameMenu : Node, IOriginalPadHost
         new("JOU", "journal", "Quests", 6, MenuTabId.Journal, UiScreen.Journal),
         new("MAP", "map", "Map", 5, MenuTabId.Map, UiScreen.Map),
         new("OPT", OptionsGui, "Options", 7, MenuTabId.Options, UiScreen.Options),
-        new("PTY", "", "", 5, MenuTabId.Escape, UiScreen.EscapeMenu),
+        new("PTY", "", "", 5, MenuTabId.Party, UiScreen.PartySelection),
     ];
     // GUI buttons that close the menu.
     private static readonly string[] CloseButtons = ["BTN_EXIT", "BTN_BACK", "BTN_CLOSE"];
@@ -248,7 +248,7 @@ public partial class GameMenu : Node, IOriginalPadHost
         if (OriginalPadShown && _top is { } top && _tabStrip is { } strip)
         {
             var hints = OriginalPadHints.For(top);
-            hints.SetEdges(strip, PadButton.LeftShoulder, PadButton.RightShoulder);
+            hints.SetEdges(strip, PadButton.LeftBumper, PadButton.RightBumper);
             hints.Refresh(false);
         }
         _padShown = focused;
@@ -268,7 +268,7 @@ public partial class GameMenu : Node, IOriginalPadHost
             return false;
         }
         // The world is frozen only when the menu isn't already holding it paused.
-        return _levelUp.Open(owner, freeze: !IsOpen, fromCharacterScreen);
+        return _levelUp.Open(owner, pause: !IsOpen, fromCharacterScreen);
     }
 
     private void LevelUpShown()
@@ -391,7 +391,7 @@ public partial class GameMenu : Node, IOriginalPadHost
 
     /// <summary>Whether the tab shows through the Pelbenia menu rather than its GUI page.</summary>
     private static bool UsesPelbenia(int tab) =>
-        PelbeniaUi.Uses(UiScreen.OriginalMenu) && PelbeniaUi.Uses(Tabs[tab].Screen);
+        PelbeniaUi.Uses(UiScreen.GameMenu) && PelbeniaUi.Uses(Tabs[tab].Screen);
 
     public bool PelbeniaShown => (_pelbeniaShown && IsOpen) || _levelUp?.PelbeniaShown == true;
     public Pelbenia.Game.Ui.Menu.PelbeniaMenu? Pelbenia => _pelbenia;
@@ -619,7 +619,7 @@ public partial class GameMenu : Node, IOriginalPadHost
         // Options changed on the tab are saved once the menu has been left.
         if (leaving)
         {
-            OptionsSavePoints.Reached(_world.Data.Options, OptionsEvent.MenuLeft);
+            OptionsSavePoints.Reached(_world.Data.Options, OptionsEvent.HubClosed);
         }
     }
 
@@ -1025,7 +1025,7 @@ public partial class GameMenu : Node, IOriginalPadHost
     {
         // When the action has no bound key, a synthetic press of the fallback key is sent so pad
         // commands still work.
-        var key = _keys.PressOf(action, IsOpen ? InputContexts.InGameMenu : InputContexts.Gameplay) ?? new InputEventKey
+        var key = _keys.PressOf(action, IsOpen ? InputContexts.PCGUI : InputContexts.PC) ?? new InputEventKey
         {
             Keycode = fallback,
             PhysicalKeycode = fallback,
@@ -1167,7 +1167,7 @@ public partial class GameMenu : Node, IOriginalPadHost
     }
 
     private bool Is(InputEventKey key, string action) =>
-        _keys.Is(key, action, IsOpen ? InputContexts.InGameMenu : InputContexts.Gameplay);
+        _keys.Is(key, action, IsOpen ? InputContexts.PCGUI : InputContexts.PC);
 
     /// <summary>Whether the options tab is the one shown.</summary>
     private bool OptionsShowing =>

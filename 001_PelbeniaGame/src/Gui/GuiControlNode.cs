@@ -489,9 +489,9 @@ public partial class GuiControlNode : GuiBlendedControl
         if (definition.Type == GuiControlType.Slider)
             _sliderValue = Math.Clamp(definition.CurrentValue, 0, Math.Max(0, definition.MaxValue));
 
-        Clickable = definition.Type is GuiControlType.Touchy or GuiControlType.Button
-            or GuiControlType.Checkbox or GuiControlType.Slider;
-        _lightsOnHover = definition.Type is GuiControlType.Button or GuiControlType.Checkbox
+        Clickable = definition.Type is GuiControlType.ProtoItem or GuiControlType.Button
+            or GuiControlType.CheckBox or GuiControlType.Slider;
+        _lightsOnHover = definition.Type is GuiControlType.Button or GuiControlType.CheckBox
             or GuiControlType.Slider;
 
         MouseEntered += () => Enter(sound: true);
@@ -811,10 +811,10 @@ public partial class GuiControlNode : GuiBlendedControl
 
     public void Click()
     {
-        if (Definition.Type == GuiControlType.Checkbox)
+        if (Definition.Type == GuiControlType.CheckBox)
             Checked = !Checked;
         if (!ClickSilent)
-            SoundRequested?.Invoke(Definition.Type == GuiControlType.Checkbox ? GuiSoundCheck : GuiSoundClicked);
+            SoundRequested?.Invoke(Definition.Type == GuiControlType.CheckBox ? GuiSoundCheck : GuiSoundClicked);
         Clicked?.Invoke(this);
     }
 
@@ -1033,7 +1033,7 @@ public partial class GuiControlNode : GuiBlendedControl
     {
         if (_padHinted)
             return;
-        if (_optionsCheckBox && Definition.Type == GuiControlType.Checkbox)
+        if (_optionsCheckBox && Definition.Type == GuiControlType.CheckBox)
         {
             DrawOptionsCheckBox();
             return;
@@ -1053,7 +1053,7 @@ public partial class GuiControlNode : GuiBlendedControl
             DrawOwnFrame(frame, frameAlpha);
         }
 
-        if (Definition.Type == GuiControlType.Progress && Definition.Progress is { } progress && _value > 0f)
+        if (Definition.Type == GuiControlType.ProgressBar && Definition.Progress is { } progress && _value > 0f)
         {
             float width = rect.Size.X * _value;
             float height = rect.Size.Y * _value;
@@ -1156,7 +1156,7 @@ public partial class GuiControlNode : GuiBlendedControl
 
     private GuiBorder CurrentFrame()
     {
-        bool checkedBox = _checked && Definition.Type == GuiControlType.Checkbox;
+        bool checkedBox = _checked && Definition.Type == GuiControlType.CheckBox;
         // A checked checkbox ignores the shape and always draws its selected frames.
         if (_shapeFrame != null && !checkedBox)
             return Highlighted && _shapeHilight != null ? _shapeHilight : _shapeFrame;
@@ -1430,7 +1430,7 @@ public partial class GuiControlNode : GuiBlendedControl
         Color color = colorOverride
             ?? TextColor
             ?? (_disabled ? new Color(GuiBlue, 0.4f)
-                : Highlighted && Definition.Type != GuiControlType.Touchy ? HoverYellow
+                : Highlighted && Definition.Type != GuiControlType.ProtoItem ? HoverYellow
                 : ToColor(style.Color));
         if (_pulse)
         {

@@ -510,7 +510,7 @@ public partial class GuiListBox : GuiControlNode, IUiProbeParts
             row.Clickable = true;
             row.IsListRow = true;
             // Rows brighten under the pointer, except in a map box
-            row.LightsOnHover = proto.Type != GuiControlType.MapBox;
+            row.LightsOnHover = proto.Type != GuiControlType.Label;
             // The slot number is captured, not the item. Each event adds the current _first, so a
             // slot reused after a scroll reports its new item.
             var index = _rows.Count;

@@ -325,7 +325,7 @@ public partial class GuiView : GuiBlendedControl
                 node.ParentControl = owner;
                 // Buttons and frames under a parent that lights on hover become clickable so that
                 // they can pass the hit up to it.
-                if ((node.Definition.Type is GuiControlType.Button or GuiControlType.Frame) && owner.LightsOnHover)
+                if ((node.Definition.Type is GuiControlType.Button or GuiControlType.Panel) && owner.LightsOnHover)
                 {
                     node.Clickable = true;
                 }
@@ -338,7 +338,7 @@ public partial class GuiView : GuiBlendedControl
 
     private static GuiControlNode Node(GuiControl control, GuiResources resources)
     {
-        if (control.Type == GuiControlType.List)
+        if (control.Type == GuiControlType.ListBox)
         {
             var list = new GuiListBox();
             list.Initialize(control, resources);

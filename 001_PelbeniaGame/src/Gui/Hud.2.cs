@@ -115,7 +115,7 @@ public partial class Hud : Node, IHudPadSource
       {
         DefaultActionKind.Bash => BashEntry,
         DefaultActionKind.Attack => t => _interaction()?.OrderAttack(t, -1),
-        DefaultActionKind.DisarmMine => t => _interaction()?.OrderMine(t, false),
+        DefaultActionKind.DisableMine => t => _interaction()?.OrderMine(t, false),
         DefaultActionKind.RecoverMine => t => _interaction()?.OrderMine(t, true),
         _ => t => _interaction()?.Order(t, null),
       };
@@ -176,11 +176,11 @@ public partial class Hud : Node, IHudPadSource
     var count = PadSelection.Entries(column).Count;
     switch (shown.Source)
     {
-      case HudPadSource.Box:
+      case HudPadSource.TargetBox:
       case HudPadSource.Default:
         // Default entries pass -1 as the flash box, so only box entries pulse.
         return TargetEntryState(shown.Source == HudPadSource.Default ? _defaultActions[shown.Index] : _boxes[shown.Box][shown.Index],
-          shown.Source == HudPadSource.Box ? shown.Box : -1, count);
+          shown.Source == HudPadSource.TargetBox ? shown.Box : -1, count);
       case HudPadSource.SelfBox:
       {
         var entry = _bar[shown.Box][shown.Index];
@@ -199,7 +199,7 @@ public partial class Hud : Node, IHudPadSource
         return new HudSlotState(count, _gui.Texture(NoActionIcon), 1f, _noActionLabel, true);
       case HudPadSource.SwitchWeapons:
       {
-        var outcome = _world.Leader is { } switchWeapons ? GameWorld.SwapOutcomeFor(switchWeapons) : WeaponSwapOutcome.Unavailable;
+        var outcome = _world.Leader is { } switchWeapons ? GameWorld.SwapOutcomeFor(switchWeapons) : WeaponSwapOutcome.Switch;
         // Labels are cached per outcome, indexed by the outcome's integer value.
         var label = _switchWeaponsLabels[(int)outcome];
         if (label == null)
@@ -207,7 +207,7 @@ public partial class Hud : Node, IHudPadSource
           label = _switchWeaponsLabels[(int) outcome] = PelbeniaStrings.Get(_world.Data.Install.Game,
             outcome switch
             {
-              WeaponSwapOutcome.Ranged => 48535u, WeaponSwapOutcome.Melee => 48534u, _ => 48536u
+              WeaponSwapOutcome.Unequip => 48535u, WeaponSwapOutcome.Equip => 48534u, _ => 48536u
             },
             id => _world.Data.Tlk.GetString((uint)id));
         }
@@ -241,7 +241,7 @@ public partial class Hud : Node, IHudPadSource
     Texture2D texture = null;
     try
     {
-      using var resources = ResourceManager.ForBaseData(GameInstall.Open(tslPath, GameKind.Tsl, null, null));
+      using var resources = ResourceManager.ForBaseData(GameInstall.Open(tslPath, GameKind.TSL, null, null));
       var data = TextureLoader.Load(resources, "i_swtchwpn");
       if (data != null)
       {
@@ -303,12 +303,12 @@ public partial class Hud : Node, IHudPadSource
     FreshPadSelection();
     switch (action)
     {
-      case WorldPadAction.MenuLeft: PadSelection.Step(-1); return true;
-      case WorldPadAction.MenuRight: PadSelection.Step(1); return true;
-      case WorldPadAction.ZoomIn:
-      case WorldPadAction.ZoomOut:
+      case WorldPadAction.BarLeft: PadSelection.Step(-1); return true;
+      case WorldPadAction.BarRight: PadSelection.Step(1); return true;
+      case WorldPadAction.BarDown:
+      case WorldPadAction.BarUp:
         // The sound plays only when the cycle actually moved.
-        if (PadSelection.Cycle(action == WorldPadAction.ZoomIn ? 1 : -1))
+        if (PadSelection.Cycle(action == WorldPadAction.BarDown ? 1 : -1))
           GuiControlNode.PlaySound(7);
         return true;
       default:
@@ -321,7 +321,7 @@ public partial class Hud : Node, IHudPadSource
   {
     // With the pad bar down, a plain press still reports Default and a queued press reports None.
     if (!PadBarUp)
-      return queue ? HudPadUse.None : HudPadUse.Default;
+      return queue ? HudPadUse.None : HudPadUse.DefaultAction;
     FreshPadSelection();
     var outcome = PadSelection.UseFor(queue);
     switch (outcome)
@@ -337,7 +337,7 @@ public partial class Hud : Node, IHudPadSource
     }
     if (outcome == HudPadUse.None || PadSelection.Current is not { } selected)
       return HudPadUse.None;
-    if (outcome == HudPadUse.Default)
+    if (outcome == HudPadUse.DefaultAction)
     {
       // An enabled default entry is not run here; the selection resets to column 0 and Default is
       // returned.
@@ -347,7 +347,7 @@ public partial class Hud : Node, IHudPadSource
         return outcome;
       }
       RunTargetEntry(_defaultActions[selected.Index], -1, false);
-      return HudPadUse.Used;
+      return HudPadUse.Entry;
     }
     // Clears the leader's waiting actions in combat only for an unqueued use of a usable slot that
     // is not refused at click time; the selection then resets to column 0.
@@ -357,7 +357,7 @@ public partial class Hud : Node, IHudPadSource
       _world.ClearWaitingActions(leader);
     switch (selected.Source)
     {
-      case HudPadSource.Box:
+      case HudPadSource.TargetBox:
         RunBoxEntry(selected.Box, selected.Index, false);
         break;
       case HudPadSource.Default:
@@ -369,7 +369,7 @@ public partial class Hud : Node, IHudPadSource
     }
     if (refused)
       PadSelection.Select(0);
-    return HudPadUse.Used;
+    return HudPadUse.Entry;
   }
 
   /// <summary>
@@ -491,7 +491,7 @@ public partial class Hud : Node, IHudPadSource
 
   /// <summary>Which member portrait sits in a HUD slot.</summary>
   private int MemberInSlot(int slot)
-    => Pelbenia.Core.Ui.HudPortraitSlots.Member(TslLayout && !UsesPelbeniaView ? GameKind.Tsl : GameKind.Kotor, slot, _world.PartyMembers.Count);
+    => Pelbenia.Core.Ui.HudPortraitSlots.Member(TslLayout && !UsesPelbeniaView ? GameKind.TSL : GameKind.K1, slot, _world.PartyMembers.Count);
 
   private CreatureObject MemberAt(int slot)
   {

@@ -27,7 +27,7 @@ public partial class Hud : Node, IHudPadSource
         _interaction = interaction;
         _camera = camera;
         _uiLayer = ui;
-        TslLayout = world.Data.Install.Game == GameKind.TslPc;
+        TslLayout = world.Data.Install.Game == GameKind.TSL;
         _padLayoutExists = gui.Layout(OriginalPadHud.LayoutName(world.Data.Install.Game)) != null;
         _line = world.CombatLine;
 
@@ -207,12 +207,12 @@ public partial class Hud : Node, IHudPadSource
                 RequestWeaponSwap();
             };
             weapons.TooltipProvider = () => ControlTooltips.SwapWeapons(world.Data.Install.Game) is { } tip
-                ? ControlTooltips.Text(tip, id => world.Data.Tlk.GetString(id), world.Data.KeyMap, InputContexts.Gameplay)
+                ? ControlTooltips.Text(tip, id => world.Data.Tlk.GetString(id), world.Data.KeyMap, InputContexts.PC)
                 : null;
         }
 
         BuildMinimap(menu);
-        _topRow = new HudTopRow(_view, gui.Layout(OriginalPadHud.LayoutName(world.Data.Install.Game)), world.Data.Install.Game == GameKind.TslPc,
+        _topRow = new HudTopRow(_view, gui.Layout(OriginalPadHud.LayoutName(world.Data.Install.Game)), world.Data.Install.Game == GameKind.TSL,
             GameMenu.Tabs.Select(tab => MenuButtonTag(tab.Id)).Prepend("LBL_MENUBG"));
 
         // The first two clear-space groups for the band; the corner panel is appended later once
@@ -279,7 +279,7 @@ public partial class Hud : Node, IHudPadSource
         UpdateSolo();
         UpdateStealth();
         // The target's badge under the band: extra panel controls, built once.
-        if (TargetWidget == TargetWidgetMode.BadgeUnderBand && !UsesPelbeniaView && !PadViewShown && _cornerPanel == null)
+        if (TargetWidget == TargetWidgetMode.Floating && !UsesPelbeniaView && !PadViewShown && _cornerPanel == null)
             _cornerPanel = BuildCornerPanel();
         _gutter.Update(_view);
         // The top row is placed after the corner panel exists, so it can keep clear of it.
@@ -572,7 +572,7 @@ public partial class Hud : Node, IHudPadSource
             // shows and not again.
             if (status == 4 && HudShown && _levelUpSounded.Add(member!))
                 // Once per member as the level-up marker shows.
-                _world.Notify(NotificationType.ClassChanged, 0);
+                _world.Notify(NotificationType.LevelUpSound, 0);
             UpdatePips(slot, member, status);
             if (status == 2)
             {

@@ -89,7 +89,7 @@ public partial class Hud : Node, IHudPadSource
         {
             _boxTarget = null;
             _boxTargetKind = HudTargetKind.Creature;
-            _selection.Category = TargetMemoryCategory.Neutral;
+            _selection.Category = TargetMemoryCategory.Other;
             ShowTargetControls(Array.Empty<string>());
             ShowCornerPanel(false, false);
             return;
@@ -146,7 +146,7 @@ public partial class Hud : Node, IHudPadSource
 
         // The menu's own HUD names the target in the corner panel
         // (LBL_NAME ... PB_HEALTH); otherwise the floating plate is kept
-        bool corner = ShowCornerPanel(TargetWidget == TargetWidgetMode.Corner, health is not null);
+        bool corner = ShowCornerPanel(TargetWidget == TargetWidgetMode.Cornered, health is not null);
 
         // The native name plate and health controls are taken out of the group so they are neither
         // shown nor moved.
@@ -168,7 +168,7 @@ public partial class Hud : Node, IHudPadSource
             FillCornerPanel(nameText);
         }
 
-        if (interaction?.HoverLayer == PickLayer.Ui || AnyTargetControlHovered())
+        if (interaction?.HoverLayer == PickLayer.NamePanel || AnyTargetControlHovered())
         {
             // Each hovered frame pushes the hold 500 ms further on.
             _holdGroupUntil = Time.GetTicksMsec() + 500;
@@ -234,7 +234,7 @@ public partial class Hud : Node, IHudPadSource
     // (TargetWidgetCorner)
     private Rect2? CornerPanelRect()
     {
-        if (TargetWidget != TargetWidgetMode.Corner || UsesPelbeniaView || PadViewShown)
+        if (TargetWidget != TargetWidgetMode.Cornered || UsesPelbeniaView || PadViewShown)
         {
             return null;
         }
@@ -582,7 +582,7 @@ public partial class Hud : Node, IHudPadSource
         bool blast = _world.OffersBlast(focus.Core, leader);
 
         // Security is part of the key only for the first game.
-        bool security = _world.Data.Install.Game == GameKind.KotorOne && TargetBoxes.OffersSecurity(_world, focus.Core, leader);
+        bool security = _world.Data.Install.Game == GameKind.K1 && TargetBoxes.OffersSecurity(_world, focus.Core, leader);
         bool placeables = focus.Core is PlaceableObject placed && TargetBoxes.OffersPlaceableItems(_world, placed, leader);
 
         // The inventory signature is computed only when some box could list items or kits;
@@ -594,7 +594,7 @@ public partial class Hud : Node, IHudPadSource
             TargetBoxes.OffersForcePowers(_world, focus.Core, leader, hostile) || focus.Core is TriggerObject && _world.IsTsl
                 ? ForcePowerLists.Signature(_world, leader, focus.Core) | 1
                 : 0,
-            (focus.Core is TriggerObject || blast) && CharacterRules.HasSkill(_world, leader, Skill.Lockpick),
+            (focus.Core is TriggerObject || blast) && CharacterRules.HasSkill(_world, leader, Skill.Security),
             // A plot object is different to an ordinary one
             focus.Core is SituatedObject situated && situated.Plot);
     }
@@ -641,7 +641,7 @@ public partial class Hud : Node, IHudPadSource
             case TriggerObject trigger when trigger.IsTrap:
                 if (TargetBoxes.OffersMineAction(_world, trigger, leader, false))
                 {
-                    boxes[0].Add(new TargetAction(_world.Data.Tlk.GetString(370), "i_disablemine", true, entry => _interaction()?.OrderMine(entry, false)) { Role = HudTargetRole.DisarmMine });
+                    boxes[0].Add(new TargetAction(_world.Data.Tlk.GetString(370), "i_disablemine", true, entry => _interaction()?.OrderMine(entry, false)) { Role = HudTargetRole.DisableMine });
                 }
 
                 if (TargetBoxes.OffersMineAction(_world, trigger, leader, true))
@@ -723,7 +723,7 @@ public partial class Hud : Node, IHudPadSource
                     boxes[0].Add(new TargetAction(label, AbilityText.FeatIcon(_world.Data, attack) ?? "i_attack", alive, t => _interaction()?.OrderAttack(t, attack)) { Reason = alive ? 0 : 6 });
                 }
 
-                boxes[0].Add(new TargetAction(_world.Data.Tlk.GetString(375), "i_attack", alive, t => _interaction()?.OrderAttack(t, -1)) { Reason = alive ? 0 : 6, Role = HudTargetRole.Melee });
+                boxes[0].Add(new TargetAction(_world.Data.Tlk.GetString(375), "i_attack", alive, t => _interaction()?.OrderAttack(t, -1)) { Reason = alive ? 0 : 6, Role = HudTargetRole.Attack });
 
                 // The second: the force powers ([179], [280])
                 AddForcePowers(boxes[1], leader, target);
@@ -758,7 +758,7 @@ public partial class Hud : Node, IHudPadSource
         {
             var item = tool;
 
-            box.Add(new TargetAction(item.Name, ItemRules.Icon(_world, item) ?? "i_useitemm", true, t => _interaction()?.OrderSecurityTool(t, item)) { Id = item, Count = () => item.StackSize, Role = HudTargetRole.SecurityKit });
+            box.Add(new TargetAction(item.Name, ItemRules.Icon(_world, item) ?? "i_useitemm", true, t => _interaction()?.OrderSecurityTool(t, item)) { Id = item, Count = () => item.StackSize, Role = HudTargetRole.SecurityTool });
         }
 
         // The shared list is cleared after use so the next call starts empty; the entries keep
@@ -779,7 +779,7 @@ public partial class Hud : Node, IHudPadSource
         {
             var item = probe;
 
-            box.Add(new TargetAction($"{item.Name} ({gun})", ItemRules.Icon(_world, item) ?? "i_useitemm", true, t => BlastEntry(t, item, property)) { Id = item, Count = () => item.StackSize, Role = HudTargetRole.Blast });
+            box.Add(new TargetAction($"{item.Name} ({gun})", ItemRules.Icon(_world, item) ?? "i_useitemm", true, t => BlastEntry(t, item, property)) { Id = item, Count = () => item.StackSize, Role = HudTargetRole.PlantMine });
         }
 
         // Cleared after use like the security tool list.

@@ -182,14 +182,14 @@ public partial class Hud : Node, IHudPadSource
         if (UsesPelbeniaView)
             return _pelbenia.PanelAt(screen);
         if (_view == null || !_view.Visible || PadViewShown)
-            return PickLayer.World;
+            return PickLayer.Ray;
         // The control lookups are cached on first use; a Find that returns null stays null in the
         // arrays.
         _namePanelNodes ??= Array.ConvertAll(NamePanelControls, _view.Find);
         _actionBoxNodes ??= Array.ConvertAll(ActionBoxControls, _view.Find);
         if (Contains(_namePanelNodes, screen) || (_cornerPanel != null && Contains(_cornerPanel, screen)))
             return PickLayer.NamePanel;
-        return Contains(_actionBoxNodes, screen) ? PickLayer.TargetBox : PickLayer.World;
+        return Contains(_actionBoxNodes, screen) ? PickLayer.ActionBox : PickLayer.Ray;
     }
 
     /// <summary>The four visible parts of one target box, for its cursor states.</summary>
@@ -201,7 +201,7 @@ public partial class Hud : Node, IHudPadSource
     /// and the tutorial, then steps the box.</summary>
     private void WheelBox(int box, int step)
     {
-        _world.TriggerAutoPause(AutoPauseTrigger.ActionUsed);
+        _world.TriggerAutoPause(AutoPauseTrigger.ActionMenu);
         _world.ShowTutorial(5);
         StepBox(box, step);
     }
@@ -258,7 +258,7 @@ public partial class Hud : Node, IHudPadSource
         HoverMine = hover?.Core is TriggerObject { IsTrap: true };
 
         // Third person swaps the focus and hover reticle twins.
-        ReticlesSwapped = Prompts.InputMode.Instance is { Mode: InputModeKind.ThirdPerson };
+        ReticlesSwapped = Prompts.InputMode.Instance is { Mode: InputModeKind.Pad };
 
         // The combat reticle needs both a hostile focus and combat mode; it overrides the swap.
         _combatReticle = focusHostile && combat;
@@ -532,7 +532,7 @@ public partial class Hud : Node, IHudPadSource
             if (_iconFresh[i] && delta > 0)
             {
                 _iconFresh[i] = false;
-                if (i != 0) _world.Notify(NotificationType.Encumbered, 0);
+                if (i != 0) _world.Notify(NotificationType.Unused, 0);
             }
             _iconLeft[i] -= delta;
             // Only a tagged icon has a control to hide; untagged timers just run out.

@@ -145,7 +145,7 @@ public partial class Hud : Node, IHudPadSource
         }
     }
 
-    bool ShiftHeld() => _keys?.IsHeld("AlternateActions", InputContexts.Gameplay) == true;
+    bool ShiftHeld() => _keys?.IsHeld("AlternateActions", InputContexts.PC) == true;
 
     IEnumerable<GuiControlNode> BarParts(int box) => new[] { "BTN_ACTION", "LBL_ACTION", "BTN_ACTIONUP", "BTN_ACTIONDOWN" }
             .Select(t => _view.Find(t + ControlNumber(box)))
@@ -320,21 +320,21 @@ public partial class Hud : Node, IHudPadSource
         }
         switch (result.Outcome)
         {
-            case QuickSlotOutcome.Refused:
+            case QuickSlotOutcome.Unusable:
                 if (result.MessageStrRef != 0)
                     _barMessage.Show(_world.Data.Tlk.GetString((uint)result.MessageStrRef), 5);
                 else if (entry != null && !entry.Usable && ActionBar.RestartsLastMessage(entry.Reason))
                     _barMessage.Restart(5);
                 GuiControlNode.PlaySound(2);
                 break;
-            case QuickSlotOutcome.Used:
+            case QuickSlotOutcome.UsedOutOfCombat:
                 GuiControlNode.PlaySound(6);
                 // The flash starts at twice FlashSeconds so that the dim-and-relight in
                 // UpdateActionBar covers one tenth of a second down and one back up.
                 _barFlash[box] = 2 * FlashSeconds;
                 ShowUseMessage(box, result);
                 break;
-            case QuickSlotOutcome.Queued:
+            case QuickSlotOutcome.UsedInCombat:
                 _barFlash[box] = 2 * FlashSeconds;
                 ShowUseMessage(box, result);
                 break;
@@ -378,7 +378,7 @@ public partial class Hud : Node, IHudPadSource
         {
             // A bar key matches in both gameplay and combat contexts. With shift held it steps the
             // box forward instead of using it.
-            if (!_keys.Is(key, BarKeys[i], InputContexts.Gameplay) && !_keys.Is(key, BarKeys[i], InputContexts.Combat)) continue;
+            if (!_keys.Is(key, BarKeys[i], InputContexts.PC) && !_keys.Is(key, BarKeys[i], InputContexts.PC)) continue;
             if (shift) StepBarBox(i, 1);
             else UseBarBox(i, false);
             GetViewport().SetInputAsHandled();
@@ -386,12 +386,12 @@ public partial class Hud : Node, IHudPadSource
         }
         for (var i = 0; i < TargetKeys.Length; i++)
         {
-            if (!_keys.Is(key, TargetKeys[i], InputContexts.Gameplay) && !_keys.Is(key, TargetKeys[i], InputContexts.Combat)) continue;
+            if (!_keys.Is(key, TargetKeys[i], InputContexts.PC) && !_keys.Is(key, TargetKeys[i], InputContexts.PC)) continue;
             TargetBoxKey(i, shift);
             GetViewport().SetInputAsHandled();
             return;
         }
-        if (_keys.Is(key, "SwitchWeaps", InputContexts.Gameplay)
+        if (_keys.Is(key, "SwitchWeaps", InputContexts.PC)
             || _world.WeaponSetsEnabled && ControlTooltips.PelbeniaSwapWeaponsKey(_world.Data) is { } swapKey && _keys.IsKey(key, swapKey))
         {
             RequestWeaponSwap();
@@ -421,7 +421,7 @@ public partial class Hud : Node, IHudPadSource
     {
         // Only entries that come from the bar and still fall within the current bar contents yield
         // an icon. A stale selection returns null.
-        if (PadSelection.Shown(column) is not { Source: HudPadSource.Bar } shown
+        if (PadSelection.Shown(column) is not { Source: HudPadSource.Default } shown
             || shown.Box >= _bar.Length || shown.Index >= _bar[shown.Box].Count)
             return null;
         return _bar[shown.Box][shown.Index].Icon;

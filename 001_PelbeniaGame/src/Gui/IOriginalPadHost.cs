@@ -44,8 +44,8 @@ public interface IOriginalPadHost
     /// <summary>Whether a command's hint button stays drawn regardless of the dialogue's visible controls.</summary>
     public bool PadHintKeepsButton(UiNavCommand command) => false;
 
-    /// <summary>The GUI of a switcher an indicator rides on, and the command it switches, or <c>null</c>.</summary>
-    public (string GuiName, UiNavCommand Command)? PadSwitcher => null;
+    /// <summary>The tag of a switcher an indicator rides on, and the command it switches, or <c>null</c>.</summary>
+    public (string Tag, UiNavCommand Command)? PadSwitcher => null;
 
     /// <summary>The GUI the hint bar is drawn over; the focusable GUI by default.</summary>
     public GuiView? PadHintView => PadView;

@@ -250,7 +250,7 @@ public sealed class InventoryScreen : MenuScreen
     {
         if (node is ItemButtonRow slot && row.Data is InventoryRow data)
         {
-            slot.Bind(EquipRowState.Enabled, data.Item.StackSize, 1f, data.Item.NewItem, _world.Data.Install.Game);
+            slot.Bind(EquipRowState.Usable, data.Item.StackSize, 1f, data.Item.NewItem, _world.Data.Install.Game);
         }
     }
 
@@ -272,7 +272,7 @@ public sealed class InventoryScreen : MenuScreen
         _selected = index;
         if (sound)
         {
-            GuiControlNode.PlaySound(PelbeniaSounds.RolloverGeneric);
+            GuiControlNode.PlaySound(GuiControlNode.GuiSoundEntered);
         }
 
         var row = _rows[index];
@@ -345,7 +345,7 @@ public sealed class InventoryScreen : MenuScreen
         // The click sound plays only when a row is selected; Use still checks on its own.
         if (_selected >= 0 && _selected < _rows.Count)
         {
-            GuiControlNode.PlaySound(PelbeniaSounds.ButtonGeneric);
+            GuiControlNode.PlaySound(GuiControlNode.GuiSoundClicked);
         }
 
         Use();
@@ -356,7 +356,7 @@ public sealed class InventoryScreen : MenuScreen
         // The filter is stored on the campaign, so it outlives this screen.
         Filter = InventoryRules.Next(Filter);
         ShowFilterTexts();
-        GuiControlNode.PlaySound(PelbeniaSounds.RolloverGeneric);
+        GuiControlNode.PlaySound(GuiControlNode.GuiSoundEntered);
         Rebuild();
     }
 
@@ -364,7 +364,7 @@ public sealed class InventoryScreen : MenuScreen
     {
         if (fromKey)
         {
-            GuiControlNode.PlaySound(PelbeniaSounds.RolloverGeneric);
+            GuiControlNode.PlaySound(GuiControlNode.GuiSoundEntered);
         }
         else if (_world.IsPartyHubModule)
         {
@@ -374,14 +374,14 @@ public sealed class InventoryScreen : MenuScreen
 
         // A key switch passes sound off because its sound has already played; a button plays its
         // own only after a switch succeeds.
-        if (!_world.ChangeLeaderFromMenu(member, sound: !fromKey))
+        if (!_world.ChangeLeaderFromMenu(member, picked: !fromKey))
         {
             return;
         }
 
         if (!fromKey)
         {
-            GuiControlNode.PlaySound(PelbeniaSounds.RolloverGeneric);
+            GuiControlNode.PlaySound(GuiControlNode.GuiSoundEntered);
         }
 
         ShowCreature();
@@ -419,7 +419,7 @@ public partial class ItemButtonRow : GuiControlNode
     private Pelbenia.Core.Game.GameKind _game;
 
     public void Bind(Pelbenia.Core.World.EquipRowState state, int stack, float frameAlpha, bool isNew = false,
-        Pelbenia.Core.Game.GameKind game = Pelbenia.Core.Game.GameKind.Kotor)
+        Pelbenia.Core.Game.GameKind game = Pelbenia.Core.Game.GameKind.K1)
     {
         // Unchanged data queues no redraw, since rows are rebound on every list refresh.
         if (_state == state && _stack == stack && _frameAlpha == frameAlpha && _new == isNew && _game == game)
@@ -438,11 +438,11 @@ public partial class ItemButtonRow : GuiControlNode
     public override void _Draw()
     {
         var lit = Lit;
-        var tsl = _game == Pelbenia.Core.Game.GameKind.Tsl;
+        var tsl = _game == Pelbenia.Core.Game.GameKind.TSL;
         // Selected or stripped wins over new, new wins over hover, and each game has its own
         // palette.
-        var color = _state is Pelbenia.Core.World.EquipRowState.Selected
-            or Pelbenia.Core.World.EquipRowState.Stripped
+        var color = _state is Pelbenia.Core.World.EquipRowState.CantEquip
+            or Pelbenia.Core.World.EquipRowState.Incompatible
             ? Red
             : _new
                 ? tsl ? Orange : Magenta

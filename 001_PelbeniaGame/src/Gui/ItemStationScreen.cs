@@ -25,12 +25,12 @@ namespace Pelbenia.Game.Gui;
 public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IUpgradeModel
 {
     const int GuiInvAdd = 9, GuiInvDrop = 11, GuiUpgrade = 16;
-    static readonly ItemStationTabs[] TabOrder = [ItemStationTabs.Upgrade, ItemStationTabs.Create, ItemStationTabs.Break];
+    static readonly ItemStationTabs[] TabOrder = [ItemStationTabs.Upgrade, ItemStationTabs.Create, ItemStationTabs.Breakdown];
     // The tabs' prompts: the bumpers carry no label.
-    static readonly Prompt PrevTabPrompt = new("", PadButton.LeftShoulder, null, InputContexts.Gui, "TAB");
-    static readonly Prompt NextTabPrompt = new("", PadButton.RightShoulder, null, InputContexts.Gui);
+    static readonly Prompt PrevTabPrompt = new("", PadButton.LeftBumper, null, InputContexts.PCGUI, "TAB");
+    static readonly Prompt NextTabPrompt = new("", PadButton.RightBumper, null, InputContexts.PCGUI);
     // The filter's prompt steps the active filter.
-    static readonly Prompt FilterPrompt = new("", PadButton.Y, null, InputContexts.Gui);
+    static readonly Prompt FilterPrompt = new("", PadButton.North, null, InputContexts.PCGUI);
 
     Pelbenia.Core.World.GameWorld? _world;
     GuiResources? _gui;
@@ -179,7 +179,7 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
         _request = request;
         _creation = request.Creation;
         // The world stays paused under this source until Close unpauses the same source.
-        _world!.Pause(PauseSource.ItemStation, 1508);
+        _world!.Pause(PauseSource.Upgrade, 1508);
         _texts = ItemCreationRules.GuiTexts(_world.Data, request.Kind);
         _groups = ItemCreationRules.GroupNames(_world.Data, request.Kind).ToArray();
         // The help is read afresh for each station.
@@ -203,7 +203,7 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
         // The creation session's mode is only set for Create or Break; on the Upgrade tab it keeps
         // whatever mode it had.
         if (_tab != ItemStationTabs.Upgrade)
-            _creation?.SetMode(_tab == ItemStationTabs.Break ? ItemCreationMode.Break : ItemCreationMode.Create);
+            _creation?.SetMode(_tab == ItemStationTabs.Breakdown ? ItemCreationMode.Breakdown : ItemCreationMode.Create);
         view.SetTitle(_texts.GetValueOrDefault("LBL_TITLE2", request.Kind == ItemStationKind.Lab ? "Lab Station" : "Workbench"));
         view.Tabs.SetSegments(ItemStationTabNames.Verbs([.. TabOrder.Select(TabLabel)]));
         // The large negative amount scrolls the description to its top whatever its length.
@@ -249,7 +249,7 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
         ModalPrompts.Closed(this);
         // Unpausing comes after the window is hidden and the modal prompt is released, so the
         // world resumes with the screen already out of the way.
-        _world.Unpause(PauseSource.ItemStation);
+        _world.Unpause(PauseSource.Upgrade);
         ConsoleLog.Print("station: closed");
         OpenPrompts.Closed(this);
         // Closed is raised last, once every piece of state has been reset, so a listener may
@@ -339,13 +339,13 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
         if (tab == ItemStationTabs.Upgrade)
         {
             // Back on the category level, the filter's rows are rebuilt.
-            if (Upgrade.Level == UpgradeLevel.Category && !Upgrade.Direct) Upgrade.SetFilter(Upgrade.Filter);
+            if (Upgrade.Level == UpgradeLevel.Categories && !Upgrade.Direct) Upgrade.SetFilter(Upgrade.Filter);
         }
         else
         {
             if (_creation is { } creation)
             {
-                var mode = tab == ItemStationTabs.Break ? ItemCreationMode.Break : ItemCreationMode.Create;
+                var mode = tab == ItemStationTabs.Breakdown ? ItemCreationMode.Breakdown : ItemCreationMode.Create;
                 if (creation.Mode != mode) creation.SetMode(mode);
                 else creation.Refresh();
             }
@@ -362,7 +362,7 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
         ItemStationTabs.Upgrade => (!Upgrade.Direct || Upgrade.Session == null)
             ? (_upgradeFilters, Array.IndexOf(TslUpgradeRules.Filters, Upgrade.Filter)) : null,
         ItemStationTabs.Create when _creation is { } creation => (_groups, creation.Group),
-        ItemStationTabs.Break when _creation is { } creation => creation.Kind == ItemStationKind.Lab ? null : (_breakdownFilters, (int)creation.Filter),
+        ItemStationTabs.Breakdown when _creation is { } creation => creation.Kind == ItemStationKind.Lab ? null : (_breakdownFilters, (int)creation.Filter),
         _ => null,
     };
 
@@ -483,7 +483,7 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
         view.SetLayout(craft ? StationLayout.Create : StationLayout.Break);
         _rows.Clear();
         foreach (var row in creation.Rows)
-            _rows.Add(new(ItemIcon(row.Item), ItemName(row.Item), "", row.Enabled ? UiItemRowState.Normal : UiItemRowState.CantUse,
+            _rows.Add(new(ItemIcon(row.Item), ItemName(row.Item), "", row.Enabled ? UiItemRowState.Rest : UiItemRowState.CantUse,
                 row.Item.Infinite ? 1 : row.Item.StackSize));
         view.List.Interactive = true;
         view.List.SetRows(_rows);
@@ -523,12 +523,12 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
         else
         {
             if (_creation is { } creation)
-                Prompt(new(_gui!.String(creation.AcceptStrRef), PadButton.A, null, InputContexts.Gui, "RETURN")
+                Prompt(new(_gui!.String(creation.AcceptStrRef), PadButton.South, null, InputContexts.PCGUI, "RETURN")
                 {
                     Disabled = creation.SelectedRow == null,
                 }, () => RequestRow(creation.Selected, true));
             if (HelpPrompt() is { } helpPrompt) Prompt(helpPrompt.Prompt, helpPrompt.Action);
-            Prompt(new(_gui!.String(1582), PadButton.B, null, InputContexts.Gui, "ESC"), () => Back(true));
+            Prompt(new(_gui!.String(1582), PadButton.East, null, InputContexts.PCGUI, "ESC"), () => Back(true));
         }
         view.SetPrompts(_prompts);
     }
@@ -541,7 +541,7 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
         if (HelpTopic() is not { } topic) return null;
         // Help is not offered while the upgrade candidate list is open, so X is left to the list.
         if (_tab == ItemStationTabs.Upgrade && Upgrade.ListMode) return null;
-        return (new(HelpLabel(topic), PadButton.X, null, InputContexts.Gui, null, MouseInput.LeftClick), ShowHelp);
+        return (new(HelpLabel(topic), PadButton.West, null, InputContexts.PCGUI, null, MouseInput.Left), ShowHelp);
     }
 
     /// <summary>Frees the upgrade panes' previews.</summary>
@@ -604,7 +604,7 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
         // A click always plays the sound; the keyboard or pad only plays it in Create mode.
         if (click || creation.Mode == ItemCreationMode.Create) GuiControlNode.PlaySound(0);
         var check = creation.Request(index);
-        if (check.Kind == ItemCreationCheckKind.Question)
+        if (check.Kind == ItemCreationCheckKind.Confirm)
         {
             // The limit goes into the campaign's first custom token, presumably for the question's
             // text, before that text is built.
@@ -616,7 +616,7 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
                 Render();
             });
         }
-        else if (check.Kind is not (ItemCreationCheckKind.None or ItemCreationCheckKind.Performed))
+        else if (check.Kind is not (ItemCreationCheckKind.None or ItemCreationCheckKind.Proceed))
             ShowMessage(creation.MessageText(check), false, null);
         Render();
     }
@@ -935,7 +935,7 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
             var row = view.List.Row(i);
             log.Append(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"\nrow.{i}=\"{row.ItemName}\"{(row.Detail.Length > 0 ? $" {row.Detail}" : "")}{(row.State == UiItemRowState.CantUse ? " grey" : "")}{(i == view.List.FocusedIndex ? " focused" : "")}{(i == view.List.SelectedIndex ? " selected" : "")}"));
         }
-        if (view.Layout == StationLayout.Workbench)
+        if (view.Layout == StationLayout.Upgrade)
             foreach (int slot in view.SlotOrder)
             {
                 var entry = view.Slot(slot);
@@ -1032,7 +1032,7 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
     {
         var source = Upgrade.Rows[index];
         var done = Upgrade.OpenRow(index);
-        if (done == UpgradeRowOpen.NotUpgradeable) ConsoleLog.Print($"station: {source.Item} refused (no upgrade category)");
+        if (done == UpgradeRowOpen.Refused) ConsoleLog.Print($"station: {source.Item} refused (no upgrade category)");
         return done;
     }
     void IUpgradeModel.LogPanel()

@@ -315,7 +315,7 @@ public sealed class QuestItemsPanel
                 {
                     // Every item row is bound as active with its stack size; the panel has no
                     // other row state.
-                    button.Bind(EquipRowState.Active, item.StackSize, 1f, false);
+                    button.Bind(EquipRowState.Usable, item.StackSize, 1f, false);
                 }
             };
             list.RowClicked += i => Select(i, sound: true);

@@ -178,7 +178,7 @@ public partial class LoadingScreen : Node
         // The layout choice is made only when the screen is raised. A Show while it is up keeps
         // the current layout, so one load never switches between the two.
         if (!_layer.Visible)
-            _usesPelbenia = PelbeniaUi.Uses(UiScreen.Loading) && EnsurePelbenia();
+            _usesPelbenia = PelbeniaUi.Uses(UiScreen.LoadingScreen) && EnsurePelbenia();
         _image.Visible = !_usesPelbenia;
         if (_view != null) _view.Visible = !_usesPelbenia;
         if (_pelbeniaRoot != null) _pelbeniaRoot.Visible = _usesPelbenia;
@@ -421,7 +421,7 @@ public partial class LoadingScreen : Node
         _pelbeniaRoot.AddChild(_pelbenia);
         // The root is fitted to the scene's "Band" control.
         _pelbeniaRoot.FitTo(0f, _pelbenia.GetNode<Control>("Band"));
-        bool kotor2 = _data.Install.Game == GameKind.Kotor2;
+        bool kotor2 = _data.Install.Game == GameKind.TSL;
         // Kotor2 tries the "loadscreen_p" layout first and falls back to "loadscreen".
         GuiFile layout = kotor2 ? _resources.Layout("loadscreen_p") : null;
         layout ??= _resources.Layout("loadscreen");

@@ -129,7 +129,7 @@ public partial class MainMenu : Node, IOriginalPadHost
 
         _interfacePending = false;
         // The K2 install always uses the Pelbenia title, whatever the option says.
-        bool pelbenia = PelbeniaUi.Uses(UiScreen.MainMenu) || _data?.Install.Game == GameKind.K2;
+        bool pelbenia = PelbeniaUi.Uses(UiScreen.MainMenu) || _data?.Install.Game == GameKind.TSL;
         if (pelbenia)
             EnsurePelbeniaView();
         _usePelbenia = pelbenia;
@@ -192,7 +192,7 @@ public partial class MainMenu : Node, IOriginalPadHost
         _pelbeniaView.Fill(_gui!, _guiName, true, Pelbenia.Core.Updates.PelbeniaVersion.Banner);
         if (_pelbeniaGlyphs is not null)
             _pelbeniaView.Glyphs = _pelbeniaGlyphs;
-        _pelbeniaView.SetPrompts([new Prompt(_gui.String(236), PadButton.A, null, InputContexts.Gui, "RETURN", MouseInput.Left)]);
+        _pelbeniaView.SetPrompts([new Prompt(_gui.String(236), PadButton.South, null, InputContexts.PCGUI, "RETURN", MouseInput.Left)]);
         _pelbeniaView.EntryPressed += OnPelbeniaEntry;
     }
 
@@ -267,7 +267,7 @@ public partial class MainMenu : Node, IOriginalPadHost
         if (!SaveLoadFlow.MayOpen(services, SaveLoadMode.Load, _gui!.String,
                 text =>
                 {
-                    GuiControlNode.PlaySound(SoundId.OpenPanel);
+                    GuiControlNode.PlaySound(GuiControlNode.GuiSoundMenuShown);
                     _options?.Confirm?.Show(text);
                 }))
             return true;
@@ -460,7 +460,7 @@ public partial class MainMenu : Node, IOriginalPadHost
         }
 
         _nav.Reset();
-        GuiControlNode.PlaySound(SoundId.CancelMenu);
+        GuiControlNode.PlaySound(GuiControlNode.GuiSoundMenuHidden);
         if (_data is not null)
             OptionsSavePoints.Reached(_data.Options, OptionsEvent.Back);
         if (_interfacePending)
@@ -521,7 +521,7 @@ public partial class MainMenu : Node, IOriginalPadHost
         if (_data is null)
             return false;
         _keys ??= new KeyBindings(_data);
-        return _keys.Is(key, action, InputContexts.Gui);
+        return _keys.Is(key, action, InputContexts.PCGUI);
     }
 
     /// <summary>Route a shared Pelbenia navigation command to the active Pelbenia view.</summary>
@@ -601,7 +601,7 @@ public partial class MainMenu : Node, IOriginalPadHost
     public void Initialize(GameData data, GuiResources gui, CanvasLayer ui)
     {
         // K2 uses its own title layout; the chosen name also drives tab-name lookups later.
-        _guiName = data.Install.Game == GameKind.K2 ? "mainmenu8x6_p" : "mainmenu8x6";
+        _guiName = data.Install.Game == GameKind.TSL ? "mainmenu8x6_p" : "mainmenu8x6";
         var view = GuiView.Create(gui, _guiName);
         if (view is null)
         {
@@ -756,7 +756,7 @@ public partial class MainMenu : Node, IOriginalPadHost
             return false;
         // Pelbenia load needs both the Pelbenia title and the Pelbenia load-screen option; otherwise the
         // original panel is used even under Pelbenia.
-        if (_usePelbenia && PelbeniaUi.Uses(UiScreen.TitleLoadGame) && _options.SaveLoad is { } pelbeniaServices)
+        if (_usePelbenia && PelbeniaUi.Uses(UiScreen.SaveLoad) && _options.SaveLoad is { } pelbeniaServices)
             return OpenPelbeniaLoad(pelbeniaServices);
         // Every visible panel child except the black backdrop is hidden under the save panel and
         // restored when it leaves.
@@ -861,7 +861,7 @@ public partial class MainMenu : Node, IOriginalPadHost
             // scene or figure.
             if (path is null)
                 return null;
-            data.Resources.AddSource(RimFile.Open(path), Pelbenia.Core.Resources.ResourcePriority.Custom, true);
+            data.Resources.AddSource(RimFile.Open(path), Pelbenia.Core.Resources.ResourcePriority.Module, true);
         }
         var models = AreaLoader.ModelsOnly(data);
         StaticModel? scene = models.BuildModel(sceneInfo.Model);

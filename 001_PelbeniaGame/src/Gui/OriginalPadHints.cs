@@ -493,7 +493,7 @@ public sealed partial class OriginalPadHints
 		_stickScale = _scale;
 		_stickFamily = _family;
 		var size = Math.Max(4, (int)MathF.Round(rect.Width * _scale));
-		_stickNode.Icon = GlyphTextures.Get(Glyphs.PadFile(_family, PadButton.RStick), size);
+		_stickNode.Icon = GlyphTextures.Get(Glyphs.PadFile(_family, PadButton.RightStick), size);
 		_stickBack.Icon = Disc;
 		_stickBack.IconAlpha = 0.85f;
 		_view.Move(_stickBack, rect);
@@ -772,7 +772,7 @@ public sealed partial class OriginalPadHints
 
 			var obstacle = node.Visible && definition.Extent.Width < 300 &&
 			               (definition.Type is GuiControlType.Button or GuiControlType.CheckBox ||
-			                (definition.Type is GuiControlType.Text or GuiControlType.Font &&
+			                (definition.Type is GuiControlType.Label or GuiControlType.ProtoItem &&
 			                 (HasText(node) || definition.Border is { HasTextures: true })));
 			if (obstacle)
 			{
@@ -1210,14 +1210,14 @@ public sealed partial class OriginalPadHints
 	/// covers at least half of the row's height.
 	/// </summary>
 	private static bool HoldsRow(GuiControlNode node, GuiRect r, int top, int bottom) =>
-		node.Definition.Type is not (GuiControlType.Text or GuiControlType.Font) || Math.Min(r.Bottom, bottom) - Math.Max(r.Top, top) >= (bottom - top) / 2;
+		node.Definition.Type is not (GuiControlType.Label or GuiControlType.ProtoItem) || Math.Min(r.Bottom, bottom) - Math.Max(r.Top, top) >= (bottom - top) / 2;
 
 	/// <summary>
 	/// Whether a control counts as taking room on a row.
 	/// </summary>
 	private static bool Counts(GuiControlNode node) =>
-		node.Definition.Type is GuiControlType.Button or GuiControlType.CheckBox or GuiControlType.Slider or GuiControlType.ListBox or GuiControlType.ListItem or GuiControlType.ListComboBox ||
-		(node.Definition.Type is GuiControlType.Text or GuiControlType.Font && HasText(node));
+		node.Definition.Type is GuiControlType.Button or GuiControlType.CheckBox or GuiControlType.Slider or GuiControlType.ListBox or GuiControlType.ProtoItem or GuiControlType.ScrollBar ||
+		(node.Definition.Type is GuiControlType.Label or GuiControlType.ProtoItem && HasText(node));
 
 	/// <summary>
 	/// Whether a control shows any text.
@@ -1296,15 +1296,15 @@ public sealed partial class OriginalPadHints
 
 	private static PadButton PadButtonOf(UiNavCommand command) => command switch
 	{
-		UiNavCommand.Accept => PadButton.A,
-		UiNavCommand.Back => PadButton.B,
-		UiNavCommand.Secondary => PadButton.X,
-		UiNavCommand.Tertiary => PadButton.Y,
+		UiNavCommand.Accept => PadButton.South,
+		UiNavCommand.Back => PadButton.East,
+		UiNavCommand.Secondary => PadButton.West,
+		UiNavCommand.Tertiary => PadButton.North,
 		UiNavCommand.Start => PadButton.Start,
-		UiNavCommand.PrevTab => PadButton.L1,
-		UiNavCommand.NextTab => PadButton.R1,
-		UiNavCommand.PrevMember => PadButton.L2,
-		_ => PadButton.R2,
+		UiNavCommand.PrevTab => PadButton.LeftBumper,
+		UiNavCommand.NextTab => PadButton.RightBumper,
+		UiNavCommand.PrevMember => PadButton.LeftTrigger,
+		_ => PadButton.RightTrigger,
 	};
 
 	/// <summary>
@@ -1341,7 +1341,7 @@ public sealed partial class OriginalPadHints
 	{
 		var control = new GuiControl
 		{
-			Type = GuiControlType.Text,
+			Type = GuiControlType.Label,
 			Tag = tag,
 			Id = -1,
 			Extent = new GuiRect(0, 0, 1, 1),

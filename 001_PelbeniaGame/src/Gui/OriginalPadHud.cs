@@ -20,7 +20,7 @@ internal sealed class OriginalPadHud : IDisposable
 {
     public GuiView View { get; }
 
-    public static string LayoutName(GameKind game) => game == GameKind.MassEffect ? "maininterface_x" : "mi8x6";
+    public static string LayoutName(GameKind game) => game == GameKind.TSL ? "maininterface_x" : "mi8x6";
 
     internal IReadOnlyList<GuiControlNode?>[] BandGroups { get; }
 
@@ -73,7 +73,7 @@ internal sealed class OriginalPadHud : IDisposable
         _hud = hud;
         View = view;
         _pcView = pcView;
-        _tsl = hud.World.Data.Install.Game == GameKind.MassEffect;
+        _tsl = hud.World.Data.Install.Game == GameKind.TSL;
         view.Name = "OriginalPadHud";
         view.Visible = false;
 
@@ -185,7 +185,7 @@ internal sealed class OriginalPadHud : IDisposable
                 _glyphLabels.Add((child, action));
             }
         }
-        if (!_glyphLabels.Exists(g => g.Action == WorldPadAction.SwitchLeader)) AddLeaderGlyph(view);
+        if (!_glyphLabels.Exists(g => g.Action == WorldPadAction.ChangeLeader)) AddLeaderGlyph(view);
         foreach (var hidden in new[] { _targetName, _targetHealth, _target, _queueBack, _queueHighlight, _solo })
             if (hidden is not null) hidden.Visible = false;
         foreach (var queue in _queue)
@@ -345,7 +345,7 @@ internal sealed class OriginalPadHud : IDisposable
         controlNode.IgnoresHover = true;
         controlNode.HideFill = true; // the portrait fill would cover the glyph
         controlNode.Visible = false;
-        _glyphLabels.Add((controlNode, WorldPadAction.SwitchLeader));
+        _glyphLabels.Add((controlNode, WorldPadAction.ChangeLeader));
     }
 
     // Clones the last box the layout declares at the layout's own box step, up to seven boxes.
@@ -403,9 +403,9 @@ internal sealed class OriginalPadHud : IDisposable
 
     private static WorldPadAction? GlyphAction(string fill) => fill.ToLowerInvariant() switch
     {
-        "uibut_black" => WorldPadAction.SwitchLeader,
-        "uibut_b" => WorldPadAction.CycleTarget,
-        "uibut_white" => WorldPadAction.SoloMode,
+        "uibut_black" => WorldPadAction.ChangeLeader,
+        "uibut_b" => WorldPadAction.NextTarget,
+        "uibut_white" => WorldPadAction.Solo,
         _ => null,
     };
 
@@ -710,7 +710,7 @@ internal sealed class OriginalPadHud : IDisposable
         var shown = _hud.TargetShown != null;
         var health = shown && _hud.TargetHealth >= 0;
         // The floating group is used only when the pc layout supplied the name control copy.
-        var pcReadout = shown && _hud.TargetWidget == TargetWidgetMode.FramedPlayer && _pcGroup[2] is not null;
+        var pcReadout = shown && _hud.TargetWidget == TargetWidgetMode.Dynamic && _pcGroup[2] is not null;
         var nameWidget = shown && !pcReadout;
         SetVisible(_target, nameWidget);
         SetVisible(_targetName, nameWidget);
@@ -857,8 +857,8 @@ internal sealed class OriginalPadHud : IDisposable
         foreach (var (pip, action) in _glyphLabels)
             SetVisible(pip, pip.Icon is not null && action switch
             {
-                WorldPadAction.CycleTarget => world.InCombatMode,
-                WorldPadAction.SwitchLeader => world.PartyMembers.Count > 1,
+                WorldPadAction.NextTarget => world.InCombatMode,
+                WorldPadAction.ChangeLeader => world.PartyMembers.Count > 1,
                 _ => true,
             });
     }

@@ -245,7 +245,7 @@ public sealed class OriginalPadInput
         // Left and right step a focused slider instead of moving the cursor; up and down still
         // move off it.
         if (command is UiNavCommand.Left or UiNavCommand.Right
-            && Focused is { Definition.Type: GuiControlType.GCT_HSLIDER } slider && CanFocus(slider))
+            && Focused is { Definition.Type: GuiControlType.Slider } slider && CanFocus(slider))
         {
             slider.StepSlider(command == UiNavCommand.Left ? -1 : 1);
             return;
@@ -336,12 +336,12 @@ public sealed class OriginalPadInput
             // is not.
             var list = node as GuiListBox;
             GuiControlType type = node.Definition.Type;
-            bool button = type is GuiControlType.GCT_HPUSH or GuiControlType.GCT_HCYCLE or GuiControlType.GCT_HSLIDER;
+            bool button = type is GuiControlType.Button or GuiControlType.CheckBox or GuiControlType.Slider;
             // List boxes are skipped even if their type is a button type. A push button still
             // counts if it has hilight textures, text, or a string reference.
             if (list != null
                 || !button
-                || (node.Definition.Type == GuiControlType.GCT_HPUSH
+                || (node.Definition.Type == GuiControlType.Button
                     && node.Definition.Hilight is not { HasTextures: true }
                     && string.IsNullOrEmpty(node.Definition.Text?.Text)
                     && node.Definition.Text?.StrRef is null or -1))

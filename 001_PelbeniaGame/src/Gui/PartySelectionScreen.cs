@@ -171,13 +171,13 @@ public partial class PartySelectionScreen : Node, IModalPrompt, IModalPadPrompt,
         view.SetCount(_availableLabel + ": " + selection.SlotsLeft);
         // Back is left out entirely while it looks disabled, instead of being shown greyed.
         view.SetPrompts(
-            new Prompt(_gui!.String(selection.AcceptStrRef), PadButton.A, null,
-                Pelbenia.Core.Game.InputContexts.Menu, "RETURN")
+            new Prompt(_gui!.String(selection.AcceptStrRef), PadButton.South, null,
+                Pelbenia.Core.Game.InputContexts.PCGUI, "RETURN")
                 { Disabled = selection.AcceptLooksDisabled },
-            new Prompt(_doneLabel, PadButton.Start, null, Pelbenia.Core.Game.InputContexts.Menu,
-                null, MouseInput.Accept),
-            selection.BackLooksDisabled ? null : new Prompt(_backLabel, PadButton.B, null,
-                Pelbenia.Core.Game.InputContexts.Menu, "ESC"));
+            new Prompt(_doneLabel, PadButton.Start, null, Pelbenia.Core.Game.InputContexts.PCGUI,
+                null, MouseInput.Left),
+            selection.BackLooksDisabled ? null : new Prompt(_backLabel, PadButton.East, null,
+                Pelbenia.Core.Game.InputContexts.PCGUI, "ESC"));
     }
 
     /// <summary>Moves the window's focus one step across its grid.</summary>
@@ -356,7 +356,7 @@ public partial class PartySelectionScreen : Node, IModalPrompt, IModalPadPrompt,
         if (_selection != null) return;
 
         // The window where the UI uses one for this screen, else the original's screen.
-        _pelbeniaShown = !AutoAccept && PelbeniaUi.Uses(Pelbenia.Core.Ui.UiScreen.PartySelectionScreen)
+        _pelbeniaShown = !AutoAccept && PelbeniaUi.Uses(Pelbenia.Core.Ui.UiScreen.PartySelection)
             && EnsurePelbenia() != null;
         // The window opens the selection without a slot count, while the original's screen passes
         // its nine slots.
@@ -364,7 +364,7 @@ public partial class PartySelectionScreen : Node, IModalPrompt, IModalPadPrompt,
             ? _world!.OpenPartySelection(request)
             : _world!.OpenPartySelection(request, Slots);
         _paused = request.FromScript;
-        if (_paused) _world!.Pause(PauseSource.PartySelection, 1508);
+        if (_paused) _world!.Pause(PauseSource.Menu, 1508);
 
         if (AutoAccept || (_view == null && !_pelbeniaShown))
         {
@@ -438,7 +438,7 @@ public partial class PartySelectionScreen : Node, IModalPrompt, IModalPadPrompt,
     {
         var selection = _selection;
         if (selection == null || result == null) return;
-        if (result.Value == PartyToggle.Full)
+        if (result.Value == PartyToggle.Refused)
         {
             GuiControlNode.PlaySound(15);
             _ = _confirm!.Show(_gui!.String(selection.LastMessage), false);
@@ -498,7 +498,7 @@ public partial class PartySelectionScreen : Node, IModalPrompt, IModalPadPrompt,
         {
             _paused = false;
             GuiControlNode.PlaySound(5);
-            _world!.Unpause(PauseSource.PartySelection);
+            _world!.Unpause(PauseSource.Menu);
         }
         if (Menu != null) Menu.Covered = false;
         // Completion runs last so whatever it starts sees this screen already closed and the game
@@ -713,7 +713,7 @@ public partial class PartySelectionScreen : Node, IModalPrompt, IModalPadPrompt,
     int IOriginalPadHost.PadHintStrRef(UiNavCommand command) =>
         command == UiNavCommand.Accept && _padOnDone ? AcceptStrRef : -1;
 
-    (string Up, string Down)? IOriginalPadHost.PadMove => ("BTN_DONE", "BTN_ACCEPT");
+    (string Previous, string Next)? IOriginalPadHost.PadMove => ("BTN_DONE", "BTN_ACCEPT");
 
     private void PadTick(double delta)
     {

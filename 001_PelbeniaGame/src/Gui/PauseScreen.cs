@@ -9,7 +9,7 @@ namespace Pelbenia.Game.Gui;
 public partial class PauseScreen : Node
 {
     // Pause counters the panel shows up for; the others explain themselves elsewhere.
-    const PauseSource ShownFor = PauseSource.Player | PauseSource.Dialogue | PauseSource.MiniGame;
+    const PauseSource ShownFor = PauseSource.Player | PauseSource.AutoPause | PauseSource.Script;
 
     public const int PausedStrRef = 1508;
     public const int ForfeitStrRef = 136309;
@@ -133,8 +133,8 @@ public partial class PauseScreen : Node
     {
         // Only the IceBattle install with a running mini-game supplies a hint; PvP offers
         // forfeiting, others unpausing.
-        if (world.Data.Install.Game != GameKind.IceBattle || world.MiniGame is not { } mode) return null;
-        return mode.Type == MiniGameType.IceBattlePvP ? ForfeitStrRef : UnpauseMiniGameStrRef;
+        if (world.Data.Install.Game != GameKind.TSL || world.MiniGame is not { } mode) return null;
+        return mode.Type == MiniGameType.TSL ? ForfeitStrRef : UnpauseMiniGameStrRef;
     }
 
     void Refresh()

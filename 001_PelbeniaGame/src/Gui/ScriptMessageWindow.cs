@@ -23,7 +23,7 @@ public partial class ScriptMessageWindow : Node
     {
         _world = world;
         _gui = gui;
-        _box = new ConfirmDialog { Name = "ScriptMessageBox", Screen = UiScreen.ScriptBox };
+        _box = new ConfirmDialog { Name = "ScriptMessageBox", Screen = UiScreen.MessageBox };
         AddChild(_box);
         _box.Initialize(gui, ui);
     }
@@ -36,8 +36,8 @@ public partial class ScriptMessageWindow : Node
         ConsoleLog.Print($"message box: {request.StrRef}{(request.Icon.Length > 0 ? $" icon {request.Icon}" : "")} \"{request.Text}\"");
         // An empty icon name becomes null so the dialog shows no script icon.
         var icon = request.Icon.Length > 0 ? request.Icon : null;
-        _box.Show(request.Text, onClosed: _ => _world.MessageBox.Closed(), scriptIcon: icon,
-            topIcon: TutorialWindow.BoxIconFor(TutorialIcon.For(null, icon), _gui));
+        _box.Show(request.Text, false, done: _ => _world.MessageBox.Closed(), icon: icon,
+            boxIcon: TutorialWindow.BoxIconFor(TutorialIcon.For(null, icon), _gui));
     }
 
     /// <summary>

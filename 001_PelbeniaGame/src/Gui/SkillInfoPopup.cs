@@ -41,7 +41,7 @@ public partial class SkillInfoPopup : Node, IModalPrompt, IModalPadPrompt, IOrig
     private readonly OriginalPadInput _originalPad = new();
 
     /// <summary>The screen whose opt-in decides between the Pelbenia shell and the original view.</summary>
-    public UiScreen Screen { get; set; } = UiScreen.GuiSkillInfo;
+    public UiScreen Screen { get; set; } = UiScreen.MessageBox;
 
     /// <summary>The live shell — null while the popup is not shown through it.</summary>
     internal UiDialogBox PelbeniaBox => _pelbeniaShown ? _box : null;
@@ -66,7 +66,7 @@ public partial class SkillInfoPopup : Node, IModalPrompt, IModalPadPrompt, IOrig
         // string 1580.
         string label = _view?.Find("BTN_OK")?.Text is { Length: > 0 } text ? text : _gui.String(1580);
         var buttons = new List<UiDialogBox.ButtonSpec> {
-            new(label, new Prompt(label, PadButton.A, null, InputContexts.Menu, "RETURN", null), false, null)
+            new(label, new Prompt(label, PadButton.South, null, InputContexts.PCGUI, "RETURN", null), false, null)
         };
         _pelbeniaRoot.Visible = true;
         // Moving the root to the last child makes it draw above its siblings on the layer.

@@ -35,15 +35,15 @@ public partial class SoloModeQuery : Node
         // why nothing appeared.
         if (!_world!.CanShowSoloModeQuery() || _confirm!.IsOpen)
         {
-            GuiControlNode.PlaySound(SoundBank.UiError);
+            GuiControlNode.PlaySound(GuiControlNode.GuiSoundError);
             return false;
         }
 
         // Set before the dialog opens so a second Show call returns false instead of stacking
         // queries.
         IsOpen = true;
-        _world.Pause(PauseSource.Menu, GuiTextBank.SoloModeMenu);
-        _confirm.Show(_gui!.String(_world.SoloModeQueryStrRef(fromStealth)), onResult: ok =>
+        _world.Pause(PauseSource.Menu, PauseScreen.PausedStrRef);
+        _confirm.Show(_gui!.String(_world.SoloModeQueryStrRef(fromStealth)), true, done: ok =>
         {
             if (ok)
             {

@@ -162,7 +162,7 @@ public partial class StatusSummaryWindow : Node, IModalPrompt, IModalPadPrompt
             : _gui.String(1580);
         var buttons = new List<UiDialogBox.ButtonSpec>
         {
-            new(button, new(button, PadButton.A, null, InputContexts.Modal, "RETURN"))
+            new(button, new(button, PadButton.South, null, InputContexts.PCGUI, "RETURN"))
         };
         _pelbeniaRoot.Visible = true;
         // Top of the root's draw order so a click reaches the buttons before the scene behind.
@@ -437,7 +437,7 @@ public partial class StatusSummaryWindow : Node, IModalPrompt, IModalPadPrompt
         GuiControlNode measure = view.Find("LBL_JOURNAL_DESC") ?? view.Find("LBL_CREDITS_DESC");
         Func<string, int, int> lineCount = (text, width) =>
             measure?.LineCount(text, width * measure.TextScaleBase) ?? 1;
-        bool tsl = _world.Data.Install.Game == GameKind.Tsl;
+        bool tsl = _world.Data.Install.Game == GameKind.TSL;
         GuiControlNode ok = view.Find("BTN_OK");
         // Only TSL takes the button size from its definition. The other game uses 100 by 22.
         GuiRect? okExtent = tsl ? ok?.Definition.Extent : null;

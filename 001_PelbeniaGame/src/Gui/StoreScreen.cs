@@ -62,13 +62,13 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
         view.List.RowPressed += PelbeniaRowPressed;
         view.List.RowDoubleClicked += (index) => Request(index, fromButton: false);
         view.Modes.ViewPressed += ModePressed;
-        view.Modes.SetPrompts(new Prompt("", InputIcons.NavPrevTab, context: InputContexts.Menus, key: "TAB"),
-            new Prompt("", InputIcons.NavNextTab, context: InputContexts.Menus));
+        view.Modes.SetPrompts(new Prompt("", PadButton.LeftBumper, Context: InputContexts.PCGUI, Key: "TAB"),
+            new Prompt("", PadButton.RightBumper, Context: InputContexts.PCGUI));
         view.Prompts.PromptPressed += HintPressed;
         view.Prompts.PromptHovered += (_) => GuiControlNode.PlaySound(1);
         // An empty or missing .gui label keeps the current default text.
         string Text(string tag, string fallback) { var s = _view?.Find(tag)?.Text; return string.IsNullOrEmpty(s) ? fallback : s; }
-        var prc = _world!.Data.Install.Game == GameKind.Pelbenia;
+        var prc = _world!.Data.Install.Game == GameKind.TSL;
         _creditsLabel = prc ? _gui!.String(5766) : Text("LBL_CREDITS", _creditsLabel);
         _amountLabel = prc ? _gui!.String(48550) : Text("LBL_STOCK", _amountLabel);
         _closeLabel = prc ? _gui!.String(1582) : Text("BTN_Cancel", _closeLabel);
@@ -79,8 +79,8 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
             filters[i] = PelbeniaStrings.Get(_world.Data.Install.Game, StoreRules.FilterStrRefs[i], (s) => _gui!.String((int)s));
         view.Filter.SetSegments(filters);
         view.Filter.Caption = prc ? _gui!.String(48548) : "";
-        view.Filter.SetPrompts(new Prompt("", InputIcons.NavLeft, context: InputContexts.Menus, key: "LEFT"),
-            new Prompt("", InputIcons.NavRight, context: InputContexts.Menus, key: "RIGHT"));
+        view.Filter.SetPrompts(new Prompt("", PadButton.DpadLeft, Context: InputContexts.PCGUI, Key: "LEFT"),
+            new Prompt("", PadButton.DpadRight, Context: InputContexts.PCGUI, Key: "RIGHT"));
         view.Filter.ViewPressed += FilterPressed;
         return _pelbeniaView = view;
     }
@@ -161,7 +161,7 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
             // Trailing space is trimmed so the equipped marker sits right after the name.
             if (session.EquippedSlot(i) >= 0) name = name.TrimEnd() + " (" + _equippedText + ")";
             _rowData.Add(new UiItemRowData(_gui!.ItemIcon(ItemRules.Icon(_world!, row) ?? "inone"),
-                name, "", Unaffordable(session, row) ? UiItemRowState.Locked : UiItemRowState.None, row.Infinite ? 1 : row.StackSize));
+                name, "", Unaffordable(session, row) ? UiItemRowState.CantUse : UiItemRowState.Rest, row.Infinite ? 1 : row.StackSize));
         }
         view.List.SetRows(_rowData);
         view.List.FocusedIndex = session.Selected;
@@ -192,8 +192,8 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
         var accept = _gui!.String(session.AcceptStrRef);
         // The accept prompt is disabled when no item is selected. It must stay at index AcceptHint
         // (0), since HintPressed maps that index to accept.
-        _hints.Add(new Prompt(accept, InputIcons.NavAccept, context: InputContexts.Menus, key: "RETURN") { Disabled = item == null });
-        _hints.Add(new Prompt(_closeLabel, InputIcons.NavCancel, context: InputContexts.Menus, key: "ESC"));
+        _hints.Add(new Prompt(accept, PadButton.South, Context: InputContexts.PCGUI, Key: "RETURN") { Disabled = item == null });
+        _hints.Add(new Prompt(_closeLabel, PadButton.East, Context: InputContexts.PCGUI, Key: "ESC"));
         view.SetPrompts(_hints);
     }
 
@@ -359,7 +359,7 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
         _layer = ui;
         // The Pelbenia game has no .gui store, so only the design's view is used and no window is
         // built.
-        if (world.Data.Install.Game == GameKind.Pelbenia) { _pelbeniaOnly = true; AnswersRequests = true; return; }
+        if (world.Data.Install.Game == GameKind.TSL) { _pelbeniaOnly = true; AnswersRequests = true; return; }
         _view = GuiView.Create(gui, "store");
         if (_view is null) return;
         _root = new Control { Visible = false, MouseFilter = Control.MouseFilterEnum.Stop };
@@ -417,7 +417,7 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
         // Remembers whether this screen is the one that paused the game, so that Close knows
         // whether it owes the pause menu's source an unpause as well.
         _tookPause = !_world!.IsPaused;
-        _world.Pause(PauseSource.Shell, 1508);
+        _world.Pause(PauseSource.Store, 1508);
         Bark?.Clear();
         _session = new StoreSession(_world, store, customer);
         _session.RowsChanged += ShowMode;
@@ -426,7 +426,7 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
         _pelbeniaShown = (_pelbeniaOnly || PelbeniaUi.Uses(UiScreen.Store)) && EnsurePelbenia() != null;
         if (_pelbeniaShown) OpenPelbenia();
         else if (_root != null) _root.Visible = true;
-        else { _session.RowsChanged -= ShowMode; _session = null; _world.Unpause(PauseSource.Shell); return; }
+        else { _session.RowsChanged -= ShowMode; _session = null; _world.Unpause(PauseSource.Store); return; }
         GuiControlNode.PlaySound(GuiOpen);
         ShowMode();
         ConsoleLog.Print($"store: opened {store} for {(customer?.ToString() ?? "nobody")}, {_session.Credits} credits");
@@ -448,10 +448,10 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
         if (_root != null) _root.Visible = false;
         ClosePelbenia();
         OpenPrompts.Closed(this);
-        _world!.Unpause(PauseSource.Shell);
+        _world!.Unpause(PauseSource.Store);
         // Only when the game was already paused at open time is the pause menu's source released
         // here as well.
-        if (!_tookPause) _world.Unpause(PauseSource.PauseMenu);
+        if (!_tookPause) _world.Unpause(PauseSource.Store);
         GuiControlNode.PlaySound(0);
         GuiControlNode.PlaySound(GuiClose);
         Closed?.Invoke();
@@ -530,14 +530,14 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
         var check = session.Check(index);
         switch (check.Kind)
         {
-            case StoreCheckKind.Accepted:
+            case StoreCheckKind.Proceed:
                 Complete(check.Item!);
                 break;
-            case StoreCheckKind.Broke:
-            case StoreCheckKind.Worthless:
+            case StoreCheckKind.NotEnoughCredits:
+            case StoreCheckKind.CannotSell:
                 ShowMessage(_gui!.String(check.StrRef), withCancel: false, null);
                 break;
-            case StoreCheckKind.NoRoom:
+            case StoreCheckKind.Confirm:
                 // This message offers completing the purchase anyway, and needs no limit filled
                 // into the text. Every other NoRoom message gets the limit substituted for
                 // <CUSTOM0>.
@@ -644,7 +644,7 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
     static void BindRow(GuiControlNode node, GuiRow row)
     {
         if (node is not ItemButtonRow button || row.Data is not ItemObject item) return;
-        button.Bind(EquipRowState.None, item.Infinite ? 1 : item.StackSize);
+        button.Bind(EquipRowState.Usable, item.Infinite ? 1 : item.StackSize);
         button.TextColor = row.Selected ? SelectedText : null;
         button.Pulse = row.Selected;
     }

@@ -99,7 +99,7 @@ public partial class TooltipLayer : CanvasLayer
     /// <summary>The glyph's name for the log, when the balloon shows one.</summary>
     private string GlyphField => _uiBox?.GlyphName is { } name ? $" glyph={name}" : "";
 
-    private const InputContexts KeyContexts = InputContexts.Default | InputContexts.Game | InputContexts.Camera;
+    private const InputContexts KeyContexts = InputContexts.None | InputContexts.PC | InputContexts.FreeLook;
 
     public void Rebind(GameData data, GuiResources gui)
     {
@@ -244,7 +244,7 @@ public partial class TooltipLayer : CanvasLayer
     /// <summary>
     /// The tooltip is in pad mode — pad-first, the same switch the help footer and buttons follow.
     /// </summary>
-    private static bool PadMode => InputMode.Instance is { } m && m.Mode == Pelbenia.Core.Input.InputModeKind.GamePad;
+    private static bool PadMode => InputMode.Instance is { } m && m.Mode == Pelbenia.Core.Input.InputModeKind.Pad;
 
     /// <summary>The hovered tooltip holder: the nearest GuiControlNode up the tree, or a control part with a tooltip.</summary>
     private object? HoveredControl()

@@ -56,11 +56,11 @@ public partial class TutorialWindow : Node
         {
             Name = "TutorialBox",
             LogsPrompt = false,
-            Screen = UiScreen.StateGuiTutorial,
+            Screen = UiScreen.Tutorial,
             PointerToOk = true,
             BlocksInput = true,
             // The pause binding or the left shoulder button acts like Continue.
-            PauseInput = e => e is InputEventKey key ? bindings.Is(key, "Pause", InputContexts.Area)
+            PauseInput = e => e is InputEventKey key ? bindings.Is(key, "Pause", InputContexts.PC)
                 : e is InputEventJoypadButton button && button.ButtonIndex == JoyButton.LeftShoulder,
         };
         AddChild(_box);
@@ -168,10 +168,10 @@ public partial class TutorialWindow : Node
             false,
             _ => { if (more) ShowPage(row, page + 1); else RowClosed(row); },
             _gui!.String(more ? ContinueStrRef : 1580),
-            iconTga: iconTga,
-            messageFont: MessageFont,
-            headingStrRef: headingStrRef >= 0 ? _gui.String(headingStrRef) : null,
-            icon: boxIcon);
+            icon: iconTga,
+            font: MessageFont,
+            title: headingStrRef >= 0 ? _gui.String(headingStrRef) : null,
+            boxIcon: boxIcon);
         return message;
     }
 

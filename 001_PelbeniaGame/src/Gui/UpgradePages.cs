@@ -139,7 +139,7 @@ namespace Pelbenia.Game.Gui
                     var candidate = _m.Candidate(i);
                     _rows.Add(new UiItemRowData(
                         ItemIcon(candidate.Item), _m.ItemName(candidate.Item), "",
-                        candidate.Incompatible ? UiItemRowState.Disabled : UiItemRowState.Rest,
+                        candidate.Incompatible ? UiItemRowState.CantUse : UiItemRowState.Rest,
                         candidate.Item?.StackSize ?? 1));
                     if (candidate.Current && candidate.Item != null) current = i;
                 }
@@ -329,27 +329,27 @@ namespace Pelbenia.Game.Gui
         {
             if (_m.ListMode)
             {
-                add(new Prompt(_m.OkLabel, PadButton.A, null, InputContexts.Eligere, "RETURN")
+                add(new Prompt(_m.OkLabel, PadButton.South, null, InputContexts.PCGUI, "RETURN")
                     { Disabled = _m.SelectedCandidate < 0 }, () => Pick(_m.SelectedCandidate, viaOk: true, click: true));
-                add(new Prompt(_m.CancelLabel, PadButton.B, null, InputContexts.Eligere, "ESC"), () => Back(click: true));
+                add(new Prompt(_m.CancelLabel, PadButton.East, null, InputContexts.PCGUI, "ESC"), () => Back(click: true));
             }
             else if (_m.SessionItem != null)
             {
                 var (label, active) = _m.ActHint();
-                add(new Prompt(label, PadButton.A, null, InputContexts.Eligere, "RETURN")
+                add(new Prompt(label, PadButton.South, null, InputContexts.PCGUI, "RETURN")
                     { Disabled = !active }, () => Act(_m.SelectedSlot, click: true));
-                add(new Prompt(_m.AssembleLabel, PadButton.X, null, InputContexts.Eligere, null, MouseInput.MOUSE) { Disabled = _m.ConfirmPending }, Assemble);
+                add(new Prompt(_m.AssembleLabel, PadButton.West, null, InputContexts.PCGUI, null, MouseInput.Left) { Disabled = _m.ConfirmPending }, Assemble);
                 // On a direct open the close takes Escape; otherwise it is on the
                 // Back button and the mouse.
-                add(new Prompt(_m.CloseLabel, _m.Direct ? PadButton.B : PadButton.Back, null, InputContexts.Eligere, _m.Direct ? "ESC" : null, _m.Direct ? (MouseInput?)null : MouseInput.MOUSE), () => ClosePressed?.Invoke());
+                add(new Prompt(_m.CloseLabel, _m.Direct ? PadButton.East : PadButton.Select, null, InputContexts.PCGUI, _m.Direct ? "ESC" : null, _m.Direct ? (MouseInput?)null : MouseInput.Left), () => ClosePressed?.Invoke());
             }
             else
             {
-                add(new Prompt(_m.UpgradeItemLabel, PadButton.A, null, InputContexts.Eligere, "RETURN")
+                add(new Prompt(_m.UpgradeItemLabel, PadButton.South, null, InputContexts.PCGUI, "RETURN")
                     { Disabled = _m.Rows.Count == 0 }, () => OpenRow(_m.SelectedRow));
                 var extra = ExtraPrompt?.Invoke();
                 if (extra != null) add(extra.Value.Prompt, extra.Value.Do);
-                add(new Prompt(_m.CloseLabel, PadButton.B, null, InputContexts.Eligere, "ESC"), () => { if (!Back(click: true)) _close(); });
+                add(new Prompt(_m.CloseLabel, PadButton.East, null, InputContexts.PCGUI, "ESC"), () => { if (!Back(click: true)) _close(); });
             }
         }
 
@@ -358,7 +358,7 @@ namespace Pelbenia.Game.Gui
         {
             // Only vibro blades use the tall view, while lightsabers are passed to the builder as
             // their own case.
-            bool tall = category == UpgradeCategory.VibroBlade;
+            bool tall = category == UpgradeCategory.Melee;
             // The preview is rebuilt only when the item or the wide/tall choice changes. This
             // keeps a render from recreating the 3D model each time.
             if (_previewBuilt && item == _previewItem && (item == null || tall == _previewIsTall))
@@ -381,7 +381,7 @@ namespace Pelbenia.Game.Gui
             if (view == null) return;
 
             Node3D built = UpgradeScreen.BuildPreviewModel(_world, item,
-                category == UpgradeCategory.LightSaber, _buildModel, _createBody);
+                category == UpgradeCategory.Lightsaber, _buildModel, _createBody);
             if (built == null) return;
 
             string suffix = _m.HookSuffix(item, tall);
@@ -577,10 +577,10 @@ namespace Pelbenia.Game.Gui
         public void OpenRow(int index)
         {
             // Rows can be opened only at the root level, and only with an index inside the rows.
-            if (Blocked || _m.Level != UpgradeLevel.Root || index < 0 || index >= _m.Rows.Count) return;
+            if (Blocked || _m.Level != UpgradeLevel.Items || index < 0 || index >= _m.Rows.Count) return;
 
             var result = _m.OpenRow(index);
-            if (result != UpgradeRowOpen.Page) return;
+            if (result != UpgradeRowOpen.Opened) return;
             _render();
             _m.LogPanel();
         }

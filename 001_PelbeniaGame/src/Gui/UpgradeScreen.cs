@@ -76,8 +76,8 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
     [
         UpgradeCategory.Lightsaber, UpgradeCategory.Ranged, UpgradeCategory.Melee, UpgradeCategory.Armor,
     ];
-    private static readonly Prompt PrevCategory = new("", PadButton.LeftShoulder);
-    private static readonly Prompt NextCategory = new("", PadButton.RightShoulder);
+    private static readonly Prompt PrevCategory = new("", PadButton.LeftBumper);
+    private static readonly Prompt NextCategory = new("", PadButton.RightBumper);
     private static readonly Color Blue = new(0f, 0.66f, 0.98f, 1f);
     private static readonly Color DarkBlue = new(0f, 0.33f, 0.49f, 1f);
     private static readonly Color Yellow = new(0.98f, 1f, 0f, 1f);
@@ -178,7 +178,7 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
     /// <summary>On the selection, opens the first category that has items; then shows the page.</summary>
     private void ShowPelbeniaFirst()
     {
-        if (_world.UpgradeScreen.Level == UpgradeLevel.Selection)
+        if (_world.UpgradeScreen.Level == UpgradeLevel.Categories)
         {
             // None as the start with step +1 yields the first available category in order; None
             // back means no category has items.
@@ -288,7 +288,7 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
         if (_world.UpgradeScreen.Session is not null && _pages?.Apply() != true) return;
         // The apply may close the screen or leave it on another level, so the level is checked
         // after it.
-        if (_world.UpgradeScreen.Level != UpgradeLevel.List) return;
+        if (_world.UpgradeScreen.Level != UpgradeLevel.Items) return;
         SwitchCategoryPelbenia(_world.UpgradeScreen.NextAvailable(_world.UpgradeScreen.Category, step), 1);
     }
 
@@ -322,7 +322,7 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
     {
         if (Blocked || _pages is null) return;
         // Back returns false when there is no page to go back to, which closes the screen.
-        if (!_pages.Back(audible: true)) Close();
+        if (!_pages.Back(click: true)) Close();
     }
 
     /// <summary>Keys the window listens to: Q/E switch the category, the arrows move over the page and
@@ -569,10 +569,10 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
             return;
         }
         // The world is paused under the dialog source until Close unpauses it.
-        _world.Pause(PauseSource.Dialog, 1508);
+        _world.Pause(PauseSource.Menu, 1508);
         // The window is used only when it is chosen for this screen and could be built; otherwise
         // the GUI layouts are.
-        _pelbeniaShown = PelbeniaUi.Uses(UiScreen.UpgradeScreen) && EnsurePelbenia() is not null;
+        _pelbeniaShown = PelbeniaUi.Uses(UiScreen.Upgrade) && EnsurePelbenia() is not null;
         bool open;
         if (_pelbeniaShown)
         {
@@ -618,7 +618,7 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
         FreePreview();
         ClosePelbenia();
         if (_root is not null) _root.Visible = false;
-        _world.Unpause(PauseSource.Dialog);
+        _world.Unpause(PauseSource.Menu);
         _world.UpgradeScreenClosed();
         ConsoleLog.Print("upgrade: closed");
         OpenPrompts.Closed(this);
@@ -628,9 +628,9 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
     /// <summary>Shows the GUI screen of the logic's level.</summary>
     private void ShowLevel()
     {
-        _selection!.Visible = Level == UpgradeLevel.Selection;
-        _items!.Visible = Level == UpgradeLevel.List;
-        _upgrade!.Visible = Level == UpgradeLevel.Upgrade;
+        _selection!.Visible = Level == UpgradeLevel.Categories;
+        _items!.Visible = Level == UpgradeLevel.Items;
+        _upgrade!.Visible = Level == UpgradeLevel.Slots;
     }
 
     /// <summary>The categories, each with its button and label.</summary>
@@ -805,7 +805,7 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
     private void OpenRow(int index)
     {
         // Only on the item list, and only for an index within the rows.
-        if (Level != UpgradeLevel.List || (uint)index >= (uint)_world.UpgradeScreen.Rows.Count) return;
+        if (Level != UpgradeLevel.Items || (uint)index >= (uint)_world.UpgradeScreen.Rows.Count) return;
         var source = _world.UpgradeScreen.Rows[index];
         switch (_world.UpgradeScreen.OpenRow(index))
         {
@@ -821,7 +821,7 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
     {
         if (node is not ItemButtonRow button) return;
         // Data that is not an item shows a stack of 1.
-        button.Bind(EquipRowState.None, row.Data is ItemObject item ? item.StackSize : 1, 1f, false, GameKind.Kotor1);
+        button.Bind(EquipRowState.Usable, row.Data is ItemObject item ? item.StackSize : 1, 1f, false, GameKind.K1);
         button.TextColor = row.Selected ? Yellow : null;
         button.Pulse = row.Selected;
     }
@@ -1136,10 +1136,10 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
         if (act == UpgradeSlotClick.Ignored) return;
         // The slot is drawn focused before the list opens or the toggle is reported.
         SlotSelected(sound: false);
-        if (act == UpgradeSlotClick.List) { ShowCrystalList(); return; }
+        if (act == UpgradeSlotClick.CrystalList) { ShowCrystalList(); return; }
         var toggle = _world.UpgradeScreen.LastToggle;
         ConsoleLog.Print($"upgrade: slot {slot} {toggle}, Upgrades 0x{session.Item.Upgrades:x}");
-        if (toggle == UpgradeToggle.FeatQuestion)
+        if (toggle == UpgradeToggle.ConfirmFeat)
         {
             var text = _gui.String(42489);
             ConsoleLog.Print($"upgrade: message \"{text}\"");
@@ -1259,9 +1259,9 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
         {
             // Any other result leaves the page unchanged.
             default: return;
-            case UpgradeBack.Closed: Close(); break;
-            case UpgradeBack.ToSelection: ShowLevel(); break;
-            case UpgradeBack.ToSockets: CrystalListClosed(); break;
+            case UpgradeBack.Close: Close(); break;
+            case UpgradeBack.Categories: ShowLevel(); break;
+            case UpgradeBack.ListClosed: CrystalListClosed(); break;
             // A screen opened directly on an item closes on cancel; otherwise it returns to the
             // list.
             case UpgradeBack.Cancelled: Returned(_world.UpgradeScreen.Direct, "cancelled"); break;
@@ -1282,21 +1282,21 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
         {
             case Key.Escape: Back(); break;
             case Key.Enter: case Key.KpEnter:
-                if (Level == UpgradeLevel.Selection) OpenCategory(_world.UpgradeScreen.Remembered);
-                else if (Level == UpgradeLevel.List) OpenRow(_world.UpgradeScreen.SelectedRow);
+                if (Level == UpgradeLevel.Categories) OpenCategory(_world.UpgradeScreen.Remembered);
+                else if (Level == UpgradeLevel.Items) OpenRow(_world.UpgradeScreen.SelectedRow);
                 else if (_listMode) PickChoice(_world.UpgradeScreen.SelectedChoice);
                 else SlotClicked(_world.UpgradeScreen.SelectedSlot);
                 break;
             case Key.Up: case Key.Down:
                 var step = key.Keycode == Key.Up ? -1 : +1;
                 // An empty list ignores the step.
-                if (Level == UpgradeLevel.List && _world.UpgradeScreen.Rows.Count > 0)
+                if (Level == UpgradeLevel.Items && _world.UpgradeScreen.Rows.Count > 0)
                 {
                     if (_world.UpgradeScreen.StepRow(step)) RowSelected(sound: true);
                     // Scrolled into view even when the step was refused at the end of the list.
                     _itemList?.EnsureVisible(_world.UpgradeScreen.SelectedRow);
                 }
-                else if (Level == UpgradeLevel.Upgrade && _listMode && _world.UpgradeScreen.Choices.Count > 0)
+                else if (Level == UpgradeLevel.Slots && _listMode && _world.UpgradeScreen.Choices.Count > 0)
                 {
                     if (_world.UpgradeScreen.StepChoice(step)) ChoiceSelected();
                     _crystalList?.EnsureVisible(_world.UpgradeScreen.SelectedChoice);
@@ -1304,11 +1304,11 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
                 break;
             case Key.Left: case Key.Right:
                 // Left and Right act only on the slots; elsewhere the key is left unhandled.
-                if (Level != UpgradeLevel.Upgrade || _listMode || _session is null) return;
+                if (Level != UpgradeLevel.Slots || _listMode || _session is null) return;
                 if (_world.UpgradeScreen.StepSlot(key.Keycode == Key.Left)) SlotSelected(sound: true);
                 break;
             case Key.Pageup: case Key.Pagedown:
-                var box = Level == UpgradeLevel.List ? _itemDescription : _session?.IsLightsaber == true ? _saberDescription : _description;
+                var box = Level == UpgradeLevel.Items ? _itemDescription : _session?.IsLightsaber == true ? _saberDescription : _description;
                 // The GUI boxes scroll by one row per key.
                 box?.ScrollBy(key.Keycode == Key.Pageup ? -1 : +1);
                 break;
@@ -1334,7 +1334,7 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
             case "cat" or "dcat":
                 var swatch = CategoryButtons.FirstOrDefault(c => c.Category.ToString().Equals(arg, StringComparison.OrdinalIgnoreCase));
                 // cat only works on the selection page and for a category named in the table.
-                if (swatch.Button is null || Level != UpgradeLevel.Selection || _selection!.Find(swatch.Button) is not { } category) return false;
+                if (swatch.Button is null || Level != UpgradeLevel.Categories || _selection!.Find(swatch.Button) is not { } category) return false;
                 if (verb == "dcat") category.DoubleClick(); else category.ClickAt();
                 return true;
             case "open":
@@ -1342,12 +1342,12 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
                 return true;
             case "row" or "dclick":
                 // On other levels the count is 0, so any row index is refused.
-                return ClickRow(_itemList, Level == UpgradeLevel.List ? _world.UpgradeScreen.Rows.Count : 0, n, twice: verb == "dclick");
+                return ClickRow(_itemList, Level == UpgradeLevel.Items ? _world.UpgradeScreen.Rows.Count : 0, n, twice: verb == "dclick");
             case "upgrade":
                 _items?.Find("BTN_UPGRADEITEM")?.Click();
                 return true;
             case "slot" or "hover":
-                if (Level != UpgradeLevel.Upgrade || SlotButton(n) is not { } slot || !slot.Visible) return false;
+                if (Level != UpgradeLevel.Slots || SlotButton(n) is not { } slot || !slot.Visible) return false;
                 if (verb == "hover") slot.PointAt(); else slot.ClickAt();
                 return true;
             case "pick" or "hoverpick":
@@ -1518,10 +1518,10 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
         if (session is null) return UpgradeSlotAct.Ignored;
         var act = _world.UpgradeScreen.ClickSlot(slot);
         if (act == UpgradeSlotClick.Ignored) return UpgradeSlotAct.Ignored;
-        if (act == UpgradeSlotClick.List) return UpgradeSlotAct.List;
+        if (act == UpgradeSlotClick.CrystalList) return UpgradeSlotAct.List;
         var toggle = _world.UpgradeScreen.LastToggle;
         ConsoleLog.Print($"upgrade: slot {slot} {toggle}, Upgrades 0x{session.Item.Upgrades:x}");
-        if (toggle == UpgradeToggle.FeatQuestion)
+        if (toggle == UpgradeToggle.ConfirmFeat)
         {
             var text = _gui.String(42489);
             ConsoleLog.Print($"upgrade: message \"{text}\"");

@@ -13,6 +13,17 @@ public sealed partial class LauncherScreen : Control
 	private sealed partial class ProgressSink : IProgress<VerifyProgress>
 	{
 		private readonly object _gate = new();
+		private VerifyProgress _latest;
+		private long _version;
+
+		public void Report(VerifyProgress value)
+		{
+			lock (_gate)
+			{
+				_latest = value;
+				_version++;
+			}
+		}
 
 		public bool TryTake(ref long seen, out VerifyProgress value)
 		{

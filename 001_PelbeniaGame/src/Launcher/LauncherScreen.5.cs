@@ -6,16 +6,12 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.Json;
-using Pelbenia.Core.Download;
 using Pelbenia.Core.Game;
 using Pelbenia.Core.Install;
-using Pelbenia.Core.Installer;
 using Pelbenia.Core.Localization;
 using Pelbenia.Core.Mods;
-using Pelbenia.Core.Mods.Nexus;
 using Pelbenia.Core.Mods.Workshop;
-using Pelbenia.Core.Shell;
-using Pelbenia.Core.Update;
+using Pelbenia.Core.Updates;
 using Godot;
 
 namespace Pelbenia.Game.Launcher;

@@ -1,12 +1,11 @@
 using System.Collections.Concurrent;
 using Godot;
-using Pelbenia.Core.Debugging;
+using Pelbenia.Core.Diagnostics;
 using Pelbenia.Core.Game;
 using Pelbenia.Core.Install;
 using Pelbenia.Core.Localization;
 using Pelbenia.Core.Mods;
 using Pelbenia.Core.Mods.Workshop;
-using Pelbenia.Core.Overlay;
 using Pelbenia.Core.Updates;
 
 namespace Pelbenia.Game.Launcher;

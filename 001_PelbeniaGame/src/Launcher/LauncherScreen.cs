@@ -165,7 +165,7 @@ public sealed partial class LauncherScreen : Control
     private VBoxContainer _updateNotes = null!;
     private NotesFetch _notesFetch;
     private UpdateChannel _notesLane;
-    private static HttpClient? _notesHttp;
+    private static System.Net.Http.HttpClient? _notesHttp;
     private static readonly SemanticVersion Installed;
     private const int ModalMarginTop = 52;
     private const int ModalMarginBottom = 40;

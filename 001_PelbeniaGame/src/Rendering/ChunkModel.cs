@@ -78,8 +78,8 @@ public sealed class ChunkModel
                     BindController(MdlControllerType.Position),
                     BindController(MdlControllerType.Orientation),
                     BindController(MdlControllerType.Scale),
-                    BindController(MdlControllerType.Alpha),
-                    BindController(MdlControllerType.Illum));
+                    BindController(MdlControllerType.MeshAlpha),
+                    BindController(MdlControllerType.MeshSelfIllumColor));
                 // A node carrying no controller at all sits at its rest pose: leaving it off the list keeps it out of the
                 // per-frame pass.
                 if (track.Position is not null || track.Orientation is not null || track.Scale is not null || track.Alpha is not null || track.Illum is not null)

@@ -52,7 +52,7 @@ public partial class EmissiveLightDriver : Node3D
             // Infinite start values make the first sample set both ends of the loop's range.
             CycleMin = float.PositiveInfinity;
             CycleMax = float.NegativeInfinity;
-            var controller = plan.Node.GetController(MdlControllerType.Color);
+            var controller = plan.Node.GetController(MdlControllerType.MeshSelfIllumColor);
             // The rest level is the brightest of the first row's three channels. It is 0 when
             // there is no colour controller or it has fewer than three columns.
             RestLevel = controller is not null && controller.RowCount > 0 && controller.Columns >= 3

@@ -87,7 +87,7 @@ public sealed partial class MaterialFactory
         string material = resolved.MaterialTxi?.ToLowerInvariant() ?? "";
         string lmap = mesh.Lightmapped && mesh.HasTexture1 ? mesh.Texture1.ToLowerInvariant() : "";
         float alpha = alphaOverride ?? PartAlpha(node);
-        System.Numerics.Vector3 selfIllum = node.GetController(MdlControllerType.SelfIllumColor) is { RowCount: > 0, Columns: >= 3 } illum ? illum.RowVector3(0) : System.Numerics.Vector3.Zero;
+        System.Numerics.Vector3 selfIllum = node.GetController(MdlControllerType.MeshSelfIllumColor) is { RowCount: > 0, Columns: >= 3 } illum ? illum.RowVector3(0) : System.Numerics.Vector3.Zero;
         if(shading == ObjectShadingScope.Reception && ObjectShading.Glows(selfIllum))
         {
             shading = ObjectShadingScope.None;

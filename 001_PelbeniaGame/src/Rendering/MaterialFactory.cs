@@ -305,7 +305,7 @@ public sealed partial class MaterialFactory
     /// is absent or empty.</summary>
     public static float PartAlpha(MdlNode node)
     {
-        var alpha = node.GetController(MdlControllerType.Alpha);
+        var alpha = node.GetController(MdlControllerType.MeshAlpha);
         // Only the first controller row is read; later keys of an animated alpha are ignored here.
         return alpha is not null && alpha.RowCount > 0 ? alpha.Values[0] : 1f;
     }

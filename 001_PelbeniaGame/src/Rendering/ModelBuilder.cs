@@ -989,7 +989,7 @@ public sealed class ModelBuilder
     /// <returns>The node's scale rest value from the first row of its scale controller, or null.</returns>
     public static float? RestScale(MdlNode node)
     {
-        if (node.GetController(MdlControllerType.ScaleX) is not ({ RowCount: > 0 } scale))
+        if (node.GetController(MdlControllerType.Scale) is not ({ RowCount: > 0 } scale))
         {
             return null;
         }
@@ -1047,7 +1047,7 @@ public sealed class ModelBuilder
         {
             foreach (var part in animation.Root.DescendantsAndSelf())
             {
-                if (part.GetController(MdlControllerType.Alpha) is not ({ RowCount: > 0 } alpha))
+                if (part.GetController(MdlControllerType.MeshAlpha) is not ({ RowCount: > 0 } alpha))
                 {
                     continue;
                 }

@@ -65,6 +65,38 @@ public sealed class StaticModel
     /// Whether the model has an animation by name, ignoring case.
     public bool Has(string animation) => Find(animation) is not null;
 
+    /// Play an animation from its start: the driven nodes take its first keys at once, and a track node under the root
+    /// drives the keyed ones on, round its length when looping. A layered play runs on a second track over the running
+    /// one instead of replacing it. False when the model has no animation of the name.
+    public bool Play(string animation, bool loop = false, bool layer = false)
+    {
+        MdlAnimation? anim = Find(animation);
+        if (anim is null)
+        {
+            return false;
+        }
+        _plays++;
+        AnimationTracks tracks = layer ? _layerTracks ??= new AnimationTracks() : _tracks ??= new AnimationTracks();
+        if (tracks.GetParent() is null)
+        {
+            Root.AddChild(tracks);
+        }
+        float loopLength = loop ? anim.Length : 0f;
+        Pose(anim, true, 0f, loopLength);
+        tracks.Start(_lightTrackBuffer, _nodeTrackBuffer, _scaleTrackBuffer, _fadeTrackBuffer, _illumTrackBuffer, loopLength);
+        // Start copies the lists, so the buffers are free for the next play.
+        _lightTrackBuffer.Clear();
+        _nodeTrackBuffer.Clear();
+        _scaleTrackBuffer.Clear();
+        _fadeTrackBuffer.Clear();
+        _illumTrackBuffer.Clear();
+        if (!layer)
+        {
+            _played = anim;
+        }
+        return true;
+    }
+
     private MdlAnimation? Find(string animation)
     {
         IReadOnlyList<MdlAnimation> all = Model.Animations;
@@ -81,7 +113,7 @@ public sealed class StaticModel
     /// The alpha fade of a mesh part whose animation keys an alpha controller.
     private static AnimationTracks.MeshFade? FadeOf(MdlNode rest, MdlNode animated, Node3D node)
     {
-        if (animated.GetController(MdlControllerType.Alpha) is { RowCount: > 0 } && node is MeshInstance3D mesh && mesh.Mesh is { } m && m.GetSurfaceCount() > 0)
+        if (animated.GetController(MdlControllerType.MeshAlpha) is { RowCount: > 0 } && node is MeshInstance3D mesh && mesh.Mesh is { } m && m.GetSurfaceCount() > 0)
         {
             return new(mesh, MaterialFactory.PartAlpha(rest), MaterialFactory.TakesAnimAlpha(m.SurfaceGetMaterial(0)));
         }
@@ -93,7 +125,7 @@ public sealed class StaticModel
     {
         // Fewer than three columns cannot form a colour, so such a controller gives the node no
         // illum track even when keyed.
-        if (animated.GetController(MdlControllerType.SelfIllumColor) is { RowCount: > 0 } illum && illum.Columns >= 3 && node is MeshInstance3D mesh && mesh.Mesh is not null)
+        if (animated.GetController(MdlControllerType.MeshSelfIllumColor) is { RowCount: > 0 } illum && illum.Columns >= 3 && node is MeshInstance3D mesh && mesh.Mesh is not null)
         {
             return new(mesh);
         }
@@ -104,7 +136,7 @@ public sealed class StaticModel
     private static NodeTrack? MotionOf(MdlNode animated)
     {
         MdlController? position = animated.GetController(MdlControllerType.Position);
-        MdlController? quaternion = animated.GetController(MdlControllerType.Quaternion);
+        MdlController? quaternion = animated.GetController(MdlControllerType.Orientation);
         // A single key is a constant, already applied by Pose as the held first row, so only
         // controllers with two or more rows become motion tracks.
         bool keyedPosition = position is not null && position.RowCount > 1;
@@ -168,7 +200,7 @@ public sealed class StaticModel
                 // as the held pose below does.
                 _nodeTrackBuffer.Add(new AnimationTracks.NodeKeys(node, rest.Position, target.Motion));
             }
-            if (target.Fade is not null && animated.GetController(MdlControllerType.Alpha) is { } alpha)
+            if (target.Fade is not null && animated.GetController(MdlControllerType.MeshAlpha) is { } alpha)
             {
                 target.Fade.Apply(alpha.SampleScalar(time));
                 if (animate && alpha.RowCount > 1)
@@ -176,7 +208,7 @@ public sealed class StaticModel
                     _fadeTrackBuffer.Add((target.Fade, alpha));
                 }
             }
-            if (target.Illum is not null && animated.GetController(MdlControllerType.SelfIllumColor) is { } illumColor)
+            if (target.Illum is not null && animated.GetController(MdlControllerType.MeshSelfIllumColor) is { } illumColor)
             {
                 target.Illum.Apply(illumColor.SampleVector3(time));
                 if (animate && illumColor.RowCount > 1)
@@ -189,7 +221,7 @@ public sealed class StaticModel
             {
                 node.Position = GameSpace.V(rest.Position + position.RowVector3(0));
             }
-            MdlController? quaternion = animated.GetController(MdlControllerType.Quaternion);
+            MdlController? quaternion = animated.GetController(MdlControllerType.Orientation);
             if (quaternion is { RowCount: > 0 })
             {
                 // Normalising guards against stored quaternions that are not unit length, which
@@ -207,7 +239,7 @@ public sealed class StaticModel
                     _scaleTrackBuffer.Add((node, scale));
                 }
             }
-            MdlController? color = animated.GetController(MdlControllerType.Color);
+            MdlController? color = animated.GetController(MdlControllerType.LightColor);
             if (color is { RowCount: > 0 } && color.Columns >= 3)
             {
                 System.Numerics.Vector3 tint = color.RowVector3(0);

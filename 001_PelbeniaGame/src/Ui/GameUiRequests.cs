@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Pelbenia.Core.Formats.Audio;
 using Pelbenia.Core.Game;
-using Pelbenia.Core.Gff;
+using Pelbenia.Core.Formats.Gff;
 using Pelbenia.Core.Ui;
 using Pelbenia.Core.World;
 using Godot;

@@ -1,7 +1,7 @@
 using Pelbenia.Core.Game;
 using Pelbenia.Core.Ui;
 using Pelbenia.Game.Gui.Prompts;
-using Pelbenia.Game.Render;
+using Pelbenia.Game.Rendering;
 using Godot;
 
 namespace Pelbenia.Game.Ui;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Numerics;
 using Pelbenia.Core.Animation;
-using Pelbenia.Core.ConfigFiles;
 using Pelbenia.Core.World;
 using Pelbenia.Core.Game;
 using Pelbenia.Game.Rendering;

@@ -7,7 +7,7 @@ using Pelbenia.Core.Formats.Audio;
 using Pelbenia.Core.Formats.Dialog;
 using Pelbenia.Core.Formats.Mdl;
 using Pelbenia.Core.Game;
-using Pelbenia.Core.Formats.Texture;
+using Pelbenia.Core.Formats.Textures;
 using Pelbenia.Core.Resources;
 using Pelbenia.Core.Ui;
 using Pelbenia.Core.World;

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Pelbenia.Core.Content;
 using Pelbenia.Core.Diagnostics;
 using Pelbenia.Core.Game;
 using Pelbenia.Core.World;

@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Pelbenia.Core.Data;
-using Pelbenia.Core.Formats.Archives;
-using Pelbenia.Core.Formats.BIF;
-using Pelbenia.Core.Formats.Bytecode;
-using Pelbenia.Core.Formats.GFF;
-using Pelbenia.Core.Formats.KEY;
+using Pelbenia.Core.Formats.Bif;
+using Pelbenia.Core.Formats.Gff;
+using Pelbenia.Core.Formats.Key;
 using Pelbenia.Core.Formats.Layout;
 using Pelbenia.Core.Game;
 using Pelbenia.Core.Scene;

@@ -1,7 +1,6 @@
 using System;
 using Pelbenia.Core.Animation;
 using Pelbenia.Core.Game;
-using Pelbenia.Core.Utility;
 using Pelbenia.Core.World;
 using Pelbenia.Game.Rendering;
 using Godot;

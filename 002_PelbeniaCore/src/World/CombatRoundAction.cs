@@ -26,8 +26,8 @@ public sealed class CombatRoundAction : CreatureAction
         if (round.Paused) return false;
 
         // A new attack is taken only before any attack has started this round, so at most one is
-        // begun per round.
-        if (creature.ScheduledAttacks.Count > 0 && round.AttacksStarted == 0)
+        // begun per round; one that doesn't wait for the round is taken at once.
+        if (creature.ScheduledAttacks.Count > 0 && (round.AttacksStarted == 0 || creature.ScheduledAttacks[0].NoRoundWait))
         {
             var attack = creature.ScheduledAttacks[0];
             // The attack leaves the queue before it runs, so a branch that refuses or drops it

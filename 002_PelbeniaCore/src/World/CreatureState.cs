@@ -103,7 +103,7 @@ public sealed class CreatureState
     public static CreatureState Of(CreatureObject c)
     {
         // a save stores hit and force points without what the world adds on top; those return on load
-        var notCarried = c.World?.AbilityPointsNotCarried(c) ?? (0, 0);
+        (int HitPoints, int ForcePoints) notCarried = c.World?.AbilityPointsNotCarried(c) ?? (0, 0);
         var state = new CreatureState
         {
             Template = c.TemplateResRef,

@@ -72,6 +72,61 @@ public static partial class DamageEffects
         list[slot] = list[slot] < 1 ? Math.Max(amount, 0) : Math.Max(list[slot] + amount, 1);
     }
 
+    /// <summary>
+    /// The total bonus of the creature's damage effects on one hit: the damage increases and
+    /// decreases whose hand code passes the summed hand and whose race and alignment group take
+    /// the versus creature. An increase rolls its iprp_damagecost row's dice, times the critical
+    /// multiplier on a critical; a decrease takes its amount off. Each part goes to its damage
+    /// type's slot of the list and the total to <paramref name="hitTotal"/>; <paramref name="minAdjust"/>
+    /// is what the decreases took off, <paramref name="rolled"/> what the increases rolled. Only the
+    /// hit mode writes feedback.
+    /// </summary>
+    public static int TotalBonus(GameWorld world, CreatureObject creature, int mode, bool simulate, GameObject? versus,
+        int attackType, bool offHandArgument, bool critical, ref int hitTotal, out int minAdjust, out int rolled,
+        List<HitFeedbackLine>? hitFeedback = null, int[]? damageList = null, int specialAttack = -1)
+    {
+        int hand = SumHand(attackType, simulate, offHandArgument);
+        int anyRace = world.NumRaces;
+        var opponent = versus as CreatureObject;
+        int race = opponent?.Race ?? anyRace;
+        // Without a versus creature the group is -1, so only effects against every group count.
+        int group = opponent is null ? -1 : AlignmentRules.AlignmentGroup(opponent);
+        int multiplier = critical ? CombatRules.CriticalMultiplier(world, creature, hand == 2, specialAttack, versus) : 1;
+        var rows = world.DamageCostRows;
+        minAdjust = rolled = 0;
+        bool any = false;
+        foreach (var effect in creature.Effects)
+        {
+            if (effect.Type is not (EffectTypes.DamageIncrease or EffectTypes.DamageDecrease)
+                || !HandPasses(effect.Ints[5], hand)
+                || (effect.Ints[2] != anyRace && effect.Ints[2] != race)
+                || (effect.Ints[4] != 0 && effect.Ints[4] != group))
+                continue;
+            int amount;
+            if (effect.Type == EffectTypes.DamageIncrease)
+            {
+                var row = Row(rows, effect.Ints[0]);
+                amount = Roll(world, row.NumDice, row.Die, multiplier);
+                rolled += amount;
+            }
+            else
+            {
+                // Item penalties store the amount negative, script ones positive.
+                amount = -Math.Abs(effect.Ints[0]);
+                minAdjust += amount;
+            }
+            any = true;
+            if (damageList is not null)
+                AddDamage(damageList, Bucket(DamageTypes.Correct(effect.Ints[1])), amount);
+            if (mode == ModeHit)
+                hitFeedback?.Add(new HitFeedbackLine($"{(amount < 0 ? "" : "+")}{amount} ({DamageTypes.Word(world.Data.Tlk, effect.Ints[1])})", false));
+        }
+        int total = rolled + minAdjust;
+        if (any)
+            hitTotal = AddToTotal(hitTotal, total);
+        return total;
+    }
+
     /// <summary>The total bonus without the full overload's extra output value.</summary>
     public static int TotalBonus(GameWorld world, CreatureObject creature, int mode, bool simulate, GameObject? versus,
         int attackType, bool offHandArgument, bool critical, ref int hitTotal, out int minAdjust,

@@ -99,6 +99,9 @@ public class GameObject
 
     public Vector3 Position { get; set; }
 
+    /// <summary>The position as the client places the object; a trigger's volume places its own.</summary>
+    public virtual Vector3 ClientPosition => Position;
+
     public float Facing
     {
         get => _facing;

@@ -1084,7 +1084,7 @@ public sealed partial class GameWorld {
   /// <summary>The moving flourish clip: f_hand_wheel (a_g_readytoidle3).</summary>
   internal const int MovingFlourishId = 10157;
 
-  private MiniGames.MiniGameInput? _miniGameInput;
+  private MiniGames.MiniGameInput _miniGameInput;
 
   private bool _moduleLoadFired;
 

@@ -85,6 +85,7 @@ public sealed class ItemObject : GameObject
     }
 
     public bool DoorCutting { get; set; }
+    public bool DoorSabering { get; set; }
     public bool RapidShotBonus { get; set; }
     public bool SniperBonus { get; set; }
     public int DexBonusMax { get; set; }

@@ -87,6 +87,21 @@ public sealed class PartySelection
         Count = ForcedMode ? _slots.Count(s => s.Forced) : party.Members.Count;
     }
 
+    /// <summary>The same screen under a block (TSL's party tab gates): with a nonzero block no
+    /// one can be added or dropped, and a try gives the block's message.</summary>
+    public PartySelection(PartyTable party, PartySelectionRequest request, int slots, int block)
+        : this(party, request, slots)
+    {
+        Block = block;
+        if (block == 0)
+            return;
+        for (var i = 0; i < _slots.Length; i++)
+            _slots[i].CanToggle = false;
+    }
+
+    /// <summary>The message that blocks every change, 0 when none does.</summary>
+    public int Block { get; }
+
     public PartySelectionRequest Request { get; }
 
     public bool ForcedMode { get; }
@@ -158,9 +173,9 @@ public sealed class PartySelection
         ref var s = ref _slots[slot];
         if (!s.CanToggle)
         {
-            // Forced slots give the must-be-member message; any other locked slot, dimmed or
-            // swapped-in, gives the unable-to-join one.
-            LastMessage = s.Forced ? MustBeMemberStrRef : UnableToJoinStrRef; // in party mode, Forced means can't toggle
+            // A block gives its own message. Otherwise forced slots give the must-be-member
+            // message; any other locked slot, dimmed or swapped-in, gives the unable-to-join one.
+            LastMessage = Block != 0 ? Block : s.Forced ? MustBeMemberStrRef : UnableToJoinStrRef; // in party mode, Forced means can't toggle
             return PartyToggle.Refused;
         }
 

@@ -60,6 +60,12 @@ public sealed class PartyTable
     /// <summary>The player's own slot in the member list.</summary>
     public const int PlayerSlot = -1;
 
+    /// <summary>No slot: no puppet, no controlled NPC, no leader but the player.</summary>
+    public const int NoSlot = PlayerSlot;
+
+    /// <summary>The party puppets' slots (<see cref="Campaign.AvailablePuppets"/>).</summary>
+    public const int PupSlots = 3;
+
     private int _leaderSlot;
     private readonly List<int> _order;
 
@@ -107,6 +113,9 @@ public sealed class PartyTable
     /// panels enumerate every frame.
     /// </summary>
     public List<int> Members { get; }
+
+    /// <summary>Takes a slot off the screen; the client order drops its seat on its next read.</summary>
+    public bool RemoveMember(int slot) => Members.Remove(slot);
 
     /// <summary>
     /// The slot that leads the party. Setting it rotates the client order so the leader

@@ -14,8 +14,14 @@ public sealed partial record ScheduledAttack(
     EquipChange? Equip = null,
     SpellCast? Cast = null,
     bool SwitchWeapons = false,
-    GameObject? MayApproach = null)
+    GameObject? MayApproach = null,
+    bool NoRoundWait = false)
 {
+    /// <summary>
+    /// A cutscene attack (CutsceneAttack) is the one that carries its result forced.
+    /// </summary>
+    public bool Cutscene => ForcedResult is not null;
+
     /// <summary>
     /// Movement triggered by a feat may close the gap to this target.
     /// </summary>

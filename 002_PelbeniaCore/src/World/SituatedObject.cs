@@ -47,6 +47,9 @@ public abstract class SituatedObject : GameObject
     public GameObject LastKiller { get; set; }
     public GameObject LastHostileActor { get; set; }
 
+    /// <summary>Who last unlocked it, for its OnUnlock event.</summary>
+    public uint LastUnlocker { get; set; } = 0x7f000000;
+
     // ---- trap model ----
     public bool TrapFlag { get; set; }
     public int TrapType { get; set; } = 255;

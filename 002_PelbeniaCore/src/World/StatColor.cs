@@ -13,4 +13,13 @@ public enum StatColor
 
     /// <summary>Neutral white, none of the four.</summary>
     Plain,
+
+    /// <summary>TSL's dimmed tint, for a value against the character.</summary>
+    Dim,
+
+    /// <summary>TSL's dimmed green, for a value that changes nothing.</summary>
+    DimGreen,
+
+    /// <summary>The plain tint under the name a value with no colour of its own asks for.</summary>
+    Default = Plain,
 }

@@ -23,7 +23,7 @@ public sealed class TriggerObject : GameObject
     public TriggerArea? Area { get; init; }
 
     /// <summary>The volume's position as the client places it; the object's position when there is no area.</summary>
-    public Vector3 ClientPosition
+    public override Vector3 ClientPosition
     {
         // Computed once and cached; later changes to Position or Area are not reflected.
         get => _clientPosition ??= Area?.ClientPosition() ?? Position;

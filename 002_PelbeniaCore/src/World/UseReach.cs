@@ -74,6 +74,48 @@ namespace Pelbenia.Core.World
         public static int CastPatternSize => CastRings.Length * CastDirections * 2;
 
         /// <summary>
+        /// The ring spots around <paramref name="aim"/>, outer ring first, at fractions of the
+        /// cast <paramref name="range"/>, whose footprint stands: spots on the mover's own nav
+        /// component first, then nearest the mover (stable among ties). Returns the count.
+        /// </summary>
+        public static int CastCandidates(GameWorld world, CreatureObject mover, Vector3 aim, float range, Vector3[] spots)
+        {
+            if (world.Walkmesh is not { } walkmesh)
+                return 0;
+            int count = 0;
+            int home = walkmesh.NavComponentAt(mover.Position);
+            Span<bool> away = stackalloc bool[spots.Length];
+            for (int r = 0; r < CastRings.Length; r++)
+            {
+                float distance = range * CastRings[r];
+                for (int i = 0; i < CastDirections; i++)
+                {
+                    float angle = i * (MathF.PI * 2f / CastDirections);
+                    var ground = new Vector2(aim.X + distance * MathF.Cos(angle), aim.Y + distance * MathF.Sin(angle));
+                    if (walkmesh.TryFindFloor(ground, aim.Z, out float z))
+                        Keep(world, mover, walkmesh, home, new Vector3(ground, z), ref count, spots, away);
+                }
+            }
+            var from = mover.Position;
+            for (int k = 1; k < count; k++)
+            {
+                var spot = spots[k];
+                bool naway = away[k];
+                float d = Vector3.DistanceSquared(spot, from);
+                int j = k - 1;
+                while (j >= 0 && (away[j] && !naway || away[j] == naway && Vector3.DistanceSquared(spots[j], from) > d))
+                {
+                    spots[j + 1] = spots[j];
+                    away[j + 1] = away[j];
+                    j--;
+                }
+                spots[j + 1] = spot;
+                away[j + 1] = naway;
+            }
+            return count;
+        }
+
+        /// <summary>
         /// Keeps a spot whose footprint stands, marking whether it lies on a nav component other
         /// than the mover's.
         /// </summary>

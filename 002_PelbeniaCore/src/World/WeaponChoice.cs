@@ -93,11 +93,11 @@ public static class WeaponChoice
             current = null;
         }
 
-        // for an empty off hand, a main-hand weapon of wield type 3 counts as
+        // for an empty off hand, a one-handed main-hand weapon counts as
         // what is drawn
         if (offHand && current is null
             && creature.Equipment.GetValueOrDefault((int)InventorySlots.RightWeapon) is { } main
-            && ItemRules.BaseColumn(world, main, "weaponwield") == (int)WeaponWield.OneHanded)
+            && ItemRules.BaseColumn(world, main, "weaponwield") == CombatWield.OneHanded)
         {
             // A one-handed main weapon stands in as drawn, so a pick equal to it queues no swap.
             current = main;

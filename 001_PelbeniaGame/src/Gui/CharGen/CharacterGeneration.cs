@@ -349,7 +349,7 @@ public partial class CharacterGeneration : Node, IOriginalPadHost
         // The original cuts its menu music to TS_CHARGEN unless the creation dissolve *fades* it — and
         // only Aurora's dissolve rule fades ([UiHoloFade.FadesIn]); the KotOR dissolves just fade the
         // picture, leaving the menu music on top of the class selection and then the creation itself.
-        if (_data.Install.Game == GameKind.Aurora)
+        if (_data.Install.Game is not (GameKind.K1 or GameKind.TSL))
         {
             _music?.FadeTo(_music.Track(MenuTheme.CharacterCreation), 0.5f);
         }
@@ -402,7 +402,7 @@ public partial class CharacterGeneration : Node, IOriginalPadHost
         // An install without a chargen rim simply runs on the base data.
         if (chargenRim != null)
         {
-            data.Resources.AddSource(RimFile.Open(chargenRim), ResourcePriority.SharedRim, true);
+            data.Resources.AddSource(RimFile.Open(chargenRim), ResourcePriority.Module, true);
         }
     }
 
@@ -467,7 +467,7 @@ public partial class CharacterGeneration : Node, IOriginalPadHost
             return;
         }
         HideViews();
-        if (PelbeniaUi.Uses(UiScreen.CharacterGenerationMain))
+        if (PelbeniaUi.Uses(UiScreen.CharGenMain))
         {
             Pelbenia().ShowMain();
             return;
@@ -520,7 +520,7 @@ public partial class CharacterGeneration : Node, IOriginalPadHost
             return;
         }
         // Confirm opens no screen; it hands the character straight to the game.
-        if (step == CharGenStep.Confirm)
+        if (step == CharGenStep.Play)
         {
             Play();
             return;
@@ -534,7 +534,7 @@ public partial class CharacterGeneration : Node, IOriginalPadHost
         {
             case CharGenStep.Portrait:
                 HideViews();
-                if (PelbeniaUi.Uses(UiScreen.PortraitSelection))
+                if (PelbeniaUi.Uses(UiScreen.CharGenPortrait))
                 {
                     _session.OpenPortrait();
                     Pelbenia().OpenPortrait(accepted =>
@@ -551,11 +551,11 @@ public partial class CharacterGeneration : Node, IOriginalPadHost
                 }
                 break;
             case CharGenStep.Name:
-                if (PelbeniaUi.Uses(UiScreen.NameSelection))
+                if (PelbeniaUi.Uses(UiScreen.CharGenName))
                 {
                     // When the modern main panel also hosts the name step, the name prompt is
                     // drawn over the panel, so the views are not hidden.
-                    if (!PelbeniaUi.Uses(UiScreen.CharacterGenerationMain))
+                    if (!PelbeniaUi.Uses(UiScreen.CharGenMain))
                     {
                         HideViews();
                     }
@@ -580,7 +580,7 @@ public partial class CharacterGeneration : Node, IOriginalPadHost
     {
         // The modern interface hosts these steps only when its main panel is in use. Otherwise the
         // original screens open even with the modern interface enabled.
-        if (PelbeniaCharGen.HostsStepScreens && PelbeniaUi.Uses(UiScreen.CharacterGenerationMain))
+        if (PelbeniaCharGen.HostsStepScreens && PelbeniaUi.Uses(UiScreen.CharGenMain))
         {
             // Any step other than attributes or skills builds feat state; callers pass only the
             // three shared steps here.

@@ -30,7 +30,7 @@ public partial class FeatChainList : GuiControlNode
     private GuiScrollBar? _scrollBar;
     private (int Top, int Height)[] _layout = Array.Empty<(int, int)>();
     private IReadOnlyList<FeatChain> _rows = Array.Empty<FeatChain>();
-    private Func<int, FeatSlotState> _state = _ => FeatSlotState.Unused;
+    private Func<int, FeatSlotState> _state = _ => FeatSlotState.Unavailable;
     private Func<int, Texture2D?> _icon = _ => null;
     private int _first;
     private int _selectedRow;
@@ -92,7 +92,7 @@ public partial class FeatChainList : GuiControlNode
             // and never drawn.
             bar = listBox.DetachScrollBar();
             // the list's own rows are retired for good
-            listBox.SetRows(Array.Empty<GuiRow>(), drawChildren: false);
+            listBox.SetRows(Array.Empty<GuiRow>(), keepScroll: false);
         }
         if (bar is not null)
         {
@@ -340,10 +340,10 @@ public partial class FeatChainList : GuiControlNode
         }
         ChainStep step = key switch
         {
-            Key.Left => ChainStep.ColumnLeft,
-            Key.Up => ChainStep.RowUp,
-            Key.Right => ChainStep.ColumnRight,
-            _ => ChainStep.RowDown,
+            Key.Left => ChainStep.Left,
+            Key.Up => ChainStep.Up,
+            Key.Right => ChainStep.Right,
+            _ => ChainStep.Down,
         };
         int oldId = _highlighted;
         // When the step finds no target, the highlight stays as it is, but the key is still
@@ -352,7 +352,7 @@ public partial class FeatChainList : GuiControlNode
         {
             // Only vertical moves change the row. A column move stays in the selected row, so no
             // scrolling is needed.
-            if (step is ChainStep.RowUp or ChainStep.RowDown)
+            if (step is ChainStep.Up or ChainStep.Down)
             {
                 _selectedRow = row;
                 ScrollToShow(row);
@@ -408,7 +408,7 @@ public partial class FeatChainList : GuiControlNode
                 if (indent is not null)
                 {
                     DrawTextureRect(indent, bottomAt, false,
-                        new Color(1, 1, 1, state == FeatSlotState.Unused ? 0.25f : 1));
+                        new Color(1, 1, 1, state == FeatSlotState.Unavailable ? 0.25f : 1));
                 }
                 if (_icon(id) is { } picture)
                 {
@@ -416,15 +416,15 @@ public partial class FeatChainList : GuiControlNode
                         new Vector2(corner, corner) * Scale,
                         new Vector2(height - 2 * corner, height - 2 * corner) * Scale);
                     DrawTextureRect(picture, inset, false,
-                        new Color(1, 1, 1, state is FeatSlotState.Unused or FeatSlotState.Used
+                        new Color(1, 1, 1, state is FeatSlotState.Unavailable or FeatSlotState.Known
                             ? 0.25f : 1));
                 }
                 (Vector3 color, float alpha)? palitra = state switch
                 {
-                    FeatSlotState.Used or FeatSlotState.SpendPoints =>
+                    FeatSlotState.Known or FeatSlotState.Granted =>
                         chosen ? (YellowFrame, pulse) : null,
-                    FeatSlotState.Taken => (GreenFrame, chosen ? pulse : 1f),
-                    FeatSlotState.Available or FeatSlotState.Dormant =>
+                    FeatSlotState.Chosen => (GreenFrame, chosen ? pulse : 1f),
+                    FeatSlotState.Available or FeatSlotState.Listed =>
                         (GreenFrame, chosen ? pulse : .5f),
                     _ => chosen ? (RedFrame, pulse) : null,
                 };
@@ -438,7 +438,7 @@ public partial class FeatChainList : GuiControlNode
             {
                 int id = chain[slot2 + 1];
                 // An arrow is drawn only into an occupied slot whose state is not Unused.
-                if (id < 0 || _state(id) == FeatSlotState.Unused)
+                if (id < 0 || _state(id) == FeatSlotState.Unavailable)
                 {
                     continue;
                 }

@@ -192,14 +192,14 @@ public sealed class FeatsScreen
 
         switch (step.Accept())
         {
-            case ChainAcceptResult.Invalid:
+            case ChainAcceptResult.Refused:
                 if (step.LastRefusal is { } error)
                 {
                     _context.Tell(error);
                 }
 
                 return;
-            case ChainAcceptResult.Continue:
+            case ChainAcceptResult.BonusPass:
                 if (step.BonusPass is { } bonus && _done != null)
                 {
                     Open(bonus, _done);

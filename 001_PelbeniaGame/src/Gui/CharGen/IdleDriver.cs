@@ -40,7 +40,7 @@ public sealed class IdleDriver
     public void Start(bool playBase, bool randomPhase)
     {
         _base = _drawBase(_random);
-        if (playBase && _base != null && _creature.Play(_base, looping: true, mark: false)
+        if (playBase && _base != null && _creature.Play(_base, loop: true, fresh: false)
             && randomPhase && _creature.Resolve(_base) is { } clip)
         {
             _creature.Visual.Seek(clip.Clip.Length * (BasicFunctions.CrtRand(_random) % 100) / 100f);
@@ -52,7 +52,7 @@ public sealed class IdleDriver
     }
 
     /// <summary>Plays a clip for a button press at once, without making it the base pose.</summary>
-    public void Play(string clip) => _creature.Play(clip, looping: true, mark: false);
+    public void Play(string clip) => _creature.Play(clip, loop: true, fresh: false);
 
     /// <summary>Advances the wait, or the fidget whose return to base comes when it ends.</summary>
     public void Update(float delta)
@@ -62,7 +62,7 @@ public sealed class IdleDriver
             _fidgetLeft -= delta;
             if (_fidgetLeft < 0 && _base != null)
             {
-                _creature.Play(_base, looping: true, mark: false);
+                _creature.Play(_base, loop: true, fresh: false);
             }
 
             return;
@@ -76,7 +76,7 @@ public sealed class IdleDriver
 
         _base = _drawBase(_random) ?? _base;
         string clip = _drawFidget(_random);
-        _fidgetLeft = _creature.Play(clip, looping: false, mark: false)
+        _fidgetLeft = _creature.Play(clip, loop: false, fresh: false)
             && _creature.Resolve(clip) is { } fidget ? fidget.Clip.Length : 0;
         _waited = 0;
         _wait = _drawWait(_random);

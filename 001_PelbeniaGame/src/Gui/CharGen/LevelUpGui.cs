@@ -69,7 +69,7 @@ public partial class LevelUpGui : Node, IOriginalPadHost
     /// <summary>The Pelbenia window's step state for <paramref name="step"/>.</summary>
     private static StepScreenState StepFor(LevelUpSession s, LevelUpStep step) => step switch
     {
-        LevelUpStep.Abilities => AttributeStep.ForLevelUp(s),
+        LevelUpStep.Attributes => AttributeStep.ForLevelUp(s),
         LevelUpStep.Skills => SkillStep.ForLevelUp(s),
         LevelUpStep.Feats => FeatStep.ForLevelUp(s),
         _ => PowerStep.ForLevelUp(s),
@@ -385,8 +385,8 @@ public partial class LevelUpGui : Node, IOriginalPadHost
         Build();
         // Pauses only when asked and when no other GUI already holds the GuiActivated pause, so
         // Close unpauses only a pause this screen took itself.
-        _pausedHere = pause && !_world.PausedBy.HasFlag(PauseSource.GuiActivated);
-        if (_pausedHere) _world.Pause(PauseSource.GuiActivated, 1508); // UI: level up
+        _pausedHere = pause && !_world.PausedBy.HasFlag(PauseSource.Menu);
+        if (_pausedHere) _world.Pause(PauseSource.Menu, 1508); // UI: level up
 
         // When the character must choose a class, the session is not built yet; the box answers
         // first and OpenSession runs from its callback, so Open returns true with only the prompt
@@ -513,7 +513,7 @@ public partial class LevelUpGui : Node, IOriginalPadHost
         // Ignores a stale or repeated request for a step other than the session's current one,
         // such as a double press on an older button.
         if (_session is not { } s || step != s.Current) return;
-        if (step == LevelUpStep.End) { Finish(); return; }
+        if (step == LevelUpStep.Accept) { Finish(); return; }
 
         _main?.Close();
         Action<bool> done = accepted =>
@@ -533,7 +533,7 @@ public partial class LevelUpGui : Node, IOriginalPadHost
         // Switches on s.Current rather than on step; the guard above makes the two equal.
         switch (s.Current)
         {
-            case LevelUpStep.Abilities:
+            case LevelUpStep.Attributes:
                 _abilities?.OpenLevelUp(s, done);
                 break;
             case LevelUpStep.Skills:
@@ -578,7 +578,7 @@ public partial class LevelUpGui : Node, IOriginalPadHost
         OpenPrompts.Closed(this);
         // Unpauses only when this screen paused; _pausedHere is then reset so a second Close does
         // not unpause again.
-        if (_pausedHere) _world.Unpause(PauseSource.GuiActivated);
+        if (_pausedHere) _world.Unpause(PauseSource.Menu);
         _pausedHere = false;
     }
 
@@ -631,11 +631,11 @@ public partial class LevelUpGui : Node, IOriginalPadHost
 
         var jump = recipe switch
         {
-            "abilities" or "attributes" => (LevelUpStep?)LevelUpStep.Abilities,
+            "abilities" or "attributes" => (LevelUpStep?)LevelUpStep.Attributes,
             "skills" => LevelUpStep.Skills,
             "feats" => LevelUpStep.Feats,
             "powers" => LevelUpStep.Powers,
-            "done" => LevelUpStep.End,
+            "done" => LevelUpStep.Accept,
             _ => null,
         };
         if (jump is { } step)
@@ -644,12 +644,12 @@ public partial class LevelUpGui : Node, IOriginalPadHost
                 ConsoleLog.Print($"levelup: this level has no {step} step (steps {string.Join(", ", s.Steps)})");
             // Takes the recommendation for each step before the target; the loop stops at End or
             // when a step is refused or does not advance.
-            while (s.Current < step && s.Current != LevelUpStep.End && DoStep(s)) { }
+            while (s.Current < step && s.Current != LevelUpStep.Accept && DoStep(s)) { }
 
             ShowMain();
             // The target step's screen opens only if the session has reached it. End always goes
             // through, so "done" finishes the level.
-            if (s.Current == step || step == LevelUpStep.End) ChooseCurrent(); // open only when it is this one
+            if (s.Current == step || step == LevelUpStep.Accept) ChooseCurrent(); // open only when it is this one
         }
 
         foreach (var token in steps.Skip(1))
@@ -790,7 +790,7 @@ public partial class LevelUpGui : Node, IOriginalPadHost
         if (!LevelRules.CanLevelUp(_world, creature)) return false;
         // A headless session never comes from the character screen and has no chosen class slot.
         var s = new LevelUpSession(_world.Data, creature, _world, false, null);
-        while (s.Current != LevelUpStep.End)
+        while (s.Current != LevelUpStep.Accept)
             if (!DoStep(s))
             {
                 // A refused step cancels the session, so the headless run does not leave partial
@@ -811,7 +811,7 @@ public partial class LevelUpGui : Node, IOriginalPadHost
         var step = s.Current;
         switch (step)
         {
-            case LevelUpStep.Abilities:
+            case LevelUpStep.Attributes:
                 var abilities = s.OpenAbilities();
                 abilities.Recommend();
                 // A non-null result from Accept means the abilities were refused.

@@ -25,7 +25,7 @@ public sealed class PowersScreen
     public PowersScreen(CharGenContext context)
     {
         _context = context;
-        _view = context.View("pwrlvlup", visible: true);
+        _view = context.View("pwrlvlup", stretch: true);
         if (_view?.Find("LB_POWERS") is GuiListBox list)
         {
             _list = FeatChainList.Over(list, context.Gui);
@@ -158,7 +158,7 @@ public sealed class PowersScreen
         // Only an incomplete step stays open; any other result closes the screen as accepted.
         switch (_step.Accept())
         {
-            case ChainAcceptResult.Incomplete:
+            case ChainAcceptResult.Refused:
                 if (_step.LastRefusal is { } refusal) _context.Tell(refusal);
                 return;
         }

@@ -33,7 +33,7 @@ public sealed class SkillsScreen
     public SkillsScreen(CharGenContext context)
     {
         _context = context;
-        _view = context.View("skchrgen", visible: true);
+        _view = context.View("skchrgen", stretch: true);
         foreach (var (skill, button, shortName) in Rows)
         {
             CharGenContext.OnClick(_view, shortName + "_MINUS_BTN", () => Change(false));

@@ -119,7 +119,7 @@ public partial class FramePacer : Node
             ? WindowActivity.Focused
             : mode == DisplayServer.WindowMode.Minimized ? WindowActivity.Minimized
             : DisplayServer.WindowIsFocused() ? WindowActivity.Focused
-            : WindowActivity.Background;
+            : WindowActivity.Unfocused;
 
         int limit = Limit?.Invoke() ?? 0;
         bool vsync = DisplayServer.WindowGetVsyncMode() != DisplayServer.VSyncMode.Disabled;

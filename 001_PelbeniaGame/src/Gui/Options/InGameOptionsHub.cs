@@ -131,7 +131,7 @@ public sealed class InGameOptionsHub : OptionsHubPanel
 
     // The quit confirmation, shared with GameMenu.
     internal static void QuitGame(GameOptions options, ConfirmDialog? confirm, GuiResources gui, Action? quit)
-    { OptionsSavePoints.Reached(options, OptionsEvent.Training);
+    { OptionsSavePoints.Reached(options, OptionsEvent.QuitGame);
         // With no confirmation dialog, the game quits without asking.
         if (confirm is null)
         {

@@ -192,7 +192,7 @@ public sealed class KeyMappingOptionsPanel : OptionsPanel
                 return true;
             }
 
-            ConsoleLog.Print(outcome == CaptureResult.Bound
+            ConsoleLog.Print(outcome == CaptureResult.Assigned
                 ? $"keymap: {row.Action.Name} → {KeyName(row.Key)} (id {row.Key}{(row.Changed ? ", changed" : "")})"
                 : $"keymap: capture cancelled");
             GuiControlNode.PlaySound(0);

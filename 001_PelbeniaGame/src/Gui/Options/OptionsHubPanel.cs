@@ -56,7 +56,7 @@ public abstract class OptionsHubPanel : OptionsPanel
         Wire(PelbeniaButton);
         // The description is built lazily on demand, so it reflects the install at the time it is
         // shown.
-        Describe(PelbeniaButton, () => Fit(() => PelbeniaButtonDescription(Gui.Data.Install.Game, PelbeniaOptionsView.InGame)));
+        Describe(PelbeniaButton, () => Fit(() => PelbeniaButtonDescription(Gui.Data.Install.Game, PelbeniaOptionsView.Original)));
         PelbeniaButton.Clicked += _ => Host.Push(new PelbeniaOptionsPanel());
 
         // Link the Sound button to the Pelbenia button.
@@ -110,6 +110,6 @@ public sealed class MainOptionsHub : OptionsHubPanel
         // The pop runs before saving, so Emptied has already fired when the save point is reached.
         Host.Pop(this);
         // Leaving the hub is a save point for the options.
-        OptionsSavePoints.Reached(Options, OptionsEvent.HubExit);
+        OptionsSavePoints.Reached(Options, OptionsEvent.HubClosed);
     }
 }

@@ -127,7 +127,7 @@ public abstract class OptionsPanel
     {
         GuiControlNode.PlaySound(0);
         Host.Pop(this);
-        OptionsSavePoints.Reached(Options, OptionsEvent.PopupClosed);
+        OptionsSavePoints.Reached(Options, OptionsEvent.SubScreenClosed);
     }
 
     /// <summary>Escape: goes back unless a panel handles it otherwise.</summary>

@@ -48,14 +48,14 @@ public sealed class PelbeniaCreditsPanel : OptionsPanel
         var link = -1; // the URL line's row, opened by a click
         foreach (var line in PelbeniaCreditsText.Lines)
         {
-            if (line.Kind == CreditsLineKind.Url)
+            if (line.Kind == CreditsLineKind.Link)
             {
                 link = rows.Count;
             }
             Color color = line.Kind switch
             {
-                CreditsLineKind.Title or CreditsLineKind.Warning => header,
-                CreditsLineKind.Watermark => new Color(GuiControlNode.GuiBlue, FooterAlpha),
+                CreditsLineKind.Title or CreditsLineKind.Heading => header,
+                CreditsLineKind.Footer => new Color(GuiControlNode.GuiBlue, FooterAlpha),
                 _ => GuiControlNode.GuiBlue,
             };
             rows.Add(new GuiRow(line.Text, null, color));

@@ -20,7 +20,7 @@ public sealed class PelbeniaOptionsPanel : CheckListPanel
     /// <summary>
     /// Re-read on every access, so OpenOnInterface and CreateRows each query the groups again.
     /// </summary>
-    private IReadOnlyList<PelbeniaOptionGroup> Groups => PelbeniaOptionGroups.For(Gui.Data.Install.Game, PelbeniaOptionsView.Menu);
+    private IReadOnlyList<PelbeniaOptionGroup> Groups => PelbeniaOptionGroups.For(Gui.Data.Install.Game, PelbeniaOptionsView.Original);
 
     protected override IReadOnlyList<Row> CreateRows() => Groups.Select(g => Link(
         Fit(() => g.DisplayLabel),

@@ -429,7 +429,7 @@ public sealed class SaveLoadPanel : OptionsPanel, ISaveLoadView
         for (var i = 0; i < rows.Count; i++)
             converted.Add(new GuiRow(SaveList.RowText(rows[i], Gui.String, Flow.Session.Strings, Flow.Session.Page), null, null,
                 i == Flow.Session.Selected, null, rows[i]));
-        _list.SetRows(converted, preserveScroll: true); // keeps the top row
+        _list.SetRows(converted, keepScroll: true); // keeps the top row
     }
     private void ShowSide()
     {

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.Text;
+using Pelbenia.Game.Launcher;
 using Pelbenia.Game.Platform;
 using Godot;
 

@@ -28,7 +28,7 @@ public static partial class WindowPreload
 	// without a usable size.
 	public static (Vector2I Size, Vector2I? Position)? Stored()
 	{
-		if (!FileAccess.FileExists(Path)) return null;
+		if (!Godot.FileAccess.FileExists(Path)) return null;
 		var config = new ConfigFile();
 		if (config.Load(Path) != Error.Ok) return null;
 		var size = new Vector2I(
@@ -109,7 +109,7 @@ public static partial class WindowPreload
 				(int)ProjectSettings.GetSetting("display/window/size/viewport_height")));
 		}
 		// The window is reset even when not Enabled; only the file's removal depends on Enabled.
-		if (Enabled && FileAccess.FileExists(Path))
+		if (Enabled && Godot.FileAccess.FileExists(Path))
 			DirAccess.RemoveAbsolute(ProjectSettings.GlobalizePath(Path));
 	}
 }

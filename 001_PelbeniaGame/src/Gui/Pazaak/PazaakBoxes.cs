@@ -34,7 +34,7 @@ public sealed class PazaakBoxes
 		_session = session;
 		// Priority is prompt, then tutorial page, then result; a complete session shows nothing,
 		// and a negative result string reference means no result box.
-		var wanted = session.Stage == PazaakStage.Complete
+		var wanted = session.Stage == PazaakStage.Ended
 			? null
 			: session.Prompt != PazaakPrompt.None
 				? ((PazaakPrompt, PazaakTutorialBox?, int, int)?)(session.Prompt, null, 0, -1)
@@ -84,7 +84,7 @@ public sealed class PazaakBoxes
 
 	private void ShowPrompt(PazaakSession session, PazaakPrompt prompt)
 	{
-		bool normal = prompt != PazaakPrompt.CardUnavailable;
+		bool normal = prompt != PazaakPrompt.NeedTenCards;
 		GuiControlNode.PlaySound(normal ? 15 : 2);
 		_confirm.Show(_gui.String((int)prompt), normal, ok =>
 		{
@@ -96,18 +96,18 @@ public sealed class PazaakBoxes
 
 	private void ShowTutorial(PazaakSession session, PazaakTutorialBox box)
 	{
-		string second = _gui.String(box.Kind == PazaakTutorialKind.ConfirmCancel
+		string second = _gui.String(box.Kind == PazaakTutorialKind.Confirm
 			? box.YesStrRef
 			: 38623);
 		string? no = box.Kind switch
 		{
-			PazaakTutorialKind.ConfirmCancel => _gui.String(38626),
-			PazaakTutorialKind.Completion => _gui.String(38625),
+			PazaakTutorialKind.Confirm => _gui.String(38626),
+			PazaakTutorialKind.MatchOver => _gui.String(38625),
 			_ => box.ShowsBack ? _gui.String(38624) : null,
 		};
 		// Plain mode and unanchored pages leave the panel where the dialog puts it; otherwise the
 		// panel is placed next to the rect the anchor lookup returns.
-		var card = !Plain && box.Anchor != PazaakTutorialAnchor.None && AnchorRect?.Invoke(box.Anchor) is { } rect
+		var card = !Plain && box.Anchor != PazaakTutorialAnchor.Centre && AnchorRect?.Invoke(box.Anchor) is { } rect
 			? new Func<Pelbenia.Core.Formats.Gui.GuiRect, Pelbenia.Core.Formats.Gui.GuiRect>(panel => Anchored(panel, box.Anchor, rect))
 			: null;
 		_confirm.Show(_gui.String(box.StrRef), no != null, yes =>
@@ -115,10 +115,10 @@ public sealed class PazaakBoxes
 			if (_closing) return;
 			_shown = null;
 			if (yes) session.TutorialContinue();
-			else if (box.Kind == PazaakTutorialKind.ConfirmCancel) session.TutorialCancel();
-			else if (box.Kind == PazaakTutorialKind.Completion) session.TutorialEnd();
+			else if (box.Kind == PazaakTutorialKind.Confirm) session.TutorialCancel();
+			else if (box.Kind == PazaakTutorialKind.MatchOver) session.TutorialEnd();
 			else session.TutorialBack();
-		}, second, null, null, TutorialKind, () => box.Kind != PazaakTutorialKind.ConfirmCancel && no != null, no,
+		}, second, null, null, TutorialKind, () => box.Kind != PazaakTutorialKind.Confirm && no != null, no,
 			card, FrameNow, null, null, false, true);
 	}
 
@@ -130,12 +130,12 @@ public sealed class PazaakBoxes
 		Pelbenia.Core.Formats.Gui.GuiRect control)
 		=> anchor switch
 		{
-			PazaakTutorialAnchor.PlayerTotal or PazaakTutorialAnchor.OpponentTotal => panel with
+			PazaakTutorialAnchor.EndTurn or PazaakTutorialAnchor.Centre => panel with
 			{
 				Left = control.Left + control.Width,
 				Top = control.Top + control.Height / 2 - panel.Height / 2,
 			},
-			PazaakTutorialAnchor.PlayerOnTable or PazaakTutorialAnchor.OpponentOnTable => panel with
+			PazaakTutorialAnchor.PlayerBoard0 or PazaakTutorialAnchor.Hand0 => panel with
 			{
 				Left = control.Left,
 				Top = control.Top - panel.Height,

@@ -128,7 +128,7 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
         view.TableQuit.Label = K(107640); // Forfeit
         view.ChangeLegend.Text = K(49181);
         var columns = session.OwnedColumns();
-        view.ShowColumns(columns, session.Game.Kind == GameKind.Tsl);
+        view.ShowColumns(columns, session.Game.Kind == GameKind.TSL);
         session.SetupFocus.UseColumns(columns);
         view.WagerTitle.Text = Text(32320);
         view.WagerConfirm.Label = Text(42393);
@@ -138,14 +138,14 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
         view.HandTitles[1].Text = Text(32329);
         view.FlipLegend.Text = Text(32331);
         // The buttons' prompts: each its own pad button and, where it has one, its key.
-        view.Play.SetPrompt(new Prompt(view.Play.Label, PadButton.PrimaryColumn), _glyphs);
-        view.SetupQuit.SetPrompt(new Prompt("", PadButton.SecondaryColumn, keyboard: "ESC"), _glyphs);
-        view.Clear.SetPrompt(new Prompt("", PadButton.TertiaryColumn, keyboard: "DELETE"), _glyphs);
-        view.WagerConfirm.SetPrompt(new Prompt("", PadButton.BottomButton, keyboard: "RETURN"), _glyphs);
-        view.WagerQuit.SetPrompt(new Prompt("", PadButton.SecondaryColumn, keyboard: "ESC"), _glyphs);
-        view.EndTurn.SetPrompt(new Prompt("", PadButton.TertiaryColumn), _glyphs);
-        view.Stand.SetPrompt(new Prompt("", PadButton.QuaternaryColumn), _glyphs);
-        view.TableQuit.SetPrompt(new Prompt("", PadButton.SecondaryColumn, keyboard: "ESC"), _glyphs);
+        view.Play.SetPrompt(new Prompt(view.Play.Label, PadButton.South), _glyphs);
+        view.SetupQuit.SetPrompt(new Prompt("", PadButton.East, Key: "ESC"), _glyphs);
+        view.Clear.SetPrompt(new Prompt("", PadButton.West, Key: "DELETE"), _glyphs);
+        view.WagerConfirm.SetPrompt(new Prompt("", PadButton.South, Key: "RETURN"), _glyphs);
+        view.WagerQuit.SetPrompt(new Prompt("", PadButton.East, Key: "ESC"), _glyphs);
+        view.EndTurn.SetPrompt(new Prompt("", PadButton.West), _glyphs);
+        view.Stand.SetPrompt(new Prompt("", PadButton.North), _glyphs);
+        view.TableQuit.SetPrompt(new Prompt("", PadButton.East, Key: "ESC"), _glyphs);
         int left = _world.Leader is CreatureObject leader ? _world.GoldOf(leader) : 0;
         view.WagerMaximum.Text = Text(32321) + " "
             + session.MaxWager.ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -178,7 +178,7 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
         if (view == null) return;
         view.Setup.Visible = session.Stage is PazaakStage.Wager or PazaakStage.SideDeck;
         view.Wager.Visible = session.Stage == PazaakStage.Wager;
-        bool table = session.Stage == PazaakStage.Game;
+        bool table = session.Stage == PazaakStage.Table;
         // Marks, flashes, focus and names are reset only when the table first becomes visible, not
         // on every stage refresh.
         if (table && !view.Table.Visible)
@@ -204,23 +204,23 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
             case PazaakEventKind.StageChanged:
                 // The Result stage is not shown as its own screen, so the event falls through and
                 // only marks the view dirty.
-                if (session.Stage != PazaakStage.Result)
+                if (session.Stage != PazaakStage.Ended)
                 {
                     ShowPelbeniaStage(session);
                     return;
                 }
                 break;
-            case PazaakEventKind.CardPlayed:
+            case PazaakEventKind.CardPlaced:
                 // Anything not from the opponent counts as the player's flash.
                 int flashSide = e.Side == PazaakSide.Opponent ? (int)PazaakSide.Opponent : (int)PazaakSide.Player;
                 _flashLeft[flashSide] = FlashSeconds;
                 _flashStand[flashSide] = e.Button == PazaakButton.Stand;
                 break;
-            case PazaakEventKind.RoundWon:
+            case PazaakEventKind.ResultBox:
                 _marks[(int)PazaakSide.Player] = session.Game.Player.SetsWon;
                 _marks[(int)PazaakSide.Opponent] = session.Game.Opponent.SetsWon;
                 break;
-            case PazaakEventKind.RoundStarted:
+            case PazaakEventKind.SetStarted:
                 _tableFocus = EndTurnFocus;
                 break;
         }
@@ -241,7 +241,7 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
             case PazaakStage.SideDeck:
                 RefreshSetup(session, view);
                 break;
-            case PazaakStage.Game:
+            case PazaakStage.Table:
                 RefreshTable(session, view);
                 break;
         }
@@ -254,7 +254,7 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
         get
         {
             var g = _glyphs;
-            return g != null && g.Mode == InputModeKind.Gamepad;
+            return g != null && g.Mode == InputModeKind.Pad;
         }
     }
 
@@ -312,13 +312,13 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
         if (PadMode)
         {
             var card = FocusedHandCard(session);
-            _hints.Add(new Prompt(_gui.String(32330), PadButton.BottomButton) // Play Card
+            _hints.Add(new Prompt(_gui.String(32330), PadButton.South) // Play Card
                 { Disabled = !session.HandPlayable || card == null });
             if (session.ShowsFlipLegend)
-                _hints.Add(new Prompt(_gui.String(32331), PadButton.RightButton)
+                _hints.Add(new Prompt(_gui.String(32331), PadButton.East)
                     { Disabled = card is not { IsFlippable: true } });
             if (session.ShowsChangeLegend)
-                _hints.Add(new Prompt(view.ChangeLegend.Text, PadButton.Y, keyboard: "TAB")
+                _hints.Add(new Prompt(view.ChangeLegend.Text, PadButton.North, Key: "TAB")
                     { Disabled = card is not { IsValueChange: true } });
         }
         _hints2.Clear();
@@ -398,7 +398,7 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
         }
         var nav = _nav.Tick(delta);
         if (nav != UiNavCommand.None) PelbeniaNav(session, nav);
-        if (session.Stage == PazaakStage.Game)
+        if (session.Stage == PazaakStage.Table)
         {
             var pazaak = session.Game;
             for (int s = 0; s < 2; s++)
@@ -502,7 +502,7 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
 
     private void TableHover(int slot, bool filled)
     {
-        if (_session is not { Stage: PazaakStage.Game } || !filled) return;
+        if (_session is not { Stage: PazaakStage.Table } || !filled) return;
         GuiControlNode.PlaySound(1);
         if (_tableFocus != slot)
         {
@@ -545,7 +545,7 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
             case PazaakStage.SideDeck:
                 ClickFocused(session);
                 break;
-            case PazaakStage.Game:
+            case PazaakStage.Table:
                 // Accept acts on whatever holds table focus: End Turn, Stand or a hand card.
                 if (_tableFocus == EndTurnFocus) session.EndTurn();
                 else if (_tableFocus == StandFocus) session.Stand();
@@ -617,7 +617,7 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
             case PazaakStage.SideDeck:
                 SetupNav(session, command);
                 break;
-            case PazaakStage.Game:
+            case PazaakStage.Table:
                 TableNav(session, command, keyboard);
                 break;
         }
@@ -759,7 +759,7 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
                     $"clear={(view.Clear.Disabled ? "greyed" : "on")} "
                     + $"help=\"{view.Help.Text}\" hints=\"{PromptsText(_hints)}\"");
                 break;
-            case PazaakStage.Game:
+            case PazaakStage.Table:
                 s.Append(System.Globalization.CultureInfo.InvariantCulture,
                     $" state={session.State} focus={_tableFocus}");
                 for (int m = 0; m < 2; m++)
@@ -822,7 +822,7 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
             "quit" => session.Stage switch
             {
                 PazaakStage.Wager => view.WagerQuit,
-                PazaakStage.Game => view.TableQuit,
+                PazaakStage.Table => view.TableQuit,
                 _ => view.SetupQuit,
             },
             "less" => view.Less,
@@ -870,7 +870,7 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
         // Without a confirm dialog no boxes are built and the screen never answers requests.
         if (confirm == null) return;
         // The second game has only the Pelbenia screen.
-        if (world.Data.Install.Game == GameKind.Tsl)
+        if (world.Data.Install.Game == GameKind.TSL)
         {
             Boxes = new PazaakBoxes(confirm, gui) { Plain = true };
             _pelbeniaOnly = true;
@@ -1045,7 +1045,7 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
                 _wager.Hide();
                 if (!_setup.View.Visible) _setup.Show(session);
                 break;
-            case PazaakStage.Game:
+            case PazaakStage.Table:
                 _wager.Hide();
                 _setup.Hide();
                 if (Table is { } table) table.Show(session);
@@ -1058,7 +1058,7 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
     {
         PazaakStage.Wager => _wager,
         PazaakStage.SideDeck => _setup,
-        PazaakStage.Game => Table,
+        PazaakStage.Table => Table,
         _ => null,
     };
 
@@ -1074,17 +1074,17 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
                 PlaySound(e.Sound);
                 break;
             case PazaakEventKind.StageChanged:
-                if (session.Stage != PazaakStage.Result) ShowStage(session);
+                if (session.Stage != PazaakStage.Ended) ShowStage(session);
                 break;
             case PazaakEventKind.AwaitingPlayer:
                 ConsoleLog.Print($"pazaak: awaiting player (totals {session.Game.Player.Total} | {session.Game.Opponent.Total})");
                 break;
-            case PazaakEventKind.RoundWon:
+            case PazaakEventKind.ResultBox:
                 ConsoleLog.Print($"pazaak: set result {e.StrRef} (sets {session.Game.Player.SetsWon} | {session.Game.Opponent.SetsWon})");
                 break;
             // Finished is passed on and closes the screen before any panel sees it; nothing after
             // it runs.
-            case PazaakEventKind.Finished:
+            case PazaakEventKind.Ended:
                 SessionEvent?.Invoke(session, e);
                 Close();
                 GuiControlNode.PlaySound(GuiCloseRow);
@@ -1094,9 +1094,9 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
         if (_wager?.View.Visible == true) _wager.OnEvent(session, e);
         if (_setup?.View.Visible == true) _setup.OnEvent(session, e);
         // The original table gets events only when the overlay is not showing.
-        if (session.Stage == PazaakStage.Game && !_pelbeniaShown) Table?.OnEvent(session, e);
-        if (e.Kind is PazaakEventKind.RoundWon or PazaakEventKind.TurnStarted or PazaakEventKind.SetTied
-            or PazaakEventKind.MatchWon or PazaakEventKind.PromptShown or PazaakEventKind.PromptAnswered)
+        if (session.Stage == PazaakStage.Table && !_pelbeniaShown) Table?.OnEvent(session, e);
+        if (e.Kind is PazaakEventKind.ResultBox or PazaakEventKind.TutorialBox or PazaakEventKind.ResultBoxClosed
+            or PazaakEventKind.TutorialClosed or PazaakEventKind.Prompt or PazaakEventKind.PromptClosed)
             Boxes?.Sync(session);
         SessionEvent?.Invoke(session, e);
     }

@@ -45,7 +45,7 @@ public sealed class PazaakSetupPanel : IPazaakPanel
 			if (card is null)
 				continue;
 			var cardView = new PazaakCardView(card, view.Find("LBL_AVAIL" + suffix),
-				view.Find("LBL_AVAILNUM" + suffix), wideCells: true);
+				view.Find("LBL_AVAILNUM" + suffix), draggable: true);
 			_grid[kind] = cardView;
 
 			// Copy the loop variable so each handler keeps its own kind rather than sharing one
@@ -63,7 +63,7 @@ public sealed class PazaakSetupPanel : IPazaakPanel
 			if (position is null)
 				continue;
 			var positionView = new PazaakCardView(position, view.Find("LBL_CHOSEN" + suffix),
-				count: null, wideCells: true);
+				count: null, draggable: true);
 			_slots[slot] = positionView;
 
 			int captured = slot;
@@ -109,8 +109,8 @@ public sealed class PazaakSetupPanel : IPazaakPanel
 
 	public void OnEvent(PazaakSession session, PazaakEvent e)
 	{
-		if (e.Kind is PazaakEventKind.SetupChanged or PazaakEventKind.OpponentSecondsChanged
-			or PazaakEventKind.PhaseChanged)
+		if (e.Kind is PazaakEventKind.SideDeckChanged or PazaakEventKind.HandChanged
+			or PazaakEventKind.StageChanged)
 			Refresh(session);
 	}
 

@@ -148,8 +148,8 @@ public sealed partial class PazaakTablePanel : Node, IPazaakPanel
         // A tutorial box is anchored to the control it points at.
         if (screen.Boxes is { } boxes) boxes.AnchorRect = anchor => (anchor switch
         {
-            Pelbenia.Core.World.Pazaak.PazaakTutorialAnchor.BoardCard => _board[0][0]?.Button,
-            Pelbenia.Core.World.Pazaak.PazaakTutorialAnchor.HandCard => _hand[0][0]?.Button,
+            Pelbenia.Core.World.Pazaak.PazaakTutorialAnchor.PlayerBoard0 => _board[0][0]?.Button,
+            Pelbenia.Core.World.Pazaak.PazaakTutorialAnchor.Hand0 => _hand[0][0]?.Button,
             Pelbenia.Core.World.Pazaak.PazaakTutorialAnchor.EndTurn => _buttons[EndTurnButton],
             _ => null,
         })?.Definition.Extent;
@@ -203,18 +203,18 @@ public sealed partial class PazaakTablePanel : Node, IPazaakPanel
     {
         switch (e.Kind)
         {
-            case PazaakEventKind.StateSet:
+            case PazaakEventKind.Flash:
                 // Any button other than Stand flashes the end-turn button. The colour follows the
                 // side that acted.
                 StartFlash(e.Button == PazaakButton.Stand ? StandButton : EndTurnButton,
                     e.Side == PazaakSide.Opponent ? OpponentFlash : PlayerFlash);
                 break;
-            case PazaakEventKind.SetOver:
+            case PazaakEventKind.ResultBox:
                 // The marks are lit as the match reports it.
                 _marksShown[(int)PazaakSide.Player] = session.Game.Player.SetsWon;
                 _marksShown[(int)PazaakSide.Opponent] = session.Game.Opponent.SetsWon;
                 break;
-            case PazaakEventKind.Playing:
+            case PazaakEventKind.AwaitingPlayer:
                 // Focus goes back to the end-turn button.
                 _focus = _buttons[EndTurnButton];
                 break;

@@ -18,15 +18,15 @@ public sealed partial class InputMode : Node
     public bool HidePointer { get; set; } = true;
 
     private readonly Dictionary<int, PadFamily> _families = new();
-    private readonly InputModeTracker _tracker = new(InputModeKind.Keyboard);
+    private readonly InputModeTracker _tracker = new(InputModeKind.MouseKeyboard);
     private bool _hidPointer;
     private int _lastDevice = -1;
     private InputModeKind? _pinned;
     /// <summary>Filters switch chatter off pad buttons.</summary>
     private readonly PadPressFilter _presses = new();
 
-    private static readonly bool OnSteamDeck = Environment.GetEnvironmentVariable("SteamDeck") == "1";
-    private static readonly bool TracePad = Environment.GetEnvironmentVariable("PELBENIA_TRACE_PAD") is not null;
+    private static readonly bool OnSteamDeck = System.Environment.GetEnvironmentVariable("SteamDeck") == "1";
+    private static readonly bool TracePad = System.Environment.GetEnvironmentVariable("PELBENIA_TRACE_PAD") is not null;
 
     /// <summary>The live node: set in _EnterTree, cleared in _ExitTree if it is still this one.</summary>
     public static InputMode? Instance { get; private set; }
@@ -173,7 +173,7 @@ public sealed partial class InputMode : Node
 
     private void OnModeChanged(InputModeKind mode)
     {
-        if (mode == InputModeKind.Keyboard) ShowPointer();
+        if (mode == InputModeKind.MouseKeyboard) ShowPointer();
         Changed?.Invoke();
     }
 

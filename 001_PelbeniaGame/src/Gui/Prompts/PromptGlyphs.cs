@@ -69,7 +69,7 @@ public sealed class PromptGlyphs : IDisposable
     }
 
     /// <summary>The mode the glyphs follow: the override, else the tracker's, else the keyboard.</summary>
-    public InputModeKind Mode => ModeOverride ?? _input?.Mode ?? InputModeKind.Keyboard;
+    public InputModeKind Mode => ModeOverride ?? _input?.Mode ?? InputModeKind.MouseKeyboard;
 
     /// <summary>Held still, overriding the tracker's last mode: <see cref="InputMode.Pinned"/> for a widget.</summary>
     public InputModeKind? ModeOverride { get; set; }

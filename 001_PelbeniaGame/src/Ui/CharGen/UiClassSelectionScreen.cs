@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using Pelbenia.Core.Game;
-using Pelbenia.Core.Ids;
 using Pelbenia.Core.World;
 using Pelbenia.Game.Gui;
 using Pelbenia.Game.Gui.CharGen;

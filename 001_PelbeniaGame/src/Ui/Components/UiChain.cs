@@ -51,7 +51,7 @@ public readonly record struct UiChainData(
 [Tool, GlobalClass]
 public partial class UiChain : UiControl, IUiProbeParts
 {
-    public System.Nullable<(Control control, Rect2 rect)> ProbePart(string kind, int index)
+    public System.Nullable<(Control, Rect2)> ProbePart(string kind, int index)
     {
         if (kind == "slot" && index is >= 0 and < Slots) return (this, SlotRect(index));
         // There are only Slots-1 gaps, one between each neighbouring pair.

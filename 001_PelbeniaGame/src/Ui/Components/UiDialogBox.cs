@@ -23,7 +23,7 @@ public partial class UiDialogBox : Control, IUiProbeParts
     /// <summary>The window's corner radius.</summary>
     public const float CornerRadius = 30f;
 
-    public (Control Control, Rect2 Rect)? ProbePart(string kind, int index)
+    public (Control, Rect2)? ProbePart(string kind, int index)
     {
         if (kind != "action") return null;
         // Only the rows shown by the last Open are searched. Hidden bars past _rows may keep stale

@@ -53,7 +53,7 @@ public partial class UiItemRow : UiControl, IUiProbeParts
     /// </summary>
     public string ProbeParts => _chain != null ? "slot:0-2 gap:0-1" : _stepper != null ? "lower raise" : "";
 
-    public (Control Control, Rect2 Rect)? ProbePart(string kind, int index)
+    public (Control, Rect2)? ProbePart(string kind, int index)
     {
         if (kind == "slot" || kind == "gap")
         {

@@ -52,7 +52,7 @@ public partial class UiScrollIndicator : UiControl, IUiProbeParts {
 	float _dragStartY, _dragStartValue;
 
 	/// <summary>Probe schema: the thumb face, plus top/bottom overflow hints — each absent until the list actually scrolls</summary>
-	public (Control target, Rect2 screenRect)? ProbePart(string kind, int index) {
+	public (Control, Rect2)? ProbePart(string kind, int index) {
 		// geometry matches Draw() and the hit tests exactly
 		var x = Size.X - EdgeInset - Width;
 		var (trackY, trackH) = Track();

@@ -1,5 +1,4 @@
 using System;
-using Pelbenia.Game.Terminal;
 using Godot;
 
 #nullable enable

@@ -1,4 +1,3 @@
-using Pelbenia.Game.Terminal;
 using Godot;
 
 #nullable enable

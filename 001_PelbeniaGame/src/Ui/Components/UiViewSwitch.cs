@@ -15,7 +15,7 @@ namespace Pelbenia.Game.Ui.Components;
 public partial class UiViewSwitch : UiControl, IUiProbeParts
 {
     /// <inheritdoc />
-    public (Control Control, Rect2 LocalRect)? ProbePart(string kind, int index)
+    public (Control, Rect2)? ProbePart(string kind, int index)
     {
         var rect = kind == "seg" ? SegmentRect(index) : default;
         // A zero-size rect marks hidden, out-of-range or unknown parts, and those publish no probe

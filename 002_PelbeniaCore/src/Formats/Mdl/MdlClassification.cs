@@ -30,6 +30,18 @@ namespace Pelbenia.Core.Formats.Mdl
         /// A placeable item.
         /// </summary>
         Placeable = 32,
-        Flyer = 64
+        Flyer = 64,
+        /// <summary>
+        /// A model that only blocks: the last bit of the type byte, tested as a flag.
+        /// </summary>
+        Blocker = 128,
+        /// <summary>
+        /// A held item; the type byte gives it the lightsaber's value.
+        /// </summary>
+        Item = Lightsaber,
+        /// <summary>
+        /// A flying shot; the type byte gives it the flyer's value.
+        /// </summary>
+        Projectile = Flyer
     }
 }
