@@ -23,7 +23,7 @@ public partial class AudioPeakMeter : Node
     /// <summary>True when --audiopeaks is on the command line or PELBENIA_AUDIO_PEAKS=1 is set.</summary>
     public static bool Requested
         => OS.GetCmdlineUserArgs().Any(a => a.TrimStart('-').StartsWith("audiopeaks", StringComparison.Ordinal))
-        || Environment.GetEnvironmentVariable("PELBENIA_AUDIO_PEAKS") == "1";
+        || System.Environment.GetEnvironmentVariable("PELBENIA_AUDIO_PEAKS") == "1";
 
     public override void _Ready()
     {

@@ -180,7 +180,7 @@ public partial class LevelledPlayer3D : PannedPlayer3D
         float distance = ear.DistanceTo(Source);
 
         // Out of range: a one-shot is stopped rather than kept playing silently.
-        if (OneShot && Playing && SoundRange.Sample(false, distance, SilentDistance) == RangeAction.Deactivated)
+        if (OneShot && Playing && SoundRange.Sample(false, distance, SilentDistance) == RangeAction.Stop)
         {
             Stop();
             Trace?.Invoke($"left range ({distance:0.0} m), stopped");

@@ -38,7 +38,7 @@ public static class MasterLimiter
         _limiter = new AudioEffectHardLimiter { CeilingDb = CeilingDb, Release = ReleaseSeconds, PreGainDb = 0f };
         AudioServer.AddBusEffect(master, _limiter, 0);
 
-        _highPass = new AudioEffectHighPassFilter { CutoffHz = HighPassHz, Resonance = 0.7071f, Db = AudioEffectFilter.FilterDB.Db6 };
+        _highPass = new AudioEffectHighPassFilter { CutoffHz = HighPassHz, Resonance = 0.7071f, Db = AudioEffectFilter.FilterDB.Filter6Db };
         // This is also inserted at 0, which pushes the limiter to 1, so the chain runs filter then
         // limiter, ahead of any effects Master already had. Inserting in the other order would put
         // the limiter first.

@@ -49,7 +49,7 @@ public static class SoundStreams
 
     /// <summary>Whether this build can play the sound at all: MPEG audio, or 8- or 16-bit PCM.</summary>
     public static bool CanMake(SoundFile? sound) =>
-        sound != null && (sound.Encoding == SoundEncoding.MpegAudio ||
+        sound != null && (sound.Encoding == SoundEncoding.Mp3 ||
             (sound.Encoding == SoundEncoding.Pcm && sound.BitsPerSample is 8 or 16));
 
     /// <summary>
@@ -92,7 +92,7 @@ public static class SoundStreams
     /// the file's own looping stream.
     /// </summary>
     private static bool SmoothsLoop(SoundFile? sound) =>
-        sound != null && sound.Encoding == SoundEncoding.MpegAudio && sound.Duration <= MaxSmoothedLoopSeconds;
+        sound != null && sound.Encoding == SoundEncoding.Mp3 && sound.Duration <= MaxSmoothedLoopSeconds;
 
     /// <summary>Takes the decoded samples a prepared loop left, decoding them here if it never was prepared.</summary>
     private static DecodedAudio? DecodeLoop(SoundFile sound)
@@ -135,7 +135,7 @@ public static class SoundStreams
                     LoopMode = loop ? AudioStreamWav.LoopModeEnum.Forward : AudioStreamWav.LoopModeEnum.Disabled,
                     LoopEnd = loop ? frames : 0,
                 };
-            case { Encoding: SoundEncoding.MpegAudio }:
+            case { Encoding: SoundEncoding.Mp3 }:
                 // A loop that is over-long or undecodable falls back to the MP3 stream's own
                 // looping.
                 if (loop && DecodeLoop(sound) is { } decoded)

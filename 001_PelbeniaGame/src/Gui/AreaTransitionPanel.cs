@@ -219,7 +219,7 @@ namespace Pelbenia.Game.Gui
             from.Z = _head;
             _from = from;
             _doors = _world.DoorStateVersion();
-            return _world.FindTransitionExit(leader.Position, facing, ref from, _visible);
+            return _world.FindTransitionExit(leader.Position, facing, out from, _visible);
         }
 
         // Sightline from the leader's head to the hit point at head height, cached per exit.

@@ -89,7 +89,7 @@ public partial class BarkBubble : Node
     /// <summary>
     /// A paused 2D stream still counts as playing, so pausing does not end a voiced bark.
     /// </summary>
-    public bool VoicePlaying => (_voice != null && _voice.IsInstanceValid() && _voice.Active) || (_voice2DActive && (_voice2D!.Playing || _voice2D.StreamPaused));
+    public bool VoicePlaying => (_voice != null && IsInstanceValid(_voice) && _voice.Active) || (_voice2DActive && (_voice2D!.Playing || _voice2D.StreamPaused));
 
     public void Clear()
     {
@@ -227,7 +227,7 @@ public partial class BarkBubble : Node
         // The module has no 3D point, so its voice goes through the shared 2D slot.
         if (speaker == _world.Module) return StartVoice2D(voice);
         var parent = _root;
-        if (parent == null || !parent.IsInstanceValid()) return false;
+        if (parent == null || !IsInstanceValid(parent)) return false;
         var stream = SoundStreams.From(voice);
         if (stream == null) return false;
 
@@ -242,7 +242,7 @@ public partial class BarkBubble : Node
             SilentDistance = Math.Max(group?.FullVolumeDistance ?? 10f, group?.SilentDistance ?? 20f),
             Obstruction = Mixer?.Obstruction,
             Looping = false,
-            Voice = Mixer == null ? null : new StreamVoiceHandle(Mixer.Voices, SoundGroup.BarkBubbles),
+            Voice = Mixer == null ? null : new StreamVoiceHandle(Mixer.Voices, SoundGroup.BarkBubbles, false),
         };
         if (_world.Trace)
         {
@@ -293,7 +293,7 @@ public partial class BarkBubble : Node
             // The flag is cleared before stopping so the Finished handler does not log a second
             // end.
             _voice2DActive = false;
-            if (_voice2D!.IsInstanceValid())
+            if (IsInstanceValid(_voice2D))
             {
                 if (_world.Trace && (_voice2D.Playing || _voice2D.StreamPaused)) ConsoleLog.Print($"[trace] bark voice (2D) stopped ({why})");
                 _voice2D.StopStream();
@@ -305,7 +305,7 @@ public partial class BarkBubble : Node
         // stale reference.
         _voice = null;
         // A player already freed with its parent (area unload) needs no stop.
-        if (!player.IsInstanceValid()) return;
+        if (!IsInstanceValid(player)) return;
         if (_world.Trace && player.Active) ConsoleLog.Print($"[trace] bark voice stopped ({why})");
         player.Stop();
         player.QueueFree();

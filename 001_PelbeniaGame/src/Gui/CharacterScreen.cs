@@ -116,7 +116,7 @@ public sealed class CharacterScreen(GameWorld world, GuiResources gui,
         {
             var name = view.Find(prefix + "2");
             if (name != null && view.Find(prefix + "3") == null)
-                view.AddControl(name.Definition.CopyAs(prefix + "3", extent: name.Definition.Extent)).Visible = false;
+                view.AddControl(name.Definition.CopyAs(prefix + "3", -1, name.Definition.Extent)).Visible = false;
         }
     }
 
@@ -318,7 +318,7 @@ public sealed class CharacterScreen(GameWorld world, GuiResources gui,
             // Only while the same character is still the level-up target.
             if (!yes || CharacterScreenRules.LevelUpTarget(world, world.Campaign.Menu) != leader) return;
 
-            var added = world.AutoLevelUp(leader);
+            var added = world.AutoLevelUp(leader, true);
             ConsoleLog.Print($"auto level-up: {leader} +{added} levels, now {LevelRules.TotalLevel(leader)}");
             Refresh(view);
         }

@@ -95,7 +95,7 @@ public partial class ComputerPanel : Control
         _panelBox = new Control { MouseFilter = MouseFilterEnum.Ignore };
         _original.AddChild(_panelBox);
 
-        _view = GuiView.CreateForGame(gui, "computer");
+        _view = GuiView.Create(gui, "computer");
         if (_view != null)
         {
             _panelBox.AddChild(_view);
@@ -125,7 +125,7 @@ public partial class ComputerPanel : Control
             obscure?.GetParent().MoveChild(obscure, -1);
         }
 
-        _feedView = GuiView.CreateForGame(gui, "computercamera");
+        _feedView = GuiView.Create(gui, "computercamera");
         if (_feedView != null)
         {
             _feedView.Visible = false;

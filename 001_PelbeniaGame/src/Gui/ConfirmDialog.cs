@@ -270,7 +270,7 @@ public partial class ConfirmDialog : Node, IModalPrompt, IModalPadPrompt, IModal
 
   #region API
 
-  public void Show(string text, bool withCancel, Action<bool> done = null,
+  public void Show(string text, bool withCancel = false, Action<bool> done = null,
     string okText = null, string icon = null, string font = null, string kind = null,
     Func<bool> escape = null, string cancelText = null, Func<GuiRect, GuiRect> place = null,
     Rect2? frame = null, string title = null, UiDialogBox.BoxIcon? boxIcon = null,

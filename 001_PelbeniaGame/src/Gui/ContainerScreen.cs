@@ -824,15 +824,15 @@ public partial class ContainerScreen : Node, IModalPrompt, IModalPadPrompt, IOri
                 _gui.ItemIcon( ItemRules.Icon( _world, item ) ?? "" ),
                 _world.DisplayText( ContainerRules.RowName( item ) ),
                 "",
-                state: UiItemRowState.Rest,
-                quantity: item.StackSize,
-                tint: "",
-                amount: null,
-                stepper: null,
-                badgeRole: UiColorRole.None,
-                nameRole: UiColorRole.None,
-                extraInfo: null,
-                selectable: false ) );
+                State: UiItemRowState.Rest,
+                Count: item.StackSize,
+                Value: "",
+                Chain: null,
+                Stepper: null,
+                RestText: UiColorRole.None,
+                IconTint: UiColorRole.None,
+                Lines: null,
+                Heading: false ) );
         }
         _list.SetRows( _rowData );
         ShowFocus();

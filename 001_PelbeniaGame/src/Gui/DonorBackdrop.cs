@@ -96,7 +96,7 @@ internal sealed class DonorBackdrop
                     // 56x8 file units converted to texels.
                     var exempt = new List<BackdropSlotCover.Box>();
                     foreach (var node in view.Controls)
-                        if (node.Definition.Type is GuiControlType.Slot1Btn or GuiControlType.Slot2Btn
+                        if (node.Definition.Type is GuiControlType.Button
                             && BackdropSlotCover.TexelBox(area, border.FillStyle, width, height, node.Definition.Extent) is { } hole)
                             exempt.Add(hole);
 
@@ -164,7 +164,7 @@ internal sealed class DonorBackdrop
     {
         foreach (var node in _view.Controls)
             if (node.Visible && !node.PadHinted && !own(node)
-                && (node.Definition.Type is GuiControlType.Slot1Btn or GuiControlType.Slot2Btn
+                && (node.Definition.Type is GuiControlType.Button
                     || node.Definition.Type is GuiControlType.Label or GuiControlType.ListBox && HasText(node))
                 && BackdropSlotCover.TexelBox(_area, _fillStyle, _width, _height, RectOf(node)) is { } box
                 && box.Right >= plate.Bounds.Left - 1 && box.Left <= plate.Bounds.Right + 1

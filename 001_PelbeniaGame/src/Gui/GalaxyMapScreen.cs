@@ -190,7 +190,7 @@ public partial class GalaxyMapScreen : Node, IModalPrompt, IModalPadPrompt
             string name2 = PlanetName(planet);
             bool pickable = State.Pickable(row);
             if (pickable)
-                _rowData.Add(new UiItemRowData(icon, name2, rarity: 1));
+                _rowData.Add(new UiItemRowData(icon, name2, Count: 1));
             _markers.Add(new UiGalaxyMarker(row, _markerAt[row], icon, name2, pickable));
         }
         // Only the pickable planets have rows in the list.
@@ -501,8 +501,7 @@ public partial class GalaxyMapScreen : Node, IModalPrompt, IModalPadPrompt
             string state = marker.Row == view.Markers.Selected ? "selected" :
                 marker.Row == view.Markers.Hovered ? "hovered" : marker.Pickable ? "rest" : "greyed";
             sb.Append(FormattableString.Invariant(
-                $"\nplanet.{marker.Row}=\"{marker.Name}\" {state} pickable={(marker.Pickable ? 1 : 0)} " +
-                $"centre={centre.X:0},{centre.Y:0}"));
+                $"\nplanet.{marker.Row}=\"{marker.Name}\" {state} pickable={(marker.Pickable ? 1 : 0)} centre={centre.X:0},{centre.Y:0}"));
         }
         return sb.ToString();
     }

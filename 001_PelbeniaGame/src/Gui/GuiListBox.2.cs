@@ -27,7 +27,7 @@ public partial class GuiListBox : GuiControlNode, IUiProbeParts
     /// A global row index maps to the row node at index minus _first. Rows scrolled off, hidden, or
     /// past the end of the items give null.
     /// </summary>
-    public (Godot.Control Part, Godot.Rect2 Rect)? ProbePart(string kind, int index) =>
+    public (Godot.Control, Godot.Rect2)? ProbePart(string kind, int index) =>
         index - _first is var local && kind == "row" && index >= 0 && index < _items.Count && local >= 0 && local < _rows.Count && _rows[local].Visible
             ? ((Godot.Control)_rows[local], new Godot.Rect2(Godot.Vector2.Zero, _rows[local].Size))
             : null;
@@ -390,7 +390,7 @@ public partial class GuiListBox : GuiControlNode, IUiProbeParts
         {
             return null;
         }
-        var rowHeight = FixedRowHeight ?? (PrototypeHeight ? proto.Extent.Height : null)
+        var rowHeight = FixedRowHeight ?? (PrototypeHeight ? proto.Extent.Height : (int?)null)
             ?? (_allIconRows ? proto.Extent.Height : null);
         // When not even one row of this height fits, the list falls back to the variable-height
         // layout.

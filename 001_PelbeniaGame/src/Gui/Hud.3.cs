@@ -279,7 +279,7 @@ public partial class Hud : Node, IHudPadSource
         UpdateSolo();
         UpdateStealth();
         // The target's badge under the band: extra panel controls, built once.
-        if (TargetWidget == TargetWidgetMode.Floating && !UsesPelbeniaView && !PadViewShown && _cornerPanel == null)
+        if (TargetWidget == TargetWidgetMode.Cornered && !UsesPelbeniaView && !PadViewShown && _cornerPanel == null)
             _cornerPanel = BuildCornerPanel();
         _gutter.Update(_view);
         // The top row is placed after the corner panel exists, so it can keep clear of it.
@@ -386,7 +386,7 @@ public partial class Hud : Node, IHudPadSource
                 if (_queueIcons[i] != _queueEntries[i])
                 {
                     _queueIcons[i] = _queueEntries[i];
-                    (string? decorator, string action) = Pelbenia.Core.World.CombatRules.QueueIcon(_world, _queueEntries[i]);
+                    (string? decorator, string action) = Pelbenia.Core.World.CombatRules.QueueIcon(_world, _queueEntries[i].GetValueOrDefault());
                     // The decorator texture is preferred; the action's texture is the fallback
                     // when there is no decorator or it fails to load.
                     _queueTextures[i] = (decorator == null ? null : _gui.Texture(decorator)) ?? _gui.Texture(action);

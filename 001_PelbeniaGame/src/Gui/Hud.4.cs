@@ -315,7 +315,7 @@ public partial class Hud : Node, IHudPadSource
                 (int)MathF.Round(extent.Width * ratio),
                 (int)MathF.Round(extent.Height * ratio));
 
-            var node = _view.AddControl(def.CopyAs(tag, rect: rect));
+            var node = _view.AddControl(def.CopyAs(tag, -1, rect));
             // Copies start hidden and never take clicks, so they do not catch the pointer meant
             // for the world.
             node.Visible = false;

@@ -137,7 +137,7 @@ public partial class Hud : Node, IHudPadSource
         {
             if (_view.Find(tag + "0") is not { } source) continue;
             var extent = source.Definition.Extent;
-            extent.Left -= step;
+            extent = extent with { Left = extent.Left - step };
             var copy = _view.AddControl(source.Definition.CopyAs(tag + number, -1, extent, null, null));
             // Each copy is anchored like its source so that it keeps its offset when the view is
             // resized.
@@ -172,7 +172,7 @@ public partial class Hud : Node, IHudPadSource
                 {
                     // A behaviour with no icon keeps a null placeholder so that _barIcons[box]
                     // stays index-aligned with _bar[box].
-                    if (entry.IsBehaviour && string.IsNullOrEmpty(entry.Icon))
+                    if (entry.AiState is not null && string.IsNullOrEmpty(entry.Icon))
                     {
                         _barIcons[box].Add(null!);
                         continue;
@@ -457,7 +457,7 @@ public partial class Hud : Node, IHudPadSource
 
     #region Targeting
     const uint SelfStrRef = 38005;
-    BoxKey _boxKey = BoxKey.None;
+    BoxKey _boxKey = default;
     Interactable? _boxTarget;
     HudTargetKind _boxTargetKind = HudTargetKind.None;
     const float BoxFlashSeconds = 0.1f;

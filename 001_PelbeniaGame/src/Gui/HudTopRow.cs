@@ -144,6 +144,40 @@ sealed class HudTopRow
             origin + new Vector2(at.Left, at.Top) * s, new Vector2(at.Width, at.Height) * s));
     }
 
+    /// Places the row against the map frame where it stands now, at the view's scale. A row that
+    /// would run into <paramref name="clip"/> (the corner target panel) moves down below it.
+    /// Nothing moves while the frame, the scale and the clip are as they were.
+    public void Place(Rect2? clip)
+    {
+        var scale = _view.Placement.Scale;
+        var origin = _mapFrame is { } frame ? frame.Position : new Vector2(_view.Layout.Root.Extent.Width * scale, 0);
+        if (_placedFor == (origin, scale, clip))
+        {
+            return;
+        }
+
+        _placedFor = (origin, scale, clip);
+        var drop = 0f;
+        if (clip is { } panel)
+        {
+            foreach (var (_, rect, _) in _places)
+            {
+                var placed = RectOf(origin, rect, scale);
+                if (placed.Intersects(panel))
+                {
+                    drop = Math.Max(drop, panel.End.Y - placed.Position.Y);
+                }
+            }
+        }
+
+        foreach (var (node, rect, _) in _places)
+        {
+            var placed = RectOf(origin + new Vector2(0, drop), rect, scale);
+            node.Position = placed.Position;
+            node.Size = placed.Size;
+        }
+    }
+
     /// The pause menu stands on the bottom of the map window.
     /// <paramref name="padMapBottom"/> is the one this row computed; <c>null</c>
     /// takes the bottom of the map frame itself.

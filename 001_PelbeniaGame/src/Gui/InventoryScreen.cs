@@ -39,7 +39,7 @@ public sealed class InventoryScreen : MenuScreen
 
     private InventoryFilter Filter
     {
-        get => InventoryRules.OriginalFilter(_world.Campaign.InventoryFilter);
+        get => InventoryRules.OriginalFilter(_world.Campaign.InventoryFilter ?? InventoryFilter.All);
         set => _world.Campaign.InventoryFilter = value;
     }
 
@@ -475,7 +475,7 @@ public partial class ItemButtonRow : GuiControlNode
             var width = text.Length < 3 ? 21 : 42;
             var rect = new Rect2((SquareSize - width) * Scale, CountTop * Scale, width * Scale, CountHeight * Scale);
             DrawText(text,
-                countText with { Font = "fnt_d16x16", Alignment = Pelbenia.Core.Formats.Gui.GuiAlign.Right },
+                countText with { Font = "fnt_d16x16", Alignment = 4 },
                 rect,
                 Pelbenia.Game.Gui.GuiControlNode.GuiBlue);
         }

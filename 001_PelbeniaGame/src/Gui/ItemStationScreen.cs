@@ -499,8 +499,8 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
             // The skill line: the entry's skill and its value.
             var skill = selected == null ? null : creation.CurrentSkill(selected);
             view.SetSkill(_texts.GetValueOrDefault("LBL_BAR3", "Current Skill:"), skill is { } current
-                ? string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{current.Name} ({current.Value})") : "",
-                skill?.Unlocked ?? true);
+                ? string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{current.Name} ({current.Rank})") : "",
+                skill?.Enabled ?? true);
         }
         view.SetStats(_gui!.String(creation.CostLabelStrRef),
             selected == null ? "" : creation.Cost(selected).ToString(System.Globalization.CultureInfo.InvariantCulture),

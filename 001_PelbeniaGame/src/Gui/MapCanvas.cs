@@ -86,7 +86,7 @@ public partial class MapCanvas : GuiBlendedControl {
         }
     }
 
-    public void Initialize(GameWorld world, GuiResources gui, MapNoteList notes, GuiControlNode? frame) {
+    public void Initialize(GameWorld world, GuiResources gui, MapNoteList notes, GuiControlNode? frame = null) {
         (_world, _gui, _notes, _frame) = (world, gui, notes, frame);
         ClipContents = true;
         MouseFilter = MouseFilterEnum.Stop;

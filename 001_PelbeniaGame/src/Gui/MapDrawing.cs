@@ -26,7 +26,8 @@ internal static class MapDrawing
             {
                 if (area.IsSet(gx, gy))
                     continue;
-                item.DrawTextureRect(dot, new Rect2(origin + area.PointPixel(gx, gy) - size / 2, size), false, modulate);
+                var point = area.PointPixel(gx, gy);
+                item.DrawTextureRect(dot, new Rect2(origin + new Vector2(point.X, point.Y) - size / 2, size), false, modulate);
             }
         }
     }

@@ -17,11 +17,15 @@ internal sealed class OptionsScreen(OptionsHost host) : MenuScreen
     public override void Refresh(GuiView view)
     {
         if (_hub is null) return;
-        // The hub shares the tab's view; coming back to the tab shows it again as it was.
+        // The hub is attached to the tab's view once and stays there; coming back to the tab
+        // shows it again.
         if (Host.Count == 0) Host.Push(_hub, view);
         else if (Host.Top == _hub) _hub.Reopened();
     }
 
-    /// <summary>Leaving the tab closes the hub and every panel over it.</summary>
-    public override void Hidden() => Host.Clear();
+    /// <summary>Leaving the tab closes the panels opened over the hub.</summary>
+    public override void Hidden()
+    {
+        while (Host.Count > 1 && Host.Top is { } panel) Host.Pop(panel);
+    }
 }

@@ -1125,6 +1125,23 @@ public sealed partial class OriginalPadHints
 	}
 
 	/// <summary>
+	/// Stack the hints one to a row down the hinted buttons' area, each row centred, or starting at
+	/// <paramref name="left"/> to line up with a list's rows.
+	/// </summary>
+	private void Rows(GuiRect union, int glyph, int minHeight, int count, int? left)
+	{
+		// The area is shared out in equal rows, none shorter than the glyph or the shortest button.
+		var row = Math.Max(glyph, Math.Max(minHeight, union.Height / Math.Max(1, count)));
+		for (var i = 0; i < count; i++)
+		{
+			var width = Math.Min(_widths[i], union.Width);
+			var x = left ?? union.Left + (union.Width - width) / 2;
+			var y = union.Top + i * row + (row - glyph) / 2;
+			Place(_buttons[_order[i]], x, y, width, glyph);
+		}
+	}
+
+	/// <summary>
 	/// The centre of the band the button's plate drew, where one was found close to the button.
 	/// </summary>
 	private float? BandCentre(GuiControlNode button)

@@ -89,7 +89,7 @@ internal sealed class OriginalPadHud : IDisposable
                 continue;
             var e = controlNode.Definition.Extent;
             var copy = controlNode.Definition.CopyAs(
-                PcGroupCopyTags[Array.IndexOf(PcGroupTags, tag)],
+                PcGroupCopyTags[Array.IndexOf(PcGroupTags, tag)], -1,
                 extent: new GuiRect((int)MathF.Round(e.Left * scale), (int)MathF.Round(e.Top * scale),
                     (int)MathF.Round(e.Width * scale), (int)MathF.Round(e.Height * scale)));
             var controlNode2 = view.AddControl(copy);
@@ -267,7 +267,7 @@ internal sealed class OriginalPadHud : IDisposable
     private void PlaceMinimap()
     {
         var vp = View.Size;
-        var factor = View.Placement.Factor;
+        var factor = View.Placement.Scale;
         // Placement runs only once the factor is positive and again only when the view size or the
         // factor changes.
         if (factor <= 0 || vp == _mapPlacedFor.Size && factor == _mapPlacedFor.Factor)
@@ -281,7 +281,7 @@ internal sealed class OriginalPadHud : IDisposable
 
     // The map frame's bottom in screen pixels, ring included.
     public float? MapFrameBottom =>
-        _mapView is { } v ? v.Position.Y + v.Size.Y + _mapRing * View.Placement.Factor : null;
+        _mapView is { } v ? v.Position.Y + v.Size.Y + _mapRing * View.Placement.Scale : null;
 
     // Re-seated whenever the view's size changes.
     private Vector2 _noticesPlacedFor = new(-1, -1);
@@ -294,7 +294,7 @@ internal sealed class OriginalPadHud : IDisposable
         _noticesPlacedFor = vp;
         foreach (var child in _notices)
             if (child != null) View.Move(child, child.Definition.Extent);
-        var factor = View.Placement.Factor;
+        var factor = View.Placement.Scale;
         var ring = _mapRing * factor;
         var frame = new Rect2(_mapView.Position, _mapView.Size).Grow(ring + 4 * factor);
         var clear = false;
@@ -377,7 +377,7 @@ internal sealed class OriginalPadHud : IDisposable
             {
                 var control = PartArray(part)[added]!.Definition;
                 var rect = control.Extent;
-                var clone = view.AddControl(control.CopyAs(BoxTag(part, c + 1),
+                var clone = view.AddControl(control.CopyAs(BoxTag(part, c + 1), -1,
                     extent: new GuiRect(rect.Left + shift, rect.Top, rect.Width, rect.Height)));
                 clone.Clickable = false;
                 clone.IgnoresHover = true;
@@ -757,7 +757,7 @@ internal sealed class OriginalPadHud : IDisposable
     /// <summary>Places the pc's floating target group as one block, below the map border and above the panel.</summary>
     private void PlaceTarget(bool health)
     {
-        var factor = View.Placement.Factor;
+        var factor = View.Placement.Scale;
         var min = new Vector2(float.MaxValue, float.MaxValue);
         var max = new Vector2(float.MinValue, float.MinValue);
         for (var i = 0; i < _pcGroup.Length; i++)

@@ -393,7 +393,7 @@ public sealed class OriginalPadInput
         => Describe(host, view, focus, Tag(selected));
 
     /// <summary>The same, with the selected control given by its tag.</summary>
-    public static string Describe(string host, GuiView? view, GuiControlNode? focus, string? selected)
+    public static string Describe(string host, GuiView? view, GuiControlNode? focus, string? selected = null)
         => $"padfocus: host={host} gui={view?.GuiName ?? "-"} focus={Tag(focus)} selected={(string.IsNullOrEmpty(selected) ? "-" : selected)}";
 
     /// <summary>

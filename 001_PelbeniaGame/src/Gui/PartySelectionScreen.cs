@@ -73,6 +73,9 @@ public partial class PartySelectionScreen : Node, IModalPrompt, IModalPadPrompt,
 
     public bool PelbeniaShown => _pelbeniaShown && _selection != null;
 
+    /// <summary>Whether the selection is on screen in either view.</summary>
+    public bool SelectionShown => PelbeniaShown || OriginalShown;
+
     /// <summary>
     /// Builds the prompt window on first use; null where there is no layer or menu to build it for.
     /// </summary>
@@ -86,7 +89,7 @@ public partial class PartySelectionScreen : Node, IModalPrompt, IModalPadPrompt,
         _pelbeniaRoot = new UiRoot { Name = Name + "Pelbenia", Visible = false };
         layer.AddChild(_pelbeniaRoot);
         var view = Ui.Menu.UiPartySelectionScreen.Create();
-        view.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        view.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
         _pelbeniaRoot.AddChild(view);
         // The window is fitted inside its root with a 20 pixel margin.
         _pelbeniaRoot.FitTo(20f, view.GetNode<Control>("Window"));
@@ -296,10 +299,10 @@ public partial class PartySelectionScreen : Node, IModalPrompt, IModalPadPrompt,
         _view = GuiView.Create(gui, "partyselection");
         if (_view == null) return;
 
-        _root = new Control { Visible = false, MouseFilter = MouseFilterEnum.Stop };
-        _root.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
-        var cover = new ColorRect { Color = Colors.Black, MouseFilter = MouseFilterEnum.Ignore };
-        cover.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        _root = new Control { Visible = false, MouseFilter = Control.MouseFilterEnum.Stop };
+        _root.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
+        var cover = new ColorRect { Color = Colors.Black, MouseFilter = Control.MouseFilterEnum.Ignore };
+        cover.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
         _root.AddChild(cover);
         _view.StretchBackground = true;
         _root.AddChild(_view);
@@ -441,7 +444,7 @@ public partial class PartySelectionScreen : Node, IModalPrompt, IModalPadPrompt,
         if (result.Value == PartyToggle.Refused)
         {
             GuiControlNode.PlaySound(15);
-            _ = _confirm!.Show(_gui!.String(selection.LastMessage), false);
+            _confirm!.Show(_gui!.String(selection.LastMessage), false);
         }
         Refresh();
     }
@@ -457,7 +460,7 @@ public partial class PartySelectionScreen : Node, IModalPrompt, IModalPadPrompt,
             return;
         }
         GuiControlNode.PlaySound(15);
-        _ = _confirm!.Show(_gui!.String(ok.ConfirmStrRef), true, yes =>
+        _confirm!.Show(_gui!.String(ok.ConfirmStrRef), true, yes =>
         {
             // The selection is compared again because the dialog answers later; if this selection
             // has finished or another has opened meanwhile, a late yes is dropped.
@@ -475,7 +478,7 @@ public partial class PartySelectionScreen : Node, IModalPrompt, IModalPadPrompt,
             return;
         }
         GuiControlNode.PlaySound(15);
-        _ = _confirm!.Show(_gui!.String(42405), false);
+        _confirm!.Show(_gui!.String(42405), false);
     }
 
     /// <summary>

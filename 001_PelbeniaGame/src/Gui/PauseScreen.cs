@@ -121,8 +121,8 @@ public partial class PauseScreen : Node
         if (PanelTop() is { } top)
         {
             // below the dialogue's top, aligned to the HUD gutter on the right
-            y += (int)MathF.Ceiling((top - _view.Design.Origin.Y) / scale);
-            var hx = (int)((_view.Size.X - OriginalHudGutter.Margin(_view.Size) - _view.Design.Origin.X) / scale);
+            y += (int)MathF.Ceiling((top - _view.Design.Offset.Y) / scale);
+            var hx = (int)((_view.Size.X - OriginalHudGutter.Margin(_view.Size) - _view.Design.Offset.X) / scale);
             x = hx - _view.Layout.Root.Extent.Width;
         }
         _view.PanelPosition = new Vector2I(x, y);
@@ -134,7 +134,7 @@ public partial class PauseScreen : Node
         // Only the IceBattle install with a running mini-game supplies a hint; PvP offers
         // forfeiting, others unpausing.
         if (world.Data.Install.Game != GameKind.TSL || world.MiniGame is not { } mode) return null;
-        return mode.Type == MiniGameType.TSL ? ForfeitStrRef : UnpauseMiniGameStrRef;
+        return mode.Type == (int)MiniGameType.TSL ? ForfeitStrRef : UnpauseMiniGameStrRef;
     }
 
     void Refresh()

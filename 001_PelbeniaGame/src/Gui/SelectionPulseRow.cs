@@ -71,7 +71,7 @@ public partial class SelectionPulseRow : GuiControlNode
             var frameTint = RowFrameTint(lit);
             // The frame colour is passed as RGB only; its alpha comes from the separate alpha
             // argument, FrameAlpha times the pulse.
-            DrawFrame(frame.Value with { Color = new System.Numerics.Vector3(frameTint.R, frameTint.G, frameTint.B) },
+            DrawFrame(frame with { Color = new System.Numerics.Vector3(frameTint.R, frameTint.G, frameTint.B) },
                       rect, FrameAlpha(lit) * alpha);
         }
 

@@ -153,7 +153,7 @@ public partial class SkillInfoPopup : Node, IModalPrompt, IModalPadPrompt, IOrig
         // that view's pad polling through Tick.
         if (!_pelbeniaShown || _box == null) { SetProcess(true); return _originalPad.Feed(e, this); }
         var command = _nav.Feed(e);
-        if (command is UiNavCommand.Back or UiNavCommand.Return) Finish();
+        if (command is UiNavCommand.Back or UiNavCommand.Accept) Finish();
         // Every event is consumed while the shell is open, including unhandled ones.
         return true; // modal: nothing under the popup sees the input.
     }
@@ -171,8 +171,8 @@ public partial class SkillInfoPopup : Node, IModalPrompt, IModalPadPrompt, IOrig
         return true;
     }
     bool IOriginalPadHost.PadCommand(UiNavCommand command) =>
-        command is UiNavCommand.Accept or UiNavCommand.Cancel or UiNavCommand.Start;
-    string IOriginalPadHost.PadHint(UiNavCommand command) => command is UiNavCommand.Back or UiNavCommand.Return ? "BTN_OK" : null;
+        command is UiNavCommand.Accept or UiNavCommand.Back or UiNavCommand.Start;
+    string IOriginalPadHost.PadHint(UiNavCommand command) => command is UiNavCommand.Back or UiNavCommand.Accept ? "BTN_OK" : null;
 
     // Modal input routing: while a popup is visible, node input goes to it.
     public bool IsOpen => _view?.Visible == true || _pelbeniaShown;

@@ -57,7 +57,7 @@ public partial class SoloModeQuery : Node
             // not the toggle happened.
             IsOpen = false;
             _world.Unpause(PauseSource.Menu);
-        }, sender: "solo-query");
+        }, kind: "solo-query");
         return true;
     }
 }

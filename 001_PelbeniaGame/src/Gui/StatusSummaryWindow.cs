@@ -250,7 +250,7 @@ public partial class StatusSummaryWindow : Node, IModalPrompt, IModalPadPrompt
         // shown. Once it is shown, every pad event is consumed.
         if (!_pelbeniaShown || _box is null) return false;
         UiNavCommand command = _nav.Feed(e);
-        if (command is UiNavCommand.MenuAccept or UiNavCommand.MenuCancel)
+        if (command is UiNavCommand.Accept or UiNavCommand.Back)
             Close(playSound: true);
         return true;
     }

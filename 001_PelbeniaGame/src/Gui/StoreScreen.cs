@@ -644,7 +644,7 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
     static void BindRow(GuiControlNode node, GuiRow row)
     {
         if (node is not ItemButtonRow button || row.Data is not ItemObject item) return;
-        button.Bind(EquipRowState.Usable, item.Infinite ? 1 : item.StackSize);
+        button.Bind(EquipRowState.Usable, item.Infinite ? 1 : item.StackSize, 1f, false);
         button.TextColor = row.Selected ? SelectedText : null;
         button.Pulse = row.Selected;
     }

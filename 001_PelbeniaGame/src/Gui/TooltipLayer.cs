@@ -225,8 +225,8 @@ public partial class TooltipLayer : CanvasLayer
             }
 
             if (_uiOwner is { Live: true } uo && _uiBox != null && _uiRoot != null && UiTooltip.TextOf(uo.Control, uo.Part) is { } grown
-                && grown.Text is { Length: > 0 } t && t != _uiBox.Text)
-                _uiBox.SetText(t, grown.Title, _uiRoot.UiScaleFactor);
+                && grown.text is { Length: > 0 } t && t != _uiBox.Text)
+                _uiBox.SetText(t, grown.title, _uiRoot.UiScaleFactor);
         }
     }
 

@@ -216,7 +216,7 @@ namespace Pelbenia.Game.Gui
                 // In list mode only the slot the list was opened from is marked open. Otherwise
                 // the selected slot is marked focused.
                 var state = list
-                    ? (slot == _m.ListSlot ? UiSlotState.Open : UiSlotState.Rest)
+                    ? (slot == _m.ListSlot ? UiSlotState.Selected : UiSlotState.Rest)
                     : (slot == _m.SelectedSlot ? UiSlotState.Focused : UiSlotState.Rest);
                 ShowSlot(view, slot, picture, slotAlpha, state, scanned ? _m.EmptyArt(category, slot) : null);
             }
@@ -316,7 +316,7 @@ namespace Pelbenia.Game.Gui
             if (cell != null)
             {
                 _pictures[slot] = "workbench/" + art;
-                view.ShowSlot(slot, cell, alpha, state, workbench: true);
+                view.ShowSlot(slot, cell, alpha, state, art: true);
                 return;
             }
 

@@ -418,7 +418,7 @@ namespace Pelbenia.Game.Launcher
         {
             // Setting the variable to "0" turns the hold off; any other value, or none, keeps it
             // on.
-            if (_process!.HasExited || Environment.GetEnvironmentVariable("PELBENIA_LAUNCHER_EXIT_HOLD") == "0")
+            if (_process!.HasExited || System.Environment.GetEnvironmentVariable("PELBENIA_LAUNCHER_EXIT_HOLD") == "0")
             {
                 return;
             }
@@ -454,7 +454,7 @@ namespace Pelbenia.Game.Launcher
         private static void StallOnPurpose()
         {
             // An unset, unparsable, zero or negative value returns at once.
-            if (!int.TryParse(Environment.GetEnvironmentVariable("PELBENIA_LAUNCHER_STALL"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var ms) || ms <= 0)
+            if (!int.TryParse(System.Environment.GetEnvironmentVariable("PELBENIA_LAUNCHER_STALL"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var ms) || ms <= 0)
             {
                 return;
             }

@@ -71,7 +71,7 @@ public sealed partial class LauncherScreen : Control
         lines.Add($"frames_drawn={Engine.GetFramesDrawn()}");
         // Each figure is shifted right by 20 bits, giving whole mebibytes: 5,242,880 bytes becomes
         // 5.
-        lines.Add($"memory=managed {GC.GetTotalMemory(false) >> 20} MB, engine {OS.GetStaticMemoryUsage() >> 20} MB, video {(long)Performance.GetMonitor(Performance.Monitor.RenderVideoMemUsed) >> 20} MB, process {Environment.WorkingSet >> 20} MB");
+        lines.Add($"memory=managed {GC.GetTotalMemory(false) >> 20} MB, engine {OS.GetStaticMemoryUsage() >> 20} MB, video {(long)Performance.GetMonitor(Performance.Monitor.RenderVideoMemUsed) >> 20} MB, process {System.Environment.WorkingSet >> 20} MB");
         lines.Add("controls=" + string.Join(',', ShownControls()));
         DescribeOffer(lines);
         lines.Add("steam_launch=" + (SteamLaunchByOptions ? "options" : "dll") + ' ' +

@@ -48,13 +48,13 @@ public sealed partial class LauncherScreen : Control
         {
             // A mod that has turned-on parts is listed once per part and never again as a plain
             // title.
-            var theirs = subs.Where(s => s.mod.Id == mod.Id).ToList();
+            var theirs = subs.Where(s => s.entry.Id == mod.Id).ToList();
             if (theirs.Count == 0) lines.Add(Title(mod));
-            else lines.AddRange(theirs.Select(s => $"{Title(s.mod)}: {s.part}"));
+            else lines.AddRange(theirs.Select(s => $"{Title(s.entry)}: {s.submod}"));
         }
         // Parts whose mod is not among those switched on are listed after the others, so a part of
         // a mod that was already on still appears in the notice.
-        lines.AddRange(subs.Where(s => !also.Any(e => e.Id == s.mod.Id)).Select(s => $"{Title(s.mod)}: {s.part}"));
+        lines.AddRange(subs.Where(s => !also.Any(e => e.Id == s.entry.Id)).Select(s => $"{Title(s.entry)}: {s.submod}"));
         return lines;
     }
 
@@ -103,7 +103,7 @@ public sealed partial class LauncherScreen : Control
         // These part ids feed only the log line, as "mod/part", after the mods that change with
         // the tick.
         var subIds = on
-            ? Mods.ModChoices.SubmodsTurnedOn(catalog, requirements, settings, entry).Select(s => s.mod.Id + "/" + s.part).ToList()
+            ? Mods.ModChoices.SubmodsTurnedOn(catalog, requirements, settings, entry).Select(s => s.entry.Id + "/" + s.submod).ToList()
             : [];
         Confirm(message, on ? Strings.T("launcher.mods.turn_on") : Strings.T("launcher.mods.turn_off"),
             () =>
@@ -224,7 +224,7 @@ public sealed partial class LauncherScreen : Control
         if (mod.Description.Length > 0 && !Mods.ModInstaller.IsInstallNote(mod.Description)) lines.Add(mod.Description);
         // The save level comes from the requirements when they are loaded; before that, from the
         // mod's own setting.
-        if ((_requirements?.SaveLevel(entry.Id) ?? mod.OwnSaveLevel) is Mods.ModSaveLevel.NewGames)
+        if ((_requirements?.SaveLevel(entry.Id) ?? mod.OwnSaveLevel) is Mods.ModSaveLevel.NewGame)
             lines.Add(NewGameLine);
         if (entry.BuildProblem is { } buildProblem)
             foreach (var line in buildProblem.Split('\n'))
@@ -255,10 +255,10 @@ public sealed partial class LauncherScreen : Control
     /// </summary>
     private string FixReplaced(string fix, Mods.BlockedFix blocked) => blocked.Kind switch
     {
-        Mods.BlockedBy.MissingGameFile => Strings.T("launcher.mods.tooltip_fix_missing_game_file", fix),
-        Mods.BlockedBy.MissingModFile => Strings.T("launcher.mods.tooltip_fix_missing_mod_file", fix),
-        Mods.BlockedBy.NeedsNewerVersion => Strings.T("launcher.mods.tooltip_fix_needs_newer", fix),
-        Mods.BlockedBy.Override => Strings.T("launcher.mods.tooltip_fix_replaced_in_override", fix, blocked.ByFile ?? blocked.By),
+        Mods.BlockedBy.GameFiles => Strings.T("launcher.mods.tooltip_fix_missing_game_file", fix),
+        Mods.BlockedBy.ModFiles => Strings.T("launcher.mods.tooltip_fix_missing_mod_file", fix),
+        Mods.BlockedBy.ThisBuild => Strings.T("launcher.mods.tooltip_fix_needs_newer", fix),
+        Mods.BlockedBy.OverrideFolder => Strings.T("launcher.mods.tooltip_fix_replaced_in_override", fix, blocked.ByFile ?? blocked.By),
         _ when blocked.ByFolder is { } folder
             // A catalog mod's own folder: named by that mod's title.
             => _catalog?.Entries.FirstOrDefault(e => string.Equals(

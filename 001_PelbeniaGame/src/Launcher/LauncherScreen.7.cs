@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Pelbenia.Core.Game;
 using Pelbenia.Core.Install;
@@ -20,7 +21,8 @@ public sealed partial class LauncherScreen : Control
 {
     private async Task DownloadModAsync(RecommendedMod mod)
     {
-        await mod.DownloadAndInstallAsync(_paths.ModsFileContents(), ModDownloadProgress);
+        await RecommendedModDownloader.DownloadAndInstallAsync(mod, GameInstall.Open(Chosen(_modsGame)!.Path, _modsGame),
+            _paths.ModsDirectory(_modsGame), new LatestProgress(p => _modDownloadProgress = p), CancellationToken.None);
     }
 
     private void ShowModDownloadProgress()

@@ -81,7 +81,7 @@ public sealed partial class LauncherScreen : Control
         // Base entries come first in their rank order, then switched-on shipped mods; entries
         // without a mod, or base names with no matching non-workshop entry, are dropped.
         var fixedRows = settings.LoadOrder.Where(ModLoadHints.IsBase)
-            .OrderBy(name => ModLoadHints.BaseRank(name))
+            .OrderBy(name => ModLoadHints.Rank(name))
             .Select(name => catalog.Entries.FirstOrDefault(m => m.Workshop is null && m.Id == name))
             .OfType<ModEntry>()
             .Concat(own.Where(m => ModChoices.IsOn(settings, m)))

@@ -189,7 +189,7 @@ public static class LauncherWatchdog
     private static string CreateDump(string file)
     {
         if (!OperatingSystem.IsWindows()) return "the diagnostic port is only asked on Windows";
-        using var pipe = new NamedPipeClientStream(".", $"dotnet-diagnostic-{Environment.ProcessId}", PipeDirection.InOut);
+        using var pipe = new NamedPipeClientStream(".", $"dotnet-diagnostic-{System.Environment.ProcessId}", PipeDirection.InOut);
         // Connect throws TimeoutException after 5 s, which the caller turns into a reason.
         pipe.Connect(5000);    // a dead port must not hang what is already being reported
         var options = new MemoryStream();
@@ -246,7 +246,7 @@ public static class LauncherWatchdog
     /// </summary>
     public static int MiniDump(Process process, string file)
     {
-        using var stream = new FileStream(file, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
+        using var stream = new FileStream(file, FileMode.Create, System.IO.FileAccess.ReadWrite, FileShare.None);
         var wrote = MiniDumpWriteDump(process.Handle, (uint)process.Id, stream.SafeFileHandle, 0x1960, 0, 0, 0);
         var code = wrote ? 0 : Marshal.GetLastWin32Error();
         // The stream is closed first so the half-written file can be deleted; the error code was

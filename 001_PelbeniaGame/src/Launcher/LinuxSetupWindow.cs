@@ -200,7 +200,7 @@ public sealed partial class LinuxSetupWindow : ActionModal, IStandaloneLauncherW
     /// <summary>The path with a leading home folder shown as ~.</summary>
     private static string Shown(string path)
     {
-        var home = Environment.GetEnvironmentVariable("HOME") ?? "";
+        var home = System.Environment.GetEnvironmentVariable("HOME") ?? "";
         // A HOME of "/" or empty is ignored, or every path would become "~..."; the added "/"
         // keeps /home/al from matching /home/alex.
         return home.Length > 1 && path.StartsWith(home + "/", Ordinal) ? "~" + path[home.Length..] : path;

@@ -198,7 +198,7 @@ internal static class NativeWindow
         var title = new StringBuilder(256);
         GetWindowText(foreground, title, title.Capacity);
         GetWindowThreadProcessId(foreground, out var process);
-        var whose = foreground == Handle ? "ours" : process == (uint)Environment.ProcessId ? "this process" : $"process {process}";
+        var whose = foreground == Handle ? "ours" : process == (uint)System.Environment.ProcessId ? "this process" : $"process {process}";
         return $"foreground '{title}' ({whose})";
     }
 

@@ -138,7 +138,7 @@ public partial class AmbientOcclusionMask : SubViewport
             CullMask = _layer,
             Environment = new Godot.Environment
             {
-                BackgroundMode = Godot.Environment.BGMode.CustomColor,
+                BackgroundMode = Godot.Environment.BGMode.Color,
                 BackgroundColor = Colors.Black,
             },
             Compositor = new Compositor

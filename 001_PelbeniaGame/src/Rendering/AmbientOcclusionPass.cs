@@ -245,7 +245,7 @@ public partial class AmbientOcclusionPass : CompositorEffect
             if (!_seedPipeline.IsValid) return false;
         }
 
-        var list = rd.DrawListBegin(_seedFramebuffer, RenderingDevice.DrawFlags.Default, null, 1f, 0);
+        var list = rd.DrawListBegin(_seedFramebuffer, RenderingDevice.DrawFlags.DefaultAll, null, 1f, 0);
         rd.DrawListBindRenderPipeline(list, _seedPipeline);
         rd.DrawListDraw(list, false, 1, 3);
         rd.DrawListEnd();
@@ -258,7 +258,7 @@ public partial class AmbientOcclusionPass : CompositorEffect
         _maskFresh = 0;
         bool opaqueFresh = _opaqueFresh;
         _opaqueFresh = false;
-        if (_failed || effectCallbackType != (int)EffectCallbackType.PostTransparent) return;
+        if (_failed || effectCallbackType != (int)EffectCallbackTypeEnum.PostTransparent) return;
         if (SceneBuffers.Of(renderData) is not { } buffers || renderData.GetRenderSceneData() is not RenderSceneDataRD scene) return;
         if (_rd == null && !Initialize()) return;
         var rd = _rd;
@@ -473,7 +473,7 @@ public partial class AmbientOcclusionPass : CompositorEffect
             (_opaqueShader, _opaquePipeline) = Compile(OpaqueCode);
             (_opaqueMsShader, _opaqueMsPipeline) = Compile(OpaqueCode.Replace("#define MS 0", "#define MS 1"));
             var seedSource = new RDShaderSource { Language = RenderingDevice.ShaderLanguage.Glsl, SourceVertex = SeedVertexCode, SourceFragment = SeedFragmentCode };
-            var seedSpirv = rd.ShaderCompileSpirVFromSource(seedSource, printErrors: true);
+            var seedSpirv = rd.ShaderCompileSpirVFromSource(seedSource);
             if (!string.IsNullOrEmpty(seedSpirv.CompileErrorVertex) || !string.IsNullOrEmpty(seedSpirv.CompileErrorFragment))
                 throw new InvalidOperationException(seedSpirv.CompileErrorVertex + seedSpirv.CompileErrorFragment);
             _seedShader = rd.ShaderCreateFromSpirV(seedSpirv);
@@ -491,7 +491,7 @@ public partial class AmbientOcclusionPass : CompositorEffect
     private (Rid shader, Rid pipeline) Compile(string code)
     {
         var source = new RDShaderSource { Language = RenderingDevice.ShaderLanguage.Glsl, SourceCompute = code.Replace("VIEW_POS", ViewPosCode) };
-        var spirv = _rd.ShaderCompileSpirVFromSource(source, printErrors: true);
+        var spirv = _rd.ShaderCompileSpirVFromSource(source);
         if (!string.IsNullOrEmpty(spirv.CompileErrorCompute)) throw new InvalidOperationException(spirv.CompileErrorCompute);
         var shader = _rd.ShaderCreateFromSpirV(spirv);
         return (shader, _rd.ComputePipelineCreate(shader));

@@ -13,7 +13,7 @@ namespace Pelbenia.Game.Rendering;
 /// </summary>
 public partial class AnimatedModel
 {
-    private ForceSightLook _sightLook = ForceSightLook.None;
+    private ForceSightLook _sightLook = ForceSightLook.Plain;
     private Vector4 _sightColour;
     private MaterialFactory? _sightMaterials;
     private HeadLookController? _look;
@@ -51,6 +51,11 @@ public partial class AnimatedModel
         foreach (var child in Skeleton.GetChildren())
             if (child is MeshInstance3D caster && ShadowCasterMesh.Is(caster))
                 StealthDrawing.SetCaster(caster, on);
+        foreach (var attachment in _attachments)
+            if (attachment is not null && IsInstanceValid(attachment))
+                foreach (var child in attachment.GetChildren())
+                    if (child is MeshInstance3D caster && ShadowCasterMesh.Is(caster))
+                        StealthDrawing.SetCaster(caster, on);
         foreach (var caster in _danglyCasters)
             StealthDrawing.SetCaster(caster, on);
         StealthDrawing.Register(this, on);
@@ -68,7 +73,7 @@ public partial class AnimatedModel
         _sightLook = look;
         _sightColour = colour;
         _sightMaterials = materials;
-        bool tracked = look != ForceSightLook.None;
+        bool tracked = look != ForceSightLook.Plain;
         ForceSightDrawing.Track(this, tracked);
         if (tracked && ForceSightDrawing.Active)
             ApplyForceSight(true);
@@ -92,7 +97,7 @@ public partial class AnimatedModel
     /// <summary>Brings a mesh whose material changed back into the Force Sight look while the sight is on.</summary>
     public void RefreshForceSight(MeshInstance3D mesh)
     {
-        if (_sightMaterials is { } materials && _sightLook != ForceSightLook.None && ForceSightDrawing.Active)
+        if (_sightMaterials is { } materials && _sightLook != ForceSightLook.Plain && ForceSightDrawing.Active)
             ForceSightDrawing.SetMesh(mesh, true, _sightLook, _sightColour, materials);
     }
 

@@ -54,7 +54,7 @@ public static class CanopyGlass
     public static GlassLook Look(Core.Game.CanopyGlassMode mode) => mode switch
     {
         Core.Game.CanopyGlassMode.Off => GlassLook.Hidden,
-        Core.Game.CanopyGlassMode.Texture => GlassLook.Texture,
+        Core.Game.CanopyGlassMode.Original => GlassLook.Texture,
         _ => GlassLook.Procedural,
     };
 

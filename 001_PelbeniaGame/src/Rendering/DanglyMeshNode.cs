@@ -139,6 +139,27 @@ public partial class DanglyMeshNode : Node
             _shadowCaster.VisibilityChanged -= OnCasterVisibility;
     }
 
+    /// <summary>Steps the simulation by a frame at the mesh's world transform (in the game's space), under the
+    /// wind, and marks the surfaces for the next flush when a vertex moved; the bounding sphere follows the mesh.</summary>
+    internal void Step(float dt, WindField? wind)
+    {
+        if (!_target.IsInsideTree())
+            return;
+        var world = _target.GlobalTransform;
+        var game = new Transform3D(GameSpace.RootRotation, Godot.Vector3.Zero).AffineInverse() * world;
+        _position = GameSpace.N(game.Origin);
+        _orientation = GameSpace.N(game.Basis.GetRotationQuaternion());
+        if (_stepper.Advance(_simulation, dt, _position, _orientation, wind))
+        {
+            _drawDirty = true;
+            _shadowDirty = _shadow is not null;
+        }
+        var scale = world.Basis.Scale;
+        _worldCentre = GameSpace.N(world * _boundsCentre);
+        _worldRadius = _boundsRadius * Math.Max(scale.X, Math.Max(scale.Y, scale.Z));
+        _placed = true;
+    }
+
     /// <summary>Uploads the vertices a changed dirty flag asks for, once the frustum has been
     /// resolved.</summary>
     /// <remarks>A placed node in the main scene whose sphere is outside the frustum is not
@@ -196,8 +217,8 @@ public partial class DanglyMeshNode : Node
             // below would corrupt them.
             if ((format & Mesh.ArrayFormat.FlagCompressAttributes) != 0)
                 throw new InvalidOperationException("a dangly mesh must keep float positions");
-            var offset = (int)RenderingServer.MeshSurfaceGetFormatOffset(format, count, 0);
-            var stride = (int)RenderingServer.MeshSurfaceGetFormatVertexStride(format, count);
+            var offset = (int)RenderingServer.MeshSurfaceGetFormatOffset((RenderingServer.ArrayFormat)format, count, 0);
+            var stride = (int)RenderingServer.MeshSurfaceGetFormatVertexStride((RenderingServer.ArrayFormat)format, count);
             // Positions alone take 12 bytes a vertex, so the buffer is just the packed positions
             // and needs no read-back.
             if (stride == 12)

@@ -150,6 +150,49 @@ namespace Pelbenia.Game.Rendering
 				light.ParticleColour = Vector3.Zero;
 		}
 
+		/// <summary>
+		/// Picks the lamps the particles take this frame: the lit ones (effect lamps while effects are on), up to eight,
+		/// nearest the camera (its place in the game's space) first, written into the row vectors as 1-based table rows.
+		/// </summary>
+		public static void Update(Vector3 camera)
+		{
+			int n = 0;
+			int effectsLit = 0;
+			foreach (var light in Lights)
+			{
+				if (light.EffectLight && light.ParticleColour != Vector3.Zero)
+					effectsLit++;
+				if (Enabled && (!light.EffectLight || EffectsEnabled))
+					Collect(light, ref n);
+			}
+			EffectsLit = effectsLit;
+			var order = new int[n];
+			var distances = new float[n];
+			for (int i = 0; i < n; i++)
+			{
+				order[i] = i;
+				distances[i] = Vector3.DistanceSquared(Positions[i], camera);
+			}
+			Array.Sort(distances, order);
+			Shown = Math.Min(n, Written.Length);
+			int effects = 0;
+			bool changed = false;
+			for (int slot = 0; slot < Written.Length; slot++)
+			{
+				float code = slot < Shown ? Rows[order[slot]] + 1 : 0f;
+				if (slot < Shown && Effect[order[slot]])
+					effects++;
+				changed |= Written[slot] != code;
+				Written[slot] = code;
+			}
+			EffectsShown = effects;
+			if (!changed)
+				return;
+			EnsureGlobals();
+			RenderingServer.GlobalShaderParameterSet(RowsParams[0], new Vector4(Written[0], Written[1], Written[2], Written[3]));
+			RenderingServer.GlobalShaderParameterSet(RowsParams[1], new Vector4(Written[4], Written[5], Written[6], Written[7]));
+		}
+
 		/// <summary>Adds a lit lamp's row, position and kind to the lists.</summary>
 		private static void Collect(SceneLight light, ref int n)
 		{

@@ -126,10 +126,10 @@ public partial class EmitterNode
                         ref p.Position, ref p.Velocity, ref p.Direction,
                         previous, target, dt, gravityStrength, startZone,
                         endZone);
-                    if (outcome != EmitterP2P.GravityOutcome.InZone)
+                    if (outcome != EmitterP2P.GravityOutcome.Moved)
                         p.Age = p.Life;
                     if (outcome ==
-                        EmitterP2P.GravityOutcome.Threshold)
+                        EmitterP2P.GravityOutcome.KilledStop)
                     {
                         // On a threshold outcome the particle is put back where it started the
                         // step before the loop ends.
@@ -167,7 +167,7 @@ public partial class EmitterNode
 
             if (EmitterMotion.Collide(
                 ref p.Position, ref p.Velocity, p.CastStart,
-                collisionRadius, collider, ref normal))
+                collisionRadius, collider, out normal))
             {
                 Stick(p, normal);
                 // Chunks are lifted off the surface along the normal by the value of key 144.
@@ -282,14 +282,13 @@ public partial class EmitterNode
             {
                 // Fade is applied to a copy, so the cached curves keep their unfaded value.
                 if (FadeAlpha != 1)
-                    curves.Fade = FadeAlpha;
+                    curves = curves with { Fade = FadeAlpha };
                 return curves;
             }
         }
         if (FadeAlpha != 1)
         {
-            LifeCurves curves = _curves;
-            curves.Fade = FadeAlpha;
+            LifeCurves curves = _curves with { Fade = FadeAlpha };
             return curves;
         }
         return _curves;
@@ -587,7 +586,7 @@ public partial class EmitterNode
                 EmitterQuad.Axes(
                     _render, ref quad, p.Rotation, p.Stuck,
                     p.BirthX, p.BirthZ, p.Direction, _splat, camera.Y.Z,
-                    ref x, ref y2);
+                    out x, out y2);
                 if (_groundMark)
                     LayOnGround(p.Position, x, y2, size * globalScale,
                         sizeY * globalScale);

@@ -17,7 +17,7 @@ public partial class EmitterNode : MultiMeshInstance3D
     const int MaxParticles = 512;
     public const float SizeScale = 1.0f; // metres per engine sprite unit
 
-    MdlEmitter _emitter = new();
+    MdlEmitter _emitter = null!;
     EmitterRender _render;
     bool _explosion, _fountain, _single, _p2p, _bezier, _inherit, _bounce, _splat, _wind;
     bool _inheritVelocity, _chunk, _collides;
@@ -610,7 +610,7 @@ public partial class EmitterNode : MultiMeshInstance3D
             {
                 // The orientation is written only when Orientation reports one. Otherwise the
                 // chunk keeps its previous orientation.
-                if (EmitterChunks.Orientation(spin, particle.Stuck, particle.Direction, particle.Rotation, ref orientation))
+                if (EmitterChunks.Orientation(spin, particle.Stuck, particle.Direction, particle.Rotation, out orientation))
                     chunk.Orientation = orientation;
                 chunk.Place(particle.Position);
             }
@@ -827,8 +827,7 @@ public partial class EmitterNode : MultiMeshInstance3D
         if (_particles.Count == 0)
         {
             // The single particle is spawned at unit scale, whatever the owner's scale.
-            Frame unscaled = frame;
-            unscaled.Scale = 1f;
+            Frame unscaled = frame with { Scale = 1f };
             SpawnParticles(1, in unscaled, dt);
             return false;
         }

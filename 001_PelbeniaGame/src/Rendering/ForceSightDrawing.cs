@@ -134,7 +134,7 @@ public static class ForceSightDrawing
     public static void AddStatic(IReadOnlyList<MeshInstance3D> meshes, ForceSightLook look, System.Numerics.Vector4 colour, MaterialFactory materials)
     {
         // A set with no look or no meshes would never be drawn differently, so it is not kept.
-        if (look == ForceSightLook.None || meshes.Count == 0)
+        if (look == ForceSightLook.Plain || meshes.Count == 0)
         {
             return;
         }

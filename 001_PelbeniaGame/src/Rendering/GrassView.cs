@@ -205,6 +205,12 @@ public partial class GrassView : Node3D {
     }
 
     // clip planes of projection * inverse view, once per frame
+    // the viewport's active camera and where it stands in game space; null without one.
+    NVector3? CameraPosition(out Camera3D? camera) {
+        camera = GetViewport()?.GetCamera3D();
+        return camera is null ? null : SceneLighting.ToGame(camera.GlobalPosition);
+    }
+
     static void Frustum(Camera3D camera, Span<Plane> planes) {
         // Rows of projection * view give the clip planes in world space: w+x >= 0 is inside the
         // left plane, w-x >= 0 inside the right, and so on for y and z (Gribb-Hartmann
@@ -398,11 +404,11 @@ public partial class GrassView : Node3D {
         arrays.Dispose();
         // the arrays grow with capacity, not with the number of areas entered
         var format = mesh.SurfaceGetFormat(0);
-        var stride = (int)RenderingServer.MeshSurfaceGetFormatVertexStride(format, vertices);
-        var attributeStride = (int)RenderingServer.MeshSurfaceGetFormatAttributeStride(format, vertices);
-        var colorOffset = (int)RenderingServer.MeshSurfaceGetFormatOffset(format, vertices, (int)Mesh.ArrayType.Color);
-        var tex0 = (int)RenderingServer.MeshSurfaceGetFormatOffset(format, vertices, (int)Mesh.ArrayType.TexUV);
-        var tex1 = (int)RenderingServer.MeshSurfaceGetFormatOffset(format, vertices, (int)Mesh.ArrayType.TexUV2);
+        var stride = (int)RenderingServer.MeshSurfaceGetFormatVertexStride((RenderingServer.ArrayFormat)format, vertices);
+        var attributeStride = (int)RenderingServer.MeshSurfaceGetFormatAttributeStride((RenderingServer.ArrayFormat)format, vertices);
+        var colorOffset = (int)RenderingServer.MeshSurfaceGetFormatOffset((RenderingServer.ArrayFormat)format, vertices, (int)Mesh.ArrayType.Color);
+        var tex0 = (int)RenderingServer.MeshSurfaceGetFormatOffset((RenderingServer.ArrayFormat)format, vertices, (int)Mesh.ArrayType.TexUV);
+        var tex1 = (int)RenderingServer.MeshSurfaceGetFormatOffset((RenderingServer.ArrayFormat)format, vertices, (int)Mesh.ArrayType.TexUV2);
         // Fill and Sway upload raw NVector3 and Attribute bytes straight into the buffers. So the
         // layout must be 12-byte positions, plus a 20-byte attribute block with the colour at 0,
         // UV at 4 and UV2 at 12. This matches the Attribute struct packed to 1 byte. Anything else
@@ -447,8 +453,8 @@ public partial class GrassView : Node3D {
             var texture = _textures.Get(lightmap!);
             if (texture?.Texture is { } image) { material.SetShaderParameter("lightmap_tex", image); }
         }
-        // the immediate rule lights the blades itself from the room lights with the authored ambient and diffuse
-        if (rule == GrassBladeRule.Immediate) {
+        // the lit rule lights the blades itself from the room lights with the authored ambient and diffuse
+        if (rule == GrassBladeRule.Lit) {
             material.SetShaderParameter("mat_ambient", new Vector3(settings.Ambient.X, settings.Ambient.Y, settings.Ambient.Z));
             material.SetShaderParameter("mat_diffuse", new Vector3(settings.Diffuse.X, settings.Diffuse.Y, settings.Diffuse.Z));
         }
@@ -470,7 +476,7 @@ public partial class GrassView : Node3D {
 
     static string ShaderCode(GrassBladeRule rule) {
         var lightmapped = GrassShading.Lightmapped(rule);
-        var immediate = rule == GrassBladeRule.Immediate;
+        var immediate = rule == GrassBladeRule.Lit;
         var code = new StringBuilder();
         code.AppendLine("shader_type spatial;");
         // ambient_light_disabled: the colour goes out through EMISSION, with ALBEDO set to white,

@@ -109,6 +109,9 @@ public static class HologramDrawing
         }
     }
 
+    /// <summary>The hologram shader drawn now (with or without the depth pre-pass).</summary>
+    internal static Shader Shader => ShaderFor(DepthPrepass);
+
     /// <summary>
     /// Puts a creature in a hologram set of its own, in the next free draw slot. The look is laid over the materials
     /// <paramref name="materials"/> built, whose textures it keeps.
@@ -141,11 +144,11 @@ public static class HologramDrawing
         .Select(group => $"{group.Owner.Name}:{group.Slot}"));
 
     /// <summary>Advances the hologram clock by a frame.</summary>
-    public static void Advance(float dt)
+    public static void Advance(double dt)
     {
         if (Groups.Count == 0)
             return;
-        _clock = (_clock + dt) % 1024f;
+        _clock = (float)((_clock + dt) % 1024.0);
         Frame = (int)(_clock * FramesPerSecond);
         Write();
     }

@@ -1,3 +1,5 @@
+using Godot;
+
 namespace Pelbenia.Game.Rendering;
 
 /// <summary>

@@ -170,7 +170,7 @@ void fragment() {{
         float step = (Paused?.Invoke() ?? false) ? 0f : (float)delta;
         Transform3D transform = camera.GlobalTransform;
         Basis inverse = transform.Basis.Inverse();
-        Vector3 cameraPosition = SceneLighting.ToGame(transform.Origin);
+        System.Numerics.Vector3 cameraPosition = SceneLighting.ToGame(transform.Origin);
         Godot.Projection projection = camera.GetCameraProjection();
         Vector2 screen = viewport!.GetVisibleRect().Size;
 
@@ -185,7 +185,7 @@ void fragment() {{
             // The stepped intensity is written back onto the light, so the fade carries across
             // frames. It is stepped before the facing test, so a light behind the camera still
             // fades in or out.
-            float intensity = light.FlareIntensity = LensFlares.StepIntensity(light.FlareIntensity, blocked: blocked, delta: step);
+            float intensity = light.FlareIntensity = LensFlares.StepIntensity(light.FlareIntensity, blocked: blocked, dt: step);
             if (intensity <= 0f) continue;
 
             // Unit direction from the camera to the light, in camera space.
@@ -281,7 +281,7 @@ void fragment() {{
         float parameter = 1f;
         PickRoom? room = null;
         // Room pick works in game space, while the parts below are given Godot-space points.
-        if (RoomPick.Intersect(SceneLighting.ToGame(from), SceneLighting.ToGame(to), ref parameter, ref room))
+        if (RoomPick.Intersect(SceneLighting.ToGame(from), SceneLighting.ToGame(to), ref parameter, out room))
         {
             // The last hit is kept only for the Describe readout.
             _lastModel = room?.Name;
@@ -311,7 +311,7 @@ void fragment() {{
         float parameter = 1f;
         // Each part starts from the full segment. The first part that reports a hit ends the
         // search, so later parts are not tested.
-        if (!part.InOtherCasts || !part.Intersect(from, to, ref parameter, ivertex: true)) return false;
+        if (!part.InOtherCasts || !part.Intersect(from, to, ref parameter, coarse: false)) return false;
         _lastModel = part.Model.Name;
         // A hit with no node reports a null node name.
         _lastNode = part.LastHit is { } hit ? part.Model.NodeList[hit.NodeIndex].Name : null;

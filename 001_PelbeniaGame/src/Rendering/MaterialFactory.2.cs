@@ -74,9 +74,9 @@ public sealed partial class MaterialFactory
             tint = null;
         }
 
-        bool headCompensates = tint.HasValue && !ObjectTint.Drawn(field, ObjectShadingMode.ObjectLighting);
-        ObjectFieldClass fieldClass = field == ObjectFieldKind.None ? ObjectFieldClass.None : ObjectLighting.ClassOf(_fieldRules, node);
-        if(fieldClass == ObjectFieldClass.None)
+        bool headCompensates = tint.HasValue && !ObjectTint.Drawn(field, ObjectShadingMode.Pelbenia);
+        ObjectFieldClass fieldClass = field == ObjectFieldKind.None ? ObjectFieldClass.Original : ObjectLighting.ClassOf(_fieldRules, node);
+        if(fieldClass == ObjectFieldClass.Original)
         {
             field = ObjectFieldKind.None;
         }
@@ -88,7 +88,7 @@ public sealed partial class MaterialFactory
         string lmap = mesh.Lightmapped && mesh.HasTexture1 ? mesh.Texture1.ToLowerInvariant() : "";
         float alpha = alphaOverride ?? PartAlpha(node);
         System.Numerics.Vector3 selfIllum = node.GetController(MdlControllerType.MeshSelfIllumColor) is { RowCount: > 0, Columns: >= 3 } illum ? illum.RowVector3(0) : System.Numerics.Vector3.Zero;
-        if(shading == ObjectShadingScope.Reception && ObjectShading.Glows(selfIllum))
+        if(shading == ObjectShadingScope.Creature && Pelbenia.Core.Lighting.ObjectShading.Glows(selfIllum))
         {
             shading = ObjectShadingScope.None;
         }
@@ -142,13 +142,13 @@ public sealed partial class MaterialFactory
         MeshRenderState state = MeshShading.Classify(txi.Blending, lightmap != null, env != null, transparent, alpha);
         EnvKind envKind = env == null ? EnvKind.None : env.IsCube ? EnvKind.Cube : EnvKind.Sphere;
         BumpTexture? bump = mesh.Saber || txi.BumpMap is not { } bumpName ? null : _textures.GetBump(bumpName);
-        bool bumped = BumpShading.BumpedReflection(env?.IsCube ?? false, bump?.Kind ?? BumpKind.None, perPixel);
+        bool bumped = BumpShading.BumpedReflection(env?.IsCube ?? false, bump?.Kind ?? BumpKind.Invalid, perPixel);
         float waterAlpha = txi.WaterAlpha;
         bool water = bumped && waterAlpha < 1.0f;
         bool cycles = bumped && !creature && bump!.Animation != null;
         // Layered water blends over a copy of the opaque frame, so it always blends, without alpha
         // test and without depth writes, whatever the TXI asks.
-        bool layered = Water == WaterMode.Layered && cycles;
+        bool layered = Water == WaterMode.Enhanced && cycles;
         if(layered)
         {
             water = false;
@@ -163,7 +163,7 @@ public sealed partial class MaterialFactory
 
         // Dot3 is only for non-room parts. Skinned meshes also need the game's skinned dot3
         // setting, or they keep the bumped reflection path.
-        bool dot3 = !room && BumpShading.Dot3(bumped, bump?.Kind ?? BumpKind.None, perPixel, lightmap != null, creature) && (!creature || BumpShading.SkinnedDot3Drawn(_game));
+        bool dot3 = !room && BumpShading.Dot3(bumped, bump?.Kind ?? BumpKind.Invalid, perPixel, lightmap != null, creature) && (!creature || BumpShading.SkinnedDot3Drawn(_game));
         if(dot3)
         {
             // Reclassified without lightmap or environment, because dot3 drops the environment map
@@ -177,7 +177,7 @@ public sealed partial class MaterialFactory
             envKind = EnvKind.None;
         }
 
-        var shaderKey = new ShaderKey(lightmap != null, room, envKind, state, false, room && !water && !layered, mesh.Saber, false, creature, false, bumped, water, dot3, dot3 && creature, GlassLook.Texture, layered, false, ForceSightLook.None, false, false, false, false, false, false, shading == ObjectShadingScope.Full && !room && !mesh.Saber, false);
+        var shaderKey = new ShaderKey(lightmap != null, room, envKind, state, false, room && !water && !layered, mesh.Saber, false, creature, false, bumped, water, dot3, dot3 && creature, GlassLook.Texture, layered, false, ForceSightLook.Plain, false, false, false, false, false, false, shading == ObjectShadingScope.Preview && !room && !mesh.Saber, false);
         // Cutout depth from the prepass is skipped for every skinned, water, layered, bumped or
         // dot3 material; only room materials add to the room cutout count.
         if(CutoutParts.DepthFromPrepass(state, albedo?.Data, room) && !creature && !water && !layered && !bumped && !dot3)
@@ -193,7 +193,7 @@ public sealed partial class MaterialFactory
         // on repeating; with no texture the base is clamp.
         TextureWrap wrap = (albedo?.Wrap ?? TextureWrap.Clamp) | key.UvWrap;
         bool islandHold = key.IslandHold && albedo != null;
-        bool canopy = !room && CanopyGlass.Uses(tex0);
+        bool canopy = !room && Rendering.CanopyGlass.Uses(tex0);
 
         // A tinted canopy samples one shared shader without per-instance uniforms, so the tint is
         // dropped there.
@@ -211,32 +211,32 @@ public sealed partial class MaterialFactory
             TintedCount++;
         }
 
-        bool creatureShading = shading == ObjectShadingScope.Reception && !txi.Decal;
+        bool creatureShading = shading == ObjectShadingScope.Creature && !txi.Decal;
         // A tone-surface field reads a stable average of its diffuse - not the per-instance
         // average - because the shared uniform can't be per-instance while instancing stays.
-        float? toneLevel = fieldClass == ObjectFieldClass.ToneSurface ? ToneOf(tex0, transparent) : null;
+        float? toneLevel = fieldClass == ObjectFieldClass.ToneLevel ? ToneOf(tex0, transparent) : null;
         // Field shading needs an unlightmapped, non-additive, non-decal, non-glass part that isn't
         // cycling water, and either a one-door class or a tone level that resolved.
-        bool fieldShading = field != ObjectFieldKind.None && !canopy && lightmap == null && !txi.Decal && state.Blend != MeshBlendMode.Additive && !cycles && (fieldClass == ObjectFieldClass.OneDoor || toneLevel != null);
+        bool fieldShading = field != ObjectFieldKind.None && !canopy && lightmap == null && !txi.Decal && state.Blend != MeshBlendMode.Additive && !cycles && (fieldClass == ObjectFieldClass.Plain || toneLevel != null);
         bool oneDoor = field == ObjectFieldKind.Door;
         bool oneDoorTint = oneDoor && shaderKey.Tint;
         ShaderKey? objectKey = !fieldShading ? null : shaderKey with
         {
             ObjectField = true,
-            ToneLevel = fieldClass == ObjectFieldClass.ToneSurface,
-            OneDoor = oneDoor && fieldClass == ObjectFieldClass.ToneSurface,
-            ShadowReceiver = field is ObjectFieldKind.Door or ObjectFieldKind.Cutout,
+            ToneLevel = fieldClass == ObjectFieldClass.ToneLevel,
+            OneDoor = oneDoor && fieldClass == ObjectFieldClass.ToneLevel,
+            ShadowReceiver = field is ObjectFieldKind.Door or ObjectFieldKind.Placeable,
             Tint = oneDoorTint
         };
         // Without field shading, a tinted part whose tint isn't drawn by object lighting still
         // gets an untinted base key so the head can compensate.
         ShaderKey? baseKey = objectKey ?? (headCompensates ? shaderKey with { Tint = false } : (ShaderKey?)null);
         bool objectMaterial = !canopy && baseKey.HasValue;
-        var objectCompanion = new ObjectMaterial(null, shaderKey, baseKey, field == ObjectFieldKind.Occluder);
+        var objectCompanion = new ObjectMaterial(null, shaderKey, baseKey, field == ObjectFieldKind.RoomPart);
         ShaderMaterial shader = new();
         // Glass canopies take the shared glass look; otherwise the object key wins over creature
         // shading, which wins over the plain key.
-        ShaderKey materialKey = !canopy ? objectMaterial ? ObjectKey(objectCompanion) : creatureShading ? CreatureKey(shaderKey, _creatureShading) : shaderKey : shaderKey with { Glass = CanopyGlass.Look(_canopyGlass) };
+        ShaderKey materialKey = !canopy ? objectMaterial ? ObjectKey(objectCompanion) : creatureShading ? CreatureKey(shaderKey, _creatureShading) : shaderKey : shaderKey with { Glass = Rendering.CanopyGlass.Look(_canopyGlass) };
         SetShader(shader, materialKey);
         if(objectMaterial)
         {
@@ -333,7 +333,7 @@ public sealed partial class MaterialFactory
         bool chainReads = bumped || dot3;
         // Collects the albedo animation and, only when the bump texture is actually sampled, the
         // bump animation; nulls are dropped, so a material with neither isn't tracked.
-        TextureAnimation[] chains = [albedo?.Animation, chainReads ? bump!.Animation : null].OfType<TextureAnimation>().ToArray();
+        TextureAnimation[] chains = new[] { albedo?.Animation, chainReads ? bump!.Animation : null }.OfType<TextureAnimation>().ToArray();
         if(chains.Length > 0)
         {
             _animated[shader] = chains;
@@ -430,8 +430,29 @@ public sealed partial class MaterialFactory
         return new RegionMaterial(key.Room, key.Lightmapped, key.State.Blend, key.State.AlphaTest, key.State.AlphaFromTexture, key.Water || key.RichWater || shader.HasMeta("region_water"), shader.HasMeta("region_bg"), shader.HasMeta("region_tex") ? shader.GetMeta("region_tex", default).AsString() : "", shader.GetShaderParameter("albedo_tex").As<Texture2D>(), glow.VariantType == Variant.Type.Vector3 ? new Color(glow.AsVector3().X, glow.AsVector3().Y, glow.AsVector3().Z) : Colors.Black);
     }
 
+    /// <summary>
+    /// Gives the room materials their draw order: the distinct keys in ascending order take the room priorities from
+    /// the first up, so a material later in the room order sorts later in the transparent pass; keys past the range
+    /// share the last.
+    /// </summary>
+    private void UpdateRoomOrder()
+    {
+        var keys = _roomMaterials.Select(m => m.Key).Distinct().Order().ToList();
+        foreach (var room in _roomMaterials)
+        {
+            int priority = Math.Min(ScenePassPriority.RoomFirst + keys.BinarySearch(room.Key), ScenePassPriority.RoomLast);
+            if (room.Priority == priority)
+            {
+                continue;
+            }
+
+            room.Priority = priority;
+            room.Material.RenderPriority = priority;
+        }
+    }
+
     /// <summary>Whether a drawn instance's material would cast: a lit, ever-visible part.</summary>
-    internal static bool CastsFromSun(Material material) => DrawnCasterOf(material) == ShadowCasting.DrawnCaster.LitMaterial;
+    internal static bool CastsFromSun(Material material) => DrawnCasterOf(material) != ShadowCasting.DrawnCaster.None;
 
     /// <summary>How a drawn instance's material would cast a shadow.</summary>
     internal static ShadowCasting.DrawnCaster DrawnCasterOf(Material material, float partAlpha = 1.0f)

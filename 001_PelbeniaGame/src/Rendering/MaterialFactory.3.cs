@@ -94,11 +94,11 @@ public sealed partial class MaterialFactory
         Material material, ForceSightLook look, System.Numerics.Vector4 colour)
     {
         // No look means the material itself, which is not cached.
-        if (look == ForceSightLook.None)
+        if (look == ForceSightLook.Plain)
         {
             return material;
         }
-        if (look == ForceSightLook.Dead)
+        if (look == ForceSightLook.Ghost)
         {
             // The dead look ignores the colour, so it is zeroed to give every dead request for a
             // material a single cache entry.
@@ -118,12 +118,12 @@ public sealed partial class MaterialFactory
         var program = ForceSightScene.Program(
             look, ForceSightScene.Technique(
                 key.Lightmapped, key.Env != EnvKind.None, key.Bumped || key.Dot3));
-        // Only the rim and saber programs keep an environment term, and only the dead-composite
-        // and saber-without-core programs keep the lightmap. All other looks drop both.
-        var lit = program == ForceSightProgram.Rim
-            || program is ForceSightProgram.SaberCore or ForceSightProgram.SaberNoCore;
-        var lightmapped = program is ForceSightProgram.DeadComposite
-            or ForceSightProgram.SaberNoCore;
+        // Only the programs with an environment term keep it, and only those with a lightmap keep
+        // the lightmap. All other programs drop both.
+        var lit = program is ForceSightProgram.AuraEnv or ForceSightProgram.GreyEnv
+            or ForceSightProgram.GreyLightmapEnv;
+        var lightmapped = program is ForceSightProgram.GreyLightmapped
+            or ForceSightProgram.GreyLightmapEnv;
         var copy = (ShaderMaterial)source.Duplicate(false);
         var variant = key with
         {
@@ -153,7 +153,7 @@ public sealed partial class MaterialFactory
         copy.SetShaderParameter(
             ForceSightColourParam, new Vector4(colour.X, colour.Y, colour.Z, colour.W));
         // Every look but the live one draws ahead of the world's normal pass.
-        if (look != ForceSightLook.Live)
+        if (look != ForceSightLook.Tinted)
         {
             copy.RenderPriority = -1;
         }
@@ -183,7 +183,7 @@ public sealed partial class MaterialFactory
                 Shader = GetShader(new ShaderKey(false, false, EnvKind.None,
                     default(MeshRenderState), false, false, false, false, false, true,
                     false, false, false, false, GlassLook.Texture, false, false,
-                    ForceSightLook.None, false, false, false, false, false, false, false, false)),
+                    ForceSightLook.Plain, false, false, false, false, false, false, false, false)),
                 RenderPriority = 127,
             };
             if (material is not null)
@@ -197,7 +197,7 @@ public sealed partial class MaterialFactory
         // culls back faces.
         SetShader(copy, new ShaderKey(false, false, EnvKind.None,
             default(MeshRenderState), false, false, key.Saber, false, false, true,
-            false, false, false, false, GlassLook.Texture, false, false, ForceSightLook.None,
+            false, false, false, false, GlassLook.Texture, false, false, ForceSightLook.Plain,
             false, false, false, false, false, false, false, false));
         // 127 is the highest render priority Godot accepts, so masks sort after other materials in
         // their pass.
@@ -341,7 +341,7 @@ public sealed partial class MaterialFactory
         !key.Stealth && !key.Room && !key.Lightmapped && !key.Saber && !key.Bumped
         && !key.Dot3 && !key.Water && !key.RichWater
         && key.Glass == GlassLook.Texture
-        && key.ForceSight == ForceSightLook.None;
+        && key.ForceSight == ForceSightLook.Plain;
 
     /// <summary>
     /// Whether the tone level and one-door flags travel as uniforms: on object-field
@@ -365,7 +365,7 @@ public sealed partial class MaterialFactory
     private static bool MergesEnv(ShaderKey key) =>
         !key.Stealth && !key.Bumped && !key.Dot3 && !key.Water && !key.RichWater
         && key.Glass == GlassLook.Texture
-        && key.ForceSight == ForceSightLook.None;
+        && key.ForceSight == ForceSightLook.Plain;
 
     /// <summary>Whether the skinned flag travels as the <c>radial_fog</c> uniform on
     /// the ordinary shaders.</summary>
@@ -610,7 +610,7 @@ public sealed partial class MaterialFactory
         key.Room && !key.Stealth && !key.Bumped && !key.Dot3
         && !key.Water && !key.RichWater && !key.Saber && !key.Underside
         && key.Glass == GlassLook.Texture
-        && key.ForceSight == ForceSightLook.None;
+        && key.ForceSight == ForceSightLook.Plain;
 
     private static Shader GetShader(ShaderKey key)
     {
@@ -791,17 +791,17 @@ public sealed partial class MaterialFactory
                     : key.Env != EnvKind.None
                         ? "rgb"
                         : shaded;
-        var live = key.ForceSight == ForceSightLook.Live
+        var live = key.ForceSight == ForceSightLook.Tinted
             ? $"tex.rgb * (lit + 2.0 * {ForceSightColourParam}.rgb - 1.0)"
             : normal;
         var grade = $"vec3(clamp(dot({live}, {grey}) * {weight}, 0.0, 1.0))";
         switch (key.ForceSight)
         {
-            case ForceSightLook.None:
+            case ForceSightLook.Plain:
                 code.AppendLine(
                     $"    if {ForceSightDrawing.OnExpression} rgb = {grade};");
                 break;
-            case ForceSightLook.Rim:
+            case ForceSightLook.Aura:
                 var environment = key.Env switch
                 {
                     EnvKind.Cube => " + texture(env_tex, env_dir).rgb * (1.0 - tex.a)",
@@ -836,8 +836,8 @@ public sealed partial class MaterialFactory
     private static bool ShowsField(ShaderKey key) =>
         !key.Room && !key.Saber && !key.Underside && !key.Water && !key.RichWater
         && !key.Stealth && key.Glass != GlassLook.Hidden
-        && key.State.Blend != MeshBlendMode.Add
-        && key.ForceSight == ForceSightLook.None;
+        && key.State.Blend != MeshBlendMode.Additive
+        && key.ForceSight == ForceSightLook.Plain;
 
     /// <summary>
     /// Whether the variant receives object shadows: a shadow-receiving object field
@@ -852,9 +852,9 @@ public sealed partial class MaterialFactory
     /// Whether the variant draws plus-blend (texture as alpha added over the frame).
     /// </summary>
     private static bool AddsWithoutAlpha(ShaderKey key) =>
-        key.State.Blend == MeshBlendMode.Add && !key.Water && !key.RichWater
+        key.State.Blend == MeshBlendMode.Additive && !key.Water && !key.RichWater
         && !key.Stealth && key.ForceSight is not
-            (ForceSightLook.Rim or ForceSightLook.Dead);
+            (ForceSightLook.Aura or ForceSightLook.Ghost);
 
     /// <summary>
     /// Whether the variant's fragment runs the alpha test: not on bump, water,

@@ -38,7 +38,7 @@ public sealed partial class MaterialFactory
 				render.Add("blend_premul_alpha");
 			render.Add(state.DepthWrite ? "depth_draw_always" : "depth_draw_never");
 		}
-		else if (state.Blend == MeshBlendMode.Add)
+		else if (state.Blend == MeshBlendMode.Additive)
 			render.Add(AddsWithoutAlpha(key) ? "blend_premul_alpha" : "blend_add");
 		if (key.Water)
 			render.Add("blend_premul_alpha");
@@ -50,7 +50,7 @@ public sealed partial class MaterialFactory
 				render.Add("depth_draw_always");
 			else if (!state.DepthWrite)
 				render.Add("depth_draw_never");
-			else if (key.CutoutDepth && state.Blend == MeshBlendMode.AlphaTest)
+			else if (key.CutoutDepth && state.AlphaTest is > 0f)
 			{
 				// Cutout depth writes depth only for fragments that pass the alpha prepass, so
 				// holes in alpha-tested meshes do not block what is behind them.
@@ -61,7 +61,7 @@ public sealed partial class MaterialFactory
 			{
 				render.Add("depth_draw_always");
 				// Rooms leave out the alpha prepass and rely on depth_draw_always alone.
-				if (state.Blend == MeshBlendMode.AlphaTest && !key.Room)
+				if (state.AlphaTest is > 0f && !key.Room)
 					render.Add("depth_prepass_alpha");
 			}
 		}
@@ -106,7 +106,7 @@ public sealed partial class MaterialFactory
 		if (key.Water)
 			code.AppendLine("uniform float water_alpha = 1.0;");
 		code.AppendLine(ForceSightDrawing.Uniform);
-		if (key.ForceSight != ForceSightLook.None)
+		if (key.ForceSight != ForceSightLook.Plain)
 		{
 			code.AppendLine($"uniform vec4 {ForceSightColourParam} = vec4(0.0);");
 			// Force sight reads the bump light parameters, so they are declared here unless the

@@ -15,9 +15,9 @@ public sealed partial class MaterialFactory
     /// These session modes are static and apply scene-wide, so changing one affects every material
     /// built afterwards.
     /// </summary>
-    public static ObjectShadingMode SessionObjectShading { get; set; } = ObjectShadingMode.Dynamic;
+    public static ObjectShadingMode SessionObjectShading { get; set; } = ObjectShadingMode.Pelbenia;
     public static bool SessionRoomPartField { get; set; } = false;
-    public static CreatureShadingMode SessionCreatureShading { get; set; } = CreatureShadingMode.Dynamic;
+    public static CreatureShadingMode SessionCreatureShading { get; set; } = CreatureShadingMode.Pelbenia;
 
     public static readonly StringName CreatureShadedMeta = "pelbenia_creature_shaded";
 
@@ -33,11 +33,11 @@ public sealed partial class MaterialFactory
 vec4 wrap_texture(sampler2D rep, sampler2D clamped, vec2 uv, int wrap) {
     if (wrap == {{(int)TextureWrap.Clamp}})
         return texture(clamped, uv);
-    if (wrap == {{(int)TextureWrap.RepeatU}}) {
+    if (wrap == {{(int)TextureWrap.ClampU}}) {
         float h = 0.5 * exp2(max({{QueryLod("rep", "uv")}}.y, 0.0)) / float(textureSize(rep, 0).x);
         return texture(rep, vec2(clamp(uv.x, h, 1.0 - h), uv.y));
     }
-    if (wrap == {{(int)TextureWrap.RepeatV}}) {
+    if (wrap == {{(int)TextureWrap.ClampV}}) {
         float h = 0.5 * exp2(max({{QueryLod("rep", "uv")}}.y, 0.0)) / float(textureSize(rep, 0).y);
         return texture(rep, vec2(uv.x, clamp(uv.y, h, 1.0 - h)));
     }
@@ -103,7 +103,7 @@ vec3 room_lightmap(vec2 uv) {
     /// <summary>
     /// Every field is part of equality. Adding a field splits the cache into more shader variants.
     /// </summary>
-    private readonly record struct ShaderKey(
+    private record struct ShaderKey(
         bool Lightmapped,
         bool Room,
         EnvKind Env,
@@ -121,7 +121,7 @@ vec3 room_lightmap(vec2 uv) {
         GlassLook Glass = GlassLook.Texture,
         bool RichWater = false,
         bool Underside = false,
-        ForceSightLook ForceSight = ForceSightLook.None,
+        ForceSightLook ForceSight = ForceSightLook.Plain,
         bool Tint = false,
         bool CreatureField = false,
         bool ObjectField = false,

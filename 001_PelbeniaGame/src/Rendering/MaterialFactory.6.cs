@@ -57,7 +57,7 @@ public sealed partial class MaterialFactory
                 MeshRenderState state = Shader.State;
                 // Glass means alpha blending with depth writes off; an alpha surface that still
                 // writes depth is blended but not glass.
-                return state.Blend == MeshBlendMode.Alpha && !state.DepthWrite;
+                return state.Blend == MeshBlendMode.Blend && !state.DepthWrite;
             }
         }
 

@@ -51,7 +51,7 @@ public sealed partial class MaterialFactory
     /// rebinds a built cockpit live (<see cref="CanopyGlass"/>).</summary>
     private readonly List<(ShaderMaterial Material, ShaderKey Key)> _canopy = [];
     /// <summary>The appearance canopy glass paints as (switches at runtime).</summary>
-    private CanopyGlassMode _canopyGlass = CanopyGlassMode.IndirectMirror;
+    private CanopyGlassMode _canopyGlass = CanopyGlassMode.Enhanced;
     /// <summary>Every factory-built body's shader keys, so the object shading mode
     /// switches live across loaded areas.</summary>
     private readonly List<ObjectMaterial> _objectMaterials = [];
@@ -71,7 +71,7 @@ public sealed partial class MaterialFactory
     /// <summary>The runtime creature shading mode, so a built or spawned creature switches live.</summary>
     private CreatureShadingMode _creatureShading = SessionCreatureShading;
     /// <summary>The water rendering mode.</summary>
-    public WaterMode Water { get; set; } = WaterMode.Rich;
+    public WaterMode Water { get; set; } = WaterMode.Enhanced;
     /// <summary>The round blade's shaders — one per (plane material, fog).</summary>
     private readonly Dictionary<(Material Plane, bool Fog), ShaderMaterial> _roundSabers = [];
     private readonly Dictionary<(MdlMesh, string), bool> _solidFootprints = [];
@@ -168,7 +168,7 @@ public sealed partial class MaterialFactory
     /// RoomPartField is on; every other case falls back to the original key.
     /// </summary>
     private ShaderKey ObjectKey(in ObjectMaterial m) =>
-        _objectShading == ObjectShadingMode.Lit
+        _objectShading == ObjectShadingMode.Pelbenia
         && m.Field is { } field && (!m.RoomPart || _roomPartField)
             ? field : m.Original;
 
@@ -239,7 +239,7 @@ public sealed partial class MaterialFactory
     private static ShaderKey CreatureKey(ShaderKey key, CreatureShadingMode mode)
     {
         var creature = key;
-        creature.CreatureField = mode == CreatureShadingMode.Field;
+        creature.CreatureField = mode == CreatureShadingMode.Pelbenia;
         return creature;
     }
 

@@ -1024,13 +1024,12 @@ public sealed class ModelBuilder
     /// <returns>Whether the model casts shadows.</returns>
     private static bool CastsShadows(MdlModel model) => ShadowCasting.ModelCasts(model.Classification);
 
-    /// <summary>Puts an instance of the creature or placeable field kinds on the static room layer, casting
-    /// no shadow of its own.</summary>
+    /// <summary>Puts an instance of the placeable field kind on the static room layer, casting no shadow of its
+    /// own.</summary>
     private static void ReceiveShadow(GeometryInstance3D instance, ObjectFieldKind field)
     {
-        // Only creature and placeable fields change. Other fields keep the default layers and
-        // shadow casting.
-        if (field is not (ObjectFieldKind.Creature or ObjectFieldKind.Placeable))
+        // Only placeable fields change. Other fields keep the default layers and shadow casting.
+        if (field is not ObjectFieldKind.Placeable)
         {
             return;
         }
@@ -1303,7 +1302,7 @@ public sealed class ModelBuilder
         HasGeometry(node, mesh) && MaterialFactory.PartAlpha(node) > 0.001f;
 
     private static bool HasGeometry(MdlNode node, MdlMesh mesh) =>
-        mesh.Render && mesh.Faces.Length > 0 && mesh.Positions.Length > 0 && !node.Is(MdlNodeFlags.TriangleTrees);
+        mesh.Render && mesh.Faces.Length > 0 && mesh.Positions.Length > 0 && !node.Is(MdlNodeFlags.Aabb);
 
     /// <summary>
     /// Adds a static trimesh collider to a mesh, its vertices snapped to a 0.1 mm grid. Saber meshes use
@@ -1351,7 +1350,7 @@ public sealed class ModelBuilder
     /// </summary>
     /// <param name="node"></param>
     private static ModelLight? BuildLight(MdlNode node) =>
-        Pelbenia.Core.Lighting.SceneLight.FromNode(node) is { } light
+        Pelbenia.Core.Lighting.SceneLight.FromNode(node, default) is { } light
             ? new ModelLight { Name = node.Name + "_light", Light = light }
             : null;
 

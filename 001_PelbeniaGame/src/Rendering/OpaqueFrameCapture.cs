@@ -308,16 +308,8 @@ void main() {
     /// Binding numbers match the shader: 0 the scene color, 1 the depth sampler, 2 and 3 the two
     /// copies.
     /// </summary>
-    private readonly ComputeUniformSet _set = new()
-    {
-        Bindings =
-        [
-            new ComputeUniformSet.Binding { Binding = 0, Kind = ComputeUniformSet.Binding.Kinds.Image, Channel = 0 },
-            new ComputeUniformSet.Binding { Binding = 1, Kind = ComputeUniformSet.Binding.Kinds.Sampler, Channel = -1 },
-            new ComputeUniformSet.Binding { Binding = 2, Kind = ComputeUniformSet.Binding.Kinds.Image, Channel = -1, Resource = ResourceKind.Color },
-            new ComputeUniformSet.Binding { Binding = 3, Kind = ComputeUniformSet.Binding.Kinds.Image, Channel = -1, Resource = ResourceKind.Depth },
-        ],
-    };
+    private readonly ComputeUniformSet _set = new(RenderingDevice.UniformType.Image, RenderingDevice.UniformType.SamplerWithTexture,
+        RenderingDevice.UniformType.Image, RenderingDevice.UniformType.Image);
 
     private Vector2I _wantedSize;
 }

@@ -45,7 +45,7 @@ public sealed class PipelineJournal
         {
             // Only scene-class seed keys count as known, so other classes from the seed can still
             // be noted.
-            if (key.Class == PipelineClass.Scene)
+            if (key.Class == PipelineClass.Dynamic)
             {
                 _known.Add(key.Identity);
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Pelbenia.Core.Scene;
 using Godot;
 
 namespace Pelbenia.Game.Rendering;
@@ -27,6 +28,29 @@ public static class PipelineShaders
     }
 
     public static int Count => Names.Count;
+
+    /// <summary>
+    /// The authored shader a registered name stands for, built (or found) so a pipeline can be made for it ahead of
+    /// its first draw; null for a name no authored shader answers to.
+    /// </summary>
+    public static Shader? Make(string name)
+    {
+        int colon = name.IndexOf(':');
+        string kind = colon < 0 ? name : name[..colon];
+        string body = colon < 0 ? "" : name[(colon + 1)..];
+        return kind switch
+        {
+            "model" => MaterialFactory.ShaderNamed(body),
+            "emitter" => EmitterNode.ShaderFor(CompactRecord.Read<EmitterShaderVariant>(body)),
+            "grass" => GrassView.ShaderNamed(body),
+            "weather" => WeatherDrawing.ShaderNamed(body),
+            "saber-round" => RoundSaberShader.Get(body == "fog"),
+            "shadow-proxy" => ShadowCasterMesh.Shader,
+            "effect" when body == "fire" => FireVolume.Shader,
+            "hologram" => HologramDrawing.Shader,
+            _ => null,
+        };
+    }
 
     /// <summary>
     /// The name registered for a shader, else a stable hash of its code - and every hash

@@ -21,7 +21,7 @@ namespace Pelbenia.Game.Rendering;
 public sealed class PipelineWarmup
 {
     /// <summary><c>PELBENIA_PIPELINE_WARMUP=0</c> skips the draw. Read at startup.</summary>
-    private static readonly bool Off = Environment.GetEnvironmentVariable("PELBENIA_PIPELINE_WARMUP") == "0";
+    private static readonly bool Off = System.Environment.GetEnvironmentVariable("PELBENIA_PIPELINE_WARMUP") == "0";
 
     /// <summary>The environment variable behind <see cref="Off"/>, as the log names it.</summary>
     private const string OffVariable = "PELBENIA_PIPELINE_WARMUP";

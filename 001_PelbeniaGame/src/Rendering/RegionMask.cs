@@ -113,7 +113,7 @@ void fragment() {
         var (kind, owner) = Classify(instance, areaRoot, region, lookup);
         // A blended surface is counted as blended, unless it is sky, water or an effect.
         bool challenged = region.HasValue
-            && region.Value.Blend != MeshBlendMode.None
+            && region.Value.Blend != MeshBlendMode.Opaque
             && kind != Kind.Sky && kind != Kind.Water && kind != Kind.Effect;
         if (challenged) kind = Kind.Blended;
         int index = 0;

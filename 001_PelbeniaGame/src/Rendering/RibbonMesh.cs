@@ -196,10 +196,10 @@ public sealed class RibbonMesh
         arrays.Dispose();
 
         Godot.Mesh.ArrayFormat format = Mesh.SurfaceGetFormat(0);
-        int vertexStride = (int)RenderingServer.MeshSurfaceGetFormatVertexStride(format, vertices);
-        int attributeStride = (int)RenderingServer.MeshSurfaceGetFormatAttributeStride(format, vertices);
-        int colourOffset = (int)RenderingServer.MeshSurfaceGetFormatOffset(format, vertices, (int)Godot.Mesh.ArrayType.Color);
-        int uvOffset = (int)RenderingServer.MeshSurfaceGetFormatOffset(format, vertices, (int)Godot.Mesh.ArrayType.TexUV);
+        int vertexStride = (int)RenderingServer.MeshSurfaceGetFormatVertexStride((RenderingServer.ArrayFormat)format, vertices);
+        int attributeStride = (int)RenderingServer.MeshSurfaceGetFormatAttributeStride((RenderingServer.ArrayFormat)format, vertices);
+        int colourOffset = (int)RenderingServer.MeshSurfaceGetFormatOffset((RenderingServer.ArrayFormat)format, vertices, (int)Godot.Mesh.ArrayType.Color);
+        int uvOffset = (int)RenderingServer.MeshSurfaceGetFormatOffset((RenderingServer.ArrayFormat)format, vertices, (int)Godot.Mesh.ArrayType.TexUV);
         // The writes in End assume tightly packed Vector3 positions and the Attribute struct's
         // layout; any other format turns drawing off rather than uploading misaligned bytes.
         _usable = vertexStride == 12 && attributeStride == 12 && colourOffset == 0 && uvOffset == 4;

@@ -101,7 +101,7 @@ public partial class RoomLampView : Node
     public static bool PulseOn => RoomLamps.HasPulse(Mode);
 
     public static RoomLampMode Mode { get; private set; } = RoomLampMode.Off;
-    public static RoomLampEvaluation Evaluation { get; private set; } = RoomLampEvaluation.SurfaceFieldSupport;
+    public static RoomLampEvaluation Evaluation { get; private set; } = RoomLampEvaluation.Fragment;
     public static RoomLampParameters Parameters { get; private set; } = RoomLampParameters.Default;
 
     internal static readonly StringName[] RowsParams = { "room_lamps_a", "room_lamps_b" };
@@ -640,7 +640,7 @@ public partial class RoomLampView : Node
         var dropped = 0;
         // int.MaxValue puts no limit on lamps per target. Any target with more than eight is
         // handled below as crowded.
-        var assigned = RoomLamps.Assign(spheres, _targets, _rooms, int.MaxValue, ref dropped);
+        var assigned = RoomLamps.Assign(spheres, _targets, _rooms, int.MaxValue, out dropped);
         _litMeshes = _slots = _overflow = 0;
         Array.Clear(_histogram);
 
@@ -716,7 +716,7 @@ public partial class RoomLampView : Node
                 var row = LightTable.RowOf(mover.Light);
 
                 if (row >= 0)
-                    slots[count++] = RoomLamps.SlotCode(row, room: true);
+                    slots[count++] = RoomLamps.SlotCode(row, pulse: true);
             }
 
         var static_ = _staticCodes.AsSpan(target * 8, 8);
@@ -733,7 +733,7 @@ public partial class RoomLampView : Node
                 var row = LightTable.RowOf(mover.Light);
 
                 if (row >= 0)
-                    slots[count++] = RoomLamps.SlotCode(row, room: true);
+                    slots[count++] = RoomLamps.SlotCode(row, pulse: true);
             }
 
         var mesh = _targetMeshes[target];

@@ -140,7 +140,7 @@ public sealed partial class SaberTrailMesh : MeshInstance3D
 
 		// Each frame copies 192 packed Vector3 values straight into the vertex buffer, which only
 		// works if a vertex is exactly 12 bytes.
-		int stride = (int)RenderingServer.MeshSurfaceGetFormatVertexStride(mesh.SurfaceGetFormat(0), 192);
+		int stride = (int)RenderingServer.MeshSurfaceGetFormatVertexStride((RenderingServer.ArrayFormat)mesh.SurfaceGetFormat(0), 192);
 		if (stride != 12)
 		{
 			GD.PushError($"SaberTrailMesh: unexpected vertex stride {stride}: lightsaber trails not drawn");
@@ -182,10 +182,10 @@ public sealed partial class SaberTrailMesh : MeshInstance3D
 		var orientation = GameSpace.N(world.Basis.GetRotationQuaternion());
 		var segment = _trail.Update(now, up, orientation);
 
-		if (segment != SaberTrailState.Cleared)
+		if (segment != SaberTrailState.Static)
 		{
 			// A blade scaled to about zero counts as unlit and draws no trail.
-			bool drawn = segment == SaberTrailState.Drawn && _plane.Scale.X > 0.0002f;
+			bool drawn = segment == SaberTrailState.Trail && _plane.Scale.X > 0.0002f;
 			if (drawn)
 			{
 				bool uses_untyped_combat_mode = _round is null || !RoundSaberBlade.Round;

@@ -529,8 +529,8 @@ public sealed class ScenePipeline
 		if (state is not null)
 			AmbientOcclusion.ShowMode = state switch
 			{
-				"on" => AmbientOcclusionShow.On,
-				"off" => AmbientOcclusionShow.Off,
+				"on" => AmbientOcclusionShow.Analysis,
+				"off" => AmbientOcclusionShow.Final,
 				"class" => AmbientOcclusionShow.Class,
 				_ => throw new ConsoleException("usage: view.aoshow [on|off|class]"),
 			};

@@ -126,7 +126,7 @@ public sealed class TextureCache
 				// material was built for the old kind.
 				if (data is null || BumpMaps.Classify(data) != bump.Kind)
 					continue;
-				if (bump.Kind == BumpKind.Grayscale)
+				if (bump.Kind == BumpKind.Height)
 				{
 					SetImage(texture, ToImage(data, 0));
 				}
@@ -350,7 +350,7 @@ public sealed class TextureCache
 			{
 				// Only Array2D layouts have several frames; any other flat layout becomes a
 				// one-layer array.
-				int layers = data.Layout == TextureLayout.Array2D ? data.Layers.Count : 1;
+				int layers = data.Layout == TextureLayout.Frames ? data.Layers.Count : 1;
 				Godot.Collections.Array<Image> images = [];
 				for (int layer = 0; layer < layers; layer++)
 					images.Add(ToImage(data, layer, colour: true));
@@ -371,7 +371,7 @@ public sealed class TextureCache
 		float rate = data.Txi?.GetFloat("fps") ?? 0;
 		// A single layer or a missing, zero or negative fps gives a plain texture. For example, 8
 		// layers at fps 10 plays eight frames, each shown for 0.1 s.
-		if (data.Layout != TextureLayout.Array2D || data.Layers.Count < 2 || rate <= 0)
+		if (data.Layout != TextureLayout.Frames || data.Layers.Count < 2 || rate <= 0)
 			return null;
 		var frames = new Image[data.Layers.Count];
 		for (int layer = 0; layer < frames.Length; layer++)
@@ -409,9 +409,9 @@ public sealed class TextureCache
 			if (data is not null)
 			{
 				BumpKind kind = BumpMaps.Classify(data);
-				if (kind != BumpKind.None)
+				if (kind != BumpKind.Invalid)
 				{
-					if (kind == BumpKind.Grayscale)
+					if (kind == BumpKind.Height)
 					{
 						bump = new BumpTexture(ToGodot(data), kind, null, data.Txi);
 					}
@@ -525,9 +525,9 @@ public sealed class TextureCache
 
 	private static Image.Format GodotFormat(TextureFormat format) => format switch
 	{
-		TextureFormat.Rgba8888 => Image.Format.Rgba8,
-		TextureFormat.Greyscale => Image.Format.L8,
-		TextureFormat.Rgb888 => Image.Format.Rgb8,
+		TextureFormat.Rgba8 => Image.Format.Rgba8,
+		TextureFormat.L8 => Image.Format.L8,
+		TextureFormat.Rgb8 => Image.Format.Rgb8,
 		TextureFormat.Dxt1 => Image.Format.Dxt1,
 		TextureFormat.Dxt5 => Image.Format.Dxt5,
 		_ => throw new ArgumentOutOfRangeException(nameof(format)),

@@ -14,7 +14,7 @@ public sealed record GameTexture(
     int Rank)
 {
     /// <summary>True when the material needs the alpha/masked render path for this texture.</summary>
-    public bool HasAlpha => Data.Format is TextureFormat.Bgra or TextureFormat.Dxt5;
+    public bool HasAlpha => Data.Format is TextureFormat.Rgba8 or TextureFormat.Dxt5;
 
     /// <summary>
     /// The animation stepping an animated texture on the session's pre-draw clock, null when it is

@@ -38,9 +38,9 @@ public sealed class UiIcons
         _blends = new();
     }
 
-    /// <summary>The blend mode an icon was authored for (its .txi) — unknown icons get GuiBlend.None.</summary>
+    /// <summary>The blend mode an icon was authored for (its .txi) — unknown icons get GuiBlend.Normal.</summary>
     public GuiBlend Blending(Texture2D? texture) =>
-        texture != null && _blends.TryGetValue(texture, out var blend) ? blend : GuiBlend.None;
+        texture != null && _blends.TryGetValue(texture, out var blend) ? blend : GuiBlend.Normal;
 
     public Texture2D? Get(string resRef)
     {
@@ -51,13 +51,13 @@ public sealed class UiIcons
         bool shared = !FromModule(_resources, resRef);
         if (shared && Shared.TryGetValue(resRef, out var sharedIcon))
         {
-            if (sharedIcon.Texture != null && sharedIcon.Blend != GuiBlend.None) _blends[sharedIcon.Texture] = sharedIcon.Blend;
+            if (sharedIcon.Texture != null && sharedIcon.Blend != GuiBlend.Normal) _blends[sharedIcon.Texture] = sharedIcon.Blend;
             // Null results are cached too, so a missing or failing icon is looked up once per
             // instance and once shared.
             return _cache[resRef] = sharedIcon.Texture;
         }
         Texture2D? result = null;
-        var blend = GuiBlend.None;
+        var blend = GuiBlend.Normal;
         try
         {
             // A texture decoded ahead of time is already bottom-up; no extra flip needed.
@@ -70,7 +70,7 @@ public sealed class UiIcons
                     result = ImageTexture.CreateFromImage(Image.CreateFromData(pixels.Width, pixels.Height, false,
                         Image.Format.Rgba8, pixels.Rgba));
                     var ahBlend = GuiBlending.FromTxi(pixels.Txi);
-                    if (ahBlend != GuiBlend.None) _blends[result] = blend = ahBlend;
+                    if (ahBlend != GuiBlend.Normal) _blends[result] = blend = ahBlend;
                 }
             }
             else if (TextureLoader.Load(_resources, resRef) is { } raw)
@@ -82,7 +82,7 @@ public sealed class UiIcons
                 img.FlipY();
                 result = ImageTexture.CreateFromImage(img);
                 var loaded = GuiBlending.FromTxi(raw.Txi);
-                if (loaded != GuiBlend.None) _blends[result] = blend = loaded;
+                if (loaded != GuiBlend.Normal) _blends[result] = blend = loaded;
             }
         }
         catch (Exception e)
@@ -165,9 +165,9 @@ public sealed class UiIcons
     /// module-priority TPC, TGA or TXI. The decision is the resolving source's, not the directory the
     /// icon came from.</summary>
     internal static bool FromModule(ResourceManager resources, string resRef) =>
-        resources.Find(new ResourceId(resRef, ResourceType.TPC)) is { Item2: ResourcePriority.Module } ||
-        resources.Find(new ResourceId(resRef, ResourceType.TGA)) is { Item2: ResourcePriority.Module } ||
-        resources.Find(new ResourceId(resRef, ResourceType.TXI)) is { Item2: ResourcePriority.Module };
+        resources.Find(new ResourceId(resRef, ResourceType.Tpc)) is { Item2: ResourcePriority.Module } ||
+        resources.Find(new ResourceId(resRef, ResourceType.Tga)) is { Item2: ResourcePriority.Module } ||
+        resources.Find(new ResourceId(resRef, ResourceType.Txi)) is { Item2: ResourcePriority.Module };
 
     /// <summary>The texture for an inventory or equipment item: the icon with its flat dark backdrop
     /// cut away (IconBackdrop) when there is one to cut, else the plain icon from <see cref="Get"/>.</summary>
@@ -191,7 +191,7 @@ public sealed class UiIcons
             // Icons with a TXI blend mode or cube maps keep their pixels; only plain icons have
             // the backdrop cut.
             if (TextureLoader.Load(_resources, resRef) is { } raw && !raw.IsCubeMap &&
-                GuiBlending.FromTxi(raw.Txi) == GuiBlend.None)
+                GuiBlending.FromTxi(raw.Txi) == GuiBlend.Normal)
             {
                 // Null means there was no backdrop to cut; Item then falls back to the plain Get
                 // icon.

@@ -48,7 +48,7 @@ public sealed class VideoEffectOverlay
             if (TextureLoader.Load(resources, resRef) is { IsCubeMap: false, Width: > 0, Height: > 0 } tpc)
             {
                 // A non-array texture plays as one frame, e.g. 64x64 yields 16384 bytes in total.
-                int frames = tpc.Layout == TextureLayout.Array ? tpc.Layers.Count : 1;
+                int frames = tpc.Layout == TextureLayout.Frames ? tpc.Layers.Count : 1;
                 int frameBytes = tpc.Width * tpc.Height * 4;
                 var rgba = new byte[frames * frameBytes];
                 for (int frame = 0; frame < frames; frame++)

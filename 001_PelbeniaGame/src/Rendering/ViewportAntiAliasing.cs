@@ -34,7 +34,7 @@ public static class ViewportAntiAliasing
             : ToGodot(settings.Samples);
         // Out-of-range levels are clamped to the enum's range, so a stored 7 becomes 16x and a
         // negative value turns filtering off.
-        viewport.AnisotropicFilteringLevel = (Viewport.AnisotropicFiltering)System.Math.Clamp(AnisotropyLevel, 0, (int)Viewport.AnisotropicFiltering.X16);
+        viewport.AnisotropicFilteringLevel = (Viewport.AnisotropicFiltering)System.Math.Clamp(AnisotropyLevel, 0, (int)Viewport.AnisotropicFiltering.Anisotropy16X);
         // Edge smoothing is off on every viewport under the compatibility path, including the main
         // one, even when the settings ask for SMAA.
         viewport.ScreenSpaceAA = settings.Smaa && !comp ? Viewport.ScreenSpaceAAEnum.Smaa : Viewport.ScreenSpaceAAEnum.Disabled;

@@ -137,7 +137,7 @@ public partial class PelbeniaHud : UiRoot
     /// </summary>
     private int _pauseReasonShown = int.MinValue;
 
-    private static readonly Prompt ForfeitPrompt = new("Forfeit", PadButton.Y, "CancleCombat", InputContexts.MiniGame);
+    private static readonly Prompt ForfeitPrompt = new("Forfeit", PadButton.North, "CancleCombat", InputContexts.MiniGame);
     private static readonly Prompt UnpauseMiniGamePrompt = new("Unpause", PadButton.Start, "PauseMinigame", InputContexts.MiniGame);
 
     /// <summary>
@@ -454,7 +454,7 @@ public partial class PelbeniaHud : UiRoot
     }
 
     private string Tip(ControlTooltip tooltip) => UiTooltip.ControlText(tooltip, id => _hud.World.Data.Tlk.GetString(id),
-	    _hud.World.Data.KeyMap, InputContexts.Gameplay, _glyphs);
+	    _hud.World.Data.KeyMap, InputContexts.PC, _glyphs);
 
     private int PadSelected => _hud.PadSelection.Column;
 
@@ -1285,8 +1285,8 @@ public partial class PelbeniaHud : UiRoot
 	    }
     }
 
-    private Prompt PausePrompt => new("Pause", PadSchemes.ButtonFor(Scheme, WorldPadAction.Pause), "Pause", InputContexts.Gameplay);
-    private Prompt SoloPrompt => new("Solo", PadSchemes.ButtonFor(Scheme, WorldPadAction.ToggleSolo), "PartyActive", InputContexts.Gameplay);
+    private Prompt PausePrompt => new("Pause", PadSchemes.ButtonFor(Scheme, WorldPadAction.Pause), "Pause", InputContexts.PC);
+    private Prompt SoloPrompt => new("Solo", PadSchemes.ButtonFor(Scheme, WorldPadAction.ToggleSolo), "PartyActive", InputContexts.PC);
 
     /// <summary>The solo panel shows under a controller while solo mode is on; its press line is filled once.</summary>
     private bool _soloPressShown;

@@ -81,16 +81,16 @@ internal static class PelbeniaUi
 
     ///<summary>The interface design the options choose. Defaults to Classic with no
     ///options yet.</summary>
-    public static UiInterface Interface => Options?.Pelbenia.Interface ?? UiInterface.Classic;
+    public static UiInterface Interface => Options?.Pelbenia.Interface ?? UiInterface.Original;
 
     ///<summary>The reply-number mode: whether numbers are shown for choosing a reply,
     ///given the option and the current input mode.</summary>
     public static bool ShowsReplyNumbers =>
         ReplySelection.ShowsNumbers(Options?.Pelbenia.ConversationChoiceNumbers ?? ReplyNumbersMode.Mouse,
-            InputMode.Instance?.Mode ?? Pelbenia.Core.Input.InputModeKind.KeyboardAndMouse);
+            InputMode.Instance?.Mode ?? Pelbenia.Core.Input.InputModeKind.MouseKeyboard);
 
     ///<summary>Whether a screen speaks Pelbenia (the registry's verdict).</summary>
-    public static bool Uses(UiScreen screen) => Registry.Choose(Interface, screen) == UiInterface.PelbeniaUi;
+    public static bool Uses(UiScreen screen) => Registry.Choose(Interface, screen) == UiInterface.Pelbenia;
 
     ///<summary>The UI scale setting, a whole percent. Defaults 100 with no options yet.</summary>
     public static int ScalePercent => Options?.Pelbenia.UiScalePercent ?? 100;

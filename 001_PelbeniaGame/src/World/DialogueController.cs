@@ -86,7 +86,7 @@ public partial class DialogueController : Node
 	private const string TalkAnimation = "talk";
 
 	private static readonly bool TraceCamera =
-		Environment.GetEnvironmentVariable("PELBENIA_TRACE_CAMERA") is not null;
+		System.Environment.GetEnvironmentVariable("PELBENIA_TRACE_CAMERA") is not null;
 
 	public void Initialize(GameWorld world, OrbitCamera camera, CanvasLayer ui,
 		IEnumerable<GitCamera> staticCameras, Func<GameObject, Creature?> creatureFor,

@@ -67,7 +67,7 @@ public partial class MiniGameView : Node3D
     /// <summary>The position the Star Wars minigames' audio listener uses: the player
     /// model's position rather than the camera's. Null over the other minigames, before
     /// the game has started, or while the player has no model.</summary>
-    public Vector3? ListenerPoint => _game is { Type: MiniGameType.StarWars, Started: true,
+    public Vector3? ListenerPoint => _game is { Type: 1 or 2, Started: true,
             Player.FirstModel: not null } g && IsInsideTree()
         ? ToGlobal(GameSpace.V(g.Player!.FirstModel.Position)) : null;
 
@@ -233,8 +233,8 @@ public partial class MiniGameView : Node3D
         var pos = GameSpace.V(sound.Position);
         switch (sound.Kind)
         {
-            case MiniGameSoundKind.Move:
-                // Each owner holds at most one engine voice: a new Move stops the previous one
+            case MiniGameSoundKind.EngineStart:
+                // Each owner holds at most one engine voice: a new EngineStart stops the previous one
                 // before starting its own.
                 if (_engines.Remove(sound.Owner, out var replaced) && GodotObject.IsInstanceValid(replaced))
                     replaced.QueueFree();
@@ -242,8 +242,8 @@ public partial class MiniGameView : Node3D
                         _mixer!, group, sound.Volume, sound.ResRef) is { } player)
                     _engines[sound.Owner] = player;
                 break;
-            case MiniGameSoundKind.Park:
-                // Park stops the owner's engine voice without starting another.
+            case MiniGameSoundKind.EngineStop:
+                // EngineStop stops the owner's engine voice without starting another.
                 if (_engines.Remove(sound.Owner, out var parked) && GodotObject.IsInstanceValid(parked))
                     parked.QueueFree();
                 break;

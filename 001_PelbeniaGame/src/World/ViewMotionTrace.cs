@@ -19,7 +19,7 @@ public static class ViewMotionTrace
     /// The variable is read once, at type initialisation. Names are comma-separated, blanks are
     /// dropped, and unset or empty turns tracing off.
     /// </summary>
-    private static readonly string[] Tags = Environment.GetEnvironmentVariable("PELBENIA_TRACE_VIEWPOS")
+    private static readonly string[] Tags = System.Environment.GetEnvironmentVariable("PELBENIA_TRACE_VIEWPOS")
         is { Length: > 0 } raw
         ? raw.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
         : null;

@@ -51,6 +51,9 @@ public static class EngineFeature
 
     public const string AiSwapTargetsAttacker = "ai-swap-targets-attacker";
 
+    /// Companions rebuilt to an archetype the player picks (TSL).
+    public const string CompanionArchetypes = "companion-archetypes";
+
     /// The closed vocabulary of engine feature names.
     public static readonly IReadOnlyList<string> All =
     [
@@ -60,7 +63,7 @@ public static class EngineFeature
         PoisonSurvivesReload, TslLayer, TslPowerRules, TslAbilityLimits,
         TslForceEconomy, TslHealthRegen, TslFeatRules, TslLevelCap, TslClasses,
         TslPrestigeClasses, FinesseFix, TslAiBehaviours, TslAlignmentFeedback,
-        TslForms, AiSwapTargetsAttacker,
+        TslForms, AiSwapTargetsAttacker, CompanionArchetypes,
     ];
 
     /// Whether a name is in the closed list.
@@ -139,6 +142,7 @@ public sealed class EngineFeatures
     public bool AiSwapTargetsAttacker => IsOn(EngineFeature.AiSwapTargetsAttacker);
     public bool AiDrawsForFirstAttack => IsOn(EngineFeature.AiDrawsForFirstAttack);
     public bool AiIgnoresCutsceneFrozen => IsOn(EngineFeature.AiIgnoresCutsceneFrozen);
+    public bool CompanionArchetypes => IsOn(EngineFeature.CompanionArchetypes);
 
     /// No capability: every engine value keeps its original form.
     public static EngineFeatures None { get; } = new([]);

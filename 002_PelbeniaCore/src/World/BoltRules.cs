@@ -126,4 +126,33 @@ public static class BoltRules
         // The deflection burst always comes last and is sourced from the target, not the attacker.
         if (result == 9) into.Add((Deflection, target));
     }
+
+    /// <summary>The point straight ahead of the shooter at the target's distance, where its
+    /// volley's struck visuals play once the target is gone</summary>
+    public static Vector3 ReferencePosition(Vector3 shooter, float facing, Vector3 target)
+    {
+        float distance = Vector2.Distance(new Vector2(shooter.X, shooter.Y), new Vector2(target.X, target.Y));
+        return new Vector3(shooter.X - MathF.Sin(facing) * distance, shooter.Y + MathF.Cos(facing) * distance, target.Z);
+    }
+
+    /// <summary>Plays a struck volley's visuals (<see cref="AddOnHitVisuals"/>) as it lands, from
+    /// entry <paramref name="spawned"/> on: each on the target, made by its source or else the
+    /// shooter; at <paramref name="reference"/> when the target is gone</summary>
+    public static void Spawn(IReadOnlyList<(int Effect, GameObject Source)> visuals, int spawned,
+        Vector3 reference, GameObject attacker, GameObject target)
+    {
+        if (attacker.World is not { } world) return;
+        for (int i = Math.Max(0, spawned); i < visuals.Count; i++)
+        {
+            var (row, source) = visuals[i];
+            if (target.Destroyed)
+            {
+                world.PlayPointEffectAt(reference, row);
+                continue;
+            }
+            var visual = new Effect(EffectTypes.Visual) { Creator = (source ?? attacker).Id };
+            visual.Ints[0] = row;
+            world.ApplyEffect(target, visual, EffectDuration.Instant, 0f);
+        }
+    }
 }

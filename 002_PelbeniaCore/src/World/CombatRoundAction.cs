@@ -25,9 +25,14 @@ public sealed class CombatRoundAction : CreatureAction
         // Nothing happens while the round is paused
         if (round.Paused) return false;
 
+        // An order given out of combat mode doesn't wait for the round: the round ends early to
+        // take it.
+        if (creature.ScheduledAttacks is [{ NoRoundWait: true }, ..] && round.AttacksStarted > 0)
+            world.EndRoundForFreeOrder(creature);
+
         // A new attack is taken only before any attack has started this round, so at most one is
-        // begun per round; one that doesn't wait for the round is taken at once.
-        if (creature.ScheduledAttacks.Count > 0 && (round.AttacksStarted == 0 || creature.ScheduledAttacks[0].NoRoundWait))
+        // begun per round.
+        if (creature.ScheduledAttacks.Count > 0 && round.AttacksStarted == 0)
         {
             var attack = creature.ScheduledAttacks[0];
             // The attack leaves the queue before it runs, so a branch that refuses or drops it

@@ -235,6 +235,9 @@ public sealed class Conversation
     /// <summary>Whether the owner's scripts have paused it.</summary>
     public bool Paused => !Ended && Owner.ConversationPaused;
 
+    /// <summary>Whether an entry is held for a missing AnimList participant.</summary>
+    public bool WaitingForParticipant => _heldEntry is not null;
+
     /// <summary>The creature speaking the current line.</summary>
     public GameObject? Speaker { get; private set; }
 

@@ -38,10 +38,10 @@ public sealed class FollowWalkAction : CreatureAction
     /// </summary>
     private readonly List<CreatureObject> _noBlockers = new();
 
-    public FollowWalkAction(Vector3 player, MoveAction move)
+    public FollowWalkAction(Vector3 player, List<Vector3>? path)
     {
         Destination = player;
-        _move = move;
+        _move = new MoveAction(player, true, 0f, null, Timeout, RegroupSpeed) { Regroup = true, GivenPath = path };
     }
 
     internal override int ActionId => 1;

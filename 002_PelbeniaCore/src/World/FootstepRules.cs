@@ -18,6 +18,10 @@ public static class FootstepRules
         => creature.Presentation.StealthShown
             ? StealthRow : world.Data.Get2DA("appearance").GetInt(creature.AppearanceType, "footsteptype");
 
+    /// <summary>The pitch variance a footstep of the row is played with: its pitchoffset, null when
+    /// the row gives none.</summary>
+    public static float? StepVariance(GameData data, int row) => data.Get2DA("footstepsounds").GetFloat(row, "pitchoffset");
+
     /// <summary>False for rows 6 and 7, true for all others.</summary>
     public static bool HasExtras(int row) => row is not (6 or 7);
 

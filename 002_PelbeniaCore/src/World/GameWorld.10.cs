@@ -775,10 +775,10 @@ public sealed partial class GameWorld
                 if (light) ApplyLightMasteryClass(creature, mastery, MasteryGroup(classId));
                 else ApplyDarkMasteryClass(creature, mastery, MasteryGroup(classId), addForcePoints: !restored);
             }
-        Effect visual = MasteryChild(mastery, EffectType.Ability);  // the visual, never classes
+        Effect visual = MasteryChild(mastery, EffectTypes.Icon);  // the visual, never classes
         // The visual depends on the side of the mastery and, for the dark side, on whether the
         // game is TSL.
-        visual.Ints[0] = light ? AbilityTypes.LightSideGlow : IsTsl ? AbilityTypes.KnightsScion : AbilityTypes.Ysalamir;
+        visual.Ints[0] = light ? LightMasteryIcon : IsTsl ? TslDarkMasteryIcon : DarkMasteryIcon;
         ApplyCore(creature, visual);
         if (Trace) Log($"[trace] {creature}: {(light ? "light" : "dark")} side mastery #{mastery.Id}{(restoring ? " restored" : "")} " +
             $"(GoodEvil {creature.GoodEvil}, {(classBonus ? "class bonuses" : "icon only")}; " +

@@ -313,7 +313,7 @@ public sealed partial class GameWorld
     }
 
     /// <summary>Ends the creature's fight: its actions, its combat state and its targets.</summary>
-    private void CancelCombat(CreatureObject creature)
+    internal void CancelCombat(CreatureObject creature)
     {
         ClearAllActions(creature);
         SetCombatState(creature, false, 1);

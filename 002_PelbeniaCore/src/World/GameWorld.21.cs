@@ -302,7 +302,7 @@ public sealed partial class GameWorld
                     {
                         AlignmentFilter(effect, property.Subtype);
                     }
-                    HookLifetime(effect, 1);
+                    AddSecondHandCopy(effect, 1, item, effects);
 
                     // Properties 5 to 7 add a second damage effect. Properties 38 to 40 add only
                     // the first one.
@@ -317,7 +317,7 @@ public sealed partial class GameWorld
                             AlignmentFilter(bca, property.Subtype);
                         }
                         bca.Ints[5] = HandCode(slot);
-                        HookLifetime(bca, 5);
+                        AddSecondHandCopy(bca, 5, item, effects);
                     }
                 }
                 break;
@@ -332,7 +332,7 @@ public sealed partial class GameWorld
                     effect.Ints[0] = amount;
                     effect.Ints[1] = HandCode(slot);
                     effect.Ints[2] = me;
-                    HookLifetime(effect, 1);
+                    AddSecondHandCopy(effect, 1, item, effects);
                 }
                 break;
             }
@@ -353,7 +353,7 @@ public sealed partial class GameWorld
                         AlignmentFilter(effect, property.Subtype);
                     }
                     effect.Ints[5] = HandCode(slot);
-                    HookLifetime(effect, 5);
+                    AddSecondHandCopy(effect, 5, item, effects);
                 }
                 break;
             }
@@ -368,7 +368,7 @@ public sealed partial class GameWorld
                     effect.Ints[1] = ItemDamageType(item);
                     effect.Ints[2] = me;
                     effect.Ints[5] = HandCode(slot);
-                    HookLifetime(effect, 5);
+                    AddSecondHandCopy(effect, 5, item, effects);
                 }
                 break;
             }

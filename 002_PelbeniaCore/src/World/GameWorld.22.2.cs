@@ -221,36 +221,6 @@ public sealed partial class GameWorld
         effects.Add(e);
     }
 
-    private void AddSecondHandCopy(Effect e, int handInt, ItemObject item, List<Effect> effects)
-    {
-        // Only items whose weaponwield value is 3 get a second copy; any other value, or a missing
-        // one, adds nothing.
-        if (item.BaseInt(Data, "weaponwield").GetValueOrDefault() != 3) return;
-        var copy = e.Copy();
-        // The copy differs from the original only in the hand slot, set to 2.
-        copy.Ints[handInt] = 2;
-        effects.Add(copy);
-    }
-
-    private void PostPerceptionNotice(CreatureObject perceiver, GameObject other, bool sawIt = false,
-        bool heardIt = false, bool vanished = false, bool inaudible = false)
-    {
-        var context = new EventContext
-        {
-            LastPerceived = other.Id,
-            PerceptionSeen = sawIt,
-            PerceptionHeard = heardIt,
-            PerceptionVanished = vanished,
-            PerceptionInaudible = inaudible
-        };
-        // The notice is queued before the event fires, so handlers already see it in the queue.
-        _perceptionNotices.Enqueue((perceiver, context));
-        PerceptionNoticePosted?.Invoke(perceiver, context);
-        // Only gaining or losing sight is traced; heard and inaudible notices are not logged.
-        if (Trace && (sawIt || vanished))
-            Log($"[trace] {Time:0.000}s perception {perceiver} {(sawIt ? "saw" : "lost")} {other} at {Vector3.Distance(perceiver.Position, other.Position):0.0} m");
-    }
-
     internal readonly record struct AttackOutcome(int Result, int Damage, int[] Feedback, string? Line,
         IReadOnlyList<Effect>? OnHit = null, IReadOnlyList<HitFeedbackLine>? DamageLines = null,
         bool OffHand = false, string? DeflectionLine = null, int[]? DamageList = null,

@@ -294,7 +294,7 @@ public sealed partial class GameWorld
             group,
             creature,
             "snd_footstep",
-            velocityScale: FootstepRules.StepVariance(Data, row));
+            variance: FootstepRules.StepVariance(Data, row));
         RumbleForFootstep(creature, row, group);
 
         // The creak's random draw is deferred into the lambda. It happens after the column draw,

@@ -322,7 +322,7 @@ public sealed partial class GameWorld
             // Slow-stealth DisappearAppear effects are left alone.
             bool stealthField = effect.Type == EffectTypes.Stealth && !HasteSlowEffect.IsSlowStealth(effect);
             // Only concealment the creature created on itself counts.
-            bool forcedCamouflage = effect.Type == EffectType.Concealment && effect.Creator == creature.Id;
+            bool forcedCamouflage = effect.Type == EffectTypes.MissChance && effect.Creator == creature.Id;
             if (stealthField || forcedCamouflage)
             {
                 RemoveEffect(creature, effect.Id);

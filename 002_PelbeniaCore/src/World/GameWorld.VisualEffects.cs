@@ -448,6 +448,8 @@ public sealed partial class GameWorld
         // The state's parts share its duration and id: an effect of a type with two ints, and a visual.
         Effect Overlay(int type, int int0, int int1) => DerivedEffect(setState, type, int0, int1);
         Effect Visual(int row) => DerivedEffect(setState, EffectTypes.Visual, row);
+        // A hold: an AI restriction whose mask is empty, so the creature does nothing at all.
+        Effect Hold() => DerivedEffect(setState, PartyPuppetFaction);
 
 
         // Stun-like states and case 15 depend on TslRules.Powers, while tslTutorial in

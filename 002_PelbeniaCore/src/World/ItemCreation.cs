@@ -481,7 +481,7 @@ public sealed record ItemCreationCheck(
 {
     /// <summary>Whether the press is refused.</summary>
     public bool Refused => Kind
-        is ItemCreationCheckKind.OverLimit
-            or ItemCreationCheckKind.OverCrewLimit
-            or ItemCreationCheckKind.Insufficient;
+        is ItemCreationCheckKind.SkillTooLow
+            or ItemCreationCheckKind.NotEnough
+            or ItemCreationCheckKind.HasUpgrades;
 }

@@ -594,11 +594,13 @@ public static class LevelRules
     /// <summary>
     /// The recommended powers for the alignment: ascending nonzero ranks first, zero-rank rows
     /// in table order as fill, each power once, filtered by the selection rule, up to
-    /// <paramref name="count"/>.
+    /// <paramref name="count"/>; the powers of <paramref name="order"/> (an archetype's) come first.
     /// </summary>
-    public static List<int> RecommendedPowers(GameData data, IReadOnlyList<(int Class, int Level)> classes, int goodEvil, ICollection<int> known, int count)
+    public static List<int> RecommendedPowers(GameData data, IReadOnlyList<(int Class, int Level)> classes, int goodEvil, ICollection<int> known, int count, IReadOnlyList<int>? order = null)
     {
         var recommended = new List<int>();
+        foreach (int power in order ?? [])
+            if (recommended.Count < count && CanSelectPower(data, power, classes, known, recommended)) recommended.Add(power);
         var spells = data.Get2DA("spells");
         // Alignments below LightSideFrom read the dark column, and LightSideFrom and above read
         // the light one.

@@ -46,6 +46,12 @@ public sealed class PartyNpc
 
     /// <summary>Whether the NPC's items have been taken into the party's inventory.</summary>
     public bool ItemsAbsorbed { get; init; }
+
+    /// <summary>Whether the NPC waits for its archetype to be chosen.</summary>
+    public bool ArchetypePending { get; set; }
+
+    /// <summary>The class split a rejoined NPC gets back once its archetype is chosen.</summary>
+    public RejoinSplit? RejoinSplit { get; set; }
 }
 
 /// <summary>

@@ -28,4 +28,8 @@ public enum XpSource
     /// </summary>
     [HookLabel("Catch-up (not hooked)")]              CatchUp,
     [HookLabel("TSL AddMultiClass on a creature")]    MultiClassCreature,
+    /// <summary>
+    /// Row labels of the level-cap XP table (<see cref="LevelCapExperience.Scaled"/>); unlabelled, so not hooked.
+    /// </summary>
+    Faction, Assign, Module, Persuade, Deceive,
 }

@@ -193,7 +193,7 @@ public partial class CharacterGeneration : Node, IOriginalPadHost
     bool IOriginalPadHost.PadCommand(global::Pelbenia.Game.Ui.UiNavCommand command)
     {
         // Axis commands are swallowed here; no chargen screen acts on them.
-        if (command is >= global::Pelbenia.Game.Ui.UiNavCommand.AxisUp and <= global::Pelbenia.Game.Ui.UiNavCommand.AxisZoom)
+        if (command is >= global::Pelbenia.Game.Ui.UiNavCommand.LeftStickPress and <= global::Pelbenia.Game.Ui.UiNavCommand.RightStickPress)
         {
             return true;
         }
@@ -209,7 +209,7 @@ public partial class CharacterGeneration : Node, IOriginalPadHost
         {
             // With no tag, Square and Triangle are still reported as handled so they fall through
             // to nothing; other commands go back to the caller.
-            return command is global::Pelbenia.Game.Ui.UiNavCommand.Square or global::Pelbenia.Game.Ui.UiNavCommand.Triangle;
+            return command is global::Pelbenia.Game.Ui.UiNavCommand.Secondary or global::Pelbenia.Game.Ui.UiNavCommand.Tertiary;
         }
         GuiControlNode button = ((IOriginalPadHost)this).PadView?.Find(tag);
         // The click fires only on a selectable, visible button, but the command counts as handled
@@ -616,7 +616,7 @@ public partial class CharacterGeneration : Node, IOriginalPadHost
         }
         // The log records every choice in one line so a run can be compared against the
         // handed-over creature.
-        ConsoleLog.Print($"chargen: {character.Name}, {_context.ClassName(character.ClassId)} ({(character.Gender == CharGenGender.Male ? "male" : "female")}), portrait {character.Portrait}, appearance {character.Appearance}, soundset {character.SoundSet}, abilities [{string.Join(", ", character.Abilities)}], skills [{string.Join(", ", character.Skills)}] ({character.UnspentSkillPoints} unspent), feats [{string.Join(", ", character.Feats.Order())}], vitality {character.MaxHitPoints}");
+        ConsoleLog.Print($"chargen: {character.Name}, {_context.ClassName(character.ClassId)} ({(character.Gender == 0 ? "male" : "female")}), portrait {character.Portrait}, appearance {character.Appearance}, soundset {character.SoundSet}, abilities [{string.Join(", ", character.Abilities)}], skills [{string.Join(", ", character.Skills)}] ({character.UnspentSkillPoints} unspent), feats [{string.Join(", ", character.Feats.Order())}], vitality {character.MaxHitPoints}");
         Finished?.Invoke(character.ToCreatureState());
     }
 
@@ -720,7 +720,7 @@ public partial class CharacterGeneration : Node, IOriginalPadHost
                 case CharGenStep.Feats:
                     // Through every second pass, so the verify run walks the same breadth as the
                     // original's hand-picked pass — one pass's NeedsAnotherFeatSelection next on its own.
-                    for (var pass = new FeatSelection(character); pass != null; pass = pass.NextPass())
+                    for (var pass = new FeatSelection(character, false); pass != null; pass = pass.NextPass())
                     {
                         pass.Recommend();
                         pass.Accept();

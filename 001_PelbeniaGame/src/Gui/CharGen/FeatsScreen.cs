@@ -66,12 +66,12 @@ public sealed class FeatsScreen
         switch (key.Keycode)
         {
             case Key.Escape:
-                GuiControlNode.PlaySound();
+                GuiControlNode.PlaySound(GuiControlNode.GuiSoundClicked);
                 Finish(false);
                 return true;
             case Key.Enter:
             case Key.KpEnter:
-                GuiControlNode.PlaySound();
+                GuiControlNode.PlaySound(GuiControlNode.GuiSoundClicked);
                 Act();
                 return true;
             default:

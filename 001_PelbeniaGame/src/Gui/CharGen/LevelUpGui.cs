@@ -234,15 +234,15 @@ public partial class LevelUpGui : Node, IOriginalPadHost
     bool IOriginalPadHost.PadCommand(UiNavCommand command)
     {
         // The panel's own commands do nothing here.
-        if (command is UiNavCommand.TabPrevious or UiNavCommand.TabNext
-            or UiNavCommand.KeyNameToggle or UiNavCommand.Tooltips or UiNavCommand.AccelerationToggle) return true;
+        if (command is UiNavCommand.PrevTab or UiNavCommand.NextTab
+            or UiNavCommand.PrevMember or UiNavCommand.NextMember or UiNavCommand.View) return true;
 
         // On a step screen the command clicks its button when that button can be used; on the main
         // screen two commands are taken here and the rest go on.
         var tag = StepTag(command);
         // With no step screen up, Accept and Cancel are taken here and the other commands go on to
         // the main screen's view.
-        if (tag == null) return command is UiNavCommand.Accept or UiNavCommand.Cancel;
+        if (tag == null) return command is UiNavCommand.Accept or UiNavCommand.Back;
         // Only a selectable, visible button is clicked; the command is still taken, so a disabled
         // button does not pass it through.
         if (((IOriginalPadHost)this).PadView?.Find(tag) is { Selectable: true } button

@@ -1,3 +1,4 @@
+using Pelbenia.Core.Game;
 using Pelbenia.Core.World;
 using Godot;
 using System;
@@ -134,7 +135,7 @@ public sealed class PortraitScreen
             // pause1, then pause2 or listen every 1-4s.
             _ => "pause1", r => ((IdleDriver.Rand(r) & 1) == 0 ? "pause2" : "listen"),
             r => 1f + IdleDriver.Rand(r) % 300 / 100f);
-        _idle?.Start();
+        _idle?.Start(true, false);
     }
 
     private void Finish(bool accepted)

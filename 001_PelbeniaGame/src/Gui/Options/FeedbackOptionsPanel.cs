@@ -24,7 +24,7 @@ public sealed class FeedbackOptionsPanel : CheckListPanel
     /// </summary>
     protected override IReadOnlyList<Row> CreateRows() =>
         OptionsScreenRows.FeedbackRows(Game).Select(r => new Row(
-            Label: Text(r.LabelStrRef),
+            Label: Text(r.StrRef),
             Description: () => Text(r.DescriptionStrRef),
             Get: () => Options.Game.Get(r.Key),
             Set: on => Options.Game.Set(r.Key, on))).ToList();

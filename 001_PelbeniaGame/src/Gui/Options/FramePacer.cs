@@ -146,6 +146,17 @@ public partial class FramePacer : Node
          : "frame pacing: off (check run)");
     }
 
+    private ulong _frameStartUsec;
+
+    /// <summary>What the last frame's presentation steps took, in milliseconds.</summary>
+    public double FrameWorkMsec { get; private set; }
+
+    /// <summary>Starts measuring a frame's presentation steps.</summary>
+    public void BeginFrame() => _frameStartUsec = Time.GetTicksUsec();
+
+    /// <summary>Ends the measurement <see cref="BeginFrame"/> started.</summary>
+    public void EndFrame() => FrameWorkMsec = (Time.GetTicksUsec() - _frameStartUsec) / 1000.0;
+
     public IEnumerable<string> Describe()
     {
         yield return $"maxfps={Applied}";
@@ -156,5 +167,6 @@ public partial class FramePacer : Node
         yield return "limit=" + FramePacing.Describe(Limit?.Invoke() ?? 0, RefreshRate);
         yield return $"refresh={RefreshRate}";
         yield return "window=" + Activity.ToString().ToLowerInvariant();
+        yield return $"framework={FrameWorkMsec:0.##}ms";
     }
 }

@@ -110,7 +110,7 @@ public sealed class InGameOptionsHub : OptionsHubPanel
         // The caption is replaced with fitted text and its StrRef is set to -1.
         GuiText? caption = proto.Text is { } t ? t with { Text = Fit(() => OptionsHubs.ReportButtonText), StrRef = -1 } : null;
         // The copy takes Sound's look and size, with only its row and height changed.
-        GuiControl copy = proto.CopyAs("BTN_BROTORREPORT", id, proto.Extent with { Top = top, Height = height }, caption, new GuiMoveTo(proto.Id));
+        GuiControl copy = proto.CopyAs("BTN_BROTORREPORT", id, proto.Extent with { Top = top, Height = height }, caption, new GuiMoveTo(proto.Id, -1, -1, -1));
         GuiControlNode report = View.AddControl(copy);
         Wire(report);
         Describe(report, () => Fit(() => OptionsHubs.ReportButtonDescription));
@@ -157,7 +157,7 @@ public sealed class InGameOptionsHub : OptionsHubPanel
         // Without a continuation the save panel opens directly.
         if (pelbenia is null)
         {
-            return SaveLoadPanel.Open(host, mode) is not null;
+            return SaveLoadPanel.Open(host, mode, false) is not null;
         }
 
         // MayOpen may refuse. Its message is then shown in the confirm dialog, if there is one,

@@ -39,6 +39,9 @@ public partial class KeyMapRowNode : GuiControlNode
     /// lights it regardless.
     /// </summary>
     private bool Lit => !Locked && (Selected || (Hovered && Clickable));
+
+    /// <summary>The pulse of the capture cue and of the lit row's caption, as the frames pulse.</summary>
+    private static float PulseAlpha => Pelbenia.Core.Formats.Gui.ScrollBarGeometry.FramePulseAlpha(Godot.Time.GetTicksMsec() / 1000d);
     public static readonly Godot.Color RowBlue = new(0f, 0.64f, 0.96f, 1f);      // #00a3f5 — the frame at rest
     public static readonly Godot.Color ChangedMagenta = new(0.95f, 0f, 0.85f, 1f); // #f200d9
     public static readonly Godot.Color LockedGrey = new(0.35f, 0.35f, 0.35f, 1f); // #595959

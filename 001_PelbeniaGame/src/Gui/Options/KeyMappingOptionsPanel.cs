@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Pelbenia.Core.Formats.Gui;
 using Pelbenia.Core.Game;
 using Godot;
 
@@ -234,7 +235,7 @@ public sealed class KeyMappingOptionsPanel : OptionsPanel
         }
 
         // The menu's own selection is cleared so that Space and Enter reach the row capture.
-        Select(null);
+        Select(null, false);
         _session.Select(index);
         if (keyboard)
         {

@@ -225,7 +225,7 @@ internal sealed class SaveLoadFlow(SaveLoadSession session, SaveLoadServices ser
     private void StartLoad(SaveEntry row)
     {
         // A save flagged as needing live content is refused before Load is called.
-        if ((row.Flags & SaveFlags.NeedsContent) != 0)
+        if ((row.Flags & SaveRowFlags.MissingLiveContent) != 0)
         {
             ConsoleLog.Print("saveload: the save needs live content");
             Box(tlk(0), false);

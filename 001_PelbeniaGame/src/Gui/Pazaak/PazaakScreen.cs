@@ -258,6 +258,36 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
         }
     }
 
+    /// <summary>
+    /// The side deck setup in the Pelbenia view: each kind with how many are left, the chosen slots,
+    /// the focus and the buttons that need a full or a non-empty deck.
+    /// </summary>
+    private void RefreshSetup(PazaakSession session, Pelbenia.Game.Ui.Pazaak.UiPazaakScreen view)
+    {
+        var focus = session.SetupFocus;
+        for (int kind = 0; kind < view.Grid.Length && kind < session.SideKinds; kind++)
+        {
+            var card = view.Grid[kind];
+            int left = session.Available[kind];
+            card.Show(session.KindCard(kind), kind: true);
+            // A negative count marks a kind without a count of its own.
+            card.Count = left < 0 ? "" : left.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            card.Dim = left == 0;
+            card.Focused = focus.Kind == kind;
+        }
+        int chosen = 0;
+        for (int slot = 0; slot < view.Slots.Length; slot++)
+        {
+            int kind = slot < session.Chosen.Count ? session.Chosen[slot] : -1;
+            view.Slots[slot].Show(kind >= 0 ? session.KindCard(kind) : PazaakCard.Empty, kind: true);
+            view.Slots[slot].Focused = focus.Slot == slot;
+            if (kind >= 0) chosen++;
+        }
+        view.ChosenCount.Text = string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{chosen}/{view.Slots.Length}");
+        view.Play.Disabled = !session.SideDeckComplete;
+        view.Clear.Disabled = chosen == 0;
+    }
+
     private void RefreshTable(PazaakSession session, Pelbenia.Game.Ui.Pazaak.UiPazaakScreen view)
     {
         var game = session.Game;
@@ -339,7 +369,7 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
         if (_flashLeft[side] > 0)
         {
             status.Text = _flashStand[side] ? view.Stand.Label : view.EndTurn.Label;
-            status.ColorRole = side == (int)PazaakSide.Opponent ? UiColorRole.Warn : UiColorRole.Accent;
+            status.ColorRole = side == (int)PazaakSide.Opponent ? UiColorRole.Warning : UiColorRole.Accent;
             // The pulse runs between 0 and 1 as the flash counts down; over the 0.8 second flash
             // the sine covers three full cycles.
             status.Pulse = (Mathf.Sin(7.5f * MathF.PI * _flashLeft[side]) + 1) / 2;

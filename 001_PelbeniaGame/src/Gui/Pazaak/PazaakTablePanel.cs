@@ -340,6 +340,18 @@ public sealed partial class PazaakTablePanel : Node, IPazaakPanel
     }
 
     /// <summary>
+    /// Runs a button's flash on by <paramref name="delta"/> seconds: the button's text holds the
+    /// flash colour until the flash runs out, then takes its own colour again.
+    /// </summary>
+    private void StepFlash(int button, float delta)
+    {
+        _flashLeft[button] = Math.Max(0f, _flashLeft[button] - delta);
+        if (_buttons[button] is not { } node)
+            return;
+        node.TextColor = _flashLeft[button] > 0f ? _flashColour[button] : ButtonColour(node);
+    }
+
+    /// <summary>
     /// Only the player's board counts here. A drop on the opponent's board returns -1.
     /// </summary>
     private int BoardSlotOf(GuiControlNode? control)

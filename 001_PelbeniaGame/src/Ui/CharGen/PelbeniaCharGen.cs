@@ -148,7 +148,7 @@ public sealed class PelbeniaCharGen
         string back = Text("classsel", "BTN_BACK", GameStrings.Get(GameWords.Cancel));
         // A highlighted class below zero, meaning none, is clamped to 0, so accepting always
         // selects a class.
-        SetPrompts((new Prompt(_context.String(236), PadButton.A, null, InputContexts.GlobalMenuMouse, "RETURN", null), () => ClassSelected?.Invoke(Math.Max(0, _session.HighlightedClass))), (new Prompt(back, PadButton.B, null, InputContexts.GlobalMenuMouse, "ESC", null), () => ClassCancelled?.Invoke()));
+        SetPrompts((new Prompt(_context.String(236), PadButton.South, null, InputContexts.PCGUI, "RETURN", null), () => ClassSelected?.Invoke(Math.Max(0, _session.HighlightedClass))), (new Prompt(back, PadButton.East, null, InputContexts.PCGUI, "ESC", null), () => ClassCancelled?.Invoke()));
         _classes.Open();
     }
 
@@ -173,15 +173,15 @@ public sealed class PelbeniaCharGen
         string accept = _context.String(236);
         if (_session.Panel == CharGenPanel.None)
         {
-            SetPrompts((new Prompt(accept, PadButton.A, null, InputContexts.GlobalMenuMouse, "RETURN", null), () => _main!.HandleNav(UiNavCommand.Accept)),
-                (new Prompt(Text("qorcpnl", "BTN_BACK", GameStrings.Get(GameWords.Cancel)), PadButton.B, null, InputContexts.GlobalMenuMouse, "ESC", null), () => QuickOrCustomBack?.Invoke()));
+            SetPrompts((new Prompt(accept, PadButton.South, null, InputContexts.PCGUI, "RETURN", null), () => _main!.HandleNav(UiNavCommand.Accept)),
+                (new Prompt(Text("qorcpnl", "BTN_BACK", GameStrings.Get(GameWords.Cancel)), PadButton.East, null, InputContexts.PCGUI, "ESC", null), () => QuickOrCustomBack?.Invoke()));
         }
         else
         {
             string panel = _session.Panel == CharGenPanel.QuickStatistics ? "quickpnl" : "custpnl";
-            SetPrompts((new Prompt(accept, PadButton.A, null, InputContexts.GlobalMenuMouse, "RETURN", null), () => _main!.PressCurrentStep()),
-                (new Prompt(Text(panel, "BTN_BACK", GameStrings.Get(GameWords.Back)), PadButton.B, null, InputContexts.GlobalMenuMouse, "ESC", null) { Disabled = _session.Progress.Step == 0 }, () => { if (_session.Progress.Step > 0) Click(PanelBack); }),
-                (new Prompt(Text(panel, "BTN_CANCEL", GameStrings.Get(GameWords.Cancel)), PadButton.X, null, InputContexts.GlobalMenuMouse, null, MouseInput.Right), () => Click(PanelCancel)));
+            SetPrompts((new Prompt(accept, PadButton.South, null, InputContexts.PCGUI, "RETURN", null), () => _main!.PressCurrentStep()),
+                (new Prompt(Text(panel, "BTN_BACK", GameStrings.Get(GameWords.Back)), PadButton.East, null, InputContexts.PCGUI, "ESC", null) { Disabled = _session.Progress.Step == 0 }, () => { if (_session.Progress.Step > 0) Click(PanelBack); }),
+                (new Prompt(Text(panel, "BTN_CANCEL", GameStrings.Get(GameWords.Cancel)), PadButton.West, null, InputContexts.PCGUI, null, MouseInput.Right), () => Click(PanelCancel)));
         }
         _main.Open();
     }
@@ -198,8 +198,8 @@ public sealed class PelbeniaCharGen
         _portraitDone = done;
         Show(PelbeniaCharGenScreen.Portrait);
         SetHeader(Text("portcust", "SUB_TITLE_LBL", GameStrings.Get(new GameStrRef(231, "Portrait"))));
-        SetPrompts((new Prompt(Text("portcust", "BTN_ACCEPT", GameStrings.Get(GameWords.Ok)), PadButton.A, null, InputContexts.GlobalMenuMouse, "RETURN", null), () => FinishPortrait(true, sound: true)),
-            (new Prompt(Text("portcust", "BTN_BACK", GameStrings.Get(GameWords.Cancel)), PadButton.B, null, InputContexts.GlobalMenuMouse, "ESC", null), () => FinishPortrait(false, sound: true)));
+        SetPrompts((new Prompt(Text("portcust", "BTN_ACCEPT", GameStrings.Get(GameWords.Ok)), PadButton.South, null, InputContexts.PCGUI, "RETURN", null), () => FinishPortrait(true, sound: true)),
+            (new Prompt(Text("portcust", "BTN_BACK", GameStrings.Get(GameWords.Cancel)), PadButton.East, null, InputContexts.PCGUI, "ESC", null), () => FinishPortrait(false, sound: true)));
         _portrait.Open();
     }
     private void FinishPortrait(bool accepted, bool sound)
@@ -251,7 +251,7 @@ public sealed class PelbeniaCharGen
         _nameField.Focused = true;
         // The keyboard mode follows the input device at each open, and reset starts the keyboard
         // fresh instead of keeping the previous layout's state.
-        ShowNameBox(_glyphs.Mode == InputModeKind.Gamepad, reset: true);
+        ShowNameBox(_glyphs.Mode == InputModeKind.Pad, reset: true);
         _nav.Reset();
     }
     /// <summary>
@@ -291,9 +291,9 @@ public sealed class PelbeniaCharGen
             string ok = GameStrings.Get(GameWords.Done);
             string random = GameStrings.Get(new GameStrRef(1559, "Random"));
             string back = GameStrings.Get(GameWords.Back);
-            AddButton(ok, new Prompt(ok, PadButton.Start, null, InputContexts.GlobalMenuMouse, null, null), c => NameButton(0, c));
-            AddButton(random, new Prompt(random, PadButton.Y, null, InputContexts.GlobalMenuMouse, null, null), c => NameButton(1, c));
-            AddButton(back, new Prompt(back, PadButton.B, null, InputContexts.GlobalMenuMouse, "ESC", null), c => { if (c) GuiControlNode.PlaySound(0); ShowNameBox(keyboard: false); });
+            AddButton(ok, new Prompt(ok, PadButton.Start, null, InputContexts.PCGUI, null, null), c => NameButton(0, c));
+            AddButton(random, new Prompt(random, PadButton.North, null, InputContexts.PCGUI, null, null), c => NameButton(1, c));
+            AddButton(back, new Prompt(back, PadButton.East, null, InputContexts.PCGUI, "ESC", null), c => { if (c) GuiControlNode.PlaySound(0); ShowNameBox(keyboard: false); });
             // The cancel button sits at index 2 in both layouts; NameButton and the dialog's
             // cancel handling depend on Done, Random and Back keeping positions 0, 1 and 2.
             cancel = 2;
@@ -304,19 +304,19 @@ public sealed class PelbeniaCharGen
             string ok = Text("name", "END_BTN", GameStrings.Get(GameWords.Ok));
             string random = Text("name", "BTN_RANDOM", GameStrings.Get(new GameStrRef(48579, 48760, "Random Name")));
             string cancelLabel = Text("name", "BTN_BACK", GameStrings.Get(GameWords.Cancel));
-            AddButton(ok, new Prompt(ok, PadButton.A, null, InputContexts.GlobalMenuMouse, "RETURN", null), c => NameButton(0, c));
-            AddButton(random, new Prompt(random, PadButton.Y, null, InputContexts.GlobalMenuMouse, null, null), c => NameButton(1, c));
-            AddButton(cancelLabel, new Prompt(cancelLabel, PadButton.B, null, InputContexts.GlobalMenuMouse, "ESC", null), c => NameButton(2, c));
+            AddButton(ok, new Prompt(ok, PadButton.South, null, InputContexts.PCGUI, "RETURN", null), c => NameButton(0, c));
+            AddButton(random, new Prompt(random, PadButton.North, null, InputContexts.PCGUI, null, null), c => NameButton(1, c));
+            AddButton(cancelLabel, new Prompt(cancelLabel, PadButton.East, null, InputContexts.PCGUI, "ESC", null), c => NameButton(2, c));
             cancel = 2;
             // The switch-to-keyboard button is added only for a gamepad and after cancel, so it
             // takes index 3 and leaves the fixed indices 0 to 2 unchanged.
-            if (_glyphs.Mode == InputModeKind.Gamepad)
-                AddButton(Strings.T("chargen.name.keyboard"), new Prompt(Strings.T("chargen.name.keyboard"), PadButton.X, null, InputContexts.GlobalMenuMouse, null, null), c => { if (c) GuiControlNode.PlaySound(0); ShowNameBox(keyboard: true); });
+            if (_glyphs.Mode == InputModeKind.Pad)
+                AddButton(Strings.T("chargen.name.keyboard"), new Prompt(Strings.T("chargen.name.keyboard"), PadButton.West, null, InputContexts.PCGUI, null, null), c => { if (c) GuiControlNode.PlaySound(0); ShowNameBox(keyboard: true); });
         }
 
         // Records the device this box was built for, so ApplyInputMode rebuilds it only when the
         // device actually changes.
-        _padNameBox = _glyphs.Mode == InputModeKind.Gamepad;
+        _padNameBox = _glyphs.Mode == InputModeKind.Pad;
         _nameBox.FitContent = keyboard;
         // The keyboard layout is 840 wide and 70 plus the keyboard's own height for 840 tall. The
         // plain layout is 760 by 56, the field height alone.
@@ -352,7 +352,7 @@ public sealed class PelbeniaCharGen
         {
             case OnScreenKeyKind.Character: _session.Name?.Type((int)key.Character); break;
             case OnScreenKeyKind.Space: _session.Name?.Type(' '); break;
-            case OnScreenKeyKind.Erase: _session.Name?.Erase(); break;
+            case OnScreenKeyKind.Delete: _session.Name?.Erase(); break;
         }
         if (_nameField is not null) _nameField.Text = _session.Name?.Text ?? "";
     }
@@ -471,7 +471,7 @@ public sealed class PelbeniaCharGen
     /// </summary>
     private void ApplyInputMode()
     {
-        bool pad = _glyphs.Mode == InputModeKind.Gamepad;
+        bool pad = _glyphs.Mode == InputModeKind.Pad;
         _classes?.SetPadMode(pad);
         _main?.SetPadMode(pad);
         // Rebuilds only an open name box whose device changed. It keeps the keyboard only if the

@@ -243,11 +243,11 @@ public sealed partial class UiLevelUpWindow : Node, IUiStepHost {
 			button.Disabled = !current;
 			// Only the current step can be pressed.
 			button.Focused = current;
-			button.Prompt = current ? new("", PadButton.ActionSouth, null, InputContexts.Menu, "RETURN") : null;
+			button.Prompt = current ? new("", PadButton.South, null, InputContexts.PCGUI, "RETURN") : null;
 		}
 		if (_back != null) {
 			_back.Disabled = !BackEnabled;
-			_back.Prompt = new("", PadButton.ActionEast, null, InputContexts.Menu, "ESC");
+			_back.Prompt = new("", PadButton.East, null, InputContexts.PCGUI, "ESC");
 		}
 		RefreshValues(session);
 
@@ -309,8 +309,8 @@ public sealed partial class UiLevelUpWindow : Node, IUiStepHost {
 			// The first prompt carries the current step's name, taken from its button's metadata
 			// when the button exists.
 			string label = _stepButtons[(int)s.Current] is { } button ? button.GetMeta("name").AsString() : CharGenText.StepName(s.Current);
-			_prompts.Add(new(label, PadButton.ActionSouth, null, InputContexts.Menu, "RETURN", MouseInput.Left));
-			_prompts.Add(new(_back?.Label ?? GameStrings.Get(GameWords.Back), PadButton.ActionEast, null, InputContexts.Menu, "ESC", MouseInput.Left) { Disabled = !BackEnabled });
+			_prompts.Add(new(label, PadButton.South, null, InputContexts.PCGUI, "RETURN", MouseInput.Left));
+			_prompts.Add(new(_back?.Label ?? GameStrings.Get(GameWords.Back), PadButton.East, null, InputContexts.PCGUI, "ESC", MouseInput.Left) { Disabled = !BackEnabled });
 		}
 		_shell.Prompts?.SetPrompts(_prompts);
 	}

@@ -427,16 +427,16 @@ public partial class UiStepScreen : Control
             // add and is disabled.
             bool has = id >= 0 && stepForPrompt.RemoveLabel(id);
             string label = Strings.T("chargen.step.add_remove", _host.Gui.String(has ? 38456 : 38455), _host.Gui.String(powerMode ? 42488 : 42487));
-            Add(new Prompt(label, PadButton.West, null, InputContexts.Menu,
+            Add(new Prompt(label, PadButton.West, null, InputContexts.PCGUI,
                 powerMode ? null : "RETURN", MouseInput.Left)
                 { Disabled = id < 0 || !stepForPrompt.SelectLit(id) }, PressSelect);
         }
         Add(new Prompt(Label(box, powerMode ? "RECOMMENDED_BTN" : "BTN_RECOMMENDED", GameStrings.Get(new GameStrRef(221, "Recommended"))),
-            PadButton.North, null, InputContexts.Menu), PressRecommended);
+            PadButton.North, null, InputContexts.PCGUI), PressRecommended);
         Add(new Prompt(Label(box, powerMode ? "ACCEPT_BTN" : "BTN_ACCEPT", GameStrings.Get(GameWords.Ok)),
-            PadButton.South, null, InputContexts.Menu, step is FeatStep ? null : "RETURN"), PressAccept);
+            PadButton.South, null, InputContexts.PCGUI, step is FeatStep ? null : "RETURN"), PressAccept);
         Add(new Prompt(Label(box, powerMode ? "BACK_BTN" : "BTN_BACK", GameStrings.Get(GameWords.Cancel)),
-            PadButton.East, null, InputContexts.Menu, "ESC"), PressBack);
+            PadButton.East, null, InputContexts.PCGUI, "ESC"), PressBack);
         _host.SetPrompts(_prompts);
     }
 

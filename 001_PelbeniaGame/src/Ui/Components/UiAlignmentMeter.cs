@@ -198,7 +198,7 @@ public partial class UiAlignmentMeter : UiControl
             // The dart's tail keeps at least 1 px.
             var dartTail = Mathf.Max(1f, trackW * 0.1f);
             UiDart.Draw(this, new Vector2(dartX, dartY), Vector2.Left, dartTip, dartHalfW, dartTail,
-                UiStyle.Color(UiColorRole.Accent), outline: Dark, outlineSize: draw.Stroke(1.5f));
+                UiStyle.Color(UiColorRole.Accent), outline: Dark, outlineWidth: draw.Stroke(1.5f));
         }
     }
 

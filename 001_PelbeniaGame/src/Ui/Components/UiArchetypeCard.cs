@@ -135,7 +135,7 @@ public partial class UiArchetypeCard : UiControl
             c.Value = value;
             // An empty note is stored as a single space. CellsText trims it back to empty.
             c.Note = note.Length > 0 ? note : " ";
-            c.BorderRole = marked ? UiColorRole.Highlighted : UiColorRole.FadedBorder;
+            c.BorderRole = marked ? UiColorRole.SelectedBorder : UiColorRole.FadedBorder;
             c.ValueRole = marked ? UiColorRole.Accent : UiColorRole.BodyText;
         }
         Lay();
@@ -240,7 +240,7 @@ public partial class UiArchetypeCard : UiControl
         var draw = UiDraw.Begin(this);
         var rect = draw.Rect(new Rect2(Vector2.Zero, Size));
         // The card only reflects selection; hover and pressed are always off.
-        var state = UiStyle.State(disabled: false, selected: _selected, hover: false, pressed: false);
+        var state = UiStyle.State(disabled: false, selected: _selected, focused: false);
         var accent = UiStyle.Color(UiColorRole.Accent);
         var border = _selected ? accent : UiStyle.Color(UiColorRole.FadedBorder);
         var fill = _selected ? new Color(accent, SelectedFillAlpha) : new Color(0, 0, 0, 0);

@@ -84,8 +84,8 @@ public partial class UiBar : UiControl
             r, eBody, default, 0, 0, 0, corner, corner);
         if (_topLine)
         {
-            d.Box(new Rect2(r.Position, new Vector2(split, t)), fTop);
-            d.Box(new Rect2(r.Position.X + split, r.Position.Y, r.Size.X - split, t), eTop);
+            d.Box(new Rect2(r.Position, new Vector2(split, t)), fTop, default, 0, 0);
+            d.Box(new Rect2(r.Position.X + split, r.Position.Y, r.Size.X - split, t), eTop, default, 0, 0);
         }
     }
 }

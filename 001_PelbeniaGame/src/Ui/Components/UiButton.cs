@@ -15,22 +15,22 @@ public partial class UiButton : UiControl
 
   public event System.Action<UiButton>? Hovered;
 
-  [Export] public string Label { get => _label; set => Change(ref _label, value ?? "", redraw: true); }
+  [Export] public string Label { get => _label; set => Change(ref _label, value ?? "", resize: true); }
   private string _label = "";
 
-  [Export] public bool AllCaps { get => _allCaps; set => Change(ref _allCaps, value, redraw: true); }
+  [Export] public bool AllCaps { get => _allCaps; set => Change(ref _allCaps, value, resize: true); }
   private bool _allCaps = true;
 
-  [Export(PropertyHint.Range, "6,96,1")] public int FontSize { get => _size; set => Change(ref _size, value, redraw: true); }
+  [Export(PropertyHint.Range, "6,96,1")] public int FontSize { get => _size; set => Change(ref _size, value, resize: true); }
   private int _size = 26;
 
-  [Export] public bool Disabled { get => _disabled; set => Change(ref _disabled, value, redraw: false); }
+  [Export] public bool Disabled { get => _disabled; set => Change(ref _disabled, value, resize: false); }
   private bool _disabled;
 
-  [Export] public bool Focused { get => _focused; set => Change(ref _focused, value, redraw: false); }
+  [Export] public bool Focused { get => _focused; set => Change(ref _focused, value, resize: false); }
   private bool _focused;
 
-  [Export] public bool Selected { get => _selected; set => Change(ref _selected, value, redraw: false); }
+  [Export] public bool Selected { get => _selected; set => Change(ref _selected, value, resize: false); }
   private bool _selected;
 
   /// <summary>True while the pointer is over the button.</summary>
@@ -38,19 +38,19 @@ public partial class UiButton : UiControl
   private bool _hovered;
 
   /// <summary>§10.1 hover promotes selection for wide rows and catalogs.</summary>
-  [Export] public bool HoverSelects { get => _hoverSelects; set => Change(ref _hoverSelects, value, redraw: false); }
+  [Export] public bool HoverSelects { get => _hoverSelects; set => Change(ref _hoverSelects, value, resize: false); }
   private bool _hoverSelects;
 
-  [Export] public bool Frameless { get => _frameless; set => Change(ref _frameless, value, redraw: false); }
+  [Export] public bool Frameless { get => _frameless; set => Change(ref _frameless, value, resize: false); }
   private bool _frameless;
 
-  [Export] public UiColorRole RestBorder { get => _restBorder; set => Change(ref _restBorder, value, redraw: false); }
+  [Export] public UiColorRole RestBorder { get => _restBorder; set => Change(ref _restBorder, value, resize: false); }
   private UiColorRole _restBorder = UiColorRole.Accent;
 
-  [Export] public HorizontalAlignment ContentAlign { get => _align; set => Change(ref _align, value, redraw: false); }
+  [Export] public HorizontalAlignment ContentAlign { get => _align; set => Change(ref _align, value, resize: false); }
   private HorizontalAlignment _align = HorizontalAlignment.Center;
 
-  [Export] public bool FocusInPad { get => _padFocus; set => Change(ref _padFocus, value, redraw: false); }
+  [Export] public bool FocusInPad { get => _padFocus; set => Change(ref _padFocus, value, resize: false); }
   private bool _padFocus = true;
 
   /// <summary>The bound prompt action; null draws no glyph.</summary>
@@ -130,11 +130,11 @@ public partial class UiButton : UiControl
     if (Engine.IsEditorHint()) return;
     if (what == NotificationMouseEnter)
     {
-      Change(ref _hovered, true, redraw: false);
+      Change(ref _hovered, true, resize: false);
       Hovered?.Invoke(this);
     }
     else if (what == NotificationMouseExit)
-      Change(ref _hovered, false, redraw: false);
+      Change(ref _hovered, false, resize: false);
   }
 
   public override void _GuiInput(InputEvent e)
@@ -182,8 +182,8 @@ public partial class UiButton : UiControl
     Rect2 rect = d.Rect(new Rect2(Vector2.Zero, Size));
     // On keyboard-and-mouse input, focus and hover draw only when FocusInPad is set; with no
     // Glyphs the mode is null, so they always draw.
-    bool focusShown = _focused && (_padFocus || _glyphs?.Mode != InputModeKind.KeyboardMouse);
-    bool hoverShown = _hovered && (_padFocus || _glyphs?.Mode != InputModeKind.KeyboardMouse);
+    bool focusShown = _focused && (_padFocus || _glyphs?.Mode != InputModeKind.MouseKeyboard);
+    bool hoverShown = _hovered && (_padFocus || _glyphs?.Mode != InputModeKind.MouseKeyboard);
     // With HoverSelects, hover counts as selection, not focus, and a disabled button never shows
     // focus or hover selection; an explicit Selected still shows while disabled.
     UiVisualState state = UiStyle.State((focusShown || (hoverShown && !_hoverSelects)) && !_disabled, _selected || (hoverShown && _hoverSelects && !_disabled), _disabled, false);

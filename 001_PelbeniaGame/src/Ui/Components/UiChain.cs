@@ -125,8 +125,8 @@ public partial class UiChain : UiControl, IUiProbeParts
             // The current slot's focus or press state wins over its look, so a Chosen look only
             // shows as pressed on the other slots.
             slot.State = i == data.Current
-                ? (data.CurrentSelected ? UiSlotState.Pressed : UiSlotState.Focused)
-                : (look == UiChainSlotLook.Chosen ? UiSlotState.Pressed : UiSlotState.Rest);
+                ? (data.CurrentSelected ? UiSlotState.Selected : UiSlotState.Focused)
+                : (look == UiChainSlotLook.Chosen ? UiSlotState.Selected : UiSlotState.Rest);
         }
         QueueRedraw();
     }

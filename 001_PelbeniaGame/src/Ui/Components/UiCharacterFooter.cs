@@ -22,6 +22,18 @@ public partial class UiCharacterFooter : HBoxContainer
     public int ClassLines { get; private set; }
     public UiPartySwitcher Party { get; private set; }
 
+    /// <summary>The name and class lines' block.</summary>
+    public Control TextBox => _text;
+
+    /// <summary>The text block grows past the laid height to hold all its lines.</summary>
+    public bool GrowsWithLines { get; set; }
+
+    /// <summary>Raised once <see cref="Show"/> has filled the footer, so its host can lay it out again.</summary>
+    public event Action Shown;
+
+    /// <summary>The text block's natural size: the name and the class lines as they stand.</summary>
+    public Vector2 TextBlock() => _text?.GetMinimumSize() ?? Vector2.Zero;
+
     public static UiCharacterFooter Create() =>
         GD.Load<PackedScene>(ScenePath).Instantiate<UiCharacterFooter>();
 
@@ -43,7 +55,7 @@ public partial class UiCharacterFooter : HBoxContainer
     public void Lay(float textHeight, float partyBottom)
     {
         if (_text != null)
-            _text.CustomMinimumSize = new Vector2(0, textHeight);
+            _text.CustomMinimumSize = new Vector2(0, GrowsWithLines ? Mathf.Max(textHeight, TextBlock().Y) : textHeight);
         // Truncated toward zero, so a bottom of 3.7 becomes a margin of 3.
         _partyMargin?.AddThemeConstantOverride("margin_bottom", (int)partyBottom);
     }
@@ -90,6 +102,7 @@ public partial class UiCharacterFooter : HBoxContainer
             }
         }
         Party?.SetMembers(party);
+        Shown?.Invoke();
     }
 
     /// <summary>

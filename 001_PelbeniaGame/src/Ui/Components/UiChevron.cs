@@ -127,7 +127,7 @@ public partial class UiChevron : UiControl
         }
         if (_right)
             Array.Reverse(_points);    // keep the outline clockwise whichever chevron this is
-        Color fill = UiStyle.Color(Lit ? UiColorRole.Accent : UiColorRole.Base);
+        Color fill = UiStyle.Color(Lit ? UiColorRole.Accent : UiColorRole.FadedBorder);
         // The corner radius scales with the stroke; a width of 20 at thickness 0.4 gives stroke 8
         // and radius 1.44.
         draw.RoundedPolygon(_points, _rounded, _outline, stroke * 0.18f, fill);

@@ -42,21 +42,21 @@ public partial class UiControllerDiagram : UiControl
     /// </summary>
     private static readonly Dictionary<PadButton, Vector2> Anchors = new()
     {
-        [PadButton.L1] = new Vector2(0.268f, 0.041f),
-        [PadButton.R1] = new Vector2(0.732f, 0.041f),
-        [PadButton.L2] = new Vector2(0.265f, 0.140f),
-        [PadButton.R2] = new Vector2(0.733f, 0.140f),
+        [PadButton.LeftBumper] = new Vector2(0.268f, 0.041f),
+        [PadButton.RightBumper] = new Vector2(0.732f, 0.041f),
+        [PadButton.LeftTrigger] = new Vector2(0.265f, 0.140f),
+        [PadButton.RightTrigger] = new Vector2(0.733f, 0.140f),
         [PadButton.Select] = new Vector2(0.433f, 0.470f),
         [PadButton.Start] = new Vector2(0.564f, 0.470f),
         [PadButton.LeftStick] = new Vector2(0.389f, 0.627f),
-        [PadButton.LeftThumb] = new Vector2(0.389f, 0.627f),
+        [PadButton.LeftStickPress] = new Vector2(0.389f, 0.627f),
         [PadButton.DpadLeft] = new Vector2(0.275f, 0.376f),
         [PadButton.RightStick] = new Vector2(0.611f, 0.627f),
-        [PadButton.RightThumb] = new Vector2(0.611f, 0.627f),
-        [PadButton.Y] = new Vector2(0.718f, 0.301f),
-        [PadButton.X] = new Vector2(0.662f, 0.375f),
-        [PadButton.B] = new Vector2(0.774f, 0.375f),
-        [PadButton.A] = new Vector2(0.718f, 0.450f),
+        [PadButton.RightStickPress] = new Vector2(0.611f, 0.627f),
+        [PadButton.North] = new Vector2(0.718f, 0.301f),
+        [PadButton.West] = new Vector2(0.662f, 0.375f),
+        [PadButton.East] = new Vector2(0.774f, 0.375f),
+        [PadButton.South] = new Vector2(0.718f, 0.450f),
     };
 
     // The host's own "show this changed" (§7.3.3): the caption last drawn under each
@@ -354,7 +354,7 @@ public partial class UiControllerDiagram : UiControl
         Circle(PadButton.RightStick, select);
         foreach (var less in new[]
         {
-            PadButton.Y, PadButton.X, PadButton.B, PadButton.A, PadButton.Select, PadButton.Start,
+            PadButton.North, PadButton.West, PadButton.East, PadButton.South, PadButton.Select, PadButton.Start,
         })
         {
             // Select and Start are drawn at 70% of the face-button radius.

@@ -107,7 +107,7 @@ public partial class UiDescriptionPanel : UiControl
         }
     }
     // The prompt the touch mark draws — the scroll: the left stick, the mouse wheel.
-    private static readonly Prompt ScrollPrompt = new("", PadButton.LeftStickY, null, InputContexts.UserInterface, null, MouseInput.Wheel);
+    private static readonly Prompt ScrollPrompt = new("", PadButton.LeftStickVertical, null, InputContexts.PCGUI, null, MouseInput.Wheel);
     private PromptGlyphs? _glyphs;
     private Action? _glyphsChanged;
     private string _text = "", _title = "";
@@ -387,7 +387,7 @@ public partial class UiDescriptionPanel : UiControl
         _indicator.Set(height, regionHeight, _scroll);
         // The glyph's 0.5 px slack matches CanScrollDown, so a rounding leftover at the bottom
         // does not keep it showing.
-        if (_scroll < height - regionHeight - 0.5f && _glyphs is { Mode: InputModeKind.Touch } glyphsHere && glyphsHere.Texture(ScrollPrompt, u.FontPx(GlyphSide)) is { } g)
+        if (_scroll < height - regionHeight - 0.5f && _glyphs is { Mode: InputModeKind.Pad } glyphsHere && glyphsHere.Texture(ScrollPrompt, u.FontPx(GlyphSide)) is { } g)
         {
             float side = GlyphSide;
             // In the corner spot the glyph is centered on the frame's bottom edge, half of it

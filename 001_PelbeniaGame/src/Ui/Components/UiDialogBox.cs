@@ -227,8 +227,8 @@ public partial class UiDialogBox : Control, IUiProbeParts
         }
         // The buttons on the two action pads go in the last row; every other button goes in a
         // row above them.
-        var ok = Find(PadButton.ConfirmAccept);
-        var else_ = Find(PadButton.ConfirmBack);
+        var ok = Find(PadButton.South);
+        var else_ = Find(PadButton.East);
         var others = new List<int>();
         for (var i = 0; i < _specs.Count; i++)
             if (i != ok && i != else_)
@@ -352,7 +352,7 @@ public partial class UiDialogBox : Control, IUiProbeParts
         switch (command)
         {
             case UiNavCommand.Accept:
-                index = Find(PadButton.ConfirmAccept);
+                index = Find(PadButton.South);
                 // The loop stops at the first slot that is not the cancel one, because index stops
                 // being negative. With three buttons and cancel 0, Accept presses slot 1. With one
                 // button that is also the cancel, index stays -1 and Accept is not handled.
@@ -364,13 +364,13 @@ public partial class UiDialogBox : Control, IUiProbeParts
                 index = _cancel >= 0 ? _cancel : 0;
                 break;
             case UiNavCommand.Secondary:
-                index = Find(PadButton.DecisionYes);
+                index = Find(PadButton.West);
                 break;
             case UiNavCommand.Tertiary:
-                index = Find(PadButton.DecisionNo);
+                index = Find(PadButton.North);
                 break;
             case UiNavCommand.Start:
-                index = Find(PadButton.ScreenCancel);
+                index = Find(PadButton.Start);
                 break;
             default:
                 return false;
@@ -414,6 +414,59 @@ public partial class UiDialogBox : Control, IUiProbeParts
             }
         }
         return string.Join('\n', lines.ConvertAll(l => string.Join(' ', l)));
+    }
+
+    /// <summary>Sizes the window to its icon, title, text, hosted content and hint rows
+    /// (<see cref="DialogBoxLayout.Lay"/>), centres it on the box and places every part.</summary>
+    private void Lay()
+    {
+        if (Window is null) return;
+        var titleSize = Title?.FontSize ?? UiStyle.TitleSize;
+        var inner = DialogBoxLayout.BaseWidth - DialogBoxLayout.Padding * 2;
+        if (Title is not null) Title.Text = BreakTitle(_title, inner, titleSize);
+        var titleLines = _title.Length == 0 ? 0 : Title?.Text.Split('\n').Length ?? 0;
+        var titleHeight = (int)MathF.Ceiling(titleLines * UiFonts.Title.GetHeight(titleSize));
+        var text = Body?.Text ?? "";
+        var line = UiDescriptionPanel.LineHeight;
+        float buttonWidth = 0, buttonHeight = 0;
+        for (var row = 0; row < _rows; row++)
+        {
+            var size = _bars[row].GetCombinedMinimumSize();
+            buttonWidth = MathF.Max(buttonWidth, size.X);
+            buttonHeight = MathF.Max(buttonHeight, size.Y);
+        }
+        var parts = new DialogBoxLayout.Parts(
+            _icon is null ? 0 : (int)IconSize, titleHeight, (int)MathF.Ceiling(line), text.Length > 0,
+            (int)MathF.Ceiling(_hostedSize.X), (int)MathF.Ceiling(_hostedSize.Y),
+            _rows, (int)MathF.Ceiling(buttonHeight), (int)MathF.Ceiling(buttonWidth),
+            FitContent && _hosted is not null ? (int)MathF.Ceiling(_hostedSize.X) + DialogBoxLayout.Padding * 2 : 0,
+            _rows > 0);
+        // The text's line count at a width, from the body's own measure.
+        var result = DialogBoxLayout.Lay(parts, width => (int)MathF.Ceiling(UiDescriptionPanel.MeasureText(text, width) / line));
+
+        Window.Size = new Vector2(result.Width, result.Height);
+        Window.Position = ((Size - Window.Size) / 2f).Round();
+        if (Icon is not null && _icon is { } icon)
+            Icon.Texture = icon.Art ?? UiArt.Get(icon.Folder, icon.Name, (int)IconSize);
+        Place(Icon, result.Icon, _icon is not null);
+        Place(Title, result.Title, titleLines > 0);
+        if (Body is not null) Body.TextAlign = _centreText ? HorizontalAlignment.Center : HorizontalAlignment.Left;
+        Place(Body, result.Text, text.Length > 0);
+        Place(Content, result.Content, _hosted is not null);
+        if (_hosted is not null) _hosted.Size = new Vector2(result.Content.Width, result.Content.Height);
+        if (_buttonArea is not null && result.Buttons.Length > 0)
+        {
+            var first = result.Buttons[0];
+            var last = result.Buttons[^1];
+            Place(_buttonArea, new DialogBoxLayout.Box(first.X, first.Y, first.Width, last.Y + last.Height - first.Y), true);
+            // Each row's bar sits in its button box, relative to the button area.
+            for (var row = 0; row < _rows; row++)
+            {
+                var box = result.Buttons[row];
+                Place(_bars[row], new DialogBoxLayout.Box(0, box.Y - first.Y, box.Width, box.Height), true);
+            }
+        }
+        else if (_buttonArea is not null) _buttonArea.Visible = false;
     }
 
     private static void Place(Control? control, DialogBoxLayout.Box box, bool shown)

@@ -32,14 +32,14 @@ public partial class UiDivider : UiControl
     public bool Vertical
     {
         get => _vertical;
-        set => Change(ref _vertical, value, relayout: true);
+        set => Change(ref _vertical, value, resize: true);
     }
 
     [Export(PropertyHint.Range, "0.5,12,0.5")]
     public float Width
     {
         get => _stroke;
-        set => Change(ref _stroke, value, relayout: true);
+        set => Change(ref _stroke, value, resize: true);
     }
 
     public override Vector2 _GetMinimumSize() => _vertical

@@ -684,7 +684,12 @@ public readonly struct UiDraw
 
     /// <summary>Replaces each corner of <paramref name="points"/> by an arc of
     /// <paramref name="radius"/>; <paramref name="rounded"/> gets an equal number of points per corner.</summary>
-    public static void RoundCorners(Vector2[] points, Vector2[] rounded, float radius)
+    public static void RoundCorners(Vector2[] points, Vector2[] rounded, float radius) => RoundCorners(points, rounded, radius, null);
+
+    /// <summary>As <see cref="RoundCorners(Vector2[], Vector2[], float)"/>, each corner with its own radius.</summary>
+    public static void RoundCorners(Vector2[] points, Vector2[] rounded, float[] radii) => RoundCorners(points, rounded, 0f, radii);
+
+    private static void RoundCorners(Vector2[] points, Vector2[] rounded, float uniform, float[]? radii)
     {
         int count = points.Length;
         // The rounded array must hold a whole multiple of the point count with at least two per
@@ -696,6 +701,7 @@ public readonly struct UiDraw
         float outward = area > 0f ? -1 : 1;
         for (int i = 0; i < count; i++)
         {
+            float radius = radii?[i] ?? uniform;
             Vector2 previous = points[(i + count - 1) % count];
             Vector2 current = points[i];
             Vector2 next = points[(i + 1) % count];

@@ -266,7 +266,7 @@ public partial class UiItemRow : UiControl, IUiProbeParts
             {
                 _chainNode = new UiChain();
                 // As an internal child it stays apart from the scene's ordinary children.
-                AddChild(_chainNode, internalMode: InternalMode.Front);
+                AddChild(_chainNode, @internal: InternalMode.Front);
             }
             _chainNode.Visible = true;
             _chainNode.Show(cost);

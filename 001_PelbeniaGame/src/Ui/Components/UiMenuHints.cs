@@ -33,7 +33,7 @@ internal sealed class UiMenuHints
     {
         _ when prompt.Mouse.HasValue => UiNavCommand.None,
         _ when prompt.Pad == PadButton.Start => UiNavCommand.Start,
-        _ when prompt.Pad == PadButton.B => UiNavCommand.Back,
+        _ when prompt.Pad == PadButton.East => UiNavCommand.Back,
         _ => UiNavCommand.None,
     };
 

@@ -287,7 +287,7 @@ public partial class UiMenuShell : Control
             // draw outside the rule's end.
             PromptGlyphs glyphs = Tabs.Glyphs;
             // A null glyph set counts as non-controller and takes the 10 inset.
-            float rightInset = glyphs is { Mode: InputModeKind.Controller } ? GlyphInset : StripInset;
+            float rightInset = glyphs is { Mode: InputModeKind.Pad } ? GlyphInset : StripInset;
             // For example, a keyboard strip 200 wide spans -210..-10 and winW becomes 220.
             Tabs.OffsetLeft = -(rightInset + tabsW);
             Tabs.OffsetRight = -rightInset;

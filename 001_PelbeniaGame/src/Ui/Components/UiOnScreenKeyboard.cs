@@ -107,7 +107,7 @@ public partial class UiOnScreenKeyboard : UiControl, IUiProbeParts
             // Accept presses the key under the cursor. The other buttons press their bound key
             // wherever the cursor is.
             case UiNavCommand.Accept: Act(m.Press()); return true;
-            case UiNavCommand.Secondary: return PressKey(OnScreenKeyKind.Backspace);
+            case UiNavCommand.Secondary: return PressKey(OnScreenKeyKind.Delete);
             case UiNavCommand.Tertiary: return !m.HasRandom && PressKey(OnScreenKeyKind.Random);
             case UiNavCommand.NextTab: return PressKey(OnScreenKeyKind.Page);
             case UiNavCommand.LeftStickPress: return PressKey(OnScreenKeyKind.Shift);
@@ -117,7 +117,7 @@ public partial class UiOnScreenKeyboard : UiControl, IUiProbeParts
         }
         // Only the four moves reach this point. Every other command returns from inside the
         // switch.
-        GuiControlNode.PlaySound((int)OptionsSound.Move);
+        GuiControlNode.PlaySound(1);
         QueueRedraw();
         return true;
     }
@@ -132,8 +132,8 @@ public partial class UiOnScreenKeyboard : UiControl, IUiProbeParts
     private void Act(OnScreenKey key)
     {
         // Blank filler keys do nothing and play no sound.
-        if (_model is not { } m || key.Kind == OnScreenKeyKind.Blank) return;
-        GuiControlNode.PlaySound((int)OptionsSound.Confirm);
+        if (_model is not { } m || key.Kind == OnScreenKeyKind.None) return;
+        GuiControlNode.PlaySound(0);
         switch (key.Kind)
         {
             case OnScreenKeyKind.Shift: m.ToggleShift(); break;
@@ -167,9 +167,9 @@ public partial class UiOnScreenKeyboard : UiControl, IUiProbeParts
 
     private static PadButton? ButtonOf(OnScreenKeyKind kind, bool random) => kind switch
     {
-        OnScreenKeyKind.Page => PadButton.X,
+        OnScreenKeyKind.Page => PadButton.West,
         OnScreenKeyKind.Shift => PadButton.LeftStick,
-        OnScreenKeyKind.Backspace => PadButton.B,
+        OnScreenKeyKind.Delete => PadButton.East,
         OnScreenKeyKind.Random => random ? null : PadButton.Start,
         _ => null,
     };
@@ -177,7 +177,7 @@ public partial class UiOnScreenKeyboard : UiControl, IUiProbeParts
     private static string Word(OnScreenKeyboard m, OnScreenKey key) => key.Kind switch
     {
         OnScreenKeyKind.Shift or OnScreenKeyKind.Random => UiFonts.Caps(m.Label(key)),
-        OnScreenKeyKind.Backspace => "",
+        OnScreenKeyKind.Delete => "",
         _ => m.Label(key),
     };
 
@@ -200,7 +200,7 @@ public partial class UiOnScreenKeyboard : UiControl, IUiProbeParts
             var content = UiStyle.TextColor(state, UiColorRole.TitleText);
             d.Box(rect, UiStyle.Color(UiColorRole.Panel), UiStyle.BorderColor(state),
                 d.Stroke(UiStyle.StateStroke(state)), d.Px(KeyRadius));
-            if (key.Kind == OnScreenKeyKind.Char)
+            if (key.Kind == OnScreenKeyKind.Character)
             {
                 d.Text(rect, m.Label(key), UiFonts.Title, fontPx, content, HorizontalAlignment.Center);
                 continue;
@@ -214,7 +214,7 @@ public partial class UiOnScreenKeyboard : UiControl, IUiProbeParts
             var glyphWidth = glyph == null ? 0 : glyphSize;
             // Backspace has no word, so it reserves a fixed slot for the drawn symbol at 1.1 times
             // the glyph width.
-            var wordPx = key.Kind == OnScreenKeyKind.Backspace ? MathF.Round(glyphSize * 1.1f) : 0f;
+            var wordPx = key.Kind == OnScreenKeyKind.Delete ? MathF.Round(glyphSize * 1.1f) : 0f;
             var textWidth = wordPx;
             // Shrink the word one font size at a time until it fits beside the glyph with padding
             // on both sides, never going below 8. If it still does not fit at that size, it is
@@ -290,7 +290,7 @@ public partial class UiOnScreenKeyboard : UiControl, IUiProbeParts
         var keys = 0;
         // Only character keys count toward keys and greyed. Special keys are never greyed.
         foreach (var slot in m.Keys)
-            if (slot.Key.Kind == OnScreenKeyKind.Char)
+            if (slot.Key.Kind == OnScreenKeyKind.Character)
             {
                 keys++;
                 if (!m.Offered(slot.Key)) greyed++;

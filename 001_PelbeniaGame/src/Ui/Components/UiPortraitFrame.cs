@@ -196,7 +196,7 @@ public partial class UiPortraitFrame : UiControl
             // backdrop.
             dark.A = 1f;
             ClipLayers.Box(rect, rect, dark, default, 0,
-                corner: r, cornerTopRight: r, cornerBottomRight: r, cornerBottomLeft: r);
+                tl: r, tr: r, br: r, bl: r);
         }
         if (_showHealth)
         {
@@ -230,7 +230,7 @@ public partial class UiPortraitFrame : UiControl
             // Slot fill in the panel color, bordered in the border role.
             ClipLayers.Box(new Godot.Rect2(left, rect.Position.Y, right - left, rect.Size.Y),
                 frameRect, UiStyle.Color(UiColorRole.Panel), UiStyle.Color(_border), outerStroke,
-                corner: tl, cornerTopRight: tr, cornerBottomRight: tr, cornerBottomLeft: tl);
+                tl: tl, tr: tr, br: tr, bl: tl);
             if (Portrait != null)
                 // Inset by the border on the sides without a bar, with the
                 // frame's radii on the outer sides.

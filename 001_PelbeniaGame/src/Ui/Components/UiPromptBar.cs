@@ -25,7 +25,7 @@ public partial class UiPromptBar : UiControl, IUiProbeParts
     public string ProbeParts => UiProbeParts.Range("hint", _prompts.Count);
     /// <summary>True for the side bar, false for a horizontal strip.</summary>
     [Export]
-    public bool Vertical { get => _vertical; set => Change(ref _vertical, value, redraw: true); }
+    public bool Vertical { get => _vertical; set => Change(ref _vertical, value, resize: true); }
 
     private readonly List<Pelbenia.Core.Input.Prompt> _prompts = new();
     private bool _vertical = true;
@@ -44,7 +44,7 @@ public partial class UiPromptBar : UiControl, IUiProbeParts
     /// lays them along one line when they would not. Zero fits any count.
     /// </summary>
     [Export(PropertyHint.Range, "0,400,1")]
-    public float FitHeight { get => _fitHeight; set => Change(ref _fitHeight, value, redraw: true); }
+    public float FitHeight { get => _fitHeight; set => Change(ref _fitHeight, value, resize: true); }
 
     /// <summary>
     /// True when the vertical bar stacks its prompts down its edge: <see cref="FitHeight"/> is zero, or
@@ -58,18 +58,18 @@ public partial class UiPromptBar : UiControl, IUiProbeParts
 
     /// <summary>The prompt text's size.</summary>
     [Export(PropertyHint.Range, "6,96,1")]
-    public int FontSize { get => _size; set => Change(ref _size, value, redraw: true); }
+    public int FontSize { get => _size; set => Change(ref _size, value, resize: true); }
 
     /// <summary>The gap between stacked lines and grid rows; entries on one line sit four times this apart.</summary>
     [Export(PropertyHint.Range, "0,60,1")]
-    public float Spacing { get => _spacing; set => Change(ref _spacing, value, redraw: true); }
+    public float Spacing { get => _spacing; set => Change(ref _spacing, value, resize: true); }
 
     /// <summary>
     /// The grid's column count: prompts wrap across this many columns. Zero is the one line.
     /// Ignored by the boxed buttons.
     /// </summary>
     [Export(PropertyHint.Range, "0,4,1")]
-    public int Columns { get => _columns; set => Change(ref _columns, Math.Max(0, value), redraw: true); }
+    public int Columns { get => _columns; set => Change(ref _columns, Math.Max(0, value), resize: true); }
 
     /// <summary>True while the prompts lay out as a grid.</summary>
     private bool Grid => _columns > 0 && !Boxed;
@@ -80,7 +80,7 @@ public partial class UiPromptBar : UiControl, IUiProbeParts
     /// How many of the prompts trail at the end of the line, right-aligned apart from the rest;
     /// ignored by the grid and the stacked bar.
     /// </summary>
-    public int TrailingCount { get => _trailing; set => Change(ref _trailing, Math.Max(0, value), redraw: false); }
+    public int TrailingCount { get => _trailing; set => Change(ref _trailing, Math.Max(0, value), resize: false); }
 
     /// <summary>The first trailing index; the others lead, in order. Past the last prompt in a grid or
     /// a stacked bar.</summary>
@@ -104,7 +104,7 @@ public partial class UiPromptBar : UiControl, IUiProbeParts
     /// True to centre the prompts vertically within the bar's height; false keeps them at the top.
     /// </summary>
     [Export]
-    public bool CentreVertically { get => _centre; set => Change(ref _centre, value, redraw: false); }
+    public bool CentreVertically { get => _centre; set => Change(ref _centre, value, resize: false); }
     private bool _mouseButtons;
 
     /// <summary>
@@ -112,7 +112,7 @@ public partial class UiPromptBar : UiControl, IUiProbeParts
     /// pad is in use.
     /// </summary>
     [Export]
-    public bool MouseButtons { get => _mouseButtons; set => Change(ref _mouseButtons, value, redraw: true); }
+    public bool MouseButtons { get => _mouseButtons; set => Change(ref _mouseButtons, value, resize: true); }
 
     /// <summary>The boxed entry's height.</summary>
     private const float ButtonHeight = 60f;
@@ -309,8 +309,8 @@ public partial class UiPromptBar : UiControl, IUiProbeParts
         if (Engine.IsEditorHint() && _prompts.Count == 0) // a sample so the bar is visible in the editor
             SetPrompts(new[]
             {
-                new Pelbenia.Core.Input.Prompt("Select", PadButton.A),
-                new Pelbenia.Core.Input.Prompt("Back", PadButton.B),
+                new Pelbenia.Core.Input.Prompt("Select", PadButton.South),
+                new Pelbenia.Core.Input.Prompt("Back", PadButton.East),
             });
     }
 
@@ -393,8 +393,8 @@ public partial class UiPromptBar : UiControl, IUiProbeParts
             if (i == firstTrailing) x = TrailingStart();
             var p = _prompts[i];
             // Disabled takes precedence over hover for the tint.
-            var tint = UiStyle.Color(p.Disabled ? UiColorRole.ParagraphText
-                : i == _hovered ? UiColorRole.Accent : UiColorRole.HintText);
+            var tint = UiStyle.Color(p.Disabled ? UiColorRole.DisabledText
+                : i == _hovered ? UiColorRole.Accent : UiColorRole.BodyText);
             if (Boxed)
             {
                 // A disabled entry never shows the hover state, even under the mouse.

@@ -150,7 +150,7 @@ public partial class UiSettingRow:UiControl, IUiProbeParts {
   // Focus wins over hover, so a focused row under the mouse draws the focused state only.
   bool hovered=_hovered&&!_focused,focused=_focused;
   var visual=UiStyle.State(_focused,hovered);
-  if(visual!=UiVisualState.Default)
+  if(visual!=UiVisualState.Rest)
    p.Box(rect,UiStyle.BorderColor(visual,UiColorRole.Accent,UiColorRole.FadedBorder)with{ A=MarkAlpha },default,0,p.Px(14));
   var labelFont=UiFonts.Title;
   var labelRole=UiStyle.TextRole(UiStyle.State(_focused,false,_data.Disabled),UiColorRole.TitleText);
@@ -176,7 +176,7 @@ public partial class UiSettingRow:UiControl, IUiProbeParts {
     // Boxed pill with a panel fill; the hover/focus tint reads from the outline colour.
     var btn=new Rect2(value.Position.X,8,value.Size.X,Size.Y-16);
     var btnVisual=UiStyle.State(focused&&!_data.Disabled,hovered&&!_data.Disabled,_data.Disabled);
-    Color btnColor=btnVisual==UiVisualState.Default?UiStyle.Color(UiColorRole.FadedBorder):
+    Color btnColor=btnVisual==UiVisualState.Rest?UiStyle.Color(UiColorRole.FadedBorder):
      UiStyle.BorderColor(btnVisual,UiColorRole.Accent,UiColorRole.FadedBorder);
     p.Box(p.Rect(btn),UiStyle.Color(UiColorRole.Panel),btnColor,p.Stroke(focused?3:2),p.Px(14));
     // Centred label, greyed when the button is disabled.
@@ -191,8 +191,8 @@ public partial class UiSettingRow:UiControl, IUiProbeParts {
      // 1.0 and never fades out fully. Redraws come from _Process, which runs only while capturing.
      float pulse=0.55f+0.45f*(0.5f+0.5f*MathF.Sin(Time.GetTicksMsec()/1000f*MathF.PI*2));
      keyColor=UiStyle.Color(UiColorRole.FocusBorder)with{ A=pulse }; keyStroke=p.Stroke(3);
-    }else keyColor=UiStyle.Color(_data.Disabled?UiColorRole.DisabledBorder:
-     _data.ValueRole==UiColorRole.NewText?UiColorRole.NewBorder:UiColorRole.DisabledBorder);
+    }else keyColor=UiStyle.Color(_data.Disabled?UiColorRole.FadedBorder:
+     _data.ValueRole==UiColorRole.NewText?UiColorRole.NewText:UiColorRole.FadedBorder);
     p.Box(p.Rect(key),UiStyle.Color(UiColorRole.Panel),keyColor,keyStroke,p.Px(14));
     var keyText=_data.Capturing?UiColorRole.Accent:_data.Disabled?UiColorRole.DisabledText:_data.ValueRole;
     // A binding with a glyph texture draws it inside the key, a touch larger than the key's height.

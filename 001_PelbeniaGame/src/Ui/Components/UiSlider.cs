@@ -31,7 +31,7 @@ public partial class UiSlider : UiControl
     /// Setting Value clamps into 0..Max and raises no ValueChanged; only Step and dragging report
     /// changes.
     /// </summary>
-    [Export] public int Value { get => _value; set => Change(ref _value, Math.Clamp(value, 0, _max), redraw: false); }
+    [Export] public int Value { get => _value; set => Change(ref _value, Math.Clamp(value, 0, _max), resize: false); }
     [Export] public int Max
     {
         get => _max;
@@ -39,18 +39,18 @@ public partial class UiSlider : UiControl
         {
             // Max is at least 1, so ThumbCentre never divides by zero. The current value is
             // re-clamped directly without a change notification.
-            Change(ref _max, Math.Max(1, value), redraw: false);
+            Change(ref _max, Math.Max(1, value), resize: false);
             _value = Math.Clamp(_value, 0, _max);
         }
     }
-    [Export] public bool Disabled { get => _disabled; set => Change(ref _disabled, value, redraw: false); }
+    [Export] public bool Disabled { get => _disabled; set => Change(ref _disabled, value, resize: false); }
 
     /// <summary>Keyboard outline, driven by the owning form, like every focusable control.</summary>
-    [Export] public bool Focused { get => _focused; set => Change(ref _focused, value, redraw: false); }
+    [Export] public bool Focused { get => _focused; set => Change(ref _focused, value, resize: false); }
 
     public bool HoverSelects { get; set; }
 
-    [Export] public bool ShowValue { get => _showValue; set => Change(ref _showValue, value, redraw: false); }
+    [Export] public bool ShowValue { get => _showValue; set => Change(ref _showValue, value, resize: false); }
 
     public override void _Ready()
     {
@@ -83,8 +83,8 @@ public partial class UiSlider : UiControl
     public override void _Notification(int what)
     {
         base._Notification(what);
-        if (what == NotificationMouseEnter) Change(ref _hovered, true, redraw: false);
-        else if (what == NotificationMouseExit) Change(ref _hovered, false, redraw: false);
+        if (what == NotificationMouseEnter) Change(ref _hovered, true, resize: false);
+        else if (what == NotificationMouseExit) Change(ref _hovered, false, resize: false);
     }
 
     public override void _GuiInput(InputEvent e)
@@ -161,7 +161,7 @@ public partial class UiSlider : UiControl
             // task-editor's value column aligned with the pip columns above it.
             var numRect = draw.Rect(new Rect2(base.Size.X - NumberWidth, 0, NumberWidth, height));
             draw.Text(numRect, _value.ToString(CultureInfo.InvariantCulture), UiFonts.Title,
-                draw.FontPx(24f), UiStyle.Color(!_disabled ? UiColorRole.NormalText : UiColorRole.Faded),
+                draw.FontPx(24f), UiStyle.Color(!_disabled ? UiColorRole.BodyText : UiColorRole.DisabledText),
                 HorizontalAlignment.Right);
         }
     }

@@ -67,9 +67,9 @@ public partial class UiStatPanel : UiControl
     // Stat colours -> colour roles.
     public static UiColorRole RoleOf(StatColor color) => color switch
     {
-        StatColor.BottomBrush => UiColorRole.Friendly,
-        StatColor.TopBrush => UiColorRole.Combat,
-        StatColor.New => UiColorRole.NewText,
+        StatColor.Green => UiColorRole.Friendly,
+        StatColor.Red => UiColorRole.Combat,
+        StatColor.Orange => UiColorRole.NewText,
         _ => UiColorRole.BodyText,
     };
 
@@ -165,8 +165,8 @@ public partial class UiStatPanel : UiControl
     {
         float pad = d.Px(InlinePad);
         var inner = new Rect2(r.Position.X + pad, r.Position.Y, r.Size.X - 2f * pad, r.Size.Y);
-        float labelFontPx = d.FontPx(_labelSize);
-        float valueFontPx = d.FontPx(_valueSize);
+        int labelFontPx = d.FontPx(_labelSize);
+        int valueFontPx = d.FontPx(_valueSize);
         d.Text(inner, _label, font, labelFontPx, text, HorizontalAlignment.Left, true);
         float rightEdge = inner.End.X;
         float valueLeft = rightEdge;

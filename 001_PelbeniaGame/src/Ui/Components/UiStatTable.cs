@@ -226,7 +226,7 @@ public partial class UiStatTable : UiControl, IUiProbeParts
                 var labelColor = UiTable.TextColor(st, r.LabelRole);
                 // In the normal state the role colours are used directly; other states route value
                 // and detail through the state-aware text colour.
-                var cellText = st != UiVisualState.Normal;
+                var cellText = st != UiVisualState.Rest;
                 var tint = r.IconTint == UiColorRole.None ? Godot.Colors.White : UiStyle.Color(r.IconTint);
                 // Disabled rows dim the icon by the same factor used for dividers.
                 if (r.Disabled) { tint.A *= DividerAlpha; }

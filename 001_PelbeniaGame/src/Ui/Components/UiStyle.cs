@@ -95,7 +95,7 @@ public static class UiStyle
     private static UiTheme? _theme;
 
     /// <summary>The active theme; the default game's until a window chooses another, so a stray redraw still paints.</summary>
-    public static UiTheme Theme => _theme ??= UiThemes.For(GameKind.Swrpg);
+    public static UiTheme Theme => _theme ??= UiThemes.For(GameKind.K1);
 
     /// <summary>Raised once a new theme has taken effect, so the boxes that cached a colour repaint.</summary>
     public static event Action? Changed;

@@ -79,12 +79,12 @@ public static class UiTable
         new(local.Position, local.Size.X, Mathf.Min(local.Size.Y, rowsHeight));
 
     /// <summary>The filling alone, with no edge drawn.</summary>
-    public static Color Fill(bool dark) => UiStyle.Color(dark ? UiColorRole.RaisedSurface : UiColorRole.RecessedSurface);
+    public static Color Fill(bool dark) => UiStyle.Color(dark ? UiColorRole.RaisedFill : UiColorRole.DarkFill);
 
     /// <summary>A bare strip of the table's filling, with rules along the given sides.</summary>
     public static void Pane(UiDraw d, Rect2 local, UiPaneSides open = UiPaneSides.None, bool dark = false)
     {
-        d.Box(d.Rect(local), Fill(dark), default, 0);
+        d.Box(d.Rect(local), Fill(dark), default, 0, 0);
         PaneSides(d, local, open);
     }
 
@@ -176,10 +176,10 @@ public static class UiTable
         // Focus wins over every other state, then disabled, new and selected in that order. A row
         // that is both disabled and new shows as disabled.
         var color = UiStyle.Color(
-            focused ? UiColorRole.ValueOnFocus
-            : (state & UiVisualState.Disabled) != 0 ? UiColorRole.ValueDisabled
-            : (state & UiVisualState.New) != 0 ? UiColorRole.ValueNew
-            : (state & UiVisualState.Selected) != 0 ? UiColorRole.ActivePaneBorder
+            focused ? UiColorRole.FocusBorder
+            : (state & UiVisualState.Disabled) != 0 ? UiColorRole.DisabledText
+            : (state & UiVisualState.New) != 0 ? UiColorRole.NewText
+            : (state & UiVisualState.Selected) != 0 ? UiColorRole.SelectedBorder
             : rest);
         // Only focused text pulses. Other states keep their role's alpha steady.
         return focused ? FocusText(color) : color;
@@ -217,11 +217,10 @@ public static class UiTable
             // The title band keeps its own height; the stacked lines run under it.
             var band = cells.Band > 0f ? Mathf.Min(cells.Band, row.Size.Y) : row.Size.Y;
             var titleBand = new Rect2(row.Position, row.Size.X, band);
-            var titleCells = cells;
+            var titleCells = cells with { Lines = null };
             // The title band is drawn by recursing into this method, and only a row with no
             // stacked lines takes the flat path. Leaving Lines set would re-enter this branch
             // without end.
-            titleCells.Lines = null;
             DrawRow(d, titleBand, titleCells, columns);
 
             // This matches the flat path's text start, with the icon sized from the band rather

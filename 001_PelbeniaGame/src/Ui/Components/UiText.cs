@@ -13,20 +13,20 @@ public partial class UiText : UiControl
     HorizontalAlignment _align; bool _caps; float _alpha = 1f; Color _outline = Colors.Black;
 
     [Export(PropertyHint.MultilineText)] public string Text { get => _text; set => Change(ref _text, value ?? ""); }
-    [Export] public UiFontRole FontRole { get => _font; set => Change(ref _font, value, relayout: true); }
+    [Export] public UiFontRole FontRole { get => _font; set => Change(ref _font, value, resize: true); }
     [Export(PropertyHint.Range, "6,96,1")] public int FontSize { get => _size; set => Change(ref _size, value); }
-    [Export] public UiColorRole ColorRole { get => _color; set => Change(ref _color, value, relayout: false); }
-    [Export] public HorizontalAlignment Align { get => _align; set => Change(ref _align, value, relayout: false); }
+    [Export] public UiColorRole ColorRole { get => _color; set => Change(ref _color, value, resize: false); }
+    [Export] public HorizontalAlignment Align { get => _align; set => Change(ref _align, value, resize: false); }
     [Export] public bool AllCaps { get => _caps; set => Change(ref _caps, value); }
-    [Export(PropertyHint.Range, "0,1,0.01")] public float Alpha { get => _alpha; set => Change(ref _alpha, value, relayout: false); }
-    [Export] public Color OutlineColor { get => _outline; set => Change(ref _outline, value, relayout: false); }
+    [Export(PropertyHint.Range, "0,1,0.01")] public float Alpha { get => _alpha; set => Change(ref _alpha, value, resize: false); }
+    [Export] public Color OutlineColor { get => _outline; set => Change(ref _outline, value, resize: false); }
 
     // Don't shrink below this fraction — at some point the row is simply too long and the
     // honest answer is overflow, which the seam then names.
     public const float MinShrink = 0.65f;
 
     float _outlineWidth = 0f;
-    [Export(PropertyHint.Range, "0,8,0.5")] public float OutlineWidth { get => _outlineWidth; set => Change(ref _outlineWidth, value, relayout: false); }
+    [Export(PropertyHint.Range, "0,8,0.5")] public float OutlineWidth { get => _outlineWidth; set => Change(ref _outlineWidth, value, resize: false); }
     bool _shrink = false;
     [Export] public bool ShrinkToFit { get => _shrink; set => Change(ref _shrink, value); }
     // U+FFFC marks where the glyph belongs in a translatable string; drawn inline, advancing
@@ -84,7 +84,7 @@ public partial class UiText : UiControl
 
     [Export] public bool Wrap { get => _wrap; set => Change(ref _wrap, value); }
     bool _wrap = false;
-    [Export] public VerticalAlignment VAlign { get => _valign; set => Change(ref _valign, value, relayout: false); }
+    [Export] public VerticalAlignment VAlign { get => _valign; set => Change(ref _valign, value, resize: false); }
     VerticalAlignment _valign = VerticalAlignment.Center;
 
     /// <summary>Height a wrapped line occupies at the current width/size — the ONE measure both

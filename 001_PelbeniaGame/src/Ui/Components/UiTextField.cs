@@ -22,7 +22,7 @@ public partial class UiTextField : UiControl
     /// <summary>
     /// Only this setter asks for relayout, since the minimum height is derived from the font size.
     /// </summary>
-    [Export(PropertyHint.Range, "8,64,1")] public int FontSize { get => _size; set => Change(ref _size, value, relayout: true); }
+    [Export(PropertyHint.Range, "8,64,1")] public int FontSize { get => _size; set => Change(ref _size, value, resize: true); }
     [Export] public bool Multiline { get => _multiline; set => Change(ref _multiline, value); }
 
     private string _text = "";
@@ -59,7 +59,7 @@ public partial class UiTextField : UiControl
         UiDraw d = UiDraw.Begin(this);
         Rect2 r = d.Rect(new Rect2(Vector2.Zero, Size));
         // The border state is read from _focused, not from mouse hover/press, so a focused field reads as the active input.
-        UiVisualState state = UiStyle.State(_focused, hovered: false, pressed: false);
+        UiVisualState state = UiStyle.State(_focused);
         d.Box(r, UiStyle.Color(UiColorRole.Panel), UiStyle.BorderColor(state, UiColorRole.Accent, UiColorRole.FadedBorder), d.Stroke(UiStyle.StateStroke(state, 2f)), d.Px(22f));
 
         Font font = UiFonts.Body;

@@ -72,7 +72,7 @@ public partial class UiToggle : UiControl
             d.Stroke(UiStyle.StateStroke(state, 2)), d.Px(8));
         if (_on)
         {
-            Color fill = UiStyle.Color(_disabled ? UiColorRole.Disabled : UiColorRole.Active);
+            Color fill = UiStyle.Color(_disabled ? UiColorRole.DisabledText : UiColorRole.Accent);
             // Shrinking by 24% of the side on each edge leaves the fill at 52% of the box: 34 *
             // 0.52 is about 17.7px.
             d.Box(d.Rect(inner.Grow(-box * 0.24f)), fill, default, 0, d.Px(4));

@@ -140,7 +140,7 @@ public partial class UiTooltip : UiControl
             var row = draw.Rect(new Rect2(PadX, y, Size.X - PadX * 2, height));
             var font = title ? UiFonts.Title : UiFonts.Body;
             var fontPx = draw.FontPx(title ? TitleSize : TextSize);
-            var color = UiStyle.Color(title ? UiColorRole.TooltipTitle : UiColorRole.TooltipText);
+            var color = UiStyle.Color(title ? UiColorRole.TitleText : UiColorRole.BodyText);
             var line = _lines[l];
             var split = line.IndexOf(GlyphSeparator);
             // A separator with no loadable glyph falls back to drawing the whole line as plain

@@ -48,8 +48,8 @@ public partial class UiViewSwitch : UiControl, IUiProbeParts
     public int Count => _labels.Length;
     int _current;
     int _focusedSegment = -1;
-    [Export] public int Current { get => _current; set => this.Change(ref _current, value, geometry: false); }
-    [Export] public int FocusedSegment { get => _focusedSegment; set => this.Change(ref _focusedSegment, value, geometry: false); }
+    [Export] public int Current { get => _current; set => this.Change(ref _current, value, resize: false); }
+    [Export] public int FocusedSegment { get => _focusedSegment; set => this.Change(ref _focusedSegment, value, resize: false); }
 
     string _caption = "";
     int _fontSize = 22;
@@ -58,11 +58,11 @@ public partial class UiViewSwitch : UiControl, IUiProbeParts
     float _inset = 5f;
 
     /// <summary>Optional leading caption inside the box.</summary>
-    [Export] public string Caption { get => _caption; set { this.Change(ref _caption, value ?? "", geometry: true); Measure(); } }
+    [Export] public string Caption { get => _caption; set { this.Change(ref _caption, value ?? "", resize: true); Measure(); } }
 
-    [Export(PropertyHint.Range, "10,48,1")] public int FontSize { get => _fontSize; set { this.Change(ref _fontSize, value, geometry: true); Measure(); } }
-    [Export(PropertyHint.Range, "24,80,1")] public float BoxHeight { get => _height; set => this.Change(ref _height, value, geometry: true); }
-    [Export] public HorizontalAlignment Align { get => _align; set => this.Change(ref _align, value, geometry: false); }
+    [Export(PropertyHint.Range, "10,48,1")] public int FontSize { get => _fontSize; set { this.Change(ref _fontSize, value, resize: true); Measure(); } }
+    [Export(PropertyHint.Range, "24,80,1")] public float BoxHeight { get => _height; set => this.Change(ref _height, value, resize: true); }
+    [Export] public HorizontalAlignment Align { get => _align; set => this.Change(ref _align, value, resize: false); }
 
     /// <summary>Optional modern symbolic thumbnails. Index 0 is the first segment; missing/null entries
     /// fall back to the historic text-only segment.</summary>
@@ -78,7 +78,7 @@ public partial class UiViewSwitch : UiControl, IUiProbeParts
     }
 
     [Export(PropertyHint.Range, "12,60,1")]
-    public float IconSize { get => _iconSize; set { this.Change(ref _iconSize, value, geometry: true); Measure(); } }
+    public float IconSize { get => _iconSize; set { this.Change(ref _iconSize, value, resize: true); Measure(); } }
     float _iconSize = 34f;
 
     /// <summary>The segment's icon for widths and drawing, or null for text segments.</summary>
@@ -135,8 +135,15 @@ public partial class UiViewSwitch : UiControl, IUiProbeParts
     public bool PromptAtRight
     {
         get => _promptAtRight;
-        set => this.Change(ref _promptAtRight, value, geometry: false);
+        set { this.Change(ref _promptAtRight, value, resize: false); GlyphRoomChanged?.Invoke(); }
     }
+
+    /// <summary>The room the prompt glyph tokens take outside the box, on either side; none without a glyph source.</summary>
+    public (float Left, float Right) GlyphRoom => !ShowGlyphs ? (0f, 0f)
+        : _promptAtRight && _next is null ? (0f, LeftSlot) : (LeftSlot, RightSlot);
+
+    /// <summary>Raised when <see cref="GlyphRoom"/> may have changed: the prompts, their side or the glyph source.</summary>
+    public event Action? GlyphRoomChanged;
 
     Prompt? _previous, _next;
 
@@ -145,6 +152,7 @@ public partial class UiViewSwitch : UiControl, IUiProbeParts
     {
         _previous = previous; _next = next;
         UpdateMinimumSize(); QueueRedraw();
+        GlyphRoomChanged?.Invoke();
     }
 
     /// <summary>Binds the shared glyph source, re-measuring/redrawing when prompts or measured sizes arrive.</summary>
@@ -162,6 +170,7 @@ public partial class UiViewSwitch : UiControl, IUiProbeParts
             _glyphsChanged ??= () => { UpdateMinimumSize(); QueueRedraw(); };
             if (_glyphs is not null) _glyphs.Changed += _glyphsChanged;
             UpdateMinimumSize(); QueueRedraw();
+            GlyphRoomChanged?.Invoke();
         }
     }
     PromptGlyphs? _glyphs;

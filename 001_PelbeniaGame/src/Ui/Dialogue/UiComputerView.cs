@@ -364,7 +364,7 @@ public partial class UiComputerView : Control
                        _returnRaw[(index + "'Enter'".Length)..];
     }
 
-    private static readonly Prompt ReturnPrompt = new("", PadButton.Confirm, null, InputContexts.UiClick, "RETURN");
+    private static readonly Prompt ReturnPrompt = new("", PadButton.South, null, InputContexts.PCGUI, "RETURN");
 
     /// The game data the prompt glyphs are loaded from when the view enters the tree.
     public GameData? GlyphData { get; set; }

@@ -69,8 +69,8 @@ public sealed partial class PelbeniaMenu : Node
 
     /// <summary>The prompt for switching to another party member.</summary>
     internal static readonly Prompt SwapPrompt =
-        new(Path: "", Pad: PadButton.LeftShoulder, ActionId: "ChangeChar",
-            Contexts: InputContexts.Menus);
+        new(Path: "", Pad: PadButton.LeftBumper, ActionId: "ChangeChar",
+            Contexts: InputContexts.PCGUI);
 
     private MenuTabId _tab;
     private bool _shown;
@@ -164,7 +164,7 @@ public sealed partial class PelbeniaMenu : Node
     /// <summary>The tooltip's wording through the shell's chain (UiTooltip.ControlText).</summary>
     string Tip(ControlTooltip tooltip) => UiTooltip.ControlText(
         tooltip, id => _world.Data.Tlk.GetString(id), _world.Data.KeyMap,
-        InputContexts.Menus, _glyphs);
+        InputContexts.PCGUI, _glyphs);
 
     public override void _ExitTree()
     {

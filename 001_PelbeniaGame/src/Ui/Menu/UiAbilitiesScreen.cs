@@ -65,7 +65,7 @@ public partial class UiAbilitiesScreen : Control, IUiMenuScreen
         if (Engine.IsEditorHint()) return;
 
         _views.Labels = [_gui.String(ViewStrRefs[0]), _gui.String(ViewStrRefs[1]), _gui.String(ViewStrRefs[2])];
-        _views.Prompt = new Prompt("", PadButton.X);
+        _views.Prompt = new Prompt("", PadButton.West);
         _views.ViewPressed += OnViewPressed;
 
         _list.ScreenFocus = true;
@@ -444,7 +444,7 @@ public partial class UiAbilitiesScreen : Control, IUiMenuScreen
         // Prompts live on the menu shell, so nothing is shown before Opened supplies the menu.
         if (_menu == null) return;
         _prompts.Clear();
-        _prompts.Add(new Prompt(_gui.String(1582), PadButton.LeftShoulder, "GUI"));   // next char
+        _prompts.Add(new Prompt(_gui.String(1582), PadButton.LeftBumper, "GUI"));   // next char
         _menu.Shell.Prompts?.SetPrompts(_prompts);
         _menu.Shell.Footer?.Party?.SetSwapPrompt(PelbeniaMenu.SwapPrompt, _menu.Glyphs);
     }

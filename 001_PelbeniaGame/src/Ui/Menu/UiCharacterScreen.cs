@@ -49,8 +49,8 @@ public partial class UiCharacterScreen : Control, IUiMenuScreen
     /// <summary>The level-up buttons read over the turning character.</summary>
     private static readonly Prompt[] PadPrompts =
     [
-        new Prompt("", PadButton.FaceDown, Context: InputContexts.Ui),
-        new Prompt("", PadButton.FaceUp, Context: InputContexts.Ui),
+        new Prompt("", PadButton.South, Context: InputContexts.PCGUI),
+        new Prompt("", PadButton.North, Context: InputContexts.PCGUI),
     ];
 
     private GameWorld _world;
@@ -482,16 +482,16 @@ public partial class UiCharacterScreen : Control, IUiMenuScreen
         {
             // The scripts prompt, when present, is always first and the only FaceLeft prompt;
             // PromptActs recognises it by that button.
-            _prompts.Add(new Prompt(_gui.String(ScriptsStrRef), PadButton.FaceLeft, Context: InputContexts.Ui, Key: "X"));
+            _prompts.Add(new Prompt(_gui.String(ScriptsStrRef), PadButton.West, Context: InputContexts.PCGUI, Key: "X"));
         }
 
-        _prompts.Add(new Prompt(_gui.String(1582), PadButton.Back, Tag: "GUI", Context: InputContexts.Ui));
+        _prompts.Add(new Prompt(_gui.String(1582), PadButton.Select, KeyAction: "GUI", Context: InputContexts.PCGUI));
         _menu.Shell.Prompts?.SetPrompts(_prompts);
         _menu.Shell.Footer?.Party?.SetSwapPrompt(PelbeniaMenu.SwapPrompt, _menu.Glyphs);
     }
 
     public bool PromptActs(int index) =>
-        index >= 0 && index < _prompts.Count && _prompts[index].Pad == PadButton.FaceLeft;
+        index >= 0 && index < _prompts.Count && _prompts[index].Pad == PadButton.West;
 
     /// <summary>
     /// Every prompt press opens scripts, so PromptActs must be consulted first to filter out the

@@ -65,10 +65,10 @@ namespace Pelbenia.Game.Ui.Menu
             _box.Open(title, _look.Note ?? "", null,
                 [
                     new UiDialogBox.ButtonSpec(accept_, new Pelbenia.Core.Input.Prompt(
-                        accept_, Pelbenia.Core.Input.PadButton.A, null,
+                        accept_, Pelbenia.Core.Input.PadButton.South, null,
                         Pelbenia.Core.Game.InputContexts.Dialog, "RETURN")),
                     new UiDialogBox.ButtonSpec(cancel, new Pelbenia.Core.Input.Prompt(
-                        cancel, Pelbenia.Core.Input.PadButton.B, null,
+                        cancel, Pelbenia.Core.Input.PadButton.East, null,
                         Pelbenia.Core.Game.InputContexts.Dialog, "ESC")),
                 ],
                 defaultButton: 1, content: _content, contentSize: new Vector2(_look.Width, height));

@@ -40,8 +40,8 @@ public partial class UiEquipScreen : Control, IUiMenuScreen
     private static readonly Rect2[] SetBadgeRects = [new Rect2(1548, 406, 48, 48), new Rect2(1548, 530, 48, 48)];
 
     // The swap button's prompt.
-    private static readonly Prompt SwapPrompt = new("", PadButton.A, null, InputContexts.Controller,
-        null, MouseInput.LeftClick);
+    private static readonly Prompt SwapPrompt = new("", PadButton.South, null, InputContexts.PCGUI,
+        null, MouseInput.Left);
 
     private bool Selecting => _selection != null;
     private InGameMenuState State => _world.Campaign.Menu;

@@ -28,9 +28,9 @@ public partial class UiInventoryScreen : Control, IUiMenuScreen
 
     // Y (or SPACE) flips every NEW row to seen.
     private static Prompt MarkAllSeenPrompt =>
-        new(Strings.T("menu.inventory.mark_all_seen"), PadButton.IconX, null, InputContexts.Screen, Key: "SPACE");
+        new(Strings.T("menu.inventory.mark_all_seen"), PadButton.West, null, InputContexts.PCGUI, Key: "SPACE");
 
-    private static readonly Prompt FilterPrompt = new("", PadButton.Square, null, InputContexts.Screen, null);
+    private static readonly Prompt FilterPrompt = new("", PadButton.West, null, InputContexts.PCGUI, null);
 
     // The nodes live in InventoryScreen.tscn.
     private GameWorld _world = null!;
@@ -102,11 +102,11 @@ public partial class UiInventoryScreen : Control, IUiMenuScreen
         _list.RowDoubleClicked += _ => UseRow();   // a double click uses the row
         _filter.SetSegments(InventoryRules.PelbeniaFilters.Select(f
             => InventoryRules.PelbeniaFilterName(f, _world.Data.Install.Game, _gui.String)).ToArray());
-        _filter.Caption = _world.Data.Install.Game == GameKind.K2 ? _gui.String(FilterCaptionTsl) : "";
+        _filter.Caption = _world.Data.Install.Game == GameKind.TSL ? _gui.String(FilterCaptionTsl) : "";
         _filter.Prompt = FilterPrompt;
         _filter.ViewPressed += OnFilterPressed;
 
-        var tsl = _world.Data.Install.Game == GameKind.K2;
+        var tsl = _world.Data.Install.Game == GameKind.TSL;
         Caption("Credits", CreditsStrRef, true);               // "Credits": both games
         Caption("Chemicals", ChemicalsStrRef, tsl);            // "Chemicals"/"Components": TSL's extra slots only
         Caption("Components", ComponentsStrRef, tsl);
@@ -138,7 +138,7 @@ public partial class UiInventoryScreen : Control, IUiMenuScreen
         Show(_credits, ref _creditsShown, _world.GoldOf(shown));
         // In K1 only credits update; the chemicals and components counters keep their hidden nodes
         // untouched.
-        if (_world.Data.Install.Game != GameKind.K2) return;   // K1 has no currency pair (its panel's slots are hidden)
+        if (_world.Data.Install.Game != GameKind.TSL) return;   // K1 has no currency pair (its panel's slots are hidden)
 
         Show(_chemicals, ref _chemicalsShown, _world.ChemicalsOf(shown));
         Show(_components, ref _componentsShown, _world.ComponentsOf(shown));
@@ -413,13 +413,13 @@ public partial class UiInventoryScreen : Control, IUiMenuScreen
         var row = _selected >= 0 && _selected < _rows.Count ? _rows[_selected] : null;
 
         _prompts.Clear();
-        _prompts.Add(new Prompt(_gui.String(UseItemStrRef), PadButton.Cross, null,
-            InputContexts.Screen, "RETURN") { Disabled = !InventoryRules.UseButtonLit(row, Shown) });
+        _prompts.Add(new Prompt(_gui.String(UseItemStrRef), PadButton.South, null,
+            InputContexts.PCGUI, "RETURN") { Disabled = !InventoryRules.UseButtonLit(row, Shown) });
         // The all-seen prompt takes the next slot, so with USE at index 0 it sits at index 1; -1
         // means hidden, and PromptActs and PromptPressed compare against this index.
         _markIndex = Shown is not null && InventoryScreenState.AnyNew(_world, Shown) ? _prompts.Count : -1;
         if (_markIndex >= 0) _prompts.Add(MarkAllSeenPrompt);
-        _prompts.Add(new Prompt(_gui.String(1582), PadButton.IconSelect, "GUI", InputContexts.Screen, null));
+        _prompts.Add(new Prompt(_gui.String(1582), PadButton.Select, "GUI", InputContexts.PCGUI, null));
         _menu.Shell.Prompts?.SetPrompts(_prompts);
 
         // The party footer's swap prompt.

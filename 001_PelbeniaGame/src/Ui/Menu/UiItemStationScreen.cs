@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using System.Text;
 using Pelbenia.Core.Input;
+using Pelbenia.Game.Gui;
 using Pelbenia.Game.Gui.Prompts;
 using Pelbenia.Game.Ui.Components;
 using Godot;

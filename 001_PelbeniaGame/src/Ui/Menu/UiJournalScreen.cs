@@ -18,10 +18,10 @@ public partial class UiJournalScreen : Godot.Control, IUiMenuScreen
     /// <summary>
     /// These prompts carry empty labels. The switch controls supply their own captions and glyphs.
     /// </summary>
-    private static readonly Prompt SwapPrompt = new("", PadButton.View, null, InputContexts.Menu);
-    private static readonly Prompt SortPrompt = new("", PadButton.Secondary, null, InputContexts.Menu);
+    private static readonly Prompt SwapPrompt = new("", PadButton.Select, null, InputContexts.PCGUI);
+    private static readonly Prompt SortPrompt = new("", PadButton.West, null, InputContexts.PCGUI);
     /// <summary>Mark all read adds the keyboard Space and controller Right stick press beside the common prompts.</summary>
-    private static Prompt MarkAllReadPrompt => new(Strings.T("menu.journal.mark_all_read"), PadButton.RightStick, null, InputContexts.Menu, Key: "SPACE");
+    private static Prompt MarkAllReadPrompt => new(Strings.T("menu.journal.mark_all_read"), PadButton.RightStick, null, InputContexts.PCGUI, Key: "SPACE");
 
     private GameWorld _world = null!;
     private GuiResources _gui = null!;
@@ -118,9 +118,9 @@ public partial class UiJournalScreen : Godot.Control, IUiMenuScreen
         if (_menu is null || mark == _markIndex) return;
         _markIndex = mark;
         _prompts.Clear();
-        _prompts.Add(new Prompt(QuestItemsLabel(), PadButton.Accept, null, InputContexts.Menu, Key: "RETURN"));
+        _prompts.Add(new Prompt(QuestItemsLabel(), PadButton.South, null, InputContexts.PCGUI, Key: "RETURN"));
         if (_markIndex >= 0) _prompts.Add(MarkAllReadPrompt);
-        _prompts.Add(new Prompt(_gui.String(1582), PadButton.Back, "GUI", InputContexts.Menu));
+        _prompts.Add(new Prompt(_gui.String(1582), PadButton.Select, "GUI", InputContexts.PCGUI));
         _menu.Shell.Prompts?.SetPrompts(_prompts);
     }
 

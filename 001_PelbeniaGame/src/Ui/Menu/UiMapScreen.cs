@@ -48,7 +48,7 @@ public partial class UiMapScreen : Control, IUiMenuScreen
     readonly List<UiItemRowData> _rowData = [];
     readonly List<Prompt> _prompts = new(2);
 
-    static readonly Prompt ReturnPrompt = new("", PadButton.X, null, InputContexts.Gui, null);
+    static readonly Prompt ReturnPrompt = new("", PadButton.West, null, InputContexts.PCGUI, null);
 
     MapScreenState State => _world!.MapScreen;
     MapNoteList Notes => State.Notes;
@@ -362,8 +362,8 @@ public partial class UiMapScreen : Control, IUiMenuScreen
             return;
         _prompts.Clear();
         // The map-note prompt is disabled while no notes are shown.
-        _prompts.Add(new Prompt(_gui.String(MapNoteStrRef), PadButton.Y, null, InputContexts.Gui, null, MouseInput.Left) { Disabled = _shown.Count == 0 });
-        _prompts.Add(new Prompt(_gui.String(1582), PadButton.Z, "GUI", InputContexts.Gui, null));
+        _prompts.Add(new Prompt(_gui.String(MapNoteStrRef), PadButton.North, null, InputContexts.PCGUI, null, MouseInput.Left) { Disabled = _shown.Count == 0 });
+        _prompts.Add(new Prompt(_gui.String(1582), PadButton.Start, "GUI", InputContexts.PCGUI, null));
         _menu.Shell.Prompts?.SetPrompts(_prompts);
     }
 }

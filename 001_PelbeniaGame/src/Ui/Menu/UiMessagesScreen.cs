@@ -19,7 +19,7 @@ public partial class UiMessagesScreen : Control, IUiMenuScreen
     private const int FeedbackStrRef = 42167;      // strref42167 "Non-Combat Feedback"
     private const int TutorialRow = 12;            // "You See 'View' Tabs On The Right"
 
-    private static readonly Prompt SwitchPrompt = new Prompt("", PadButton.X, null, InputContexts.Gui);
+    private static readonly Prompt SwitchPrompt = new Prompt("", PadButton.West, null, InputContexts.PCGUI);
 
     private GameWorld? _world;
     private GuiResources? _gui;
@@ -90,7 +90,7 @@ public partial class UiMessagesScreen : Control, IUiMenuScreen
         menu.Shell.Footer?.Party?.SetSwapPrompt(PelbeniaMenu.SwapPrompt, menu.Glyphs);
 
         _prompts.Clear();
-        _prompts.Add(new Prompt(_gui!.String(1582), PadButton.Start, "GUI", InputContexts.Gui));
+        _prompts.Add(new Prompt(_gui!.String(1582), PadButton.Start, "GUI", InputContexts.PCGUI));
         menu.Shell.Prompts?.SetPrompts(_prompts);
 
         // Fill must run before ShowView, so the lists already hold rows when the chosen one is

@@ -100,11 +100,11 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
     private static readonly string[] CategoryTags = ["BTN_GAMEPLAY", "BTN_FEEDBACK", "BTN_AUTOPAUSE", "BTN_GRAPHICS", "BTN_SOUND"];
 
     private static readonly PadButton[] LeftCallouts =
-        [PadButton.LeftTrigger, PadButton.LeftShoulder, PadButton.DPad, PadButton.Select, PadButton.LeftStick, PadButton.LeftStickClick];
+        [PadButton.LeftTrigger, PadButton.LeftBumper, PadButton.Dpad, PadButton.Select, PadButton.LeftStick, PadButton.LeftStickPress];
 
     private static readonly PadButton[] RightCallouts =
-        [PadButton.RightTrigger, PadButton.RightShoulder, PadButton.Y, PadButton.B, PadButton.X,
-            PadButton.A, PadButton.Start, PadButton.RightStick, PadButton.RightStickClick];
+        [PadButton.RightTrigger, PadButton.RightBumper, PadButton.North, PadButton.East, PadButton.West,
+            PadButton.South, PadButton.Start, PadButton.RightStick, PadButton.RightStickPress];
 
     private Boolean HasHub => _host?.InGame == true;
 
@@ -236,7 +236,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
             button.HoverSelects = true;
         }
 
-        _pages.SetPrompts(new Prompt("", PadButton.LeftShoulder), new Prompt("", PadButton.RightShoulder));
+        _pages.SetPrompts(new Prompt("", PadButton.LeftBumper), new Prompt("", PadButton.RightBumper));
         _pages.ViewPressed += OnPagePressed;
         _settings.RowPressed += OnRowPressed;
         _settings.RowHovered += OnRowHovered;
@@ -270,10 +270,10 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
             button.Glyphs = host.Glyphs;
         }
 
-        _back.Prompt = new Prompt("", PadButton.B);
-        _default.Prompt = new Prompt("", PadButton.X);
-        _cancel.Prompt = new Prompt("", PadButton.B);
-        _ok.Prompt = new Prompt("", PadButton.Y);
+        _back.Prompt = new Prompt("", PadButton.East);
+        _default.Prompt = new Prompt("", PadButton.West);
+        _cancel.Prompt = new Prompt("", PadButton.East);
+        _ok.Prompt = new Prompt("", PadButton.North);
         _category = 0;
         _hub.Glyphs = host.Glyphs;
         _hub.SetFocus(0, false);
@@ -886,8 +886,8 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
     {
         PadButton.LeftStick => Strings.T("menu.options.pad_move"),
         PadButton.RightStick => Strings.T("menu.options.pad_camera"),
-        PadButton.RightStickClick => GameStrings.Get(new GameStrRef(48017, 48898, "Free look")),
-        PadButton.DPad => Strings.T("menu.options.pad_action_bar"),
+        PadButton.RightStickPress => GameStrings.Get(new GameStrRef(48017, 48898, "Free look")),
+        PadButton.Dpad => Strings.T("menu.options.pad_action_bar"),
         _ => PadSchemes.For(scheme, button) switch
         {
             WorldPadAction.Use => GameStrings.Get(new GameStrRef(366, "Use")),
@@ -1358,26 +1358,26 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
         // menu.
         if (_area == Area.Hub || (_area == Area.Categories && !HasHub))
         {
-            _prompts.Add(new Prompt(_gui.String(SelectStrRef), PadButton.A, key: "RETURN", mouse: MouseInput.Left));
+            _prompts.Add(new Prompt(_gui.String(SelectStrRef), PadButton.South, Key: "RETURN", Mouse: MouseInput.Left));
             _prompts.Add(new Prompt(_gui.String(CloseStrRef), PadButton.Start, "GUI"));
         }
         else if (_area == Area.Categories)
         {
-            _prompts.Add(new Prompt(_gui.String(SelectStrRef), PadButton.A, key: "RETURN", mouse: MouseInput.Left));
-            _prompts.Add(new Prompt(GameStrings.Get(GameWords.Back), PadButton.B, "GUI"));
+            _prompts.Add(new Prompt(_gui.String(SelectStrRef), PadButton.South, Key: "RETURN", Mouse: MouseInput.Left));
+            _prompts.Add(new Prompt(GameStrings.Get(GameWords.Back), PadButton.East, "GUI"));
         }
         else if (_keyMap?.IsCapturing == true)
         {
-            _prompts.Add(new Prompt(_gui.String(CancelStrRef), null, key: "ESCAPE"));
+            _prompts.Add(new Prompt(_gui.String(CancelStrRef), null, Key: "ESCAPE"));
         }
         else if (_page == Page.Credits)
         {
-            _prompts.Add(new Prompt(GameStrings.Get(GameWords.Back), PadButton.B, "GUI"));
+            _prompts.Add(new Prompt(GameStrings.Get(GameWords.Back), PadButton.East, "GUI"));
         }
         else
         {
-            _prompts.Add(new Prompt(_gui.String(SelectStrRef), PadButton.A, key: "RETURN", mouse: MouseInput.Left));
-            _prompts.Add(new Prompt(HasOk(_page) ? _gui.String(CancelStrRef) : GameStrings.Get(GameWords.Back), PadButton.B, "GUI"));
+            _prompts.Add(new Prompt(_gui.String(SelectStrRef), PadButton.South, Key: "RETURN", Mouse: MouseInput.Left));
+            _prompts.Add(new Prompt(HasOk(_page) ? _gui.String(CancelStrRef) : GameStrings.Get(GameWords.Back), PadButton.East, "GUI"));
         }
 
         _host?.SetPrompts(_prompts);

@@ -243,9 +243,9 @@ public partial class UiPartyTabScreen : Control, IUiMenuScreen
         _picker!.SetSlotsLine(Strings.T("menu.party.slots_line", _availableLabel, s.SlotsLeft));
 
         _prompts.Clear();
-        _prompts.Add(new Prompt(_gui!.String(s.AcceptStrRef), PadButton.A, null, InputContexts.Gui, "RETURN")
+        _prompts.Add(new Prompt(_gui!.String(s.AcceptStrRef), PadButton.South, null, InputContexts.PCGUI, "RETURN")
             { Disabled = locked || s.AcceptLooksDisabled });
-        _prompts.Add(new Prompt(_gui!.String(1582), PadButton.Start, "GUI", InputContexts.Gui, null));
+        _prompts.Add(new Prompt(_gui!.String(1582), PadButton.Start, "GUI", InputContexts.PCGUI, null));
         _menu.Shell.Prompts?.SetPrompts(_prompts);
     }
 

@@ -232,12 +232,12 @@ public partial class UiSaveLoadScreen : Control, View
         {
             _prompts.Add(hint switch
             {
-                Hint.Act => new Prompt(_actLabel, PadButton.A, null, InputContexts.Menu, "RETURN")
+                Hint.Act => new Prompt(_actLabel, PadButton.South, null, InputContexts.PCGUI, "RETURN")
                     { Disabled = _actDim },
-                Hint.Switch => new Prompt(_switchLabel, PadButton.X, null, InputContexts.Menu, "TAB"),
-                Hint.Delete => new Prompt(_deleteLabel, PadButton.Y, null, InputContexts.Menu, "DELETE")
+                Hint.Switch => new Prompt(_switchLabel, PadButton.West, null, InputContexts.PCGUI, "TAB"),
+                Hint.Delete => new Prompt(_deleteLabel, PadButton.North, null, InputContexts.PCGUI, "DELETE")
                     { Disabled = _deleteOff },
-                _ => new Prompt(_backLabel, PadButton.B, null, InputContexts.Menu, "ESC"),
+                _ => new Prompt(_backLabel, PadButton.East, null, InputContexts.PCGUI, "ESC"),
             });
         }
         _host?.SetPrompts(_prompts);
@@ -691,10 +691,10 @@ public partial class UiSaveLoadScreen : Control, View
             _field.Focused = true;
 
             _box.Open(gui.String(1588), prompt, null,
-                [new UiDialogBox.ButtonSpec(ok, new Prompt(ok, PadButton.A, null,
-                        InputContexts.Menu, "RETURN"), UpperNativeText: false),
-                    new UiDialogBox.ButtonSpec(cancel, new Prompt(cancel, PadButton.B, null,
-                        InputContexts.Menu, "ESC"), UpperNativeText: false)],
+                [new UiDialogBox.ButtonSpec(ok, new Prompt(ok, PadButton.South, null,
+                        InputContexts.PCGUI, "RETURN"), UpperNativeText: false),
+                    new UiDialogBox.ButtonSpec(cancel, new Prompt(cancel, PadButton.East, null,
+                        InputContexts.PCGUI, "ESC"), UpperNativeText: false)],
                 defaultButton: 1, field: _field, plateSize: new Vector2(580, 68), native: false,
                 wrapLines: false);
             _open = true;

@@ -68,8 +68,8 @@ internal sealed class UiScriptsBox : IModalPrompt, IModalPadPrompt, IModalTextPr
         _box.Open(title, "", null,
             new[]
             {
-                new UiDialogBox.ButtonSpec(ok, new Prompt(ok, PadButton.A, null, InputContexts.Menu, "RETURN")),
-                new UiDialogBox.ButtonSpec(cancel, new Prompt(cancel, PadButton.B, null, InputContexts.Menu, "ESC")),
+                new UiDialogBox.ButtonSpec(ok, new Prompt(ok, PadButton.South, null, InputContexts.PCGUI, "RETURN")),
+                new UiDialogBox.ButtonSpec(cancel, new Prompt(cancel, PadButton.East, null, InputContexts.PCGUI, "ESC")),
             }, 1, _content, new Vector2(Width, listHeight + 18 + descHeight));
         _open = true;
         _nav.Reset();

@@ -126,7 +126,7 @@ public partial class UiPazaakCard : UiControl
         if (card.IsEmpty) return UiPazaakCardFace.Empty;
         // Ids of the other game are mapped by id alone, where 18 to 27 is the Main face rather
         // than the specials.
-        if (card.Game != GameKind.Pazaak) return FaceOf(card.Id);
+        if (card.Game != GameKind.TSL) return FaceOf(card.Id);
         return card.Id switch
         {
             >= 0 and <= 5 => UiPazaakCardFace.Plus,
@@ -161,7 +161,7 @@ public partial class UiPazaakCard : UiControl
     {
         // Only cards of this game have short forms; for any other id or game the text falls
         // through to PazaakCards.Text.
-        if (kind && card.Game == GameKind.Pazaak) switch (card.Id)
+        if (kind && card.Game == GameKind.TSL) switch (card.Id)
         {
             case 18: return "±1T";
             case 22: return "1±2";

@@ -30,8 +30,8 @@ public partial class ProblemReportWindow : Node, IModalPrompt, IModalPadPrompt, 
 {
     public enum Step { Closed, Compose, Preparing, Consent, Sending, Done }
 
-    static readonly Prompt ToggleSavePrompt = new("Include save", PadButton.X, null,
-        InputContexts.Desktop, null);
+    static readonly Prompt ToggleSavePrompt = new("Include save", PadButton.West, null,
+        InputContexts.PCGUI, null);
 
     const float ContentWidth = 900f;
     const float NoteHeight = 220f;
@@ -295,17 +295,17 @@ public partial class ProblemReportWindow : Node, IModalPrompt, IModalPadPrompt, 
 
     // ---- drawing ---------------------------------------------------------
 
-    static UiDialogBox.ButtonSpec Ok(string key) => Action(key, PadButton.A, "RETURN");
-    static UiDialogBox.ButtonSpec Cancel(string key) => Action(key, PadButton.B, "ESC");
-    static UiDialogBox.ButtonSpec Ok(GameStrRef word) => Action(word, PadButton.A, "RETURN");
-    static UiDialogBox.ButtonSpec Cancel(GameStrRef word) => Action(word, PadButton.B, "ESC");
+    static UiDialogBox.ButtonSpec Ok(string key) => Action(key, PadButton.South, "RETURN");
+    static UiDialogBox.ButtonSpec Cancel(string key) => Action(key, PadButton.East, "ESC");
+    static UiDialogBox.ButtonSpec Ok(GameStrRef word) => Action(word, PadButton.South, "RETURN");
+    static UiDialogBox.ButtonSpec Cancel(GameStrRef word) => Action(word, PadButton.East, "ESC");
 
     /// A button spec from a game string, carrying its English text along.
     static UiDialogBox.ButtonSpec Action(GameStrRef word, PadButton button, string keyName = null)
     {
         var text = GameStrings.Get(word);
         return new UiDialogBox.ButtonSpec(text,
-            new Prompt(text, button, null, InputContexts.Desktop, keyName, null),
+            new Prompt(text, button, null, InputContexts.PCGUI, keyName, null),
             word: word.English);
     }
 
@@ -313,7 +313,7 @@ public partial class ProblemReportWindow : Node, IModalPrompt, IModalPadPrompt, 
     {
         var text = Strings.T(key);
         return new UiDialogBox.ButtonSpec(text,
-            new Prompt(text, button, null, InputContexts.Desktop, keyName, null),
+            new Prompt(text, button, null, InputContexts.PCGUI, keyName, null),
             word: Strings.InEnglish(() => Strings.T(key)));
     }
 
@@ -350,7 +350,7 @@ public partial class ProblemReportWindow : Node, IModalPrompt, IModalPadPrompt, 
         IReadOnlyList<UiDialogBox.ButtonSpec> actions = typing
             ? [Action(GameWords.Done, PadButton.Start), Cancel(GameWords.Back)]
             : InputMode.PadInUse
-                ? [Ok("ui.report.submit"), Cancel(GameWords.Cancel), Action("ui.report.keyboard", PadButton.Y)]
+                ? [Ok("ui.report.submit"), Cancel(GameWords.Cancel), Action("ui.report.keyboard", PadButton.North)]
                 : [Ok("ui.report.submit"), Cancel(GameWords.Cancel)];
         var size = typing
             ? new Vector2(KeyboardWidth, 184f + UiOnScreenKeyboard.HeightFor(KeyboardWidth))
@@ -383,7 +383,7 @@ public partial class ProblemReportWindow : Node, IModalPrompt, IModalPadPrompt, 
             case OnScreenKeyKind.Space:
                 SetNote(_noteText + " ");
                 break;
-            case OnScreenKeyKind.Backspace:
+            case OnScreenKeyKind.Delete:
                 if (_noteText.Length > 0) SetNote(_noteText[..^1]);
                 break;
         }

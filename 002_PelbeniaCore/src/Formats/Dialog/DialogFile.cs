@@ -27,6 +27,9 @@ public sealed class DialogFile
 
     public required int ConversationType { get; init; }
 
+    /// <summary>The conversation type of a one-liner its owner speaks as a bark.</summary>
+    public const int TypeOwnerVO = 3;
+
     public required int ComputerType { get; init; }
 
     public required string CameraModel { get; init; }

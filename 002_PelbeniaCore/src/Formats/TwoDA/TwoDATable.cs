@@ -56,6 +56,20 @@ public sealed class TwoDATable
 		return Array.FindIndex(_rowLabels, (string l) => l.Equals(label, StringComparison.OrdinalIgnoreCase));
 	}
 
+	/// <summary>The first row whose cell in the column equals the value, ignoring case; null when none does.</summary>
+	public int? Find(string column, string value)
+	{
+		int index = ColumnIndex(column);
+		for (int row = 0; index >= 0 && row < RowCount; row++)
+		{
+			if (string.Equals(GetString(row, index), value, StringComparison.OrdinalIgnoreCase))
+			{
+				return row;
+			}
+		}
+		return null;
+	}
+
 	public int ColumnIndex(string column)
 	{
 		if (!_columnIndex.TryGetValue(column, out var value))
