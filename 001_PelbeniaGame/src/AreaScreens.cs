@@ -58,6 +58,7 @@ public sealed class AreaScreens
     public UpgradeScreen Upgrade { get; private set; } = null!;
     public ItemStationScreen ItemStation { get; private set; } = null!;
     public GalaxyMapScreen GalaxyMap { get; private set; } = null!;
+    public ArchetypeWindow Archetype { get; private set; } = null!;
     public Gui.Pazaak.PazaakScreen Pazaak { get; private set; } = null!;
     public PauseScreen Pause { get; private set; } = null!;
     public GameMenu Menu { get; private set; } = null!;
@@ -149,6 +150,10 @@ public sealed class AreaScreens
             var galaxyMap = GalaxyMap = new GalaxyMapScreen { Name = "GalaxyMap", Bark = bark };
             s.Host.AddChild(FrameOrder.Place(galaxyMap, 1430));
             galaxyMap.Initialize(world, s.Gui, s.Ui, data);
+
+            var archetype = Archetype = new ArchetypeWindow { Name = "Archetype" };
+            s.Host.AddChild(FrameOrder.Place(archetype, FrameOrder.Archetype));
+            archetype.Initialize(world, s.Gui, s.Ui);
 
             var pazaak = Pazaak = new Gui.Pazaak.PazaakScreen { Name = "Pazaak" };
             s.Host.AddChild(FrameOrder.Place(pazaak, 1440));
@@ -294,6 +299,7 @@ public sealed class AreaScreens
         Upgrade.QueueFree();
         ItemStation.QueueFree();
         GalaxyMap.QueueFree();
+        Archetype.QueueFree();
         Pazaak.QueueFree();
         TransitionPanel.QueueFree();
         StatusSummary.QueueFree();

@@ -14,6 +14,7 @@ using Pelbenia.Game.World;
 using Godot;
 using GodotFileAccess = Godot.FileAccess;
 using MathF = System.MathF;
+using ScreenRect = Pelbenia.Core.Automation.ScreenRect;
 using Vector3 = System.Numerics.Vector3;
 
 namespace Pelbenia.Game;

@@ -126,11 +126,11 @@ internal sealed partial class DevHost
            ?? "padfocus: host=none";
 
     private string CmdTooltip(ConsoleCall _)
-        => _main._tooltips?.Describe(hovered: false)
+        => _main._tooltips?.Describe(sources: false)
            ?? "tooltip: shown=0 (no tooltip layer)";
 
     private string CmdHoverTooltip(ConsoleCall _)
-        => _main._tooltips?.Describe(hovered: true)
+        => _main._tooltips?.Describe(sources: true)
            ?? "tooltip: shown=0 (no tooltip layer)";
 
     private string CmdPartyScreen(ConsoleCall _)
@@ -192,7 +192,7 @@ internal sealed partial class DevHost
         string button = c.Has(1) ? c.Arg(1) : "-";
         Vector2 at = _main._screens?.Hud?.PelbeniaPoint(tag)
             ?? throw new ConsoleException($"hudmouse: no {tag} shown on Pelbenia's HUD");
-        PressMouse(button, at: at);
+        PressMouse(button, 0.05f, at: at);
         return FormattableString.Invariant($"hudmouse: {tag} at {at.X:0.0},{at.Y:0.0}");
     }
 
@@ -204,7 +204,7 @@ internal sealed partial class DevHost
         string button = c.Has(1) ? c.Arg(1) : "l";
         Vector2 at = _main._screens?.Menu?.Pelbenia?.Point(tag)
             ?? throw new ConsoleException($"menumouse: no {tag} shown in Pelbenia's in-game menu");
-        PressMouse(button, at: at);
+        PressMouse(button, 0.05f, at: at);
         return FormattableString.Invariant($"menumouse: {tag} at {at.X:0},{at.Y:0}");
     }
 
@@ -216,7 +216,7 @@ internal sealed partial class DevHost
         string button = c.Has(1) ? c.Arg(1) : "l";
         Vector2 at = _main._screens?.Upgrade?.PelbeniaPoint(tag)
             ?? throw new ConsoleException($"upgrademouse: no {tag} shown in Pelbenia's workbench window");
-        PressMouse(button, at: at);
+        PressMouse(button, 0.05f, at: at);
         return FormattableString.Invariant($"upgrademouse: {tag} at {at.X:0},{at.Y:0}");
     }
 
@@ -242,7 +242,7 @@ internal sealed partial class DevHost
         Vector2 at = _main._screens?.ItemStation?.Point(tag)
             ?? throw new ConsoleException(
                 $"stationmouse: no {tag} shown in the workbench / lab station window");
-        PressMouse(button, at: at);
+        PressMouse(button, 0.05f, at: at);
         return FormattableString.Invariant($"stationmouse: {tag} at {at.X:0},{at.Y:0}");
     }
 
@@ -257,7 +257,7 @@ internal sealed partial class DevHost
         string button = c.Has(1) ? c.Arg(1) : "l";
         Vector2 at = _main._screens?.GalaxyMap?.PelbeniaPoint(tag)
             ?? throw new ConsoleException($"galaxymapmouse: no {tag} shown in Pelbenia's galaxy map window");
-        PressMouse(button, at: at);
+        PressMouse(button, 0.05f, at: at);
         return FormattableString.Invariant($"galaxymapmouse: {tag} at {at.X:0},{at.Y:0}");
     }
 
@@ -283,12 +283,12 @@ internal sealed partial class DevHost
     {
         string tag = c.Arg(0);
         string button = c.Has(1) ? c.Arg(1) : "l";
-        // The optional third argument is a float fraction handed to the press; a missing or
-        // unparsable value falls back to 0.05.
+        // The optional third argument is the press's hold in seconds; a missing or unparsable
+        // value falls back to 0.05.
         float frac = c.Has(2) && float.TryParse(c.Arg(2), NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : 0.05f;
         Vector2 at = _main._screens?.Pazaak?.PelbeniaPoint(tag)
             ?? throw new ConsoleException($"pazaakmouse: no {tag} shown in Pelbenia's pazaak screen");
-        PressMouse(button, at: at, frac: frac);
+        PressMouse(button, frac, at: at);
         return FormattableString.Invariant($"pazaakmouse: {tag} at {at.X:0},{at.Y:0}");
     }
 

@@ -69,29 +69,6 @@ internal sealed partial class DevHost
         if (result?.Text is { Length: > 0 }) reply.Add(result.Text);
     }
 
-    void WaitCommand(ControlLine line, ControlReply reply)
-    {
-        // The first poll runs straight away with zero delta, so a condition that already holds can
-        // finish without waiting a frame.
-        WaitRun run = new(WaitCondition.Parse(line.Args), ControlState);
-        reply.Async = true;
-        reply.Poll = delta => PollWait(run, reply, delta);
-        PollWait(run, reply, 0);
-    }
-
-    void UseCommand(ControlLine line, ControlReply reply)
-    {
-        ExpectArgs(line, 1, 1, "use TAG");
-        // While activation is held, using is put off and retried each frame by PollUse.
-        if (!_main.ActivationHeld)
-        {
-            UseTag(line, reply);
-            return;
-        }
-        reply.Async = true;
-        reply.Poll = delta => PollUse(line, reply, delta);
-    }
-
     void FocusCommand(ControlLine line, ControlReply reply)
     {
         ExpectArgs(line, 1, 1, "focus TAG");

@@ -26,7 +26,7 @@ internal sealed partial class DevHost
 		// The reply stays open until PressMouse calls back with its summary, which lands after the
 		// hold ends.
 		reply.Async = true;
-		PressMouse(line.Args[0], hold, at, wait: false, summary =>
+		PressMouse(line.Args[0], hold, at, traceDrive: false, summary =>
 		{
 			reply.Add(summary);
 			reply.Finish();
@@ -384,9 +384,9 @@ internal sealed partial class DevHost
 	/// <summary>The "wait" control command: check the control state each frame until a condition holds, fails, or times out; the verdict replies then.</summary>
 	private void RunWaitCommand(ControlLine line, ControlReply reply)
 	{
-		WaitRun run = WaitCondition.Parse(line.Args);
+		WaitRun run = new(WaitCondition.Parse(line.Args), ControlState);
 		reply.Async = true;
-		_main.OnEachFrame(realDelta =>
+		reply.Poll = realDelta =>
 		{
 			// A met condition wins over failure and timeout when they happen on the same frame.
 			if (run.Step(ControlState, realDelta, out bool timedOut))
@@ -400,19 +400,19 @@ internal sealed partial class DevHost
 			// On timeout the reply also lists any open prompts, as these are often the reason a
 			// wait stalls.
 			if (timedOut) reply.Fail($"timeout after {run.RealElapsed:0.0} s: {run.Values}{PromptText.FailureHint(OpenPrompts.List())}");
-		});
+		};
 	}
 
 	/// <summary>"use TARGET": once no activation is held, use the object and reply with the target found.</summary>
 	private void RunUseCommand(ControlLine line, ControlReply reply)
 	{
 		reply.Async = true;
-		_main.OnEachFrame(_ =>
+		reply.Poll = _ =>
 		{
 			// Nothing happens while an activation is held; the use is retried each frame until it
 			// goes through or is refused.
 			if (!_main.ActivationHeld && TryUse()) reply.Finish();
-		});
+		};
 
 		bool TryUse()
 		{

@@ -420,74 +420,22 @@ internal sealed partial class DevHost
         var commands=new Dictionary<string,ControlCommand>(StringComparer.Ordinal);
 
         void Add(string name,string usage,string summary,Action<ControlLine,ControlReply> run)
-            =>commands[name]=new ControlCommand(name,usage,summary,run);
+            =>AddCommand(commands,name,usage,summary,run);
 
-        Add("help","help","lists the commands",(line,reply)=>
-        {
-            // Commands are sorted by ordinal name, so help output stays the same from run to run.
-            foreach(var cmd in commands.Values.OrderBy(c=>c.Name,StringComparer.Ordinal))
-                reply.Add($"{cmd.Usage} - {cmd.Summary}");
-        });
-        Add("console","console CMD...","runs a debug console line (docs/console-commands.md; never pauses, runs at once), replying with its answer, or error: TEXT when it failed",(line,reply)=>
-        {
-            ExpectArgs(line,1,32,"console CMD...");
-            // DebugRegisters.ExpandValue runs on the joined arguments. Runs of spaces inside the
-            // arguments are lost by the split and join.
-            var result=ExecuteConsole(DebugRegisters.ExpandValue(string.Join(' ',line.Args)));
-            foreach(var entry in result.Log)
-                reply.Add(entry);
-            // The log entries are added even on failure, so an error reply still carries the lines
-            // logged on the way.
-            if(result.Error!=null) reply.Fail(result.Error);
-            else if(result.Output.Count==0) reply.Add("done");
-            else foreach(var entry in result.Output.SelectMany(l=>l.Split('\n'))) reply.Add(entry);
-        });
-        Add("consoletype","consoletype [-n] LINE...","types LINE into the shown ~ panel's line and submits it as Enter does (the panel's own path: echoed in its scrollback, its console pause and deferral), replying with its answer or error: TEXT; -n only types it (the caret at its end), not submitted",(line,reply)=>
-        {
-            if(line.Remaining.Length==0) throw new FormatException("usage: consoletype [-n] LINE...");
-            var (input,err)=_main.UiAction(UiActionKind.ConsoleType,line);
-            if(err!=null) reply.Fail(err);
-        });
+        Add("help","help","lists the commands",(line,reply)=>HelpCommand(commands,reply));
+        Add("console","console CMD...","runs a debug console line (docs/console-commands.md; never pauses, runs at once), replying with its answer, or error: TEXT when it failed",ConsoleCommand);
+        Add("consoletype","consoletype [-n] LINE...","types LINE into the shown ~ panel's line and submits it as Enter does (the panel's own path: echoed in its scrollback, its console pause and deferral), replying with its answer or error: TEXT; -n only types it (the caret at its end), not submitted",ConsoleTypeCommand);
         Add("query",QueryUsage,
             "key=value lines of the current state",ControlQuery);
         Add("wait","wait loaded | conversation | noconversation | replies | idle TAG | near TAG X Y RADIUS | door TAG open|closed | perceived TAG | view TAG | paused | unpaused | time GAMESECONDS | real REALSECONDS | frames N | log REGEX | prompt [KIND] | noprompt [KIND] | global NAME OP N | minigame FIELD OP N | entry E<index> | line REGEX | route | OBJECT.PROP OP VALUE  [timeout REALSECONDS]",
-            "replies ok once the predicate holds (checked every frame), or error: timeout with its values",(line,reply)=>
-        {
-            var spec=WaitSpec.Parse(line);
-            reply.Async=true;
-            Func<WaitSpec,ControlReply,double,bool> poll=WaitCondition;
-            // The condition is checked every frame with the real delta. Done is set only when it
-            // holds; timeouts are left to WaitCondition.
-            reply.Poll=delta=>
-            {
-                if(!poll(spec,reply,delta)) return;
-                reply.Done=true;
-                reply.Lines.Add(DescribeWait(spec)+" ok");
-            };
-        });
+            "replies ok once the predicate holds (checked every frame), or error: timeout with its values",RunWaitCommand);
         Add("use","use TAG","acts on the object as clicking it does (focus, path, use or attack); replies at once, or once Pelbenia's hold after a conversation is over",RunUseCommand);
-        Add("focus","focus TAG","makes the object the leader's focus as a click on it does, with no order (its name group and target boxes show); replies at once",(line,reply)=>
-        {
-            ExpectArgs(line,1,1,"focus TAG");
-            var err=_main.MakeFocus(line.Args[0]);
-            if(err!=null) reply.Fail(err);
-        });
-        Add("move","move X Y","paths the leader to game point X,Y (as --automove; not a game control); replies at once, refused while the leader's queue isn't empty: wait idle leader / near leader X Y R",(line,reply)=>
-        {
-            ExpectArgs(line,2,2,"move X Y");
-            float x=ParseFloat(line.Args[0],"X"),y=ParseFloat(line.Args[1],"Y");
-            // A move is refused while the leader is busy. Waiting on idle first avoids this
-            // failure.
-            if(!_main._player!.RequestMove(new Vector2(x,y)))
-                reply.Fail("cannot move");
-        });
+        Add("focus","focus TAG","makes the object the leader's focus as a click on it does, with no order (its name group and target boxes show); replies at once",FocusCommand);
+        Add("move","move X Y","paths the leader to game point X,Y (as --automove; not a game control); replies at once, refused while the leader's queue isn't empty: wait idle leader / near leader X Y R",MoveCommand);
         Add("reply","reply N|last|R<index>|\"REGEX\"|route:TARGET",
             "picks a reply of the list waiting now (wait replies first): the Nth shown (1-based), the last (the usual \"I'll be going now.\"), the DLG's ReplyList index, the first whose text matches REGEX (case-insensitive), or the one on the shortest route to TARGET (E7, R12, SCRIPT); no match: error listing the replies shown (docs/control-channel.md \"Dialogue selectors and routes\")",
             ReplyCommand);
-        Add("skip","skip","skips the current conversation line's hold (as a click does, skippable or not)",(line,reply)=>
-        {
-            if(!_main.SkipConversationLine(allowAdvance:true)) reply.Fail("no conversation line is shown");
-        });
+        Add("skip","skip","skips the current conversation line's hold (as a click does, skippable or not)",SkipCommand);
         Add("dismiss","dismiss [KIND [ANSWER]]",
             "closes the top open prompt of KIND (the `prompt: opened` lines' kinds: summary, tutorial, message, mods-left-out, mods-missing yes|no, confirm yes|no, solo-query yes|no, skill-info, container [cancel|ok], party-select [ok|cancel], level-up, store, upgrade, menu, movie), as its OK / the answer does; no KIND: the top prompt",
             (line,reply)=>
@@ -499,39 +447,10 @@ internal sealed partial class DevHost
         });
         Add("autodismiss","autodismiss [on|off|summary|tutorial]",
             "which windows close as they open, as their OK does (logging `autodismiss: summary` / `autodismiss: tutorial ROW`): both (on, the check-run default), none (off), only the status summary or only tutorials; turning one on closes it if it is up; no argument: replies the current setting",
-            (line,reply)=>
-        {
-            ExpectArgs(line,0,1,"autodismiss [on|off|summary|tutorial]");
-            if(line.Args.Count==0) reply.Add("autodismiss="+OpenPrompts.AutoDismissState());
-            else switch(line.Args[0].ToLowerInvariant())
-            {
-                case "on":          SetAutoDismiss(true,true);   break;
-                case "off":         SetAutoDismiss(false,false); break;
-                case "summary":     SetAutoDismiss(true,false);  break;
-                case "tutorial":    SetAutoDismiss(false,true);  break;
-                default: throw new FormatException("usage: autodismiss [on|off|summary|tutorial]");
-            }
-        });
+            AutoDismissCommand);
         Add("dialog","dialog manual|first|skip | dialog route E<entry>|R<reply>|SCRIPT|off",
             "who answers conversations from now: nobody (manual), the first reply after the line (first, --autodialog) or skipping lines too (skip, --skipdialog); route: answers each reply list on the shortest way to the target (across conversations until one engages it), ahead of --replies and the mode, logging `dialog route: picked ...`, then `dialog route: reached: ...` or `dialog route: failed: ...` (wait route); off drops it",
-            (line,reply)=>
-        {
-            ExpectArgs(line,1,2,"dialog manual|first|skip | dialog route E<entry>|R<reply>|SCRIPT|off");
-            switch(line.Args[0].ToLowerInvariant())
-            {
-                case "manual": _main._autoReplyFirst=false; _main._skipLines=false; _main._replyRoute=null; break;
-                case "first":  _main._autoReplyFirst=true;  _main._skipLines=false; _main._replyRoute=null; break;
-                case "skip":   _main._autoReplyFirst=true;  _main._skipLines=true;  _main._replyRoute=null; break;
-                // The "off" guard comes before the general route case. Otherwise "off" would be
-                // taken as a route target.
-                case "route" when line.Args.Count==2 && line.Args[1].Equals("off",StringComparison.OrdinalIgnoreCase):
-                    _main._replyRoute=null; _main._replyRouteLog!.Active=false; _main._replyRouteDone=true; break;
-                case "route" when line.Args.Count==2:
-                    StartReplyRoute(line.Args[1],reply);
-                    break;
-                default: throw new FormatException("usage: dialog manual|first|skip | dialog route E<entry>|R<reply>|SCRIPT|off");
-            }
-        });
+            RunDialogCommand);
         Add("mouse","mouse BUTTONS HOLD [X Y [DX DY]]",
             "presses l/r (d a double click's second, ^/v one wheel notch up/down each, - = a move only) at window pixel X,Y (default the centre) and releases them HOLD game-clock seconds later, last first (as --automouse); with DX DY, a mouse motion of DX,DY pixels on every frame while held (a right-button drag turns the camera by mouse look); replies after the release",
             RunMouseCommand);
@@ -578,84 +497,20 @@ internal sealed partial class DevHost
             Engine.TimeScale=factor;
             reply.Add($"timescale={factor.ToString(CultureInfo.InvariantCulture)}");
         });
-        Add("maxfps","maxfps [N|auto]","caps the frame rate at N frames a second (Engine.MaxFps; 0 = uncapped) over the Frame Rate Limit and the background throttle: rules that depend on the frame rate, such as the keys' override over a busy leader (camera.md 4d.1), checked at a chosen rate; auto drops the override and paces the run as a normal launch (the limit, 30 fps minimized: feature-ideas.md \"Frame rate limit and background throttle\"), check runs included; no argument answers the state",(line,reply)=>
-        {
-            ExpectArgs(line,0,1,"maxfps [N|auto]");
-            if(line.Args.Count==0)
-            {
-                reply.Add(_maxFpsOverridden ? $"maxfps={Engine.MaxFps} override" : "maxfps=auto");
-                return;
-            }
-            var word=line.Args[0];
-            if(word.Equals("auto",StringComparison.OrdinalIgnoreCase))
-            {
-                // The flag is cleared first, so that ApplyMaxFps sees auto mode.
-                _maxFpsOverridden=false;
-                ApplyMaxFps();
-                reply.Add("maxfps=auto");
-                return;
-            }
-            // A negative number is refused, and 0 means uncapped.
-            int frames=int.TryParse(word,out var n)&&n>=0 ? n : throw new FormatException($"maxfps: '{word}' is no frame rate (a number, 0 = uncapped, or auto)");
-            _maxFpsOverridden=true;
-            Engine.MaxFps=frames;
-            reply.Add($"maxfps={frames}");
-        });
+        Add("maxfps","maxfps [N|auto]","caps the frame rate at N frames a second (Engine.MaxFps; 0 = uncapped) over the Frame Rate Limit and the background throttle: rules that depend on the frame rate, such as the keys' override over a busy leader (camera.md 4d.1), checked at a chosen rate; auto drops the override and paces the run as a normal launch (the limit, 30 fps minimized: feature-ideas.md \"Frame rate limit and background throttle\"), check runs included; no argument answers the state",RunMaxFpsCommand);
         Add("camera","camera heading DEG|toward TAG",
             "turns the chase or combat camera to look along game heading DEG (0 = +Y, 90 = Ã¢Ë†â€™X), or from the leader towards TAG, dropping a target lock; the eye then follows by its own rules (camera.md 5e)",
-            (line,reply)=>
-        {
-            ExpectArgs(line,2,2,"camera heading DEG|toward TAG");
-            if(line.Args[0].Equals("heading",StringComparison.OrdinalIgnoreCase))
-            {
-                var deg=GameMath.NormalizeDegrees(ParseFloat(line.Args[1],"DEG"));
-                _main._follow!.FaceHeading(deg);
-                reply.Add($"camera heading={deg.ToString("0.0",CultureInfo.InvariantCulture)}");
-            }
-            else if(line.Args[0].Equals("toward",StringComparison.OrdinalIgnoreCase))
-            {
-                var obj=ControlProtocol.ResolveObject(line,line.Args[1]);
-                // The object has to have a node in the loaded area to give a point to turn toward.
-                if(_main._area?.NodeOf(obj) is not {} node) throw new ArgumentException(ParseError.Tagged($"{line.Args[1]}: not in the current container"));
-                _main._follow!.FaceToward(_main._player!.WorldPosition,node.WorldPosition);
-                reply.Add("camera toward="+Tag(obj));
-            }
-            else throw new FormatException("usage: camera heading DEG|toward TAG");
-        });
+            RunCameraCommand);
         Add("quit","quit","quits normally (options saved, as --quitafter) after replying",(line,reply)=>
         {
             reply.Add("quitting");
             // The 0.1 s delay lets the "quitting" reply be framed and sent before the scene is
             // left.
-            _main.After(0.1,()=>_main.LeaveScene(0));
+            _main.After(0.1,_main.QuitGame);
         });
         Add("launcher","launcher pick FOLDER | launcher select FOLDER | launcher install ZIP | launcher name TEXT | launcher move ID INDEX | launcher submods ID [SUB...] | launcher offered GAME [ID...] | launcher workshopstage FOLDER",
             "picks a game folder (identified, checked, listed in that game's setup), uses a folder as the open setup's Select folder… does (replies selected=False when it isn't that game),installs a mod as dropping a zip on the open Mods window does, types in the install window's name field, drops the Activated Mods row ID at INDEX among the movable rows as a drag does (a place past a requirement snaps back: installer.md \"Mod requirements\"), saves mod ID's submods SUB... as the Configure window's Save does (none turns it off; replies submods=; installer.md \"Submods and the Configure window\"), or leaves GAME's installation record as an older build that shipped only mods ID... would (only they offered) and opens the popups the launcher opens with after an update (installer.md \"The popup\"; needs --modpopup in a check run), or copies FOLDER's files over the synthetic Steam library --workshoplibrary names (a steamapps-shaped tree, its userdata/ going into the synthetic Steam folder above the library: Steam's subscription list; refused unless the library holds pelbenia-test-library.txt; the files copied get the current write time), so a probe makes Steam's download progress and finish (installer.md \"Steam Workshop\"); click launcher/NAME presses its buttons, query launcher reads it",
-            (line,reply)=>
-        {
-            ExpectArgs(line,2,int.MaxValue,"launcher pick FOLDER | launcher select FOLDER | launcher install ZIP | launcher name TEXT | launcher move ID INDEX | launcher submods ID [SUB...] | launcher offered GAME [ID...] | launcher workshopstage FOLDER");
-            // Every launcher verb needs the link, so this is checked once before the verb.
-            if(_main._link==null) throw new InvalidOperationException("no launcher link");
-            switch(line.Args[0].ToLowerInvariant())
-            {
-                case "pick":    reply.Add($"selected={_main._link!.PickFolder(GodotPath(line.Args[1]))}");break;
-                case "select":  reply.Add($"selected={_main._link!.PickModFolder(line.Args[1])}");break;
-                case "install": _main._link!.RequestInstall(GodotPath(line.Args[1]));
-                                reply.Add("install queued");break;
-                case "name":    _main._link!.SetModName(line.Args[1]);
-                                reply.Add($"name={line.Args[1]}");break;
-                case "move":    if(line.Args.Count<3) throw new FormatException("usage: launcher move ID INDEX");
-                                reply.Add($"moved_to={_main._link!.MoveMod(line.Args[1],line.Args[2])}");break;
-                case "submods": _main._link!.SaveConfig(line.Args[1],line.Args.Skip(2));
-                                reply.Add($"submods={string.Join(',',line.Args.Skip(2))}");break;
-                // A non-numeric GAME throws a FormatException from inside the expression. The
-                // number is cast to GameKind unchecked.
-                case "offered": _main._link!.FakeOffered((GameKind)(int.TryParse(line.Args[1],out var g) ? g : throw new FormatException("launcher offered: GAME is a game number")),line.Args.Skip(2));
-                                reply.Add("ok");break;
-                case "workshopstage": reply.Add($"staged={StageWorkshop(line.Args[1])}");break;
-                default: throw new FormatException(ParseError.Tagged($"launcher: unknown verb '{line.Args[0]}' (pick, select, install, name, move, submods, offered, workshopstage)"));
-            }
-        });
+            RunLauncherCommand);
         Add("stay","stay","in a probe file: don't quit when it ends (no effect otherwise)",(_,reply)=>
         {
             // Outside a probe, 'stay' succeeds with a note and does nothing.

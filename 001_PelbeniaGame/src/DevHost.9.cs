@@ -19,94 +19,73 @@ internal sealed partial class DevHost
     private void BindUiConsole(ConsoleRegistry r)
     {
         r.Bind("ui.cheatconsole", CheatConsoleMember);
-        r.Bind("ui.interface", ui => $"hudvisible={_main._ui.HudVisible}");
-        r.Bind("ui.input", ui => InputMember(_main, ui));
-        r.Bind("ui.pad", ui => PadMember(_main, ui));
-        r.Bind("ui.theme", ui =>
-        {
-            // Bare reports; <palette> [<base>] switches the theme.
-            if (!string.IsNullOrWhiteSpace(ui.Remaining))
-            {
-                // Only a non-blank argument changes the theme; a bare "ui.theme" just reports the
-                // current one.
-                ui.SkipListRest(null);
-                string palette = ui.Next();
-                (Game.Core.GameProduct? base_, bool clear) = ui.NextOption();
-                Ui.PelbeniaUi.ApplyTheme(palette, base_, clear);
-            }
-            // The report comes after any switch, so it shows the theme that is now in effect.
-            return $"theme={Ui.PelbeniaUi.StyleTag()} startthemewinner={Ui.PelbeniaUi.StartThemeWinner} live={Ui.PelbeniaUi.LivePaletteBase()}";
-        });
-        r.BindRead("ui.conversation", ui => ConversationMember(_main, ui));
-        r.BindRead("ui.bark", ui => BarkMember(_main));
-        r.BindRead("ui.transit", ui => TransitMember(_main, ui));
-r.BindRead("ui.transitexit", ui => TransitExitMember(_main));
-        r.BindRead("ui.gates", ui => GatesMember(_main));
-        r.BindRead("ui.overflow", ui => OverflowMember(_main));
-        // ui.transit fires a room change directly: <module> [<waypoint>] [<start>].
-        r.Bind("ui.transit", ui => TransitFireMember(_main, ui));
-        // ui.option [<idx>] picks the focused option.
-        r.Bind("ui.option", ui => AskMember(_main, ui));
-        r.BindRead("ui.mainmenu", ui => MainmenuMember(_main));
-        r.Bind("ui.mainmenupress", ui => MainmenuPressMember(_main, ui));
-        r.Bind("ui.mainmenureload", ui => MainmenuReloadMember(_main, ui));
-        r.BindRead("ui.movies", ui => MoviesMember(_main));
-        r.BindRead("ui.menumusic", ui => MenuMusicMember(_main));
-        r.BindRead("ui.chargen", ui => PelbeniaUi.ChargenMember(_main._data, _main._install.Game, ui));
-        r.Bind("ui.chargentype", ui => ChargenTypeMember(_main, ui));
+        r.Bind("ui.interface", InterfaceCommand);
+        r.Bind("ui.input", InputConsoleCommand);
+        r.Bind("ui.pad", PadConsoleCommand);
+        r.Bind("ui.theme", ThemeCommand);
+        r.BindRead("ui.conversation", DescribeConversation);
+        r.BindRead("ui.bark", DescribeBark);
+        r.BindRead("ui.transit", DescribeTransit);
+r.BindRead("ui.transitexit", TransitShown);
+        r.BindRead("ui.gates", DescribeInputGates);
+        r.BindRead("ui.overflow", OverflowCommand);
+        // ui.transit TEXT... holds the destination panel with that text; off lets it go.
+        r.Bind("ui.transit", TransitPreview);
+        // ui.option KEY [VALUE] reads or sets an option.
+        r.Bind("ui.option", CmdOption);
+        r.BindRead("ui.mainmenu", CmdMainMenu);
+        r.Bind("ui.mainmenupress", CmdMainMenuPress);
+        r.Bind("ui.mainmenureload", CmdShowMainMenu);
+        r.BindRead("ui.movies", CmdMovies);
+        r.BindRead("ui.menumusic", CmdMenuMusic);
+        r.BindRead("ui.chargen", CmdCharGen);
+        r.Bind("ui.chargentype", CmdCharGenType);
         // ui.menu exposes the roots, rows, modal, and focus route.
-        r.BindRead("ui.menu", ui => PelbeniaUi.MenuMember(_main));
-        r.BindRead("ui.padfocus", ui => PelbeniaUi.PadFocusMember(ui, _main._ui.Stage));
-        r.BindRead("ui.padhints", ui => PelbeniaUi.PadHintsMember(ui, _main._data, _main._install.Game));
-        //   ui.tooltip <control>   current tooltip string + visibility for a focused control
-        //   ui.tooltipsources      count + bad flags of pending extras
-        r.BindRead("ui.tooltip", ui => TooltipMember(_main, ui));
-        r.Bind("ui.tooltipsources", ui => TooltipSourcesMember());
-        // ui.party reports the active party.
-        r.BindRead("ui.party", ui => PartyMember(_main, ui));
+        r.BindRead("ui.menu", CmdMenuPelbenia);
+        r.BindRead("ui.padfocus", CmdPadFocus);
+        r.BindRead("ui.padhints", PadHintsConsoleCommand);
+        //   ui.tooltip             the tooltip shown now
+        //   ui.tooltipsources      the same line, then every control with a tooltip
+        r.BindRead("ui.tooltip", CmdTooltip);
+        r.Bind("ui.tooltipsources", CmdHoverTooltip);
+        // ui.party reports the party selection window.
+        r.BindRead("ui.party", CmdPartyScreen);
         // ui.store reports the shop price state.
-        r.BindRead("ui.store", ui => StoreMember(_main, ui));
-        r.Bind("ui.storeact", ui => StoreActMember(_main, ui));
-        r.BindRead("ui.levelup", ui => LevelupMember(_main, ui));
-        r.BindRead("ui.upgrade", ui => UpgradeMember(_main));
-        r.BindRead("ui.hud", ui => HudMember(_main, ui));
-        r.BindRead("ui.targetboxes", ui => TargetBoxesMember(_main));
-        r.BindRead("ui.barboxes", ui => BarBoxesMember(_main));
-        r.BindRead("ui.padhud", ui => PadHudMember(_main, ui));
-        // The HUD's emitted surface, plus the state of its panel ports.
-        r.BindRead("ui.huddrawn", ui =>
-            $"{Ui.PelbeniaUi.FormatHudDrawn(_main._ui.Stage.EmittedHud())} panelports={(_main._hud?.HasMenu ?? false ? "menu" : _main._hud?.PortsReady == true ? "live" : "pending")}");
-        r.BindRead("ui.combatband", ui =>
-        {
-            CombatHint hint = _main._combat.Snapshot().Hint;
-            // An invalid hint reports "none" and omits its range.
-            string band = hint.Valid ? $"valid:{hint.Range}" : "none";
-            return $"combatband={band} cursorx={_main._ui.Cursor.X} cursory={_main._ui.Cursor.Y}";
-        });
-        r.Bind("ui.hudmouse", ui => HudMouseMember(_main, ui));
-        r.Bind("ui.menumouse", ui => MenuMouseMember(_main, ui));
-        r.Bind("ui.upgrademouse", ui => UpgradeMouseMember(_main, ui));
+        r.BindRead("ui.store", CmdStoreScreen);
+        r.Bind("ui.storeact", CmdStoreAutomate);
+        r.BindRead("ui.levelup", CmdLevelUp);
+        r.BindRead("ui.upgrade", CmdUpgradeWindow);
+        r.BindRead("ui.hud", CmdHudDescribe);
+        r.BindRead("ui.targetboxes", CmdHudTargets);
+        r.BindRead("ui.barboxes", CmdHudBars);
+        r.BindRead("ui.padhud", CmdHudPad);
+        // Which HUD views are on screen.
+        r.BindRead("ui.huddrawn", CmdHudDrawn);
+        r.BindRead("ui.combatband", CmdHudCombatBand);
+        r.Bind("ui.hudmouse", CmdHudButton);
+        r.Bind("ui.menumouse", CmdMenuButton);
+        r.Bind("ui.upgrademouse", CmdUpgradeButton);
         // ui.station reports the live station; ui.stationact applies an option; ui.stationmouse
         // drives the station with the cursor. ui.galaxymap reports the map; ui.galaxymapmouse
         // drives it with the cursor.
-        r.BindRead("ui.station", ui => StationMember(_main, ui));
-        r.Bind("ui.stationact", ui => StationActMember(_main, ui));
-        r.Bind("ui.stationmouse", ui => StationMouseMember(_main, ui));
-        r.BindRead("ui.galaxymap", ui => GalaxyMapMember(_main));
-        r.Bind("ui.galaxymapmouse", ui => GalaxyMapMouseMember(_main, ui));
+        r.BindRead("ui.station", CmdItemStation);
+        r.Bind("ui.stationact", CmdItemStationPress);
+        r.Bind("ui.stationmouse", CmdItemStationButton);
+        r.BindRead("ui.galaxymap", CmdGalaxyMap);
+        r.Bind("ui.galaxymapmouse", CmdGalaxyMapButton);
         // ui.pazaak reports the open table's state; ui.pazaakmouse drives it with the cursor;
-        // ui.dialog reports the open conversation's offered choices.
-        r.BindRead("ui.pazaak", ui => PazaakMember(_main));
-        r.BindRead("ui.swoop", ui => SwoopMember(_main));
-        r.Bind("ui.pazaakmouse", ui => PazaakMouseMember(_main, ui));
-        r.BindRead("ui.dialog", ui => DialogMember(_main, ui));
-        r.Bind("ui.optionsfile", ui => OptionsFileMemberReport());
+        // ui.dialog reports the dialog box on top.
+        r.BindRead("ui.pazaak", CmdPazaak);
+        r.BindRead("ui.swoop", CmdSwoopHud);
+        r.Bind("ui.pazaakmouse", CmdPazaakButton);
+        r.BindRead("ui.dialog", CmdDialog);
+        r.Bind("ui.optionsfile", CmdOptionsFile);
         // The loading screen.
-        r.BindRead("ui.loading", ui => LoadingMember(_main, ui));
-        r.Bind("ui.loadingshow", ui => LoadingShowMember(_main, ui));
-        r.Bind("ui.loadinghide", ui => LoadingHideMember(_main, ui));
-        r.Bind("ui.loadingshot", ui => LoadingShotMember(_main, ui));
-        r.Bind("ui.loadinghold", ui => LoadingHoldMember(_main, ui));
+        r.BindRead("ui.loading", CmdLoading);
+        r.Bind("ui.loadingshow", CmdLoadingShow);
+        r.Bind("ui.loadinghide", CmdLoadingHide);
+        r.Bind("ui.loadingshot", CmdLoadingShot);
+        r.Bind("ui.loadinghold", CmdLoadingHold);
     }
 
     /// <summary>uigallery: pin a palette, keep the gallery's screens out of the state machine.</summary>

@@ -279,6 +279,7 @@ public partial class Main : Node3D
             _main.ReturnToMainMenu();
         }
         public void ShowCredits(CreditsRequest request) => _main._screens?.Credits?.Open(request);
+        public void RequestArchetypeChoice(ArchetypeChoiceRequest request) => _main._screens?.Archetype?.Request(request);
     }
 
     /// <summary>The options a plain launch may carry.</summary>

@@ -37,14 +37,14 @@ public partial class AreaAudioPlayer : Node, IAreaMusicOutput, ICreditsMusic
         // The child players are also set to Always, so they keep running while the tree is paused.
         ProcessMode = ProcessModeEnum.Always;             // the music runs on under the pause menu
         _track = Add("Music", SoundGroup.Music);
-        _stinger = Add("Stinger", SoundGroup.Sfx);
-        _ambient = Add("Ambient", SoundGroup.Ambient);
+        _stinger = Add("Stinger", SoundGroup.MusicStingers);
+        _ambient = Add("Ambient", SoundGroup.AreaWideAmbient);
         // This is done before the ambient bed is first played, so the bed's player is routed from
         // its first play.
         SurroundRouting.RouteBed(_ambient.Player);            // the looping ambient bed gets its own routing
         _miniGame = Add("MiniGameMusic", SoundGroup.Music);
-        _dialogTrack = Add("DialogTrack", SoundGroup.Ambient);
-        _credits = Add("CreditsMusic", SoundGroup.Ambient);
+        _dialogTrack = Add("DialogTrack", SoundGroup.AreaWideAmbient);
+        _credits = Add("CreditsMusic", SoundGroup.AreaWideAmbient);
         ListStreams();
         // This is detached in _ExitTree so the mixer holds no handler of a freed node.
         mixer.Modes.Changed += HoldAll;
@@ -110,7 +110,7 @@ public partial class AreaAudioPlayer : Node, IAreaMusicOutput, ICreditsMusic
         var progress = (float)delta;
         SoundModes modes = _mixer.Modes;
         _track.Gain = _mixer.StreamGain(SoundGroup.Music, 127, 1, _track.GroupVolume);
-        _stinger.Gain = _mixer.StreamGain(SoundGroup.Sfx, 127, 1);
+        _stinger.Gain = _mixer.StreamGain(SoundGroup.MusicStingers, 127, 1);
         _ambient.Gain = AmbientGain();
         _miniGame.Gain = _mixer.StreamGain(SoundGroup.Music, 127, 1, _miniGame.GroupVolume);
         _dialogTrack.Gain = DialogTrackGain();
@@ -188,7 +188,7 @@ public partial class AreaAudioPlayer : Node, IAreaMusicOutput, ICreditsMusic
 
     public void StopCreditsMusic() => _credits.Stop();
 
-    private float DialogTrackGain() => _mixer.StreamGain(SoundGroup.Ambient, 127, _mixer.ScaleFor(SoundGroup.Ambient));
+    private float DialogTrackGain() => _mixer.StreamGain(SoundGroup.AreaWideAmbient, 127, _mixer.ScaleFor(SoundGroup.AreaWideAmbient));
 
     // === The area music ===
 
@@ -214,7 +214,7 @@ public partial class AreaAudioPlayer : Node, IAreaMusicOutput, ICreditsMusic
 
     public void PlayStinger(string resRef)
     {
-        Play(_stinger, Cached(resRef, false, false), _mixer.StreamGain(SoundGroup.Sfx, 127, 1));
+        Play(_stinger, Cached(resRef, false, false), _mixer.StreamGain(SoundGroup.MusicStingers, 127, 1));
     }
 
     public bool AmbientIdle => _ambient.Idle;
@@ -309,7 +309,7 @@ public partial class AreaAudioPlayer : Node, IAreaMusicOutput, ICreditsMusic
         return stream;         // several objects may share a stream
     }
 
-    private float AmbientGain() => _mixer.StreamGain(SoundGroup.Ambient, _ambientVolume, _mixer.ScaleFor(SoundGroup.Ambient));
+    private float AmbientGain() => _mixer.StreamGain(SoundGroup.AreaWideAmbient, _ambientVolume, _mixer.ScaleFor(SoundGroup.AreaWideAmbient));
 
     public void SetAmbientVolume(int volume)
     {

@@ -76,7 +76,7 @@ public partial class AudioLog : Node
     {
         SoundPlayers.Enabled = true;
         var log = new AudioLog { Name = "AudioLog", _module = module, _mixer = mixer };
-        parent.AddChild(log.Place(115));
+        parent.AddChild(FrameOrder.Place(log, FrameOrder.AudioLog));
         return log;
     }
 
@@ -286,7 +286,7 @@ public partial class AudioLog : Node
         else
         {
             AppendDetail(text, fault);
-            if (line == AudioFaultLine.Recurrent)
+            if (line == AudioFaultLine.Continuing)
                 text.Append(string.Create(C,
                     $" count={fault.Count} for={(now - fault.EpisodeStart) / 1000:0.0}s worst={fault.Worst:0.0}"));
             text.Append(" top=").Append(SoundPlayers.Loudest(4, listener));

@@ -87,26 +87,26 @@ public partial class GuiSoundPlayer : Node
         SampleStart start = row.Voice.Start();
         switch (start)
         {
-            case SampleStart.Refused:
+            case SampleStart.Dropped:
                 Samples.TraceSample?.Invoke($"guisounds row {index} {row.ResRef} (Gui, 2D owned) dropped: no voice " +
                     $"({_mixer.Voices.PlayingIn(SoundGroup.Gui)}/{_mixer.Group(SoundGroup.Gui).MaxPlaying} in its group, " +
                     $"{_mixer.Voices.Playing2D}/{_mixer.Voices.Capacity2D} 2D)");
                 return;
             // A rewind restarts the same player in place. Volume and pitch keep what the last full
             // start set, so the variance is not rolled again.
-            case SampleStart.Rewind:
+            case SampleStart.Rewound:
                 player.Play();
-                SoundModeGate.Started(player, SoundGroup.Gui, _mixer.Modes, directional: true, row.Label);
+                SoundModeGate.Started(player, SoundGroup.Gui, _mixer.Modes, oneShot: true, row.Label);
                 Samples.TraceSample?.Invoke($"guisounds row {index} {row.ResRef} (Gui, 2D owned) rewound");
                 return;
             default:
                 // Gain through the Gui group's own limit.
-                player.VolumeDb = SoundStreams.Db(_mixer.SampleGain(SoundGroup.Gui, 127, directional: false));
+                player.VolumeDb = SoundStreams.Db(_mixer.SampleGain(SoundGroup.Gui, 127, positional: false));
                 // The sample's rate against the output, with the group's
                 // playback variance rolled fresh.
                 player.PitchScale = SoundMixer.PitchFactor(row.Sound.SampleRate, _mixer.Group(SoundGroup.Gui).PlaybackVariance, Random);
                 player.Play();
-                SoundModeGate.Started(player, SoundGroup.Gui, _mixer.Modes, directional: true, row.Label);
+                SoundModeGate.Started(player, SoundGroup.Gui, _mixer.Modes, oneShot: true, row.Label);
 
                 Samples.TraceSample?.Invoke($"guisounds row {index} {row.ResRef} (Gui, 2D owned, {row.Sound.Duration:0.00} s, {row.Sound.SampleRate} Hz, {row.Sound.Channels} ch) started " +
                     $"({_mixer.Voices.PlayingIn(SoundGroup.Gui)}/{_mixer.Group(SoundGroup.Gui).MaxPlaying} in its group" +

@@ -46,7 +46,7 @@ public partial class MenuMusic : Node, ICreditsMusic {
         }
 
         if (_player.Playing) {
-            _player.VolumeDb = SoundStreams.Db(_mixer.StreamGain(SoundGroup.Streams));
+            _player.VolumeDb = SoundStreams.Db(_mixer.StreamGain(SoundGroup.Music));
         }
 
         if (_credits.Playing) {
@@ -62,7 +62,7 @@ public partial class MenuMusic : Node, ICreditsMusic {
         if (_fadeLeft > _fadeCut) {
             // Linear in gain, not dB: with 2 s total and 0.5 s left the track plays at a quarter
             // of the mixer gain.
-            _fading.VolumeDb = SoundStreams.Db(_mixer.StreamGain(SoundGroup.Streams) * (float)(_fadeLeft / _fadeTotal));
+            _fading.VolumeDb = SoundStreams.Db(_mixer.StreamGain(SoundGroup.Music) * (float)(_fadeLeft / _fadeTotal));
             return;
         }
 
@@ -94,7 +94,7 @@ public partial class MenuMusic : Node, ICreditsMusic {
 
         _playing = resRef;
         _player.Stream = stream;
-        _player.VolumeDb = SoundStreams.Db(_mixer!.StreamGain(SoundGroup.Streams));
+        _player.VolumeDb = SoundStreams.Db(_mixer!.StreamGain(SoundGroup.Music));
         _player.Play();
         ConsoleLog.Print($"[audio] MenuMusic: {resRef}");
     }
@@ -151,7 +151,7 @@ public partial class MenuMusic : Node, ICreditsMusic {
         _fadeCut = Math.Max(0.0, fadeSeconds - stopAfterSeconds);
     }
 
-    private float CreditsGain() => _mixer!.StreamGain(SoundGroup.Music, fade: _mixer.ScaleFor(SoundGroup.Music));
+    private float CreditsGain() => _mixer!.StreamGain(SoundGroup.Music, scale: _mixer.ScaleFor(SoundGroup.Music));
 
     public bool PlayCreditsMusic(string resRef) {
         _credits.Stop();

@@ -23,7 +23,7 @@ public partial class OneShotStreamPlayer : AudioStreamPlayer
         StopStream();
         if (mixer != null)
         {
-            var handle = new StreamVoiceHandle(mixer.Voices, group);
+            var handle = new StreamVoiceHandle(mixer.Voices, group, false);
             // Returns false without playing when no voice is free; with no mixer, playback is
             // unpooled.
             if (!handle.Acquire()) return false;

@@ -165,7 +165,7 @@ public partial class PositionalStreamPlayer : PannedPlayer3D
         if (cache == null) return;
 
         _slot = cache.Start(Now, GameSpace.ToGame(Source), GameSpace.ToGame(listener),
-            isMusic: true, critical: true, Where);
+            retraced: true, stream: true, Where);
         _slot.Changed = value => ObstructionChanged?.Invoke(value);
         ObstructionChanged?.Invoke(_slot.Value);
     }

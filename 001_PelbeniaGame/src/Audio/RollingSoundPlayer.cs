@@ -75,7 +75,7 @@ public partial class RollingSoundPlayer : Node
             return;
         RollingSoundChange change = roll.Change;
         SoundFile sound = _world.LoadSample(change.ResRef);
-        roll.Player = Samples.Play3D(_root, sound, At(change.Creature), _mixer, change.Group, 127, change.ResRef, loop: true, oneShot: true);
+        roll.Player = Samples.Play3D(_root, sound, At(change.Creature), _mixer, change.Group, 127, change.ResRef, loop: true, retraced: true);
         // The pitch is changed only when both a player and a scale exist; otherwise the player
         // keeps its own pitch.
         if (roll.Player is { } player && SoundMixer.FixedVarianceFactor(sound.SampleRate, change.FixedVariance) is { } scale)

@@ -87,7 +87,7 @@ public static class Samples
         // The mixer is asked for a voice only after the channel and range check passes. A pooled
         // voice is not held.
         SoundVoice voice = SoundVoices.CanStart3D(sound.Channels, distance, silent)
-            ? mixer.Voices.TryStart(group, spatial: true, held: !pooled, startsPaused: false)
+            ? mixer.Voices.TryStart(group, positional: true, owned: !pooled, shielded: false)
             : null;
         if (voice is null)
         {
@@ -143,8 +143,8 @@ public static class Samples
 
         // The pooled player's tracking lasts until LetGo's Untrack, across its reuse. Looping
         // sounds don't end the mode.
-        if (pooled) SoundModeGate.TrackUntilUntracked(player, group, mixer.Modes, endsMode: !loop, name: name);
-        else SoundModeGate.Track(player, group, mixer.Modes, endsMode: !loop, name: name);
+        if (pooled) SoundModeGate.TrackUntilUntracked(player, group, mixer.Modes, oneShot: !loop, label: name);
+        else SoundModeGate.Track(player, group, mixer.Modes, oneShot: !loop, label: name);
 
         return player;
     }
@@ -165,7 +165,7 @@ public static class Samples
 
         mixer ??= Fallback;
         bool serialised = mixer.Modes.StartsPaused(group);
-        SoundVoice voice = mixer.Voices.TryStart(group, spatial: false, held: false, startsPaused: false);
+        SoundVoice voice = mixer.Voices.TryStart(group, positional: false, owned: false, shielded: false);
         if (voice is null)
         {
             TraceSample?.Invoke(
@@ -186,7 +186,7 @@ public static class Samples
         Bind(player, mixer.Voices, voice, free: true);
         player.Play();
 
-        SoundModeGate.Track(player, group, mixer.Modes, endsMode: !loop, name: name ?? "2D sample");
+        SoundModeGate.Track(player, group, mixer.Modes, oneShot: !loop, label: name ?? "2D sample");
 
         if (TraceSample is {} trace)
         {

@@ -233,7 +233,7 @@ public partial class SoundObjectPlayer : Node3D
                 FullVolumeDistance = template.MinDistance,
                 SilentDistance = Math.Max(template.MinDistance, template.MaxDistance),
                 Obstruction = Obstructed ? _mixer.Obstruction : null,
-                Voice = new StreamVoiceHandle(_mixer.Voices, group, stream: true)
+                Voice = new StreamVoiceHandle(_mixer.Voices, group, looping: true)
             };
             if ( _world.Trace )
             {
@@ -287,7 +287,7 @@ public partial class SoundObjectPlayer : Node3D
         // A one-shot takes a voice from the mixer for each clip; with none free it sits the clip out.
         if ( !looping )
         {
-            var handle = _mixer.Voices.TryStart(group, template.Positional, previewStream: true, preview: false);
+            var handle = _mixer.Voices.TryStart(group, template.Positional, owned: true, shielded: false);
             // The player is already under this node, so it is freed here.
             if ( handle is null ) { player.QueueFree(); voice.Wait = restart ? .25f : voice.Sequence.NextInterval(); return; }
             Samples.Bind(player, _mixer.Voices, handle, false);
@@ -305,7 +305,7 @@ public partial class SoundObjectPlayer : Node3D
         {
             string tag = sound.Tag;
             var trace = _world.Trace ? new Action<float>(value => ConsoleLog.Print($"[trace] obstruction {tag}: {value:0.##} (×{1 - value:0.##})")) : null;
-            float level = levelled.BeginObstruction(_mixer.Obstruction, disabled: true, trace);
+            float level = levelled.BeginObstruction(_mixer.Obstruction, retraced: true, trace);
             trace?.Invoke(level);
         }
         // Set before playing, so the clip does not begin at the player's default level.
@@ -315,7 +315,7 @@ public partial class SoundObjectPlayer : Node3D
         if ( looping )
         {
             // A 2D loop holds a stream voice for as long as it plays; one it cannot get leaves the clip parked until a voice is free.
-            var handle = new StreamVoiceHandle(_mixer.Voices, group, stream: true);
+            var handle = new StreamVoiceHandle(_mixer.Voices, group, looping: true);
             voice.StreamVoice = handle;
 
             var flatPlayer = (AudioStreamPlayer)player;

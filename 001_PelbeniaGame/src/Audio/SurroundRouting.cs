@@ -1,3 +1,4 @@
+using Pelbenia.Core.Audio;
 using Godot;
 
 namespace Pelbenia.Game.Audio;
@@ -24,6 +25,34 @@ public static class SurroundRouting
     /// present).</summary>
     public static bool Routed { get; private set; }
 
+    /// <summary>What the speaker setting asks of the output (<see cref="Configure"/>); Auto until then.</summary>
+    private static SpeakerOutput _output;
+    private static SpeakerSetup _setup = SpeakerSetup.Auto;
+    private static bool _mono;
+
+    /// <summary>True when 3D sounds are placed in their direction over every speaker.</summary>
+    public static bool SurroundMix { get { Install(); return _output.SurroundMix; } }
+    /// <summary>True when a surround output keeps the stereo mix on the front speakers.</summary>
+    public static bool FrontPairOnly { get { Install(); return _output.FrontPairOnly; } }
+    /// <summary>True when both channels carry one mono mix.</summary>
+    public static bool Mono { get { Install(); return _output.Mono; } }
+    /// <summary>How many speakers a front-pair mix spreads over.</summary>
+    public static int MainSpeakers { get { Install(); return FrontPairPanning.MainSpeakers(Pairs); } }
+
+    /// <summary>Applies the speaker setting and the mono switch against what the output offers.</summary>
+    public static void Configure(SpeakerSetup setup, bool mono)
+    {
+        _setup = setup;
+        _mono = mono;
+        Install();
+        Resolve();
+        ConsoleLog.Print($"audio: speakers {_output.Chosen} (in use {_output.InUse}){(_output.Mono ? ", mono" : "")}" +
+            (_output.Note is null ? "" : $": {_output.Note}"));
+    }
+
+    private static void Resolve() =>
+        _output = SpeakerSetupRules.Resolve(_setup, _mono, _surround, ClassDB.ClassExists(PluginClass));
+
     /// <summary>Adds the matrix to the master bus for a surround mode. Safe to call repeatedly.</summary>
     public static void Install()
     {
@@ -34,12 +63,14 @@ public static class SurroundRouting
         // Pairs counts audible speaker pairs; the LFE is not a pair.
         Pairs = mode switch
         {
-            AudioServer.SpeakerMode.Mode31 => 2,
-            AudioServer.SpeakerMode.Mode51 => 3,
-            AudioServer.SpeakerMode.Mode71 => 4,
+            AudioServer.SpeakerMode.Surround31 => 2,
+            AudioServer.SpeakerMode.Surround51 => 3,
+            AudioServer.SpeakerMode.Surround71 => 4,
             _ => 1,
         };
         _surround = Pairs > 1;
+        SpeakerSetupRules.DeviceSurround = _surround;
+        Resolve();
         var pluginPresent = ClassDB.ClassExists(PluginClass);
         if (ClassDB.ClassExists(MeterClass))
         {

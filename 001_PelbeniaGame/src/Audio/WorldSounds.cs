@@ -34,7 +34,7 @@ public partial class WorldSounds : Node
         // Non-positional sounds play flat.
         if (sound.TwoD)
         {
-            Samples.Play2D(this, sound.Sound, _mixer, sound.Group, source: sound.ResRef);
+            Samples.Play2D(this, sound.Sound, _mixer, sound.Group, name: sound.ResRef);
             return;
         }
         // Positional sounds are dropped once the root is gone.
@@ -47,6 +47,6 @@ public partial class WorldSounds : Node
         if (sound.Hook is { } hook && sound.Source is { } source
             && _hookPosition?.Invoke(source, hook) is { } at2)
             at = _root.ToLocal(at2) + new Vector3(0, 0, 1.5f);
-        Samples.PlayOneShot3D(_root, sound.Sound, at, _mixer, sound.Group, source: sound.ResRef);
+        Samples.PlayOneShot3D(_root, sound.Sound, at, _mixer, sound.Group, name: sound.ResRef);
     }
 }

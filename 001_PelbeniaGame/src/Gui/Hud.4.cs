@@ -748,6 +748,10 @@ public partial class Hud : Node, IHudPadSource
         }
     }
 
+    // Uses the item on the target through the property that casts its spell
+    private void UseItemEntry(Interactable target, UsableItem use) =>
+        _interaction()?.OrderUseItem(target, use.Item, use.PropertyIndex);
+
     // The tools a door or a placeable can be opened with, after the Security
     // skill action itself ([332], [367])
     private void AddSecurityTools(List<TargetAction> box, CreatureObject leader, Interactable target)

@@ -247,7 +247,7 @@ public sealed class JournalScreen : MenuScreen
 
 /// <summary>A journal row. An unread entry gets a magenta frame, held at half alpha while the row is not lit; otherwise the row uses
 /// the frame tint of <see cref="SelectionPulseRow"/>.</summary>
-public class QuestRow : SelectionPulseRow
+public partial class QuestRow : SelectionPulseRow
 {
     /// <summary>An unread row's border colour.</summary>
     private static readonly Color Magenta = new(0.95f, 0, 0.85f, 1);

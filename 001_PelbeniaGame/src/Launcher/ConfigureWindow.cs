@@ -32,7 +32,7 @@ public sealed partial class ConfigureWindow : ActionModal
         _multipleBox.AddThemeConstantOverride("separation", 8);
         _multipleWarning = (TooltipIcon)name(new TooltipIcon
         {
-            Texture = LauncherAssets.Icon("warning"),
+            Texture = LauncherAssets.Icon("warning", 16),
             Modulate = LauncherTheme.Warn,
             StretchMode = TextureRect.StretchModeEnum.KeepCentered,
             CustomMinimumSize = new Vector2(16, 20),
@@ -158,7 +158,7 @@ public sealed partial class ConfigureWindow : ActionModal
         CheckBox radio = new() { SizeFlagsVertical = Control.SizeFlags.ShrinkCenter };
         foreach (string state in new[] { "normal", "hover", "pressed", "hover_pressed", "focus", "disabled" })
             radio.AddThemeStyleboxOverride(state, new StyleBoxEmpty { ContentMarginTop = 3, ContentMarginBottom = 3 });
-        radio.AddThemeIconOverride("checked", LauncherAssets.Mark(radio: true));
+        radio.AddThemeIconOverride("checked", LauncherAssets.Mark(radio: true, on: true));
         radio.AddThemeIconOverride("unchecked", LauncherAssets.Mark(radio: true, on: false));
         // A disabled radio always shows the off mark, even if its submod is chosen, so a greyed
         // row never reads as picked.
@@ -183,7 +183,7 @@ public sealed partial class ConfigureWindow : ActionModal
         // The description (and the needs/conflict notes) live on a ⓘ tooltip.
         row.AddChild(_name(new TooltipIcon
         {
-            Texture = LauncherAssets.Icon("info"),
+            Texture = LauncherAssets.Icon("info", 16),
             Modulate = LauncherTheme.Muted,
             StretchMode = TextureRect.StretchModeEnum.KeepCentered,
             CustomMinimumSize = new Vector2(16, 20),

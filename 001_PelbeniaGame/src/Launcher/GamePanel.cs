@@ -66,7 +66,7 @@ internal sealed partial class GamePanel : Control
         _fallback = new TextureRect
         {
             Texture = Radial(
-                game == GameKind.Sith ? new Color("2b1214") : new Color("152031"),
+                game == GameKind.TSL ? new Color("2b1214") : new Color("152031"),
                 new Color("07080b"),
                 0.75f),
         };
@@ -252,21 +252,21 @@ internal sealed partial class GamePanel : Control
         _title.AddThemeConstantOverride("separation", 2);
         _title.MouseFilter = MouseFilterEnum.Ignore;
 
-        var top = LauncherTheme.Caps("Star Wars", 15, new Color(LauncherTheme.Accent, 0.85f), weight: 600, tracking: 6);
+        var top = LauncherTheme.Caps("Star Wars", 15, new Color(LauncherTheme.Accent, 0.85f), weight: 600, spacing: 6);
         top.HorizontalAlignment = HorizontalAlignment.Center;
         _title.AddChild(top);
 
-        if (Game == GameKind.Sith)
+        if (Game == GameKind.TSL)
         {
             var sub = LauncherTheme.Caps("Knights of the Old Republic II", 14,
-                new Color(LauncherTheme.Text, 0.6f), weight: 600, tracking: 3);
+                new Color(LauncherTheme.Text, 0.6f), weight: 600, spacing: 3);
             sub.HorizontalAlignment = HorizontalAlignment.Center;
             _title.AddChild(sub);
         }
 
         var big = LauncherTheme.Caps(
-            Game == GameKind.Sith ? "The Sith Lords" : "Knights of the Old Republic",
-            32, LauncherTheme.Text, weight: 700, tracking: 3);
+            Game == GameKind.TSL ? "The Sith Lords" : "Knights of the Old Republic",
+            32, LauncherTheme.Text, weight: 700, spacing: 3);
         big.HorizontalAlignment = HorizontalAlignment.Center;
         big.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         _title.AddChild(big);

@@ -202,7 +202,7 @@ namespace Pelbenia.Game.Launcher
                 case Phase.Starting:
                     // The signal is checked before HasExited, so a game that announced itself and
                     // exited in the same frame is still counted as shown.
-                    if (_link!.Has(LauncherSignal.AreUp))
+                    if (_link!.Has(LauncherSignal.Shown))
                     {
                         ConsoleLog.Print(string.Create(CultureInfo.InvariantCulture, $"launcher: game window up {_clock.ElapsedMilliseconds} ms after Play; launcher hidden"));
                         HideLauncher();
@@ -213,7 +213,7 @@ namespace Pelbenia.Game.Launcher
                     {
                         // The process left before the game's window came up; the launcher was
                         // never hidden, so Return only reports and raises Ended.
-                        Return(Failure(GameExit.When.Startup));
+                        Return(Failure(GameExit.When.Starting));
                     }
 
                     break;
@@ -222,13 +222,13 @@ namespace Pelbenia.Game.Launcher
                     // A quit signal wins over an exited process: a game that signalled its quit
                     // and then exited is a normal return, and its exit code is looked at later, in
                     // Returning.
-                    if (_link!.Has(LauncherSignal.Quit))
+                    if (_link!.Has(LauncherSignal.Leaving))
                     {
                         Return(null);
                     }
                     else if (_process!.HasExited)
                     {
-                        Return(Failure(GameExit.When.Running));
+                        Return(Failure(GameExit.When.Playing));
                     }
 
                     break;
@@ -267,7 +267,7 @@ namespace Pelbenia.Game.Launcher
                         // crash on the way out.
                         if (code != 0 && _failure is null)
                         {
-                            afterTries = GameExit.Describe(code, GameExit.When.AfterQuitting, _logFile);
+                            afterTries = GameExit.Describe(code, GameExit.When.Closing, _logFile);
                             var warning = "launcher: warning: the game crashed on its way out after leaving normally"
                                 + " (" + GameExit.LogLine(afterTries) + ")";
                             ConsoleLog.Print(warning);
@@ -380,8 +380,8 @@ namespace Pelbenia.Game.Launcher
             var failure = _failure;
 
             // The signal goes out once the frame has been drawn.
-            _link!.Signal(LauncherSignal.BackIsUp);
-            var quit = _link.When(LauncherSignal.Quit);
+            _link!.Signal(LauncherSignal.Back);
+            var quit = _link.When(LauncherSignal.Leaving);
             // With no Quit signal the return came from a failure; otherwise the delay is measured
             // in UTC from the time recorded with the quit.
             var since = quit is null ? "the game ended without quitting" : string.Create(CultureInfo.InvariantCulture, $"{(DateTime.UtcNow - quit.Value).TotalMilliseconds:0} ms after the game's quit");

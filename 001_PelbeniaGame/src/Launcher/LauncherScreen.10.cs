@@ -124,7 +124,7 @@ public sealed partial class LauncherScreen : Control
         // Cleared first so a game without the recommended row leaves no stale state for
         // DescribeWorkshop to report.
         _shownTslrcm = null;
-        if (_modsGame is not GameKind.Kotor2 || Chosen(GameKind.Kotor2) is not { } source) return null;
+        if (_modsGame is not GameKind.TSL || Chosen(GameKind.TSL) is not { } source) return null;
         var tslrcm = TslrcmRow.For(source.SourceKind, _tslrcmItem, _workshop, catalog, settings);
         // Kept even when no subscribe button is shown, so the description still reports its
         // status.
@@ -160,9 +160,9 @@ public sealed partial class LauncherScreen : Control
     /// looks while a modal is, so it never reads the disk on its own.
     void DescribeWorkshop(List<string> lines)
     {
-        // Rows are only read while the modal is open and showing Kotor2, so this never builds them
+        // Rows are only read while the modal is open and showing TSL, so this never builds them
         // itself.
-        if (_modsModal.Visible && _modsGame is GameKind.Kotor2)
+        if (_modsModal.Visible && _modsGame is GameKind.TSL)
         {
             // "none" means no workshop at all, as against an empty list when the workshop has no
             // items.

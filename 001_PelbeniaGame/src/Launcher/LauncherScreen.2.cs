@@ -59,7 +59,7 @@ public sealed partial class LauncherScreen : Control
             lines.Add($"install.{i}={install.Source} {install.Path} {text}");
         }
         lines.Add($"task={_task}");
-        if (_task != TaskState.Idle)
+        if (_task != TaskState.None)
         {
             lines.Add("task_title=" + _taskTitle.Text);
             // Newlines are escaped so that each snapshot entry stays on one line.
@@ -115,7 +115,7 @@ public sealed partial class LauncherScreen : Control
                 : null);
             if (chosen is not null)
             {
-                panel.SetAction(Strings.T("launcher.common.play"), enabled: true, toLauncher: true, bar: true, SourceCaption(chosen));
+                panel.SetAction(Strings.T("launcher.common.play"), enabled: true, play: true, cog: true, SourceCaption(chosen));
                 continue;
             }
             List<DetectedInstall> unset = _detected.Where(detected => detected.Game == game).ToList();
@@ -128,7 +128,7 @@ public sealed partial class LauncherScreen : Control
                     : _detect
                         ? "Not found: point Pelbenia at your installation"
                         : "Set up where your game is installed";
-            panel.SetAction(Strings.T("launcher.panel.initialize"), enabled: true, toLauncher: false, bar: false, caption);
+            panel.SetAction(Strings.T("launcher.panel.initialize"), enabled: true, play: false, cog: false, caption);
         }
     }
 
@@ -141,7 +141,7 @@ public sealed partial class LauncherScreen : Control
     {
         InstallSource.Steam => "Steam",
         InstallSource.Gog => "GOG",
-        InstallSource.Disc => "disc",
+        InstallSource.Retail => "disc",
         _ => "folder",
     };
 
@@ -264,9 +264,9 @@ public sealed partial class LauncherScreen : Control
                     continue;
                 _artShown[(game, kind)] = name;
                 if (kind == LauncherArtCache.Kind.Logo)
-                    _panels[game].SetLogo(delivered);
+                    _panels[game].SetLogo(delivered, true);
                 else
-                    _panels[game].SetBackground(delivered);
+                    _panels[game].SetBackground(delivered, true);
                 ConsoleLog.Print($"launcher: {game} {kind.ToString().ToLowerInvariant()} {name}");
             }
         }

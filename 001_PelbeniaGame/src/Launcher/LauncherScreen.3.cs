@@ -125,7 +125,7 @@ public sealed partial class LauncherScreen : Control
             if (!installs.Any(d => SamePath(d.Path, folder))
                 && _checks.GetValueOrDefault(folder)?.Game == _game)
             {
-                installs.Add(new DetectedInstall(_game, InstallSource.UserChoice, folder));
+                installs.Add(new DetectedInstall(_game, InstallSource.Folder, folder));
             }
         }
         var inUse = _shownChosen;
@@ -192,12 +192,12 @@ public sealed partial class LauncherScreen : Control
         }
         // Files are offered when the record says modified, or when a closest release is known and
         // at least one file isn't Ok.
-        if (record.Modified || (check?.Closest != null && check.Files.Any(f => f.Status != FileCheckStatus.Ok)))
+        if (record.Modified || (check?.Closest != null && check.Files.Any(f => f.Status != FileStatus.Match)))
         {
             var files = Named(LauncherTheme.IconButton(Strings.T("launcher.setup.files"), "document", 16),
                 "Chosen.Files");
             files.TooltipText = Strings.T("launcher.setup.files_tooltip_chosen");
-            files.Pressed += () => OpenFiles(_checks.GetValueOrDefault(record.Path));
+            files.Pressed += () => OpenFiles(_checks.GetValueOrDefault(record.Path), record);
             actions.AddChild(files);
         }
         // This works out whether Steam launch is on for this record.
@@ -230,8 +230,8 @@ public sealed partial class LauncherScreen : Control
             : status.Summary;
         var color = status == null ? LauncherTheme.Muted : status.State switch
         {
-            InstallState.Ok => LauncherTheme.Good,
-            InstallState.Differs or InstallState.None => LauncherTheme.Warn,
+            InstallState.Vanilla => LauncherTheme.Good,
+            InstallState.Changed or InstallState.Modded => LauncherTheme.Warn,
             InstallState.Unknown => LauncherTheme.Warn,
             _ => LauncherTheme.Bad
         };
@@ -246,7 +246,7 @@ public sealed partial class LauncherScreen : Control
             body.AddChild(StatusLine(patch, LauncherTheme.Warn, "info"));
         }
         // Only these two states can still be played as they are, so only they get the repair hint.
-        if (status?.State is InstallState.Differs or InstallState.None)
+        if (status?.State is InstallState.Changed or InstallState.Modded)
         {
             body.AddChild(LauncherTheme.Label(
                 $"{InstallStatus.PlayedAsItIs} {InstallStatus.RepairHint(install.Source, install.Game)}",
@@ -262,7 +262,7 @@ public sealed partial class LauncherScreen : Control
         {
             var files = Named(LauncherTheme.IconButton(Strings.T("launcher.setup.files"), "document", 16), $"Install{index}.Files");
             files.TooltipText = Strings.T("launcher.setup.files_tooltip");
-            files.Pressed += () => OpenFiles(check);
+            files.Pressed += () => OpenFiles(check, null);
             actions.AddChild(files);
         }
         return row;
@@ -377,7 +377,7 @@ public sealed partial class LauncherScreen : Control
     void PlaySource(GameSourceRecord record)
     {
         // The check runs in the task lane, with the launch after it.
-        RunCheckAsync(record.Path, record.SourceKind, launchAfter: true);
+        RunCheckAsync(record.Path, record.SourceKind, play: true);
     }
 
     void Launch(LaunchRequest request)
@@ -423,7 +423,7 @@ public sealed partial class LauncherScreen : Control
         if (BuildModsAtPlay
             && ModBuildAtPlay.For(request.Record, LoadCatalog(request.Game),
                     _paths.Sources().List(),
-                    request.Game == GameKind.Kotor ? Chosen(GameKind.TSL)?.Path : null,
+                    request.Game == GameKind.K1 ? Chosen(GameKind.TSL)?.Path : null,
                     GameWorkshopLibrary(request)) is { } build)
         {
             // Not awaited. The task lane reports how the build ends.

@@ -430,7 +430,7 @@ public sealed partial class LauncherScreen
     }
 
     /// <summary>The launcher's short name for a game.</summary>
-    public static string ShortName(GameKind game) => game == GameKind.KotorIi ? "KOTOR II" : "KOTOR";
+    public static string ShortName(GameKind game) => game == GameKind.TSL ? "KOTOR II" : "KOTOR";
 
     // ---------- files ----------
 
@@ -466,9 +466,9 @@ public sealed partial class LauncherScreen
         {
             var key = file.Status switch
             {
-                FileStatus.Changed => "launcher.files.changed_item",
+                FileStatus.Differs => "launcher.files.changed_item",
                 FileStatus.Missing => "launcher.files.missing_item",
-                FileStatus.Added => "launcher.files.added_item",
+                FileStatus.Extra => "launcher.files.added_item",
                 _ => null,
             };
             if (key is not null && shown.Add(file.Path))
@@ -482,7 +482,7 @@ public sealed partial class LauncherScreen
         var changed = record?.Changed ?? status.Differing + status.Missing;
         foreach (var patch in check.Patches)
         {
-            _taskList.AddItem(Strings.T("launcher.files.found_item", patch.Name, string.Join("; ", patch.Marks)));
+            _taskList.AddItem(Strings.T("launcher.files.found_item", KnownPatches.NameOf(patch.Id), string.Join("; ", patch.Marks)));
         }
         var releaseName = check.Release?.Name ?? check.Closest?.Name ?? Strings.T("launcher.files.known_releases");
         var report = check.Release is null && check.Closest is null
@@ -495,7 +495,7 @@ public sealed partial class LauncherScreen
     }
 
     /// <summary>A game's full name as the launcher writes it.</summary>
-    public static string GameName(GameKind game) => game == GameKind.KotorIi
+    public static string GameName(GameKind game) => game == GameKind.TSL
         ? "KOTOR II: The Sith Lords" : "Knights of the Old Republic";
 
 

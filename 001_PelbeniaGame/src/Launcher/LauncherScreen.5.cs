@@ -200,7 +200,7 @@ public sealed partial class LauncherScreen
         var nameIn = InterfaceLanguages.All.FirstOrDefault(l => l.Code == code) ?? SystemLanguage;
 
         // A restart mid-operation (a download, an install, a locked check) would abort it.
-        if (_downloading || _installing || _task != TaskState.Idle)
+        if (_downloading || _installing || _task != TaskState.None)
         {
             ShowTranslateStatus(Strings.T("launcher.language.busy"));
             // Rebuilding resets the checkboxes to the saved setting, so the refused pick doesn't

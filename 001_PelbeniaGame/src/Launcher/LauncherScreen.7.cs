@@ -100,6 +100,25 @@ public sealed partial class LauncherScreen : Control
         // already live there, the option stays usable even when the folder can't be written.
         if (!writable && location != SavesLocation.Original) original.Disabled = true;
         return row;
+
+        // One choice of the pair, ticked where the saves are now; picking it sets the folder.
+        CheckBox Choice(string text, SavesLocation value, string name, string tooltip)
+        {
+            var box = this.Named(new CheckBox
+            {
+                Text = text,
+                ButtonGroup = group,
+                ButtonPressed = location == value,
+                FocusMode = Control.FocusModeEnum.None,
+                MouseDefaultCursorShape = Control.CursorShape.PointingHand,
+                TooltipText = tooltip,
+            }, name);
+            box.AddThemeFontSizeOverride("font_size", 14);
+            // The group unticks the other box too, so only the box that became ticked acts.
+            box.Toggled += on => { if (on) SetSavesFolder(record, value); };
+            row.AddChild(box);
+            return box;
+        }
     }
 
     /// <summary>Moves Pelbenia's saves into the install's folder.</summary>
@@ -242,7 +261,7 @@ public sealed partial class LauncherScreen : Control
             bool running = SteamClient.IsRunning();
             string line = SteamLaunchLine(script);
             // Only these two games are refreshed through the launch options.
-            foreach (GameKind game in new[] { GameKind.VampireTheMasqueradePelbenia, GameKind.VampireTheMasqueradeSpillTheBlood })
+            foreach (GameKind game in new[] { GameKind.K1, GameKind.TSL })
             {
                 string app = InstallDetector.SteamAppId(game);
                 // Refreshing never turns the switch on. Only apps whose launch options already
@@ -305,7 +324,7 @@ public sealed partial class LauncherScreen : Control
         switch (result)
         {
             case SteamLaunch.Result.Done: return true;
-            case SteamLaunch.Result.Foreign:
+            case SteamLaunch.Result.ForeignDll:
                 ShowTask(TaskState.CheckFailed, Strings.T("launcher.steam.cant_launch"), Strings.T("launcher.steam.foreign_dll", "version.dll"), LauncherTheme.Bad);
                 return false;
             default:
@@ -359,7 +378,7 @@ public sealed partial class LauncherScreen : Control
             if (on) PrepareSteamScript(script!, command);
             result = on ? SteamLaunchOptions.TurnOn(files, app, line, out detail) : SteamLaunchOptions.TurnOff(files, app, out detail);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { detail = ex.Message; result = SteamLaunchOptions.Result.NoWriter; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { detail = ex.Message; result = SteamLaunchOptions.Result.Failed; }
         ConsoleLog.Print($"launcher: Steam launch options {(on ? "on" : "off")} for {game} ({files.Count} account(s)): {result}{(detail == null ? "" : " (" + detail + ")")}");
         return new SteamWrite(result, detail);
     }
@@ -407,7 +426,7 @@ public sealed partial class LauncherScreen : Control
             case SteamLaunchOptions.Result.NoAccount:
                 ShowSteamWindow(Again(Strings.T("launcher.steam.no_account", GameName(game))), null);
                 return false;
-            case SteamLaunchOptions.Result.Foreign:
+            case SteamLaunchOptions.Result.OtherOptions:
                 ShowSteamWindow(Again(Strings.T("launcher.steam.other_options", GameName(game))), null);
                 // Other launch options were found, so the switch reports what is actually set
                 // rather than what was asked. The folder is not used in launch-options mode, hence

@@ -33,7 +33,7 @@ public sealed partial class LauncherScreen : Control
             {
                 Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
             }
-            Status($"launched the original {game} through Steam ({url})", ok: true);
+            Status($"launched the original {game} through Steam ({url})", log: true);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
         {
@@ -54,7 +54,7 @@ public sealed partial class LauncherScreen : Control
             {
                 return;
             }
-            SetSteamLaunch(_taskGame, _taskFolder, switchOn: true, ok =>
+            SetSteamLaunch(_taskGame, _taskFolder, on: true, ok =>
             {
                 // A failed switch leaves the panel as it was.
                 if (!ok)
@@ -216,7 +216,8 @@ public sealed partial class LauncherScreen : Control
         }
         modal.Visible = true;
         modal.Modulate = new Color(1, 1, 1, 0);
-        _fades[modal] = CreateTween().TweenProperty(modal, "modulate", Colors.White, 0.14).SetEase(Tween.EaseType.Out);
+        Tween tween = _fades[modal] = CreateTween();
+        tween.TweenProperty(modal, "modulate", Colors.White, 0.14).SetEase(Tween.EaseType.Out);
         // Two frames of refitting after the fade starts, so the notes are sized once the window
         // has been laid out with its new content.
         _fitFrames = 2;
@@ -329,7 +330,7 @@ public sealed partial class LauncherScreen : Control
         _previewSwitch = Named(new CheckButton
         {
             Text = Strings.T("launcher.updates.preview_builds"),
-            ButtonPressed = _settings.EffectiveChannel == UpdateChannel.Preview,
+            ButtonPressed = _settings.EffectiveChannel == UpdateChannel.Beta,
             FocusMode = Control.FocusModeEnum.None,
             MouseDefaultCursorShape = Control.CursorShape.PointingHand,
             SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin,
@@ -337,7 +338,7 @@ public sealed partial class LauncherScreen : Control
         _previewSwitch.AddThemeFontSizeOverride("font_size", 14);
         _previewSwitch.Toggled += SetPreviewBuilds;
         _channelRow.AddChild(_previewSwitch);
-        Label previewHint = LauncherTheme.Label(Strings.T("launcher.updates.preview_builds_hint"), 12, LauncherTheme.Faint, fill: true);
+        Label previewHint = LauncherTheme.Label(Strings.T("launcher.updates.preview_builds_hint"), 12, LauncherTheme.Faint, wrap: true);
         previewHint.CustomMinimumSize = new Vector2(560, 0);
         _channelRow.AddChild(previewHint);
 
@@ -413,7 +414,7 @@ public sealed partial class LauncherScreen : Control
         _versionUpdate.Disabled = _downloading;
         _previewSwitch.Disabled = _downloading;
         // Set back from the settings rather than trusted to the press.
-        _previewSwitch.SetPressedNoSignal(_settings.EffectiveChannel == UpdateChannel.Preview);
+        _previewSwitch.SetPressedNoSignal(_settings.EffectiveChannel == UpdateChannel.Beta);
         _channelRow.Visible = PreviewSwitchShown;
     }
 
@@ -445,7 +446,7 @@ public sealed partial class LauncherScreen : Control
         HBoxContainer buttons = new();
         buttons.AddThemeConstantOverride("separation", 10);
         box.AddChild(buttons);
-        _updateDialogStatus = LauncherTheme.Label("", 13, LauncherTheme.Muted, fill: true);
+        _updateDialogStatus = LauncherTheme.Label("", 13, LauncherTheme.Muted, wrap: true);
         _updateDialogStatus.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         _updateDialogStatus.VerticalAlignment = VerticalAlignment.Center;
         buttons.AddChild(_updateDialogStatus);

@@ -354,7 +354,7 @@ public sealed partial class LauncherScreen : Control
     /// </summary>
     private void SetPreviewBuilds(bool on)
     {
-        UpdateChannel channel = on ? UpdateChannel.Preview : UpdateChannel.Stable;
+        UpdateChannel channel = on ? UpdateChannel.Beta : UpdateChannel.Stable;
         // Ignored while downloading, so a channel change cannot redirect a transfer under way, and
         // when the channel would not change.
         if (_downloading || !PreviewSwitchShown || _settings.EffectiveChannel == channel)
@@ -392,12 +392,12 @@ public sealed partial class LauncherScreen : Control
         ConsoleLog.Print($"launcher: channel switch to {UpdateChannels.Name(channel)}: {latest.Version} is {offer.ToString().ToLowerInvariant()}");
         switch (offer)
         {
-            case ChannelSwitchOffer.Upgrade:
+            case ChannelSwitchOffer.Newer:
                 _confirm.Ask(Strings.T("launcher.updates.upgrade_question", UpdateChannels.Title(channel), latest.Version),
                     Strings.T("launcher.common.yes"), UpdateNow, null,
                     Strings.T("launcher.updates.later"));
                 break;
-            case ChannelSwitchOffer.Downgrade:
+            case ChannelSwitchOffer.Older:
                 _confirm.Ask(Strings.T("launcher.updates.downgrade_question", UpdateChannels.Title(channel), latest.Version),
                     Strings.T("launcher.common.yes"), delegate
                     {

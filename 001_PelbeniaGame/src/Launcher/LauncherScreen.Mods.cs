@@ -17,7 +17,7 @@ public sealed partial class LauncherScreen : Control
         if (_catalog is not { } catalog) return;
         var settings = ModsNow();
         _requirements = ModRequirements.For(
-            catalog, ModCapabilities.For(_modsGame, Chosen(GameKind.Survival) is not null,
+            catalog, ModCapabilities.For(_modsGame, Chosen(GameKind.TSL) is not null,
                 Chosen(_modsGame)?.Path is { } modsPath ? GameInstall.DialogLanguageAt(modsPath) : null),
             RequiredFileLookup(catalog, settings));
         _incompatible = ModIncompatibilities.Among(

@@ -18,7 +18,7 @@ public sealed partial class LauncherScreen : Control
     public event Action? QuitRequested;
 
     private LauncherPaths _paths = null!;
-    private GameKind _game = GameKind.HdOriginal;
+    private GameKind _game = GameKind.K1;
     private bool _checkUpdates;
     private bool _detecting;
     private bool _detectedOnce;
@@ -166,7 +166,7 @@ public sealed partial class LauncherScreen : Control
     private NotesFetch _notesFetch;
     private UpdateChannel _notesLane;
     private static System.Net.Http.HttpClient? _notesHttp;
-    private static readonly SemanticVersion Installed;
+    private static readonly SemanticVersion Installed = SemanticVersion.Parse(PelbeniaVersion.Current);
     private const int ModalMarginTop = 52;
     private const int ModalMarginBottom = 40;
     private WorkshopRecord _workshopRecord;
@@ -211,17 +211,17 @@ public sealed partial class LauncherScreen : Control
         split.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
         AddChild(split);
 
-        _panels[GameKind.HdOriginal] = new GamePanel(GameKind.HdOriginal)
+        _panels[GameKind.K1] = new GamePanel(GameKind.K1)
         {
             SizeFlagsHorizontal = SizeFlags.ExpandFill,
             SizeFlagsStretchRatio = 1f,
         };
-        _panels[GameKind.ClassicsVr] = new GamePanel(GameKind.ClassicsVr)
+        _panels[GameKind.TSL] = new GamePanel(GameKind.TSL)
         {
             SizeFlagsHorizontal = SizeFlags.ExpandFill,
             SizeFlagsStretchRatio = 1f,
         };
-        foreach (var game in new[] { GameKind.HdOriginal, GameKind.ClassicsVr })
+        foreach (var game in new[] { GameKind.K1, GameKind.TSL })
         {
             Named(_panels[game].Action, $"{game}.Play");
             Named(_panels[game].Cog, $"{game}.Setup");
@@ -327,7 +327,7 @@ public sealed partial class LauncherScreen : Control
 
         if (_checkUpdates)
         {
-            CheckForUpdateAsync(interactive: false);
+            CheckForUpdateAsync(offerSwitch: false);
         }
 
         OfferNewMods();
@@ -424,7 +424,7 @@ public sealed partial class LauncherScreen : Control
             {
                 CloseTask();
             }
-            else if (_task is TaskState.CheckingMods or TaskState.PreparingLaunch)
+            else if (_task is TaskState.ModsStopped or TaskState.ModsHeld)
             {
                 CancelModsPlay();
             }

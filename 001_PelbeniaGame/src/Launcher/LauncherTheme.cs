@@ -82,8 +82,8 @@ internal static class LauncherTheme
         foreach (var state in new[] { "normal", "hover", "pressed", "hover_pressed", "focus", "disabled" })
             theme.SetStylebox(state, "CheckButton", new StyleBoxEmpty { ContentMarginTop = 2f, ContentMarginBottom = 2f });
 
-        theme.SetIcon("checked", "CheckButton", LauncherAssets.Switch(true));
-        theme.SetIcon("unchecked", "CheckButton", LauncherAssets.Switch(false));
+        theme.SetIcon("checked", "CheckButton", LauncherAssets.Switch(true, disabled: false));
+        theme.SetIcon("unchecked", "CheckButton", LauncherAssets.Switch(false, disabled: false));
         theme.SetIcon("checked_disabled", "CheckButton", LauncherAssets.Switch(true, disabled: true));
         theme.SetIcon("unchecked_disabled", "CheckButton", LauncherAssets.Switch(false, disabled: true));
         theme.SetConstant("h_separation", "CheckButton", 12);

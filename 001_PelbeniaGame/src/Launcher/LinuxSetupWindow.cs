@@ -134,6 +134,44 @@ public sealed partial class LinuxSetupWindow : ActionModal, IStandaloneLauncherW
             .ContinueWith(task => Callable.From(() => Finished(task, target, shortcut)).CallDeferred());
     }
 
+    /// <summary>
+    /// Back on the main thread: a failed install says why and gives the buttons back; a copy kept
+    /// where it is goes on here, and one installed elsewhere is started there while this one quits.
+    /// </summary>
+    private void Finished(System.Threading.Tasks.Task<string> task, string target, bool shortcut)
+    {
+        // The window may have been freed while the worker ran.
+        if (!GodotObject.IsInstanceValid(Root)) return;
+        _busy = false;
+        var error = task.Exception?.GetBaseException();
+        if (error is null)
+        {
+            if (shortcut) TrustShortcut(_places.DesktopShortcut);
+            ConsoleLog.Print($"launcher: Linux setup: installed to {target} ({task.Result})");
+            if (Same(target, _here))
+            {
+                KeptHere?.Invoke();
+                return;
+            }
+            try
+            {
+                using var started = Process.Start(new ProcessStartInfo(task.Result, LinuxLauncher.In(target).Arguments)
+                    { UseShellExecute = false, WorkingDirectory = target });
+                QuitRequested?.Invoke();
+                return;
+            }
+            catch (Exception e) when (e is Win32Exception or IOException)
+            {
+                error = e;
+            }
+        }
+        ConsoleLog.Print("launcher: Linux setup failed: " + error.Message);
+        Install.Disabled = NotNow.Disabled = false;
+        Install.Text = Strings.T("launcher.common.install");
+        _status.Text = Strings.T("launcher.linux_setup.failed", error.Message);
+        _status.Visible = true;
+    }
+
     /// <summary>Registers a control under the name <see cref="Find"/> knows it by.</summary>
     private T Named<T>(T control, string name) where T : Control
     {

@@ -49,7 +49,7 @@ public sealed class ModBuildAtPlay
         if (!mods.Any(m => TslPatchCache.IsManaged(m.Folder))) return null;
 
         var install = GameInstall.Open(record.Path, record.Game).WithTslInstall(tslPath);
-        return new ModBuildAtPlay(install, mods, TslPatchCache.InstallFingerprint(install, record.ReleaseId));
+        return new ModBuildAtPlay(install, mods, TslPatchCache.InstallFingerprint(install, record.ReleaseId, includeOverride: false));
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 using Pelbenia.Core.Game;
 using Pelbenia.Core.Install;
+using Pelbenia.Core.Mods;
 using Pelbenia.Core.Mods.Workshop;
 using Godot;
 
@@ -70,7 +71,7 @@ public static class WorkshopStartup
                 control.Name = name.Replace('.', '_');
                 return control;
             },
-            checkOnly: checkRun)
+            checkRun: checkRun)
         { Theme = LauncherTheme.Build(), HandlesEscape = true };
         // Subscribed before Ask, so titles from an earlier pending request still refresh the rows.
         names2.Updated += screen.ShowRows;

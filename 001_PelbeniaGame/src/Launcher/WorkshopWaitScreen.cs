@@ -74,7 +74,7 @@ public partial class WorkshopWaitScreen : ColorRect
 
         var card = new PanelContainer { CustomMinimumSize = new Vector2(640, 0) };
         var panel = LauncherTheme.Box(new Color("161920"), LauncherTheme.BorderStrong, radius: 10,
-                                      padding: 22, borderWidth: 1);
+                                      margin: 22, border: 1);
         panel.ShadowColor = new Color(0, 0, 0, 0.6f);
         panel.ShadowSize = 36;
         panel.ShadowOffset = new Vector2(0, 8);
@@ -286,7 +286,7 @@ public partial class WorkshopWaitScreen : ColorRect
 
         string stall = _stallKind switch
         {
-            WorkshopStallKind.NotRunning => Strings.T("launcher.workshop.wait.stall_not_running"),
+            WorkshopStallKind.SteamNotRunning => Strings.T("launcher.workshop.wait.stall_not_running"),
             WorkshopStallKind.NoProgress => Strings.T("launcher.workshop.wait.stall_no_progress"),
             _ => "",
         };
@@ -326,7 +326,7 @@ public partial class WorkshopWaitScreen : ColorRect
 
     static string StallName(WorkshopStallKind kind) => kind switch
     {
-        WorkshopStallKind.NotRunning => "stalled: Steam isn't running",
+        WorkshopStallKind.SteamNotRunning => "stalled: Steam isn't running",
         WorkshopStallKind.NoProgress => "stalled: no progress for 30 s",
         _ => "downloading",
     };

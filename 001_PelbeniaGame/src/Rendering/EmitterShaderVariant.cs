@@ -32,8 +32,9 @@ public readonly record struct EmitterShaderVariant(
         // Which render primitive this emitter uses.
         var quadMode = EmitterQuad.Parse(emitter.Render);
 
-        // Radial-mask branch in the shader. Never crossed with a strip or a punch blend.
-        bool soft = !strip && !punch && quadMode == EmitterRender.quadSpriteRadialMask;
+        // Soft-fade branch in the shader, for plain camera-facing sprites. Never crossed with a
+        // strip or a punch blend.
+        bool soft = !strip && !punch && quadMode == EmitterRender.Normal;
 
         // Strips are never lit, and a soft variant never comes with a strip or a punch blend,
         // whatever the caller passes.

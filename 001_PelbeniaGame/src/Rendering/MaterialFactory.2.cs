@@ -172,7 +172,7 @@ public sealed partial class MaterialFactory
             bool alphaLayersOnTheMesh = alpha < 1.0f || transparent || state.Blend != MeshBlendMode.Opaque;
             // Skinned dot3 follows the part alpha alone; static dot3 also blends when the texture,
             // TXI blending or alpha test layers alpha on the mesh.
-            state = creature ? new MeshRenderState(alpha < 1.0f ? MeshBlendMode.Blend : MeshBlendMode.Opaque, null, state.DepthWrite, false) : new MeshRenderState(alphaLayersOnTheMesh ? MeshBlendMode.Blend : MeshBlendMode.Opaque, state.AlphaTest, state.DepthWrite, Dot3Only: true);
+            state = creature ? new MeshRenderState(alpha < 1.0f ? MeshBlendMode.Blend : MeshBlendMode.Opaque, null, state.DepthWrite, false) : new MeshRenderState(alphaLayersOnTheMesh ? MeshBlendMode.Blend : MeshBlendMode.Opaque, state.AlphaTest, state.DepthWrite, AlphaFromTexture: true);
             env = null;
             envKind = EnvKind.None;
         }
@@ -411,7 +411,7 @@ public sealed partial class MaterialFactory
     /// <summary>
     /// Whether animation can fade a material: a blended draw, or a pulsing or drifting force-sight look.
     /// </summary>
-    public static bool FadesThroughAnimAlpha(Material material) => TryKey(material, out ShaderKey key) && !key.Room && !key.Water && !key.RichWater && (key.State.Blend != MeshBlendMode.Opaque || key.ForceSight is ForceSightLook.Pulse or ForceSightLook.Drift);
+    public static bool FadesThroughAnimAlpha(Material material) => TryKey(material, out ShaderKey key) && !key.Room && !key.Water && !key.RichWater && (key.State.Blend != MeshBlendMode.Opaque || key.ForceSight is ForceSightLook.Aura or ForceSightLook.Ghost);
 
     /// <summary>
     /// Whether the material takes animation's per-part alpha: a blended draw, or an opaque draw

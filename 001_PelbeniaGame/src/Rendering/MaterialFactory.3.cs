@@ -86,7 +86,7 @@ public sealed partial class MaterialFactory
 
     /// <summary>
     /// A copy of a material drawn in a Force Sight look under the given colour,
-    /// cached per material, look and colour. The dead look ignores the colour.
+    /// cached per material, look and colour. The ghost look ignores the colour.
     /// Stealth and room materials and materials this factory did not build come
     /// back as they are.
     /// </summary>
@@ -100,7 +100,7 @@ public sealed partial class MaterialFactory
         }
         if (look == ForceSightLook.Ghost)
         {
-            // The dead look ignores the colour, so it is zeroed to give every dead request for a
+            // The ghost look ignores the colour, so it is zeroed to give every ghost request for a
             // material a single cache entry.
             colour = default;
         }
@@ -152,7 +152,7 @@ public sealed partial class MaterialFactory
         // Godot vector.
         copy.SetShaderParameter(
             ForceSightColourParam, new Vector4(colour.X, colour.Y, colour.Z, colour.W));
-        // Every look but the live one draws ahead of the world's normal pass.
+        // Every look but the tinted one draws ahead of the world's normal pass.
         if (look != ForceSightLook.Tinted)
         {
             copy.RenderPriority = -1;
@@ -769,8 +769,8 @@ public sealed partial class MaterialFactory
 
     /// <summary>
     /// The Force Sight colour: the mesh's shaded colour (tinted by the owner colour
-    /// in the live look), dotted with (0.3, 0.59, 0.11) and scaled to a grey. The
-    /// rim look adds the owner colour to the grey of the texture and its environment
+    /// in the tinted look), dotted with (0.3, 0.59, 0.11) and scaled to a grey. The
+    /// aura look adds the owner colour to the grey of the texture and its environment
     /// term; meshes outside Force Sight grade only while it is drawing.
     /// </summary>
     private static void ForceSightColour(StringBuilder code, ShaderKey key)

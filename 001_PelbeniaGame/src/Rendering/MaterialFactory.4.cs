@@ -29,12 +29,12 @@ public sealed partial class MaterialFactory
 		else
 			render.Add("unshaded");
 		render.Add(cull);
-		// Halo and plasma force-sight looks choose their own blend and depth writes, so the usual
+		// Aura and ghost force-sight looks choose their own blend and depth writes, so the usual
 		// blend and depth rules below are skipped for them.
-		bool forceSightBlend = key.ForceSight is ForceSightLook.Halo or ForceSightLook.Plasma;
+		bool forceSightBlend = key.ForceSight is ForceSightLook.Aura or ForceSightLook.Ghost;
 		if (forceSightBlend)
 		{
-			if (key.ForceSight == ForceSightLook.Halo)
+			if (key.ForceSight == ForceSightLook.Aura)
 				render.Add("blend_premul_alpha");
 			render.Add(state.DepthWrite ? "depth_draw_always" : "depth_draw_never");
 		}
@@ -841,13 +841,13 @@ public sealed partial class MaterialFactory
 				+ $" ? ({AlphaFromTextureParam} ? tex.a : 1.0)" + " : ("
 				+ $"{AlphaFromTextureParam} ? tex.a * part_alpha" + " : part_alpha);"
 			: $"    float a = {AlphaFromTextureParam} ? tex.a * part_alpha" + " : part_alpha;");
-		// An env-mapped halo ignores texture alpha, because that alpha was already used as the
+		// An env-mapped aura ignores texture alpha, because that alpha was already used as the
 		// reflection mask.
-		if (key.ForceSight == ForceSightLook.Halo)
+		if (key.ForceSight == ForceSightLook.Aura)
 			code.AppendLine(key.Env != EnvKind.None
 				? "    a = " + Glsl(0.8f) + ";"
 				: "    a = tex.a * " + Glsl(0.8f) + ";");
-		else if (key.ForceSight == ForceSightLook.Plasma)
+		else if (key.ForceSight == ForceSightLook.Ghost)
 		{
 			if (!key.Lightmapped || key.Env != EnvKind.None)
 				code.AppendLine(key.Env != EnvKind.None

@@ -76,6 +76,27 @@ public sealed partial class PipelineQueue : Node
     /// <summary>The main-thread milliseconds a frame gives the queue.</summary>
     public double BudgetMs { get; } = DefaultBudgetMs;
 
+    /// <summary>
+    /// The queue of one game: its stamp, costs and shipped seed list go by the game's name. The seed's static keys are
+    /// left to the loads unless <see cref="QueueStaticVariable"/> is 1; the budget and the input hold can be set by
+    /// <see cref="BudgetVariable"/> and <see cref="InputHoldVariable"/>.
+    /// </summary>
+    public PipelineQueue(string game)
+    {
+        _game = game;
+        _standIns = new PipelineStandIns();
+        var seed = PipelineSeedLists.For(game);
+        _seed = System.Environment.GetEnvironmentVariable(QueueStaticVariable) == "1"
+            ? seed : PipelineQueuePlan.StartupKeys(seed, Array.Empty<PipelineKey>()).ToList();
+        StaticSeedKeys = seed.Count - _seed.Count;
+        _seedHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+            System.Text.Encoding.UTF8.GetBytes(string.Join('\n', seed))));
+        if (double.TryParse(System.Environment.GetEnvironmentVariable(BudgetVariable), NumberStyles.Float, CultureInfo.InvariantCulture, out double budget) && budget > 0)
+            BudgetMs = budget;
+        InputHoldMs = int.TryParse(System.Environment.GetEnvironmentVariable(InputHoldVariable), NumberStyles.Integer, CultureInfo.InvariantCulture, out int hold)
+            ? hold : DefaultInputHoldMs;
+    }
+
     public int Made { get; private set; }
     public int Total { get; private set; }
     public bool Running => _view != null;

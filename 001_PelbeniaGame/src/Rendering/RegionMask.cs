@@ -140,10 +140,10 @@ void fragment() {
         if (region is { } mr && mr.Albedo != null && mr.AlphaFromTexture)
         {
             // Additive parts are cut by texel brightness times alpha, because their alpha alone
-            // does not show where they are visible. Subtractive parts, or parts with an alpha test
+            // does not show where they are visible. Blended parts, or parts with an alpha test
             // above zero, are cut by alpha. Every other case draws solid.
             cut = mr.Blend == MeshBlendMode.Additive ? 2
-                : mr.Blend == MeshBlendMode.Subtractive || mr.AlphaTest is > 0 ? 1
+                : mr.Blend == MeshBlendMode.Blend || mr.AlphaTest is > 0 ? 1
                 : 0;
             if (cut != 0) cutTexture = mr.Albedo;
         }

@@ -115,7 +115,7 @@ internal sealed class GameUiRequests
 
     ///<summary>Open the level-up window.</summary>
     private void OnLevelUp(CreatureObject leader) =>
-        Deliver(() => For(UiScreen.Level).OpenLevelUp(leader));
+        Deliver(() => For(UiScreen.LevelUp).OpenLevelUp(leader));
 
     /// <summary>
     /// The gate is consulted only for a held request. A store asked for while not holding opens
@@ -145,7 +145,7 @@ internal sealed class GameUiRequests
         Deliver(() => For(UiScreen.Datapad).ShowDatapads(reads));
 
     private void OnScriptMessage(ScriptMessageRequest request) =>
-        Deliver(() => For(UiScreen.ScriptText).ShowScriptMessage(request));
+        Deliver(() => For(UiScreen.MessageBox).ShowScriptMessage(request));
 
     private void OnGalaxyMap(int planet) =>
         Deliver(() => For(UiScreen.GalaxyMap).OpenGalaxyMap(planet), DialogStateClear("galaxy map"));
@@ -161,7 +161,7 @@ internal sealed class GameUiRequests
             if (conversation.Ended || _world?.Conversation != conversation) return;
             // Computer conversations route by the Computer screen, so the two kinds can go to
             // different interfaces.
-            For(conversation.IsComputer ? UiScreen.Computer : UiScreen.Conversation)
+            For(conversation.IsComputer ? UiScreen.ComputerPanel : UiScreen.Conversation)
                 .StartConversation(conversation);
         });
 
@@ -172,12 +172,12 @@ internal sealed class GameUiRequests
     private void OnPartyWiped()
     {
         if (_world is { } world)
-            Deliver(() => For(UiScreen.PartyKilled).ShowPartyKilled(world));
+            Deliver(() => For(UiScreen.GameOver).ShowPartyKilled(world));
     }
 
     ///<summary>End the game-over window.</summary>
     private void OnGameOverEnded() =>
-        Deliver(() => For(UiScreen.PartyKilled).EndGameOver());
+        Deliver(() => For(UiScreen.GameOver).EndGameOver());
 
     ///<summary>Show the end credits.</summary>
     private void OnCredits(CreditsRequest request) =>

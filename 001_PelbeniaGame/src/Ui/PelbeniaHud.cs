@@ -509,8 +509,8 @@ public partial class PelbeniaHud : UiRoot
 	    if (_pad)
 	    {
 		    if (!_hud.PadSelection.Select(s)) return;
-		    if (part == HudSlotPart.Up) _hud.PadStep(WorldPadAction.BarBoxBack);
-		    else if (part == HudSlotPart.Down) _hud.PadStep(WorldPadAction.BarBoxForward);
+		    if (part == HudSlotPart.Up) _hud.PadStep(WorldPadAction.BarUp);
+		    else if (part == HudSlotPart.Down) _hud.PadStep(WorldPadAction.BarDown);
 		    else if (_hud.PadUse() == HudPadUse.Unpause) _hud.Interaction?.DefaultActionKey(false);
 		    return;
 	    }
@@ -530,7 +530,7 @@ public partial class PelbeniaHud : UiRoot
 	    if (_pad)
 	    {
 		    if (_hud.PadSelection.Select(slot.Index))
-			    _hud.PadStep(step < 0 ? WorldPadAction.BarBoxBack : WorldPadAction.BarBoxForward);
+			    _hud.PadStep(step < 0 ? WorldPadAction.BarUp : WorldPadAction.BarDown);
 	    }
 	    else if (slot.Index < 3) _hud.WheelTargetBox(slot.Index, step);
 	    else _hud.ScrollBar(slot.Index - 3, step);
@@ -714,7 +714,7 @@ public partial class PelbeniaHud : UiRoot
 			    var state = _hud.TargetSlot(i);
 			    var focus = _actionSlots[i].Hovered;
 			    FillSlot(_actionSlots[i], state, focus);
-			    _capsules[i].BorderRole = focus ? UiColorRole.ContainerHi : UiColorRole.FrameHi;
+			    _capsules[i].BorderRole = focus ? UiColorRole.Accent : UiColorRole.FadedBorder;
 			    if (focus)
 			    {
 				    pointerOver = true;
@@ -735,7 +735,7 @@ public partial class PelbeniaHud : UiRoot
     {
 	    name.Text = text;
 	    var hostile = _hud.FocusHostile;
-	    panel.BorderRole = hostile ? UiColorRole.EnemyText : UiColorRole.ContainerHi;
+	    panel.BorderRole = hostile ? UiColorRole.Combat : UiColorRole.Accent;
 	    var health = _hud.TargetHealth;
 	    var showHealth = health >= 0;
 	    if (healthBar.Visible != showHealth) healthBar.Visible = showHealth;
@@ -744,7 +744,7 @@ public partial class PelbeniaHud : UiRoot
 		    healthBar.Value = health;
 		    // Poison colours the fill ahead of hostility.
 		    var poisoned = target.Core is CreatureObject { Poisoned: true };
-		    healthBar.FillRole = poisoned ? UiColorRole.PoisonText : hostile ? UiColorRole.Enemy : UiColorRole.ContainerHi;
+		    healthBar.FillRole = poisoned ? UiColorRole.Friendly : hostile ? UiColorRole.Combat : UiColorRole.Accent;
 	    }
 	    var creature = target.Core as CreatureObject;
 	    var version = creature?.EffectIconsVersion ?? 0;
@@ -929,8 +929,8 @@ public partial class PelbeniaHud : UiRoot
 	    var empty = state.Count == 0 || state.Icon == null;
 	    slot.Picture = empty ? null : state.Icon;
 	    slot.State = empty
-		    ? focused ? UiSlotState.Focus : UiSlotState.Unavailable
-		    : focused ? UiSlotState.Focus : state.Usable ? UiSlotState.Normal : UiSlotState.Disabled;
+		    ? focused ? UiSlotState.Focused : UiSlotState.Empty
+		    : focused ? UiSlotState.Focused : state.Usable ? UiSlotState.Rest : UiSlotState.Disabled;
 	    slot.Dimmed = !empty && !state.Usable;
 	    // An unusable icon gets its alpha multiplied by 4, at most 1. Example: 0.1 becomes 0.4.
 	    slot.PictureAlpha = state.Usable ? state.Alpha : Math.Min(1f, state.Alpha / 0.25f);
@@ -1286,7 +1286,7 @@ public partial class PelbeniaHud : UiRoot
     }
 
     private Prompt PausePrompt => new("Pause", PadSchemes.ButtonFor(Scheme, WorldPadAction.Pause), "Pause", InputContexts.PC);
-    private Prompt SoloPrompt => new("Solo", PadSchemes.ButtonFor(Scheme, WorldPadAction.ToggleSolo), "PartyActive", InputContexts.PC);
+    private Prompt SoloPrompt => new("Solo", PadSchemes.ButtonFor(Scheme, WorldPadAction.Solo), "PartyActive", InputContexts.PC);
 
     /// <summary>The solo panel shows under a controller while solo mode is on; its press line is filled once.</summary>
     private bool _soloPressShown;

@@ -23,8 +23,8 @@ internal static class PelbeniaUi
             _options = value;
             if (_options is not null) _options.Changed += OnOptionChanged;
             // The font is applied at assignment too, not only on change; with options cleared to
-            // null it falls back to Jedi.
-            UiFonts.Face = _options?.Pelbenia.InterfaceFont ?? InterfaceFont.Jedi;
+            // null it falls back to Default.
+            UiFonts.Face = _options?.Pelbenia.InterfaceFont ?? InterfaceFont.Default;
         }
     }
 
@@ -49,14 +49,14 @@ internal static class PelbeniaUi
     {
         var registry = new UiScreenRegistry();
         registry.RegisterPelbenia(UiScreen.HoloMap);
-        registry.RegisterPelbenia(UiScreen.ScriptText);
+        registry.RegisterPelbenia(UiScreen.MessageBox);
         registry.RegisterPelbenia(UiScreen.Tutorial);
         registry.RegisterPelbenia(UiScreen.Datapad);
         registry.RegisterPelbenia(UiScreen.Container);
         registry.RegisterPelbenia(UiScreen.Store);
         registry.RegisterPelbenia(UiScreen.Journal);
         registry.RegisterPelbenia(UiScreen.Conversation);
-        registry.RegisterPelbenia(UiScreen.Computer);
+        registry.RegisterPelbenia(UiScreen.ComputerPanel);
         registry.RegisterPelbenia(UiScreen.Bark);
         registry.RegisterPelbenia(UiScreen.DialogueLog);
         registry.RegisterPelbenia(UiScreen.LetterText);
@@ -67,26 +67,26 @@ internal static class PelbeniaUi
         registry.RegisterPelbenia(UiScreen.GalaxyMap);
         registry.RegisterPelbenia(UiScreen.Pazaak);
         registry.RegisterPelbenia(UiScreen.Flash);
-        registry.RegisterPelbenia(UiScreen.Level);
+        registry.RegisterPelbenia(UiScreen.LevelUp);
         registry.RegisterPelbenia(UiScreen.Credits);
         registry.RegisterPelbenia(UiScreen.InlineMovie);
         registry.RegisterPelbenia(UiScreen.ArchetypeChoice);
-        registry.RegisterPelbenia(UiScreen.LoadSave);
-        registry.RegisterPelbenia(UiScreen.SaveSlots);
+        registry.RegisterPelbenia(UiScreen.SaveLoad);
+        registry.RegisterPelbenia(UiScreen.SaveLoad);
         registry.RegisterPelbenia(UiScreen.CharacterCreation);
-        registry.RegisterPelbenia(UiScreen.PauseMenu);
-        registry.RegisterPelbenia(UiScreen.OptionsMenu);
+        registry.RegisterPelbenia(UiScreen.GameMenu);
+        registry.RegisterPelbenia(UiScreen.Options);
         return registry;
     }
 
-    ///<summary>The interface design the options choose. Defaults to Classic with no
+    ///<summary>The interface design the options choose. Defaults to Original with no
     ///options yet.</summary>
     public static UiInterface Interface => Options?.Pelbenia.Interface ?? UiInterface.Original;
 
     ///<summary>The reply-number mode: whether numbers are shown for choosing a reply,
     ///given the option and the current input mode.</summary>
     public static bool ShowsReplyNumbers =>
-        ReplySelection.ShowsNumbers(Options?.Pelbenia.ConversationChoiceNumbers ?? ReplyNumbersMode.Mouse,
+        ReplySelection.ShowsNumbers(Options?.Pelbenia.ConversationChoiceNumbers ?? ReplyNumbersMode.OnKeyboard,
             InputMode.Instance?.Mode ?? Pelbenia.Core.Input.InputModeKind.MouseKeyboard);
 
     ///<summary>Whether a screen speaks Pelbenia (the registry's verdict).</summary>

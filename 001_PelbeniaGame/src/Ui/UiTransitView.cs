@@ -53,10 +53,10 @@ public partial class UiTransitView : UiRoot {
 	public void SetGathered(bool gathered) {
 		if (_bar is null || gathered == _gathered) return;
 		_gathered = gathered;
-		var role = gathered ? UiColorRole.Focus : UiColorRole.Inactive;
+		var role = gathered ? UiColorRole.FocusBorder : UiColorRole.FadedBorder;
 		_bar.BorderRole = role;
 		_icon.TintRole = role;
-		_text.ColorRole = gathered ? UiColorRole.Focus : UiColorRole.Text;
+		_text.ColorRole = gathered ? UiColorRole.FocusBorder : UiColorRole.TitleText;
 	}
 	/// <summary>
 	/// Null until the first SetGathered, so the call in _Ready always applies the colours instead

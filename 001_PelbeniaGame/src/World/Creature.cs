@@ -454,7 +454,7 @@ public sealed class Creature
     /// <summary>Play the one-shot side animation a `side` action brought (walk-past and
     /// full-circle chatter plays out, keeping the body clip below); null clears the
     /// serial without playing, for actionless circles. The running-in-place clips cut
-    /// the side layer when the turn switches it to <see cref="TurnAnimationKind.CoverGround"/>.</summary>
+    /// the side layer when the turn switches it to <see cref="TurnAnimationKind.Running"/>.</summary>
     public void PlaySideOverlay(CreatureObject core)
     {
         // Each side serial is handled once, even if its clip is missing or play is refused.

@@ -81,7 +81,7 @@ public sealed class CreatureTurner
     /// Turn the presented yaw toward <paramref name="wanted"/> for this frame. Without a
     /// world, or while the creature is frozen, the yaw stays where it is.
     /// </summary>
-    /// <param name="kind">The mind's turn animation kind; <see cref="TurnAnimationKind.CoverGround"/>
+    /// <param name="kind">The mind's turn animation kind; <see cref="TurnAnimationKind.Running"/>
     /// while the feet keep covering ground.</param>
     /// <returns>The turn clip playing after this frame, null when none.</returns>
     public string? Update(GameWorld? world, CreatureObject core, Creature visual, Vector2 wanted, float dt, TurnAnimationKind kind)
@@ -103,8 +103,8 @@ public sealed class CreatureTurner
             // The countdown runs even while frozen or with no world, because it comes before that
             // return.
             _turnClipLeft -= dt;
-            // The clip is cut early once the kind is neither TurnInPlace nor TurnAndMove.
-            if (_turnClipLeft <= 0f || kind is not (TurnAnimationKind.TurnInPlace or TurnAnimationKind.TurnAndMove)) // ended, or the mind stopped turning
+            // The clip is cut early once the kind is neither Ready nor Idle.
+            if (_turnClipLeft <= 0f || kind is not (TurnAnimationKind.Ready or TurnAnimationKind.Idle)) // ended, or the mind stopped turning
             {
                 if (world != null && (Trace || world.Trace || world.TraceFollowers)) ConsoleLog.Print(
                     $"turn: t {world.Time:0.00} {(core.Tag.Length > 0 ? core.Tag : "player")} {_turnClip} {(_turnClipLeft <= 0f ? "ends" : "cut by " + kind)}: " +
@@ -128,17 +128,17 @@ public sealed class CreatureTurner
         if (VisualTurning.IsLargeTurn(Facing, wanted))
         {
             // a turn clip still held is passed on as turning
-            var version = VisualTurning.ChooseClip(_turnClip != null ? TurnAnimationKind.Turning : kind, VisualTurning.IsHumanoid(world, core), VisualTurning.SideOf(Facing, wanted));
+            var version = VisualTurning.ChooseClip(_turnClip != null ? TurnAnimationKind.TurnClip : kind, VisualTurning.IsHumanoid(world, core), VisualTurning.SideOf(Facing, wanted));
             // A stopped choice records the animation serial so Stopped can report it; no clip
             // starts.
-            if (version == TurnClipChoice.Stopped)                        // "standing"/already-turned drift
+            if (version == TurnClipChoice.StopHeadTurn)                        // "standing"/already-turned drift
                 _stoppedSerial = core.AnimationSerial;
             else if (version == TurnClipChoice.TurnLeft)  StartClip(world, core, visual, 367, wanted);
             else if (version == TurnClipChoice.TurnRight) StartClip(world, core, visual, 368, wanted);
         }
 
-        // The ease still runs while a clip plays; CoverGround makes it the moving variant.
-        Facing = VisualTurning.Advance(ref _clock, Facing, wanted, ms, kind == TurnAnimationKind.CoverGround).Facing;
+        // The ease still runs while a clip plays; Running makes it the moving variant.
+        Facing = VisualTurning.Advance(ref _clock, Facing, wanted, ms, kind == TurnAnimationKind.Running).Facing;
         return _turnClip;
     }
 

@@ -194,7 +194,7 @@ public sealed class CreatureView
         if (jump != JumpDraw.None && Core.World is { } jumpWorld && jumpWorld.Trace)
             ConsoleLog.Print($"jump draw: {Core.Tag} {jump} at ({spot.X:0.00}, {spot.Y:0.00}){(jumpShown ? " (shown before it runs)" : "")}");
 
-        if (Core.Animation != null && Core.Motion == CreatureMotion.None && Core.World is { } idleWorld)
+        if (Core.Animation != null && Core.Motion == CreatureMotion.Idle && Core.World is { } idleWorld)
         {
             if (Role(idleWorld) == IdleRole.Follower)
             {
@@ -219,7 +219,7 @@ public sealed class CreatureView
         bool puppetMix = PuppetMixing(world, scriptedClip, overlayClip != null || held, dt);
         // Movement, a puppet run mix or a missing world all take over the base layer, so the idle
         // sequence is interrupted.
-        if (puppetMix || Core.ShownMotion != CreatureMotion.None || world == null)
+        if (puppetMix || Core.ShownMotion != CreatureMotion.Idle || world == null)
             _idle.Interrupt(Core);
         else if (scriptedClip)
             _idle.OtherClipPlaying(Core, !Core.AnimationLoops);
@@ -230,24 +230,24 @@ public sealed class CreatureView
             // plays as it is.
             if (_idleAnimation == "pause1")
                 idleClip = new IdleClip(IdleView.ClipFor(world, Core, Visual, IdleRules.OverlayBaseId(world, Core)),
-                    true, false, TurnAnimationKind.Stopped);
+                    true, false, TurnAnimationKind.Idle);
         }
         else if (_idleAnimation == "pause1")
             idleClip = _idle.Next(world, Core, Visual, Role(world), dt);
 
-        InjuredMotionClip? injured = !(puppetMix || scriptedClip) && Core.ShownMotion != CreatureMotion.None && world != null
-            ? CombatRules.InjuredMotion(world, Core, Core.ShownMotion == CreatureMotion.Run,
+        InjuredMotionClip? injured = !(puppetMix || scriptedClip) && Core.ShownMotion != CreatureMotion.Idle && world != null
+            ? CombatRules.InjuredMotion(world, Core, Core.ShownMotion == CreatureMotion.Running,
                 _hasClip ??= name => Visual.Resolve(name) != null)
             : null;
-        MotionClipChoice? motion = !(scriptedClip || puppetMix) && Core.ShownMotion != CreatureMotion.None
-            ? MotionClip(injured, Core.ShownMotion == CreatureMotion.Run)
+        MotionClipChoice? motion = !(scriptedClip || puppetMix) && Core.ShownMotion != CreatureMotion.Idle
+            ? MotionClip(injured, Core.ShownMotion == CreatureMotion.Running)
             : null;
         // The base clip goes in priority order: scripted, puppet mix, motion, idle sequence, then
         // the fixed idle.
         string clip = scriptedClip ? Core.Animation
             : puppetMix ? WeaponClips().PlainRunClip
             : motion?.Name ?? idleClip?.Name ?? _idleAnimation;
-        var kind = puppetMix ? TurnAnimationKind.PlainRun : idleClip?.Kind ?? Kind(clip, scriptedClip, motion);
+        var kind = puppetMix ? TurnAnimationKind.Running : idleClip?.Kind ?? Kind(clip, scriptedClip, motion);
 
         // A facing snap asked for by the game is applied once for each serial change, before the
         // turn is updated, so the turn starts from the snapped facing.
@@ -282,7 +282,7 @@ public sealed class CreatureView
         }
         else if (injured is { WalkPaced: true })
             Visual.Play(clip, true, false, Core.MotionWalkPacedRate(Visual.Resolve(clip)?.Clip.Length ?? 0f), false);
-        else if (motion is { } run && Core.PathMotion && Core.ShownMotion == CreatureMotion.Run && !Core.StealthMovement)
+        else if (motion is { } run && Core.PathMotion && Core.ShownMotion == CreatureMotion.Running && !Core.StealthMovement)
             PlayPathRun(run);
         else if (scriptedClip && Core.ReactionPlayedOut && _idleAnimation == "pause1")
             Visual.Play(_idle.ReactionLoop(world, Core, Visual, Role(world)), true, false, 1f, false);
@@ -328,11 +328,11 @@ public sealed class CreatureView
     private bool PuppetMixing(GameWorld world, bool scripted, bool overlaid, float dt)
     {
         if (_puppet == null) return false;
-        bool running = Core.ShownMotion == CreatureMotion.Run;
+        bool running = Core.ShownMotion == CreatureMotion.Running;
         float share = _puppet.StepShare(running && !scripted, dt);
         // The share keeps easing even when no mix is played, and the mix goes on below a share of
         // 0.02 after the run stops, so the blend out is gradual.
-        return world != null && !scripted && !overlaid && Core.ShownMotion != CreatureMotion.Walk
+        return world != null && !scripted && !overlaid && Core.ShownMotion != CreatureMotion.Walking
             && !Core.StealthMovement && _idleAnimation == "pause1"
             && (running || share > 0.02f)
             && !CombatRules.Injured(world, Core)
@@ -524,7 +524,7 @@ public sealed class CreatureView
     /// leader, player otherwise.</summary>
     private IdleRole Role(GameWorld world)
         => world.IsPartyMember(Core) && Core.Actions.First?.Value is FollowLeaderAction
-            ? IdleRole.Follower : IdleRole.Player;
+            ? IdleRole.Follower : IdleRole.Other;
 
     private string InjuredClip(bool running)
     {
@@ -559,19 +559,19 @@ public sealed class CreatureView
     {
         if (!scripted)
         {
-            if (Core.ShownMotion == CreatureMotion.Walk) return TurnAnimationKind.MotionClip;
-            if (Core.ShownMotion == CreatureMotion.Run) return motion is { PlainRun: true }
-                ? TurnAnimationKind.PlainRun : TurnAnimationKind.MotionClip;
-            return TurnAnimationKind.Stopped;
+            if (Core.ShownMotion == CreatureMotion.Walking) return TurnAnimationKind.Other;
+            if (Core.ShownMotion == CreatureMotion.Running) return motion is { PlainRun: true }
+                ? TurnAnimationKind.Running : TurnAnimationKind.Other;
+            return TurnAnimationKind.Idle;
         }
-        return Core.World == null ? TurnAnimationKind.MotionClip
+        return Core.World == null ? TurnAnimationKind.Other
             : VisualTurning.Classify(Core.World, Core, clip);
     }
 
     /// <summary>A movement clip's play rate from the creature's motion; 1 otherwise.</summary>
     private float MovementRate(string clip)
     {
-        if (Core.Animation == null && Core.ShownMotion != CreatureMotion.None
+        if (Core.Animation == null && Core.ShownMotion != CreatureMotion.Idle
             && Visual.Resolve(clip)?.Clip is { Length: > 0 } play)
             return Core.MotionClipRate(play.Length);
         return 1f;

@@ -923,7 +923,7 @@ public partial class DialogueController : Node
 		PickRoom room = default;
 		// fraction goes down to the nearest hit so far, and each later test checks only against
 		// that shorter segment.
-		if (_roomPick.Intersect(from, to, ref fraction, ref room))
+		if (_roomPick.Intersect(from, to, ref fraction, out room))
 		{
 			hit = ShotHit.Room;
 		}

@@ -101,19 +101,19 @@ public sealed class IdleView
 
         if (_fidget != null)
         {
-            // Only fidget ids 10053 and 10054 report ActionFidget.
+            // Only fidget ids 10053 and 10054 report HeadTurn.
             bool action = _fidgetId is 10053 or 10054;
             return new IdleClip(_fidget, Loop: false, Restart: restart,
-                Kind: action ? TurnAnimationKind.ActionFidget : TurnAnimationKind.None);
+                Kind: action ? TurnAnimationKind.HeadTurn : TurnAnimationKind.Other);
         }
 
         // _shown is only updated on the standing path and is passed back as the last clip shown.
         _shown = StandingClip(world, core, visual, frame.Id);
         TurnAnimationKind kind = frame.Id switch
         {
-            10000 => TurnAnimationKind.ActionFidget,
-            10001 => TurnAnimationKind.Shift,
-            _ => TurnAnimationKind.None,
+            10000 => TurnAnimationKind.Idle,
+            10001 => TurnAnimationKind.Ready,
+            _ => TurnAnimationKind.Other,
         };
         return new IdleClip(_shown, Loop: true, Restart: false, Kind: kind);
     }

@@ -78,8 +78,8 @@ public sealed class Interactable
         CreatureObject c => TargetPresentation.CreatureAction(c),
         // A trap offers the disable verb to a leader who has the skill.
         TriggerObject { IsTrap: true } trap when trap.World is { } twTrap && twTrap.Leader is { } leader
-            && CharacterRules.HasSkill(twTrap, leader, Skill.DisableTrap)
-            => trap.TrapHostileToPlayer ? InteractionAction.DisableTrapHostile : InteractionAction.DisableTrap,
+            && CharacterRules.HasSkill(twTrap, leader, Skill.Demolitions)
+            => trap.TrapHostileToPlayer ? InteractionAction.DisableMine : InteractionAction.RecoverMine,
         _ => InteractionAction.None,
     };
 

@@ -310,8 +310,8 @@ public partial class InteractionController : Node
             // hovered but the focus reticle stays.
             switch (HudPanelAt?.Invoke(screen) ?? PickLayer.None)
             {
-                case PickLayer.TargetPanel: return (focus, focus, PickLayer.TargetPanel);
-                case PickLayer.Hud: return (null, focus, PickLayer.Hud);
+                case PickLayer.NamePanel: return (focus, focus, PickLayer.NamePanel);
+                case PickLayer.ActionBox: return (null, focus, PickLayer.ActionBox);
             }
         }
         // A clickable hud control under the pointer takes the pick away from the world.
@@ -399,12 +399,41 @@ public partial class InteractionController : Node
                 // The reason text only feeds the trace line.
                 SetFocus(pass.Focus, combat && pass.HostileCandidate ? "combat re-pick" : "re-pick");
                 break;
-            case TargetPassOutcome.Drop:
+            case TargetPassOutcome.Clear:
                 if (TracePick) ConsoleLog.Print($"target: dropped {_target.Tag} (not kept, held or re-picked)");
                 DropFocus();
                 break;
         }
         UpdateSightings(delta);
+    }
+
+    /// <summary>
+    /// The at-sight pause: the living hostiles and the hostile mines the player knows of, nearest
+    /// the leader's facing first, are scanned, and the first one that comes into view pauses.
+    /// </summary>
+    private void UpdateSightings(float delta)
+    {
+        var world = _area.World;
+        var leader = _player.Core;
+        _sightings.Owner = this;
+        _sightings.Entries.Clear();
+        var interactables = _area.Interactables;
+        for (int i = 0; i < interactables.Count; i++)
+        {
+            var candidate = interactables[i];
+            var kind = candidate.Core is TriggerObject { IsTrap: true, TrapShown: true, TrapHostileToPlayer: true }
+                ? SightingKind.Mine
+                : IsLivingHostile(candidate) ? SightingKind.Creature : SightingKind.None;
+            if (kind == SightingKind.None) continue;
+            float turn = GameGeometry.FacingOf(candidate.Position - leader.Position) - leader.Facing;
+            _sightings.Entries.Add((MathF.Abs(MathF.IEEERemainder(turn, 2f * MathF.PI)), i, candidate, kind));
+        }
+        _sightings.Entries.Sort((a, b) => a.Angle.CompareTo(b.Angle));
+        int pause = world.Sighting.Update(_sightings, world.IsPaused, world.ConversationsBegun, delta,
+            world.AutoPauseDeferredFor > 0f);
+        if (pause >= 0)
+            world.TriggerAutoPause(_sightings.KindAt(pause) == SightingKind.Mine
+                ? AutoPauseTrigger.MineSighted : AutoPauseTrigger.EnemySighted);
     }
 
     private void DropFocus()
@@ -444,7 +473,7 @@ public partial class InteractionController : Node
             LockCamera(target);
         // Changing target in combat can auto-pause the game.
         if (_area.World.InCombatMode)
-            _area.World.TriggerAutoPause(AutoPauseTrigger.TargetChanged);
+            _area.World.TriggerAutoPause(AutoPauseTrigger.NewTargetSelected);
     }
 
     private void LockCamera(Interactable target)
@@ -580,28 +609,28 @@ public partial class InteractionController : Node
         }
         if (@event is InputEventKey key && key.Pressed && !key.Echo)
         {
-            if (_keys.Is(key, "SelectPrev", InputContexts.World) || _keys.Is(key, "SelectNext", InputContexts.World))
+            if (_keys.Is(key, "SelectPrev", InputContexts.PC) || _keys.Is(key, "SelectNext", InputContexts.PC))
             {
-                CycleTarget(_keys.Is(key, "SelectNext", InputContexts.World));
+                CycleTarget(_keys.Is(key, "SelectNext", InputContexts.PC));
                 GetViewport().SetInputAsHandled();
                 return;
             }
-            if (_keys.Is(key, "DefaultAction", InputContexts.World) && DefaultActionKey(key.CtrlPressed))
-            {
-                GetViewport().SetInputAsHandled();
-                return;
-            }
-            if (_keys.Is(key, "CancleCombat", InputContexts.World) && CancelCombatKey())
+            if (_keys.Is(key, "DefaultAction", InputContexts.PC) && DefaultActionKey(key.CtrlPressed))
             {
                 GetViewport().SetInputAsHandled();
                 return;
             }
-            if (_keys.Is(key, "ClearOneAction", InputContexts.World) && ClearOneKey())
+            if (_keys.Is(key, "CancleCombat", InputContexts.PC) && CancelCombatKey())
             {
                 GetViewport().SetInputAsHandled();
                 return;
             }
-            if (_keys.Is(key, "Flourish", InputContexts.World) && FlourishKey())
+            if (_keys.Is(key, "ClearOneAction", InputContexts.PC) && ClearOneKey())
+            {
+                GetViewport().SetInputAsHandled();
+                return;
+            }
+            if (_keys.Is(key, "Flourish", InputContexts.PC) && FlourishKey())
                 GetViewport().SetInputAsHandled();
         }
     }
@@ -679,7 +708,7 @@ public partial class InteractionController : Node
             _area.World.TalkTo(talker);
             return;
         }
-        if (target.Action == InteractionAction.UnlockDoor && perform == null)
+        if (target.Action == InteractionAction.Locked && perform == null)
         {
             // Row 33 holds the bash until the tutorial closes, then checks that the target still
             // exists.
@@ -852,7 +881,7 @@ public partial class InteractionController : Node
         var player = _player.Core;
         switch (target.Kind)
         {
-            case InteractableKind.Door when target.Action == InteractionAction.OpenLocked:
+            case InteractableKind.Door when target.Action == InteractionAction.Locked:
                 world.OpenLockedDoor((DoorObject)target.Core, player);
                 break;
             case InteractableKind.Door when target.Action == InteractionAction.Open
@@ -1171,7 +1200,7 @@ public partial class InteractionController : Node
         PickRoom roomStrike = default;
         bool roomStruck;
         using (Profiler.Scope("InteractionController.Pick.Rooms"))
-            roomStruck = _area.RoomPick.Intersect(nearUnits, endUnits, ref roomFraction, ref roomStrike);
+            roomStruck = _area.RoomPick.Intersect(nearUnits, endUnits, ref roomFraction, out roomStrike);
         // A walkmesh hit shortens the segment to the struck fraction, so a body behind a room wall
         // can no longer be hit in the fine pass.
         end = roomStruck ? near + (end - near) * roomFraction : end;

@@ -292,7 +292,7 @@ public partial class OrbitCamera : Camera3D, ICameraCast, IChaseCameraCollision,
         // whatever t the last successful test left.
         foreach (PickRoom each in RoomPick.Rooms)
         {
-            if (each.Intersect(from, to, ref t, ref area))
+            if (each.Intersect(from, to, ref t, out area))
             {
                 room = each;
                 roomArea = area;
@@ -415,7 +415,7 @@ public partial class OrbitCamera : Camera3D, ICameraCast, IChaseCameraCollision,
         }
         float t = 1f;
         PickRoom? room = default;
-        bool found = RoomPick.Intersect(from, to, ref t, ref room);
+        bool found = RoomPick.Intersect(from, to, ref t, out room);
         if (SceneBodies is { } bodies)
         {
             Vector3 local = GameSpace.ToGodot(from);
@@ -737,8 +737,8 @@ public partial class OrbitCamera : Camera3D, ICameraCast, IChaseCameraCollision,
     {
         bool held = HeldInput.ButtonHeld(MouseButtons.Secondary)
             || Keys is { } keys
-                && (keys.IsHeld("LeftLookabout", InputContexts.Gameplay)
-                    || keys.IsHeld("RightLookabout", InputContexts.Gameplay));
+                && (keys.IsHeld("LeftLookabout", InputContexts.PC)
+                    || keys.IsHeld("RightLookabout", InputContexts.PC));
         // Letting the button go clears the ignore. A press that starts while blocked stays ignored
         // even after the block lifts, until it is released.
         if (!held)
@@ -907,11 +907,11 @@ public partial class OrbitCamera : Camera3D, ICameraCast, IChaseCameraCollision,
         if (Current && !Suspended && EdgePanBlocked?.Invoke() != true
             && Keys is { } keys)
         {
-            if (keys.IsHeld("CameraRotateLeft", InputContexts.Gameplay))
+            if (keys.IsHeld("CameraRotateLeft", InputContexts.PC))
             {
                 key += 1f;
             }
-            if (keys.IsHeld("CameraRotateRight", InputContexts.Gameplay))
+            if (keys.IsHeld("CameraRotateRight", InputContexts.PC))
             {
                 key -= 1f;
             }
@@ -1024,7 +1024,7 @@ public partial class OrbitCamera : Camera3D, ICameraCast, IChaseCameraCollision,
             keepTilt = false;
         }
         // Combat always eases the pitch as that game kind, whatever Game is set to.
-        ViewPitch = _pitch.Update(_combat ? GameKind.DarkForces : Game, _style.Pitch,
+        ViewPitch = _pitch.Update(_combat ? GameKind.K1 : Game, _style.Pitch,
             _style.TiltUp, _style.TiltDown, stick, mouse,
             stick != 0f || keepTilt, _combat, dt);
     }

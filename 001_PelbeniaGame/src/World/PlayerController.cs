@@ -267,7 +267,7 @@ public partial class PlayerController : Node
 	/// <param name="role">Which idle list the situation plays from.</param>
 	IdleClip Standing(IdleRole role, float dt) => (_core.World is { } world)
 		? _idle.Next(world, _core, _creature, role, dt)
-		: new IdleClip("pause1", true, false, TurnAnimationKind.None);
+		: new IdleClip("pause1", true, false, TurnAnimationKind.Other);
 
 	/// <summary>Plays an idle clip and records it for the follower trace.</summary>
 	void PlayIdle(IdleClip idle)
@@ -476,7 +476,7 @@ public partial class PlayerController : Node
 		_lastKeys = keys;
 		switch (gate)
 		{
-			case KeyboardGate.Dropped: return default;
+			case KeyboardGate.Hold: return default;
 			// An override still lets the keys through on the same frame.
 			case KeyboardGate.Override: Override(); return keys;
 			default: return keys;
@@ -516,7 +516,7 @@ public partial class PlayerController : Node
 		// A scripted base clip drives the body unless the turner has stopped it.
 		bool scripted = _core.Animation is not null && overlay is null && !_turner.Stopped(_core);
 		IdleClip? idle = null;
-		if (_core.ShownMotion != CreatureMotion.None)
+		if (_core.ShownMotion != CreatureMotion.Idle)
 		{
 			InterruptIdle();
 		}
@@ -529,29 +529,29 @@ public partial class PlayerController : Node
 			// An overlay plays over the base idle its rules pick.
 			InterruptIdle();
 			idle = new IdleClip(IdleView.ClipFor(movingWorld, _core, _creature,
-				IdleRules.OverlayBaseId(movingWorld, _core)), true, false, TurnAnimationKind.None);
+				IdleRules.OverlayBaseId(movingWorld, _core)), true, false, TurnAnimationKind.Other);
 		}
 		else
 		{
-			idle = Standing(IdleRole.Action, dt);
+			idle = Standing(IdleRole.Other, dt);
 		}
-		InjuredMotionClip? injured = !scripted && _core.ShownMotion != CreatureMotion.None
-			? InjuredMotion(_core.ShownMotion == CreatureMotion.Run)
+		InjuredMotionClip? injured = !scripted && _core.ShownMotion != CreatureMotion.Idle
+			? InjuredMotion(_core.ShownMotion == CreatureMotion.Running)
 			: null;
-		MotionClipChoice? motionClip = !scripted && _core.ShownMotion != CreatureMotion.None
-			? MotionChoice(_core.ShownMotion == CreatureMotion.Run, injured)
+		MotionClipChoice? motionClip = !scripted && _core.ShownMotion != CreatureMotion.Idle
+			? MotionChoice(_core.ShownMotion == CreatureMotion.Running, injured)
 			: null;
 		string clip = scripted
 			? _core.Animation!
 			: motionClip?.Name ?? idle?.Name ?? "pause1";
 		TurnAnimationKind turningKind = scripted
-			? _core.World is { } turning ? VisualTurning.Classify(turning, _core, clip) : TurnAnimationKind.Walk
+			? _core.World is { } turning ? VisualTurning.Classify(turning, _core, clip) : TurnAnimationKind.Other
 			: _core.ShownMotion switch
 		{
-			CreatureMotion.Walk => TurnAnimationKind.Walk,
+			CreatureMotion.Walking => TurnAnimationKind.Other,
 			// Only a plain run turns as a run; any other run turns as a walk.
-			CreatureMotion.Run => motionClip?.PlainRun == true ? TurnAnimationKind.Run : TurnAnimationKind.Walk,
-			_ => idle?.Kind ?? TurnAnimationKind.None
+			CreatureMotion.Running => motionClip?.PlainRun == true ? TurnAnimationKind.Running : TurnAnimationKind.Other,
+			_ => idle?.Kind ?? TurnAnimationKind.Other
 		};
 		// A snap made during the actions jumps the model straight to the new facing instead of
 		// playing a turn clip toward it.
@@ -581,7 +581,7 @@ public partial class PlayerController : Node
 				restart: false);
 		}
 		else if (motionClip is not null && _core.PathMotion
-			&& _core.ShownMotion == CreatureMotion.Run && !_core.StealthMovement)
+			&& _core.ShownMotion == CreatureMotion.Running && !_core.StealthMovement)
 		{
 			// A run along a path goes through the path-run player with its walk and start clips.
 			bool plain = motionClip.Value.PlainRun;
@@ -592,7 +592,7 @@ public partial class PlayerController : Node
 		else if (scripted && _core.ReactionPlayedOut)
 		{
 			// A played-out reaction holds its loop rather than falling back to an ambient one.
-			_creature.Play(_idle.ReactionLoop(_core.World, _core, _creature, IdleRole.Action), true);
+			_creature.Play(_idle.ReactionLoop(_core.World, _core, _creature, IdleRole.Other), true);
 		}
 		else
 		{
@@ -602,7 +602,6 @@ public partial class PlayerController : Node
 				: _creature.Resolve(clip) is { Clip.Length: > 0 } walk ? _core.MotionClipRate(walk.Clip.Length) : 1f;
 			_creature.Play(clip, loop: !scripted || _core.AnimationLoops,
 				restart: started && scripted,
-				holdOnFinish: started && scripted && !_core.AnimationLoops && _core.AnimationOverLoop,
 				rate: rate);
 		}
 		_creature.PlayOverlay(overlay, _core.AnimationLoops, _core.AnimationSerial, _core.AnimationOverlayCut);
@@ -624,7 +623,7 @@ public partial class PlayerController : Node
 	/// <summary>Plays the standing idle, or a turn-in-place clip while the body turns.</summary>
 	void PlayStanding(float dt)
 	{
-		IdleClip standing = Standing(IdleRole.Ambient, dt);
+		IdleClip standing = Standing(IdleRole.Keyboard, dt);
 		string? turn = Turn(dt, standing.Kind);
 		if (turn is not null)
 		{
@@ -709,7 +708,7 @@ public partial class PlayerController : Node
 
 	/// <summary>A held gameplay action, or its default key when no bindings are set.</summary>
 	bool Held(string action, Key fallback) =>
-		Keys?.IsHeld(action, Pelbenia.Core.Game.InputContexts.Gameplay) ?? Godot.Input.IsKeyPressed(fallback);
+		Keys?.IsHeld(action, Pelbenia.Core.Game.InputContexts.PC) ?? Godot.Input.IsKeyPressed(fallback);
 
 	public KeyBindings? Keys { get; set; }
 
@@ -721,7 +720,7 @@ public partial class PlayerController : Node
 		// Godot's forward is -Z, so the flat forward is negated to land on the same heading
 		// convention as the creature's facing.
 		_cameraHeading = MathF.Atan2(-flat.X, -flat.Z);
-		bool walking = Keys?.IsHeld("WALKMODIFY", Pelbenia.Core.Game.InputContexts.Gameplay) ?? false;
+		bool walking = Keys?.IsHeld("WALKMODIFY", Pelbenia.Core.Game.InputContexts.PC) ?? false;
 		// The drive parameters reload only when the movement factor changes.
 		if (_core.MovementFactorClamped != _driveFactor)
 			UpdateFocusHeight();
@@ -866,7 +865,7 @@ public partial class PlayerController : Node
 		bool stealth = _core.StealthMovement;
 		MovementClip clip = KeyboardMovement.ClipFor(speed, _driveParameters, stealth);
 		// A neutral drive speed plays the ambient idle and leaves the idle running.
-		if (clip == MovementClip.Neutral) { PlayIdle(Standing(IdleRole.Ambient, dt)); return; }
+		if (clip == MovementClip.Idle) { PlayIdle(Standing(IdleRole.Keyboard, dt)); return; }
 		InterruptIdle();
 		// The clip speed is derived from the drive speed and used only for the playback rate. The
 		// run or walk choice is made from the raw speed above.
@@ -896,15 +895,15 @@ public partial class PlayerController : Node
 		float speed = walking ? _core.EffectiveWalkSpeed : _core.EffectiveRunSpeed;
 		var step = _path!.Step(world, _core, _position, _path.FrameDistance(_core, _position, speed, dt),
 			_pathTarget, 0, false);
-		// NoMove still counts as moving along the path for the leader flag. Only Arrived, Done and
-		// Failed clear it.
-		_core.LeaderPathMoving = step.Status is PathStepStatus.Moving or PathStepStatus.NoMove;
+		// WalkmeshBlocked still counts as moving along the path for the leader flag. Only Arrived,
+		// DestinationOccupied and Aborted clear it.
+		_core.LeaderPathMoving = step.Status is PathStepStatus.Moving or PathStepStatus.WalkmeshBlocked;
 		_position = step.Position;
 		if (step.Direction != System.Numerics.Vector2.Zero)
 			_facing = MathF.Atan2(-step.Direction.X, step.Direction.Y);
 		// A limping run turns as a walk.
-		Turn(dt, walking || InjuredMotion(true)?.Name is not null ? TurnAnimationKind.Walk : TurnAnimationKind.Run);
-		if (step.Status is PathStepStatus.Moving or PathStepStatus.NoMove)
+		Turn(dt, walking || InjuredMotion(true)?.Name is not null ? TurnAnimationKind.Other : TurnAnimationKind.Running);
+		if (step.Status is PathStepStatus.Moving or PathStepStatus.WalkmeshBlocked)
 		{
 			// The speed this frame actually moved over the ground.
 			float frameSpeed = dt > 0
@@ -934,16 +933,16 @@ public partial class PlayerController : Node
 		switch (step.Status)
 		{
 			case PathStepStatus.Arrived:
-			case PathStepStatus.Done:
+			case PathStepStatus.DestinationOccupied:
 				Arrive();
 				break;
-			case PathStepStatus.Failed:
+			case PathStepStatus.Aborted:
 				Fail(true);
 				break;
 			default:
-				// A NoMove step that still shifts the body resets the stuck time, as any Moving
+				// A WalkmeshBlocked step that still shifts the body resets the stuck time, as any Moving
 				// step does.
-				if (step.Status == PathStepStatus.NoMove && Vector3.DistanceSquared(before, _position) < 1e-6f)
+				if (step.Status == PathStepStatus.WalkmeshBlocked && Vector3.DistanceSquared(before, _position) < 1e-6f)
 				{
 					_stuck += dt;
 					if (_stuck > StuckTime) Fail(false);
@@ -1006,7 +1005,7 @@ public partial class PlayerController : Node
 		Action<bool>? done = _onFail;
 		CancelPath();
 		InterruptIdle();
-		PlayIdle(Standing(IdleRole.Ambient, 0));
+		PlayIdle(Standing(IdleRole.Keyboard, 0));
 		done?.Invoke(aborted);
 	}
 
@@ -1016,7 +1015,7 @@ public partial class PlayerController : Node
 		Action? done = _onArrive;
 		CancelPath();
 		InterruptIdle();
-		PlayIdle(Standing(IdleRole.Ambient, 0));
+		PlayIdle(Standing(IdleRole.Keyboard, 0));
 		done?.Invoke();
 	}
 

@@ -109,7 +109,7 @@ public partial class WeatherView : Node3D
 
     // The compatibility renderer always takes the compatibility
     // weather; otherwise the player's option decides.
-    private WeatherMode Mode => RenderPath.Compatibility ? WeatherMode.Compatibility : _world.Data.Options.Pelbenia.Weather;
+    private WeatherMode Mode => RenderPath.Compatibility ? WeatherMode.Original : _world.Data.Options.Pelbenia.Weather;
 
     public override void _Process(double delta)
     {
@@ -225,8 +225,8 @@ public partial class WeatherView : Node3D
         {
             return;
         }
-        // Streak lengths and the haze are drawn only in the Current mode.
-        var lengths = set.Mode == WeatherMode.Current;
+        // Streak lengths and the haze are drawn only in the Enhanced mode.
+        var lengths = set.Mode == WeatherMode.Enhanced;
         var streaks = lengths && effect.Streaks;
         var layers = effect.Layers(set.Mode);
         // Empty layers are skipped, so Flakes counts only drawn flakes.

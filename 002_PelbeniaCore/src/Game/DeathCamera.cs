@@ -102,6 +102,37 @@ public sealed class DeathCamera
     public bool WallHit { get; private set; }
 
     /// <summary>
+    /// One frame of the wipe: the orbit runs on, the yaw eases after it, the
+    /// look point follows the corpse's root and eases back to its height, the
+    /// pitch eases toward the one the eye sees the look point at, and the eye
+    /// backs off to <see cref="WantedDistance"/> along the back axis, kept
+    /// <see cref="WallMargin"/> short of the first wall there.
+    /// </summary>
+    public void Update(float dt, Vector3 targetRoot, ICameraWallCast walls)
+    {
+        Orbit = WrapHalf(Orbit + OrbitSpeed * dt);
+        Yaw = WrapHalf(Yaw + WrapHalf(Orbit - Yaw) * Ease(YawEase, dt));
+        float height = LookPoint.Z - targetRoot.Z;
+        LookHeight = height + (StartLookHeight - height) * Ease(LookHeightEase, dt);
+        LookPoint = targetRoot + new Vector3(0f, 0f, LookHeight);
+        Vector3 offset = Eye - LookPoint;
+        float distance = offset.Length();
+        // An eye on the look point has no pitch to see, so the pitch holds.
+        if (distance > 1e-6f)
+        {
+            float seen = MathF.Acos(Math.Clamp(offset.Z / distance, -1f, 1f)) * 57.2957764f;
+            Pitch += (seen - Pitch) * Ease(PitchEase, dt);
+        }
+        distance += (WantedDistance - distance) * Ease(DistanceEase, dt);
+        Vector3 back = BackAxis(Yaw, Pitch);
+        WallHit = walls.Cast(LookPoint, LookPoint + back * (distance + WallMargin), out Vector3 hit, out _);
+        Eye = LookPoint + back * (WallHit ? Math.Max(0f, Vector3.Distance(LookPoint, hit) - WallMargin) : distance);
+    }
+
+    /// <summary>The share of the gap a per-second ease closes in <paramref name="dt"/>.</summary>
+    private static float Ease(float perSecond, float dt) => Math.Clamp(perSecond * dt, 0f, 1f);
+
+    /// <summary>
     /// The back axis from a camera yaw/pitch in degrees.
     /// </summary>
     public static Vector3 BackAxis(float yaw, float pitch)

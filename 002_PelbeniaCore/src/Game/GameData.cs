@@ -335,7 +335,7 @@ public sealed class GameData
     /// <summary>A <c>.wav</c> by resource name: from the streamed sound folders if a file there carries that name, else out of the resources.</summary>
     public SoundFile TryReadSound(string resRef)
         => resRef.Length == 0 ? null : Decode((_streamedSounds ??= Task.FromResult(IndexStreamedSounds())).Result.TryGetValue(resRef, out string path)
-            ? File.ReadAllBytes(path) : Resources.TryRead(new ResourceId(resRef, ResourceType.Wav)));
+            ? File.ReadAllBytes(path) : Resources.TryRead(new ResourceId(resRef, ResourceType.Wav)), resRef);
 
     /// <summary>Whether <see cref="TryReadSound"/> would find a sound for this reference.</summary>
     public bool SoundExists(string resRef)
@@ -343,7 +343,7 @@ public sealed class GameData
             || Resources.Contains(new ResourceId(resRef, ResourceType.Wav)));
 
     /// <summary>A spoken line by resource name, from a file in the voice folder.</summary>
-    public SoundFile TryReadVoice(string resRef) => Decode(VoiceFile(resRef) is { } path ? File.ReadAllBytes(path) : null);
+    public SoundFile TryReadVoice(string resRef) => Decode(VoiceFile(resRef) is { } path ? File.ReadAllBytes(path) : null, resRef);
 
     /// <summary>Whether <see cref="TryReadVoice"/> would find bytes for this reference.</summary>
     public bool VoiceExists(string resRef) => VoiceFile(resRef) != null;
@@ -384,7 +384,7 @@ public sealed class GameData
             _sampleFolders ??= IndexFolders(SearchOption.TopDirectoryOnly, mp3: false, "streammusic", "streamwaves");
             if (_sampleFolders.TryGetValue(resRef, out string path)) bytes = File.ReadAllBytes(path);
         }
-        return Decode(bytes ?? Resources.TryRead(new ResourceId(resRef, ResourceType.Wav)));
+        return Decode(bytes ?? Resources.TryRead(new ResourceId(resRef, ResourceType.Wav)), resRef);
     }
 
     /// <summary>Where <see cref="TryReadSample"/> found this sample: a file's path, or the priority of the resource that holds it.</summary>
@@ -401,10 +401,10 @@ public sealed class GameData
     }
 
     /// <summary>Decodes sound bytes, or <c>null</c> when they aren't a sound the decoder can read.</summary>
-    private static SoundFile Decode(byte[] bytes)
+    private static SoundFile Decode(byte[] bytes, string name)
     {
         if (bytes == null) return null;
-        try { return SoundFile.Read(bytes); }
+        try { var sound = SoundFile.Read(bytes); sound.Name = name; return sound; }
         catch (Exception e) when (e is InvalidDataException or ArgumentException or IndexOutOfRangeException) { return null; }
     }
 

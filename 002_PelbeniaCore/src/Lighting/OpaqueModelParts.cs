@@ -1,6 +1,7 @@
 using System.Numerics;
 
 using Pelbenia.Core.Formats.Mdl;
+using Pelbenia.Core.Formats.Textures;
 
 namespace Pelbenia.Core.Lighting;
 
@@ -12,6 +13,38 @@ public static class OpaqueModelParts
 {
 	/// <summary>How many samples a whole mesh may take before the grid is spread out.</summary>
 	public const int MaxSamples = 65_536;
+
+	/// <summary>
+	/// Whether a texture's level-0 alpha is solid (fully opaque) at every grid point under the
+	/// faces the uvs cover, so a part with a transparent texture can be drawn opaque. A texture
+	/// whose level 0 has no alpha below full is solid; a mesh without uvs, or with no face that
+	/// takes a sample, is not.
+	/// </summary>
+	public static bool FootprintIsSolid(TextureData texture, Vector2[]? uv, MdlFace[] faces)
+	{
+		if (uv == null || uv.Length == 0)
+		{
+			return false;
+		}
+		if (texture.LevelZeroAlphaStats.Min == 255)
+		{
+			return true;
+		}
+		var alpha = texture.LevelZeroAlphaMap;
+		int width = texture.Width, height = texture.Height;
+		float step = SampleStep(width, height, uv, faces);
+		int sampled = 0;
+		foreach (var face in faces)
+		{
+			var (count, clipped) = FaceSamples(alpha, width, height, uv, face, 1f, step);
+			if (clipped > 0)
+			{
+				return false;
+			}
+			sampled += count;
+		}
+		return sampled > 0;
+	}
 
 	/// <summary>
 	/// The grid spacing, in texels, shared by every face of a mesh: one texel, widened so the

@@ -271,6 +271,11 @@ public static class ModChoices
         return IsOn(settings, entry) ? settings : SetWithRequirements(catalog, requirements, settings, entry, true);
     }
 
+    // A configure window's answer: whether the mod may keep several parts,
+    // then its parts, with what they bring on and what they turn off.
+    public static ModSettings ConfiguredWithDependencies(ModCatalog catalog, ModRequirements requirements, ModSettings settings, ModEntry entry, IEnumerable<string> chosen, bool multiple) =>
+        SetSubmods(catalog, requirements, SetAllowsMultiple(settings, entry.Id, multiple), entry, chosen);
+
     // The parts that the mod and what it needs require of other mods and that
     // are not already chosen: on a mod that is on without the part, or on a
     // mod that is off and would not get the part by default.

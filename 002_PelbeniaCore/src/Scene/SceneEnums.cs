@@ -42,6 +42,7 @@ public enum HazeRules {
 public enum PipelineClass : byte {
     Dynamic,
     Static,
+    Text,
 }
 
 public enum PipelineDraw : byte {

@@ -12,4 +12,14 @@ public sealed record UpdateRelease(
     string Sha256,
     string Notes,
     string Published,
-    UpdateAsset? Linux);
+    UpdateAsset? Linux)
+{
+    /// <summary>
+    /// The download for the running system: the Linux package on Linux, the installer on Windows;
+    /// null where the release has none for it.
+    /// </summary>
+    public UpdateAsset? ForThisPlatform =>
+        OperatingSystem.IsLinux() ? Linux
+        : OperatingSystem.IsWindows() ? new UpdateAsset(Url, Size, Sha256)
+        : null;
+}

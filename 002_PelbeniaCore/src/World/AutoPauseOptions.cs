@@ -45,4 +45,24 @@ public sealed class AutoPauseOptions
         length = index < 0 ? 0 : PauseControlToken.Length;
         return index >= 0;
     }
+
+    /// <summary>
+    /// A pause line without the pause control it names, the brackets around it included; the line
+    /// as it is where it names none.
+    /// </summary>
+    public static string WithoutKeyHint(string raw)
+    {
+        if (!FindPauseControl(raw, out int start, out int length))
+            return raw;
+        int end = start + length;
+        if (start > 0 && end < raw.Length && raw[start - 1] is '(' or '[' && raw[end] is ')' or ']')
+        {
+            start--;
+            end++;
+        }
+        return (raw[..start].TrimEnd() + " " + raw[end..].TrimStart()).Trim();
+    }
+
+    /// <summary>Whether the pause shows the line telling how to unpause: the plain paused reason does.</summary>
+    public static bool ShowsPressLine(int reason) => reason == PausedStrRef;
 }

@@ -272,7 +272,7 @@ public sealed partial class GameWorld
     public static int TutorialRowCount(GameKind game) => game == GameKind.TSL ? TslTutorialRows : TutorialRows;
 
     // A tutorial opens while pop-ups are on and no dialog runs, for a row of the game's table not shown before
-    internal static bool TutorialAllowed(GameData data, bool popups, HashSet<int> shown, bool dialog, int row)
+    public static bool TutorialAllowed(GameData data, bool popups, HashSet<int> shown, bool dialog, int row)
         => popups && !dialog && row >= 0 && row < TutorialRowCount(data.Install.Game) && !shown.Contains(row);
 
     public static int TutorialSeenBytes(GameKind game) => game == GameKind.TSL ? 33 : 6;

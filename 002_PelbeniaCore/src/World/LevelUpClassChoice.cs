@@ -48,6 +48,17 @@ public sealed class LevelUpClassChoice
         return true;
     }
 
+    /// <summary>
+    /// The class box's answer: yes takes the first class left; no drops it, and takes the last one
+    /// left. False while the choice is still open, so the box asks again over what remains.
+    /// </summary>
+    public bool Answer(bool yes)
+    {
+        if (!yes)
+            _remaining.RemoveAt(0);
+        return (yes || _remaining.Count == 1) && Choose(First);
+    }
+
     public string SlotText(int slot, Func<int, string> className)
     {
         (int classId, int levels) = Creature.Classes[slot];

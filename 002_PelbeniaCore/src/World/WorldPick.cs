@@ -226,6 +226,33 @@ public static class WorldPick
     }
 
     /// <summary>
+    /// Tests the segment against each mesh's triangles in the space of its posed node, after
+    /// inverting that node's matrix. The segment's fraction is the same in every space, so
+    /// <paramref name="best"/> narrows across the meshes and <paramref name="hitMesh"/> is the
+    /// nearest one hit; both are left as they were when nothing nearer is hit.
+    /// </summary>
+    public static bool IntersectPosed(ModelPickGeometry geometry, ReadOnlySpan<Matrix4x4> nodes,
+        Vector3 start, Vector3 end, ref float best, ref PickMesh? hitMesh)
+    {
+        bool hit = false;
+        foreach (PickMesh mesh in geometry.Meshes)
+        {
+            // A node index outside the pose or a matrix that cannot be inverted skips that mesh.
+            if ((uint)mesh.NodeIndex >= (uint)nodes.Length
+                || !Matrix4x4.Invert(nodes[mesh.NodeIndex], out Matrix4x4 inverse))
+            {
+                continue;
+            }
+            if (Intersect(mesh, Vector3.Transform(start, inverse), Vector3.Transform(end, inverse), ref best))
+            {
+                hitMesh = mesh;
+                hit = true;
+            }
+        }
+        return hit;
+    }
+
+    /// <summary>
     /// Ahead of the eye toward the leader, and within 30 units of the leader in XY.
     /// </summary>
     public static bool FallbackInRange(Vector3 obj, Vector3 eye, Vector3 leader)

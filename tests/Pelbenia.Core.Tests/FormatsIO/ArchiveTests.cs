@@ -73,11 +73,12 @@ public sealed class ArchiveTests : IDisposable
     [Fact]
     public void RefusesWhatBreaksTheLimits()
     {
-        Assert.Throws<InvalidDataException>(() => SafeArchive.ExtractZip(Zip(("../out.txt", 1)), _folder, Limits()));
+        string inner = Directory.CreateDirectory(Path.Combine(_folder, "in")).FullName;
+        Assert.Throws<InvalidDataException>(() => SafeArchive.ExtractZip(Zip(("../out.txt", 1)), inner, Limits()));
         Assert.Throws<InvalidDataException>(() => SafeArchive.ExtractZip(Zip(("big.bin", 1001)), _folder, Limits()));
         var full = Assert.Throws<NotEnoughSpaceException>(() => SafeArchive.ExtractZip(Zip(("a.bin", 500)), _folder, Limits(free: 550)));
         Assert.Equal(600, full.Needed);
         Assert.False(File.Exists(Path.Combine(_folder, "a.bin")));
-        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(_folder)!, "out.txt")));
+        Assert.False(File.Exists(Path.Combine(_folder, "out.txt")));
     }
 }

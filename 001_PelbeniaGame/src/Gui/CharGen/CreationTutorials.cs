@@ -17,7 +17,7 @@ public sealed class CreationTutorials(GameData data, TutorialWindow window) : IS
 
     public void Show(int row, Action closed = null)
     {
-        if (!GameWorld.TutorialAllowed(_data, _data.Options.Game.TutorialPopups, Shown, replay: false, row))
+        if (!GameWorld.TutorialAllowed(_data, _data.Options.Game.TutorialPopups, Shown, dialog: false, row))
         {
             // A refused popup still runs its follow-up at once, so callers need not know whether
             // it showed.

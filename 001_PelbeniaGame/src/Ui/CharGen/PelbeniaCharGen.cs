@@ -126,7 +126,7 @@ public sealed class PelbeniaCharGen
 
     private string Text(string layout, string tag, string fallback)
     {
-        GuiLabel? label = _context.Gui.GameLayout(layout)?.Find(tag);
+        GuiControl? label = _context.Gui.GameLayout(layout)?.Find(tag);
         string? text = label?.Text is { } t ? _context.Gui.Text(t) : null;
         // A missing layout, missing label or empty text all fall back to the given string.
         return text is { Length: > 0 } ? text : fallback;
@@ -171,14 +171,14 @@ public sealed class PelbeniaCharGen
             SetHeader(CharGenText.GenderClass(gender, _context.ClassName(character.ClassId)));
         }
         string accept = _context.String(236);
-        if (_session.Panel == CharGenPanel.None)
+        if (_session.Panel == CharGenPanel.QuickOrCustom)
         {
             SetPrompts((new Prompt(accept, PadButton.South, null, InputContexts.PCGUI, "RETURN", null), () => _main!.HandleNav(UiNavCommand.Accept)),
                 (new Prompt(Text("qorcpnl", "BTN_BACK", GameStrings.Get(GameWords.Cancel)), PadButton.East, null, InputContexts.PCGUI, "ESC", null), () => QuickOrCustomBack?.Invoke()));
         }
         else
         {
-            string panel = _session.Panel == CharGenPanel.QuickStatistics ? "quickpnl" : "custpnl";
+            string panel = _session.Panel == CharGenPanel.Quick ? "quickpnl" : "custpnl";
             SetPrompts((new Prompt(accept, PadButton.South, null, InputContexts.PCGUI, "RETURN", null), () => _main!.PressCurrentStep()),
                 (new Prompt(Text(panel, "BTN_BACK", GameStrings.Get(GameWords.Back)), PadButton.East, null, InputContexts.PCGUI, "ESC", null) { Disabled = _session.Progress.Step == 0 }, () => { if (_session.Progress.Step > 0) Click(PanelBack); }),
                 (new Prompt(Text(panel, "BTN_CANCEL", GameStrings.Get(GameWords.Cancel)), PadButton.West, null, InputContexts.PCGUI, null, MouseInput.Right), () => Click(PanelCancel)));
@@ -593,10 +593,10 @@ public sealed class PelbeniaCharGen
                 // panel.
                 if (command == UiNavCommand.Back)
                 {
-                    if (_session.Panel == CharGenPanel.None) QuickOrCustomBack?.Invoke();
+                    if (_session.Panel == CharGenPanel.QuickOrCustom) QuickOrCustomBack?.Invoke();
                     else PanelBack?.Invoke();
                 }
-                else if (command == UiNavCommand.Secondary && _session.Panel != CharGenPanel.None)
+                else if (command == UiNavCommand.Secondary && _session.Panel != CharGenPanel.QuickOrCustom)
                 {
                     PanelCancel?.Invoke();
                 }
@@ -624,7 +624,7 @@ public sealed class PelbeniaCharGen
     /// <summary>
     /// Whether this build hosts the step screens in the menu chrome.
     /// </summary>
-    public static bool HostsStepScreens => PelbeniaUi.Uses(UiScreen.CharGenStep);
+    public static bool HostsStepScreens => PelbeniaUi.Uses(UiScreen.CharGenSteps);
 
     /// <summary>
     /// Opens a creation step in the menu chrome, hosted in the content well. `done` runs when

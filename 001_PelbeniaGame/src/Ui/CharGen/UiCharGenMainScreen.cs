@@ -149,7 +149,7 @@ public partial class UiCharGenMainScreen : Control
         _quick.MouseFilter = _custom.MouseFilter = pad ? MouseFilterEnum.Ignore : MouseFilterEnum.Stop;
         foreach (var button in _stepButtons)
             button.MouseFilter = pad ? MouseFilterEnum.Ignore : button.MouseFilter;
-        if (_session?.Panel == CharGenPanel.Qorc)
+        if (_session?.Panel == CharGenPanel.QuickOrCustom)
         {
             if (pad && _qorcFocus < 0)
                 SetQorcFocus(0, false);
@@ -183,7 +183,7 @@ public partial class UiCharGenMainScreen : Control
                 CharacterScreen.SceneAnimationFor(50), "camerahook");
         }
 
-        bool qorc = _session.Panel == CharGenPanel.Qorc;
+        bool qorc = _session.Panel == CharGenPanel.QuickOrCustom;
         _qorc.Visible = qorc;
         _steps.Visible = !qorc;
         if (qorc)
@@ -207,7 +207,7 @@ public partial class UiCharGenMainScreen : Control
     // and stacked below it; only the current step can be pressed.
     void RefreshSteps()
     {
-        if (_session.Panel == CharGenPanel.Qorc) return;
+        if (_session.Panel == CharGenPanel.QuickOrCustom) return;
         var names = _session.Panel == CharGenPanel.Quick ? _quickNames : _customNames;
         // Buttons are only ever added, never freed; switching from the custom list to a shorter
         // quick list hides the extra buttons in the loop below.
@@ -303,7 +303,7 @@ public partial class UiCharGenMainScreen : Control
     /// press is ignored. Returns whether it consumed the key.</summary>
     internal bool HandleKey(InputEventKey key)
     {
-        if (_session.Panel == CharGenPanel.Qorc)
+        if (_session.Panel == CharGenPanel.QuickOrCustom)
         {
             switch (key.Keycode)
             {
@@ -338,7 +338,7 @@ public partial class UiCharGenMainScreen : Control
 
     internal bool HandleNav(UiNavCommand command)
     {
-        if (_session.Panel == CharGenPanel.Qorc)
+        if (_session.Panel == CharGenPanel.QuickOrCustom)
         {
             switch (command)
             {
@@ -381,7 +381,7 @@ public partial class UiCharGenMainScreen : Control
             .Append(character is null ? "" : _context.ClassName(character.ClassId)).Append("\" portrait=").Append(character?.Portrait ?? -1)
             .Append(" str=").Append(_abilities[0].Value).Append(" vit=").Append(_vitality.Value)
             .Append(" will=").Append(_will.Value);
-        if (_session.Panel == CharGenPanel.Qorc)
+        if (_session.Panel == CharGenPanel.QuickOrCustom)
         {
             output.Append(" focus=").Append(_qorcFocus switch { 0 => "Quick", 1 => "Custom", _ => "-" })
                 .Append(" help=\"").Append(_help.Text.Length > 40 ? _help.Text[..40] : _help.Text).Append('"');

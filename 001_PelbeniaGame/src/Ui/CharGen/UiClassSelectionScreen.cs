@@ -134,7 +134,7 @@ namespace Pelbenia.Game.Ui.CharGen
             for (int i = 0; i < _views.Length; i++) _views[i]?.SetState(i == _session.HighlightedClass);
             // The text follows DescribedClass, which can differ from the highlighted index.
             ClassSlot chosen = CharacterCreation.SlotsFor(_context.Data.Install.Game)[_session.DescribedClass];
-            string subrace = _context.String(chosen.Gender == Genders.Female ? 646 : 647);
+            string subrace = _context.String(chosen.Gender == 0 ? 646 : 647);
             _className.Text = CharGenText.GenderClass(subrace, _context.ClassName(chosen.ClassId));
             _description.Text = _context.String(chosen.DescriptionStrRef);
         }

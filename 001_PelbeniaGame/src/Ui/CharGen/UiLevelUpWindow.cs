@@ -150,7 +150,7 @@ public sealed partial class UiLevelUpWindow : Node, IUiStepHost {
 				_stepButtons[i] = button;
 				button.Glyphs = _glyphs;
 				button.Pressed += _ => ChooseRow(row, sound: true);
-				button.Hovered += _ => { if (!button.Disabled) GuiControlNode.PlaySound(GuiSounds.FocusHover); };
+				button.Hovered += _ => { if (!button.Disabled) GuiControlNode.PlaySound(GuiSound.Focus); };
 				// The button's step name is kept as metadata because ShowOverview rebuilds the
 				// label from it on every show; reading the label back would stack the running
 				// numbers. The gui text is used only when the tag resolves to a non-empty string,
@@ -163,7 +163,7 @@ public sealed partial class UiLevelUpWindow : Node, IUiStepHost {
 			_back.Glyphs = _glyphs;
 			_back.Label = panel?.Find("BTN_BACK")?.Text is { } tag && _gui.Text(tag) is { Length: > 0 } named ? named : GameStrings.Get(GameWords.Back);
 			_back.Pressed += _ => PressBack(sound: true);
-			_back.Hovered += _ => { if (!_back.Disabled) GuiControlNode.PlaySound(GuiSounds.FocusHover); };
+			_back.Hovered += _ => { if (!_back.Disabled) GuiControlNode.PlaySound(GuiSound.Focus); };
 		}
 
 		// The labels are maincg's own where it has them, the shipped words otherwise.
@@ -181,12 +181,12 @@ public sealed partial class UiLevelUpWindow : Node, IUiStepHost {
 			("Fortitude", Tag("LBL_FORTITUDE", GameStrings.Get(GameWords.Fortitude))),
 			("Reflex", Tag("LBL_REFLEX", GameStrings.Get(GameWords.Reflex))),
 			("Will", Tag("LBL_WILL", GameStrings.Get(GameWords.Will))),
-			("Abilities/STR", Tag("STR_LBL", CharGenText.AbilityName(Ability.Str))),
-			("Abilities/DEX", Tag("DEX_LBL", CharGenText.AbilityName(Ability.Dex))),
-			("Abilities/CON", Tag("CON_LBL", CharGenText.AbilityName(Ability.Con))),
-			("Abilities/INT", Tag("INT_LBL", CharGenText.AbilityName(Ability.Int))),
-			("Abilities/WIS", Tag("WIS_LBL", CharGenText.AbilityName(Ability.Wis))),
-			("Abilities/CHA", Tag("CHA_LBL", CharGenText.AbilityName(Ability.Cha))),
+			("Abilities/STR", Tag("STR_LBL", CharGenText.AbilityName(Ability.Strength))),
+			("Abilities/DEX", Tag("DEX_LBL", CharGenText.AbilityName(Ability.Dexterity))),
+			("Abilities/CON", Tag("CON_LBL", CharGenText.AbilityName(Ability.Constitution))),
+			("Abilities/INT", Tag("INT_LBL", CharGenText.AbilityName(Ability.Intelligence))),
+			("Abilities/WIS", Tag("WIS_LBL", CharGenText.AbilityName(Ability.Wisdom))),
+			("Abilities/CHA", Tag("CHA_LBL", CharGenText.AbilityName(Ability.Charisma))),
 		}) {
 			// The true flag falls on Vitality, Fortitude and STR, the first rows of the three
 			// groups in the table.
@@ -287,12 +287,12 @@ public sealed partial class UiLevelUpWindow : Node, IUiStepHost {
 		Set("Fortitude", CharacterScreenRules.BaseSave(_world, c, CharacterRules.Save.Fortitude).ToString());
 		Set("Reflex", CharacterScreenRules.BaseSave(_world, c, CharacterRules.Save.Reflex).ToString());
 		Set("Will", CharacterScreenRules.BaseSave(_world, c, CharacterRules.Save.Will).ToString());
-		Set("Abilities/STR", c.Abilities[(int)Ability.Str].ToString());
-		Set("Abilities/DEX", c.Abilities[(int)Ability.Dex].ToString());
-		Set("Abilities/CON", c.Abilities[(int)Ability.Con].ToString());
-		Set("Abilities/INT", c.Abilities[(int)Ability.Int].ToString());
-		Set("Abilities/WIS", c.Abilities[(int)Ability.Wis].ToString());
-		Set("Abilities/CHA", c.Abilities[(int)Ability.Cha].ToString());
+		Set("Abilities/STR", c.Abilities[(int)Ability.Strength].ToString());
+		Set("Abilities/DEX", c.Abilities[(int)Ability.Dexterity].ToString());
+		Set("Abilities/CON", c.Abilities[(int)Ability.Constitution].ToString());
+		Set("Abilities/INT", c.Abilities[(int)Ability.Intelligence].ToString());
+		Set("Abilities/WIS", c.Abilities[(int)Ability.Wisdom].ToString());
+		Set("Abilities/CHA", c.Abilities[(int)Ability.Charisma].ToString());
 	}
 
 	/// <summary>The footer: the character's name, class levels, and the portrait and points bars.</summary>
@@ -345,7 +345,7 @@ public sealed partial class UiLevelUpWindow : Node, IUiStepHost {
 		if (_session is not { } s || (int)s.Current != row || _steps.IsOpen)
 			return;
 		if (sound)
-			GuiControlNode.PlaySound(GuiSounds.FocusOk);
+			GuiControlNode.PlaySound(GuiSound.Click);
 		StepChosen?.Invoke(s.Current);
 	}
 
@@ -359,7 +359,7 @@ public sealed partial class UiLevelUpWindow : Node, IUiStepHost {
 		if (_steps.IsOpen)
 			return; // The step screen handles its own cancel
 		if (sound)
-			GuiControlNode.PlaySound(GuiSounds.FocusOk);
+			GuiControlNode.PlaySound(GuiSound.Click);
 		BackChosen?.Invoke();
 	}
 
@@ -383,7 +383,7 @@ public sealed partial class UiLevelUpWindow : Node, IUiStepHost {
 		if (_steps.IsOpen)
 			_steps.PromptHovered(index);
 		else
-			GuiControlNode.PlaySound(GuiSounds.FocusHover);
+			GuiControlNode.PlaySound(GuiSound.Focus);
 	}
 
 	/// <summary>A key pressed while the window is up: the step screen takes it on a step; on the overview Enter presses

@@ -44,8 +44,8 @@ public partial class UiPortraitScreen : Control
         // Clicks always count as sounded steps. Hovering only plays the scroll-begin sound.
         _prev.Pressed += _ => Step(-1, sound: true);
         _next.Pressed += _ => Step(+1, sound: true);
-        _prev.Hovered += _ => GuiControlNode.PlaySound(Sfx.ScrollBegin);
-        _next.Hovered += _ => GuiControlNode.PlaySound(Sfx.ScrollBegin);
+        _prev.Hovered += _ => GuiControlNode.PlaySound(GuiSound.Focus);
+        _next.Hovered += _ => GuiControlNode.PlaySound(GuiSound.Focus);
     }
 
     /// <summary>Builds the head viewer: the view and the framed preview it shows. Needs the data, so it is called once it can be had - before the screen is first opened.</summary>
@@ -85,7 +85,7 @@ public partial class UiPortraitScreen : Control
         // Before the session has a portrait choice, a step does nothing at all, not even play its
         // sound.
         if (choice is null) return;
-        if (sound) GuiControlNode.PlaySound(Sfx.ScrollMove);
+        if (sound) GuiControlNode.PlaySound(GuiSound.SelChange);
         choice.Step(by);
         // The chevron stepped with flashes, unless the step made a sound and the cursor already
         // rests on it.
@@ -115,7 +115,7 @@ public partial class UiPortraitScreen : Control
         // The head is built from the player's appearance for this portrait and class.
         Creature? head = _context.Body(ObjectAppearance.PlayerAppearance(_context.Data, choice.Current, character.ClassId), character.ClassId);
         // The camera hook depends on the gender.
-        _head.Preview.Show(head, clip, "default", character.Gender == Gender.Female ? "camerahookf" : "camerahookm");
+        _head.Preview.Show(head, clip, "default", character.Gender == 1 ? "camerahookf" : "camerahookm");
 
         // The idle animations: "pause1" first, then "pause2" or "listen", one to four seconds apart.
         _idle = head is null ? null : new IdleDriver(head, _context.Random,

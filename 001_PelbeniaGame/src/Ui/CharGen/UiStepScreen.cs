@@ -316,10 +316,10 @@ public partial class UiStepScreen : Control
             Skill skill = (Skill)i;
             string iconTag = AbilityText.SkillIcon(_host.Data, i) is { Length: > 0 } skillIcon ? skillIcon : "inone";
             _rows.Add(new UiItemRowData(_host.Gui.Texture(iconTag), SkillName(i), "",
-                step.Usable(skill) ? UiItemRowState.Rest : UiItemRowState.Dim, 1,
+                step.Usable(skill) ? UiItemRowState.Rest : UiItemRowState.CantUse, 1,
                 step.Rank(skill).ToString(),
                 Stepper: new UiStepperData(step.CanLower(skill), step.CanRaise(skill)),
-                Color1: step.IsClassSkill(skill) ? UiColorRole.Highlight : UiColorRole.None));
+                RestText: step.IsClassSkill(skill) ? UiColorRole.ClassSkill : UiColorRole.None));
         }
         _list.SetRows(_rows);
         _list.FocusedIndex = (int)step.Selected;
@@ -379,7 +379,7 @@ public partial class UiStepScreen : Control
     private static UiChainSlotLook Look(ChainStepState step, int id) => id < 0 ? UiChainSlotLook.Rest
         : step.State(id) switch
         {
-            FeatSlotState.Owned or FeatSlotState.Granted => UiChainSlotLook.Owned,
+            FeatSlotState.Known or FeatSlotState.Granted => UiChainSlotLook.Owned,
             FeatSlotState.Chosen => UiChainSlotLook.Chosen,
             FeatSlotState.Available => UiChainSlotLook.Available,
             _ => UiChainSlotLook.Unavailable,
@@ -696,7 +696,7 @@ public partial class UiStepScreen : Control
         }
         // The sound plays only when the highlight moves to another row, not between slots of the
         // same row.
-        bool otherRow = chains.HighlightedAt is not { } at || at.Row != index;
+        bool otherRow = chains.HighlightedAt is not { } at || at.Item1 != index;
         chains.Highlighted = chain[slot];
         if (otherRow)
         {
@@ -708,7 +708,7 @@ public partial class UiStepScreen : Control
     private void OnRowDoubleClicked(int index)
     {
         if (IsOpen && !ModalOpen && Chains is { } chains && chains.Highlighted == _highlightBeforePress
-            && chains.HighlightedAt is { } at && at.Row == index)
+            && chains.HighlightedAt is { } at && at.Item1 == index)
         {
             Act();
         }
@@ -929,8 +929,8 @@ public partial class UiStepScreen : Control
             AttributeStep a => $"selected={a.Selected} score={a.Score(a.Selected)}",
             SkillStep s => $"selected={s.Selected} rank={s.Rank(s.Selected)} usable={(s.Usable(s.Selected) ? 1 : 0)} " +
                            $"classskill={(s.IsClassSkill(s.Selected) ? 1 : 0)} cost={s.Cost(s.Selected)} cap={s.Cap(s.Selected)}",
-            ChainStepState c => $"highlighted={c.Highlighted} slot={(c.HighlightedAt is { } at ? $"{at.Row}/{at.Slot}" : "-")} " +
-                                $"state={(c.Highlighted >= 0 ? c.State(c.Highlighted) : FeatSlotState.Empty)}",
+            ChainStepState c => $"highlighted={c.Highlighted} slot={(c.HighlightedAt is { } at ? $"{at.Item1}/{at.Item2}" : "-")} " +
+                                $"state={(c.Highlighted >= 0 ? c.State(c.Highlighted) : FeatSlotState.Unavailable)}",
             _ => "",
         };
         StringBuilder actions = new();

@@ -173,7 +173,7 @@ public partial class UiButton : UiControl
     // stable; text glyphs are measured at the label size.
     if (glyph.File != null) return 48f;      // 40 px square + 8 px padding
     if (glyph.Text == null) return 0f;
-    return UiFonts.Title.GetStringSize("[" + glyph.Text + "]", size: _size).X + 8f;
+    return UiFonts.Title.GetStringSize("[" + glyph.Text + "]", fontSize: _size).X + 8f;
   }
 
   public override void _Draw()

@@ -117,7 +117,7 @@ public partial class UiOnScreenKeyboard : UiControl, IUiProbeParts
         }
         // Only the four moves reach this point. Every other command returns from inside the
         // switch.
-        GuiControlNode.PlaySound(1);
+        GuiControlNode.PlaySound(GuiSound.Focus);
         QueueRedraw();
         return true;
     }
@@ -133,7 +133,7 @@ public partial class UiOnScreenKeyboard : UiControl, IUiProbeParts
     {
         // Blank filler keys do nothing and play no sound.
         if (_model is not { } m || key.Kind == OnScreenKeyKind.None) return;
-        GuiControlNode.PlaySound(0);
+        GuiControlNode.PlaySound(GuiSound.Click);
         switch (key.Kind)
         {
             case OnScreenKeyKind.Shift: m.ToggleShift(); break;

@@ -42,7 +42,7 @@ public sealed partial class PelbeniaMenu : Node
         registry.RegisterPelbenia(UiScreen.Messages);
         registry.RegisterPelbenia(UiScreen.Options);
         registry.RegisterPelbenia(UiScreen.Abilities);
-        registry.RegisterPelbenia(UiScreen.Party);
+        registry.RegisterPelbenia(UiScreen.PartySelection);
         registry.RegisterPelbenia(UiScreen.Equip);
     }
 
@@ -69,8 +69,8 @@ public sealed partial class PelbeniaMenu : Node
 
     /// <summary>The prompt for switching to another party member.</summary>
     internal static readonly Prompt SwapPrompt =
-        new(Path: "", Pad: PadButton.LeftBumper, ActionId: "ChangeChar",
-            Contexts: InputContexts.PCGUI);
+        new(Label: "", Pad: PadButton.LeftBumper, KeyAction: "ChangeChar",
+            Context: InputContexts.PCGUI);
 
     private MenuTabId _tab;
     private bool _shown;

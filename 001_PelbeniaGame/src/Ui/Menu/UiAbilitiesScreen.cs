@@ -173,7 +173,7 @@ public partial class UiAbilitiesScreen : Control, IUiMenuScreen
         // Rows and focus come from the skill table in the Skills view and from the roster
         // otherwise. The slot is -1 in Skills or when nothing is highlighted.
         return $"abilities: view={View} shown=\"{_session.Shown?.Name}\" powers={(_session.PowersAvailable ? 1 : 0)} rows={(View == AbilitiesView.Skills ? _skills.Rows.Count : _list.Count)} " +
-            $"focused={(View == AbilitiesView.Skills ? _skills.FocusedIndex : _list.FocusedIndex)} slot={(View == AbilitiesView.Skills ? -1 : split is { } s ? s.Slot : -1)} entry=\"{_description.Title}\" " +
+            $"focused={(View == AbilitiesView.Skills ? _skills.FocusedIndex : _list.FocusedIndex)} slot={(View == AbilitiesView.Skills ? -1 : split is { } s ? s.Column : -1)} entry=\"{_description.Title}\" " +
             $"stats=\"{statsText}\" header=\"{_menu?.Shell.Header?.Title}\" prompts=\"{PromptText()}\"";
     }
 
@@ -271,7 +271,7 @@ public partial class UiAbilitiesScreen : Control, IUiMenuScreen
                 string? icon = AbilityText.SkillIcon(_world.Data, row);
                 // A missing or empty skill icon falls back to the "inone" texture.
                 panel.Icon = _gui.Texture(icon is { Length: > 0 } ? icon : "inone");
-                panel.LabelRole = LevelRules.IsClassSkill(_world.Data, creature, (Skill)row) ? UiColorRole.RoleClassSkill : UiColorRole.RosterRowText;
+                panel.LabelRole = LevelRules.IsClassSkill(_world.Data, creature, (Skill)row) ? UiColorRole.ClassSkill : UiColorRole.TitleText;
                 panel.SetStat(CharacterScreenRules.Skill(_world, creature, (Skill)row).Total);
             }
             // The focus is restored from the session, so it survives rebuilding the rows.
@@ -280,9 +280,9 @@ public partial class UiAbilitiesScreen : Control, IUiMenuScreen
         }
 
         IReadOnlyList<FeatChain> chains = _session.ChainRows;
-        Split? split = _session.HighlightedAt;
+        var split = _session.HighlightedAt;
         for (int i = 0; i < chains.Count; i++)
-            _rowData.Add(ChainRow(chains[i], split?.Row == i ? split.Value.Slot : -1));
+            _rowData.Add(ChainRow(chains[i], split?.Row == i ? split.Value.Column : -1));
         _list.SetRows(_rowData);
         // An empty roster has no focus (-1). With no highlighted entry, the first row takes focus.
         _list.FocusedIndex = chains.Count == 0 ? -1 : split?.Row ?? 0;

@@ -99,7 +99,7 @@ public partial class UiArchetypeScreen : Control
         // No count is set yet, so this lays out three hidden cards.
         LayCards();
         UiPopupWindow.Attach(window, _title, null, null, ContentTop, promptsBox,
-            footerPrompts: Prompts, portrait: Portrait);
+            prompts: Prompts, leading: Portrait);
         Prompts.Clickable = true;
     }
 

@@ -118,7 +118,7 @@ public partial class UiCharacterScreen : Control, IUiMenuScreen
             {
                 // Only the first ability row is strong, which sets STR apart from the class rows
                 // above it; the index must stay aligned with the Abilities table.
-                _abilityRows[i] = table.Add("", strong: i == 0);
+                _abilityRows[i] = table.Add("", groupStart: i == 0);
             }
         }
 
@@ -127,7 +127,7 @@ public partial class UiCharacterScreen : Control, IUiMenuScreen
             _vitality = vitals.Add("");
             _force = vitals.Add("");
             _defense = vitals.Add("");
-            _fortitude = vitals.Add("", strong: true);
+            _fortitude = vitals.Add("", groupStart: true);
             _reflex = vitals.Add("");
             _will = vitals.Add("");
         }
@@ -361,7 +361,7 @@ public partial class UiCharacterScreen : Control, IUiMenuScreen
 
         if (sound)
         {
-            GuiControlNode.PlaySound(SoundEffect.MenuFocusChange);
+            GuiControlNode.PlaySound(GuiSound.SelChange);
         }
 
         _focus = index;
@@ -402,7 +402,7 @@ public partial class UiCharacterScreen : Control, IUiMenuScreen
 
         // Focus moves to the pressed button silently, since the select sound follows.
         FocusButton(index, sound: false);
-        GuiControlNode.PlaySound(SoundEffect.MenuSelect);
+        GuiControlNode.PlaySound(GuiSound.Select);
         if (index == 0)
         {
             LevelUp();
@@ -450,7 +450,7 @@ public partial class UiCharacterScreen : Control, IUiMenuScreen
             return;
         }
 
-        GuiControlNode.PlaySound(SoundEffect.MessageBoxOpen);
+        GuiControlNode.PlaySound(2);
         confirm.Show(message, true, Resolve);
         return;
 
@@ -504,7 +504,7 @@ public partial class UiCharacterScreen : Control, IUiMenuScreen
 
     private void OpenScripts()
     {
-        GuiControlNode.PlaySound(SoundEffect.MenuSelect);
+        GuiControlNode.PlaySound(GuiSound.Select);
         if (_world.Leader is not { } target || _menu is null)
         {
             return;
@@ -529,14 +529,14 @@ public partial class UiCharacterScreen : Control, IUiMenuScreen
         // clicks while browsing.
         if (changed || !clicked || MenuPartyControls.Browsing(_world))
         {
-            GuiControlNode.PlaySound(SoundEffect.MenuFocusChange);
+            GuiControlNode.PlaySound(GuiSound.SelChange);
         }
 
         // A click that changes the member outside browsing plays the focus sound a second time, on
         // top of the one above.
         if (changed && clicked && !MenuPartyControls.Browsing(_world))
         {
-            GuiControlNode.PlaySound(SoundEffect.MenuFocusChange);
+            GuiControlNode.PlaySound(GuiSound.SelChange);
         }
 
         ShowCreature();
@@ -644,7 +644,7 @@ public partial class UiCharacterScreen : Control, IUiMenuScreen
         if (_xpBar is not null)
         {
             _xpBar.Value = CharacterScreenRules.ExperienceBarFill(_world, shown);
-            _xpBar.FillRole = _canLevel ? UiColorRole.MenuSelectedFill : UiColorRole.ModalBorder;
+            _xpBar.FillRole = _canLevel ? UiColorRole.LevelUp : UiColorRole.Accent;
         }
         _preview?.Show(
             _owner.CreateCreature(shown),

@@ -63,8 +63,8 @@ public partial class UiCreditsPage : UiControl {
       break;
     case InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left } press when _link.HasPoint(press.Position):
       GuiControlNode.PlaySound(0);
-      ConsoleLog.Print("credits: open " + PelbeniaCreditsText.ResearcherUrl);
-      OS.ShellOpen(PelbeniaCreditsText.ResearcherUrl);
+      ConsoleLog.Print("credits: open " + PelbeniaCreditsText.LinkUrl);
+      OS.ShellOpen(PelbeniaCreditsText.LinkUrl);
       AcceptEvent();
       break;
     case InputEventMouseMotion move:
@@ -95,7 +95,7 @@ public partial class UiCreditsPage : UiControl {
   private static (Font font, int size, UiColorRole role, float alpha) Style(CreditsLineKind kind) => kind switch {
     CreditsLineKind.Title => (UiFonts.Title, TitleSize, UiColorRole.Accent, 1),
     CreditsLineKind.Heading => (UiFonts.Title, HeadingSize, UiColorRole.Accent, 1),
-    CreditsLineKind.Strong => (UiFonts.Body, LineSize, UiColorRole.Accent, 1),
+    CreditsLineKind.Link => (UiFonts.Body, LineSize, UiColorRole.Accent, 1),
     CreditsLineKind.Footer => (UiFonts.Body, FooterSize, UiColorRole.BodyText, FooterAlpha),
     _ => (UiFonts.Body, LineSize, UiColorRole.BodyText, 1),
   };
@@ -112,7 +112,7 @@ public partial class UiCreditsPage : UiControl {
     float screenY = -d.Px(_scroll), start = screenY;
     _link = default;
     foreach (var line in PelbeniaCreditsText.Lines) {
-      if (line.Kind == CreditsLineKind.Blank) {
+      if (line.Kind == CreditsLineKind.Gap) {
         // Blank lines add 0.9 of a body line's height instead of being measured as text.
         screenY += UiFonts.Body.GetHeight(d.FontPx(LineSize)) * GapLines;
         continue;
@@ -123,14 +123,14 @@ public partial class UiCreditsPage : UiControl {
       // Only lines that overlap the visible band are drawn, but every line still advances screenY
       // so the total height stays right.
       if (screenY + lineH > 0 && screenY < top) {
-        var hot = line.Kind == CreditsLineKind.Strong && _linkHovered;
+        var hot = line.Kind == CreditsLineKind.Link && _linkHovered;
         var color = UiStyle.Color(hot ? UiColorRole.FocusBorder : role);
         color.A *= alpha;
         // The baseline is rounded to a whole pixel so glyphs stay sharp while scrolling.
         var baseline = MathF.Round(screenY + font.GetAscent(fpx));
         DrawMultilineString(font, new Vector2(left, baseline), line.Text,
           HorizontalAlignment.Center, width, fpx, -1, color);
-        if (line.Kind == CreditsLineKind.Strong) {
+        if (line.Kind == CreditsLineKind.Link) {
           // Underlined like a link; the clickable area is just this text's own footprint.
           var textW = font.GetStringSize(line.Text, fontSize: fpx).X;
           // This repeats the centring done by DrawMultilineString, so the underline and hit area

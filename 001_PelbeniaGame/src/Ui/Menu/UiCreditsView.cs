@@ -390,7 +390,7 @@ public partial class UiCreditsView : CreditsView
         Font font = line.Heading ? UiFonts.Title : UiFonts.Body;
         // The size is held to at least 1, so a very small scale never asks the font for size zero.
         int size = Math.Max(1, (int)MathF.Round((line.Heading ? HeadingSize : NameSize) * _scale));
-        Color color = UiStyle.Color(line.Heading ? UiColorRole.Text : UiColorRole.Muted);
+        Color color = UiStyle.Color(line.Heading ? UiColorRole.TitleText : UiColorRole.BodyText);
         color.A *= alpha;
         float ascent = font.GetAscent(size);
         // Places the baseline so the glyph box sits in the middle of the line's slot.

@@ -375,7 +375,7 @@ public partial class UiEquipScreen : Control, IUiMenuScreen
             case UiNavCommand.Secondary when _sets:
                 _swap?.Press();
                 return true;
-            case UiNavCommand.Company or UiNavCommand.Scroll:
+            case UiNavCommand.PrevMember or UiNavCommand.NextMember:
                 // Without a menu to map the command, the next member is taken.
                 ChangeLeader(_menu?.MemberFor(command) ?? 1);
                 return true;
@@ -424,6 +424,24 @@ public partial class UiEquipScreen : Control, IUiMenuScreen
         foreach (var prompt in _prompts)
             builder.Append(builder.Length > 0 ? ", " : "").Append(prompt.Label).Append(prompt.Disabled ? " (disabled)" : "");
         return builder.ToString();
+    }
+
+    // The header names the focused slot as the shown character calls it; the prompts are EQUIP, dim
+    // while a pick can't be committed, then CANCEL a pick or CLOSE the menu.
+    private void UpdateHeaderAndPrompts()
+    {
+        if (_menu is null)
+            return;
+        if (_menu.Shell.Header is { } header && _shown is { } creature)
+            header.Title = _gui.String(EquipRules.SlotNameStrRef(creature, Slot));
+        _prompts.Clear();
+        _prompts.Add(new Prompt(_gui.String(EquipStrRef), PadButton.South, null, InputContexts.PCGUI, "RETURN")
+            { Disabled = Selecting && _selection is not { CanCommit: true } });
+        _prompts.Add(Selecting
+            ? new Prompt(_gui.String(CommonStrRefs.Cancel), PadButton.East, null, InputContexts.PCGUI, "ESCAPE")
+            : new Prompt(_gui.String(CommonStrRefs.Close), PadButton.Start, "GUI", InputContexts.PCGUI));
+        _menu.Shell.Prompts?.SetPrompts(_prompts);
+        _menu.Shell.Footer?.Party?.SetSwapPrompt(PelbeniaMenu.SwapPrompt, _menu.Glyphs);
     }
 
     // Moves the slot cursor only; a click plays the select sound on its own.
@@ -613,7 +631,7 @@ public partial class UiEquipScreen : Control, IUiMenuScreen
         {
             if (_slots[i] is not { } slot)
                 continue;
-            slot.State = i == State.EquipSlotIndex ? UiSlotState.Index : UiSlotState.Rest;
+            slot.State = i == State.EquipSlotIndex ? UiSlotState.Focused : UiSlotState.Rest;
             bool locked = _shown is not null && EquipRules.SlotLocked(_world, _shown, EquipRules.Slots[i].Slot);
             _restRoles[i] ??= slot.RestRole;
             // A locked slot takes the combat color; an unlocked one gets back the role stored the
@@ -718,7 +736,7 @@ public partial class UiEquipScreen : Control, IUiMenuScreen
                     UiItemRowState.Rest));
                 continue;
             }
-            var state = row.CanEquip ? UiItemRowState.Rest : UiItemRowState.Blocked;
+            var state = row.CanEquip ? UiItemRowState.Rest : UiItemRowState.CantUse;
             _rowData.Add(new UiItemRowData(_gui.ItemIcon(ItemRules.Icon(_world, item) ?? ""),
                 _world.DisplayText(EquipRules.ItemName(item)),
                 row.State == EquipRowState.Equipped ? equipped : "",
@@ -774,7 +792,7 @@ public partial class UiEquipScreen : Control, IUiMenuScreen
         label.Text = stat.Text;
         // With no Green value the label keeps whatever color it had.
         if (stat.Green is { } green)
-            label.ColorRole = green ? UiColorRole.EquipGreen : UiColorRole.Normal;
+            label.ColorRole = green ? UiColorRole.Friendly : UiColorRole.BodyText;
     }
 
     private void ChangeLeader(int member, bool picked = false)

@@ -225,7 +225,7 @@ public partial class UiGalaxyMarkers : UiControl
 		// The star name's small pill hangs below the ring; unnamed stars show none.
 		if (m.Name.Length == 0) return;
 
-		var name = UiStyle.TextColor(state, isHover ? UiColorRole.BrightAccent : UiColorRole.Text);
+		var name = UiStyle.TextColor(state, isHover ? UiColorRole.BrightAccent : UiColorRole.TitleText);
 		var label = UiFonts.Caps(m.Name);
 		int nameSize = ui.FontPx(NameSize);
 		float pillWidth = Mathf.Round(font.GetStringSize(label, HorizontalAlignment.Left, -1f, nameSize).X + ui.Px(16f));

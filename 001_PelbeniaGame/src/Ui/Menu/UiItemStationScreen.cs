@@ -223,7 +223,7 @@ public partial class UiItemStationScreen : Control
         var art = arrangement != SlotArrangement.Row;
         // Preview visibility is set before the early return, so it follows the layout even when
         // the slots are unchanged.
-        _previewWide.Visible = _layout == StationLayout.Preview && !art;
+        _previewWide.Visible = _layout == StationLayout.Upgrade && !art;
         _previewTall.Visible = _layout == StationLayout.Upgrade && art;
         // The flag forces the first call to lay out even if the arrangement matches the default.
         if (_slotsLaidOut && arrangement == _arrangement && SameOrder(order)) return;
@@ -310,7 +310,7 @@ public partial class UiItemStationScreen : Control
         var slot = _slots[index];
         slot.Picture = picture;
         // Art takes the graphics role and dims to half whenever it sits below full.
-        slot.PictureRole = art ? UiColorRole.Graphics : UiColorRole.Text;
+        slot.PictureRole = art ? UiColorRole.Accent : UiColorRole.None;
         // Art below full opacity is always shown at exactly 0.5. Other pictures take the alpha as
         // given.
         slot.PictureAlpha = art ? alpha < 1f ? 0.5f : 1f : alpha;
@@ -332,7 +332,7 @@ public partial class UiItemStationScreen : Control
         _skill.Label = label;
         _skill.Value = value;
         // SkillText reads this role back to report skillmet, so the two must use the same roles.
-        _skill.ValueRole = met ? UiColorRole.Health : UiColorRole.Avoid;
+        _skill.ValueRole = met ? UiColorRole.Health : UiColorRole.Combat;
     }
 
     internal void SetStats(

@@ -263,7 +263,7 @@ public partial class UiJournalScreen : Godot.Control, IUiMenuScreen
         if (_menu == null) return;
         GuiControlNode.PlaySound(0);
         // Opens the inventory with the Quest filter remembered.
-        _world.Campaign.InventoryFilter = InventoryRules.Remembered(TslInventoryFilter.Quest);
+        _world.Campaign.InventoryFilter = InventoryRules.Remembered(TslInventoryFilter.Quests);
         _menu.Owner.Open(MenuTabId.Inventory);
     }
 
@@ -352,7 +352,7 @@ public partial class UiJournalScreen : Godot.Control, IUiMenuScreen
         JournalList shown = _model.Shown;
         _rowData.Clear();
         for (int i = 0; i < shown.Count; i++)
-            _rowData.Add(new UiTextRowData(_world.DisplayText(shown[i].Name), shown[i].Unread ? UiColorRole.PanelFrame : UiColorRole.NormalText, ""));
+            _rowData.Add(new UiTextRowData(_world.DisplayText(shown[i].Name), shown[i].Unread ? UiColorRole.NewText : UiColorRole.BodyText, ""));
         _list.SetRows(_rowData);
         if (scrollTop) _list.ScrollToTop();
         // The focus follows the model's selection after the rows are replaced, because SetRows

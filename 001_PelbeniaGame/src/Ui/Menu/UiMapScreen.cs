@@ -223,10 +223,6 @@ public partial class UiMapScreen : Control, IUiMenuScreen
                 _menu?.ChangeLeader(_menu.MemberFor(command));
                 return true;
             case UiNavCommand.Secondary: _return.Press(); return true;
-            // Scroll and page commands are consumed with no effect, because the map does not
-            // scroll.
-            case UiNavCommand.ScrollUp: case UiNavCommand.ScrollDown: case UiNavCommand.PageUp: case UiNavCommand.PageDown:
-                return true;
         }
         return false;
     }

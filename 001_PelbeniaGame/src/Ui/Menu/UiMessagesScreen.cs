@@ -98,7 +98,7 @@ public partial class UiMessagesScreen : Control, IUiMenuScreen
         Fill();
         // The view is restored from the log, so the screen reopens on whichever tab was last
         // shown.
-        ShowView(Log.View);
+        ShowView(Log.View ?? default);
         _world.ShowTutorial(TutorialRow);
     }
 
@@ -179,7 +179,7 @@ public partial class UiMessagesScreen : Control, IUiMenuScreen
     public string Describe()
     {
         UiTextList list = Shown;
-        MessagesView view = Log.View;
+        MessagesView view = Log.View ?? default;
         int rows = list.Count;
         // FocusedIndex is -1 on an empty list after Fill, so the range check guards the log
         // lookup; a row index is assumed to match the same position in the log collection the list
@@ -304,7 +304,7 @@ public partial class UiMessagesScreen : Control, IUiMenuScreen
         foreach (FeedbackMessage message in messages)
         {
             // Feedback and combat lines are red.
-            _rowData.Add(new UiTextRowData(message.Text, message.Red ? UiColorRole.ErrorRed : UiColorRole.AccentRed));
+            _rowData.Add(new UiTextRowData(message.Text, message.Red ? UiColorRole.Combat : UiColorRole.Accent));
         }
         list.SetRows(_rowData);
         // Same as the dialog list: newest row focused and scrolled into view, or -1 when the log

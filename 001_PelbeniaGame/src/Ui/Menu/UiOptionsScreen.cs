@@ -492,7 +492,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
         _autopause = page == Page.Autopause ? null : _autopause;
         _graphicsDraft = page == Page.GraphicsAdvanced ? null : _graphicsDraft;
         _keyMap = page == Page.Controls ? null : _keyMap;
-        OptionsSavePoints.Reached(Options, OptionsEvent.GameplayOptionsOk);
+        OptionsSavePoints.Reached(Options, OptionsEvent.SubScreenClosed);
     }
 
     private void ApplyPage(Page page)
@@ -840,14 +840,14 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
             QueryLabel = key.Label,
             Kind = UiSettingKind.Choice, Description = () => key.DisplayDescription, Option = key,
             Text = () => key.DisplayChoice(Options.Pelbenia.GetChoice(key)),
-            CanLeft = () => Options.Pelbenia.ControllerScheme != PadScheme.Scheme1,
-            CanRight = () => Options.Pelbenia.ControllerScheme != PadScheme.Scheme2,
+            CanLeft = () => Options.Pelbenia.ControllerScheme != PadScheme.Classic,
+            CanRight = () => Options.Pelbenia.ControllerScheme != PadScheme.PartyBumpers,
             Step = delta =>
             {
                 // The scheme has only two values, so any negative step picks the first and any
                 // positive step picks the second. Returns false if it is already there, so no
                 // sound plays.
-                var wanted = delta < 0 ? PadScheme.Scheme1 : PadScheme.Scheme2;
+                var wanted = delta < 0 ? PadScheme.Classic : PadScheme.PartyBumpers;
                 if (wanted == Options.Pelbenia.ControllerScheme)
                 {
                     return false;
@@ -892,13 +892,13 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
         {
             WorldPadAction.Use => GameStrings.Get(new GameStrRef(366, "Use")),
             WorldPadAction.Queue => Strings.T("menu.options.pad_queue_action"),
-            WorldPadAction.ClearQueue => Strings.T("menu.options.pad_remove_queued_flourish"),
+            WorldPadAction.FlourishOrUnqueue => Strings.T("menu.options.pad_remove_queued_flourish"),
             WorldPadAction.Cancel => Strings.T("menu.options.pad_cancel_disengage"),
-            WorldPadAction.PreviousTarget => Strings.T("menu.options.pad_previous_target"),
+            WorldPadAction.PrevTarget => Strings.T("menu.options.pad_previous_target"),
             WorldPadAction.NextTarget => Strings.T("menu.options.pad_next_target"),
-            WorldPadAction.NextMember => Strings.T("menu.options.pad_next_party_member"),
-            WorldPadAction.PreviousMember => Strings.T("menu.options.pad_previous_party_member"),
-            WorldPadAction.SoloMode => GameStrings.Get(GameWords.SoloMode),
+            WorldPadAction.ChangeLeader => Strings.T("menu.options.pad_next_party_member"),
+            WorldPadAction.PrevLeader => Strings.T("menu.options.pad_previous_party_member"),
+            WorldPadAction.Solo => GameStrings.Get(GameWords.SoloMode),
             WorldPadAction.Pause => GameStrings.Get(GameWords.Pause),
             WorldPadAction.Menu => Strings.T("menu.options.pad_menu"),
             _ => null
@@ -1328,7 +1328,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
         UiSettingKind.Key when s.Binding is { } binding => new(s.Label, s.Kind)
         {
             ValueText = KeyName(binding.Key), Disabled = binding.Locked,
-            ValueRole = binding.Changed && !binding.Locked ? UiColorRole.Accent : UiColorRole.ValueText,
+            ValueRole = binding.Changed && !binding.Locked ? UiColorRole.Accent : UiColorRole.TitleText,
             Capturing = _keyMap?.Capturing == binding
         },
         UiSettingKind.Header => new(s.Label, s.Kind),
@@ -1546,7 +1546,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
                 {
                     // Press moves the scheme to the other value, since stepping toward the current
                     // one does nothing.
-                    StepRow(row, Options.Pelbenia.ControllerScheme == PadScheme.Scheme1 ? 1 : -1);
+                    StepRow(row, Options.Pelbenia.ControllerScheme == PadScheme.Classic ? 1 : -1);
                 }
                 else
                 {
@@ -1682,7 +1682,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
                 Options.Graphics.SetGraphicsDefaults();
                 // Shadows and V-Sync are set after the general defaults, so these two values
                 // override whatever SetGraphicsDefaults leaves.
-                Options.Graphics.ShadowsLevel = ShadowsLevel.On;
+                Options.Graphics.ShadowsLevel = ShadowsLevel.Medium;
                 Options.Graphics.VSync = false;
                 break;
             case Page.GraphicsAdvanced:
@@ -1708,7 +1708,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
 
                 break;
             case Page.Controls when _controlsTab == ControllerTab:
-                Options.Pelbenia.ControllerScheme = PadScheme.Scheme1;
+                Options.Pelbenia.ControllerScheme = PadScheme.Classic;
                 ConsoleLog.Print("controller: default, Scheme 1");
                 break;
         }
@@ -1747,8 +1747,8 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
             }
 
             var binding = session.Capturing!;
-            var result = keys.IdOf(key) is { } id ? session.Press(id) : CaptureResult.Invalid;
-            if (result == CaptureResult.Invalid)
+            var result = keys.IdOf(key) is { } id ? session.Press(id) : CaptureResult.Ignored;
+            if (result == CaptureResult.Ignored)
             {
                 return true; // a key with no id: still capturing
             }

@@ -292,7 +292,7 @@ public partial class UiPartyTabScreen : Control, IUiMenuScreen
         // prompt press all end here.
         if (s is null || _block != 0) return;
         if (sound) GuiControlNode.PlaySound(0);
-        if (s.ToggleFocused() == PartyToggle.Objection) Tell(s.LastMessage);
+        if (s.ToggleFocused() == PartyToggle.Refused) Tell(s.LastMessage);
 
         // Only a toggle that makes the chosen set differ from the party is applied at once; a
         // toggle that leaves it equal, or one refused with an objection, only redraws the count

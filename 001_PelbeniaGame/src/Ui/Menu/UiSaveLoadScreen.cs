@@ -335,7 +335,7 @@ public partial class UiSaveLoadScreen : Control, View
             foreach (var row in session.Rows)
             {
                 var (label, detail) = SaveRowSummary.Lines(row, _gui.String, _flow.Session.Strings);
-                _rowData.Add(new UiTextRowData(label, detail: detail));
+                _rowData.Add(new UiTextRowData(label, Detail: detail));
             }
             _rows.SetRows(_rowData);
         }
@@ -382,7 +382,7 @@ public partial class UiSaveLoadScreen : Control, View
 
         // A cheat screen text gets its own colour.
         _pictureText.Text = side.ScreenText;
-        _pictureText.ColorRole = side.ScreenTextCheat ? UiColorRole.PreviewHighlight : UiColorRole.BodyText;
+        _pictureText.ColorRole = side.ScreenTextCheat ? UiColorRole.BrightAccent : UiColorRole.BodyText;
         // The first line of the row text; empty for a new slot.
         var comment = row.IsNewSlot ? "" : SaveList.RowText(row, _gui.String, _flow.Session.Strings);
         // Only the text up to the first newline goes into the info field. For example, "Docks\nday
@@ -692,11 +692,10 @@ public partial class UiSaveLoadScreen : Control, View
 
             _box.Open(gui.String(1588), prompt, null,
                 [new UiDialogBox.ButtonSpec(ok, new Prompt(ok, PadButton.South, null,
-                        InputContexts.PCGUI, "RETURN"), UpperNativeText: false),
+                        InputContexts.PCGUI, "RETURN")),
                     new UiDialogBox.ButtonSpec(cancel, new Prompt(cancel, PadButton.East, null,
-                        InputContexts.PCGUI, "ESC"), UpperNativeText: false)],
-                defaultButton: 1, field: _field, plateSize: new Vector2(580, 68), native: false,
-                wrapLines: false);
+                        InputContexts.PCGUI, "ESC"))],
+                cancelIndex: 1, content: _field, contentSize: new Vector2(580, 68));
             _open = true;
             _nav.Reset();
             ModalPrompts.Opened(this);

@@ -79,7 +79,7 @@ public partial class UiStoreScreen : Control
         _credits.Value = credits;
         _cost.Label = costLabel;
         _cost.Value = cost;
-        _cost.ValueRole = tooDear ? UiColorRole.ErrorText : UiColorRole.ResultText;
+        _cost.ValueRole = tooDear ? UiColorRole.Combat : UiColorRole.BodyText;
         _amount.Label = amountLabel;
         _amount.Value = amount;
     }

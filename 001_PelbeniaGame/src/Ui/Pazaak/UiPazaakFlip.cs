@@ -67,7 +67,7 @@ public partial class UiPazaakFlip : UiControl
         UiDraw d = UiDraw.Begin(this);
         var r = d.Rect(new Rect2(Vector2.Zero, Size));
         bool hov = _hovered;
-        var glow = UiStyle.Color(hov ? UiColorRole.Focus : UiColorRole.Line);
+        var glow = UiStyle.Color(hov ? UiColorRole.FocusBorder : UiColorRole.FadedBorder);
         // Half the height as corner radius makes a pill, or a circle when the control is square;
         // hover thickens the stroke from 2 to 3.
         d.Box(r, UiStyle.Color(UiColorRole.Panel) with { A = 1f }, glow, d.Stroke(hov ? 3f : 2f), r.Size.Y / 2f);

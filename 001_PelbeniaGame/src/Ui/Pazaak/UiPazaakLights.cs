@@ -28,7 +28,7 @@ public partial class UiPazaakLights : UiControl
             // A lit value of 0 or less lights none, and 3 or more lights all three.
             bool on = i < _lit;
             d.Box(dr, on ? UiStyle.Color(UiColorRole.Warning) : UiStyle.Color(UiColorRole.Panel) with { A = 1f },
-                UiStyle.Color(on ? UiColorRole.Warning : UiColorRole.Line), wl, dot / 2f);
+                UiStyle.Color(on ? UiColorRole.Warning : UiColorRole.FadedBorder), wl, dot / 2f);
         }
     }
 }

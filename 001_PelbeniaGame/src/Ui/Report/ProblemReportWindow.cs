@@ -110,7 +110,7 @@ public partial class ProblemReportWindow : Node, IModalPrompt, IModalPadPrompt, 
         // Moving the root to last draws it above the layer's other children.
         _layer.MoveChild(_root, -1);
         _root.Visible = true;
-        GuiControlNode.PlaySound((int)UiSound.MenuForward);
+        GuiControlNode.PlaySound(GuiSound.Click);
         ShowCompose();
         _nav.Reset();
         ModalPrompts.Opened(this);
@@ -192,10 +192,10 @@ public partial class ProblemReportWindow : Node, IModalPrompt, IModalPadPrompt, 
         box.Glyphs = _glyphs;
         box.ButtonPressed += (index, clicked) =>
         {
-            if (clicked) GuiControlNode.PlaySound((int)UiSound.MenuSelect);
+            if (clicked) GuiControlNode.PlaySound(GuiSound.Select);
             Act(index);
         };
-        box.ButtonHovered += _ => GuiControlNode.PlaySound((int)UiSound.MenuHover);
+        box.ButtonHovered += _ => GuiControlNode.PlaySound(GuiSound.ButtonHover);
 
         _compose = new Control { Name = "Compose", MouseFilter = Control.MouseFilterEnum.Pass };
         _note = new UiTextField { Name = "Note", Multiline = true, Placeholder = Strings.T("ui.report.note_placeholder") };
@@ -306,7 +306,7 @@ public partial class ProblemReportWindow : Node, IModalPrompt, IModalPadPrompt, 
         var text = GameStrings.Get(word);
         return new UiDialogBox.ButtonSpec(text,
             new Prompt(text, button, null, InputContexts.PCGUI, keyName, null),
-            word: word.English);
+            QueryLabel: word.English);
     }
 
     static UiDialogBox.ButtonSpec Action(string key, PadButton button, string keyName = null)
@@ -314,7 +314,7 @@ public partial class ProblemReportWindow : Node, IModalPrompt, IModalPadPrompt, 
         var text = Strings.T(key);
         return new UiDialogBox.ButtonSpec(text,
             new Prompt(text, button, null, InputContexts.PCGUI, keyName, null),
-            word: Strings.InEnglish(() => Strings.T(key)));
+            QueryLabel: Strings.InEnglish(() => Strings.T(key)));
     }
 
     void OpenBox(string titleKey, string text, IReadOnlyList<UiDialogBox.ButtonSpec> buttons,
@@ -336,7 +336,7 @@ public partial class ProblemReportWindow : Node, IModalPrompt, IModalPadPrompt, 
         _toggleLabel.Text = _saveRefusal == null
             ? Strings.T("ui.report.include_save")
             : Strings.T("ui.report.no_save", _saveRefusal);
-        _toggleLabel.ColorRole = _saveRefusal == null ? UiColorRole.BodyText : UiColorRole.Muted;
+        _toggleLabel.ColorRole = _saveRefusal == null ? UiColorRole.BodyText : UiColorRole.DisabledText;
         if (_keyboard != null)
         {
             // The keyboard is reset when it first comes up, or on a default open; an explicit
@@ -420,7 +420,7 @@ public partial class ProblemReportWindow : Node, IModalPrompt, IModalPadPrompt, 
             var refusal = host.WriteSave(_tempFolder);
             // A failed save write only drops the save; the report still goes ahead without it.
             if (refusal != null) ConsoleLog.Print("report: no save in the report: " + refusal);
-            else sources.Add(new ReportSource("save", _tempFolder, ReportSourceKind.SaveFolderCopy));
+            else sources.Add(new ReportSource("save", _tempFolder, ReportSourceKind.Folder, ReportLimits.MaxUploadBytes));
         }
 
         // The scrubber is made here on the main thread; the task gets only finished inputs.
@@ -446,7 +446,7 @@ public partial class ProblemReportWindow : Node, IModalPrompt, IModalPadPrompt, 
         var lines = ReportBuilder.ConsentLines(package);
         var rows = lines
             .Select(l => ((string, string))(
-                Describe(l.Name),
+                Describe(l.Line),
                 l.Cut ? Strings.T("ui.report.file_cut", ReportBuilder.FormatSize(l.Size)) : ReportBuilder.FormatSize(l.Size)))
             .ToList();
         _files.SetRows(rows, Strings.T(canSend ? "ui.report.total_to_send" : "ui.report.total", ReportBuilder.FormatSize(package.Size)));
@@ -458,7 +458,7 @@ public partial class ProblemReportWindow : Node, IModalPrompt, IModalPadPrompt, 
             [canSend ? Ok("ui.report.send") : Ok(GameWords.Save), Cancel(GameWords.Back)],
             cancelIndex: 1, content: _files, contentSize: new Vector2(ContentWidth, _files.PreferredHeight),
             oneHintRow: false);
-        ConsoleLog.Print($"report: consent shown ({package.Size} bytes, {string.Join(", ", lines.Select(l => $"{l.Name} {l.Size}"))})");
+        ConsoleLog.Print($"report: consent shown ({package.Size} bytes, {string.Join(", ", lines.Select(l => $"{l.Line} {l.Size}"))})");
     }
 
     /// <summary>
@@ -553,7 +553,7 @@ public partial class ProblemReportWindow : Node, IModalPrompt, IModalPadPrompt, 
                 : Strings.T("ui.report.not_sent_no_copy", result.Error, copyFailure);
             ConsoleLog.Print("report: not sent (" + result.Error + "); copy " + (_copyPath ?? "none: " + copyFailure));
         }
-        GuiControlNode.PlaySound((int)UiSound.MenuForward);
+        GuiControlNode.PlaySound(GuiSound.Click);
         ShowMessage(title, text, [Ok(GameWords.Ok)], 0);
     }
 
@@ -648,7 +648,7 @@ public partial class ProblemReportWindow : Node, IModalPrompt, IModalPadPrompt, 
 
     void ToggleSave(bool clicked)
     {
-        if (SetSave(!_includeSave) == null) GuiControlNode.PlaySound((int)UiSound.MenuLeftRight);
+        if (SetSave(!_includeSave) == null) GuiControlNode.PlaySound(GuiSound.SelChange);
     }
 
     /// Set the note, cut at 4000 characters.
@@ -725,7 +725,7 @@ public partial class ProblemReportWindow : Node, IModalPrompt, IModalPadPrompt, 
         if (!IsOpen) return "report: shown=0" + (_resultId != null ? " lastid=" + _resultId : _copyPath != null ? " lastcopy=" + _copyPath : "");
         var save = _saveRefusal != null ? "unavailable(" + _saveRefusal + ")" : _includeSave ? "on" : "off";
         var files = _package == null ? "" : " files=" + string.Join(",",
-            ReportBuilder.ConsentLines(_package).Select(l => l.Name.Replace(' ', '_') + ":" + l.Size)) + " zip=" + _package.Size;
+            ReportBuilder.ConsentLines(_package).Select(l => l.Line.Replace(' ', '_') + ":" + l.Size)) + " zip=" + _package.Size;
         var result = Current == Step.Done ? (_resultId != null ? " id=" + _resultId : " error=\"" + _resultError + "\"") : "";
         var copy = _copyPath == null ? "" : " copy=" + _copyPath;
         var endpoint = ReportUploader.EndpointFor(_host?.ReportBase)?.ToString() ?? "none";

@@ -22,6 +22,8 @@ public sealed class SoundFile
     public required byte[] Data { get; init; }
     /// <summary>The play length in seconds.</summary>
     public float Duration { get; init; }
+    /// <summary>The resource name the sound was read under; empty for a sound read from bare bytes.</summary>
+    public string Name { get; set; } = "";
 
     public static SoundFile Read(byte[] data)
     {

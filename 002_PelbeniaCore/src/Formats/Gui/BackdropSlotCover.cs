@@ -44,9 +44,7 @@ public static class BackdropSlotCover
     /// </summary>
     private const float SlotSide = 0.25f;
 
-    /// <summary>
-    /// Texels a slot box grows by; unused in the code shown.
-    /// </summary>
+    /// <summary>Texels a kept box grows by in <see cref="Cover"/>.</summary>
     private const int SlotGrow = 4;
 
     /// <summary>The design margins in texels of a fill texture, rounded up.</summary>
@@ -187,6 +185,66 @@ public static class BackdropSlotCover
                 rect.Left + border.Dimension, rect.Top + border.Dimension,
                 rect.Width - 2 * border.Dimension, rect.Height - 2 * border.Dimension)
             : rect;
+    }
+
+    /// <summary>
+    /// Paints the plate under each button out of the fill texture: the backdrop colour is read at
+    /// the edge of the button widened by the margins on its centre row, the matte searched from
+    /// there toward the button (from the left, then from the right), and every texel of the widened
+    /// button whose colour lies on the line from backdrop to matte is set to the backdrop. Texels
+    /// in or near <paramref name="keep"/> are left alone. False when nothing was painted.
+    /// </summary>
+    public static bool Cover(Span<byte> rgba, int width, int height, ReadOnlySpan<Box> buttons,
+        int marginX, int marginY, ReadOnlySpan<Box> keep)
+    {
+        if (width <= 0 || height <= 0 || rgba.Length < width * height * 4)
+        {
+            return false;
+        }
+
+        bool painted = false;
+        foreach (Box button in buttons)
+        {
+            if (!Centre(button, width, height, out _, out int y))
+            {
+                continue;
+            }
+
+            int x0 = Math.Max(0, button.Left - marginX);
+            int x1 = Math.Min(width - 1, button.Right - 1 + marginX);
+            int y0 = Math.Max(0, button.Top - marginY);
+            int y1 = Math.Min(height - 1, button.Bottom - 1 + marginY);
+            int d = Pixel(rgba, width, x0, y);
+            int m = FindMatte(rgba, width, height, x0, y, d, 1, 0, button, marginX, marginY);
+            if (m < 0)
+            {
+                d = Pixel(rgba, width, x1, y);
+                m = FindMatte(rgba, width, height, x1, y, d, -1, 0, button, marginX, marginY);
+            }
+
+            // No matte either side: nothing plate-like lies under this button.
+            if (m < 0)
+            {
+                continue;
+            }
+
+            for (int row = y0; row <= y1; row++)
+            {
+                for (int column = x0; column <= x1; column++)
+                {
+                    int p = Pixel(rgba, width, column, row);
+                    if (p == d || InBoxes(keep, column, row, SlotGrow) || LinePosition(p, d, m) is null)
+                    {
+                        continue;
+                    }
+
+                    SetPixel(rgba, width, column, row, d);
+                    painted = true;
+                }
+            }
+        }
+
+        return painted;
     }
 
     /// <summary>The box's centre texel; an empty box or one off the texture has none.</summary>

@@ -30,6 +30,24 @@ public static partial class EmitterCulling
         => !e.Chunk && e.HasParticles && e.Mode == EmitterRender.MotionBlur;
 
     /// <summary>
+    /// Walks the entries in draw order and marks those drawn while a leak is
+    /// open: culling stays off from the batch that opens it until the batch
+    /// that closes it has drawn. Marks are by entry index.
+    /// </summary>
+    public static void Resolve(ReadOnlySpan<EmitterDrawEntry> entries, ReadOnlySpan<int> order, Span<bool> twoSided)
+    {
+        bool leak = false;
+        foreach (int index in order)
+        {
+            if (StartsLeak(entries[index]))
+                leak = true;
+            twoSided[index] = leak;
+            if (EndsLeak(entries[index]))
+                leak = false;
+        }
+    }
+
+    /// <summary>
     /// Draw order: same-owner components keep their render order; otherwise
     /// lighten entries come last, then far before near (0.01 tolerance), then
     /// the higher id first.
