@@ -230,7 +230,7 @@ internal sealed class CameraRig
         // A missing player, a missing world or a different leader all count as a leader change,
         // and that reason alone skips the rebuild.
         if (_main._player is not { } player || _main._area?.World is not { } world || player.Core != _freeLookCore) interrupted = "leader changed";
-        else if (player.Core.LeaderPathMoving || player.Core.Motion != CreatureMotion.Standing) interrupted = "leader moving";
+        else if (player.Core.LeaderPathMoving || player.Core.Motion != CreatureMotion.Idle) interrupted = "leader moving";
         else if (player.Core.Actions.Count > 0) interrupted = "leader action";
         else if (PadSticks.Left != Vector2.Zero) interrupted = "left stick";
         else if (player.Blocked?.Invoke() is true || world.TransitionPending || Orbit!.IsHeld
@@ -269,12 +269,12 @@ internal sealed class CameraRig
                 if (k.Is(key, "Freelook", InputContexts.FreeLook)) { LeaveFreeLook("Freelook key"); return true; }
                 if (k.Is(key, "SelectPrev", InputContexts.FreeLook) || k.Is(key, "SelectNext", InputContexts.FreeLook)
                     || k.Is(key, "PartyActive", InputContexts.FreeLook)) { LeaveFreeLook("key"); return true; }
-                if (k.Is(key, "ChangeChar", InputContexts.FreeLook)) { LeaveFreeLook("Tab"); GuiControlNode.PlaySound(BuiltInSound.GuiButtonRelease); return true; }
+                if (k.Is(key, "ChangeChar", InputContexts.FreeLook)) { LeaveFreeLook("Tab"); GuiControlNode.PlaySound(GuiSound.Click); return true; }
                 // A pause or menu key closes the look first, then the press goes through.
                 if (k.Is(key, "Pause", InputContexts.FreeLook) || k.Is(key, "GUI", InputContexts.FreeLook)
                     || GameMenu.Tabs.Any(t => k.Is(key, t.KeyAction, InputContexts.FreeLook))) { LeaveFreeLook("key"); return false; }
                 // Eat keys that are unbound in the free look context but bound in the action map.
-                return !k.IsBound(key, InputContexts.FreeLook) && k.IsBound(key, InputContexts.Actionmap);
+                return !k.IsBound(key, InputContexts.FreeLook) && k.IsBound(key, InputContexts.PC);
             default: return false;
         }
     }

@@ -151,11 +151,11 @@ internal sealed partial class DevHost
         IReadOnlyList<string> tabIcons = UiTabIcons.Order;
         Caption(root, "Tab strip: Pad (bumper glyphs) / mouse and keyboard", x, y, 600f);
         y += 28f;
-        var padStrip = Place(root, new UiTabStrip { Align = HorizontalAlignment.Left, Current = 0,
+        var padStrip = Place(root, new UiTabStrip { Current = 0,
                                                     Glyphs = GalleryGlyphs(InputModeKind.Pad, PadFamily.Xbox) }, x, y, 600f, 72f);
         padStrip.SetTabs(tabIcons);
         y += 80f;
-        var mouseStrip = Place(root, new UiTabStrip { Align = HorizontalAlignment.Left, Current = 2,
+        var mouseStrip = Place(root, new UiTabStrip { Current = 2,
                                                       Glyphs = GalleryGlyphs(InputModeKind.MouseKeyboard, null) }, x, y, 600f, 72f);
         mouseStrip.SetTabs(tabIcons);
         y += 96f;
@@ -165,7 +165,7 @@ internal sealed partial class DevHost
         Prompt[] prompts =
         {
             new("Equip", PadButton.South, "DefaultAction", InputContexts.PC) { Disabled = true },
-            new("Exit", PadButton.Start, Context: InputContexts.PCGUI, Esc: "ESC"),
+            new("Exit", PadButton.Start, Context: InputContexts.PCGUI, Key: "ESC"),
         };
         (InputModeKind? Mode, PadFamily? Family)[] modes =
         {
@@ -246,7 +246,7 @@ internal sealed partial class DevHost
         Texture2D p2 = FirstTexture(icons, "po_pbastila", "po_pkreia");
         Texture2D p3 = FirstTexture(icons, "po_pmission", "po_pmira");
         shell.Footer.Show("Carth Onasi", new[] { "Soldier 15" },
-            new[] { new UiPartyMember(p1, 0.9f, 0f), new UiPartyMember(p2, 1f, 1f, Active: true),
+            new[] { new UiPartyMember(p1, 0.9f, 0f), new UiPartyMember(p2, 1f, 1f),
                     new UiPartyMember(p3, 1f, 0f) });
 
         Control content = shell.Content;
@@ -294,6 +294,12 @@ internal sealed partial class DevHost
         var prompt = Place(content, new UiPromptBar { Vertical = false, Glyphs = GalleryGlyphs(InputModeKind.Pad, PadFamily.Xbox) }, ax + 40f, ay + 500f, 400f, 44f);
         prompt.SetPrompts(new[] { new Prompt("Switch Weapons", PadButton.West, Context: InputContexts.PCGUI) });
     }
+
+    /// <summary>One equipment slot of the gallery's equip screen: the item where one is given, else the slot's
+    /// empty-slot art.</summary>
+    private static UiSlot AssocSlot(Control parent, float x, float y, string empty, UiSlotState state, Texture2D item, UiIcons icons)
+        => Place(parent, new UiSlot { Shape = UiSlotShape.Rounded, RestRole = UiColorRole.FadedBorder, GrowWhenFocused = false,
+                                      State = state, Picture = item ?? icons.Get(empty) }, x, y, 100f, 100f);
 
     // Checks for overflow: walks every visible UiRoot for controls that stick
     // past the window edge - clip scopes hide their descendants' overflow -

@@ -198,6 +198,32 @@ internal sealed partial class DevHost
     }
 
     /// <summary>
+    /// Reads one of Pelbenia's controls (<c>ui/...</c>): its text while it is shown, or the
+    /// field given (shown, disabled, rect).
+    /// </summary>
+    private string ReadUiControl(IReadOnlyList<string> keys)
+    {
+        var field = keys.Count == 2 ? keys[1].ToLowerInvariant() : "text";
+        if (keys.Count > 2 || field is not ("text" or "shown" or "disabled" or "rect"))
+        {
+            throw new ConsoleException("ui.control: expected ui/... and at most a field (text|shown|disabled|rect)");
+        }
+
+        var name = UiControlName.Parse(keys[0]);
+        // Every field but the text matches a hidden control too, so shown can answer 0.
+        var entry = UiControlLookup.Pick(name, UiControlsTopmostFirst(), field != "text", out _, out var error)
+            ?? throw new ConsoleException(error ?? "ui.control: no such control");
+        var control = entry.Control;
+        return field switch
+        {
+            "shown" => entry.Shown ? "1" : "0",
+            "disabled" => UiDisabled(control) ? "1" : "0",
+            "rect" => UiPartRect(control, name.Parts).Rect.ToString(),
+            _ => (control switch { UiText t => t.Text, UiButton b => b.Label, Label l => l.Text, _ => "" }).Replace("\n", "\\n"),
+        };
+    }
+
+    /// <summary>
     /// What holds the keyboard focus: a GUI control as <c>view/tag</c> (its tag alone
     /// outside a view), anything else as its own node name, <c>none</c> without one.
     /// </summary>
@@ -238,26 +264,26 @@ internal sealed partial class DevHost
     /// <summary>The button prompts the inspect window checks, in request order.</summary>
     private static readonly Prompt[] CheckPrompts =
     [
-        new("Select", PadButton.South, mouse: MouseInput.Left, contexts: InputContexts.PCGUI),
-        new("Back", PadButton.East, contexts: InputContexts.PCGUI, keyboardOverride: "ESC"),
+        new("Select", PadButton.South, Mouse: MouseInput.Left, Context: InputContexts.PCGUI),
+        new("Back", PadButton.East, Context: InputContexts.PCGUI, Key: "ESC"),
         new("Use (DefaultAction)", PadButton.West, "DefaultAction"),
         new("Party (ChangeChar)", PadButton.North, "ChangeChar"),
         new("Prev target", PadButton.LeftStickPress, "SelectPrev"),
         new("Next target", PadButton.RightStickPress, "SelectNext"),
-        new("Prev tab", PadButton.LeftTrigger, contexts: InputContexts.PCGUI, keyboardOverride: "LEFT_ARROW"),
-        new("Next tab", PadButton.RightTrigger, contexts: InputContexts.PCGUI, keyboardOverride: "RIGHT_ARROW"),
+        new("Prev tab", PadButton.LeftTrigger, Context: InputContexts.PCGUI, Key: "LEFT_ARROW"),
+        new("Next tab", PadButton.RightTrigger, Context: InputContexts.PCGUI, Key: "RIGHT_ARROW"),
         new("Move", PadButton.DpadLeft, "ActionUp"),
-        new("Camera", PadButton.DpadDown, contexts: InputContexts.PCGUI,
-            mouse: MouseInput.Right),
+        new("Camera", PadButton.DpadDown, Context: InputContexts.PCGUI,
+            Mouse: MouseInput.Right),
         new("Unbound action (L3)", PadButton.LeftStick, "NoSuchAction"),
-        new("Stealth (R3)", PadButton.RightStick, contexts: InputContexts.PCGUI, keyboardOverride: "NUMPAD4"),
-        new("Scroll", PadButton.DpadUp, contexts: InputContexts.PCGUI, mouse: MouseInput.WheelUp),
-        new("D-pad", PadButton.DpadUp, contexts: InputContexts.PCGUI, keyboardOverride: "UP_ARROW"),
-        new("Up", PadButton.DpadRight, contexts: InputContexts.PCGUI, keyboardOverride: "PAGEUP"),
+        new("Stealth (R3)", PadButton.RightStick, Context: InputContexts.PCGUI, Key: "NUMPAD4"),
+        new("Scroll", PadButton.DpadUp, Context: InputContexts.PCGUI, Mouse: MouseInput.WheelUp),
+        new("D-pad", PadButton.DpadUp, Context: InputContexts.PCGUI, Key: "UP_ARROW"),
+        new("Up", PadButton.DpadRight, Context: InputContexts.PCGUI, Key: "PAGEUP"),
         new("Equip", PadButton.DpadLeft, "Equip"),
         new("Menu", PadButton.Start, "GUI"),
         new("Map", PadButton.Select, "Map"),
-        new("Disabled", PadButton.South, contexts: InputContexts.PCGUI, keyboardOverride: "SPACE") { Disabled = true },
+        new("Disabled", PadButton.South, Context: InputContexts.PCGUI, Key: "SPACE") { Disabled = true },
     ];
 
     /// <summary>

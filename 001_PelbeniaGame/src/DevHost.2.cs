@@ -213,7 +213,7 @@ internal sealed partial class DevHost
         {
             // ArgumentException from the haze parser is passed on as its own message, not as
             // general usage text.
-            try { return HazeVolume.Command(c.Args, enhanced => { if (_main._data is { } gameData) gameData.Options.Pelbenia.Haze = enhanced ? HazeMode.Pelbenia : HazeMode.Original; }); }
+            try { return HazeVolume.Command(c.Args, enhanced => { if (_main._data is { } gameData) gameData.Options.Pelbenia.Haze = enhanced ? HazeMode.Enhanced : HazeMode.Original; }); }
             catch (ArgumentException error) { throw new ConsoleException(error.Message); }
         });
         console.Bind("view.saberglow", c =>
@@ -447,7 +447,7 @@ internal sealed partial class DevHost
             }
             SaberLightParameters values = SaberLightView.Parameters;
             (int placed, int cap, Vector3? position) = SaberLightView.Count();
-            int rooms = _main._area?.Loader.RoomLamps?.MovingLamps.Lamps ?? 0;
+            int rooms = _main._area?.Loader.RoomLamps?.MovingLamps.Lit ?? 0;
             string position2 = position is { } p ? string.Format(inv, "{0:0.##},{1:0.##},{2:0.##}", p.X, p.Y, p.Z) : "none";
             // Cap takes slot 12, after the values passed last, so the format numbers do not run in
             // order.
@@ -474,14 +474,14 @@ internal sealed partial class DevHost
             }
             BoltLightParameters values = BoltLightView.Parameters;
             (int placed, int cap, Vector3? position) = BoltLightView.Count();
-            int rooms = _main._area?.Loader.RoomLamps?.BoltLamps.Lamps ?? 0;
+            int rooms = _main._area?.Loader.RoomLamps?.BoltLamps.Lit ?? 0;
             string position2 = position is { } p ? string.Format(inv, "{0:0.##},{1:0.##},{2:0.##}", p.X, p.Y, p.Z) : "none";
             return string.Format(inv, "bolt light {0} room={1:0.###} creature={2:0.###} object={3:0.###} radius={4:0.###} smoke={5:0.###} slots={6} lit={7} rooms={8} hue={9}",
                 BoltLightView.Enabled ? "on" : "off", values.Room, values.Creature, values.Object, values.Radius, values.Smoke, placed, cap, rooms, position2);
         });
         console.BindRead("view.boltlight", _ => BoltLightView.Count().Lit.ToString(CultureInfo.InvariantCulture));
         console.BindRead("view.litsmoke", _ => (EmitterLighting.Shown > 0 ? EmitterNode.LitDrawn : 0).ToString(CultureInfo.InvariantCulture));
-        console.BindRead("view.saberlight", _ => SaberLightView.Count().Lit.ToString(CultureInfo.InvariantCulture));
+        console.BindRead("view.saberlight", _ => SaberLightView.Count().Out.ToString(CultureInfo.InvariantCulture));
         console.Bind("view.effectsmoke", c =>
         {
             CultureInfo inv = CultureInfo.InvariantCulture;
@@ -565,14 +565,14 @@ internal sealed partial class DevHost
                 "raw" => 2,
                 _ => throw c.Usage(),
             });
-            string mode = Mode();
+            string mode = LightFieldMode();
             LightFieldView? field = _main._area?.LightField;
             if (field is null) return "field " + mode + " (no field)";
             LightFieldVolume volume = field.Volume;
             // GPU bytes are shown in MiB; 2097152 bytes reads as mb=2.00.
             return FormattableString.Invariant($"field {mode} {volume.Width}x{volume.Height}x{volume.Layers} cell={volume.CellSize:0.#} probes={field.Stats.Probes} data={field.Stats.ProbesWithData} mb={volume.GpuBytes / 1048576.0:0.00}");
         });
-        console.BindRead("view.field", _ => Mode());
+        console.BindRead("view.field", _ => LightFieldMode());
         console.Bind("view.lights", c =>
         {
             // "original" sets a cap of 3; otherwise only an integer from 1 to 8 is taken.
@@ -606,11 +606,11 @@ internal sealed partial class DevHost
             else if (c.Is(0, "style") && c.Has(1))
             {
                 ShadowsLevel stored = SceneShadows.Level;
-                // Style never turns shadows on from Off. "pelbenia" picks Pelbenia; any other word
-                // goes back to Figurative if that was set, else Original.
+                // Style never turns shadows on from Off. "pelbenia" picks High (the Pelbenia style);
+                // any other word keeps Low if that was set, else Medium (the original style).
                 SceneShadows.Level = stored == ShadowsLevel.Off ? ShadowsLevel.Off
-                    : c.Is(1, "pelbenia") ? ShadowsLevel.Pelbenia
-                    : stored == ShadowsLevel.Figurative ? ShadowsLevel.Figurative : ShadowsLevel.Original;
+                    : c.Is(1, "pelbenia") ? ShadowsLevel.High
+                    : stored == ShadowsLevel.Low ? ShadowsLevel.Low : ShadowsLevel.Medium;
             }
             else if (c.Is(0, "suncasters") && c.Has(1)) { SceneShadows.SunCasters = c.Is(1, "on"); }
             else if (c.Is(0, "heldcasters") && c.Has(1)) { SceneShadows.HeldCasters = c.Is(1, "on"); }
@@ -707,7 +707,7 @@ internal sealed partial class DevHost
         console.BindRead("creature.view_weapons_shown", c => ViewOf(c.Object())?.WeaponsShown.ToString(CultureInfo.InvariantCulture) ?? "");
         console.BindRead("creature.view_hand_models", c => ViewHandModels(c.Object()) is { } n ? n.ToString(CultureInfo.InvariantCulture) : "");
         console.BindRead("creature.view_head_item", c => ViewOf(c.Object())?.HeadItemShown ?? "");
-        console.BindRead("creature.view_hum", c => ViewHum(c.Object()) is { } hum ? hum.lit.ToString("0.000", CultureInfo.InvariantCulture) : "");
+        console.BindRead("creature.view_hum", c => ViewHum(c.Object()) is { } hum ? hum.level.ToString("0.000", CultureInfo.InvariantCulture) : "");
         console.BindRead("creature.view_hum_obstruction", c => ViewHum(c.Object()) is { } hum ? hum.obstruction.ToString("0.00", CultureInfo.InvariantCulture) : "");
         console.BindRead("world.corpse_alpha", _ => CorpseAlpha().ToString("0.00", CultureInfo.InvariantCulture));
         console.BindRead("creature.clip_rate", c => ViewClipRate(c.Object()) is { } r ? r.ToString("0.00", CultureInfo.InvariantCulture) : "");
@@ -726,7 +726,7 @@ internal sealed partial class DevHost
         console.BindRead("creature.view_mix", c =>
         {
             CreatureView? view = ViewOf(c.Object());
-            return view is null ? "" : (view.Visual.Visual.Mix?.Value ?? 0f).ToString("0.00", CultureInfo.InvariantCulture);
+            return view is null ? "" : (view.Visual.Visual.Mix?.Alpha ?? 0f).ToString("0.00", CultureInfo.InvariantCulture);
         });
         console.BindRead("creature.view_lean", c =>
         {

@@ -166,13 +166,13 @@ internal sealed partial class DevHost
             return string.Create(CultureInfo.InvariantCulture,
                 $"meshes={meshes} rule=one x={(factors.Length > 0 ? factors.ToString() : "1")} " +
                 $"plain_ratio={plain.Ratio:0.000} plain_lit={C(plain.Lit)} plain_ref={C(plain.Reference)} " +
-                $"lights={HeldLights(held)}");
+                $"lights={DescribeHeldLights(held)}");
         }
         return string.Create(CultureInfo.InvariantCulture,
             $"meshes={meshes} level={(level is float v0 ? (v0 * 255f).ToString("0", CultureInfo.InvariantCulture) : "none")} " +
             $"plain_ratio={plain.Ratio:0.000} plain_lit={C(plain.Lit)} plain_ref={C(plain.Reference)} " +
             $"tone_g={toneLevel:0.00} tone_ratio={tone.Ratio:0.000} tone_lit={C(tone.Lit)} tone_lit_back={C(toneBack.Lit)} tone_ref={C(tone.Reference)} " +
-            $"lights={HeldLights(held)}");
+            $"lights={DescribeHeldLights(held)}");
     }
 
     /// <summary>How many coloured lights weighting the object's mesh now pass the filter.</summary>
@@ -265,13 +265,13 @@ internal sealed partial class DevHost
             result = ConsoleCommands.Execute(_main._area?.World, line, context)
                      ?? new ConsoleResult(_main._area == null
                          ? "no module loaded"
-                         : "unknown command or object '" + ConsoleLine.Parse(line).Target + "' (help)", rejected: true);
+                         : "unknown command or object '" + ConsoleLine.Parse(line).Target + "' (help)", Failed: true);
         }
         catch (Exception e)
         {
             // Any exception becomes a rejected answer with its message, so one bad line never
             // escapes the console.
-            result = new ConsoleResult(e.Message, rejected: true);
+            result = new ConsoleResult(e.Message, Failed: true);
         }
         ShowConsoleAnswer(line, result, panel);
         return result;

@@ -17,7 +17,7 @@ internal sealed partial class DevHost
         return model == null ? null : model.Weapons.Count(s => GodotObject.IsInstanceValid(s.Root) && s.Root.IsInsideTree() && s.Root.IsVisibleInTree());
     }
     /// <summary>Loudest blade hum of a creature, as reported by the area's lightsaber audio.</summary>
-    private (float Output, float CastHz)? ViewHum(GameObject obj) => _main._area?.Root.GetNodeOrNull<LightsaberAudio>("LightsaberAudio")?.LoudestHum(obj);
+    private (float level, float obstruction)? ViewHum(GameObject obj) => _main._area?.Root.GetNodeOrNull<LightsaberAudio>("LightsaberAudio")?.LoudestHum(obj);
     /// <summary>Playback rate of a creature's body animation.</summary>
     private float? ViewClipRate(GameObject obj)
         => _main._area?.Creatures.FirstOrDefault(c => ReferenceEquals(c.Core, obj) && GodotObject.IsInstanceValid(c.Visual.Visual))?.Visual.Visual.PlaybackRate;

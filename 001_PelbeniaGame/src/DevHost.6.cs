@@ -82,7 +82,7 @@ internal sealed partial class DevHost
 				{
 					reply.Add($"bolt_views={mgView.BoltViews}");
 					// The turret's per-board model lights.
-					if (mgView.Game.Type == Pelbenia.Core.Module.MiniGameType.Turret)
+					if (mgView.Game.Type == (int)Pelbenia.Core.World.MiniGames.MiniGameType.TSL)
 						foreach (var (name, root) in mgView.ModelRoots())
 							if (name.StartsWith("mg", StringComparison.OrdinalIgnoreCase)
 								&& !name.StartsWith("mgf_sith", StringComparison.OrdinalIgnoreCase)
@@ -180,7 +180,7 @@ internal sealed partial class DevHost
 				reply.Add("focus_arrow=" + (_main._screens?.Hud?.FocusArrow is { } fArrow
 					? fArrow.Rect.Position.X.ToString("0", CultureInfo.InvariantCulture) + ","
 					  + fArrow.Rect.Position.Y.ToString("0", CultureInfo.InvariantCulture) + "@"
-					  + fArrow.AngleDeg.ToString("0", CultureInfo.InvariantCulture)
+					  + fArrow.RotationDegrees.ToString("0", CultureInfo.InvariantCulture)
 					: "-"));
 				reply.Add($"cursor={_main._interaction?.Cursor ?? 0}");
 				reply.Add("candidates=" + _main._interaction?.DescribeCandidates());
@@ -381,10 +381,10 @@ internal sealed partial class DevHost
 				_main._launcher.Describe(reply.Lines);
 				break;
 			case "control":
-				QueryGui(line, reply, game: true);
+				QueryGui(line, reply, control: true);
 				break;
 			case "gui":
-				QueryGui(line, reply, game: false);
+				QueryGui(line, reply, control: false);
 				break;
 			case "inventory":
 				ExpectArgs(line, 2, 3, "query inventory TAG [ITEMTAG]");

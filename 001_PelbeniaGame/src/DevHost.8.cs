@@ -481,6 +481,23 @@ internal sealed partial class DevHost
     private readonly List<string> _consoleHistory = [];
     internal bool ConsoleFocused => _console?.HasFocus() ?? false;
 
+    /// <summary>With the profiler on: its lines go to the game's console, the viewport measures its render
+    /// times, and the GPU time, CPU time and draw-call series are registered.</summary>
+    internal void StartProfiler()
+    {
+        if (!Profiler.Enabled)
+        {
+            return;
+        }
+
+        Profiler.Output = ConsoleLog.Print;
+        _profileViewport = _main.GetViewport().GetViewportRid();
+        RenderingServer.ViewportSetMeasureRenderTime(_profileViewport, true);
+        _profileGpu = Profiler.AddSeries("gpu");
+        _profileCpu = Profiler.AddSeries("cpu");
+        _profileDraws = Profiler.AddSeries("draws");
+    }
+
     /// <summary>Feeds the profiler's GPU time, CPU time and draw-call series.</summary>
     internal void SampleProfilerSeries()
     {

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
+using Pelbenia.Game.Launcher;
 using Pelbenia.Game.Platform;
 using Godot;
 

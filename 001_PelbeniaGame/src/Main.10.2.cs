@@ -290,11 +290,11 @@ public partial class Main : Node3D
         var folder = ResolveSaveFolder(name);
         if (folder == null) return "no save '" + name + "'";
         var saveTlkGender = _data.TalkGender;
-        Pelbenia.Core.Game.SaveGame save;
+        Pelbenia.Core.World.SaveGame save;
         Pelbenia.Core.World.Campaign campaign;
         try
         {
-            save = Pelbenia.Core.Game.SaveGame.Read(folder, _data.TextPage);
+            save = Pelbenia.Core.World.SaveGame.Read(folder, _data.TextPage);
             // The talk table follows the gender the save recorded; an unreadable save
             // restores the one that was set before.
             if (!quickLoad) _data.SetTalkGender(save.TlkTableGender);
@@ -396,8 +396,8 @@ public partial class Main : Node3D
                 link = new Pelbenia.Core.Game.TransitionLink(module, plan.StartWaypoint, 0);
                 // The save's movies play first; the load follows once they end.
                 if (plan.Movies.Count > 0)
-                    _movies.PlayNamed(plan.Movies, () => Callable.From<Task>(() =>
-                            LoadBehindLoadScreen(module, link, music)).CallDeferred());
+                    _movies.PlayNamed(plan.Movies, () => Callable.From(() =>
+                            { LoadBehindLoadScreen(module, link, music); }).CallDeferred());
                 else LoadBehindLoadScreen(module, link, music);
             }
             else

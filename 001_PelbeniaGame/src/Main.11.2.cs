@@ -150,7 +150,7 @@ public partial class Main : Node3D
             // The options file the game is playing with.
             string? options = _main._data?.Options.Path;
             // The options file keeps its own file name inside the report.
-            if (options != null) sources.Add(new ReportSource(Path.GetFileName(options), options, ReportSourceKind.Settings, 256L * 1024));
+            if (options != null) sources.Add(new ReportSource(Path.GetFileName(options), options, ReportSourceKind.Text, 256L * 1024));
             var info = new ReportInfo
             {
                 PelbeniaVersion = PelbeniaVersion.Full, Channel = UpdateChannels.Name(UpdateChannels.BuildDefault),
@@ -177,10 +177,10 @@ public partial class Main : Node3D
         /// <summary>The world is paused while the report window is open.</summary>
         public void Pause(bool paused)
         {
-            // Only the Gui pause source is set and cleared, so pauses from other sources stay in
+            // Only the Report pause source is set and cleared, so pauses from other sources stay in
             // force when the report window closes.
-            if (paused) _world.Pause(PauseSource.Gui, 1508);
-            else _world.Unpause(PauseSource.Gui);
+            if (paused) _world.Pause(PauseSource.Report, 1508);
+            else _world.Unpause(PauseSource.Report);
         }
     }
 

@@ -87,7 +87,7 @@ public partial class Main : Node3D
     private readonly InputGates _inputGates;
     internal readonly DevHost _dev;
     internal readonly CameraRig _cameras;
-    private (float, float, float, float Alpha, float) _fade;
+    private (float From, float To, float Wait, float Run, float Elapsed) _fade;
     private const float DrawnFadeStartElapsed = 0f;
     private const float MinFadeRun = 0.001f;
     private const double FadeMaxStep = 5.0;
@@ -234,28 +234,28 @@ public partial class Main : Node3D
         var outcome = _autosave.TryRunPending(arrived, world.PartyMembers, true);
         var inConversation = world.DialogState
             || world.Conversation is { Ended: false };
-        if (outcome is ScriptAutosaveOutcome.Declined or ScriptAutosaveOutcome.Dropped)
+        if (outcome is ScriptAutosaveOutcome.Fallback or ScriptAutosaveOutcome.Dropped)
         {
             ConsoleLog.Print(outcome == ScriptAutosaveOutcome.Dropped
                 ? "autosave: script request dropped (no party member above 1 hit point)"
                 : "autosave: script request not saved (the module isn't running)");
             if (_arrival is { HeldForAutosave: true } held)
             {
-                // Released with saved set to true so the arrival goes on as though the autosave
-                // had finished.
-                held.ReleaseAfterAutosave(saved: true, conversation: inConversation);
+                // Released with its fade-in so the arrival goes on as though the autosave had
+                // finished.
+                held.ReleaseAfterAutosave(fadeIn: true, dialogState: inConversation);
             }
-            else if (outcome == ScriptAutosaveOutcome.Declined && !inConversation && !FadeLocked("autosave fade-in"))
+            else if (outcome == ScriptAutosaveOutcome.Fallback && !inConversation && !FadeLocked("autosave fade-in"))
             {
-                // Alpha starts at zero and the rect turns black so the half-second fade runs from
-                // a known state.
-                _fade.Alpha = 0.0f;
+                // Any fade still running stops and the rect turns black so the half-second fade
+                // runs from a known state.
+                _fade.Run = 0.0f;
                 _fadeRect!.Color = Colors.Black;
                 StartFade(false, 0.5f, 1f, System.Numerics.Vector3.Zero);
             }
             return;
         }
-        if (outcome is ScriptAutosaveOutcome.Saved)
+        if (outcome is ScriptAutosaveOutcome.Save)
         {
             ConsoleLog.Print("autosave: script request, saving to the autosave rotation");
             // Fire and forget: the frame goes on while the save runs.

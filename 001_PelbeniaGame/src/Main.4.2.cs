@@ -49,7 +49,7 @@ public partial class Main : Node3D
         if (@event is not InputEventKey key || !key.Pressed || key.Echo) { return; }
         // The game-over prompt: its menu keys are checked before the gameplay keys.
         if (_area is { World: { GameOver: true } dying } && _cameras.Orbit?.Keys is { } menuKeys
-            && Array.Exists(GameMenu.Tabs, tab => menuKeys.Is(key, tab.Key, InputContexts.PCGUI)))
+            && Array.Exists(GameMenu.Tabs, tab => menuKeys.Is(key, tab.KeyAction, InputContexts.PCGUI)))
         {
             // While the game-over prompt is up, menu-tab keys never fall through to gameplay keys,
             // even when the prompt declines them.
@@ -80,8 +80,7 @@ public partial class Main : Node3D
                      && _area is { World: { } stealthWorld }
                      && stealthWorld.Conversation is not { Ended: false }
                      && _screens?.Menu is null or { IsOpen: false, LevelUpOpen: false }
-                     && (stealthWorld.PausedBy & (PauseSource.Conversation | PauseSource.Menu |
-                         PauseSource.ObjectPicker | PauseSource.SoloUnit)) == 0)
+                     && (stealthWorld.PausedBy & PauseSource.Menu) == 0)
             {
                 RequestStealth();
             }
@@ -95,7 +94,7 @@ public partial class Main : Node3D
     {
         var world = _area?.World;
         if (world is null) { return; }
-        if (world.RequestStealthToggle() == StealthRequest.XpRefused)
+        if (world.RequestStealthToggle() == StealthRequest.NeedsSoloMode)
         {
             _screens?.SoloQuery?.Show(true);
         }

@@ -56,7 +56,7 @@ public partial class Main : Node3D
         creature.Visual.Name = "Player";
         // His first animation clip starts from rest.
         creature.Visual.FirstClipFromRest = true;
-        area.Root.AddChild(FrameOrder.Place(area.Loader.WrapForCulling(player, creature.Visual), 1090));
+        area.Root.AddChild(FrameOrder.Place(area.Loader.WrapForCulling(player, creature.Visual, null), 1090));
         var arrivalPoint = arrival is null ? null : Transitions.FindArrival(area.Git, arrival);
         System.Numerics.Vector3 entry = arrivalPoint?.Position ?? area.Module.EntryPosition;
         var direction = area.Module.EntryDirection;

@@ -103,7 +103,7 @@ public partial class Main : Node3D
         StartupWindow.Shown += () =>
         {
             NativeWindow.Activate();
-            link.Signal(LauncherSignal.GameStarted);
+            link.Signal(LauncherSignal.Shown);
         };
     }
 
@@ -138,7 +138,7 @@ public partial class Main : Node3D
         // The launcher's process may then bring its window to the front.
         if (link.LauncherProcessId is int pid) NativeWindow.AllowForeground(pid);
         var start = Time.GetTicksMsec();
-        var told = link.Signal(LauncherSignal.LaunchExit);
+        var told = link.Signal(LauncherSignal.Leaving);
         ConsoleLog.Print(told
             ? "launcher: leaving; the launcher shows itself"
             : "launcher: leaving; the launcher is gone");
@@ -246,7 +246,7 @@ public partial class Main : Node3D
             previousMusic?.QueueFree();
             await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
             LoadModule(module, link, null,
-                autosave ? left => WriteTransitionAutosave(left, module, link) : null);
+                autosave ? left => WriteTransitionAutosave(left, module, link, null) : null);
             return;
         }
         var hints = _data!.Get2DA("loadscreenhints");
@@ -277,7 +277,7 @@ public partial class Main : Node3D
 
         var stopwatch = Stopwatch.GetTimestamp();
         LoadModule(module, link, screen.SetProgress,
-            autosave && !savingShown ? left => WriteTransitionAutosave(left, module, link)
+            autosave && !savingShown ? left => WriteTransitionAutosave(left, module, link, null)
                 : !autosave ? null
                 : left =>
                 {

@@ -58,7 +58,7 @@ public partial class Main : Node3D
 		// 0.
 		SpeedBlurPasses passes = world == null || !_scene.Glow.Enabled
 			? default
-			: world.SpeedBlurThisFrame(true, ref ratio, ref flag);
+			: world.SpeedBlurThisFrame(true, out ratio, out flag);
 		bool feedback = passes.Feedback;
 		// The speed-blur history restarts when feedback turns on, or when the scaled-history
 		// setting changes while it is running, so that stale frames from another layout are not
@@ -578,7 +578,7 @@ public partial class Main : Node3D
 	{
 		// The exit save point runs first, so that options changed in this session are saved before
 		// the window size is recorded or the process leaves.
-		if (_data is { Options: var options } && OptionsSavePoints.Reached(options, OptionsEvent.Exit))
+		if (_data is { Options: var options } && OptionsSavePoints.Reached(options, OptionsEvent.ApplicationExit))
 			ConsoleLog.Print($"options: saved {options.Path ?? "(no file)"} on exit");
 		if (_data?.Options.Graphics.WindowSize is var (w, h))
 			WindowPreload.SaveOnQuit(new Vector2I(w, h));

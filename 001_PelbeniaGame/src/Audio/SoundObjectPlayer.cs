@@ -186,10 +186,10 @@ public partial class SoundObjectPlayer : Node3D
     /// </summary>
     private static SoundGroup GroupOf( SoundTemplate template ) => ( template.Looping, template.Positional ) switch
     {
-        (true, false) => SoundGroup.Loop2D,
-        (true, true) => SoundGroup.Loop,
-        (false, false) => SoundGroup.SoundObject2,
-        (false, true) => SoundGroup.SoundObject
+        (true, false) => SoundGroup.AreaWideAmbient,
+        (true, true) => SoundGroup.PositionalAmbient,
+        (false, false) => SoundGroup.SingleShotGlobal,
+        (false, true) => SoundGroup.SingleShotPositional
     };
 
     /// <summary>

@@ -143,7 +143,7 @@ public partial class MoviePlayer : Node
             // Finish only when no request is left.
             if (!_holdingSound)
             {
-                _modes.Push(SoundMode.Movie, this);
+                _modes.Push(SoundMode.Loading, this);
                 _holdingSound = true;
             }
         };

@@ -93,6 +93,13 @@ public partial class AnimatedModel
     /// <summary>Whether the body clip's clock runs through a warp.</summary>
     public bool HasTopClipWarp => _topWarp.Warp is not null;
 
+    /// <summary>How far the body clip has faded in over the one before it, 0 to 1 (1 once it stands alone).</summary>
+    public float TopBlendWeight => _blend;
+
+    /// <summary>The overlays now, oldest first, as name@weight (two decimals) joined by commas; - for none.</summary>
+    public string OverlayWeights => _overlays.Count == 0 ? "-" : string.Join(",", _overlays.Select(o =>
+        o.State.Clip.Name + "@" + (OverlayLayer.Eased(o.Weight) * o.Target).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)));
+
     private void InitializeClips()
     {
         int count = _nodes.Count;
@@ -287,15 +294,7 @@ public partial class AnimatedModel
         }
         if (_from is { } fading)
             fading.Time = Wrap(fading.Time + dt * _rate, fading.Clip.Length, fading.Loop);
-        if (_blend < 1f)
-        {
-            _blend = _blendSeconds > 0f ? Math.Min(1f, _blend + dt / _blendSeconds) : 1f;
-            if (_blend >= 1f)
-            {
-                _from = null;
-                _fromRest = false;
-            }
-        }
+        StepBlend(dt);
         if (_mix is { } mix)
             mix.Time = Wrap(mix.Time + dt * _rate, mix.Clip.Length, true);
 
@@ -339,11 +338,36 @@ public partial class AnimatedModel
         }
     }
 
+    /// <summary>Moves the body clip's cross-fade on by a frame; at its end the clip it came from is let go.</summary>
+    private void StepBlend(float dt)
+    {
+        if (_blend >= 1f)
+            return;
+        _blend = _blendSeconds > 0f ? Math.Min(1f, _blend + dt / _blendSeconds) : 1f;
+        if (_blend >= 1f)
+        {
+            _from = null;
+            _fromRest = false;
+        }
+    }
+
+    /// <summary>
+    /// Lets the body clip's cross-fade run on while the clocks stand (a paused game), and poses the skeleton with it.
+    /// </summary>
+    public void SettleBlend(float dt)
+    {
+        if (Model is null || _blend >= 1f)
+            return;
+        StepBlend(dt);
+        PoseNow();
+    }
+
     /// <summary>Poses the skeleton from the clips, the look on top, and the meshes' alpha and glow keys.</summary>
     private void PoseNow()
     {
         float dt = _poseSeconds;
         _poseSeconds = 0f;
+        _posed = true;
         int count = _nodes.Count;
         Array.Copy(_restPosition, _position, count);
         Array.Copy(_restRotation, _rotation, count);

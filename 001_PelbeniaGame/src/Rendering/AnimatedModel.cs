@@ -29,6 +29,7 @@ public partial class AnimatedModel : Node3D
     private IReadOnlyList<MdlNode> _nodes = [];
     private GroupUpdater? _group;
     private StaticModel? _hungItem;
+    private bool _posed;
 
     /// <summary>The compiled model the bones stand for.</summary>
     public MdlModel Model { get; private set; } = null!;
@@ -59,6 +60,15 @@ public partial class AnimatedModel : Node3D
 
     /// <summary>The models that follow this one's clips (a creature's head).</summary>
     public IReadOnlyList<AnimatedModel> Followers => _followers;
+
+    /// <summary>Whether the model is in the tree with no pose written since it entered (it draws the bind pose).</summary>
+    public bool PosePending => IsInsideTree() && !_posed;
+
+    /// <summary>Whether the model holds its pose, its clocks standing, while it is not drawn.</summary>
+    public bool HoldsPoseWhenUndrawn { get; private set; }
+
+    /// <summary>Whether the model held its pose at its last frame, not being drawn.</summary>
+    public bool HoldingPose { get; private set; }
 
     /// <summary>How a follower finds its own clip of a name the model it follows plays; null plays nothing on it.</summary>
     public Func<string, Pelbenia.Game.World.ClipBinding?>? ResolveOwnClip { get; set; }
@@ -134,6 +144,27 @@ public partial class AnimatedModel : Node3D
             item.Play(playing, _base?.Loop ?? false);
     }
 
+    /// <summary>From now on the model holds its pose, its clocks standing, while it is not drawn.</summary>
+    public void HoldPoseWhenUndrawn() => HoldsPoseWhenUndrawn = true;
+
+    /// <summary>The model's dangly meshes, and the farthest any of their vertices stands from its rest place.</summary>
+    public (int Count, float Offset) DanglyState()
+    {
+        int count = 0;
+        float offset = 0f;
+        foreach (var built in _built)
+        {
+            if (!IsInstanceValid(built.Instance) || DanglyMeshNode.Of(built.Instance) is not { } dangly)
+                continue;
+            count++;
+            var simulation = dangly.Simulation;
+            var rest = simulation.Rest;
+            for (int i = 0; i < rest.Length && i < simulation.Positions.Length; i++)
+                offset = Math.Max(offset, Vector3.Distance(simulation.Positions[i], rest[i]));
+        }
+        return (count, offset);
+    }
+
     /// <summary>Where a named node is in the world now (Godot space); null when the model has no such node.</summary>
     public Godot.Vector3? NodeGlobalPosition(string name)
     {
@@ -182,6 +213,7 @@ public partial class AnimatedModel : Node3D
 
     public override void _EnterTree()
     {
+        _posed = false;
         _group = GroupUpdater.For(this);
         _group?.Join(this);
         // With a group the group drives the model; without one its own _Process does.
@@ -205,6 +237,9 @@ public partial class AnimatedModel : Node3D
     internal void FrameUpdate(double delta)
     {
         if (Model is null)
+            return;
+        HoldingPose = HoldsPoseWhenUndrawn && !IsVisibleInTree();
+        if (HoldingPose)
             return;
         float dt = (float)delta;
         Advance(dt);

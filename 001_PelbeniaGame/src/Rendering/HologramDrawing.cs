@@ -127,6 +127,16 @@ public static class HologramDrawing
         return created;
     }
 
+    /// <summary>Makes the hologram shader and its global ahead of the first hologram creature.</summary>
+    public static void Prepare()
+    {
+        Write();
+        ShaderFor(DepthPrepass);
+    }
+
+    /// <summary>Makes the ghost look ahead of the first ghost: ghosts draw in the hologram shader, hazed.</summary>
+    public static void PrepareGhost() => Prepare();
+
     /// <summary>Turns the depth pre-pass on or off, every set taking the change at once.</summary>
     public static void SetDepthPrepass(bool on)
     {

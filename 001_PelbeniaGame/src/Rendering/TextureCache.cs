@@ -221,6 +221,29 @@ public sealed class TextureCache
 		return _peeked[resRef] = data;
 	}
 
+	/// <summary>Whether a name has been read already (uploaded, peeked or found missing), so no read waits on it.</summary>
+	public bool IsRead(string resRef) => _cache.ContainsKey(resRef) || _peeked.ContainsKey(resRef);
+
+	/// <summary>The decoded data held now, by name, for a worker that must not touch the cache itself.</summary>
+	public Dictionary<string, TextureData> DataSnapshot()
+	{
+		var snapshot = new Dictionary<string, TextureData>(StringComparer.OrdinalIgnoreCase);
+		foreach (var (name, texture) in _cache)
+			if (texture is not null)
+				snapshot[name] = texture.Data;
+		foreach (var (name, data) in _peeked)
+			if (data is not null)
+				snapshot.TryAdd(name, data);
+		return snapshot;
+	}
+
+	/// <summary>Hands over data read elsewhere (a worker's), as a peek would; a name read already keeps what it has.</summary>
+	public void Prime(string resRef, TextureData data)
+	{
+		if (!IsRead(resRef))
+			_peeked[resRef] = data;
+	}
+
 	/// <summary>
 	/// The lightsaber blade hue, cached per texture; white when the texture cannot be read.
 	/// </summary>

@@ -511,7 +511,7 @@ public partial class PelbeniaHud : UiRoot
 		    if (!_hud.PadSelection.Select(s)) return;
 		    if (part == HudSlotPart.Up) _hud.PadStep(WorldPadAction.BarUp);
 		    else if (part == HudSlotPart.Down) _hud.PadStep(WorldPadAction.BarDown);
-		    else if (_hud.PadUse() == HudPadUse.Unpause) _hud.Interaction?.DefaultActionKey(false);
+		    else if (_hud.PadUse() == HudPadUse.DefaultAction) _hud.Interaction?.DefaultActionKey(false);
 		    return;
 	    }
 	    // Mouse slots 0 to 2 are target boxes; slots from 3 on are bar box s - 3.
@@ -548,12 +548,12 @@ public partial class PelbeniaHud : UiRoot
     {
 	    if (!this.IsVisibleInTree()) return PickLayer.None;
 	    if (_targetPanel.Visible && _targetPanel.GetGlobalRect().HasPoint(screen))
-		    return PickLayer.Active;
+		    return PickLayer.NamePanel;
 	    if (!_floating.Visible) return PickLayer.None;
 	    if (_floatName.Visible && _floatName.GetGlobalRect().HasPoint(screen))
-		    return PickLayer.Active;
+		    return PickLayer.NamePanel;
 	    if (_targetActions.Visible && _targetActions.GetGlobalRect().HasPoint(screen))
-		    return PickLayer.Focused;
+		    return PickLayer.ActionBox;
 	    return PickLayer.None;
     }
 
@@ -671,7 +671,7 @@ public partial class PelbeniaHud : UiRoot
     private bool Floating => TargetWidget switch
     {
 	    TargetWidgetMode.Floating => true,
-	    TargetWidgetMode.Docked => false,
+	    TargetWidgetMode.Cornered => false,
 	    _ => !_pad,
     };
 
@@ -1149,7 +1149,7 @@ public partial class PelbeniaHud : UiRoot
 	    if (_stealth.Visible != showStealth) _stealth.Visible = showStealth;
 	    _stealth.Checked = core.Leader is { StealthShown: true };
 	    // Counts as paused only for player or menu pauses, not other pause sources.
-	    _pause.Checked = (core.PausedBy & (RuntimePause.Player | RuntimePause.Menu)) != 0;
+	    _pause.Checked = (core.PausedBy & (PauseSource.Player | PauseSource.Menu)) != 0;
 	    var showStrip = !_pad && !core.Data.Options.Game.HideInGameGui;
 	    if (_menuStrip.Visible != showStrip) _menuStrip.Visible = showStrip;
 	    if (showStrip)
@@ -1399,7 +1399,7 @@ public partial class PelbeniaHud : UiRoot
 				    if (e > 0) sb.Append(',');
 				    sb.Append(entry.Source == HudPadSource.Stealth ? "stealth"
 					    : entry.Source == HudPadSource.NoAction ? "noaction"
-					    : entry.Source == HudPadSource.Switch ? "switchweapons"
+					    : entry.Source == HudPadSource.SwitchWeapons ? "switchweapons"
 					    : entry.Default is { } action ? action.ToString().ToLowerInvariant()
 					    : entry.Role is HudTargetRole.Bash or HudTargetRole.FollowLead or HudTargetRole.AreaTransition
 					    ? entry.Role.ToString().ToLowerInvariant()

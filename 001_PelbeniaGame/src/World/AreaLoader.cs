@@ -74,8 +74,8 @@ public sealed partial class AreaLoader
         _creatureAnimation = creatureAnimation;
         _builder = new ModelBuilder(new MaterialFactory(new TextureCache(data.Resources)));
         _builder.Materials.CanopyGlass = data.Options.Pelbenia.CanopyGlass;
-        // The Compatibility render path always turns water off, whatever the option says.
-        _builder.Materials.Water = RenderPath.Compatibility ? WaterMode.Off : data.Options.Pelbenia.Water;
+        // The Compatibility render path always takes the original water, whatever the option says.
+        _builder.Materials.Water = RenderPath.Compatibility ? WaterMode.Original : data.Options.Pelbenia.Water;
         RoundSaberBlade.Mode = data.Options.Pelbenia.LightsaberBlades;
         // Supermodels and references are loaded through LoadModel, so they share its caches.
         _animations = new ModelAnimations(name => LoadModel(name));
@@ -163,7 +163,8 @@ public sealed partial class AreaLoader
             headVisual = _builder.BuildAnimated(head, alignment.HeadTexture, null, null, true, shading,
                 null, default, false, true);
             hook.AddChild(headVisual);
-            headVisual.ResolveOwnClip = HeadClips(head);
+            var headClips = HeadClips(head);
+            headVisual.ResolveOwnClip = name => headClips(name, true, null) is { } own ? new ClipBinding(own.Clip, own.Scale) : null;
             visual.AddFollower(headVisual);
             // The head-slot item's hook is one of the head model's own nodes
             var hookNode = HeadItems.HookNode(head);
@@ -216,11 +217,11 @@ public sealed partial class AreaLoader
                 null, default, false, true));
             if (look.HeadItem is { } headItemName && HeadItems.HookNode(head) != null &&
                 LoadModel(headItemName) is { } headItem)
-                visual.AddChild(_builder.Build(headItem, tint: shading));
+                visual.AddChild(_builder.Build(headItem, shading: shading));
         }
         foreach (var weapon in new[] { look.RightHand, look.LeftHand })
             if (weapon != null && LoadModel(weapon) is { } weaponModel)
-                visual.AddChild(_builder.Build(weaponModel, tint: shading, heldItem: true));
+                visual.AddChild(_builder.Build(weaponModel, shading: shading, heldItem: true));
         // The visual is never added to the tree and is freed at once. What stays behind is what
         // the build loaded into this loader's caches.
         visual.Free();
@@ -236,6 +237,9 @@ public sealed partial class AreaLoader
             ? ObjectShadingScope.None
             : ObjectShadingScope.Creature;
     }
+
+    /// <summary>Whether the creature is drawn in the ghost look: its appearance row yields a haze.</summary>
+    private bool DrawsAsGhost(CreatureObject core, bool handItems) => GhostHaze(core, handItems) != null;
 
     /// <summary>The ghost haze for the creature's appearance row, when ghost looks apply at all.</summary>
     private float? GhostHaze(CreatureObject core, bool handItems)
@@ -304,7 +308,7 @@ public sealed partial class AreaLoader
         creature.Visual.SetForceSightLook(look, aura, _builder.Materials);
     }
 
-    private bool IsTsl => _data.Install.Game == GameKind.Tsl;
+    private bool IsTsl => _data.Install.Game == GameKind.TSL;
 
     private static Vector4 TweakColour(SituatedObject core) =>
         core.UseTweakColor ? new Vector4(ForceSightScene.TweakColor(core.TweakColor), 1f) : default;
@@ -321,7 +325,7 @@ public sealed partial class AreaLoader
             var modelName = ItemRules.WeaponModel(_world, item);
             if (modelName == null || LoadModel(modelName) is not { } model) continue;
             if (visual.GetAttachment(hookName) is not { } hook) continue;
-            var weapon = new StaticModel(model, _builder.Build(model, tint: CreatureShading(core, true), heldItem: true));
+            var weapon = new StaticModel(model, _builder.Build(model, shading: CreatureShading(core, true), heldItem: true));
             hook.AddChild(weapon.Root);
             weapons.Add(weapon);
             LightsaberBlade.Attach(weapon, item, () => _world.Time);
@@ -354,7 +358,7 @@ public sealed partial class AreaLoader
         }
         creature.HeadItemModel = modelName;
         if (modelName == null || LoadModel(modelName) is not { } model) return;
-        var headItem = new StaticModel(model, _builder.Build(model, tint: shading));
+        var headItem = new StaticModel(model, _builder.Build(model, shading: shading));
         creature.HeadItemHook!.AddChild(headItem.Root);
         headItem.Play("default", true, false);
         creature.HeadItem = headItem;
@@ -469,7 +473,7 @@ public sealed partial class AreaLoader
         // Before any object is spawned, so a destruction during the load is seen
         _world.Destroyed += OnObjectDestroyed;
         var started = System.Diagnostics.Stopwatch.StartNew();
-        var boot = ModuleBoot.LoadArea(_world, moduleName, includeCreatures: false, restoreSave: false);
+        var boot = ModuleBoot.LoadArea(_world, moduleName, roomLoops: false, miniGame: false);
         var module = boot.Info;
         string areaName = module.AreaName;
         var are = boot.Are;
@@ -572,7 +576,7 @@ public sealed partial class AreaLoader
                 // Classification happens before the build, so the built materials follow it.
                 if (animatedPart != null) _builder.Materials.ClassifyForField(template, template.Animations, true);
                 roomNode = _builder.Build(template, null, true, true, false, animatedPart,
-                    extraDropped: droppedParts);
+                    droppedParts: droppedParts);
                 if (droppedParts.Count > 0)
                     ConsoleLog.Print($"room {room.Model}: {droppedParts.Count} earlier {VisBoxes.AnimatedPartName(room.Model)} dropped with their subtrees " +
                         $"({string.Join(", ", droppedParts.SelectMany(d => d.Children).Select(c => c.Name))}; animation.md 15 \"Only the animated part moves\" 6)");
@@ -1190,7 +1194,7 @@ public sealed partial class AreaLoader
     /// <summary>A floor item's model at its instance position.</summary>
     public Node3D? AddFloorItem(ItemObject core, Node3D parent)
     {
-        var instance = new GitObject(GitObjectKind.FloorItem, core.TemplateResRef, core.Tag,
+        var instance = new GitObject(GitObjectKind.Item, core.TemplateResRef, core.Tag,
             core.Position, core.Facing, new GffStruct(0));
         var spawned = SpawnVisual(instance, core);
         if (spawned == null) return null;
@@ -1752,7 +1756,7 @@ public sealed partial class AreaLoader
         if (_models.TryGetValue(modelName, out var model)) return model;
         // A loader without a world, as built by ModelsOnly, skips the world's cache and reads
         // directly.
-        if (_world == null || !_world.TryGetCachedModel(modelName, ref model))
+        if (_world == null || !_world.TryGetCachedModel(modelName, out model))
         {
             try
             {
@@ -1782,9 +1786,12 @@ public sealed partial class AreaLoader
     /// <summary>This loader's resource system.</summary>
     internal ResourceManager Resources => _data.Resources;
 
+    /// <summary>The game the loaded data belongs to.</summary>
+    internal GameKind Game => _data.Install.Game;
+
     /// <summary>Whether a model is already loaded under this loader or cached by the world.</summary>
     internal bool TryCachedModel(string modelName, out MdlModel? model) =>
-        _models.TryGetValue(modelName, out model) || (_world != null && _world.TryGetCachedModel(modelName, ref model));
+        _models.TryGetValue(modelName, out model) || (_world != null && _world.TryGetCachedModel(modelName, out model));
 
     /// <summary>Records a model already built elsewhere, so a later <see cref="LoadModel"/> for the same name reuses it.</summary>
     internal void PrimeModel(string modelName, MdlModel model)

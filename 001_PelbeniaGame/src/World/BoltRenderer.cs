@@ -156,20 +156,20 @@ public partial class BoltRenderer : Node3D
         if (ammo.GetString(bolt.AmmunitionType, "muzzleflash") is { Length: > 0 } flash
             && Take(flash, from, to) is { } flashModel)
         {
-            flashModel.Play("impact", force: false, loop: false);
+            flashModel.Play("impact", loop: false);
             // The timer is created paused with the tree, so the flash lasts 0.1s of game time
             // before returning to the pool.
             GetTree().CreateTimer(MuzzleFlashSeconds, false).Timeout += () => Return(flash, flashModel);
         }
         if (ammo.GetString(bolt.AmmunitionType, "shotsound" + column) is { Length: > 0 } shot)
-            PlaySound(shot, from, SoundGroup.Ambient);
+            PlaySound(shot, from, SoundGroup.Projectile);
 
         string? impact = ammo.GetString(bolt.AmmunitionType, "impactsound" + column) is { Length: > 0 } sound
                          ? sound : null;
         if (ammo.GetString(bolt.AmmunitionType, "model" + column) is { Length: > 0 } modelName
             && Take(modelName, from, to) is { } model)
         {
-            model.Play("travel01", force: false, loop: false);
+            model.Play("travel01", loop: false);
             Flight flight = new(bolt, modelName, model, impact)
             {
                 Aim = aim, TimeLeft = MathF.Max(bolt.Seconds, 0.001f), Position = from, Previous = from,
@@ -179,7 +179,7 @@ public partial class BoltRenderer : Node3D
         }
         else if (impact != null)    // a shot with no mesh still ends on its impact
             GetTree().CreateTimer(bolt.Seconds + bolt.Leg2Seconds, false).Timeout +=
-                () => PlaySound(impact, to, SoundGroup.Weapons);
+                () => PlaySound(impact, to, SoundGroup.Combat);
     }
 
     /// <summary>Prints the two muzzle hooks, the attacker's clip and where the bolt leaves from.</summary>
@@ -266,7 +266,7 @@ public partial class BoltRenderer : Node3D
             flight.TimeLeft -= dt;
             // Only the first leg of an implode path can end early; once inside the shield radius
             // it turns or arrives as though its time were spent.
-            shielded = flight.Leg == 1 && flight.Bolt.Path == BoltPath.Implode
+            shielded = flight.Leg == 1 && flight.Bolt.Path == BoltPath.Shield
                        && flight.Bolt.ShieldRadius > 0
                        && Vector3.Distance(flight.Position, mark) <= flight.Bolt.ShieldRadius;
         }
@@ -281,13 +281,13 @@ public partial class BoltRenderer : Node3D
             return;
         // Only a first leg on a non-straight path turns; any second leg, or a straight path, ends
         // the flight here.
-        if (flight.Leg == 1 && flight.Bolt.Path != BoltPath.Straight)
+        if (flight.Leg == 1 && flight.Bolt.Path != BoltPath.Single)
             NextLeg(flight);
         else
         {
             flight.Arrived = true;
             if (flight.ImpactSound is { } sound)
-                PlaySound(sound, flight.Position, SoundGroup.Weapons);
+                PlaySound(sound, flight.Position, SoundGroup.Combat);
             // The last frame's motion goes with the arrival, and can be zero when the mark was
             // reached without moving.
             _area.World.BoltArrived(flight.Bolt, flight.Position - before);
@@ -301,11 +301,11 @@ public partial class BoltRenderer : Node3D
         float resume = flight.TimeLeft;
         switch (bolt.Path)
         {
-            case BoltPath.Insertion:
+            case BoltPath.DeflectAway:
                 flight.Aim = new Aim { Point = bolt.Leg2End, NodeName = "" };
                 flight.TimeLeft = bolt.Leg2Seconds;
                 break;
-            case BoltPath.Implode:
+            case BoltPath.Shield:
                 _area.World.BoltTurned(bolt, flight.Position);
                 // A turn keeps the time its first leg had left.
                 flight.Aim = new Aim { Point = bolt.Leg2End, NodeName = "" };

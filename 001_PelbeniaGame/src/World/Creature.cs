@@ -197,6 +197,9 @@ public sealed class Creature
     /// non-HANDMAIDEN set clears it, so the take-off waits for one.</summary>
     public bool HandmaidenPending { get; set; }
 
+    /// <summary>The outfits row the build reached, applied by the next alignment sync; null when none.</summary>
+    public int? OutfitRowPending { get; set; }
+
     /// <summary>The head bounds' centre and size where the head nodes hang apart (below);
     /// null while they all hang at the head's centre.</summary>
     public (Vector3 Centre, Vector3 Size)? HeadBounds { get; init; }

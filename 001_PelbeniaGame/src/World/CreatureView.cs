@@ -182,7 +182,7 @@ public sealed class CreatureView
             return;
         }
 
-        bool jumpShown = Core.ShownJump(ref spot, ref heading);
+        bool jumpShown = Core.ShownJump(out spot, out heading);
         var jump = _jumps.Step(JumpKey);
         // A jump, or a jump that is shown before it runs, snaps the puppet smoothing instead of
         // gliding across the gap.

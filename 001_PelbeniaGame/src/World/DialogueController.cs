@@ -581,12 +581,12 @@ public partial class DialogueController : Node
 		_voice.Stream = stream;
 		// Without a mixer the voice plays at 0 dB.
 		_voice.VolumeDb = Mixer is { } mixer
-			? SoundStreams.Db(mixer.StreamGain(SoundGroup.Voice, 127, 1f, null))
+			? SoundStreams.Db(mixer.StreamGain(SoundGroup.NonPlayerChat, 127, 1f, null))
 			: 0f;
-		bool started = _voice.PlayIn(Mixer, SoundGroup.Voice);
+		bool started = _voice.PlayIn(Mixer, SoundGroup.NonPlayerChat);
 		if (started)
 		{
-			SoundModeGate.Started(_voice, SoundGroup.Voice, Mixer?.Modes, false, null);
+			SoundModeGate.Started(_voice, SoundGroup.NonPlayerChat, Mixer?.Modes, false, null);
 		}
 		if (_world.Trace)
 		{
@@ -951,7 +951,7 @@ public partial class DialogueController : Node
 				}
 				if (parts[j].InOtherCasts && parts[j].Intersect(godotFrom, godotTo, ref fraction, !isCreature))
 				{
-					hit = ShotHit.Body;
+					hit = ShotHit.Model;
 				}
 			}
 		}

@@ -820,9 +820,9 @@ public partial class InteractionController : Node
         }
         switch (world.TryHudAttack(_player.Core))
         {
-            case HudAttackGate.Fire: SendAttack(target, -1); break;
+            case HudAttackGate.Send: SendAttack(target, -1); break;
             // A declined hud attack waits on tutorial row 34, then goes through the gate again.
-            case HudAttackGate.Decline: AfterTutorial(34, () => { if (target.Valid) OrderAttack(target); }); break;
+            case HudAttackGate.AfterTutorial: AfterTutorial(34, () => { if (target.Valid) OrderAttack(target); }); break;
         }
     }
 
@@ -834,9 +834,9 @@ public partial class InteractionController : Node
         _player.CancelPath();
         // A modded feat that dispatches itself takes the place of the normal attack and combat
         // mode.
-        if (feat >= 0 && ModTargetFeats.Dispatch(_area.World, _player.Core, target.Core, feat)) return;
+        if (feat >= 0 && ModTargetFeats.Dispatch(_area.World, _player.Core, target.Core, feat, ModTargetFeats.FromTargetBox)) return;
         _area.World.OrderAttack(_player.Core, target.Core,
-            new ScheduledAttack(target.Core, FeatId: feat));
+            new ScheduledAttack(target.Core, Feat: feat));
         _area.World.EnterCombatMode(_player.Core);
     }
 
@@ -1239,7 +1239,7 @@ public partial class InteractionController : Node
                         }
                 }
                 var hitObject = from?.Core;
-                var hit = hitObject == null ? PickHit.Miss : WorldPick.Classify(hitObject, from.Owner?.Selectable, from.IgnoreStaticHitcheck);
+                var hit = hitObject == null ? PickHit.Refused : WorldPick.Classify(hitObject, from.Owner?.Selectable, from.IgnoreStaticHitcheck);
                 var hitContainer = from?.Owner; //the interactable the mesh belongs to (body bag)
                 var rayCore = from?.Core;
                 // When the picked object stands for another one (a body bag), the other's
@@ -1247,7 +1247,7 @@ public partial class InteractionController : Node
                 if (rayCore != null && WorldPick.PickedObject(rayCore) is var other && other != rayCore)
                 {
                     hitContainer = _area.Loader.InteractableFor(other);
-                    hit = hitContainer is { Selectable: true } ? PickHit.Hit : PickHit.Miss;
+                    hit = hitContainer is { Selectable: true } ? PickHit.Taken : PickHit.Refused;
                 }
                 if (TracePick)
                     _rayTrace = (from != null ? $"{from.Core?.Tag ?? "visual effect"} model {subObject.Model.Name} node {RayNode(subObject)} at {near.DistanceTo(end) * fraction:0.00} m → {hit}" +
@@ -1259,8 +1259,8 @@ public partial class InteractionController : Node
                 if (from == null) return null;
                 switch (hit)
                 {
-                    case PickHit.Hit: return hitContainer;
-                    case PickHit.SkipOnce: _passedThrough.Add(from); break;
+                    case PickHit.Taken: return hitContainer;
+                    case PickHit.PassThrough: _passedThrough.Add(from); break;
                     default: return null;
                 }
             }

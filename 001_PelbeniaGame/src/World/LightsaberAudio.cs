@@ -63,7 +63,7 @@ public partial class LightsaberAudio : Node
         {
             var transition = baseitems.GetString(change.Item.BaseItem, change.Powered ? "powerupsnd" : "powerdownsnd");
             if (transition is { Length: > 0 })
-                Samples.PlayOneShot3D(_area.Root, Sound(transition), At(change.Owner), _mixer, SoundGroup.Spatial, 127, transition);
+                Samples.PlayOneShot3D(_area.Root, Sound(transition), At(change.Owner), _mixer, SoundGroup.SingleShotPositional, 127, transition);
         }
         if (!change.Powered)
         {
@@ -89,8 +89,8 @@ public partial class LightsaberAudio : Node
 
     private void Start(Hum hum)
     {
-        hum.Player = Samples.Play3D(_area.Root, Sound(hum.Sound), At(hum.Owner), _mixer, SoundGroup.Spatial,
-            loop: true, track: hum.Sound);
+        hum.Player = Samples.Play3D(_area.Root, Sound(hum.Sound), At(hum.Owner), _mixer, SoundGroup.SingleShotPositional,
+            loop: true, name: hum.Sound);
         // The reach scales the player's own gain.
         if (hum.Player is not { } player) return;
         hum.FullGain = player.Gain;

@@ -131,7 +131,7 @@ internal sealed class MiniModelView
                 _lights[i] = lights?.ToArray();
                 if (lights != null)
                 {
-                    MdlController? lcc = node.GetController(MdlControllerType.Color);
+                    MdlController? lcc = node.GetController(MdlControllerType.LightColor);
                     // A colour controller needs at least one row of three columns; otherwise the
                     // light starts black, and a reused light is reset to that colour.
                     Vector3 col = lcc is { RowCount: > 0, Columns: >= 3 } ? lcc.RowVector3(0) : Vector3.Zero;

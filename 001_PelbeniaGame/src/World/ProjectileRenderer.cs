@@ -120,7 +120,7 @@ public partial class ProjectileRenderer : Node3D
             return;
         }
 
-        if (!caster.Equipment.TryGetValue(InventorySlot.RightHand, out var item))
+        if (!caster.Equipment.TryGetValue(InventorySlots.RightWeapon, out var item))
         {
             return;
         }
@@ -337,7 +337,7 @@ public partial class ProjectileRenderer : Node3D
 
     private void OnLaunched(ProjectileLaunched projectile)
     {
-        if (projectile.ProjectileType != Projectiles.ProjectileType.Grenade)
+        if (projectile.ProjectileType != ItemSpells.Grenade)
         {
             // Only grenades are drawn; other types are logged once and skipped.
             _area.World.LogOnce($"projectile type {projectile.ProjectileType} (spell {projectile.Spell}) isn't drawn yet");
@@ -375,7 +375,7 @@ public partial class ProjectileRenderer : Node3D
         }
         // The node is positioned at the spawn point before it is added, so it never shows at the
         // origin for a frame.
-        var root = model.MarkEffect().Root;
+        var root = SceneLighting.MarkEffect(model).Root;
         root.Position = GameSpace.V(spawn);
         _area.Root.AddChild(root);
         _flights.Add(new Flight(root, path, bounces));
@@ -466,6 +466,6 @@ public partial class ProjectileRenderer : Node3D
         {
             _area.World.Log($"[trace] grenade bounce: {resRef} at ({at.X:0.00}, {at.Y:0.00}, {at.Z:0.00})");
         }
-        Samples.PlayOneShot3D(_area.Root, sound, GameSpace.V(at), _mixer, SoundGroup.Effects, log: resRef);
+        Samples.PlayOneShot3D(_area.Root, sound, GameSpace.V(at), _mixer, SoundGroup.Projectile, name: resRef);
     }
 }

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using Pelbenia.Core.Formats.Mdl;
 using Pelbenia.Core.Formats.Textures;
+using Pelbenia.Core.Game;
 using Pelbenia.Core.Lighting;
 using Pelbenia.Core.Resources;
 using Pelbenia.Core.World;
@@ -197,7 +198,7 @@ internal sealed class SpawnViews
                 if (mesh == null || mesh.Uv0 == null || mesh.Faces.Length == 0)
                     continue;
                 var resolved = BodyRetexture.Resolve(
-                    mesh.HasTexture0 ? mesh.Texture0 : null, view.TextureOverride);
+                    mesh.HasTexture0 ? mesh.Texture0 : null, view.TextureOverride, loader.Game);
                 var name = resolved.Image;
                 if (name.Length > 0 && !loader.Textures.IsRead(name))
                     return false;
@@ -220,14 +221,15 @@ internal sealed class SpawnViews
                 known[view.Model] = beast;
         var textures = loader.Textures.DataSnapshot();
         var resources = loader.Resources;
-        return Task.Run(() => Prepare(resources, parts, known, textures));
+        var game = loader.Game;
+        return Task.Run(() => Prepare(resources, game, parts, known, textures));
     }
 
     /// <summary>
     /// Reads one body's models and textures; a failure stops the read and keeps what was read so
     /// far.
     /// </summary>
-    private static Prefetched Prepare(ResourceManager resources, List<SpawnViewPart> parts,
+    private static Prefetched Prepare(ResourceManager resources, GameKind game, List<SpawnViewPart> parts,
         Dictionary<string, MdlModel> known, Dictionary<string, TextureData> textures)
     {
         var work = new Prefetched();
@@ -248,7 +250,7 @@ internal sealed class SpawnViews
                     if (mesh == null || mesh.Uv0 == null || mesh.Faces.Length == 0)
                         continue;
                     var resolved = BodyRetexture.Resolve(
-                        mesh.HasTexture0 ? mesh.Texture0 : null, view.TextureOverride);
+                        mesh.HasTexture0 ? mesh.Texture0 : null, view.TextureOverride, game);
                     var name = resolved.Image.ToLowerInvariant();
                     if (name.Length == 0)
                         continue;
@@ -262,8 +264,8 @@ internal sealed class SpawnViews
                         else if (!work.Textures.TryGetValue(name, out data))
                             continue;
                     }
-                    if (data.Format is TextureFormat.Bitmap
-                        or TextureFormat.GrayscaleAlpha)
+                    if (data.Format is TextureFormat.Rgba8
+                        or TextureFormat.Dxt5)
                     {
                         OpaqueModelParts.FootprintIsSolid(data, mesh.Uv0, mesh.Faces);
                         if (view.Creature && ShadowCasting.DrawnCreatureCasterMesh(node))

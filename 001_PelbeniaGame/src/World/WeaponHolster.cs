@@ -143,23 +143,23 @@ public sealed class WeaponHolster
             powered,
             casting,
             world.Conversation is { Ended: false },
-            ReadyClip: now is not null && now == _readyName,
+            ReadyStance: now is not null && now == _readyName,
             suppressed,
             onMove,
             poseShows,
-            Shooting: _draw is { } && HolsterRules.SeesHostileParty(world, core),
+            EnemySeen: _draw is { } && HolsterRules.SeesHostileParty(world, core),
             core.DeflectionArrivesAt);
 
         HolsterStep step = _state.Update(ref input, world.Time);
 
         if (step.PowerDown)
         {
-            world.SetHandBladesPowered(core, on: false, costs: false, deflectOnly: true);
+            world.SetHandBladesPowered(core, powered: false, force: false, transition: true, silent: false);
         }
 
         if (step.PowerUp)
         {
-            world.SetHandBladesPowered(core, on: true, costs: false, deflectOnly: true);
+            world.SetHandBladesPowered(core, powered: true, force: false, transition: true, silent: false);
 
             foreach (var weapon in visual.Weapons)
             {
@@ -265,8 +265,8 @@ public sealed class WeaponHolster
 
     private void Refresh(GameWorld world, CreatureObject core, Creature visual)
     {
-        ItemObject? right = KeptHands.Shown(core, ItemInventory.RightHand);
-        ItemObject? left = KeptHands.Shown(core, ItemInventory.LeftHand);
+        ItemObject? right = KeptHands.Shown(core, InventorySlots.RightWeapon);
+        ItemObject? left = KeptHands.Shown(core, InventorySlots.LeftWeapon);
         var enabled = world.Data.Options.Pelbenia.HolsterWeapons;
         var weapons = visual.Weapons;
         bool disguised = HolsterRules.Disguised(core);

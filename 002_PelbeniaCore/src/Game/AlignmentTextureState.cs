@@ -56,6 +56,37 @@ public sealed class AlignmentTextureState
     }
 
     /// <summary>
+    /// The first half of <see cref="Pass"/>, for a decider that looks at
+    /// something else between the two: false when the alignment is unchanged
+    /// and not pending; otherwise the alignment is recorded.
+    /// </summary>
+    public bool Open(int goodEvil)
+    {
+        if (!Pending && goodEvil == LastGoodEvil)
+        {
+            return false;
+        }
+
+        LastGoodEvil = goodEvil;
+        return true;
+    }
+
+    /// <summary>
+    /// The second half of <see cref="Pass"/>: without a head the decision
+    /// stays pending; with one it is taken.
+    /// </summary>
+    public bool HeadPart(bool hasHead)
+    {
+        if (!hasHead)
+        {
+            return false;
+        }
+
+        Pending = false;
+        return true;
+    }
+
+    /// <summary>
     /// Resolves the textures to apply against whatever the last decision
     /// applied, returning whether anything visibly changed.
     /// </summary>

@@ -10,6 +10,13 @@ public sealed class AutoPauseOverrides
 
     public void Set(AutoPauseTrigger trigger, bool enabled) => _set[trigger] = enabled;
 
+    /// <summary>Sets every trigger on or off.</summary>
+    public void SetAll(bool enabled)
+    {
+        foreach (var trigger in Enum.GetValues<AutoPauseTrigger>())
+            Set(trigger, enabled);
+    }
+
     /// <summary>Applies every override to freshly loaded options.</summary>
     public void ApplyTo(AutoPauseOptions options)
     {

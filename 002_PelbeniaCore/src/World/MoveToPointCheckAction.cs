@@ -33,8 +33,6 @@ namespace Pelbenia.Core.World
             _sight = sight;
         }
 
-        public Vector3 Point => _point;
-
         internal CastReach? CastReach { get; init; }
 
         public override bool Update(GameWorld world, CreatureObject creature, float dt)

@@ -166,14 +166,13 @@ public static class SaveGameWriter
     // ---------- writing ----------
 
     /// <summary>Writes a new save in the folder's next free Game slot and returns its folder.</summary>
-    public static string Write(GameWorld world, string module, string savesFolder, string name, byte[]? screen = null,
-        Action<int>? progress = null)
+    public static string Write(GameWorld world, string module, string savesFolder, string name)
     {
         var slot = SaveList.NewSlot(SaveList.SlotsIn(savesFolder))
             ?? throw new InvalidOperationException("every save slot is taken");
         var folder = SaveSlotFolders.ForWrite(savesFolder, slot, SaveCampaign.ForWorld(world), world.Data.Tlk, world.Data.Install.Game);
         var files = Collect(world, module, name, null, slot, slot);
-        return new PreparedSave(files, DateTime.Now, () => folder) { Screen = screen }.Commit(progress);
+        return new PreparedSave(files, DateTime.Now, () => folder).Commit();
     }
 
     /// <summary>Writes the player autosave of a module transition in the campaign's autosave folder and returns it.</summary>

@@ -248,7 +248,8 @@ public static class SpawnTemplates
                 right,
                 left,
                 utc.Root.GetInt("Hologram", 0) != 0,
-                head));
+                head,
+                utc.Root.GetInt("GoodEvil", 50)));
         }
 
         return looks;
@@ -262,4 +263,5 @@ public sealed record SpawnLook(
     string? RightHand,
     string? LeftHand,
     bool Hologram = false,
-    string? HeadItem = null);
+    string? HeadItem = null,
+    int GoodEvil = 50);

@@ -1,3 +1,5 @@
+using Pelbenia.Core.Game;
+
 namespace Pelbenia.Core.World;
 
 /// <summary>
@@ -31,4 +33,32 @@ public static class TargetPresentation
     /// No other fill is recorded for a poisoned member, so every member keeps the GUI's.
     /// </summary>
     public static string? VitalityBarFill(CreatureObject member) => null;
+
+    /// <summary>What a creature answers to as the target: an attack when it is a hostile focus,
+    /// talk otherwise, nothing once dead.</summary>
+    public static InteractionAction CreatureAction(CreatureObject creature)
+        => creature.IsDead ? InteractionAction.None
+            : creature.World is { } world && IsHostileFocus(world, creature) ? InteractionAction.Attack
+            : InteractionAction.Talk;
+
+    /// <summary>
+    /// The cursor over a hovered object, by the cursor ids of <see cref="GameCursorSource"/>: the
+    /// focus shows its action's cursor, another hover the select cursor when it could be targeted,
+    /// and the plain pointer otherwise.
+    /// </summary>
+    public static int Cursor(bool focused, bool candidate, InteractionAction action, bool door)
+    {
+        if (!focused) return candidate ? 45 : 1; // selectu, defaultu
+        return action switch
+        {
+            InteractionAction.Open or InteractionAction.Close => door ? 23 : 25, // dooru, useu
+            InteractionAction.Use => 25, // useu
+            InteractionAction.Locked or InteractionAction.Bash => 7, // bashu
+            InteractionAction.Talk => 11, // talku
+            InteractionAction.Attack => 51, // killu
+            InteractionAction.DisableMine => 33, // dismineu
+            InteractionAction.RecoverMine => 37, // recmineu
+            _ => 45, // selectu
+        };
+    }
 }

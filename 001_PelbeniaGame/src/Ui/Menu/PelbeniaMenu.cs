@@ -566,7 +566,7 @@ public sealed partial class PelbeniaMenu : Node
         TwoDATable classes = world.Data.Get2DA("classes");
 
         // A class whose name cell is empty shows its level alone.
-        return c.Classes.Select(e => classes.GetInt(e.ClassId, "name") is int nameRef
+        return c.Classes.Select(e => classes.GetInt(e.Class, "name") is int nameRef
             ? Strings.T("menu.footer.class_level", gui.String(nameRef), e.Level)
             : e.Level.ToString(CultureInfo.InvariantCulture)).ToList();
     }

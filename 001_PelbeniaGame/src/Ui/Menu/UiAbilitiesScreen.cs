@@ -424,9 +424,9 @@ public partial class UiAbilitiesScreen : Control, IUiMenuScreen
                 }
                 PowerCostInfo cost = AbilitiesTabRules.PowerCost(_world, creature, power);
                 if (_bonus != null) _bonus.Label = cost.Label(_gui.String);
-                _rank?.SetStat(new StatText(AbilitiesTabRules.Number(cost.BaseCost)));
+                _rank?.SetStat(new StatText(AbilitiesTabRules.Number(cost.BaseCost), StatColor.Default));
                 _bonus?.SetStat(cost.AdjustmentText);
-                _total?.SetStat(new StatText(AbilitiesTabRules.Number(cost.CostPerUse)));
+                _total?.SetStat(new StatText(AbilitiesTabRules.Number(cost.CostPerUse), StatColor.Default));
                 break;
             }
             default:
@@ -452,7 +452,7 @@ public partial class UiAbilitiesScreen : Control, IUiMenuScreen
     private void ChangeButton(int member)
     {
         // If the leader did not change, nothing is refreshed and no extra sound plays.
-        if (!_world.ChangeLeaderFromMenu(member, playSound: true)) return;
+        if (!_world.ChangeLeaderFromMenu(member, picked: true)) return;
         GuiControlNode.PlaySound(1);
         ShowCreature(_world.Leader);
     }
@@ -470,7 +470,7 @@ public partial class UiAbilitiesScreen : Control, IUiMenuScreen
             ShowCreature(HubPartyBrowser.CreatureOf(_world, _session.Hub.Shown));
             return;
         }
-        _world.ChangeLeaderFromMenu(member, playSound: false);
+        _world.ChangeLeaderFromMenu(member, picked: false);
         ShowCreature(_world.Leader);
     }
 }

@@ -98,7 +98,7 @@ public partial class UiArchetypeScreen : Control
 
         // No count is set yet, so this lays out three hidden cards.
         LayCards();
-        UiPopupWindow.Attach(window, _title, null, null, ContentTop, promptsBox,
+        UiPopupWindow.Attach(Window, _title, null, null, ContentTop, promptsBox,
             prompts: Prompts, leading: Portrait);
         Prompts.Clickable = true;
     }

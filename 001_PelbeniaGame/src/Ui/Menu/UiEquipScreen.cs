@@ -505,7 +505,7 @@ public partial class UiEquipScreen : Control, IUiMenuScreen
 
         GuiControlNode.PlaySound(0);
         // The real clock is passed, which keeps the swap timing independent of the paused game.
-        _world.RequestWeaponSwap(creature, _world.RealClockMs(), instant: true);
+        _world.RequestWeaponSwap(creature, _world.RealClockMs(), immediate: true);
         _world.RunPausedEquips(creature);
         // The button rests for a second after each swap.
         button.Disabled = true;

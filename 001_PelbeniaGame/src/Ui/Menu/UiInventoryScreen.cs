@@ -52,7 +52,7 @@ public partial class UiInventoryScreen : Control, IUiMenuScreen
     {
         // The campaign stores the filter in its remembered form, so every read converts it back
         // and every write converts it in.
-        get => InventoryRules.PelbeniaFilter(_world.Campaign.InventoryFilter);
+        get => InventoryRules.PelbeniaFilter(_world.Campaign.InventoryFilter ?? InventoryFilter.All);
         set => _world.Campaign.InventoryFilter = InventoryRules.Remembered(value);
     }
 
@@ -521,7 +521,7 @@ public partial class UiInventoryScreen : Control, IUiMenuScreen
 
         // A key has already sounded, so the change itself is silent; a portrait press sounds only
         // after the change succeeds.
-        if (!_world.ChangeLeaderFromMenu(member, sound: !fromKey)) return;
+        if (!_world.ChangeLeaderFromMenu(member, picked: !fromKey)) return;
         if (!fromKey)
             GuiControlNode.PlaySound(1);
         ShowCreature();

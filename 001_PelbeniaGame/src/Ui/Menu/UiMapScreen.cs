@@ -128,7 +128,7 @@ public partial class UiMapScreen : Control, IUiMenuScreen
         _return.Disabled = !State.ReturnEnabled;
         _return.SetPrompt(ReturnPrompt, _menu.Glyphs);
         if (_world!.Leader is { } leader)
-            menu.ShowCharacter(leader, withSlotPrompts: true);
+            menu.ShowCharacter(leader, party: true);
         _menu.Shell.Footer?.Party?.SetSwapPrompt(PelbeniaMenu.SwapPrompt, _menu.Glyphs);
         BuildList();
         ShowSelection();
@@ -191,7 +191,7 @@ public partial class UiMapScreen : Control, IUiMenuScreen
     public void Refresh()
     {
         if (_world!.Leader is { } leader)
-            _menu?.ShowCharacter(leader, withSlotPrompts: true);
+            _menu?.ShowCharacter(leader, party: true);
     }
 
     public void Left() => _open = false;

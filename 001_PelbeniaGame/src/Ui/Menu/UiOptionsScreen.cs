@@ -1071,8 +1071,8 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
             Label = Label("optgraphicsadv", "BTN_ANTIALIAS", GameStrings.Get(new GameStrRef(47970, 48770, "Anti-Aliasing"))), Kind = UiSettingKind.Choice, Description = Strref(47971),
             Option = OptionsSchema.AntiAliasing,
             Text = () => _graphicsDraft is { } draft && AntiAliasingPicker.StrRef(draft.AntiAliasing) is { } name ? OptionString(name) : "",
-            CanLeft = () => _graphicsDraft is { } d && AntiAliasingPicker.StepTo(d.AntiAliasing, -1, []) is not null,
-            CanRight = () => _graphicsDraft is { } d && AntiAliasingPicker.StepTo(d.AntiAliasing, 1, []) is not null,
+            CanLeft = () => _graphicsDraft is { } d && AntiAliasingPicker.Previous(d.AntiAliasing) is not null,
+            CanRight = () => _graphicsDraft is { } d && AntiAliasingPicker.Next(d.AntiAliasing) is not null,
             Step = delta =>
             {
                 if (_graphicsDraft is not { } draft)

@@ -223,7 +223,7 @@ public partial class UiPartyTabScreen : Control, IUiMenuScreen
     {
         if (_menu is null) return;
         var leader = _world!.Leader;
-        if (leader is not null) _menu.ShowCharacter(leader, showLevel: true);
+        if (leader is not null) _menu.ShowCharacter(leader, party: true);
         _menu.Shell.Footer?.Party?.SetSwapPrompt(PelbeniaMenu.SwapPrompt, _menu.Glyphs);
     }
 

@@ -6,7 +6,6 @@ namespace Pelbenia.Core.World.MiniGames;
 /// </summary>
 public enum MiniGameType
 {
-    None = 0,
     Race = 1,
     TSL = 2,
 }
