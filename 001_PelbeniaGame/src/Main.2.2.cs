@@ -157,6 +157,23 @@ namespace Pelbenia.Game
                 { First = new[] { "Pelbenia.Game.Ui", "Pelbenia.Game.Gui", "Pelbenia.Game.Audio" }, Referenced = new[] { engine }, Extra = extra };
         }
 
+        /// `--levelup=N`: opens the level-up for the Nth party member that may level up now
+        /// (LevelRules.CanLevelUp), counting from 1.
+        private void StartLevelUp(int nth)
+        {
+            var world = _area?.World;
+            var eligible = world?.PartyMembers.Where(m => LevelRules.CanLevelUp(world, m)).ElementAtOrDefault(nth - 1);
+            ConsoleLog.Print(eligible != null && _screens?.Menu?.OpenLevelUp(eligible) == true
+                ? $"levelup: {eligible}" : $"levelup: no party member {nth} may level up");
+        }
+
+        /// `--summaryok`: answers the status summary with its OK, as a click does.
+        private void DismissAutoplayModal()
+        {
+            try { ConsoleLog.Print("summaryok: " + OpenPrompts.DismissTop("summary", null)); }
+            catch (System.InvalidOperationException e) { ConsoleLog.Print("summaryok: " + e.Message); }
+        }
+
         /// Only TSL gets its own icon; any other game keeps the one set at startup.
         private static void SetGameIcon(GameKind game)
         {
@@ -194,7 +211,7 @@ namespace Pelbenia.Game
                 _resources.Patcher = modPatcher;
                 if (modPatcher is not null) Pelbenia.Core.Mods.ModConflictScan.Run(modPatcher, _install, _resources);
                 _data = new GameData(_install, _resources) { Log = ConsoleLog.Print };
-                Pelbenia.Core.Localization.GameStrings.Use(Strings.TlkOrEmpty, _install.Game == GameKind.TSL);
+                Pelbenia.Core.Localization.GameStrings.Use(id => _data.Tlk.GetString((uint)id), _install.Game == GameKind.TSL);
                 if (_data.TslLayerProblem is { } tslWarning) ConsoleLog.Print(tslWarning);
                 else if (_resources.TslLayer is { } layer) ConsoleLog.Print($"TSL layer: {layer.Install.RootPath} (base data; {layer.ServedScripts.Count} scripts as tsl_*)");
                 // Building the indexes now spends that time during startup, not in the intro's
@@ -265,9 +282,9 @@ namespace Pelbenia.Game
             }
             else if (scenarioId is null)
             {
-                System.Action firstRun = WantsMainMenu ? () => LoadModuleAtMenu(_modules[index]) // -- --mainmenu / brotkor.ini MainMenu=1
-                         : _args.ContainsKey("chargen") ? () => LoadCharGen(_modules[index])
-                         : (System.Action)(() => LoadModuleWithOverlay(_modules[index]));
+                System.Action firstRun = WantsMainMenu ? ShowMainMenu // -- --mainmenu / brotkor.ini MainMenu=1
+                         : _args.ContainsKey("chargen") ? StartCharacterCreationDirect
+                         : (System.Action)(() => LoadBehindLoadScreen(_modules[index], null, null));
                 // The logos flag clears before the first run starts. When no startup movie plays,
                 // the first run starts at once.
                 System.Action afterLogos = () => { _logosPlaying = false; firstRun(); };
@@ -282,7 +299,7 @@ namespace Pelbenia.Game
                 {
                     var parts = spec.Split(',', 2);
                     if (parts.Length == 2)
-                        GetTree().CreateTimer(float.Parse(parts[0], inv)).Timeout += () => SendAction(EngineAction.Action, parts[1]);
+                        GetTree().CreateTimer(float.Parse(parts[0], inv)).Timeout += () => { if (_dev.UseObject(parts[1]) is { } refused) ConsoleLog.Print(refused); };
                 }
             if (_args.TryGetValue("automove", out var autoMove)) // "SECONDS,X,Y;..." — drive the player
                 foreach (var spec in autoMove.Split(';'))
@@ -294,7 +311,9 @@ namespace Pelbenia.Game
                         // The strings are captured and parsed only when the timer fires, so a bad
                         // coordinate fails then and not at startup.
                         GetTree().CreateTimer(float.Parse(when, inv)).Timeout += () =>
-                            _movement.Mouse.SetPosition(new Godot.Vector2(float.Parse(mx, inv), float.Parse(my, inv)));
+                        {
+                            if (_dev.MoveLeaderTo(float.Parse(mx, inv), float.Parse(my, inv)) is { } refused) ConsoleLog.Print(refused);
+                        };
                     }
                 }
             if (_args.TryGetValue("automouse", out var autoMouse))
@@ -312,7 +331,7 @@ namespace Pelbenia.Game
                     System.Nullable<Vector2> end = parts.Length == 5
                         ? new Vector2(float.Parse(parts[3], inv), float.Parse(parts[4], inv)) : null;
                     GetTree().CreateTimer(float.Parse(parts[0], inv)).Timeout +=
-                        () => PressAutomatedMouse(parts[1], hold, end);
+                        () => _dev.PressMouse(parts[1], hold, end);
                 }
             if (_args.TryGetValue("console", out var consoleCmds)) // "SECONDS,CMD|SECONDS,CMD" — drive the dev console
                 foreach (var spec in consoleCmds.Split('|'))
@@ -321,7 +340,7 @@ namespace Pelbenia.Game
                     if (parts.Length == 2)
                     {
                         var when = parts[0]; var line = parts[1];
-                        GetTree().CreateTimer(float.Parse(when, inv)).Timeout += () => RunCheatLine(line);
+                        GetTree().CreateTimer(float.Parse(when, inv)).Timeout += () => _dev.RunConsole(line);
                     }
                 }
             if (_args.TryGetValue("save", out var saveAt))   // "SECONDS,SLOT"
@@ -330,7 +349,7 @@ namespace Pelbenia.Game
                 if (parts.Length == 2)
                 {
                     var when = parts[0]; var slot = parts[1];
-                    GetTree().CreateTimer(float.Parse(when, inv)).Timeout += () => SaveSlot(slot);
+                    GetTree().CreateTimer(float.Parse(when, inv)).Timeout += () => ConsoleLog.Print(WriteSave(slot));
                 }
             }
             // The switch is removed so nothing later sees it. A missing or unparsable value means
@@ -339,7 +358,7 @@ namespace Pelbenia.Game
                 GetTree().CreateTimer(0.5).Timeout += () => StartLevelUp(levelUpSpec.Length > 0 && int.TryParse(levelUpSpec, out var n) ? n : 1);
             if (_args.TryGetValue("container", out var contArg))
             {
-                Container? openedContainer = null;
+                GameObject? openedContainer = null;
                 var specs = contArg.Split(';');
                 for (int i = 0; i < specs.Length; i++)
                 {
@@ -349,12 +368,10 @@ namespace Pelbenia.Game
                     var first = i == 0;
                     GetTree().CreateTimer(float.Parse(when, inv)).Timeout += () =>
                     {
-                        // Later steps click only when the named target would not already activate
-                        // the open container; the first step always clicks.
-                        if (first || openedContainer == null || !InteractionLabel.WouldActivate(openedContainer.Tag, what))
+                        // Later steps run only while no container is open; the first step always runs.
+                        if (first || openedContainer == null)
                         {
-                            _console.SetLine($"container {what}");
-                            SendMouseClick();
+                            _dev.RunConsole($"container {what}");
                         }
                     };
                 }
@@ -369,8 +386,7 @@ namespace Pelbenia.Game
                     var when = parts[0]; var what = parts[1]; var bonuses = parts[2..]; var first = i == 0;
                     GetTree().CreateTimer(float.Parse(when, inv)).Timeout += () =>
                     {
-                        _console.SetLine($"store {what}");
-                        SendMouseClick();
+                        _dev.RunConsole($"store {what}");
                     };
                 }
             }
@@ -385,8 +401,7 @@ namespace Pelbenia.Game
                         var when = u[0]; var rest = u.Length > 1 ? u[1..] : System.Array.Empty<string>(); var what = rest.Length > 0 ? rest[0] : ""; var first = i == 0;
                         GetTree().CreateTimer(float.Parse(when, inv)).Timeout += () =>
                         {
-                            _console.SetLine($"upgrade {what}");
-                            SendMouseClick();
+                            _dev.RunConsole($"upgrade {what}");
                         };
                     }
                 }
@@ -395,7 +410,7 @@ namespace Pelbenia.Game
                 if (hoverAt.Split(',') is { Length: 2 } parts)
                 {
                     var when = parts[0]; var hoverTag = parts[1];
-                    GetTree().CreateTimer(float.Parse(when, inv)).Timeout += () => _console.SetLine($"hover {hoverTag}");
+                    GetTree().CreateTimer(float.Parse(when, inv)).Timeout += () => _dev.RunConsole($"hover {hoverTag}");
                 }
             if (_args.TryGetValue("hudclick", out var hudClicks))
                 foreach (var spec in hudClicks.Split(';'))
@@ -406,8 +421,7 @@ namespace Pelbenia.Game
                         var when = p[0]; var n = p[1];
                         GetTree().CreateTimer(float.Parse(when, inv)).Timeout += () =>
                         {
-                            _console.SetLine($"click {n}");
-                            SendMouseClick();
+                            _dev.RunConsole($"click {n}");
                         };
                     }
                 }

@@ -53,7 +53,7 @@ public partial class Main
         // a caller reports progress, and the tick clock gives it timing.
         _arrival = new ModuleArrival(new ArrivalOutput(this), progress != null, () => Environment.TickCount64);
         _worldStarted = false;
-        _fade.A = 0f;
+        _fade.Run = 0f;
         // With a progress callback, the screen stays fully black behind the loading display.
         // Without one, the fade rect keeps its colour and only its alpha is cleared.
         _fadeRect.Color = progress != null ? Colors.Black : _fadeRect.Color with { A = 0f };
@@ -120,7 +120,7 @@ public partial class Main
         {
             // The function table is built only once from the nwscript source and is reused by
             // every later load.
-            _functionTable ??= EngineFunctionTable.ForGame(_data.Resources.Read("nwscript", ResourceType.NSS));
+            _functionTable ??= EngineFunctionTable.ForGame(_data.Resources.Read("nwscript", ResourceType.Nss));
             // A save load resumes its own campaign; console commands and new starts build one.
             if (resumedCampaign != null) _campaign = resumedCampaign;
             if (_campaign == null)
@@ -156,7 +156,6 @@ public partial class Main
             world.Fade += OnFade;
             world.DialogLocks = _dialogLocks;
             world.ModuleName = module;
-            world.FloatingText += (obj, kind, strRef) => ShowFloatingText(obj, kind, strRef);
             world.AutoPauseOverrides = _autoPauseOverrides;
             world.SkipThrottleOverride = _skipThrottleOverride;
             world.ApplyOptions(_data.Options);
@@ -173,20 +172,14 @@ public partial class Main
             world.Rumble = SessionRumble(world.Trace);
             world.Autosave = _autosave;
             world.PauseChanged += () => _ui!.Visible = true;
-            // Destroyed objects are removed from the _destroyed set by their serial number.
-            world.Destroyed += obj => _destroyed -= obj.Serial;
             world.UiSound += PlayUiSound;
-            world.PazaakRequested += PlayPazaak;
-            world.PazaakEnded += _ => _pazaakVideoPause = false;
             world.Movies = _movies;
             world.StatusSummary = _notifications;
             world.HoldNotificationsForArrival(pendingLoad != null || (requestedScenario?.ExactObjects ?? false));
             world.Messages = _messages;
-            // A module change request is stored both on the world and in _pending, so the main
-            // loop can act on it after this load returns.
-            world.ModuleChangeRequested += change => _pending = world.Change = change;
+            // A module change request plays the transition's movies, then the transition.
+            world.ModuleChangeRequested += change => OnModuleChangeRequested(world, change);
             UiRequests.Attach(world);
-            world.EndGameRequested += BackToMainMenu;
             scope = Profiler.Scope("Load.Area");
             // AreaLoader receives the world, so spawns raised while loading reach the Spawned
             // handler below only if that handler is attached first.
@@ -215,21 +208,11 @@ public partial class Main
             scope.Dispose();
 
             var objects = loaded.Root.GetNode<Node3D>("Objects");
-            Action<CreatureView>? spawnedView = null;
-            // Spawns that happen before the player exists are only collected in loaded.Creatures.
-            // Once spawnedView is set further down, later spawns are passed straight to
-            // SpawnedCreature.
+            // A creature spawned in play gets its view under the objects node; a spawn during the
+            // load starts its first clip from rest.
             world.Spawned += obj =>
             {
-                world.LoadStart(obj);
-                var pivot = new Node3D();
-                objects.AddChild(pivot);
-                // Visible later, in Arrive, once the party and its leader are in place.
-                var view = new CreatureView(obj, pivot) { Hidden = true };
-                view.OnAddProp = loaded.Loader.SpawnBlaster;
-                loaded.Creatures.Add(view);
-                view.Sync();
-                spawnedView?.Invoke(view);
+                if (obj is CreatureObject creature) loaded.Loader.AddCreature(creature, objects, world.Loading);
             };
 
             _mixer ??= LoadMixer();
@@ -241,10 +224,8 @@ public partial class Main
                 AddChild(FrameOrder.Place(_areaAudio, 1300));
                 _areaAudio.Initialize(_data, _mixer, areaMusic);
                 var areaAudio = _areaAudio;
-                world.DialogAmbientTrackChanged += track => areaAudio.SuppressAmbient = track == null;
-                // A fade shorter than 0.0001 seconds counts as no fade and does not suppress the
-                // ambient sound.
-                world.DialogAmbientTrackFading += seconds => areaAudio.SuppressAmbient = seconds > 0.0001f;
+                world.DialogAmbientTrackChanged += areaAudio.PlayDialogTrack;
+                world.DialogAmbientTrackFading += areaAudio.FadeOutDialogTrack;
             }
             progress?.Invoke(1);
             var lighting = loaded.Lighting;
@@ -258,13 +239,13 @@ public partial class Main
                 RoomPick = loaded.RoomPick,
                 Bodies = loaded.PickBodies,
                 Models = miniGame == null ? null : () => miniGame.PickParts,
-                Paused = () => world.Paused,
-                VideoColour = () => world.VideoEffect,
+                Paused = () => world.IsPaused,
+                VideoColour = () => world.ActiveVideoEffect,
             }, 3060));
             // Weather is drawn only if the world reports that it may draw.
             if (world.Weather.MayDraw)
                 loaded.Root.AddChild(FrameOrder.Place(new WeatherView(world, loaded.Area,
-                    loaded.Loader.BuildModel, LoadPartScenery), 3045));
+                    loaded.Loader.BuildModel, r => loaded.Loader.Materials.Textures.Get(r)?.Texture), 3045));
             requestedScenario?.ApplyToArea(world);
             scope = Profiler.Scope("Load.StartModule");
             // StartModule is told to skip its normal setup when the objects come from a save or
@@ -291,11 +272,6 @@ public partial class Main
             {
                 loaded.Loader.AddView(new CreatureView(_player.Core, _player.Visual, "pause1"));
                 loaded.Loader.AddInteractable(_player.Core, _player.Visual);
-                // Views collected before the player existed are now passed on. Later ones go
-                // through spawnedView.
-                foreach (var view in loaded.Creatures) SpawnedCreature(view);
-                spawnedView = SpawnedCreature;
-                world.PartyChanged += () => OnPartyChanged(world);
                 UiRequests.AttachGameOver();
                 scope = Profiler.Scope("Load.Arrive");
                 world.ArriveInModule(_player.Core, pendingLoad?.LeaderSlot);
@@ -307,10 +283,10 @@ public partial class Main
                     // Loads place the player object at the entry point while the visible leader
                     // keeps the saved position and direction, so the camera follows the leader.
                     if (world.Leader is { } leader && leader != world.Player)
-                        _cameras!.Orbit!.LookAlong(GameSpace.ToGodot(new(
+                        _cameras!.Orbit!.LookAlong(GameSpace.ToGodot(new System.Numerics.Vector3(
                             -MathF.Sin(leader.Facing), MathF.Cos(leader.Facing), 0f)));
                     ConsoleLog.Print($"save loaded: {module}, player {world.Player} at {world.Player?.Position}, leader {world.Leader}, " +
-                        $"party {string.Join(", ", world.PartyMembers.Select(m => m == world.Player ? $"player {m}" : $"seat {m.PartySlot}: {m} [{(world.Character.Puppet(m.PartySlot) ? "P" : "K")}] \"{m.FirstName}\""))}, solo {world.Party.SoloMode}");
+                        $"party {string.Join(", ", world.PartyMembers.Select(m => m == world.Player ? $"player {m}" : $"seat {world.PartySlotOf(m)}: {m} [{(world.PupSlotOf(m) != PartyTable.NoSlot ? "P" : "K")}] \"{m.Name}\""))}, solo {world.Party.SoloMode}");
                 }
                 scope.Dispose();
                 progress?.Invoke(2);
@@ -324,7 +300,7 @@ public partial class Main
                 var guiResources = new GuiResources(_data, icons);
                 _dialogue.Mixer = _mixer;
                 _dialogue.Initialize(world, _cameras.Orbit, _ui, loaded.Git.Cameras,
-                    SpawnedCreature, loaded.Loader.PlaceableView, guiResources, loaded.PickBodies, loaded.RoomPick);
+                    loaded.Loader.CreatureOf, loaded.Loader.PlaceableView, guiResources, loaded.PickBodies, loaded.RoomPick);
                 _bolts = new BoltRenderer { Name = "Bolts" };
                 AddChild(FrameOrder.Place(_bolts, 1330));
                 _bolts.Initialize(loaded, _data, _mixer);
@@ -348,7 +324,8 @@ public partial class Main
                 HologramDrawing.PrepareGhost();
                 var worldSounds = new WorldSounds { Name = "WorldSounds" };
                 loaded.Root.AddChild(FrameOrder.Place(worldSounds, 1130));
-                worldSounds.Initialize(world, loaded.Root, _mixer, SpawnerPosition);
+                worldSounds.Initialize(world, loaded.Root, _mixer, (obj, hook) => loaded.Loader.ObjectVisual(obj) is { } visual
+                    && ModelBuilder.FindHook(visual, hook) is { } node ? node.GlobalPosition : null);
                 var soundSetSounds = new SoundSetPlayer { Name = "SoundSetLines" };
                 loaded.Root.AddChild(FrameOrder.Place(soundSetSounds, 1140));
                 soundSetSounds.Initialize(world, loaded.Root, _mixer);
@@ -375,15 +352,14 @@ public partial class Main
                 var soundObjects = new SoundObjectPlayer { Name = "SoundObjects" };
                 loaded.Root.AddChild(FrameOrder.Place(soundObjects, 1170));
                 AudioListener.Chase = _cameras.Orbit;
-                AudioListener.FreeCameraLeans = () => _cameras!.Mode == CameraMode.Free
-                    && _cameras.CurrentLean() != 0f;
-                AudioListener.MicRange = () => MicRange(world);
+                AudioListener.FreeCameraLeans = () => _cameras.InFreeLook;
+                AudioListener.MicRange = () => world.Conversation?.MicRange;
                 // Trace hooks are static. They are set to null when tracing is off, so a traced
                 // earlier load does not keep logging.
                 Samples.TraceObstruction = world.Trace ? (r, o) => ConsoleLog.Print(
                     $"sound: \"{r}\" muted, cutoff {o:0.0} (game {(o <= AudioEnvironment.GameMutedCutoff ? "mutes" : "filters")})") : null;
                 Samples.TraceSample = world.Trace ? s => ConsoleLog.Print(
-                    s == null ? "sound: voice switched to the JAVA sample replay" : $"voice: JAVA replay, started {s} (obstructed {world.ObstructionAt(((GameObject?)world.Speaker)?.Position ?? world.Player?.Position ?? default):0.00})") : null;
+                    s == null ? "sound: voice switched to the JAVA sample replay" : $"voice: JAVA replay, started {s} (obstructed {world.ObstructionAt(world.Conversation?.Speaker?.Position ?? world.Player?.Position ?? default):0.00})") : null;
                 soundObjects.Initialize(world, _data, _mixer, _cameras.Orbit);
                 scope.Dispose();
                 scope = Profiler.Scope("Load.Interaction");
@@ -399,33 +375,31 @@ public partial class Main
                 var screens = _screens = new();
                 var interaction = _interaction;
                 screens.Build(new AreaScreens.Setup(this, world, loaded, guiResources, _ui, _data, _mixer, _areaAudio, _fadeRect,
-                    () => _cameras.Camera!, interaction,
+                    () => GetViewport().GetCamera3D(), interaction,
                     _skippingIntro || _args.ContainsKey("autodialog") || _args.ContainsKey("skipdialog"),
                     _skippingIntro || _autoDismissTutorial,
                     _skippingIntro || _autoDismissSummary,
-                    ReturnToMainMenu, BackToMainMenu,
-                    () => SaveLoadServices(_screens!.Party.LoadServices), RequestStealth,
-                    () => _server?.CopyOfGameScreen ?? false));
+                    ReturnToMainMenu, () => OpenProblemReport(),
+                    () => SaveLoadServicesFor(true)!, RequestStealth,
+                    () => _cameras.Orbit?.Current == true));
                 interaction.ContainerOpened += UiRequests.OpenContainer;
                 interaction.WhenTutorialClosed = screens.Tutorial.WhenClosed;
                 var party = screens.Party;
-                screens.StatusSummary.Blocked = () => _uiRequests?.CharacterSummaryBlocked ?? false;
-                screens.Store.Refused = () => _uiRequests?.StoreBlocked ?? false;
-                screens.GalaxyMap.Refused = () => _uiRequests?.MapBlocked ?? false;
-                screens.Menu.Blocked = () => _uiRequests?.MenuBlocked ?? false;
-                interaction.Blocked = () => _uiRequests?.InteractionBlocked ?? false;
-                interaction.ActivationBlocked = () => _uiRequests?.ActivationBlocked ?? false;
-                interaction.ScanBlocked = () => Paused;
-                world.PartySelectionShown = () => party.SelectionShown;
-                _cameras!.Orbit!.EdgePanBlocked = () => Paused;
-                _cameras.Orbit.LookBlocked = () => MovieScene != null;
-                // Player input is blocked while a movie scene plays or a teleport is blocked.
-                _player.Blocked = () => MovieScene != null || TeleportBlocked;
-                // Keys stop only mid-fade: while the speed is positive and the alpha is strictly
-                // between 0 and 1.
-                _player.FadeStopsKeys = () => _fade is { Speed: > 0, A: > 0 and < 1 };
-                if (_screens?.Upgrade != null) _screens.Upgrade.Closed += () => UnpauseForScreen(PartyForScreen);
-                if (_screens?.ItemStation != null) _screens.ItemStation.Closed += () => UnpauseForScreen(PartyForScreen);
+                screens.StatusSummary.Blocked = () => _inputGates.Any(InputGate.Summary);
+                screens.Store.Refused = () => _inputGates.Any(InputGate.MenuKey);
+                screens.GalaxyMap.Refused = () => _inputGates.Any(InputGate.MenuKey);
+                screens.Menu.Blocked = () => _inputGates.Any(InputGate.MenuKey);
+                interaction.Blocked = () => InputBlockReason() != null;
+                interaction.ActivationBlocked = () => ActivationHeld;
+                // The scan waits while a fade runs.
+                interaction.ScanBlocked = () => _fade.Run > 0f;
+                world.PartySelectionShown = () => party.IsSelecting;
+                _cameras!.Orbit!.EdgePanBlocked = () => _inputGates.Any(InputGate.EdgePan);
+                _cameras.Orbit.LookBlocked = () => _inputGates.Any(InputGate.Camera);
+                // Player input is blocked while the input gates hold it.
+                _player.Blocked = () => InputBlockReason() != null;
+                // Keys stop only mid-fade.
+                _player.FadeStopsKeys = () => _fade.Run > 0f;
             }
 
             world.LoadingFromSave = false;

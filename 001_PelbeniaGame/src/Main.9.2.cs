@@ -521,7 +521,7 @@ public partial class Main
     /// <summary>The folders the save menus list: the user's, the install's and every running mod's.</summary>
     internal SaveFolders CurrentSaveFolders() =>
         SaveFolders.For(GameOptions.SavesFolder(UserDirectory(), _install!.Game), InstallSavesFolder(),
-            _data?.Options.Pelbenia.SavesFolder ?? SavesLocation.InstallFirst,
+            _data?.Options.Pelbenia.SavesFolder ?? SavesLocation.Original,
             SaveFolders.ModSavesOf(_modSession?.RunMods ?? []));
 
     /// <summary>The live services the screen's list, I/O and folder names come from; null without a game.</summary>
@@ -563,7 +563,7 @@ public partial class Main
         {
             var resources = _data.Resources;
             _saveNameFill = SaveNameFill.Start(svc.Folders, _data.Tlk, svc.Game, svc.NameIndex,
-                rows => UiIcons.DecodeAhead(resources, rows.Where(r => (r.Flags & (SaveRecordFlags.HasData | SaveRecordFlags.HasPicture)) != 0 && !r.Corrupt)
+                rows => UiIcons.DecodeAhead(resources, rows.Where(r => r.Exists && !r.Corrupt)
                     .Select(r => SaveList.Side(r, SaveLoadMode.Load, _ => "", null).ScreenTexture)
                     .Distinct(StringComparer.OrdinalIgnoreCase)), ConsoleLog.Print);
         }
@@ -613,7 +613,7 @@ public partial class Main
                 _screens.Menu.Open(topRow);
                 // When the Pelbenia options tab is showing, it handles the request; otherwise the
                 // Options tab's own load or save button is clicked.
-                if (_screens.Menu.Pelbenia is { Visible: true, Tab: MenuTabId.PelbeniaOptions1 })
+                if (_screens.Menu.Pelbenia is { Visible: true, Tab: MenuTabId.Options })
                 {
                     _screens.Menu.PelbeniaOptionsSaveLoad(verb == "load" ? SaveLoadMode.Load : SaveLoadMode.Save);
                     return "saveload: Options tab " + verb;

@@ -429,17 +429,17 @@ public partial class Main
                 {
                     var used = hud.PadUse(false) switch
                     {
-                        HudPadUse.Used or HudPadUse.Placed or HudPadUse.NothingThere => true,
-                        HudPadUse.PassToField => interaction.DefaultActionKey(false),
+                        HudPadUse.Entry or HudPadUse.Stealth or HudPadUse.SwitchWeapons => true,
+                        HudPadUse.DefaultAction => interaction.DefaultActionKey(false),
                         _ => false,
                     };
-                    // A successful primary use closes a pause held by the Sigmer menu.
-                    if (used && (world.PausedBy & PauseSource.SigmerMenu) != 0)
-                        world.Unpause(PauseSource.SigmerMenu);
+                    // A successful primary use closes an auto-pause.
+                    if (used && (world.PausedBy & PauseSource.AutoPause) != 0)
+                        world.Unpause(PauseSource.AutoPause);
                     return used;
                 }
             case WorldPadAction.Queue when interaction is not null:
-                return _screens?.Hud?.PadUse(true) is HudPadUse.Used or HudPadUse.NothingThere;
+                return _screens?.Hud?.PadUse(true) is HudPadUse.Entry or HudPadUse.Stealth or HudPadUse.SwitchWeapons;
             case WorldPadAction.FlourishOrUnqueue when interaction is not null:
                 return world.InCombatMode ? interaction.ClearOneKey() : interaction.FlourishKey();
             case WorldPadAction.Cancel when interaction is not null:
@@ -476,8 +476,7 @@ public partial class Main
     {
         var world = _area?.World;
         if (world is null || world.Conversation is { Ended: false }
-            || (world.PausedBy & (PauseSource.MenuOpen | PauseSource.Transition
-                                  | PauseSource.ModeManager | PauseSource.GuiScript)) != 0
+            || (world.PausedBy & (PauseSource.Menu | PauseSource.Movie | PauseSource.Script)) != 0
             || world.TransitionPending || !world.DevicesActive)
             return false;
         PauseScreen.TogglePlayerPause(world, source);
@@ -493,7 +492,7 @@ public partial class Main
         // Both patterns must hold: the query shows only when the menu is neither open nor on the
         // level-up. The press is still consumed either way.
         if (_screens?.Menu is not { IsOpen: true } and not { LevelUpOpen: true })
-            query.Show(changeParty: false);
+            query.Show(fromStealth: false);
         return true;
     }
 
@@ -506,7 +505,7 @@ public partial class Main
         if (world is null) return false;
         if (world.Conversation is not { Ended: false }
             && _screens?.Menu is not { IsOpen: true } and not { LevelUpOpen: true }
-            && (world.PausedBy & (PauseSource.MenuOpen | PauseSource.Transition | PauseSource.ModeManager | PauseSource.GuiScript)) == 0
+            && (world.PausedBy & (PauseSource.Menu | PauseSource.Movie | PauseSource.Script)) == 0
             && !world.TransitionPending && world.DevicesActive)
         {
             if (back) world.ChangeCharacterBack();
@@ -523,7 +522,7 @@ public partial class Main
     bool OpenMenuFromPad()
     {
         if (_screens?.Menu is not { } menu || menu.IsOpen || menu.Blocked?.Invoke() == true) return false;
-        if (PelbeniaUi.Uses(UiScreen.PartySelect)) menu.OpenDefault();
+        if (PelbeniaUi.Uses(UiScreen.GameMenu)) menu.OpenDefault();
         else menu.OpenFromGuiKey();
         // Reports whether the menu actually opened. A refused open lets the event go on to other
         // handlers.

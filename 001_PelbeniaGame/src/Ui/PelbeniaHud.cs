@@ -511,7 +511,7 @@ public partial class PelbeniaHud : UiRoot
 		    if (!_hud.PadSelection.Select(s)) return;
 		    if (part == HudSlotPart.Up) _hud.PadStep(WorldPadAction.BarUp);
 		    else if (part == HudSlotPart.Down) _hud.PadStep(WorldPadAction.BarDown);
-		    else if (_hud.PadUse() == HudPadUse.DefaultAction) _hud.Interaction?.DefaultActionKey(false);
+		    else if (_hud.PadUse(false) == HudPadUse.DefaultAction) _hud.Interaction?.DefaultActionKey(false);
 		    return;
 	    }
 	    // Mouse slots 0 to 2 are target boxes; slots from 3 on are bar box s - 3.

@@ -122,7 +122,7 @@ public partial class UiPortraitScreen : Control
             r => "pause1",
             r => (IdleDriver.Rand(r) & 1) == 0 ? "pause2" : "listen",
             r => 1f + (IdleDriver.Rand(r) % 300) / 100f);
-        _idle?.Start(false);
+        _idle?.Start(false, false);
 
     }
 

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using Pelbenia.Core.Game;
+using Pelbenia.Core.Input;
 using Pelbenia.Core.Ui;
+using Pelbenia.Game.Gui.Prompts;
 using Godot;
 
 namespace Pelbenia.Game.Ui.Components;
@@ -22,6 +25,14 @@ public partial class UiItemList : Control, IUiProbeParts
     bool _interactive = true, _screenFocus, _dark;
     UiTableLook _look;
     UiPaneSides _open;
+    PromptGlyphs _scrollGlyphs;
+    readonly List<UiItemRowData> _shown = [];
+
+    /// <summary>The label size a row's title band is drawn at (<see cref="UiItemRow"/>).</summary>
+    const float LabelSize = 26;
+    /// <summary>The scroll glyph's side, hanging half below the list's bottom edge.</summary>
+    const float GlyphSide = 32f;
+    static readonly Prompt ScrollPrompt = new("", PadButton.RightStickVertical, null, InputContexts.PCGUI, null, MouseInput.Wheel);
 
     public (Control, Rect2)? ProbePart(string kind, int index)
     {
@@ -103,6 +114,27 @@ public partial class UiItemList : Control, IUiProbeParts
         }
     }
 
+    /// <summary>Under a controller, the glyph that scrolls the list shows at its bottom corner while rows lie below.</summary>
+    public PromptGlyphs ScrollGlyphs { get => _scrollGlyphs; set { _scrollGlyphs = value; QueueRedraw(); } }
+
+    /// <summary>The rows are taller than the list, so it scrolls.</summary>
+    public bool Overflows => _indicator is { Overflowing: true };
+
+    /// <summary>The scroll position for a describe line: the offset over the furthest offset.</summary>
+    public string ScrollState
+    {
+        get
+        {
+            var bar = _scroll?.GetVScrollBar();
+            var max = bar is null ? 0 : Math.Max(0, bar.MaxValue - bar.Page);
+            return FormattableString.Invariant($"scroll={bar?.Value ?? 0:0}/{max:0}");
+        }
+    }
+
+    /// <summary>A row's height: <paramref name="rowHeight"/>, or taller to stack the row's lines under its title.</summary>
+    public static float HeightOf(UiItemRowData row, float rowHeight) =>
+        row.Lines is { Count: > 0 } lines ? UiTable.LinesRowHeight(rowHeight, lines.Count, (int)LabelSize) : rowHeight;
+
     /// <summary>Number of rows currently shown (the row widgets only grow and are reused).</summary>
     public int Count { get; private set; }
 
@@ -164,6 +196,8 @@ public partial class UiItemList : Control, IUiProbeParts
         if (_scroll is null || _indicator is null) return;
         var bar = _scroll.GetVScrollBar();
         _indicator.Set((float)bar.MaxValue, (float)bar.Page, (float)bar.Value);
+        // The scroll glyph follows whether rows lie below.
+        QueueRedraw();
     }
 
     /// <summary>If overflowing, the right edge of the rows is pulled in by the indicator's lane.</summary>
@@ -176,7 +210,8 @@ public partial class UiItemList : Control, IUiProbeParts
     /// <summary>A row's height, look and how it takes the mouse and the focus.</summary>
     void Shape(UiItemRow row)
     {
-        row.CustomMinimumSize = new Vector2(0f, _rowHeight);
+        var index = _rows.IndexOf(row);
+        row.CustomMinimumSize = new Vector2(0f, index >= 0 && index < _shown.Count ? HeightOf(_shown[index], _rowHeight) : _rowHeight);
         row.Band = _rowHeight;
         row.Look = _look;
         row.MouseFilter = _interactive ? MouseFilterEnum.Pass : MouseFilterEnum.Ignore;
@@ -192,6 +227,9 @@ public partial class UiItemList : Control, IUiProbeParts
         EnsureBuilt();
         var lead = noneLabel != null ? 1 : 0;
         var count = rows.Count + lead;
+        _shown.Clear();
+        if (lead > 0) _shown.Add(new UiItemRowData(null, noneLabel));
+        _shown.AddRange(rows);
         while (_rows.Count < count)
         {
             var row = UiItemRow.Create();
@@ -213,8 +251,11 @@ public partial class UiItemList : Control, IUiProbeParts
             _rows[i].Visible = i < count;
             // Every row after the first draws the line that parts it from the row above.
             _rows[i].DividerAbove = i > 0;
-            if (i < lead) _rows[i].Show(new UiItemRowData(null, noneLabel));
-            else if (i < count) _rows[i].Show(rows[i - lead]);
+            if (i < count)
+            {
+                _rows[i].Show(_shown[i]);
+                Shape(_rows[i]);
+            }
         }
         Count = count;
         SetFocus(Math.Min(_focused, Count - 1), false);
@@ -233,6 +274,12 @@ public partial class UiItemList : Control, IUiProbeParts
     public void ScrollToTop()
     {
         if (_scroll is not null) _scroll.ScrollVertical = 0;
+    }
+
+    /// <summary>Scroll by <paramref name="referencePixels"/>, down when positive.</summary>
+    public void ScrollBy(float referencePixels)
+    {
+        if (_scroll is not null) _scroll.ScrollVertical += (int)MathF.Round(referencePixels);
     }
 
     /// <summary>
@@ -266,7 +313,13 @@ public partial class UiItemList : Control, IUiProbeParts
     {
         float rows = 0f;
         for (var i = 0; i < Count; i++) rows = _rows[i].Position.Y + _rows[i].Size.Y;
-        UiTable.Background(UiDraw.Begin(this), new Rect2(Vector2.Zero, Size), rows, _look, _open, _dark);
+        var d = UiDraw.Begin(this);
+        UiTable.Background(d, new Rect2(Vector2.Zero, Size), rows, _look, _open, _dark);
+        // The glyph hangs half below the bottom edge at the right, while rows lie below the view.
+        var bar = _scroll?.GetVScrollBar();
+        if (bar is not null && bar.Value < bar.MaxValue - bar.Page - 0.5 && _scrollGlyphs is { Mode: InputModeKind.Pad } glyphs
+            && glyphs.Texture(ScrollPrompt, d.FontPx(GlyphSide)) is { } glyph)
+            d.PixelTexture(d.Rect(new Rect2(Size.X - GlyphSide - UiTable.Padding, Size.Y - GlyphSide / 2, GlyphSide, GlyphSide)), glyph, Colors.White);
     }
 
     public override void _Notification(int what)

@@ -71,7 +71,7 @@ namespace Pelbenia.Game.Ui.Menu
                         cancel, Pelbenia.Core.Input.PadButton.East, null,
                         Pelbenia.Core.Game.InputContexts.Dialog, "ESC")),
                 ],
-                defaultButton: 1, content: _content, contentSize: new Vector2(_look.Width, height));
+                cancelIndex: 1, content: _content, contentSize: new Vector2(_look.Width, height));
             _open = true;
             _wasCovered = false;
             _nav.Reset();

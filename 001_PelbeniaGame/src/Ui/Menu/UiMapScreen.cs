@@ -333,7 +333,7 @@ public partial class UiMapScreen : Control, IUiMenuScreen
         if (!State.ReturnEnabled || _menu?.Owner is not { Confirm: { } confirm } owner)
             return;
         GuiControlNode.PlaySound(GuiSound.Click);
-        confirm.Show(_gui.String(_world!.Party.ReturnQueryStrRef), confirmDefault: true, onChoice: yes =>
+        confirm.Show(_gui.String(_world!.Party.ReturnQueryStrRef), withCancel: true, done: yes =>
         {
             if (yes)
             {

@@ -173,7 +173,7 @@ public partial class UiSaveLoadScreen : Control, View
         Visible = true;
         _rows.ScrollToTop();
         ConsoleLog.Print($"saveload: pelbenia {mode.ToString().ToLowerInvariant()} screen");
-        _flow.Rebuild();
+        _flow.Rebuild(0);
     }
 
     /// <summary>Hide the screen and hand the bar back.</summary>
