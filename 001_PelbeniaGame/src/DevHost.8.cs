@@ -380,7 +380,8 @@ internal sealed partial class DevHost
             throw new InvalidOperationException($"{label}: the world takes no pointer now (a conversation, menu or movie blocks it)");
         }
 
-        var target = world.NameIndex.Named(name);
+        var target = FindInteractable(name)
+            ?? throw new InvalidOperationException($"{label}: no interactable tagged '{name}'");
         var points = new List<(Vector2 Point, PickLayer Layer)>();
         var error = interaction.PointerPoints(target, points);
         if (error is not null)
@@ -410,7 +411,7 @@ internal sealed partial class DevHost
             // The pointer is moved again while the cursor is more than half a pixel off. After 30
             // frames this happens only if the point was never pressed at (atPoint is 0), so a
             // point is always reached once before it is tried.
-            if (point.Point.DistanceTo(interaction.DevCursorScreen) > 0.5f && (frames < 30 || atPoint == 0))
+            if (point.Point.DistanceTo(interaction.MousePosition) > 0.5f && (frames < 30 || atPoint == 0))
             {
                 // Moving resets the streak of presses at this point.
                 atPoint = 0;
@@ -419,54 +420,33 @@ internal sealed partial class DevHost
             }
 
             // atPoint counts how many consecutive frames a press has been tried at the current
-            // point, and DevPressAt receives that count.
+            // point. The press goes ahead once the world pick at the point answers with the target.
             atPoint++;
-            switch (interaction.DevPressAt(target, points, atPoint))
+            switch (ReferenceEquals(interaction.WorldPickAt(point.Point).Hovered, target))
             {
-                case WorldView.DevClickResult.Pressed:
-                case WorldView.DevClickResult.Converse:
+                case true:
                     reply.Poll = null;
                     reply.Add($"object={label}");
                     reply.Add(string.Create(CultureInfo.InvariantCulture, $"point={point.Point.X:0},{point.Point.Y:0}"));
                     PressMouse(buttons, hold, point.Point, false, _ =>
                     {
-                        reply.Add(point.Layer == PickLayer.Ground
-                            ? "pressed=ground"
-                            : $"pressed={interaction.DevDescribeHit(interaction.DevActionable ?? target)}");
-                        // The press2 hint appears only when an actionable object was hit and
-                        // either a second button was already requested or the target has a
-                        // clickable part. It suggests the same buttons with 1 turned into 2.
-                        if ((buttons.Contains('2') || HasClickablePart(target, out _))
-                            && interaction.DevActionable is not null)
-                        {
-                            reply.Add("press2=" + buttons.Replace('1', '2'));
-                        }
-
+                        reply.Add(point.Layer == PickLayer.Fallback ? "pressed=fallback" : $"pressed={target.Tag}");
                         reply.Finish();
                     });
                     break;
-                case WorldView.DevClickResult.Pending:
-                    // Surface points are recorded by position and ground points by the word
-                    // "ground". This is what the flicker test and the failure messages compare.
-                    tried.Add(point.Layer == PickLayer.Surface ? point.Point.ToString() : "ground");
-                    // Pending moves on to the next candidate, and the press fails once every
-                    // candidate has come back Pending.
+                case false:
+                    // Ray points are recorded by position and fallback points by the word
+                    // "fallback". This is what the flicker test and the failure messages compare.
+                    tried.Add(point.Layer == PickLayer.Ray ? point.Point.ToString() : "fallback");
+                    // A point not answered moves on to the next candidate, and the press fails once
+                    // every candidate has been tried.
                     if (++index == points.Count)
                     {
                         // a flicker alternates between the same two points
                         var flicker = tried.Count >= 4 && tried[0] == tried[2] && tried[1] == tried[3];
-                        // The failure reasons are tested in order, and the first that applies is
-                        // reported: flicker, then unsettled terrain, then a rejected probe, then a
-                        // rejected hit, and otherwise no hit.
                         reply.Fail(flicker
                             ? $"{label} is flickering under the pointer at {tried[0]} and {tried[1]}"
-                            : interaction.DevHitHasUnsettledTerrain()
-                                ? $"{label} is gone under the pointer (a pick at {string.Join(" and ", tried)} raced a build)"
-                                : interaction.DevRejectedActionableProbe is { } rejected
-                                    ? interaction.DevDescribeActionableRejection(target, rejected)
-                                    : interaction.DevActionableRejectsHit()
-                                    ? $"{label} is not its own click target (the pointer at {string.Join(" and ", tried)}, rayed through what is drawn nearest, resolves to another tiledata): an occlude surface in front port is a portal, which a click is not"
-                                    : $"{label} has no toolhit under the pointer at {string.Join(" and ", tried)}");
+                            : $"{label} has no toolhit under the pointer at {string.Join(" and ", tried)}");
                         break;
                     }
 

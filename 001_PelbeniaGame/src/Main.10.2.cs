@@ -88,7 +88,7 @@ public partial class Main : Node3D
     /// <summary>
     /// Whether the in-game Save screen keeps its "saving" look.
     /// </summary>
-    private static bool SavesWithSpinner => PelbeniaUi.Uses(UiScreen.LegacySaving);
+    private static bool SavesWithSpinner => PelbeniaUi.Uses(UiScreen.SaveLoad);
 
     /// <summary>
     /// The screenshot's bytes are awaited first, then the prepared folder commits on a

@@ -390,6 +390,24 @@ public partial class Main : Node3D
         ConsoleLog.Print($"launcher: shown (sources {paths.SourcesFile})");
     }
 
+    /// <summary>Play: the chosen game starts in its own process, linked to this launcher, which hides once the
+    /// game's window is up and comes back when the game ends (<see cref="GameRun"/>). The game logs beside the
+    /// launcher's log, as x-game.log.</summary>
+    private void PlayFromLauncher(LauncherScreen.LaunchRequest request)
+    {
+        var engine = EngineArguments().ToList();
+        string engineLog = ProjectSettings.GlobalizePath((string)ProjectSettings.GetSetting("debug/file_logging/log_path", "user://logs/godot.log"));
+        string logFile = GameLaunch.LogFile(engine, Path.ChangeExtension(engineLog, null) + "-game.log");
+        var link = LauncherLink.Create(OS.GetProcessId());
+        var record = request.Record;
+        var arguments = GameLaunch.Arguments(engine, _args, request.Game, request.Path, record.ReleaseId, record.Fingerprint,
+            record.Differing.Count + record.Missing.Count, link.Directory, logFile,
+            CustomUserDirectory ? _args.GetValueOrDefault("userdir") : null);
+        // A check run ends the game it started when it quits itself.
+        _gameRun = GameRun.Start(OS.GetExecutablePath(), arguments, link, logFile, IsCheckRun);
+        AddChild(_gameRun);
+    }
+
     private void RestartForLanguage()
     {
         // A check run never restarts, so its exit code and output stay those of the single run.

@@ -40,6 +40,45 @@ public partial class Main
                 $"save shot check: mean {(double)diff / gpu.Length:0.000}, max {worst}, channels over 2: {off} of {gpu.Length}"));
         }
 
+        /// <summary>Saves <paramref name="world"/> behind the saving screen: the quicksave to slot 0, an autosave to the
+        /// campaign's autosave folder, any other save to its slot or the next free one. The save is built at once; its
+        /// picture is awaited and its folder written on a worker, and the screen goes down once the write is done.</summary>
+        private async Task SaveBehindSavingScreen(GameWorld world, string module, string name, bool quick,
+            Task<byte[]?> picture, int? slot, bool autosave)
+        {
+            var folders = CurrentSaveFolders();
+            var game = world.Data.Install.Game;
+            var key = SaveCampaign.ForWorld(world);
+            string shown = quick ? "QUICKSAVE" : name;
+            if ((quick ? 0 : autosave ? 1 : slot ?? SaveList.NewSlot(SaveList.SlotsIn(folders.Write))) is not { } number)
+            {
+                ConsoleLog.Print($"save: '{shown}' not written: every save slot is taken");
+                return;
+            }
+            _saving = true;
+            var screen = EnsureLoadingScreen();
+            screen?.Show(LoadScreenTexture(module), null, null, _mixer, null, saving: true);
+            try
+            {
+                // The folder is chosen when the write commits, so an autosave makes room for itself then.
+                var prepared = SaveGameWriter.Prepare(world, module, shown, () => autosave
+                    ? SaveSlotFolders.ForAutosave(folders.Write, key, world.Data.Tlk, game)
+                    : SaveSlotFolders.ForWrite(folders.Write, number, key, world.Data.Tlk, game), number);
+                var write = WriteInBackground(prepared, picture);
+                _saveWrite = write;
+                ConsoleLog.Print($"save: '{shown}' written to {await write}");
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException)
+            {
+                ConsoleLog.Print($"save: '{shown}' not written: {e.Message}");
+            }
+            finally
+            {
+                _saving = false;
+                screen?.Hide();
+            }
+        }
+
         /// <summary>Autosaves behind the saving screen, then releases the arrival if the world is still the current one.</summary>
         private async Task RunScriptAutosave(GameWorld world)
         {

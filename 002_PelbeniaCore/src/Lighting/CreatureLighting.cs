@@ -80,6 +80,67 @@ public static class CreatureLighting
 		return attn * light.Colour * kd * n;
 	}
 
+	/// <summary>
+	/// One creature vertex lit as the surface shader lights it (CreatureFieldShading): the held lights' terms, effect
+	/// lights apart; with the light field, the field's light (<paramref name="fieldNormal"/>, <paramref name="fieldMean"/>,
+	/// desaturated by <paramref name="hue"/>) plus the static lights' share, scaled so its luma ratio to
+	/// <paramref name="reference"/> times the original's light stays in <paramref name="low"/>..<paramref name="high"/>, never
+	/// below <see cref="VertexFloor"/> times the original's light, and blended toward the original's rule by
+	/// <paramref name="blend"/>; without the field, the original's rule: the ambient plus the lights.
+	/// </summary>
+	public static Result Evaluate(Vector3 point, Vector3 normal, bool field, Vector3 fieldNormal, Vector3 fieldMean,
+		Vector3 ambient, Vector3 ka, Vector3 kd, IReadOnlyList<Light> lights,
+		float share, float low, float high, float hue, float reference, float blend)
+	{
+		Vector3 st = Vector3.Zero, iso = Vector3.Zero, sh = Vector3.Zero, shiso = Vector3.Zero, fx = Vector3.Zero;
+		foreach (var light in lights)
+		{
+			Vector3 t = light.Shadow * Term(light, point, normal, ka, kd);
+			if (light.Class == LightClass.Effect)
+			{
+				fx += t;
+				continue;
+			}
+			Vector3 i = light.Shadow * IsotropicTerm(light, point, ka, kd);
+			float s = light.Class == LightClass.Live ? 1f : share;
+			st += t;
+			iso += i;
+			sh += s * t;
+			shiso += s * i;
+		}
+		Vector3 amb = ambient * ka;
+		Vector3 original = amb + st;
+		Vector3 refLight = reference * (amb + iso);
+		if (!field || blend >= 1f)
+		{
+			return new Result(Vector3.Zero, st, fx, refLight, 1f, 1f, original + fx);
+		}
+		Vector3 fn = Desaturate(fieldNormal, hue), fm = Desaturate(fieldMean, hue);
+		Vector3 baked = Vector3.Max(fm * ka + (fn - fm) * kd, Vector3.Zero);
+		Vector3 cl = baked + sh;
+		float ys = Y(fm * ka + shiso);
+		float yr = reference * Y(amb + iso);
+		float ratio = 1f, scale = 1f;
+		Vector3 lit;
+		if (yr <= 1e-4f)
+			lit = cl;
+		else if (ys <= 1e-4f)
+			lit = MathF.Max(low, VertexFloor) * reference * original;
+		else
+		{
+			ratio = ys / yr;
+			scale = Math.Clamp(ratio, low, high) / ratio;
+			lit = cl * scale;
+			// The per-vertex floor: the shortfall below VertexFloor times the original's light is filled in the
+			// original's hue.
+			Vector3 rf = reference * original;
+			float yr0 = Y(rf), yv = Y(lit), yf = VertexFloor * yr0;
+			if (yv < yf && yr0 > 1e-6f)
+				lit += rf * ((yf - yv) / yr0);
+		}
+		return new Result(baked, st, fx, refLight, ratio, scale, Vector3.Lerp(lit, original, blend) + fx);
+	}
+
 	/// <summary>The same attenuation without the normal: ambient-only lights scale <paramref name="ka"/>, others a quarter of <paramref name="kd"/>.</summary>
 	public static Vector3 IsotropicTerm(in Light light, Vector3 point, Vector3 ka, Vector3 kd)
 	{

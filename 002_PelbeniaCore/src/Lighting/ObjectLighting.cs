@@ -128,6 +128,82 @@ namespace Pelbenia.Core.Lighting
                 ? rule == default(EmissiveRule) ? ObjectFieldClass.ToneLevel : ObjectFieldClass.Original
                 : ObjectFieldClass.Plain;
 
+        /// <summary>
+        /// One door or placeable vertex lit as its surface shader lights it (ObjectFieldShading): the original's rule
+        /// (<paramref name="selfIllum"/>, the ambient and every held light, clamped at 1) without the light field; with it,
+        /// the field's light through the material (through 1 on a tone mesh, <paramref name="tone"/> above 0) plus the static
+        /// lights' share, kept in the kind's band around X times the original's reference, capped at the band's top times
+        /// the original's light, saturated at <paramref name="level"/>, and blended toward the original's rule by
+        /// <paramref name="blend"/>. Raw is the light before the saturation's clamp.
+        /// </summary>
+        public static Result Evaluate(Vector3 point, Vector3 normal, bool field, Vector3 fieldNormal, Vector3 fieldMean,
+            Vector3 ambient, Vector3 ka, Vector3 kd, Vector3 selfIllum, float level, ObjectFieldKind kind,
+            IReadOnlyList<CreatureLighting.Light> lights, Parameters p, float tone, float blend)
+        {
+            Vector3 st = Vector3.Zero, iso = Vector3.Zero, sh = Vector3.Zero, shiso = Vector3.Zero, fx = Vector3.Zero;
+            foreach (var light in lights)
+            {
+                var t = light.Shadow * CreatureLighting.Term(light, point, normal, ka, kd);
+                if (light.Class == CreatureLighting.LightClass.Effect)
+                {
+                    fx += t;
+                    continue;
+                }
+                var i = light.Shadow * CreatureLighting.IsotropicTerm(light, point, ka, kd);
+                var s = light.Class == CreatureLighting.LightClass.Live ? 1f : p.Share;
+                st += t;
+                iso += i;
+                sh += s * t;
+                shiso += s * i;
+            }
+            var x = p.X(kind, tone);
+            var (low, high) = p.Band(kind);
+            var amb = ambient * ka;
+            var held = Vector3.Min(selfIllum + amb + st, Vector3.One);
+            var reference = x * Vector3.Min(selfIllum + amb + iso, Vector3.One);
+            var plain = new Result(Vector3.Zero, st, fx, reference, 1f, 1f, Vector3.Min(selfIllum + amb + st + fx, Vector3.One))
+                { Raw = selfIllum + amb + st + fx };
+            if (!field || blend >= 1f)
+                return plain;
+            var toned = tone > 1e-4f;
+            var hue = toned ? p.ToneHue : p.Hue;
+            var fn = CreatureLighting.Desaturate(fieldNormal, hue);
+            var fm = CreatureLighting.Desaturate(fieldMean, hue);
+            var fka = toned ? Vector3.One : ka;
+            var fkd = toned ? Vector3.One : kd;
+            var baked = Vector3.Max(fm * fka + (fn - fm) * fkd, Vector3.Zero);
+            var cl = baked + sh;
+            var ys = level * CreatureLighting.Y(fm * fka + shiso);
+            var yr = CreatureLighting.Y(reference);
+            float ratio = 1f, scale = 1f;
+            Vector3 lit, raw;
+            if (yr <= 1e-4f)
+            {
+                lit = level * Saturate(cl + fx, level);
+                raw = level * (cl + fx);
+            }
+            else if (ys <= 1e-4f)
+            {
+                lit = low * x * held + level * Saturate(fx, level);
+                raw = low * x * held + level * fx;
+            }
+            else
+            {
+                ratio = ys / yr;
+                scale = Math.Clamp(ratio, low, high) / ratio;
+                var lv = cl * scale;
+                // Never above the band's top times the original's light at this vertex.
+                var yv = level * CreatureLighting.Y(lv);
+                var cap = high * x * CreatureLighting.Y(held);
+                if (yv > cap && yv > 1e-4f)
+                    lv *= cap / yv;
+                lit = level * Saturate(lv + fx, level);
+                raw = level * (lv + fx);
+            }
+            var res = new Result(baked, st, fx, reference, ratio, scale, lit) { Raw = raw };
+            return BlendTowardsFull(res, blend, selfIllum, amb, st, fx);
+        }
+
         private static Result BlendTowardsFull(Result res, float blend, Vector3 selfIllum, Vector3 ambient, Vector3 dStatic, Vector3 dEffect)
         {
             // A blend of zero or less leaves the result as it is.

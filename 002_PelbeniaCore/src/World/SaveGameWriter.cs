@@ -185,6 +185,13 @@ public static class SaveGameWriter
     }
 
     /// <summary>
+    /// A save built in memory now and written later by <see cref="PreparedSave.Commit"/>: numbered
+    /// <paramref name="number"/>, for the folder <paramref name="folder"/> gives at the commit.
+    /// </summary>
+    public static PreparedSave Prepare(GameWorld world, string module, string name, Func<string> folder, int number)
+        => new(Collect(world, module, name, null, number, number), DateTime.Now, folder);
+
+    /// <summary>
     /// The save's files in memory, finished with the given time (none: no TIMESTAMP) and picture.
     /// </summary>
     public static SaveFiles Build(GameWorld world, string module, string name, byte[]? screen = null,

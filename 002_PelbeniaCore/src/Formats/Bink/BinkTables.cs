@@ -4,7 +4,8 @@ namespace Pelbenia.Core.Formats.Bink;
 /// The constant tables of the Bink codec, as the decoders index them: the video's coefficient
 /// scan, its 16 run scan orders and 16 Huffman trees, the two quantiser sets (Q11, in natural
 /// 8x8 order, 16 rows of 64), the run lengths of both codecs, and the audio's quantisers and
-/// critical band frequencies.
+/// critical band frequencies. The values are the codec's fixed constants as FFmpeg's libavcodec
+/// (LGPL 2.1 or later) holds them.
 /// </summary>
 internal static class BinkTables
 {
