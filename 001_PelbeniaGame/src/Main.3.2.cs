@@ -120,6 +120,12 @@ public partial class Main
             InputGate.TransitPanel | InputGate.Camera | InputGate.Hud | InputGate.FadeHold,
             () => _screens?.GalaxyMap?.IsOpen is true);
 
+        gates.Add("archetype",
+            InputGate.Held | InputGate.MenuKey | InputGate.Party | InputGate.Summary |
+            InputGate.TransitPanel | InputGate.Camera | InputGate.EdgePan | InputGate.Hud |
+            InputGate.FadeHold | InputGate.QuickSave,
+            () => _screens?.Archetype?.IsOpen is true);
+
         gates.Add("pazaak",
             InputGate.Held | InputGate.MenuKey | InputGate.Party | InputGate.Summary |
             InputGate.TransitPanel | InputGate.EdgePan,

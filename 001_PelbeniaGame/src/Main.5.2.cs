@@ -208,11 +208,17 @@ public partial class Main
             scope.Dispose();
 
             var objects = loaded.Root.GetNode<Node3D>("Objects");
-            // A creature spawned in play gets its view under the objects node; a spawn during the
-            // load starts its first clip from rest.
+            // An object spawned in play gets its visual under the objects node; a creature spawned
+            // during the load starts its first clip from rest.
             world.Spawned += obj =>
             {
-                if (obj is CreatureObject creature) loaded.Loader.AddCreature(creature, objects, world.Loading);
+                switch (obj)
+                {
+                    case CreatureObject creature: loaded.Loader.AddCreature(creature, objects, world.Loading); break;
+                    case PlaceableObject placeable: loaded.Loader.AddPlaceable(placeable, objects); break;
+                    case ItemObject item: loaded.Loader.AddFloorItem(item, objects); break;
+                    case TriggerObject { IsTrap: true } mine: loaded.Loader.AddMine(mine, objects); break;
+                }
             };
 
             _mixer ??= LoadMixer();

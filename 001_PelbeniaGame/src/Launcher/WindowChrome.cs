@@ -255,7 +255,7 @@ internal sealed partial class WindowChrome : Control
             // The rect is saved before the window moves; restore and RestoreUnderPointer rely on
             // it.
             _restore = new Rect2I(DisplayServer.WindowGetPosition(0), DisplayServer.WindowGetSize(0));
-            var usable = Options.StartupWindow.UsableRect(DisplayServer.WindowGetCurrentScreen(0));
+            var usable = Gui.Options.StartupWindow.UsableRect(DisplayServer.WindowGetCurrentScreen(0));
             DisplayServer.WindowSetPosition(usable.Position);
             DisplayServer.WindowSetSize(usable.Size);
         }
@@ -289,7 +289,7 @@ internal sealed partial class WindowChrome : Control
     public void Sync()
     {
         if (Native) return;
-        var usable = Options.StartupWindow.UsableRect(DisplayServer.WindowGetCurrentScreen(0));
+        var usable = Gui.Options.StartupWindow.UsableRect(DisplayServer.WindowGetCurrentScreen(0));
         var position = DisplayServer.WindowGetPosition(0);
         var size = DisplayServer.WindowGetSize(0);
         // Each side gets a 4-pixel tolerance, since window managers may round or offset the placed

@@ -1,4 +1,5 @@
 using Pelbenia.Core.Animation;
+using Pelbenia.Core.Formats.Audio;
 using Pelbenia.Core.Formats.Mdl;
 using NQuaternion = System.Numerics.Quaternion;
 using Vector3 = System.Numerics.Vector3;
@@ -42,7 +43,20 @@ public partial class AnimatedModel
         public float End => !float.IsNaN(UpTo) ? UpTo : Direction > 0 ? State.Clip.Length : 0f;
     }
 
+    /// <summary>A lip track on the model: the talk clip that holds its mouth shapes (null while a follower shows them), and
+    /// where the track stands.</summary>
+    private sealed class LipState(ClipState? talk, LipFile file)
+    {
+        public ClipState? Talk { get; } = talk;
+        public LipFile File { get; } = file;
+        public float Time;
+    }
+
+    /// <summary>The mouth shapes a lip track names; the talk clip holds them one after another, evenly over its length.</summary>
+    private const int MouthShapes = 16;
+
     private ClipState? _base, _from, _mix;
+    private LipState? _lip;
     private readonly List<Overlay> _overlays = [];
     private bool _fromRest, _forced;
     private float _blend = 1f, _blendSeconds, _mixWeight, _rate = 1f, _poseSeconds;
@@ -233,6 +247,69 @@ public partial class AnimatedModel
     /// <summary>Cuts the persistent overlay.</summary>
     public void StopOverlay() => _overlays.RemoveAll(o => o.Persistent);
 
+    /// <summary>Where the lip track stands, in seconds; null while none runs.</summary>
+    public float? LipTime => _lip?.Time;
+
+    /// <summary>
+    /// Runs a lip track from its start: each frame the mouth takes the talk clip's pose of the track's shape, eased
+    /// from one key to the next. A follower with its own clip of the name (the head) shows the mouth instead.
+    /// </summary>
+    public void StartLip(AnimationClip clip, LipFile lip)
+    {
+        StopLip();
+        if (Model is null || !lip.IsUsable)
+            return;
+        bool followed = false;
+        foreach (var follower in _followers)
+            if (IsInstanceValid(follower) && follower.ResolveOwnClip?.Invoke(clip.Name) is { } own)
+            {
+                follower.StartLip(own.Clip, lip);
+                followed = true;
+            }
+        _lip = new LipState(followed ? null : new ClipState(clip, AnimationBinding.For(Model, clip), 1f, false, 0f), lip);
+    }
+
+    /// <summary>Ends the lip track, here and on the followers.</summary>
+    public void StopLip()
+    {
+        _lip = null;
+        foreach (var follower in _followers)
+            if (IsInstanceValid(follower))
+                follower.StopLip();
+    }
+
+    /// <summary>Lays the lip track's mouth over the pose: the shapes of the keys around its time, eased between.</summary>
+    private void ApplyLip()
+    {
+        if (_lip is not { Talk: { } talk } lip)
+            return;
+        var keys = lip.File.Keys;
+        int at = 0;
+        while (at + 1 < keys.Count && keys[at + 1].Time <= lip.Time)
+            at++;
+        int next = Math.Min(at + 1, keys.Count - 1);
+        float span = keys[next].Time - keys[at].Time;
+        float share = span > 0f ? Math.Clamp((lip.Time - keys[at].Time) / span, 0f, 1f) : 0f;
+        int count = _nodes.Count;
+        Array.Copy(_position, _fromPosition, count);
+        Array.Copy(_rotation, _fromRotation, count);
+        talk.Time = ShapeTime(talk.Clip, keys[at].Shape);
+        Sample(talk, _fromPosition, _fromRotation);
+        talk.Time = ShapeTime(talk.Clip, keys[next].Shape);
+        Sample(talk, _position, _rotation);
+        for (int bone = 0; bone < count; bone++)
+        {
+            if (talk.Track(bone) is null)
+                continue;
+            _position[bone] = Vector3.Lerp(_fromPosition[bone], _position[bone], share);
+            _rotation[bone] = NQuaternion.Slerp(_fromRotation[bone], _rotation[bone], share);
+        }
+    }
+
+    /// <summary>Where the talk clip holds a mouth shape.</summary>
+    private static float ShapeTime(AnimationClip clip, int shape) =>
+        clip.Length * Math.Min(shape, MouthShapes - 1) / (MouthShapes - 1);
+
     /// <summary>Cuts every overlay.</summary>
     public void StopAllOverlays() => _overlays.Clear();
 
@@ -295,6 +372,8 @@ public partial class AnimatedModel
         if (_from is { } fading)
             fading.Time = Wrap(fading.Time + dt * _rate, fading.Clip.Length, fading.Loop);
         StepBlend(dt);
+        if (_lip is { } lip && (lip.Time += dt) > lip.File.Length)
+            _lip = null;
         if (_mix is { } mix)
             mix.Time = Wrap(mix.Time + dt * _rate, mix.Clip.Length, true);
 
@@ -408,6 +487,7 @@ public partial class AnimatedModel
                     _position[bone] = Vector3.Lerp(_position[bone], _restPosition[bone] + offset * state.PositionScale, share);
             }
         }
+        ApplyLip();
         ApplyLook(dt);
         for (int bone = 0; bone < count; bone++)
         {

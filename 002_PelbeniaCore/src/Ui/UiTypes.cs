@@ -64,6 +64,7 @@ public enum OnScreenKeyKind {
     Page,
     Space,
     Delete,
+    Random,
 }
 
 public enum OnScreenKeyboardPage {
@@ -118,4 +119,11 @@ public enum UiScreen {
     Credits,
     ItemStation,
     SwoopHud,
+    HoloMap,
+    DialogueLog,
+    LetterText,
+    HelpBook,
+    Flash,
+    InlineMovie,
+    ArchetypeChoice,
 }

@@ -397,6 +397,8 @@ public enum HudTargetRole {
     Security,
     PlantMine,
     SecurityTool,
+    FollowLead,
+    AreaTransition,
 }
 
 /// <summary>
