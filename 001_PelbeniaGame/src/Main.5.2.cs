@@ -323,7 +323,6 @@ public partial class Main
                 // this point still leaves warmup eligible, but warmup itself sits inside the same
                 // try block.
                 renderersReady = true;
-                TextureOverlay.Prepare();
                 // The first hologram preparation happens only for TSL. The ghost preparation runs
                 // for every game.
                 if (_data!.Install.Game == GameKind.TSL) HologramDrawing.Prepare();
