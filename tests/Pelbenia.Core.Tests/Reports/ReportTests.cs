@@ -18,7 +18,7 @@ public class ReportTests {
     [Fact]
     public void PackageHoldsTheScrubbedFilesAndItsDescription() {
         var folder = Directory.CreateTempSubdirectory().FullName;
-        var log = Write(folder, "game.log", "loading /home/ana/games/kotor\n");
+        var log = Write(folder, "game.log", "loading /home/ana/games/pelbenia\n");
         var saves = Directory.CreateDirectory(Path.Combine(folder, "save")).FullName;
         Write(saves, "savenfo.res", "raw /home/ana");
 
@@ -29,7 +29,7 @@ public class ReportTests {
         ], Scrubber);
 
         using var zip = new ZipArchive(new MemoryStream(package.Zip));
-        Assert.Equal("loading ~/games/kotor\n", new StreamReader(zip.GetEntry("game.log")!.Open()).ReadToEnd());
+        Assert.Equal("loading ~/games/pelbenia\n", new StreamReader(zip.GetEntry("game.log")!.Open()).ReadToEnd());
         Assert.Equal("raw /home/ana", new StreamReader(zip.GetEntry("save/savenfo.res")!.Open()).ReadToEnd());
         Assert.True(package.HasSave());
         Assert.Contains("gone.log: not found", package.Notes);
