@@ -3,7 +3,7 @@ namespace Pelbenia.Core.Game;
 /// <summary>
 /// Animation ids and the animations.2da rows they show. Ids from 10000 up index the table with the
 /// 10000 offset removed, as the idle rules read them (10000 is row 0 <c>pause</c>, 10001 row 1
-/// <c>ready</c>); lower ids are rows already. A script's ANIMATION_* constant is the id less the
+/// <c>ready</c>); lower ids show no row. A script's ANIMATION_* constant is the id less the
 /// offset: below 100 a looping one, from 100 a fire-and-forget one.
 /// </summary>
 /// <remarks>
