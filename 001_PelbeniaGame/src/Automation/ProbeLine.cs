@@ -1,10 +1,13 @@
+using Pelbenia.Core.World.Commands;
+
 namespace Pelbenia.Game.Automation;
 
 /// <summary>One command line of a --probe file, run through the control channel's command set.</summary>
 /// <remarks>
-/// The file holds one control line per line. Blank lines and lines starting with # are skipped;
-/// a line starting with "onload " is a console line run once the world is up, like --onload's;
-/// a line starting with "-" may fail without stopping the probe.
+/// The file holds one control line per line, read by ConsoleSources.ReadStep: blank lines and
+/// lines starting with # are skipped, a " #" ends a line's command, and a line starting with "?"
+/// may fail without stopping the probe; a line starting with "onload " is a console line run
+/// once the world is up, like --onload's.
 /// </remarks>
 public sealed class ProbeLine
 {
@@ -31,10 +34,8 @@ public sealed class ProbeLine
         var all = text.Replace("\r\n", "\n").Split('\n');
         for (int i = 0; i < all.Length; i++)
         {
-            string line = all[i].Trim();
-            if (line.Length == 0 || line.StartsWith('#') || IsOnLoad(line)) continue;
-            bool mayFail = line.StartsWith('-');
-            lines.Add(new ProbeLine(i + 1, mayFail ? line[1..].TrimStart() : line, mayFail));
+            if (ConsoleSources.ReadStep(all[i]) is not (var command, var mayFail) || IsOnLoad(command)) continue;
+            lines.Add(new ProbeLine(i + 1, command, mayFail));
         }
         return lines;
     }
@@ -42,7 +43,7 @@ public sealed class ProbeLine
     /// <summary>The file's onload console lines, in file order, without their prefix.</summary>
     public static IEnumerable<string> ReadOnLoad(string text)
         => text.Replace("\r\n", "\n").Split('\n')
-            .Select(l => l.Trim())
+            .Select(l => ConsoleSources.ReadStep(l)?.Command ?? "")
             .Where(IsOnLoad)
             .Select(l => l[OnLoadPrefix.Length..].Trim())
             .Where(l => l.Length > 0);

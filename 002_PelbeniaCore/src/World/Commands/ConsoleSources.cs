@@ -88,18 +88,27 @@ public static class ConsoleSources
         FindProse(line, from, offset, number, spans);
     }
 
-    /// <summary>A step is an optional `?`, then `console` and whitespace; its command runs
-    /// to a `#` comment outside double quotes, trailing spaces off.</summary>
-    private static (int Literal, int Code, int Comment)? ProbeStep(string line)
+    /// <summary>A .probe line as the control channel runs it: its command, from after an
+    /// optional `?` to its comment, and whether the `?` lets it fail; null for a blank line
+    /// or a `#` comment line.</summary>
+    public static (string Command, bool MayFail)? ReadStep(string line)
+    {
+        if (line.TrimStart().StartsWith('#') || ProbeStep(line, anyVerb: true) is not (var literal, var code, _) || code == literal) return null;
+        return (line[literal..code], line.TrimStart().StartsWith('?'));
+    }
+
+    /// <summary>A step is an optional `?`, then `console` and whitespace (with `anyVerb`, any
+    /// command); its command runs to a `#` comment outside double quotes, trailing spaces off.</summary>
+    private static (int Literal, int Code, int Comment)? ProbeStep(string line, bool anyVerb = false)
     {
         var i = 0;
         while (i < line.Length && char.IsWhiteSpace(line[i])) i++;
         if (i < line.Length && line[i] == '?') { i++; while (i < line.Length && char.IsWhiteSpace(line[i])) i++; }
         // "console" must be followed by whitespace and more text: "console" alone or "consoles" is
         // not a step.
-        if (string.CompareOrdinal(line, i, "console", 0, 7) != 0 || i + 7 >= line.Length || !char.IsWhiteSpace(line[i + 7]))
+        if (!anyVerb && (string.CompareOrdinal(line, i, "console", 0, 7) != 0 || i + 7 >= line.Length || !char.IsWhiteSpace(line[i + 7])))
             return null;
-        i += 7;
+        if (!anyVerb) i += 7;
         while (i < line.Length && char.IsWhiteSpace(line[i])) i++;
 
         var comment = -1;
@@ -107,9 +116,9 @@ public static class ConsoleSources
         var quoted = false;
         for (var x = i; x < line.Length; x++)
         {
-            // A backslash-escaped quote does not toggle quoting; x > i always holds here for x - 1
-            // only when x starts past the verb, since line[i] is not whitespace.
-            if (line[x] == '"' && line[x - 1] != '\\') { quoted = !quoted; continue; }
+            // A backslash-escaped quote does not toggle quoting; a quote opening the line has
+            // nothing before it.
+            if (line[x] == '"' && (x == 0 || line[x - 1] != '\\')) { quoted = !quoted; continue; }
             // "a#b" is not a comment; "a #b" is. Example: "console give 5 # note" gives code
             // ending after "5".
             if (!quoted && line[x] == '#' && x > i && char.IsWhiteSpace(line[x - 1])) { comment = x; break; }
