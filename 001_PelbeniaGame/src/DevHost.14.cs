@@ -51,6 +51,25 @@ internal sealed partial class DevHost
 		ClickGuiControl(line.Args[0], "-", hold, reply);
 	}
 
+	/// <summary>--hover and --hudclick: what the hover and click commands run (ClickGuiControl), polled
+	/// once a frame, its reply logged after the switch's name.</summary>
+	internal void PointAtControl(string name, string spec, string buttons, float hold)
+	{
+		var reply = new ControlReply();
+		try { ClickGuiControl(spec, buttons, hold, reply); }
+		catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidOperationException) { reply.Fail(e.Message); }
+		void Frame()
+		{
+			// As UpdateControl polls a running request: a throwing poll fails the reply.
+			try { if (!reply.Done) reply.Poll?.Invoke(_main.GetProcessDeltaTime()); }
+			catch (Exception e) { reply.Fail(e.Message); }
+			if (reply.Async && !reply.Done) return;
+			_main.GetTree().ProcessFrame -= Frame;
+			ConsoleLog.Print(name + ": " + string.Join("; ", ControlProtocol.Frame(reply.Lines, reply.Error)));
+		}
+		_main.GetTree().ProcessFrame += Frame;
+	}
+
 	private void RunDragCommand(ControlLine line, ControlReply reply)
 	{
 		DevHost.ExpectArgs(line, 2, 3, "drag [GUI/]TAG[#N] [GUI/]TAG[#N] [HOLD]");

@@ -371,7 +371,7 @@ namespace Pelbenia.Game
                         // Later steps run only while no container is open; the first step always runs.
                         if (first || openedContainer == null)
                         {
-                            _dev.RunConsole($"container {what}");
+                            if (_dev.UseObject(what) is { } refused) ConsoleLog.Print(refused);
                         }
                     };
                 }
@@ -386,7 +386,7 @@ namespace Pelbenia.Game
                     var when = parts[0]; var what = parts[1]; var bonuses = parts[2..]; var first = i == 0;
                     GetTree().CreateTimer(float.Parse(when, inv)).Timeout += () =>
                     {
-                        _dev.RunConsole($"store {what}");
+                        _dev.RunConsole($"{what}.open");
                     };
                 }
             }
@@ -401,7 +401,7 @@ namespace Pelbenia.Game
                         var when = u[0]; var rest = u.Length > 1 ? u[1..] : System.Array.Empty<string>(); var what = rest.Length > 0 ? rest[0] : ""; var first = i == 0;
                         GetTree().CreateTimer(float.Parse(when, inv)).Timeout += () =>
                         {
-                            _dev.RunConsole($"upgrade {what}");
+                            _dev.RunConsole($"world.upgrade {what}");
                         };
                     }
                 }
@@ -410,7 +410,7 @@ namespace Pelbenia.Game
                 if (hoverAt.Split(',') is { Length: 2 } parts)
                 {
                     var when = parts[0]; var hoverTag = parts[1];
-                    GetTree().CreateTimer(float.Parse(when, inv)).Timeout += () => _dev.RunConsole($"hover {hoverTag}");
+                    GetTree().CreateTimer(float.Parse(when, inv)).Timeout += () => _dev.PointAtControl("--hover", hoverTag, "-", 0.1f);
                 }
             if (_args.TryGetValue("hudclick", out var hudClicks))
                 foreach (var spec in hudClicks.Split(';'))
@@ -421,7 +421,7 @@ namespace Pelbenia.Game
                         var when = p[0]; var n = p[1];
                         GetTree().CreateTimer(float.Parse(when, inv)).Timeout += () =>
                         {
-                            _dev.RunConsole($"click {n}");
+                            _dev.PointAtControl("--hudclick", n, "l", 0.05f);
                         };
                     }
                 }
