@@ -19,14 +19,14 @@ public static class UpdateChannels
         : string.Equals(parsed.PreRelease[0], "beta", StringComparison.OrdinalIgnoreCase) ? UpdateChannel.Beta
         : UpdateChannel.Rc;
 
-    /// <summary>The channel's name in file names and logs: "stable", "beta", "rc".</summary>
-    public static string Name(UpdateChannel channel) => channel.ToString().ToLowerInvariant();
+    /// <summary>The name of the channel's lane in feed file names and logs: "stable" or "rc" (Beta reads the Rc lane).</summary>
+    public static string Name(UpdateChannel channel) => Lane(channel).ToString().ToLowerInvariant();
 
     /// <summary>The channel's name as the launcher shows it on its own.</summary>
-    public static string Title(UpdateChannel channel) => Strings.T("launcher.updates.channel_" + Name(channel));
+    public static string Title(UpdateChannel channel) => Strings.T("launcher.updates.channel_" + channel.ToString().ToLowerInvariant());
 
     /// <summary>The channel's name as the launcher shows it inside a sentence.</summary>
-    public static string TitleInSentence(UpdateChannel channel) => Strings.T("launcher.updates.channel_" + Name(channel) + "_in_sentence");
+    public static string TitleInSentence(UpdateChannel channel) => Strings.T("launcher.updates.channel_" + channel.ToString().ToLowerInvariant() + "_in_sentence");
 
     /// <summary>The lane whose feed and keys the channel reads.</summary>
     public static UpdateChannel Lane(UpdateChannel channel) => channel == UpdateChannel.Stable ? UpdateChannel.Stable : UpdateChannel.Rc;
