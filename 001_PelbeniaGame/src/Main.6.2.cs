@@ -405,6 +405,13 @@ public partial class Main : Node3D
             CustomUserDirectory ? _args.GetValueOrDefault("userdir") : null);
         // A check run ends the game it started when it quits itself.
         _gameRun = GameRun.Start(OS.GetExecutablePath(), arguments, link, logFile, IsCheckRun);
+        // The launcher says the game is starting (the run hides it once the game's window is up), takes
+        // the run's end (a failed start or a crash shows its report and log; the lists are rebuilt
+        // either way), and shows a crash on the way out once the process has exited.
+        var launcher = _launcher!;
+        launcher.ShowStarting(request.Game);
+        _gameRun.Ended += launcher.GameEnded;
+        _gameRun.Exited += (_, crash) => { if (crash is not null) launcher.GameEnded(crash); };
         AddChild(_gameRun);
     }
 

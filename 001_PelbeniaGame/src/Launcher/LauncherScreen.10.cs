@@ -211,10 +211,11 @@ public sealed partial class LauncherScreen : Control
         var screen = _workshopWait = new WorkshopWaitScreen(
             library, workshop, overlaps, WorkshopMemory, (parent, name) => Named(parent, name), CheckRun);
         // Both a finished download and launching anyway continue the same launch; cancelling only
-        // closes the screen, so next is never called.
-        screen.Downloaded += _ => next();
-        screen.LaunchAnyway += () => next();
-        screen.Cancelled += () => { };
+        // closes the screen, so next is never called. Each outcome closes the screen first.
+        void Close() { _workshopWait = null; screen.QueueFree(); }
+        screen.Downloaded += _ => { Close(); next(); };
+        screen.LaunchAnyway += () => { Close(); next(); };
+        screen.Cancelled += Close;
         AddChild(screen);
         // Placed just under the chrome so the launcher's own frame still draws above the wait
         // screen.

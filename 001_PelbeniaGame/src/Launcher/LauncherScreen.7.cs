@@ -21,8 +21,35 @@ public sealed partial class LauncherScreen : Control
 {
     private async Task DownloadModAsync(RecommendedMod mod)
     {
-        await RecommendedModDownloader.DownloadAndInstallAsync(mod, GameInstall.Open(Chosen(_modsGame)!.Path, _modsGame),
-            _paths.ModsDirectory(_modsGame), new LatestProgress(p => _modDownloadProgress = p), CancellationToken.None);
+        // Set before the first await: the task overlay, its cancel button and InstallMods follow the
+        // download through these fields, and the previous download's last progress is dropped.
+        _modDownloading = mod;
+        _modDownloadProgress = null!;
+        _modDownloadCancel = new CancellationTokenSource();
+        ShowTask(TaskState.DownloadingMod, mod.Title, "");
+        ConsoleLog.Print($"launcher: mods: downloading {mod.Id} {mod.Version}");
+        RecommendedModResult result;
+        try
+        {
+            result = await RecommendedModDownloader.DownloadAndInstallAsync(mod, GameInstall.Open(Chosen(_modsGame)!.Path, _modsGame),
+                _paths.ModsDirectory(_modsGame), new LatestProgress(p => _modDownloadProgress = p), _modDownloadCancel.Token);
+        }
+        finally
+        {
+            _modDownloading = null!;
+            _modDownloadCancel = null;
+        }
+        // The screen may have been freed while the download ran; nothing is touched then.
+        if (!IsInstanceValid(this)) return;
+        ConsoleLog.Print("launcher: mods: " + result.LogMessage);
+        // A cancel closes the overlay quietly; a failure stays up until OK; an installed mod is
+        // listed, switched on when it is new, and told.
+        if (result.Cancelled) { ShowTask(TaskState.None, "", ""); return; }
+        if (!result.Ok) { ShowTask(TaskState.ModDownloadFailed, mod.Title, result.Message, LauncherTheme.Bad); return; }
+        ShowTask(TaskState.None, "", "");
+        RefreshCatalog();
+        if (_catalog is { } catalog) SaveMods(result.ApplyTo(ModsNow(), catalog));
+        Tell(mod.Title, result.Message);
     }
 
     private void ShowModDownloadProgress()
