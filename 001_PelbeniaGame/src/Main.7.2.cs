@@ -317,8 +317,13 @@ public partial class Main : Node3D
     }
 
     private void UpdateArrival()
-        => _arrival?.Update(_moviePlayer?.Busy ?? false, _area?.World.DialogState ?? false,
+    {
+        _arrival?.Update(_moviePlayer?.Busy ?? false, _area?.World.DialogState ?? false,
             _area?.World.HoldFade ?? false, _autosave.ScriptPending);
+        // The screens the world asked for during the load are released once the module has arrived.
+        if (_arrival?.Arrived == true) _uiRequests?.DeliverHeld();
+        ShowModsWarning();
+    }
 
     private void OnMovieListStarting() => _arrival?.MovieStarting();
 
