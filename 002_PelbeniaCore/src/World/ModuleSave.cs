@@ -373,7 +373,7 @@ public static class ModuleSave
         s.Set("SpecAbilityList", GffFieldType.List, new GffList(c.SpecialAbilities.Select(a => a.Write(4))));
         if (c.IsPC || c.LevelHistory.Count > 0)
             s.Set("LvlStatList", GffFieldType.List, new GffList(c.LevelHistory.Select(r => r.Write())));
-        if (c.Archetype.Length > 0)
+        if (c.Archetype?.Length > 0)
             s.Set("BrArchetype", GffFieldType.String, c.Archetype);
         if (world.IsTsl)
         {

@@ -11,14 +11,15 @@ namespace Pelbenia.Core.Tests.GameWorld;
 /// <summary>A world over a made-up install holding only the tables the tests read: the global
 /// categories, a reputation table where faction 1 is hostile to the player's faction 0, and the
 /// appearance and perception ranges a frame reads; the player stands with 10 hit points. Its
-/// script functions are the ones <paramref name="nwScript"/> declares (that file's text).</summary>
+/// script functions are the ones <paramref name="nwScript"/> declares (that file's text); <paramref name="files"/>
+/// are further install files by name.</summary>
 internal sealed class WorldFixture : IDisposable, INssSources
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("pelbenia-world-").FullName;
     private readonly string _nwScript;
     private readonly DirectorySource _files;
 
-    public WorldFixture(string nwScript = "")
+    public WorldFixture(string nwScript = "", IReadOnlyDictionary<string, byte[]>? files = null)
     {
         _nwScript = nwScript;
         File.WriteAllText(Path.Combine(_dir, "chitin.key"), "");
@@ -28,6 +29,9 @@ internal sealed class WorldFixture : IDisposable, INssSources
             "2DA V2.0\n\nlabel footsteptype perceptiondist sizecategory\n0 Human **** 11 3\n");
         File.WriteAllText(Path.Combine(_dir, "ranges.2da"), "2DA V2.0\n\nlabel primaryrange secondaryrange\n"
             + string.Concat(Enumerable.Range(0, 12).Select(row => $"{row} Range{row} 20 20\n")));
+        // The test's own files, over the fixture's of the same name.
+        foreach (var (name, bytes) in files ?? new Dictionary<string, byte[]>())
+            File.WriteAllBytes(Path.Combine(_dir, name), bytes);
         var resources = new ResourceManager();
         resources.AddSource(_files = new DirectorySource(_dir), ResourcePriority.Override);
         var data = new GameData(GameInstall.Open(_dir, GameKind.K1), resources);
