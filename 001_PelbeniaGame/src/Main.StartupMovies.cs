@@ -1,3 +1,5 @@
+using Pelbenia.Core.Game;
+
 namespace Pelbenia.Game;
 
 public partial class Main
@@ -10,7 +12,9 @@ public partial class Main
             return false;
         }
         var game = _install.Game;
-        _movies.PlayStartup(then, game);
+        // TSL's legal still comes before its own logos.
+        if (game == GameKind.TSL) ShowStartupStill(() => _movies.PlayStartup(then, game));
+        else _movies.PlayStartup(then, game);
         return true;
     }
 }
