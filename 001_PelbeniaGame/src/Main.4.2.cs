@@ -151,6 +151,7 @@ public partial class Main : Node3D
     }
     public override void _ExitTree()
     {
+        ExitGuard.BeginQuit();
         // The stage crash-test path: the exception put aside for quit is thrown here.
         if (_crashOnQuit is { } crash)
         {
@@ -165,6 +166,7 @@ public partial class Main : Node3D
             // write surfaces as AggregateException and is dropped so teardown still runs.
             try { pending.Wait(5000); }
             catch (AggregateException) { }
+            ExitGuard.Mark("the save written");
         }
         // Tear down the off-thread pipeline work before the engine's own teardown.
         PipelineRecorder.Stop();
