@@ -182,6 +182,10 @@ public sealed partial class GameWorld
                 }
             }
 
+            // At the tail of the combat passes, so the reaction's block lands in vision that
+            // already sees the leader.
+            if (_deflectReactions is { Count: > 0 })
+                Pass("World.DeflectReactions", w => w._deflectReactions!.Update());
             if (_castVisualBlocks.Count > 0)
                 Pass("World.CastVisuals", dt, (w, step) => w.UpdateCastVisuals(step));
             using (Profiler.Scope("World.Rolling"))
@@ -203,6 +207,9 @@ public sealed partial class GameWorld
                 Pass("World.Perception", dt, (w, step) => w.UpdatePerception(step));
             Pass("World.TrapDetection", w => w.UpdateTrapDetection());
             Pass("World.PartyRecovery", dt, (w, step) => w.UpdatePartyRecovery(step));
+            if (Data.Features.CompanionArchetypes)
+                Pass("World.ArchetypeChoice", w => w.Archetypes.Update());
+            Pass("World.IdleLeaderFacing", w => w.IdleLeaderFacing.Update());
             if (!TargetingRunsCombatModes)
                 Pass("World.CombatModes", w => w.UpdateCombatModes());
             // Swings are sent a second time at the end of the frame so swings produced during this
@@ -234,6 +241,7 @@ public sealed partial class GameWorld
         UpdateExcitedTimer(creature, elapsedMs);
         RegenerateHitPoints(creature, elapsedMs);
         RegenerateForcePoints(creature, elapsedMs);
+        ClampPartyHitPointsK1(creature);
     }
 
     /// <summary>Runs one pass of the frame; a fault that Faults takes is swallowed so the rest of the frame goes on.</summary>

@@ -178,6 +178,9 @@ public sealed class MiniGameWorld
     /// <summary>Whether the id is one of the game's objects that is not deleted.</summary>
     public bool Contains(uint id) => _objects.Exists(o => o.Id == id && !o.DeleteFlag);
 
+    /// <summary>The game's object of that id that is not deleted, or null.</summary>
+    public MiniGameObject? Get(uint id) => _objects.Find(o => o.Id == id && !o.DeleteFlag);
+
     /// <summary>
     /// A hit-point change (negative for damage) through the follower's OnDamage; one left at zero or below dies
     /// through its OnDeath, and an enemy then leaves the enemy list.
