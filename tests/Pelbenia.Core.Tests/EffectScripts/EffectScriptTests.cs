@@ -1,0 +1,122 @@
+using Pelbenia.Core.Formats.Tlk;
+using Pelbenia.Core.Resources;
+using Pelbenia.Core.World;
+using Pelbenia.Core.Tests.GameWorld;
+using Xunit;
+
+namespace Pelbenia.Core.Tests.EffectScripts;
+
+/// <summary>Compiled scripts making effects through EffectFunctions and applying them to the player.</summary>
+public sealed class EffectScriptTests : IDisposable
+{
+    private readonly string _tables = Directory.CreateTempSubdirectory("pelbenia-effects-").FullName;
+    private readonly WorldFixture _fixture = new(NwScript);
+
+    // The fixture's install lacks the talk table a heal's feedback reads and the two tables damage
+    // and visuals read: an empty talk table goes beside it, the tables in a layer over it.
+    public EffectScriptTests()
+    {
+        File.WriteAllBytes(_fixture.World.Data.Install.DialogTlkPath, TlkFile.Write(0, []));
+        File.WriteAllText(Path.Combine(_tables, "animations.2da"), "2DA V2.0\n\nname\n0 ****\n");
+        File.WriteAllText(Path.Combine(_tables, "visualeffects.2da"), "2DA V2.0\n\nlabel Type_FD ProgFX_Duration\n1001 Hit F ****\n");
+        _fixture.World.Data.Resources.AddSource(new DirectorySource(_tables), ResourcePriority.Patch);
+    }
+
+    public void Dispose()
+    {
+        _fixture.Dispose();
+        Directory.Delete(_tables, true);
+    }
+
+    private const string NwScript = """
+        #define ENGINE_NUM_STRUCTURES 1
+        #define ENGINE_STRUCTURE_0 effect
+        int DURATION_TYPE_INSTANT = 0;
+        int DURATION_TYPE_PERMANENT = 2;
+        void ApplyEffectToObject(int nDurationType, effect eEffect, object oTarget, float fDuration = 0.0f);
+        effect EffectHeal(int nDamageToHeal);
+        effect EffectDamage(int nDamageAmount, int nDamageType = 8, int nDamagePower = 0);
+        effect EffectAbilityIncrease(int nAbilityToIncrease, int nModifyBy);
+        effect EffectAbilityDecrease(int nAbility, int nModifyBy);
+        effect EffectTemporaryHitpoints(int nHitPoints);
+        effect EffectVisualEffect(int nVisualEffectId, int nMissEffect = 0);
+        effect EffectLinkEffects(effect eChildEffect, effect eParentEffect);
+        effect EffectStunned();
+        effect GetFirstEffect(object oCreature);
+        effect GetNextEffect(object oCreature);
+        int GetIsEffectValid(effect eEffect);
+        void RemoveEffect(object oCreature, effect eEffect);
+        """;
+
+    [Fact]
+    public void DamageThenHealLeavesTheDifference()
+    {
+        var fixture = _fixture;
+        fixture.Run("""
+            void main() {
+                ApplyEffectToObject(DURATION_TYPE_INSTANT, EffectDamage(6), OBJECT_SELF);
+                ApplyEffectToObject(DURATION_TYPE_INSTANT, EffectHeal(4), OBJECT_SELF);
+            }
+            """);
+        Assert.Equal(8, fixture.Player.CurrentHitPoints);
+    }
+
+    [Fact]
+    public void AbilityDecreaseTakesTheAmountOffTheNamedAbility()
+    {
+        var fixture = _fixture;
+        fixture.Run("void main() { ApplyEffectToObject(DURATION_TYPE_PERMANENT, EffectAbilityDecrease(1, 3), OBJECT_SELF); }");
+        Assert.Equal(7, fixture.Player.EffectiveAbility(Ability.Dexterity));
+        Assert.Equal(10, fixture.Player.EffectiveAbility(Ability.Strength));
+    }
+
+    [Fact]
+    public void LinkedPairAppliesBothAndIsRemovedTogether()
+    {
+        var fixture = _fixture;
+        fixture.Run("""
+            void main() {
+                effect eLink = EffectLinkEffects(EffectTemporaryHitpoints(5), EffectAbilityIncrease(0, 2));
+                ApplyEffectToObject(DURATION_TYPE_PERMANENT, eLink, OBJECT_SELF);
+            }
+            """);
+        Assert.Equal(12, fixture.Player.EffectiveAbility(Ability.Strength));
+        Assert.Equal(5, fixture.Player.TemporaryHitPoints);
+
+        fixture.Run("""
+            void main() {
+                effect e = GetFirstEffect(OBJECT_SELF);
+                while (GetIsEffectValid(e)) {
+                    RemoveEffect(OBJECT_SELF, e);
+                    e = GetNextEffect(OBJECT_SELF);
+                }
+            }
+            """, name: "strip");
+        Assert.Empty(fixture.Player.Effects);
+        Assert.Equal(10, fixture.Player.EffectiveAbility(Ability.Strength));
+        Assert.Equal(0, fixture.Player.TemporaryHitPoints);
+    }
+
+    [Theory]
+    [InlineData(0, false)]
+    [InlineData(1, true)]
+    public void VisualEffectReachesTheWorldsVisualEvents(int miss, bool missed)
+    {
+        var fixture = _fixture;
+        var played = new List<VisualEffectPlayed>();
+        fixture.World.VisualEffect += played.Add;
+        fixture.Run($"void main() {{ ApplyEffectToObject(DURATION_TYPE_INSTANT, EffectVisualEffect(1001, {miss}), OBJECT_SELF); }}");
+        var visual = Assert.Single(played);
+        Assert.Equal((1001, missed), (visual.Row, visual.Miss));
+        Assert.Same(fixture.Player, visual.Target);
+    }
+
+    [Fact]
+    public void StunnedPutsTheCreatureInTheStunState()
+    {
+        var fixture = _fixture;
+        fixture.Run("void main() { ApplyEffectToObject(DURATION_TYPE_PERMANENT, EffectStunned(), OBJECT_SELF); }");
+        Assert.Equal(EffectTypes.StateStunned, fixture.Player.HighestState);
+        Assert.False(fixture.Player.Commandable);
+    }
+}
