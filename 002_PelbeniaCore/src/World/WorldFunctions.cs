@@ -80,6 +80,67 @@ public static class WorldFunctions
             return EngineResult.Void;
         });
 
+        // The controlled character is the one a script sees as the PC, as GetFirstPC gives it.
+        r.Register("GetIsPC", c => ScriptArgs.Bool(ScriptArgs.ObjectArg(w, c, 0) is { } o && o == w.Leader));
+        r.Register("GetCurrentHitPoints", c =>
+            EngineResult.Of(ScriptArgs.ObjectArg(w, c, 0) is { } o ? GameWorld.HitPointsOf(o)?.Item1 ?? 0 : 0));
+        r.Register("GetMaxHitPoints", c =>
+            EngineResult.Of(ScriptArgs.ObjectArg(w, c, 0) is { } o ? GameWorld.HitPointsOf(o)?.Item2 ?? 0 : 0));
+        r.Register("GetIsDead", c => ScriptArgs.Bool(ScriptArgs.ObjectArg(w, c, 0) is { } o && GameWorld.IsDeadObject(o)));
+        r.Register("GetPlotFlag", c => ScriptArgs.Bool(ScriptArgs.ObjectArg(w, c, 0) is { } o && GameWorld.IsPlot(o)));
+        r.Register("SetPlotFlag", c =>
+        {
+            bool plot = c.GetInt(1) != 0;
+            switch (ScriptArgs.ObjectArg(w, c, 0))
+            {
+                case CreatureObject creature: creature.Plot = plot; break;
+                case SituatedObject situated: situated.Plot = plot; break;
+                case ItemObject item: item.Plot = plot; break;
+            }
+            return EngineResult.Void;
+        });
+        r.Register("GetCommandable", c => ScriptArgs.Bool(ScriptArgs.ObjectArg(w, c, 0) is { Commandable: true }));
+        r.Register("SetCommandable", c =>
+        {
+            if (ScriptArgs.ObjectArg(w, c, 1) is { } o) o.Commandable = c.GetInt(0) != 0;
+            return EngineResult.Void;
+        });
+        // By OBJECT_TYPE_*: a creature goes to a safe spot near the location; any other type
+        // answers the invalid object.
+        r.Register("CreateObject", c =>
+        {
+            if (c.GetEngine(2) is not ScriptLocation l) return ScriptArgs.LiveObject(null);
+            string template = c.GetString(1);
+            float facing = FromScriptFacing(l.Facing);
+            return ScriptArgs.LiveObject(c.GetInt(0) switch
+            {
+                1 => AreaPopulator.SpawnCreature(w, template,
+                    w.SafeLocation(l.Position, AreaPopulator.CreatureSize(w, template), null), facing),
+                2 => FloorItems.Create(w, template, l.Position, facing),
+                32 => AreaPopulator.SpawnWaypoint(w, template, l.Position, facing),
+                64 => AreaPopulator.SpawnPlaceable(w, template, l.Position, facing),
+                128 => AreaPopulator.SpawnStore(w, template, l.Position, facing),
+                _ => null,
+            });
+        });
+        // The nth (from 1) nearest other object with the tag in the target's area.
+        r.Register("GetNearestObjectByTag", c =>
+        {
+            if (ScriptArgs.ObjectArg(w, c, 1) is not { } from) return ScriptArgs.LiveObject(null);
+            var found = new List<GameObject>();
+            for (int i = 0; w.FindByTag(c.GetString(0), i) is { } o; i++)
+                if (o != from && o.AreaId == from.AreaId) found.Add(o);
+            found.Sort((a, b) => GameGeometry.Distance2D(a.Position, from.Position).CompareTo(GameGeometry.Distance2D(b.Position, from.Position)));
+            return ScriptArgs.LiveObject(found.ElementAtOrDefault(c.GetInt(2) - 1));
+        });
+        r.Register("GetWaypointByTag", c => ScriptArgs.LiveObject(w.GetWaypointByTag(c.GetString(0))));
+        r.Register("GetStandardFaction", c => EngineResult.Of(ScriptArgs.ObjectArg(w, c, 0) is { } o ? w.FactionIdOf(o) : -1));
+        r.Register("ChangeToStandardFaction", c =>
+        {
+            if (ScriptArgs.CreatureArg(w, c, 0) is { } creature) w.JoinFaction(creature, c.GetInt(1));
+            return EngineResult.Void;
+        });
+
         // ---- locations ----
 
         r.Register("GetLocation", c => ScriptArgs.ObjectArg(w, c, 0) is { } o
@@ -99,7 +160,7 @@ public static class WorldFunctions
         // The assigned command runs once the running script is done, with the target as its caller.
         r.Register("AssignCommand", c =>
         {
-            if (c.GetAction(1) is { } closure) w.Schedule(0f, closure, c.GetObject(0));
+            if (c.GetAction(1) is { } closure) w.Schedule(0f, closure.WithCaller(c.GetObject(0)), c.GetObject(0));
             return EngineResult.Void;
         });
         r.Register("DelayCommand", c =>
@@ -118,11 +179,16 @@ public static class WorldFunctions
             if (w.Get(c.Caller) is { } self) w.ClearAllActions(self);
             return EngineResult.Void;
         });
+        // The script variable holds for the run and reads back through GetRunScriptVar; -1 when not given.
         r.Register("ExecuteScript", c =>
         {
+            int outer = w.RunScriptVar;
+            w.RunScriptVar = c.ArgumentCount > 2 ? c.GetInt(2) : -1;
             w.RunScript(c.GetString(0), c.GetObject(1));
+            w.RunScriptVar = outer;
             return EngineResult.Void;
         });
+        r.Register("GetRunScriptVar", _ => EngineResult.Of(w.RunScriptVar));
         r.Register("ActionWait", c =>
         {
             if (w.Get(c.Caller) is { Commandable: true } self) self.Actions.AddLast(new WaitAction(c.GetFloat(0)));
@@ -179,6 +245,50 @@ public static class WorldFunctions
         {
             if (ScriptArgs.CallerCreature(w, c) is { } self && ScriptArgs.ObjectArg(w, c, 0) is { } target)
                 w.CutsceneAttack(self, target, c.GetInt(1), c.GetInt(2), c.GetInt(3));
+            return EngineResult.Void;
+        });
+
+        r.Register("ActionOpenDoor", c =>
+        {
+            if (w.Get(c.Caller) is { Commandable: true } self && w.Get<DoorObject>(c.GetObject(0)) is { } door)
+                self.Actions.AddLast(new ObjectDoorAction(door, true));
+            return EngineResult.Void;
+        });
+        r.Register("ActionCloseDoor", c =>
+        {
+            if (w.Get(c.Caller) is { Commandable: true } self && w.Get<DoorObject>(c.GetObject(0)) is { } door)
+                self.Actions.AddLast(new ObjectDoorAction(door, false));
+            return EngineResult.Void;
+        });
+        r.Register("ActionLockObject", c =>
+        {
+            if (w.Get(c.Caller) is { Commandable: true } self && ScriptArgs.ObjectArg(w, c, 0) is { } target)
+                self.Actions.AddLast(new LockAction(target));
+            return EngineResult.Void;
+        });
+        // The caller turns toward the point when its turn in the queue comes.
+        r.Register("SetFacingPoint", c =>
+        {
+            if (ScriptArgs.CallerCreature(w, c) is { Commandable: true } self)
+                self.Actions.AddLast(new FaceAction(GameGeometry.FacingOf(c.GetVector(0) - self.Position)));
+            return EngineResult.Void;
+        });
+        r.Register("ActionBarkString", c =>
+        {
+            if (w.Get(c.Caller) is { Commandable: true } self) self.Actions.AddLast(new BarkStringAction(c.GetInt(0)));
+            return EngineResult.Void;
+        });
+        r.Register("ActionResumeConversation", c =>
+        {
+            if (w.Get(c.Caller) is { Commandable: true } self) self.Actions.AddLast(new ResumeConversationAction());
+            return EngineResult.Void;
+        });
+        // The object to talk to, the dialog, private, the conversation type, then whether to
+        // ignore the start range; the names and flags after those are not read.
+        r.Register("ActionStartConversation", c =>
+        {
+            if (w.Get(c.Caller) is { Commandable: true } self && ScriptArgs.ObjectArg(w, c, 0) is { } other)
+                self.Actions.AddLast(new StartConversationAction(c.GetString(1), other.Id, c.GetInt(4) != 0, c.GetInt(2) != 0, c.GetInt(3)));
             return EngineResult.Void;
         });
 
@@ -269,6 +379,120 @@ public static class WorldFunctions
             return EngineResult.Void;
         });
 
+        // ---- doors and placeables ----
+
+        r.Register("GetLocked", c => ScriptArgs.Bool(ScriptArgs.ObjectArg(w, c, 0) switch
+        {
+            DoorObject door => door.Locked,
+            PlaceableObject placeable => placeable.Locked,
+            _ => false,
+        }));
+        r.Register("SetLocked", c =>
+        {
+            if (ScriptArgs.ObjectArg(w, c, 0) is { } o) DebugCommands.SetLocked(o, c.GetInt(1) != 0);
+            return EngineResult.Void;
+        });
+        r.Register("GetIsOpen", c => ScriptArgs.Bool(ScriptArgs.ObjectArg(w, c, 0) switch
+        {
+            DoorObject door => door.IsOpen,
+            PlaceableObject placeable => placeable.IsOpen,
+            _ => false,
+        }));
+
+        // ---- items ----
+
+        // The template, the object, the stack size and, where declared, whether to hide the message.
+        r.Register("CreateItemOnObject", c => ScriptArgs.ObjectArg(w, c, 1) is { } owner
+            ? ScriptArgs.LiveObject(w.CreateItemOnObject(c.GetString(0), c.GetInt(2), owner, c.ArgumentCount > 3 && c.GetInt(3) != 0))
+            : ScriptArgs.LiveObject(null));
+        // At once: the item leaves its holder for the receiver's inventory.
+        r.Register("GiveItem", c =>
+        {
+            if (w.Get<ItemObject>(c.GetObject(0)) is { } item && ScriptArgs.ObjectArg(w, c, 1) is { } to)
+            {
+                var from = w.Get(item.Possessor);
+                ItemRules.Detach(item, w);
+                ItemRules.AddToInventory(item, to, false, to is CreatureObject, true, true, from);
+            }
+            return EngineResult.Void;
+        });
+        // Only a give into a container is an action the world carries.
+        r.Register("ActionGiveItem", c =>
+        {
+            if (ScriptArgs.CallerCreature(w, c) is { } self && w.Get<ItemObject>(c.GetObject(0)) is { } item
+                && w.Get<PlaceableObject>(c.GetObject(1)) is { } container)
+                w.AddGiveItemAction(self, item, container, 0);
+            return EngineResult.Void;
+        });
+        // Carried items first, then the equipped ones; tags match in any case.
+        r.Register("GetItemPossessedBy", c =>
+        {
+            var owner = ScriptArgs.ObjectArg(w, c, 0);
+            string tag = c.GetString(1);
+            bool Tagged(ItemObject i) => !i.Destroyed && i.Tag.Equals(tag, StringComparison.OrdinalIgnoreCase);
+            return ScriptArgs.LiveObject(ItemRules.InventoryOf(owner)?.FirstOrDefault(Tagged)
+                ?? (owner as CreatureObject)?.Equipment.Values.FirstOrDefault(Tagged));
+        });
+        r.Register("GetItemPossessor", c => ScriptArgs.LiveObject(w.Get(w.Get<ItemObject>(c.GetObject(0))?.Possessor ?? Invalid)));
+        r.Register("GetItemStackSize", c => EngineResult.Of(w.Get<ItemObject>(c.GetObject(0))?.StackSize ?? 0));
+        r.Register("GetItemInSlot", c =>
+            ScriptArgs.LiveObject(ScriptArgs.CreatureArg(w, c, 1)?.Equipment.GetValueOrDefault(c.GetInt(0))));
+        r.Register("ActionEquipItem", c =>
+        {
+            if (ScriptArgs.CallerCreature(w, c) is { } self && w.Get<ItemObject>(c.GetObject(0)) is { } item)
+                w.AddEquipItemAction(self, item, c.GetInt(1), instant: c.GetInt(2) != 0);
+            return EngineResult.Void;
+        });
+        r.Register("ActionUnequipItem", c =>
+        {
+            if (ScriptArgs.CallerCreature(w, c) is { } self && w.Get<ItemObject>(c.GetObject(0)) is { } item)
+                w.AddUnequipItemAction(self, item, instant: c.GetInt(1) != 0);
+            return EngineResult.Void;
+        });
+
+        // ---- gold, experience and journal ----
+
+        r.Register("GetGold", c => EngineResult.Of(ScriptArgs.CreatureArg(w, c, 0) is { } creature ? w.GoldOf(creature) : 0));
+        r.Register("GiveGoldToCreature", c =>
+        {
+            if (ScriptArgs.CreatureArg(w, c, 0) is { } creature && w.AddGoldWithFeedback(creature, c.GetInt(1)) is var given and not 0)
+                w.Notify(NotificationType.Credits, given);
+            return EngineResult.Void;
+        });
+        r.Register("TakeGoldFromCreature", c =>
+        {
+            if (ScriptArgs.CreatureArg(w, c, 1) is { } creature && w.AddGoldWithFeedback(creature, -c.GetInt(0)) is var taken and not 0)
+                w.Notify(NotificationType.Credits, taken);
+            return EngineResult.Void;
+        });
+        r.Register("GetXP", c => EngineResult.Of(ScriptArgs.CreatureArg(w, c, 0)?.Experience ?? 0));
+        r.Register("SetXP", c =>
+        {
+            if (ScriptArgs.CreatureArg(w, c, 0) is { } creature) w.SetExperience(creature, c.GetInt(1));
+            return EngineResult.Void;
+        });
+        // A party member's award is the party's, with the plot-XP notification.
+        r.Register("GiveXPToCreature", c =>
+        {
+            if (ScriptArgs.CreatureArg(w, c, 0) is not { } creature) return EngineResult.Void;
+            int amount = c.GetInt(1);
+            if (!w.IsPartyMember(creature)) w.AwardExperience(creature, amount, XpSource.Script);
+            else
+            {
+                if (amount > 0) w.NotifyPlotXp(amount, XpSource.Script);
+                w.AddPartyXP(amount, XpSource.Script);
+            }
+            return EngineResult.Void;
+        });
+        r.Register("AddJournalQuestEntry", c =>
+        {
+            w.AddJournalQuestEntry(c.GetString(0), c.GetInt(1), c.GetInt(2) != 0);
+            return EngineResult.Void;
+        });
+        r.Register("RemoveJournalQuestEntry", c => { w.RemoveJournalQuestEntry(c.GetString(0)); return EngineResult.Void; });
+        r.Register("GetJournalEntry", c => EngineResult.Of(w.Journal.StateOf(c.GetString(0))));
+        r.Register("ShowLevelUpGUI", _ => ScriptArgs.Bool(w.ShowLevelUpGui()));
+
         // ---- conversation and text ----
 
         r.Register("BeginConversation", c => w.Get(c.Caller) is { } self
@@ -285,11 +509,68 @@ public static class WorldFunctions
             return EngineResult.Void;
         });
 
+        r.Register("GetPCSpeaker", _ => ScriptArgs.LiveObject(w.Conversation?.DialogPc));
+        // No bark while a conversation runs; an invalid speaker barks as the module, out of range.
+        r.Register("BarkString", c =>
+        {
+            if (w.Conversation is not { Ended: false }) w.BarkStrRef(ScriptArgs.ObjectArg(w, c, 0) ?? w.Module, c.GetInt(1));
+            return EngineResult.Void;
+        });
+        r.Register("SetDialogPlaceableCamera", c => { w.Conversation?.SetPlaceableCamera(c.GetInt(0)); return EngineResult.Void; });
+        r.Register("SetLockOrientationInDialog", c =>
+        {
+            if (ScriptArgs.ObjectArg(w, c, 0) is { } o) w.SetLockOrientationInDialog(o, c.GetInt(1) != 0);
+            return EngineResult.Void;
+        });
+        r.Register("SetLockHeadFollowInDialog", c =>
+        {
+            if (ScriptArgs.ObjectArg(w, c, 0) is { } o) w.SetLockHeadFollowInDialog(o, c.GetInt(1) != 0);
+            return EngineResult.Void;
+        });
+
         // ---- party ----
 
         r.Register("IsNPCPartyMember", c => ScriptArgs.Bool(w.IsNpcPartyMember(c.GetInt(0))));
         r.Register("RemoveNPCFromPartyToBase", c => ScriptArgs.Bool(w.RemoveNpcFromPartyToBase(c.GetInt(0))));
         r.Register("SetPartyLeader", c => ScriptArgs.Bool(w.ScriptSetPartyLeader(c.GetInt(0))));
+        r.Register("AddPartyMember", c =>
+            ScriptArgs.Bool(ScriptArgs.CreatureArg(w, c, 1) is { } creature && w.AddPartyMember(c.GetInt(0), creature)));
+        r.Register("RemovePartyMember", c => ScriptArgs.Bool(w.RemovePartyMember(c.GetInt(0))));
+        r.Register("AddAvailableNPCByObject", c => ScriptArgs.Bool(ScriptArgs.CreatureArg(w, c, 1) is { } creature
+            && w.MakeNpcAvailable(c.GetInt(0), creature.TemplateResRef, creature)));
+        r.Register("AddAvailableNPCByTemplate", c => ScriptArgs.Bool(w.MakeNpcAvailable(c.GetInt(0), c.GetString(1))));
+        r.Register("RemoveAvailableNPC", c => ScriptArgs.Bool(w.RemoveAvailableNpc(c.GetInt(0))));
+        r.Register("SetAvailableNPCId", c =>
+        {
+            if (ScriptArgs.CreatureArg(w, c, 1) is { } creature) w.SetAvailableNpcId(c.GetInt(0), creature);
+            return EngineResult.Void;
+        });
+        r.Register("SpawnAvailableNPC", c => ScriptArgs.LiveObject(c.GetEngine(1) is ScriptLocation l
+            ? w.SpawnAvailableNpc(c.GetInt(0), l.Position, FromScriptFacing(l.Facing)) : null));
+        r.Register("IsAvailableCreature", c => ScriptArgs.Bool(w.Party.Available.ContainsKey(c.GetInt(0))));
+        r.Register("IsObjectPartyMember", c => ScriptArgs.Bool(w.IsPartyMember(ScriptArgs.ObjectArg(w, c, 0))));
+        // Index 0 is the leader.
+        r.Register("GetPartyMemberByIndex", c => ScriptArgs.LiveObject(w.PartyMembers.ElementAtOrDefault(c.GetInt(0))));
+        r.Register("GetPartyMemberCount", _ => EngineResult.Of(w.PartyMembers.Count));
+        r.Register("ShowPartySelectionGUI", c =>
+        {
+            w.RequestPartySelection(c.GetString(0), c.GetInt(1), c.GetInt(2));
+            return EngineResult.Void;
+        });
+        r.Register("SwitchPlayerCharacter", c => ScriptArgs.Bool(w.SwitchPlayerCharacter(c.GetInt(0))));
+        r.Register("SetSoloMode", c => { w.SetSoloMode(c.GetInt(0) != 0); return EngineResult.Void; });
+        r.Register("GetInfluence", c => EngineResult.Of(w.GetInfluence(c.GetInt(0))));
+        r.Register("SetInfluence", c => { w.SetInfluence(c.GetInt(0), c.GetInt(1)); return EngineResult.Void; });
+        r.Register("ModifyInfluence", c => { w.ModifyInfluence(c.GetInt(0), c.GetInt(1)); return EngineResult.Void; });
+        r.Register("AddAvailablePUPByTemplate", c => ScriptArgs.Bool(w.AddAvailablePupByTemplate(c.GetInt(0), c.GetString(1))));
+        r.Register("AddAvailablePUPByObject", c =>
+            ScriptArgs.Bool(ScriptArgs.ObjectArg(w, c, 1) is { } o && w.AddAvailablePupByObject(c.GetInt(0), o)));
+        r.Register("AssignPUP", c => ScriptArgs.Bool(w.AssignPup(c.GetInt(0), c.GetInt(1))));
+        r.Register("SpawnAvailablePUP", c => ScriptArgs.LiveObject(c.GetEngine(1) is ScriptLocation l
+            ? w.SpawnAvailablePup(c.GetInt(0), l.Position, FromScriptFacing(l.Facing), false) : null));
+        r.Register("AddPartyPuppet", c => ScriptArgs.Bool(w.AddPartyPuppet(c.GetInt(0), ScriptArgs.ObjectArg(w, c, 1))));
+        r.Register("GetPUPOwner", c => ScriptArgs.LiveObject(w.PupOwnerOf(ScriptArgs.ObjectArg(w, c, 0))));
+        r.Register("GetIsPuppet", c => ScriptArgs.Bool(w.PupSlotOf(ScriptArgs.ObjectArg(w, c, 0)) != PartyTable.NoSlot));
 
         // ---- area, screen and module ----
 
@@ -320,6 +601,10 @@ public static class WorldFunctions
             w.StartNewModule(c.GetString(0), c.GetString(1), movies);
             return EngineResult.Void;
         });
+        r.Register("EndGame", c => { w.RequestEndGame(c.GetInt(0) != 0); return EngineResult.Void; });
+        r.Register("SetInputClass", c => { w.SetInputClass(c.GetInt(0)); return EngineResult.Void; });
+        r.Register("GetAreaUnescapable", _ => ScriptArgs.Bool(w.AreaUnescapable));
+        r.Register("SetAreaUnescapable", c => { w.AreaUnescapable = c.GetInt(0) != 0; return EngineResult.Void; });
         return r;
     }
 }
