@@ -65,6 +65,13 @@ internal sealed class WorldFixture : IDisposable, INssSources
         return World.RunScript(name, caller ?? Player.Id);
     }
 
+    /// <summary>Puts another file among the install's files.</summary>
+    public void AddFile(string name, byte[] data)
+    {
+        File.WriteAllBytes(Path.Combine(_dir, name), data);
+        _files.Rescan();
+    }
+
     public byte[] ReadInclude(string fileName) => null!;
 
     public byte[] ReadNwScript() => Encoding.Latin1.GetBytes(_nwScript);

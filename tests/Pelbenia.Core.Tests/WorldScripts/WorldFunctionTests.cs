@@ -1,0 +1,188 @@
+using System.Text;
+using Pelbenia.Core.Formats.Gff;
+using Pelbenia.Core.Formats.Tlk;
+using Pelbenia.Core.Tests.GameWorld;
+using Pelbenia.Core.World;
+using Xunit;
+
+namespace Pelbenia.Core.Tests.WorldScripts;
+
+/// <summary>Scripts compiled against a small nwscript.nss reach the world through WorldFunctions.</summary>
+public sealed class WorldFunctionTests : IDisposable
+{
+    private const string NwScript = """
+        int TRUE = 1;
+        int FALSE = 0;
+        void AssignCommand(object oActionSubject, action aActionToAssign);
+        void ExecuteScript(string sScript, object oTarget, int nScriptVar = -1);
+        int GetRunScriptVar();
+        object GetObjectByTag(string sTag, int nNth = 0);
+        void SetLocalBoolean(object oObject, int nIndex, int nValue);
+        void SetLocalNumber(object oObject, int nIndex, int nValue);
+        int GetIsPC(object oCreature);
+        int AddPartyMember(int nNPC, object oCreature);
+        int RemovePartyMember(int nNPC);
+        object GetPartyMemberByIndex(int nIndex);
+        object CreateItemOnObject(string sItemTemplate, object oTarget = OBJECT_SELF, int nStackSize = 1);
+        object GetItemPossessedBy(object oCreature, string sItemTag);
+        void GiveItem(object oItem, object oGiveTo);
+        void AddJournalQuestEntry(string szPlotID, int nState, int bAllowOverrideHigher = FALSE);
+        int GetJournalEntry(string szPlotID);
+        void GiveGoldToCreature(object oCreature, int nGP);
+        void SetLocked(object oTarget, int bLocked);
+        int GetLocked(object oTarget);
+        void ActionOpenDoor(object oDoor);
+        void ActionMoveToObject(object oMoveTo, int bRun = FALSE, float fRange = 1.0);
+        void SetCommandable(int bCommandable, object oTarget = OBJECT_SELF);
+        void ActionStartConversation(object oObjectToConverse, string sDialogResRef = "", int bPrivateConversation = FALSE, int nConversationType = 0, int bIgnoreStartRange = FALSE);
+        """;
+
+    private readonly WorldFixture _fixture = new(NwScript);
+
+    public void Dispose() => _fixture.Dispose();
+
+    private CreatureObject Npc(string tag) => _fixture.World.Add(id => new CreatureObject(id, tag));
+
+    /// <summary>An item template of base item 0, a plain item, with the given tag; the feedback
+    /// lines read an empty talk table.</summary>
+    private void ItemTemplate(string tag)
+    {
+        _fixture.AddFile("dialog.tlk", TlkFile.Write(0, []));
+        _fixture.AddFile("baseitems.2da", Encoding.ASCII.GetBytes("2DA V2.0\n\nlabel itemtype stacking\n0 Medical 0 10\n"));
+        _fixture.AddFile(tag + ".uti", new GffFile("UTI", new GffStruct(uint.MaxValue).Set("Tag", GffFieldType.String, tag)).Write());
+    }
+
+    [Fact]
+    public void AScriptedJoin_PutsTheNpcInTheParty_BehindTheLeader_UntilItLeaves()
+    {
+        var world = _fixture.World;
+        world.Party.Available[2] = new PartyNpc(2, "npc2");
+        var npc = Npc("npc2");
+
+        _fixture.Run("""
+            void main()
+            {
+                object oNpc = GetObjectByTag("npc2");
+                SetLocalBoolean(OBJECT_SELF, 0, AddPartyMember(2, oNpc));
+                SetLocalBoolean(OBJECT_SELF, 1, GetPartyMemberByIndex(1) == oNpc);
+                SetLocalBoolean(OBJECT_SELF, 2, GetIsPC(OBJECT_SELF));
+                SetLocalBoolean(OBJECT_SELF, 3, GetIsPC(oNpc));
+            }
+            """);
+
+        Assert.Contains(npc, world.PartyMembers);
+        Assert.Equal([true, true, true, false], Enumerable.Range(0, 4).Select(i => _fixture.Player.LocalBooleans[i]));
+
+        _fixture.Run("void main() { RemovePartyMember(2); }", name: "leave");
+        Assert.DoesNotContain(npc, world.PartyMembers);
+    }
+
+    [Fact]
+    public void AReward_GivesTheItemGoldAndQuestState_AndALowerStateDoesNotTakeItBack()
+    {
+        ItemTemplate("medpac");
+
+        _fixture.Run("""
+            void main()
+            {
+                CreateItemOnObject("medpac", OBJECT_SELF, 3);
+                GiveGoldToCreature(OBJECT_SELF, 50);
+                AddJournalQuestEntry("quest", 20);
+                AddJournalQuestEntry("quest", 10);
+                SetLocalNumber(OBJECT_SELF, 0, GetJournalEntry("quest"));
+            }
+            """);
+
+        var world = _fixture.World;
+        Assert.Equal(3, Assert.Single(world.RepositoryOf(_fixture.Player), i => i.Tag == "medpac").StackSize);
+        Assert.Equal(50, _fixture.Player.Gold);
+        Assert.Equal(20, world.Journal.StateOf("quest"));
+        Assert.Equal(20, _fixture.Player.LocalNumbers[0]);
+    }
+
+    [Fact]
+    public void GiveItem_MovesTheItemFoundByTag_ToTheReceiver()
+    {
+        ItemTemplate("datapad");
+        var npc = Npc("trader");
+
+        _fixture.Run("""
+            void main()
+            {
+                CreateItemOnObject("datapad");
+                GiveItem(GetItemPossessedBy(OBJECT_SELF, "DATAPAD"), GetObjectByTag("trader"));
+            }
+            """);
+
+        var world = _fixture.World;
+        Assert.DoesNotContain(world.RepositoryOf(_fixture.Player), i => i.Tag == "datapad");
+        var given = Assert.Single(world.RepositoryOf(npc), i => i.Tag == "datapad");
+        Assert.Equal(npc.Id, given.Possessor);
+    }
+
+    [Fact]
+    public void AScriptedDoor_IsLockedInPlace_AndOpensThroughTheQueuedAction()
+    {
+        var world = _fixture.World;
+        var door = world.Add(id => new DoorObject(id, "door"));
+
+        _fixture.Run("""
+            void main()
+            {
+                object oDoor = GetObjectByTag("door");
+                SetLocked(oDoor, TRUE);
+                SetLocalBoolean(OBJECT_SELF, 0, GetLocked(oDoor));
+                ActionOpenDoor(oDoor);
+            }
+            """);
+        Assert.True(door.Locked);
+        Assert.True(_fixture.Player.LocalBooleans[0]);
+        Assert.False(door.IsOpen);
+
+        for (int i = 0; i < 8; i++) world.Update(0.1f);
+        Assert.True(door.IsOpen);
+    }
+
+    [Fact]
+    public void AnAssignedCommand_RunsAsItsTarget_NotAsTheScriptsCaller()
+    {
+        var npc = Npc("npc");
+        var mark = Npc("mark");
+
+        _fixture.Run("""
+            void main()
+            {
+                object oNpc = GetObjectByTag("npc");
+                AssignCommand(oNpc, ActionMoveToObject(GetObjectByTag("mark")));
+                AssignCommand(oNpc, SetCommandable(FALSE));
+            }
+            """);
+
+        Assert.NotEmpty(npc.Actions);
+        Assert.Empty(_fixture.Player.Actions);
+        Assert.False(npc.Commandable);
+        Assert.True(_fixture.Player.Commandable);
+    }
+
+    [Fact]
+    public void ExecuteScript_HandsItsScriptVariable_ToTheScriptItRuns()
+    {
+        _fixture.Run("void main() { SetLocalNumber(OBJECT_SELF, 0, GetRunScriptVar()); }", name: "inner");
+
+        _fixture.Run("void main() { ExecuteScript(\"inner\", OBJECT_SELF, 7); SetLocalNumber(OBJECT_SELF, 1, GetRunScriptVar()); }");
+
+        Assert.Equal(7, _fixture.Player.LocalNumbers[0]);
+        Assert.NotEqual(7, _fixture.Player.LocalNumbers[1]);
+    }
+
+    [Fact]
+    public void ActionStartConversation_QueuesTheTalk_OnTheCaller()
+    {
+        var npc = Npc("npc");
+
+        _fixture.Run("void main() { ActionStartConversation(GetObjectByTag(\"npc\"), \"talk\"); }");
+
+        Assert.IsType<StartConversationAction>(Assert.Single(_fixture.Player.Actions));
+        Assert.Empty(npc.Actions);
+    }
+}
