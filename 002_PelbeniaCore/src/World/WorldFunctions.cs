@@ -283,12 +283,17 @@ public static class WorldFunctions
             if (w.Get(c.Caller) is { Commandable: true } self) self.Actions.AddLast(new ResumeConversationAction());
             return EngineResult.Void;
         });
-        // The object to talk to, the dialog, private, the conversation type, then whether to
-        // ignore the start range; the names and flags after those are not read.
+        // The object to talk to, the dialog, private, the conversation type, whether to ignore the
+        // start range, up to six participants the dialog may play without, then whether the leader
+        // speaks for the party; the arguments after those are not read.
         r.Register("ActionStartConversation", c =>
         {
-            if (w.Get(c.Caller) is { Commandable: true } self && ScriptArgs.ObjectArg(w, c, 0) is { } other)
-                self.Actions.AddLast(new StartConversationAction(c.GetString(1), other.Id, c.GetInt(4) != 0, c.GetInt(2) != 0, c.GetInt(3)));
+            if (w.Get(c.Caller) is not { Commandable: true } self || ScriptArgs.ObjectArg(w, c, 0) is not { } other)
+                return EngineResult.Void;
+            self.Actions.AddLast(new StartConversationAction(c.GetString(1), other.Id, c.GetInt(4) != 0, c.GetInt(2) != 0, c.GetInt(3)));
+            for (int i = 5; i < Math.Min(c.ArgumentCount, 11); i++)
+                if (c.GetString(i) is { Length: > 0 } name) w.ConversationIgnoredObjects.Add(name);
+            if (c.ArgumentCount > 11) w.ConversationUseLeader = c.GetInt(11) != 0;
             return EngineResult.Void;
         });
 

@@ -34,7 +34,7 @@ public sealed class WorldFunctionTests : IDisposable
         void ActionOpenDoor(object oDoor);
         void ActionMoveToObject(object oMoveTo, int bRun = FALSE, float fRange = 1.0);
         void SetCommandable(int bCommandable, object oTarget = OBJECT_SELF);
-        void ActionStartConversation(object oObjectToConverse, string sDialogResRef = "", int bPrivateConversation = FALSE, int nConversationType = 0, int bIgnoreStartRange = FALSE);
+        void ActionStartConversation(object oObjectToConverse, string sDialogResRef = "", int bPrivateConversation = FALSE, int nConversationType = 0, int bIgnoreStartRange = FALSE, string sNameObjectToIgnore1 = "");
         """;
 
     private readonly WorldFixture _fixture = new(NwScript);
@@ -176,13 +176,14 @@ public sealed class WorldFunctionTests : IDisposable
     }
 
     [Fact]
-    public void ActionStartConversation_QueuesTheTalk_OnTheCaller()
+    public void ActionStartConversation_QueuesTheTalk_OnTheCaller_WithTheParticipantsItMayMiss()
     {
         var npc = Npc("npc");
 
-        _fixture.Run("void main() { ActionStartConversation(GetObjectByTag(\"npc\"), \"talk\"); }");
+        _fixture.Run("void main() { ActionStartConversation(GetObjectByTag(\"npc\"), \"talk\", FALSE, 0, FALSE, \"guard\"); }");
 
         Assert.IsType<StartConversationAction>(Assert.Single(_fixture.Player.Actions));
         Assert.Empty(npc.Actions);
+        Assert.Equal(["guard"], _fixture.World.ConversationIgnoredObjects);
     }
 }
