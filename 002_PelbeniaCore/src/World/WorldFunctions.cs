@@ -522,6 +522,7 @@ public static class WorldFunctions
             return EngineResult.Void;
         });
         r.Register("SetDialogPlaceableCamera", c => { w.Conversation?.SetPlaceableCamera(c.GetInt(0)); return EngineResult.Void; });
+        r.Register("CancelPostDialogCharacterSwitch", _ => { w.CancelPostDialogCharacterSwitch(); return EngineResult.Void; });
         r.Register("SetLockOrientationInDialog", c =>
         {
             if (ScriptArgs.ObjectArg(w, c, 0) is { } o) w.SetLockOrientationInDialog(o, c.GetInt(1) != 0);
@@ -575,6 +576,9 @@ public static class WorldFunctions
             ? w.SpawnAvailablePup(c.GetInt(0), l.Position, FromScriptFacing(l.Facing), false) : null));
         r.Register("AddPartyPuppet", c => ScriptArgs.Bool(w.AddPartyPuppet(c.GetInt(0), ScriptArgs.ObjectArg(w, c, 1))));
         r.Register("GetPUPOwner", c => ScriptArgs.LiveObject(w.PupOwnerOf(ScriptArgs.ObjectArg(w, c, 0))));
+        r.Register("SetPlayerRestrictMode", c => { w.SetRestrictMode(c.GetInt(0)); return EngineResult.Void; });
+        r.Register("GetPlayerRestrictMode", c =>
+            EngineResult.Of(ScriptArgs.ObjectArg(w, c, 0) is { } o ? w.PlayerRestrictModeFor(o) : 0));
         r.Register("GetIsPuppet", c => ScriptArgs.Bool(w.PupSlotOf(ScriptArgs.ObjectArg(w, c, 0)) != PartyTable.NoSlot));
 
         // ---- area, screen and module ----
@@ -607,6 +611,7 @@ public static class WorldFunctions
             return EngineResult.Void;
         });
         r.Register("EndGame", c => { w.RequestEndGame(c.GetInt(0) != 0); return EngineResult.Void; });
+        r.Register("NoClicksFor", c => { w.NoClicksUntil = w.Time + c.GetFloat(0); return EngineResult.Void; });
         r.Register("SetInputClass", c => { w.SetInputClass(c.GetInt(0)); return EngineResult.Void; });
         r.Register("GetAreaUnescapable", _ => ScriptArgs.Bool(w.AreaUnescapable));
         r.Register("SetAreaUnescapable", c => { w.AreaUnescapable = c.GetInt(0) != 0; return EngineResult.Void; });
