@@ -5,8 +5,9 @@ namespace Pelbenia.Core.World;
 
 /// <summary>
 /// The world's own builtins: objects and locations, the command queue (AssignCommand,
-/// DelayCommand, the Action* orders), events and their context, locals and globals, and the
-/// party, conversation, fade and module calls the world carries out. Registered after the basics
+/// DelayCommand, the Action* orders), events and their context, locals and globals, doors, items,
+/// gold, experience and the journal, and the party, conversation, fade and module calls the world
+/// carries out; a call no world member carries stays unregistered. Registered after the basics
 /// and before every other family. A script facing is in degrees, 0 along +X and
 /// counter-clockwise; an object's in radians, 0 along +Y.
 /// </summary>
