@@ -1,5 +1,5 @@
+using System.Text;
 using Pelbenia.Core.Formats.Tlk;
-using Pelbenia.Core.Resources;
 using Pelbenia.Core.World;
 using Pelbenia.Core.Tests.GameWorld;
 using Xunit;
@@ -9,24 +9,16 @@ namespace Pelbenia.Core.Tests.EffectScripts;
 /// <summary>Compiled scripts making effects through EffectFunctions and applying them to the player.</summary>
 public sealed class EffectScriptTests : IDisposable
 {
-    private readonly string _tables = Directory.CreateTempSubdirectory("pelbenia-effects-").FullName;
-    private readonly WorldFixture _fixture = new(NwScript);
-
     // The fixture's install lacks the talk table a heal's feedback reads and the two tables damage
-    // and visuals read: an empty talk table goes beside it, the tables in a layer over it.
-    public EffectScriptTests()
+    // and visuals read.
+    private readonly WorldFixture _fixture = new(NwScript, new Dictionary<string, byte[]>
     {
-        File.WriteAllBytes(_fixture.World.Data.Install.DialogTlkPath, TlkFile.Write(0, []));
-        File.WriteAllText(Path.Combine(_tables, "animations.2da"), "2DA V2.0\n\nname\n0 ****\n");
-        File.WriteAllText(Path.Combine(_tables, "visualeffects.2da"), "2DA V2.0\n\nlabel Type_FD ProgFX_Duration\n1001 Hit F ****\n");
-        _fixture.World.Data.Resources.AddSource(new DirectorySource(_tables), ResourcePriority.Patch);
-    }
+        ["dialog.tlk"] = TlkFile.Write(0, []),
+        ["animations.2da"] = Encoding.ASCII.GetBytes("2DA V2.0\n\nname\n0 ****\n"),
+        ["visualeffects.2da"] = Encoding.ASCII.GetBytes("2DA V2.0\n\nlabel Type_FD ProgFX_Duration\n1001 Hit F ****\n"),
+    });
 
-    public void Dispose()
-    {
-        _fixture.Dispose();
-        Directory.Delete(_tables, true);
-    }
+    public void Dispose() => _fixture.Dispose();
 
     private const string NwScript = """
         #define ENGINE_NUM_STRUCTURES 1

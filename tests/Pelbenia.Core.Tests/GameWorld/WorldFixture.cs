@@ -64,8 +64,7 @@ internal sealed class WorldFixture : IDisposable, INssSources
     {
         var result = NwScriptCompiler.Compile(Encoding.Latin1.GetBytes(source), name + ".nss", this);
         Assert.True(result.Outcome == NssOutcome.Checked, string.Join("\n", result.Diagnostics));
-        File.WriteAllBytes(Path.Combine(_dir, name + ".ncs"), result.Code);
-        _files.Rescan();
+        AddFile(name + ".ncs", result.Code);
         return World.RunScript(name, caller ?? Player.Id);
     }
 
