@@ -490,6 +490,19 @@ public static class WorldFunctions
             }
             return EngineResult.Void;
         });
+        // The plot.2da row of that label gives its xp at the whole percent, rounded up as
+        // NodePlotXP rounds; an unknown label gives nothing.
+        r.Register("GivePlotXP", c =>
+        {
+            var plots = w.Data.Get2DA("plot");
+            if (plots.Find("label", c.GetString(0)) is { } row
+                && ((long)(plots.GetInt(row, "xp") ?? 0) * c.GetInt(1) + 99) / 100 is var xp and > 0)
+            {
+                w.AddPartyXP((int)xp, XpSource.Plot, true);
+                w.NotifyPlotXp((int)xp, XpSource.Plot);
+            }
+            return EngineResult.Void;
+        });
         r.Register("AddJournalQuestEntry", c =>
         {
             w.AddJournalQuestEntry(c.GetString(0), c.GetInt(1), c.GetInt(2) != 0);

@@ -29,6 +29,7 @@ public sealed class WorldFunctionTests : IDisposable
         void AddJournalQuestEntry(string szPlotID, int nState, int bAllowOverrideHigher = FALSE);
         int GetJournalEntry(string szPlotID);
         void GiveGoldToCreature(object oCreature, int nGP);
+        void GivePlotXP(string sPlotName, int nPercentage);
         void SetLocked(object oTarget, int bLocked);
         int GetLocked(object oTarget);
         void ActionOpenDoor(object oDoor);
@@ -118,6 +119,17 @@ public sealed class WorldFunctionTests : IDisposable
         Assert.DoesNotContain(world.RepositoryOf(_fixture.Player), i => i.Tag == "datapad");
         var given = Assert.Single(world.RepositoryOf(npc), i => i.Tag == "datapad");
         Assert.Equal(npc.Id, given.Possessor);
+    }
+
+    [Fact]
+    public void GivePlotXP_GivesThePartyThePlotRowsXp_RoundedUp_AndAnUnknownLabelNone()
+    {
+        _fixture.AddFile("dialog.tlk", TlkFile.Write(0, []));
+        _fixture.AddFile("plot.2da", Encoding.ASCII.GetBytes("2DA V2.0\n\nlabel xp\n0 other 10\n1 tst_plot 151\n"));
+
+        _fixture.Run("void main() { GivePlotXP(\"tst_plot\", 50); GivePlotXP(\"no_plot\", 50); }");
+
+        Assert.Equal(76, _fixture.World.Party.XpPool);
     }
 
     [Fact]
