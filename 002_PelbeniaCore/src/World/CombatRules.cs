@@ -14,8 +14,8 @@ public static class CombatRules
     /// <summary>Below this fraction of its hit points a creature counts as injured.</summary>
     private const float InjuredFraction = 0.5f;
 
-    /// <summary>Item properties the rolls read (itempropdef.2da rows): enhancement, attack bonus and keen.</summary>
-    private const int EnhancementProperty = ItemPropertyRows.Enhancement, AttackBonusProperty = ItemPropertyRows.AttackBonus, KeenProperty = 28;
+    /// <summary>Item properties the rolls read (itempropdef.2da rows): enhancement and keen.</summary>
+    private const int EnhancementProperty = ItemPropertyRows.Enhancement, KeenProperty = 28;
 
     /// <summary>The default Listen check a perception roll adds for mods.</summary>
     public const int ModListenCheck = 0;
@@ -347,8 +347,10 @@ public static class CombatRules
 
     /// <summary>
     /// The attack modifier: base attack bonus, Strength (Dexterity for ranged or finesse), the
-    /// weapon's enhancement and attack bonus properties, minus two for each hand when fighting with
-    /// two, and what mods add.
+    /// attacker's attack increases less its decreases that take this attack (hand code Ints[1],
+    /// race and alignment group as <see cref="DamageEffects.Takes"/> matches them; an equipped
+    /// weapon's enhancement and attack bonus properties come in as such effects), minus two for
+    /// each hand when fighting with two, and what mods add.
     /// </summary>
     public static int AttackModifier(GameWorld world, CreatureObject attacker, GameObject? target, bool offHand = false, int feat = -1, bool forEquip = true)
     {
@@ -359,9 +361,11 @@ public static class CombatRules
         bool useDexterity = ranged || ModRuleTerms.UsesDexterity(world, attacker, target, weapon, offHand, forEquip,
             dexterity, strength, finesse: false, feat);
         int total = BaseAttackBonus(world, attacker) + (useDexterity ? dexterity : strength);
-        if (weapon is not null)
-            foreach (var property in weapon.Properties)
-                if (property.Property is EnhancementProperty or AttackBonusProperty) total += property.CostValue;
+        foreach (var effect in attacker.Effects)
+            if (effect.Type is EffectTypes.AttackIncrease or EffectTypes.AttackDecrease
+                && DamageEffects.Takes(world, effect, effect.Ints[1], offHand ? 2 : 1, target))
+                // Item penalties store the amount negative, script ones positive.
+                total += effect.Type == EffectTypes.AttackIncrease ? effect.Ints[0] : -Math.Abs(effect.Ints[0]);
         if (OffHandAttacks(world, attacker) > 0) total -= offHand ? 4 : 2;
         return total + ModRuleTerms.Attack(world, attacker, target, weapon, offHand, ranged, forEquip, total, feat);
     }

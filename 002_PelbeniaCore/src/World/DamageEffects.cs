@@ -52,6 +52,19 @@ public static partial class DamageEffects
     public static bool HandPasses(int code, int hand) =>
         code == 0 || code == hand || (hand == 6 && (code == 1 || code == 3)) || (hand == 8 && code == 7);
 
+    /// <summary>Whether an effect takes an attack with the hand against the versus creature: its hand
+    /// code passes the hand, its race (Ints[2]) is any race or the creature's, and its alignment group
+    /// (Ints[4]) is every group or the creature's.</summary>
+    public static bool Takes(GameWorld world, Effect effect, int handCode, int hand, GameObject? versus)
+    {
+        var opponent = versus as CreatureObject;
+        int anyRace = world.NumRaces;
+        // Without a versus creature the group is -1, so only effects against every group count.
+        return HandPasses(handCode, hand)
+            && (effect.Ints[2] == anyRace || effect.Ints[2] == (opponent?.Race ?? anyRace))
+            && (effect.Ints[4] == 0 || effect.Ints[4] == (opponent is null ? -1 : AlignmentRules.AlignmentGroup(opponent)));
+    }
+
     /// <summary>The hand a damage record is summed for: a set hand outside simulation stays,
     /// otherwise the off-hand argument picks 2 or 1.</summary>
     public static int SumHand(int attackType, bool simulate, bool offHandArgument) =>
@@ -86,11 +99,6 @@ public static partial class DamageEffects
         List<HitFeedbackLine>? hitFeedback = null, int[]? damageList = null, int specialAttack = -1)
     {
         int hand = SumHand(attackType, simulate, offHandArgument);
-        int anyRace = world.NumRaces;
-        var opponent = versus as CreatureObject;
-        int race = opponent?.Race ?? anyRace;
-        // Without a versus creature the group is -1, so only effects against every group count.
-        int group = opponent is null ? -1 : AlignmentRules.AlignmentGroup(opponent);
         int multiplier = critical ? CombatRules.CriticalMultiplier(world, creature, hand == 2, specialAttack, versus) : 1;
         var rows = world.DamageCostRows;
         minAdjust = rolled = 0;
@@ -98,9 +106,7 @@ public static partial class DamageEffects
         foreach (var effect in creature.Effects)
         {
             if (effect.Type is not (EffectTypes.DamageIncrease or EffectTypes.DamageDecrease)
-                || !HandPasses(effect.Ints[5], hand)
-                || (effect.Ints[2] != anyRace && effect.Ints[2] != race)
-                || (effect.Ints[4] != 0 && effect.Ints[4] != group))
+                || !Takes(world, effect, effect.Ints[5], hand, versus))
                 continue;
             int amount;
             if (effect.Type == EffectTypes.DamageIncrease)

@@ -9,13 +9,16 @@ namespace Pelbenia.Core.Tests.EffectScripts;
 /// <summary>Compiled scripts making effects through EffectFunctions and applying them to the player.</summary>
 public sealed class EffectScriptTests : IDisposable
 {
-    // The fixture's install lacks the talk table a heal's feedback reads and the two tables damage
-    // and visuals read.
+    // The fixture's install lacks the talk table a heal's feedback reads, the two tables damage
+    // and visuals read, and the race, base item and melee cost tables the attack modifier reads.
     private readonly WorldFixture _fixture = new(NwScript, new Dictionary<string, byte[]>
     {
         ["dialog.tlk"] = TlkFile.Write(0, []),
         ["animations.2da"] = Encoding.ASCII.GetBytes("2DA V2.0\n\nname\n0 ****\n"),
         ["visualeffects.2da"] = Encoding.ASCII.GetBytes("2DA V2.0\n\nlabel Type_FD ProgFX_Duration\n1001 Hit F ****\n"),
+        ["racialtypes.2da"] = Encoding.ASCII.GetBytes("2DA V2.0\n\nlabel\n0 Human\n"),
+        ["baseitems.2da"] = Encoding.ASCII.GetBytes("2DA V2.0\n\nlabel weaponwield rangedweapon\n0 Sword 1 ****\n"),
+        ["iprp_meleecost.2da"] = Encoding.ASCII.GetBytes("2DA V2.0\n\nlabel value\n0 None 0\n1 Plus3 3\n"),
     });
 
     public void Dispose() => _fixture.Dispose();
@@ -38,6 +41,7 @@ public sealed class EffectScriptTests : IDisposable
         effect GetNextEffect(object oCreature);
         int GetIsEffectValid(effect eEffect);
         void RemoveEffect(object oCreature, effect eEffect);
+        effect EffectAttackDecrease(int nPenalty, int nModifierType = 0);
         """;
 
     [Fact]
@@ -101,6 +105,21 @@ public sealed class EffectScriptTests : IDisposable
         var visual = Assert.Single(played);
         Assert.Equal((1001, missed), (visual.Row, visual.Miss));
         Assert.Same(fixture.Player, visual.Target);
+    }
+
+    [Fact]
+    public void AttackDecreaseAndAnEquippedEnhancementEachCountOnceInTheAttackModifier()
+    {
+        var fixture = _fixture;
+        int bare = CombatRules.AttackModifier(fixture.World, fixture.Player, null);
+        fixture.Run("void main() { ApplyEffectToObject(DURATION_TYPE_PERMANENT, EffectAttackDecrease(2), OBJECT_SELF); }");
+        Assert.Equal(bare - 2, CombatRules.AttackModifier(fixture.World, fixture.Player, null));
+
+        var sword = fixture.World.Add(id => new ItemObject(id, "sword"));
+        sword.Properties.Add(new ItemProperty(ItemPropertyRows.Enhancement, 0, 0, 1, 0, 0));
+        fixture.Player.Equipment[InventorySlots.RightWeapon] = sword;
+        fixture.World.SyncEquippedItemEffects(fixture.Player);
+        Assert.Equal(bare + 1, CombatRules.AttackModifier(fixture.World, fixture.Player, null));
     }
 
     [Fact]
