@@ -346,11 +346,11 @@ public static class CombatRules
         => creature.Classes.Sum(c => CharacterRules.ClassBab(world.Data, c.Class, c.Level));
 
     /// <summary>
-    /// The attack modifier: base attack bonus, Strength (Dexterity for ranged or finesse), the
-    /// attacker's attack increases less its decreases that take this attack (hand code Ints[1],
-    /// race and alignment group as <see cref="DamageEffects.Takes"/> matches them; an equipped
-    /// weapon's enhancement and attack bonus properties come in as such effects), minus two for
-    /// each hand when fighting with two, and what mods add.
+    /// The attack modifier: base attack bonus, the autobalance attack term, Strength (Dexterity for
+    /// ranged or finesse), the attacker's attack increases less its decreases that take this attack
+    /// (hand code Ints[1], race and alignment group as <see cref="DamageEffects.Takes"/> matches
+    /// them; an equipped weapon's enhancement and attack bonus properties come in as such effects),
+    /// minus two for each hand when fighting with two, and what mods add.
     /// </summary>
     public static int AttackModifier(GameWorld world, CreatureObject attacker, GameObject? target, bool offHand = false, int feat = -1, bool forEquip = true)
     {
@@ -360,7 +360,7 @@ public static class CombatRules
         int dexterity = CharacterRules.Modifier(attacker, Ability.Dexterity);
         bool useDexterity = ranged || ModRuleTerms.UsesDexterity(world, attacker, target, weapon, offHand, forEquip,
             dexterity, strength, finesse: false, feat);
-        int total = BaseAttackBonus(world, attacker) + (useDexterity ? dexterity : strength);
+        int total = BaseAttackBonus(world, attacker) + Autobalance.AttackTerm(world.Data, attacker) + (useDexterity ? dexterity : strength);
         foreach (var effect in attacker.Effects)
             if (effect.Type is EffectTypes.AttackIncrease or EffectTypes.AttackDecrease
                 && DamageEffects.Takes(world, effect, effect.Ints[1], offHand ? 2 : 1, target))
@@ -371,9 +371,10 @@ public static class CombatRules
     }
 
     /// <summary>
-    /// Rolls one attack: a d20 plus the modifier against the defense. A natural 20 always hits, a
-    /// natural 1 always misses; a roll in the weapon's threat range is a critical, which a
-    /// critical-immune target takes as a plain hit. A coup de grace always hits and criticals.
+    /// Rolls one attack: a d20 plus the modifier against the defense the target has against this
+    /// attacker. A natural 20 always hits, a natural 1 always misses; a roll in the weapon's threat
+    /// range is a critical, which a critical-immune target takes as a plain hit. A coup de grace
+    /// always hits and criticals.
     /// A ranged attack that hits a creature may be deflected. The creature's forced roll (the
     /// console's attackroll) makes every attack a sure hit (no roll, no deflection, no critical) or
     /// a natural 1.
@@ -383,7 +384,7 @@ public static class CombatRules
         bool sure = attacker.ForcedAttackRoll == ForcedAttackRoll.Hit;
         int roll = sure ? 0 : attacker.ForcedAttackRoll == ForcedAttackRoll.Miss ? 1 : world.Random.Next(1, 21);
         int modifier = AttackModifier(world, attacker, target, offHand, feat, forEquip: false);
-        int defense = target is CreatureObject defender ? CharacterRules.Defense(world, defender) : 5;
+        int defense = target is CreatureObject defender ? CharacterRules.DefenseBreakdown(world, defender, attacker).Total : 5;
         bool autoHit = roll == 20, autoMiss = roll == 1;
         bool hit = sure || coupDeGrace || autoHit || !autoMiss && roll + modifier >= defense;
         int result = hit ? 1 : 4;
@@ -408,7 +409,7 @@ public static class CombatRules
 
     /// <summary>
     /// A touch attack from a script: 1 hit, 2 critical, 0 miss, rolled against the target's defense
-    /// less its armor; a forced roll makes it a sure hit or a natural 1.
+    /// against this attacker less its armor; a forced roll makes it a sure hit or a natural 1.
     /// </summary>
     public static int TouchAttack(GameWorld world, CreatureObject attacker, GameObject target, bool ranged, bool feedback)
     {
@@ -416,8 +417,8 @@ public static class CombatRules
         int roll = attacker.ForcedAttackRoll == ForcedAttackRoll.Miss ? 1 : world.Random.Next(1, 21);
         int modifier = BaseAttackBonus(world, attacker)
             + CharacterRules.Modifier(attacker, ranged ? Ability.Dexterity : Ability.Strength);
-        int defense = target is CreatureObject defender
-            ? CharacterRules.Defense(world, defender) - CharacterRules.DefenseBreakdown(world, defender).Armor
+        int defense = target is CreatureObject defender && CharacterRules.DefenseBreakdown(world, defender, attacker) is var parts
+            ? parts.Total - parts.Armor
             : 5;
         bool hit = roll == 20 || roll != 1 && roll + modifier >= defense;
         if (feedback) world.Log($"[combat] {attacker} touch attack on {target}: {roll} + {modifier} vs. {defense}: {(hit ? "hit" : "miss")}");
@@ -487,9 +488,10 @@ public static class CombatRules
 
     /// <summary>
     /// A lightsaber-holding creature with a Jedi Defense feat rolls d20 plus the feat's bonus, its
-    /// base attack bonus and its weapon's enhancement against the attack total: beating it deflects
-    /// the shot away (8), beating it by ten or more sends it back (9). An assured deflection (the
-    /// console's deflect) sends every shot it can deflect away, or back with reverse.
+    /// base attack bonus, its weapon's enhancement and its items' blaster deflection increases less
+    /// their decreases against the attack total: beating it deflects the shot away (8), beating it
+    /// by ten or more sends it back (9). An assured deflection (the console's deflect) sends every
+    /// shot it can deflect away, or back with reverse.
     /// </summary>
     private static Deflection RollDeflection(GameWorld world, CreatureObject shooter, CreatureObject defender, int attack, bool offHand)
     {
@@ -502,7 +504,8 @@ public static class CombatRules
         if (!can)
             return new Deflection { Attack = attack };
         int roll = world.Random.Next(1, 21);
-        int items = Weapon(defender) is { } saber ? saber.Properties.Where(p => p.Property == EnhancementProperty).Sum(p => p.CostValue) : 0;
+        int items = (Weapon(defender) is { } saber ? saber.Properties.Where(p => p.Property == EnhancementProperty).Sum(p => p.CostValue) : 0)
+            + defender.Effects.Sum(e => e.Type == EffectTypes.BlasterDeflectionIncrease ? e.Ints[1] : e.Type == EffectTypes.BlasterDeflectionDecrease ? -e.Ints[1] : 0);
         var deflection = new Deflection
         {
             Rolled = true, Roll = roll, Attack = attack, Feat = feat, FeatBonus = bonus,
