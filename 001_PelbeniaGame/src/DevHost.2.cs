@@ -355,6 +355,8 @@ internal sealed partial class DevHost
         console.Bind("view.aolights", c => _main._scene.AmbientOcclusionLightsCommand(c.Has(0) ? c.Arg(0).ToLowerInvariant() : null));
         console.Bind("view.aoranked", c => _main._scene.AmbientOcclusionRankedCommand(c.Has(0) ? c.Arg(0).ToLowerInvariant() : null));
         console.Bind("view.aoheads", c => _main._scene.AmbientOcclusionHeadsCommand(c.Has(0) ? c.Arg(0).ToLowerInvariant() : null));
+        console.Bind("view.aoroomfade", c => _main._scene.AmbientOcclusionRoomFadeCommand(c.Has(0) ? c.Arg(0).ToLowerInvariant() : null, c.Has(1) ? c.Arg(1) : null));
+        console.Bind("view.aocrease", c => _main._scene.AmbientOcclusionCreaseCommand(c.Has(0) ? c.Arg(0).ToLowerInvariant() : null));
         console.Bind("view.aofloor",
             c => _main._scene.AmbientOcclusionFloorCommand(c.Has(0) ? c.Arg(0).ToLowerInvariant() : null));
         console.BindRead("view.aofloor",

@@ -476,6 +476,16 @@ internal sealed partial class DevHost
         _profileGpu = Profiler.AddSeries("gpu");
         _profileCpu = Profiler.AddSeries("cpu");
         _profileDraws = Profiler.AddSeries("draws");
+        Profiler.EngineStats = new FrameStats
+        {
+            Viewport = _profileViewport, LastPipelines = new double[5],
+            PipelineMonitors =
+            [
+                Performance.Monitor.PipelineCompilationsCanvas, Performance.Monitor.PipelineCompilationsMesh,
+                Performance.Monitor.PipelineCompilationsSurface, Performance.Monitor.PipelineCompilationsDraw,
+                Performance.Monitor.PipelineCompilationsSpecialization,
+            ],
+        }.Describe;
     }
 
     /// <summary>Feeds the profiler's GPU time, CPU time and draw-call series.</summary>
