@@ -13,14 +13,16 @@ public static class CharacterSheet
 
     /// <summary>
     /// The lowest and highest damage of a hit with the hand: the weapon's dice (1d3 unarmed, or
-    /// when <paramref name="armed"/> is false), Strength on a melee hit (half of it in the off
-    /// hand), the weapon's enhancement and what mods add; each end at least 1.
+    /// when <paramref name="armed"/> is false, as an UnarmedDamageDice script makes them), Strength
+    /// on a melee hit (half of it in the off hand), the weapon's enhancement and what mods add; each
+    /// end at least 1.
     /// </summary>
     public static (int Low, int High) DamageRange(GameWorld world, CreatureObject creature, bool offHand, bool armed)
     {
         var weapon = armed ? CombatRules.HandAttackWeapon(world, creature, offHand) : null;
         bool ranged = (weapon?.BaseInt(world.Data, "rangedweapon") ?? 0) != 0;
         int dice = weapon?.BaseInt(world.Data, "numdice") ?? 1, sides = weapon?.BaseInt(world.Data, "dietoroll") ?? 3;
+        if (weapon is null) (dice, sides) = CombatRules.UnarmedDice(world, creature, dice, sides, sheet: true);
         int strength = ranged ? 0 : CharacterRules.Modifier(creature, Ability.Strength);
         if (offHand && strength > 0) strength /= 2;
         int enhancement = weapon?.Properties.Where(p => p.Property == ItemPropertyRows.Enhancement).Sum(p => p.CostValue) ?? 0;

@@ -446,9 +446,13 @@ public static class CombatRules
     }
 
     /// <summary>
-    /// Rolls the damage of a hit: the weapon's dice (1d3 unarmed), Strength on a melee weapon, the
-    /// enhancement properties, times the critical multiplier on a critical, at least 1. The
-    /// feedback, breakdown (slot 14 the total) and parts are filled when given.
+    /// Rolls the damage of a hit: the weapon's dice (unarmed ones through <see cref="UnarmedDice"/>),
+    /// Strength on a melee weapon and what mods add, times the critical multiplier on a critical;
+    /// a sneak swing's sneak attack dice and the fury bonus. A real hit (<paramref name="isTarget"/>)
+    /// adds the attacker's damage effects (an equipped weapon's enhancement comes in as one). The
+    /// total is scaled by the attacker's autobalance, at least 1; a real hit on a creature then goes
+    /// through its damage immunity, resistance and reduction (the weapon's enhancement its power).
+    /// The feedback, breakdown (the damage by type, slot 14 the total) and parts are filled when given.
     /// </summary>
     public static int RollDamage(GameWorld world, CreatureObject attacker, bool offHand, bool critical, int feat,
         GameObject? target, bool earnsCombatStateFeats = true, List<HitFeedbackLine>? feedback = null,
@@ -458,29 +462,50 @@ public static class CombatRules
         var weapon = HandAttackWeapon(world, attacker, offHand);
         bool ranged = isRanged ?? IsRangedItem(world, weapon);
         int dice = weapon?.BaseInt(world.Data, "numdice") ?? 1, sides = weapon?.BaseInt(world.Data, "dietoroll") ?? 3;
+        if (weapon is null) (dice, sides) = UnarmedDice(world, attacker, dice, sides, sheet: false);
         int rolled = 0;
         for (int i = 0; i < dice; i++) rolled += sides > 0 ? world.Random.Next(1, sides + 1) : 0;
         int strength = ranged ? 0 : CharacterRules.Modifier(attacker, Ability.Strength);
         if (offHand && strength > 0) strength /= 2;
         int enhancement = weapon?.Properties.Where(p => p.Property == EnhancementProperty).Sum(p => p.CostValue) ?? 0;
         int mods = ModRuleTerms.Damage(world, attacker, target, weapon, offHand, ranged, !isTarget, feat);
-        int total = rolled + strength + enhancement + mods;
+        int total = rolled + strength + mods;
         if (critical || cdgSwing) total *= CriticalMultiplier(world, attacker, offHand, feat, target);
-        total = Math.Max(1, total);
+        int sneak = sneakSwing && target is not null ? SneakAttacks.Roll(world, attacker, target, offHand, ranged, feat) : 0;
+        int fury = GameWorld.FuryDamage(attacker, TslRules.Powers(world.Data));
+        total += sneak + fury;
+        int type = WeaponDamageType(world, attacker, offHand);
+        if (breakdown is { Length: >= 15 }) DamageEffects.AddDamage(breakdown, DamageEffects.Bucket(DamageTypes.Correct(type)), total);
+        int misc = isTarget ? DamageEffects.TotalBonus(world, attacker, DamageEffects.ModeHit, false, target, 0, offHand,
+            critical || cdgSwing, ref total, out _, feedback, breakdown, feat) : 0;
+        var (numerator, denominator) = Autobalance.DamageScale(world.Data, attacker);
+        total = Math.Max(1, total * numerator / denominator);
         if (parts is not null)
         {
+            parts.Roll = rolled;
             parts.Strength = strength;
-            parts.Bonus = enhancement + mods;
+            parts.Bonus = mods + fury;
+            parts.SneakAttack = sneak;
+            parts.MiscEffect = misc;
         }
-        if (breakdown is { Length: >= 15 })
+        if (isTarget && target is CreatureObject defender)
         {
-            breakdown[0] = rolled;
-            breakdown[1] = strength;
-            breakdown[2] = enhancement;
-            breakdown[14] = total;
+            total = world.DoDamageImmunity(defender, attacker, total, type, false, feedback);
+            total = world.DoDamageResistance(defender, attacker, total, type, false, feedback, feat, parts);
+            if ((type & 0x4007) != 0) total = world.DoDamageReduction(defender, attacker, total, enhancement, false, feedback);
         }
-        feedback?.Add(new HitFeedbackLine($"{rolled} + {strength} + {enhancement}{(mods != 0 ? ModRuleTerms.BreakdownTerm(mods) : "")}{(critical ? " (critical)" : "")} = {total}", true));
+        if (breakdown is { Length: >= 15 }) breakdown[14] = total;
+        feedback?.Add(new HitFeedbackLine($"{rolled} + {strength}{(mods != 0 ? ModRuleTerms.BreakdownTerm(mods) : "")}{(critical ? " (critical)" : "")} = {total}", true));
         return total;
+    }
+
+    /// <summary>The unarmed dice's count and sides, each as an UnarmedDamageDice script makes it.</summary>
+    public static (int Count, int Sides) UnarmedDice(GameWorld world, CreatureObject creature, int count, int sides, bool sheet)
+    {
+        if (!world.RuleHooked("UnarmedDamageDice")) return (count, sides);
+        RuleInputs Hook(int kind) => new RuleInputs().Object("creature", creature.Id).Int("kind", kind)
+            .Int("count", count).Int("sides", sides).Int("sheet", sheet ? 1 : 0);
+        return (world.RunRuleHook("UnarmedDamageDice", Hook(0), count), world.RunRuleHook("UnarmedDamageDice", Hook(1), sides));
     }
 
     // ---- deflection ----

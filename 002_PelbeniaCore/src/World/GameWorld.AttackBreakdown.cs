@@ -51,7 +51,7 @@ public sealed partial class GameWorld
     private static string DamageBreakdownTerms(int[] damageList, DamageBonusParts parts)
     {
         var inv = CultureInfo.InvariantCulture;
-        var terms = new List<string> { string.Create(inv, $"{damageList[0]} (roll)") };
+        var terms = new List<string> { string.Create(inv, $"{parts.Roll} (roll)") };
         void Term(int value, string name)
         {
             if (value != 0) terms.Add(string.Create(inv, $"{value} ({name})"));
