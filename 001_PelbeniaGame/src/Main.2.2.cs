@@ -218,6 +218,7 @@ namespace Pelbenia.Game
                 // first frames.
                 _data.PrepareIndexes(); // off the intro's first frames, not charging them the read
                 OpenOptions(opts); // the saved overrides, then their re-apply handler from here on
+                ConfigureSpeakers();
                 ApplyStartupWindow();
                 ApplyTexturePack(false);
                 ApplyAntiAliasing();

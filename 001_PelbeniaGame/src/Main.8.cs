@@ -187,25 +187,6 @@ public partial class Main : Node3D
         UiStyle.Use(_install.Game);
     }
 
-    // The user's speaker choice, overridden by --speakers and --monoaudio.
-    private void ConfigureSpeakers()
-    {
-        PelbeniaSettings pelbenia = _data.Options.Pelbenia;
-        SpeakerSetup speakers = pelbenia.SpeakerSetup;
-        bool monoAudio = pelbenia.MonoAudio;
-        if (_args.TryGetValue("speakers", out string arg))
-        {
-            SpeakerSetup? parsed = SpeakerSetupRules.Parse(arg);
-            if (parsed != null)
-                speakers = parsed.Value;
-            else
-                GD.PushWarning("--speakers=" + arg + ": expected auto, headphones, stereo or surround");
-        }
-        if (_args.TryGetValue("monoaudio", out string mono))
-            monoAudio = !(mono == "0" || mono == "off" || mono == "false");
-        SurroundRouting.Configure(speakers, monoAudio);
-    }
-
     // --aa overrides the options' sample count and --smaa their SMAA flag.
     private AntiAliasing AntiAliasingSettings()
     {

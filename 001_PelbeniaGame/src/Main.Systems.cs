@@ -40,7 +40,7 @@ public partial class Main
                 $"save shot check: mean {(double)diff / gpu.Length:0.000}, max {worst}, channels over 2: {off} of {gpu.Length}"));
         }
 
-        /// <summary>Saves <paramref name="world"/> behind the saving screen: the quicksave to slot 0, an autosave to the
+        /// <summary>Saves <paramref name="world"/> behind the saving screen, or under the saving spinner alone when the save screen has one: the quicksave to slot 0, an autosave to the
         /// campaign's autosave folder, any other save to its slot or the next free one. The save is built at once; its
         /// picture is awaited and its folder written on a worker, and the screen goes down once the write is done.</summary>
         private async Task SaveBehindSavingScreen(GameWorld world, string module, string name, bool quick,
@@ -56,8 +56,9 @@ public partial class Main
                 return;
             }
             _saving = true;
-            var screen = EnsureLoadingScreen();
+            var screen = SavesWithSpinner ? null : EnsureLoadingScreen();
             screen?.Show(LoadScreenTexture(module), null, null, _mixer, null, saving: true);
+            Ui.Components.SaveIndicator.Begin();
             try
             {
                 // The folder is chosen when the write commits, so an autosave makes room for itself then.
@@ -76,6 +77,7 @@ public partial class Main
             {
                 _saving = false;
                 screen?.Hide();
+                Ui.Components.SaveIndicator.End();
             }
         }
 

@@ -105,6 +105,7 @@ namespace Pelbenia.Game.Launcher
             // The launcher is topmost only until the game's window is up or the run returns, both
             // of which clear it.
             NativeWindow.SetTopmost(true);
+            Rendering.PipelineCacheFiles.BeforeGameProcess();
             run._process = Process.Start(info) ?? throw new InvalidOperationException("the game process didn't start");
             // The game is allowed to take the foreground so its window can come in front of the
             // topmost launcher.

@@ -74,6 +74,16 @@ internal static class PelbeniaUi
         registry.RegisterPelbenia(UiScreen.SaveLoad);
         registry.RegisterPelbenia(UiScreen.SaveLoad);
         registry.RegisterPelbenia(UiScreen.CharacterCreation);
+        registry.RegisterPelbenia(UiScreen.ClassSelection);
+        registry.RegisterPelbenia(UiScreen.CharGenMain);
+        registry.RegisterPelbenia(UiScreen.CharGenPortrait);
+        registry.RegisterPelbenia(UiScreen.CharGenName);
+        registry.RegisterPelbenia(UiScreen.CharGenSteps);
+        registry.RegisterPelbenia(UiScreen.Hud);
+        registry.RegisterPelbenia(UiScreen.LoadingScreen);
+        registry.RegisterPelbenia(UiScreen.StatusSummary);
+        registry.RegisterPelbenia(UiScreen.SwoopHud);
+        registry.RegisterPelbenia(UiScreen.MainMenu);
         registry.RegisterPelbenia(UiScreen.GameMenu);
         registry.RegisterPelbenia(UiScreen.Options);
         return registry;
