@@ -42,6 +42,11 @@ public static class ForcePowers
         // earlier at 4 and 5.
         r.Register("ActionCastSpellAtLocation", c => c.GetEngine(1) is ScriptLocation l
             ? OrderCast(w, c, null, l.Position, 0, c.GetInt(4), c.GetInt(5) != 0) : EngineResult.Void);
+        // A fake cast takes its path as argument 2 and has no class slot, flag, domain level or
+        // instant flag.
+        r.Register("ActionCastFakeSpellAtObject", c => OrderCast(w, c, w.Get(c.GetObject(1)), default, 0, c.GetInt(2), false, true));
+        r.Register("ActionCastFakeSpellAtLocation", c => c.GetEngine(1) is ScriptLocation l
+            ? OrderCast(w, c, null, l.Position, 0, c.GetInt(2), false, true) : EngineResult.Void);
         return r;
     }
 
@@ -227,9 +232,10 @@ public static class ForcePowers
         return goodEvil.Length == 0 ? SideNone : goodEvil[0] is 'G' or 'g' ? SideLight : goodEvil[0] is 'E' or 'e' ? SideDark : SideNone;
     }
 
-    // the shared body of the ActionCastSpellAtObject / ActionCastSpellAtLocation opcodes
+    // the shared body of the ActionCastSpellAtObject / ActionCastSpellAtLocation opcodes and of
+    // their fake-cast twins
     private static EngineResult OrderCast(GameWorld world, EngineCall c, GameObject? target, System.Numerics.Vector3 point,
-        int domain, int path, bool instant)
+        int domain, int path, bool instant, bool fake = false)
     {
         int spell = c.GetInt(0);
         // A spell equal to RowCount passes this check, and only paths 0 to 4 are accepted.
@@ -238,8 +244,11 @@ public static class ForcePowers
         // Script path 4 is stored as 5.
         path = path == 4 ? 5 : path;
         var caller = world.Get(c.Caller);
+        // A fake cast is ordered for any caller; OrderFakeCast keeps those it can cast for.
+        if (fake)
+        { if (caller != null) world.OrderFakeCast(caller, spell, target, point, path); }
         // Argument 3 is passed as a flag and argument 2 as the class slot.
-        if (caller is CreatureObject cr)
+        else if (caller is CreatureObject cr)
             world.OrderCastSpell(cr, spell, target, point, c.GetInt(3) != 0, c.GetInt(2), domain, path, instant);
         else if (caller is PlaceableObject pp)
             world.OrderPlaceableCast(pp, spell, target, point, path);

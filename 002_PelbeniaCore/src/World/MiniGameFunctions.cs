@@ -21,6 +21,11 @@ public static class MiniGameFunctions
         MiniGameObject? ObjectArg(EngineCall c, int parameter) => w.MiniGame?.Get(c.GetObject(parameter));
         TrackFollower? FollowerArg(EngineCall c, int parameter) => ObjectArg(c, parameter) as TrackFollower;
         MiniPlayer? Player() => w.MiniGame?.Player;
+        TrackFollower? SelfFollower(EngineCall c) => Self(c) as TrackFollower;
+        EngineResult SetFollower(EngineCall c, Action<TrackFollower> set) { if (FollowerArg(c, 0) is { } f) set(f); return EngineResult.Void; }
+        EngineResult SetPlayer(Action<MiniPlayer> set) { if (Player() is { } p) set(p); return EngineResult.Void; }
+        // A follower's engine sound (0) or death sound (1), as argument 1.
+        int? SoundArg(EngineCall c) => FollowerArg(c, 0) != null && (uint)c.GetInt(1) < 2 ? c.GetInt(1) : null;
 
         // ---- the game's objects ----
 
@@ -58,6 +63,10 @@ public static class MiniGameFunctions
         r.Register("SWMG_GetLastBulletHitTarget", c => EngineResult.Of(Self(c)?.LastBulletHitTarget ?? 0));
         r.Register("SWMG_GetLastBulletHitShooter", c => EngineResult.OfObject(Self(c)?.LastBulletHitShooter ?? Invalid));
         r.Register("SWMG_GetLastBulletHitPart", c => EngineResult.Of(Self(c)?.LastBulletHitPart ?? ""));
+        r.Register("SWMG_GetLastHPChange", c => EngineResult.Of(SelfFollower(c)?.LastHpChange ?? 0));
+        r.Register("SWMG_GetLastObstacleHit", c => EngineResult.OfObject(SelfFollower(c)?.LastObstacleHit ?? Invalid));
+        r.Register("SWMG_GetLastBulletFiredDamage", c => EngineResult.Of(SelfFollower(c)?.LastBulletFiredDamage ?? 0));
+        r.Register("SWMG_GetLastBulletFiredTarget", c => EngineResult.Of(SelfFollower(c)?.LastBulletFiredTarget ?? 0));
 
         // ---- followers: speed, hit points, invulnerability ----
 
@@ -81,6 +90,16 @@ public static class MiniGameFunctions
                 w.MiniGame!.Damage(follower, c.GetInt(1));
             return EngineResult.Void;
         });
+        r.Register("SWMG_GetNumLoops", c => EngineResult.Of(FollowerArg(c, 0)?.NumLoops ?? 0));
+        r.Register("SWMG_SetNumLoops", c => SetFollower(c, f => f.NumLoops = c.GetInt(1)));
+        r.Register("SWMG_GetSphereRadius", c => EngineResult.Of(FollowerArg(c, 0)?.SphereRadius ?? 0f));
+        r.Register("SWMG_SetSphereRadius", c => SetFollower(c, f => f.SphereRadius = c.GetFloat(1)));
+        r.Register("SWMG_GetSoundFrequency", c => EngineResult.Of(SoundArg(c) is int i ? FollowerArg(c, 0)!.SoundFrequency[i] : 0));
+        r.Register("SWMG_SetSoundFrequency", c => SetFollower(c, f => { if (SoundArg(c) is int i) f.SoundFrequency[i] = c.GetInt(2); }));
+        r.Register("SWMG_GetSoundFrequencyIsRandom", c => ScriptArgs.Bool(SoundArg(c) is int i && FollowerArg(c, 0)!.SoundFrequencyRandom[i]));
+        r.Register("SWMG_SetSoundFrequencyIsRandom", c => SetFollower(c, f => { if (SoundArg(c) is int i) f.SoundFrequencyRandom[i] = c.GetInt(2) != 0; }));
+        r.Register("SWMG_GetSoundVolume", c => EngineResult.Of(SoundArg(c) is int i ? FollowerArg(c, 0)!.SoundVolume[i] : 0));
+        r.Register("SWMG_SetSoundVolume", c => SetFollower(c, f => { if (SoundArg(c) is int i) f.SoundVolume[i] = c.GetInt(2); }));
         r.Register("SWMG_GetIsInvulnerable", c => ScriptArgs.Bool(FollowerArg(c, 0) is { IsInvulnerable: true }));
         // The spell a bump starts: the follower's invulnerability period.
         r.Register("SWMG_StartInvulnerability", c =>
@@ -99,6 +118,15 @@ public static class MiniGameFunctions
                 player.MaxSpeed = c.GetFloat(0);
             return EngineResult.Void;
         });
+        r.Register("SWMG_GetPlayerMinSpeed", _ => EngineResult.Of(Player()?.MinSpeed ?? 0f));
+        r.Register("SWMG_SetPlayerMinSpeed", c => SetPlayer(p => p.MinSpeed = c.GetFloat(0)));
+        r.Register("SWMG_GetPlayerTunnelPos", _ => EngineResult.Of(Player()?.TunnelPos ?? Vector3.Zero));
+        r.Register("SWMG_SetPlayerTunnelPos", c => SetPlayer(p => p.TunnelPos = c.GetVector(0)));
+        r.Register("SWMG_GetPlayerTunnelNeg", _ => EngineResult.Of(Player()?.TunnelNeg ?? Vector3.Zero));
+        r.Register("SWMG_SetPlayerTunnelNeg", c => SetPlayer(p => p.TunnelNeg = c.GetVector(0)));
+        r.Register("SWMG_GetPlayerTunnelInfinite", _ => EngineResult.Of(Player()?.TunnelInfinite ?? Vector3.Zero));
+        r.Register("SWMG_SetPlayerTunnelInfinite", c => SetPlayer(p => p.TunnelInfinite = c.GetVector(0)));
+        r.Register("SWMG_SetJumpSpeed", c => SetPlayer(p => p.JumpSpeed = c.GetFloat(0)));
         return r;
     }
 }

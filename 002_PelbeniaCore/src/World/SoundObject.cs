@@ -43,7 +43,7 @@ public sealed class SoundObject : GameObject
 
 /// <summary>
 /// The script actions for sound objects: play, stop, fade and stop, volume (clamped to 0-127),
-/// position, and the two pitch variances.
+/// position, and the two pitch variances; and those for the area's music and ambient bed.
 /// </summary>
 public static class SoundObjectFunctions
 {
@@ -89,6 +89,22 @@ public static class SoundObjectFunctions
         r.Register("SoundObjectSetFixedVariance", c => Pitch(c, true));
         r.Register("SoundObjectGetPitchVariance", c => EngineResult.Of(Get(c)?.PitchVariance ?? 0));
         r.Register("SoundObjectGetFixedVariance", c => EngineResult.Of(Get(c)?.FixedVariance ?? 0));
+        // The area's music and ambient bed: argument 0 is the area, and the current area's AreaMusic
+        // answers whatever area is given; with no area loaded a call does nothing.
+        EngineResult Music(Action<Audio.AreaMusic> change) { if (w.Music is { } m) change(m); return EngineResult.Void; }
+        r.Register("MusicBackgroundPlay", _ => Music(m => m.BackgroundPlay()));
+        r.Register("MusicBackgroundStop", _ => Music(m => m.BackgroundStop()));
+        r.Register("MusicBackgroundChangeDay", c => Music(m => m.BackgroundChangeDay(c.GetInt(1))));
+        r.Register("MusicBackgroundChangeNight", c => Music(m => m.BackgroundChangeNight(c.GetInt(1))));
+        r.Register("MusicBattlePlay", _ => Music(m => m.BattlePlay()));
+        r.Register("MusicBattleStop", _ => Music(m => m.BattleStop()));
+        r.Register("MusicBattleChange", c => Music(m => m.BattleChange(c.GetInt(1))));
+        r.Register("AmbientSoundPlay", _ => Music(m => m.AmbientPlay()));
+        r.Register("AmbientSoundStop", _ => Music(m => m.AmbientStop()));
+        r.Register("AmbientSoundChangeDay", c => Music(m => m.AmbientChangeDay(c.GetInt(1))));
+        r.Register("AmbientSoundChangeNight", c => Music(m => m.AmbientChangeNight(c.GetInt(1))));
+        r.Register("AmbientSoundSetDayVolume", c => Music(m => m.AmbientSetDayVolume(c.GetInt(1))));
+        r.Register("AmbientSoundSetNightVolume", c => Music(m => m.AmbientSetNightVolume(c.GetInt(1))));
         return r;
     }
 }
