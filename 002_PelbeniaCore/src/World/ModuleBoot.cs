@@ -120,7 +120,9 @@ public static class ModuleBoot
         world.AreaAreBytes = areBytes;
         world.Following.ChaseDistance = PartyFollowing.ChaseDistanceOf(data, areInfo.CameraStyle);
         Dictionary<GitObject, GameObject> objects;
+        // A loaded stack's merge acquires wait for StartModule, which replays them before the module load event.
         using (Profiler.Scope("Load.Area.Populate"))
+        using (world.HoldLoadAcquires())
             objects = AreaPopulator.Populate(world, info, ifo, are, git, saved);
         using (Profiler.Scope("Walkmesh.PrepareProbes"))
             world.Walkmesh!.PrepareProbes(GameWorld.LoadProbePrepareBudget);

@@ -322,7 +322,8 @@ public static class SaveGameWriter
             .Set("PCNAME", GffFieldType.String, PcNameFor(world))
             .Set("SAVENUMBER", GffFieldType.Int, number)
             .Set(SaveCampaign.Label, GffFieldType.String, campaign.CampaignId)
-            .Set(SaveDifficulty.Label, GffFieldType.Byte, SaveDifficulty.Of(world.Data.Options));
+            .Set(SaveDifficulty.Label, GffFieldType.Byte, SaveDifficulty.Of(world.Data.Options))
+            .Set(Autosave.LastAutosaveLabel, GffFieldType.Int, campaign.LastAutosavePlayedSeconds);
         for (int counter = 0; counter < campaign.StoryHintCounters.Length; counter++)
             info.Set($"STORYHINT{counter}", GffFieldType.Byte, campaign.StoryHintCounters[counter]);
         if (autosave is not null)

@@ -49,4 +49,67 @@ public class ModuleSaveTests
             Directory.Delete(saves, true);
         }
     }
+
+    /// <summary>A save's info carries the campaign's last autosave, and the load reads it back.</summary>
+    [Fact]
+    public void ASavesInfo_CarriesTheLastAutosave_AndTheLoadReadsIt()
+    {
+        using var fixture = new WorldFixture(files: new Dictionary<string, byte[]> { ["dialog.tlk"] = TlkFile.Write(0, []) });
+        var world = fixture.World;
+        world.Campaign.LastAutosavePlayedSeconds = 300;
+        var saves = Directory.CreateTempSubdirectory("pelbenia-saves-").FullName;
+        var folder = Directory.CreateDirectory(Path.Combine(saves, SaveGameWriter.FolderName(2))).FullName;
+        try
+        {
+            foreach (var (name, bytes) in SaveGameWriter.Build(world, "m01", "stamped", timestamp: DateTime.Now).Files)
+                File.WriteAllBytes(Path.Combine(folder, name), bytes);
+            var save = SaveGame.Read(folder);
+
+            Assert.Equal(300, Autosave.LastAutosaveOnLoad(save, 900, world.Data.Tlk, world.Data.Install.Game));
+        }
+        finally
+        {
+            Directory.Delete(saves, true);
+        }
+    }
+
+    /// <summary>Two loaded stacks of a chest merge while its area loads; the module's acquire event
+    /// waits for the module's start and runs (twice for the merge) before its load event.</summary>
+    [Fact]
+    public void AMergeAcquireWhileTheAreaLoads_IsReplayedAtTheModulesStart_BeforeItsLoadEvent()
+    {
+        var ifo = new GffStruct(uint.MaxValue).Set("Mod_Area_list", GffFieldType.List,
+                new GffList([new GffStruct(6).Set("Area_Name", GffFieldType.ResRef, "area01")]))
+            .Set("Mod_OnAcquirItem", GffFieldType.ResRef, "acq").Set("Mod_OnModLoad", GffFieldType.ResRef, "load");
+        var arrow = new GffStruct(0).Set("InventoryRes", GffFieldType.ResRef, "arrow");
+        var chest = new GffStruct(uint.MaxValue).Set("Tag", GffFieldType.String, "chest").Set("HasInventory", GffFieldType.Byte, (byte)1)
+            .Set("ItemList", GffFieldType.List, new GffList([arrow, arrow]));
+        var git = new GffStruct(uint.MaxValue).Set("Placeable List", GffFieldType.List,
+            new GffList([new GffStruct(9).Set("TemplateResRef", GffFieldType.ResRef, "chest")]));
+        using var fixture = new WorldFixture(files: new Dictionary<string, byte[]>
+        {
+            ["module.ifo"] = new GffFile("IFO ", ifo).Write(),
+            ["area01.are"] = new GffFile("ARE ", new GffStruct(uint.MaxValue)).Write(),
+            ["area01.lyt"] = "beginlayout\ndonelayout\n"u8.ToArray(),
+            ["area01.git"] = new GffFile("GIT ", git).Write(),
+            ["chest.utp"] = new GffFile("UTP ", chest).Write(),
+            ["arrow.uti"] = new GffFile("UTI ", new GffStruct(uint.MaxValue).Set("Tag", GffFieldType.String, "arrow")
+                .Set("BaseItem", GffFieldType.Int, 0).Set("StackSize", GffFieldType.Word, (ushort)1)).Write(),
+            ["baseitems.2da"] = "2DA V2.0\n\nlabel stacking\n0 arrow 10\n"u8.ToArray(),
+            ["placeables.2da"] = "2DA V2.0\n\nlabel modelname\n0 chest plc_chest\n"u8.ToArray(),
+            ["dialog.tlk"] = TlkFile.Write(0, []),
+            ["ambientmusic.2da"] = "2DA V2.0\n\nresource\n"u8.ToArray(),
+            ["ambientsound.2da"] = "2DA V2.0\n\nresource\n"u8.ToArray(),
+        });
+        fixture.Run("void main() {}", name: "acq");
+        fixture.Run("void main() {}", name: "load");
+        fixture.World.Trace = true;
+        List<string> Runs() => fixture.Log.Where(l => l.StartsWith("[trace] run '")).Select(l => l.Split('\'')[1]).ToList();
+
+        var booted = ModuleBoot.LoadArea(fixture.World, "mod");
+        Assert.Empty(Runs());
+        booted.Start();
+
+        Assert.Equal(["acq", "acq", "load"], Runs());
+    }
 }
