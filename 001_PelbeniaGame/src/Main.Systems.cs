@@ -68,6 +68,7 @@ public partial class Main
                 var write = WriteInBackground(prepared, picture);
                 _saveWrite = write;
                 ConsoleLog.Print($"save: '{shown}' written to {await write}");
+                _autosave.SaveWritten(number, key);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException)
             {
