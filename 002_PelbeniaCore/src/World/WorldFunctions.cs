@@ -87,6 +87,12 @@ public static class WorldFunctions
             EngineResult.Of(ScriptArgs.ObjectArg(w, c, 0) is { } o ? GameWorld.HitPointsOf(o)?.Item1 ?? 0 : 0));
         r.Register("GetMaxHitPoints", c =>
             EngineResult.Of(ScriptArgs.ObjectArg(w, c, 0) is { } o ? GameWorld.HitPointsOf(o)?.Item2 ?? 0 : 0));
+        // Through the base, so a save keeps it; a PC's maximum comes from its level records.
+        r.Register("SetMaxHitPoints", c =>
+        {
+            if (ScriptArgs.CreatureArg(w, c, 0) is { } creature) LevelRules.SetMaxHitPointsThroughBase(w.Data, creature, c.GetInt(1), out _);
+            return EngineResult.Void;
+        });
         r.Register("GetIsDead", c => ScriptArgs.Bool(ScriptArgs.ObjectArg(w, c, 0) is { } o && GameWorld.IsDeadObject(o)));
         r.Register("GetPlotFlag", c => ScriptArgs.Bool(ScriptArgs.ObjectArg(w, c, 0) is { } o && GameWorld.IsPlot(o)));
         r.Register("SetPlotFlag", c =>
@@ -134,6 +140,9 @@ public static class WorldFunctions
             found.Sort((a, b) => GameGeometry.Distance2D(a.Position, from.Position).CompareTo(GameGeometry.Distance2D(b.Position, from.Position)));
             return ScriptArgs.LiveObject(found.ElementAtOrDefault(c.GetInt(2) - 1));
         });
+        // The persistent object, the OBJECT_TYPE_* bits and the zone.
+        r.Register("GetFirstInPersistentObject", c => ScriptArgs.LiveObject(w.ObjectInPersistent(true, c.GetObject(0), c.GetInt(1), c.GetInt(2))));
+        r.Register("GetNextInPersistentObject", c => ScriptArgs.LiveObject(w.ObjectInPersistent(false, c.GetObject(0), c.GetInt(1), c.GetInt(2))));
         r.Register("GetWaypointByTag", c => ScriptArgs.LiveObject(w.GetWaypointByTag(c.GetString(0))));
         r.Register("GetStandardFaction", c => EngineResult.Of(ScriptArgs.ObjectArg(w, c, 0) is { } o ? w.FactionIdOf(o) : -1));
         r.Register("ChangeToStandardFaction", c =>
@@ -214,7 +223,17 @@ public static class WorldFunctions
         r.Register("ActionMoveToLocation", c =>
         {
             if (ScriptArgs.CallerCreature(w, c) is { Commandable: true } self && c.GetEngine(0) is ScriptLocation l)
-                self.Actions.AddLast(new MoveAction(l.Position, c.GetInt(1) != 0, 0f));
+            {
+                // A heartbeat's walk to a random spot around the leader is an escort move.
+                var move = new MoveAction(l.Position, c.GetInt(1) != 0, 0f);
+                w.Escorts.Recognise(c.Caller, l.Position, move);
+                self.Actions.AddLast(move);
+            }
+            return EngineResult.Void;
+        });
+        r.Register("ActionFollowOwner", c =>
+        {
+            if (ScriptArgs.CallerCreature(w, c) is { Commandable: true } self) self.Actions.AddLast(new FollowOwnerAction(c.GetFloat(0)));
             return EngineResult.Void;
         });
         r.Register("ActionJumpToObject", c =>
@@ -332,6 +351,11 @@ public static class WorldFunctions
         r.Register("GetLastPerceptionHeard", _ => ScriptArgs.Bool(w.CurrentEvent.PerceptionHeard));
         r.Register("GetLastPerceptionVanished", _ => ScriptArgs.Bool(w.CurrentEvent.PerceptionVanished));
         r.Register("GetLastPerceptionInaudible", _ => ScriptArgs.Bool(w.CurrentEvent.PerceptionInaudible));
+        // The target, then the perceiver: its perception list as it stands.
+        r.Register("GetObjectSeen", c => ScriptArgs.Bool(ScriptArgs.CreatureArg(w, c, 1) is { } perceiver
+            && ScriptArgs.ObjectArg(w, c, 0) is { } o && GameWorld.SeenBy(perceiver, o)));
+        r.Register("GetObjectHeard", c =>
+            ScriptArgs.Bool(ScriptArgs.CreatureArg(w, c, 1)?.Perception.GetValueOrDefault(c.GetObject(0)).Heard == true));
         r.Register("GetModuleItemAcquired", _ => ScriptArgs.LiveObject(w.Get(w.CurrentEvent.ItemAcquired)));
         r.Register("GetModuleItemAcquiredFrom", _ => ScriptArgs.LiveObject(w.Get(w.CurrentEvent.ItemAcquiredFrom)));
         r.Register("GetModuleItemLost", _ => ScriptArgs.LiveObject(w.Get(w.CurrentEvent.ItemLost)));
@@ -441,6 +465,8 @@ public static class WorldFunctions
         });
         r.Register("GetItemPossessor", c => ScriptArgs.LiveObject(w.Get(w.Get<ItemObject>(c.GetObject(0))?.Possessor ?? Invalid)));
         r.Register("GetItemStackSize", c => EngineResult.Of(w.Get<ItemObject>(c.GetObject(0))?.StackSize ?? 0));
+        r.Register("GetItemHasItemProperty", c =>
+            ScriptArgs.Bool(w.Get<ItemObject>(c.GetObject(0))?.HasItemPropertyForScript(c.GetInt(1)) == true));
         r.Register("GetItemInSlot", c =>
             ScriptArgs.LiveObject(ScriptArgs.CreatureArg(w, c, 1)?.Equipment.GetValueOrDefault(c.GetInt(0))));
         r.Register("ActionEquipItem", c =>
@@ -510,6 +536,7 @@ public static class WorldFunctions
         });
         r.Register("RemoveJournalQuestEntry", c => { w.RemoveJournalQuestEntry(c.GetString(0)); return EngineResult.Void; });
         r.Register("GetJournalEntry", c => EngineResult.Of(w.Journal.StateOf(c.GetString(0))));
+        r.Register("GetJournalQuestExperience", c => EngineResult.Of(w.JournalTable.QuestExperience(c.GetString(0))));
         r.Register("ShowLevelUpGUI", _ => ScriptArgs.Bool(w.ShowLevelUpGui()));
 
         // ---- conversation and text ----
@@ -594,6 +621,8 @@ public static class WorldFunctions
         r.Register("GetPlayerRestrictMode", c =>
             EngineResult.Of(ScriptArgs.ObjectArg(w, c, 0) is { } o ? w.PlayerRestrictModeFor(o) : 0));
         r.Register("GetIsPuppet", c => ScriptArgs.Bool(w.PupSlotOf(ScriptArgs.ObjectArg(w, c, 0)) != PartyTable.NoSlot));
+        r.Register("RebuildPartyTable", _ => { w.RebuildPartyTable(); return EngineResult.Void; });
+        r.Register("SavePUPByObject", c => { w.SavePupByObject(c.GetInt(0), ScriptArgs.ObjectArg(w, c, 1)); return EngineResult.Void; });
 
         // ---- area, screen and module ----
 
@@ -629,6 +658,16 @@ public static class WorldFunctions
         r.Register("SetInputClass", c => { w.SetInputClass(c.GetInt(0)); return EngineResult.Void; });
         r.Register("GetAreaUnescapable", _ => ScriptArgs.Bool(w.AreaUnescapable));
         r.Register("SetAreaUnescapable", c => { w.AreaUnescapable = c.GetInt(0) != 0; return EngineResult.Void; });
+        // The module's time of day at the world's time.
+        r.Register("GetTimeHour", _ => EngineResult.Of(w.ModuleClock.GetHour(ModuleClock.WorldMs(w.Time))));
+        r.Register("GetTimeMinute", _ => EngineResult.Of(w.ModuleClock.GetMinute(ModuleClock.WorldMs(w.Time))));
+        r.Register("GetTimeSecond", _ => EngineResult.Of(w.ModuleClock.GetSecond(ModuleClock.WorldMs(w.Time))));
+        r.Register("GetTimeMillisecond", _ => EngineResult.Of(w.ModuleClock.GetMillisecond(ModuleClock.WorldMs(w.Time))));
+        r.Register("SetTime", c =>
+        {
+            w.ModuleClock.SetTime(c.GetInt(0), c.GetInt(1), c.GetInt(2), c.GetInt(3), ModuleClock.WorldMs(w.Time));
+            return EngineResult.Void;
+        });
         return r;
     }
 }

@@ -11,6 +11,10 @@ namespace Pelbenia.Core.Tests.WorldScripts;
 public sealed class WorldFunctionTests : IDisposable
 {
     private const string NwScript = """
+        #define ENGINE_NUM_STRUCTURES 3
+        #define ENGINE_STRUCTURE_0 effect
+        #define ENGINE_STRUCTURE_1 event
+        #define ENGINE_STRUCTURE_2 location
         int TRUE = 1;
         int FALSE = 0;
         void AssignCommand(object oActionSubject, action aActionToAssign);
@@ -35,6 +39,18 @@ public sealed class WorldFunctionTests : IDisposable
         void ActionOpenDoor(object oDoor);
         void ActionMoveToObject(object oMoveTo, int bRun = FALSE, float fRange = 1.0);
         void SetCommandable(int bCommandable, object oTarget = OBJECT_SELF);
+        void SetTime(int nHour, int nMinute, int nSecond, int nMillisecond);
+        int GetTimeHour();
+        int GetTimeMinute();
+        int GetTimeSecond();
+        int GetTimeMillisecond();
+        object GetFirstPC();
+        object GetArea(object oTarget);
+        vector GetRandomDestination(object oCreature, int rangeLimit);
+        location Location(object oArea, vector vPosition, float fOrientation);
+        void ActionMoveToLocation(location lDestination, int bRun = FALSE);
+        int GetObjectSeen(object oTarget, object oSource = OBJECT_SELF);
+        int GetObjectHeard(object oTarget, object oSource = OBJECT_SELF);
         void ActionStartConversation(object oObjectToConverse, string sDialogResRef = "", int bPrivateConversation = FALSE, int nConversationType = 0, int bIgnoreStartRange = FALSE, string sNameObjectToIgnore1 = "");
         """;
 
@@ -197,5 +213,63 @@ public sealed class WorldFunctionTests : IDisposable
         Assert.IsType<StartConversationAction>(Assert.Single(_fixture.Player.Actions));
         Assert.Empty(npc.Actions);
         Assert.Equal(["guard"], _fixture.World.ConversationIgnoredObjects);
+    }
+
+    [Fact]
+    public void SetTime_IsReadBack_ByTheTimeOfDayCalls()
+    {
+        _fixture.Run("""
+            void main()
+            {
+                SetTime(14, 3, 20, 120);
+                SetLocalNumber(OBJECT_SELF, 0, GetTimeHour());
+                SetLocalNumber(OBJECT_SELF, 1, GetTimeMinute());
+                SetLocalNumber(OBJECT_SELF, 2, GetTimeSecond());
+                SetLocalNumber(OBJECT_SELF, 3, GetTimeMillisecond());
+            }
+            """);
+
+        Assert.Equal([14, 3, 20, 120], Enumerable.Range(0, 4).Select(i => (int)_fixture.Player.LocalNumbers[i]));
+    }
+
+    [Fact]
+    public void AHeartbeatsMoveToARandomSpotAroundTheLeader_IsAnEscortMove_AndNoOtherMoveIs()
+    {
+        var npc = Npc("escort");
+        const string Walk = """
+            void main()
+            {
+                ActionMoveToLocation(Location(GetArea(OBJECT_SELF), GetRandomDestination(GetFirstPC(), 0), 0.0));
+            }
+            """;
+        _fixture.World.Trace = true;
+
+        _fixture.Run(Walk, npc.Id, "walk");
+        Assert.DoesNotContain(_fixture.Log, line => line.Contains("escort order"));
+
+        _fixture.World.RunScript("walk", npc.Id, new EventContext { UserDefinedEventNumber = EscortFollowing.HeartbeatEvent });
+        Assert.Contains(_fixture.Log, line => line.Contains("escort order"));
+        Assert.Equal(2, npc.Actions.Count);
+    }
+
+    [Fact]
+    public void GetObjectSeenAndHeard_ReadThePerceiversPerceptionList_TheCallerByDefault()
+    {
+        var npc = Npc("npc");
+        npc.Perception[_fixture.Player.Id] = new PerceptionState(true, false);
+        _fixture.Player.Perception[npc.Id] = new PerceptionState(false, true);
+
+        _fixture.Run("""
+            void main()
+            {
+                object oNpc = GetObjectByTag("npc");
+                SetLocalBoolean(OBJECT_SELF, 0, GetObjectSeen(OBJECT_SELF, oNpc));
+                SetLocalBoolean(OBJECT_SELF, 1, GetObjectHeard(OBJECT_SELF, oNpc));
+                SetLocalBoolean(OBJECT_SELF, 2, GetObjectSeen(oNpc));
+                SetLocalBoolean(OBJECT_SELF, 3, GetObjectHeard(oNpc));
+            }
+            """);
+
+        Assert.Equal([true, false, false, true], Enumerable.Range(0, 4).Select(i => _fixture.Player.LocalBooleans[i]));
     }
 }
