@@ -83,7 +83,15 @@ public sealed class ModConflictScan : IDisposable
                     continue;
                 }
 
-                // A rule hook needs its script.
+                // A rule hook needs a hook point of its name in this build.
+                if (fix.RuleHooks.FirstOrDefault(h => (h.IsEvent ? EventNames.Find(h.Rule) : RuleNames.Find(h.Rule)) is null) is { } unknown)
+                {
+                    patcher.Block(new BlockedFix(mod.Id, fix.Id, "this build",
+                        $"no {unknown.Kind} {unknown.Rule}") { Kind = BlockedBy.ThisBuild });
+                    continue;
+                }
+
+                // And its script.
                 if (fix.RuleHooks.FirstOrDefault(h => !resources.Contains(new ResourceId(h.Script, ResourceType.Ncs))) is { } hook)
                 {
                     patcher.Block(new BlockedFix(mod.Id, fix.Id, "the mod's files",

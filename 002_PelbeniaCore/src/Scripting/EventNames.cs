@@ -18,6 +18,8 @@ public static class EventNames
     public const string ItemAcquired = "ItemAcquired";
     public const string ItemLost = "ItemLost";
     public const string JournalUpdated = "JournalUpdated";
+    public const string ArchetypePending = "ArchetypePending";
+    public const string ArchetypeApplied = "ArchetypeApplied";
 
     /// <summary>The hook with that name, spelt however a caller wrote it.</summary>
     public static string? Find(string name)
@@ -70,6 +72,18 @@ public static class EventNames
             HookParts.Int("xp"),
             HookParts.Int("source", HookParts.Values("journal-sources", "Journal sources",
                 (0, "script"), (1, "dialogue node")))),
+
+        HookParts.Event(ArchetypePending, "A companion waits for its archetype",
+            HookParts.Object("companion"),
+            HookParts.Int("slot"),
+            HookParts.String("template")),
+
+        HookParts.Event(ArchetypeApplied, "A companion was rebuilt as an archetype",
+            HookParts.Object("companion"),
+            HookParts.Int("slot"),
+            HookParts.String("archetype"),
+            HookParts.String("template"),
+            HookParts.Int("source", "0 choice, 1 rejoin, 2 script")),
     ];
 
     /// <summary>Every event hook's name, so a caller chains without a copy to drift.</summary>

@@ -48,6 +48,7 @@ public static class RuleNames
   public const string AttackAnimation = "AttackAnimation";
   public const string SneakAttack = "SneakAttack";
   public const string SneakAttackDice = "SneakAttackDice";
+  public const string ArchetypeScore = "ArchetypeScore";
 
   // The inputs every attack hook starts with, followed by its own
   private static HookInput[] Attack(params HookInput[] more)
@@ -237,7 +238,10 @@ public static class RuleNames
       HookParts.Int("totalLevel")),
     HookParts.Rule(MovementSpeed, "Movement rate in m/s",
       HookParts.Object("creature"), HookParts.Int("kind", ModMovementSpeed.Kinds),
-      HookParts.Float("speed")) with { Value = HookType.Float }
+      HookParts.Float("speed")) with { Value = HookType.Float },
+    HookParts.Rule(ArchetypeScore, "An archetype rebuild's ability score",
+      HookParts.Object("creature"), HookParts.String("archetype"), HookParts.String("template"),
+      HookParts.Int("ability", "0 to 5"), HookParts.Int("anchor"), HookParts.Int("score"))
   ];
 
   /// <summary>

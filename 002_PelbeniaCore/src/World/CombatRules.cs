@@ -587,5 +587,5 @@ public static class CombatRules
     private static RuleInputs Inputs(CreatureObject attacker, GameObject? target, ItemObject? weapon, bool offHand, int feat)
         => new RuleInputs().Object("attacker", attacker.Id).Object("target", target?.Id ?? GameWorld.Invalid)
             .Object("weapon", weapon?.Id ?? GameWorld.Invalid).Int("offHand", offHand ? 1 : 0)
-            .Int("feat", feat > 0 ? feat : -1).Int("round", GameWorld.RoundNumber(attacker));
+            .Int("feat", feat > 0 ? feat : -1);
 }
