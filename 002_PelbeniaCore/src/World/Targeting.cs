@@ -10,7 +10,7 @@ namespace Pelbenia.Core.World;
 /// </summary>
 public static class Targeting
 {
-    /// <summary>How far from the leader, on the ground plane, a focus reaches.</summary>
+    /// <summary>How far from the leader, on the ground plane, a hostile focus reaches.</summary>
     public const float Range = 30f;
 
     /// <summary>The sight line's height above an object's feet, the world's eye height.</summary>
@@ -22,9 +22,14 @@ public static class Targeting
     /// <summary>The point a sight line to the object aims at.</summary>
     public static Vector3 SightPoint(GameObject obj) => obj.Position + new Vector3(0f, 0f, SightHeight);
 
-    /// <summary>Within <see cref="Range"/> of the leader on the ground plane.</summary>
+    /// <summary>Within range of the leader on the ground plane: <see cref="Range"/> for a hostile, the
+    /// Target Range option for the other candidates.</summary>
     public static bool InRange(GameObject obj, GameObject leader)
-        => GameGeometry.Distance2D(obj.Position, leader.Position) <= Range;
+        => GameGeometry.Distance2D(obj.Position, leader.Position) <= RangeOf(obj, leader);
+
+    private static float RangeOf(GameObject obj, GameObject leader)
+        => leader is CreatureObject { World: { } world } creature && !IsHostileTarget(world, obj, creature)
+            ? world.Data.Options.Pelbenia.TargetRangeMeters : Range;
 
     /// <summary>Whether the leader may hold the object as its focus at all: a live object of the
     /// leader's area other than the leader, a creature only while the player perceives it.</summary>
@@ -40,7 +45,7 @@ public static class Targeting
     public static string? WhyNotCandidate(GameObject obj, CreatureObject leader)
         => Refusal(obj, leader)
            ?? (InRange(obj, leader) ? null
-               : $"out of range ({GameGeometry.Distance2D(obj.Position, leader.Position):0.0} m, range {Range:0} m)");
+               : $"out of range ({GameGeometry.Distance2D(obj.Position, leader.Position):0.0} m, range {RangeOf(obj, leader):0} m)");
 
     private static string? Refusal(GameObject obj, CreatureObject leader)
     {
@@ -131,8 +136,8 @@ public static class Targeting
     /// One frame's targeting pass. A focus that is still a candidate in range is kept while it is in
     /// sight or within its grace (<paramref name="sightGrace"/>), unless in combat it is no
     /// hostile and a hostile candidate is in sight. Otherwise the pick goes to the candidate in
-    /// range and in sight nearest the leader, in combat a hostile one first; with none the focus is
-    /// dropped.
+    /// range and in sight nearest the leader, in combat a hostile one first, unless a just-downed focus
+    /// is held (<see cref="GameWorld.HoldDeadTarget"/>); with none the focus is dropped.
     /// </summary>
     public static PassResult<T> Pass<T>(GameWorld world, T? current, IReadOnlyList<T> items, Func<T, GameObject> core,
         CreatureObject leader, bool combat, Func<T, bool> hostile, Func<T, bool> inSight, Func<T, bool> sightGrace)
@@ -154,7 +159,9 @@ public static class Targeting
             // A kept focus gives way to a hostile one only.
             if (kept && !hostileCandidate) break;
             if (inSight(candidate))
-                return new(TargetPassOutcome.Repick, candidate, hostileCandidate);
+                return world.HoldDeadTarget(current is null ? null : core(current), false, hostileCandidate)
+                    ? new(TargetPassOutcome.Hold, current, false)
+                    : new(TargetPassOutcome.Repick, candidate, hostileCandidate);
         }
         if (kept)
             return new(TargetPassOutcome.Keep, current, false);
