@@ -451,7 +451,7 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
         _world!.Unpause(PauseSource.Store);
         // Only when the game was already paused at open time is the pause menu's source released
         // here as well.
-        if (!_tookPause) _world.Unpause(PauseSource.Store);
+        if (!_tookPause) _world.Unpause(PauseSource.Menu);
         GuiControlNode.PlaySound(0);
         GuiControlNode.PlaySound(GuiClose);
         Closed?.Invoke();

@@ -70,6 +70,20 @@ public class PazaakTests
         Assert.Equal(new (bool, int)[] { (false, 0), (false, 30) }, _ended);
     }
 
+    [Fact]
+    public void StandingAtTheTable_FlashesTheStandButton()
+    {
+        PazaakSession session = Session(0);
+        session.ConfirmWager();
+        session.AutoFillSideDeck();
+        session.PlaySideDeck();
+        session.AnswerPrompt(true);
+        for (int n = 0; n < 100 && !session.CanEndTurnOrStand; n++) session.Tick(0.1);
+
+        Assert.True(session.Stand());
+        Assert.Contains(_events, e => e.Kind == PazaakEventKind.Flash && e.Side == PazaakSide.Player && e.Button == PazaakButton.Stand);
+    }
+
     private static PazaakCard Card(int value, GameKind game) => new(PazaakCards.FirstMainOf(game) + value - 1, Game: game);
 
     [Fact]

@@ -102,7 +102,7 @@ public sealed class PazaakBoxes
 		string? no = box.Kind switch
 		{
 			PazaakTutorialKind.Confirm => _gui.String(38626),
-			PazaakTutorialKind.MatchOver => _gui.String(38625),
+			PazaakTutorialKind.SetOver => _gui.String(38625),
 			_ => box.ShowsBack ? _gui.String(38624) : null,
 		};
 		// Plain mode and unanchored pages leave the panel where the dialog puts it; otherwise the
@@ -116,7 +116,7 @@ public sealed class PazaakBoxes
 			_shown = null;
 			if (yes) session.TutorialContinue();
 			else if (box.Kind == PazaakTutorialKind.Confirm) session.TutorialCancel();
-			else if (box.Kind == PazaakTutorialKind.MatchOver) session.TutorialEnd();
+			else if (box.Kind == PazaakTutorialKind.SetOver) session.TutorialEnd();
 			else session.TutorialBack();
 		}, second, null, null, TutorialKind, () => box.Kind != PazaakTutorialKind.Confirm && no != null, no,
 			card, FrameNow, null, null, false, true);

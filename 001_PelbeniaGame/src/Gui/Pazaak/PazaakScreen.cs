@@ -210,7 +210,7 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
                     return;
                 }
                 break;
-            case PazaakEventKind.CardPlaced:
+            case PazaakEventKind.Flash:
                 // Anything not from the opponent counts as the player's flash.
                 int flashSide = e.Side == PazaakSide.Opponent ? (int)PazaakSide.Opponent : (int)PazaakSide.Player;
                 _flashLeft[flashSide] = FlashSeconds;

@@ -361,7 +361,7 @@ public sealed class PazaakSession {
                     _tutorialFlags |= TwentyFlag; ShowTutorial(new([38646], PazaakTutorialKind.Pages));
                 }
                 return false;
-            case PazaakAiResult.Stood: GuiSound(GuiClick); return false;
+            case PazaakAiResult.Stood: Emit(PazaakEventKind.Flash, PazaakSide.Opponent, button: PazaakButton.Stand); GuiSound(GuiClick); return false;
             case PazaakAiResult.EndedTurn: Emit(PazaakEventKind.Flash, PazaakSide.Opponent, button: PazaakButton.EndTurn); GuiSound(GuiClick); return false;
             // Any other AI result ends the opponent's part of the turn. It goes straight to the
             // set check, and the result box waits for ShortDelay.
@@ -446,7 +446,7 @@ public sealed class PazaakSession {
     }
     public bool Stand() {
         if (!TableInput || !CanEndTurnOrStand) return false;
-        GuiSound(GuiClick);
+        Emit(PazaakEventKind.Flash, PazaakSide.Player, button: PazaakButton.Stand); GuiSound(GuiClick);
         if (Tutorial && Game.Player.Total < 14) { ShowTutorial(new([38640], PazaakTutorialKind.Confirm, 32333)); return true; }
         Game.Player.Stood = true; State = 5; SetDelay(ShortDelay); return true;
     }
