@@ -105,6 +105,9 @@ public static class SoundObjectFunctions
         r.Register("AmbientSoundChangeNight", c => Music(m => m.AmbientChangeNight(c.GetInt(1))));
         r.Register("AmbientSoundSetDayVolume", c => Music(m => m.AmbientSetDayVolume(c.GetInt(1))));
         r.Register("AmbientSoundSetNightVolume", c => Music(m => m.AmbientSetNightVolume(c.GetInt(1))));
+        // The controller's vibration: 1 when queued or stopped, 0 otherwise or with no rumble.
+        r.Register("PlayRumblePattern", c => EngineResult.Of(w.Rumble?.Queue(c.GetInt(0)) ?? 0));
+        r.Register("StopRumblePattern", c => EngineResult.Of(w.Rumble?.Stop(c.GetInt(0)) ?? 0));
         return r;
     }
 }

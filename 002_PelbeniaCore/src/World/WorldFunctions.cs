@@ -481,6 +481,20 @@ public static class WorldFunctions
                 w.AddUnequipItemAction(self, item, instant: c.GetInt(1) != 0);
             return EngineResult.Void;
         });
+        // The template and the location; the item lies on the floor there.
+        r.Register("CreateItemOnFloor", c => ScriptArgs.LiveObject(c.GetEngine(1) is ScriptLocation l
+            ? FloorItems.Create(w, c.GetString(0), l.Position, FromScriptFacing(l.Facing)) : null));
+        r.Register("ActionEquipMostDamagingMelee", c =>
+        {
+            if (ScriptArgs.CallerCreature(w, c) is { } self)
+                WeaponChoice.EquipMostDamagingMelee(w, self, ScriptArgs.ObjectArg(w, c, 0)!, c.GetInt(1) != 0);
+            return EngineResult.Void;
+        });
+        r.Register("ActionEquipMostDamagingRanged", c =>
+        {
+            if (ScriptArgs.CallerCreature(w, c) is { } self) WeaponChoice.EquipMostDamagingRanged(w, self, ScriptArgs.ObjectArg(w, c, 0)!);
+            return EngineResult.Void;
+        });
 
         // ---- gold, experience and journal ----
 
@@ -556,6 +570,7 @@ public static class WorldFunctions
         });
 
         r.Register("GetPCSpeaker", _ => ScriptArgs.LiveObject(w.Conversation?.DialogPc));
+        r.Register("IsInConversation", c => ScriptArgs.Bool(ScriptArgs.ObjectArg(w, c, 0) is { } o && Conversation.IsInConversation(o)));
         // No bark while a conversation runs; an invalid speaker barks as the module, out of range.
         r.Register("BarkString", c =>
         {
@@ -623,6 +638,13 @@ public static class WorldFunctions
         r.Register("GetIsPuppet", c => ScriptArgs.Bool(w.PupSlotOf(ScriptArgs.ObjectArg(w, c, 0)) != PartyTable.NoSlot));
         r.Register("RebuildPartyTable", _ => { w.RebuildPartyTable(); return EngineResult.Void; });
         r.Register("SavePUPByObject", c => { w.SavePupByObject(c.GetInt(0), ScriptArgs.ObjectArg(w, c, 1)); return EngineResult.Void; });
+        // Selectability is stored on the available entry; a slot that isn't available has none.
+        r.Register("SetNPCSelectability", c =>
+        {
+            if (w.Party.Available.TryGetValue(c.GetInt(0), out var entry)) entry.Selectable = c.GetInt(1) != 0;
+            return EngineResult.Void;
+        });
+        r.Register("DisableMap", c => { w.Party.DisableMap = c.GetInt(0); return EngineResult.Void; });
 
         // ---- area, screen and module ----
 
@@ -658,6 +680,9 @@ public static class WorldFunctions
         r.Register("SetInputClass", c => { w.SetInputClass(c.GetInt(0)); return EngineResult.Void; });
         r.Register("GetAreaUnescapable", _ => ScriptArgs.Bool(w.AreaUnescapable));
         r.Register("SetAreaUnescapable", c => { w.AreaUnescapable = c.GetInt(0) != 0; return EngineResult.Void; });
+        r.Register("GetSubScreenID", _ => EngineResult.Of(w.SubScreen));
+        // Served by the game after this frame.
+        r.Register("DoSinglePlayerAutoSave", _ => { w.Autosave.RequestScriptAutosave(); return EngineResult.Void; });
         // The module's time of day at the world's time.
         r.Register("GetTimeHour", _ => EngineResult.Of(w.ModuleClock.GetHour(ModuleClock.WorldMs(w.Time))));
         r.Register("GetTimeMinute", _ => EngineResult.Of(w.ModuleClock.GetMinute(ModuleClock.WorldMs(w.Time))));

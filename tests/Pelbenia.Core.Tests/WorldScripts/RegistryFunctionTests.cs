@@ -5,6 +5,7 @@ using Pelbenia.Core.Formats.Gff;
 using Pelbenia.Core.Formats.Layout;
 using Pelbenia.Core.Formats.Mdl;
 using Pelbenia.Core.Game;
+using Pelbenia.Core.Input;
 using Pelbenia.Core.Tests.GameWorld;
 using Pelbenia.Core.World;
 using Pelbenia.Core.World.MiniGames;
@@ -36,6 +37,21 @@ public class RegistryFunctionTests
         fixture.Run("void main() { MusicBackgroundStop(OBJECT_SELF); MusicBattleChange(OBJECT_SELF, 7); AmbientSoundSetDayVolume(OBJECT_SELF, 40); }");
 
         Assert.Equal((false, 7, 40), (music.BackgroundOn, music.BattleTrack, music.AmbientDayVolume));
+    }
+
+    [Fact]
+    public void RumbleCalls_QueueAndStopThePattern_AndAnswerWhetherTheyDid()
+    {
+        using var fixture = new WorldFixture("int PlayRumblePattern(int nPattern);\nint StopRumblePattern(int nPattern);\n"
+            + "void SetLocalNumber(object oObject, int nIndex, int nValue);\n");
+        var rumble = fixture.World.Rumble = new Rumble(new RumblePatterns([new RumblePattern(0, "hit", true, RumbleCurve.Empty, RumbleCurve.Empty)]));
+
+        fixture.Run("void main() { SetLocalNumber(OBJECT_SELF, 0, PlayRumblePattern(0)); SetLocalNumber(OBJECT_SELF, 1, PlayRumblePattern(3)); }");
+        Assert.True(rumble.IsActive(0));
+        fixture.Run("void main() { SetLocalNumber(OBJECT_SELF, 2, StopRumblePattern(0)); }", name: "stop");
+
+        Assert.Equal([1, 0, 1], Enumerable.Range(0, 3).Select(i => fixture.Player.LocalNumbers[i]));
+        Assert.False(rumble.IsActive(0));
     }
 
     private static MdlNode Node(string name) => new() { Name = name, NodeNumber = 0, NameIndex = 0, Flags = MdlNodeFlags.Header };

@@ -1,3 +1,4 @@
+using System.Numerics;
 using System.Text;
 using Pelbenia.Core.Formats.Gff;
 using Pelbenia.Core.Formats.Tlk;
@@ -52,6 +53,12 @@ public sealed class WorldFunctionTests : IDisposable
         int GetObjectSeen(object oTarget, object oSource = OBJECT_SELF);
         int GetObjectHeard(object oTarget, object oSource = OBJECT_SELF);
         void ActionStartConversation(object oObjectToConverse, string sDialogResRef = "", int bPrivateConversation = FALSE, int nConversationType = 0, int bIgnoreStartRange = FALSE, string sNameObjectToIgnore1 = "");
+        void DisableMap(int nFlag = FALSE);
+        void SetNPCSelectability(int nNPC, int nSelectability);
+        int GetSubScreenID();
+        void DoSinglePlayerAutoSave();
+        location GetLocation(object oObject);
+        object CreateItemOnFloor(string sTemplate, location lLocation, int bUseAppearAnimation = FALSE);
         """;
 
     private readonly WorldFixture _fixture = new(NwScript);
@@ -271,5 +278,40 @@ public sealed class WorldFunctionTests : IDisposable
             """);
 
         Assert.Equal([true, false, false, true], Enumerable.Range(0, 4).Select(i => _fixture.Player.LocalBooleans[i]));
+    }
+
+    [Fact]
+    public void PartyAndScreenCalls_SetThePartyTable_ReadTheOpenScreen_AndAskForTheAutosave()
+    {
+        var world = _fixture.World;
+        world.Party.Available[2] = new PartyNpc(2, "npc2");
+        world.MenuOpened(5);
+
+        _fixture.Run("""
+            void main()
+            {
+                DisableMap(TRUE);
+                SetNPCSelectability(2, FALSE);
+                SetLocalNumber(OBJECT_SELF, 0, GetSubScreenID());
+                DoSinglePlayerAutoSave();
+            }
+            """);
+
+        Assert.Equal((1, false, 5, true),
+            (world.Party.DisableMap, world.Party.Available[2].Selectable, _fixture.Player.LocalNumbers[0], world.Autosave.ScriptPending));
+    }
+
+    [Fact]
+    public void CreateItemOnFloor_LaysTheItemOnTheAreasFloor_AtTheLocation()
+    {
+        ItemTemplate("medpac");
+        var world = _fixture.World;
+        world.SetArea(id => new GameObject(id, ObjectKind.Area, "area"));
+        Npc("spot").Position = new Vector3(3f, 4f, 0f);
+
+        _fixture.Run("void main() { CreateItemOnFloor(\"medpac\", GetLocation(GetObjectByTag(\"spot\"))); }");
+
+        var item = Assert.IsType<ItemObject>(world.FindByTag("medpac"));
+        Assert.Equal((true, new Vector3(3f, 4f, 0f), world.Area!.Id), (item.OnFloor, item.Position, item.AreaId));
     }
 }
