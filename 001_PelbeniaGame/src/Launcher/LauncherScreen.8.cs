@@ -330,7 +330,7 @@ public sealed partial class LauncherScreen : Control
         _previewSwitch = Named(new CheckButton
         {
             Text = Strings.T("launcher.updates.preview_builds"),
-            ButtonPressed = _settings.EffectiveChannel == UpdateChannel.Beta,
+            ButtonPressed = _settings.EffectiveChannel != UpdateChannel.Stable,
             FocusMode = Control.FocusModeEnum.None,
             MouseDefaultCursorShape = Control.CursorShape.PointingHand,
             SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin,
@@ -414,7 +414,7 @@ public sealed partial class LauncherScreen : Control
         _versionUpdate.Disabled = _downloading;
         _previewSwitch.Disabled = _downloading;
         // Set back from the settings rather than trusted to the press.
-        _previewSwitch.SetPressedNoSignal(_settings.EffectiveChannel == UpdateChannel.Beta);
+        _previewSwitch.SetPressedNoSignal(_settings.EffectiveChannel != UpdateChannel.Stable);
         _channelRow.Visible = PreviewSwitchShown;
     }
 

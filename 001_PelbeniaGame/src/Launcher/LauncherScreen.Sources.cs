@@ -17,15 +17,15 @@ public sealed partial class LauncherScreen : Control
     }
 
     /// <summary>
-    /// Opens the mods offer for a game's chosen installation as it comes after an update that
-    /// brought the given mods: every other mod counts as answered. False when the game has no
-    /// installation chosen.
+    /// Leaves a game's chosen installation record as an older build that shipped only the given
+    /// mods would (only they offered), and opens the mods offer as it comes after an update. False
+    /// when the game has no installation chosen.
     /// </summary>
     public bool OfferAsAfterUpdateFrom(GameKind game, IReadOnlyList<string> ids)
     {
         if (Chosen(game) is not { } record) return false;
-        var answered = LoadCatalog(game).Entries.Select(e => e.Id).Where(id => !ids.Contains(id)).ToList();
-        OfferMods(record with { Mods = record.Mods with { Offered = answered } }, afterUpdate: true);
+        _paths.Sources().Choose(record with { Mods = record.Mods with { Offered = ids } });
+        OfferMods(Chosen(game)!, afterUpdate: true);
         return true;
     }
 }

@@ -31,7 +31,9 @@ public static partial class ModInstaller
                 using var stream = File.OpenRead(archive);
                 SafeArchive.ExtractZip(stream, unpacked, Limits);
             }
-            catch (InvalidDataException e)
+            // A disk that is short of space, or an archive that cannot be opened, is told like a bad
+            // archive, so the mods window hears of it rather than stalling.
+            catch (Exception e) when (e is InvalidDataException or IOException or UnauthorizedAccessException)
             {
                 throw new ModInstallException(() => Strings.T("launcher.mod_install.unreadable", e.Message));
             }
