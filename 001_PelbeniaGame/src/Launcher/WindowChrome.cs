@@ -67,6 +67,38 @@ internal sealed partial class WindowChrome : Control
     public Button Close { get; }
 
     /// <summary>
+    /// Covers the window without taking its clicks: the title strip along the top, the three
+    /// buttons at its right end and, where the window has no native frame, the resize edges.
+    /// </summary>
+    public WindowChrome()
+    {
+        Name = "WindowChrome";
+        MouseFilter = MouseFilterEnum.Ignore;
+        SetAnchorsPreset(LayoutPreset.FullRect);
+        var title = new Control { Name = "Title", MouseFilter = MouseFilterEnum.Stop };
+        title.SetAnchorsPreset(LayoutPreset.TopWide);
+        title.OffsetBottom = TitleHeight;
+        title.GuiInput += TitleInput;
+        AddChild(title);
+        // On macOS the native buttons stand in, so these are made but never shown.
+        _buttons = new HBoxContainer { Name = "Buttons", Visible = !Native };
+        _buttons.AddThemeConstantOverride("separation", 0);
+        _buttons.SetAnchorsPreset(LayoutPreset.TopRight);
+        _buttons.GrowHorizontal = GrowDirection.Begin;
+        AddChild(_buttons);
+        Setup(Minimize = new Button(), "subtract", "Minimise", LauncherTheme.SurfaceHover);
+        Setup(Maximize = new Button(), "maximize", Strings.T("launcher.window.maximise"), LauncherTheme.SurfaceHover);
+        Setup(Close = new Button(), "dismiss", Strings.T("launcher.common.close"), LauncherTheme.CloseHover);
+        Minimize.Pressed += () => DisplayServer.WindowSetMode(DisplayServer.WindowMode.Minimized);
+        Maximize.Pressed += ToggleMaximized;
+        Close.Pressed += OnCloseRequested;
+        _edges = new List<Control>();
+        if (!Native)
+            for (var edge = DisplayServer.WindowResizeEdge.TopLeft; edge < DisplayServer.WindowResizeEdge.Max; edge++)
+                AddEdge(edge);
+    }
+
+    /// <summary>
     /// One of the window's own buttons: named for its tooltip, given its icon,
     /// and the role's colours on hover and press.
     /// </summary>
