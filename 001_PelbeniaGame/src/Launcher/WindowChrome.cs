@@ -86,7 +86,7 @@ internal sealed partial class WindowChrome : Control
         _buttons.SetAnchorsPreset(LayoutPreset.TopRight);
         _buttons.GrowHorizontal = GrowDirection.Begin;
         AddChild(_buttons);
-        Setup(Minimize = new Button(), "subtract", "Minimise", LauncherTheme.SurfaceHover);
+        Setup(Minimize = new Button(), "subtract", Strings.T("launcher.window.minimise"), LauncherTheme.SurfaceHover);
         Setup(Maximize = new Button(), "maximize", Strings.T("launcher.window.maximise"), LauncherTheme.SurfaceHover);
         Setup(Close = new Button(), "dismiss", Strings.T("launcher.common.close"), LauncherTheme.CloseHover);
         Minimize.Pressed += () => DisplayServer.WindowSetMode(DisplayServer.WindowMode.Minimized);
