@@ -58,9 +58,15 @@ public partial class MotionBlurPass : CompositorEffect
     /// Each buffer's length must match the push-constant block of its shader. The offsets written
     /// in _RenderCallback and CaptureOpaqueDepth follow those std430 layouts.
     /// </summary>
-    private readonly byte[] _prePush, _tilePush, _blurPush, _copyPush, _capturePush;
+    private readonly byte[] _prePush = new byte[32], _tilePush = new byte[16], _blurPush = new byte[32], _copyPush = new byte[16], _capturePush = new byte[16];
     private static readonly byte[] NoPush = [];
-    private readonly ComputeUniformSet _captureSet, _captureMsSet, _preSet, _preMsSet, _tileXSet, _tileYSet, _neighborSet, _copySet, _blurSet;
+    private const RenderingDevice.UniformType Tex = RenderingDevice.UniformType.SamplerWithTexture, Img = RenderingDevice.UniformType.Image;
+    private readonly ComputeUniformSet _captureSet = new(Tex, Img), _captureMsSet = new(Tex, Img),
+        _preSet = new(Tex, Tex, Img, RenderingDevice.UniformType.UniformBuffer, Tex), _preMsSet = new(Tex, Tex, Img, RenderingDevice.UniformType.UniformBuffer, Tex),
+        _tileXSet = new(Tex, Img), _tileYSet = new(Tex, Img), _neighborSet = new(Tex, Img), _copySet = new(Img, Img), _blurSet = new(Img, Tex, Tex, Tex);
+
+    /// <summary>The depth capture is made here, since it needs its owner.</summary>
+    public MotionBlurPass() => _capture = new MotionBlurDepthCapture(this);
 
     /// <summary>The effect that captures the opaque stage's depth, which runs along with this one.</summary>
     public CompositorEffect DepthCapture => _capture;
