@@ -277,6 +277,11 @@ public partial class Main
             if (_player != null)
             {
                 loaded.Loader.AddView(new CreatureView(_player.Core, _player.Visual, "pause1"));
+                // The controlled creature's rebuilt body goes to the controller, which puts it in place.
+                loaded.Loader.CreatureVisualReplaced += (core, rebuilt) =>
+                {
+                    if (_player is { } player && ReferenceEquals(core, player.Core)) player.ReplaceVisual(rebuilt);
+                };
                 loaded.Loader.AddInteractable(_player.Core, _player.Visual);
                 UiRequests.AttachGameOver();
                 scope = Profiler.Scope("Load.Arrive");

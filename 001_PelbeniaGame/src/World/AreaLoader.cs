@@ -1291,8 +1291,9 @@ public sealed partial class AreaLoader
     private void AddToViews(CreatureView view)
     {
         _creatures.Add(view);
-        // The first view registered for a core is the one ViewOf returns.
-        _viewByCore.TryAdd(view.Core, view);
+        // The first view registered for a core is the one ViewOf returns, and the one that follows
+        // its equipment and appearance.
+        if (_viewByCore.TryAdd(view.Core, view)) view.Core.EquipmentChanged += FollowEquipment;
     }
 
     public CreatureView? ViewOf(GameObject? obj) =>
@@ -1300,7 +1301,11 @@ public sealed partial class AreaLoader
 
     public Creature? CreatureOf(GameObject? obj) => ViewOf(obj)?.Visual;
 
-    public void Unload() => _viewByCore.Clear();
+    public void Unload()
+    {
+        foreach (var view in _viewByCore.Values) view.Core.EquipmentChanged -= FollowEquipment;
+        _viewByCore.Clear();
+    }
 
     public event Action<CreatureView>? CreatureViewAdded;
 
@@ -1342,6 +1347,22 @@ public sealed partial class AreaLoader
         interactable.Rebind(visual);
         if (!core.Destroyed && BodyModel(core)?.ComputeRestBounds() is { } bounds)
             _byCollider[interactable.AddPickCollider(bounds.Item1, bounds.Item2).GetInstanceId()] = core;
+    }
+
+    /// <summary>Swaps a creature's head and hand items in place, or rebuilds its body over the old one when its
+    /// appearance changed.</summary>
+    private void FollowEquipment(CreatureObject core)
+    {
+        if (ViewOf(core) is not { } view || SwapWeapons(view.Visual, core)) return;
+        var old = view.Visual.Visual;
+        if (!GodotObject.IsInstanceValid(old) || CreateCreature(core, view.Visual) is not { } rebuilt) return;
+        view.Visual = rebuilt;
+        ReplaceCreatureVisual(core, rebuilt);
+        // The player's controller puts its rebuilt body in place itself; any other takes the old one's place here.
+        if (rebuilt.Visual.GetParent() != null) return;
+        old.GetParent()?.AddChild(rebuilt.Visual);
+        rebuilt.Visual.Name = old.Name;
+        old.QueueFree();
     }
 
     private Node3D? SpawnCreature(CreatureObject core, bool fromRest = true)
