@@ -117,6 +117,7 @@ namespace Pelbenia.Game
             AudioDelivery.BoostAudioThread();                                         // the mix callback on a realtime thread; no-op elsewhere
             SurroundRouting.Install();
             MasterLimiter.Install();
+            if (AudioLog.Requested) AudioLog.Start(this, () => _area?.ModuleName, () => _mixer);
             // Muting bus 0 silences all output for mute, screenshot and probe runs. It is skipped
             // when the peak meter is requested, which needs audible levels.
             if (AudioPeakMeter.Requested) AddChild(FrameOrder.Place(new AudioPeakMeter { Name = "AudioPeakMeter" }, 110));
@@ -287,10 +288,11 @@ namespace Pelbenia.Game
                          : _args.ContainsKey("chargen") ? StartCharacterCreationDirect
                          : (System.Action)(() => LoadBehindLoadScreen(_modules[index], null, null));
                 // The logos flag clears before the first run starts. When no startup movie plays,
-                // the first run starts at once.
+                // the first run starts at once; after played logos, AfterLogos sees to the pipeline
+                // queue first.
                 System.Action afterLogos = () => { _logosPlaying = false; firstRun(); };
                 _logosPlaying = true;
-                if (!PlayStartupMovies(afterLogos))
+                if (!PlayStartupMovies(() => AfterLogos(afterLogos)))
                     afterLogos();
             }
             PlayCommandLineMovies();

@@ -496,10 +496,10 @@ public sealed partial class GameWorld
     public void PlayMovieQueue()
     {
         var list = Movies.TakeQueue();
-        // A movie named "55" in the queue begins movie mode before playback and is passed on as
-        // evilEnding.
+        // A movie named "55" in the queue stops the dialog's ambient track, begins movie mode
+        // before playback and is passed on as evilEnding.
         bool evilEnding = list.Any(m => m.Name.Equals("55", StringComparison.OrdinalIgnoreCase));
-        if (evilEnding) Movies.BeginMovieMode();
+        if (evilEnding) { StopDialogAmbientTrackForMovie(); Movies.BeginMovieMode(); }
         PlayMoviesBlocking(list, evilEnding);
     }
 

@@ -311,6 +311,7 @@ public static class WorldFunctions
             if (w.Get(c.Caller) is not { Commandable: true } self || ScriptArgs.ObjectArg(w, c, 0) is not { } other)
                 return EngineResult.Void;
             self.Actions.AddLast(new StartConversationAction(c.GetString(1), other.Id, c.GetInt(4) != 0, c.GetInt(2) != 0, c.GetInt(3)));
+            w.NoteConversationQueued();
             for (int i = 5; i < Math.Min(c.ArgumentCount, 11); i++)
                 if (c.GetString(i) is { Length: > 0 } name) w.ConversationIgnoredObjects.Add(name);
             if (c.ArgumentCount > 11) w.ConversationUseLeader = c.GetInt(11) != 0;

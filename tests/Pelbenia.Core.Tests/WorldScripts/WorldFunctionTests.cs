@@ -2,6 +2,7 @@ using System.Numerics;
 using System.Text;
 using Pelbenia.Core.Formats.Gff;
 using Pelbenia.Core.Formats.Tlk;
+using Pelbenia.Core.Movies;
 using Pelbenia.Core.Tests.GameWorld;
 using Pelbenia.Core.World;
 using Xunit;
@@ -59,6 +60,9 @@ public sealed class WorldFunctionTests : IDisposable
         void DoSinglePlayerAutoSave();
         location GetLocation(object oObject);
         object CreateItemOnFloor(string sTemplate, location lLocation, int bUseAppearAnimation = FALSE);
+        object CreateObject(int nObjectType, string sTemplate, location lLocation, int bUseAppearAnimation = FALSE);
+        void QueueMovie(string sMovie, int bSkippable = TRUE);
+        void PlayMovieQueue(int bAllowSeparateSkips = TRUE);
         """;
 
     private readonly WorldFixture _fixture = new(NwScript);
@@ -220,6 +224,35 @@ public sealed class WorldFunctionTests : IDisposable
         Assert.IsType<StartConversationAction>(Assert.Single(_fixture.Player.Actions));
         Assert.Empty(npc.Actions);
         Assert.Equal(["guard"], _fixture.World.ConversationIgnoredObjects);
+    }
+
+    [Fact]
+    public void ActionStartConversation_ReleasesTheBodiesArrivingInItsScriptRun_BeforeAndAfterIt()
+    {
+        _fixture.AddFile("guard.utc", new GffFile("UTC ", new GffStruct(uint.MaxValue).Set("Tag", GffFieldType.String, "guard")).Write());
+
+        _fixture.Run("""
+            void main()
+            {
+                object oBefore = CreateObject(1, "guard", GetLocation(OBJECT_SELF));
+                ActionStartConversation(oBefore, "talk");
+                CreateObject(1, "guard", GetLocation(OBJECT_SELF));
+            }
+            """);
+
+        var world = _fixture.World;
+        Assert.Equal([false, false], [world.BodyHeld((CreatureObject)world.FindByTag("guard", 0)!), world.BodyHeld((CreatureObject)world.FindByTag("guard", 1)!)]);
+    }
+
+    [Fact]
+    public void PlayMovieQueue_WithTheEvilEnding_StopsTheDialogsAmbientTrack()
+    {
+        _fixture.World.Movies = new MovieQueue(name => name + ".bik");
+        _fixture.World.Conversations.DialogAmbientTrack = "mus_dialog";
+
+        _fixture.Run("void main() { QueueMovie(\"55\"); PlayMovieQueue(); }");
+
+        Assert.Equal("", _fixture.World.DialogAmbientTrack);
     }
 
     [Fact]
