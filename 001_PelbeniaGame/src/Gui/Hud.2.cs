@@ -207,7 +207,7 @@ public partial class Hud : Node, IHudPadSource
           label = _switchWeaponsLabels[(int) outcome] = PelbeniaStrings.Get(_world.Data.Install.Game,
             outcome switch
             {
-              WeaponSwapOutcome.Unequip => 48535u, WeaponSwapOutcome.Equip => 48534u, _ => 48536u
+              WeaponSwapOutcome.Equip => 48535u, WeaponSwapOutcome.Unequip => 48534u, _ => 48536u
             },
             id => _world.Data.Tlk.GetString((uint)id));
         }

@@ -421,7 +421,7 @@ public partial class Hud : Node, IHudPadSource
     {
         // Only entries that come from the bar and still fall within the current bar contents yield
         // an icon. A stale selection returns null.
-        if (PadSelection.Shown(column) is not { Source: HudPadSource.Default } shown
+        if (PadSelection.Shown(column) is not { Source: HudPadSource.SelfBox } shown
             || shown.Box >= _bar.Length || shown.Index >= _bar[shown.Box].Count)
             return null;
         return _bar[shown.Box][shown.Index].Icon;
