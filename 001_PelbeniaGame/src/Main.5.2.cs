@@ -222,6 +222,8 @@ public partial class Main
             };
 
             _mixer ??= LoadMixer();
+            // The shared mixer traces obstruction through this load's world, replacing the last one's.
+            _mixer.Obstruction.Trace = world.ComputeSoundObstruction;
             // Area audio is created only when the world has music. Otherwise _areaAudio keeps
             // whatever value it already had.
             if (world.Music is { } areaMusic)
@@ -283,6 +285,7 @@ public partial class Main
                     if (_player is { } player && ReferenceEquals(core, player.Core)) player.ReplaceVisual(rebuilt);
                 };
                 loaded.Loader.AddInteractable(_player.Core, _player.Visual);
+                world.PartyChanged += () => OnPartyChanged(world);
                 UiRequests.AttachGameOver();
                 scope = Profiler.Scope("Load.Arrive");
                 world.ArriveInModule(_player.Core, pendingLoad?.LeaderSlot);
@@ -443,5 +446,12 @@ public partial class Main
             _arrival.FinishLoad();
             UpdateArrival();
         }
+    }
+
+    /// <summary>Hands player control to the world's leader when a party change made another member leader.</summary>
+    private void OnPartyChanged(GameWorld world)
+    {
+        if (_player != null && world.Leader is { } leader && _area?.Loader.CreatureOf(leader) is { } body)
+            _player.TakeControl(body, leader);
     }
 }

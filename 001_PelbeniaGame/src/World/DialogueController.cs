@@ -1172,7 +1172,7 @@ public partial class DialogueController : Node
 		_pelbeniaView.Picked += OnReplyClicked;
 		// A resize lays out with zero delta, so the bars don't advance their slide.
 		_root.Resized += () => Layout(0);
-		_computer = new ComputerPanel { Name = "ComputerPanel" };
+		_computer = new ComputerPanel { Name = "ComputerPanel", Mixer = Mixer };
 		_computer.Initialize(_gui);
 		_computer.ReplyClicked += OnReplyClicked;
 		// The computer panel sits on the UI layer, not under _root, so hiding the conversation
