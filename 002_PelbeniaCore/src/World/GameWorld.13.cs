@@ -92,7 +92,7 @@ public sealed partial class GameWorld
                     member.Placed();
                 }
             }
-        RaiseFade(false, 0f, 0.75f, Vector3.Zero);
+        RaiseFade(true, 0f, 0.75f, Vector3.Zero);
         SetDevicesActive(false);
         HoldFadeIn();
         if (IsDowned(player))
@@ -219,7 +219,7 @@ public sealed partial class GameWorld
         if (!HoldFade) return;
         HoldFade = false;
         if (Trace) Log($"[trace] hold fade released at {Time:0.00} s");
-        RaiseFade(true, 0f, 1f, Vector3.Zero);
+        RaiseFade(false, 0f, 1f, Vector3.Zero);
     }
 
     public int ConversationsBegun

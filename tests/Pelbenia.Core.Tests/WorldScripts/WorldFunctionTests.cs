@@ -347,4 +347,17 @@ public sealed class WorldFunctionTests : IDisposable
         var item = Assert.IsType<ItemObject>(world.FindByTag("medpac"));
         Assert.Equal((true, new Vector3(3f, 4f, 0f), world.Area!.Id), (item.OnFloor, item.Position, item.AreaId));
     }
+
+    [Fact]
+    public void ClearingTheDialogState_ReleasesTheHeldFade_AsAFadeIn()
+    {
+        var world = _fixture.World;
+        var fades = new List<bool>();
+        world.Fade += (fadeOut, _, _, _) => fades.Add(fadeOut);
+        world.HoldFadeIn();
+
+        world.SetDialogState(false);
+
+        Assert.Equal([false], fades);
+    }
 }
