@@ -75,6 +75,7 @@ public partial class Main : Node3D
 		}
 		bool motion = passes.MotionBlur;
 		if (_scene.MotionBlur.Active != motion) _scene.MotionBlur.Active = motion;
+		_scene.SetBlurActive(feedback || motion);
 		// Idle motion-blur state is trimmed only outside mini-games, whether or not motion blur is
 		// on this frame.
 		if (world?.MiniGame == null) _scene.MotionBlur.TrimIdle(false);

@@ -83,8 +83,12 @@ public partial class AmbientOcclusionPass : CompositorEffect
     private bool _failed;
     private Rid _classBound;             // the class pass's output when there is one, else the occlusion (the blur's second binding)
     private int _maskFresh;              // this frame's capture bits (1 creature, 2 door, 4 placeable, 8 light sources): the render callback consumes and clears them
-    private readonly ComputeUniformSet _prepSet = new(), _prepMsSet = new(), _aoSet = new(), _classSet = new(), _blurSet = new(), _finalSet = new(),
-        _opaqueSet = new(), _opaqueMsSet = new(), _applySet = new(), _captureSet = new(), _captureSingleSet = new(), _objectCaptureSet = new();
+    private const RenderingDevice.UniformType Tex = RenderingDevice.UniformType.SamplerWithTexture, Img = RenderingDevice.UniformType.Image,
+        Ubo = RenderingDevice.UniformType.UniformBuffer;
+    private readonly ComputeUniformSet _prepSet = new(Tex, Img, Ubo, Img, Tex, Img), _prepMsSet = new(Tex, Img, Ubo, Img, Tex, Img),
+        _aoSet = new(Img, Img, Img, Img, Ubo), _classSet = new(Img, Img, Img, Img, Ubo), _blurSet = new(Img, Img, Img, Ubo),
+        _finalSet = new(Img, Img, Img, Ubo, Img, Img, Img, Img), _opaqueSet = new(Tex, Img, Ubo, Img), _opaqueMsSet = new(Tex, Tex, Ubo, Img),
+        _applySet = new(Img, Img, Img, Img), _captureSet = new(Tex, Img), _captureSingleSet = new(Tex, Img), _objectCaptureSet = new(Tex, Tex, Img);
     private readonly byte[] _prepPush = new byte[32], _aoPush = new byte[112], _blurPush = new byte[16], _capturePush = new byte[16];
 
     public float Strength { get; set; } = 0.25f;

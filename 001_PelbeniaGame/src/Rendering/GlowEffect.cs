@@ -30,8 +30,9 @@ public partial class GlowEffect : CompositorEffect
     private Rid _brightPipeline, _downPipeline, _blurPipeline, _compositePipeline;
     private bool _failed;
 
-    private readonly ComputeUniformSet _brightSet = new(), _down256Set = new(), _down128Set = new(),
-        _down64Set = new(), _blurSet = new(), _compositeSet = new();
+    private const RenderingDevice.UniformType Img = RenderingDevice.UniformType.Image;
+    private readonly ComputeUniformSet _brightSet = new(Img, Img, RenderingDevice.UniformType.StorageBuffer), _down256Set = new(Img, Img), _down128Set = new(Img, Img),
+        _down64Set = new(Img, Img), _blurSet = new(Img, Img), _compositeSet = new(Img, Img);
     /// <summary>
     /// Laid out as the shaders' std430 Params block: bytes 0 to 7 hold size, and bytes 8 to 11 hold
     /// pad.x, which the bright pass reads as the steady flag. The last four bytes stay zero.

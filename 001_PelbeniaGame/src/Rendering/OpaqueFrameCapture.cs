@@ -37,6 +37,8 @@ void main() {
 
     public static OpaqueFrameCapture Shared { get; } = new OpaqueFrameCapture();
 
+    public OpaqueFrameCapture() => EffectCallbackType = EffectCallbackTypeEnum.PreTransparent;
+
     /// <summary>
     /// The scene color before the transparent pass. Transparent materials sample it for
     /// refraction.

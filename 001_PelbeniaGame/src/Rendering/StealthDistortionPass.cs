@@ -52,7 +52,8 @@ public partial class StealthDistortionPass : CompositorEffect
     /// Uniform sets are cached per target texture and rebuilt by Get when the colour layer or copy
     /// changes.
     /// </summary>
-    private readonly ComputeUniformSet _copySet = new(), _distortSet = new();
+    private readonly ComputeUniformSet _copySet = new(RenderingDevice.UniformType.Image, RenderingDevice.UniformType.Image),
+        _distortSet = new(RenderingDevice.UniformType.Image, RenderingDevice.UniformType.Image, RenderingDevice.UniformType.StorageBuffer);
     /// <summary>
     /// Two ivec2 under std430: the size at offset 0 and padding at offset 8, matching Params in
     /// both shaders.

@@ -83,12 +83,13 @@ public partial class VideoEffectPass : CompositorEffect
     private const int ParamFloats = 48;
     private readonly float[] _data = new float[ParamFloats];
     private readonly byte[] _bytes = new byte[ParamFloats * 4];
-    private readonly ComputeUniformSet _set = new();
+    private const RenderingDevice.UniformType Img = RenderingDevice.UniformType.Image, Buf = RenderingDevice.UniformType.StorageBuffer;
+    private readonly ComputeUniformSet _set = new(Img, Buf);
     private readonly float[] _overlayPush = new float[12];
     private readonly byte[] _overlayPushBytes = new byte[12 * 4];
     private readonly byte[] _copyPushBytes = new byte[4 * 4];
-    private readonly ComputeUniformSet[] _copySets = [new(), new()];
-    private readonly ComputeUniformSet[] _overlaySets = [new(), new()];
+    private readonly ComputeUniformSet[] _copySets = [new(Img, Img), new(Img, Img)];
+    private readonly ComputeUniformSet[] _overlaySets = [new(Img, Img, Buf, Buf), new(Img, Img, Buf, Buf)];
 
     /// <summary>
     /// Hands the next render a 32×32 distortion map, one byte per texel, where 128 means no displacement.

@@ -133,6 +133,8 @@ public static partial class WaterReflection
             _under.AddChild(_underCamera);
             AddChild(_view);
             AddChild(_under);
+            PipelineViews.Register(_view, PipelineViews.WaterReflection);
+            PipelineViews.Register(_under, PipelineViews.WaterReflection);
         }
 
         public override void _Ready() => EnsureGlobals();
