@@ -386,7 +386,7 @@ public partial class Main : Node3D
                 _pendingCampaign = campaign;
                 plan = campaign.PendingLoad!;
             }
-            if (plan.Kind == SaveKind.Normal)
+            if (plan.Kind == SaveKind.PcAutosave)
             {
                 // Clearing PendingLoad marks the plan as consumed; the next scene takes its state
                 // from _pendingCampaign instead.

@@ -50,8 +50,8 @@ public partial class Main
         var keepRigs = _transitionPending; _transitionPending = false;
         RootView.Use();
         // The arrival tracker is replaced on every load. Passing progress != null tells it whether
-        // a caller reports progress, and the tick clock gives it timing.
-        _arrival = new ModuleArrival(new ArrivalOutput(this), progress != null, () => Environment.TickCount64);
+        // a caller reports progress, and the drawn-frame count walks its frame gates.
+        _arrival = new ModuleArrival(new ArrivalOutput(this), progress != null, () => (long)Engine.GetFramesDrawn());
         _worldStarted = false;
         _fade.Run = 0f;
         // With a progress callback, the screen stays fully black behind the loading display.

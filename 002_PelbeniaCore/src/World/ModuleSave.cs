@@ -72,7 +72,8 @@ public static class ModuleSave
         if (world.Player is { Destroyed: false } player)
             players.Add(PlayerEntry(world, player).Set("Mod_IsPrimaryPlr", GffFieldType.Byte, (byte)1));
         ifo.Set("Mod_PlayerList", GffFieldType.List, players);
-        ifo.Set("Mod_Effect_NxtId", GffFieldType.DWord64, (ulong)world.NextEffectId);
+        ifo.Set("Mod_Effect_NxtId", GffFieldType.DWord64, (ulong)world.NextEffectId)
+            .Set("Mod_IsSaveGame", GffFieldType.Byte, (byte)1);
         var time = world.ModuleClock.Snapshot(ModuleClock.WorldMs(world.Time));
         ifo.Set("Mod_StartYear", GffFieldType.DWord, (uint)time.Year).Set("Mod_StartMonth", GffFieldType.Byte, (byte)time.Month)
             .Set("Mod_StartDay", GffFieldType.Byte, (byte)time.Day).Set("Mod_StartHour", GffFieldType.Byte, (byte)time.Hour)
@@ -91,7 +92,9 @@ public static class ModuleSave
         }
         foreach (var (list, entries) in lists)
             git.Set(list, GffFieldType.List, entries);
-        git.Set("SWVarTable", GffFieldType.Struct, Locals(area));
+        git.Set("SWVarTable", GffFieldType.Struct, Locals(area))
+            .Set("CurrentWeather", GffFieldType.Byte, world.Weather.CurrentWeather)
+            .Set("WeatherStarted", GffFieldType.Byte, world.Weather.WeatherStarted ? (byte)1 : (byte)0);
 
         var areaName = area.TemplateResRef;
         var sav = ErfWriter.Write("SAV ",
@@ -406,10 +409,11 @@ public static class ModuleSave
 
     // ---------- restoring ----------
 
-    /// <summary>Opens a module restore: the world starts with its exact objects, and the module's locals come back from the IFO.</summary>
+    /// <summary>Opens a module restore: the world starts with its exact objects, and the module's locals and effect-id counter come back from the IFO.</summary>
     public static void BeginRestore(GameWorld world, GffStruct ifo)
     {
         world.RestoredFromSave = true;
+        world.RaiseNextEffectId(ifo.GetInteger("Mod_Effect_NxtId"));
         Locals(world.Module, ifo);
     }
 

@@ -304,6 +304,8 @@ public static class SaveGameWriter
     private static GffStruct Info(GameWorld world, string lastModule, string name, PcAutosaveTransition? autosave, int number)
     {
         var campaign = world.Campaign;
+        // An autosave (number 1) restarts the ten-minute timer: its played time is the last autosave's.
+        if (number == 1) Autosave.SetElapsed(campaign, 0);
         var portraits = new[] { world.Player }.Concat(campaign.Party.Members.Select(world.NpcObject))
             .Select(c => c is null ? "" : ObjectAppearance.PortraitTexture(world.Data, c) ?? "").Take(3).ToList();
         while (portraits.Count < 3) portraits.Add("");

@@ -73,6 +73,49 @@ public class ModuleSaveTests
         }
     }
 
+    /// <summary>An autosave (number 1) restarts the ten-minute timer, and its info records its own played time as the last autosave.</summary>
+    [Fact]
+    public void AnAutosave_RestartsTheTimer_AndRecordsItsPlayedTime()
+    {
+        using var fixture = new WorldFixture(files: new Dictionary<string, byte[]> { ["dialog.tlk"] = TlkFile.Write(0, []) });
+        var campaign = fixture.World.Campaign;
+        campaign.PlayedSeconds = 1300;
+        campaign.LastAutosavePlayedSeconds = 300;
+
+        var files = SaveGameWriter.Build(fixture.World, "m01", "", timestamp: DateTime.Now, number: 1).Files;
+
+        Assert.False(Autosave.Due(campaign));
+        Assert.Equal(1300, GffFile.Read(files["savenfo.res"]).Root.GetInt(Autosave.LastAutosaveLabel));
+    }
+
+    /// <summary>A module's save carries its weather and effect-id counter; a world rebuilt from it
+    /// restores the weather and raises its counter to the saved one.</summary>
+    [Fact]
+    public void AModuleSave_CarriesTheWeatherAndEffectIds_AndTheRestoreTakesThem()
+    {
+        var files = new Dictionary<string, byte[]>
+        {
+            ["dialog.tlk"] = TlkFile.Write(0, []),
+            ["ambientmusic.2da"] = "2DA V2.0\n\nresource\n"u8.ToArray(),
+            ["ambientsound.2da"] = "2DA V2.0\n\nresource\n"u8.ToArray(),
+        };
+        var module = new ModuleInfo { AreaName = "m01aa", EntryPosition = Vector3.Zero, EntryDirection = Vector2.UnitY };
+        using var before = new WorldFixture(files: files);
+        AreaPopulator.Populate(before.World, module, new GffFile("IFO ", new GffStruct(uint.MaxValue)),
+            new GffFile("ARE ", new GffStruct(uint.MaxValue).Set("ChanceRain", GffFieldType.Int, 100)),
+            GitFile.Read(new GffFile("GIT ", new GffStruct(uint.MaxValue))));
+        before.World.Update(0.1f);
+        for (int i = 0; i < 5; i++) before.World.PlayVisualAt(before.Player.Position, 0);
+        var saved = ModuleSave.Write(before.World, "m01")!;
+
+        using var after = new WorldFixture(files: files);
+        AreaPopulator.Populate(after.World, module, saved.Ifo, new GffFile("ARE ", new GffStruct(uint.MaxValue)),
+            GitFile.Read(saved.Git), saved);
+
+        Assert.Equal((AreaWeather.Rain, true), (after.World.Weather.CurrentWeather, after.World.Weather.WeatherStarted));
+        Assert.Equal(before.World.NextEffectId, after.World.NextEffectId);
+    }
+
     /// <summary>Two loaded stacks of a chest merge while its area loads; the module's acquire event
     /// waits for the module's start and runs (twice for the merge) before its load event.</summary>
     [Fact]
