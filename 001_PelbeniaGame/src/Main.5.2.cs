@@ -171,7 +171,8 @@ public partial class Main
             AnimatedModel.TraceLook = world.TraceFollowers;
             world.Rumble = SessionRumble(world.Trace);
             world.Autosave = _autosave;
-            world.PauseChanged += () => _ui!.Visible = true;
+            // The mixer's Paused and Menu modes follow the world's pause flags.
+            world.PauseChanged += () => { _ui!.Visible = true; _mixer?.Modes.Follow(world.PausedBy); };
             world.UiSound += PlayUiSound;
             world.Movies = _movies;
             world.StatusSummary = _notifications;

@@ -452,13 +452,14 @@ public static class CombatRules
     /// a sneak swing's sneak attack dice and the fury bonus. A real hit (<paramref name="isTarget"/>)
     /// adds the attacker's damage effects (an equipped weapon's enhancement comes in as one). The
     /// total is scaled by the attacker's autobalance, at least 1; a real hit on a creature then goes
-    /// through its damage immunity, resistance and reduction (the weapon's enhancement its power).
+    /// through its damage immunity, resistance and reduction (the weapon's enhancement its power),
+    /// except a bolt the target sends back (<paramref name="sentBack"/>), which the shooter's soak meets.
     /// The feedback, breakdown (the damage by type, slot 14 the total) and parts are filled when given.
     /// </summary>
     public static int RollDamage(GameWorld world, CreatureObject attacker, bool offHand, bool critical, int feat,
         GameObject? target, bool earnsCombatStateFeats = true, List<HitFeedbackLine>? feedback = null,
         int[]? breakdown = null, DamageBonusParts? parts = null, bool cdgSwing = false, bool? isRanged = null,
-        bool sneakSwing = false, bool isTarget = true)
+        bool sneakSwing = false, bool isTarget = true, bool sentBack = false)
     {
         var weapon = HandAttackWeapon(world, attacker, offHand);
         bool ranged = isRanged ?? IsRangedItem(world, weapon);
@@ -489,7 +490,7 @@ public static class CombatRules
             parts.SneakAttack = sneak;
             parts.MiscEffect = misc;
         }
-        if (isTarget && target is CreatureObject defender)
+        if (isTarget && !sentBack && target is CreatureObject defender)
         {
             total = world.DoDamageImmunity(defender, attacker, total, type, false, feedback);
             total = world.DoDamageResistance(defender, attacker, total, type, false, feedback, feat, parts);

@@ -137,7 +137,7 @@ public sealed partial class GameWorld
 
                         damage = CombatRules.RollDamage(this, attacker, swingOffHand, attackRoll.Result == 2,
                             feats.Second, target, false, damageLines, speechTree, damageParts, false, null,
-                            sneakRecord);
+                            sneakRecord, sentBack: attackRoll.Result == 9);
 
                         if (target is CreatureObject creature)
                         {
