@@ -246,7 +246,10 @@ public static class ForcePowers
         var caller = world.Get(c.Caller);
         // A fake cast is ordered for any caller; OrderFakeCast keeps those it can cast for.
         if (fake)
-        { if (caller != null) world.OrderFakeCast(caller, spell, target, point, path); }
+        {
+            if (caller != null)
+                world.OrderFakeCast(caller, spell, target, point, path);
+        }
         // Argument 3 is passed as a flag and argument 2 as the class slot.
         else if (caller is CreatureObject cr)
             world.OrderCastSpell(cr, spell, target, point, c.GetInt(3) != 0, c.GetInt(2), domain, path, instant);

@@ -78,8 +78,8 @@ public readonly record struct CombatQueueEntry(CombatQueueKind Kind,
         /// <summary>
         /// Every field defaults to 0, so unset parts add nothing.
         /// </summary>
-        public int Roll { get; set; }
         public int Strength { get; set; }
+        public int Roll { get; set; }
         public int Specialization { get; set; }
         public int Bonus { get; set; }
         public int SneakAttack { get; set; }

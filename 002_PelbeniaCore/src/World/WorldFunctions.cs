@@ -355,8 +355,8 @@ public static class WorldFunctions
         // The target, then the perceiver: its perception list as it stands.
         r.Register("GetObjectSeen", c => ScriptArgs.Bool(ScriptArgs.CreatureArg(w, c, 1) is { } perceiver
             && ScriptArgs.ObjectArg(w, c, 0) is { } o && GameWorld.SeenBy(perceiver, o)));
-        r.Register("GetObjectHeard", c =>
-            ScriptArgs.Bool(ScriptArgs.CreatureArg(w, c, 1)?.Perception.GetValueOrDefault(c.GetObject(0)).Heard == true));
+        r.Register("GetObjectHeard", c => ScriptArgs.Bool(ScriptArgs.CreatureArg(w, c, 1) is { } perceiver
+            && ScriptArgs.ObjectArg(w, c, 0) is { } o && perceiver.Perception.GetValueOrDefault(o.Id).Heard));
         r.Register("GetModuleItemAcquired", _ => ScriptArgs.LiveObject(w.Get(w.CurrentEvent.ItemAcquired)));
         r.Register("GetModuleItemAcquiredFrom", _ => ScriptArgs.LiveObject(w.Get(w.CurrentEvent.ItemAcquiredFrom)));
         r.Register("GetModuleItemLost", _ => ScriptArgs.LiveObject(w.Get(w.CurrentEvent.ItemLost)));

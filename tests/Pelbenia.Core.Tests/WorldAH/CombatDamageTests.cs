@@ -66,6 +66,8 @@ public sealed class CombatDamageTests : IDisposable
 
         _fixture.Run("void main() { ApplyEffectToObject(DURATION_TYPE_PERMANENT, EffectDamageResistance(4, 2), OBJECT_SELF); }", enemy.Id);
         Assert.Equal(3, CombatRules.RollDamage(_fixture.World, player, false, false, -1, enemy));
+        // A bolt the enemy sends back meets the shooter's soak later, not the enemy's.
+        Assert.Equal(5, CombatRules.RollDamage(_fixture.World, player, false, false, -1, enemy, sentBack: true));
     }
 
     [Fact]
