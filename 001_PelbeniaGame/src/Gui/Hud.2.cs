@@ -50,6 +50,12 @@ public partial class Hud : Node, IHudPadSource
 
   internal void PortraitClicked(int slot)
   {
+    // A held medical item goes to the member whose portrait is picked.
+    if (_world.MedicalPick.Pending && _world.Leader is { } leader && MemberAt(slot) is { } target)
+    {
+      _world.MedicalPick.Pick(leader, target);
+      return;
+    }
     var member = MemberInSlot(slot);
     // Member index 0 opens the leader menu instead of taking control of that member.
     if (member == 0)
