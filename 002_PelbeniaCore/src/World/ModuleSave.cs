@@ -459,7 +459,7 @@ public static class ModuleSave
     {
         Locals(obj, s);
         RestoreEffects(world, obj, s);
-        if (actions) RestoreActions(obj, s);
+        if (actions) RestoreActions(world, obj, s);
         if (!moduleObject && (uint)s.GetInteger("BrObjectId", s.GetInteger("ObjectId")) is var savedId
             && savedId != 0 && savedId != obj.Id)
             (world.SavedIdRemap ??= [])[savedId] = obj;
@@ -500,13 +500,17 @@ public static class ModuleSave
         world.RestoreEffects(obj, carried, true);
     }
 
-    /// <summary>The saved queue, each node kept as it was read until it is resolved.</summary>
-    private static void RestoreActions(GameObject obj, GffStruct s)
+    /// <summary>The saved queue: a DoCommand whose situation reads back runs its closure again; every
+    /// other node is kept as it was read until it is resolved.</summary>
+    private static void RestoreActions(GameWorld world, GameObject obj, GffStruct s)
     {
         foreach (var entry in s.GetList("ActionList"))
         {
             var node = SavedAction.Read(entry);
-            obj.Actions.AddLast(new UnresolvedAction(node) { GroupId = node.Group, Saved = node });
+            obj.Actions.AddLast(node.ActionId == 37 && node.Situation(0) is { } situation
+                && ScriptSituations.Read(world, situation, obj.Id) is { } closure
+                ? new DoCommandAction(closure) { GroupId = node.Group, Saved = node }
+                : new UnresolvedAction(node) { GroupId = node.Group, Saved = node });
         }
     }
 
@@ -518,13 +522,13 @@ public static class ModuleSave
     {
         if (world.DeferredPlayerActions is not var (player, s)) return;
         world.DeferredPlayerActions = null;
-        if (!player.Destroyed) RestoreActions(player, s);
+        if (!player.Destroyed) RestoreActions(world, player, s);
     }
 
     /// <summary>A party member's saved queue, put back once the member stands.</summary>
     public static void RestorePartyMemberActions(GameWorld world, CreatureObject member, GffStruct saved, string source, string note)
     {
-        RestoreActions(member, saved);
+        RestoreActions(world, member, saved);
         if (saved.GetList("ActionList").Count > 0)
             world.RestoreReport.Add($"{source}: {saved.GetList("ActionList").Count} actions {note}");
     }

@@ -155,4 +155,38 @@ public class ModuleSaveTests
 
         Assert.Equal(["acq", "acq", "load"], Runs());
     }
+
+    /// <summary>A creature's queued ActionDoCommand is saved with its module and, restored, still
+    /// runs its command.</summary>
+    [Fact]
+    public void AQueuedDoCommand_IsSavedAndRestored_AndStillRuns()
+    {
+        const string nwScript = """
+            int TRUE = 1;
+            void ActionDoCommand(action aActionToDo);
+            void SetLocalBoolean(object oObject, int nIndex, int nValue);
+            """;
+        var files = new Dictionary<string, byte[]>
+        {
+            ["guard.utc"] = new GffFile("UTC ", new GffStruct(uint.MaxValue).Set("Tag", GffFieldType.String, "guard")).Write(),
+            ["dialog.tlk"] = TlkFile.Write(0, []),
+            ["ambientmusic.2da"] = "2DA V2.0\n\nresource\n"u8.ToArray(),
+            ["ambientsound.2da"] = "2DA V2.0\n\nresource\n"u8.ToArray(),
+        };
+        var module = new ModuleInfo { AreaName = "m01aa", EntryPosition = Vector3.Zero, EntryDirection = Vector2.UnitY };
+        var git = new GffStruct(uint.MaxValue).Set("Creature List", GffFieldType.List, new GffList([new GffStruct(4)
+            .Set("TemplateResRef", GffFieldType.ResRef, "guard").Set("XPosition", GffFieldType.Float, 2f)]));
+        using var before = new WorldFixture(nwScript, files);
+        AreaPopulator.Populate(before.World, module, new GffFile("IFO ", new GffStruct(uint.MaxValue)),
+            new GffFile("ARE ", new GffStruct(uint.MaxValue)), GitFile.Read(new GffFile("GIT ", git)));
+        before.Run("void main() { ActionDoCommand(SetLocalBoolean(OBJECT_SELF, 5, TRUE)); }", before.World.FindByTag("guard", 0)!.Id);
+        var saved = ModuleSave.Write(before.World, "m01")!;
+
+        using var after = new WorldFixture(nwScript, files);
+        AreaPopulator.Populate(after.World, module, saved.Ifo, new GffFile("ARE ", new GffStruct(uint.MaxValue)),
+            GitFile.Read(saved.Git), saved);
+        after.World.Update(0.1f);
+
+        Assert.True(after.World.FindByTag("guard", 0)!.LocalBooleans.GetValueOrDefault(5));
+    }
 }
