@@ -79,14 +79,16 @@ public sealed class ModCatalog
     }
 
     /// <summary>The mods the settings turn on, in the order they load: the base mods by rank, the
-    /// shipped mods that are on, then the rest in the load order.</summary>
+    /// shipped mods that are on, then the rest in the load order; each with the submods the
+    /// settings chose for it.</summary>
     public IReadOnlyList<Mod> Active(ModSettings settings)
     {
         var order = settings.LoadOrder.Where(ModLoadHints.IsBase).OrderBy(id => ModLoadHints.Rank(id))
             .Select(Find).OfType<ModEntry>()
             .Concat(Entries.Where(e => e.Shipped && ModChoices.IsOn(settings, e)))
             .Concat(settings.LoadOrder.Where(id => !ModLoadHints.IsBase(id)).Select(Find).OfType<ModEntry>().Where(e => !e.Shipped));
-        return order.Where(e => e.Mod is not null).Select(e => e.Mod!).Distinct().ToList();
+        return order.Where(e => e.Mod is not null).Select(e => e.Mod!).Distinct()
+            .Select(m => settings.Submods.TryGetValue(m.Id, out var chosen) ? m with { ChosenSubmods = chosen } : m).ToList();
 
         ModEntry? Find(string id) => Entries.FirstOrDefault(e => e.Id == id);
     }

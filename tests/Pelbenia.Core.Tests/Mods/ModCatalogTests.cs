@@ -50,6 +50,16 @@ public sealed class ModCatalogTests : IDisposable {
     }
 
     [Fact]
+    public void TheRunTakesTheSubmodsTheSettingsChose() {
+        var player = Folder("player");
+        Write(player, "base");
+        var catalog = ModCatalog.Load(null, player, GameKind.K1);
+        var settings = new ModSettings { LoadOrder = ["base"], Submods = new Dictionary<string, IReadOnlyList<string>> { ["base"] = ["hd"] } };
+
+        Assert.Equal(["hd"], catalog.Active(settings).Single().ChosenSubmods);
+    }
+
+    [Fact]
     public void TheSameIdTwiceIsAProblem_NotASecondMod() {
         var shipped = Folder("shipped");
         var player = Folder("player");
