@@ -17,14 +17,14 @@ public sealed partial class MaterialFactory
         /// Record struct equality compares every property, so two materials share a cache entry
         /// only when all these fields match.
         /// </summary>
-        public string MaterialTxi { get; init; }
-        public TextureWrap UvWrap { get; init; }
-        public bool IslandHold { get; init; }
-        public ObjectShadingScope Shading { get; init; }
-        public CoreVec3? Tint { get; init; }
-        public ObjectFieldKind Field { get; init; }
-        public ObjectFieldClass FieldClass { get; init; }
-        public bool SolidFootprint { get; init; }
+        public string MaterialTxi { get; init; } = MaterialTxi;
+        public TextureWrap UvWrap { get; init; } = UvWrap;
+        public bool IslandHold { get; init; } = IslandHold;
+        public ObjectShadingScope Shading { get; init; } = Shading;
+        public CoreVec3? Tint { get; init; } = Tint;
+        public ObjectFieldKind Field { get; init; } = Field;
+        public ObjectFieldClass FieldClass { get; init; } = FieldClass;
+        public bool SolidFootprint { get; init; } = SolidFootprint;
     }
 
     private readonly record struct UvScroll(ShaderMaterial Material, CoreVec2 Direction, float Jitter, float JitterSpeed);
