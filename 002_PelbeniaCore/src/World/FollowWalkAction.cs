@@ -11,8 +11,8 @@ namespace Pelbenia.Core.World;
 public sealed class FollowWalkAction : CreatureAction
 {
     /// <summary>
-    /// Seconds of walking fed to the follow position check as elapsed time; this class never
-    /// compares against it itself.
+    /// Seconds the follower's move may walk before it gives up (the move's deadline); this class
+    /// never compares against it itself.
     /// </summary>
     public const float Timeout = 30f;
 
