@@ -5,7 +5,7 @@ using Pelbenia.Core.Mods;
 using Pelbenia.Core.Resources;
 using Pelbenia.Core.Scripting.Compiler;
 using Pelbenia.Core.World;
-using Pelbenia.Core.Tests.GameWorld;
+using Pelbenia.Core.Tests.World;
 using Xunit;
 
 namespace Pelbenia.Core.Tests.Mods;
