@@ -3,7 +3,7 @@ using System.Text;
 using Pelbenia.Core.Formats.Ssf;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.FormatsIO;
+namespace Pelbenia.Core.Tests.Formats;
 
 public class SsfFileTests {
     [Fact]

@@ -3,7 +3,7 @@ using Pelbenia.Core.Formats.Bink;
 using Pelbenia.Core.Movies;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.FormatsIO;
+namespace Pelbenia.Core.Tests.Formats;
 
 public sealed class BinkMovieTests : IDisposable
 {

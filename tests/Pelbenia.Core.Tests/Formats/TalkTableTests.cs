@@ -1,7 +1,7 @@
 using Pelbenia.Core.Formats.Tlk;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.FormatsIO;
+namespace Pelbenia.Core.Tests.Formats;
 
 public class TalkTableTests
 {

@@ -2,7 +2,7 @@ using Pelbenia.Core.Formats.Gui;
 using Xunit;
 using Box = Pelbenia.Core.Formats.Gui.BackdropSlotCover.Box;
 
-namespace Pelbenia.Core.Tests.Gui;
+namespace Pelbenia.Core.Tests.Formats;
 
 /// <summary>Painting button plates out of a backdrop, and a donor's band laid over a frame.</summary>
 public sealed class BackdropTests

@@ -6,7 +6,7 @@ using Pelbenia.Core.Formats.Rim;
 using Pelbenia.Core.Resources;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.FormatsIO;
+namespace Pelbenia.Core.Tests.Formats;
 
 public sealed class ContainerTests : IDisposable
 {

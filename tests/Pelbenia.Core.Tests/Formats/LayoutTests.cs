@@ -2,7 +2,7 @@ using System.Numerics;
 using Pelbenia.Core.Formats.Layout;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.FormatsIO;
+namespace Pelbenia.Core.Tests.Formats;
 
 public class LayoutTests
 {

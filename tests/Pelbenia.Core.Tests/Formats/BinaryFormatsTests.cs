@@ -7,7 +7,7 @@ using Pelbenia.Core.Formats.Textures;
 using Pelbenia.Core.Formats.Walkmesh;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.FormatsIO;
+namespace Pelbenia.Core.Tests.Formats;
 
 public class BinaryFormatsTests
 {

@@ -7,7 +7,7 @@ using Pelbenia.Core.Formats.Walkmesh;
 using Pelbenia.Core.Game;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.FormatsIO;
+namespace Pelbenia.Core.Tests.Formats;
 
 public class GffFormatsTests
 {

@@ -4,7 +4,7 @@ using Pelbenia.Core.Formats.Audio;
 using Pelbenia.Core.Formats.Bink;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.FormatsIO;
+namespace Pelbenia.Core.Tests.Formats;
 
 public class AudioFileTests
 {
