@@ -5,7 +5,7 @@ using Pelbenia.Core.Formats.Bif;
 using Pelbenia.Core.IO;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.FormatsIO;
+namespace Pelbenia.Core.Tests.IO;
 
 public sealed class ArchiveTests : IDisposable
 {

@@ -2,7 +2,7 @@ using System.Text;
 using Pelbenia.Core.IO;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.FormatsIO;
+namespace Pelbenia.Core.Tests.IO;
 
 public class TextCodePageTests
 {
