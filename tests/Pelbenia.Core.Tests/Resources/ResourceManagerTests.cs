@@ -2,7 +2,7 @@ using Pelbenia.Core.Formats.Erf;
 using Pelbenia.Core.Resources;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.FormatsIO;
+namespace Pelbenia.Core.Tests.Resources;
 
 public sealed class ResourceManagerTests : IDisposable
 {
