@@ -80,7 +80,7 @@ public sealed class RecommendedModsTests : IDisposable {
         var archive = new Archive(stream.ToArray());
 
         var wrong = await Download(pinned with { TreeHash = "sha256:00" }, install, Mods, archive);
-        Assert.Equal((false, Localization.Strings.T("launcher.recommended.hash_mismatch", pinned.Title)), (wrong.Ok, wrong.Message));
+        Assert.Equal((false, Pelbenia.Core.Localization.Strings.T("launcher.recommended.hash_mismatch", pinned.Title)), (wrong.Ok, wrong.Message));
         Assert.False(Directory.Exists(Mods));
 
         var right = await Download(pinned, install, Mods, archive);

@@ -1,7 +1,7 @@
 using Pelbenia.Core.Localization;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.FormatsIO;
+namespace Pelbenia.Core.Tests.Localization;
 
 public class StringCatalogTests
 {

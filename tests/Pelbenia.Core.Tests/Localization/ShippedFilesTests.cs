@@ -3,7 +3,7 @@ using Pelbenia.Core.Localization;
 using Pelbenia.Core.Ui;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.FormatsIO;
+namespace Pelbenia.Core.Tests.Localization;
 
 public class ShippedFilesTests
 {
