@@ -4,7 +4,7 @@ using Pelbenia.Core.Game;
 using Pelbenia.Core.Movies;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.AudioScene;
+namespace Pelbenia.Core.Tests.Audio;
 
 public class SoundVoicesTests {
     static SoundVoices Voices(int maxGui = 255, bool interrupt = true) => new SoundMixer(groups: new Dictionary<SoundGroup, SoundGroupInfo> {

@@ -3,7 +3,7 @@ using Pelbenia.Core.Audio;
 using Pelbenia.Core.Game;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.AudioScene;
+namespace Pelbenia.Core.Tests.Audio;
 
 public class SpeakerSetupRulesTests {
     [Fact]
