@@ -2,7 +2,7 @@ using System.Numerics;
 using Pelbenia.Core.Lighting;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.GameRoot;
+namespace Pelbenia.Core.Tests.Lighting;
 
 /// <summary>A creature's light as the console's view read evaluates it (DevHost.ViewCreatureLight).</summary>
 public class CreatureLightReadTests

@@ -8,7 +8,7 @@ using Pelbenia.Core.Lighting;
 using Pelbenia.Core.Scene;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.AudioScene;
+namespace Pelbenia.Core.Tests.Lighting;
 
 public class MeshShadingTests {
     [Fact]
