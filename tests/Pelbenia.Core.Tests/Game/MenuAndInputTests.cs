@@ -4,7 +4,7 @@ using Pelbenia.Core.Input;
 using Pelbenia.Core.Ui;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.GameUi;
+namespace Pelbenia.Core.Tests.Game;
 
 public class MenuAndInputTests
 {

@@ -2,7 +2,7 @@ using System.Numerics;
 using Pelbenia.Core.Game;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.GameAudioWorld;
+namespace Pelbenia.Core.Tests.Game;
 
 public class DeathCameraTests {
     sealed class Wall(float y) : ICameraWallCast {

@@ -1,7 +1,7 @@
 using Pelbenia.Core.Game;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.GameUi;
+namespace Pelbenia.Core.Tests.Game;
 
 public sealed class OptionsTests : IDisposable
 {
