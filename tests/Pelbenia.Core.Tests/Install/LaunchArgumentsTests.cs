@@ -2,7 +2,7 @@ using Pelbenia.Core.Game;
 using Pelbenia.Core.Install;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.GameRoot;
+namespace Pelbenia.Core.Tests.Install;
 
 /// <summary>The command line the launcher's Play starts the game with (Main.PlayFromLauncher).</summary>
 public class LaunchArgumentsTests

@@ -5,7 +5,7 @@ using Pelbenia.Core.Mods;
 using Pelbenia.Core.Resources;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.WorldSZ;
+namespace Pelbenia.Core.Tests.Install;
 
 public class KnownPatchesTests : IDisposable
 {
