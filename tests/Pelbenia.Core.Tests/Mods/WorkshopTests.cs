@@ -6,7 +6,7 @@ using Pelbenia.Core.Mods;
 using Pelbenia.Core.Mods.Workshop;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.ModsWorkshop;
+namespace Pelbenia.Core.Tests.Mods;
 
 public sealed class WorkshopTests : IDisposable {
     private readonly string _steam = Directory.CreateTempSubdirectory("pelbenia-steam-").FullName;
