@@ -4,7 +4,7 @@ using Pelbenia.Core.Formats.Fonts;
 using Pelbenia.Core.Formats.Pe;
 using Xunit;
 
-namespace Pelbenia.Core.Tests.FormatsIO;
+namespace Pelbenia.Core.Tests.Formats;
 
 public class CursorAndFontTests
 {
