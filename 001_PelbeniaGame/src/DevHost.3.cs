@@ -124,7 +124,7 @@ internal sealed partial class DevHost
         var tone = At(normal, System.Numerics.Vector3.One, toneLevel);
         var toneBack = At(-normal, System.Numerics.Vector3.One, toneLevel);
         var meshes = new System.Text.StringBuilder();
-        foreach (var m in ((Godot.Node)visual).FindChildren("*", "MeshInstance3D", true, false).OfType<Godot.MeshInstance3D>())
+        foreach (var m in visual.FindChildren("*", "MeshInstance3D", true, false).OfType<Godot.MeshInstance3D>())
         {
             var mesh = m.Mesh;
             if (mesh == null || mesh.GetSurfaceCount() == 0)
@@ -145,7 +145,7 @@ internal sealed partial class DevHost
             var factors = new System.Text.StringBuilder();
             // This walk repeats the one above, but it keeps only object-field meshes, since only
             // those carry a factor.
-            foreach (var m in ((Godot.Node)visual).FindChildren("*", "MeshInstance3D", true, false).OfType<Godot.MeshInstance3D>())
+            foreach (var m in visual.FindChildren("*", "MeshInstance3D", true, false).OfType<Godot.MeshInstance3D>())
             {
                 var mesh = m.Mesh;
                 if (mesh == null || mesh.GetSurfaceCount() == 0)
@@ -214,7 +214,7 @@ internal sealed partial class DevHost
         if (area == null)
             return "";
         foreach (var creature in area.Creatures)
-            if (ReferenceEquals(creature.Core, (object)obj) && Godot.GodotObject.IsInstanceValid(creature.Visual.Visual))
+            if (ReferenceEquals(creature.Core, obj) && Godot.GodotObject.IsInstanceValid(creature.Visual.Visual))
                 return area.Lighting.HeldCreaturesOnly(creature.Visual.Visual)?.ToString(CultureInfo.InvariantCulture) ?? "";
         return "";
     }
@@ -482,7 +482,7 @@ internal sealed partial class DevHost
         for (var i = 0; i < args; i++)
             if (!int.TryParse(c.Arg(i), NumberStyles.Integer, inv, out n[i]))
                 throw c.Usage();
-        var img = ((Godot.Texture2D)_main.GetViewport().GetTexture()).GetImage();
+        var img = _main.GetViewport().GetTexture().GetImage();
         float Mean(int x0, int y0, int w, int h)
         {
             double l = 0;

@@ -337,10 +337,10 @@ internal sealed partial class DevHost
 										+ "," + restZ.Z.ToString("0.00", CultureInfo.InvariantCulture));
 									// Every node held by a bone attachment on this bone: its position and Z axis
 									// in the skeleton's space.
-									foreach (var attach in ((Node)boneView.Skeleton).GetChildren().OfType<BoneAttachment3D>())
+									foreach (var attach in boneView.Skeleton.GetChildren().OfType<BoneAttachment3D>())
 									{
 										if (attach.BoneIdx != boneIndex) continue;
-										foreach (var held in ((Node)attach).GetChildren().OfType<Node3D>())
+										foreach (var held in attach.GetChildren().OfType<Node3D>())
 										{
 											var heldAxis = skeletonInverse.Basis * held.GlobalBasis * Vector3.Back;
 											var heldTip = skeletonInverse * held.GlobalPosition;

@@ -126,7 +126,7 @@ public sealed class GodotKeys
         if (name.Length == 1 && name[0] is >= 'A' and <= 'Z')
             return ((Key)((int)Key.A + (name[0] - 'A')), Unspecified);
         if (name.Length == 1 && char.IsAsciiDigit(name[0]))
-            return ((Key)(Key.Key0 + (name[0] - '0')), Unspecified);
+            return (Key.Key0 + (name[0] - '0'), Unspecified);
         // "NUMPAD7" is seven characters long, and its digit at index 6 gives Key.Kp0 + 7.
         if (name.StartsWith("NUMPAD", StringComparison.Ordinal) && name.Length == 7 && char.IsDigit(name[6]))
             return ((Key)((int)Key.Kp0 + (name[6] - '0')), Unspecified);

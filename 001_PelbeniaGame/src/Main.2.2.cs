@@ -286,7 +286,7 @@ namespace Pelbenia.Game
             {
                 System.Action firstRun = WantsMainMenu ? ShowMainMenu // -- --mainmenu / brotkor.ini MainMenu=1
                          : _args.ContainsKey("chargen") ? StartCharacterCreationDirect
-                         : (System.Action)(() => LoadBehindLoadScreen(_modules[index], null, null));
+                         : () => LoadBehindLoadScreen(_modules[index], null, null);
                 // The logos flag clears before the first run starts. When no startup movie plays,
                 // the first run starts at once; after played logos, AfterLogos sees to the pipeline
                 // queue first.

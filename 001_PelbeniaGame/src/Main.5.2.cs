@@ -51,7 +51,7 @@ public partial class Main
         RootView.Use();
         // The arrival tracker is replaced on every load. Passing progress != null tells it whether
         // a caller reports progress, and the drawn-frame count walks its frame gates.
-        _arrival = new ModuleArrival(new ArrivalOutput(this), progress != null, () => (long)Engine.GetFramesDrawn());
+        _arrival = new ModuleArrival(new ArrivalOutput(this), progress != null, () => Engine.GetFramesDrawn());
         _worldStarted = false;
         _fade.Run = 0f;
         // With a progress callback, the screen stays fully black behind the loading display.

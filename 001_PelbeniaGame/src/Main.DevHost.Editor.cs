@@ -341,7 +341,7 @@ internal sealed partial class DevHost
             }
             // The final transform maps viewport coordinates to window coordinates, for example
             // under stretching. Without a scene tree the point is returned unchanged.
-            return ((Viewport)root.Root).GetFinalTransform() * viewportPoint;
+            return root.Root.GetFinalTransform() * viewportPoint;
         }
 
         private static void SendMouseButton(MouseButton button, bool pressed, Vector2 at,

@@ -142,7 +142,7 @@ public partial class ArchetypeWindow : Node, IModalPrompt, IModalPadPrompt
 		View.SetPrompts(_hints);
 
 		_root.Visible = true;
-		((Node)_root).GetParent()?.MoveChild(_root, -1);
+		_root.GetParent()?.MoveChild(_root, -1);
 		ModalPrompts.Opened(this);
 
 		// The console can also choose, by archetype id or the current selection.

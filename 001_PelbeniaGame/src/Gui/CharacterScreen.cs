@@ -45,7 +45,7 @@ public sealed class CharacterScreen(GameWorld world, GuiResources gui,
         var glyph = head.GlyphLineHeight / head.TextScaleBase;
         // The text shrinks only when packing three rows and the unscaled line is taller than the
         // pitch. A 14px line gives 11/14, about 0.79. Otherwise the scale is 1.
-        var scale = three && glyph > step ? (float)step / glyph : 1f;
+        var scale = three && glyph > step ? step / glyph : 1f;
 
         for (var row = 1; row <= ThreeClassRows; row++)
             foreach (var prefix in ClassRowPrefixes)
@@ -309,7 +309,7 @@ public sealed class CharacterScreen(GameWorld world, GuiResources gui,
         }
 
         GuiControlNode.PlaySound(15);
-        confirm.Show(text, true, (Action<bool>)Apply);
+        confirm.Show(text, true, Apply);
 
         return;
 

@@ -233,7 +233,7 @@ public partial class ContainerScreen : Node, IModalPrompt, IModalPadPrompt, IOri
         }
 
         // The prompt's caption is the title followed by the container's tag.
-        OpenPrompts.Opened( this, "container", _gui.String( _session.TitleStrRef ) + " (" + ( (GameObject)container ).Tag + ")", "dismiss container [cancel|ok]", DismissPrompt );
+        OpenPrompts.Opened( this, "container", _gui.String( _session.TitleStrRef ) + " (" + container.Tag + ")", "dismiss container [cancel|ok]", DismissPrompt );
 
         if ( !_pelbeniaShown )
         {
@@ -785,8 +785,8 @@ public partial class ContainerScreen : Node, IModalPrompt, IModalPadPrompt, IOri
             _emptyArea.Visible = rows == 0;
             _emptyText.Text = session.Mode == ContainerMode.Give ? _gui.String( 394 ) : "";
 
-            string title = ( ( GameObject )session.Container ).Name.Length > 0
-                ? _world.DisplayText( ( ( GameObject )session.Container ).Name )
+            string title = session.Container.Name.Length > 0
+                ? _world.DisplayText( session.Container.Name )
                 : _gui.String( session.TitleStrRef );
             // The title is the container's own name when it has one, and the session's title
             // string otherwise.

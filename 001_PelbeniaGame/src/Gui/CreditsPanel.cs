@@ -70,7 +70,7 @@ public partial class CreditsPanel : CreditsView
         if (list != null)
         {
             _border = list.Border?.Dimension ?? _border;
-            _padding = (float)list.Padding;
+            _padding = list.Padding;
             if (list.ProtoItem?.Text is { } text)
                 _color = new Color(text.Color.X, text.Color.Y, text.Color.Z);
         }

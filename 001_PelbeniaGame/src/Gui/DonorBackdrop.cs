@@ -130,7 +130,7 @@ internal sealed class DonorBackdrop
                 shown |= 1UL << i;
         // The node check re-applies the texture when something else has replaced the node's fill,
         // even if the held-back set is unchanged.
-        if (shown == _shown && Texture is not null && Node.FillTexture == (Godot.Texture2D)Texture)
+        if (shown == _shown && Texture is not null && Node.FillTexture == Texture)
             return;
         _shown = shown;
 
@@ -217,7 +217,7 @@ internal sealed class DonorBackdrop
     {
         // The fill is cleared only while the node still shows this backdrop's texture, and only
         // while the node is alive.
-        if (Node.FillTexture == (Godot.Texture2D)Texture && GodotObject.IsInstanceValid(Node))
+        if (Node.FillTexture == Texture && GodotObject.IsInstanceValid(Node))
             Node.FillTexture = null;
         // Every cached combination is owned here, so all are disposed, including ones not
         // currently shown.

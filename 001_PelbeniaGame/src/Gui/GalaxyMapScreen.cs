@@ -299,7 +299,7 @@ public partial class GalaxyMapScreen : Node, IModalPrompt, IModalPadPrompt
     {
         if (_pelbeniaPlanet?.Preview is not { } preview ||
             _pelbeniaPlanetModel is not { Root: { } root } || !GodotObject.IsInstanceValid(root) ||
-            ((Node)preview.Camera).GetParent() is not Node3D holder || !holder.IsInsideTree())
+            preview.Camera.GetParent() is not Node3D holder || !holder.IsInsideTree())
             return;
         var centre = root.GlobalTransform * _planetCentre;
         var direction = holder.GlobalPosition - centre;
@@ -464,7 +464,7 @@ public partial class GalaxyMapScreen : Node, IModalPrompt, IModalPadPrompt
     private string PlanetCamera()
     {
         if (_pelbeniaPlanet?.Preview is not { } preview || _pelbeniaPlanetModel is not { } model ||
-            !((Node)preview.Camera).IsInsideTree())
+            !preview.Camera.IsInsideTree())
             return "";
         var position = preview.Camera.GlobalPosition;
         float distance = position.DistanceTo(model.Root.GlobalPosition);

@@ -29,7 +29,7 @@ public partial class GuiListBox : GuiControlNode, IUiProbeParts
     /// </summary>
     public (Godot.Control, Godot.Rect2)? ProbePart(string kind, int index) =>
         index - _first is var local && kind == "row" && index >= 0 && index < _items.Count && local >= 0 && local < _rows.Count && _rows[local].Visible
-            ? ((Godot.Control)_rows[local], new Godot.Rect2(Godot.Vector2.Zero, _rows[local].Size))
+            ? (_rows[local], new Godot.Rect2(Godot.Vector2.Zero, _rows[local].Size))
             : null;
 
     public string ProbeParts => UiProbeParts.Range("row", _items.Count);

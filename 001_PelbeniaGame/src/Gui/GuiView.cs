@@ -176,7 +176,7 @@ public partial class GuiView : GuiBlendedControl
         }
 
         _nodes.Add(node);
-        ((Node)_root).AddChild(node);
+        _root.AddChild(node);
         Arrange();
         return node;
     }
@@ -304,7 +304,7 @@ public partial class GuiView : GuiBlendedControl
                 // The view fills its holder.
                 view.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect, resizeMode: LayoutPresetMode.Minsize);
                 view._root = Node(layout.Root, resources);
-        view.AddChild((Node)view._root);
+        view.AddChild(view._root);
         // Reference equality maps each definition object to its own node, even when definitions
         // compare as equal.
         var nodes = new Dictionary<GuiControl, GuiControlNode>(ReferenceEqualityComparer.Instance) { [layout.Root] = view._root };
@@ -315,7 +315,7 @@ public partial class GuiView : GuiBlendedControl
             GuiControlNode node = Node(control, resources);
             nodes[control] = node;
             view._nodes.Add(node);
-            ((Node)view._root).AddChild(node);
+            view._root.AddChild(node);
         }
         // Every control knows its immediate parent control.
         foreach (GuiControlNode node in view._nodes)

@@ -215,7 +215,7 @@ public partial class Hud : Node, IHudPadSource
             {
               WeaponSwapOutcome.Equip => 48535u, WeaponSwapOutcome.Unequip => 48534u, _ => 48536u
             },
-            id => _world.Data.Tlk.GetString((uint)id));
+            id => _world.Data.Tlk.GetString(id));
         }
 
         var usable = _world.Leader is { IsDead: false };

@@ -416,7 +416,7 @@ public partial class Hud : Node, IHudPadSource
         // size moves it into gui coordinates, for example 640 on a 1280-wide viewport with a
         // 1920-wide gui gives 960.
         Vector2 at = camera.UnprojectPosition(world)
-            * (screen / ((Node)camera).GetViewport().GetVisibleRect().Size);
+            * (screen / camera.GetViewport().GetVisibleRect().Size);
         // The lift is given in layout units, so it is scaled with the layout before it is taken
         // off the height.
         at.Y -= lift * placement;

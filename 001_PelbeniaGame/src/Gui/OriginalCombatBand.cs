@@ -170,8 +170,7 @@ internal sealed partial class OriginalCombatBand : Control
                 // Every node is pushed, including hidden ones, so that nodes pushed by a previous
                 // call return to place when the band goes to zero.
                 view.Push(n, band);
-                // This cast throws if a node is not a CanvasItem.
-                any |= ((CanvasItem)n).Visible;
+                any |= n.Visible;
             }
             // A bit is set only when the band takes space, so an inactive or hidden band reports
             // no group as occupied even when the nodes were visited.

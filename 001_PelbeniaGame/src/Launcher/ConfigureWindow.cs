@@ -241,12 +241,12 @@ public sealed partial class ConfigureWindow : ActionModal
             toggle.SetPressedNoSignal(_chosen.Contains(submod.Id));
         // The replacing notice only applies to a pick-one mod that allows multiple; radios and
         // switch mods always show none.
-        var replacing = _mod is not { } mod || !_pickOne || !_multiple ? (IReadOnlyList<string>)[] : ModSubmods.Replacing(mod, _chosen);
+        var replacing = _mod is not { } mod || !_pickOne || !_multiple ? [] : ModSubmods.Replacing(mod, _chosen);
         var notice = string.Join('\n', replacing);
         // Logged only when the notice text changes, so repeated ShowTicks calls don't repeat
         // lines; the log gets the English wording whatever the shown language.
         if (notice != _replacing.Text && _mod is { } shown)
-            foreach (var line in replacing.Count != 0 ? Strings.InEnglish(() => ModSubmods.Replacing(shown, _chosen)) : (IReadOnlyList<string>)[])
+            foreach (var line in replacing.Count != 0 ? Strings.InEnglish(() => ModSubmods.Replacing(shown, _chosen)) : [])
                 ConsoleLog.Print($"launcher: mods: configure {shown.Id}: shows \"{line}\"");
         _replacing.Text = notice;
         _replacing.Visible = replacing.Count > 0;

@@ -351,7 +351,7 @@ public sealed partial class LauncherScreen
         // --modpopup is given, and otherwise the list is empty, so no modal opens.
         var offered = !testing || OS.GetCmdlineUserArgs().Contains("--modpopup")
             ? ModChoices.ToOffer(LoadCatalog(record.Game), record.Mods, afterUpdate)
-            : (IReadOnlyList<ModEntry>)[];
+            : [];
         if (offered.Count == 0) return false;
 
         _offerRecord = record;

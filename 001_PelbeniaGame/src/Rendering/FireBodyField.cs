@@ -148,7 +148,7 @@ internal sealed class FireBodyField
             using var format_ = format;
             using var view = new RDTextureView();
             _texture = rd.TextureCreate(format_, view);
-            _buffer = rd.StorageBufferCreate((uint)(Vec4s * 16));
+            _buffer = rd.StorageBufferCreate(Vec4s * 16);
             using var tex = new RDUniform
             {
                 UniformType = RenderingDevice.UniformType.Image, Binding = 0,
@@ -163,7 +163,7 @@ internal sealed class FireBodyField
             _set = rd.UniformSetCreate(uniforms, _shader, 0);
         }
         // The whole block is uploaded every bake, including unused capsule slots beyond the count.
-        rd.BufferUpdate(_buffer, 0, (uint)(Vec4s * 16), _data[slot]);
+        rd.BufferUpdate(_buffer, 0, Vec4s * 16, _data[slot]);
         long list = rd.ComputeListBegin();
         rd.ComputeListBindComputePipeline(list, _pipeline);
         rd.ComputeListBindUniformSet(list, _set, 0);

@@ -317,7 +317,7 @@ public sealed partial class PipelineQueue : Node
         MaterialFactory.EnsureGlobals();
         EmitterLighting.EnsureGlobals();
         SceneShadows.FilterChanged += OnFilterChanged;
-        var live = Journal?.Keys ?? (IReadOnlyList<PipelineKey>)Array.Empty<PipelineKey>();
+        var live = Journal?.Keys ?? Array.Empty<PipelineKey>();
         var stamp = ReadStamp();
         var now = StampNow();
         var keys = _seed.Concat(live);

@@ -45,7 +45,7 @@ public sealed class StaticModel
     public Node3D Root { get; }
 	    
     /// Every light the model carries, searched once on first read.
-    public ModelLight[] Lights => _lights ??= [..((Node)Root).FindChildren("*", "", recursive: true, owned: false).OfType<ModelLight>()];
+    public ModelLight[] Lights => _lights ??= [..Root.FindChildren("*", "", recursive: true, owned: false).OfType<ModelLight>()];
 
     /// Publish a pose as the base tree's held state.
     public bool Pose(string animation)
@@ -331,7 +331,7 @@ public sealed class StaticModel
     {
         // The cache is filled on first call and never refreshed, so emitters added to the tree
         // afterwards are not rewound.
-        return _emitters ??= [..((Node)Root).FindChildren("*", "", recursive: true, owned: false).OfType<EmitterNode>()];
+        return _emitters ??= [..Root.FindChildren("*", "", recursive: true, owned: false).OfType<EmitterNode>()];
     }
 
     /// Detonate every emitter in the model's tree and in the mapped nodes that sit outside it.
@@ -344,7 +344,7 @@ public sealed class StaticModel
         }
         // Unlike the cached Emitters list, this searches the tree afresh each time, so it also
         // reaches emitters added after the cache was filled.
-        foreach (EmitterNode emitter in ((Node)Root).FindChildren("*", "", recursive: true, owned: false).OfType<EmitterNode>())
+        foreach (EmitterNode emitter in Root.FindChildren("*", "", recursive: true, owned: false).OfType<EmitterNode>())
         {
             emitter.Detonate();
         }
@@ -357,7 +357,7 @@ public sealed class StaticModel
             // Mapped nodes under the root were already covered by the search above, so skipping
             // them keeps each emitter from detonating twice; only nodes moved outside the root are
             // walked here.
-            if (ReferenceEquals(node, Root) || !GodotObject.IsInstanceValid(node) || ((Node)Root).IsAncestorOf(node))
+            if (ReferenceEquals(node, Root) || !GodotObject.IsInstanceValid(node) || Root.IsAncestorOf(node))
             {
                 continue;
             }

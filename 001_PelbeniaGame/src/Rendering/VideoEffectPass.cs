@@ -285,7 +285,7 @@ public partial class VideoEffectPass : CompositorEffect
             // SubmitDistortion is barely displaced.
             var noInversion = new byte[DistortionTexels]; // the idle distortion: 128 is no displacement
             System.Array.Fill(noInversion, (byte)128);
-            _distortion = rd.StorageBufferCreate((uint)DistortionTexels, noInversion);
+            _distortion = rd.StorageBufferCreate(DistortionTexels, noInversion);
             var format = new RDTextureFormat
             {
                 Format = RenderingDevice.DataFormat.R16G16B16A16Sfloat,

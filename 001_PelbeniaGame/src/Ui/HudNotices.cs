@@ -127,7 +127,7 @@ public partial class HudNotices : UiControl
         UiDraw d = UiDraw.Begin(this);
         // One alpha for every icon, taken from the wall clock in seconds, so all icons pulse in
         // step and the pulse continues across redraws.
-        float pulse = Pelbenia.Core.Formats.Gui.ScrollBarGeometry.FramePulseAlpha((double)Time.GetTicksMsec() / 1000.0);
+        float pulse = Pelbenia.Core.Formats.Gui.ScrollBarGeometry.FramePulseAlpha(Time.GetTicksMsec() / 1000.0);
         float x = 0f;
         foreach (int index in _shown)
         {

@@ -879,7 +879,7 @@ public partial class PelbeniaHud : UiRoot
 	    var projected = camera.UnprojectPosition(world);
 	    // The camera's viewport may be sized differently from ours; map its pixels onto this canvas.
 	    var reference0 = GetViewport().GetVisibleRect().Size;
-	    var actual = ((Node)camera).GetViewport().GetVisibleRect().Size;
+	    var actual = camera.GetViewport().GetVisibleRect().Size;
 	    // Example: a 1920-wide camera view on a 1280 canvas at scale 1 maps x = 960 to 640.
 	    projected *= reference0 / actual / scale;
 	    var size = _floating.Size;
@@ -1342,7 +1342,7 @@ public partial class PelbeniaHud : UiRoot
     /// <summary>
     /// The rect in window pixels, including canvas transforms, as screenshot tests use it.
     /// </summary>
-    private static Rect2 WindowRect(Godot.Control c) => ((CanvasItem)c).GetGlobalTransformWithCanvas() is var transform
+    private static Rect2 WindowRect(Godot.Control c) => c.GetGlobalTransformWithCanvas() is var transform
 	    ? new Rect2(transform.Origin, transform.Scale * c.Size)
 	    : new Rect2();
 

@@ -1666,7 +1666,7 @@ public sealed partial class AreaLoader
         // Non-transition doors pass DoorModel.InTransSubtree as the node filter. Area transitions
         // pass none.
         var visual = _builder.BuildAnimated(model, null, null,
-            core.IsAreaTransition ? null : (Func<MdlNode, bool>)DoorModel.InTransSubtree, true,
+            core.IsAreaTransition ? null : DoorModel.InTransSubtree, true,
             ObjectShadingScope.None, tint, field);
         if (IsTsl)
             visual.SetForceSightLook(ForceSightScene.DoorLook(core.UseTweakColor), TweakColour(core), _builder.Materials);

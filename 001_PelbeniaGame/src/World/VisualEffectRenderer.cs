@@ -150,7 +150,7 @@ public partial class VisualEffectRenderer : Node
                 EffectLooks.Trim(built.Root, keep);
             }
             _area.Root.AddChild(built.Root);
-            shown.Ends.AddRange(((Node)built.Root).FindChildren("*", "", recursive: true, owned: false)
+            shown.Ends.AddRange(built.Root.FindChildren("*", "", recursive: true, owned: false)
                 .OfType<Node3D>().Where(n => n.HasMeta(EmitterNode.ReferenceMeta)));
         }
         else if (shown.Look is null)

@@ -117,7 +117,7 @@ public sealed class AbilitiesScreen
 	{
 		_buy = draft;
 		_done = done;
-		var levelUp = ((StepScreenState)draft).LevelUp;
+		var levelUp = draft.LevelUp;
 		// Both labels are cleared (null) outside a level-up.
 		CharGenContext.SetText(_view, "MAIN_TITLE_LBL", levelUp ? _context.String(1071) : null);
 		CharGenContext.SetText(_view, "SELECTIONS_REMAINING_LBL",

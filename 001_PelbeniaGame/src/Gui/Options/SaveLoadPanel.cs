@@ -610,7 +610,7 @@ internal sealed class SaveNameDialog : OptionsPanel
                 break;
             // Backspace goes to the session as code 8 and Delete as code 127. The session does the
             // editing.
-            case Key.Backspace: Type((int)'\b'); return true;
+            case Key.Backspace: Type('\b'); return true;
             case Key.Delete: Type(127); return true;
         }
         // Printable text, the code page's own control codes left alone.

@@ -350,7 +350,7 @@ public sealed class PelbeniaCharGen
     {
         switch (key.Kind)
         {
-            case OnScreenKeyKind.Character: _session.Name?.Type((int)key.Character); break;
+            case OnScreenKeyKind.Character: _session.Name?.Type(key.Character); break;
             case OnScreenKeyKind.Space: _session.Name?.Type(' '); break;
             case OnScreenKeyKind.Delete: _session.Name?.Erase(); break;
         }

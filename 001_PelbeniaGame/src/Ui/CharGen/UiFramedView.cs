@@ -38,7 +38,7 @@ namespace Pelbenia.Game.Ui.CharGen
         /// <summary>
         /// Parameterless constructor with no model and no bulge.
         /// </summary>
-        public UiFramedView() : this((StaticModel)null, 0f) { }
+        public UiFramedView() : this(null, 0f) { }
 
         /// <summary>
         /// The focused state thickens and recolours only the frame's border. The mask and the image

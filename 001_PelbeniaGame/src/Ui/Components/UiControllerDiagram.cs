@@ -193,7 +193,7 @@ public partial class UiControllerDiagram : UiControl
         var width = MathF.Min(Size.X * 0.44f, Size.Y * ArtWidth / ArtHeight);
         var height = width * ArtHeight / ArtWidth;
         var rect = new Rect2((Size.X - width) / 2f, (Size.Y - height) / 2f, width, height);
-        var art = UiArt.Get("controller", "controller", (int)MathF.Round(draw.Px(height)), (float)ArtHeight);
+        var art = UiArt.Get("controller", "controller", (int)MathF.Round(draw.Px(height)), ArtHeight);
         if (art != null)
         {
             // modulate, don't recolour (§7.3.2)

@@ -33,7 +33,7 @@ public partial class UiDialogBox : Control, IUiProbeParts
             var entry = _rowActions[row].IndexOf(index);
             // The index is a button slot, not a position in the bar. The entry found within the
             // row gives the rectangle.
-            if (entry >= 0) return ((Control)_bars[row],
+            if (entry >= 0) return (_bars[row],
                 _bars[row].EntryRect(entry));
         }
         return null;

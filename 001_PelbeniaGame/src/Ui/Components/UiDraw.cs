@@ -614,7 +614,7 @@ public readonly struct UiDraw
         // The sprite holds two images side by side, so each half is half the texture width.
         // ringPixels moves the face up and left so it stays at topLeft while the ring extends
         // outside it.
-        Vector2 size = new(texture.GetWidth() / 2, (float)texture.GetHeight());
+        Vector2 size = new(texture.GetWidth() / 2, texture.GetHeight());
         Rect2 destination = new(topLeft - new Vector2(ringPixels, ringPixels), size);
         if (ring > 0)
             _item.DrawTextureRectRegion(texture, destination, new Rect2(Vector2.Zero, size), ringColor);

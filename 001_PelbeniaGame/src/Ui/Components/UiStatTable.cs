@@ -204,7 +204,7 @@ public partial class UiStatTable : UiControl, IUiProbeParts
         var n = phantom ? shown : _rows.Count;
         for (var i = 0; i < n; i++)
         {
-            var r = phantom ? (UiStatRow)null : _rows[i];
+            var r = phantom ? null : _rows[i];
             if (r != null && !r.Visible) { continue; }
             var y = shownAt * rowH;
             // The first shown row has no divider above it; later ones draw a heavier divider when

@@ -20,7 +20,7 @@ public partial class UiViewSwitch : UiControl, IUiProbeParts
         var rect = kind == "seg" ? SegmentRect(index) : default;
         // A zero-size rect marks hidden, out-of-range or unknown parts, and those publish no probe
         // region.
-        return rect.Size == Vector2.Zero ? null : ((Control)this, rect);
+        return rect.Size == Vector2.Zero ? null : (this, rect);
     }
 
     /// <inheritdoc />

@@ -243,7 +243,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
         _settings.RowStepped += (row, step) =>
             {
                 Focus(Area.Rows, row);
-                GuiControlNode.PlaySound((Int32)GuiSound.ButtonSelected);
+                GuiControlNode.PlaySound(GuiSound.ButtonSelected);
                 StepRow(row, step);
             };
         _settings.RowSliderChanged += (row, value, dragging) =>
@@ -547,7 +547,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
             return;
         }
 
-        GuiControlNode.PlaySound((Int32)GuiSound.ButtonSelected);
+        GuiControlNode.PlaySound(GuiSound.ButtonSelected);
         // With a hub, backing out of the category list returns to the hub with Options focused,
         // and the page is reset to the first category.
         if (_area == Area.Categories && HasHub)
@@ -1411,7 +1411,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
         (_area, _row, _button) = (area, row, -1);
         if (changed && sound)
         {
-            GuiControlNode.PlaySound((Int32)GuiSound.ButtonHover);
+            GuiControlNode.PlaySound(GuiSound.ButtonHover);
         }
 
         if (changed)
@@ -1429,7 +1429,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
         }
 
         (_button, _row) = (index, -1);
-        GuiControlNode.PlaySound((Int32)GuiSound.ButtonHover);
+        GuiControlNode.PlaySound(GuiSound.ButtonHover);
         ShowPage();
     }
 
@@ -1450,7 +1450,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
 
     private void OnCategoryPressed(Int32 index)
     {
-        GuiControlNode.PlaySound((Int32)GuiSound.ButtonSelected);
+        GuiControlNode.PlaySound(GuiSound.ButtonSelected);
         SelectCategory(index, enter: false);
     }
 
@@ -1461,7 +1461,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
             return;
         }
 
-        GuiControlNode.PlaySound((Int32)GuiSound.ButtonSelected);
+        GuiControlNode.PlaySound(GuiSound.ButtonSelected);
         ShowControlsTab(segment);
     }
 
@@ -1493,7 +1493,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
             return;
         }
 
-        GuiControlNode.PlaySound((Int32)GuiSound.ButtonHover);
+        GuiControlNode.PlaySound(GuiSound.ButtonHover);
         Describe(RowDescription(row), _rows[row].Label);
     }
 
@@ -1526,7 +1526,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
             case UiSettingKind.Toggle:
                 if (setting.Activate is not null)
                 {
-                    GuiControlNode.PlaySound((Int32)GuiSound.ButtonSelected);
+                    GuiControlNode.PlaySound(GuiSound.ButtonSelected);
                     setting.Activate();
                     return;
                 }
@@ -1536,7 +1536,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
                     break;
                 }
 
-                GuiControlNode.PlaySound((Int32)GuiSound.Checkbox);
+                GuiControlNode.PlaySound(GuiSound.Checkbox);
                 setting.Toggle();
                 ShowPage();
                 break;
@@ -1557,13 +1557,13 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
                 // Disabled was checked already at the top, so a greyed resolution row never opens.
                 if (setting.Activate is { } opener && setting.Disabled?.Invoke() != true)
                 {
-                    GuiControlNode.PlaySound((Int32)GuiSound.ButtonSelected);
+                    GuiControlNode.PlaySound(GuiSound.ButtonSelected);
                     opener();
                 }
 
                 break;
             case UiSettingKind.Action when setting.Opens is { } page:
-                GuiControlNode.PlaySound((Int32)GuiSound.ButtonSelected);
+                GuiControlNode.PlaySound(GuiSound.ButtonSelected);
                 _area = Area.Rows;
                 if (page == Page.PelbeniaGroup)
                 {
@@ -1586,7 +1586,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
                     return; // locked
                 }
 
-                GuiControlNode.PlaySound((Int32)GuiSound.ButtonSelected);
+                GuiControlNode.PlaySound(GuiSound.ButtonSelected);
                 ConsoleLog.Print($"keymap: capturing {key.Action.Name} ({key.Action.IniKey})");
                 ShowPage();
                 break;
@@ -1616,7 +1616,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
         switch (setting.Kind)
         {
             case UiSettingKind.Choice when setting.Step?.Invoke(step) == true:
-                GuiControlNode.PlaySound((Int32)GuiSound.ButtonHover);
+                GuiControlNode.PlaySound(GuiSound.ButtonHover);
                 ShowPage();
                 break;
             case UiSettingKind.Slider when setting.Value is { } read && setting.SetValue is { } write:
@@ -1626,7 +1626,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
                 if (value != read())
                 {
                     write(value);
-                    GuiControlNode.PlaySound((Int32)GuiSound.ButtonHover);
+                    GuiControlNode.PlaySound(GuiSound.ButtonHover);
                     ShowPage();
                 }
 
@@ -1634,7 +1634,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
             // Left turns a toggle off and right turns it on; if it already has that value, nothing
             // happens.
             case UiSettingKind.Toggle when setting.Toggle is { } toggle && setting.Get is { } read && read() != step > 0:
-                GuiControlNode.PlaySound((Int32)GuiSound.Checkbox);
+                GuiControlNode.PlaySound(GuiSound.Checkbox);
                 toggle();
                 ShowPage();
                 break;
@@ -1651,7 +1651,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
         write(value);
         if (!dragging)
         {
-            GuiControlNode.PlaySound((Int32)GuiSound.ButtonHover);
+            GuiControlNode.PlaySound(GuiSound.ButtonHover);
         }
 
         ShowPage();
@@ -1664,7 +1664,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
             return;
         }
 
-        GuiControlNode.PlaySound((Int32)GuiSound.ButtonSelected);
+        GuiControlNode.PlaySound(GuiSound.ButtonSelected);
         switch (_page)
         {
             case Page.Gameplay:
@@ -1755,7 +1755,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
 
             ConsoleLog.Print(result == CaptureResult.Cancelled ? "keymap: capture cancelled"
                 : $"keymap: {binding.Action.Name} → {KeyName(binding.Key)} (id {binding.Key}{(binding.Changed ? ", changed" : "")})");
-            GuiControlNode.PlaySound((Int32)GuiSound.ButtonSelected);
+            GuiControlNode.PlaySound(GuiSound.ButtonSelected);
             ShowPage();
             return true;
         }
@@ -1826,7 +1826,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
             case UiNavCommand.NextMember:
                 if (_page == Page.Controls && _area != Area.Hub)
                 {
-                    GuiControlNode.PlaySound((Int32)GuiSound.ButtonHover);
+                    GuiControlNode.PlaySound(GuiSound.ButtonHover);
                     ShowControlsTab(_controlsTab + (command == UiNavCommand.NextMember ? 1 : -1));
                 }
 
@@ -1852,7 +1852,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
                 return;
             }
 
-            GuiControlNode.PlaySound((Int32)GuiSound.ButtonHover);
+            GuiControlNode.PlaySound(GuiSound.ButtonHover);
             SelectCategory(next, enter: false);
             return;
         }
@@ -1952,7 +1952,7 @@ public partial class UiOptionsScreen : Control, IUiMenuScreen
 
     private void Enter()
     {
-        GuiControlNode.PlaySound((Int32)GuiSound.ButtonSelected);
+        GuiControlNode.PlaySound(GuiSound.ButtonSelected);
         SelectCategory(_category, enter: true);
     }
 

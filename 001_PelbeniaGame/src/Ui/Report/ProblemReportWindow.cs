@@ -445,7 +445,7 @@ public partial class ProblemReportWindow : Node, IModalPrompt, IModalPadPrompt, 
         _savedOnly = !canSend;
         var lines = ReportBuilder.ConsentLines(package);
         var rows = lines
-            .Select(l => ((string, string))(
+            .Select(l => (
                 Describe(l.Line),
                 l.Cut ? Strings.T("ui.report.file_cut", ReportBuilder.FormatSize(l.Size)) : ReportBuilder.FormatSize(l.Size)))
             .ToList();
