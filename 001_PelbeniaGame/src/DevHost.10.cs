@@ -284,7 +284,7 @@ internal sealed partial class DevHost
         // Weapon slot L, the config name, weapon slot R, then the damage range
         // and attack bonus to their right.
         AssocSlot(content, ax + 0f, ay + 360f, "iweap_l", UiSlotState.Focused, sword, icons);
-        var name = Place(content, new UiText { Text = "Config 1", AllCaps = true, FontSize = 26,
+        Place(content, new UiText { Text = "Config 1", AllCaps = true, FontSize = 26,
                                   Align = HorizontalAlignment.Center }, ax + 104f, ay + 376f, 152f, 60f);
         AssocSlot(content, ax + 256f, ay + 360f, "iweap_r", UiSlotState.Rest, null, icons);
         Place(content, new UiText { Text = "4-9", FontSize = 26, ColorRole = UiColorRole.BodyText }, ax + 380f, ay + 370f, 110f, 34f);

@@ -53,12 +53,11 @@ public partial class Main : Node3D
 	{
 		GameWorld world = _area?.World;
 		float ratio = 0f;
-		bool flag = false;
 		// With no world or with glow off, the default passes leave both blurs off, and ratio stays
 		// 0.
 		SpeedBlurPasses passes = world == null || !_scene.Glow.Enabled
 			? default
-			: world.SpeedBlurThisFrame(true, out ratio, out flag);
+			: world.SpeedBlurThisFrame(true, out ratio, out _);
 		bool feedback = passes.Feedback;
 		// The speed-blur history restarts when feedback turns on, or when the scaled-history
 		// setting changes while it is running, so that stale frames from another layout are not

@@ -637,10 +637,9 @@ public partial class RoomLampView : Node
         foreach (var light in movers)
             _movers.Add(new Mover(light, _targets.Count));
 
-        var dropped = 0;
         // int.MaxValue puts no limit on lamps per target. Any target with more than eight is
         // handled below as crowded.
-        var assigned = RoomLamps.Assign(spheres, _targets, _rooms, int.MaxValue, out dropped);
+        var assigned = RoomLamps.Assign(spheres, _targets, _rooms, int.MaxValue, out _);
         _litMeshes = _slots = _overflow = 0;
         Array.Clear(_histogram);
 

@@ -414,8 +414,7 @@ public partial class OrbitCamera : Camera3D, ICameraCast, IChaseCameraCollision,
             return false;
         }
         float t = 1f;
-        PickRoom? room = default;
-        bool found = RoomPick.Intersect(from, to, ref t, out room);
+        bool found = RoomPick.Intersect(from, to, ref t, out _);
         if (SceneBodies is { } bodies)
         {
             Vector3 local = GameSpace.ToGodot(from);

@@ -281,7 +281,7 @@ public partial class PlayerController : Node
 	void TraceClip(string clip)
 	{
 		// Only while the world traces followers, and only when the clip changes.
-		if (_core.World is { TraceFollowers: true } world && clip != _tracedClip)
+		if (_core.World is { TraceFollowers: true } && clip != _tracedClip)
 			ConsoleLog.Print($"clip: leader {(_core.Tag.Length > 0 ? _core.Tag : "player")} {clip} (hp {_core.CurrentHitPoints}/{_core.MaxHitPoints})");
 		// The last clip is recorded even while tracing is off. Turning tracing on therefore prints
 		// only on the next change.
@@ -652,7 +652,7 @@ public partial class PlayerController : Node
 		// when the jump is shown at that position.
 		_jumpOffset = from - _core.Position;
 		_jumpFacing = facing;
-		if (drew != JumpDraw.None && _core.World is { Trace: true } world)
+		if (drew != JumpDraw.None && _core.World is { Trace: true })
 			ConsoleLog.Print($"jump draw: {_core.Tag} {drew} at ({from.X:0.00}, {from.Y:0.00}){(_jumpShown ? " (shown before it runs)" : "")}");
 	}
 
