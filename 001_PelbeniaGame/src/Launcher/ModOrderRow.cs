@@ -10,10 +10,10 @@ namespace Pelbenia.Game.Launcher;
 ///
 /// The two lists the launcher shows — Pelbenia's mods and those of the game and its own
 /// tools — are each the order those systems build. Being able to see the order is
-/// being able to find out why a fix sits above the thing it fixes (#23), and being
-/// able to change it is what a player testing a load change (#103) needs.
+/// being able to find out why a fix sits above the thing it fixes, and being
+/// able to change it is what a player testing a load change needs.
 ///
-/// Not a Button, despite #161 asking for one: holding one down to drag would
+/// Not a Button: holding one down to drag would
 /// depress it for as long as the hold lasted.
 /// </summary>
 public partial class ModOrderRow : PanelContainer
@@ -48,7 +48,7 @@ public partial class ModOrderRow : PanelContainer
     /// <param name="move">Called with the mod's folder and the index it was dropped
     /// at, within the list it belonged to. Null for a fixed mod: a row that can only
     /// ever answer with -1 has no business taking a press.</param>
-    /// <param name="workshop">Steam delivered it rather than the player (#110). Marked,
+    /// <param name="workshop">Steam delivered it rather than the player. Marked,
     /// because where it sits is the one thing here Pelbenia does to it.</param>
     public ModOrderRow(int index, int firstNumber, string title, string id, System.Action<string, int>? move, bool workshop = false)
     {

@@ -40,7 +40,7 @@ public sealed class Placeable : IPlaceableAnimationPlayer
         Core = core;
         Visual = visual;
         _clips = clips;
-		// No model -> no animation. Corpses skip the client outright (C-15, negative step 2): their clip
+		// No model -> no animation. Corpses skip the client outright: their clip
 		// length must never enter any placeable animation timing.
 		if (visual == null || core.IsCorpse)
 			return;

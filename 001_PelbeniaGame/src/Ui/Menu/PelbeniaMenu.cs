@@ -190,7 +190,7 @@ public sealed partial class PelbeniaMenu : Node
     public bool Visible => _shown;
 
     /// <summary>
-    /// Show a tab. <paramref name="covered"/> is the note-over-menu case (#153): the menu stays
+    /// Show a tab. <paramref name="covered"/> is the note-over-menu case: the menu stays
     /// hidden while the note stands.
     /// </summary>
     internal void Show(MenuTabId tab, bool covered)
@@ -261,7 +261,7 @@ public sealed partial class PelbeniaMenu : Node
         _nav.Reset();
     }
 
-    /// <summary>The overlay toggled during a note (#153): re-show or hide the menu under it.</summary>
+    /// <summary>The overlay toggled during a note: re-show or hide the menu under it.</summary>
     internal void SetCovered(bool covered)
     {
         _covered = covered;
@@ -299,7 +299,7 @@ public sealed partial class PelbeniaMenu : Node
     }
 
     /// <summary>
-    /// Keyboard: the save-load overlay's while it is shown (#86), else the screen's own.
+    /// Keyboard: the save-load overlay's while it is shown, else the screen's own.
     /// </summary>
     internal bool HandleKey(InputEventKey key, Func<string, bool> isAction)
         => _shown && (SaveLoadShown ? _saveLoad!.HandleKey(key, isAction) : _screen?.HandleKey(key, isAction) == true);
@@ -405,7 +405,7 @@ public sealed partial class PelbeniaMenu : Node
 
         UiNavCommand command = _nav.Tick(delta);
 
-        // The save-load overlay owns the whole-panel nav while it is up (#86): its own
+        // The save-load overlay owns the whole-panel nav while it is up: its own
         // autorepeat, its own focus walk.
         if (command != UiNavCommand.None)
         {
@@ -633,7 +633,7 @@ public sealed partial class PelbeniaMenu : Node
     internal UiSaveLoadScreen SaveLoad => SaveLoadShown ? _saveLoad : null;
 
     /// <summary>
-    /// Opens the save-load overlay in the shell's content, over the shown screen (#86); built
+    /// Opens the save-load overlay in the shell's content, over the shown screen; built
     /// on first use.
     /// </summary>
     internal void OpenSaveLoad(SaveLoadMode mode, SaveLoadServices services, ConfirmDialog confirm)
