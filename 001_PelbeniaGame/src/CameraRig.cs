@@ -128,9 +128,9 @@ internal sealed class CameraRig
         // example, an entry at (10, 4, 0) puts the eye at (10, 4, 1.7).
         var eye = module.EntryPosition + new Vector3(0.0f, 0.0f, 1.7f);            // roughly eye height
         Free!.Position = GameSpace.ToGodot(eye);
-        var target2 = module.EntryDirection;                                      // look the way the party arrives
+        var facing = module.EntryDirection;                                      // look the way the party arrives
         // Dropping Z keeps the opening view level, whatever pitch the entry direction carries.
-        Free.LookAlong(GameSpace.ToGodot(new Vector3(target2.X, target2.Y, 0.0f)));
+        Free.LookAlong(GameSpace.ToGodot(new Vector3(facing.X, facing.Y, 0.0f)));
         Free.MakeCurrent();
     }
 

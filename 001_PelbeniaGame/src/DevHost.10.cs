@@ -311,21 +311,21 @@ internal sealed partial class DevHost
         FindRoots(_main.GetTree().Root, roots);
         Rect2 window = _main.GetViewport().GetVisibleRect();
         var lines = new List<string>();
-        var roots2 = new StringBuilder();
+        var rootsText = new StringBuilder();
         int count = 0;
         foreach (UiRoot root in roots)
         {
             // Roots are separated by commas, with none before the first.
-            if (roots2.Length > 0)
+            if (rootsText.Length > 0)
             {
-                roots2.Append(',');
+                rootsText.Append(',');
             }
-            roots2.Append(root.Name).Append('@').Append(root.UiScaleFactor.ToString("0.###", CultureInfo.InvariantCulture));
+            rootsText.Append(root.Name).Append('@').Append(root.UiScaleFactor.ToString("0.###", CultureInfo.InvariantCulture));
             // Each root starts unclipped, and its own Modulate alpha is the base that its
             // descendants' alphas multiply into.
             Walk(root, root, window, clipped: false, root.Modulate.A, lines, ref count);
         }
-        var report = new StringBuilder($"overflow: count={count} roots={roots2}");
+        var report = new StringBuilder($"overflow: count={count} roots={rootsText}");
         foreach (string line in lines)
         {
             report.Append('\n').Append(line);

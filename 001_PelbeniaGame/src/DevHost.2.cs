@@ -450,11 +450,11 @@ internal sealed partial class DevHost
             SaberLightParameters values = SaberLightView.Parameters;
             (int placed, int cap, Vector3? position) = SaberLightView.Count();
             int rooms = _main._area?.Loader.RoomLamps?.MovingLamps.Lit ?? 0;
-            string position2 = position is { } p ? string.Format(inv, "{0:0.##},{1:0.##},{2:0.##}", p.X, p.Y, p.Z) : "none";
+            string positionText = position is { } p ? string.Format(inv, "{0:0.##},{1:0.##},{2:0.##}", p.X, p.Y, p.Z) : "none";
             // Cap takes slot 12, after the values passed last, so the format numbers do not run in
             // order.
             return string.Format(inv, "saber light {0} room={1:0.###} creature={2:0.###} object={3:0.###} radius={4:0.###} smoke={5:0.###} cap={12:0.###} blades={6} lit={7} rooms={8} hue={9} smokelights={10} litemitters={11}",
-                SaberLightView.Enabled ? "on" : "off", values.Room, values.Creature, values.Object, values.Radius, values.Smoke, placed, cap, rooms, position2,
+                SaberLightView.Enabled ? "on" : "off", values.Room, values.Creature, values.Object, values.Radius, values.Smoke, placed, cap, rooms, positionText,
                 EmitterLighting.Shown, EmitterNode.LitDrawn, values.Cap);
         });
         // The bolt's lights: the saber grammar, the bolt's numbers.
@@ -477,9 +477,9 @@ internal sealed partial class DevHost
             BoltLightParameters values = BoltLightView.Parameters;
             (int placed, int cap, Vector3? position) = BoltLightView.Count();
             int rooms = _main._area?.Loader.RoomLamps?.BoltLamps.Lit ?? 0;
-            string position2 = position is { } p ? string.Format(inv, "{0:0.##},{1:0.##},{2:0.##}", p.X, p.Y, p.Z) : "none";
+            string positionText = position is { } p ? string.Format(inv, "{0:0.##},{1:0.##},{2:0.##}", p.X, p.Y, p.Z) : "none";
             return string.Format(inv, "bolt light {0} room={1:0.###} creature={2:0.###} object={3:0.###} radius={4:0.###} smoke={5:0.###} slots={6} lit={7} rooms={8} hue={9}",
-                BoltLightView.Enabled ? "on" : "off", values.Room, values.Creature, values.Object, values.Radius, values.Smoke, placed, cap, rooms, position2);
+                BoltLightView.Enabled ? "on" : "off", values.Room, values.Creature, values.Object, values.Radius, values.Smoke, placed, cap, rooms, positionText);
         });
         console.BindRead("view.boltlight", _ => BoltLightView.Count().Lit.ToString(CultureInfo.InvariantCulture));
         console.BindRead("view.litsmoke", _ => (EmitterLighting.Shown > 0 ? EmitterNode.LitDrawn : 0).ToString(CultureInfo.InvariantCulture));

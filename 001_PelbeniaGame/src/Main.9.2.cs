@@ -135,35 +135,35 @@ public partial class Main
         r.BindRead("report.window", _ => _report?.Describe() ?? "report: shown=0");
 
         r.Bind("report.open", _ =>
-            OpenProblemReport() is { } wasnot ? throw new ConsoleException("report: " + wasnot)
+            OpenProblemReport() is { } failure ? throw new ConsoleException("report: " + failure)
             : _report.Describe());
 
         r.Bind("report.note", c =>
-            Report().SetNote(c.Rest) is { } wasnot ? throw new ConsoleException("report: " + wasnot)
+            Report().SetNote(c.Rest) is { } failure ? throw new ConsoleException("report: " + failure)
             : $"report: note {c.Rest.Length} characters");
 
         r.Bind("report.save", c =>
         {
             // Only "on" or "off" is accepted; anything else throws the usage message.
             var on = c.Is(0, "on") ? true : c.Is(0, "off") ? false : throw c.Usage();
-            var wasnot = Report().SetSave(on);
-            return wasnot == null ? "report: save " + (on ? "on" : "off")
-                : throw new ConsoleException("report: " + wasnot);
+            var failure = Report().SetSave(on);
+            return failure == null ? "report: save " + (on ? "on" : "off")
+                : throw new ConsoleException("report: " + failure);
         });
 
         r.Bind("report.submit", _ =>
-            Report().Submit() is { } wasnot ? throw new ConsoleException("report: " + wasnot)
+            Report().Submit() is { } failure ? throw new ConsoleException("report: " + failure)
             : "report: preparing");
 
         // A result that already begins with "report:" is a status message rather than a failure,
         // so the window's description is returned instead of an exception.
         r.Bind("report.send", _ =>
-            Report().Send() is { } wasnot && !wasnot.StartsWith("report:", StringComparison.Ordinal)
-                ? throw new ConsoleException("report: " + wasnot)
+            Report().Send() is { } failure && !failure.StartsWith("report:", StringComparison.Ordinal)
+                ? throw new ConsoleException("report: " + failure)
                 : _report.Describe());
 
         r.Bind("report.back", _ =>
-            Report().Back() is { } wasnot ? throw new ConsoleException("report: " + wasnot)
+            Report().Back() is { } failure ? throw new ConsoleException("report: " + failure)
             : "report: back");
 
         r.Bind("report.close", _ =>

@@ -135,7 +135,7 @@ public static class Samples
         // trace line below can read Channels.
         player.UpdateLevel();
 
-        if (TraceSample is {} traceSample2) traceSample2($"{name ?? "sample"} ({group}, listener {distance:0.0} m) started{(serialised ? " paused" : "")} "
+        if (TraceSample is {} trace) trace($"{name ?? "sample"} ({group}, listener {distance:0.0} m) started{(serialised ? " paused" : "")} "
                 + $"({mixer.Voices.Playing3D}/{mixer.Voices.Capacity3D} 3D voices; gain {player.Gain:0.000}, left {player.Channels.Item1:0.000}, right {player.Channels.Item2:0.000})");
         // The reverb player hears of the sample before playback begins.
         EnvironmentReverbPlayer.SampleStarting(player);

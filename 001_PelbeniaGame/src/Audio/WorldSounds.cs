@@ -45,8 +45,8 @@ public partial class WorldSounds : Node
         // The hook is used only when the sound names one, has a source, a resolver was given and
         // the hook resolves.
         if (sound.Hook is { } hook && sound.Source is { } source
-            && _hookPosition?.Invoke(source, hook) is { } at2)
-            at = _root.ToLocal(at2) + new Vector3(0, 0, 1.5f);
+            && _hookPosition?.Invoke(source, hook) is { } hookAt)
+            at = _root.ToLocal(hookAt) + new Vector3(0, 0, 1.5f);
         Samples.PlayOneShot3D(_root, sound.Sound, at, _mixer, sound.Group, name: sound.ResRef);
     }
 }

@@ -166,10 +166,10 @@ internal static class LeakPath
         var chain = new List<string>();
         // Walks back through the parents until it reaches a root, whose From is null. Every object
         // on the chain is in the map because it was added before it was queued.
-        for (object? obj2 = obj; obj2 != null; obj2 = parent[obj2].From)
+        for (object? current = obj; current != null; current = parent[current].From)
         {
-            var (_, field) = parent[obj2];
-            chain.Add(field + ":" + obj2.GetType().Name);
+            var (_, field) = parent[current];
+            chain.Add(field + ":" + current.GetType().Name);
         }
         chain.Reverse();
         return string.Join(" -> ", chain);

@@ -187,11 +187,11 @@ public partial class GalaxyMapScreen : Node, IModalPrompt, IModalPadPrompt
         {
             var planet = State.Planets[row];
             var icon = planet.Icon is { } name ? _gui!.Texture(name) : null;
-            string name2 = PlanetName(planet);
+            string planetName = PlanetName(planet);
             bool pickable = State.Pickable(row);
             if (pickable)
-                _rowData.Add(new UiItemRowData(icon, name2, Count: 1));
-            _markers.Add(new UiGalaxyMarker(row, _markerAt[row], icon, name2, pickable));
+                _rowData.Add(new UiItemRowData(icon, planetName, Count: 1));
+            _markers.Add(new UiGalaxyMarker(row, _markerAt[row], icon, planetName, pickable));
         }
         // Only the pickable planets have rows in the list.
         _rows.RemoveAll(row => !State.Pickable(row));

@@ -639,9 +639,9 @@ public partial class GameMenu : Node, IOriginalPadHost
         // Each close button first offers Back to the page's behavior, so a page can step back a
         // level and keep the menu open.
         _behaviors.TryGetValue(name, out var behavior);
-        foreach (var name2 in CloseButtons)
+        foreach (var tag in CloseButtons)
         {
-            var button = view.Find(name2);
+            var button = view.Find(tag);
             if (button is not null)
             {
                 button.Clicked += _ =>

@@ -69,8 +69,8 @@ public partial class MinimapView : Control
         get => _dart!.Visible ? _dart.Color : null;
         set
         {
-            bool dartes = value is not null;
-            if (dartes)
+            bool drawn = value is not null;
+            if (drawn)
             {
                 if (_dart!.Color != value)
                 {
@@ -79,10 +79,10 @@ public partial class MinimapView : Control
                 }
             }
             // Exactly one of the drawn arrow and the sprite arrow stays visible.
-            if (_dart!.Visible != dartes)
-                _dart.Visible = dartes;
-            if (_arrow!.Visible == dartes)
-                _arrow.Visible = !dartes;
+            if (_dart!.Visible != drawn)
+                _dart.Visible = drawn;
+            if (_arrow!.Visible == drawn)
+                _arrow.Visible = !drawn;
         }
     }
 

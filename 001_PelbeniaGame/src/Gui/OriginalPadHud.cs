@@ -92,9 +92,9 @@ internal sealed class OriginalPadHud : IDisposable
                 PcGroupCopyTags[Array.IndexOf(PcGroupTags, tag)], -1,
                 extent: new GuiRect((int)MathF.Round(e.Left * scale), (int)MathF.Round(e.Top * scale),
                     (int)MathF.Round(e.Width * scale), (int)MathF.Round(e.Height * scale)));
-            var controlNode2 = view.AddControl(copy);
-            controlNode2.Visible = false;
-            _pcGroup[Array.IndexOf(PcGroupTags, tag)] = controlNode2;
+            var copyNode = view.AddControl(copy);
+            copyNode.Visible = false;
+            _pcGroup[Array.IndexOf(PcGroupTags, tag)] = copyNode;
         }
 
         // Every control here is a display only.

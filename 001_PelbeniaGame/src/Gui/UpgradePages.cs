@@ -667,7 +667,7 @@ namespace Pelbenia.Game.Gui
                 return;
             }
             if (_m.SessionItem != null) { MoveSlot(dx: step, dy: 0); return; }
-            if (View is { } home2) SelectRow(home2.List.TurnPage(_m.SelectedRow, step));
+            if (View is { } screen) SelectRow(screen.List.TurnPage(_m.SelectedRow, step));
         }
 
         private void SelectCandidate(int index)

@@ -60,7 +60,7 @@ public static class WorkshopStartup
         ConsoleLog.Print(snapshot.Describe());
         InterfaceText.UseForLauncher(paths);
         // Titles are not asked in a check run unless --network is given.
-        var names2 = new WorkshopNames(names, checkRun && !args.ContainsKey("network"));
+        var workshopNames = new WorkshopNames(names, checkRun && !args.ContainsKey("network"));
         var layer = new CanvasLayer { Name = "WorkshopWaitLayer", Layer = 50 };
         // Layer 50 and order 298 put the wait screen above the launcher's own nodes.
         parent.AddChild(FrameOrder.Place(layer, 298));
@@ -74,8 +74,8 @@ public static class WorkshopStartup
             checkRun: checkRun)
         { Theme = LauncherTheme.Build(), HandlesEscape = true };
         // Subscribed before Ask, so titles from an earlier pending request still refresh the rows.
-        names2.Updated += screen.ShowRows;
-        names2.Ask(waitFor);
+        workshopNames.Updated += screen.ShowRows;
+        workshopNames.Ask(waitFor);
         layer.AddChild(screen);
         screen.Downloaded += _ =>
         {

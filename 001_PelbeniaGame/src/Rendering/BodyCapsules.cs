@@ -93,7 +93,7 @@ internal sealed class BodyCapsules
 
                 MdlNode? bearer = model.SkinBoneNode(skin, leader);
                 // A leader that maps to no node in the list falls back to the mesh node itself.
-                int at = bearer is { } b && model.IndexOf(b) is { } at2 and >= 0 ? at2 : n;
+                int at = bearer is { } b && model.IndexOf(b) is { } index and >= 0 ? index : n;
                 // The vertex is taken to model space through the mesh node's rest pose, then
                 // brought into the bearer bone's local space, so each bone's points share one
                 // frame.

@@ -322,23 +322,23 @@ public partial class EmitterNode : MultiMeshInstance3D
             if (!branch.Active) continue;
             // A branch starts from an interior point of the main bolt when one exists. Otherwise
             // it starts from the emitter end.
-            var from2 = _bolt.Points[count > 2 ? _random.Next(1, count - 1) : 0];
+            var branchFrom = _bolt.Points[count > 2 ? _random.Next(1, count - 1) : 0];
             // The size factor is 0.10..0.89. Branches at 0.5 or below fork out into a cone, and
             // larger ones rejoin the bolt's end.
             var sizeFactor = .1f + _random.Next(80) / 100f;
             branch.SizeFactor = sizeFactor;
-            Vector3 to2;
+            Vector3 branchTo;
             if (sizeFactor <= .5f)
             {
                 // A cone about the main direction: yaw uniform over a full turn, pitch 0..45 degrees.
                 var pitch = Mathf.DegToRad(_random.Next(46));
                 var axis = Perpendicular(direction).Rotated(direction, (float)_random.NextDouble() * MathF.PI * 2);
                 // The branch length is 0.25..0.99 of half the main bolt's length.
-                to2 = from2 + (direction * MathF.Cos(pitch) + axis * MathF.Sin(pitch)) * ((.25f + _random.Next(75) / 100f) * length / 2);
+                branchTo = branchFrom + (direction * MathF.Cos(pitch) + axis * MathF.Sin(pitch)) * ((.25f + _random.Next(75) / 100f) * length / 2);
             }
-            else to2 = _bolt.Points[count - 1];
-            var count2 = Math.Clamp((int)(from2.DistanceTo(to2) * branchDistance + 2), 2, MaxBoltPoints);
-            Shape(branch, from2, to2, count2, radius);
+            else branchTo = _bolt.Points[count - 1];
+            var branchCount = Math.Clamp((int)(branchFrom.DistanceTo(branchTo) * branchDistance + 2), 2, MaxBoltPoints);
+            Shape(branch, branchFrom, branchTo, branchCount, radius);
         }
     }
 

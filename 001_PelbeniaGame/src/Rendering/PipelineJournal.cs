@@ -167,9 +167,9 @@ public sealed class PipelineJournal
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path)!);
             // The header goes only into a file this call creates, so an existing journal keeps a
             // single header.
-            var fresh2 = !File.Exists(Path);
+            var newFile = !File.Exists(Path);
             using var writer = new StreamWriter(Path, append: true);
-            if (fresh2)
+            if (newFile)
             {
                 writer.WriteLine(Header);
             }

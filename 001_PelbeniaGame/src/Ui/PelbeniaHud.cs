@@ -878,10 +878,10 @@ public partial class PelbeniaHud : UiRoot
 	    var scale = UiScaleFactor;
 	    var projected = camera.UnprojectPosition(world);
 	    // The camera's viewport may be sized differently from ours; map its pixels onto this canvas.
-	    var reference0 = GetViewport().GetVisibleRect().Size;
+	    var canvas = GetViewport().GetVisibleRect().Size;
 	    var actual = camera.GetViewport().GetVisibleRect().Size;
 	    // Example: a 1920-wide camera view on a 1280 canvas at scale 1 maps x = 960 to 640.
-	    projected *= reference0 / actual / scale;
+	    projected *= canvas / actual / scale;
 	    var size = _floating.Size;
 	    // Centred above the point, 24 units clear of it.
 	    var at = new Vector2(projected.X - size.X / 2, projected.Y - size.Y - FloatingGap * 4);

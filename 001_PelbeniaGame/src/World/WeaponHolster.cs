@@ -336,7 +336,7 @@ public sealed class WeaponHolster
 
         AnimatedModel animated = visual.Visual;
 
-        if (animated.GetAttachment(Hip) is not { } hand)
+        if (animated.GetAttachment(Hip) is not { } hip)
         {
             return;
         }
@@ -357,11 +357,11 @@ public sealed class WeaponHolster
         Vector3 thigh = (lthigh.Origin + rthigh.Origin) / 2f;
         // Half the thigh spacing along the hip's side axis. Example: thighs 0.24 m apart give 0.12
         // m.
-        float thighManner = Mathf.Abs((lthigh.Origin - rthigh.Origin).Dot(across)) / 2f;
+        float halfThighSpacing = Mathf.Abs((lthigh.Origin - rthigh.Origin).Dot(across)) / 2f;
 
-        for (int hand2 = 0; hand2 < 2; hand2++)
+        for (int hand = 0; hand < 2; hand++)
         {
-            ItemObject? item = hand2 == 0 ? right : left;
+            ItemObject? item = hand == 0 ? right : left;
 
             if (item is null)
             {
@@ -370,11 +370,11 @@ public sealed class WeaponHolster
 
             bool saber = item.BaseItem is >= 8 and <= 10;
             // The right hand's weapon hangs at the left hip, for a cross draw.
-            _onLeft[hand2] = hand2 == 0;
-            Vector3 side = _onLeft[hand2] ? across : -across;
-            Vector3 at = thigh + side * thighManner;
+            _onLeft[hand] = hand == 0;
+            Vector3 side = _onLeft[hand] ? across : -across;
+            Vector3 at = thigh + side * halfThighSpacing;
 
-            int weapon = hand2 == 1 && right is not null ? 1 : 0;
+            int weapon = hand == 1 && right is not null ? 1 : 0;
             (float spinTop, float spinBottom) = (saber, weapon < weapons.Count) switch
             {
                 (true, true) => HolsterRules.HiltSpan(weapons[weapon].Model) ?? (-HiltHalf, HiltHalf),
@@ -389,28 +389,28 @@ public sealed class WeaponHolster
             if (world.Trace)
             {
                 ConsoleLog.Print(
-                    $"[trace] {core}: holster spot {(hand2 == 0 ? "right" : "left")} hand at the " +
-                    $"{(_onLeft[hand2] ? "left" : "right")} hip ({name} event {drawEvent:0.00}s)");
+                    $"[trace] {core}: holster spot {(hand == 0 ? "right" : "left")} hand at the " +
+                    $"{(_onLeft[hand] ? "left" : "right")} hip ({name} event {drawEvent:0.00}s)");
             }
 
             // Spot nodes are reused across refreshes; new ones are made only when missing or
             // freed.
-            Node3D node = _spots[hand2];
+            Node3D node = _spots[hand];
 
             if (node is null || !GodotObject.IsInstanceValid(node))
             {
-                node = new Node3D { Name = hand2 == 0 ? "holster_r" : "holster_l" };
-                hand.AddChild(node);
-                _spots[hand2] = node;
+                node = new Node3D { Name = hand == 0 ? "holster_r" : "holster_l" };
+                hip.AddChild(node);
+                _spots[hand] = node;
             }
 
             node.Transform = spot;
-            _axis[hand2] = saber ? Vector3.Back : Vector3.Up;
+            _axis[hand] = saber ? Vector3.Back : Vector3.Up;
             // A saber pivots at its hilt top along its length axis; a pistol pivots at the spot
             // origin.
-            _pivot[hand2] = saber ? _axis[hand2] * top : Vector3.Zero;
-            _length[hand2] = saber ? bottom - top : PistolLength;
-            _hanging[hand2] = Vector3.Zero;
+            _pivot[hand] = saber ? _axis[hand] * top : Vector3.Zero;
+            _length[hand] = saber ? bottom - top : PistolLength;
+            _hanging[hand] = Vector3.Zero;
         }
 
         _drawName = name;

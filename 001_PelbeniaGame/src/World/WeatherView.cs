@@ -294,16 +294,16 @@ public partial class WeatherView : Node3D
         // This walks backwards so RemoveAt does not skip the next set.
         for (var i = _leaving.Count - 1; i >= 0; i--)
         {
-            var set2 = _leaving[i];
-            set2.Time += dt;
-            if (set2.Done)
+            var leaving = _leaving[i];
+            leaving.Time += dt;
+            if (leaving.Done)
             {
-                Clear(set2);
+                Clear(leaving);
                 _leaving.RemoveAt(i);
             }
             else
             {
-                Apply(set2);
+                Apply(leaving);
             }
         }
     }

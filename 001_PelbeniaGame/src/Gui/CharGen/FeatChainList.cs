@@ -419,7 +419,7 @@ public partial class FeatChainList : GuiControlNode
                         new Color(1, 1, 1, state is FeatSlotState.Unavailable or FeatSlotState.Known
                             ? 0.25f : 1));
                 }
-                (Vector3 color, float alpha)? palitra = state switch
+                (Vector3 color, float alpha)? frameTint = state switch
                 {
                     FeatSlotState.Known or FeatSlotState.Granted =>
                         chosen ? (YellowFrame, pulse) : null,
@@ -428,21 +428,21 @@ public partial class FeatChainList : GuiControlNode
                         (GreenFrame, chosen ? pulse : .5f),
                     _ => chosen ? (RedFrame, pulse) : null,
                 };
-                if (palitra is var (color, alpha))
+                if (frameTint is var (color, alpha))
                 {
                     DrawFrame(SlotFrame with { Color = color }, bottomAt, alpha);
                 }
             }
             // arrows before the second and third slots, where those are in use
-            for (var slot2 = 0; slot2 < 2 && arrow is not null; slot2++)
+            for (var arrowIndex = 0; arrowIndex < 2 && arrow is not null; arrowIndex++)
             {
-                int id = chain[slot2 + 1];
+                int id = chain[arrowIndex + 1];
                 // An arrow is drawn only into an occupied slot whose state is not Unused.
                 if (id < 0 || _state(id) == FeatSlotState.Unavailable)
                 {
                     continue;
                 }
-                (int ax, int ay) = ChainListLayout.ArrowOffset(slot2, width, height);
+                (int ax, int ay) = ChainListLayout.ArrowOffset(arrowIndex, width, height);
                 DrawTextureRect(arrow, new Rect2((at + new Vector2(ax, ay)) * Scale,
                     new Vector2(32, 32) * Scale), false);
             }

@@ -197,8 +197,8 @@ public sealed class MainCgScreen
         if (_view is not null) _view.Visible = true;
         foreach (var panel in _panels.Values)
             if (panel is not null) panel.Visible = false;
-        var panel01 = LevelUpPanel();
-        if (panel01 is not null) panel01.Visible = true;
+        var levelUpPanel = LevelUpPanel();
+        if (levelUpPanel is not null) levelUpPanel.Visible = true;
         CharGenContext.SetText(_view, "MAIN_TITLE_LBL", _context.String(1071));
         CharGenContext.Show(_view, true, LevelUpOnly);
         var creature = session.Creature;

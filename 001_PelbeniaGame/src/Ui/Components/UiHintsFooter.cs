@@ -92,11 +92,11 @@ public sealed class UiHintsFooter
 
             // Линии и перечисленные в move сдвигаются целиком, остальное
             // растягивается по нижнему краю.
-            bool move2 = child.OffsetBottom - child.OffsetTop <= RuleHeight
+            bool shiftsWhole = child.OffsetBottom - child.OffsetTop <= RuleHeight
                               || move != null && Array.IndexOf(move, child) >= 0;
             // Original offsets are kept so every Lay starts from scene positions and shifts never
             // add up.
-            footer._parts.Add((child, child.OffsetTop, child.OffsetBottom, move2));
+            footer._parts.Add((child, child.OffsetTop, child.OffsetBottom, shiftsWhole));
         }
 
         // The bar's size can change with its hints, so the layout is redone each time.

@@ -216,10 +216,10 @@ public partial class UiGalaxyMarkers : UiControl
 		// A corner radius of half the side turns the square box into a circle.
 		ui.Box(ringBox, Colors.Transparent, ringStroke, isSel ? ui.Stroke(UiStyle.StateStroke(state)) : stroke, ring / 2f);
 
-		if (m.Icon is { } icon0)
+		if (m.Icon is { } texture)
 		{
 			var area = new Rect2(p - new Vector2(icon, icon) / 2f, new Vector2(icon, icon));
-			DrawTextureRect(icon0, area, false, m.Pickable ? Colors.White : new Color(1f, 1f, 1f, 0.4f));
+			DrawTextureRect(texture, area, false, m.Pickable ? Colors.White : new Color(1f, 1f, 1f, 0.4f));
 		}
 
 		// The star name's small pill hangs below the ring; unnamed stars show none.
