@@ -650,8 +650,7 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
     static string HelpLabel(ItemStationHelpTopic topic)
     {
         // For example "[Upgrade Help.]" becomes "Upgrade Help".
-        string title = topic.Title.Trim().TrimStart('[').TrimEnd(']').TrimEnd('.').Trim();
-        return title;
+        return topic.Title.Trim().TrimStart('[').TrimEnd(']').TrimEnd('.').Trim();
     }
 
     /// <summary>

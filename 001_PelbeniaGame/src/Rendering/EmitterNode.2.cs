@@ -288,8 +288,7 @@ public partial class EmitterNode
         }
         if (FadeAlpha != 1)
         {
-            LifeCurves curves = _curves with { Fade = FadeAlpha };
-            return curves;
+            return _curves with { Fade = FadeAlpha };
         }
         return _curves;
     }

@@ -141,12 +141,11 @@ public sealed partial class MaterialFactory
             _canopyGlass = value;
             foreach (var (material, key) in _canopy)
             {
-                var adapted = material;
                 var keyTerrain = key;
                 // The stored key keeps its original glass look; only the copy is changed, so later
                 // switches always start from the built key.
                 keyTerrain.Glass = Pelbenia.Game.Rendering.CanopyGlass.Look(value);
-                SetShader(adapted, keyTerrain);
+                SetShader(material, keyTerrain);
             }
         }
     }

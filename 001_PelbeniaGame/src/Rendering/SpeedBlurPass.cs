@@ -92,20 +92,14 @@ public partial class SpeedBlurPass : CompositorEffect
             var down = ScaledHistory ? _downShader : _originalDownShader;
             var down_pipeline = ScaledHistory ? _downPipeline : _originalDownPipeline;
             var down_set = ScaledHistory ? _downSet : _originalDownSet;
-            var down_compute_set = down_set;
-            var down_compute_pipeline = down_pipeline;
-            var down_compute_shader = down;
-            var composite_compute_set = composite_set;
-            var composite_compute_pipeline = composite_pipeline;
-            var composite_compute_shader = composite;
             if (_seed)
             {
-                Dispatch(down_compute_pipeline, down_compute_set.Get(_rd!, down_compute_shader, color, _history),
+                Dispatch(down_pipeline, down_set.Get(_rd!, down, color, _history),
                     _historySize.X, _historySize.Y, _downPush);
             }
-            Dispatch(composite_compute_pipeline, composite_compute_set.Get(_rd!, composite_compute_shader, color, _history),
+            Dispatch(composite_pipeline, composite_set.Get(_rd!, composite, color, _history),
                 bufferSize.X, bufferSize.Y, _push);
-            Dispatch(down_compute_pipeline, down_compute_set.Get(_rd!, down_compute_shader, color, _history),
+            Dispatch(down_pipeline, down_set.Get(_rd!, down, color, _history),
                 _historySize.X, _historySize.Y, _downPush);
         }
         _seed = false;

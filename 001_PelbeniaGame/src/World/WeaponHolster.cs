@@ -375,13 +375,11 @@ public sealed class WeaponHolster
             Vector3 at = thigh + side * halfThighSpacing;
 
             int weapon = hand == 1 && right is not null ? 1 : 0;
-            (float spinTop, float spinBottom) = (saber, weapon < weapons.Count) switch
+            (float top, float bottom) = (saber, weapon < weapons.Count) switch
             {
                 (true, true) => HolsterRules.HiltSpan(weapons[weapon].Model) ?? (-HiltHalf, HiltHalf),
                 _ => (-HiltHalf, HiltHalf),
             };
-            float top = spinTop;
-            float bottom = spinBottom;
             Transform3D spot = saber
                 ? SaberSpot(at, up, side, top)
                 : PistolSpot(at, up, side, forward: upAcross);

@@ -31,8 +31,7 @@ public partial class UiPartySelectionScreen : Control
 
     public static UiPartySelectionScreen Create()
     {
-        UiPartySelectionScreen s = GD.Load<PackedScene>(ScenePath).Instantiate<UiPartySelectionScreen>();
-        return s;
+        return GD.Load<PackedScene>(ScenePath).Instantiate<UiPartySelectionScreen>();
     }
 
     public override void _Ready()
