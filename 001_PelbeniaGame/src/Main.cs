@@ -5,8 +5,7 @@ namespace Pelbenia.Game
     /// <summary>
     /// The game's start: the main scene (res://Main.tscn) is one node with this script
     /// (res://Main.cs), and Godot finds a C# script only by a file that bears its class's name.
-    /// The class itself stands in the Main.*.cs pieces; Main.1.cs is another version's piece and
-    /// is not built.
+    /// The class itself stands in the Main.*.cs pieces.
     /// </summary>
     public partial class Main : Node3D
     {

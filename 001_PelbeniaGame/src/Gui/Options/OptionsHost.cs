@@ -265,7 +265,7 @@ public partial class OptionsHost : Node, IOriginalPadHost
     private readonly OriginalPadInput _pad = new();
 
     /// <summary>
-    /// Not yet ported — logs and shows a message that the screen is not
+    /// For a screen Pelbenia lacks: logs and shows a message that the screen is not
     /// built yet.
     /// </summary>
     public void ShowPlaceholder(string what)

@@ -66,8 +66,8 @@ public partial class UiMenuShell : Control
     }
 
     // The cream header band the tabs live on, read out of the packed scene (design-docs/ui.md &#167;Menu
-    // header, image 72). Both families run today - menu scenes centre the title on the band until their
-    // port test passes, then stop calling CentreTabName and drop the call when every menu is ported.
+    // header, image 72). Both families run: menu scenes that call CentreTabName centre the title on the
+    // band; the others lay it out in strip mode.
     bool _centredTitle;
     /// <summary>
     /// The shell starts in strip mode and leaves it only through CentreTabName.
@@ -242,9 +242,8 @@ public partial class UiMenuShell : Control
             Place(TabName, _tabNameRect);
             if (_centredTitle)
             {
-                // Stand-in until a menu is ported to the band: the name sits at its author value, so
-                // the group lands on the band's centre - left edge shared with the tabs. Dropped with
-                // the CentreTabName call sites when the last menu passes its port test.
+                // For a menu that centres its title: the name sits at its author value, so
+                // the group lands on the band's centre - left edge shared with the tabs.
                 TabName.AnchorRight = 1;
                 // With the right anchor at 1, mirroring the left offset centres the title's box on
                 // the window. OffsetLeft 40 ends it 40 in from the right edge.
