@@ -12,7 +12,6 @@ using Pelbenia.Game.Ui;
 using Pelbenia.Game.Ui.Components;
 using Pelbenia.Game.World;
 using Godot;
-using GodotFileAccess = Godot.FileAccess;
 using MathF = System.MathF;
 using ScreenRect = Pelbenia.Core.Automation.ScreenRect;
 using Vector3 = System.Numerics.Vector3;

@@ -12,8 +12,6 @@ using Pelbenia.Game.Rendering;
 using Pelbenia.Game.Ui.Components;
 using Pelbenia.Game.World;
 using Godot;
-using Camera = Godot.Camera3D;
-using GodotArea = Godot.Area3D;
 
 namespace Pelbenia.Game;
 // The developer console, the performance overlay and the automation control server, as one

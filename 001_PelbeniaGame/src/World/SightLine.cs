@@ -3,7 +3,6 @@ using System.Numerics;
 using Pelbenia.Core.Diagnostics;
 using Pelbenia.Core.World;
 using Pelbenia.Game.Rendering;
-using Double = System.Double;
 
 namespace Pelbenia.Game.World;
 

@@ -5,7 +5,6 @@ using System.Globalization;
 using Pelbenia.Core.World;
 using Pelbenia.Game.Rendering;
 using Godot;
-using Single = System.Single;
 
 namespace Pelbenia.Game.World;
 
@@ -50,7 +49,7 @@ public static class ViewMotionTrace
             var drawn = GameSpace.ToGame(model.GlobalPosition);
             // Where the body's own hips are drawn, as distinct from where its origin stands.
             var rootDummy = "-";
-            var tilt = Single.NaN;
+            var tilt = float.NaN;
             // With no such bone, rd prints "-" and tilt prints "NaN".
             var rootBone = model.FindBone("rootdummy");
             if (rootBone >= 0)

@@ -6,7 +6,6 @@ using Pelbenia.Core.Localization;
 using Pelbenia.Core.Ui;
 using Godot;
 using FocusDirection = Pelbenia.Core.Ui.FocusDirection;
-using GodotLinq = System.Linq.Enumerable;
 
 namespace Pelbenia.Game.Gui.Options;
 
@@ -184,7 +183,7 @@ public abstract class OptionsPanel
         int id = direction switch { 0 => m.Up, 1 => m.Down, 2 => m.Left, _ => m.Right };
         // A negative id means no neighbour in that direction; the first visible, selectable,
         // non-list-box control with that id wins.
-        return id < 0 ? null : GodotLinq.FirstOrDefault(View.Controls, c =>
+        return id < 0 ? null : Enumerable.FirstOrDefault(View.Controls, c =>
             c.Definition.Id == id && c is not GuiListBox && Selectable(c));
     }
 

@@ -13,9 +13,6 @@ using Pelbenia.Game.Gui;
 using Pelbenia.Game.Gui.Options;
 using Pelbenia.Game.Ui.Components;
 using Godot;
-using TextPage = Pelbenia.Core.IO.TextCodePage;
-using SaveType = Pelbenia.Core.World.SaveLoadMode;
-using View = Pelbenia.Game.Gui.Options.ISaveLoadView;
 
 namespace Pelbenia.Game.Ui.Menu;
 
@@ -25,7 +22,7 @@ namespace Pelbenia.Game.Ui.Menu;
 /// the date and three portraits, with the character above them. The prompt bar carries Act
 /// (load or save), Switch (when the saves are split by character), Delete and Back.
 /// </summary>
-public partial class UiSaveLoadScreen : Control, View
+public partial class UiSaveLoadScreen : Control, ISaveLoadView
 {
     public const string ScenePath = "res://Ui/Menu/SaveLoadScreen.tscn";
 
@@ -61,7 +58,7 @@ public partial class UiSaveLoadScreen : Control, View
 
     public bool IsOpen => _host != null;
 
-    public SaveType Mode => Session?.Mode ?? SaveType.Load;
+    public SaveLoadMode Mode => Session?.Mode ?? SaveLoadMode.Load;
 
     private UiText _planet = null!, _area = null!, _info = null!, _date = null!, _character = null!;
     private UiText _pictureText = null!;
@@ -69,8 +66,8 @@ public partial class UiSaveLoadScreen : Control, View
     private UiPortraitFrame _portrait1 = null!, _portrait2 = null!, _portrait3 = null!;
     private Texture2D? _ownedPicture;
 
-    /// <summary><see cref="View"/>: the host's confirmation box, or an immediate yes without one.</summary>
-    void View.Box(string text, bool withCancel, Action<bool>? done)
+    /// <summary><see cref="ISaveLoadView"/>: the host's confirmation box, or an immediate yes without one.</summary>
+    void ISaveLoadView.Box(string text, bool withCancel, Action<bool>? done)
     {
         // Without a confirmation box, every question counts as answered yes, and done is still
         // called.
@@ -129,7 +126,7 @@ public partial class UiSaveLoadScreen : Control, View
     }
 
     /// <summary>Fill the toolbar and start the flow; <see cref="SaveLoadFlow"/>.</summary>
-    internal void Open(IUiSaveLoadHost host, SaveType mode, SaveLoadServices services)
+    internal void Open(IUiSaveLoadHost host, SaveLoadMode mode, SaveLoadServices services)
     {
         _host = host;
 
@@ -137,7 +134,7 @@ public partial class UiSaveLoadScreen : Control, View
             mode, services.Folders, SaveStrings.For(services.Game)) { Page = _gui.Data.TextPage };
 
         // Loading always splits by character; saving only when the current character has a key.
-        var save = mode == SaveType.Save;
+        var save = mode == SaveLoadMode.Save;
         var current = services.CurrentCharacter();
         // A save with no keyed current character stays a single flat list. Loading splits even
         // when current is null.
@@ -291,8 +288,8 @@ public partial class UiSaveLoadScreen : Control, View
             : "";
     }
 
-    /// <summary><see cref="View"/>: the name box.</summary>
-    void View.AskName()
+    /// <summary><see cref="ISaveLoadView"/>: the name box.</summary>
+    void ISaveLoadView.AskName()
     {
         // If there is no UiRoot to place the box under, the name request is cancelled straight
         // away, so the flow is not left waiting for an answer.
@@ -311,8 +308,8 @@ public partial class UiSaveLoadScreen : Control, View
         return null;
     }
 
-    /// <summary><see cref="View"/>: back out to whatever opened the screen.</summary>
-    void View.Leave()
+    /// <summary><see cref="ISaveLoadView"/>: back out to whatever opened the screen.</summary>
+    void ISaveLoadView.Leave()
     {
         // The host is kept before Close, because Close sets _host to null and the host still has
         // to be told that the screen closed.
@@ -321,8 +318,8 @@ public partial class UiSaveLoadScreen : Control, View
         host?.Closed();
     }
 
-    /// <summary><see cref="View"/>: repaint the panel and the rows.</summary>
-    void View.Shown()
+    /// <summary><see cref="ISaveLoadView"/>: repaint the panel and the rows.</summary>
+    void ISaveLoadView.Shown()
     {
         if (_flow == null) return;
         var session = _flow.Session;
@@ -446,7 +443,7 @@ public partial class UiSaveLoadScreen : Control, View
     public void Back()
     {
         GuiControlNode.PlaySound(0);
-        ((View)this).Leave();
+        ((ISaveLoadView)this).Leave();
     }
 
     /// <summary>Erase the selected save, <see cref="SaveLoadFlow.CanDelete"/> decides.</summary>
@@ -467,7 +464,7 @@ public partial class UiSaveLoadScreen : Control, View
         // A new character brings a new row list, so the list is scrolled to the top before Shown
         // rebuilds it.
         _rows.ScrollToTop();
-        ((View)this).Shown();
+        ((ISaveLoadView)this).Shown();
     }
 
     #region INPUT
