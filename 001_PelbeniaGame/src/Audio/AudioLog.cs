@@ -42,8 +42,8 @@ public partial class AudioLog : Node
     double _costMs, _lastHeartbeatMs;
 
     // Heartbeat accumulators.
-    readonly double[] _squares = new double[8];
-    readonly float[] _peaks = new float[8];
+    readonly double[] _squares = new double[Channels];
+    readonly float[] _peaks = new float[Channels];
     double _frames;
     float _prePeak, _postPeak, _maxReduction;
     int _windows, _limitingWindows, _heavyWindows;

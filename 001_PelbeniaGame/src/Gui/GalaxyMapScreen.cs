@@ -44,13 +44,13 @@ public partial class GalaxyMapScreen : Node, IModalPrompt, IModalPadPrompt
     /// <summary>
     /// This is indexed by planet row, 0 to 15.
     /// </summary>
-    private readonly Vector2[] _markerAt = new Vector2[16];
+    private readonly Vector2[] _markerAt = new Vector2[Planets];
     private bool _pelbeniaShown;
     private float _planetEnd = 1f;
     private readonly UiNav _nav = new();
-    private readonly List<int> _rows = new(16);
-    private readonly List<UiItemRowData> _rowData = new(16);
-    private readonly List<UiGalaxyMarker> _markers = new(16);
+    private readonly List<int> _rows = new(Planets);
+    private readonly List<UiItemRowData> _rowData = new(Planets);
+    private readonly List<UiGalaxyMarker> _markers = new(Planets);
     private readonly List<Prompt> _hints = new(2);
     /// <summary>The two hints' captions — the layout's BTN_ACCEPT and BTN_BACK;
     /// "Travel" and "Cancel" otherwise.</summary>

@@ -281,7 +281,7 @@ namespace Pelbenia.Game.Launcher
                         // The run frees itself; nothing of it is used after Exited.
                         QueueFree();
                     }
-                    else if (HoldingForExit && _clock.ElapsedMilliseconds - _holdMsec > 95000)
+                    else if (HoldingForExit && _clock.ElapsedMilliseconds - _holdMsec > ExitHoldMaxMs)
                     {
                         EndHold("the game process still running");
                     }

@@ -22,7 +22,7 @@ namespace Pelbenia.Game.Ui.CharGen;
 /// <summary>The level-up window: an overview of the level-up steps with the character's stats and preview, and the
 /// step screen that opens in its place. The step names and the Back label come from gui leveluppnl where it has them.</summary>
 public sealed partial class UiLevelUpWindow : Node, IUiStepHost {
-	private readonly UiButton[] _stepButtons = new UiButton[5];
+	private readonly UiButton[] _stepButtons = new UiButton[StepRows];
 	private const int StepRows = 5;
 
 	// The visible title, uppercased in code.

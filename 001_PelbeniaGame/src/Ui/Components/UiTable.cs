@@ -150,7 +150,7 @@ public static class UiTable
         Divider(d, top, left, right, groupStart, look == UiTableLook.Pane ? 8f : Padding);
 
     /// <summary>Explicit-padding divider draw: callers pass their own padding, tables default to 22.</summary>
-    public static void Divider(UiDraw d, float top, float left, float right, bool groupStart, float padding = 22f)
+    public static void Divider(UiDraw d, float top, float left, float right, bool groupStart, float padding = Padding)
     {
         var edge = UiStyle.Color(UiColorRole.FadedBorder);
         // Interior dividers keep the border colour but fade its alpha. A border alpha of 1 becomes
@@ -201,7 +201,7 @@ public static class UiTable
     public static float IconSide(float rowHeight) => Mathf.Min(IconMax, Mathf.Max(0f, rowHeight - IconInset * 2));
 
     /// <summary>Where a row's text begins: past the padding and, with an icon column, past the icon and its gap.</summary>
-    public static float LabelLeft(float rowHeight, bool icon, float padding = 22f) => padding + (icon ? IconSide(rowHeight) + IconGap : 0f);
+    public static float LabelLeft(float rowHeight, bool icon, float padding = Padding) => padding + (icon ? IconSide(rowHeight) + IconGap : 0f);
 
     /// <summary>
     /// Draws one row's blocks on <paramref name="row"/>: the icon scaled into its square and centred,
