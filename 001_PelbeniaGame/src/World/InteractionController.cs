@@ -915,7 +915,7 @@ public partial class InteractionController : Node
         if (target.Core is DoorObject or PlaceableObject)
             return _area.World.InRangeOfObject(_player.Core, target.Core, slack);
         // Creatures use a planar distance with 0.3 of slack on top of the approach distance.
-        return Distance2(target.Position, _player.Position) <= ApproachDistance(target) + 0.3f + slack;
+        return PlanarDistance(target.Position, _player.Position) <= ApproachDistance(target) + 0.3f + slack;
     }
 
     //The range an approach of this target must settle within: the interaction radius for an object,
@@ -992,7 +992,7 @@ public partial class InteractionController : Node
     }
 
     //Planar - floors differ in height
-    private static float Distance2(System.Numerics.Vector3 a, System.Numerics.Vector3 b)
+    private static float PlanarDistance(System.Numerics.Vector3 a, System.Numerics.Vector3 b)
     {
         return System.Numerics.Vector2.Distance(new System.Numerics.Vector2(a.X, a.Y), new System.Numerics.Vector2(b.X, b.Y));
     }
