@@ -44,13 +44,13 @@ public partial class GalaxyMapScreen : Node, IModalPrompt, IModalPadPrompt
     /// <summary>
     /// This is indexed by planet row, 0 to 15.
     /// </summary>
-    private readonly Vector2[] _markerAt = new Vector2[16];
+    private readonly Vector2[] _markerAt = new Vector2[Planets];
     private bool _pelbeniaShown;
     private float _planetEnd = 1f;
     private readonly UiNav _nav = new();
-    private readonly List<int> _rows = new(16);
-    private readonly List<UiItemRowData> _rowData = new(16);
-    private readonly List<UiGalaxyMarker> _markers = new(16);
+    private readonly List<int> _rows = new(Planets);
+    private readonly List<UiItemRowData> _rowData = new(Planets);
+    private readonly List<UiGalaxyMarker> _markers = new(Planets);
     private readonly List<Prompt> _hints = new(2);
     /// <summary>The two hints' captions — the layout's BTN_ACCEPT and BTN_BACK;
     /// "Travel" and "Cancel" otherwise.</summary>
@@ -187,11 +187,11 @@ public partial class GalaxyMapScreen : Node, IModalPrompt, IModalPadPrompt
         {
             var planet = State.Planets[row];
             var icon = planet.Icon is { } name ? _gui!.Texture(name) : null;
-            string name2 = PlanetName(planet);
+            string planetName = PlanetName(planet);
             bool pickable = State.Pickable(row);
             if (pickable)
-                _rowData.Add(new UiItemRowData(icon, name2, Count: 1));
-            _markers.Add(new UiGalaxyMarker(row, _markerAt[row], icon, name2, pickable));
+                _rowData.Add(new UiItemRowData(icon, planetName, Count: 1));
+            _markers.Add(new UiGalaxyMarker(row, _markerAt[row], icon, planetName, pickable));
         }
         // Only the pickable planets have rows in the list.
         _rows.RemoveAll(row => !State.Pickable(row));
@@ -299,7 +299,7 @@ public partial class GalaxyMapScreen : Node, IModalPrompt, IModalPadPrompt
     {
         if (_pelbeniaPlanet?.Preview is not { } preview ||
             _pelbeniaPlanetModel is not { Root: { } root } || !GodotObject.IsInstanceValid(root) ||
-            ((Node)preview.Camera).GetParent() is not Node3D holder || !holder.IsInsideTree())
+            preview.Camera.GetParent() is not Node3D holder || !holder.IsInsideTree())
             return;
         var centre = root.GlobalTransform * _planetCentre;
         var direction = holder.GlobalPosition - centre;
@@ -464,7 +464,7 @@ public partial class GalaxyMapScreen : Node, IModalPrompt, IModalPadPrompt
     private string PlanetCamera()
     {
         if (_pelbeniaPlanet?.Preview is not { } preview || _pelbeniaPlanetModel is not { } model ||
-            !((Node)preview.Camera).IsInsideTree())
+            !preview.Camera.IsInsideTree())
             return "";
         var position = preview.Camera.GlobalPosition;
         float distance = position.DistanceTo(model.Root.GlobalPosition);
