@@ -85,11 +85,11 @@ public sealed partial class LauncherScreen : Control
         && !IsSteamLaunchOn(_taskGame, folder)
         && SteamLaunchPossible(_taskGame, folder);
 
-    // ───────────────────────────────── version lane and the notes (3004) ──────────────────
+    // ───────────────────────────────── version lane and the notes ──────────────────
 
     bool UpdatesShown => _checkUpdates && UpdateFeed.HasFeed;
 
-    /// <summary>The version lane at the foot of the list column, the way the mockup has it (3004).</summary>
+    /// <summary>The version lane at the foot of the list column, the way the mockup has it.</summary>
     void BuildVersionLine()
     {
         HBoxContainer line = new() { Name = "VersionLine", MouseFilter = Control.MouseFilterEnum.Ignore };
@@ -288,7 +288,7 @@ public sealed partial class LauncherScreen : Control
         }
     }
 
-    // ───────────────────────────────── version modal (3004) ──────────────────────────────
+    // ───────────────────────────────── version modal ──────────────────────────────
 
     void BuildVersionModal()
     {
@@ -419,10 +419,10 @@ public sealed partial class LauncherScreen : Control
     }
 
     // The switch only appears when the preview lane carries builds this launcher could take:
-    // present but disabled, the default Godot check button is the wrong answer (3004).
+    // present but disabled, the default Godot check button is the wrong answer.
     bool PreviewSwitchShown => UpdatesShown && UpdateFeed.HasBothLanes;
 
-    // ───────────────────────────────── update modal (3004) ──────────────────────────────
+    // ───────────────────────────────── update modal ──────────────────────────────
 
     void BuildUpdateModal()
     {
@@ -440,7 +440,7 @@ public sealed partial class LauncherScreen : Control
         _updateScroll.AddChild(Padded(_updateNotes));
 
         box.AddChild(Rule());
-        // A thin progress bar and a status line, the way the mockup's updater does it (3030).
+        // A thin progress bar and a status line, the way the mockup's updater does it.
         _updateBar = new ProgressBar { MinValue = 0, MaxValue = 100, CustomMinimumSize = new Vector2(0, 8), ShowPercentage = false, Visible = false };
         box.AddChild(_updateBar);
         HBoxContainer buttons = new();
@@ -511,7 +511,7 @@ public sealed partial class LauncherScreen : Control
         {
             FadeOut(_updateModal);
         }
-        // Cancelling the downgrade offer is the same as having never asked for the build (2015).
+        // Cancelling the downgrade offer is the same as having never asked for the build.
         if (_downgrade)
         {
             // Forgets the offered build and its feed, so the version window no longer offers the
@@ -560,11 +560,11 @@ public sealed partial class LauncherScreen : Control
         }
     }
 
-    /// <summary>The shipped notes, the repo's own copy from a run out of a checkout (3004).</summary>
+    /// <summary>The shipped notes, the repo's own copy from a run out of a checkout.</summary>
     void LoadLocalNotes()
     {
         // The folder the program itself runs from: inside a Mac bundle that is MacOS with notes.json
-        // a level along, in Resources (3038).
+        // a level along, in Resources.
         string execFolder = Path.GetDirectoryName(OS.GetExecutablePath()) ?? "";
         // In a Mac bundle the executable sits in Contents/MacOS and the shipped files in
         // Contents/Resources beside it.
