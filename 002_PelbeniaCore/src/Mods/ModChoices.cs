@@ -434,7 +434,7 @@ public static class ModChoices
         }
 
         // Those Workshop mods in the catalog's order, in the places they hold.
-        var current = order ?? (IReadOnlyList<string>)settings.LoadOrder;
+        var current = order ?? settings.LoadOrder;
         var positions = new List<int>();
         for (var i = 0; i < current.Count; i++)
         {

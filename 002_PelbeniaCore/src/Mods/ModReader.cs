@@ -855,7 +855,7 @@ public static partial class ModReader
         foreach (var field in match.EnumerateObject())
             fields[field.Name] = field.Value.ValueKind == JsonValueKind.Object
                 ? field.Value.TryGetProperty("has", out _)
-                    ? (object)ListHas(field.Value, path, @where, field.Name)
+                    ? ListHas(field.Value, path, @where, field.Name)
                     : LocText(field.Value, path, @where, field.Name, true)
                 : Value(field.Value, path, @where, field.Name);
         return fields;

@@ -634,7 +634,7 @@ public static class ModTableMerge
         for (int j = found.RowCount; j < foreign.RowCount; j++)
         {
             int r = j;
-            builder.Add(foreign.RowLabels[j], edit.LeaveOut.Contains(j) ? ((Func<string, string>)((string c) => string.Equals(c, "label", StringComparison.OrdinalIgnoreCase) ? (Label(foreign, r) ?? "") : "")) : delegate (string c)
+            builder.Add(foreign.RowLabels[j], edit.LeaveOut.Contains(j) ? ((string c) => string.Equals(c, "label", StringComparison.OrdinalIgnoreCase) ? (Label(foreign, r) ?? "") : "") : delegate (string c)
             {
                 int num = foreign.ColumnIndex(c);
                 if (num < 0)

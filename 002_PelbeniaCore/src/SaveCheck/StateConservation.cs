@@ -118,7 +118,7 @@ public static class StateConservation
                 string.Join(" ", character.Classes.Select(c => $"{c.Item1}:{c.Item2}")),
                 string.Join(" ", character.Feats.Order()),
                 string.Join(" ", character.AllKnownPowers.Order()),
-                (int)character.AiStyle,
+                character.AiStyle,
                 character.CurrentForm);
         }
 

@@ -219,7 +219,7 @@ public static class CharacterRules
     {
         // The bonus needs TSL, the power, and either no chest item or one with no base AC.
         if (!world.IsTsl || !CombatRules.KnowsPower(creature, SpellBattlePrecognition)
-            || creature.Equipment.TryGetValue((int)InventorySlots.Body, out ItemObject? armor)
+            || creature.Equipment.TryGetValue(InventorySlots.Body, out ItemObject? armor)
                 && (armor.BaseInt(world.Data, "baseac") ?? 0) != 0)
         {
             return 0;
@@ -233,7 +233,7 @@ public static class CharacterRules
     private static DefenseParts EngineDefenseBreakdown(GameWorld world, CreatureObject creature)
     {
         int dexterity = DexterityModifier(world, creature, armorCap: true);
-        int armor = creature.Equipment.TryGetValue((int)InventorySlots.Body, out ItemObject? item)
+        int armor = creature.Equipment.TryGetValue(InventorySlots.Body, out ItemObject? item)
             ? item.BaseInt(world.Data, "baseac") ?? 0 : 0;
         (int natural, int featsAndEffects, int classArmor, int dodge, int shieldTotal) = EffectArmorClassBuckets(world, creature);
         int classTable = ClassArmorBonus(world.Data, creature) + Autobalance.ArmorTerm(world.Data, creature);
@@ -256,7 +256,7 @@ public static class CharacterRules
             // final.
             if (tsl) return dexterity;
         }
-        if (armorCap && creature.Equipment.TryGetValue((int)InventorySlots.Body, out ItemObject? item))
+        if (armorCap && creature.Equipment.TryGetValue(InventorySlots.Body, out ItemObject? item))
         {
             TwoDATable baseItems = world.Data.Get2DA("baseitems");
             if (baseItems.GetInt(item.BaseItem, "modeltype") == 1 && (baseItems.GetInt(item.BaseItem, "baseac") ?? 0) > 0

@@ -116,7 +116,7 @@ public sealed partial class GameWorld
             {
                 // The stored byte is read as signed, so values above 127 become negative
                 // percentages.
-                int value = Math.Clamp((int)(sbyte)obj.DamageImmunity[bit], -100, 100);
+                int value = Math.Clamp((int)obj.DamageImmunity[bit], -100, 100);
                 // A running result of 0 counts as unset, so the next covered type replaces it.
                 // Covered types at 20 and 50 give 20; a negative value wins over any positive one.
                 if (percent == 0 || value < percent) percent = value;
@@ -378,7 +378,7 @@ public sealed partial class GameWorld
     /// Jedi class, or a spell already known.</summary>
     public bool GrantSpell(CreatureObject creature, int row)
     {
-        if (row < 0 || row >= (int)Data.Get2DA("spells").RowCount || creature.Classes.Count == 0) return false;
+        if (row < 0 || row >= Data.Get2DA("spells").RowCount || creature.Classes.Count == 0) return false;
         int lastClass = creature.Classes[^1].Class;
         // Only the player needs a Jedi last class; other creatures may gain powers under any
         // class.

@@ -425,7 +425,7 @@ public sealed partial class GameWorld
 			{
 				TwoDATable table = Data.Get2DA("regeneration");
 				for (int state = 0; state < _forceRegen.Length && state < table.RowCount; state++)
-					_forceRegen[state] = (float)(table.GetFloat(state, "forceregen") ?? 0f);
+					_forceRegen[state] = table.GetFloat(state, "forceregen") ?? 0f;
 			}
 			catch (Exception exception) when (exception is FileNotFoundException or KeyNotFoundException or InvalidDataException)
 			{

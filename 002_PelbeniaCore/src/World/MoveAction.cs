@@ -131,7 +131,7 @@ public sealed class MoveAction : CreatureAction
     internal CastReach? CastReach { get; init; }
 
     private IReadOnlyList<Vector3> CastStopPoints =>
-        _castStopPath ?? (IReadOnlyList<Vector3>)_walker!.Points;
+        _castStopPath ?? _walker!.Points;
 
     public bool Failed { get; private set; }
 

@@ -92,7 +92,7 @@ namespace Pelbenia.Core.World
             // the marker, and a corrupt row is built with a null name so it always shows the
             // corrupt marker.
             return entry.SavedName ?? ExeWords.OnPage(page,
-                entry.Corrupt ? () => ExeWords.CorruptSave : (Func<string>)(() => ExeWords.OldSaveGame));
+                entry.Corrupt ? () => ExeWords.CorruptSave : () => ExeWords.OldSaveGame);
         }
 
         /// <summary>The suffix the row's name carries (K1_ExtAdded.md &sect;3.5.6): none for a writable folder.</summary>

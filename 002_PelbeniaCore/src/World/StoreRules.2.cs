@@ -648,7 +648,7 @@ public sealed class StoreSession
     public static void Sell(GameWorld world, StoreObject store, ItemObject item)
     {
         // The seller is read before the split or detach, while the item still has its possessor.
-        var seller = world.Get<CreatureObject>((uint)item.Possessor);
+        var seller = world.Get<CreatureObject>(item.Possessor);
         if (!item.Plot) world.ItemLostFeedback(item);
         ItemObject unit;
         if (item.StackSize >= 2)

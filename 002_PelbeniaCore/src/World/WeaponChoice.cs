@@ -33,7 +33,7 @@ public static class WeaponChoice
             || creature.AiStyle == MeleeAttackStyle
             || target is not CreatureObject
             || world.IsPartyMember(creature)
-            || creature.Equipment.GetValueOrDefault((int)InventorySlots.RightWeapon) is not null
+            || creature.Equipment.GetValueOrDefault(InventorySlots.RightWeapon) is not null
             || creature.AttackTarget is not null || creature.AttemptedAttackTarget is not null)
         {
             return;
@@ -70,7 +70,7 @@ public static class WeaponChoice
         GameObject versus, bool offHand)
     {
         // The off hand scores in the left-hand slot, everything else in the right.
-        int slot = offHand ? (int)InventorySlots.LeftWeapon : (int)InventorySlots.RightWeapon;
+        int slot = offHand ? InventorySlots.LeftWeapon : InventorySlots.RightWeapon;
         var current = creature.Equipment.GetValueOrDefault(slot);
 
         // a firearm drawn in the hand is put away, and for the main hand the
@@ -83,7 +83,7 @@ public static class WeaponChoice
                 ItemRules.Unequip(world, creature, current);
                 // Putting away the main-hand gun also empties the left hand, so no off-hand weapon
                 // is left paired with an empty main hand.
-                if (!offHand && creature.Equipment.GetValueOrDefault((int)InventorySlots.LeftWeapon) is { } sisterWeapon)
+                if (!offHand && creature.Equipment.GetValueOrDefault(InventorySlots.LeftWeapon) is { } sisterWeapon)
                 {
                     ItemRules.Unequip(world, creature, sisterWeapon);
                 }
@@ -96,7 +96,7 @@ public static class WeaponChoice
         // for an empty off hand, a one-handed main-hand weapon counts as
         // what is drawn
         if (offHand && current is null
-            && creature.Equipment.GetValueOrDefault((int)InventorySlots.RightWeapon) is { } main
+            && creature.Equipment.GetValueOrDefault(InventorySlots.RightWeapon) is { } main
             && ItemRules.BaseColumn(world, main, "weaponwield") == CombatWield.OneHanded)
         {
             // A one-handed main weapon stands in as drawn, so a pick equal to it queues no swap.
@@ -186,13 +186,13 @@ public static class WeaponChoice
     // when a swap is queued, 0 otherwise.
     public static int EquipMostDamagingRanged(GameWorld world, CreatureObject creature, GameObject versus)
     {
-        var drawn = creature.Equipment.GetValueOrDefault((int)InventorySlots.RightWeapon);
+        var drawn = creature.Equipment.GetValueOrDefault(InventorySlots.RightWeapon);
         // Only a gun in the right hand is drawn for this comparison; a melee weapon there is
         // scored against the starting score.
         var drawnGun = drawn is not null && IsRanged(world, drawn) ? drawn : null;
 
         // any left-hand weapon is put away before scoring
-        var offHand = creature.Equipment.GetValueOrDefault((int)InventorySlots.LeftWeapon);
+        var offHand = creature.Equipment.GetValueOrDefault(InventorySlots.LeftWeapon);
         if (offHand is not null)
         {
             using (world.HandChanges(HandChange.AiPick))
@@ -209,15 +209,15 @@ public static class WeaponChoice
         foreach (var item in world.RepositoryOf(creature).ToList())
         {
             if (item.Destroyed || ItemRules.BaseColumn(world, item, "weapontype") == (int)WeaponType.None
-                || !IsRanged(world, item) || !CanEquip(world, creature, item, (int)InventorySlots.RightWeapon))
+                || !IsRanged(world, item) || !CanEquip(world, creature, item, InventorySlots.RightWeapon))
             {
                 continue;
             }
 
             // The combat entry is refreshed before each trial so each gun is scored on the same
             // footing.
-            world.EquipItemCombatEntry(creature, (int)InventorySlots.RightWeapon, false);
-            world.ForfeitOnEquip(creature, item, (int)InventorySlots.RightWeapon);
+            world.EquipItemCombatEntry(creature, InventorySlots.RightWeapon, false);
+            world.ForfeitOnEquip(creature, item, InventorySlots.RightWeapon);
             int score = RangedAttackScore(world, creature, item, versus);
             // A strict > keeps the earlier item on a tie, so the drawn gun stays unless beaten.
             if (score > bestScore)
@@ -229,8 +229,8 @@ public static class WeaponChoice
         if (drawn is not null)
         {
             // After the trials the drawn item's entry and equip handling are applied again.
-            world.EquipItemCombatEntry(creature, (int)InventorySlots.RightWeapon, false);
-            world.ForfeitOnEquip(creature, drawn, (int)InventorySlots.RightWeapon);
+            world.EquipItemCombatEntry(creature, InventorySlots.RightWeapon, false);
+            world.ForfeitOnEquip(creature, drawn, InventorySlots.RightWeapon);
         }
 
         // keep what is drawn when nothing scores above it
@@ -240,7 +240,7 @@ public static class WeaponChoice
             return 0;
         }
 
-        world.AddEquipItemAction(creature, best, (int)InventorySlots.RightWeapon);
+        world.AddEquipItemAction(creature, best, InventorySlots.RightWeapon);
         return 1;
     }
 
@@ -248,7 +248,7 @@ public static class WeaponChoice
     // bonuses unless the target is a plot creature; the equipment and the
     // effects are restored afterwards
     public static int MeleeDamageScore(GameWorld world, CreatureObject creature, ItemObject weapon,
-        GameObject versus, int slot = (int)InventorySlots.RightWeapon,
+        GameObject versus, int slot = InventorySlots.RightWeapon,
         bool? rangedRecord = false, int feat = -1)
     {
         var equipment = creature.Equipment;
@@ -272,7 +272,7 @@ public static class WeaponChoice
                     damage: true, sorted: true);
             }
 
-            int score = CombatRules.RollDamage(world, creature, slot is (int)InventorySlots.LeftWeapon,
+            int score = CombatRules.RollDamage(world, creature, slot is InventorySlots.LeftWeapon,
                 false, feat, versus,
                 isRanged: rangedRecord, isTarget: false);
 
@@ -317,19 +317,19 @@ public static class WeaponChoice
     {
         using var simulation = world.BeginSimulation();
         var equipment = creature.Equipment;
-        var previous = equipment.GetValueOrDefault((int)InventorySlots.RightWeapon);
-        var offHand = equipment.GetValueOrDefault((int)InventorySlots.LeftWeapon);
+        var previous = equipment.GetValueOrDefault(InventorySlots.RightWeapon);
+        var offHand = equipment.GetValueOrDefault(InventorySlots.LeftWeapon);
 
-        equipment[(int)InventorySlots.RightWeapon] = weapon;
+        equipment[InventorySlots.RightWeapon] = weapon;
         // The left hand is emptied for the trial, so an off-hand weapon does not count toward the
         // modifier.
-        equipment.Remove((int)InventorySlots.LeftWeapon);
+        equipment.Remove(InventorySlots.LeftWeapon);
         var effects = creature.Effects;
         var keep = effects.ToList();
         try
         {
             SimulatedItemEffects.TakeOff(creature, damage: false, first: previous, second: offHand);
-            SimulatedItemEffects.PutOn(world, creature, weapon, (int)InventorySlots.RightWeapon,
+            SimulatedItemEffects.PutOn(world, creature, weapon, InventorySlots.RightWeapon,
                 damage: false, sorted: false);
             return CombatRules.AttackModifier(world, creature, versus, forEquip: false);
         }
@@ -340,17 +340,17 @@ public static class WeaponChoice
 
             if (previous is null)
             {
-                equipment.Remove((int)InventorySlots.RightWeapon);
+                equipment.Remove(InventorySlots.RightWeapon);
             }
             else
             {
-                equipment[(int)InventorySlots.RightWeapon] = previous;
+                equipment[InventorySlots.RightWeapon] = previous;
             }
 
             // The off-hand item goes back only if there was one; otherwise its slot stays removed.
             if (offHand is not null)
             {
-                equipment[(int)InventorySlots.LeftWeapon] = offHand;
+                equipment[InventorySlots.LeftWeapon] = offHand;
             }
         }
     }
@@ -367,7 +367,7 @@ public static class WeaponChoice
 
         // the left hand takes only weapons from two sizes below the creature's
         // up to its own size
-        if (slot == (int)InventorySlots.LeftWeapon)
+        if (slot == InventorySlots.LeftWeapon)
         {
             int size = CharacterSheet.CreatureSize(world, creature);
             int bonus = ItemRules.BaseColumn(world, item, "weaponsize") - size;

@@ -683,7 +683,7 @@ public sealed class BinkVideoDecoder
             {
                 // A zero bit length means the whole group of up to 8 repeats the current running
                 // DC.
-                System.Array.Fill(v, (int)(short)dc, i, count);
+                System.Array.Fill(v, (short)dc, i, count);
                 continue;
             }
 

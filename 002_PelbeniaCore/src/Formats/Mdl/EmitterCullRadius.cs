@@ -41,7 +41,7 @@ public static class EmitterCullRadius
     public static MdlNode P2PTarget(MdlNode node)
     {
         MdlEmitter e = node.Emitter;
-        if (e == null || (e.Flags & (uint)EmitterFlags.P2P) == 0)
+        if (e == null || (e.Flags & EmitterFlags.P2P) == 0)
             return null;
 
         foreach (MdlNode child in node.Children)

@@ -122,7 +122,7 @@ public sealed class EmitterKeys
         (MdlController Live, float[] Held) result = live != null
             ? (live, null)
             : _held.TryGetValue(id, out float[] held)
-                ? ((MdlController)null, held)
+                ? (null, held)
                 : (Find(_rest, id), null);
         // A miss is cached as well, so an absent id is not searched again until the pose changes.
         _lookup[id] = result;

@@ -537,7 +537,7 @@ public sealed class TwoDATable
 
 	private static TwoDATable ReadBinaryChecked(byte[] data, GameKind game, Encoding encoding)
 	{
-		using BinaryReader binaryReader = new BinaryReader((Stream)new MemoryStream(data), KotorEncoding.Default);
+		using BinaryReader binaryReader = new BinaryReader(new MemoryStream(data), KotorEncoding.Default);
 		// Skips the 8-byte signature plus the newline that follows it.
 		binaryReader.BaseStream.Position = 9L;
 		string text = ReadUntil(binaryReader, 0);

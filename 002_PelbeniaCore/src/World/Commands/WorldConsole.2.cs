@@ -91,7 +91,7 @@ public static partial class WorldConsole
              // "module" is checked before resolving an object, so the word is never looked up as a
              // tag.
              var killer = c.Is(0, "module") ? c.World.Module.Id : c.Object(0).Id;
-             c.World.ApplyEffect(target, new Effect((int)EffectTypes.Death) { Creator = killer },
+             c.World.ApplyEffect(target, new Effect(EffectTypes.Death) { Creator = killer },
                  EffectDuration.Instant, 0f);
              return "kill " + c.Target;
          });
@@ -258,7 +258,7 @@ public static partial class WorldConsole
          {
              var target = c.Creature();
              var source = c.Has(2) ? c.Object(2) : null;
-             var damage = new Effect((int)EffectTypes.Damage)
+             var damage = new Effect(EffectTypes.Damage)
              {
                  Creator = source?.Id ?? 0x7F000000u,
              };
@@ -339,12 +339,12 @@ public static partial class WorldConsole
          .Runs(c =>
          {
              var who = c.Creature();
-             var state = new Effect((int)EffectTypes.SetState) { Creator = c.Creator };
+             var state = new Effect(EffectTypes.SetState) { Creator = c.Creator };
              state.Ints[0] = c.Int(0);
              c.World.ApplyEffect(who, state, EffectDuration.Temporary, c.Float(1, 6f));
              // The effect list is checked after applying because an immunity can refuse the state
              // silently; the answer reports applied or refused from that check.
-             var applied = who.Effects.Exists(e => e.Type == (int)EffectTypes.SetState
+             var applied = who.Effects.Exists(e => e.Type == EffectTypes.SetState
                  && e.Ints[0] == c.Int(0));
              return $"{who}: state {c.Int(0)} {(applied ? "applied" : "refused")}";
          });
@@ -362,12 +362,12 @@ public static partial class WorldConsole
                  // The disguise effects are copied to a list first, because RemoveEffect changes
                  // the collection being enumerated.
                  foreach (var disguise in who.Effects
-                     .Where(e => e.Type == (int)EffectTypes.Disguise).ToList())
+                     .Where(e => e.Type == EffectTypes.Disguise).ToList())
                      c.World.RemoveEffect(who, disguise.Id);
                  return $"{who}: appearance {who.AppearanceType}";
              }
 
-             var effect = new Effect((int)EffectTypes.Disguise) { Creator = c.Creator };
+             var effect = new Effect(EffectTypes.Disguise) { Creator = c.Creator };
              effect.Ints[0] = c.Int(0);
              // ApplyTimed takes SECONDS from argument 1: permanent without it, temporary with it.
              ApplyTimed(c, who, effect, 1);
@@ -386,12 +386,12 @@ public static partial class WorldConsole
              // Ids are taken Distinct before removal so an id seen twice isn't removed twice.
              if (c.Is(0, "off"))
                  foreach (var id in who.Effects
-                     .Where(e => e.Type == (int)EffectTypes.Visual)
+                     .Where(e => e.Type == EffectTypes.Visual)
                      .Select(e => e.Id).Distinct().ToList())
                      c.World.RemoveEffect(who, id);
              else
              {
-                 var effect = new Effect((int)EffectTypes.Visual) { Creator = c.Creator };
+                 var effect = new Effect(EffectTypes.Visual) { Creator = c.Creator };
                  effect.Ints[0] = c.Int(0);
                  ApplyTimed(c, who, effect, 1);
              }
@@ -409,16 +409,16 @@ public static partial class WorldConsole
              // A percent of 0 means remove rather than apply a zero-strength effect; it clears
              // both increase and decrease.
              if (c.Int(0) == 0)
-                 foreach (var id in who.Effects.Where(e => e.Type is (int)EffectTypes.MovementSpeedIncrease
-                     or (int)EffectTypes.MovementSpeedDecrease).Select(e => e.Id).Distinct().ToList())
+                 foreach (var id in who.Effects.Where(e => e.Type is EffectTypes.MovementSpeedIncrease
+                     or EffectTypes.MovementSpeedDecrease).Select(e => e.Id).Distinct().ToList())
                      c.World.RemoveEffect(who, id);
              else
              {
                  // The sign picks the effect type and the magnitude goes into Ints[0], so -30
                  // applies a 30 percent decrease.
-                 var effect = new Effect((int)(c.Int(0) > 0
+                 var effect = new Effect(c.Int(0) > 0
                      ? EffectTypes.MovementSpeedIncrease
-                     : EffectTypes.MovementSpeedDecrease)) { Creator = c.Creator };
+                     : EffectTypes.MovementSpeedDecrease) { Creator = c.Creator };
                  effect.Ints[0] = Math.Abs(c.Int(0));
                  ApplyTimed(c, who, effect, 1);
              }
@@ -435,11 +435,11 @@ public static partial class WorldConsole
              var who = c.Creature();
              // Existing deflection effects are always removed first, so switching modes never
              // stacks two; off just stops after this step.
-             foreach (var existing in who.Effects.Where(e => e.Type == (int)EffectTypes.AssuredDeflection).ToList())
+             foreach (var existing in who.Effects.Where(e => e.Type == EffectTypes.AssuredDeflection).ToList())
                  c.World.RemoveEffect(who, existing.Id);
              if (c.Is(0, "off"))
                  return $"{who}: no assured deflection";
-             var effect = new Effect((int)EffectTypes.AssuredDeflection) { Creator = c.Creator };
+             var effect = new Effect(EffectTypes.AssuredDeflection) { Creator = c.Creator };
              // Ints[0] is 1 for reverse and 0 for plain deflection; any other word counts as
              // plain.
              effect.Ints[0] = c.Is(0, "reverse") ? 1 : 0;
@@ -456,12 +456,12 @@ public static partial class WorldConsole
          {
              var who = c.Creature();
              if (c.Is(0, "off"))
-                 foreach (var id in who.Effects.Where(e => e.Type == (int)EffectTypes.Knockdown)
+                 foreach (var id in who.Effects.Where(e => e.Type == EffectTypes.Knockdown)
                      .Select(e => e.Id).Distinct().ToList())
                      c.World.RemoveEffect(who, id);
              else
              {
-                 var effect = new Effect((int)EffectTypes.Knockdown) { Creator = c.Creator };
+                 var effect = new Effect(EffectTypes.Knockdown) { Creator = c.Creator };
                  // With SECONDS the knockdown is temporary; without it the instant form is used,
                  // which the help text says is kept until off.
                  var seconds = c.Has(0);
@@ -470,7 +470,7 @@ public static partial class WorldConsole
              }
              // The answer reads the effect list back rather than trusting the apply, so a refused
              // knockdown reports not knocked down.
-             return who.Effects.Any(e => e.Type == (int)EffectTypes.Knockdown)
+             return who.Effects.Any(e => e.Type == EffectTypes.Knockdown)
                  ? $"{who}: knocked down ({who.ServerAnimation}), commandable {(who.Commandable ? 1 : 0)}"
                  : $"{who}: not knocked down";
          });

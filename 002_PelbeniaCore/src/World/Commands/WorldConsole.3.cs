@@ -40,14 +40,14 @@ public static partial class WorldConsole
         var world = c.World;
         int type = c.Arg(0).ToLowerInvariant() switch
         {
-            "invisible" => (int)EffectTypes.Invisibility,
-            "seeinvisible" => (int)EffectTypes.SeeInvisible,
-            "ultravision" => (int)EffectTypes.Ultravision,
-            "trueseeing" => (int)EffectTypes.TrueSeeing,
-            "blind" => (int)EffectTypes.Blindness,
-            "darkness" => (int)EffectTypes.Darkness,
-            "silence" => (int)EffectTypes.Silence,
-            "deaf" => (int)EffectTypes.Deaf,
+            "invisible" => EffectTypes.Invisibility,
+            "seeinvisible" => EffectTypes.SeeInvisible,
+            "ultravision" => EffectTypes.Ultravision,
+            "trueseeing" => EffectTypes.TrueSeeing,
+            "blind" => EffectTypes.Blindness,
+            "darkness" => EffectTypes.Darkness,
+            "silence" => EffectTypes.Silence,
+            "deaf" => EffectTypes.Deaf,
             _ => -1,
         };
         if (type < 0)
@@ -67,15 +67,15 @@ public static partial class WorldConsole
             }
             return $"{cr} effects cleared";
         }
-        bool timed = type is (int)EffectTypes.Invisibility or (int)EffectTypes.Blindness;
+        bool timed = type is EffectTypes.Invisibility or EffectTypes.Blindness;
         // Only invisibility and blind take a level from argument 1, which pushes their seconds to
         // argument 2. Without a level, blind uses 16 and the others use 1.
         int argument = timed && c.Has(1) ? c.Int(1)
-            : type == (int)EffectTypes.Blindness ? 16 : 1;
-        var effect = type != (int)EffectTypes.Invisibility
+            : type == EffectTypes.Blindness ? 16 : 1;
+        var effect = type != EffectTypes.Invisibility
             ? new Effect(type) { Creator = c.Creator }
             : world.InvisibilityEffect(argument, c.Creator);
-        if (type == (int)EffectTypes.Blindness)
+        if (type == EffectTypes.Blindness)
         {
             effect.Ints[0] = argument;
         }
@@ -94,7 +94,7 @@ public static partial class WorldConsole
         bool cheat = c.Is(c.Count - 1, "cheat") && c.Count >= 2;
         // In cheat mode with exactly two arguments, argument 1 is the "cheat" flag itself, so the
         // target falls back to the caster.
-        var target = c.Has(1) && (!cheat || c.Count != 2) ? c.Object(1) : (GameObject)self;
+        var target = c.Has(1) && (!cheat || c.Count != 2) ? c.Object(1) : self;
         // The console cast's guard: an interactive order over an idle creature clears
         // it first.
         int? caster = cheat ? 255 : world.CastClassSlot(self, spell);
