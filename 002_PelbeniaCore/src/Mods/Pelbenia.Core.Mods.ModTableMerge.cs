@@ -450,8 +450,7 @@ public static class ModTableMerge
                     {
                         return "";
                     }
-                    string text = Raw(found, row, num2);
-                    return text;
+                    return Raw(found, row, num2);
                 });
             }
             else if (edit.LeaveOut.Contains(row))
@@ -625,8 +624,7 @@ public static class ModTableMerge
                 {
                     return "";
                 }
-                string text = Raw(found, r, num2);
-                return text;
+                return Raw(found, r, num2);
             });
         }
         // Sequel rows past the modded table's end are appended in order; left-out rows keep only

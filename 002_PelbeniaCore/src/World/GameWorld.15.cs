@@ -321,8 +321,7 @@ public sealed partial class GameWorld
 			: 0;
 		// Example: level 6, Wisdom +2, Charisma +1 and Improved Force Focus give 5 + 6 + 2 + 1 + 2
 		// = 16.
-		int spellSaveDC = 5 + LevelRules.Level(Data, caster) + CharacterRules.Modifier(caster, Ability.Wisdom) + CharacterRules.Modifier(caster, Ability.Charisma) + focus;
-		return spellSaveDC;
+		return 5 + LevelRules.Level(Data, caster) + CharacterRules.Modifier(caster, Ability.Wisdom) + CharacterRules.Modifier(caster, Ability.Charisma) + focus;
 	}
 
 	/// <summary>Rolls a target's Force resistance against a spell: only a Force spell (usertype 1) against a creature with Force resistance can be resisted, and it is when 1d20 plus the caster's level stays below the resistance. Returns 1 when resisted.</summary>

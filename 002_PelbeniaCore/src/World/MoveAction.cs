@@ -304,8 +304,7 @@ public sealed class MoveAction : CreatureAction
         if (creature.LastApproachAbort is not (var lastEnd, var time, _)
             || now - lastEnd > RetryWindowTicks)
             return null;
-        var end = time == world.Time ? lastEnd : now;
-        return end;
+        return time == world.Time ? lastEnd : now;
     }
 
     public bool Aborted { get; private set; }

@@ -263,8 +263,7 @@ public static class TslPatchSubmods
     private static string Place(string folder)
     {
         // ".\Override/" gives "override", and "Modules/x" gives "modules\x".
-        string place = folder.Trim().TrimStart('.', '\\', '/').TrimEnd('\\', '/').Replace('/', '\\').ToLowerInvariant();
-        return place;
+        return folder.Trim().TrimStart('.', '\\', '/').TrimEnd('\\', '/').Replace('/', '\\').ToLowerInvariant();
     }
 
     /// <summary>
