@@ -68,7 +68,7 @@ public static class AreaWalkmeshBuilder
     }
 
     /// <summary>
-    /// Adds the door's three state meshes (ResRef suffix 0/1/2, HERE_BE_DRAGONS.md Resolved #17) posed at the GIT
+    /// Adds the door's three state meshes (ResRef suffix 0/1/2) posed at the GIT
     /// world position; only the initial state folds in until state changes rebuild the working mesh.
     /// </summary>
     public static DoorWalkmeshes AddDoor(GameData data, AreaWalkmesh walkmesh, GitObject door, string model, int initialState = 0)
@@ -104,7 +104,7 @@ public static class AreaWalkmeshBuilder
 
     /// <summary>
     /// Footprint corners of the door's closed (state 0) mesh: the BWM's own bounding box rotated and translated,
-    /// so the quad follows both the door mesh and the GIT placement (HERE_BE_DRAGONS.md Resolved #42).
+    /// so the quad follows both the door mesh and the GIT placement.
     /// </summary>
     public static Vector2[]? DoorFootprint(GameData data, string model, Vector3 position, float facing)
     {
@@ -157,7 +157,7 @@ public static class AreaWalkmeshBuilder
         ];
     }
 
-    /// <summary>A placeable's use points in engine world space (HERE_BE_DRAGONS.md Resolved #48).</summary>
+    /// <summary>A placeable's use points in engine world space.</summary>
     public static IReadOnlyList<Vector3> PlaceableUsePoints(GameData data, GitObject placeable, string model)
         => PlaceableUsePoints(data, model, placeable.Position, placeable.Facing);
 

@@ -25,7 +25,7 @@ public static class GroundTilt
     /// <summary>
     /// The dead-case disjunction, <c>FUN_00418J40</c>'s O_1C8_0: dead, or on the field's corpse ring (the O_1A8 list
     /// of corpses that fell under player control, <c>CreatureObject_QueueCorpse</c>, movement.md 3b), or a party
-    /// member with no hit points left (TAG disjunct 5).  A fourth disjunct reads two flags on bindings this rewrite
+    /// member with no hit points left (TAG disjunct 5).  A fourth disjunct reads two flags on bindings this code
     /// does not model (the field's blood bookkeeping and a creature flag ~46 menu) and is not carried.
     /// </summary>
     public static bool DeadCase(GameWorld world, CreatureObject creature) =>

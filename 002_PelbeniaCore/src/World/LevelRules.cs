@@ -86,7 +86,7 @@ public static class LevelRules
     }
 
     /// <summary>
-    /// Version-parity #229: the level a character is <i>owed</i> by experience alone
+    /// The level a character is <i>owed</i> by experience alone
     /// (its <c>exptable.2da</c> threshold table), with no level-up slot check.
     /// Non-PC creatures are never level-up eligible here and keep their class-level sum.
     /// </summary>
@@ -453,7 +453,7 @@ public static class LevelRules
 
     /// <summary>
     /// A skill is a class skill when a feat makes it one or <i>any</i> class on the creature
-    /// lists it (issue #113).
+    /// lists it.
     /// </summary>
     public static bool IsClassSkill(GameData data, IEnumerable<(int Class, int Level)> classes, Skill skill, Func<int, bool>? hasFeat = null)
         => CharacterCreation.HasClassSkillFeat(data, skill, hasFeat) || classes.Any(c => CharacterCreation.IsClassSkill(data, c.Class, (int)skill));
@@ -558,7 +558,7 @@ public static class LevelRules
 
     /// <summary>
     /// The selectable powers that stay enabled: for a non-player, Dominate and Affect Mind
-    /// only when they are among the recommended picks (#253).
+    /// only when they are among the recommended picks.
     /// </summary>
     public static List<int> ObtainablePowers(GameData data, IReadOnlyList<(int Class, int Level)> classes, int goodEvil, bool isPC,
         IEnumerable<int> selectable, ICollection<int> knownOrGranted, int gain)
@@ -576,7 +576,7 @@ public static class LevelRules
     }
 
     /// <summary>
-    /// Whether a level offers a power step (#240): it needs a power gain, and then either
+    /// Whether a level offers a power step: it needs a power gain, and then either
     /// granted powers at the level or at least one enabled power that is currently selectable.
     /// </summary>
     public static bool OffersPowerStep(GameData data, IReadOnlyList<(int Class, int Level)> classes, int goodEvil, bool isPC,
@@ -766,7 +766,7 @@ public static class LevelRules
     /// </summary>
     public static void SetAbilityBase(GameData data, CreatureObject creature, Ability ability, int score)
     {
-        // issue #246: the difference is folded into both points -- MaxHitPoints and CurrentHitPoints.
+        // The difference is folded into both points -- MaxHitPoints and CurrentHitPoints.
         if (ability != Ability.Constitution) { creature.Abilities[(int)ability] = score; return; }
         int before = MaxHitPoints(data, creature);
         creature.Abilities[(int)ability] = score;
@@ -856,7 +856,7 @@ public static class LevelRules
     /// <summary>
     /// Evaluate the terms and maximums with the ability effects cleared, then put the effects
     /// back: the level times the Constitution modifier, the level times the Force ability term,
-    /// the non-player hit point maximum without feats, and the Force maximum (issue #246).
+    /// the non-player hit point maximum without feats, and the Force maximum.
     /// </summary>
     private static (int, int, int, int) PointsAsRead(GameData data, CreatureObject creature, int level)
     {
@@ -942,13 +942,13 @@ public static class LevelRules
         // MinOneHP raises a current value below 1 to 1, but the base keeps n.
         creature.CurrentHitPoints = creature.MinOneHP && n < 1 ? 1 : n;
         // Main characters derive their maximum from level history alone,
-        // everyone else keeps the computed one. issue #261
+        // everyone else keeps the computed one.
         if (IsMainCharacter(creature)) return;
         creature.MaxHitPoints = MaxHitPoints(data, creature);
     }
 
     /// <summary>
-    /// Version-parity #203: for non-player Jedi, derive the base Force points that yield
+    /// For non-player Jedi, derive the base Force points that yield
     /// <paramref name="max"/> and recompute the maximum. Returns false when the write is
     /// suppressed.
     /// </summary>
@@ -1010,7 +1010,7 @@ public static class LevelRules
     /// </summary>
     public static void ApplyLevel(GameData data, CreatureObject creature, LevelRecord record)
     {
-        // issue #233: the history is filled ahead of the commit,
+        // The history is filled ahead of the commit,
         // and the commit reads the just-filled history records back.
         FillHistory(data, creature);
         // This is measured before the record is added, so the current Force points can move by the
@@ -1084,7 +1084,7 @@ public static class LevelRules
     }
 
     /// <summary>
-    /// Version-parity #177: outside TSL with prestige classes enabled, a prestige class taken by
+    /// Outside TSL with prestige classes enabled, a prestige class taken by
     /// a two-class creature without one is appended as a third slot; everything else goes
     /// through <see cref="AddClassSlot(CreatureObject,int)"/>.
     /// </summary>

@@ -68,7 +68,7 @@ namespace Pelbenia.Core.World
         /// <summary>The marker the engine appends when the folder is this install's Saves\ folder.</summary>
         public const string OriginalMarker = " (original)";
 
-        /// <summary>The marker appended when the folder is a Pelbenia saves folder (pass 65, 2026-07).</summary>
+        /// <summary>The marker appended when the folder is a Pelbenia saves folder.</summary>
         public const string PelbeniaMarker = " (Pelbenia)";
 
         /// <summary>The engine's save block size, in bytes (an empty save is six blocks).</summary>

@@ -8,13 +8,13 @@ namespace Pelbenia.Core.World
 {
     /// <summary>
     /// Tail parts of the engine's module-load work that ModuleSave.Load does not already
-    /// cover (pass 11): finding the plan a build serves, placing the loaded player, restoring
+    /// cover: finding the plan a build serves, placing the loaded player, restoring
     /// dialog locks, and finishing the load.
     /// </summary>
     public static class SaveLoading
     {
         /// <summary>
-        /// The dialog-locking plan this module build serves, else null (pass 14): a pending
+        /// The dialog-locking plan this module build serves, else null: a pending
         /// normal restore whose module is the one being built.
         /// </summary>
         public static SaveLoadPlan NormalPlan(Campaign campaign, string module)
@@ -33,7 +33,7 @@ namespace Pelbenia.Core.World
         }
 
         /// <summary>
-        /// Where the loaded player stands (Hidden.LoadCharacter, pass 15): the record's
+        /// Where the loaded player stands (Hidden.LoadCharacter): the record's
         /// XPosition/YPosition/ZPosition and its orientation vector's facing, else the creature's
         /// own position and facing where it has no record, moved to a safe location.
         /// </summary>
@@ -53,7 +53,7 @@ namespace Pelbenia.Core.World
         }
 
         /// <summary>
-        /// Places the player at the record's spot - unrounded, no placement queue (pass 15) -
+        /// Places the player at the record's spot - unrounded, no placement queue -
         /// and restores the plan's dialog locks.
         /// </summary>
         public static void PlacePlayer(GameWorld world, CreatureObject player, SaveLoadPlan plan,
