@@ -443,16 +443,14 @@ public sealed class TwoDATable
 		using MemoryStream memoryStream = new MemoryStream();
 		using BinaryWriter binaryWriter = new BinaryWriter(memoryStream);
 		binaryWriter.Write(Encoding.ASCII.GetBytes("2DA V2.b\n"));
-		string[] columns = _columns;
-		foreach (string value in columns)
+		foreach (string value in _columns)
 		{
 			binaryWriter.Write(stringEncoding.GetBytes(value));
 			binaryWriter.Write((byte)9);
 		}
 		binaryWriter.Write((byte)0);
 		binaryWriter.Write((uint)RowCount);
-		string[] rowLabels = _rowLabels;
-		foreach (string value2 in rowLabels)
+		foreach (string value2 in _rowLabels)
 		{
 			binaryWriter.Write(stringEncoding.GetBytes(value2));
 			binaryWriter.Write((byte)9);
@@ -482,8 +480,7 @@ public sealed class TwoDATable
 		{
 			throw new InvalidDataException("2DA cell data is larger than a V2.b table's 16-bit size field holds.");
 		}
-		ushort[] array2 = array;
-		foreach (ushort value4 in array2)
+		foreach (ushort value4 in array)
 		{
 			binaryWriter.Write(value4);
 		}
