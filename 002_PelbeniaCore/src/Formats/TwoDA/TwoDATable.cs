@@ -231,15 +231,15 @@ public sealed class TwoDATable
 		exact = 0uL;
 		for (int i = start; i < s.Length; i++)
 		{
-			int num = DigitValue(s[i]);
-			if (num >= radix)
+			int digit = DigitValue(s[i]);
+			if (digit >= radix)
 			{
 				break;
 			}
-			narrow = narrow * (uint)radix + (uint)num;
+			narrow = narrow * (uint)radix + (uint)digit;
 			// Clamping at 2^40 keeps the exact value from wrapping while staying far above the int
 			// range, so overflow is still visible to the caller.
-			exact = Math.Min(exact * (ulong)radix + (ulong)num, 1099511627776uL);
+			exact = Math.Min(exact * (ulong)radix + (ulong)digit, 1099511627776uL);
 		}
 		return narrow;
 	}
@@ -247,33 +247,33 @@ public sealed class TwoDATable
 	internal static int ScanInt(string s)
 	{
 		int i = SkipSpaceAndSign(s, out var negative);
-		uint num;
+		uint magnitude;
 		// Requires a character after the '0', so a lone "0" falls to the octal branch and reads as
 		// 0.
 		if (i + 1 < s.Length && s[i] == '0' && (s[i + 1] == 'X' || s[i + 1] == 'x'))
 		{
-			num = Digits(s, i + 2, 16, out var _);
+			magnitude = Digits(s, i + 2, 16, out var _);
 		}
 		else if (i < s.Length && s[i] == '0')
 		{
-			num = Digits(s, i, 8, out var _);
+			magnitude = Digits(s, i, 8, out var _);
 		}
 		else
 		{
-			num = Digits(s, i, 10, out var _);
+			magnitude = Digits(s, i, 10, out var _);
 		}
 		if (!negative)
 		{
-			return (int)num;
+			return (int)magnitude;
 		}
 		// Negation wraps, so "-2147483648" gives int.MinValue and larger magnitudes wrap too.
-		return 0 - (int)num;
+		return 0 - (int)magnitude;
 	}
 
 	internal static int Atol(string s, GameKind game)
 	{
 		int i = SkipSpaceAndSign(s, out var negative);
-		uint num = Digits(s, i, 10, out var exact);
+		uint magnitude = Digits(s, i, 10, out var exact);
 		// TSL saturates out-of-range values, so "3000000000" gives int.MaxValue; K1 keeps the
 		// 32-bit wrap, giving -1294967296.
 		if (game == GameKind.TSL)
@@ -289,20 +289,20 @@ public sealed class TwoDATable
 		}
 		if (!negative)
 		{
-			return (int)num;
+			return (int)magnitude;
 		}
-		return 0 - (int)num;
+		return 0 - (int)magnitude;
 	}
 
 	internal static float ParseFloat(string s)
 	{
 		int start = SkipSpaceAndSign(s, out var negative);
-		int value = start;
-		int num = 0;
+		int numberStart = start;
+		int digitCount = 0;
 		while (start < s.Length && char.IsAsciiDigit(s[start]))
 		{
 			start++;
-			num++;
+			digitCount++;
 		}
 		if (start < s.Length && s[start] == '.')
 		{
@@ -310,80 +310,80 @@ public sealed class TwoDATable
 			while (start < s.Length && char.IsAsciiDigit(s[start]))
 			{
 				start++;
-				num++;
+				digitCount++;
 			}
 		}
 		// A cell with no digits, such as "abc" or ".", reads as 0 rather than null.
-		if (num == 0)
+		if (digitCount == 0)
 		{
 			return 0f;
 		}
-		string text = s[value..start];
+		string text = s[numberStart..start];
 		// A 'D' exponent marker is accepted and rewritten as 'e', so "1.5D2" parses as 150.
 		if (start < s.Length && (s[start] == 'D' || s[start] == 'E' || s[start] == 'd' || s[start] == 'e'))
 		{
-			int num2 = start + 1;
-			if (num2 < s.Length && (s[num2] == '+' || s[num2] == '-'))
+			int exponentEnd = start + 1;
+			if (exponentEnd < s.Length && (s[exponentEnd] == '+' || s[exponentEnd] == '-'))
 			{
-				num2++;
+				exponentEnd++;
 			}
-			int num3 = num2;
-			while (num2 < s.Length && char.IsAsciiDigit(s[num2]))
+			int exponentStart = exponentEnd;
+			while (exponentEnd < s.Length && char.IsAsciiDigit(s[exponentEnd]))
 			{
-				num2++;
+				exponentEnd++;
 			}
 			// An exponent marker with no digits after it is ignored, so "2e" reads as 2.
-			if (num2 > num3)
+			if (exponentEnd > exponentStart)
 			{
-				text = text + "e" + s[(start + 1)..num2];
+				text = text + "e" + s[(start + 1)..exponentEnd];
 			}
 		}
-		double num4 = double.Parse(text, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture);
+		double magnitude = double.Parse(text, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture);
 		// The sign is applied after parsing because the parse only accepts an unsigned text.
-		return (float)(negative ? (0.0 - num4) : num4);
+		return (float)(negative ? (0.0 - magnitude) : magnitude);
 	}
 
 	public TwoDATable WithRow(IReadOnlyDictionary<string, string> cells, string label = null)
 	{
-		string[] array = new string[_columns.Length];
-		for (int i = 0; i < array.Length; i++)
+		string[] newRow = new string[_columns.Length];
+		for (int i = 0; i < newRow.Length; i++)
 		{
 			// Columns missing from the dictionary become empty cells, and keys that name no column
 			// are dropped.
-			array[i] = cells.GetValueOrDefault(_columns[i], "");
+			newRow[i] = cells.GetValueOrDefault(_columns[i], "");
 		}
 		string[] columns = _columns;
-		string[] array2 = new string[1 + _rowLabels.Length];
-		new ReadOnlySpan<string>(_rowLabels).CopyTo(new Span<string>(array2).Slice(0, _rowLabels.Length));
+		string[] copy = new string[1 + _rowLabels.Length];
+		new ReadOnlySpan<string>(_rowLabels).CopyTo(new Span<string>(copy).Slice(0, _rowLabels.Length));
 		// Without a label the new row takes its index as label, so a 5-row table adds the label
 		// "5".
-		array2[_rowLabels.Length] = label ?? RowCount.ToString(CultureInfo.InvariantCulture);
-		string[] rowLabels = array2;
-		array2 = new string[_cells.Length + array.Length];
-		new ReadOnlySpan<string>(_cells).CopyTo(new Span<string>(array2).Slice(0, _cells.Length));
-		new ReadOnlySpan<string>(array).CopyTo(new Span<string>(array2).Slice(_cells.Length, array.Length));
-		string[] cells2 = array2;
-		return new TwoDATable(columns, rowLabels, cells2, DefaultValue, IsBinary, Game);
+		copy[_rowLabels.Length] = label ?? RowCount.ToString(CultureInfo.InvariantCulture);
+		string[] rowLabels = copy;
+		copy = new string[_cells.Length + newRow.Length];
+		new ReadOnlySpan<string>(_cells).CopyTo(new Span<string>(copy).Slice(0, _cells.Length));
+		new ReadOnlySpan<string>(newRow).CopyTo(new Span<string>(copy).Slice(_cells.Length, newRow.Length));
+		string[] newCells = copy;
+		return new TwoDATable(columns, rowLabels, newCells, DefaultValue, IsBinary, Game);
 	}
 
 	public TwoDATable WithColumns(IReadOnlyList<string> columns)
 	{
 		// Column names match without regard to case, so "Label" clashes with an existing "label".
-		string text = columns.FirstOrDefault((string c) => ColumnIndex(c) >= 0);
-		if (text != null)
+		string existing = columns.FirstOrDefault((string c) => ColumnIndex(c) >= 0);
+		if (existing != null)
 		{
-			throw new ArgumentException("Column " + text + " exists already.", "columns");
+			throw new ArgumentException("Column " + existing + " exists already.", "columns");
 		}
-		int num = _columns.Length + columns.Count;
-		string[] array = new string[num * RowCount];
+		int width = _columns.Length + columns.Count;
+		string[] newCells = new string[width * RowCount];
 		for (int i = 0; i < RowCount; i++)
 		{
-			Array.Copy(_cells, i * _columns.Length, array, i * num, _columns.Length);
+			Array.Copy(_cells, i * _columns.Length, newCells, i * width, _columns.Length);
 			// Added columns start empty in every existing row, not with the default value.
-			Array.Fill(array, "", i * num + _columns.Length, columns.Count);
+			Array.Fill(newCells, "", i * width + _columns.Length, columns.Count);
 		}
-		string[] columns2 = _columns.Concat(columns).ToArray();
-		return new TwoDATable(columns2, _rowLabels, array, DefaultValue, IsBinary, Game);
+		string[] allColumns = _columns.Concat(columns).ToArray();
+		return new TwoDATable(allColumns, _rowLabels, newCells, DefaultValue, IsBinary, Game);
 	}
 
 	public TwoDATable WithCells(int row, IReadOnlyDictionary<string, string> cells)
@@ -393,17 +393,17 @@ public sealed class TwoDATable
 			throw new ArgumentOutOfRangeException("row");
 		}
 		// The cell array is copied so this table is left unchanged.
-		string[] array = (string[])_cells.Clone();
+		string[] newCells = (string[])_cells.Clone();
 		foreach (var (column, value) in cells)
 		{
-			int num = ColumnIndex(column);
-			if (num < 0)
+			int index = ColumnIndex(column);
+			if (index < 0)
 			{
 				throw new ArgumentException("No column " + column + ".", "cells");
 			}
-			array[row * _columns.Length + num] = value;
+			newCells[row * _columns.Length + index] = value;
 		}
-		return new TwoDATable(_columns, _rowLabels, array, DefaultValue, IsBinary, Game);
+		return new TwoDATable(_columns, _rowLabels, newCells, DefaultValue, IsBinary, Game);
 	}
 
 	public byte[] Write()
@@ -443,49 +443,49 @@ public sealed class TwoDATable
 		using MemoryStream memoryStream = new MemoryStream();
 		using BinaryWriter binaryWriter = new BinaryWriter(memoryStream);
 		binaryWriter.Write(Encoding.ASCII.GetBytes("2DA V2.b\n"));
-		foreach (string value in _columns)
+		foreach (string column in _columns)
 		{
-			binaryWriter.Write(stringEncoding.GetBytes(value));
+			binaryWriter.Write(stringEncoding.GetBytes(column));
 			binaryWriter.Write((byte)9);
 		}
 		binaryWriter.Write((byte)0);
 		binaryWriter.Write((uint)RowCount);
-		foreach (string value2 in _rowLabels)
+		foreach (string label in _rowLabels)
 		{
-			binaryWriter.Write(stringEncoding.GetBytes(value2));
+			binaryWriter.Write(stringEncoding.GetBytes(label));
 			binaryWriter.Write((byte)9);
 		}
-		Dictionary<string, int> dictionary = new Dictionary<string, int>(StringComparer.Ordinal);
-		using MemoryStream memoryStream2 = new MemoryStream();
-		ushort[] array = new ushort[_cells.Length];
+		Dictionary<string, int> offsets = new Dictionary<string, int>(StringComparer.Ordinal);
+		using MemoryStream strings = new MemoryStream();
+		ushort[] cellOffsets = new ushort[_cells.Length];
 		for (int j = 0; j < _cells.Length; j++)
 		{
 			// Identical cell texts share one offset, which keeps the string block smaller.
-			if (!dictionary.TryGetValue(_cells[j], out var value3))
+			if (!offsets.TryGetValue(_cells[j], out var offset))
 			{
-				value3 = (int)memoryStream2.Length;
+				offset = (int)strings.Length;
 				// Checked before writing because the offset must fit in a 16-bit field; a string
 				// may still start at 65535 and run past it, hence the size check below.
-				if (value3 > 65535)
+				if (offset > 65535)
 				{
 					throw new InvalidDataException("2DA cell data is larger than a V2.b table's 16-bit offsets reach.");
 				}
-				dictionary[_cells[j]] = value3;
-				memoryStream2.Write(stringEncoding.GetBytes(_cells[j]));
-				memoryStream2.WriteByte(0);
+				offsets[_cells[j]] = offset;
+				strings.Write(stringEncoding.GetBytes(_cells[j]));
+				strings.WriteByte(0);
 			}
-			array[j] = (ushort)value3;
+			cellOffsets[j] = (ushort)offset;
 		}
-		if (memoryStream2.Length > 65535)
+		if (strings.Length > 65535)
 		{
 			throw new InvalidDataException("2DA cell data is larger than a V2.b table's 16-bit size field holds.");
 		}
-		foreach (ushort value4 in array)
+		foreach (ushort cellOffset in cellOffsets)
 		{
-			binaryWriter.Write(value4);
+			binaryWriter.Write(cellOffset);
 		}
-		binaryWriter.Write((ushort)memoryStream2.Length);
-		binaryWriter.Write(memoryStream2.ToArray());
+		binaryWriter.Write((ushort)strings.Length);
+		binaryWriter.Write(strings.ToArray());
 		binaryWriter.Flush();
 		return memoryStream.ToArray();
 	}
@@ -537,118 +537,118 @@ public sealed class TwoDATable
 		using BinaryReader binaryReader = new BinaryReader(new MemoryStream(data), KotorEncoding.Default);
 		// Skips the 8-byte signature plus the newline that follows it.
 		binaryReader.BaseStream.Position = 9L;
-		string text = ReadUntil(binaryReader, 0);
-		if (text.Length > 0 && !text.Contains('\t'))
+		string header = ReadUntil(binaryReader, 0);
+		if (header.Length > 0 && !header.Contains('\t'))
 		{
 			throw new InvalidDataException("2DA V2.b column headers are not tab-separated.");
 		}
-		string[] columns = text.Split('\t', StringSplitOptions.RemoveEmptyEntries);
-		uint num = binaryReader.ReadUInt32();
+		string[] columns = header.Split('\t', StringSplitOptions.RemoveEmptyEntries);
+		uint rowCount = binaryReader.ReadUInt32();
 		// Each row label needs at least a tab byte, so a count above the file length cannot be
 		// real and is rejected before allocating.
-		if (num > data.Length)
+		if (rowCount > data.Length)
 		{
-			throw new InvalidDataException($"2DA V2.b row count {num} is larger than the file.");
+			throw new InvalidDataException($"2DA V2.b row count {rowCount} is larger than the file.");
 		}
-		string[] rowLabels = new string[num];
-		for (int i = 0; i < num; i++)
+		string[] rowLabels = new string[rowCount];
+		for (int i = 0; i < rowCount; i++)
 		{
 			rowLabels[i] = ReadUntil(binaryReader, 9);
 		}
-		int num2 = checked((int)num) * columns.Length;
-		ushort[] array = new ushort[num2];
-		for (int j = 0; j < num2; j++)
+		int cellCount = checked((int)rowCount) * columns.Length;
+		ushort[] offsets = new ushort[cellCount];
+		for (int j = 0; j < cellCount; j++)
 		{
-			array[j] = binaryReader.ReadUInt16();
+			offsets[j] = binaryReader.ReadUInt16();
 		}
 		// The block size field is skipped; offsets are resolved against the file itself, with each
 		// string ending at its null byte.
 		binaryReader.ReadUInt16();
 		int position = (int)binaryReader.BaseStream.Position;
-		string[] array2 = new string[num2];
-		Dictionary<ushort, string> dictionary = new Dictionary<ushort, string>();
-		for (int k = 0; k < num2; k++)
+		string[] cells = new string[cellCount];
+		Dictionary<ushort, string> decoded = new Dictionary<ushort, string>();
+		for (int k = 0; k < cellCount; k++)
 		{
-			if (!dictionary.TryGetValue(array[k], out var value))
+			if (!decoded.TryGetValue(offsets[k], out var cell))
 			{
-				int num3 = position + array[k];
+				int start = position + offsets[k];
 				// Shared offsets are decoded once and cached by offset value.
-				if (num3 >= data.Length)
+				if (start >= data.Length)
 				{
 					throw new InvalidDataException("2DA cell offset beyond the end of the data.");
 				}
-				int num4 = Array.IndexOf(data, (byte)0, num3);
-				if (num4 < 0)
+				int end = Array.IndexOf(data, (byte)0, start);
+				if (end < 0)
 				{
 					throw new InvalidDataException("Unterminated 2DA cell string.");
 				}
-				value = encoding.GetString(data, num3, num4 - num3);
-				dictionary[array[k]] = value;
+				cell = encoding.GetString(data, start, end - start);
+				decoded[offsets[k]] = cell;
 			}
-			array2[k] = value;
+			cells[k] = cell;
 		}
-		return new TwoDATable(columns, rowLabels, array2, null, isBinary: true, game);
+		return new TwoDATable(columns, rowLabels, cells, null, isBinary: true, game);
 	}
 
 	private static TwoDATable ReadText(byte[] data, GameKind game, Encoding encoding)
 	{
-		List<string> list = encoding.GetString(data).Split(new char[2] { '\r', '\n' }).ToList();
+		List<string> lines = encoding.GetString(data).Split(new char[2] { '\r', '\n' }).ToList();
 		string defaultValue = null;
 		int index;
-		for (index = 1; index < list.Count; index++)
+		for (index = 1; index < lines.Count; index++)
 		{
-			List<string> list2 = Tokenize(list[index]);
-			if (list2.Count <= 0)
+			List<string> tokens = Tokenize(lines[index]);
+			if (tokens.Count <= 0)
 			{
 				continue;
 			}
-			if (list2[0].Equals("DEFAULT:", StringComparison.OrdinalIgnoreCase))
+			if (tokens[0].Equals("DEFAULT:", StringComparison.OrdinalIgnoreCase))
 			{
 				// The value after "DEFAULT:" becomes the default; header lines are scanned until
 				// the first line that is neither form.
-				defaultValue = list2.ElementAtOrDefault(1);
+				defaultValue = tokens.ElementAtOrDefault(1);
 			}
 			else
 			{
-				if (!list2[0].Equals("DEFAULT", StringComparison.OrdinalIgnoreCase))
+				if (!tokens[0].Equals("DEFAULT", StringComparison.OrdinalIgnoreCase))
 				{
 					break;
 				}
-				string text = list2.ElementAtOrDefault(1);
-				if (text != null && text.StartsWith(':'))
+				string next = tokens.ElementAtOrDefault(1);
+				if (next != null && next.StartsWith(':'))
 				{
 					// Accepts both "DEFAULT :x" and "DEFAULT : x".
-					defaultValue = ((text.Length == 1) ? list2.ElementAtOrDefault(2) : text[1..]);
+					defaultValue = ((next.Length == 1) ? tokens.ElementAtOrDefault(2) : next[1..]);
 				}
 				else
 				{
-					defaultValue = list2.ElementAtOrDefault(1);
+					defaultValue = tokens.ElementAtOrDefault(1);
 				}
 			}
 		}
-		if (index >= list.Count)
+		if (index >= lines.Count)
 		{
 			throw new InvalidDataException("2DA text file has no column header line.");
 		}
-		List<string> list3 = Tokenize(list[index++]);
-		List<string> list4 = new List<string>();
-		List<string> list5 = new List<string>();
-		for (; index < list.Count; index++)
+		List<string> columns = Tokenize(lines[index++]);
+		List<string> rowLabels = new List<string>();
+		List<string> cells = new List<string>();
+		for (; index < lines.Count; index++)
 		{
-			List<string> list6 = Tokenize(list[index]);
-			if (list6.Count == 0)
+			List<string> tokens = Tokenize(lines[index]);
+			if (tokens.Count == 0)
 			{
 				continue;
 			}
-			list4.Add(list6[0]);
-			for (int i = 0; i < list3.Count; i++)
+			rowLabels.Add(tokens[0]);
+			for (int i = 0; i < columns.Count; i++)
 			{
 				// Short rows fill missing cells with the default, or with empty text when there is
 				// none; "****" is stored as empty text.
-				list5.Add((i + 1 >= list6.Count) ? (defaultValue ?? "") : ((!(list6[i + 1] == "****")) ? list6[i + 1] : ""));
+				cells.Add((i + 1 >= tokens.Count) ? (defaultValue ?? "") : ((!(tokens[i + 1] == "****")) ? tokens[i + 1] : ""));
 			}
 		}
-		return new TwoDATable(list3, list4, list5.ToArray(), defaultValue, isBinary: false, game);
+		return new TwoDATable(columns, rowLabels, cells.ToArray(), defaultValue, isBinary: false, game);
 	}
 
 	private static bool IsTokenBreak(char c)
@@ -662,7 +662,7 @@ public sealed class TwoDATable
 
 	private static List<string> Tokenize(string line)
 	{
-		List<string> list = new List<string>();
+		List<string> tokens = new List<string>();
 		int i = 0;
 		while (i < line.Length)
 		{
@@ -673,14 +673,14 @@ public sealed class TwoDATable
 			}
 			if (line[i] == '"')
 			{
-				int num = line.IndexOf('"', i + 1);
-				if (num < 0)
+				int close = line.IndexOf('"', i + 1);
+				if (close < 0)
 				{
-					num = line.Length;
+					close = line.Length;
 				}
 				// An unclosed quote takes the rest of the line as the token.
-				list.Add(line[(i + 1)..num]);
-				i = num + 1;
+				tokens.Add(line[(i + 1)..close]);
+				i = close + 1;
 				continue;
 			}
 			int start = i;
@@ -688,21 +688,21 @@ public sealed class TwoDATable
 			{
 				i++;
 			}
-			list.Add(line[start..i]);
+			tokens.Add(line[start..i]);
 		}
-		return list;
+		return tokens;
 	}
 
 	private static string ReadUntil(BinaryReader reader, byte terminator)
 	{
-		List<byte> list = new List<byte>();
+		List<byte> bytes = new List<byte>();
 		byte b;
 		// ReadByte throws EndOfStreamException at the end of data, which the caller turns into
 		// InvalidDataException.
 		while ((b = reader.ReadByte()) != terminator)
 		{
-			list.Add(b);
+			bytes.Add(b);
 		}
-		return KotorEncoding.Default.GetString(list.ToArray());
+		return KotorEncoding.Default.GetString(bytes.ToArray());
 	}
 }
