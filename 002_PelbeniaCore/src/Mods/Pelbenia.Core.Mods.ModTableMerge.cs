@@ -45,14 +45,14 @@ public static class ModTableMerge
         /// </summary>
         public string[] Add(string label, Func<string, string> cell)
         {
-            string[] array = new string[_columns.Count];
-            for (int i = 0; i < array.Length; i++)
+            string[] row = new string[_columns.Count];
+            for (int i = 0; i < row.Length; i++)
             {
-                array[i] = cell(_columns[i]);
+                row[i] = cell(_columns[i]);
             }
             _labels.Add(label);
-            _rows.Add(array);
-            return array;
+            _rows.Add(row);
+            return row;
         }
 
         public void AddAll(TwoDATable table)
@@ -62,7 +62,7 @@ public static class ModTableMerge
                 int row = r;
                 Add(table.RowLabels[r], (string c) => table.ColumnIndex(c) switch
                 {
-                    var num when num < 0 => "",
+                    var index when index < 0 => "",
                     var index => ModTableMerge.Raw(table, row, index),
                 });
             }
@@ -74,9 +74,9 @@ public static class ModTableMerge
         /// </summary>
         public TwoDATable Build(TwoDATable like)
         {
-            foreach (string[] item in _rows)
+            foreach (string[] row in _rows)
             {
-                _cells.AddRange(item);
+                _cells.AddRange(row);
             }
             // Build adds to _cells, so calling it a second time would duplicate the cells.
             return new TwoDATable(_columns, _labels, _cells.ToArray(), like.DefaultValue, isBinary: false, like.Game);
@@ -88,19 +88,19 @@ public static class ModTableMerge
     /// </summary>
     internal static string Raw(TwoDATable table, int row, int column)
     {
-        string text = table.Cells[row * table.Columns.Count + column];
-        if (!(text == "****"))
+        string cell = table.Cells[row * table.Columns.Count + column];
+        if (!(cell == "****"))
         {
-            return text;
+            return cell;
         }
         return "";
     }
 
     internal static string Raw(TwoDATable table, int row, string column)
     {
-        int num;
+        int index;
         // A row past the end or an unknown column reads as "", never as an error.
-        return (row >= table.RowCount || (num = table.ColumnIndex(column)) < 0) ? "" : Raw(table, row, num);
+        return (row >= table.RowCount || (index = table.ColumnIndex(column)) < 0) ? "" : Raw(table, row, index);
     }
 
     private static string? Label(TwoDATable table, int row)
@@ -141,22 +141,22 @@ public static class ModTableMerge
         // have them yet.
         if (edit.Rows == ModFromRows.AddColumns)
         {
-            string text = edit.Columns.FirstOrDefault((string c) => foreign.ColumnIndex(c) < 0);
-            if (text != null)
+            string missing = edit.Columns.FirstOrDefault((string c) => foreign.ColumnIndex(c) < 0);
+            if (missing != null)
             {
-                return $"tsl:{edit.Source} has no column {text}";
+                return $"tsl:{edit.Source} has no column {missing}";
             }
             return null;
         }
-        foreach (string column2 in edit.Columns)
+        foreach (string column in edit.Columns)
         {
-            if (foreign.ColumnIndex(column2) < 0)
+            if (foreign.ColumnIndex(column) < 0)
             {
-                return $"tsl:{edit.Source} has no column {column2}";
+                return $"tsl:{edit.Source} has no column {column}";
             }
-            if (found.ColumnIndex(column2) < 0)
+            if (found.ColumnIndex(column) < 0)
             {
-                return $"{edit.File} has no column {column2}";
+                return $"{edit.File} has no column {column}";
             }
         }
         if (edit.Rows != ModFromRows.Listed)
@@ -227,9 +227,9 @@ public static class ModTableMerge
                 {
                     // Listed rows past the sequel's end are skipped without a note; Problem
                     // reports them.
-                    foreach (int item in edit.Listed.Where((int r) => r < foreign.RowCount))
+                    foreach (int row in edit.Listed.Where((int r) => r < foreign.RowCount))
                     {
-                        yield return item;
+                        yield return row;
                     }
                     break;
                 }
@@ -241,11 +241,11 @@ public static class ModTableMerge
         asWritten ??= map;
         // Worked out once before dispatch, since every row of an index-placed merge depends on it
         // and the answer must not change partway through.
-        bool num = HoldsMerge(edit, found, vanilla, foreign);
+        bool holds = HoldsMerge(edit, found, vanilla, foreign);
         return edit.Rows switch
         {
-            ModFromRows.All => MergeAll(edit, found, vanilla, foreign, map, asWritten, num, note),
-            ModFromRows.Missing => edit.ByLabel ? MissingByLabel(edit, found, vanilla, foreign, map, note) : MissingByIndex(edit, found, vanilla, foreign, map, asWritten, num, note),
+            ModFromRows.All => MergeAll(edit, found, vanilla, foreign, map, asWritten, holds, note),
+            ModFromRows.Missing => edit.ByLabel ? MissingByLabel(edit, found, vanilla, foreign, map, note) : MissingByIndex(edit, found, vanilla, foreign, map, asWritten, holds, note),
             ModFromRows.AddColumns => AddColumns(edit, found, foreign, map, note),
             _ => MergeListed(edit, found, vanilla, foreign, map, note),
         };
@@ -253,8 +253,8 @@ public static class ModTableMerge
 
     private static TwoDATable AddColumns(ModTableFrom edit, TwoDATable found, TwoDATable foreign, Func<string, string, string> map, Action<string> note)
     {
-        List<string> list = found.Columns.ToList();
-        List<string> list2 = new();
+        List<string> columns = found.Columns.ToList();
+        List<string> added = new();
         foreach (string column in edit.Columns)
         {
             // A column that is already present keeps the mod's cells and is never filled from the
@@ -264,11 +264,11 @@ public static class ModTableMerge
                 note($"{edit.File}: column {column} is there already (a K1 mod's): its cells are kept");
                 continue;
             }
-            list.Add(column);
-            list2.Add(column);
+            columns.Add(column);
+            added.Add(column);
         }
-        Builder builder = new(list);
-        List<int> list3 = new List<int>();
+        Builder builder = new(columns);
+        List<int> unmatched = new List<int>();
         for (int i = 0; i < found.RowCount; i++)
         {
             int r = i;
@@ -277,27 +277,27 @@ public static class ModTableMerge
             bool matches = i < foreign.RowCount && string.Equals(Label(found, i), Label(foreign, i), StringComparison.OrdinalIgnoreCase);
             if (!matches)
             {
-                list3.Add(i);
+                unmatched.Add(i);
             }
             builder.Add(found.RowLabels[i], delegate (string c)
             {
-                int num5 = found.ColumnIndex(c);
-                if (num5 < 0)
+                int foundIndex = found.ColumnIndex(c);
+                if (foundIndex < 0)
                 {
-                    int num6;
-                    if (!matches || (num6 = foreign.ColumnIndex(c)) < 0)
+                    int foreignIndex;
+                    if (!matches || (foreignIndex = foreign.ColumnIndex(c)) < 0)
                     {
                         return "";
                     }
-                    string arg3 = Raw(foreign, r, num6);
-                    return map(c, arg3);
+                    string value = Raw(foreign, r, foreignIndex);
+                    return map(c, value);
                 }
-                return Raw(found, r, num5);
+                return Raw(found, r, foundIndex);
             });
         }
-        if (list3.Count > 0 && list2.Count > 0)
+        if (unmatched.Count > 0 && added.Count > 0)
         {
-            note($"{edit.File}: rows {string.Join(", ", list3)} aren't TSL's row of that index (a K1 mod's, or past TSL's end): " + "their " + string.Join(", ", list2) + " cells are left empty");
+            note($"{edit.File}: rows {string.Join(", ", unmatched)} aren't TSL's row of that index (a K1 mod's, or past TSL's end): " + "their " + string.Join(", ", added) + " cells are left empty");
         }
         return builder.Build(found);
     }
@@ -323,26 +323,26 @@ public static class ModTableMerge
         {
             return false;
         }
-        int num = 0;
+        int tally = 0;
         for (int i = vanilla.RowCount; i < found.RowCount && i < foreign.RowCount; i++)
         {
             if (IsTslRowThere(found, foreign, i))
             {
-                num++;
+                tally++;
             }
         }
         // The tally only covers rows past the original table's end, so one match out of one extra
         // row holds (1*2 > 1), while 2 of 4 do not (4 > 4 is false).
-        return num * 2 > foreign.RowCount - vanilla.RowCount;
+        return tally * 2 > foreign.RowCount - vanilla.RowCount;
     }
 
     private static bool IsTslRowThere(TwoDATable found, TwoDATable foreign, int row)
     {
         // An empty label never counts as a match, so blank rows in both tables are not taken for
         // the sequel's row.
-        if (row < found.RowCount && row < foreign.RowCount && Label(found, row) is string text && text.Length > 0)
+        if (row < found.RowCount && row < foreign.RowCount && Label(found, row) is string label && label.Length > 0)
         {
-            return string.Equals(text, Label(foreign, row), StringComparison.OrdinalIgnoreCase);
+            return string.Equals(label, Label(foreign, row), StringComparison.OrdinalIgnoreCase);
         }
         return false;
     }
@@ -351,91 +351,91 @@ public static class ModTableMerge
     {
         // Columns follow the sequel's order, and any columns only the mod has are added at the
         // end; the match ignores case.
-        List<string> list = foreign.Columns.ToList();
+        List<string> columns = foreign.Columns.ToList();
         foreach (string column in found.Columns)
         {
-            if (!list.Contains(column, StringComparer.OrdinalIgnoreCase))
+            if (!columns.Contains(column, StringComparer.OrdinalIgnoreCase))
             {
-                list.Add(column);
+                columns.Add(column);
             }
         }
-        Builder builder = new(list);
+        Builder builder = new(columns);
         // The result runs to the longer of the two tables, so modded rows past the sequel's end
         // and the sequel's extra rows both survive.
-        int num = Math.Max(foreign.RowCount, found.RowCount);
+        int end = Math.Max(foreign.RowCount, found.RowCount);
         
         int row;
         
-        for (row = 0; row < num; row++)
+        for (row = 0; row < end; row++)
         {
             if (row < vanilla.RowCount && row < found.RowCount)
             {
-                bool flag = DisabledThere(vanilla, foreign, row);
+                bool disabled = DisabledThere(vanilla, foreign, row);
                 // The note is skipped when the edit already decided the row by Keep, LeaveOut or
                 // Disabled, so only rows nobody chose get reported.
-                if (flag && !edit.Disabled.Contains(row) && !edit.Keep.Contains(row) && !edit.LeaveOut.Contains(row))
+                if (disabled && !edit.Disabled.Contains(row) && !edit.Keep.Contains(row) && !edit.LeaveOut.Contains(row))
                 {
                     note($"{edit.File} row {row}: TSL disabled it (\"{Label(foreign, row)}\") and the mod hasn't followed it: K1's row \"{Label(found, row)}\" kept");
                 }
-                if (edit.Keep.Contains(row) || edit.LeaveOut.Contains(row) || row >= foreign.RowCount || (flag && !edit.Disabled.Contains(row)))
+                if (edit.Keep.Contains(row) || edit.LeaveOut.Contains(row) || row >= foreign.RowCount || (disabled && !edit.Disabled.Contains(row)))
                 {
                     builder.Add(found.RowLabels[row], delegate (string c)
                     {
-                        int num2 = found.ColumnIndex(c);
-                        if (num2 < 0)
+                        int index = found.ColumnIndex(c);
+                        if (index < 0)
                         {
-                            int num3;
-                            if (row >= foreign.RowCount || (num3 = foreign.ColumnIndex(c)) < 0)
+                            int foreignIndex;
+                            if (row >= foreign.RowCount || (foreignIndex = foreign.ColumnIndex(c)) < 0)
                             {
                                 return "";
                             }
-                            string arg3 = Raw(foreign, row, num3);
-                            return map(c, arg3);
+                            string value = Raw(foreign, row, foreignIndex);
+                            return map(c, value);
                         }
-                        return Raw(found, row, num2);
+                        return Raw(found, row, index);
                     });
                 }
                 else
                 {
-                    string[] array = builder.Add(foreign.RowLabels[row], delegate (string c)
+                    string[] cells = builder.Add(foreign.RowLabels[row], delegate (string c)
                     {
-                        int num2 = foreign.ColumnIndex(c);
-                        if (num2 < 0)
+                        int index = foreign.ColumnIndex(c);
+                        if (index < 0)
                         {
                             return "";
                         }
-                        string arg4 = Raw(foreign, row, num2);
-                        return map(c, arg4);
+                        string value = Raw(foreign, row, index);
+                        return map(c, value);
                     });
                     // With a holding merge, the mod's cells are compared against the sequel's row;
                     // otherwise they are compared against the original table, and only cells that
                     // differ from it count as the mod's changes.
                     if (holds)
                     {
-                        OnTsl(edit, found, vanilla, foreign, row, builder, array, asWritten, labelOnly: false, edit.Disabled.Contains(row), note);
+                        OnTsl(edit, found, vanilla, foreign, row, builder, cells, asWritten, labelOnly: false, edit.Disabled.Contains(row), note);
                     }
                     else
                     {
-                        OnTop(edit, found, vanilla, foreign, row, builder, array, edit.Disabled.Contains(row), note);
+                        OnTop(edit, found, vanilla, foreign, row, builder, cells, edit.Disabled.Contains(row), note);
                     }
                 }
             }
             else if (row < found.RowCount && holds && IsTslRowThere(found, foreign, row))
             {
                 bool leaveOut = edit.LeaveOut.Contains(row);
-                string[] array2 = ((!leaveOut) ? builder.Add(foreign.RowLabels[row], delegate (string c)
+                string[] cells = ((!leaveOut) ? builder.Add(foreign.RowLabels[row], delegate (string c)
                 {
-                    int num2 = foreign.ColumnIndex(c);
-                    if (num2 < 0)
+                    int index = foreign.ColumnIndex(c);
+                    if (index < 0)
                     {
                         return "";
                     }
-                    string arg5 = Raw(foreign, row, num2);
-                    return map(c, arg5);
+                    string value = Raw(foreign, row, index);
+                    return map(c, value);
                 }) : builder.Add(foreign.RowLabels[row], (string c) => string.Equals(c, "label", StringComparison.OrdinalIgnoreCase) ? (Label(foreign, row) ?? "") : ""));
                 // labelOnly is passed as leaveOut, so every non-label cell the mod has set counts
                 // as a change against the row that was blanked.
-                OnTsl(edit, found, vanilla, foreign, row, builder, array2, asWritten, leaveOut, dropped: false, note);
+                OnTsl(edit, found, vanilla, foreign, row, builder, cells, asWritten, leaveOut, dropped: false, note);
             }
             else if (row < found.RowCount)
             {
@@ -445,12 +445,12 @@ public static class ModTableMerge
                 }
                 builder.Add(found.RowLabels[row], delegate (string c)
                 {
-                    int num2 = found.ColumnIndex(c);
-                    if (num2 < 0)
+                    int index = found.ColumnIndex(c);
+                    if (index < 0)
                     {
                         return "";
                     }
-                    return Raw(found, row, num2);
+                    return Raw(found, row, index);
                 });
             }
             else if (edit.LeaveOut.Contains(row))
@@ -461,13 +461,13 @@ public static class ModTableMerge
             {
                 builder.Add(foreign.RowLabels[row], delegate (string c)
                 {
-                    int num2 = foreign.ColumnIndex(c);
-                    if (num2 < 0)
+                    int index = foreign.ColumnIndex(c);
+                    if (index < 0)
                     {
                         return "";
                     }
-                    string arg2 = Raw(foreign, row, num2);
-                    return map(c, arg2);
+                    string value = Raw(foreign, row, index);
+                    return map(c, value);
                 });
             }
         }
@@ -481,97 +481,97 @@ public static class ModTableMerge
 
     private static void OnTop(ModTableFrom edit, TwoDATable found, TwoDATable vanilla, TwoDATable foreign, int row, Builder builder, string[] cells, bool dropped, Action<string> note)
     {
-        List<string> list = new List<string>();
+        List<string> changes = new List<string>();
         for (int c = 0; c < found.Columns.Count; c++)
         {
-            string text = found.Columns[c];
-            string text2 = Raw(found, row, c);
+            string column = found.Columns[c];
+            string mine = Raw(found, row, c);
             // Only columns the edit takes are carried over; a column the original table lacks is
             // copied as it stands, because there is nothing to compare it against.
-            if (!edit.Takes(text))
+            if (!edit.Takes(column))
             {
                 continue;
             }
-            int num = builder.ColumnIndex(text);
-            int num2 = vanilla.ColumnIndex(text);
-            if (num2 < 0)
+            int target = builder.ColumnIndex(column);
+            int k1Index = vanilla.ColumnIndex(column);
+            if (k1Index < 0)
             {
                 if (!dropped)
                 {
-                    cells[num] = text2;
+                    cells[target] = mine;
                 }
                 continue;
             }
-            string text3 = Raw(vanilla, row, num2);
-            string text4 = Raw(foreign, row, text);
-            if (!string.Equals(text2, text3, StringComparison.OrdinalIgnoreCase))
+            string k1 = Raw(vanilla, row, k1Index);
+            string tsl = Raw(foreign, row, column);
+            if (!string.Equals(mine, k1, StringComparison.OrdinalIgnoreCase))
             {
                 // With TslWins, the sequel's cell stays, and the mod's change is noted only when
                 // it differs from the sequel's value.
                 if (edit.TslWins)
                 {
-                    if (!string.Equals(text2, text4, StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(mine, tsl, StringComparison.OrdinalIgnoreCase))
                     {
-                        list.Add($"{text} TSL's \"{text4}\" over the mod's \"{text2}\" (K1's \"{text3}\")");
+                        changes.Add($"{column} TSL's \"{tsl}\" over the mod's \"{mine}\" (K1's \"{k1}\")");
                     }
                 }
                 else
                 {
-                    list.Add(Change(text, text2, text4, text3));
+                    changes.Add(Change(column, mine, tsl, k1));
                     // A dropped row still lists the change for the note but does not write the
                     // cell.
                     if (!dropped)
                     {
-                        cells[num] = text2;
+                        cells[target] = mine;
                     }
                 }
             }
         }
-        if (edit.TslWins && list.Count > 0)
+        if (edit.TslWins && changes.Count > 0)
         {
-            note($"{edit.File} row {row} (\"{Label(vanilla, row)}\"): TSL's cells win over a K1 mod's: {string.Join(", ", list)}");
+            note($"{edit.File} row {row} (\"{Label(vanilla, row)}\"): TSL's cells win over a K1 mod's: {string.Join(", ", changes)}");
         }
         else
         {
-            NoteChanges(edit, vanilla, row, list, dropped, note);
+            NoteChanges(edit, vanilla, row, changes, dropped, note);
         }
     }
 
     private static void OnTsl(ModTableFrom edit, TwoDATable found, TwoDATable vanilla, TwoDATable foreign, int row, Builder builder, string[] cells, Func<string, string, string> asWritten, bool labelOnly, bool dropped, Action<string> note)
     {
-        List<string> list = new List<string>();
+        List<string> changes = new List<string>();
         for (int c = 0; c < found.Columns.Count; c++)
         {
-            string text = found.Columns[c];
-            string text2 = Raw(found, row, c);
-            int num = builder.ColumnIndex(text);
-            int num2 = foreign.ColumnIndex(text);
-            if (num2 < 0)
+            string column = found.Columns[c];
+            string mine = Raw(found, row, c);
+            int target = builder.ColumnIndex(column);
+            int tslIndex = foreign.ColumnIndex(column);
+            if (tslIndex < 0)
             {
                 if (!dropped)
                 {
-                    cells[num] = text2;
+                    cells[target] = mine;
                 }
                 continue;
             }
-            string text3 = Raw(foreign, row, num2);
+            string tsl = Raw(foreign, row, tslIndex);
             // For a left-out row, the only non-label value left is "", so any non-empty modded
             // cell counts as a change.
-            string text4 = ((labelOnly && !string.Equals(text, "label", StringComparison.OrdinalIgnoreCase)) ? "" : asWritten(text, text3));
-            if (!string.Equals(text2, text4, StringComparison.OrdinalIgnoreCase))
+            string tslWritten = ((labelOnly && !string.Equals(column, "label", StringComparison.OrdinalIgnoreCase)) ? "" : asWritten(column, tsl));
+            if (!string.Equals(mine, tslWritten, StringComparison.OrdinalIgnoreCase))
             {
-                int num3;
+                int k1Index;
                 // Rows past the original table's end, or columns it lacks, have no original value,
                 // so the note compares against the sequel's value only.
-                list.Add((row >= vanilla.RowCount || (num3 = vanilla.ColumnIndex(text)) < 0) ? ($"{text} \"{text2}\" over TSL's \"{text3}\"") : Change(text, text2, text3, Raw(vanilla, row, num3)));
+                changes.Add((row >= vanilla.RowCount || (k1Index = vanilla.ColumnIndex(column)) < 0) ? ($"{column} \"{mine}\" over TSL's \"{tsl}\"") : Change(column, mine, tsl, Raw(vanilla, row, k1Index)));
                 if (!dropped)
                 {
-                    cells[num] = text2;
+                    cells[target] = mine;
                 }
             }
         }
         // Rows past the original table's end take their label from the sequel for the note.
-        NoteChanges(edit, (row >= vanilla.RowCount) ? foreign : vanilla, row, list, dropped, note);
+        NoteChanges(edit, (row >= vanilla.RowCount) ? foreign : vanilla, row, changes, dropped, note);
     }
 
     private static string Change(string column, string mine, string tsl, string k1)
@@ -600,17 +600,17 @@ public static class ModTableMerge
             int r = i;
             if (i >= vanilla.RowCount && i < foreign.RowCount && holds && IsTslRowThere(found, foreign, i))
             {
-                string[] array = builder.Add(foreign.RowLabels[i], delegate (string c)
+                string[] cells = builder.Add(foreign.RowLabels[i], delegate (string c)
                 {
-                    int num3 = foreign.ColumnIndex(c);
-                    if (num3 < 0)
+                    int index = foreign.ColumnIndex(c);
+                    if (index < 0)
                     {
                         return "";
                     }
-                    string arg3 = Raw(foreign, r, num3);
-                    return map(c, arg3);
+                    string value = Raw(foreign, r, index);
+                    return map(c, value);
                 });
-                OnTsl(edit, found, vanilla, foreign, i, builder, array, asWritten, labelOnly: false, dropped: false, note);
+                OnTsl(edit, found, vanilla, foreign, i, builder, cells, asWritten, labelOnly: false, dropped: false, note);
                 continue;
             }
             if (i >= vanilla.RowCount && i < foreign.RowCount)
@@ -619,12 +619,12 @@ public static class ModTableMerge
             }
             builder.Add(found.RowLabels[i], delegate (string c)
             {
-                int num2 = found.ColumnIndex(c);
-                if (num2 < 0)
+                int index = found.ColumnIndex(c);
+                if (index < 0)
                 {
                     return "";
                 }
-                return Raw(found, r, num2);
+                return Raw(found, r, index);
             });
         }
         // Sequel rows past the modded table's end are appended in order; left-out rows keep only
@@ -634,13 +634,13 @@ public static class ModTableMerge
             int r = j;
             builder.Add(foreign.RowLabels[j], edit.LeaveOut.Contains(j) ? ((string c) => string.Equals(c, "label", StringComparison.OrdinalIgnoreCase) ? (Label(foreign, r) ?? "") : "") : delegate (string c)
             {
-                int num = foreign.ColumnIndex(c);
-                if (num < 0)
+                int index = foreign.ColumnIndex(c);
+                if (index < 0)
                 {
                     return "";
                 }
-                string arg2 = Raw(foreign, r, num);
-                return map(c, arg2);
+                string value = Raw(foreign, r, index);
+                return map(c, value);
             });
         }
         return builder.Build(found);
@@ -652,28 +652,28 @@ public static class ModTableMerge
         builder.AddAll(found);
         // Labels are matched without regard to case; rows that the mod and the original table
         // share are already in the result, so only clashes with rows the mod added are noted.
-        HashSet<string> hashSet = new(found.RowLabels, StringComparer.OrdinalIgnoreCase);
-        HashSet<string> hashSet2 = new(vanilla.RowLabels, StringComparer.OrdinalIgnoreCase);
+        HashSet<string> modLabels = new(found.RowLabels, StringComparer.OrdinalIgnoreCase);
+        HashSet<string> k1Labels = new(vanilla.RowLabels, StringComparer.OrdinalIgnoreCase);
         for (int i = 0; i < foreign.RowCount; i++)
         {
-            string text = foreign.RowLabels[i];
-            if (!hashSet.Contains(text))
+            string label = foreign.RowLabels[i];
+            if (!modLabels.Contains(label))
             {
-                builder.Add(text, delegate (string c)
+                builder.Add(label, delegate (string c)
                 {
-                    int num = foreign.ColumnIndex(c);
-                    if (num < 0)
+                    int index = foreign.ColumnIndex(c);
+                    if (index < 0)
                     {
                         return "";
                     }
-                    string arg2 = Raw(foreign, i, num);
-                    return map(c, arg2);
+                    string value = Raw(foreign, i, index);
+                    return map(c, value);
                 });
             }
-            else if (!hashSet2.Contains(text))
+            else if (!k1Labels.Contains(label))
             {
-                // This assumes FindRow finds the label, since hashSet holds it.
-                note($"{edit.File} row {text}: a K1 mod's row \"{Label(found, found.FindRow(text))}\" has an id TSL's \"{Label(foreign, i)}\" has too: the mod's row is kept and TSL's isn't taken");
+                // This assumes FindRow finds the label, since modLabels holds it.
+                note($"{edit.File} row {label}: a K1 mod's row \"{Label(found, found.FindRow(label))}\" has an id TSL's \"{Label(foreign, i)}\" has too: the mod's row is kept and TSL's isn't taken");
             }
         }
         return builder.Build(found);
@@ -690,27 +690,27 @@ public static class ModTableMerge
             {
                 builder.Add(found.RowLabels[i], delegate (string c)
                 {
-                    int num = found.ColumnIndex(c);
-                    return Raw(found, i, num);
+                    int index = found.ColumnIndex(c);
+                    return Raw(found, i, index);
                 });
                 continue;
             }
-            string[] array = builder.Add(found.RowLabels[i], delegate (string c)
+            string[] cells = builder.Add(found.RowLabels[i], delegate (string c)
             {
-                int num2;
-                if (edit.Takes(c) && (num2 = foreign.ColumnIndex(c)) >= 0)
+                int foreignIndex;
+                if (edit.Takes(c) && (foreignIndex = foreign.ColumnIndex(c)) >= 0)
                 {
-                    string arg2 = Raw(foreign, i, num2);
-                    return map(c, arg2);
+                    string value = Raw(foreign, i, foreignIndex);
+                    return map(c, value);
                 }
-                int num = found.ColumnIndex(c);
-                return Raw(found, i, num);
+                int index = found.ColumnIndex(c);
+                return Raw(found, i, index);
             });
             // Rows past the original table's end get no comparison or note: the listed row's taken
             // cells simply come from the sequel.
             if (i < vanilla.RowCount)
             {
-                OnTop(edit, found, vanilla, foreign, i, builder, array, dropped: false, note);
+                OnTop(edit, found, vanilla, foreign, i, builder, cells, dropped: false, note);
             }
         }
         return builder.Build(found);
