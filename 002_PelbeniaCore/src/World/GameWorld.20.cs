@@ -92,7 +92,7 @@ public sealed partial class GameWorld
             _traps.Add(searchable);
         // The slot this id maps to is emptied so the next Get reads the table instead of whatever
         // object last shared the slot.
-        _getCache[(int)obj.Id & DamageResistedFeedback] = null;
+        _getCache[(int)obj.Id & GetCacheMask] = null;
         _objectsVersion++;
         // Objects with an empty tag are not indexed here, while Retag indexes whatever tag it is
         // given, empty included.
@@ -138,10 +138,10 @@ public sealed partial class GameWorld
 
     public GameObject? Get(uint id)
     {
-        // Ids that agree in the bits kept by DamageResistedFeedback share one cache slot, so a hit
+        // Ids that agree in the bits kept by GetCacheMask share one cache slot, so a hit
         // counts only when the cached object's Id matches; a miss from the table refills the slot
         // through this ref.
-        ref var cached = ref _getCache[(int)id & DamageResistedFeedback];
+        ref var cached = ref _getCache[(int)id & GetCacheMask];
         GameObject? obj = cached;
         if (obj is null || obj.Id != id)
         {

@@ -447,8 +447,8 @@ public sealed partial class GameWorld {
   /// <summary>The power-attack bit of a queued battle-cry effect's flags.</summary>
   public const int PowerAttackDrainFlag = 1;
 
-  /// <summary>The combat feedback that names resisted damage in the feedback line.</summary>
-  public const int DamageResistedFeedback = 63;
+  /// <summary>The bits of an object id that pick its slot in the 64-slot lookup cache of Get.</summary>
+  public const int GetCacheMask = 63;
 
   /// <summary>The combat feedback that names a reduction that ran out on the way through.</summary>
   public const int DamageResistanceLimitedFeedback = 66;
