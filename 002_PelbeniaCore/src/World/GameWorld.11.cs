@@ -702,10 +702,10 @@ public sealed partial class GameWorld
             case 5:
                 list.Add(OnHitInstantVisual(attacker, WookieeEnduranceFeat));
                 list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 8,
-                    OnHitPart(3, 0), OnHitPart(TslXpTableMaxRow, 207), OnHitPart(67, PoisonedSoundSet)));
+                    OnHitPart(3, 0), OnHitPart(EffectTypes.Visual, 207), OnHitPart(67, PoisonedSoundSet)));
                 break;
             case 6:
-                list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 0, OnHitPart(TslXpTableMaxRow, 91)));
+                list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 0, OnHitPart(EffectTypes.Visual, 91)));
                 list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, ItemPropertyImmunity,
                     OnHitPart(37, property.Param1Value, 1), OnHitPart(67, PoisonedSoundSet)));
                 lines.Add(new HitFeedbackLine(OnHitDrainLine(target, property.Param1Value, seconds), false));
@@ -756,7 +756,7 @@ public sealed partial class GameWorld
         parts[0] = OnHitPart(8, state);
         for (int i = 0; i < visuals.Length; i++)
         {
-            parts[i + 1] = OnHitPart(TslXpTableMaxRow, visuals[i]);
+            parts[i + 1] = OnHitPart(EffectTypes.Visual, visuals[i]);
         }
         parts[^1] = OnHitPart(67, icon);
         return OnHitBundle(attacker, EffectDuration.Temporary, seconds, 8, parts);
@@ -766,7 +766,7 @@ public sealed partial class GameWorld
     /// An instant visual bundle.
     /// </summary>
     private static Effect OnHitInstantVisual(CreatureObject attacker, int row) =>
-        OnHitBundle(attacker, EffectDuration.Instant, 0, 0, OnHitPart(TslXpTableMaxRow, row));
+        OnHitBundle(attacker, EffectDuration.Instant, 0, 0, OnHitPart(EffectTypes.Visual, row));
 
     private static Effect OnHitPart(int type, int int0 = 0, int int1 = 0)
     {

@@ -438,7 +438,7 @@ public sealed partial class GameWorld
 
     private void EchaniStrikeEffect(CreatureObject attacker, GameObject target, AttackOutcome outcome, List<Effect> onHit)
     {
-        int chance = (attacker.HasFeat(MasterEchaniStrikeFeat) ? 20 : (attacker.HasFeat(ImprovedEchaniStrikeFeat) ? 15 : (attacker.HasFeat(EchaniStrikeFeat) ? OnHitInstantDeath : 0)));
+        int chance = (attacker.HasFeat(MasterEchaniStrikeFeat) ? 20 : (attacker.HasFeat(ImprovedEchaniStrikeFeat) ? 15 : (attacker.HasFeat(EchaniStrikeFeat) ? 10 : 0)));
         if (chance != 0 && CombatRules.Hits(outcome.Result) && target is CreatureObject foe && UnarmedAttack(attacker))
         {
             TryKnockdown(attacker, foe, LevelRules.Level(Data, attacker) + 15, chance, onHit);
@@ -469,7 +469,7 @@ public sealed partial class GameWorld
         {
             return;
         }
-        int dc = LevelRules.Level(Data, attacker) + OnHitInstantDeath;
+        int dc = LevelRules.Level(Data, attacker) + 10;
         if (RecordSave(SavingThrows.Roll(this, foe, 1, dc, 0, attacker, -1, ModRuleTerms.SaveSource.Attack)) == 0)
         {
             onHit.Add(effect);
@@ -499,7 +499,7 @@ public sealed partial class GameWorld
         {
             return;
         }
-        Effect mask = new Effect(TslXpTableMaxRow)
+        Effect mask = new Effect(EffectTypes.Visual)
         {
             Creator = attacker.Id,
             DurationType = EffectDuration.Instant

@@ -212,7 +212,7 @@ public sealed partial class GameWorld
 				return false;
 			// A resisted power shows its visual on the target, and a resisting creature blocks.
 			case EffectTypes.ForceResisted:
-				Effect resisted = new(TslXpTableMaxRow) { DurationType = EffectDuration.Instant, Creator = target.Id, Id = effect.Id };
+				Effect resisted = new(EffectTypes.Visual) { DurationType = EffectDuration.Instant, Creator = target.Id, Id = effect.Id };
 				resisted.Ints[0] = ForceResistedVisual;
 				resisted.Objects[0] = effect.Objects[0];
 				ApplyCore(target, resisted);
@@ -221,7 +221,7 @@ public sealed partial class GameWorld
 				return false;
 			// A fizzled power only shows its visual.
 			case EffectTypes.ForceFizzle:
-				Effect fizzle = new(TslXpTableMaxRow) { DurationType = EffectDuration.Instant, Creator = effect.Creator, Id = effect.Id };
+				Effect fizzle = new(EffectTypes.Visual) { DurationType = EffectDuration.Instant, Creator = effect.Creator, Id = effect.Id };
 				fizzle.Ints[0] = ForceFizzleVisual;
 				ApplyCore(target, fizzle);
 				return false;
@@ -479,7 +479,7 @@ public sealed partial class GameWorld
 				break;
 			}
 		// Both parts carry the shield's id, which is how ShieldSummary finds the resistance part.
-		Effect visualPart = ShieldPart(effect, creature, TslXpTableMaxRow);
+		Effect visualPart = ShieldPart(effect, creature, EffectTypes.Visual);
 		visualPart.Ints[0] = visual;
 		ApplyCore(creature, visualPart);
 		Effect resistance = ShieldPart(effect, creature, EffectTypes.DamageResistance);
@@ -720,7 +720,7 @@ public sealed partial class GameWorld
 			19 => 20,
 			27 => 9,
 			29 => 8,
-			34 => OnHitInstantDeath,
+			34 => 10,
 			35 => 2,
 			37 => 3,
 			49 => 7,
@@ -741,7 +741,7 @@ public sealed partial class GameWorld
 		if (target is not CreatureObject creature || !creature.Effects.Exists(e => e.Type == EffectTypes.Immunity))
 			return false;
 		// These two types skip the table test, but their children are still checked below.
-		if (effect.Type != TslXpTableMaxRow && effect.Type != 40)
+		if (effect.Type != EffectTypes.Visual && effect.Type != 40)
 		{
 			int gameEffects = GameEffectsRow(effect, TslRules.Powers(Data));
 			if (gameEffects >= 0)

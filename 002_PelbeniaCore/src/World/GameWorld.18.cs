@@ -17,7 +17,7 @@ public sealed partial class GameWorld
     /// <summary>Posts the lightsaber throw's departure visual onto <paramref name="to"/>, after the delay.</summary>
     private void PostSaberDeparture(GameObject to, GameObject from, CreatureObject thrower, long delayMs)
     {
-        Effect departure = new(TslXpTableMaxRow) { Creator = thrower.Id };
+        Effect departure = new(EffectTypes.Visual) { Creator = thrower.Id };
         departure.Ints[0] = 6000;
         departure.Objects[0] = from.Id;
         departure.Objects[1] = thrower.Id;
@@ -34,7 +34,7 @@ public sealed partial class GameWorld
         PostApplyEffect(target, damage, EffectDuration.Temporary, delayMs, "the lightsaber throw's hit");
         // The impact visual is posted with the same delay as the damage, so both land on the same
         // tick.
-        Effect impact = new(TslXpTableMaxRow) { Creator = thrower.Id };
+        Effect impact = new(EffectTypes.Visual) { Creator = thrower.Id };
         impact.Ints[0] = SaberThrowImpactVisual;
         impact.Objects[0] = thrower.Id;
         PostApplyEffect(target, impact, EffectDuration.Instant, delayMs, "the lightsaber throw's hit");

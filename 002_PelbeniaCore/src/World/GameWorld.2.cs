@@ -198,9 +198,9 @@ public sealed partial class GameWorld
             // The result is cut to a byte. E.g. a written DC of 270 with modifier 0 becomes 14.
             return unchecked((byte)shifted);
         }
-        // The table's XPTable value (0 Beginner, TslXpTableMaxRow Advanced, 70 Master, 100 Epic),
+        // The table's XPTable value (0 Beginner, 30 Advanced, 70 Master, 100 Epic),
         // written once beside the difficulty modifier.
-        var xpTable = openLockDiff switch { 0 => 0, 1 => TslXpTableMaxRow, 2 => 70, 3 => 100, _ => TslXpTableMaxRow };
+        var xpTable = openLockDiff switch { 0 => 0, 1 => 30, 2 => 70, 3 => 100, _ => 30 };
         // xpTable / 100 is integer division, so 0 and 70 add nothing. E.g. Epic, d 0, level at
         // spawn 10, mod 2 gives 21 + 17 + 2 = 40. The byte cast wraps any negative sum into
         // 0..255.

@@ -481,9 +481,9 @@ public sealed partial class GameWorld
         candidates.Sort(static (a, b) => a.Position.X.CompareTo(b.Position.X));
         foreach (CreatureObject c in candidates)
         {
-            // Creatures whose reputation toward the encounter is above OnHitInstantDeath, and dead
+            // Creatures whose reputation toward the encounter is above 10, and dead
             // ones, never enter the list or qualify it, the intruder included.
-            if (Factions.Reputation(this, encounter, c) > OnHitInstantDeath || c.IsDead)
+            if (Factions.Reputation(this, encounter, c) > 10 || c.IsDead)
                 continue;
             var pos = new Vector2(c.Position.X, c.Position.Y);
             if (c != intruder && (pos.Y < encounter.BoundsMin.Y || pos.Y > encounter.BoundsMax.Y || !encounter.Contains(pos)))
@@ -549,7 +549,7 @@ public sealed partial class GameWorld
             if (candidate.Destroyed || candidate is not CreatureObject c || c.IsDead
                 || Math.Abs(c.Position.X - centre.Position.X) > 30f
                 || Math.Abs(c.Position.Y - centre.Position.Y) > 30f
-                || Factions.Reputation(this, encounter, c) > OnHitInstantDeath)
+                || Factions.Reputation(this, encounter, c) > 10)
                 continue;
             // The byte cast wraps any total level above 255.
             int level = (byte)LevelRules.TotalLevel(c);

@@ -294,7 +294,7 @@ public sealed partial class GameWorld
                 {
                     bool vsRacial = property.Property is 7 or 40;
                     bool vsAlignment = property.Property is 6 or 39;
-                    Effect effect = Make(OnHitInstantDeath);
+                    Effect effect = Make(EffectTypes.AttackIncrease);
                     effect.Ints[0] = amount;
                     effect.Ints[1] = HandCode(slot);
                     effect.Ints[2] = vsRacial ? property.Subtype : me;

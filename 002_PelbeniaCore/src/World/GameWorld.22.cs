@@ -25,9 +25,9 @@ public sealed partial class GameWorld
             ForfeitOnItemUse(user, item, true);
             return queued ? 1 : 0;
         }
-        // Only a useable OnHitInstantDeath property with upgrade type 255 is scheduled. Every
+        // Only a useable CastSpell property with upgrade type 255 is scheduled. Every
         // refusal still calls ForfeitOnItemUse before returning 0.
-        if (property.Property != OnHitInstantDeath || !property.Useable ||
+        if (property.Property != ItemPropertyRows.CastSpell || !property.Useable ||
             property.UpgradeType != 255)
         { ForfeitOnItemUse(user, item, true); return 0; }
         // ??= keeps the first attempted target, so a later use does not replace it.

@@ -32,7 +32,7 @@ public sealed partial class GameWorld {
 	private void AwardKillXP(CreatureObject victim, GameObject? killer)
 	{
 		if (victim.IsPC || IsPartyMember(victim)) return;
-		if (FactionMatrix.Get(0, Factions.FactionOf(this, victim)) > OnHitInstantDeath) return;
+		if (FactionMatrix.Get(0, Factions.FactionOf(this, victim)) > 10) return;
 		double raw = CalculateKillXP(victim);
 		int givePct = PercentXP(PartyBonusXpRow);
 		// The bonus grows with party size, e.g. 10 percent and 3 members multiply raw by 1.3.

@@ -215,13 +215,13 @@ public sealed partial class GameWorld
         if (perceiver.StealthMode)
         {
             // The +11 puts these rolls 10 above the range used by MakeConstructorRolls.
-            perceiver.StealthSpotRoll = random.Next(OnHitInstantDeath) + 11;
-            perceiver.StealthListenRoll = random.Next(OnHitInstantDeath) + 11;
+            perceiver.StealthSpotRoll = random.Next(10) + 11;
+            perceiver.StealthListenRoll = random.Next(10) + 11;
         }
-        // Detect modes 1 and 2 roll 1..20; other modes use the OnHitInstantDeath bound.
+        // Detect modes 1 and 2 roll 1..20; other modes roll 1..10.
         bool ditto = GetDetectMode(perceiver) is 1 or 2;
-        perceiver.SpotRoll = ditto ? random.Next(20) + 1 : random.Next(OnHitInstantDeath) + 1;
-        perceiver.ListenRoll = ditto ? random.Next(20) + 1 : random.Next(OnHitInstantDeath) + 1;
+        perceiver.SpotRoll = ditto ? random.Next(20) + 1 : random.Next(10) + 1;
+        perceiver.ListenRoll = ditto ? random.Next(20) + 1 : random.Next(10) + 1;
         perceiver.PerceptionRerollTime = Time;
         if (TraceDetection)
         {
@@ -241,10 +241,10 @@ public sealed partial class GameWorld
         var random = PerceptionRandom;
         creature.PerceptionRollsMade = true;
 
-        creature.StealthSpotRoll = random.Next(OnHitInstantDeath) + 1;
-        creature.StealthListenRoll = random.Next(OnHitInstantDeath) + 1;
-        creature.SpotRoll = random.Next(OnHitInstantDeath) + 1;
-        creature.ListenRoll = random.Next(OnHitInstantDeath) + 1;
+        creature.StealthSpotRoll = random.Next(10) + 1;
+        creature.StealthListenRoll = random.Next(10) + 1;
+        creature.SpotRoll = random.Next(10) + 1;
+        creature.ListenRoll = random.Next(10) + 1;
     }
 
     public int GetDetectMode(CreatureObject creature) =>

@@ -233,9 +233,9 @@ public sealed partial class GameWorld
             attacker.CurrentCombatFeat = Math.Max(feats.Second, 0);
         }
 
-        // Results 8 through OnHitInstantDeath count as connecting for the reaction, even though
+        // Results 8 through 10 count as connecting for the reaction, even though
         // Hits does not accept them.
-        bool connects = outcomes.Exists(a => CombatRules.Hits(a.Result) || a.Result is >= 8 and <= OnHitInstantDeath);
+        bool connects = outcomes.Exists(a => CombatRules.Hits(a.Result) || a.Result is >= 8 and <= 10);
 
         // Ranged: each rolled swing takes a random shot; the remaining shots get a cosmetic outcome.
         var missedShots = new List<int>();

@@ -941,9 +941,9 @@ public sealed partial class GameWorld
             user.SpellTarget = user;
         }
 
-        // The first OnHitInstantDeath property supplies the spell id through its subtype. Without
+        // The first CastSpell property supplies the spell id through its subtype. Without
         // one, or with a destroyed item, only ForfeitOnItemUse runs.
-        var index = item.Properties.FindIndex(p => p.Property == OnHitInstantDeath);
+        var index = item.Properties.FindIndex(p => p.Property == ItemPropertyRows.CastSpell);
         if (index < 0 || item.Destroyed)
         {
             ForfeitOnItemUse(user, item, false);

@@ -12,7 +12,7 @@ public sealed partial class GameWorld
         if (IsBeam(effect))
             return true;
 
-        if (effect.Type != TslXpTableMaxRow)
+        if (effect.Type != EffectTypes.Visual)
             return false;
 
         TwoDATable table = this.Data.Get2DA("visualeffects");
@@ -23,7 +23,7 @@ public sealed partial class GameWorld
     /// <summary>Whether the effect plays a visual on its object itself rather than along a path or as a beam.</summary>
     private bool IsRowVisual(Effect effect)
     {
-        return effect.Type == TslXpTableMaxRow && effect.Ints[1] == 0 && !DrawsBeam(effect);
+        return effect.Type == EffectTypes.Visual && effect.Ints[1] == 0 && !DrawsBeam(effect);
     }
 
     /// <summary>Whether an earlier row of the list already played this row's visual id.</summary>
@@ -34,7 +34,7 @@ public sealed partial class GameWorld
         for (int i = 0; i < index; i++)
         {
             Effect earlier = target.Effects[i];
-            if (earlier.Type == TslXpTableMaxRow && earlier.Ints[0] == row && IsRowVisual(earlier))
+            if (earlier.Type == EffectTypes.Visual && earlier.Ints[0] == row && IsRowVisual(earlier))
                 return true;
         }
         return false;
@@ -45,7 +45,7 @@ public sealed partial class GameWorld
     {
         foreach (Effect other in target.Effects)
         {
-            if (!ReferenceEquals(other, except) && other.Type == TslXpTableMaxRow && other.Ints[0] == row && IsRowVisual(other))
+            if (!ReferenceEquals(other, except) && other.Type == EffectTypes.Visual && other.Ints[0] == row && IsRowVisual(other))
                 return true;
         }
         return false;
@@ -100,7 +100,7 @@ public sealed partial class GameWorld
 
         foreach (Effect part in Parts(copy))
         {
-            if (part.Type == TslXpTableMaxRow & inRange)
+            if (part.Type == EffectTypes.Visual & inRange)
                 RaiseVisualEffect(new VisualEffectPlayed(copy.Id, part.Ints[0], null, position, false, null, 0, false, null, true, null, null));
             else if (part.Type == 31)
                 LogOnce("ApplyEffectAtLocation: area-of-effect objects aren't implemented");
@@ -655,7 +655,7 @@ public sealed partial class GameWorld
     /// </summary>
     internal static bool EndRunsEndRound(int state, bool tsl)
     {
-        return ((state >= 3 && state <= OnHitInstantDeath) || state == 1)
+        return ((state >= 3 && state <= 10) || state == 1)
             || (tsl && state is >= 14 and <= PowersTutorial);
     }
 
