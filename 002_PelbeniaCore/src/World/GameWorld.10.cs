@@ -257,7 +257,7 @@ public sealed partial class GameWorld
         toughness = wookiee = 0;
         damage = PainFeatResistance(creature, damage);
         if (creature.HasFeat(ImprovedToughnessFeat))
-            damage -= toughness = Math.Max(2, (int)(damage * FastTrapDetectionInterval));
+            damage -= toughness = Math.Max(2, (int)(damage * 0.1));
         // Only the highest Wookiee feat applies. Tier III on 28 takes 8 + 20*10/100 = 10. On 5 it
         // still takes 8, leaving -3, which callers must floor.
         if (creature.HasFeat(WookieeToughnessIIIFeat)) wookiee = damage > 8 ? 8 + (damage - 8) * 10 / 100 : 8;
@@ -271,7 +271,7 @@ public sealed partial class GameWorld
     {
         // Tiers are checked from highest to lowest, so only the best of the two feat lines counts.
         double fraction = creature.HasFeat(IgnorePainIIIFeat) || creature.HasFeat(InnerStrengthIIIFeat) ? 0.15
-            : creature.HasFeat(IgnorePainIIFeat) || creature.HasFeat(InnerStrengthIIFeat) ? FastTrapDetectionInterval
+            : creature.HasFeat(IgnorePainIIFeat) || creature.HasFeat(InnerStrengthIIFeat) ? 0.1
             : creature.HasFeat(IgnorePainFeat) || creature.HasFeat(InnerStrengthFeat) ? 0.05 : 0;
         // The fraction taken truncates. 0.15 of 10 takes 1 and leaves 9.
         return fraction > 0 ? damage - (int)(damage * fraction) : damage;

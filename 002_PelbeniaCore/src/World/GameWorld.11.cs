@@ -685,7 +685,7 @@ public sealed partial class GameWorld
         {
             case 0:
                 list.Add(OnHitInstantVisual(attacker, 94));
-                list.Add(OnHitState(attacker, seconds, 6, SecurityToolItemType, 7, 207));
+                list.Add(OnHitState(attacker, seconds, 6, 27, 7, 207));
                 break;
             case 1:
                 list.Add(OnHitState(attacker, seconds, 4, 29, 208, 207));
@@ -700,21 +700,21 @@ public sealed partial class GameWorld
                 list.Add(OnHitState(attacker, seconds, 2, 6, 218, 207));
                 break;
             case 5:
-                list.Add(OnHitInstantVisual(attacker, WookieeEnduranceFeat));
+                list.Add(OnHitInstantVisual(attacker, 95));
                 list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 8,
-                    OnHitPart(3, 0), OnHitPart(EffectTypes.Visual, 207), OnHitPart(67, PoisonedSoundSet)));
+                    OnHitPart(3, 0), OnHitPart(EffectTypes.Visual, 207), OnHitPart(67, 28)));
                 break;
             case 6:
                 list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 0, OnHitPart(EffectTypes.Visual, 91)));
-                list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, ItemPropertyImmunity,
-                    OnHitPart(37, property.Param1Value, 1), OnHitPart(67, PoisonedSoundSet)));
+                list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 24,
+                    OnHitPart(37, property.Param1Value, 1), OnHitPart(67, 28)));
                 lines.Add(new HitFeedbackLine(OnHitDrainLine(target, property.Param1Value, seconds), false));
                 break;
             case 7:
                 {
                     list.Add(OnHitBundle(attacker, EffectDuration.Permanent, 0, 8,
                         OnHitPart(35, property.Param1Value),
-                        OnHitPart(67, PartyPuppetFaction)));
+                        OnHitPart(67, 23)));
                     break;
                 }
             case 8:

@@ -77,7 +77,7 @@ public sealed partial class GameWorld
         // A hollow bag holds neither items nor gold.
         bool hollow = items.Count == 0 && gold <= 0;
         string bagName = ((!(nameStrref is int s) || s < 0) ? "" : Data.Tlk.GetString((uint)s));
-        PlaceableTemplate template = new PlaceableTemplate(bagName, true, !(corpse && hollow), false, false, "", "", null, FeatsTutorial, false, "", false, !corpse, !corpse, appearance);
+        PlaceableTemplate template = new PlaceableTemplate(bagName, true, !(corpse && hollow), false, false, "", "", null, 18, false, "", false, !corpse, !corpse, appearance);
         CreatureObject? creatureSource = source as CreatureObject;
         PlaceableObject bag = Add((uint id) => new PlaceableObject(id, BodyBagTag)
         {
@@ -95,7 +95,7 @@ public sealed partial class GameWorld
         }).Set("Description", GffFieldType.LocString, new LocString
         {
             StringRef = 38612u
-        }).Set("OpenLockDC", GffFieldType.Byte, (byte)FeatsTutorial)
+        }).Set("OpenLockDC", GffFieldType.Byte, (byte)18)
             .Set("Static", GffFieldType.Byte, (byte)0);
         // Bags dropped by creatures start hidden. CloseSoundRow gives the corpse sound only to
         // such hidden bags.
@@ -458,7 +458,7 @@ public sealed partial class GameWorld
         {
             return;
         }
-        Effect effect = new Effect(WeaponCannotDamageMessage)
+        Effect effect = new Effect(EffectTypes.AssassinProtocol)
         {
             Creator = attacker.Id,
             DurationType = EffectDuration.Instant
@@ -677,8 +677,8 @@ public sealed partial class GameWorld
     /// </summary>
     public static WeaponSwapOutcome SwapOutcomeFor(CreatureObject creature)
     {
-        bool hands = creature.Equipment.GetValueOrDefault(4) != null || creature.Equipment.GetValueOrDefault(5) != null;
-        bool set2 = (creature.Equipment.GetValueOrDefault(FeatsTutorial) ?? creature.Equipment.GetValueOrDefault(PowersTutorial)) != null;
+        bool hands = creature.Equipment.GetValueOrDefault(InventorySlots.RightWeapon) != null || creature.Equipment.GetValueOrDefault(InventorySlots.LeftWeapon) != null;
+        bool set2 = (creature.Equipment.GetValueOrDefault(InventorySlots.RightWeapon2) ?? creature.Equipment.GetValueOrDefault(InventorySlots.LeftWeapon2)) != null;
         if (hands != set2)
         {
             if (!hands)
@@ -712,29 +712,29 @@ public sealed partial class GameWorld
         }
         ClearAllActions(creature);
         // All four items are read before any unequip, because the unequips empty these slots.
-        ItemObject primary = creature.Equipment.GetValueOrDefault(4);
-        ItemObject secondary = creature.Equipment.GetValueOrDefault(5);
-        ItemObject feat = creature.Equipment.GetValueOrDefault(FeatsTutorial);
-        ItemObject power = creature.Equipment.GetValueOrDefault(PowersTutorial);
+        ItemObject primary = creature.Equipment.GetValueOrDefault(InventorySlots.RightWeapon);
+        ItemObject secondary = creature.Equipment.GetValueOrDefault(InventorySlots.LeftWeapon);
+        ItemObject primary2 = creature.Equipment.GetValueOrDefault(InventorySlots.RightWeapon2);
+        ItemObject secondary2 = creature.Equipment.GetValueOrDefault(InventorySlots.LeftWeapon2);
         creature.ScheduledAttacks.Clear();
         if (Trace)
         {
-            Log($"[trace] {Time:0.000}s {creature}: weapon swap: hands {primary?.TemplateResRef ?? "-"}/{secondary?.TemplateResRef ?? "-"}, set 2 {feat?.TemplateResRef ?? "-"}/{power?.TemplateResRef ?? "-"}");
+            Log($"[trace] {Time:0.000}s {creature}: weapon swap: hands {primary?.TemplateResRef ?? "-"}/{secondary?.TemplateResRef ?? "-"}, set 2 {primary2?.TemplateResRef ?? "-"}/{secondary2?.TemplateResRef ?? "-"}");
         }
-        bool playerIsMoving = feat != null || power != null || (Leader?.DriveSpeed > 0f);
+        bool playerIsMoving = primary2 != null || secondary2 != null || (Leader?.DriveSpeed > 0f);
         using (HandChanges(playerIsMoving ? HandChange.SkipClip : HandChange.None))
         {
-            UnequipForSwap(creature, power);
-            UnequipForSwap(creature, feat);
+            UnequipForSwap(creature, secondary2);
+            UnequipForSwap(creature, primary2);
             UnequipForSwap(creature, secondary);
             UnequipForSwap(creature, primary);
         }
         // Set-2 items move into slots 4 and 5, and the former hand items move into the set-2
         // slots. An item that RunEquip refuses stays in the inventory.
-        EquipForSwap(creature, feat, 4);
-        EquipForSwap(creature, power, 5);
-        EquipForSwap(creature, primary, FeatsTutorial);
-        EquipForSwap(creature, secondary, PowersTutorial);
+        EquipForSwap(creature, primary2, InventorySlots.RightWeapon);
+        EquipForSwap(creature, secondary2, InventorySlots.LeftWeapon);
+        EquipForSwap(creature, primary, InventorySlots.RightWeapon2);
+        EquipForSwap(creature, secondary, InventorySlots.LeftWeapon2);
         // A follow-up attack is issued only in combat mode 1 and only if the last target still
         // exists in the world.
         if (creature.InCombat && creature.CombatStateMode == 1

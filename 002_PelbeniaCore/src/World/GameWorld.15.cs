@@ -207,7 +207,7 @@ public sealed partial class GameWorld
 					// Example: 10 current, 5 temporary, a maximum of 20 and a heal of 3 gives 18;
 					// a heal of 10 stops at 20.
 					creature.CurrentForcePoints = Math.Min(creature.MaxForcePoints, creature.CurrentForcePoints + creature.TemporaryForcePoints + effect.Ints[0]);
-					SendFeedback(creature, HealLine(ForcePointsRegainedStrRef, creature, effect.Ints[0]), ImmunityTypes.IsCombatFeedback(AssassinProtocolFeat));
+					SendFeedback(creature, HealLine(ForcePointsRegainedStrRef, creature, effect.Ints[0]), ImmunityTypes.IsCombatFeedback(228));
 				}
 				return false;
 			// A resisted power shows its visual on the target, and a resisting creature blocks.
@@ -296,7 +296,7 @@ public sealed partial class GameWorld
 	{
 		// Scanning from the end makes the latest matching entry in the list win.
 		for (int index = creature.Effects.Count - 1; index >= 0; index--)
-			if (creature.Effects[index].Type == AttackTutorial)
+			if (creature.Effects[index].Type == EffectTypes.ForceResistanceDecrease)
 				return Math.Min(creature.Effects[index].Ints[0], 128);
 		return 0;
 	}
@@ -398,8 +398,8 @@ public sealed partial class GameWorld
 		// A creature in combat whose CombatStateMode is 2 regenerates at the out-of-combat rate.
 		bool combat = creature.InCombat && creature.CombatStateMode != 2;
 		// The per-tick fraction never drops below ForceRegenFloor, even when the table gives 0.
-		float fraction = System.Math.Max(ForceRegenRate(combat ? 0 : 1) * CastApproachBand * (creature.MaxForcePoints + creature.TemporaryForcePoints), ForceRegenFloor);
-		float rate = creature.ForceRegenAccumulator + fraction * elapsedMs * MinimumDuration;
+		float fraction = System.Math.Max(ForceRegenRate(combat ? 0 : 1) * 0.01f * (creature.MaxForcePoints + creature.TemporaryForcePoints), ForceRegenFloor);
+		float rate = creature.ForceRegenAccumulator + fraction * elapsedMs * 0.001f;
 		float whole = MathF.Floor(rate);
 		// Only whole points are granted; the rest carries over. Example: a remainder of 0.4 plus a
 		// gain of 1.7 makes 2.1, so 2 points are granted and 0.1 carries over.
@@ -701,15 +701,15 @@ public sealed partial class GameWorld
 		{
 			8 => effect.Ints[0] switch
 			{
-				8 => WatchmanClass,
+				8 => 13,
 				7 => 15,
-				5 => FeatsTutorial,
-				4 => PowersTutorial,
+				5 => 18,
+				4 => 19,
 				3 => 21,
 				1 => 22,
-				6 => PartyPuppetFaction,
-				2 => ItemPropertyImmunity,
-				19 when tsl => OnHitCostTable,
+				6 => 23,
+				2 => 24,
+				19 when tsl => 25,
 				18 when tsl => 26,
 				_ => -1,
 			},
@@ -726,7 +726,7 @@ public sealed partial class GameWorld
 			49 => 7,
 			56 => 11,
 			93 => 12,
-			94 => WatchmanClass,
+			94 => 13,
 			95 => 14,
 			97 => 15,
 			99 => 16,

@@ -94,7 +94,7 @@ public sealed partial class GameWorld
         attack.Ints[2] = NumRaces;
         ApplyCore(creature, attack);
         ApplyCore(creature, DerivedEffect(effect, EffectTypes.AbilityDecrease, 1, 4));
-        ApplyCore(creature, DerivedEffect(effect, PartyPuppetFaction, -3, 0));
+        ApplyCore(creature, DerivedEffect(effect, EffectTypes.AiRestriction, -3, 0));
         return true;
     }
 
@@ -647,7 +647,7 @@ public sealed partial class GameWorld
     {
         if (target is not CreatureObject creature) return true;
         if (Refuses(creature, effect, ImmunityTypes.Silence, 145) || creature.Plot) return false;
-        ApplyCore(creature, DerivedEffect(effect, PartyPuppetFaction, -9, 0));
+        ApplyCore(creature, DerivedEffect(effect, EffectTypes.AiRestriction, -9, 0));
         creature.Silenced = true;
         return true;
     }
@@ -656,8 +656,8 @@ public sealed partial class GameWorld
     {
         if (target is not CreatureObject creature) return true;
         if (Refuses(creature, effect, ImmunityTypes.Deafness, 140) || creature.Plot) return false;
-        ApplyCore(creature, DerivedEffect(effect, PartyPuppetFaction, -17, 0));
-        ApplyCore(creature, DerivedEffect(effect, OnHitCostTable, 20, 0));
+        ApplyCore(creature, DerivedEffect(effect, EffectTypes.AiRestriction, -17, 0));
+        ApplyCore(creature, DerivedEffect(effect, EffectTypes.SpellFailure, 20, 0));
         return true;
     }
 

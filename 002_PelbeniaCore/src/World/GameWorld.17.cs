@@ -869,7 +869,7 @@ public sealed partial class GameWorld
         {
             return true;
         }
-        int cast = Data.Get2DA("spells").GetInt(effect.Ints[0] == 0 ? LightsaberThrowSpell : 4, "casttime") ?? 0;
+        int cast = Data.Get2DA("spells").GetInt(effect.Ints[0] == 0 ? LightsaberThrowSpell : AdvancedLightsaberThrowSpell, "casttime") ?? 0;
         var ids = effect.Objects;
         bool Named(int j) => ids[j] != InvalidObjectId;
         float distance = 0;

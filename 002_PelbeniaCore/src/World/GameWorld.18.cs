@@ -214,7 +214,7 @@ public sealed partial class GameWorld
     {
         int mask = 0;
         var baseItems = Data.Get2DA("baseitems");
-        for (int slot = 0; slot < FeatsTutorial; slot++)
+        for (int slot = 0; slot < 18; slot++)
         {
             ItemObject? item = creature.Equipment.GetValueOrDefault(slot);
             if (item == null || item.Destroyed) continue;
@@ -416,7 +416,7 @@ public sealed partial class GameWorld
         action.Paid = caster.ForcePointsPaid;
         // Payment happens above this check, so an entangled caster has already paid when its cast
         // is stopped here.
-        if (HasEffect(caster, FeatsTutorial))
+        if (HasEffect(caster, EffectTypes.Entangle))
         {
             Log($"[combat] {caster}'s cast of spell {cast.Spell} is interrupted: entangled");
             caster.ForcePointsPaid = false;

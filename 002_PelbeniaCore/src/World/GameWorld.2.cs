@@ -324,7 +324,7 @@ public sealed partial class GameWorld
         {
             SendFeedback(user, Data.Tlk.GetString(1431), false);
             ShowSecurityResult(target, user, SecurityResult.Impossible);
-            PlaySoundSet(user, ItemPropertyImmunity, SoundSetSource.Server);
+            PlaySoundSet(user, 24, SoundSetSource.Server);
             FailToOpenEvent(target, user);
             return;
         }

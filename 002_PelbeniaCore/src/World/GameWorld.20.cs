@@ -317,7 +317,7 @@ public sealed partial class GameWorld
                 (int)ifo.GetInteger("Mod_StartYear", 1340L),
                 ifo.GetInt("Mod_StartMonth", 6),
                 ifo.GetInt("Mod_StartDay", 1),
-                ifo.GetInt("Mod_StartHour", PartyPuppetFaction),
+                ifo.GetInt("Mod_StartHour", 23),
                 ifo.GetInt("Mod_StartMinute"),
                 ifo.GetInt("Mod_StartSecond"),
                 ifo.GetInt("Mod_StartMiliSec"),

@@ -273,7 +273,7 @@ public sealed partial class GameWorld
                 int amount = HookedAmount(-Cost("iprp_neg5cost", property.CostValue, "value"), -1);
                 if (amount != 0)
                 {
-                    Effect effect = Make(LightsaberThrowSpell);
+                    Effect effect = Make(EffectTypes.ACDecrease);
                     effect.Ints[0] = property.Subtype;
                     effect.Ints[1] = amount;
                     effect.Ints[2] = me;
@@ -308,16 +308,16 @@ public sealed partial class GameWorld
                     // the first one.
                     if (property.Property is >= 5 and <= 7)
                     {
-                        Effect bca = Make(WatchmanClass);
-                        bca.Ints[0] = amount;
-                        bca.Ints[1] = ItemDamageType(item);
-                        bca.Ints[2] = vsRacial ? property.Subtype : me;
+                        Effect damage = Make(EffectTypes.DamageIncrease);
+                        damage.Ints[0] = amount;
+                        damage.Ints[1] = ItemDamageType(item);
+                        damage.Ints[2] = vsRacial ? property.Subtype : me;
                         if (vsAlignment)
                         {
-                            AlignmentFilter(bca, property.Subtype);
+                            AlignmentFilter(damage, property.Subtype);
                         }
-                        bca.Ints[5] = HandCode(slot);
-                        AddSecondHandCopy(bca, 5, item, effects);
+                        damage.Ints[5] = HandCode(slot);
+                        AddSecondHandCopy(damage, 5, item, effects);
                     }
                 }
                 break;
@@ -344,7 +344,7 @@ public sealed partial class GameWorld
                 int amount = HookedAmount(property.CostValue, 1);
                 if (amount != 0)
                 {
-                    Effect effect = Make(WatchmanClass);
+                    Effect effect = Make(EffectTypes.DamageIncrease);
                     effect.Ints[0] = amount;
                     effect.Ints[1] = DamageFlag(property.Property == 11 ? property.Subtype : property.Param1Value);
                     effect.Ints[2] = property.Property == 13 ? property.Subtype : me;
@@ -423,7 +423,7 @@ public sealed partial class GameWorld
                 int amount = HookedAmount(property.CostValue, 1);
                 if (amount != 0)
                 {
-                    Effect effect = Make(ItemPropertyDeflectIncrease);
+                    Effect effect = Make(EffectTypes.SkillIncrease);
                     effect.Ints[0] = property.Subtype;
                     effect.Ints[1] = amount;
                     effect.Ints[2] = me;
@@ -437,7 +437,7 @@ public sealed partial class GameWorld
                 amount = HookedAmount(amount, -1);
                 if (amount != 0)
                 {
-                    Effect effect = Make(ItemPropertyDeflectDecrease);
+                    Effect effect = Make(EffectTypes.SkillDecrease);
                     effect.Ints[0] = property.Subtype;
                     effect.Ints[1] = amount;
                     effect.Ints[2] = me;
@@ -654,7 +654,7 @@ public sealed partial class GameWorld
             bool tsl = IsTsl;
             foreach (ItemProperty property in item.Properties)
             {
-                if (tsl && property.Property == ForfeitNoLightsaber && item.IsInstalled(property))
+                if (tsl && property.Property == ItemPropertyRows.DoorCutting && item.IsInstalled(property))
                 {
                     item.DoorCutting = true;
                 }

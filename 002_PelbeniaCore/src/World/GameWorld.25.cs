@@ -650,9 +650,9 @@ public sealed partial class GameWorld
     private (float primary, float secondary) PerceptionRanges(CreatureObject creature)
     {
         int perceptionRow = creature.PerceptionRow;
-        // Non-leaders in combat always use the FeatsTutorial row.
+        // Non-leaders in combat always use row 18.
         if (creature.InCombat && creature != Leader)
-            perceptionRow = FeatsTutorial;
+            perceptionRow = 18;
         else if (perceptionRow == 11)
         {
             // Row 11 takes the appearance's own perception distance row.

@@ -19,7 +19,7 @@ public sealed partial class GameWorld
         var (range, surrenderOnly) = volume switch
         {
             1 => (3f, false),
-            2 => (SurrenderRange, false),
+            2 => (250f, false),
             3 => (35f, true),
             4 => (1000f, false),
             _ => (1000f, false)

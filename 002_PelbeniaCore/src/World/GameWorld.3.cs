@@ -119,8 +119,8 @@ public sealed partial class GameWorld {
       float credit = creature.SubareaRepeatCredit + 30f * seconds;
       // Game time earns 30 repeat rounds per second, carried across calls. Crediting 0.2 with 0.05
       // s gives 0.2 + 1.5 = 1.7; whatever whole rounds are taken come off, and the rest is clamped
-      // at zero because the added MinimumDuration can take more than was earned.
-      rounds = (int)MathF.Floor(credit + MinimumDuration);
+      // at zero because the added 0.001 can take more than was earned.
+      rounds = (int)MathF.Floor(credit + 0.001f);
       creature.SubareaRepeatCredit = MathF.Max(0f, credit - rounds);
     }
     for (int i = 0; i < diff.Count; ++i) {

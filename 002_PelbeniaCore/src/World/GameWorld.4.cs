@@ -79,7 +79,7 @@ public sealed partial class GameWorld
         return Party.GalaxyMapSelected;
     }
 
-    public void TravelGalaxyMap() => RunGuiScript(GalaxyMapTravelScript, 0x7F000000);
+    public void TravelGalaxyMap() => RunGuiScript(GalaxyMapTravelScript, Invalid);
 
     public void CloseGalaxyMap() => GalaxyMapShown = false;
 
@@ -148,7 +148,7 @@ public sealed partial class GameWorld
         bool onFloor = mesh.TryFindFloor(origin2, position.Z, out float floorZ);
         float probeZ = onFloor ? floorZ : position.Z;
         float groundZ = probeZ;
-        var alongSegment = new Vector2(CastApproachBand, CastApproachBand);
+        var alongSegment = new Vector2(0.01f, 0.01f);
         // The line-back test is dropped when the spot has no room floor or a door crosses a short
         // diagonal through it; the closed-door test below may then apply instead.
         if (lineBack)
@@ -229,7 +229,7 @@ public sealed partial class GameWorld
         HashSet<int> doors = null;
         Vector2 start = GameGeometry.Flat(from);
         Vector2 end = GameGeometry.Flat(position);
-        var band = new Vector2(CastApproachBand, CastApproachBand);
+        var band = new Vector2(0.01f, 0.01f);
         float bottom = MathF.Min(from.Z, position.Z) - 1f;
         float top = MathF.Max(from.Z, position.Z) + size.Height;
         float radius = size.PersonalSpace;

@@ -149,7 +149,7 @@ public sealed partial class GameWorld
         // Starts 1.5 above the aimed-at position, lowered by two thirds of the drop and raised by
         // a random share of three quarters of it. The drop grows with the square of the distance:
         // at 10 units it is 0.015 × 100 = 1.5.
-        end.Z += 1.5f - drop * 0.6666667f + Random.Next(WeaponSwapCooldownMs) * MinimumDuration * drop * 0.75f;
+        end.Z += 1.5f - drop * 0.6666667f + Random.Next(1000) * 0.001f * drop * 0.75f;
         Vector3 source = shooter.Position + new Vector3(0, 0, 1.5f);
         Vector3 toward = end - source;
         // Extends the shot 1000 units past its miss point so the trace can find what stops it.
@@ -678,10 +678,10 @@ public sealed partial class GameWorld
     private void AdvanceRoundClock(float dt)
     {
         _roundClockMs += dt * 1000;
-        // The frame's time is counted in whole grid ticks of 33.333332 ms, with ForceRegenFloor
+        // The frame's time is counted in whole grid ticks of 33.333332 ms, with 0.0001
         // added before the floor. Example: 70 ms with a zero floor gives 2 ticks and keeps about
         // 3.33 ms for the next frame.
-        int ticks = (int)MathF.Floor(_roundClockMs / 33.333332f + ForceRegenFloor);
+        int ticks = (int)MathF.Floor(_roundClockMs / 33.333332f + 0.0001f);
         // More than 8 ticks counts as a long frame. The clock and tick count drop to zero, and
         // each round then steps once over the whole frame instead of tick by tick.
         _roundLongFrame = ticks > 8;
@@ -703,7 +703,7 @@ public sealed partial class GameWorld
         CombatRound round = creature.Round;
         // The round's own carried time from a mid-frame end becomes extra ticks in this frame.
         // Zeroing the carry afterwards keeps it from being counted twice.
-        int ownTicks = (int)MathF.Floor(round.ClockMs / 33.333332f + ForceRegenFloor);
+        int ownTicks = (int)MathF.Floor(round.ClockMs / 33.333332f + 0.0001f);
         round.ClockMs = 0;
         // The round steps once per grid tick the frame covers; a long frame runs as a single
         // step of the whole frame's time. A round that ends mid-frame carries the ticks left over.

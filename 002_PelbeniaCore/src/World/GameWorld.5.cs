@@ -556,7 +556,7 @@ public sealed partial class GameWorld
         return false;
     }
 
-    public void RunReturnScript() => RunGuiScript(ReturnScript, 0x7F000000u);
+    public void RunReturnScript() => RunGuiScript(ReturnScript, Invalid);
 
     /// <summary>Raised for every sound the scene requests.</summary>
     public event System.Action<SoundAtPosition> SoundPlayed;

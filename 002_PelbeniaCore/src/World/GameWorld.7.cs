@@ -201,7 +201,7 @@ public sealed partial class GameWorld
 			if (npc.Feats.Contains(MentorFeat))
 			{
 				int level = LevelRules.TotalLevel(npc);
-				float fraction = level >= WatchmanClass ? 0.07f : level >= 7 ? 0.05f : 0.03f;
+				float fraction = level >= 13 ? 0.07f : level >= 7 ? 0.05f : 0.03f;
 				return (int)MathF.Ceiling(fraction * amount);
 			}
 		}

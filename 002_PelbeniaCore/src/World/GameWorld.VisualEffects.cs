@@ -88,7 +88,7 @@ public sealed partial class GameWorld
 
     /// <summary>
     /// Applies an effect at a point: its visuals play there, unless the point is farther than
-    /// <see cref="SurrenderRange"/> from the party leader.
+    /// 250 m from the party leader.
     /// </summary>
     public void ApplyEffectAt(Vector3 position, Effect effect)
     {
@@ -96,7 +96,7 @@ public sealed partial class GameWorld
         copy.Id = _nextEffectId++;
         CreatureObject? reference = Leader ?? Player;
         // With no leader and no player, every point counts as in range.
-        bool inRange = reference is null || Vector3.Distance(reference.Position, position) <= SurrenderRange;
+        bool inRange = reference is null || Vector3.Distance(reference.Position, position) <= 250f;
 
         foreach (Effect part in Parts(copy))
         {
@@ -120,13 +120,13 @@ public sealed partial class GameWorld
 
     /// <summary>
     /// Plays a visual from <c>visualeffects.2da</c> at a point, for scripts that play one rather than
-    /// apply a durationless effect. A visual farther than <see cref="SurrenderRange"/> from the party
+    /// apply a durationless effect. A visual farther than 250 m from the party
     /// leader is dropped.
     /// </summary>
     public void PlayVisualAt(Vector3 position, int row)
     {
         CreatureObject? reference = Leader ?? Player;
-        if (reference is null || Vector3.Distance(reference.Position, position) > SurrenderRange)
+        if (reference is null || Vector3.Distance(reference.Position, position) > 250f)
             return;
 
         RaiseVisualEffect(new VisualEffectPlayed(_nextEffectId++, row, null, position, false, null, 0, false, null, true, null, null));
@@ -207,7 +207,7 @@ public sealed partial class GameWorld
         if (target is not CreatureObject creature)
             return true;
 
-        if (Refuses(creature, effect, ItemPropertyImmunity, 0)
+        if (Refuses(creature, effect, ImmunityTypes.MovementSpeedDecrease, 0)
             || effect.Ints[0] >= 100
             || creature.Plot)
         {
@@ -231,7 +231,7 @@ public sealed partial class GameWorld
         float factor = 1;
         foreach (Effect effect in creature.Effects)
         {
-            if (effect.Type == PoisonedSoundSet)
+            if (effect.Type == EffectTypes.MovementSpeedIncrease)
                 factor += effect.Ints[0] / 100f;
             else if (effect.Type == 29)
                 factor -= effect.Ints[0] / 100f;
@@ -314,7 +314,7 @@ public sealed partial class GameWorld
             // The cap can lower the value when current was already above max. For example, 14 with
             // max 12 gives a gain of 0 rather than -2.
             int gained = Math.Max(0, focused.CurrentForcePoints - before);
-            SendFeedback(focused, HealLine(ForcePointsRegainedStrRef, focused, gained), ImmunityTypes.IsCombatFeedback(AssassinProtocolFeat));
+            SendFeedback(focused, HealLine(ForcePointsRegainedStrRef, focused, gained), ImmunityTypes.IsCombatFeedback(228));
         }
         else if (target is CreatureObject creature && !creature.IsDead)
         {
@@ -388,7 +388,7 @@ public sealed partial class GameWorld
             return false;
 
         // The derived overlay is applied even when this state does not take over as the highest.
-        ApplyCore(creature, DerivedEffect(effect, PartyPuppetFaction, -257, 0));
+        ApplyCore(creature, DerivedEffect(effect, EffectTypes.AiRestriction, -257, 0));
 
         int state = effect.Ints[0];
 
@@ -449,16 +449,16 @@ public sealed partial class GameWorld
         Effect Overlay(int type, int int0, int int1) => DerivedEffect(setState, type, int0, int1);
         Effect Visual(int row) => DerivedEffect(setState, EffectTypes.Visual, row);
         // A hold: an AI restriction whose mask is empty, so the creature does nothing at all.
-        Effect Hold() => DerivedEffect(setState, PartyPuppetFaction);
+        Effect Hold() => DerivedEffect(setState, EffectTypes.AiRestriction);
 
 
         // Stun-like states and case 15 depend on TslRules.Powers, while tslTutorial in
         // StateRefused uses IsTsl.
-        bool stunLike = state == 4 || (TslRules.Powers(Data) && state is FeatsTutorial or PowersTutorial);
+        bool stunLike = state == 4 || (TslRules.Powers(Data) && state is 18 or 19);
         // Stun-like states return here and skip the per-state switch below.
         if (stunLike)
         {
-            ApplyCore(creature, Overlay(PartyPuppetFaction, -3, 0));
+            ApplyCore(creature, Overlay(EffectTypes.AiRestriction, -3, 0));
             ApplyCore(creature, Visual(2002));
             return;
         }
@@ -467,7 +467,7 @@ public sealed partial class GameWorld
         {
             case 15:
                 if (TslRules.Powers(Data))
-                    ApplyCore(creature, Overlay(PartyPuppetFaction, -3, 0));
+                    ApplyCore(creature, Overlay(EffectTypes.AiRestriction, -3, 0));
 
                 break;
             case 2:
@@ -476,19 +476,19 @@ public sealed partial class GameWorld
             case 3:
                 ApplyCore(creature, Visual(1007));
                 ApplyCore(creature, Hold());
-                ApplyCore(creature, Overlay(PartyPuppetFaction, -3, 0));
+                ApplyCore(creature, Overlay(EffectTypes.AiRestriction, -3, 0));
                 break;
             case 5:
-                ApplyCore(creature, Overlay(PartyPuppetFaction, -15, 0));
+                ApplyCore(creature, Overlay(EffectTypes.AiRestriction, -15, 0));
                 break;
             case 6:
-                ApplyCore(creature, Overlay(PartyPuppetFaction, -351, 0));
+                ApplyCore(creature, Overlay(EffectTypes.AiRestriction, -351, 0));
                 break;
             case 7:
             case 8:
             case 9:
             case 10:
-                ApplyCore(creature, Overlay(PartyPuppetFaction, -3, 0));
+                ApplyCore(creature, Overlay(EffectTypes.AiRestriction, -3, 0));
                 break;
         }
     }
@@ -518,8 +518,8 @@ public sealed partial class GameWorld
             Log($"[trace] {creature}: state {effect.Ints[0]} (idle {idle})");
         }
 
-        // A state equal to WatchmanClass keeps its current animation.
-        if (effect.Ints[0] != WatchmanClass)
+        // A state equal to 13 keeps its current animation.
+        if (effect.Ints[0] != 13)
             ResetSetStateAnimation(creature, effect.Ints[0]);
     }
 
@@ -613,7 +613,7 @@ public sealed partial class GameWorld
         for (int i = 0; i < creature.Effects.Count; i++)
         {
             Effect effect = creature.Effects[i];
-            if (effect.Type == 8 && effect.Ints[0] is FeatsTutorial or PowersTutorial)
+            if (effect.Type == 8 && effect.Ints[0] is 18 or 19)
             {
                 if (Trace)
                     Log($"[trace] {creature}: set-state {effect.Ints[0]} ends");
@@ -656,7 +656,7 @@ public sealed partial class GameWorld
     internal static bool EndRunsEndRound(int state, bool tsl)
     {
         return ((state >= 3 && state <= 10) || state == 1)
-            || (tsl && state is >= 14 and <= PowersTutorial);
+            || (tsl && state is >= 14 and <= 19);
     }
 
     private bool StateRefused(CreatureObject creature, Effect effect)
@@ -673,7 +673,7 @@ public sealed partial class GameWorld
 
         var (refused, immunityStrRef) = effect.Ints[0] switch
         {
-            6 => (IsImmune(creature, WatchmanClass, caster), 135),
+            6 => (IsImmune(creature, 13, caster), 135),
             5 => (
                 !ignoreImmunity
                     && (IsImmune(creature, 6, caster) || feats.Contains(100)),
@@ -753,7 +753,7 @@ public sealed partial class GameWorld
     private void RemoveForcePush(CreatureObject pushed)
     {
         pushed.AttackTarget = null;
-        Effect restriction = new Effect(PartyPuppetFaction)
+        Effect restriction = new Effect(EffectTypes.AiRestriction)
         {
             DurationType = EffectDuration.Temporary,
             Duration = ForcePushRestrictionSeconds,
@@ -809,7 +809,7 @@ public sealed partial class GameWorld
         if (walkmesh != null)
         {
             // Step along the line in tenths of a metre while the creature can still stand.
-            int steps = Math.Max(1, (int)MathF.Ceiling(distance / 0.1f - MinimumDuration));
+            int steps = Math.Max(1, (int)MathF.Ceiling(distance / 0.1f - 0.001f));
             int standing = 0;
             for (int i = 1; i <= steps; i++)
             {
@@ -892,8 +892,8 @@ public sealed partial class GameWorld
         Vector2 from = new Vector2(creature.Position.X, creature.Position.Y);
         Vector2 to = new Vector2(destination.X, destination.Y);
         float distance = Vector2.Distance(from, to);
-        // Closer than ForceRegenFloor counts as arrived.
-        if (distance < ForceRegenFloor)
+        // Closer than 0.0001 counts as arrived.
+        if (distance < 0.0001f)
         {
             EndForcedMovement(creature);
             return;

@@ -565,8 +565,7 @@ public sealed partial class GameWorld
         // The flag is one-shot: it is cleared even when the slot is already filled or no clothes
         // can be made.
         creature.NeedsDefaultClothes = false;
-        const int slot1 = 1;
-        if (creature.Equipment.ContainsKey(slot1))
+        if (creature.Equipment.ContainsKey(InventorySlots.Body))
         {
             return;
         }
@@ -588,7 +587,7 @@ public sealed partial class GameWorld
             // places.
             PartyRepository.Remove(clothes);
         }
-        ItemRules.Equip(this, creature, clothes, slot1, true, false);
+        ItemRules.Equip(this, creature, clothes, InventorySlots.Body, true, false);
     }
 
     internal void RestoreToParty(IEnumerable<ItemObject> items)
