@@ -812,7 +812,7 @@ public sealed partial class GameWorld
         => (classId is >= 3 and <= 5) || (game == GameKind.TSL && classId is >= 11 and <= 16);
 
     public static bool SkipsHudForceClass(GameKind game, int spell) =>
-        game == GameKind.TSL && ((spell is >= WookieeRage1Spell and <= WookieeRage3Spell) || spell is PersonalCloakingShieldFeat or DroidConfusionSpell);
+        game == GameKind.TSL && ((spell is >= WookieeRage1Spell and <= WookieeRage3Spell) || spell is TslHudPowers.DroidTrickSpell or DroidConfusionSpell);
 
     public int SendDroidItemUse(CreatureObject user, ItemObject item, GameObject target)
     {
