@@ -26,10 +26,10 @@ public static class JallevexHudLayout
     };
 
     /// <summary>
-    /// This returns the literals 4 and 1, which are the same as Centre and NearEdge. The tag match
+    /// Centre for the labels that are always centred, NearEdge for the rest. The tag match
     /// ignores case.
     /// </summary>
-    public static int ModeOf(string tag) => Centred.Contains(tag) ? 4 : 1;
+    public static int ModeOf(string tag) => Centred.Contains(tag) ? Centre : NearEdge;
 
     /// The label's extent scaled to the screen with the screen-edge correction applied to both horizontal edges.
     public static GuiRect Place(GuiRect extent, int mode, int width, int height)
@@ -47,7 +47,7 @@ public static class JallevexHudLayout
         return new GuiRect((int)l, top, (int)(r - l), h);
     }
 
-    /// The shared rule, on one extent edge. Mode 4 is centred; mode 1 is centred too when the edge sits in the
+    /// The shared rule, on one extent edge. Centre is centred; NearEdge is centred too when the edge sits in the
     /// lower half within the middle band of the screen, else it keeps its distance to the nearer side.
     public static double MoveEdge(int e, int top, int mode, int width, int height, double s)
     {
@@ -59,7 +59,7 @@ public static class JallevexHudLayout
         double u = (double)e / width;
         // The band is the middle eighth on each side of centre (0.4375 up to 0.5625 of the width),
         // and only in the lower half of the screen. At 800 wide that is x from 350 up to 400.
-        bool centred = mode == 4 || (mode == 1 && top > height / 2.0 && u >= 0.4375 && u < 0.5625);
+        bool centred = mode == Centre || (mode == NearEdge && top > height / 2.0 && u >= 0.4375 && u < 0.5625);
         if (centred)
             return (e - mid) * s + mid;
         // At 1920x1080 with s 0.75, a left edge at 100 moves to 75, and a right-side edge at 1820
