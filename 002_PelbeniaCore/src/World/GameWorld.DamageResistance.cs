@@ -116,7 +116,7 @@ public sealed partial class GameWorld
             {
                 // The stored byte is read as signed, so values above 127 become negative
                 // percentages.
-                int value = Math.Clamp((int)(sbyte)obj.DamageImmunity[bit], -100, 100);
+                int value = Math.Clamp((int)obj.DamageImmunity[bit], -100, 100);
                 // A running result of 0 counts as unset, so the next covered type replaces it.
                 // Covered types at 20 and 50 give 20; a negative value wins over any positive one.
                 if (percent == 0 || value < percent) percent = value;
@@ -257,7 +257,7 @@ public sealed partial class GameWorld
         toughness = wookiee = 0;
         damage = PainFeatResistance(creature, damage);
         if (creature.HasFeat(ImprovedToughnessFeat))
-            damage -= toughness = Math.Max(2, (int)(damage * FastTrapDetectionInterval));
+            damage -= toughness = Math.Max(2, (int)(damage * 0.1));
         // Only the highest Wookiee feat applies. Tier III on 28 takes 8 + 20*10/100 = 10. On 5 it
         // still takes 8, leaving -3, which callers must floor.
         if (creature.HasFeat(WookieeToughnessIIIFeat)) wookiee = damage > 8 ? 8 + (damage - 8) * 10 / 100 : 8;
@@ -271,7 +271,7 @@ public sealed partial class GameWorld
     {
         // Tiers are checked from highest to lowest, so only the best of the two feat lines counts.
         double fraction = creature.HasFeat(IgnorePainIIIFeat) || creature.HasFeat(InnerStrengthIIIFeat) ? 0.15
-            : creature.HasFeat(IgnorePainIIFeat) || creature.HasFeat(InnerStrengthIIFeat) ? FastTrapDetectionInterval
+            : creature.HasFeat(IgnorePainIIFeat) || creature.HasFeat(InnerStrengthIIFeat) ? 0.1
             : creature.HasFeat(IgnorePainFeat) || creature.HasFeat(InnerStrengthFeat) ? 0.05 : 0;
         // The fraction taken truncates. 0.15 of 10 takes 1 and leaves 9.
         return fraction > 0 ? damage - (int)(damage * fraction) : damage;
@@ -378,7 +378,7 @@ public sealed partial class GameWorld
     /// Jedi class, or a spell already known.</summary>
     public bool GrantSpell(CreatureObject creature, int row)
     {
-        if (row < 0 || row >= (int)Data.Get2DA("spells").RowCount || creature.Classes.Count == 0) return false;
+        if (row < 0 || row >= Data.Get2DA("spells").RowCount || creature.Classes.Count == 0) return false;
         int lastClass = creature.Classes[^1].Class;
         // Only the player needs a Jedi last class; other creatures may gain powers under any
         // class.

@@ -92,7 +92,7 @@ public sealed partial class GameWorld
             _traps.Add(searchable);
         // The slot this id maps to is emptied so the next Get reads the table instead of whatever
         // object last shared the slot.
-        _getCache[(int)obj.Id & DamageResistedFeedback] = null;
+        _getCache[(int)obj.Id & GetCacheMask] = null;
         _objectsVersion++;
         // Objects with an empty tag are not indexed here, while Retag indexes whatever tag it is
         // given, empty included.
@@ -138,10 +138,10 @@ public sealed partial class GameWorld
 
     public GameObject? Get(uint id)
     {
-        // Ids that agree in the bits kept by DamageResistedFeedback share one cache slot, so a hit
+        // Ids that agree in the bits kept by GetCacheMask share one cache slot, so a hit
         // counts only when the cached object's Id matches; a miss from the table refills the slot
         // through this ref.
-        ref var cached = ref _getCache[(int)id & DamageResistedFeedback];
+        ref var cached = ref _getCache[(int)id & GetCacheMask];
         GameObject? obj = cached;
         if (obj is null || obj.Id != id)
         {
@@ -317,7 +317,7 @@ public sealed partial class GameWorld
                 (int)ifo.GetInteger("Mod_StartYear", 1340L),
                 ifo.GetInt("Mod_StartMonth", 6),
                 ifo.GetInt("Mod_StartDay", 1),
-                ifo.GetInt("Mod_StartHour", PartyPuppetFaction),
+                ifo.GetInt("Mod_StartHour", 23),
                 ifo.GetInt("Mod_StartMinute"),
                 ifo.GetInt("Mod_StartSecond"),
                 ifo.GetInt("Mod_StartMiliSec"),
@@ -481,9 +481,9 @@ public sealed partial class GameWorld
         candidates.Sort(static (a, b) => a.Position.X.CompareTo(b.Position.X));
         foreach (CreatureObject c in candidates)
         {
-            // Creatures whose reputation toward the encounter is above OnHitInstantDeath, and dead
+            // Creatures whose reputation toward the encounter is above 10, and dead
             // ones, never enter the list or qualify it, the intruder included.
-            if (Factions.Reputation(this, encounter, c) > OnHitInstantDeath || c.IsDead)
+            if (Factions.Reputation(this, encounter, c) > 10 || c.IsDead)
                 continue;
             var pos = new Vector2(c.Position.X, c.Position.Y);
             if (c != intruder && (pos.Y < encounter.BoundsMin.Y || pos.Y > encounter.BoundsMax.Y || !encounter.Contains(pos)))
@@ -549,7 +549,7 @@ public sealed partial class GameWorld
             if (candidate.Destroyed || candidate is not CreatureObject c || c.IsDead
                 || Math.Abs(c.Position.X - centre.Position.X) > 30f
                 || Math.Abs(c.Position.Y - centre.Position.Y) > 30f
-                || Factions.Reputation(this, encounter, c) > OnHitInstantDeath)
+                || Factions.Reputation(this, encounter, c) > 10)
                 continue;
             // The byte cast wraps any total level above 255.
             int level = (byte)LevelRules.TotalLevel(c);

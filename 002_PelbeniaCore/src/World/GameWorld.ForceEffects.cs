@@ -207,12 +207,12 @@ public sealed partial class GameWorld
 					// Example: 10 current, 5 temporary, a maximum of 20 and a heal of 3 gives 18;
 					// a heal of 10 stops at 20.
 					creature.CurrentForcePoints = Math.Min(creature.MaxForcePoints, creature.CurrentForcePoints + creature.TemporaryForcePoints + effect.Ints[0]);
-					SendFeedback(creature, HealLine(ForcePointsRegainedStrRef, creature, effect.Ints[0]), ImmunityTypes.IsCombatFeedback(AssassinProtocolFeat));
+					SendFeedback(creature, HealLine(ForcePointsRegainedStrRef, creature, effect.Ints[0]), ImmunityTypes.IsCombatFeedback(228));
 				}
 				return false;
 			// A resisted power shows its visual on the target, and a resisting creature blocks.
 			case EffectTypes.ForceResisted:
-				Effect resisted = new(TslXpTableMaxRow) { DurationType = EffectDuration.Instant, Creator = target.Id, Id = effect.Id };
+				Effect resisted = new(EffectTypes.Visual) { DurationType = EffectDuration.Instant, Creator = target.Id, Id = effect.Id };
 				resisted.Ints[0] = ForceResistedVisual;
 				resisted.Objects[0] = effect.Objects[0];
 				ApplyCore(target, resisted);
@@ -221,7 +221,7 @@ public sealed partial class GameWorld
 				return false;
 			// A fizzled power only shows its visual.
 			case EffectTypes.ForceFizzle:
-				Effect fizzle = new(TslXpTableMaxRow) { DurationType = EffectDuration.Instant, Creator = effect.Creator, Id = effect.Id };
+				Effect fizzle = new(EffectTypes.Visual) { DurationType = EffectDuration.Instant, Creator = effect.Creator, Id = effect.Id };
 				fizzle.Ints[0] = ForceFizzleVisual;
 				ApplyCore(target, fizzle);
 				return false;
@@ -296,7 +296,7 @@ public sealed partial class GameWorld
 	{
 		// Scanning from the end makes the latest matching entry in the list win.
 		for (int index = creature.Effects.Count - 1; index >= 0; index--)
-			if (creature.Effects[index].Type == AttackTutorial)
+			if (creature.Effects[index].Type == EffectTypes.ForceResistanceDecrease)
 				return Math.Min(creature.Effects[index].Ints[0], 128);
 		return 0;
 	}
@@ -321,8 +321,7 @@ public sealed partial class GameWorld
 			: 0;
 		// Example: level 6, Wisdom +2, Charisma +1 and Improved Force Focus give 5 + 6 + 2 + 1 + 2
 		// = 16.
-		int spellSaveDC = 5 + LevelRules.Level(Data, caster) + CharacterRules.Modifier(caster, Ability.Wisdom) + CharacterRules.Modifier(caster, Ability.Charisma) + focus;
-		return spellSaveDC;
+		return 5 + LevelRules.Level(Data, caster) + CharacterRules.Modifier(caster, Ability.Wisdom) + CharacterRules.Modifier(caster, Ability.Charisma) + focus;
 	}
 
 	/// <summary>Rolls a target's Force resistance against a spell: only a Force spell (usertype 1) against a creature with Force resistance can be resisted, and it is when 1d20 plus the caster's level stays below the resistance. Returns 1 when resisted.</summary>
@@ -399,8 +398,8 @@ public sealed partial class GameWorld
 		// A creature in combat whose CombatStateMode is 2 regenerates at the out-of-combat rate.
 		bool combat = creature.InCombat && creature.CombatStateMode != 2;
 		// The per-tick fraction never drops below ForceRegenFloor, even when the table gives 0.
-		float fraction = System.Math.Max(ForceRegenRate(combat ? 0 : 1) * CastApproachBand * (creature.MaxForcePoints + creature.TemporaryForcePoints), ForceRegenFloor);
-		float rate = creature.ForceRegenAccumulator + fraction * elapsedMs * MinimumDuration;
+		float fraction = System.Math.Max(ForceRegenRate(combat ? 0 : 1) * 0.01f * (creature.MaxForcePoints + creature.TemporaryForcePoints), ForceRegenFloor);
+		float rate = creature.ForceRegenAccumulator + fraction * elapsedMs * 0.001f;
 		float whole = MathF.Floor(rate);
 		// Only whole points are granted; the rest carries over. Example: a remainder of 0.4 plus a
 		// gain of 1.7 makes 2.1, so 2 points are granted and 0.1 carries over.
@@ -425,7 +424,7 @@ public sealed partial class GameWorld
 			{
 				TwoDATable table = Data.Get2DA("regeneration");
 				for (int state = 0; state < _forceRegen.Length && state < table.RowCount; state++)
-					_forceRegen[state] = (float)(table.GetFloat(state, "forceregen") ?? 0f);
+					_forceRegen[state] = table.GetFloat(state, "forceregen") ?? 0f;
 			}
 			catch (Exception exception) when (exception is FileNotFoundException or KeyNotFoundException or InvalidDataException)
 			{
@@ -480,7 +479,7 @@ public sealed partial class GameWorld
 				break;
 			}
 		// Both parts carry the shield's id, which is how ShieldSummary finds the resistance part.
-		Effect visualPart = ShieldPart(effect, creature, TslXpTableMaxRow);
+		Effect visualPart = ShieldPart(effect, creature, EffectTypes.Visual);
 		visualPart.Ints[0] = visual;
 		ApplyCore(creature, visualPart);
 		Effect resistance = ShieldPart(effect, creature, EffectTypes.DamageResistance);
@@ -702,15 +701,15 @@ public sealed partial class GameWorld
 		{
 			8 => effect.Ints[0] switch
 			{
-				8 => WatchmanClass,
+				8 => 13,
 				7 => 15,
-				5 => FeatsTutorial,
-				4 => PowersTutorial,
+				5 => 18,
+				4 => 19,
 				3 => 21,
 				1 => 22,
-				6 => PartyPuppetFaction,
-				2 => ItemPropertyImmunity,
-				19 when tsl => OnHitCostTable,
+				6 => 23,
+				2 => 24,
+				19 when tsl => 25,
 				18 when tsl => 26,
 				_ => -1,
 			},
@@ -721,13 +720,13 @@ public sealed partial class GameWorld
 			19 => 20,
 			27 => 9,
 			29 => 8,
-			34 => OnHitInstantDeath,
+			34 => 10,
 			35 => 2,
 			37 => 3,
 			49 => 7,
 			56 => 11,
 			93 => 12,
-			94 => WatchmanClass,
+			94 => 13,
 			95 => 14,
 			97 => 15,
 			99 => 16,
@@ -742,7 +741,7 @@ public sealed partial class GameWorld
 		if (target is not CreatureObject creature || !creature.Effects.Exists(e => e.Type == EffectTypes.Immunity))
 			return false;
 		// These two types skip the table test, but their children are still checked below.
-		if (effect.Type != TslXpTableMaxRow && effect.Type != 40)
+		if (effect.Type != EffectTypes.Visual && effect.Type != 40)
 		{
 			int gameEffects = GameEffectsRow(effect, TslRules.Powers(Data));
 			if (gameEffects >= 0)

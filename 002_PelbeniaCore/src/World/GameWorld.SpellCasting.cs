@@ -17,7 +17,7 @@ public sealed partial class GameWorld
     /// <summary>Posts the lightsaber throw's departure visual onto <paramref name="to"/>, after the delay.</summary>
     private void PostSaberDeparture(GameObject to, GameObject from, CreatureObject thrower, long delayMs)
     {
-        Effect departure = new(TslXpTableMaxRow) { Creator = thrower.Id };
+        Effect departure = new(EffectTypes.Visual) { Creator = thrower.Id };
         departure.Ints[0] = 6000;
         departure.Objects[0] = from.Id;
         departure.Objects[1] = thrower.Id;
@@ -34,7 +34,7 @@ public sealed partial class GameWorld
         PostApplyEffect(target, damage, EffectDuration.Temporary, delayMs, "the lightsaber throw's hit");
         // The impact visual is posted with the same delay as the damage, so both land on the same
         // tick.
-        Effect impact = new(TslXpTableMaxRow) { Creator = thrower.Id };
+        Effect impact = new(EffectTypes.Visual) { Creator = thrower.Id };
         impact.Ints[0] = SaberThrowImpactVisual;
         impact.Objects[0] = thrower.Id;
         PostApplyEffect(target, impact, EffectDuration.Instant, delayMs, "the lightsaber throw's hit");
@@ -214,7 +214,7 @@ public sealed partial class GameWorld
     {
         int mask = 0;
         var baseItems = Data.Get2DA("baseitems");
-        for (int slot = 0; slot < FeatsTutorial; slot++)
+        for (int slot = 0; slot < 18; slot++)
         {
             ItemObject? item = creature.Equipment.GetValueOrDefault(slot);
             if (item == null || item.Destroyed) continue;
@@ -416,7 +416,7 @@ public sealed partial class GameWorld
         action.Paid = caster.ForcePointsPaid;
         // Payment happens above this check, so an entangled caster has already paid when its cast
         // is stopped here.
-        if (HasEffect(caster, FeatsTutorial))
+        if (HasEffect(caster, EffectTypes.Entangle))
         {
             Log($"[combat] {caster}'s cast of spell {cast.Spell} is interrupted: entangled");
             caster.ForcePointsPaid = false;

@@ -68,7 +68,7 @@ namespace Pelbenia.Core.World
         /// <summary>The marker the engine appends when the folder is this install's Saves\ folder.</summary>
         public const string OriginalMarker = " (original)";
 
-        /// <summary>The marker appended when the folder is a Pelbenia saves folder (pass 65, 2026-07).</summary>
+        /// <summary>The marker appended when the folder is a Pelbenia saves folder.</summary>
         public const string PelbeniaMarker = " (Pelbenia)";
 
         /// <summary>The engine's save block size, in bytes (an empty save is six blocks).</summary>
@@ -92,7 +92,7 @@ namespace Pelbenia.Core.World
             // the marker, and a corrupt row is built with a null name so it always shows the
             // corrupt marker.
             return entry.SavedName ?? ExeWords.OnPage(page,
-                entry.Corrupt ? () => ExeWords.CorruptSave : (Func<string>)(() => ExeWords.OldSaveGame));
+                entry.Corrupt ? () => ExeWords.CorruptSave : () => ExeWords.OldSaveGame);
         }
 
         /// <summary>The suffix the row's name carries (K1_ExtAdded.md &sect;3.5.6): none for a writable folder.</summary>
