@@ -6,7 +6,7 @@ namespace Pelbenia.Game.Rendering;
 
 public static class ViewportAntiAliasing
 {
-    /// <summary>Km Sample-Menüeinheiten → Godot-MSAA-Stufe; Wert wird normalisiert.</summary>
+    /// <summary>Menu sample units → Godot MSAA level; the value is normalized.</summary>
     public static Viewport.Msaa ToGodot(int samples) =>
         AntiAliasing.MsaaSamples(samples) switch
         {
@@ -16,10 +16,10 @@ public static class ViewportAntiAliasing
             _ => Viewport.Msaa.Disabled,
         };
 
-    /// <summary>Aktuelle Einstellungen auf einen Viewport anwenden (Main, SubViewports der Effekte).</summary>
+    /// <summary>Applies the current settings to a viewport (Main, the effects' SubViewports).</summary>
     public static void Apply(Viewport viewport) => Apply(viewport, Current);
 
-    /// <summary>Anisotropie-Stufe als Index 0–4 (aus/2x/4x/8x/16x); wird beim Anwenden geclampt.</summary>
+    /// <summary>The anisotropy level as an index 0–4 (off/2x/4x/8x/16x); clamped when applied.</summary>
     public static int AnisotropyLevel { get; set; } = 0;
 
     public static void Apply(Viewport viewport, AntiAliasing settings)
@@ -28,8 +28,8 @@ public static class ViewportAntiAliasing
         // Only offscreen effect viewports lose multisampling here; the main viewport still follows
         // the menu.
         viewport.Msaa3D = comp && viewport is SubViewport
-            // Im Compatibility-Pfad kein MSAA auf SubViewports —
-            // Hauptviewport behaelt seinen Wert aus dem Soll-Menue.
+            // No MSAA on SubViewports in the Compatibility path —
+            // the main viewport keeps its value from the menu.
             ? Viewport.Msaa.Disabled
             : ToGodot(settings.Samples);
         // Out-of-range levels are clamped to the enum's range, so a stored 7 becomes 16x and a

@@ -125,7 +125,7 @@ namespace Pelbenia.Game.Ui
             Marker[2] = new Vector2(arrowTipPos.X - arrowHalf, arrowTipPos.Y + arrowHeight);
             dc.SmoothPolygon(Marker, MarkerOutline, arrowEdge);
 
-            // Бейджи следующих действий растут влево, отдельно от клина.
+            // The badges of the next actions grow to the left, apart from the wedge.
             float badgesRight = ArrowLength - stemHalf - 2f - 9f - 6f;
             // Slot 0 is the current action and goes in the large frame; only slots 1 to 3 become
             // badges.

@@ -4,7 +4,7 @@ using System;
 namespace Pelbenia.Game.Ui.Components;
 
 /// <summary>
-/// Горизонтальная полоса заголовка. Высота берётся из шрифта.
+/// A horizontal title band. Its height comes from the font.
 /// </summary>
 [GlobalClass]
 [Tool]

@@ -5,18 +5,18 @@ using System.Collections.Generic;
 namespace Pelbenia.Game.Ui.Components;
 
 /// <summary>
-/// Полоса подсказок внизу окна. Нижний контент окна перекладывается на высоту
-/// полосы, так полоса ничего не закрывает.
+/// A band of hints at the bottom of a window. The window's bottom content is laid out again by
+/// the band's height, so the band covers nothing.
 /// </summary>
 public sealed class UiHintsFooter
 {
-    /// <summary>Отступ полосы сверху и снизу.</summary>
+    /// <summary>The band's padding above and below.</summary>
     public const float Padding = 14f;
 
-    /// <summary>Высота, до которой ребёнок окна считается линией.</summary>
+    /// <summary>The height up to which a child of the window counts as a rule line.</summary>
     private const float RuleHeight = 4f;
 
-    /// <summary>Допуск при сравнении нижнего края детей с нижним краем контента.</summary>
+    /// <summary>The tolerance when comparing the children's bottom edges with the content's bottom edge.</summary>
     private const float Tolerance = 2f;
 
     private readonly Control _box;
@@ -25,12 +25,12 @@ public sealed class UiHintsFooter
     private readonly float _contentBottom;
     private readonly List<(Control Node, float Top, float Bottom, bool Move)> _parts = [];
 
-    /// <summary>Высота полосы под подсказки окна.</summary>
+    /// <summary>The height of the band for the window's hints.</summary>
     public static float Band(UiPromptBar bar)
         => (bar == null ? 0f : MathF.Ceiling(bar.GetCombinedMinimumSize().Y)) + Padding * 2f;
 
     /// <summary>
-    /// Как Band, но не больше fullBand.
+    /// Like Band, but no more than fullBand.
     /// </summary>
     public static float Band(UiPromptBar bar, float fullBand) => MathF.Min(Band(bar), fullBand);
 
@@ -44,22 +44,22 @@ public sealed class UiHintsFooter
         _contentBottom = contentBottom;
     }
 
-    /// <summary>Текущая высота полосы.</summary>
+    /// <summary>The band's current height.</summary>
     public float Height { get; private set; }
 
-    /// <summary>На сколько сдвинут нижний край контента относительно его места в scene.</summary>
+    /// <summary>How far the content's bottom edge is moved from its place in the scene.</summary>
     public float Grow { get; private set; }
 
-    /// <summary>Нижний край контента после перекладки, в координатах окна.</summary>
+    /// <summary>The content's bottom edge after the layout, in window coordinates.</summary>
     public float ContentBottom => _contentBottom + Grow;
 
-    /// <summary>После каждой перекладки контента.</summary>
+    /// <summary>Raised after every new layout of the content.</summary>
     public event Action Laid;
 
     /// <summary>
-    /// Включает подсказки в окно. Перекладываются дети окна, прикреплённые к верху
-    /// и доходящие до нижнего края контента; own исключает детей из перекладки,
-    /// move сдвигает их целиком.
+    /// Adds the hints to a window. The window's children that are anchored to the top and reach
+    /// the content's bottom edge are laid out again; own leaves children out of the layout, and
+    /// move shifts them whole.
     /// </summary>
     public static UiHintsFooter Attach(Control window, Control box, UiPromptBar bar,
         Control[] move = null, Control[] own = null)
@@ -90,8 +90,8 @@ public sealed class UiHintsFooter
                 continue;
             }
 
-            // Линии и перечисленные в move сдвигаются целиком, остальное
-            // растягивается по нижнему краю.
+            // Rule lines and the children listed in move shift whole; the rest stretch at their
+            // bottom edge.
             bool shiftsWhole = child.OffsetBottom - child.OffsetTop <= RuleHeight
                               || move != null && Array.IndexOf(move, child) >= 0;
             // Original offsets are kept so every Lay starts from scene positions and shifts never

@@ -5,19 +5,19 @@ using Godot;
 namespace Pelbenia.Game.Ui.Components;
 
 /// <summary>
-/// Container para filhos em ancoras e offsets (anonimo ou cena). A escala compoe
-/// transform sobre os offsets, entao encho a viewport dividido pelo fator —
-/// todo filho em offset puro herda o deslocamento. Divide o tamanho sob o viewport:
-/// controle que aprendeu o rect da viewport no _Ready estoura o offset da barra
-/// de baixo e a tela nao fecha. &lt;see cref="FitTo"/&gt; declara o que as janelas
-/// precisam em pixel inteiro a taxa 1; a janela maior, nunca menor que a taxa —
-/// em tela pequena estoura a borda.
+/// A container for children placed by anchors and offsets (anonymous or from a scene). The scale
+/// composes a transform over the offsets, so the root fills the viewport divided by the factor —
+/// every child on plain offsets inherits the shift. The size under the viewport is divided: a
+/// control that learned the viewport's rect in _Ready overruns the bottom bar's offset and the
+/// screen does not fit. &lt;see cref="FitTo"/&gt; declares what the windows need in whole pixels
+/// at scale 1; the largest window, never less than the scale — on a small screen it overruns the
+/// edge.
 /// </summary>
 public partial class UiRoot : Control
 {
     public const float MenuMargin = 20f;
 
-    /// <summary>Fator de escala computado em Fit.</summary>
+    /// <summary>The scale factor computed in Fit.</summary>
     public float UiScaleFactor { get; private set; } = 1f;
 
     Action<OptionKey> _optionChanged;
@@ -55,9 +55,9 @@ public partial class UiRoot : Control
     }
 
     /// <summary>
-    /// O que as janelas precisam em pixel inteiro a taxa 1 — a janela maior, nunca
-    /// menor que a taxa, pra não estourar a borda em tela pequena. Setar declara o
-    /// que o container precisa; &lt;see cref="FitTo"/&gt; declara das janelas.
+    /// What the windows need in whole pixels at scale 1 — the largest window, never less than the
+    /// scale, so that nothing overruns the edge on a small screen. Setting it declares what the
+    /// container needs; &lt;see cref="FitTo"/&gt; declares it from the windows.
     /// </summary>
     public Vector2 Needs
     {
@@ -73,16 +73,17 @@ public partial class UiRoot : Control
     }
 
     /// <summary>
-    /// Declara o que as janelas precisam em pixel inteiro a taxa 1. Pela posição na
-    /// janela, a margem que pertence sai sozinha. Informar cobre janelas desenhadas
-    /// em código.
+    /// Declares what the windows need in whole pixels at scale 1. From each window's position, the
+    /// margin that belongs to it comes out by itself. Declaring it covers windows drawn in
+    /// code.
     /// </summary>
     public void FitTo(float margin, params Control[] windows) => Needs = NeedsOf(margin, windows);
 
     /// <summary>
-    /// Tamanho em pixel inteiro da taxa 1 que cabe as janelas, da posição <em>nessa</em>
-    /// taxa — o que ocupam — mais a folga de <paramref name="margin"/>; em cada
-    /// direção, a margem que já sobra não conta. Maior que a tela, a taxa mínima vale.
+    /// The size in whole pixels at scale 1 that holds the windows: their position at <em>that</em>
+    /// scale — what they take up — plus the slack of <paramref name="margin"/>; in each
+    /// direction, margin that is already left over does not count. When that is larger than the
+    /// screen, the minimum scale applies.
     /// </summary>
     public static Vector2 NeedsOf(float margin, params Control[] windows)
     {
@@ -96,9 +97,9 @@ public partial class UiRoot : Control
     }
 
     /// <summary>
-    /// O que o intervalo [aStart, aEnd] da ancora, com offsets [start, end], precisa
-    /// em pixel inteiro a taxa 1. Clamp de pivô cai em ancora sem pivô; janela toda
-    /// ocupada, sem margem nenhuma.
+    /// What the anchor span [aStart, aEnd], with offsets [start, end], needs in whole pixels at
+    /// scale 1. A pivot clamp falls on an anchor with no pivot; a window taking up the whole span
+    /// needs no margin at all.
     /// </summary>
     static float Need(float aStart, float aEnd, float start, float end, float margin)
     {

@@ -5,11 +5,11 @@ using Godot;
 
 namespace Pelbenia.Game.Ui.Components;
 
-/// <summary>"Salvando" no canto da tela. Controle fixo na chrome, nunca em janela:
-/// janela só existe <em>em aberto</em>.</summary>
+/// <summary>"Saving" in the corner of the screen. A control fixed in the chrome, never in a
+/// window: a window only exists <em>while open</em>.</summary>
 public static class SaveIndicator
 {
-    /// <summary>Mostra por pelo menos isto — senão salvar rápido vira pisca invisível.</summary>
+    /// <summary>Shown for at least this long — otherwise a quick save becomes an invisible blink.</summary>
     public const double MinShownSeconds = 1.0;
     public const double FadeSeconds = 0.2;
 
@@ -20,7 +20,7 @@ public static class SaveIndicator
     static bool _busy;
     static double _endedAt;
 
-    /// <summary>Relógio em segundos. Troca no teste.</summary>
+    /// <summary>The clock, in seconds. Tests swap it.</summary>
     public static Func<double> Clock { get; set; } = () => Godot.Time.GetTicksMsec() / 1000.0;
 
     public static void Begin()
@@ -28,7 +28,7 @@ public static class SaveIndicator
         double now = Clock();
         // While the indicator is still visible, the original start time is kept, so a new save
         // does not restart the fade-in.
-        if (Alpha(now) <= 0) _shownAt = now; // ninguém tá à vista: aparece agora
+        if (Alpha(now) <= 0) _shownAt = now; // nothing is in view: it appears now
         _busy = true;
     }
 
@@ -38,7 +38,7 @@ public static class SaveIndicator
         _endedAt = Clock();
     }
 
-    /// <summary>0 a 1 pra <paramref name="now"/>. Zera do fade-out e marca que parou de aparecer.</summary>
+    /// <summary>0 to 1 for <paramref name="now"/>. Resets after the fade-out and marks that it stopped showing.</summary>
     public static float Alpha(double now)
     {
         if (_shownAt < 0) return 0;
@@ -59,10 +59,10 @@ public static class SaveIndicator
 }
 
 /// <summary>
-/// Indicador de autossave: "Salvando" com um arco girando — indeterminado, porque quem
-/// sabe quando termina é o salvamento, e ele nem envia o progresso (corrida na conexão
-/// síncrona). Fixo na tela inteira; a visibilidade vem de <see cref="SaveIndicator"/>.
-/// Abaixo de <em>qualquer</em> aviso — é o mais inútil da tela.
+/// The autosave indicator: "Saving" with a spinning arc — indeterminate, because only the save
+/// knows when it ends, and it sends no progress at all (a race on the synchronous connection).
+/// Fixed over the whole screen; its visibility comes from <see cref="SaveIndicator"/>.
+/// Below <em>any</em> notice — it is the least useful thing on the screen.
 /// </summary>
 [Tool]
 public partial class UiSaveSpinner : UiControl

@@ -3,7 +3,7 @@ using Godot;
 namespace Pelbenia.Game.Ui.Components;
 
 /// <summary>
-/// ScrollContainer cujo wheel anda um passo por clique (<see cref="WheelStep"/>).
+/// A ScrollContainer whose wheel moves one step per click (<see cref="WheelStep"/>).
 /// </summary>
 public partial class UiScrollArea : ScrollContainer
 {
@@ -14,7 +14,7 @@ public partial class UiScrollArea : ScrollContainer
         if (e is not InputEventMouseButton { Pressed: true } wheel
             || (wheel.ButtonIndex != MouseButton.WheelUp && wheel.ButtonIndex != MouseButton.WheelDown))
             return;
-        // Precisão: delta de touchpad vem fraco.
+        // Precision: a touchpad's delta comes in weak.
         float f = wheel.Factor > 0 ? wheel.Factor : 1f;
         ScrollVertical += (int)Mathf.Round((wheel.ButtonIndex == MouseButton.WheelDown ? WheelStep : -WheelStep) * f);
         // The event is accepted so the base ScrollContainer does not scroll a second time.
