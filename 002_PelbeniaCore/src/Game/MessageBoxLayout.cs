@@ -195,7 +195,7 @@ public static class MessageBoxLayout
                                   layout.Message.Height);
 
         // Room below the message: the button row, or just the bottom inset without buttons.
-        int Below() => buttons == MessageBoxButtons.None ? PadBottom : WidenStep;
+        int Below() => buttons == MessageBoxButtons.None ? PadBottom : 40;
 
         bool Fits() => lineCount(message.Width) <= Math.Max(1, message.Height / lineHeight);
 
