@@ -45,7 +45,7 @@ public static class EmitterMotion
 
         // randA * randB can reach about 2^30, which still fits in an int when both rolls are at
         // most RandMax. The result is scaled back by 0.0001, not by 0.01.
-        float along = (randA * randB % range) * BounceClearance;
+        float along = (randA * randB % range) * 0.0001f;
         return negative ? -along : along;
     }
 
