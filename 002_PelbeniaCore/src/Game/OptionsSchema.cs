@@ -109,13 +109,12 @@ public static class OptionsSchema
     public static readonly OptionKey AllowWindowedMode = Gr("AllowWindowedMode", OptionKind.Bool, 0, OptionWriter.Never);
     public static readonly OptionKey EnableHardwareMouse = Gr("EnableHardwareMouse", OptionKind.Bool, 1, OptionWriter.Startup);
     /// <summary>
-    /// The Level3 kind with the 0 to 2 range gives three levels. Choice 2 is labelled with the
-    /// section name constant.
+    /// The Level3 kind with the 0 to 2 range gives three levels. Choice 2 is labelled Pelbenia.
     /// </summary>
     public static readonly OptionKey ForceSpeed = new OptionKey(GraphicsSection, "ForceSpeed", OptionKind.Level3, 2, OptionWriter.SaveTsl, 0, 2)
     {
         Label = "Speed Blur Effects",
-        Choices = ["Off", "Original", PelbeniaSection],
+        Choices = ["Off", "Original", "Pelbenia"],
         Description = "Controls the quality of the blur used for force speed and swoop races. The original uses the same texture overlay for both, but Pelbenia uses custom shaders that treat the two differently.",
     };
     public static readonly OptionKey Ssao = new OptionKey(GraphicsSection, "SSAO", OptionKind.Int, 1, OptionWriter.SaveTsl, 0, 1)
@@ -242,7 +241,7 @@ public static class OptionsSchema
     public static readonly OptionKey ShadowStyle = new OptionKey(PelbeniaSection, "Shadow Style", OptionKind.Int, 0, OptionWriter.Pelbenia, 0, 1)
     {
         GraphicsPage = true, Label = "Shadows", LabelWord = GameWords.Shadows,
-        Choices = ["Original", PelbeniaSection],
+        Choices = ["Original", "Pelbenia"],
         Description = "How characters and objects cast shadows. Medium and Low follow the original game, with soft or hard edges. High is Medium with more detailed shadows: characters cast the shape of their bodies and heads instead of the original's rough stand-ins, and large objects such as speeders cast in sunlight. Off turns shadows off. Performance impact: minimal.",
     };
     public static readonly OptionKey AdditionalLighting = new OptionKey(PelbeniaSection, "Additional Lighting", OptionKind.Int, 1, OptionWriter.Pelbenia, 0, 1)
@@ -254,7 +253,7 @@ public static class OptionsSchema
     public static readonly OptionKey DatapadsReadOnLoot = new OptionKey(PelbeniaSection, "Datapads Read On Loot", OptionKind.Bool, 1, OptionWriter.Pelbenia)
         { Label = "Read Looted Datapads", Description = "A datapad you loot shows its text the first time you pick it up." };
     public static readonly OptionKey Interface = new OptionKey(PelbeniaSection, "Interface", OptionKind.Int, 1, OptionWriter.Pelbenia, 0, 1)
-        { Label = "Interface", Choices = ["Original", PelbeniaSection], Description = "Pelbenia's custom drawn UI or the original's where possible." };
+        { Label = "Interface", Choices = ["Original", "Pelbenia"], Description = "Pelbenia's custom drawn UI or the original's where possible." };
     /// <summary>
     /// The range allows any value from 80 to 150, but the menu steps only through ChoiceValues.
     /// Choices line up with ChoiceValues by position.
@@ -374,10 +373,10 @@ public static class OptionsSchema
     public static readonly OptionKey StoreConfirmations = new OptionKey(PelbeniaSection, "Store Confirmations", OptionKind.Int, 0, OptionWriter.Pelbenia, 0, 2)
         { Label = "Store Confirmations", Choices = ["Vanilla", "Expensive Items", "Never"], Description = "Asks before you buy or sell a costly item. Expensive Items asks only for the costliest ones." };
     /// <summary>
-    /// Hidden as well. Choice 0 is labelled with the section name constant.
+    /// Hidden as well. Choice 0 is labelled Pelbenia.
     /// </summary>
     public static readonly OptionKey SavesFolder = new OptionKey(PelbeniaSection, "Saves Folder", OptionKind.Int, 0, OptionWriter.Pelbenia, 0, 1)
-        { Label = "Save Folder", Choices = [PelbeniaSection, "Original"], Description = "Where saves are kept: Pelbenia's own folder, or the game's, shared with the original game.", Hidden = true };
+        { Label = "Save Folder", Choices = ["Pelbenia", "Original"], Description = "Where saves are kept: Pelbenia's own folder, or the game's, shared with the original game.", Hidden = true };
 
     /// <summary>
     /// Reflection picks up every public static OptionKey field, including ones not listed in
