@@ -298,8 +298,8 @@ public sealed class SaberTrail {
         }
         if (caps) for (int j = 0; j < 4; j++) {
             // the trailing cap closes the last ring to the blade's edge
-            vertices[Steps * StripVertices + 2 * j] = previous[j] + _edge;
-            vertices[Steps * StripVertices + 2 * j + 1] = previous[j];
+            vertices[TrailingCapSlot * StripVertices + 2 * j] = previous[j] + _edge;
+            vertices[TrailingCapSlot * StripVertices + 2 * j + 1] = previous[j];
         }
         // the strips ahead: the blade dragged along its own velocity and swing
         Vector3 velocity = (_newest.P - _reference.P) / (float)_delta;
