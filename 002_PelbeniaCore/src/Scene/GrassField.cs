@@ -34,7 +34,7 @@ public sealed class GrassField
     public const float SwayReachSquared = 15 * 15;
 
     /// <summary>The spread of a blade's height: its scale is 1 ± half of this.</summary>
-    public const float AlphaTest = 0.4f;
+    public const float HeightSpread = 0.4f;
 
     /// <summary>Corners per blade quad.</summary>
     public const int Corners = 4;
@@ -275,8 +275,8 @@ public sealed class GrassField
             var angle = Draw(random) * MathF.PI * 2;
             var quarter = settings.Quarter(Draw(random));
             // Draws range over [0, 0.9999], so the scale is between 0.8 and about 1.2 with
-            // AlphaTest at 0.4.
-            var scale = 1 + (Draw(random) - 0.5f) * AlphaTest;
+            // HeightSpread at 0.4.
+            var scale = 1 + (Draw(random) - 0.5f) * HeightSpread;
             var xOffset = MathF.Cos(angle) * half;
             var yOffset = MathF.Sin(angle) * half;
             var offset = new Vector3(xOffset, yOffset, 0);
