@@ -308,8 +308,8 @@ internal sealed partial class GamePanel : Control
         _logo.Position = new Vector2((size.X - logoSize.X) / 2f, top + (bottom - top - logoSize.Y) / 2f);
         _logo.Size = logoSize;
 
-        // Keeps the title narrower than the panel by the bar's bottom gap, capped at 460.
-        var titleW = Mathf.Min(size.X - BarBottom, 460);
+        // Keeps the title 64 narrower than the panel, capped at 460.
+        var titleW = Mathf.Min(size.X - 64, 460);
         // Width is set and the size reset before reading the minimum size, so the autowrapped
         // title reports the height it needs at this width rather than at a stale one.
         _title.Size = new Vector2(titleW, 0);

@@ -169,7 +169,7 @@ public sealed partial class LauncherScreen
         _taskPanel = new PanelContainer { CustomMinimumSize = new Vector2(720, 0) };
         var card = LauncherTheme.Box(new Color("161920"), LauncherTheme.BorderStrong, 10, 22);
         card.ShadowColor = new Color(0, 0, 0, 0.6f);
-        card.ShadowSize = RemoveWidth;
+        card.ShadowSize = 36;
         card.ShadowOffset = new Vector2(0, 8);
         _taskPanel.AddThemeStyleboxOverride("panel", card);
         anchor.AddChild(_taskPanel);
