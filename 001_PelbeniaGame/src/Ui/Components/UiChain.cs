@@ -184,7 +184,7 @@ public partial class UiChain : UiControl, IUiProbeParts
             var nextEdge = SlotRect(i).Position.X;
             var centre = new Vector2((prevEdge + nextEdge) / 2f, Size.Y / 2f);
             // The arrow shrinks with the gap between the slots.
-            var length = Mathf.Min(Size.Y * 0.36f, (nextEdge - prevEdge) * AvailableAlpha);
+            var length = Mathf.Min(Size.Y * 0.36f, (nextEdge - prevEdge) * 0.7f);
             var head = length * 0.55f;
             var tip = new Vector2(centre.X + head / 2f, centre.Y);
             draw.Chevron(draw.Point(tip), UiArrowDirection.Right, draw.Px(length), draw.Px(head), green, 0.42f);

@@ -232,7 +232,7 @@ public partial class UiMenuShell : Control
             // frame.
             Tabs.Framed = !_headerTabs;
         }
-        Window.Radius = _headerTabs ? StripInset : _windowRadius;
+        Window.Radius = _headerTabs ? 10f : _windowRadius;
 
         if (!_headerTabs)
         {

@@ -329,7 +329,7 @@ public partial class UiPromptBar : UiControl, IUiProbeParts
         var label = UiFonts.Width(UiFonts.Title, p.Label, _size, true);
         // Worked example: a 113.4 label in the boxed design is 114 + 60 = 174 wide.
         return Boxed
-            ? MathF.Ceiling(label) + ButtonHeight
+            ? MathF.Ceiling(label) + 2 * ButtonPadding
             : GlyphWidth(p) + PromptGap + label;
     }
 

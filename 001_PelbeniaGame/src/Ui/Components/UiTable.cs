@@ -48,7 +48,7 @@ public static class UiTable
     public const float LabelMinScale = 0.7f;
 
     /// <summary>Where a stacking row's first line sits below the middle of its title band.</summary>
-    private static float LinesTop(int labelSize) => Mathf.Round(labelSize * DividerAlpha) + 12;
+    private static float LinesTop(int labelSize) => Mathf.Round(labelSize * 0.45f) + 12;
 
     /// <summary>A line's pitch in design pixels.</summary>
     public static float LinePitch =>
@@ -71,7 +71,7 @@ public static class UiTable
         var fillColor = fill ? Fill(dark) : default;
         var edgeColor = border ? edge : default;
         var stroke = border ? d.Stroke(2) : 0;
-        d.Box(rect, fillColor, edgeColor, stroke, d.Px(LinesBottom));
+        d.Box(rect, fillColor, edgeColor, stroke, d.Px(14f));
     }
 
     /// <summary>The panel behind a group's rows: the local rect, cut to the rows' height.</summary>

@@ -131,7 +131,7 @@ public partial class UiTooltip : UiControl
         // Raises the panel's opacity to at least FillAlpha so text stays readable, leaving a more
         // opaque style as is.
         fill.A = MathF.Max(fill.A, FillAlpha);
-        draw.Box(panel, fill, UiStyle.Color(UiColorRole.Accent), draw.Stroke(2f), draw.Px(PadX));
+        draw.Box(panel, fill, UiStyle.Color(UiColorRole.Accent), draw.Stroke(2f), draw.Px(16f));
         var y = PadY;
         for (var l = 0; l < _lines.Count; l++)
         {
