@@ -93,7 +93,7 @@ public partial class UiComputerView : Control
         _window.OffsetBottom = WindowHeight / 2f;
         _root.AddChild(_window);
 
-        var frame = new UiPanel { Name = "Frame", Radius = TextInsetX, FillAlpha = 1f, MouseFilter = MouseFilterEnum.Ignore };
+        var frame = new UiPanel { Name = "Frame", Radius = 30, FillAlpha = 1f, MouseFilter = MouseFilterEnum.Ignore };
         Place(frame, 0, 0, WindowWidth, WindowHeight);
         _window.AddChild(frame);
 
@@ -134,7 +134,7 @@ public partial class UiComputerView : Control
 
         var messageScroll = new UiScrollIndicator { Name = "MessageScroll" };
         // The indicator sits inside the screen's right edge, as tall as the message text.
-        Place(messageScroll, WindowWidth - Pad - 34f, MessageTop + TextInsetY, TextInsetY, MessageHeight - 2 * TextInsetY);
+        Place(messageScroll, WindowWidth - Pad - 34f, MessageTop + TextInsetY, 22, MessageHeight - 2 * TextInsetY);
         _window.AddChild(messageScroll);
         _message.Indicator = messageScroll;
 
@@ -174,14 +174,14 @@ public partial class UiComputerView : Control
             // i % 2 picks the row: counters 0 and 2 sit on the top line, 1 and 3 below.
             float top = CounterTop + (i % 2) * (CounterHeight + CounterGap);
 
-            var frameI = new UiPanel { Name = $"Counter{i}", Radius = HeaderTop, BorderRole = UiColorRole.FadedBorder, FillRole = UiColorRole.None, MouseFilter = MouseFilterEnum.Ignore };
+            var frameI = new UiPanel { Name = $"Counter{i}", Radius = 26, BorderRole = UiColorRole.FadedBorder, FillRole = UiColorRole.None, MouseFilter = MouseFilterEnum.Ignore };
             Place(frameI, x, top, counterWidth, CounterHeight);
             _window.AddChild(frameI);
 
             var tick = new UiPanel { Radius = 7, FillRole = UiColorRole.Accent, MouseFilter = MouseFilterEnum.Ignore };
             // The tick sits at the frame's outer side, left for the left column and right for the
             // right one.
-            Place(tick, right ? counterWidth - TextInsetY - 14 : TextInsetY, 19, 14, 14);
+            Place(tick, right ? counterWidth - 22 - 14 : 22, 19, 14, 14);
             frameI.AddChild(tick);
 
             var labelText = new UiText
@@ -260,7 +260,7 @@ public partial class UiComputerView : Control
         var screen = new UiPanel
         {
             Name = name,
-            Radius = TextInsetY,
+            Radius = 22,
             BorderRole = UiColorRole.FadedBorder,
             FillAlpha = 1f,
             MouseFilter = MouseFilterEnum.Ignore,
@@ -268,7 +268,7 @@ public partial class UiComputerView : Control
         Place(screen, Pad, top, WindowWidth - 2 * Pad, height);
         _window.AddChild(screen);
 
-        var scanlines = new UiScanlines { Name = "Scanlines", Radius = TextInsetY, MouseFilter = MouseFilterEnum.Ignore };
+        var scanlines = new UiScanlines { Name = "Scanlines", Radius = 22, MouseFilter = MouseFilterEnum.Ignore };
         scanlines.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
         screen.AddChild(scanlines);
     }

@@ -91,8 +91,8 @@ public partial class UiArchetypeScreen : Control
         var promptsBox = new MarginContainer { Name = "PromptsBox", MouseFilter = MouseFilterEnum.Ignore };
         window.AddChild(promptsBox);
         // The footer box is 36px in from each side: 1640 - 72 = 1568 wide and 68 tall.
-        promptsBox.Position = new GV(CardGap, footerRuleY);
-        promptsBox.Size = new GV(WindowWidth - 2 * CardGap, FooterBand);
+        promptsBox.Position = new GV(36, footerRuleY);
+        promptsBox.Size = new GV(WindowWidth - 2 * 36, FooterBand);
         Prompts = new UiPromptBar { Name = "Prompts", Vertical = false, MouseFilter = MouseFilterEnum.Ignore };
         promptsBox.AddChild(Prompts);
 

@@ -293,7 +293,7 @@ public partial class UiItemStationScreen : Control
         _previewTall.Position = _tallBase + shift;
         _slotArea.Position = _areaBase + shift;
         _slotName.Position = new Vector2(_nameX + horizontalShift, _lineTop + verticalShift);
-        _count.Position = new Vector2(_countX + horizontalShift, _lineTop + ColumnGap + verticalShift);
+        _count.Position = new Vector2(_countX + horizontalShift, _lineTop + 36 + verticalShift);
     }
 
     private bool SameOrder(IReadOnlyList<int> order)
