@@ -229,7 +229,7 @@ public partial class Main
 
         gates.Add("fade",
             InputGate.Summary,
-            () => _fadeRect.Color.A > MinFadeRun);
+            () => _fadeRect.Color.A > 0.001f);
 
         gates.Add("movie busy",
             InputGate.Summary | InputGate.QuickSave,

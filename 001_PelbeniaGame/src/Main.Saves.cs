@@ -387,9 +387,9 @@ public partial class Main
         // The first call after arrival records the time the wait is measured from.
         _modsWarningArrivedMs ??= now;
         // && binds tighter than ||: the warning waits while the world is held, or while the fade
-        // is above MinFadeRun and owned by the arrival or still running, but never longer than
-        // ModsWarningWaitMs after arrival.
-        if ((arrival.HoldsWorld || _fadeRect.Color.A > MinFadeRun && (arrival.OwnsFade || _fade.Item4 > 0f))
+        // cover's alpha is above 0.001 and the fade is owned by the arrival or still running, but
+        // never longer than ModsWarningWaitMs after arrival.
+        if ((arrival.HoldsWorld || _fadeRect.Color.A > 0.001f && (arrival.OwnsFade || _fade.Item4 > 0f))
             && now - _modsWarningArrivedMs.Value < ModsWarningWaitMs)
         {
             return;

@@ -242,9 +242,9 @@ public partial class Hud : Node, IHudPadSource
         // Only the frame combat starts resets the zoom; staying in combat lets it run down to
         // zero.
         if (combat && !_wasCombatMode)
-            _combatZoom = NameAboveReticle;
+            _combatZoom = 64;
         _wasCombatMode = combat;
-        // At 128 px per second the zoom runs out in NameAboveReticle / 128 seconds, clamped at
+        // At 128 px per second the zoom runs out in 64 / 128 seconds, clamped at
         // zero.
         if (_combatZoom > 0)
             _combatZoom = Math.Max(0, _combatZoom - 128 * (float)GetProcessDeltaTime());

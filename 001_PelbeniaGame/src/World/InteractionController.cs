@@ -984,7 +984,7 @@ public partial class InteractionController : Node
         var baseAngle = toLeader.LengthSquared() > 1e-6f ? MathF.Atan2(toLeader.Y, toLeader.X) : 0f;
         // These are radian offsets from the direction to the leader, alternating sides and
         // growing, with π last for the far side.
-        foreach (var offset in new[] { 0f, ReachDistance, -0.6f, 1.3f, -1.3f, 2.2f, -2.2f, MathF.PI })
+        foreach (var offset in new[] { 0f, 0.6f, -0.6f, 1.3f, -1.3f, 2.2f, -2.2f, MathF.PI })
         {
             var angle = baseAngle + offset;
             yield return target.Position + new System.Numerics.Vector3(MathF.Cos(angle), MathF.Sin(angle), 0f) * distance;
