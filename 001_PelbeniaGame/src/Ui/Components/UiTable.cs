@@ -52,7 +52,7 @@ public static class UiTable
 
     /// <summary>A line's pitch in design pixels.</summary>
     public static float LinePitch =>
-        Mathf.Round(LinesPitch * 21);
+        Mathf.Round(LinesPitch * LinesSize);
 
     /// <summary>The height a row that stacks <paramref name="lines"/> lines wants, no smaller than <paramref name="band"/>.</summary>
     public static float LinesRowHeight(float band, int lines, int labelSize) =>
