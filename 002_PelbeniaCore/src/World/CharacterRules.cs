@@ -22,7 +22,7 @@ public static class CharacterRules
     public enum Save { Fortitude, Reflex, Will }
 
     /// <summary>floor((score - 10) / 2): -5 at zero.</summary>
-    public static int Modifier(int score) => (int)Math.Floor((score - DodgeCap) / 2.0);
+    public static int Modifier(int score) => (int)Math.Floor((score - 10) / 2.0);
     public static int Modifier(CreatureObject creature, Ability ability) => Modifier(creature.EffectiveAbility(ability));
 
     public static int SkillRank(GameWorld world, CreatureObject creature, Skill skill, CreatureObject? versus = null)
@@ -430,7 +430,7 @@ public static class CharacterRules
     {
         TwoDATable classes = world.Data.Get2DA("classes");
         return new[] { "str", "dex", "con", "int", "wis", "cha" }
-            .Select(column => classes.GetInt(classId, column) ?? DodgeCap).ToArray();
+            .Select(column => classes.GetInt(classId, column) ?? 10).ToArray();
     }
 
     public static int FirstLevelHitPoints(GameData data, int classId, int constitution) =>
@@ -440,8 +440,8 @@ public static class CharacterRules
         int Dueling, int Debilitated, int Shield, int Mods = 0)
     {
         /// <summary>
-        /// The 10 added here comes from DodgeCap, whose value equals the base defense of 10.
+        /// The 10 added here is the base defense.
         /// </summary>
-        public int Total => DodgeCap + Armor + Dexterity + Class + Natural + FeatsAndEffects + Dueling + Debilitated + Shield + Mods;
+        public int Total => 10 + Armor + Dexterity + Class + Natural + FeatsAndEffects + Dueling + Debilitated + Shield + Mods;
     }
 }

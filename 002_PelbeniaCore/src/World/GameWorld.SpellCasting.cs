@@ -27,7 +27,7 @@ public sealed partial class GameWorld
     /// <summary>Posts the lightsaber throw's damage and its impact visual onto the target, after the delay.</summary>
     private void PostSaberArrival(GameObject target, CreatureObject thrower, int amount, long delayMs)
     {
-        Effect damage = new(PlagueSpell) { Creator = thrower.Id, Exposed = false };
+        Effect damage = new(EffectTypes.Damage) { Creator = thrower.Id, Exposed = false };
         damage.Ints[0] = amount;
         damage.Ints[1] = 4096;
         damage.Ints[6] = 1;

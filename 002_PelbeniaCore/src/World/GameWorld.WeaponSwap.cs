@@ -401,7 +401,7 @@ public sealed partial class GameWorld
         {
             return;
         }
-        Effect plague = new Effect(PlagueSpell)
+        Effect plague = new Effect(EffectTypes.Damage)
         {
             Creator = attacker.Id,
             DurationType = EffectDuration.Instant
@@ -595,7 +595,7 @@ public sealed partial class GameWorld
         int drain = foe.CurrentHitPoints / tenth;
         if (drain > 0)
         {
-            Effect death = new Effect(PlagueSpell)
+            Effect death = new Effect(EffectTypes.Damage)
             {
                 Creator = effect.Creator
             };

@@ -229,9 +229,9 @@ public static class IdleRules
     {
         // Ids from 10000 up index dialoganimations with the 10000 offset removed, so 10150 reads
         // row 150.
-        if (id >= Pause)
+        if (id >= AnimationIds.First)
         {
-            return DialogRow(data.Get2DA("dialoganimations"), id - Pause);
+            return DialogRow(data.Get2DA("dialoganimations"), id - AnimationIds.First);
         }
 
         if (id >= 0 && DialogRow(data.Get2DA("animations"), id))

@@ -84,7 +84,7 @@ public static class ItemDescription
         bool tsl = data.IsTsl;
         // These item types return an empty block, so Text then shows only the description. Type 49
         // is left out only when the game is TSL.
-        if (itemType is ArmorProfMedium or 46 || (tsl && itemType == TslNoBlockItemType)) return "";
+        if (itemType is 6 or 46 || (tsl && itemType == TslNoBlockItemType)) return "";
 
         // The sections are written in the order they are called here, so reordering these calls
         // reorders the stat block on screen.

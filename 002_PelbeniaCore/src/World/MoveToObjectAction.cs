@@ -18,8 +18,7 @@ namespace Pelbenia.Core.World
         private readonly float _checkRange;
 
         /// <summary>
-        /// Floor on the arrival distance, so a range of zero still counts as arrived within 0.1 m;
-        /// also the leader's pause between legs.
+        /// Floor on the arrival distance, so a range of zero still counts as arrived within 0.1 m.
         /// </summary>
         public const float TouchSlack = 0.1f;
 
@@ -155,7 +154,7 @@ namespace Pelbenia.Core.World
                     UseProgress is null) { GroupRequest = GroupId, CastApproach = CastApproach, CastReach = cast });
             }
             // The leader waits only 0.1 s between legs; everyone else waits 0.3 s.
-            creature.Actions.AddFirst(new WaitAction(creature == world.Leader ? TouchSlack : 0.3f) { GroupRequest = GroupId });
+            creature.Actions.AddFirst(new WaitAction(creature == world.Leader ? 0.1f : 0.3f) { GroupRequest = GroupId });
             return true;
         }
 

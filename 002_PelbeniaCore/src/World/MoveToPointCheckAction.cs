@@ -65,7 +65,7 @@ namespace Pelbenia.Core.World
             creature.Actions.AddFirst(new MoveAction(_point, _run, _range)
                 { GroupRequest = GroupId, CastApproach = CastReach is not null, CastReach = CastReach });
             // The leader waits only 0.1 s between legs; everyone else waits 0.3 s.
-            creature.Actions.AddFirst(new WaitAction(creature == world.Leader ? MoveToObjectAction.TouchSlack : 0.3f)
+            creature.Actions.AddFirst(new WaitAction(creature == world.Leader ? 0.1f : 0.3f)
                 { GroupRequest = GroupId });
             return true;
         }

@@ -31,7 +31,7 @@ public static class SavingThrows
     /// <summary>The poison save type.</summary>
     public const int PoisonType = 12;
 
-    /// <summary>The cap on the effect bonus; also the sides of the roll's die.</summary>
+    /// <summary>The cap on the effect bonus.</summary>
     public const int EffectCap = 20;
 
     /// <summary>The effect types that raise and lower saves.</summary>
@@ -44,7 +44,7 @@ public static class SavingThrows
         CreatureObject? versus, int spell = -1, ModRuleTerms.SaveSource source = ModRuleTerms.SaveSource.Script)
     {
         // A d20: Next(20) gives 0..19, so the roll is 1..20.
-        int roll = world.Random.Next(EffectCap) + 1;
+        int roll = world.Random.Next(20) + 1;
         int @base = kind switch
         {
             Fortitude => CharacterRules.SavingThrow(world, saver, CharacterRules.Save.Fortitude),

@@ -19,9 +19,6 @@ public sealed record Talent(int Type, int Id,
     public const int Feat = 1;
     public const int Skill = 2;
 
-    /// <summary>
-    /// Also the default for CasterLevel, so an unset caster level reads 255 rather than 0.
-    /// </summary>
     public const int NoClassSlot = 255;
     public const int SpecialAbilitySlot = 254;
 
@@ -39,9 +36,9 @@ public sealed record Talent(int Type, int Id,
     /// for the special-abilities list. Not part of equality.</summary>
     public int ClassSlot { get; init; } = NoClassSlot;
 
-    /// <summary>The caster level the spell resolves at. Not part of
+    /// <summary>The caster level the spell resolves at; unset, it reads 255 rather than 0. Not part of
     /// equality.</summary>
-    public int CasterLevel { get; init; } = NoClassSlot;
+    public int CasterLevel { get; init; } = 255;
 
     /// <summary>The talent's saved entry, kept for writing it back. Not part
     /// of equality.</summary>
