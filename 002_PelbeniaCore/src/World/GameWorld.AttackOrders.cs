@@ -384,16 +384,16 @@ public sealed partial class GameWorld {
 		if(attacker.JumpKeyHold!=null&&IsForceJumpFeat(attack.Feat))
 			attacker.JumpSwung=true;
 
-		Pause(round,attacker,RoundEquipMs,false);
+		Pause(round,attacker,CombatRound.AttackMs,false);
 		round.AttackElapsedMs=0; round.AttacksStarted++;
 		// A master holds its live slave's round; a slave pauses the defender's round in the
 		// slave's name.
-		if(engaged&&master&&round.Slave is {IsDead:false} slave) Pause(slave.Round,attacker,RoundEquipMs,true);
+		if(engaged&&master&&round.Slave is {IsDead:false} slave) Pause(slave.Round,attacker,CombatRound.AttackMs,true);
 		else if(engaged&&!master)
-			Pause(defender!.Round,defender.Round.Slave!,RoundEquipMs,false);
+			Pause(defender!.Round,defender.Round.Slave!,CombatRound.AttackMs,false);
 		attacker.AttackTarget=target;
 		using var _at_resolve=Pelbenia.Core.Diagnostics.Profiler.Scope("Attack.Resolve");
-		ShrinkRound(attacker.Round,RoundEquipMs,false);
+		ShrinkRound(attacker.Round,CombatRound.AttackMs,false);
 		if(resolve) Resolve(attacker,attack,attackId,splitMode,animationRow,effectRow,clipRate,clip);
 		SealUnsentSwing(arrival,unseen);
 		return true;
@@ -492,11 +492,11 @@ public sealed partial class GameWorld {
 			if(reactionId==0) return;
 		}
 		// A ranged attack with no reaction still gets here and still shrinks the round below.
-		if(!ReactionFits(defender.Round,attacker,RoundEquipMs)) return;
+		if(!ReactionFits(defender.Round,attacker,CombatRound.AttackMs)) return;
 		if(reactionId!=0) defender.ServerAnimation=-1;
 		if(unseen)
 		{
-			ShrinkRound(defender.Round,RoundEquipMs,false);
+			ShrinkRound(defender.Round,CombatRound.AttackMs,false);
 			return;
 		}
 		bool meleeEngaged=!ranged&&attackId==10109;
@@ -537,7 +537,7 @@ public sealed partial class GameWorld {
 				}
 			}
 		}
-		ShrinkRound(defender.Round,RoundEquipMs,false);
+		ShrinkRound(defender.Round,CombatRound.AttackMs,false);
 	}
 
 	private void ArmReactionReturn(CreatureObject defender,string clip,float rate)
