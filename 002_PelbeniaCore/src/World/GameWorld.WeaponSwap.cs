@@ -396,20 +396,20 @@ public sealed partial class GameWorld
     {
         // The highest strike feat decides the dice, and lower feats are then ignored. The damage
         // effect is added on every unarmed hit against a creature, whatever the sleep outcome.
-        int plagueDice = (attacker.HasFeat(GravitonicStrikeFeat) ? 3 : (attacker.HasFeat(ElectricalStrikeFeat) ? 2 : (attacker.HasFeat(RepulsorStrikeFeat) ? 1 : 0)));
-        if (plagueDice == 0 || !UnarmedAttack(attacker) || !CombatRules.Hits(outcome.Result) || target is not CreatureObject foe)
+        int strikeDice = (attacker.HasFeat(GravitonicStrikeFeat) ? 3 : (attacker.HasFeat(ElectricalStrikeFeat) ? 2 : (attacker.HasFeat(RepulsorStrikeFeat) ? 1 : 0)));
+        if (strikeDice == 0 || !UnarmedAttack(attacker) || !CombatRules.Hits(outcome.Result) || target is not CreatureObject foe)
         {
             return;
         }
-        Effect plague = new Effect(EffectTypes.Damage)
+        Effect damage = new Effect(EffectTypes.Damage)
         {
             Creator = attacker.Id,
             DurationType = EffectDuration.Instant
         };
-        plague.Ints[0] = BasicFunctions.Roll(Random, plagueDice, 6);
-        plague.Ints[1] = 128;
-        plague.Ints[6] = 1;
-        onHit.Add(plague);
+        damage.Ints[0] = BasicFunctions.Roll(Random, strikeDice, 6);
+        damage.Ints[1] = 128;
+        damage.Ints[6] = 1;
+        onHit.Add(damage);
         Effect sleep = new Effect(29)
         {
             Creator = attacker.Id,
@@ -423,7 +423,7 @@ public sealed partial class GameWorld
         }
         // Sleep chance is 5 + 5 per die: 10% with one die, 15% with two, 20% with three. The roll
         // is drawn only for targets that are not immune.
-        if (Random.Next(100) >= 5 + 5 * plagueDice)
+        if (Random.Next(100) >= 5 + 5 * strikeDice)
         {
             return;
         }
@@ -595,14 +595,14 @@ public sealed partial class GameWorld
         int drain = foe.CurrentHitPoints / tenth;
         if (drain > 0)
         {
-            Effect death = new Effect(EffectTypes.Damage)
+            Effect damage = new Effect(EffectTypes.Damage)
             {
                 Creator = effect.Creator
             };
-            death.Ints[0] = drain;
-            death.Ints[1] = 16;
-            death.Ints[6] = 1;
-            ApplyEffect(foe, death, EffectDuration.Instant, 0f);
+            damage.Ints[0] = drain;
+            damage.Ints[1] = 16;
+            damage.Ints[6] = 1;
+            ApplyEffect(foe, damage, EffectDuration.Instant, 0f);
         }
     }
     public bool WeaponSetsEnabled => IsTsl || Data.Features.WeaponSets;
