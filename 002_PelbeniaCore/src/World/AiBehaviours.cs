@@ -124,11 +124,10 @@ public static class AiBehaviours
                     continue;
                 }
 
-                if (i == 4 && !jedi)
+                if (i == SupportRow && !jedi)
                 {
-                    // Same StrRef as GrenadierStrRef; the row's own StrRef remains when the other
-                    // table gives none.
-                    stringRef = (int?)data.OtherGameStrRef(126053u) ?? stringRef;
+                    // The row's own StrRef remains when the other table gives none.
+                    stringRef = (int?)data.OtherGameStrRef(GrenadierStrRef) ?? stringRef;
                 }
 
                 if (!IsBoxStyle(state))

@@ -955,8 +955,8 @@ public static class LevelRules
     public static bool SetMaxForcePointsThroughBase(GameData data, CreatureObject creature, int max, out int derived)
     {
         derived = creature.MaxForcePoints;
-        // The race check matches DroidRace, and droids or non-Jedi get no write.
-        if (creature.IsPC || creature.Race == 5 || creature.Classes.Count == 0 || !IsJedi(data, creature)) return false;
+        // Droids and non-Jedi get no write.
+        if (creature.IsPC || creature.Race == DroidRace || creature.Classes.Count == 0 || !IsJedi(data, creature)) return false;
         int termY = ForceAbilityTerm(data, creature);
         int bonus = FlatForceBonus(data, creature);
         int dream = GameWorld.HasConsularSlot(data, creature)
