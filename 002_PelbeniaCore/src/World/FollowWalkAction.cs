@@ -11,8 +11,9 @@ namespace Pelbenia.Core.World;
 public sealed class FollowWalkAction : CreatureAction
 {
     /// <summary>
-    /// Seconds the follower's move may walk before it gives up (the move's deadline); this class
-    /// never compares against it itself.
+    /// Seconds of game time after the follower's move starts before it stops walking and jumps to
+    /// the player (the move's deadline; a visible creature still walking waits); this class never
+    /// compares against it itself.
     /// </summary>
     public const float Timeout = 30f;
 

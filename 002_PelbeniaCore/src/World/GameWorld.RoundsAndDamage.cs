@@ -71,7 +71,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
 
     internal static bool HitDue(float hitMs, float pauseLeftMs) {
         // Elapsed time is the attack's length less the pause left, and below zero every hit is due.
-        // With an attack of 1000 ms and 400 ms left, a hit at 500 is due and one at 600 is not.
+        // With AttackMs at 1500 and 400 ms left, a hit at 1000 is due and one at 1100 is not.
         float elapsedMs = CombatRound.AttackMs - pauseLeftMs;
         return elapsedMs < 0 || hitMs < elapsedMs;
     }
