@@ -80,7 +80,7 @@ public sealed partial class EngineFunctionTable
                 yield break;
             // Any object default but OBJECT_SELF, including OBJECT_INVALID or none at all, becomes
             // 0x7F000000.
-            case NwType.Object: yield return ScriptValue.FromObject(text == "OBJECT_SELF" ? caller : 0x7F000000u); yield break;
+            case NwType.Object: yield return ScriptValue.FromObject(text == "OBJECT_SELF" ? caller : ScriptObjects.Invalid); yield break;
             // The int case resolves named defaults through the constants dictionary, which Parse
             // always builds as a Dictionary, so the cast in _mutableConstants holds for any table
             // made here.
@@ -158,7 +158,7 @@ public sealed partial class EngineFunctionTable
             slots += NwTypes.Slots(parameter.Type);
             // The caller knows whose script is running at the call site, but a
             // table has no object of its own to stand in for it.
-            defaults[k] = DefaultValue(parameter, 0x7F000000u).ToArray();
+            defaults[k] = DefaultValue(parameter, ScriptObjects.Invalid).ToArray();
             // Object defaults were built with the invalid object 0x7F000000 above; this flag tells
             // the caller which slots to overwrite with its own object at the call site.
             dependssOnSelf[k] = parameter.Type == NwType.Object && parameter.Default?.Trim() == "OBJECT_SELF";

@@ -73,7 +73,7 @@ internal readonly struct ScriptOp
       // 0x7F000000 is the invalid object
       NcsType.Object => i.Operand1 == 0
         ? new ScriptOp(ScriptOpCode.PushSelf)
-        : new ScriptOp(ScriptOpCode.Push, value: ScriptValue.FromObject(0x7F000000u)),
+        : new ScriptOp(ScriptOpCode.Push, value: ScriptValue.FromObject(ScriptObjects.Invalid)),
       _ => GeneralOp
     },
     NcsOpcode.ReserveStack when ReservedType(i.Type) is { } type => new ScriptOp(ScriptOpCode.Push, value: ScriptValue.Default(type)),

@@ -41,7 +41,7 @@ public readonly struct ScriptValue : IEquatable<ScriptValue>
     NwType.Int => FromInt(0),
     NwType.Float => FromFloat(0),
     NwType.String => FromString(""),
-    NwType.Object => FromObject(0x7F000000u),
+    NwType.Object => FromObject(ScriptObjects.Invalid),
     _ => FromEngine(type, null)
   };
 

@@ -26,7 +26,7 @@ public sealed class ScriptVirtualMachine
     private ScriptValue _self;
     private int _executed;
 
-    public uint Caller { get; private set; } = 0x7F000000u;
+    public uint Caller { get; private set; } = ScriptObjects.Invalid;
     public string ProgramName => _program.Name;
 
     /// <summary>
@@ -833,7 +833,7 @@ public sealed class ScriptVirtualMachine
     }
 
     private uint ResolveObjectConstant(int value)
-        => value == 0 ? Caller : 0x7F000000u;
+        => value == 0 ? Caller : ScriptObjects.Invalid;
 
     private static bool SlotsEqual(ScriptValue a, ScriptValue b)
         => a.Type switch
