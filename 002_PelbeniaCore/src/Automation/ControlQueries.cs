@@ -293,7 +293,7 @@ public static class ControlQueries
     /// </summary>
     public static GameObject? CorpseBag(GameWorld world)
         => world.Objects.OfType<PlaceableObject>()
-            .Where(p => p.IsCorpse && !p.Destroyed && p.AreaId != 0x7F000000u)
+            .Where(p => p.IsCorpse && !p.Destroyed && p.AreaId != GameWorld.Invalid)
             .LastOrDefault();
 
     /// <summary>Reports an object's state as <c>key=value</c> lines.</summary>

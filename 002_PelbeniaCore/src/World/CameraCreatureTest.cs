@@ -68,7 +68,7 @@ public static class CameraCreatureTest
             }
 
             // An item is skipped unless its possessor equals 0x7f000000.
-            if (obj is ItemObject { Possessor: not 0x7f000000 })
+            if (obj is ItemObject { Possessor: not GameWorld.Invalid })
             {
                 continue;
             }

@@ -202,7 +202,7 @@ public sealed class CompanionArchetypes(GameWorld world)
             world.Log($"[archetype] slot {slot} ({companion.Template}) waits for its archetype: offers {string.Join(", ", companion.Menu.Select(m => m.Archetype))}");
             if (world.EventHooked("ArchetypePending"))
                 world.RaiseModEvent("ArchetypePending", new RuleInputs()
-                    .Object("companion", (creature ?? world.NpcObject(slot))?.Id ?? 0x7F000000u).Int("slot", slot)
+                    .Object("companion", (creature ?? world.NpcObject(slot))?.Id ?? GameWorld.Invalid).Int("slot", slot)
                     .String("template", companion.Template));
             return;
         }

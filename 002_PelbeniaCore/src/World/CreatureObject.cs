@@ -39,7 +39,7 @@ public sealed partial class CreatureObject : GameObject
     internal const float SameRequestDestination = 0.01f;
     public CreatureObject(uint id, string tag) : base(id, ObjectKind.Creature, tag)
     {
-        EncounterId = 0x7F000000u;
+        EncounterId = GameWorld.Invalid;
         TextureVariation = 1;
         Abilities = [10, 10, 10, 10, 10, 10];
         AbilityEffects = new int[6];
@@ -51,7 +51,7 @@ public sealed partial class CreatureObject : GameObject
         PropertyItems = new Dictionary<int, ItemObject>();
         GoodEvil = 50;
         BaseAlignment = -1;
-        HealTarget = 0x7F000000u;
+        HealTarget = GameWorld.Invalid;
         BlindSpot = 120f;
         AssignedPup = -1;
         FuryDamageBonus = -1;
@@ -78,7 +78,7 @@ public sealed partial class CreatureObject : GameObject
         AnimationRate = 1f;
         IdleState = new IdleAnimationState();
         Destroyable = true;
-        BodyBag = 0x7F000000u;
+        BodyBag = GameWorld.Invalid;
         ToldToClient = true;
         Reorienting = true;
         StealthWalkRate = 2f;

@@ -78,7 +78,7 @@ public sealed class UnequipItemAction : CreatureAction
     {
         var target = ActionParameter.Object(Item.Id);
         // The mask read with the action, or 0x7F000000 when none was read.
-        var mask = ActionParameter.Object(Saved?.Object(1, 0x7F000000) ?? 0x7F000000);
+        var mask = ActionParameter.Object(Saved?.Object(1, GameWorld.Invalid) ?? GameWorld.Invalid);
         var instant = ActionParameter.Int(Instant ? 1 : 0);
         // K1 writes three operands; TSL needs five, so this order must match the reader for each
         // game.

@@ -28,7 +28,7 @@ public sealed class DoorObject : SituatedObject
     // ---- area transitions ----
     public string TransitionDestination { get; init; } = "";
 
-    internal uint LinkedTargetCache { get; set; } = 0x7f000000;
+    internal uint LinkedTargetCache { get; set; } = GameWorld.Invalid;
 
     /// <summary>
     /// The door's model resref.

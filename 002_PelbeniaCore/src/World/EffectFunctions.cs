@@ -256,7 +256,7 @@ public static class EffectFunctions
         r.Register("GetEffectType", c => EngineResult.Of((c.GetEngine(0) as Effect)?.ScriptType ?? 0));
         r.Register("GetEffectDurationType", c => EngineResult.Of((int)((c.GetEngine(0) as Effect)?.DurationType ?? 0)));
         r.Register("GetEffectSubType", c => EngineResult.Of((c.GetEngine(0) as Effect)?.Subtype ?? 0));
-        r.Register("GetEffectCreator", c => ScriptArgs.LiveObject(w.Get((c.GetEngine(0) as Effect)?.Creator ?? 0x7F000000u)));
+        r.Register("GetEffectCreator", c => ScriptArgs.LiveObject(w.Get((c.GetEngine(0) as Effect)?.Creator ?? GameWorld.Invalid)));
         r.Register("GetEffectSpellId", c => EngineResult.Of((c.GetEngine(0) as Effect)?.SpellId ?? -1));
         // MagicalEffect, SupernaturalEffect, ExtraordinaryEffect: a copy under the subtype.
         void Subtype(string name, int subtype) => r.Register(name, c =>

@@ -53,7 +53,7 @@ public static class EncounterFunctions
                 // Creatures whose EncounterId equals the sentinel 0x7F000000 are not counted. This
                 // is the same value the run-time loader uses as its default for missing object
                 // ids.
-                return EngineResult.Of(creature != null && creature.EncounterId != 0x7F000000u ? 1 : 0);
+                return EngineResult.Of(creature != null && creature.EncounterId != GameWorld.Invalid ? 1 : 0);
             });
 
         return registry;

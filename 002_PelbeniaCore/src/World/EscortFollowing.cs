@@ -65,7 +65,7 @@ public sealed class EscortFollowing
 	/// The caller and point noted by NoteRandomDestination; they count only while a context is
 	/// held.
 	/// </summary>
-	private uint _caller = 0x7F000000;
+	private uint _caller = GameWorld.Invalid;
 	private Vector3 _point;
 	private EventContext? _context;
 

@@ -10,15 +10,15 @@ public sealed record EventContext
     /// </summary>
     public static readonly EventContext None = new();
 
-    public uint LastOpenedBy { get; init; } = 0x7F000000u;
-    public uint LastDamager { get; init; } = 0x7F000000u;
-    public uint LastAttacker { get; init; } = 0x7F000000u;
-    public uint LastKiller { get; init; } = 0x7F000000u;
-    public uint LastClosedBy { get; init; } = 0x7F000000u;
-    public uint LastUsedBy { get; init; } = 0x7F000000u;
+    public uint LastOpenedBy { get; init; } = GameWorld.Invalid;
+    public uint LastDamager { get; init; } = GameWorld.Invalid;
+    public uint LastAttacker { get; init; } = GameWorld.Invalid;
+    public uint LastKiller { get; init; } = GameWorld.Invalid;
+    public uint LastClosedBy { get; init; } = GameWorld.Invalid;
+    public uint LastUsedBy { get; init; } = GameWorld.Invalid;
 
     public int UserDefinedEventNumber { get; init; }
-    public uint BlockingDoor { get; init; } = 0x7F000000u;
+    public uint BlockingDoor { get; init; } = GameWorld.Invalid;
     /// <summary>
     /// Always five slots, all zero by default. Record equality compares the array by reference, so
     /// two contexts with equal values still differ here.
@@ -33,16 +33,16 @@ public sealed record EventContext
     /// -1 means no listen pattern matched, since zero can be a valid pattern number.
     /// </summary>
     public int ListenPatternNumber { get; init; } = -1;
-    public uint LastSpeaker { get; init; } = 0x7F000000u;
+    public uint LastSpeaker { get; init; } = GameWorld.Invalid;
 
-    public uint ItemAcquired { get; init; } = 0x7F000000u;
-    public uint ItemAcquiredFrom { get; init; } = 0x7F000000u;
-    public uint ItemActivated { get; init; } = 0x7F000000u;
-    public uint ItemActivator { get; init; } = 0x7F000000u;
-    public uint ItemActivatedTarget { get; init; } = 0x7F000000u;
-    public uint ItemLost { get; init; } = 0x7F000000u;
-    public uint ItemLostBy { get; init; } = 0x7F000000u;
-    public uint LastPerceived { get; init; } = 0x7F000000u;
+    public uint ItemAcquired { get; init; } = GameWorld.Invalid;
+    public uint ItemAcquiredFrom { get; init; } = GameWorld.Invalid;
+    public uint ItemActivated { get; init; } = GameWorld.Invalid;
+    public uint ItemActivator { get; init; } = GameWorld.Invalid;
+    public uint ItemActivatedTarget { get; init; } = GameWorld.Invalid;
+    public uint ItemLost { get; init; } = GameWorld.Invalid;
+    public uint ItemLostBy { get; init; } = GameWorld.Invalid;
+    public uint LastPerceived { get; init; } = GameWorld.Invalid;
     /// <summary>
     /// The four perception flags are separate booleans, so more than one can be set for the same
     /// event.

@@ -55,7 +55,7 @@ public static class FloorItems
     {
         // 0x7F000000 is the possessor value PutDown requires; an item with any other possessor
         // throws instead of being placed.
-        if (item.Possessor != 0x7F000000u)
+        if (item.Possessor != GameWorld.Invalid)
             throw new InvalidOperationException($"{item} has a possessor and can't lie on the floor");
         item.Position = position;
         item.Facing = facing;

@@ -106,12 +106,12 @@ public sealed class FollowEntry
     internal bool LastResortDue { get; set; }
 
     /// <summary>The conductor's object id; 0x7F000000 while the slot is empty.</summary>
-    public uint Id { get; set; } = 0x7F000000u;
+    public uint Id { get; set; } = GameWorld.Invalid;
     /// <summary>
     /// Occupied only by comparison with the empty id; any other id, zero included, counts as
     /// occupied.
     /// </summary>
-    public bool Occupied => Id != 0x7F000000u;
+    public bool Occupied => Id != GameWorld.Invalid;
 
     /// <summary>
     /// Slot reset flags the conductor must honour.

@@ -69,7 +69,7 @@ public class GameObject
 
     // Dialogue settings the behaviours feed the dialogue runner.
     public string Conversation { get; set; } = "";
-    public uint DialogLastSpeaker { get; set; } = 0x7f000000;
+    public uint DialogLastSpeaker { get; set; } = GameWorld.Invalid;
     public bool PartyInteract { get; set; }
     public bool DialogPrivate { get; set; }
     public int DialogListenPattern { get; set; } = -1;
@@ -124,7 +124,7 @@ public class GameObject
 
     // The spell context of the running spell script.
     public SpellContext Spell { get; set; }
-    public uint LastSpellCaster { get; set; } = 0x7f000000;
+    public uint LastSpellCaster { get; set; } = GameWorld.Invalid;
     public int LastSpell { get; set; } = -1;
     public int LastSpellForceCost { get; set; }
 
@@ -142,13 +142,13 @@ public class GameObject
 
     public sbyte[] DamageImmunity { get; } = new sbyte[15];
 
-    public uint LastLocker { get; set; } = 0x7f000000;
-    public uint LastUsedBy { get; set; } = 0x7f000000;
-    public uint LastDisturber { get; set; } = 0x7f000000;
+    public uint LastLocker { get; set; } = GameWorld.Invalid;
+    public uint LastUsedBy { get; set; } = GameWorld.Invalid;
+    public uint LastDisturber { get; set; } = GameWorld.Invalid;
     public int LastDisturbType { get; set; }
-    public uint LastDisturbedItem { get; set; } = 0x7f000000;
-    public uint LastEntered { get; set; } = 0x7f000000;
-    public uint LastExited { get; set; } = 0x7f000000;
+    public uint LastDisturbedItem { get; set; } = GameWorld.Invalid;
+    public uint LastEntered { get; set; } = GameWorld.Invalid;
+    public uint LastExited { get; set; } = GameWorld.Invalid;
 
     public List<Effect> Effects { get; } = [];
 

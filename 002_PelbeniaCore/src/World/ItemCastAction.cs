@@ -59,7 +59,7 @@ public sealed class ItemCastAction : CreatureAction
     /// <summary>
     /// The invalid object id stands in when the cast aims at a point rather than an object.
     /// </summary>
-    internal override uint TargetObject => use.Target?.Id ?? 0x7F000000u;
+    internal override uint TargetObject => use.Target?.Id ?? GameWorld.Invalid;
 
     public ItemUse Use => use;
 
@@ -85,7 +85,7 @@ public sealed class ItemCastAction : CreatureAction
             ActionParameter.Object(use.Item.Id),
             ActionParameter.Int(use.PropertyIndex),
             ActionParameter.Int(Saved?.Int(2) ?? 0),
-            ActionParameter.Object(use.Target?.Id ?? 0x7F000000u),
+            ActionParameter.Object(use.Target?.Id ?? GameWorld.Invalid),
             ActionParameter.Float(point.X),
             ActionParameter.Float(point.Y),
             ActionParameter.Float(point.Z)

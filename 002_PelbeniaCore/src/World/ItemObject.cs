@@ -113,19 +113,19 @@ public sealed class ItemObject : GameObject
         {
             _possessor = value;
             // Taking possession clears OnFloor; setting the invalid id leaves it unchanged.
-            if (value != 0x7F000000u)
+            if (value != GameWorld.Invalid)
             {
                 OnFloor = false;
             }
         }
     }
-    private uint _possessor = 0x7F000000u;
+    private uint _possessor = GameWorld.Invalid;
 
     /// <summary>True after the item has been placed on the ground; cleared when someone takes possession.</summary>
     public bool OnFloor { get; internal set; }
 
     /// <summary>Whether the item is lying loose on an area's ground rather than in any possession.</summary>
-    public bool IsOnFloor => OnFloor && _possessor == 0x7F000000u && !Destroyed;
+    public bool IsOnFloor => OnFloor && _possessor == GameWorld.Invalid && !Destroyed;
 
     /// <summary>Whether the item is powered.</summary>
     public bool Powered { get; internal set; }

@@ -430,7 +430,7 @@ public static class ItemRules
             }
         } else InventoryOf(holder)?.Remove(item);
         // The possessor is reset only after the lookups above, which need the old value.
-        item.Possessor = 0x7F000000u;
+        item.Possessor = GameWorld.Invalid;
     }
 
     /// <summary>Slot bits from a baseitems row's equipableslots.</summary>

@@ -111,7 +111,7 @@ public sealed class MoveAction : CreatureAction
     internal override int ActionId => 1;
 
     /// <summary>the followed object, else the invalid id</summary>
-    internal override uint TargetObject => _follow?.Id ?? 0x7F000000u;
+    internal override uint TargetObject => _follow?.Id ?? GameWorld.Invalid;
 
     public Vector3 Destination => _destination;
     internal float Range => _stopDistance;
@@ -158,8 +158,8 @@ public sealed class MoveAction : CreatureAction
         return Node(1,
             ActionParameter.Float(_destination.X), ActionParameter.Float(_destination.Y),
             ActionParameter.Float(_destination.Z),
-            ActionParameter.Object(world.Area?.Id ?? 0x7F000000u),
-            ActionParameter.Object(_follow?.Id ?? previous?.Object(4, 0x7F000000u) ?? 0x7F000000u),
+            ActionParameter.Object(world.Area?.Id ?? GameWorld.Invalid),
+            ActionParameter.Object(_follow?.Id ?? previous?.Object(4, GameWorld.Invalid) ?? GameWorld.Invalid),
             ActionParameter.Int(parameter),
             ActionParameter.Float(_stopDistance),
             ActionParameter.Int(previous?.Int(7, 0) ?? 0),

@@ -99,7 +99,7 @@ public sealed partial class PartyFollowing(GameWorld world)
     ];
 
     private readonly List<CreatureObject> _recordBlockers = new();
-    private uint _leaderId = 0x7F000000u;
+    private uint _leaderId = GameWorld.Invalid;
 
     /// <summary>The leader's recorded path.</summary>
     public LeaderTrail Trail { get; } = new();
@@ -208,7 +208,7 @@ public sealed partial class PartyFollowing(GameWorld world)
         if (_entries[0].Id != leader.Id)
         {
             FollowEntry? moved = FindEntry(leader.Id, 0, -1);
-            if (moved is not null) moved.Id = 0x7F000000u;
+            if (moved is not null) moved.Id = GameWorld.Invalid;
             _entries[0].Id = leader.Id;
             leader.PerceptionRow = LeaderPerceptionRow;
         }
@@ -222,13 +222,13 @@ public sealed partial class PartyFollowing(GameWorld world)
         {
             // Followers fill slots 1 and up in kept order. Slots with no member take the empty id
             // 0x7F000000.
-            uint want = i - 1 < kept.Count ? kept[i - 1] : 0x7F000000u;
+            uint want = i - 1 < kept.Count ? kept[i - 1] : GameWorld.Invalid;
             if (_entries[i].Id == want) continue;
             // The same member already occupying another slot moves — the entry (its offset above all) stays.
             if (FindEntry(want, 1, i) is { } old)
             {
                 Copy(old, _entries[i]);
-                old.Id = 0x7F000000u;
+                old.Id = GameWorld.Invalid;
                 continue;
             }
             _entries[i].Id = want;
@@ -1232,7 +1232,7 @@ public sealed partial class PartyFollowing(GameWorld world)
     }
 
     private void PostBlocked(CreatureObject creature, CreatureObject? blocker)
-        => PostBlockedBy(creature, blocker?.Id ?? 0x7F000000u);
+        => PostBlockedBy(creature, blocker?.Id ?? GameWorld.Invalid);
 
     /// <summary>Fire the creature's blocked event shortly, unless it is gone or has become the leader.</summary>
     internal void PostBlockedBy(CreatureObject creature, uint id)

@@ -249,7 +249,7 @@ public sealed class PlaceableObject : SituatedObject
     /// <summary>
     /// 0x7F000000 is the invalid object id used throughout for "no object".
     /// </summary>
-    public uint Corpse { get; init; } = 0x7F000000u;
+    public uint Corpse { get; init; } = GameWorld.Invalid;
 
     /// <summary>True while its model is drawn.</summary>
     public bool Drawn => !IsBodyBag || IsBodyBagVisible;

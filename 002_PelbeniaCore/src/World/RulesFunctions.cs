@@ -185,5 +185,5 @@ internal static class ScriptArgs
 
     // A live object id (not destroyed), else the invalid object id, so scripts
     // can check `GetX() != OBJECT_INVALID`.
-    internal static EngineResult LiveObject(GameObject? o) => EngineResult.OfObject(o is { Destroyed: false } ? o.Id : 0x7F000000);
+    internal static EngineResult LiveObject(GameObject? o) => EngineResult.OfObject(o is { Destroyed: false } ? o.Id : GameWorld.Invalid);
 }

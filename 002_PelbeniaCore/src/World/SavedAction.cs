@@ -81,7 +81,7 @@ public sealed class SavedAction
     /// </summary>
     public int Int(int i, int fallback = 0) => i < Parameters.Count && Parameters[i].Value is int v ? v : fallback;
     public float Float(int i, float fallback = 0f) => i < Parameters.Count && Parameters[i].Value is float v ? v : fallback;
-    public uint Object(int i, uint fallback = 0x7F000000) => i < Parameters.Count && Parameters[i].Value is uint v ? v : fallback;
+    public uint Object(int i, uint fallback = GameWorld.Invalid) => i < Parameters.Count && Parameters[i].Value is uint v ? v : fallback;
     public string String(int i) => i < Parameters.Count && Parameters[i].Value is string v ? v : "";
     public GffStruct? Situation(int i) => i < Parameters.Count && Parameters[i].Value is GffStruct v ? v : null;
 

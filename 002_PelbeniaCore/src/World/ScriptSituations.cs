@@ -120,7 +120,7 @@ public static class ScriptSituations
     public static ScriptClosure? Read(GameWorld world, GffStruct s, uint caller)
     {
         // With no current area, locations bind to 0x7F000000, the empty object id.
-        var closure = Read(s, caller, world.Program, world.Area?.Id ?? 0x7F000000u, out string? error,
+        var closure = Read(s, caller, world.Program, world.Area?.Id ?? GameWorld.Invalid, out string? error,
             world.ScriptFunctionsOf);
         if (error != null) world.Log("script situation dropped: " + error);
         return closure == null ? null : world.WithModDrops(closure);
@@ -237,7 +237,7 @@ public static class ScriptSituations
         if (s.GetInt("EventType", 0) == SpellCastAtEventType)
         {
             var objects = s.GetList("ObjectList");
-            return new SpellCastAtEvent(objects.Count > 0 ? (uint)objects[0].GetInteger("Parameter", 0) : 0x7F000000u,
+            return new SpellCastAtEvent(objects.Count > 0 ? (uint)objects[0].GetInteger("Parameter", 0) : GameWorld.Invalid,
                 Int(0), Int(1) != 0) { Saved = s };
         }
         // Any other event reads as a user-defined event with its number.

@@ -33,10 +33,10 @@ public sealed class SetMineAction : CreatureAction
     internal override int ActionId => 29;
 
     /// <summary>The targeted object, or the invalid object id when there is none.</summary>
-    internal override uint TargetObject => _target?.Id ?? 0x7F000000u;
+    internal override uint TargetObject => _target?.Id ?? GameWorld.Invalid;
 
     /// <summary>The used action: native plus the kit, the targeted object and the point.</summary>
-    internal override SavedAction Save(GameWorld world) => Node(ActionId, ActionParameter.Object(_kit.Id), ActionParameter.Object(_target?.Id ?? 0x7F000000u), ActionParameter.Float(_point.X), ActionParameter.Float(_point.Y), ActionParameter.Float(_point.Z));
+    internal override SavedAction Save(GameWorld world) => Node(ActionId, ActionParameter.Object(_kit.Id), ActionParameter.Object(_target?.Id ?? GameWorld.Invalid), ActionParameter.Float(_point.X), ActionParameter.Float(_point.Y), ActionParameter.Float(_point.Z));
 
     /// <summary>Whether the clip has started.</summary>
     internal bool ClipStarted => _clip != null;

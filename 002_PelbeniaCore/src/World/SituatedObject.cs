@@ -48,7 +48,7 @@ public abstract class SituatedObject : GameObject
     public GameObject LastHostileActor { get; set; }
 
     /// <summary>Who last unlocked it, for its OnUnlock event.</summary>
-    public uint LastUnlocker { get; set; } = 0x7f000000;
+    public uint LastUnlocker { get; set; } = GameWorld.Invalid;
 
     // ---- trap model ----
     public bool TrapFlag { get; set; }
@@ -64,9 +64,9 @@ public abstract class SituatedObject : GameObject
     public int OpenLockDiffMod { get; set; }         // 'OpenLockDiffMod'
     public int PCLevelAtSpawn { get; set; }
     public int TrapSetterRank { get; set; }          // 'OwnerDemolitions'
-    public uint LastTrapTriggerer { get; set; } = 0x7f000000;
-    public uint LastTrapDisarmer { get; set; } = 0x7f000000;
-    public uint BlastMine { get; set; } = 0x7f000000;
+    public uint LastTrapTriggerer { get; set; } = GameWorld.Invalid;
+    public uint LastTrapDisarmer { get; set; } = GameWorld.Invalid;
+    public uint BlastMine { get; set; } = GameWorld.Invalid;
     public bool UseTweakColor { get; set; }
     public uint TweakColor { get; set; }
 

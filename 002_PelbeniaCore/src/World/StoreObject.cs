@@ -37,5 +37,5 @@ public sealed class StoreObject : GameObject
     /// <summary>
     /// The object that last opened this store, or the invalid object id when none.
     /// </summary>
-    public uint LastOpener { get; set; } = 0x7F000000u;
+    public uint LastOpener { get; set; } = GameWorld.Invalid;
 }

@@ -145,7 +145,7 @@ public static class StoreRules
         // so a negative return becomes a very large price.
         return (uint)world.RunRuleHook(rule,
             new RuleInputs()
-                .Object("item", item.Id).Object("store", store.Id).Object("customer", customer?.Id ?? 0x7F000000u)
+                .Object("item", item.Id).Object("store", store.Id).Object("customer", customer?.Id ?? GameWorld.Invalid)
                 .Int("value", Value(world.Data, item)).Int(percentName, percent).Int("stack", item.StackSize),
             (int)price);
     }
@@ -380,7 +380,7 @@ public static class StoreRules
         store.Inventory.Remove(item);
         // The last copy leaves the store with no possessor set, so the buyer's inventory can take
         // it.
-        item.Possessor = 0x7F000000u;
+        item.Possessor = GameWorld.Invalid;
         return item;
     }
 
@@ -409,7 +409,7 @@ public static class StoreRules
         // The item-lost event is deferred, so it fires after the sale has finished, and only for a
         // unit that became its own row.
         world.Defer(() => world.FireEvent(world.Module, "Mod_OnUnAqreItem",
-            new EventContext { ItemLost = unit.Id, ItemLostBy = seller?.Id ?? 0x7F000000u }));
+            new EventContext { ItemLost = unit.Id, ItemLostBy = seller?.Id ?? GameWorld.Invalid }));
     }
 }
 

@@ -910,7 +910,7 @@ internal sealed class TrailFollower(PartyFollowing following)
         else if (line == FollowLine.PartyMember)
         {
                 if (!EscortFollowing.Escorting(blocker))
-                        Following.PostBlockedBy(creature, blocker?.Id ?? 0x7F000000u);
+                        Following.PostBlockedBy(creature, blocker?.Id ?? GameWorld.Invalid);
         }
         else
         {
@@ -935,7 +935,7 @@ internal sealed class TrailFollower(PartyFollowing following)
                                 return false;
                         }
                 }
-                Following.PostBlockedBy(creature, 0x7F000000u);
+                Following.PostBlockedBy(creature, GameWorld.Invalid);
         }
         // Blocked for about StallRegroup seconds the companion regroups through state -1.
         if (e.Held >= 1.6999f)

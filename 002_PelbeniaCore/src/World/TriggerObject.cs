@@ -54,8 +54,8 @@ public sealed class TriggerObject : GameObject
     public bool TrapOneShot { get; set; } = true;
     public bool TrapDetectable { get; set; }
     public bool TrapDisarmable { get; set; }
-    public uint CreatorId { get; set; } = 0x7F000000u;
-    public uint LastDisarmed { get; set; } = 0x7F000000u;
+    public uint CreatorId { get; set; } = GameWorld.Invalid;
+    public uint LastDisarmed { get; set; } = GameWorld.Invalid;
     public string KeyName { get; set; } = "";
     public bool AutoRemoveKey { get; set; }
     public int Faction { get; set; }

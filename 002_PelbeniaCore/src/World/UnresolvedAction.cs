@@ -13,12 +13,12 @@ public sealed class UnresolvedAction(SavedAction node) : ObjectAction
     /// </summary>
     internal override uint TargetObject => node.ActionId switch
     {
-        0x0C => node.Object(1, 0x7F000000u),
-        0x0F => node.Object(5, 0x7F000000u),
-        0x2E => node.Object(3, 0x7F000000u),
-        0x01 => node.Object(4, 0x7F000000u),
-        0x11 or 0x14 or 0x15 or 0x18 => node.Object(0, 0x7F000000u),
-        _ => 0x7F000000u,
+        0x0C => node.Object(1, GameWorld.Invalid),
+        0x0F => node.Object(5, GameWorld.Invalid),
+        0x2E => node.Object(3, GameWorld.Invalid),
+        0x01 => node.Object(4, GameWorld.Invalid),
+        0x11 or 0x14 or 0x15 or 0x18 => node.Object(0, GameWorld.Invalid),
+        _ => GameWorld.Invalid,
     };
 
     public override bool Update(GameWorld world, GameObject self, float dt)

@@ -260,7 +260,7 @@ public static partial class WorldConsole
              var source = c.Has(2) ? c.Object(2) : null;
              var damage = new Effect(EffectTypes.Damage)
              {
-                 Creator = source?.Id ?? 0x7F000000u,
+                 Creator = source?.Id ?? GameWorld.Invalid,
              };
              // Ints[0] holds the amount and Ints[1] the damage type, in the order EffectDamage
              // takes them.

@@ -23,7 +23,7 @@ public static partial class WorldConsole
             .Arg("tutorial", "the tutorial game", "a normal game")
             .Answers("the state line, or `a pazaak game is already running`")
             .AfterClose(null)
-            .Runs(c => c.World.PlayPazaak(c.Int(0), "", c.Int(1), c.Is(2, "tutorial"), 0x7F000000U)
+            .Runs(c => c.World.PlayPazaak(c.Int(0), "", c.Int(1), c.Is(2, "tutorial"), GameWorld.Invalid)
                 ? PazaakConsole.Describe(c.World.Pazaak!)
                 : "a pazaak game is already running");
 

@@ -74,7 +74,7 @@ public sealed class MiniBolt
     public Vector3 HitNormal { get; internal set; }
 
     /// <summary>The number of the object it hit.</summary>
-    public uint HitObject { get; internal set; } = 0x7F000000u;
+    public uint HitObject { get; internal set; } = GameWorld.Invalid;
 
     /// <summary>
     /// The rotation that turns the Z axis onto the given heading.

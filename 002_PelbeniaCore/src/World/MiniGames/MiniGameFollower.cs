@@ -25,7 +25,7 @@ public abstract class TrackFollower : MiniGameObject
     /// <summary>
     /// Starts far in the past so no obstacle counts as recently hit before the first collision.
     /// </summary>
-    public uint LastObstacleHit { get; internal set; } = 0x7F000000u;
+    public uint LastObstacleHit { get; internal set; } = GameWorld.Invalid;
 
     private protected TrackFollower(
         MiniGameWorld game, int slot, MiniGameFollowerData data,

@@ -41,10 +41,10 @@ public abstract class MiniGameObject
 
 
     /// <summary>The object that most recently hit it with a shot.</summary>
-    public uint LastFollowerHit { get; internal set; } = 0x7F000000u;
+    public uint LastFollowerHit { get; internal set; } = GameWorld.Invalid;
 
     /// <summary>The shooter of the last shot that hit it.</summary>
-    public uint LastBulletHitShooter { get; internal set; } = 0x7F000000u;
+    public uint LastBulletHitShooter { get; internal set; } = GameWorld.Invalid;
 
     /// <summary>The damage of the last shot that hit it.</summary>
     public int LastBulletHitDamage { get; internal set; }

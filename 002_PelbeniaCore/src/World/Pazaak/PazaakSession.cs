@@ -49,7 +49,7 @@ public sealed class PazaakSession {
     private const int FirstSetFlag = 0x08;
     private const int TwentyFlag = 0x10;
     private int _tutorialFlags;
-    public PazaakSession(int deck, int wager, bool tutorial, uint opponent, TwoDATable decks, PartyTable party, Func<int> rand, Action<bool, int>? onEnd = null, uint playerCreature = 0x7f000000, GameKind game = GameKind.K1, bool tslRules = false) {
+    public PazaakSession(int deck, int wager, bool tutorial, uint opponent, TwoDATable decks, PartyTable party, Func<int> rand, Action<bool, int>? onEnd = null, uint playerCreature = GameWorld.Invalid, GameKind game = GameKind.K1, bool tslRules = false) {
         _rand = rand; _party = party; _onEnd = onEnd; Deck = deck; MaxWager = wager; WagerValue = wager; Tutorial = tutorial; Opponent = opponent; PlayerCreature = playerCreature;
         // Until the wager is confirmed, Game.Wager is only 1 or 0, which marks whether a wager
         // applies at all.
