@@ -895,7 +895,7 @@ public partial class InteractionController : Node
                 break;
             case InteractableKind.Placeable when target.Action == InteractionAction.Open && target.Core is PlaceableObject p:
                 // The number given to OpenContainer is fixed here.
-                world.OpenContainer(p, player, 65535);
+                world.OpenContainer(p, player, ActionQueue.NewGroup);
                 break;
             case InteractableKind.Placeable when target.Action == InteractionAction.Close && target.Core is PlaceableObject p:
                 world.CloseContainer(p, player, false);

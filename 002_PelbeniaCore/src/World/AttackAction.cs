@@ -271,7 +271,7 @@ public sealed class AttackAction(ScheduledAttack attack) : CreatureAction
         creature.Actions.Remove(this);
         var retried = new AttackAction(bor)
         {
-            GroupRequest = GroupId >= 0 ? GroupId : 65535,
+            GroupRequest = GroupId >= 0 ? GroupId : ActionQueue.NewGroup,
             CopyAnimation = engaged ? EngagedAttackAnimation : CopyAnimation ?? Saved?.Int(3, 10000),
             Saved = Saved,
         };
@@ -395,7 +395,7 @@ public sealed class AttackAction(ScheduledAttack attack) : CreatureAction
         creature.Actions.Remove(this);
         var retried = new AttackAction(bor)
         {
-            GroupRequest = GroupId >= 0 ? GroupId : 65535,
+            GroupRequest = GroupId >= 0 ? GroupId : ActionQueue.NewGroup,
             CopyAnimation = CopyAnimation,
             Saved = Saved,
             _steppedBackFrom = creature.Position,

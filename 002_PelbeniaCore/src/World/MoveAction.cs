@@ -221,7 +221,7 @@ public sealed class MoveAction : CreatureAction
         var wait = FailedPlanWait(world.Random.Next(100));
         if (world.Trace)
             world.Log($"{creature}: path find failed, waiting {wait:0.00} s");
-        creature.Actions.AddFirst(new WaitAction(wait) { GroupRequest = GroupId >= 0 ? GroupId : 0xFFFE });
+        creature.Actions.AddFirst(new WaitAction(wait) { GroupRequest = GroupId >= 0 ? GroupId : ActionQueue.JoinLastGroup });
         if (_deadline != null)
         {
             if (world.Trace)

@@ -8,7 +8,7 @@ public abstract class ObjectAction
     public abstract bool Update(GameWorld world, GameObject self, float dt);
 
     /// <summary>The exclusive group this action requests at enqueue.</summary>
-    public int GroupRequest { get; init; } = 0xFFFF;
+    public int GroupRequest { get; init; } = ActionQueue.NewGroup;
 
     /// <summary>The exclusive group this action holds; set at enqueue.</summary>
     public int GroupId { get; internal set; } = -1;

@@ -66,9 +66,9 @@ namespace Pelbenia.Core.World
                 // Five actions are pushed in reverse: move to the point, move to the object, face
                 // it, wait, then retry the use.
                 creature.Actions.AddFirst(new UseObjectAction(_placeable) { GroupRequest = GroupId, Progress = Progress });
-                // The face and wait steps take group 65534, not the use's own group.
-                creature.Actions.AddFirst(new WaitAction(UseWait) { GroupRequest = 65534 });
-                creature.Actions.AddFirst(new FaceTowardAction(_placeable.Position, _placeable) { GroupRequest = 65534 });
+                // The face and wait steps take ActionQueue.JoinLastGroup, not the use's own group.
+                creature.Actions.AddFirst(new WaitAction(UseWait) { GroupRequest = ActionQueue.JoinLastGroup });
+                creature.Actions.AddFirst(new FaceTowardAction(_placeable.Position, _placeable) { GroupRequest = ActionQueue.JoinLastGroup });
                 creature.Actions.AddFirst(new MoveToObjectAction(_placeable, true, aim.Range) { GroupRequest = GroupId, UseProgress = Progress });
                 creature.Actions.AddFirst(new MoveAction(point, true, aim.Range, _placeable, null, null, false,
                     false) { GroupRequest = GroupId, UseProgress = Progress });
