@@ -84,7 +84,7 @@ public static class CharacterRules
         bool authored = false;
         // Only effect types 55 (bonus) and 56 (penalty) adjust skills; with none present the
         // per-side scan is skipped.
-        foreach (Effect e in creature.Effects) if (e.Type is 55 or 56) { authored = true; break; }
+        foreach (Effect e in creature.Effects) if (e.Type is EffectTypes.SkillIncrease or EffectTypes.SkillDecrease) { authored = true; break; }
         if (!authored) return 0;
 
         int anyRace = world.NumRaces;
@@ -139,7 +139,7 @@ public static class CharacterRules
             // -30 to +30.
             return Math.Min(total, MaxSkillEffect);
         }
-        return Side(55) - Side(56);
+        return Side(EffectTypes.SkillIncrease) - Side(EffectTypes.SkillDecrease);
     }
 
     public static bool HasSkill(GameWorld world, CreatureObject creature, Skill skill) =>
@@ -290,13 +290,13 @@ public static class CharacterRules
         for (int i = 0; i < effects.Count; i++)
         {
             Effect effect = effects[i];
-            if (effect.Type is not (48 or 49)) continue;
+            if (effect.Type is not (EffectTypes.ACIncrease or EffectTypes.ACDecrease)) continue;
             if (race < 0) race = world.NumRaces;
             // Only effects against any race with no further restriction in Ints[3] or Ints[4]
             // count for armor class.
             if (effect.Ints[2] != race || effect.Ints[3] != 0 || effect.Ints[4] != 0) continue;
             int group = effect.Ints[0], amount = effect.Ints[1];
-            bool untyped = effect.Type == 48;
+            bool untyped = effect.Type == EffectTypes.ACIncrease;
             // Group 0 sums freely, type 49 subtracting, and the sum is later capped at +10; other
             // groups keep only the largest bonus and largest penalty.
             if (group == 0) dodgeBonus += untyped ? amount : -amount;

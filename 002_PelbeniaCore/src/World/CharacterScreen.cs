@@ -42,8 +42,8 @@ public static class CharacterScreenRules
         // Effect type 48 raises the armour class and 49 lowers it.
         var bonus = 0;
         foreach (var effect in creature.Effects)
-            if (effect.Type == 48) bonus += effect.Ints[1];
-            else if (effect.Type == 49) bonus -= effect.Ints[1];
+            if (effect.Type == EffectTypes.ACIncrease) bonus += effect.Ints[1];
+            else if (effect.Type == EffectTypes.ACDecrease) bonus -= effect.Ints[1];
 
         return new StatText(CharacterRules.SheetDefense(world, creature).ToString(System.Globalization.CultureInfo.InvariantCulture), Sign(bonus));
     }

@@ -166,7 +166,7 @@ public sealed partial class CreatureObject : GameObject
             var mask = 0xFFFF;
             foreach (var effect in Effects)
             {
-                if (effect.Type != 23) continue;
+                if (effect.Type != EffectTypes.AiRestriction) continue;
                 mask &= effect.Ints[0];
             }
 

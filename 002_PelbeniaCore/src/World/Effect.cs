@@ -91,12 +91,12 @@ public sealed class Effect
         // decrease.
         return Type switch
         {
-            10 => Ints[0] >= 1,
-            11 => Ints[0] >= 1
+            EffectTypes.AttackIncrease => Ints[0] >= 1,
+            EffectTypes.AttackDecrease => Ints[0] >= 1
                 && !target.Plot
                 && !world.IsImmune(target, ImmunityTypes.AttackDecrease, null),
-            13 => true,
-            14 => !world.IsImmune(target, ImmunityTypes.DamageDecrease, null),
+            EffectTypes.DamageIncrease => true,
+            EffectTypes.DamageDecrease => !world.IsImmune(target, ImmunityTypes.DamageDecrease, null),
             _ => false
         };
     }

@@ -117,7 +117,7 @@ internal static class EffectForm
         // A temporary poison with a real expiry stores its applied and last-tick times in ints 1
         // through 4 as module-clock day/ms pairs; PoisonTime turns those pairs back into campaign
         // time on load.
-        if (effect.Type == 35 && world != null && ints.Length >= 5 // poison
+        if (effect.Type == EffectTypes.Poison && world != null && ints.Length >= 5 // poison
             && effect.DurationType == EffectDuration.Temporary && effect.ExpiresAt != 0)
         {
             // The clone keeps the live effect's ints unchanged while the saved form takes the

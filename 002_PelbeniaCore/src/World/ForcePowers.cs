@@ -84,7 +84,7 @@ public static class ForcePowers
     {
         if (!TslRules.Powers(world.Data)) return null;
         foreach (var effect in creature.Effects)
-            if (effect.Type == 110) // force body
+            if (effect.Type == EffectTypes.ForceBody) // force body
                 return effect.Ints[0] switch { 0 => 50, 1 => 40, 2 => 30, _ => 0 };
         return null;
     }

@@ -132,23 +132,23 @@ public sealed class HasteSlowEffect
         {
             // Slow pairs a movement speed of 50% with the defense penalty, dexterity, skill and
             // stealth parts; haste gets only speed and armour class.
-            Part(creature, effect, 29, SlowSpeedPercent);
-            var penalty = Part(effect, 49, 0, SlowPenalty);
+            Part(creature, effect, EffectTypes.MovementSpeedDecrease, SlowSpeedPercent);
+            var penalty = Part(effect, EffectTypes.ACDecrease, 0, SlowPenalty);
             penalty.Ints[2] = races;
             penalty.Ints[5] = ArmorClassInt5;
             world.ApplyCore(creature, penalty);
-            var dexterity = Part(effect, 11, 2, 0);
+            var dexterity = Part(effect, EffectTypes.AttackDecrease, 2, 0);
             dexterity.Ints[2] = races;
             world.ApplyCore(creature, dexterity);
-            var skill = Part(effect, 27, 2, 2);
+            var skill = Part(effect, EffectTypes.SavingThrowDecrease, 2, 2);
             skill.Ints[3] = races;
             world.ApplyCore(creature, skill);
-            Part(creature, effect, 59, 0);
+            Part(creature, effect, EffectTypes.Stealth, 0);
         }
         else
         {
-            Part(creature, effect, 28, HasteSpeedPercent);
-            var bonus = Part(effect, 48, 0, HasteArmorClass);
+            Part(creature, effect, EffectTypes.MovementSpeedIncrease, HasteSpeedPercent);
+            var bonus = Part(effect, EffectTypes.ACIncrease, 0, HasteArmorClass);
             bonus.Ints[2] = races;
             bonus.Ints[5] = ArmorClassInt5;
             world.ApplyCore(creature, bonus);
@@ -163,7 +163,7 @@ public sealed class HasteSlowEffect
     public static bool IsSlowStealth(Effect effect)
     {
         // Type 59 with first int 0 is the stealth part that slow's internal effect applies.
-        return effect.Type == 59 && effect.Ints[0] == 0;
+        return effect.Type == EffectTypes.Stealth && effect.Ints[0] == 0;
     }
 
     /// <summary>

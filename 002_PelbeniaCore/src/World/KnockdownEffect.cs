@@ -71,7 +71,7 @@ public sealed class KnockdownEffect
         // The round is held before the restriction and loop, so the creature does not act within
         // this round.
         GameWorld.Pause(creature.Round, creator, 0f, true);
-        var restriction = GameWorld.DerivedEffect(effect, 23, AiRestrictionMask, 0);
+        var restriction = GameWorld.DerivedEffect(effect, EffectTypes.AiRestriction, AiRestrictionMask, 0);
         // The restriction outlasts the knockdown by 1.5 s. Example: a 3 s knockdown gives a 4.5 s
         // restriction.
         restriction.Duration = effect.Duration + AiRestrictionExtraSeconds;

@@ -898,7 +898,7 @@ public static class LevelRules
         int bonus = ForceAbilityTerm(data, creature);
         // Fifty points are added only when the consular slot check passes and an effect of that
         // type is present.
-        int dream = GameWorld.HasConsularSlot(data, creature) && creature.Effects.Exists(static e => e.Type == 109) ? 50 : 0;
+        int dream = GameWorld.HasConsularSlot(data, creature) && creature.Effects.Exists(static e => e.Type == EffectTypes.DarkSideMastery) ? 50 : 0;
         if (IsMainCharacter(creature))
         {
             // A main character whose last class is not a Jedi class has no Force points, even if
@@ -960,7 +960,7 @@ public static class LevelRules
         int termY = ForceAbilityTerm(data, creature);
         int bonus = FlatForceBonus(data, creature);
         int dream = GameWorld.HasConsularSlot(data, creature)
-            && creature.Effects.Exists(static e => e.Type == 109) ? 50 : 0;
+            && creature.Effects.Exists(static e => e.Type == EffectTypes.DarkSideMastery) ? 50 : 0;
         int level = Level(data, creature);
         // The floor mirrors MaxForcePoints: the level alone in TSL, the level plus the dream bonus
         // in K1.

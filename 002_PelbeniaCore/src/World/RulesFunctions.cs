@@ -64,7 +64,7 @@ public static class RulesFunctions
         // The temporary ability effect and the two saving-throw effects.
         r.Register("EffectAbilityIncrease", c =>
         {
-            var effect = EffectSource(c, 36);
+            var effect = EffectSource(c, EffectTypes.AbilityIncrease);
             // An ability index outside 0..5 falls back to ability 0 instead of rejecting the
             // effect.
             effect.Ints[0] = c.GetInt(0) is >= 0 and <= 5 ? c.GetInt(0) : 0;
@@ -83,12 +83,12 @@ public static class RulesFunctions
             effect.Ints[3] = w.NumRaces;
             return EffectOf(effect);
         }
-        r.Register("EffectSavingThrowIncrease", c => Save(c, 26));
-        r.Register("EffectSavingThrowDecrease", c => Save(c, 27));
+        r.Register("EffectSavingThrowIncrease", c => Save(c, EffectTypes.SavingThrowIncrease));
+        r.Register("EffectSavingThrowDecrease", c => Save(c, EffectTypes.SavingThrowDecrease));
 
         r.Register("EffectSleep", c =>
         {
-            var effect = EffectSource(c, 8);
+            var effect = EffectSource(c, EffectTypes.SetState);
             effect.Ints[0] = 6; // Effect Sleep
             return EffectOf(effect);
         });
@@ -96,7 +96,7 @@ public static class RulesFunctions
         // EffectDisguise(<int Type>): effect type 62.
         r.Register("EffectDisguise", c =>
         {
-            var effect = EffectSource(c, 62);
+            var effect = EffectSource(c, EffectTypes.Disguise);
             effect.Ints[0] = c.GetInt(0);
             return EffectOf(effect);
         });

@@ -142,7 +142,7 @@ public static class TrapFunctions
                     : damage / 2;
                 // Effect type 30 carries the reflex-save visual in its first int and is applied at
                 // once.
-                var effect = new Effect(30) { Creator = context.Caller };
+                var effect = new Effect(EffectTypes.Visual) { Creator = context.Caller };
                 effect.Ints[0] = ReflexSaveVisual;
                 world.ApplyEffect(target, effect, EffectDuration.Instant, 0f, false);
             }

@@ -86,7 +86,7 @@ public static partial class WorldConsole
          {
              // With no KILLER the shared instant-effect helper applies the death from the leader.
              if (!c.Has(0))
-                 return Instant(c, 19, "kill");
+                 return Instant(c, EffectTypes.Death, "kill");
              var target = c.Object();
              // "module" is checked before resolving an object, so the word is never looked up as a
              // tag.
@@ -97,7 +97,7 @@ public static partial class WorldConsole
          });
         r.Member(ObjectKinds.Creature | ObjectKinds.Door | ObjectKinds.Placeable, "resurrect", "",
             "an instant EffectResurrection from the leader")
-         .Answers("`resurrect TAG`").Cites("effects.md").Runs(c => Instant(c, 4, "resurrect"));
+         .Answers("`resurrect TAG`").Cites("effects.md").Runs(c => Instant(c, EffectTypes.Resurrection, "resurrect"));
         r.Member(ObjectKinds.Creature, "feat", "ROW|-ROW",
             "grants a feat.2da row, or removes it with -ROW (e.g. 55/1/24 Jedi Defense for blaster deflection)")
          .Arg("ROW", "the feat.2da row; negative removes it")

@@ -133,7 +133,7 @@ public static partial class WorldConsole
                 if (!Effect.IsBeamRow(c.Int(0))) return c.Arg(0) + " isn't a beam row (2026-2029, 2037, 2038, 2049-2053, 2061, 2065, 2066)";
                 var from = c.Object();
                 var to = c.Object(1);
-                var e = new Effect(30) { Creator = from.Id };
+                var e = new Effect(EffectTypes.Visual) { Creator = from.Id };
                 e.Ints[0] = c.Int(0);
                 // The effect's fields are filled by index; the row goes in Ints[0], the source
                 // object in Objects[0] and the node in Ints[3], which defaults to 0.
@@ -153,7 +153,7 @@ public static partial class WorldConsole
     /// Both vfx members build their effect here, so the row is always argument 0 and the creator
     /// comes from the call.
     /// </summary>
-    private static Effect VisualEffect(ConsoleCall c) => new(30) { Creator = c.Creator, Ints = { [0] = c.Int(0) } };
+    private static Effect VisualEffect(ConsoleCall c) => new(EffectTypes.Visual) { Creator = c.Creator, Ints = { [0] = c.Int(0) } };
 
     private static string SetOpen(ConsoleCall c, bool open)
     {
