@@ -98,7 +98,7 @@ public static class ImmunityTypes
     public static bool IsCombatFeedback(int message)
     {
         // Holds 62 and 68 as well as the 125-146 block; 142 and 143 are not included.
-        return message is (>= 125 and <= 141) or (>= 144 and <= 146) or 223 or 227 or 228
+        return message is (>= 125 and <= 141) or (>= 144 and <= 146) or 223 or 227 or ForcePointsRegainedFeedback
             or DamageImmunityFeedback or 68;
     }
 

@@ -119,13 +119,13 @@ public static class SavingThrows
     /// against, if any.</summary>
     private static int? ImmunityFor(GameWorld world, CreatureObject saver, int saveType) => saveType switch
     {
-        10 => 1,
-        12 => 2,
-        5 => 3,
-        8 => 4,
-        14 => 5,
+        10 => ImmunityTypes.MindSpells,
+        12 => ImmunityTypes.Poison,
+        5 => ImmunityTypes.Disease,
+        8 => ImmunityTypes.Fear,
+        14 => ImmunityTypes.Trap,
         4 => saver.Spell is { } spell && world.Data.Get2DA("spells").GetInt(spell.Spell, "usertype")
-            is 1 or 2 ? 32 : null,
+            is 1 or 2 ? ImmunityTypes.Death : null,
         _ => null,
     };
 

@@ -85,8 +85,8 @@ public static class SneakAttacks
         // Immunity is only checked on the debilitated and unseen paths; flanking is never negated
         // by it.
         bool immune = path is SneakPath.Debilitated or SneakPath.Unseen
-            && (world.IsImmune(defender, 30, attacker)
-                || world.IsImmune(defender, 31, attacker));
+            && (world.IsImmune(defender, ImmunityTypes.SneakAttack, attacker)
+                || world.IsImmune(defender, ImmunityTypes.CriticalHit, attacker));
         bool sets = path != SneakPath.None && !immune;
         if (world.RuleHooked("SneakAttack"))
         {
