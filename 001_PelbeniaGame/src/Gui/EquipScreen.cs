@@ -524,9 +524,9 @@ namespace Pelbenia.Game.Gui
             }
             // a two handed or double weapon fills both hands, the empty off hand slot shows the
             // same weapon faded
-            if (!creature.Equipment.ContainsKey(5)
-                && creature.Equipment.TryGetValue(4, out var primary)
-                && (EquipRules.TwoHandedInRight(_world, creature, 4) || CombatRules.IsDouble(_world, CombatRules.Weapon(creature, false))))
+            if (!creature.Equipment.ContainsKey(InventorySlots.LeftWeapon)
+                && creature.Equipment.TryGetValue(InventorySlots.RightWeapon, out var primary)
+                && (EquipRules.TwoHandedInRight(_world, creature, InventorySlots.RightWeapon) || CombatRules.IsDouble(_world, CombatRules.Weapon(creature, false))))
             {
                 var label = _view.Find("LBL_INV_WEAP_L");
                 if (label != null)
@@ -536,9 +536,9 @@ namespace Pelbenia.Game.Gui
                 }
             }
             // the same for the second weapon set
-            if (!creature.Equipment.ContainsKey(19)
-                && creature.Equipment.TryGetValue(18, out var leftWeapon)
-                && EquipRules.TwoHandedInRight(_world, creature, 18))
+            if (!creature.Equipment.ContainsKey(InventorySlots.LeftWeapon2)
+                && creature.Equipment.TryGetValue(InventorySlots.RightWeapon2, out var leftWeapon)
+                && EquipRules.TwoHandedInRight(_world, creature, InventorySlots.RightWeapon2))
             {
                 var label = _view.Find("LBL_INV_WEAP_L2");
                 if (label != null)

@@ -319,7 +319,7 @@ public sealed partial class AreaLoader
         var weapons = new List<StaticModel>();
         // Equipment slot 4 hangs on "rhand" and slot 5 on "lhand". A slot with no shown item, no
         // model or no hook is skipped.
-        foreach (var (slot, hookName) in new[] { (4, "rhand"), (5, "lhand") })
+        foreach (var (slot, hookName) in new[] { (InventorySlots.RightWeapon, "rhand"), (InventorySlots.LeftWeapon, "lhand") })
         {
             if (KeptHands.Shown(core, slot) is not { } item) continue;
             var modelName = ItemRules.WeaponModel(_world, item);
@@ -368,7 +368,7 @@ public sealed partial class AreaLoader
     }
 
     private static (ItemObject?, ItemObject?) ShownHands(CreatureObject core) =>
-        (KeptHands.Shown(core, 4), KeptHands.Shown(core, 5));
+        (KeptHands.Shown(core, InventorySlots.RightWeapon), KeptHands.Shown(core, InventorySlots.LeftWeapon));
 
     /// <summary>Rebuilds a creature's head item and hand items in place. False when the creature's appearance
     /// has changed, so the body itself needs a rebuild.</summary>
@@ -458,7 +458,7 @@ public sealed partial class AreaLoader
     /// <summary>The model for the body a creature is dressed in.</summary>
     private MdlModel? BodyModel(CreatureObject core)
     {
-        (int BaseItem, int TextureVariation)? armor = core.Equipment.TryGetValue(1, out var piece)
+        (int BaseItem, int TextureVariation)? armor = core.Equipment.TryGetValue(InventorySlots.Body, out var piece)
             ? (piece.BaseItem, piece.TextureVariation) : null;
         var appearance = ObjectAppearance.ForCreature(_data, core.AppearanceType, core.TextureVariation, armor,
             core.DuplicatingHead, core.UseBackupHead);

@@ -276,7 +276,7 @@ public static class ObjectAppearance
     /// </summary>
     public static ObjectModel? ForCreature(GameData data, CreatureObject creature)
     {
-        (int BaseItem, int Variation)? armor = creature.Equipment.TryGetValue(1, out ItemObject? body)
+        (int BaseItem, int Variation)? armor = creature.Equipment.TryGetValue(InventorySlots.Body, out ItemObject? body)
             ? (body.BaseItem, body.TextureVariation)
             : null;
         return ForCreature(data, creature.AppearanceType, creature.TextureVariation, armor, creature.DuplicatingHead, creature.UseBackupHead);

@@ -120,7 +120,7 @@ public static class ActionBar
         => entry.Usable && RefusedAtUse(world, leader, entry, pad) == 0;
 
     /// <summary>The equipment slots whose items sit on a quick-use box.</summary>
-    public static readonly int[] EquippedSlots = [7, 8, 10];
+    public static readonly int[] EquippedSlots = [InventorySlots.LeftArm, InventorySlots.RightArm, InventorySlots.Belt];
 
     /// <summary>The usability flags of each ordinary box.</summary>
     private static readonly int[] BoxFlags = [0, 1, 4, 2];

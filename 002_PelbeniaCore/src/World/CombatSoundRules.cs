@@ -116,7 +116,7 @@ public static class CombatSoundRules
 
 			// Equipment slot 1 is read as the chest armour; an empty slot or an unset armortype
 			// gives leather, never null.
-			return creature.Equipment.GetValueOrDefault(1) is { } armor
+			return creature.Equipment.GetValueOrDefault(InventorySlots.Body) is { } armor
 				&& world.Data.Get2DA("baseitems").GetString(armor.BaseItem,
 					"armortype") is { } itemType
 				? itemType

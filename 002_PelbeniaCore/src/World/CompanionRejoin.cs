@@ -15,7 +15,7 @@ namespace Pelbenia.Core.World;
 public sealed class CompanionRejoin
 {
     /// <summary>The player's equipment slots plus the two further slots an NPC can equip.</summary>
-    private static readonly int[] GearSlots = [.. InventorySlots.Player, 18, 19];
+    private static readonly int[] GearSlots = [.. InventorySlots.Player, InventorySlots.RightWeapon2, InventorySlots.LeftWeapon2];
 
     /// <summary>The possessor id of an item that nobody holds.</summary>
     private const uint NoPossessor = 0x7F000000u;

@@ -57,7 +57,7 @@ public static class DoorSabering
         // A missing entry in equipment slot 4 comes back as null, and Sabers answers false for
         // null.
         return target is DoorObject door && !door.IsOpen && !door.Template.Static && door.Locked && !door.Plot
-            && Sabers(world, leader.Equipment.GetValueOrDefault(4));
+            && Sabers(world, leader.Equipment.GetValueOrDefault(InventorySlots.RightWeapon));
     }
 
     /// <summary>

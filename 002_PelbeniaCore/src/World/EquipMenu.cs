@@ -61,17 +61,17 @@ public static class EquipRules
     /// <summary>The slots the screen shows, in its order.</summary>
     public static readonly EquipSlot[] Slots =
     {
-        new(5, "WEAP_L", "weap_l", 31378, 31378),
-        new(4, "WEAP_R", "weap_r", 31379, 31379),
-        new(0, "HEAD", "head", 31375, 41810),
-        new(7, "ARM_L", "forearm_l", 31376, 41814),
-        new(8, "ARM_R", "forearm_r", 31377, 41814),
-        new(1, "BODY", "armor", 31380, 41813),
-        new(3, "HANDS", "hands", 31383, 41811),
-        new(9, "IMPLANT", "implant", 31388, 41811),
-        new(10, "BELT", "belt", 31382, 41812),
-        new(19, "WEAP_L2", "weap_l", 31378, 31378),
-        new(18, "WEAP_R2", "weap_r", 31379, 31379),
+        new(InventorySlots.LeftWeapon, "WEAP_L", "weap_l", 31378, 31378),
+        new(InventorySlots.RightWeapon, "WEAP_R", "weap_r", 31379, 31379),
+        new(InventorySlots.Head, "HEAD", "head", 31375, 41810),
+        new(InventorySlots.LeftArm, "ARM_L", "forearm_l", 31376, 41814),
+        new(InventorySlots.RightArm, "ARM_R", "forearm_r", 31377, 41814),
+        new(InventorySlots.Body, "BODY", "armor", 31380, 41813),
+        new(InventorySlots.Hands, "HANDS", "hands", 31383, 41811),
+        new(InventorySlots.Implant, "IMPLANT", "implant", 31388, 41811),
+        new(InventorySlots.Belt, "BELT", "belt", 31382, 41812),
+        new(InventorySlots.LeftWeapon2, "WEAP_L2", "weap_l", 31378, 31378),
+        new(InventorySlots.RightWeapon2, "WEAP_R2", "weap_r", 31379, 31379),
     };
 
     /// <summary>
@@ -87,11 +87,11 @@ public static class EquipRules
 
     /// <summary>The right-hand slot of the pair this slot is in, first or second.</summary>
     public static int RightOfPair(int slot)
-        => InventorySlots.IsSecondSet(slot) ? 18 : 4;
+        => InventorySlots.IsSecondSet(slot) ? InventorySlots.RightWeapon2 : InventorySlots.RightWeapon;
 
     /// <summary>The left-hand slot of the pair this slot is in, first or second.</summary>
     public static int LeftOfPair(int slot)
-        => InventorySlots.IsSecondSet(slot) ? 19 : 5;
+        => InventorySlots.IsSecondSet(slot) ? InventorySlots.LeftWeapon2 : InventorySlots.LeftWeapon;
 
     /// <summary>The appearance row's <c>equipslotslocked</c> mask. Outside TSL, or with a
     /// missing 2DA or cell: 0, locking nothing.</summary>
@@ -141,7 +141,7 @@ public static class EquipRules
     /// <summary>Whether a two-handed weapon's in <paramref name="rightSlot"/> -- the right of
     /// the hand pair, first or second -- and freezes the pair's left one.</summary>
     public static bool TwoHandedInRight(GameWorld world, CreatureObject creature,
-        int rightSlot = 4)
+        int rightSlot = InventorySlots.RightWeapon)
         => ItemRules.BaseColumn(world, creature.Equipment.GetValueOrDefault(rightSlot),
                "weaponsize") == 4;
 
@@ -203,11 +203,11 @@ public static class EquipRules
         ItemObject? heldInPair;
         // A two-handed candidate for a right hand ignores the left hand, since equipping it takes
         // the left item along.
-        if (slot == 4 || slot == 18)
+        if (slot == InventorySlots.RightWeapon || slot == InventorySlots.RightWeapon2)
             heldInPair = ItemRules.BaseColumn(world, item, "weaponsize") == 4
                 ? null
                 : creature.Equipment.GetValueOrDefault(LeftOfPair(slot));
-        else if (slot == 5 || slot == 19)
+        else if (slot == InventorySlots.LeftWeapon || slot == InventorySlots.LeftWeapon2)
             heldInPair = creature.Equipment.GetValueOrDefault(RightOfPair(slot));
         else
             return false;
@@ -231,9 +231,9 @@ public static class EquipRules
         if (SlotLocked(world, creature, slot))
             return SlotLockedStrRef;
         // Only body armor is gated, and only while in combat with combat state mode 1.
-        if (slot == 1 && creature.InCombat && creature.CombatStateMode == 1)
+        if (slot == InventorySlots.Body && creature.InCombat && creature.CombatStateMode == 1)
             return ArmorInCombatStrRef;
-        if ((slot == 5 || slot == 19)
+        if ((slot == InventorySlots.LeftWeapon || slot == InventorySlots.LeftWeapon2)
             && TwoHandedInRight(world, creature, RightOfPair(slot)))
             return TwoHandedStrRef;
         // Count 1 means the list holds only the dummy row.
@@ -250,7 +250,7 @@ public static class EquipRules
     {
         // The left hand's lock is tested here, for the right hand's row, since a two-handed weapon
         // would take the left hand over.
-        if (row.Item is not null && (slot == 4 || slot == 18)
+        if (row.Item is not null && (slot == InventorySlots.RightWeapon || slot == InventorySlots.RightWeapon2)
             && SlotLocked(world, creature, LeftOfPair(slot))
             && ItemRules.BaseColumn(world, row.Item, "weaponsize") == 4)
             return LeftHandUnavailableStrRef;
@@ -362,12 +362,12 @@ public static class EquipRules
                 {
                     // A left-hand change leaves right damage alone but blanks right to-hit, which
                     // the off hand can change.
-                    case 5:
+                    case InventorySlots.LeftWeapon:
                         left = dash;
                         leftHit = dash;
                         rightHit = dash;
                         break;
-                    case 4:
+                    case InventorySlots.RightWeapon:
                         rightDmg = dash;
                         rightHit = dash;
                         left = Dash(left);
@@ -375,8 +375,8 @@ public static class EquipRules
                         break;
                     // Changes to the second pair change none of these lines, so nothing is
                     // blanked.
-                    case 18:
-                    case 19:
+                    case InventorySlots.RightWeapon2:
+                    case InventorySlots.LeftWeapon2:
                         break;
                     // Any other slot, armor and the rest alike, can change defense and vitality as
                     // well as every attack line.

@@ -104,7 +104,7 @@ public static class Forms
     {
         // Slot 4 is taken as the weapon slot; an empty slot gives null, so an unarmed creature
         // never counts as wielding a lightsaber.
-        var weapon = creature.Equipment.GetValueOrDefault(4);
+        var weapon = creature.Equipment.GetValueOrDefault(InventorySlots.RightWeapon);
         return weapon != null && CombatRules.IsLightsaber(weapon);
     }
 

@@ -7,7 +7,7 @@ public static class InventorySlots
 {
     public static readonly int[] Player =
     [
-        0, 1, 3, 4, 5, 7, 8, 9, 10,
+        Head, Body, Hands, RightWeapon, LeftWeapon, LeftArm, RightArm, Implant, Belt,
     ];
     public const int Head = 0;
     public const int Body = 1;
@@ -38,15 +38,15 @@ public static class InventorySlots
     {
         return slot switch
         {
-            0 => "Head",
-            1 => "Body",
-            3 => "Hands",
-            4 => "Right weapon",
-            5 => "Left weapon",
-            7 => "Left arm",
-            8 => "Right arm",
-            9 => "Implant",
-            10 => "Belt",
+            Head => "Head",
+            Body => "Body",
+            Hands => "Hands",
+            RightWeapon => "Right weapon",
+            LeftWeapon => "Left weapon",
+            LeftArm => "Left arm",
+            RightArm => "Right arm",
+            Implant => "Implant",
+            Belt => "Belt",
             _ => $"Slot {slot}",
         };
     }

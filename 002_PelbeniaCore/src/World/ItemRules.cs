@@ -425,7 +425,7 @@ public static class ItemRules
                                          .Select(kv => kv.Key).ToList()) {
                 creature.Equipment.Remove(slot);
                 SlotChanged(world!, creature, slot, item, null);
-                if (slot == 1) BodyItemAppearance.Unequipped(world!, creature);    // party-inventory.md 10
+                if (slot == InventorySlots.Body) BodyItemAppearance.Unequipped(world!, creature);    // party-inventory.md 10
                 creature.RaiseEquipmentChanged();
             }
         } else InventoryOf(holder)?.Remove(item);
@@ -498,10 +498,10 @@ public static class ItemRules
         // removing an itemtype 44 item while sneaking ends stealth (party-inventory.md 12.5)
         if (removed is { } went && creature.StealthMode && went.BaseInt(world.Data, "itemtype") == 44)
             world.ToggleStealthActivity(creature);
-        if (slot is 4 or 5) {
+        if (slot is InventorySlots.RightWeapon or InventorySlots.LeftWeapon) {
             world.HandItemChanged(creature, removed, added, instant);
             world.RecordHandChange(creature, slot, removed, instant);
-        } else if (slot == 1)
+        } else if (slot == InventorySlots.Body)
             world.BodyRebuilt(creature);
     }
 
@@ -640,7 +640,7 @@ public static class ItemRules
             // CanEquipAtLoad may rewrite `slot`, so the body test and the equip below use the
             // resolved slot.
             if (!CanEquipAtLoad(world, creature, item, ref slot)) {
-                if (slot == 1) creature.NeedsDefaultClothes = true;
+                if (slot == InventorySlots.Body) creature.NeedsDefaultClothes = true;
                 // an item that may not stay equipped goes into the inventory (party-inventory.md 10)
                 AddUnequippedAtLoad(item, creature, instance);
                 continue;
@@ -654,7 +654,7 @@ public static class ItemRules
         }
         if (secondSetHand != null)
             foreach (var (set2, set2slot) in secondSetHand) RestoreSecondSetItem(world, creature, set2, set2slot, toInventory: true);
-        var body = creature.Equipment.GetValueOrDefault(1);
+        var body = creature.Equipment.GetValueOrDefault(InventorySlots.Body);
         // The body appearance is applied only when the save records no true appearance.
         if (body != null && ModuleSave.SavedTrueAppearance(template) is null) BodyItemAppearance.Equipped(world, creature, body, loading: true);    // party-inventory.md 10
         world.SyncEquippedItemEffects(creature, loading: true);          // the merged effects behind the loaded equipment
@@ -755,7 +755,7 @@ public static class ItemRules
     {
         if (InventorySlots.IsSecondSet(slot)) return ResolveWeaponSlot2(world, creature, item, ref slot);
         // Slots other than the hands return 1 and keep the slot as given.
-        return slot is 4 or 5 ? ResolveWeaponSlot(world, creature, item, ref slot) : 1;
+        return slot is InventorySlots.RightWeapon or InventorySlots.LeftWeapon ? ResolveWeaponSlot(world, creature, item, ref slot) : 1;
     }
 
     /// <summary>
@@ -765,7 +765,7 @@ public static class ItemRules
     /// </summary>
     public static int ResolveWeaponSlot(GameWorld world, CreatureObject creature,
                                         ItemObject item, ref int slot)
-        => ResolveWeaponSlot(world, creature, item, ref slot, 4, 5, 3);
+        => ResolveWeaponSlot(world, creature, item, ref slot, InventorySlots.RightWeapon, InventorySlots.LeftWeapon, 3);
 
     /// <summary>
     /// The second set resolves against slots 18 and 19 and returns 4 as its both-hands code; the
@@ -773,7 +773,7 @@ public static class ItemRules
     /// </summary>
     public static int ResolveWeaponSlot2(GameWorld world, CreatureObject creature,
                                          ItemObject item, ref int slot)
-        => ResolveWeaponSlot(world, creature, item, ref slot, 18, 19, 4);
+        => ResolveWeaponSlot(world, creature, item, ref slot, InventorySlots.RightWeapon2, InventorySlots.LeftWeapon2, 4);
 
     static int ResolveWeaponSlot(GameWorld world, CreatureObject creature,
                                  ItemObject item, ref int slot, int rightSlot, int leftSlot, int clearBoth)

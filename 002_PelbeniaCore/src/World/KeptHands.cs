@@ -37,8 +37,8 @@ public static class KeptHands
         // Slot 4 is the right hand and 5 the left; any other slot has no kept item.
         ItemObject kept = slot switch
         {
-            4 => creature.KeptRight,
-            5 => creature.KeptLeft,
+            InventorySlots.RightWeapon => creature.KeptRight,
+            InventorySlots.LeftWeapon => creature.KeptLeft,
             _ => null
         };
         return Held(creature, kept) ? kept : null;
@@ -59,7 +59,7 @@ public static class KeptHands
     {
         foreach (ScheduledAttack pending in creature.ScheduledAttacks)
         {
-            if (pending.Equip is { Unequip: false, Item: { Destroyed: false }, Slot: 4 or 5 })
+            if (pending.Equip is { Unequip: false, Item: { Destroyed: false }, Slot: InventorySlots.RightWeapon or InventorySlots.LeftWeapon })
             {
                 return true;
             }
@@ -70,7 +70,7 @@ public static class KeptHands
         bool play = true;
         foreach (ObjectAction action in creature.Actions)
         {
-            if (action is EquipItemAction { Item: { Destroyed: false }, Slot: 4 or 5 })
+            if (action is EquipItemAction { Item: { Destroyed: false }, Slot: InventorySlots.RightWeapon or InventorySlots.LeftWeapon })
             {
                 // In combat an equip anywhere in the queue still counts as pending.
                 if (play || creature.InCombat)

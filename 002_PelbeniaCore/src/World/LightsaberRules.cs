@@ -16,7 +16,7 @@ public static class LightsaberRules
     /// <summary>
     /// The two hand slots, in scan order.
     /// </summary>
-    public static readonly int[] HandSlots = [4, 5];
+    public static readonly int[] HandSlots = [InventorySlots.RightWeapon, InventorySlots.LeftWeapon];
 
     /// <summary>
     /// Length of the blade's power-up, in seconds.

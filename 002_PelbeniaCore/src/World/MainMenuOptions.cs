@@ -39,7 +39,7 @@ public static class MainMenuOptions
         int body = 0, texture = creature.TextureVariation;
         // Equipment slot 1 is read as the armor. Without armor, body stays 0 and the creature's
         // own texture variation is used.
-        if (creature.Equipment.TryGetValue(1, out var armor))
+        if (creature.Equipment.TryGetValue(InventorySlots.Body, out var armor))
         {
             // the armor's body variation letter, 'a' being 1 - 0 when there is none
             var bodyVariation = data.Get2DA("baseitems").GetString(armor.BaseItem, "bodyvar");

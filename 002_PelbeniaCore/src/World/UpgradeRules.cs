@@ -35,7 +35,7 @@ public sealed class UpgradeHold
     /// sets are enabled.
     /// </summary>
     public static (int RightHand, int LeftHand)[] WeaponSets(GameWorld world) =>
-        world.WeaponSetsEnabled ? [(4, 5), (18, 19)] : [(4, 5)];
+        world.WeaponSetsEnabled ? [(InventorySlots.RightWeapon, InventorySlots.LeftWeapon), (InventorySlots.RightWeapon2, InventorySlots.LeftWeapon2)] : [(InventorySlots.RightWeapon, InventorySlots.LeftWeapon)];
 
     /// <summary>
     /// Detaches the chosen item so it can be upgraded. Loose inventory items give up a single unit
@@ -118,7 +118,7 @@ public sealed class UpgradeHold
         return ToInventory(item);
     }
 
-    private static bool SecondSet(int slot) => slot is >= 18 and <= 19;
+    private static bool SecondSet(int slot) => slot is >= InventorySlots.RightWeapon2 and <= InventorySlots.LeftWeapon2;
 
     /// <summary>
     /// Maps the second weapon set onto the first set's hands: 18 becomes 4 and 19 becomes 5.

@@ -192,8 +192,8 @@ public static partial class WorldConsole
             $"{c} at {c.Position} hp {c.CurrentHitPoints}/{c.MaxHitPoints}" +
             (c.TemporaryHitPoints > 0 ? $" +{c.TemporaryHitPoints} temporary" : "") +
             $" motion {c.Motion} anim {c.Animation} commandable {c.Commandable} " +
-            $"inCombat {c.InCombat} weapon {DebugCommands.HandItem(c, 4)} left " +
-            $"{DebugCommands.HandItem(c, 5)}\n" +
+            $"inCombat {c.InCombat} weapon {DebugCommands.HandItem(c, InventorySlots.RightWeapon)} left " +
+            $"{DebugCommands.HandItem(c, InventorySlots.LeftWeapon)}\n" +
             $"  actions: {string.Join(", ", c.Actions.Select(a => a is AttackAction attack ? $"Attack({attack.Attack.Target})" : a.GetType().Name))}\n" +
             $"  scheduled: {string.Join(", ", c.ScheduledAttacks.Select(a => a.Cast is { } cast ? $"{(cast.Fake ? "Fake" : "")}Cast({cast.Spell} at {a.Target})" : a.Target.ToString()))}\n" +
             $"  force: {c.CurrentForcePoints}/{c.MaxForcePoints} FP, classes " +

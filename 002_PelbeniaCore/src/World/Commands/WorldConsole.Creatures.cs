@@ -628,7 +628,7 @@ public static partial class WorldConsole
              var melee = ranged ? null : WeaponChoice.EquipMostDamagingMelee(world, who, null, false);
              // Slot 4 is the right hand, read after the pick so the answer shows the hands as they
              // ended up.
-             var right = who.Equipment.GetValueOrDefault(4)?.Tag ?? "empty";
+             var right = who.Equipment.GetValueOrDefault(InventorySlots.RightWeapon)?.Tag ?? "empty";
              if (!ranged && melee == null)
                  return $"{who} picks nothing, right hand {right}";
              return $"{who} picks {(ranged ? "a ranged weapon" : melee!.Name)}, right hand {right}";
