@@ -17,7 +17,7 @@ public sealed class InGameMenuState
 	public HubPartyBrowser EquipHub { get; } = new();
 
 	// Which slot the Equip tab last edited — one for the whole pane, not per member.
-	private int _equipSlot = 5;
+	private int _equipSlot = EquipRules.BodySlotIndex;
 
 	/// <summary>Which EquipRules.Slots index is being edited.</summary>
 	public int EquipSlotIndex

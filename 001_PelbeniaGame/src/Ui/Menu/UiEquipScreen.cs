@@ -200,7 +200,7 @@ public partial class UiEquipScreen : Control, IUiMenuScreen
 
         // Losing the second set must not leave the focus on a slot that no longer draws.
         if (!sets && InventorySlots.IsSecondSet(Slot.Slot))
-            State.EquipSlotIndex = 5;
+            State.EquipSlotIndex = EquipRules.BodySlotIndex;
 
         // The layout only changes when the set count flips; repeated opens with the same setting
         // leave the nodes alone.
