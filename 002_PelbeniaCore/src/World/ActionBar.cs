@@ -288,7 +288,7 @@ public static class ActionBar
                 // An equipped item is usable unless its property 10 is marked unusable.
                 bool entryUsable = !equipped
                     || (world.IsTsl && type == 48)
-                    || item.Properties.Find(p => p.Property == 10) is not { Useable: false };
+                    || item.Properties.Find(p => p.Property == ItemPropertyRows.CastSpell) is not { Useable: false };
                 return new ActionBarEntry(item, label, entryUsable, 0) { PicksMember = picksMember };
         }
     }
@@ -311,7 +311,7 @@ public static class ActionBar
             ? equipped ? name + " (" + self + ")" : name
             : name + " (" + Capitalised(world.Data.Tlk.GetString(GroundStrRef)) + ")";
         bool usable = !equipped || type == 48
-            || item.Properties.Find(p => p.Property == 10) is not { Useable: false };
+            || item.Properties.Find(p => p.Property == ItemPropertyRows.CastSpell) is not { Useable: false };
         // Only box 1 entries (flag 1) are marked for the re-check that RefusedAtUse performs when
         // the action fires.
         return new ActionBarEntry(item, label, usable, 0)

@@ -92,7 +92,7 @@ public static class ForcePowerLists
             if (item is null || item.Destroyed || item.Properties.Count is 0) continue;
             ItemProperty property = item.Properties[0];
             int subtype = property.Subtype;
-            if (property.Property != 10 || subtype < 0 || subtype >= spells.RowCount
+            if (property.Property != ItemPropertyRows.CastSpell || subtype < 0 || subtype >= spells.RowCount
                 || ((spells.GetInt(subtype, "exclusion") ?? 0) & filter) is not 0) continue;
             if (spells.GetInt(subtype, column) is not { } value) continue;
             int priority = spells.GetInt(subtype, "forcepriority") ?? value;

@@ -227,7 +227,7 @@ public static class InventoryRules
             {
                 // Property 10 is the targeted-effect property. A medical item carrying it as not
                 // useable is refused before any race or limitation check.
-                if (item.Properties.Exists(p => p.Property == 10 && !p.Useable)) return false;
+                if (item.Properties.Exists(p => p.Property == ItemPropertyRows.CastSpell && !p.Useable)) return false;
                 // On TSL, race 5 is looked for when the item is a droid repair kit, and race 6 for
                 // every other medical type.
                 return world.IsTsl ? PartyHasMemberOfRace(world, type == DroidRepairItemType ? 5 : 6)
@@ -247,7 +247,7 @@ public static class InventoryRules
         var plot = item.Plot;
         // A non-plot item's effect must be marked useable; a plot item's need not be. Either way
         // the effect has to be installed.
-        var effect = item.Properties.Find(p => p.Property == 10 && (plot || p.Useable) && item.IsInstalled(p));
+        var effect = item.Properties.Find(p => p.Property == ItemPropertyRows.CastSpell && (plot || p.Useable) && item.IsInstalled(p));
         if (effect is null || (flags & OtherFlag) == 0) return false;
         // These droid and forearm types are only usable while worn.
         if (type is DroidUtilityItemType or DroidShieldItemType or ForearmBandsItemType

@@ -698,7 +698,7 @@ public static class ItemDescription
             int maxDex = BaseItems.GetInt(Item.BaseItem, "dexbonus") ?? -1;
             if (Data.IsTsl)
             {
-                int dexBonus = Installed(68).Sum(p => p.CostValue);
+                int dexBonus = Installed(ItemPropertyRows.DexBonusMax).Sum(p => p.CostValue);
                 // In TSL, a missing base limit (-1) is replaced by the bonus itself. Otherwise the
                 // bonus is added to the base limit. Adding to -1 can also land on -1, which hides
                 // the line.

@@ -390,7 +390,7 @@ public static class TalentRules
                 int spell = property.Subtype;
                 // Property 10 is a cast-spell power; equipped items need it usable, installed, a
                 // valid spell and the creature to have the spell as a talent.
-                if (property.Property != 10 || !property.Useable || !item.IsInstalled(property)
+                if (property.Property != ItemPropertyRows.CastSpell || !property.Useable || !item.IsInstalled(property)
                     || !SpellExists(world, spell) || !CreatureHasTalent(world, creature, new Talent(0, spell, NoObject, -1)))
                 {
                     continue;
@@ -427,7 +427,7 @@ public static class TalentRules
                 // Unlike the equipped pass, a carried power passes while it has charges even when
                 // not usable, and its category is checked even outside an area; the talent and
                 // exclusion checks are not applied here.
-                if (property.Property != 10 || (!property.Useable && item.Charges <= 0)
+                if (property.Property != ItemPropertyRows.CastSpell || (!property.Useable && item.Charges <= 0)
                     || !item.IsInstalled(property) || !SpellExists(world, spell) || !SpellCategoryMatches(world, category, spell))
                 {
                     continue;
@@ -452,7 +452,7 @@ public static class TalentRules
     {
         foreach (ItemProperty property in item.Properties)
         {
-            if (property.Property == 10)
+            if (property.Property == ItemPropertyRows.CastSpell)
             {
                 return true;
             }

@@ -232,7 +232,7 @@ public static partial class WorldConsole
                 // With no leader the kit count is 0 and no repository is read; otherwise kits add
                 // stack sizes, so one stack of 3 counts as 3.
                 var kits = leader == null ? 0 : world.RepositoryOf(leader)
-                    .Where(item => !item.Destroyed && item.Properties.Any(p => p.Property == 46))
+                    .Where(item => !item.Destroyed && item.Properties.Any(p => p.Property == ItemPropertyRows.Trap))
                     .Sum(item => item.StackSize);
                 string Line(TriggerObject trap) =>
                     $"{trap.Tag} id={trap.Id:X} type={trap.TrapType} at={trap.Position} detect={trap.DetectDC} disarm={trap.DisarmDC} shown={trap.TrapShown} hostile={trap.TrapHostileToPlayer} flagged={trap.Flagged} party={trap.SetByPlayerParty}";
