@@ -407,7 +407,7 @@ public static class ItemSpells
             caster.Equipment.TryGetValue(slot, out var worn)
             && worn is { Destroyed: false } && ItemSpells.ItemType(world, worn) == ItemSpells.TslArmLauncherItemType;
         // Only slots 7 and 8 are checked for the launcher.
-        return Launcher(7) || Launcher(8);
+        return Launcher(InventorySlots.LeftArm) || Launcher(InventorySlots.RightArm);
     }
 
     /// <summary>

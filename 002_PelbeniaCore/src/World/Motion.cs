@@ -443,8 +443,8 @@ public sealed class WeaponMotionClips
         object? model,
         Func<string, bool> modelHas)
     {
-        ItemObject? right = KeptHands.Shown(creature, 4);
-        ItemObject? left = KeptHands.Shown(creature, 5);
+        ItemObject? right = KeptHands.Shown(creature, InventorySlots.RightWeapon);
+        ItemObject? left = KeptHands.Shown(creature, InventorySlots.LeftWeapon);
         bool rightPowered = right is not null && right.Powered;
         bool leftPowered = left is not null && left.Powered;
 
