@@ -183,12 +183,12 @@ public static class ForcePowerLists
     public static bool TslKeeps(GameWorld world, CreatureObject creature, int spell, bool beast) => spell switch
     {
         MindTrick => !beast,
-        200 => !beast && !world.ConfusionActive(spell),
+        GameWorld.ConfusionSpell => !beast && !world.ConfusionActive(spell),
         BeastTrick => beast,
-        184 => beast && !world.ConfusionActive(spell),
+        GameWorld.BeastConfusionSpell => beast && !world.ConfusionActive(spell),
         >= 144 and <= 149 => creature.GoodEvil <= 40,
         >= 167 and <= 172 => creature.GoodEvil >= 60,
-        269 => !world.ConfusionActive(spell),
+        GameWorld.DroidConfusionSpell => !world.ConfusionActive(spell),
         _ => true
     };
 
@@ -273,8 +273,8 @@ public static class ForcePowerLists
         // hashed only then.
         if (TslRules.Powers(world.Data) || TslRules.ForceEconomy(world.Data))
         {
-            hash.Add(world.ConfusionActive(200));
-            hash.Add(world.ConfusionActive(184));
+            hash.Add(world.ConfusionActive(GameWorld.ConfusionSpell));
+            hash.Add(world.ConfusionActive(GameWorld.BeastConfusionSpell));
             if (target is CreatureObject targetCreature)
             {
                 hash.Add(targetCreature.Race);

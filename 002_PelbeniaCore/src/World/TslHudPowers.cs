@@ -60,7 +60,7 @@ public static class TslHudPowers
         // offered instead.
         if (leader.HasFeat(DroidConfusionFeat) && world.Globals.GetNumber(DroidConfusionGlobal) == 0)
         {
-            return FeatEntry(world, DroidConfusionFeat, 269) with { KeepsCombatMode = true };
+            return FeatEntry(world, DroidConfusionFeat, GameWorld.DroidConfusionSpell) with { KeepsCombatMode = true };
         }
 
         if (leader.HasFeat(DroidTrickFeat))
@@ -148,5 +148,5 @@ public static class TslHudPowers
     }
 
     /// <summary>The global that hides the Droid Confusion entry while it is non-zero.</summary>
-    public static readonly string DroidConfusionGlobal = GameWorld.ConfusionGlobal(269);
+    public static readonly string DroidConfusionGlobal = GameWorld.ConfusionGlobal(GameWorld.DroidConfusionSpell);
 }
