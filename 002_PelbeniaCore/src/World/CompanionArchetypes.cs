@@ -600,7 +600,7 @@ public sealed class CompanionArchetypes(GameWorld world)
     {
         GameData data = world.Data;
         var grants = CharacterCreation.ClassFeatsThrough(data, classes)
-            .Where(f => (f >= 212 && f <= 219) || !CharacterCreation.IsExcludedForTag(data, tag, f)).ToHashSet();
+            .Where(f => (f >= FeatIds.UnarmedSpecialist1 && f <= FeatIds.UnarmedSpecialist8) || !CharacterCreation.IsExcludedForTag(data, tag, f)).ToHashSet();
         if (classes.Count > 0)
             grants.UnionWith(CharacterCreation.CompanionFeatsThrough(data, tag, classes[^1].Class, totalLevel));
         return grants;

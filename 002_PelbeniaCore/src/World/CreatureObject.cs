@@ -894,7 +894,7 @@ public sealed partial class CreatureObject : GameObject
     public bool MinOneHP { get; set; }
     public bool StealthMode { get; internal set; }
 
-    public bool HasStealthRun => HasFeat(197);
+    public bool HasStealthRun => HasFeat(FeatIds.StealthRun);
     public bool StealthMovement => StealthMode && !HasStealthRun;
 
     public bool StealthQuiet { get; internal set; }
