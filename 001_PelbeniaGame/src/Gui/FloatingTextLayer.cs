@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Pelbenia.Core.Formats.Gui;
 using Pelbenia.Core.Game;
+using Pelbenia.Core.Ui;
 using Pelbenia.Core.World;
 using Pelbenia.Game.Ui;
 using Godot;
@@ -97,7 +98,7 @@ public partial class FloatingTextLayer : Control
         FloatingTextKind.Miss => (_gui.Data.Tlk.GetString(MissStrRef), new Color(1f, 1f, 1f), 1.5f),
         FloatingTextKind.Experience => ($"{_gui.Data.Tlk.GetString(XpStrRef)} {value}", new Color(0.95f, 0f, 0.85f), 3f),
         FloatingTextKind.Level =>
-            ($"{_gui.Data.Tlk.GetString(32154u)} {value}", new Color(0.98f, 0.45f, 0f), 3f),
+            ($"{_gui.Data.Tlk.GetString(CommonStrRefs.Level)} {value}", new Color(0.98f, 0.45f, 0f), 3f),
         FloatingTextKind.SneakAttack => (_gui.Data.Tlk.GetString(1391u), new Color(1f, 1f, 1f), 1.5f),
         _ => (_gui.Data.Tlk.GetString(42403u), new Color(1f, 1f, 1f), 1.5f),
     };

@@ -528,7 +528,7 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
                     Disabled = creation.SelectedRow == null,
                 }, () => RequestRow(creation.Selected, true));
             if (HelpPrompt() is { } helpPrompt) Prompt(helpPrompt.Prompt, helpPrompt.Action);
-            Prompt(new(_gui!.String(1582), PadButton.East, null, InputContexts.PCGUI, "ESC"), () => Back(true));
+            Prompt(new(_gui!.String(CommonStrRefs.Close), PadButton.East, null, InputContexts.PCGUI, "ESC"), () => Back(true));
         }
         view.SetPrompts(_prompts);
     }
@@ -1011,7 +1011,7 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
         Upgrade.Session is { } session && slot >= 0 && slot < session.Slots.Length
             ? (_world!.DisplayText(session.SlotName(slot)), "") : ("", "");
     string IUpgradeModel.ItemName(ItemObject? item) => ItemName(item);
-    string IUpgradeModel.EquippedText => $"({_gui!.String(32346)})";
+    string IUpgradeModel.EquippedText => $"({_gui!.String(CommonStrRefs.Equipped)})";
     bool IUpgradeModel.SessionEquipped => Upgrade.Session?.Owner != null;
     string IUpgradeModel.ListDescription() => Upgrade.Description;
     string IUpgradeModel.SessionDescription()
@@ -1073,8 +1073,8 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
     string IUpgradeModel.CancelLabel => _cancelLabel;
     string IUpgradeModel.AssembleLabel => _assembleLabel;
     string IUpgradeModel.UpgradeItemLabel => _upgradeItemLabel;
-    string IUpgradeModel.CloseLabel => _gui!.String(1582);
-    (string, bool) IUpgradeModel.ActHint() => (_gui!.String(236), Upgrade.SelectedSlot >= 0);
+    string IUpgradeModel.CloseLabel => _gui!.String(CommonStrRefs.Close);
+    (string, bool) IUpgradeModel.ActHint() => (_gui!.String(CommonStrRefs.Select), Upgrade.SelectedSlot >= 0);
 
     // The preview's hook model suffix for the item's type: types 36 to 38 share "31", two type/base item pairs take an
     // "a" variant, and the tall preview swaps "39" for "41".

@@ -192,7 +192,7 @@ public partial class MainMenu : Node, IOriginalPadHost
         _pelbeniaView.Fill(_gui!, _guiName, true, Pelbenia.Core.Updates.PelbeniaVersion.Banner);
         if (_pelbeniaGlyphs is not null)
             _pelbeniaView.Glyphs = _pelbeniaGlyphs;
-        _pelbeniaView.SetPrompts([new Prompt(_gui.String(236), PadButton.South, null, InputContexts.PCGUI, "RETURN", MouseInput.Left)]);
+        _pelbeniaView.SetPrompts([new Prompt(_gui.String(CommonStrRefs.Select), PadButton.South, null, InputContexts.PCGUI, "RETURN", MouseInput.Left)]);
         _pelbeniaView.EntryPressed += OnPelbeniaEntry;
     }
 

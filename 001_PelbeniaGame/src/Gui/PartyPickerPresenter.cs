@@ -1,4 +1,5 @@
 using Pelbenia.Core.Formats.Gui;
+using Pelbenia.Core.Ui;
 using Pelbenia.Core.World;
 using Pelbenia.Game.Rendering;
 using Pelbenia.Game.Ui.Components;
@@ -160,7 +161,7 @@ internal sealed class PartyPickerPresenter
         string cls = npc.LastClass >= 0 ? AbilityText.ClassName(world.Data, npc.LastClass) : "";
         // String reference 32154 supplies the level abbreviation; with no last class the line ends
         // in a space.
-        return $"{gui.String(32154)} {npc.Level} {cls}";
+        return $"{gui.String(CommonStrRefs.Level)} {npc.Level} {cls}";
     }
 
     /// <summary>One-line summary for the proof hook's party_selection probe.</summary>

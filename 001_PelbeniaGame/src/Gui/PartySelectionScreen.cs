@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Pelbenia.Core.Formats.Gui;
 using Pelbenia.Core.Input;
+using Pelbenia.Core.Ui;
 using Pelbenia.Game.Gui.Prompts;
 using Pelbenia.Game.Ui;
 using Pelbenia.Game.Ui.Components;
@@ -538,7 +539,7 @@ public partial class PartySelectionScreen : Node, IModalPrompt, IModalPadPrompt,
         if (npc.Portrait is { } p)
             portrait = npc.GoodEvil < 50 && _gui!.Texture(p + "3e") != null
                 ? p + "3e" : p + "3"; // the evil portrait where one is drawn
-        return (npc.Name, _gui!.String(32154) + " " + npc.Level + " " + className, portrait);
+        return (npc.Name, _gui!.String(CommonStrRefs.Level) + " " + npc.Level + " " + className, portrait);
     }
 
     private void Refresh()

@@ -64,7 +64,7 @@ public partial class SkillInfoPopup : Node, IModalPrompt, IModalPadPrompt, IOrig
         var bodySize = new Vector2(PelbeniaWidth, entries.Count == 0 ? 0f : shown * PelbeniaRowHeight + (shown - 1) * PelbeniaRowGap);
         // The OK label comes from the original view's button text when it has any, otherwise from
         // string 1580.
-        string label = _view?.Find("BTN_OK")?.Text is { Length: > 0 } text ? text : _gui.String(1580);
+        string label = _view?.Find("BTN_OK")?.Text is { Length: > 0 } text ? text : _gui.String(CommonStrRefs.Ok);
         var buttons = new List<UiDialogBox.ButtonSpec> {
             new(label, new Prompt(label, PadButton.South, null, InputContexts.PCGUI, "RETURN", null), false, null)
         };

@@ -159,7 +159,7 @@ public partial class StatusSummaryWindow : Node, IModalPrompt, IModalPadPrompt
         // The button takes the original layout's OK label when it has one, and falls back to the
         // game string otherwise.
         string button = _view?.Find("BTN_OK")?.Text is { Length: > 0 } label ? label
-            : _gui.String(1580);
+            : _gui.String(CommonStrRefs.Ok);
         var buttons = new List<UiDialogBox.ButtonSpec>
         {
             new(button, new(button, PadButton.South, null, InputContexts.PCGUI, "RETURN"))

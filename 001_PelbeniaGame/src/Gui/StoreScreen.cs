@@ -71,9 +71,9 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
         var prc = _world!.Data.Install.Game == GameKind.TSL;
         _creditsLabel = prc ? _gui!.String(5766) : Text("LBL_CREDITS", _creditsLabel);
         _amountLabel = prc ? _gui!.String(48550) : Text("LBL_STOCK", _amountLabel);
-        _closeLabel = prc ? _gui!.String(1582) : Text("BTN_Cancel", _closeLabel);
+        _closeLabel = prc ? _gui!.String(CommonStrRefs.Close) : Text("BTN_Cancel", _closeLabel);
         _onHandLabel = prc ? _gui!.String(49136) : null;
-        _equippedText = _gui!.String(32346);
+        _equippedText = _gui!.String(CommonStrRefs.Equipped);
         var filters = new string[StoreRules.FilterStrRefs.Length];
         for (var i = 0; i < filters.Length; i++)
             filters[i] = PelbeniaStrings.Get(_world.Data.Install.Game, StoreRules.FilterStrRefs[i], (s) => _gui!.String((int)s));
@@ -157,7 +157,7 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
         {
             var row = session.Rows[i];
             // Rows with an empty name show string 363 in place of the name.
-            var name = row.Name.Length > 0 ? _world!.DisplayText(row.Name) : _gui!.String(363);
+            var name = row.Name.Length > 0 ? _world!.DisplayText(row.Name) : _gui!.String(CommonStrRefs.None);
             // Trailing space is trimmed so the equipped marker sits right after the name.
             if (session.EquippedSlot(i) >= 0) name = name.TrimEnd() + " (" + _equippedText + ")";
             _rowData.Add(new UiItemRowData(_gui!.ItemIcon(ItemRules.Icon(_world!, row) ?? "inone"),
@@ -618,7 +618,7 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
         for (var i = 0; i < session.Rows.Count; i++)
         {
             var item = session.Rows[i];
-            rows.Add(new GuiRow(item.Name.Length > 0 ? _world!.DisplayText(item.Name) : _gui!.String(363),
+            rows.Add(new GuiRow(item.Name.Length > 0 ? _world!.DisplayText(item.Name) : _gui!.String(CommonStrRefs.None),
                 _gui!.Texture(ItemRules.Icon(_world!, item) ?? "inone"), Selected: i == session.Selected, Data: item));
         }
         list.SetRows(rows, keepScroll);

@@ -762,8 +762,8 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
     /// equipped text after it when it is equipped.</summary>
     private string RowName(UpgradeSource row)
     {
-        var name = row.Item.Name.Length > 0 ? row.Item.Name : _gui.String(363);
-        return row.Equipped ? name + " (" + _gui.String(32346) + ")" : name;
+        var name = row.Item.Name.Length > 0 ? row.Item.Name : _gui.String(CommonStrRefs.None);
+        return row.Equipped ? name + " (" + _gui.String(CommonStrRefs.Equipped) + ")" : name;
     }
 
     /// <summary>Rebuilds the item list's rows from the logic.</summary>
@@ -1171,7 +1171,7 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
     }
 
     /// <summary>A crystal choice's name; strref 363 for an empty choice.</summary>
-    private string ChoiceName(CrystalChoice choice) => choice.Item?.Name ?? _gui.String(363);
+    private string ChoiceName(CrystalChoice choice) => choice.Item?.Name ?? _gui.String(CommonStrRefs.None);
 
     /// <summary>Builds the panel's crystal list from the logic's choices.</summary>
     private void ShowChoices(bool keepScroll)
@@ -1199,7 +1199,7 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
     private void ChoiceSelected()
     {
         ShowChoices(keepScroll: true);
-        ShowDescription(_world.UpgradeScreen.ChoiceDescription(_gui.String(32172)));
+        ShowDescription(_world.UpgradeScreen.ChoiceDescription(_gui.String(CommonStrRefs.NoDescription)));
     }
 
     /// <summary>A crystal row's press: the logic picks, and the slots come back.</summary>
@@ -1390,7 +1390,7 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
     }
 
     /// <summary>An item's name, or strref 363 when it has none.</summary>
-    private string ChoiceName(ItemObject? item) => item is { Name.Length: > 0 } ? item.Name : _gui.String(363);
+    private string ChoiceName(ItemObject? item) => item is { Name.Length: > 0 } ? item.Name : _gui.String(CommonStrRefs.None);
 
     string IUpgradeModel.LogTag => "upgrade";
 
@@ -1475,9 +1475,9 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
     }
 
     string IUpgradeModel.ItemName(ItemObject item) => ChoiceName(item);
-    string IUpgradeModel.EquippedText => "(" + _gui.String(32346) + ")";
+    string IUpgradeModel.EquippedText => "(" + _gui.String(CommonStrRefs.Equipped) + ")";
     bool IUpgradeModel.SessionEquipped => _world.UpgradeScreen.Session?.Owner is not null;
-    string IUpgradeModel.ListDescription() => _world.UpgradeScreen.ChoiceDescription(_gui.String(32172));
+    string IUpgradeModel.ListDescription() => _world.UpgradeScreen.ChoiceDescription(_gui.String(CommonStrRefs.NoDescription));
 
     string IUpgradeModel.SessionDescription()
     {
@@ -1559,7 +1559,7 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
 
     string IUpgradeModel.UpgradesKey(ItemObject item) => item.Upgrades.ToString(CultureInfo.InvariantCulture);
 
-    string IUpgradeModel.OkLabel => _gui.String(1580);
+    string IUpgradeModel.OkLabel => _gui.String(CommonStrRefs.Ok);
     string IUpgradeModel.CancelLabel => _cancelLabel;
     string IUpgradeModel.AssembleLabel => _assembleLabel;
     string IUpgradeModel.UpgradeItemLabel => _upgradeItemLabel;
@@ -1571,7 +1571,7 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
         var session = state.Session;
         if (session is null) return ("", false);
         var slot = state.SelectedSlot >= 0 ? session.Slots[state.SelectedSlot] : null;
-        return (session.IsLightsaber ? _gui.String(236) : _gui.String(slot?.Item is not null ? RemoveStrRef : AddStrRef),
+        return (session.IsLightsaber ? _gui.String(CommonStrRefs.Select) : _gui.String(slot?.Item is not null ? RemoveStrRef : AddStrRef),
             slot is not null && (session.IsLightsaber || slot.Item is not null || session.Count(slot) > 0));
     }
 

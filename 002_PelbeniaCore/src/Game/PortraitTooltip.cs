@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Runtime.CompilerServices;
+using Pelbenia.Core.Ui;
 using Pelbenia.Core.World;
 
 namespace Pelbenia.Core.Game;
@@ -46,10 +47,10 @@ public static class PortraitTooltip
     {
         // Invariant culture keeps the numbers free of locale digit grouping.
         var inv = CultureInfo.InvariantCulture;
-        string s = string.Create(inv, $"{v.FirstName} {v.LastName}\n{tlk(1061)}: {v.Vitality}/{v.MaxVitality}\n");
+        string s = string.Create(inv, $"{v.FirstName} {v.LastName}\n{tlk(CommonStrRefs.Vitality)}: {v.Vitality}/{v.MaxVitality}\n");
         // Checks the maximum, so a character at 0 of 10 Force still shows the row.
         if (v.MaxForce != 0)
             s += string.Create(inv, $"{tlk(ForceStrRef)}: {v.Force}/{v.MaxForce}\n");
-        return s + string.Create(inv, $"{tlk(32154)}: {v.Level}\n{tlk(XpNeededStrRef)}: {v.XpNeeded}");
+        return s + string.Create(inv, $"{tlk(CommonStrRefs.Level)}: {v.Level}\n{tlk(XpNeededStrRef)}: {v.XpNeeded}");
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Pelbenia.Core.Formats.Gff;
 using Pelbenia.Core.Game;
+using Pelbenia.Core.Ui;
 
 namespace Pelbenia.Core.World;
 
@@ -262,9 +263,9 @@ public static class EquipRules
     /// <summary>One row's label the way the screen shows it: the empty label for the dummy row,
     /// the item's own name, and for the worn item its name marked as worn.</summary>
     public static string RowName(EquipRow row, Func<int, string> strings)
-        => row.Item is null ? strings(363)
+        => row.Item is null ? strings(CommonStrRefs.None)
             : row.State != EquipRowState.Equipped ? ItemName(row.Item)
-            : $"{ItemName(row.Item)} ({strings(32346)})";
+            : $"{ItemName(row.Item)} ({strings(CommonStrRefs.Equipped)})";
 
     /// <summary>The name a row shows: the item's name, else its tag.</summary>
     public static string ItemName(ItemObject item)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Pelbenia.Core.Game;
+using Pelbenia.Core.Ui;
 
 namespace Pelbenia.Core.World;
 
@@ -153,7 +154,7 @@ public static class InventoryRules
     {
         // An item with no name shows its tag, so a row is never blank.
         var name = string.IsNullOrEmpty(row.Item.Name) ? row.Item.Tag : row.Item.Name;
-        return row.Equipped ? name + " (" + strings(32346) + ")" : name;
+        return row.Equipped ? name + " (" + strings(CommonStrRefs.Equipped) + ")" : name;
     }
 
     public static bool Accepts(GameWorld world, CreatureObject creature, ItemObject item, InventoryFilter filter) =>

@@ -63,7 +63,7 @@ public static class ItemDescription
     /// </summary>
     public static string Text(GameData data, ItemObject item)
         => StatBlock(data, item) + (item.Description.Length > 0
-            ? item.Description : data.Tlk.GetString(32172));
+            ? item.Description : data.Tlk.GetString(CommonStrRefs.NoDescription));
 
     /// <summary>
     /// An item's description as a display element (see <see cref="GameWorld.DisplayText"/>).
@@ -423,7 +423,7 @@ public static class ItemDescription
         /// <summary>The damage line: the damage flags' types, the dice and the bonus types.</summary>
         public void Damage()
         {
-            _text.Append(S(31385)).Append(": ");
+            _text.Append(S(CommonStrRefs.Damage)).Append(": ");
 
             int flags = Base("damageflags");
             // A weapon whose damage flags are 0 is treated as having only the 0x8 type.

@@ -1,6 +1,7 @@
 using Pelbenia.Core.Formats.Gff;
 using Pelbenia.Core.Game;
 using Pelbenia.Core.Resources;
+using Pelbenia.Core.Ui;
 
 namespace Pelbenia.Core.World;
 
@@ -308,7 +309,7 @@ public static class UpgradeRules
             // same value, instead of going through the generic property name lookup.
             if (p.Property == EnhancementProperty)
             {
-                lines.Add($"{S(AttackStrRef)} +{p.CostValue}, {S(31385)} +{p.CostValue}");
+                lines.Add($"{S(AttackStrRef)} +{p.CostValue}, {S(CommonStrRefs.Damage)} +{p.CostValue}");
                 continue;
             }
             string name = ItemDescription.PropertyName(data, p);

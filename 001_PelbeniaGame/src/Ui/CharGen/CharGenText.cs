@@ -13,7 +13,7 @@ internal static class CharGenText
     [
         new Pelbenia.Core.Localization.GameStrRef(209, "Attributes"),
         new Pelbenia.Core.Localization.GameStrRef(233, "Skills"),
-        new Pelbenia.Core.Localization.GameStrRef(232, "Feats"),
+        new Pelbenia.Core.Localization.GameStrRef(CommonStrRefs.Feats, "Feats"),
         new Pelbenia.Core.Localization.GameStrRef(1072, "Powers"),
         new Pelbenia.Core.Localization.GameStrRef(1073, "Accept")
     ];

@@ -148,7 +148,7 @@ public sealed class PelbeniaCharGen
         string back = Text("classsel", "BTN_BACK", GameStrings.Get(GameWords.Cancel));
         // A highlighted class below zero, meaning none, is clamped to 0, so accepting always
         // selects a class.
-        SetPrompts((new Prompt(_context.String(236), PadButton.South, null, InputContexts.PCGUI, "RETURN", null), () => ClassSelected?.Invoke(Math.Max(0, _session.HighlightedClass))), (new Prompt(back, PadButton.East, null, InputContexts.PCGUI, "ESC", null), () => ClassCancelled?.Invoke()));
+        SetPrompts((new Prompt(_context.String(CommonStrRefs.Select), PadButton.South, null, InputContexts.PCGUI, "RETURN", null), () => ClassSelected?.Invoke(Math.Max(0, _session.HighlightedClass))), (new Prompt(back, PadButton.East, null, InputContexts.PCGUI, "ESC", null), () => ClassCancelled?.Invoke()));
         _classes.Open();
     }
 
@@ -170,7 +170,7 @@ public sealed class PelbeniaCharGen
             string gender = _context.String(character.Gender == 0 ? 646 : 647);
             SetHeader(CharGenText.GenderClass(gender, _context.ClassName(character.ClassId)));
         }
-        string accept = _context.String(236);
+        string accept = _context.String(CommonStrRefs.Select);
         if (_session.Panel == CharGenPanel.QuickOrCustom)
         {
             SetPrompts((new Prompt(accept, PadButton.South, null, InputContexts.PCGUI, "RETURN", null), () => _main!.HandleNav(UiNavCommand.Accept)),

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Pelbenia.Core.Localization;
+using Pelbenia.Core.Ui;
 using Pelbenia.Core.World;
 using Pelbenia.Game.Gui;
 using Pelbenia.Game.Gui.CharGen;
@@ -113,8 +114,8 @@ public partial class UiCharGenMainScreen : Control
         _will.Label = Text("maincg", "LBL_WILL", GameStrings.Get(GameWords.Will));
         // Vitality and defense read the game string table by number, with no layout label to fall
         // back on.
-        _vitality.Label = context.String(1061);
-        _defense.Label = context.String(1059);
+        _vitality.Label = context.String(CommonStrRefs.Vitality);
+        _defense.Label = context.String(CommonStrRefs.Defense);
 
         // BTN_STEPNAME1..n text tags, falling back to a localized "Step n".
         _quickNames = StepNames("quickpnl", CharGenSession.QuickSteps.Length, Text);

@@ -174,10 +174,10 @@ public sealed partial class UiLevelUpWindow : Node, IUiStepHost {
 		UiStatTable? stats = _overview.GetNodeOrNull<UiStatTable>("Stats");
 		// The rows, keyed by their node paths.
 		foreach ((string node, string label) in new[] {
-			("Level", Tag("LBL_LEVEL", GameStrings.Get(new(32154, "Level")))),
+			("Level", Tag("LBL_LEVEL", GameStrings.Get(new(CommonStrRefs.Level, "Level")))),
 			("Class", Tag("LBL_CLASS", GameStrings.Get(new(38692, "Class")))),
-			("Vitality", _gui.String(1061)),
-			("Defense", _gui.String(1059)),
+			("Vitality", _gui.String(CommonStrRefs.Vitality)),
+			("Defense", _gui.String(CommonStrRefs.Defense)),
 			("Fortitude", Tag("LBL_FORTITUDE", GameStrings.Get(GameWords.Fortitude))),
 			("Reflex", Tag("LBL_REFLEX", GameStrings.Get(GameWords.Reflex))),
 			("Will", Tag("LBL_WILL", GameStrings.Get(GameWords.Will))),

@@ -192,7 +192,7 @@ public partial class UiStepScreen : Control
         SkillStep => Label("skchrgen", "SUB_TITLE_LBL", GameStrings.Get(new GameStrRef(233, "Skills"))),
         FeatStep f => f.GroupCaption is { } group ? group
             : f.BonusMode ? _host.Gui.String(1316)
-            : Label("ftchrgen", "SUB_TITLE_LBL", GameStrings.Get(new GameStrRef(232, "Feats"))),
+            : Label("ftchrgen", "SUB_TITLE_LBL", GameStrings.Get(new GameStrRef(CommonStrRefs.Feats, "Feats"))),
         _ => Label("pwrlvlup", "SUB_TITLE_LBL", GameStrings.Get(new GameStrRef(1072, "Powers"))),
     };
 

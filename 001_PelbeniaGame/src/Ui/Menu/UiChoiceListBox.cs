@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Pelbenia.Core.Ui;
 using Pelbenia.Game.Gui;
 using Pelbenia.Game.Gui.Prompts;
 using Pelbenia.Game.Ui.Components;
@@ -60,8 +61,8 @@ namespace Pelbenia.Game.Ui.Menu
             // keys and pad have somewhere to start.
             _list.FocusedIndex = current >= 0 ? current : 0;
             _box.Glyphs = glyphs;
-            var accept_ = _look.AcceptLabel ?? gui.String(236);
-            var cancel = _look.CancelLabel ?? gui.String(1581);
+            var accept_ = _look.AcceptLabel ?? gui.String(CommonStrRefs.Select);
+            var cancel = _look.CancelLabel ?? gui.String(CommonStrRefs.Cancel);
             _box.Open(title, _look.Note ?? "", null,
                 [
                     new UiDialogBox.ButtonSpec(accept_, new Pelbenia.Core.Input.Prompt(

@@ -187,7 +187,7 @@ public partial class UiEquipScreen : Control, IUiMenuScreen
         if (GetNodeOrNull<UiText>("Slots/AttackLabel") is { } attack)
             attack.Text = _gui.String(AttackModifierStrRef);
         if (GetNodeOrNull<UiText>("Slots/DamageLabel") is { } damage)
-            damage.Text = _gui.String(31385);   // "Attack / Damage"
+            damage.Text = _gui.String(CommonStrRefs.Damage);   // "Attack / Damage"
         if (_def is not null)
             _def.Caption = _gui.String(DefStrRef);
         if (_swap is not null)
@@ -725,14 +725,14 @@ public partial class UiEquipScreen : Control, IUiMenuScreen
         // list at all.
         _rows = EquipRules.Rows(_world, creature, Slot.Slot, _world.Data.Options.Game.HideUnequippable);
         _rowData.Clear();
-        string equipped = "(" + _gui.String(32346) + ")";  // Equipped
+        string equipped = "(" + _gui.String(CommonStrRefs.Equipped) + ")";  // Equipped
         foreach (var row in _rows)
         {
             // A row without an item is the row that empties the slot, shown with the "none" icon
             // and string 363.
             if (row.Item is not { } item)
             {
-                _rowData.Add(new UiItemRowData(_gui.Texture("inone"), _gui.String(363), "",
+                _rowData.Add(new UiItemRowData(_gui.Texture("inone"), _gui.String(CommonStrRefs.None), "",
                     UiItemRowState.Rest));
                 continue;
             }
@@ -758,14 +758,14 @@ public partial class UiEquipScreen : Control, IUiMenuScreen
             _description.Notice = "";
             // Null means no pick at all and clears the title; a row with no item is the empty-slot
             // choice and is titled "<None>".
-            _description.Title = row == null ? "" : _gui.String(363);  // "<None>"
+            _description.Title = row == null ? "" : _gui.String(CommonStrRefs.None);  // "<None>"
             _description.Text = "";
             return;
         }
         _description.Notice = refusal is { } textRef ? _gui.String(textRef) : "";
         _description.Title = _world.DisplayText(EquipRules.ItemName(item));
         string text = EquipRules.Description(_world, row);
-        _description.Text = text.Length > 0 ? text : _gui.String(32172);  // No Information
+        _description.Text = text.Length > 0 ? text : _gui.String(CommonStrRefs.NoDescription);  // No Information
     }
 
     // The defense and both hands' damage and to-hit, previewing any pending change.

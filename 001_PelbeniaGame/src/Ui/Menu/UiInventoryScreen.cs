@@ -344,7 +344,7 @@ public partial class UiInventoryScreen : Control, IUiMenuScreen
     {
         _rowData.Clear();
         // The equipped tag is built once per rebuild and shared by every equipped row.
-        var equipped = "(" + _gui.String(32346) + ")";
+        var equipped = "(" + _gui.String(CommonStrRefs.Equipped) + ")";
 
         foreach (var row in _rows)
             _rowData.Add(new UiItemRowData(
@@ -419,7 +419,7 @@ public partial class UiInventoryScreen : Control, IUiMenuScreen
         // means hidden, and PromptActs and PromptPressed compare against this index.
         _markIndex = Shown is not null && InventoryScreenState.AnyNew(_world, Shown) ? _prompts.Count : -1;
         if (_markIndex >= 0) _prompts.Add(MarkAllSeenPrompt);
-        _prompts.Add(new Prompt(_gui.String(1582), PadButton.Select, "GUI", InputContexts.PCGUI, null));
+        _prompts.Add(new Prompt(_gui.String(CommonStrRefs.Close), PadButton.Select, "GUI", InputContexts.PCGUI, null));
         _menu.Shell.Prompts?.SetPrompts(_prompts);
 
         // The party footer's swap prompt.

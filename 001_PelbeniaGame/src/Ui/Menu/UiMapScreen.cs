@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Pelbenia.Core.Game;
 using Pelbenia.Core.Input;
+using Pelbenia.Core.Ui;
 using Pelbenia.Core.World;
 using Pelbenia.Game.Gui;
 using Pelbenia.Game.Ui.Components;
@@ -359,7 +360,7 @@ public partial class UiMapScreen : Control, IUiMenuScreen
         _prompts.Clear();
         // The map-note prompt is disabled while no notes are shown.
         _prompts.Add(new Prompt(_gui.String(MapNoteStrRef), PadButton.North, null, InputContexts.PCGUI, null, MouseInput.Left) { Disabled = _shown.Count == 0 });
-        _prompts.Add(new Prompt(_gui.String(1582), PadButton.Start, "GUI", InputContexts.PCGUI, null));
+        _prompts.Add(new Prompt(_gui.String(CommonStrRefs.Close), PadButton.Start, "GUI", InputContexts.PCGUI, null));
         _menu.Shell.Prompts?.SetPrompts(_prompts);
     }
 }

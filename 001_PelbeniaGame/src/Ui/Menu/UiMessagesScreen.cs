@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Pelbenia.Core.Game;
 using Pelbenia.Core.Input;
+using Pelbenia.Core.Ui;
 using Pelbenia.Core.World;
 using Pelbenia.Game.Gui;
 using Pelbenia.Game.Ui.Components;
@@ -90,7 +91,7 @@ public partial class UiMessagesScreen : Control, IUiMenuScreen
         menu.Shell.Footer?.Party?.SetSwapPrompt(PelbeniaMenu.SwapPrompt, menu.Glyphs);
 
         _prompts.Clear();
-        _prompts.Add(new Prompt(_gui!.String(1582), PadButton.Start, "GUI", InputContexts.PCGUI));
+        _prompts.Add(new Prompt(_gui!.String(CommonStrRefs.Close), PadButton.Start, "GUI", InputContexts.PCGUI));
         menu.Shell.Prompts?.SetPrompts(_prompts);
 
         // Fill must run before ShowView, so the lists already hold rows when the chosen one is

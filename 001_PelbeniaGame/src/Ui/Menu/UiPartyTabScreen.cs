@@ -5,6 +5,7 @@ using Pelbenia.Core.Formats.Gui;
 using Pelbenia.Core.Game;
 using Pelbenia.Core.Input;
 using Pelbenia.Core.Localization;
+using Pelbenia.Core.Ui;
 using Pelbenia.Core.World;
 using Pelbenia.Game.Gui;
 using Pelbenia.Game.Ui.Components;
@@ -245,7 +246,7 @@ public partial class UiPartyTabScreen : Control, IUiMenuScreen
         _prompts.Clear();
         _prompts.Add(new Prompt(_gui!.String(s.AcceptStrRef), PadButton.South, null, InputContexts.PCGUI, "RETURN")
             { Disabled = locked || s.AcceptLooksDisabled });
-        _prompts.Add(new Prompt(_gui!.String(1582), PadButton.Start, "GUI", InputContexts.PCGUI, null));
+        _prompts.Add(new Prompt(_gui!.String(CommonStrRefs.Close), PadButton.Start, "GUI", InputContexts.PCGUI, null));
         _menu.Shell.Prompts?.SetPrompts(_prompts);
     }
 

@@ -146,7 +146,7 @@ public partial class UiSaveLoadScreen : Control, ISaveLoadView
         _split = session.Split;
         _actLabel = _gui.String(save ? 1587 : 1589);
         _deleteLabel = Label("BTN_DELETE", GameStrings.Get(new GameStrRef(1560, "Delete")));
-        _backLabel = Label("BTN_BACK", _gui.String(1581));
+        _backLabel = Label("BTN_BACK", _gui.String(CommonStrRefs.Cancel));
         _switchLabel = TlkOr(SwitchCharactersStrRef, SwitchCharactersText);
 
         // The order here is the bar's prompt order. PressHint maps a pressed prompt index back
@@ -677,8 +677,8 @@ public partial class UiSaveLoadScreen : Control, ISaveLoadView
             // screen.
             root.MoveChild(_box, -1);
             _box.Glyphs = screen._host?.Glyphs;
-            var ok = gui.String(1580);
-            var cancel = gui.String(1581);
+            var ok = gui.String(CommonStrRefs.Ok);
+            var cancel = gui.String(CommonStrRefs.Cancel);
 
             // The layout's title text, or a localized prompt.
             var prompt = gui.Layout("savename")?.Find("LBL_TITLE")?.Text is { } text && gui.Text(text) is { Length: > 0 } found

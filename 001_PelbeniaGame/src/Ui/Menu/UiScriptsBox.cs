@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Pelbenia.Core.Game;
 using Pelbenia.Core.Input;
+using Pelbenia.Core.Ui;
 using Pelbenia.Core.World;
 using Pelbenia.Game.Gui;
 using Pelbenia.Game.Ui.Components;
@@ -62,7 +63,7 @@ internal sealed class UiScriptsBox : IModalPrompt, IModalPadPrompt, IModalTextPr
         _description.Size = new Vector2(Width, descHeight);
         _box.Glyphs = glyphs;
         var ok = _gui.String(236);       // "OK"
-        var cancel = _gui.String(1581);  // "Cancel"
+        var cancel = _gui.String(CommonStrRefs.Cancel);  // "Cancel"
         // The 1 passed next to the buttons is presumably the default button, so Cancel rather than
         // OK.
         _box.Open(title, "", null,
