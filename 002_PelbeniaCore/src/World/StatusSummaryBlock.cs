@@ -362,22 +362,22 @@ public sealed class StatusSummaryBlock
             // The amount is widened to long before negation, so int.MinValue prints its magnitude
             // instead of overflowing.
             summary = Credits >= 0 ? $"{Credits}" : $"{-(long)Credits}";
-            var text = Token(tlk(Credits >= 0 ? 42437 : 42627), summary);
-            rows.Add(new StatusSummaryRow(1, net ? tlk(47933) + text : text));
+            var text = Token(tlk(Credits >= 0 ? StatusSummaryStrings.CreditsReceived : StatusSummaryStrings.CreditsLost), summary);
+            rows.Add(new StatusSummaryRow(1, net ? tlk(StatusSummaryStrings.NetChange) + text : text));
             lines.Add(1);
         }
 
         if (PlotXp != 0)
         {
             summary = $"{PlotXp}";
-            rows.Add(new StatusSummaryRow(2, Token(tlk(42438), summary)));
+            rows.Add(new StatusSummaryRow(2, Token(tlk(StatusSummaryStrings.XpReceived), summary)));
             lines.Add(2);
         }
 
         if (StealthXp != 0)
         {
             summary = $"{StealthXp}";
-            rows.Add(new StatusSummaryRow(3, Token(tlk(42439), summary)));
+            rows.Add(new StatusSummaryRow(3, Token(tlk(StatusSummaryStrings.StealthXpReceived), summary)));
             lines.Add(3);
         }
 
@@ -396,7 +396,7 @@ public sealed class StatusSummaryBlock
         }
 
         if (LightTotal != 0 && DarkTotal != 0 && LightTotal != DarkTotal)
-            rows.Add(new StatusSummaryRow(6, tlk(LightTotal > DarkTotal ? 47935 : 47934), LightTotal > DarkTotal));
+            rows.Add(new StatusSummaryRow(6, tlk(LightTotal > DarkTotal ? StatusSummaryStrings.NetLightShift : StatusSummaryStrings.NetDarkShift), LightTotal > DarkTotal));
 
         // In TSL the received row depends on the names being present; in K1 it depends on the
         // ItemReceived flag.
@@ -406,7 +406,7 @@ public sealed class StatusSummaryBlock
             if (text is { Length: > 0 })
             {
                 summary = text;
-                rows.Add(new StatusSummaryRow(7, Token(tlk(42442), text).TrimEnd('\n'), false,
+                rows.Add(new StatusSummaryRow(7, Token(tlk(StatusSummaryStrings.ItemsReceived), text).TrimEnd('\n'), false,
                     CondenseReceived(SplitNames(text))));
                 lines.Add(7);
             }
@@ -431,7 +431,7 @@ public sealed class StatusSummaryBlock
                 if (text is { Length: > 0 })
                 {
                     summary = text;
-                    rows.Add(new StatusSummaryRow(kind, Token(tlk(kind == 9 ? 48607 : 48608), text)));
+                    rows.Add(new StatusSummaryRow(kind, Token(tlk(kind == 9 ? StatusSummaryStrings.InfluenceGained : StatusSummaryStrings.InfluenceLost), text)));
                     lines.Add(kind);
                 }
             }

@@ -17,8 +17,7 @@ public static class StatusSummaryStrings
     ];
 
     /// <summary>
-    /// String-table references; the same numbers appear as literals in
-    /// StatusSummaryBlock.TakeSummary, so a change must be made in both places.
+    /// String-table references, read by StatusSummaryBlock.TakeSummary.
     /// </summary>
     public const int CreditsReceived = 42437;
     public const int CreditsLost = 42627;
