@@ -259,7 +259,7 @@ public partial class Main : Node3D
         /// <summary>The game-over box, whose answer returns to the main menu.</summary>
         public void ShowPartyKilled(GameWorld world)
         {
-            string text = _main._data.Tlk.GetString(42351);
+            string text = _main._data.Tlk.GetString(GameWorld.PartyKilledStrRef);
             ConsoleLog.Print($"party killed: {text}");
             GuiControlNode.PlaySound(2);
             // Any answer leads back to the main menu.

@@ -174,16 +174,16 @@ public sealed class AbilitiesTabScreen : MenuScreen
         foreach (var tag in StatBox) if (_view.Find(tag) is { } box) box.Visible = view != AbilitiesView.Feats;
         if (view == AbilitiesView.Skills)
         {
-            SetText(_view, "LBL_SKILLRANK", _gui.String(1579));
-            SetText(_view, "LBL_BONUS", _gui.String(32129));
-            SetText(_view, "LBL_TOTAL", _gui.String(41904));
+            SetText(_view, "LBL_SKILLRANK", _gui.String(AbilitiesTabRules.SkillRankStrRef));
+            SetText(_view, "LBL_BONUS", _gui.String(AbilitiesTabRules.BonusStrRef));
+            SetText(_view, "LBL_TOTAL", _gui.String(AbilitiesTabRules.TotalRankStrRef));
         }
         else if (view == AbilitiesView.Powers)
         {
             // Powers keep the skill bonus label; ShowChainInfo replaces it with the cost label
             // once a power is highlighted.
-            SetText(_view, "LBL_SKILLRANK", _gui.String(37655));
-            SetText(_view, "LBL_TOTAL", _gui.String(41905));
+            SetText(_view, "LBL_SKILLRANK", _gui.String(AbilitiesTabRules.BaseCostStrRef));
+            SetText(_view, "LBL_TOTAL", _gui.String(AbilitiesTabRules.CostPerUseStrRef));
         }
 
         // Cleared first so a switch never leaves the previous page's text; each branch below fills

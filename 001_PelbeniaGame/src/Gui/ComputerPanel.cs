@@ -152,7 +152,7 @@ public partial class ComputerPanel : Control
         _pelbeniaView.SetReturnText(_gui.Data.Install.Game == Core.Game.GameKind.TSL
             && _return?.Text is { Length: > 0 } tslBack
             ? tslBack
-            : _gui.String(48226));
+            : _gui.String(ComputerDialogue.ReturnStrRef));
 
         Resized += Arrange;
     }

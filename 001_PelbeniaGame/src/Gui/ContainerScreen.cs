@@ -783,7 +783,7 @@ public partial class ContainerScreen : Node, IModalPrompt, IModalPadPrompt, IOri
             // empty text shows only in Give mode.
             _listPane.Visible = rows > 0;
             _emptyArea.Visible = rows == 0;
-            _emptyText.Text = session.Mode == ContainerMode.Give ? _gui.String( 394 ) : "";
+            _emptyText.Text = session.Mode == ContainerMode.Give ? _gui.String(ContainerRules.EmptyTitleStrRef) : "";
 
             string title = session.Container.Name.Length > 0
                 ? _world.DisplayText( session.Container.Name )

@@ -467,7 +467,7 @@ namespace Pelbenia.Game.Gui
             if (back != null)
                 back.Text = _gui.String(selecting ? 1581 : 1582);
 
-            MenuScreen.SetText(_view, "LBL_SELECTTITLE", selecting ? _gui.String(38154) : "");
+            MenuScreen.SetText(_view, "LBL_SELECTTITLE", selecting ? _gui.String(EquipRules.SelectTitleStrRef) : "");
 
             // the picker list scrolls with the mouse wheel and its rows take clicks only while a
             // slot is open

@@ -798,7 +798,7 @@ public partial class Hud : Node, IHudPadSource
         // (OpenMessageBoxDialog)
         if (!_world.CanPlaceMine)
         {
-            _menu?.Confirm?.Show(_world.Data.Tlk.GetString(47861));
+            _menu?.Confirm?.Show(_world.Data.Tlk.GetString(GameWorld.MineCapStrRef));
 
             return;
         }

@@ -293,8 +293,8 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
     string TabLabel(ItemStationTabs tab) => tab switch
     {
         ItemStationTabs.Upgrade => _upgradeItemLabel,
-        ItemStationTabs.Create => _gui!.String(48379),
-        _ => _gui!.String(115426),
+        ItemStationTabs.Create => _gui!.String(ItemCreationRules.CreateItemStrRef),
+        _ => _gui!.String(ItemCreationRules.BreakdownItemStrRef),
     };
 
     /// <summary>The upgrade panel is open on the Upgrade tab.</summary>

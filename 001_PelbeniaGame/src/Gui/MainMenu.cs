@@ -334,7 +334,7 @@ public partial class MainMenu : Node, IOriginalPadHost
             _pelbeniaView.Visible = false;
         _nav.Reset();
         // −1 means no row is preselected.
-        _moviesBox.Open(_pelbeniaRoot, _pelbeniaGlyphs, _gui.String(1583), labels, -1,
+        _moviesBox.Open(_pelbeniaRoot, _pelbeniaGlyphs, _gui.String(MovieMenuList.TitleStrRef), labels, -1,
             index =>
             {
                 // The list is read fresh on each choice and the index is range-checked, since the
@@ -347,7 +347,7 @@ public partial class MainMenu : Node, IOriginalPadHost
             {
                 Note = _moviesCount,
                 AcceptLabel = MoviesPlayLabel,
-                CancelLabel = _gui.String(1582),
+                CancelLabel = _gui.String(MovieMenuList.CloseStrRef),
                 StayOpen = true,
                 Covered = () => actions.Covered,
                 Width = 720f,

@@ -479,7 +479,7 @@ public partial class PartySelectionScreen : Node, IModalPrompt, IModalPadPrompt,
             return;
         }
         GuiControlNode.PlaySound(15);
-        _confirm!.Show(_gui!.String(42405), false);
+        _confirm!.Show(_gui!.String(PartySelection.CannotCancelStrRef), false);
     }
 
     /// <summary>

@@ -69,16 +69,16 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
         // An empty or missing .gui label keeps the current default text.
         string Text(string tag, string fallback) { var s = _view?.Find(tag)?.Text; return string.IsNullOrEmpty(s) ? fallback : s; }
         var prc = _world!.Data.Install.Game == GameKind.TSL;
-        _creditsLabel = prc ? _gui!.String(5766) : Text("LBL_CREDITS", _creditsLabel);
-        _amountLabel = prc ? _gui!.String(48550) : Text("LBL_STOCK", _amountLabel);
+        _creditsLabel = prc ? _gui!.String(StoreRules.CreditsStrRef) : Text("LBL_CREDITS", _creditsLabel);
+        _amountLabel = prc ? _gui!.String(StoreRules.InStockStrRef) : Text("LBL_STOCK", _amountLabel);
         _closeLabel = prc ? _gui!.String(CommonStrRefs.Close) : Text("BTN_Cancel", _closeLabel);
-        _onHandLabel = prc ? _gui!.String(49136) : null;
+        _onHandLabel = prc ? _gui!.String(StoreRules.InInventoryStrRef) : null;
         _equippedText = _gui!.String(CommonStrRefs.Equipped);
         var filters = new string[StoreRules.FilterStrRefs.Length];
         for (var i = 0; i < filters.Length; i++)
             filters[i] = PelbeniaStrings.Get(_world.Data.Install.Game, StoreRules.FilterStrRefs[i], (s) => _gui!.String((int)s));
         view.Filter.SetSegments(filters);
-        view.Filter.Caption = prc ? _gui!.String(48548) : "";
+        view.Filter.Caption = prc ? _gui!.String(StoreRules.FilterCaptionStrRef) : "";
         view.Filter.SetPrompts(new Prompt("", PadButton.DpadLeft, Context: InputContexts.PCGUI, Key: "LEFT"),
             new Prompt("", PadButton.DpadRight, Context: InputContexts.PCGUI, Key: "RIGHT"));
         view.Filter.ViewPressed += FilterPressed;
@@ -93,7 +93,7 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
         // it back on close or when the node is freed.
         _themeUnder = UiStyle.Theme;
         UiStyle.Use(UiThemes.Variant(_themeUnder, "store.json"));
-        view.Modes.SetSegments(new[] { _gui!.String(32132), _gui!.String(32130) });
+        view.Modes.SetSegments(new[] { _gui!.String(StoreRules.BuyStrRef), _gui!.String(StoreRules.SellStrRef) });
         view.Modes.SetHidden(1, !session.CanSwitch);
         // The large negative scroll returns the description to its top, whatever its length.
         view.Description.ScrollBy(-1e6f);               // each item's description shows its first line

@@ -1003,7 +1003,7 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
         else
         {
             SetText("LBL_SLOTNAME", _gui.String(slot.Def.NameStrRef));
-            SetText("LBL_UPGRADES", _gui.String(42026)); // "Uses:"
+            SetText("LBL_UPGRADES", _gui.String(UpgradeRules.UpgradesStrRef)); // "Uses:"
             SetText("LBL_UPGRADE_COUNT", _session.Count(slot).ToString());
             SetText("LBL_PROPERTY", _session.SlotText(slot));
         }
@@ -1141,7 +1141,7 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
         ConsoleLog.Print($"upgrade: slot {slot} {toggle}, Upgrades 0x{session.Item.Upgrades:x}");
         if (toggle == UpgradeToggle.ConfirmFeat)
         {
-            var text = _gui.String(42489);
+            var text = _gui.String(UpgradeRules.FeatWarningStrRef);
             ConsoleLog.Print($"upgrade: message \"{text}\"");
             // With no dialog the feat question counts as answered yes.
             if (_confirm is null) session.ConfirmFeat(true);
@@ -1471,7 +1471,7 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
         var source = session.Slots[index];
         // a lightsaber slot's title is its chosen crystal's name, and it has no uses line
         var title = session.IsLightsaber ? source.Item?.Name ?? _gui.String(source.Def.NameStrRef) : _gui.String(source.Def.NameStrRef);
-        return (title, session.IsLightsaber ? "" : $"{_gui.String(42026)} {session.Count(source)}"); // "Uses:"
+        return (title, session.IsLightsaber ? "" : $"{_gui.String(UpgradeRules.UpgradesStrRef)} {session.Count(source)}"); // "Uses:"
     }
 
     string IUpgradeModel.ItemName(ItemObject item) => ChoiceName(item);
@@ -1523,7 +1523,7 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
         ConsoleLog.Print($"upgrade: slot {slot} {toggle}, Upgrades 0x{session.Item.Upgrades:x}");
         if (toggle == UpgradeToggle.ConfirmFeat)
         {
-            var text = _gui.String(42489);
+            var text = _gui.String(UpgradeRules.FeatWarningStrRef);
             ConsoleLog.Print($"upgrade: message \"{text}\"");
             if (_confirm is null) session.ConfirmFeat(true);
             else _confirm.Show(text, true, yes =>

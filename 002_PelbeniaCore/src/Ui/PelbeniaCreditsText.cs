@@ -15,7 +15,7 @@ public static class PelbeniaCreditsText
     /// 47918 is a game string reference; "Credits" is the fallback text if it can't be looked up.
     /// </summary>
     public static string ButtonText => Pelbenia.Core.Localization.GameStrings.Get(
-        new Pelbenia.Core.Localization.GameStrRef(47918, "Credits"));
+        new Pelbenia.Core.Localization.GameStrRef(Movies.MovieMenuList.CreditsStrRef, "Credits"));
     public static string Description  => Pelbenia.Core.Localization.Strings.T("options.credits.description");
     /// <summary>
     /// Gap lines add empty strings, which turn into blank lines in the plain text.

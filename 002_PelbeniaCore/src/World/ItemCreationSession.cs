@@ -244,7 +244,7 @@ public sealed class ItemCreationSession
             return count is { } n ? n.ToString(CultureInfo.InvariantCulture) : "";
         }
         // An infinite item shows a fixed string instead of its stack size.
-        return row.Item.Infinite ? strings(41951)
+        return row.Item.Infinite ? strings(ItemCreationRules.InfiniteStrRef)
                                  : row.Item.StackSize.ToString(CultureInfo.InvariantCulture);
     }
 

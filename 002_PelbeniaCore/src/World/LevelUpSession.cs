@@ -265,7 +265,7 @@ public sealed class LevelUpSession : IFeatSubject
             world.RecomputeSpawnedCompanions();
 
         if (Applied && world is not null && LevelRules.CanLevelUp(world, Creature))
-            world.SendFeedbackLine(Creature, Data.Tlk.GetString(1438u));
+            world.SendFeedbackLine(Creature, Data.Tlk.GetString(LevelRules.CanLevelUpNotice));
 
         return record;
     }

@@ -1,6 +1,7 @@
 using System.Numerics;
 using Pelbenia.Core.Diagnostics;
 using Pelbenia.Core.Formats.Walkmesh;
+using Pelbenia.Core.Game;
 
 namespace Pelbenia.Core.World;
 
@@ -504,7 +505,7 @@ public sealed class PathWalker
                 mover.LastBumped = null;
                 if (mover == world.Leader)
                 {
-                    world.ShowCombatStatus(47859);
+                    world.ShowCombatStatus(HudMessageLine.PathFailedStrRef);
                 }
                 return Abort(world, mover, position, direction, world.Trace ? $"we are totaly blocked (by {blocker})" : "");
             default:

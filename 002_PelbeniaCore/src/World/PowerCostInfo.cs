@@ -27,6 +27,6 @@ public readonly record struct PowerCostInfo(int BaseCost, int Adjustment,
     /// </summary>
     public string Label(Func<int, string> text) =>
         Adjustment == 0 || SideStrRef is not int side
-            ? text(47888)
-            : text(side) + " " + text(47888);
+            ? text(AbilitiesTabRules.AdjustmentStrRef)
+            : text(side) + " " + text(AbilitiesTabRules.AdjustmentStrRef);
 }

@@ -17,7 +17,7 @@ public static class SaveRowSummary
         if (entry.IsNewSlot)
         {
             // A new-slot row is one heading line with an empty second line.
-            return (tlk(1590), "");
+            return (tlk(SaveList.NewSlotStrRef), "");
         }
         var text = SaveList.RowBody(entry, tlk, strings);
         var split = text.IndexOf('\n');

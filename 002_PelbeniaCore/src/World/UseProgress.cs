@@ -1,3 +1,4 @@
+using Pelbenia.Core.Game;
 namespace Pelbenia.Core.World
 {
     /// <summary>
@@ -58,7 +59,7 @@ namespace Pelbenia.Core.World
             creature.Motion = CreatureMotion.Idle;
             // Only the leader's give-up shows a status message.
             if (creature == world.Leader)
-                world.ShowCombatStatus(47859);
+                world.ShowCombatStatus(HudMessageLine.PathFailedStrRef);
             return true;
         }
     }

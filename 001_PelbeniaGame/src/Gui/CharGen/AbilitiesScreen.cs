@@ -119,7 +119,7 @@ public sealed class AbilitiesScreen
 		_done = done;
 		var levelUp = draft.LevelUp;
 		// Both labels are cleared (null) outside a level-up.
-		CharGenContext.SetText(_view, "MAIN_TITLE_LBL", levelUp ? _context.String(1071) : null);
+		CharGenContext.SetText(_view, "MAIN_TITLE_LBL", levelUp ? _context.String(LevelRules.LevelUpTitle) : null);
 		CharGenContext.SetText(_view, "SELECTIONS_REMAINING_LBL",
 			levelUp && LevelUpPointsRemaining(_context.Data.Install.Game)
 				? ExeWords.OnPage(_context.Data.TextPage, () => ExeWords.PointsRemaining)

@@ -491,7 +491,7 @@ public partial class CharacterGeneration : Node, IOriginalPadHost
         {
             // Cancelling only asks for confirmation when the session says there is progress to
             // lose. A "no" leaves the panel as it was.
-            _confirm.Show(_context.String(48541), true, yes =>
+            _confirm.Show(_context.String(CharacterCreation.ConfirmCancel), true, yes =>
             {
                 if (yes)
                 {

@@ -117,9 +117,9 @@ public sealed class FeatsScreen
             _view.Visible = true;
         }
 
-        CharGenContext.SetText(_view, "MAIN_TITLE_LBL", step.LevelUp ? _context.String(1071) : null);
+        CharGenContext.SetText(_view, "MAIN_TITLE_LBL", step.LevelUp ? _context.String(LevelRules.LevelUpTitle) : null);
         CharGenContext.SetText(_view, "SUB_TITLE_LBL",
-            step.GroupCaption ?? (step.BonusMode ? _context.String(1316) : null));
+            step.GroupCaption ?? (step.BonusMode ? _context.String(CharacterCreation.BonusFeats) : null));
         if (_list is not null)
         {
             _list.Highlighted = step.Highlighted;
@@ -129,7 +129,7 @@ public sealed class FeatsScreen
         if (step.NewlyGranted.Count > 0)
         {
             int[] granted = [.. step.NewlyGranted];
-            _context.Tutorials.Show(18, () => _context.ShowFeats(42258, granted));
+            _context.Tutorials.Show(18, () => _context.ShowFeats(CharacterCreation.FeatsGranted, granted));
         }
     }
 
@@ -180,7 +180,7 @@ public sealed class FeatsScreen
 
         IReadOnlyList<int> chosen = _step.Recommend();
         Refresh(keepScroll: true);
-        _context.ShowFeats(42256, chosen);
+        _context.ShowFeats(CharacterCreation.FeatsRecommended, chosen);
     }
 
     private void Accept()
@@ -250,7 +250,7 @@ public sealed class FeatsScreen
         if (_view.Find("BTN_SELECT") is { } select)
         {
             bool remove = highlighted >= 0 && step.RemoveLabel(highlighted);
-            select.Text = $"{_context.String(remove ? 38456 : 38455)} {_context.String(42487)}";
+            select.Text = $"{_context.String(remove ? CharacterCreation.RemoveFeat : CharacterCreation.AddFeat)} {_context.String(CharacterCreation.FeatWord)}";
             select.LooksDisabled = highlighted < 0 || !step.SelectLit(highlighted);
             select.TextColor = select.LooksDisabled ? CharGenContext.DarkBlue : null;
         }

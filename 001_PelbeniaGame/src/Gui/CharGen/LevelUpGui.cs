@@ -420,7 +420,7 @@ public partial class LevelUpGui : Node, IOriginalPadHost
         var creature = choice.Creature;
         var who = creature.Name.Length > 0 ? creature.Name : creature.Tag.Length > 0 ? creature.Tag : "player";
         ConsoleLog.Print($"level-up: {creature} chooses a class: {first} (yes) or {others} (no)");
-        _confirm.Show(_world.Data.Tlk.GetString(1071) + ": " + who, true, ok =>
+        _confirm.Show(_world.Data.Tlk.GetString(LevelRules.LevelUpTitle) + ": " + who, true, ok =>
         {
             // A false answer means the choice is not settled yet, so the same box is asked again
             // with the same arguments rather than closing.
@@ -491,7 +491,7 @@ public partial class LevelUpGui : Node, IOriginalPadHost
         var powers = s.GrantedPowersShownAtOpening;
 
         if (feats.Count > 0)
-            context.ShowFeats(42258, feats.ToList(), ShowPowers);
+            context.ShowFeats(CharacterCreation.FeatsGranted, feats.ToList(), ShowPowers);
         else
             ShowPowers();
 
@@ -500,7 +500,7 @@ public partial class LevelUpGui : Node, IOriginalPadHost
             // A feats box may be closed after the session has ended or a new one has opened;
             // comparing against the captured session keeps stale powers from showing.
             if (_session == s && powers.Count > 0)
-                context.ShowPowers(111635, powers.ToList(), null);
+                context.ShowPowers(LevelRules.PowersGrantedAtLevel, powers.ToList(), null);
         }
     }
 

@@ -199,7 +199,7 @@ public sealed class MainCgScreen
             if (panel is not null) panel.Visible = false;
         var levelUpPanel = LevelUpPanel();
         if (levelUpPanel is not null) levelUpPanel.Visible = true;
-        CharGenContext.SetText(_view, "MAIN_TITLE_LBL", _context.String(1071));
+        CharGenContext.SetText(_view, "MAIN_TITLE_LBL", _context.String(LevelRules.LevelUpTitle));
         CharGenContext.Show(_view, true, LevelUpOnly);
         var creature = session.Creature;
         // The model is rebuilt only when a different session arrives; reopening the same session

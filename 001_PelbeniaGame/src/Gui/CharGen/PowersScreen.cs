@@ -107,7 +107,7 @@ public sealed class PowersScreen
         _done = done;
         _step = step;
         if (_view != null) _view.Visible = true;
-        CharGenContext.SetText(_view, "MAIN_TITLE_LBL", _context.String(1071));
+        CharGenContext.SetText(_view, "MAIN_TITLE_LBL", _context.String(LevelRules.LevelUpTitle));
         if (_list != null) _list.Highlighted = step.Highlighted;
         Refresh(keepScroll: false);
         // The newly granted powers are listed only after the tutorial closes; the list is copied
@@ -115,7 +115,7 @@ public sealed class PowersScreen
         if (step.NewlyGranted.Count > 0)
         {
             var granted = step.NewlyGranted.ToList();
-            _context.Tutorials.Show(19, () => _context.ShowPowers(111635, granted));
+            _context.Tutorials.Show(19, () => _context.ShowPowers(LevelRules.PowersGrantedAtLevel, granted));
         }
         else
             _context.Tutorials.Show(19);
@@ -200,7 +200,7 @@ public sealed class PowersScreen
             // The button reads as removing when the highlighted power is already chosen and as
             // selecting otherwise; the second string is appended to either.
             selectNode.Text = _context.String(highlighted >= 0 && step.RemoveLabel(highlighted)
-                ? 38456 : 38455) + " " + _context.String(42488);
+                ? 38456 : 38455) + " " + _context.String(LevelRules.PowerWord);
             selectNode.LooksDisabled = highlighted < 0 || !step.SelectLit(highlighted);
             // A button that reads disabled is drawn in dark blue.
             selectNode.TextColor = selectNode.LooksDisabled ? CharGenContext.DarkBlue : null;

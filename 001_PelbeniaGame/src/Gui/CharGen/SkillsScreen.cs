@@ -152,7 +152,7 @@ public sealed class SkillsScreen
         bool levelUp = draft.LevelUp;
         // Only a level up gets a title; a null text at creation leaves the label as the window
         // defines it.
-        CharGenContext.SetText(_view, "MAIN_TITLE_LBL", levelUp ? _context.String(1071) : null);
+        CharGenContext.SetText(_view, "MAIN_TITLE_LBL", levelUp ? _context.String(LevelRules.LevelUpTitle) : null);
         if (_view != null) _view.Visible = true;
         Refresh();
         _context.Tutorials.Show(17);
@@ -186,7 +186,7 @@ public sealed class SkillsScreen
         {
             // The commit runs only on confirmation; cancelling leaves the draft and the screen
             // open.
-            _context.Confirm.Show(_context.String(41815), true, ok => { if (ok) Commit(); });
+            _context.Confirm.Show(_context.String(CharacterCreation.UnspentSkillPoints), true, ok => { if (ok) Commit(); });
             return;
         }
         Commit();

@@ -141,7 +141,7 @@ public sealed class InGameOptionsHub : OptionsHubPanel
         {
             GuiControlNode.PlaySound(15);
             // The game quits only when the player answers yes.
-            confirm.Show(gui.String(42348), true, yes => { if (yes) quit?.Invoke(); });
+            confirm.Show(gui.String(OptionsHubs.QuitQuestionStrRef), true, yes => { if (yes) quit?.Invoke(); });
         }
     }
 

@@ -54,7 +54,7 @@ internal sealed class SaveLoadFlow(SaveLoadSession session, SaveLoadServices ser
         // A SAVE always opens. A LOAD opens only when the folders hold at least one save.
         if (mode != SaveLoadMode.Load || SaveLoadSession.HasSaves(services.Folders)) return true;
         ConsoleLog.Print("saveload: no saves (42491)");
-        box(tlk(42491));
+        box(tlk(SaveList.NoSavesStrRef));
         return false;
     }
 
@@ -71,7 +71,7 @@ internal sealed class SaveLoadFlow(SaveLoadSession session, SaveLoadServices ser
         {
             view.Leave();
             ConsoleLog.Print("saveload: no saves (42491)");
-            Box(tlk(42491), false);
+            Box(tlk(SaveList.NoSavesStrRef), false);
             return;
         }
 
@@ -137,7 +137,7 @@ internal sealed class SaveLoadFlow(SaveLoadSession session, SaveLoadServices ser
         }
         // An existing slot asks for confirmation before it is overwritten. The name box opens only
         // on yes.
-        Box(tlk(1591), true, yes => { if (yes) AskName(row, fromPad); });
+        Box(tlk(SaveList.OverwriteStrRef), true, yes => { if (yes) AskName(row, fromPad); });
     }
 
     /// <summary>The free bytes on the volume that holds a folder, or the largest value when it can't
@@ -200,7 +200,7 @@ internal sealed class SaveLoadFlow(SaveLoadSession session, SaveLoadServices ser
         if (SaveList.TargetSlot(row, SaveList.SlotsIn(Services.Folders.Write)) is not { } slot)
         {
             ConsoleLog.Print("saveload: no free slot (42490)");
-            Box(tlk(42490), false);
+            Box(tlk(SaveList.MaxSavesStrRef), false);
             return;
         }
         ConsoleLog.Print($"saveload: save '{name}' into slot {slot}");
@@ -216,7 +216,7 @@ internal sealed class SaveLoadFlow(SaveLoadSession session, SaveLoadServices ser
         // Loading over a running game asks first. Outside a game the load starts at once.
         if (Services.InGame)
         {
-            Box(tlk(32155), true, yes => { if (yes) StartLoad(row); });
+            Box(tlk(SaveList.LoadInGameStrRef), true, yes => { if (yes) StartLoad(row); });
             return;
         }
         StartLoad(row);
@@ -251,7 +251,7 @@ internal sealed class SaveLoadFlow(SaveLoadSession session, SaveLoadServices ser
         // The index is taken before the box opens. The rebuild after a delete then asks for the
         // same position, not the row that is gone.
         var index = Session.Selected;
-        Box(tlk(1592), true, yes =>
+        Box(tlk(SaveList.DeleteStrRef), true, yes =>
         {
             if (!yes) return;
             try

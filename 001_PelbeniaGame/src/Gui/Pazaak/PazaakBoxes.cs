@@ -101,9 +101,9 @@ public sealed class PazaakBoxes
 			: 38623);
 		string? no = box.Kind switch
 		{
-			PazaakTutorialKind.Confirm => _gui.String(38626),
-			PazaakTutorialKind.SetOver => _gui.String(38625),
-			_ => box.ShowsBack ? _gui.String(38624) : null,
+			PazaakTutorialKind.Confirm => _gui.String(PazaakTutorialBox.CancelStrRef),
+			PazaakTutorialKind.SetOver => _gui.String(PazaakTutorialBox.EndTutorialStrRef),
+			_ => box.ShowsBack ? _gui.String(PazaakTutorialBox.BackStrRef) : null,
 		};
 		// Plain mode and unanchored pages leave the panel where the dialog puts it; otherwise the
 		// panel is placed next to the rect the anchor lookup returns.

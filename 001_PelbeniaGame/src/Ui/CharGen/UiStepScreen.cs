@@ -155,11 +155,11 @@ public partial class UiStepScreen : Control
                 break;
             case FeatStep { NewlyGranted.Count: > 0 } feat:
                 List<int> granted = feat.NewlyGranted.ToList();
-                _host.Tutorials.Show(18, () => ShowList(42258, granted, true));
+                _host.Tutorials.Show(18, () => ShowList(CharacterCreation.FeatsGranted, granted, true));
                 break;
             case PowerStep { NewlyGranted.Count: > 0 } power:
                 List<int> grantedPowers = power.NewlyGranted.ToList();
-                _host.Tutorials.Show(19, () => ShowList(111635, grantedPowers, false));
+                _host.Tutorials.Show(19, () => ShowList(LevelRules.PowersGrantedAtLevel, grantedPowers, false));
                 break;
             case PowerStep:
                 _host.Tutorials.Show(19);
@@ -191,7 +191,7 @@ public partial class UiStepScreen : Control
         AttributeStep => Label("abchrgen", "SUB_TITLE_LBL", GameStrings.Get(new GameStrRef(209, "Attributes"))),
         SkillStep => Label("skchrgen", "SUB_TITLE_LBL", GameStrings.Get(new GameStrRef(233, "Skills"))),
         FeatStep f => f.GroupCaption is { } group ? group
-            : f.BonusMode ? _host.Gui.String(1316)
+            : f.BonusMode ? _host.Gui.String(CharacterCreation.BonusFeats)
             : Label("ftchrgen", "SUB_TITLE_LBL", GameStrings.Get(new GameStrRef(CommonStrRefs.Feats, "Feats"))),
         _ => Label("pwrlvlup", "SUB_TITLE_LBL", GameStrings.Get(new GameStrRef(1072, "Powers"))),
     };
@@ -773,7 +773,7 @@ public partial class UiStepScreen : Control
                 // empty list still opens the popup, with no entries.
                 IReadOnlyList<int> changed = feats.Recommend();
                 Refresh();
-                ShowList(42256, changed, true);
+                ShowList(CharacterCreation.FeatsRecommended, changed, true);
                 return;
             }
             case PowerStep power:
@@ -804,7 +804,7 @@ public partial class UiStepScreen : Control
             case SkillStep attributes:
                 if (attributes.AsksBeforeAccepting)
                 {
-                    _host.Confirm.Show(_host.Gui.String(41815), true, ok =>
+                    _host.Confirm.Show(_host.Gui.String(CharacterCreation.UnspentSkillPoints), true, ok =>
                     {
                         // The dialog answers later. By then the screen may be closed or showing
                         // another step, and accepting a stale step would finish the wrong one.

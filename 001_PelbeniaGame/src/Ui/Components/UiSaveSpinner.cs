@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Pelbenia.Core.Game;
 using Pelbenia.Core.Localization;
 using Godot;
 
@@ -71,7 +72,7 @@ public partial class UiSaveSpinner : UiControl
     public const float TextSize = 18f;
     public const float Gap = 8f;
 
-    public static string Label => GameStrings.Get(new GameStrRef(42528, "Saving"));
+    public static string Label => GameStrings.Get(new GameStrRef(LoadScreen.SavingStrRef, "Saving"));
 
     public static Vector2 ReferenceSize => new(100, Icon);
 

@@ -231,7 +231,7 @@ public partial class UiAbilitiesScreen : Control, IUiMenuScreen
         // The bonus label is set here only for Skills. In the Powers view ShowInfo replaces it
         // with the cost's own label, and in Feats the stats are hidden.
         if (_bonus != null && view == AbilitiesView.Skills)
-            _bonus.Label = _gui.String(32129);
+            _bonus.Label = _gui.String(AbilitiesTabRules.BonusStrRef);
 
         BuildRows();
         ShowInfo();

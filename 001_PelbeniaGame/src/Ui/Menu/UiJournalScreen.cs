@@ -60,13 +60,13 @@ public partial class UiJournalScreen : Godot.Control, IUiMenuScreen
         // In the editor, the node references are still resolved, but nothing that needs the world
         // or GUI data is set up. Create never ran there, so _gui is unset.
         if (Godot.Engine.IsEditorHint()) return;
-        _views.SetSegments([_gui.String(32178), _gui.String(32177)]);
+        _views.SetSegments([_gui.String(JournalScreenModel.ActiveQuestsStrRef), _gui.String(JournalScreenModel.CompletedQuestsStrRef)]);
         _views.Prompt = SwapPrompt;
         _views.ViewPressed += OnViewPressed;
         string[] names = new string[JournalScreenModel.SortNameStrRefs.Length];
         for (int i = 0; i < names.Length; i++) names[i] = _gui.String(JournalScreenModel.SortNameStrRefs[i]);
         _sort.SetSegments(names);
-        _sort.Caption = _gui.String(42566);
+        _sort.Caption = _gui.String(JournalScreenModel.SortStrRef);
         _sort.Prompt = SortPrompt;
         _sort.ViewPressed += OnSortPressed;
         _list.HoverLight = false;

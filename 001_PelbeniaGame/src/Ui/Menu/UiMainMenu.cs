@@ -3,6 +3,7 @@ using System.Text;
 using Pelbenia.Core.Formats.Gui;
 using Pelbenia.Core.Input;
 using Pelbenia.Core.Localization;
+using Pelbenia.Core.Movies;
 using Pelbenia.Core.Ui;
 using Pelbenia.Game.Gui;
 using Pelbenia.Game.Gui.Prompts;
@@ -85,7 +86,7 @@ public partial class UiMainMenu : Control
         [
             GameStrings.Get(new GameStrRef(1586, "New Game")),
             GameStrings.Get(GameWords.LoadGame),
-            GameStrings.Get(new GameStrRef(1583, "Movies")),
+            GameStrings.Get(new GameStrRef(MovieMenuList.TitleStrRef, "Movies")),
             GameStrings.Get(GameWords.Options),
             GameStrings.Get(new GameStrRef(42172, "Quit")),
         ];

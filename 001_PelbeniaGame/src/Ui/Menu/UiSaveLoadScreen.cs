@@ -687,7 +687,7 @@ public partial class UiSaveLoadScreen : Control, ISaveLoadView
             _field.Text = screen.Session?.Name ?? "";
             _field.Focused = true;
 
-            _box.Open(gui.String(1588), prompt, null,
+            _box.Open(gui.String(SaveList.SaveTitleStrRef), prompt, null,
                 [new UiDialogBox.ButtonSpec(ok, new Prompt(ok, PadButton.South, null,
                         InputContexts.PCGUI, "RETURN")),
                     new UiDialogBox.ButtonSpec(cancel, new Prompt(cancel, PadButton.East, null,
