@@ -21,8 +21,8 @@ public static class TalentRules
     /// </summary>
     public static int Category(GameWorld world, Talent talent) => talent.Type switch
     {
-        0 => world.Data.Get2DA("spells").GetInt(talent.Id, "category") ?? 0,
-        1 => world.Data.Get2DA("feat").GetInt(talent.Id, "category") ?? 0,
+        Talent.Spell => world.Data.Get2DA("spells").GetInt(talent.Id, "category") ?? 0,
+        Talent.Feat => world.Data.Get2DA("feat").GetInt(talent.Id, "category") ?? 0,
         _ => 0
     };
 
@@ -60,7 +60,7 @@ public static class TalentRules
 
         switch (talent.Type)
         {
-            case 0:
+            case Talent.Spell:
                 TwoDATable spells = world.Data.Get2DA("spells");
                 // The unsigned cast rejects negative ids and ids past the table in one comparison;
                 // a creature with no classes has no spell talents.
@@ -105,9 +105,9 @@ public static class TalentRules
                 // Even with the spell available, the creature only has it as a talent while bit 8
                 // of its AI mask is set.
                 return (creature.AiMask & 8) != 0;
-            case 1:
+            case Talent.Feat:
                 return HasFeatWithUses(world, creature, talent.Id);
-            case 2:
+            case Talent.Skill:
                 // Skill ids 0-7 only; the unsigned cast also rejects negatives.
                 return (uint)talent.Id < 8u
                     && (CharacterRules.SkillRank(world, creature, (Skill)talent.Id) > 0
@@ -284,7 +284,7 @@ public static class TalentRules
         {
             int spell = ability.Spell;
             if (ability.Searchable && spell != -1 && SpellExists(world, spell)
-                && CreatureHasTalent(world, creature, new Talent(0, spell, NoObject, -1)))
+                && CreatureHasTalent(world, creature, new Talent(Talent.Spell, spell, NoObject, -1)))
             {
                 // Outside an area the asked category is ignored entirely.
                 if (!filter || SpellCategoryMatches(world, category, spell))
@@ -305,7 +305,7 @@ public static class TalentRules
 
         // Slot 254 marks the talent as cast from the special-ability list rather than a class,
         // carrying the entry's own caster level.
-        return new Talent(0, found.Spell, NoObject, -1)
+        return new Talent(Talent.Spell, found.Spell, NoObject, -1)
         {
             ClassSlot = SpecialAbilitySlot,
             CasterLevel = found.CasterLevel,
@@ -341,7 +341,7 @@ public static class TalentRules
                 // The cost is worked out with the party-member flag, and a power the creature
                 // cannot afford is skipped before any category check.
                 if (!SpellExists(world, power) || Forms.Dormant(world.Data, power) || !ForcePowers.HasSpellAffords(world, creature, ForcePowers.ForceCost(world, creature, power, partyMember))
-                    || power == excluded || !CreatureHasTalent(world, creature, new Talent(0, power, NoObject, -1)))
+                    || power == excluded || !CreatureHasTalent(world, creature, new Talent(Talent.Spell, power, NoObject, -1)))
                 {
                     continue;
                 }
@@ -356,7 +356,7 @@ public static class TalentRules
 
             if (candidates.Count > 0)
             {
-                return new Talent(0, candidates[world.Random.Next(candidates.Count)], NoObject, -1)
+                return new Talent(Talent.Spell, candidates[world.Random.Next(candidates.Count)], NoObject, -1)
                 {
                     ClassSlot = slot,
                 };
@@ -391,7 +391,7 @@ public static class TalentRules
                 // Property 10 is a cast-spell power; equipped items need it usable, installed, a
                 // valid spell and the creature to have the spell as a talent.
                 if (property.Property != ItemPropertyRows.CastSpell || !property.Useable || !item.IsInstalled(property)
-                    || !SpellExists(world, spell) || !CreatureHasTalent(world, creature, new Talent(0, spell, NoObject, -1)))
+                    || !SpellExists(world, spell) || !CreatureHasTalent(world, creature, new Talent(Talent.Spell, spell, NoObject, -1)))
                 {
                     continue;
                 }
@@ -444,7 +444,7 @@ public static class TalentRules
         }
 
         // The talent names the item and the power.
-        return new Talent(0, found.Spell, found.Item.Id, found.Property);
+        return new Talent(Talent.Spell, found.Spell, found.Item.Id, found.Property);
     }
 
     /// <summary>Whether the item has a cast-spell power, installed or not.</summary>
@@ -484,7 +484,7 @@ public static class TalentRules
                 continue;
             }
 
-            Join(candidates, new Talent(1, feat, NoObject, -1), best, feats.GetInt(feat, "maxcr") ?? 0, ref bestCr);
+            Join(candidates, new Talent(Talent.Feat, feat, NoObject, -1), best, feats.GetInt(feat, "maxcr") ?? 0, ref bestCr);
         }
 
         return Pick(world, candidates);

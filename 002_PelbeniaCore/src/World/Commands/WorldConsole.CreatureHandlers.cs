@@ -181,7 +181,7 @@ public static partial class WorldConsole
             int result = world.OrderItemUse(self, item, item.Properties.IndexOf(slot), target);
             return $"{self} orders {item.Name} (spell {slot.Subtype}) at {target}: {result}";
         }
-        world.UseTalentOnObject(self, new Talent(0, slot.Subtype, GameWorld.Invalid, -1), target);
+        world.UseTalentOnObject(self, new Talent(Talent.Spell, slot.Subtype, GameWorld.Invalid, -1), target);
         return $"{self} throws {item.Name} (spell {slot.Subtype}) at {target}";
     }
 
