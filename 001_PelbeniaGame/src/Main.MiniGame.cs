@@ -513,7 +513,7 @@ public partial class Main : Node3D
     // race is seen from its camera.
     private void UpdateSwoopHud(GameWorld world, MiniGameView view, float dt)
     {
-        var shown = view.Game.Type == 1 && world.MiniGameInputMode == 1
+        var shown = view.Game.Type == (int)MiniGameType.Race && world.MiniGameInputMode == 1
             && view.Game.CameraModel != null && PelbeniaUi.Uses(UiScreen.SwoopHud);
         if (shown && _swoopHud == null && _screens?.Hud != null)
         {
@@ -567,7 +567,7 @@ public partial class Main : Node3D
             // The pointer is confined for type 2, and for type 1 when firing does not come from
             // the fire input, presumably meaning the mouse aims; otherwise it is only hidden.
             var confined = mini != null
-                && (mini.Type == 2 || (mini.Type == 1 && !mini.FiresOnFireInput));
+                && (mini.Type == (int)MiniGameType.TSL || (mini.Type == (int)MiniGameType.Race && !mini.FiresOnFireInput));
             wanted = confined ? Input.MouseModeEnum.ConfinedHidden : Input.MouseModeEnum.Hidden;
         }
         SetMiniGamePointer(wanted);

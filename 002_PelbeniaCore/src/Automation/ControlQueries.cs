@@ -160,7 +160,7 @@ public static class ControlQueries
         lines.Add($"enemies={game.Enemies.Count} obstacles={game.Obstacles.Count}");
 
         // Type 2 is the turret game.
-        if (game.Type == 2)
+        if (game.Type == (int)MiniGameType.TSL)
         {
             var turret = game.Player;
             if (turret != null)

@@ -410,7 +410,7 @@ public static partial class WorldConsole
     {
         MiniGameWorld? game = c.World.MiniGame;
         // Only a running game of this type whose player is a MiniPlayer can be aimed.
-        if (game == null || game.Type != 2 || game.Player is not MiniPlayer turret)
+        if (game == null || game.Type != (int)MiniGameType.TSL || game.Player is not MiniPlayer turret)
         {
             return "not in the turret";
         }
