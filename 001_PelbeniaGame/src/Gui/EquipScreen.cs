@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Pelbenia.Core.Ui;
 using Pelbenia.Core.World;
 using Pelbenia.Core.Formats.Gui;
 using Pelbenia.Game.Gui.Prompts;
@@ -465,7 +466,7 @@ namespace Pelbenia.Game.Gui
                 _swapButton.Visible = !selecting;
             var back = _view.Find("BTN_BACK");
             if (back != null)
-                back.Text = _gui.String(selecting ? 1581 : 1582);
+                back.Text = _gui.String(selecting ? CommonStrRefs.Cancel : CommonStrRefs.Close);
 
             MenuScreen.SetText(_view, "LBL_SELECTTITLE", selecting ? _gui.String(EquipRules.SelectTitleStrRef) : "");
 

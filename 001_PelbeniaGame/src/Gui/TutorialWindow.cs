@@ -167,7 +167,7 @@ public partial class TutorialWindow : Node
             message,
             false,
             _ => { if (more) ShowPage(row, page + 1); else RowClosed(row); },
-            _gui!.String(more ? ContinueStrRef : 1580),
+            _gui!.String(more ? ContinueStrRef : CommonStrRefs.Ok),
             icon: iconTga,
             font: MessageFont,
             title: headingStrRef >= 0 ? _gui.String(headingStrRef) : null,

@@ -1,4 +1,5 @@
 using System.Globalization;
+using Pelbenia.Core.Ui;
 
 namespace Pelbenia.Core.World;
 
@@ -12,7 +13,7 @@ public sealed class ItemCreationSession
     public int YieldRank { get; }         // the active user's rank in the table's yield skill
     public float Factor { get; }          // the breakdown multiplier
     public bool CancelCloses { get; }     // the screen behind still has a way to send us away
-    public int CancelStrRef => CancelCloses ? 1582 : 219;
+    public int CancelStrRef => CancelCloses ? CommonStrRefs.Close : ItemCreationRules.BackStrRef;
     public IReadOnlyList<ItemRecipe> Recipes { get; }
 
     private readonly GameWorld _world;

@@ -159,9 +159,9 @@ public partial class UiCharacterScreen : Control, IUiMenuScreen
             }
         }
 
-        SetLabel(_vitality, 1061);
+        SetLabel(_vitality, CommonStrRefs.Vitality);
         SetLabel(_force, ForceStrRef);
-        SetLabel(_defense, 1059);
+        SetLabel(_defense, CommonStrRefs.Defense);
         SetLabel(_fortitude, FortitudeStrRef);
         SetLabel(_reflex, ReflexStrRef);
         SetLabel(_will, WillStrRef);
