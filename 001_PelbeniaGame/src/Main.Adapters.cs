@@ -179,7 +179,7 @@ public partial class Main : Node3D
         {
             // Only the Report pause source is set and cleared, so pauses from other sources stay in
             // force when the report window closes.
-            if (paused) _world.Pause(PauseSource.Report, 1508);
+            if (paused) _world.Pause(PauseSource.Report, GameWorld.PausedStrRef);
             else _world.Unpause(PauseSource.Report);
         }
     }

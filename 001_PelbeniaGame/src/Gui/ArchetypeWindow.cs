@@ -127,7 +127,7 @@ public partial class ArchetypeWindow : Node, IModalPrompt, IModalPadPrompt
 		_selected = 0;
 		_nav.Reset();
 		// Close and _ExitTree undo this pause through the same source.
-		_world.Pause(PauseSource.Archetype, 1508);
+		_world.Pause(PauseSource.Archetype, GameWorld.PausedStrRef);
 
 		PartySelectionNpc? Info = _world.PartySelectionInfo(request.Slot);
 		View.Portrait.Portrait = Info?.Portrait is { Length: > 0 } P ? _gui.Texture(P) : null;

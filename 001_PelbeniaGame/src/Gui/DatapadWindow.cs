@@ -72,7 +72,7 @@ public partial class DatapadWindow : Node
         // Paused once per run of reads so the datapad source is never taken twice.
         if (!_pausedHere)
         {
-            _world!.Pause(PauseSource.Datapad, 1508);
+            _world!.Pause(PauseSource.Datapad, GameWorld.PausedStrRef);
             _pausedHere = true;
         }
         GuiControlNode.PlaySound(2);

@@ -607,7 +607,7 @@ public partial class GalaxyMapScreen : Node, IModalPrompt, IModalPadPrompt
         _open = true;
         // This remembers whether the world was running before the map paused it.
         _tookPause = !_world!.IsPaused;
-        _world.Pause(PauseSource.GalaxyMap, 1508);
+        _world.Pause(PauseSource.GalaxyMap, GameWorld.PausedStrRef);
         Bark?.Clear();
         // If our view cannot be built, the layout's own map is shown instead.
         _pelbeniaShown = Pelbenia.Game.Ui.PelbeniaUi.Uses(UiScreen.GalaxyMap) && EnsurePelbenia() != null;

@@ -434,7 +434,7 @@ public partial class GameMenu : Node, IOriginalPadHost
         {
             // Only the first open pauses the world and registers the dismiss prompt; switching
             // tabs while open must not pause twice, because Close unpauses only once.
-            _world.Pause(PauseSource.Menu, 1508);
+            _world.Pause(PauseSource.Menu, GameWorld.PausedStrRef);
             // A modal blocks every other verb while the menu is up, so leaving it open with no
             // reachable close would brick the session. Hand Esc the dismiss.
             OpenPrompts.Opened(this, "menu", Tabs[tab].KeyAction + " tab", "dismiss menu", _ =>

@@ -179,7 +179,7 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
         _request = request;
         _creation = request.Creation;
         // The world stays paused under this source until Close unpauses the same source.
-        _world!.Pause(PauseSource.Upgrade, 1508);
+        _world!.Pause(PauseSource.Upgrade, GameWorld.PausedStrRef);
         _texts = ItemCreationRules.GuiTexts(_world.Data, request.Kind);
         _groups = ItemCreationRules.GroupNames(_world.Data, request.Kind).ToArray();
         // The help is read afresh for each station.

@@ -368,7 +368,7 @@ public partial class PartySelectionScreen : Node, IModalPrompt, IModalPadPrompt,
             ? _world!.OpenPartySelection(request)
             : _world!.OpenPartySelection(request, Slots);
         _paused = request.FromScript;
-        if (_paused) _world!.Pause(PauseSource.Menu, 1508);
+        if (_paused) _world!.Pause(PauseSource.Menu, GameWorld.PausedStrRef);
 
         if (AutoAccept || (_view == null && !_pelbeniaShown))
         {

@@ -357,7 +357,7 @@ public partial class StatusSummaryWindow : Node, IModalPrompt, IModalPadPrompt
         // Records whether this window took the pause. Close then unpauses only a pause it took
         // itself, and leaves a pause held by something else alone.
         _tookPause = !_world.IsPaused;
-        if (_tookPause) _world.Pause(PauseSource.StatusSummary, 1508);
+        if (_tookPause) _world.Pause(PauseSource.StatusSummary, GameWorld.PausedStrRef);
         StatusSummaryContent content = _world.StatusSummary.TakeSummary(
             _gui.String, _world.Data.Install.Game, _world.SubstituteTokens);
         foreach (int sound in content.Sounds) GuiControlNode.PlaySound(sound);

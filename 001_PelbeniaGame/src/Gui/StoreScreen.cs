@@ -417,7 +417,7 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
         // Remembers whether this screen is the one that paused the game, so that Close knows
         // whether it owes the pause menu's source an unpause as well.
         _tookPause = !_world!.IsPaused;
-        _world.Pause(PauseSource.Store, 1508);
+        _world.Pause(PauseSource.Store, GameWorld.PausedStrRef);
         Bark?.Clear();
         _session = new StoreSession(_world, store, customer);
         _session.RowsChanged += ShowMode;

@@ -569,7 +569,7 @@ public partial class UpgradeScreen : Node, IModalPrompt, IModalPadPrompt, IUpgra
             return;
         }
         // The world is paused under the dialog source until Close unpauses it.
-        _world.Pause(PauseSource.Menu, 1508);
+        _world.Pause(PauseSource.Menu, GameWorld.PausedStrRef);
         // The window is used only when it is chosen for this screen and could be built; otherwise
         // the GUI layouts are.
         _pelbeniaShown = PelbeniaUi.Uses(UiScreen.Upgrade) && EnsurePelbenia() is not null;

@@ -384,7 +384,7 @@ public static class ItemRules
         bool chemicals = item.BaseInt(world.Data, "itemtype") == ChemicalsItemType;
         int total = chemicals ? world.AddItemChemicals(owner, item.StackSize, false)
                               : world.AddItemComponents(owner, item.StackSize, false);
-        world.CounterFeedback(recipient, chemicals ? 128118u : 128117u, total);
+        world.CounterFeedback(recipient, chemicals ? GameWorld.AcquiredChemicalsStrRef : GameWorld.AcquiredComponentsStrRef, total);
         // Only the log line depends on this flag; the conversion happens regardless.
         if (world.SilentCounterConversion)
             world.Log($"[party] {item.Tag} x{item.StackSize} from an older Pelbenia save: now {total} {(chemicals ? "chemicals" : "components")} (party-inventory.md 13.4 step 5)");

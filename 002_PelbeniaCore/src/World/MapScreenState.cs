@@ -30,7 +30,7 @@ public sealed class MapScreenState
     /// The STRREF shown when return is refused: the block's own reason, else
     /// the catch-all 38451.
     /// </summary>
-    public int ReturnRefusal => ReturnBlock == 0 ? 38451 : ReturnBlock;
+    public int ReturnRefusal => ReturnBlock == 0 ? GameWorld.MapUnavailableStrRef : ReturnBlock;
 
     public void Open(GameWorld world)
     {

@@ -58,7 +58,7 @@ public sealed class ScriptMessageBox
         // closes straight away, sees this request.
         Current = request;
         // The pause is tagged with the MessageBox source so that Closed can lift it by source.
-        _world.Pause(PauseSource.MessageBox, 1508);
+        _world.Pause(PauseSource.MessageBox, GameWorld.PausedStrRef);
         if (_world.Trace)
         {
             _world.Log($"[trace] {_world.Time:0.00}s DisplayMessageBox {strRef}{(icon.Length > 0 ? " icon " + icon : "")}: paused");

@@ -386,7 +386,7 @@ public partial class LevelUpGui : Node, IOriginalPadHost
         // Pauses only when asked and when no other GUI already holds the GuiActivated pause, so
         // Close unpauses only a pause this screen took itself.
         _pausedHere = pause && !_world.PausedBy.HasFlag(PauseSource.Menu);
-        if (_pausedHere) _world.Pause(PauseSource.Menu, 1508); // UI: level up
+        if (_pausedHere) _world.Pause(PauseSource.Menu, GameWorld.PausedStrRef); // UI: level up
 
         // When the character must choose a class, the session is not built yet; the box answers
         // first and OpenSession runs from its callback, so Open returns true with only the prompt
