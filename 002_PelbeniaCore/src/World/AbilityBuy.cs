@@ -41,7 +41,7 @@ public sealed class AbilityBuy
     {
         int score = Scores[(int)ability];
         // Checked before the pool, so at 18 the message comes back even when points remain.
-        if (score >= 18) return 42181;
+        if (score >= 18) return CharacterCreation.ScoreTooHigh;
         int cost = CharacterCreation.RaiseCost(score);
         // Too few points leave everything unchanged and still return null, so the caller cannot
         // tell a refusal from a raise.
@@ -60,7 +60,7 @@ public sealed class AbilityBuy
     public int? Lower(Ability ability)
     {
         int score = Scores[(int)ability];
-        if (score <= 8) return 42180;
+        if (score <= 8) return CharacterCreation.ScoreTooLow;
         Scores[(int)ability] = score - 1;
         // The refund is the cost of raising from the new score, the exact price of the raise being
         // undone, so lowering and raising again never drift the pool.
@@ -89,7 +89,7 @@ public sealed class AbilityBuy
     public int? Accept()
     {
         // Only the remaining points block Accept; a pool already below zero is accepted.
-        if (Remaining > 0) return 48217;
+        if (Remaining > 0) return CharacterCreation.SpendAllPoints;
         Scores.CopyTo(_character.Abilities, 0);
         // After Accept the pool is zero, so Recommend on a fresh AbilityBuy would return false.
         _character.AbilityPoints = 0;

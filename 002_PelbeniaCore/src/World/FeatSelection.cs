@@ -168,7 +168,7 @@ public sealed class FeatSelection
         Add(feat);
         return null;
       case FeatSlotState.Available:
-        return 42530;
+        return CharacterCreation.AllFeatsSelected;
       case FeatSlotState.Chosen:
         // Removing can free prerequisites only for fewer feats, so the whole list is rebuilt
         // rather than extended.
@@ -176,11 +176,11 @@ public sealed class FeatSelection
         RebuildSelectable();
         return null;
       case FeatSlotState.Granted:
-        return 42183;
+        return CharacterCreation.FeatGranted;
       case FeatSlotState.Known:
-        return 42182;
+        return CharacterCreation.FeatAlreadyKnown;
       default:
-        return 42184;
+        return CharacterCreation.FeatPrerequisites;
     }
   }
 
@@ -221,7 +221,7 @@ public sealed class FeatSelection
   /// picks were added to the subject.</returns>
   public int? Accept()
   {
-    if (AcceptRefused) return 48215;
+    if (AcceptRefused) return CharacterCreation.ChooseFeats;
     foreach (var feat in _picked) _character.AddFeat(feat);
     return null;
   }

@@ -453,7 +453,7 @@ public sealed class LevelUpAbilityBuy
     {
         // Refuses while points are left; the number is a string id for the refusal message.
         if (Remaining > 0)
-            return 48217;
+            return CharacterCreation.SpendAllPoints;
         Scores.CopyTo(_session.Creature.Abilities, 0);
         // The preview is refreshed before moving on so the hit and force point gains follow the
         // new modifiers.
@@ -525,7 +525,7 @@ public sealed class LevelUpSkills
     }
 
     // null when nothing is unspent
-    public int? UnspentWarning => Unspent > 0 ? 41815 : null;
+    public int? UnspentWarning => Unspent > 0 ? CharacterCreation.UnspentSkillPoints : null;
 
     public void Accept()
     {

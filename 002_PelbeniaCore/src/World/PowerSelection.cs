@@ -74,9 +74,9 @@ public sealed class PowerSelection
     {
         // The checks run in the same order as State, so the message matches what the slot shows.
         if (_granted.Contains(power))
-            return 111634;
+            return LevelRules.PowerGrantedCannotDeselect;
         if (_known.Contains(power))
-            return 42185;
+            return LevelRules.PowerAlreadyKnown;
         if (_picked.Contains(power))
         {
             Remove(power);
@@ -85,11 +85,11 @@ public sealed class PowerSelection
             return null;
         }
         if (!_selectable.Contains(power))
-            return 42186;
+            return LevelRules.PowerUnavailable;
         if (LevelRules.IsPCOnlyPower(power) && !_session.IsPC)
-            return 42470;
+            return LevelRules.PowerPCOnly;
         if (Remaining <= 0)
-            return 42529;
+            return LevelRules.AllPowersSelected;
         Pick(power);
         return null;
     }
@@ -123,7 +123,7 @@ public sealed class PowerSelection
             LevelRules.ObtainablePowers(_session.Data, _session.Classes,
                     _session.Creature.GoodEvil, _session.IsPC, _selectable, KnownOrGranted, _session.Plan.PowerGain)
                 .Count > 0)
-            return 48210;
+            return LevelRules.ChoosePowers;
         List<int> powers = LevelRules.PowersOf(_session.Creature, _session.Plan.ClassId);
         // Picks are added to the creature's class list here, once each, and only after the refusal
         // check passes.

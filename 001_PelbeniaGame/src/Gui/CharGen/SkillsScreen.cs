@@ -226,7 +226,7 @@ public sealed class SkillsScreen
         // Cost and class-skill text describe only the selected skill, so they change each time the
         // selection moves.
         CharGenContext.SetText(_view, "COST_POINTS_LBL", draft.Cost(draft.Selected).ToString());
-        CharGenContext.SetText(_view, "CLASSSKL_LBL", _context.String(draft.IsClassSkill(draft.Selected) ? 38152 : 38153));
+        CharGenContext.SetText(_view, "CLASSSKL_LBL", _context.String(draft.IsClassSkill(draft.Selected) ? CharacterCreation.ClassSkill : CharacterCreation.CrossClassSkill));
         CharGenContext.SetDescription(_view, "LB_DESC", AbilityText.SkillDescription(_context.Data, (int)draft.Selected));
     }
 }

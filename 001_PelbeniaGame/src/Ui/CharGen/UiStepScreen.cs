@@ -328,7 +328,7 @@ public partial class UiStepScreen : Control
         _remaining.Value = step.Unspent.ToString();
         _cost.Label = Label("skchrgen", "COST_LBL", GameStrings.Get(new GameStrRef(218, "Point Cost")));
         _cost.Value = step.Cost(step.Selected).ToString();
-        _third.Label = _host.Gui.String(step.IsClassSkill(step.Selected) ? 38152 : 38153);
+        _third.Label = _host.Gui.String(step.IsClassSkill(step.Selected) ? CharacterCreation.ClassSkill : CharacterCreation.CrossClassSkill);
         _third.Value = "";
         _description.Title = SkillName((int)step.Selected);
         _description.Text = AbilityText.SkillDescription(_host.Data, (int)step.Selected);
@@ -426,7 +426,7 @@ public partial class UiStepScreen : Control
             // The remove label applies only to a real entry. With no highlight the prompt reads as
             // add and is disabled.
             bool has = id >= 0 && stepForPrompt.RemoveLabel(id);
-            string label = Strings.T("chargen.step.add_remove", _host.Gui.String(has ? 38456 : 38455), _host.Gui.String(powerMode ? 42488 : 42487));
+            string label = Strings.T("chargen.step.add_remove", _host.Gui.String(has ? 38456 : 38455), _host.Gui.String(powerMode ? LevelRules.PowerWord : CharacterCreation.FeatWord));
             Add(new Prompt(label, PadButton.West, null, InputContexts.PCGUI,
                 powerMode ? null : "RETURN", MouseInput.Left)
                 { Disabled = id < 0 || !stepForPrompt.SelectLit(id) }, PressSelect);
