@@ -86,14 +86,14 @@ public sealed class ItemCreationSession
     }
 
     public int SubtitleStrRef => Mode == ItemCreationMode.Create
-        ? 111574 : 115425;
+        ? ItemCreationRules.CreateTitleStrRef : ItemCreationRules.BreakdownTitleStrRef;
     public int AcceptStrRef => Mode == ItemCreationMode.Create
-        ? 48379 : 115426;
+        ? ItemCreationRules.CreateItemStrRef : ItemCreationRules.BreakdownItemStrRef;
     public int ToggleStrRef => Mode == ItemCreationMode.Create
-        ? 48373 : 48375;
+        ? ItemCreationRules.ViewBreakdownStrRef : ItemCreationRules.ViewCreateableStrRef;
     public int CostLabelStrRef => Kind == ItemStationKind.Lab
-        ? (Mode == ItemCreationMode.Create ? 48434 : 115432)
-        : (Mode == ItemCreationMode.Create ? 48376 : 115427);
+        ? (Mode == ItemCreationMode.Create ? ItemCreationRules.ChemicalCostStrRef : ItemCreationRules.ChemicalValueStrRef)
+        : (Mode == ItemCreationMode.Create ? ItemCreationRules.ComponentCostStrRef : ItemCreationRules.ComponentValueStrRef);
 
     // ----- commands -----
 
@@ -307,21 +307,21 @@ public sealed class ItemCreationSession
             // The skill check comes first, so a row both unskilled and unaffordable reports the
             // skill message.
             if (!row.Enabled)
-                return new(ItemCreationCheckKind.SkillTooLow, row, 116292, 0);
+                return new(ItemCreationCheckKind.SkillTooLow, row, ItemCreationRules.SkillTooLowStrRef, 0);
             int required = ItemCreationRules.Value(_world.Data, row.Item, Kind);
             if (Counter < required)
-                return new(ItemCreationCheckKind.NotEnough, row, lab ? 116298
-                                                                   : 116297, 0);
+                return new(ItemCreationCheckKind.NotEnough, row, lab ? ItemCreationRules.NotEnoughChemicalsStrRef
+                                                                   : ItemCreationRules.NotEnoughComponentsStrRef, 0);
             int limit = ItemCreationRules.CreateLimit(Leader);
             return required <= limit
                 ? new(ItemCreationCheckKind.Proceed, row, 0, 0)
                 : new(ItemCreationCheckKind.Confirm, row,
-                      lab ? 124114 : 124113, limit);
+                      lab ? ItemCreationRules.ConfirmCreateChemicalsStrRef : ItemCreationRules.ConfirmCreateComponentsStrRef, limit);
         }
 
         // Only workbench items are refused for installed upgrades; lab breakdowns skip this check.
         if (!lab && ItemCreationRules.HasInstalledUpgrades(row.Item))
-            return new(ItemCreationCheckKind.HasUpgrades, row, 124119, 0);
+            return new(ItemCreationCheckKind.HasUpgrades, row, ItemCreationRules.HasUpgradesStrRef, 0);
         int breakdownLimit = ItemCreationRules.BreakdownLimit(Leader);
         // The limit is compared against the value times the breakdown factor, while the yield
         // actually credited comes from ItemCreationRules.Yield, so the two figures are not
@@ -329,7 +329,7 @@ public sealed class ItemCreationSession
         return ItemCreationRules.Value(_world.Data, row.Item, Kind) * Factor <= breakdownLimit
             ? new(ItemCreationCheckKind.Proceed, row, 0, 0)
             : new(ItemCreationCheckKind.Confirm, row,
-                  lab ? 124116 : 124115, breakdownLimit);
+                  lab ? ItemCreationRules.ConfirmBreakdownChemicalsStrRef : ItemCreationRules.ConfirmBreakdownComponentsStrRef, breakdownLimit);
     }
 
     // The full text of a confirmation or refusal: limits substitute into `<CUSTOM0>`.
