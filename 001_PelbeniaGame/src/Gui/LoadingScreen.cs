@@ -186,7 +186,7 @@ public partial class LoadingScreen : Node
         // The material is set even when the Pelbenia layout hides this picture.
         _image.Material = _resources.BlendMaterial(image);
         // The caption reads one string while saving and another while loading.
-        if (_loading != null) _loading.Text = _resources.String(saving ? 42528 : 42493);
+        if (_loading != null) _loading.Text = _resources.String(saving ? LoadScreen.SavingStrRef : LoadScreen.LoadingStrRef);
         HintText = hint is int h ? HintString(h) : "";
         if (_hint != null)
         {
@@ -211,7 +211,7 @@ public partial class LoadingScreen : Node
                 ? new UiRect(0, 0, 1, 1)
                 : Pelbenia.Core.Ui.LoadScreenArt.Crop(_data.Install.Game, image.GetWidth(), image.GetHeight(), 2.5f);
             _region = new Rect2(crop.X, crop.Y, crop.Width, crop.Height);
-            _pelbenia.Fill(image, _region, _resources.String(saving ? 42528 : 42493),
+            _pelbenia.Fill(image, _region, _resources.String(saving ? LoadScreen.SavingStrRef : LoadScreen.LoadingStrRef),
                 HintText, _nextHintStrRef is int nh ? HintString(nh) : "");
         }
         PlaceImage();

@@ -28,7 +28,7 @@ public static class SaveRowSummary
         // quick-save string.
         if (entry.Slot is 0 or 1)
         {
-            head = tlk(entry.Slot == 0 ? strings.QuickSave : 1593) + marker;
+            head = tlk(entry.Slot == 0 ? strings.QuickSave : SaveList.AutoSaveStrRef) + marker;
             if (strings.TimeInRow)
             {
                 // the time is already in the row's text - drop the heading from it

@@ -366,12 +366,12 @@ public sealed class SaveLoadPanel : OptionsPanel, ISaveLoadView
     {
         var save = Mode == SaveLoadMode.Save;
         if (Find("LBL_PANELNAME") is { } title)
-            title.Text = Gui.String(save ? 1588 : 1585);
+            title.Text = Gui.String(save ? SaveList.SaveTitleStrRef : SaveList.LoadTitleStrRef);
         foreach (var name in new[] { "BTN_SAVELOAD", "BTN_DELETE", "BTN_BACK" })
             if (Find(name) is { } plain) plain.Focusable = false;
         if (Find("BTN_SAVELOAD") is { } action)
         {
-            action.Text = Gui.String(save ? 1587 : 1589);
+            action.Text = Gui.String(save ? SaveList.SaveButtonStrRef : SaveList.LoadButtonStrRef);
             action.Clicked += _ => Act();
         }
         if (Find("BTN_DELETE") is { } delete) delete.Clicked += _ => Delete();

@@ -144,7 +144,7 @@ public partial class UiSaveLoadScreen : Control, ISaveLoadView
 
         _flow = new SaveLoadFlow(session, services, _gui.String, this);
         _split = session.Split;
-        _actLabel = _gui.String(save ? 1587 : 1589);
+        _actLabel = _gui.String(save ? SaveList.SaveButtonStrRef : SaveList.LoadButtonStrRef);
         _deleteLabel = Label("BTN_DELETE", GameStrings.Get(new GameStrRef(1560, "Delete")));
         _backLabel = Label("BTN_BACK", _gui.String(CommonStrRefs.Cancel));
         _switchLabel = TlkOr(SwitchCharactersStrRef, SwitchCharactersText);
@@ -165,7 +165,7 @@ public partial class UiSaveLoadScreen : Control, ISaveLoadView
         _character.Text = save ? current?.Name ?? "" : "";
 
         TakeBar(host.PromptBar);
-        host.SetHeader(_gui.String(save ? 1588 : 1585));
+        host.SetHeader(_gui.String(save ? SaveList.SaveTitleStrRef : SaveList.LoadTitleStrRef));
         ShowPrompts();
         Visible = true;
         _rows.ScrollToTop();
