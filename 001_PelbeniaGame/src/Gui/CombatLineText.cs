@@ -26,7 +26,7 @@ internal static class CombatLineText
     /// </summary>
     public static int ShownStrRef(HudMessageLine line) =>
         line.StrRef != 0 && line.StrRef == line.EngagedStrRef
-            ? 42475
+            ? HudMessageLine.SharedEngagedStrRef
             : line.StrRef;
 
     /// <summary>

@@ -541,7 +541,7 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
                 // This message offers completing the purchase anyway, and needs no limit filled
                 // into the text. Every other NoRoom message gets the limit substituted for
                 // <CUSTOM0>.
-                if (check.StrRef == 105896)
+                if (check.StrRef == StoreRules.ConfirmEquippedSellStrRef)
                 {
                     var equipped = check.Item!;
                     // The item is copied into a local before the lambda, so the answer completes

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Numerics;
+using Pelbenia.Core.Game;
 using Pelbenia.Core.Scripting;
 
 namespace Pelbenia.Core.World;
@@ -349,7 +350,7 @@ public sealed class AttackAction(ScheduledAttack attack) : CreatureAction
     private static void ClosingStatus(GameWorld world, CreatureObject creature, float distance)
     {
         // Shows the closing status only beyond 0.5 distance, compared squared against 0.25.
-        if (distance * distance > 0.25f) world.SetPartyStatus(creature, 42477);
+        if (distance * distance > 0.25f) world.SetPartyStatus(creature, HudMessageLine.BlueStrRef);
     }
 
     /// <summary>

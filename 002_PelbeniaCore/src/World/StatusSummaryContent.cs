@@ -357,7 +357,7 @@ public sealed class TslUpgradeScreenState {
         if (candidate.Incompatible) {
             // 116713 is the string ref for the incompatibility message. It is not shown when the
             // pick comes through Ok.
-            if (!viaOk) MessageStrRef = 116713;
+            if (!viaOk) MessageStrRef = TslUpgradeRules.IncompatibleStrRef;
             // The list stays open on an incompatible candidate. LeaveList is not called, and
             // Closed is the outcome reported.
             LastPick = TslUpgradePick.Closed;

@@ -98,7 +98,7 @@ public sealed class PazaakBoxes
 	{
 		string second = _gui.String(box.Kind == PazaakTutorialKind.Confirm
 			? box.YesStrRef
-			: 38623);
+			: PazaakTutorialBox.ContinueStrRef);
 		string? no = box.Kind switch
 		{
 			PazaakTutorialKind.Confirm => _gui.String(PazaakTutorialBox.CancelStrRef),

@@ -225,8 +225,8 @@ public partial class UiAbilitiesScreen : Control, IUiMenuScreen
 
         if (_rank != null && _total != null)
         {
-            _rank.Label = _gui.String(view == AbilitiesView.Skills ? 1579 : 37655);
-            _total.Label = _gui.String(view == AbilitiesView.Skills ? 41904 : 41905);
+            _rank.Label = _gui.String(view == AbilitiesView.Skills ? AbilitiesTabRules.SkillRankStrRef : AbilitiesTabRules.BaseCostStrRef);
+            _total.Label = _gui.String(view == AbilitiesView.Skills ? AbilitiesTabRules.TotalRankStrRef : AbilitiesTabRules.CostPerUseStrRef);
         }
         // The bonus label is set here only for Skills. In the Powers view ShowInfo replaces it
         // with the cost's own label, and in Feats the stats are hidden.
