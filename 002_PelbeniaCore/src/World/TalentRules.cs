@@ -376,7 +376,7 @@ public static class TalentRules
         int bestCr = NoCr;
         bool filter = InArea(world, creature);
         // Equipment slots 0-17 are scanned; an empty or destroyed slot is skipped.
-        for (int slot = 0; slot < 18; slot++)
+        for (int slot = 0; slot < ItemSpells.EquipmentSlots; slot++)
         {
             ItemObject? item = creature.Equipment.GetValueOrDefault(slot);
             if (item == null || item.Destroyed)
