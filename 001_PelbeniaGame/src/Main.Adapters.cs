@@ -179,7 +179,7 @@ public partial class Main : Node3D
         {
             // Only the Report pause source is set and cleared, so pauses from other sources stay in
             // force when the report window closes.
-            if (paused) _world.Pause(PauseSource.Report, 1508);
+            if (paused) _world.Pause(PauseSource.Report, GameWorld.PausedStrRef);
             else _world.Unpause(PauseSource.Report);
         }
     }
@@ -259,7 +259,7 @@ public partial class Main : Node3D
         /// <summary>The game-over box, whose answer returns to the main menu.</summary>
         public void ShowPartyKilled(GameWorld world)
         {
-            string text = _main._data.Tlk.GetString(42351);
+            string text = _main._data.Tlk.GetString(GameWorld.PartyKilledStrRef);
             ConsoleLog.Print($"party killed: {text}");
             GuiControlNode.PlaySound(2);
             // Any answer leads back to the main menu.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Pelbenia.Core.Ui;
 using Pelbenia.Core.World;
 using Pelbenia.Core.Formats.Gui;
 using Pelbenia.Game.Gui.Prompts;
@@ -465,9 +466,9 @@ namespace Pelbenia.Game.Gui
                 _swapButton.Visible = !selecting;
             var back = _view.Find("BTN_BACK");
             if (back != null)
-                back.Text = _gui.String(selecting ? 1581 : 1582);
+                back.Text = _gui.String(selecting ? CommonStrRefs.Cancel : CommonStrRefs.Close);
 
-            MenuScreen.SetText(_view, "LBL_SELECTTITLE", selecting ? _gui.String(38154) : "");
+            MenuScreen.SetText(_view, "LBL_SELECTTITLE", selecting ? _gui.String(EquipRules.SelectTitleStrRef) : "");
 
             // the picker list scrolls with the mouse wheel and its rows take clicks only while a
             // slot is open
@@ -524,9 +525,9 @@ namespace Pelbenia.Game.Gui
             }
             // a two handed or double weapon fills both hands, the empty off hand slot shows the
             // same weapon faded
-            if (!creature.Equipment.ContainsKey(5)
-                && creature.Equipment.TryGetValue(4, out var primary)
-                && (EquipRules.TwoHandedInRight(_world, creature, 4) || CombatRules.IsDouble(_world, CombatRules.Weapon(creature, false))))
+            if (!creature.Equipment.ContainsKey(InventorySlots.LeftWeapon)
+                && creature.Equipment.TryGetValue(InventorySlots.RightWeapon, out var primary)
+                && (EquipRules.TwoHandedInRight(_world, creature, InventorySlots.RightWeapon) || CombatRules.IsDouble(_world, CombatRules.Weapon(creature, false))))
             {
                 var label = _view.Find("LBL_INV_WEAP_L");
                 if (label != null)
@@ -536,9 +537,9 @@ namespace Pelbenia.Game.Gui
                 }
             }
             // the same for the second weapon set
-            if (!creature.Equipment.ContainsKey(19)
-                && creature.Equipment.TryGetValue(18, out var leftWeapon)
-                && EquipRules.TwoHandedInRight(_world, creature, 18))
+            if (!creature.Equipment.ContainsKey(InventorySlots.LeftWeapon2)
+                && creature.Equipment.TryGetValue(InventorySlots.RightWeapon2, out var leftWeapon)
+                && EquipRules.TwoHandedInRight(_world, creature, InventorySlots.RightWeapon2))
             {
                 var label = _view.Find("LBL_INV_WEAP_L2");
                 if (label != null)

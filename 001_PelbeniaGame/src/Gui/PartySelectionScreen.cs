@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Pelbenia.Core.Formats.Gui;
 using Pelbenia.Core.Input;
+using Pelbenia.Core.Ui;
 using Pelbenia.Game.Gui.Prompts;
 using Pelbenia.Game.Ui;
 using Pelbenia.Game.Ui.Components;
@@ -367,7 +368,7 @@ public partial class PartySelectionScreen : Node, IModalPrompt, IModalPadPrompt,
             ? _world!.OpenPartySelection(request)
             : _world!.OpenPartySelection(request, Slots);
         _paused = request.FromScript;
-        if (_paused) _world!.Pause(PauseSource.Menu, 1508);
+        if (_paused) _world!.Pause(PauseSource.Menu, GameWorld.PausedStrRef);
 
         if (AutoAccept || (_view == null && !_pelbeniaShown))
         {
@@ -478,7 +479,7 @@ public partial class PartySelectionScreen : Node, IModalPrompt, IModalPadPrompt,
             return;
         }
         GuiControlNode.PlaySound(15);
-        _confirm!.Show(_gui!.String(42405), false);
+        _confirm!.Show(_gui!.String(PartySelection.CannotCancelStrRef), false);
     }
 
     /// <summary>
@@ -538,7 +539,7 @@ public partial class PartySelectionScreen : Node, IModalPrompt, IModalPadPrompt,
         if (npc.Portrait is { } p)
             portrait = npc.GoodEvil < 50 && _gui!.Texture(p + "3e") != null
                 ? p + "3e" : p + "3"; // the evil portrait where one is drawn
-        return (npc.Name, _gui!.String(32154) + " " + npc.Level + " " + className, portrait);
+        return (npc.Name, _gui!.String(CommonStrRefs.Level) + " " + npc.Level + " " + className, portrait);
     }
 
     private void Refresh()

@@ -159,7 +159,7 @@ public partial class StatusSummaryWindow : Node, IModalPrompt, IModalPadPrompt
         // The button takes the original layout's OK label when it has one, and falls back to the
         // game string otherwise.
         string button = _view?.Find("BTN_OK")?.Text is { Length: > 0 } label ? label
-            : _gui.String(1580);
+            : _gui.String(CommonStrRefs.Ok);
         var buttons = new List<UiDialogBox.ButtonSpec>
         {
             new(button, new(button, PadButton.South, null, InputContexts.PCGUI, "RETURN"))
@@ -357,7 +357,7 @@ public partial class StatusSummaryWindow : Node, IModalPrompt, IModalPadPrompt
         // Records whether this window took the pause. Close then unpauses only a pause it took
         // itself, and leaves a pause held by something else alone.
         _tookPause = !_world.IsPaused;
-        if (_tookPause) _world.Pause(PauseSource.StatusSummary, 1508);
+        if (_tookPause) _world.Pause(PauseSource.StatusSummary, GameWorld.PausedStrRef);
         StatusSummaryContent content = _world.StatusSummary.TakeSummary(
             _gui.String, _world.Data.Install.Game, _world.SubstituteTokens);
         foreach (int sound in content.Sounds) GuiControlNode.PlaySound(sound);

@@ -69,16 +69,16 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
         // An empty or missing .gui label keeps the current default text.
         string Text(string tag, string fallback) { var s = _view?.Find(tag)?.Text; return string.IsNullOrEmpty(s) ? fallback : s; }
         var prc = _world!.Data.Install.Game == GameKind.TSL;
-        _creditsLabel = prc ? _gui!.String(5766) : Text("LBL_CREDITS", _creditsLabel);
-        _amountLabel = prc ? _gui!.String(48550) : Text("LBL_STOCK", _amountLabel);
-        _closeLabel = prc ? _gui!.String(1582) : Text("BTN_Cancel", _closeLabel);
-        _onHandLabel = prc ? _gui!.String(49136) : null;
-        _equippedText = _gui!.String(32346);
+        _creditsLabel = prc ? _gui!.String(StoreRules.CreditsStrRef) : Text("LBL_CREDITS", _creditsLabel);
+        _amountLabel = prc ? _gui!.String(StoreRules.InStockStrRef) : Text("LBL_STOCK", _amountLabel);
+        _closeLabel = prc ? _gui!.String(CommonStrRefs.Close) : Text("BTN_Cancel", _closeLabel);
+        _onHandLabel = prc ? _gui!.String(StoreRules.InInventoryStrRef) : null;
+        _equippedText = _gui!.String(CommonStrRefs.Equipped);
         var filters = new string[StoreRules.FilterStrRefs.Length];
         for (var i = 0; i < filters.Length; i++)
             filters[i] = PelbeniaStrings.Get(_world.Data.Install.Game, StoreRules.FilterStrRefs[i], (s) => _gui!.String((int)s));
         view.Filter.SetSegments(filters);
-        view.Filter.Caption = prc ? _gui!.String(48548) : "";
+        view.Filter.Caption = prc ? _gui!.String(StoreRules.FilterCaptionStrRef) : "";
         view.Filter.SetPrompts(new Prompt("", PadButton.DpadLeft, Context: InputContexts.PCGUI, Key: "LEFT"),
             new Prompt("", PadButton.DpadRight, Context: InputContexts.PCGUI, Key: "RIGHT"));
         view.Filter.ViewPressed += FilterPressed;
@@ -93,7 +93,7 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
         // it back on close or when the node is freed.
         _themeUnder = UiStyle.Theme;
         UiStyle.Use(UiThemes.Variant(_themeUnder, "store.json"));
-        view.Modes.SetSegments(new[] { _gui!.String(32132), _gui!.String(32130) });
+        view.Modes.SetSegments(new[] { _gui!.String(StoreRules.BuyStrRef), _gui!.String(StoreRules.SellStrRef) });
         view.Modes.SetHidden(1, !session.CanSwitch);
         // The large negative scroll returns the description to its top, whatever its length.
         view.Description.ScrollBy(-1e6f);               // each item's description shows its first line
@@ -157,7 +157,7 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
         {
             var row = session.Rows[i];
             // Rows with an empty name show string 363 in place of the name.
-            var name = row.Name.Length > 0 ? _world!.DisplayText(row.Name) : _gui!.String(363);
+            var name = row.Name.Length > 0 ? _world!.DisplayText(row.Name) : _gui!.String(CommonStrRefs.None);
             // Trailing space is trimmed so the equipped marker sits right after the name.
             if (session.EquippedSlot(i) >= 0) name = name.TrimEnd() + " (" + _equippedText + ")";
             _rowData.Add(new UiItemRowData(_gui!.ItemIcon(ItemRules.Icon(_world!, row) ?? "inone"),
@@ -417,7 +417,7 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
         // Remembers whether this screen is the one that paused the game, so that Close knows
         // whether it owes the pause menu's source an unpause as well.
         _tookPause = !_world!.IsPaused;
-        _world.Pause(PauseSource.Store, 1508);
+        _world.Pause(PauseSource.Store, GameWorld.PausedStrRef);
         Bark?.Clear();
         _session = new StoreSession(_world, store, customer);
         _session.RowsChanged += ShowMode;
@@ -541,7 +541,7 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
                 // This message offers completing the purchase anyway, and needs no limit filled
                 // into the text. Every other NoRoom message gets the limit substituted for
                 // <CUSTOM0>.
-                if (check.StrRef == 105896)
+                if (check.StrRef == StoreRules.ConfirmEquippedSellStrRef)
                 {
                     var equipped = check.Item!;
                     // The item is copied into a local before the lambda, so the answer completes
@@ -618,7 +618,7 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
         for (var i = 0; i < session.Rows.Count; i++)
         {
             var item = session.Rows[i];
-            rows.Add(new GuiRow(item.Name.Length > 0 ? _world!.DisplayText(item.Name) : _gui!.String(363),
+            rows.Add(new GuiRow(item.Name.Length > 0 ? _world!.DisplayText(item.Name) : _gui!.String(CommonStrRefs.None),
                 _gui!.Texture(ItemRules.Icon(_world!, item) ?? "inone"), Selected: i == session.Selected, Data: item));
         }
         list.SetRows(rows, keepScroll);

@@ -160,7 +160,7 @@ public static class ControlQueries
         lines.Add($"enemies={game.Enemies.Count} obstacles={game.Obstacles.Count}");
 
         // Type 2 is the turret game.
-        if (game.Type == 2)
+        if (game.Type == (int)MiniGameType.TSL)
         {
             var turret = game.Player;
             if (turret != null)
@@ -293,7 +293,7 @@ public static class ControlQueries
     /// </summary>
     public static GameObject? CorpseBag(GameWorld world)
         => world.Objects.OfType<PlaceableObject>()
-            .Where(p => p.IsCorpse && !p.Destroyed && p.AreaId != 0x7F000000u)
+            .Where(p => p.IsCorpse && !p.Destroyed && p.AreaId != GameWorld.Invalid)
             .LastOrDefault();
 
     /// <summary>Reports an object's state as <c>key=value</c> lines.</summary>

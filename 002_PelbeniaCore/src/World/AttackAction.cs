@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Numerics;
+using Pelbenia.Core.Game;
 using Pelbenia.Core.Scripting;
 
 namespace Pelbenia.Core.World;
@@ -271,7 +272,7 @@ public sealed class AttackAction(ScheduledAttack attack) : CreatureAction
         creature.Actions.Remove(this);
         var retried = new AttackAction(bor)
         {
-            GroupRequest = GroupId >= 0 ? GroupId : 65535,
+            GroupRequest = GroupId >= 0 ? GroupId : ActionQueue.NewGroup,
             CopyAnimation = engaged ? EngagedAttackAnimation : CopyAnimation ?? Saved?.Int(3, 10000),
             Saved = Saved,
         };
@@ -349,7 +350,7 @@ public sealed class AttackAction(ScheduledAttack attack) : CreatureAction
     private static void ClosingStatus(GameWorld world, CreatureObject creature, float distance)
     {
         // Shows the closing status only beyond 0.5 distance, compared squared against 0.25.
-        if (distance * distance > 0.25f) world.SetPartyStatus(creature, 42477);
+        if (distance * distance > 0.25f) world.SetPartyStatus(creature, HudMessageLine.BlueStrRef);
     }
 
     /// <summary>
@@ -395,7 +396,7 @@ public sealed class AttackAction(ScheduledAttack attack) : CreatureAction
         creature.Actions.Remove(this);
         var retried = new AttackAction(bor)
         {
-            GroupRequest = GroupId >= 0 ? GroupId : 65535,
+            GroupRequest = GroupId >= 0 ? GroupId : ActionQueue.NewGroup,
             CopyAnimation = CopyAnimation,
             Saved = Saved,
             _steppedBackFrom = creature.Position,

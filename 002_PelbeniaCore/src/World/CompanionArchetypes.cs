@@ -202,7 +202,7 @@ public sealed class CompanionArchetypes(GameWorld world)
             world.Log($"[archetype] slot {slot} ({companion.Template}) waits for its archetype: offers {string.Join(", ", companion.Menu.Select(m => m.Archetype))}");
             if (world.EventHooked("ArchetypePending"))
                 world.RaiseModEvent("ArchetypePending", new RuleInputs()
-                    .Object("companion", (creature ?? world.NpcObject(slot))?.Id ?? 0x7F000000u).Int("slot", slot)
+                    .Object("companion", (creature ?? world.NpcObject(slot))?.Id ?? GameWorld.Invalid).Int("slot", slot)
                     .String("template", companion.Template));
             return;
         }
@@ -600,7 +600,7 @@ public sealed class CompanionArchetypes(GameWorld world)
     {
         GameData data = world.Data;
         var grants = CharacterCreation.ClassFeatsThrough(data, classes)
-            .Where(f => (f >= 212 && f <= 219) || !CharacterCreation.IsExcludedForTag(data, tag, f)).ToHashSet();
+            .Where(f => (f >= FeatIds.UnarmedSpecialist1 && f <= FeatIds.UnarmedSpecialist8) || !CharacterCreation.IsExcludedForTag(data, tag, f)).ToHashSet();
         if (classes.Count > 0)
             grants.UnionWith(CharacterCreation.CompanionFeatsThrough(data, tag, classes[^1].Class, totalLevel));
         return grants;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Pelbenia.Core.Game;
+using Pelbenia.Core.Ui;
 
 namespace Pelbenia.Core.World;
 
@@ -153,7 +154,7 @@ public static class InventoryRules
     {
         // An item with no name shows its tag, so a row is never blank.
         var name = string.IsNullOrEmpty(row.Item.Name) ? row.Item.Tag : row.Item.Name;
-        return row.Equipped ? name + " (" + strings(32346) + ")" : name;
+        return row.Equipped ? name + " (" + strings(CommonStrRefs.Equipped) + ")" : name;
     }
 
     public static bool Accepts(GameWorld world, CreatureObject creature, ItemObject item, InventoryFilter filter) =>
@@ -227,7 +228,7 @@ public static class InventoryRules
             {
                 // Property 10 is the targeted-effect property. A medical item carrying it as not
                 // useable is refused before any race or limitation check.
-                if (item.Properties.Exists(p => p.Property == 10 && !p.Useable)) return false;
+                if (item.Properties.Exists(p => p.Property == ItemPropertyRows.CastSpell && !p.Useable)) return false;
                 // On TSL, race 5 is looked for when the item is a droid repair kit, and race 6 for
                 // every other medical type.
                 return world.IsTsl ? PartyHasMemberOfRace(world, type == DroidRepairItemType ? 5 : 6)
@@ -247,7 +248,7 @@ public static class InventoryRules
         var plot = item.Plot;
         // A non-plot item's effect must be marked useable; a plot item's need not be. Either way
         // the effect has to be installed.
-        var effect = item.Properties.Find(p => p.Property == 10 && (plot || p.Useable) && item.IsInstalled(p));
+        var effect = item.Properties.Find(p => p.Property == ItemPropertyRows.CastSpell && (plot || p.Useable) && item.IsInstalled(p));
         if (effect is null || (flags & OtherFlag) == 0) return false;
         // These droid and forearm types are only usable while worn.
         if (type is DroidUtilityItemType or DroidShieldItemType or ForearmBandsItemType

@@ -63,7 +63,7 @@ public static class ItemDescription
     /// </summary>
     public static string Text(GameData data, ItemObject item)
         => StatBlock(data, item) + (item.Description.Length > 0
-            ? item.Description : data.Tlk.GetString(32172));
+            ? item.Description : data.Tlk.GetString(CommonStrRefs.NoDescription));
 
     /// <summary>
     /// An item's description as a display element (see <see cref="GameWorld.DisplayText"/>).
@@ -423,7 +423,7 @@ public static class ItemDescription
         /// <summary>The damage line: the damage flags' types, the dice and the bonus types.</summary>
         public void Damage()
         {
-            _text.Append(S(31385)).Append(": ");
+            _text.Append(S(CommonStrRefs.Damage)).Append(": ");
 
             int flags = Base("damageflags");
             // A weapon whose damage flags are 0 is treated as having only the 0x8 type.
@@ -698,7 +698,7 @@ public static class ItemDescription
             int maxDex = BaseItems.GetInt(Item.BaseItem, "dexbonus") ?? -1;
             if (Data.IsTsl)
             {
-                int dexBonus = Installed(68).Sum(p => p.CostValue);
+                int dexBonus = Installed(ItemPropertyRows.DexBonusMax).Sum(p => p.CostValue);
                 // In TSL, a missing base limit (-1) is replaced by the bonus itself. Otherwise the
                 // bonus is added to the base limit. Adding to -1 can also land on -1, which hides
                 // the line.

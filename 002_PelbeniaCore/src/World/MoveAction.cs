@@ -111,7 +111,7 @@ public sealed class MoveAction : CreatureAction
     internal override int ActionId => 1;
 
     /// <summary>the followed object, else the invalid id</summary>
-    internal override uint TargetObject => _follow?.Id ?? 0x7F000000u;
+    internal override uint TargetObject => _follow?.Id ?? GameWorld.Invalid;
 
     public Vector3 Destination => _destination;
     internal float Range => _stopDistance;
@@ -158,8 +158,8 @@ public sealed class MoveAction : CreatureAction
         return Node(1,
             ActionParameter.Float(_destination.X), ActionParameter.Float(_destination.Y),
             ActionParameter.Float(_destination.Z),
-            ActionParameter.Object(world.Area?.Id ?? 0x7F000000u),
-            ActionParameter.Object(_follow?.Id ?? previous?.Object(4, 0x7F000000u) ?? 0x7F000000u),
+            ActionParameter.Object(world.Area?.Id ?? GameWorld.Invalid),
+            ActionParameter.Object(_follow?.Id ?? previous?.Object(4, GameWorld.Invalid) ?? GameWorld.Invalid),
             ActionParameter.Int(parameter),
             ActionParameter.Float(_stopDistance),
             ActionParameter.Int(previous?.Int(7, 0) ?? 0),
@@ -221,7 +221,7 @@ public sealed class MoveAction : CreatureAction
         var wait = FailedPlanWait(world.Random.Next(100));
         if (world.Trace)
             world.Log($"{creature}: path find failed, waiting {wait:0.00} s");
-        creature.Actions.AddFirst(new WaitAction(wait) { GroupRequest = GroupId >= 0 ? GroupId : 0xFFFE });
+        creature.Actions.AddFirst(new WaitAction(wait) { GroupRequest = GroupId >= 0 ? GroupId : ActionQueue.JoinLastGroup });
         if (_deadline != null)
         {
             if (world.Trace)

@@ -17,7 +17,7 @@ public static class SaveRowSummary
         if (entry.IsNewSlot)
         {
             // A new-slot row is one heading line with an empty second line.
-            return (tlk(1590), "");
+            return (tlk(SaveList.NewSlotStrRef), "");
         }
         var text = SaveList.RowBody(entry, tlk, strings);
         var split = text.IndexOf('\n');
@@ -28,7 +28,7 @@ public static class SaveRowSummary
         // quick-save string.
         if (entry.Slot is 0 or 1)
         {
-            head = tlk(entry.Slot == 0 ? strings.QuickSave : 1593) + marker;
+            head = tlk(entry.Slot == 0 ? strings.QuickSave : SaveList.AutoSaveStrRef) + marker;
             if (strings.TimeInRow)
             {
                 // the time is already in the row's text - drop the heading from it

@@ -152,7 +152,7 @@ public sealed class SkillsScreen
         bool levelUp = draft.LevelUp;
         // Only a level up gets a title; a null text at creation leaves the label as the window
         // defines it.
-        CharGenContext.SetText(_view, "MAIN_TITLE_LBL", levelUp ? _context.String(1071) : null);
+        CharGenContext.SetText(_view, "MAIN_TITLE_LBL", levelUp ? _context.String(LevelRules.LevelUpTitle) : null);
         if (_view != null) _view.Visible = true;
         Refresh();
         _context.Tutorials.Show(17);
@@ -186,7 +186,7 @@ public sealed class SkillsScreen
         {
             // The commit runs only on confirmation; cancelling leaves the draft and the screen
             // open.
-            _context.Confirm.Show(_context.String(41815), true, ok => { if (ok) Commit(); });
+            _context.Confirm.Show(_context.String(CharacterCreation.UnspentSkillPoints), true, ok => { if (ok) Commit(); });
             return;
         }
         Commit();
@@ -226,7 +226,7 @@ public sealed class SkillsScreen
         // Cost and class-skill text describe only the selected skill, so they change each time the
         // selection moves.
         CharGenContext.SetText(_view, "COST_POINTS_LBL", draft.Cost(draft.Selected).ToString());
-        CharGenContext.SetText(_view, "CLASSSKL_LBL", _context.String(draft.IsClassSkill(draft.Selected) ? 38152 : 38153));
+        CharGenContext.SetText(_view, "CLASSSKL_LBL", _context.String(draft.IsClassSkill(draft.Selected) ? CharacterCreation.ClassSkill : CharacterCreation.CrossClassSkill));
         CharGenContext.SetDescription(_view, "LB_DESC", AbilityText.SkillDescription(_context.Data, (int)draft.Selected));
     }
 }

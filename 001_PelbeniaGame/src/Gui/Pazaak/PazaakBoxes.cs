@@ -98,12 +98,12 @@ public sealed class PazaakBoxes
 	{
 		string second = _gui.String(box.Kind == PazaakTutorialKind.Confirm
 			? box.YesStrRef
-			: 38623);
+			: PazaakTutorialBox.ContinueStrRef);
 		string? no = box.Kind switch
 		{
-			PazaakTutorialKind.Confirm => _gui.String(38626),
-			PazaakTutorialKind.SetOver => _gui.String(38625),
-			_ => box.ShowsBack ? _gui.String(38624) : null,
+			PazaakTutorialKind.Confirm => _gui.String(PazaakTutorialBox.CancelStrRef),
+			PazaakTutorialKind.SetOver => _gui.String(PazaakTutorialBox.EndTutorialStrRef),
+			_ => box.ShowsBack ? _gui.String(PazaakTutorialBox.BackStrRef) : null,
 		};
 		// Plain mode and unanchored pages leave the panel where the dialog puts it; otherwise the
 		// panel is placed next to the rect the anchor lookup returns.

@@ -155,11 +155,11 @@ public partial class UiStepScreen : Control
                 break;
             case FeatStep { NewlyGranted.Count: > 0 } feat:
                 List<int> granted = feat.NewlyGranted.ToList();
-                _host.Tutorials.Show(18, () => ShowList(42258, granted, true));
+                _host.Tutorials.Show(18, () => ShowList(CharacterCreation.FeatsGranted, granted, true));
                 break;
             case PowerStep { NewlyGranted.Count: > 0 } power:
                 List<int> grantedPowers = power.NewlyGranted.ToList();
-                _host.Tutorials.Show(19, () => ShowList(111635, grantedPowers, false));
+                _host.Tutorials.Show(19, () => ShowList(LevelRules.PowersGrantedAtLevel, grantedPowers, false));
                 break;
             case PowerStep:
                 _host.Tutorials.Show(19);
@@ -191,8 +191,8 @@ public partial class UiStepScreen : Control
         AttributeStep => Label("abchrgen", "SUB_TITLE_LBL", GameStrings.Get(new GameStrRef(209, "Attributes"))),
         SkillStep => Label("skchrgen", "SUB_TITLE_LBL", GameStrings.Get(new GameStrRef(233, "Skills"))),
         FeatStep f => f.GroupCaption is { } group ? group
-            : f.BonusMode ? _host.Gui.String(1316)
-            : Label("ftchrgen", "SUB_TITLE_LBL", GameStrings.Get(new GameStrRef(232, "Feats"))),
+            : f.BonusMode ? _host.Gui.String(CharacterCreation.BonusFeats)
+            : Label("ftchrgen", "SUB_TITLE_LBL", GameStrings.Get(new GameStrRef(CommonStrRefs.Feats, "Feats"))),
         _ => Label("pwrlvlup", "SUB_TITLE_LBL", GameStrings.Get(new GameStrRef(1072, "Powers"))),
     };
 
@@ -328,7 +328,7 @@ public partial class UiStepScreen : Control
         _remaining.Value = step.Unspent.ToString();
         _cost.Label = Label("skchrgen", "COST_LBL", GameStrings.Get(new GameStrRef(218, "Point Cost")));
         _cost.Value = step.Cost(step.Selected).ToString();
-        _third.Label = _host.Gui.String(step.IsClassSkill(step.Selected) ? 38152 : 38153);
+        _third.Label = _host.Gui.String(step.IsClassSkill(step.Selected) ? CharacterCreation.ClassSkill : CharacterCreation.CrossClassSkill);
         _third.Value = "";
         _description.Title = SkillName((int)step.Selected);
         _description.Text = AbilityText.SkillDescription(_host.Data, (int)step.Selected);
@@ -426,7 +426,7 @@ public partial class UiStepScreen : Control
             // The remove label applies only to a real entry. With no highlight the prompt reads as
             // add and is disabled.
             bool has = id >= 0 && stepForPrompt.RemoveLabel(id);
-            string label = Strings.T("chargen.step.add_remove", _host.Gui.String(has ? 38456 : 38455), _host.Gui.String(powerMode ? 42488 : 42487));
+            string label = Strings.T("chargen.step.add_remove", _host.Gui.String(has ? 38456 : 38455), _host.Gui.String(powerMode ? LevelRules.PowerWord : CharacterCreation.FeatWord));
             Add(new Prompt(label, PadButton.West, null, InputContexts.PCGUI,
                 powerMode ? null : "RETURN", MouseInput.Left)
                 { Disabled = id < 0 || !stepForPrompt.SelectLit(id) }, PressSelect);
@@ -773,7 +773,7 @@ public partial class UiStepScreen : Control
                 // empty list still opens the popup, with no entries.
                 IReadOnlyList<int> changed = feats.Recommend();
                 Refresh();
-                ShowList(42256, changed, true);
+                ShowList(CharacterCreation.FeatsRecommended, changed, true);
                 return;
             }
             case PowerStep power:
@@ -804,7 +804,7 @@ public partial class UiStepScreen : Control
             case SkillStep attributes:
                 if (attributes.AsksBeforeAccepting)
                 {
-                    _host.Confirm.Show(_host.Gui.String(41815), true, ok =>
+                    _host.Confirm.Show(_host.Gui.String(CharacterCreation.UnspentSkillPoints), true, ok =>
                     {
                         // The dialog answers later. By then the screen may be closed or showing
                         // another step, and accepting a stale step would finish the wrong one.

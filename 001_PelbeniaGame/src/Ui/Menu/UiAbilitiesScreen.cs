@@ -1,5 +1,6 @@
 using Pelbenia.Core.Game;
 using Pelbenia.Core.Input;
+using Pelbenia.Core.Ui;
 using Pelbenia.Core.World;
 using Pelbenia.Game.Gui;
 using Pelbenia.Game.Ui.Components;
@@ -224,13 +225,13 @@ public partial class UiAbilitiesScreen : Control, IUiMenuScreen
 
         if (_rank != null && _total != null)
         {
-            _rank.Label = _gui.String(view == AbilitiesView.Skills ? 1579 : 37655);
-            _total.Label = _gui.String(view == AbilitiesView.Skills ? 41904 : 41905);
+            _rank.Label = _gui.String(view == AbilitiesView.Skills ? AbilitiesTabRules.SkillRankStrRef : AbilitiesTabRules.BaseCostStrRef);
+            _total.Label = _gui.String(view == AbilitiesView.Skills ? AbilitiesTabRules.TotalRankStrRef : AbilitiesTabRules.CostPerUseStrRef);
         }
         // The bonus label is set here only for Skills. In the Powers view ShowInfo replaces it
         // with the cost's own label, and in Feats the stats are hidden.
         if (_bonus != null && view == AbilitiesView.Skills)
-            _bonus.Label = _gui.String(32129);
+            _bonus.Label = _gui.String(AbilitiesTabRules.BonusStrRef);
 
         BuildRows();
         ShowInfo();
@@ -444,7 +445,7 @@ public partial class UiAbilitiesScreen : Control, IUiMenuScreen
         // Prompts live on the menu shell, so nothing is shown before Opened supplies the menu.
         if (_menu == null) return;
         _prompts.Clear();
-        _prompts.Add(new Prompt(_gui.String(1582), PadButton.LeftBumper, "GUI"));   // next char
+        _prompts.Add(new Prompt(_gui.String(CommonStrRefs.Close), PadButton.LeftBumper, "GUI"));   // next char
         _menu.Shell.Prompts?.SetPrompts(_prompts);
         _menu.Shell.Footer?.Party?.SetSwapPrompt(PelbeniaMenu.SwapPrompt, _menu.Glyphs);
     }

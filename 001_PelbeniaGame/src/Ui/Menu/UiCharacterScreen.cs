@@ -159,9 +159,9 @@ public partial class UiCharacterScreen : Control, IUiMenuScreen
             }
         }
 
-        SetLabel(_vitality, 1061);
+        SetLabel(_vitality, CommonStrRefs.Vitality);
         SetLabel(_force, ForceStrRef);
-        SetLabel(_defense, 1059);
+        SetLabel(_defense, CommonStrRefs.Defense);
         SetLabel(_fortitude, FortitudeStrRef);
         SetLabel(_reflex, ReflexStrRef);
         SetLabel(_will, WillStrRef);
@@ -485,7 +485,7 @@ public partial class UiCharacterScreen : Control, IUiMenuScreen
             _prompts.Add(new Prompt(_gui.String(ScriptsStrRef), PadButton.West, Context: InputContexts.PCGUI, Key: "X"));
         }
 
-        _prompts.Add(new Prompt(_gui.String(1582), PadButton.Select, KeyAction: "GUI", Context: InputContexts.PCGUI));
+        _prompts.Add(new Prompt(_gui.String(CommonStrRefs.Close), PadButton.Select, KeyAction: "GUI", Context: InputContexts.PCGUI));
         _menu.Shell.Prompts?.SetPrompts(_prompts);
         _menu.Shell.Footer?.Party?.SetSwapPrompt(PelbeniaMenu.SwapPrompt, _menu.Glyphs);
     }

@@ -144,9 +144,9 @@ public partial class UiSaveLoadScreen : Control, ISaveLoadView
 
         _flow = new SaveLoadFlow(session, services, _gui.String, this);
         _split = session.Split;
-        _actLabel = _gui.String(save ? 1587 : 1589);
+        _actLabel = _gui.String(save ? SaveList.SaveButtonStrRef : SaveList.LoadButtonStrRef);
         _deleteLabel = Label("BTN_DELETE", GameStrings.Get(new GameStrRef(1560, "Delete")));
-        _backLabel = Label("BTN_BACK", _gui.String(1581));
+        _backLabel = Label("BTN_BACK", _gui.String(CommonStrRefs.Cancel));
         _switchLabel = TlkOr(SwitchCharactersStrRef, SwitchCharactersText);
 
         // The order here is the bar's prompt order. PressHint maps a pressed prompt index back
@@ -165,7 +165,7 @@ public partial class UiSaveLoadScreen : Control, ISaveLoadView
         _character.Text = save ? current?.Name ?? "" : "";
 
         TakeBar(host.PromptBar);
-        host.SetHeader(_gui.String(save ? 1588 : 1585));
+        host.SetHeader(_gui.String(save ? SaveList.SaveTitleStrRef : SaveList.LoadTitleStrRef));
         ShowPrompts();
         Visible = true;
         _rows.ScrollToTop();
@@ -677,8 +677,8 @@ public partial class UiSaveLoadScreen : Control, ISaveLoadView
             // screen.
             root.MoveChild(_box, -1);
             _box.Glyphs = screen._host?.Glyphs;
-            var ok = gui.String(1580);
-            var cancel = gui.String(1581);
+            var ok = gui.String(CommonStrRefs.Ok);
+            var cancel = gui.String(CommonStrRefs.Cancel);
 
             // The layout's title text, or a localized prompt.
             var prompt = gui.Layout("savename")?.Find("LBL_TITLE")?.Text is { } text && gui.Text(text) is { Length: > 0 } found
@@ -687,7 +687,7 @@ public partial class UiSaveLoadScreen : Control, ISaveLoadView
             _field.Text = screen.Session?.Name ?? "";
             _field.Focused = true;
 
-            _box.Open(gui.String(1588), prompt, null,
+            _box.Open(gui.String(SaveList.SaveTitleStrRef), prompt, null,
                 [new UiDialogBox.ButtonSpec(ok, new Prompt(ok, PadButton.South, null,
                         InputContexts.PCGUI, "RETURN")),
                     new UiDialogBox.ButtonSpec(cancel, new Prompt(cancel, PadButton.East, null,
