@@ -1,3 +1,4 @@
+using System.Text;
 using Pelbenia.Core.World.Commands;
 using Xunit;
 
@@ -66,6 +67,23 @@ public class ConsoleTests
         Assert.Equal("respec", respec.Name);
         Assert.False(respec.MarksCheat);
         Assert.All(CheatCommands.All.Take(CheatCommands.OriginalCount), c => Assert.True(c.MarksCheat));
+    }
+
+    [Fact]
+    public void TheIconMember_ShowsAnEffectIcon_AndOffTakesItAway()
+    {
+        var registry = new ConsoleRegistry();
+        WorldConsole.Register(registry);
+        using var fixture = new WorldFixture(files: new Dictionary<string, byte[]>
+        {
+            ["effecticon.2da"] = Encoding.ASCII.GetBytes("2DA V2.0\n\nlabel IconResRef Priority\n0 None **** ****\n1 Poison ia_poison 1\n"),
+        });
+
+        ConsoleResult shown = registry.Execute(fixture.World, "player.icon 1");
+        ConsoleResult off = registry.Execute(fixture.World, "player.icon off");
+
+        Assert.EndsWith(": icons [1]", shown.Text);
+        Assert.EndsWith(": icons []", off.Text);
     }
 
     [Theory]

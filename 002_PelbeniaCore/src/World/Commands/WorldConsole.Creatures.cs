@@ -386,12 +386,12 @@ public static partial class WorldConsole
              // Ids are taken Distinct before removal so an id seen twice isn't removed twice.
              if (c.Is(0, "off"))
                  foreach (var id in who.Effects
-                     .Where(e => e.Type == EffectTypes.Visual)
+                     .Where(e => e.Type == EffectTypes.Icon)
                      .Select(e => e.Id).Distinct().ToList())
                      c.World.RemoveEffect(who, id);
              else
              {
-                 var effect = new Effect(EffectTypes.Visual) { Creator = c.Creator };
+                 var effect = new Effect(EffectTypes.Icon) { Creator = c.Creator };
                  effect.Ints[0] = c.Int(0);
                  ApplyTimed(c, who, effect, 1);
              }
