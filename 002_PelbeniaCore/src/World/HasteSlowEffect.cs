@@ -130,19 +130,19 @@ public sealed class HasteSlowEffect
         var races = world.NumRaces;
         if (effect.Type == EffectSlowInternal)
         {
-            // Slow pairs a movement speed of 50% with the defense penalty, dexterity, skill and
+            // Slow pairs a movement speed of 50% with the defense penalty, attack, saving throw and
             // stealth parts; haste gets only speed and armour class.
             Part(creature, effect, EffectTypes.MovementSpeedDecrease, SlowSpeedPercent);
             var penalty = Part(effect, EffectTypes.ACDecrease, 0, SlowPenalty);
             penalty.Ints[2] = races;
             penalty.Ints[5] = ArmorClassInt5;
             world.ApplyCore(creature, penalty);
-            var dexterity = Part(effect, EffectTypes.AttackDecrease, 2, 0);
-            dexterity.Ints[2] = races;
-            world.ApplyCore(creature, dexterity);
-            var skill = Part(effect, EffectTypes.SavingThrowDecrease, 2, 2);
-            skill.Ints[3] = races;
-            world.ApplyCore(creature, skill);
+            var attack = Part(effect, EffectTypes.AttackDecrease, 2, 0);
+            attack.Ints[2] = races;
+            world.ApplyCore(creature, attack);
+            var save = Part(effect, EffectTypes.SavingThrowDecrease, 2, 2);
+            save.Ints[3] = races;
+            world.ApplyCore(creature, save);
             Part(creature, effect, EffectTypes.Stealth, 0);
         }
         else
