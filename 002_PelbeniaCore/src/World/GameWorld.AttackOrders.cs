@@ -147,7 +147,7 @@ public sealed partial class GameWorld {
 
 	private Effect BoltVisual(int row,GameObject creator)
 	{
-		var effect=new Effect(30){Creator=creator.Id};
+		var effect=new Effect(EffectTypes.Visual){Creator=creator.Id};
 		effect.Ints[0]=row;
 		return effect;
 	}

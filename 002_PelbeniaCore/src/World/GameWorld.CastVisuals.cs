@@ -602,7 +602,7 @@ public sealed partial class GameWorld
         }
         // The landing spot is reserved only after every check has passed.
         JumpLandings.Reserve(attacker, victim, spot);
-        var stun = new Effect(102) { Exposed = true, Subtype = 0 };
+        var stun = new Effect(EffectTypes.ForceJump) { Exposed = true, Subtype = 0 };
         stun.Objects[0] = victim.Id;
         ApplyEffect(attacker, stun, EffectDuration.Instant, 0f, false);
         var modifier = SpecialAttacks.Best(attacker, SpecialAttacks.ForceJump);
@@ -625,7 +625,7 @@ public sealed partial class GameWorld
         }
         SetForceJumpTarget(victimCreature, jumper);
         var head = effect.Copy();
-        head.Type = 103;
+        head.Type = EffectTypes.ForceJumpLeap;
         head.DurationType = EffectDuration.Temporary;
         head.Exposed = false;
         head.Saved = null;
@@ -633,7 +633,7 @@ public sealed partial class GameWorld
         // unexposed and not saved.
         PostEffectEvent(victimCreature, victimCreature.Id, head, Time + 0.3);
         var arrow = effect.Copy();
-        arrow.Type = 30;
+        arrow.Type = EffectTypes.Visual;
         arrow.DurationType = EffectDuration.Instant;
         arrow.Duration = 0;
         arrow.Exposed = false;
@@ -679,7 +679,7 @@ public sealed partial class GameWorld
         {
             landing = victim.Position;
             var fail = effect.Copy();
-            fail.Type = 8;                      // create object
+            fail.Type = EffectTypes.SetState;                      // create object
             Array.Clear(fail.Ints);
             fail.Ints[0] = 13;
             Array.Fill(fail.Objects, InvalidObjectId);

@@ -623,7 +623,7 @@ public sealed partial class GameWorld
             return;
         }
 
-        var effect = new Effect(30) { Creator = leader.Id };
+        var effect = new Effect(EffectTypes.Visual) { Creator = leader.Id };
         effect.Ints[0] = row;
         if (Trace)
         {

@@ -658,7 +658,7 @@ public sealed partial class GameWorld
         if (creature.Commandable)
             return false;
         foreach (Effect effect in creature.Effects)
-            if (effect.Type == 8 && effect.Ints[0] == 5 && effect.Ints[1] == 1)
+            if (effect.Type == EffectTypes.SetState && effect.Ints[0] == 5 && effect.Ints[1] == 1)
                 return true;
         return false;
     }

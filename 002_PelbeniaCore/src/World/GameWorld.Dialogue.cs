@@ -96,7 +96,7 @@ public sealed partial class GameWorld
         SetDevicesActive(false);
         HoldFadeIn();
         if (IsDowned(player))
-            ApplyEffect(player, new Effect(4), EffectDuration.Instant, 0f);
+            ApplyEffect(player, new Effect(EffectTypes.Resurrection), EffectDuration.Instant, 0f);
         // AddFirst puts the conversation ahead of anything the player already had queued.
         player.Actions.AddFirst(copy);
         Log($"conversation swap: {player} takes {leader}'s place at {Time:0.00} s");

@@ -123,11 +123,11 @@ public sealed partial class GameWorld
         bool hasFury = false;
         foreach (Effect effect in leader.Effects)
         {
-            if (effect.Type == 114)
+            if (effect.Type == EffectTypes.ForceSight)
             {
                 hasRowFour = true;
             }
-            else if (effect.Type == 111)
+            else if (effect.Type == EffectTypes.Fury)
             {
                 hasFury = true;
             }
@@ -300,7 +300,7 @@ public sealed partial class GameWorld
         // DisguisedFrom is set. Otherwise the new appearance would never be applied.
         foreach (Effect other in creature.Effects)
         {
-            if (other.Type == 62 && other.Id != effect.Id)
+            if (other.Type == EffectTypes.Disguise && other.Id != effect.Id)
             {
                 other.Ints[1] = 1;
                 RemoveEffect(creature, other.Id);
@@ -449,7 +449,7 @@ public sealed partial class GameWorld
         // Only a link (type 40) from a script is checked. ApplyCore clears the flag as soon as it
         // stores anything other than an icon or a plain visual, including the link's children
         // applied through recursion.
-        bool scriptLink = fromScript && applied.Type == 40;
+        bool scriptLink = fromScript && applied.Type == EffectTypes.Link;
         if (scriptLink)
         {
             target.ScriptLinkUnkept = true;
@@ -479,8 +479,8 @@ public sealed partial class GameWorld
         {
             return;
         }
-        bool iconOrPlainVisual = effect.Type == 67
-            || (effect.Type == 30 && !IsBeam(effect) && effect.Ints[0] is not (LightVisualRow or LightVisualRow + 1));
+        bool iconOrPlainVisual = effect.Type == EffectTypes.Icon
+            || (effect.Type == EffectTypes.Visual && !IsBeam(effect) && effect.Ints[0] is not (LightVisualRow or LightVisualRow + 1));
         if (!iconOrPlainVisual)
         {
             target.ScriptLinkUnkept = false;
@@ -505,7 +505,7 @@ public sealed partial class GameWorld
         {
             moved.MovementStamp++;
         }
-        if (effect.Type is 36 or 37 && target is CreatureObject creature)
+        if (effect.Type is EffectTypes.AbilityIncrease or EffectTypes.AbilityDecrease && target is CreatureObject creature)
         {
             UpdateAbilityEffects(creature, effect);
         }
@@ -571,7 +571,7 @@ public sealed partial class GameWorld
         for (int index = 0; index < target.Effects.Count; index++)
         {
             Effect effect = target.Effects[index];
-            if (effect.Type != 30)
+            if (effect.Type != EffectTypes.Visual)
             {
                 continue;
             }
@@ -625,24 +625,24 @@ public sealed partial class GameWorld
     {
         // Types from 118 up are always refused. 110 to 117 need TslRules.Powers, though 117 also
         // passes with TslRules.Feats.
-        if (effect.Type >= 110)
+        if (effect.Type >= EffectTypes.Count)
         {
-            if (effect.Type >= 118
-                || !(TslRules.Powers(Data) || (effect.Type == 117 && TslRules.Feats(Data))))
+            if (effect.Type >= EffectTypes.CountTsl
+                || !(TslRules.Powers(Data) || (effect.Type == EffectTypes.AssassinProtocol && TslRules.Feats(Data))))
             {
                 return false;
             }
             switch (effect.Type)
             {
-                case 115:
+                case EffectTypes.FactionModifierTsl:
                     return ApplyFactionModifier(target, effect, _restoring != null && _restoring.Id == effect.Id);
-                case 116:
+                case EffectTypes.ShieldBreaker:
                     ApplyShieldBreaker(target);
                     return false;
-                case 117:
+                case EffectTypes.AssassinProtocol:
                     ApplyAssassinProtocol(target, effect);
                     return false;
-                case 111:
+                case EffectTypes.Fury:
                     ApplyFury(target, effect);
                     return true;
                 default:
@@ -652,7 +652,7 @@ public sealed partial class GameWorld
         switch (effect.Type)
         {
             // A link is never stored itself; only its children are applied.
-            case 40:
+            case EffectTypes.Link:
                 effect.Propagate();
                 if (effect.Child1 != null)
                 {
@@ -663,47 +663,47 @@ public sealed partial class GameWorld
                     ApplyCore(target, effect.Child2);
                 }
                 return false;
-            case 30:
+            case EffectTypes.Visual:
                 return ApplyVisual(target, effect);
-            case 19:
+            case EffectTypes.Death:
                 ApplyDeath(target, effect);
                 return false;
-            case 38:
+            case EffectTypes.Damage:
                 ApplyDamage(target, effect);
                 return false;
-            case 39:
+            case EffectTypes.Heal:
                 ApplyHeal(target, effect);
                 return false;
-            case 4:
+            case EffectTypes.Resurrection:
                 ApplyResurrection(target, effect);
                 return false;
-            case 8:
+            case EffectTypes.SetState:
                 return ApplyState(target, effect);
-            case 9:
+            case EffectTypes.CurrentState:
                 ApplyCurrentState(target, effect);
                 return true;
-            case 18:
+            case EffectTypes.Entangle:
                 return ApplyEntangle(target, effect);
-            case 35:
+            case EffectTypes.Poison:
                 return ApplyPoison(target, effect);
-            case 37:
+            case EffectTypes.AbilityDecrease:
                 return target is not CreatureObject decreased
                     || (!Refuses(decreased, effect, 19, 0) && effect.Ints[1] > 0 && !decreased.Plot);
-            case 36:
+            case EffectTypes.AbilityIncrease:
                 // While items load, 36 applies even to dead or downed creatures.
                 if (target is CreatureObject increased && (_loadingItems || (!increased.IsDead && !IsDowned(increased))))
                 {
                     return effect.Ints[1] >= 1;
                 }
                 return false;
-            case 55:
+            case EffectTypes.SkillIncrease:
                 return target is CreatureObject && effect.Ints[1] >= 0;
-            case 56:
+            case EffectTypes.SkillDecrease:
                 return target is CreatureObject lowered && effect.Ints[1] >= 0 && !lowered.Plot
                     && !Refuses(lowered, effect, 27, 0);
-            case 27:
+            case EffectTypes.SavingThrowDecrease:
                 return target is not CreatureObject slowed || (!slowed.Plot && !Refuses(slowed, effect, 25, 0));
-            case 17:
+            case EffectTypes.DamageImmunityDecrease:
                 if (effect.Ints[1] < 0 || target is CreatureObject { Plot: true }
                     || (target is CreatureObject weakened && Refuses(weakened, effect, 22, 0)))
                 {
@@ -711,25 +711,25 @@ public sealed partial class GameWorld
                 }
                 SetDamageImmunity(target, effect.Ints[0], DamageImmunityPercent(target, effect.Ints[0]) - effect.Ints[1]);
                 return true;
-            case 7:
+            case EffectTypes.Regenerate:
                 // The first regeneration interval counts from the moment of application.
                 effect.LastTickAt = Time;
                 return true;
-            case 83:
+            case EffectTypes.BonusFeat:
                 if (target is not CreatureObject learner)
                 {
                     return false;
                 }
                 learner.BonusFeats.Add(effect.Ints[0]);
                 return true;
-            case 26:
+            case EffectTypes.SavingThrowIncrease:
                 return target is not CreatureObject || effect.Ints[0] >= 1;
-            case 62:
+            case EffectTypes.Disguise:
                 return ApplyDisguiseEffect(target, effect);
-            case 49:
+            case EffectTypes.ACDecrease:
                 return target is not CreatureObject penalised
                     || (!Refuses(penalised, effect, 23, 0) && effect.Ints[1] > 0 && !penalised.Plot);
-            case 48:
+            case EffectTypes.ACIncrease:
                 if (target is not CreatureObject armoured)
                 {
                     return true;
@@ -740,74 +740,74 @@ public sealed partial class GameWorld
                 }
                 ACStackingFeedback(armoured, effect);
                 return true;
-            case 10:
+            case EffectTypes.AttackIncrease:
                 return target is not CreatureObject || effect.Ints[0] >= 1;
-            case 11:
+            case EffectTypes.AttackDecrease:
                 return target is not CreatureObject hindered
                     || (effect.Ints[0] >= 1 && !hindered.Plot && !Refuses(hindered, effect, 20, 0));
-            case 16:
+            case EffectTypes.DamageImmunityIncrease:
                 if (effect.Ints[1] < 0)
                 {
                     return false;
                 }
                 SetDamageImmunity(target, effect.Ints[0], DamageImmunityPercent(target, effect.Ints[0]) + effect.Ints[1]);
                 return true;
-            case 14:
+            case EffectTypes.DamageDecrease:
                 return target is not CreatureObject resisting || !Refuses(resisting, effect, 21, 0);
-            case 54:
+            case EffectTypes.Light:
                 if (target is CreatureObject)
                 {
                     // Creatures also get a visual copy, which is stored as an effect of its own.
                     Effect visual = effect.Copy();
-                    visual.Type = 30;
+                    visual.Type = EffectTypes.Visual;
                     ApplyCore(target, visual);
                 }
                 return true;
-            case 15:
+            case EffectTypes.TemporaryHitpoints:
                 if (target is CreatureObject padded)
                 {
                     padded.TemporaryHitPoints += effect.Ints[0];
                 }
                 return true;
-            case 91:
+            case EffectTypes.TemporaryForcePoints:
                 if (target is CreatureObject charged)
                 {
                     charged.TemporaryForcePoints += effect.Ints[0];
                 }
                 return true;
-            case 67:
+            case EffectTypes.Icon:
                 return ApplyIcon(target, effect);
-            case 33:
-            case 34:
-            case 44:
-            case 95:
-            case 96:
-            case 98:
-            case 105:
-            case 106:
+            case EffectTypes.ForceResistanceIncrease:
+            case EffectTypes.ForceResistanceDecrease:
+            case EffectTypes.ModifyAttacks:
+            case EffectTypes.DamageForcePoints:
+            case EffectTypes.HealForcePoints:
+            case EffectTypes.BodyFuel:
+            case EffectTypes.ForceResisted:
+            case EffectTypes.ForceFizzle:
                 return ApplyForceEffect(target, effect);
-            case 60:
+            case EffectTypes.ForcePush:
                 return ApplyForcePush(target, effect);
-            case 102:
+            case EffectTypes.ForceJump:
                 return ApplyForceJump(target, effect);
-            case 103:
+            case EffectTypes.ForceJumpLeap:
                 return ApplyForceJumpLeap(target, effect);
-            case 100:
+            case EffectTypes.LightsaberThrow:
                 return ApplyLightsaberThrow(target, effect);
-            case 108:
-            case 109:
+            case EffectTypes.LightSideMastery:
+            case EffectTypes.DarkSideMastery:
                 return ApplyMasteryEffect(target, effect);
-            case 20:
+            case EffectTypes.Knockdown:
                 return Knockdowns.OnApply(target, effect);
-            case 1:
-            case 3:
+            case EffectTypes.Haste:
+            case EffectTypes.Slow:
                 return HasteSlow.OnApply(target, effect);
-            case 41:
-            case 42:
+            case EffectTypes.HasteInternal:
+            case EffectTypes.SlowInternal:
                 return HasteSlow.OnApplyInternal(target, effect);
-            case 107:
+            case EffectTypes.ForceShield:
                 return ApplyForceShield(target, effect);
-            case 104:
+            case EffectTypes.AssuredDeflection:
                 // A second assured deflection is refused while one is in place.
                 if (target is not CreatureObject deflector || deflector.AssuredDeflection || deflector.AssuredDeflectionReverse)
                 {
@@ -816,35 +816,35 @@ public sealed partial class GameWorld
                 deflector.AssuredDeflection = true;
                 deflector.AssuredDeflectionReverse = effect.Ints[0] != 0;
                 return true;
-            case 0:
+            case EffectTypes.Invalid:
             case 85:
                 return false;
-            case 75:
+            case EffectTypes.MissChance:
             case 76:
                 // Values outside 1 to 100 are refused.
                 return effect.Ints[0] is >= 1 and <= 100;
-            case 28:
+            case EffectTypes.MovementSpeedIncrease:
                 ApplySpeedIncrease(target, effect);
                 return true;
-            case 29:
+            case EffectTypes.MovementSpeedDecrease:
                 return ApplySpeedDecrease(target, effect);
-            case 59:
+            case EffectTypes.Stealth:
                 return ApplyStealthEffect(target);
-            case 47:
+            case EffectTypes.Invisibility:
                 return ApplyInvisibility(target);
-            case 70:
-            case 71:
-            case 72:
+            case EffectTypes.SeeInvisible:
+            case EffectTypes.Ultravision:
+            case EffectTypes.TrueSeeing:
                 return ApplyVisionFlag(target, effect);
-            case 73:
+            case EffectTypes.Blindness:
                 return ApplyBlindness(target, effect);
-            case 74:
+            case EffectTypes.Darkness:
                 return ApplyDarkness(target, effect);
-            case 46:
+            case EffectTypes.Silence:
                 return ApplySilence(target, effect);
-            case 21:
+            case EffectTypes.Deaf:
                 return ApplyDeaf(target, effect);
-            case 69:
+            case EffectTypes.Discarded69:
                 return false;
             default:
                 return true;
@@ -873,100 +873,100 @@ public sealed partial class GameWorld
             creature.MovementStamp++;
             switch (effect.Type)
             {
-                case 8:
+                case EffectTypes.SetState:
                     RemoveState(creature);
                     break;
-                case 9:
+                case EffectTypes.CurrentState:
                     RemoveCurrentState(creature, effect);
                     break;
-                case 18:
+                case EffectTypes.Entangle:
                     PerceiveAfterHold(creature);
                     break;
-                case 35:
+                case EffectTypes.Poison:
                     if (creature.PoisonEffectId == effect.Id)
                     {
                         creature.Poisoned = false;
                     }
                     break;
-                case 59:
+                case EffectTypes.Stealth:
                     RemoveStealthEffect(creature);
                     break;
-                case 36:
-                case 37:
+                case EffectTypes.AbilityIncrease:
+                case EffectTypes.AbilityDecrease:
                     UpdateAbilityEffects(creature, effect);
                     break;
-                case 62:
+                case EffectTypes.Disguise:
                     RemoveDisguiseEffect(creature);
                     break;
-                case 67:
+                case EffectTypes.Icon:
                     RemoveIcon(creature, effect);
                     break;
-                case 83:
+                case EffectTypes.BonusFeat:
                     creature.BonusFeats.Remove(effect.Ints[0]);
                     break;
-                case 15:
+                case EffectTypes.TemporaryHitpoints:
                     // Temporary hit points never go below 0; temporary force points are not
                     // clamped.
                     creature.TemporaryHitPoints = Math.Max(0, creature.TemporaryHitPoints - effect.Ints[0]);
                     break;
-                case 91:
+                case EffectTypes.TemporaryForcePoints:
                     creature.TemporaryForcePoints -= effect.Ints[0];
                     break;
-                case 104:
+                case EffectTypes.AssuredDeflection:
                     creature.AssuredDeflection = creature.AssuredDeflectionReverse = false;
                     break;
-                case 33:
-                case 34:
-                case 44:
-                case 98:
+                case EffectTypes.ForceResistanceIncrease:
+                case EffectTypes.ForceResistanceDecrease:
+                case EffectTypes.ModifyAttacks:
+                case EffectTypes.BodyFuel:
                     RemoveForceEffect(creature, effect);
                     break;
-                case 100:
+                case EffectTypes.LightsaberThrow:
                     RemoveLightsaberThrow(creature);
                     break;
-                case 111:
+                case EffectTypes.Fury:
                     RemoveFury(creature);
                     break;
-                case 108:
-                case 109:
+                case EffectTypes.LightSideMastery:
+                case EffectTypes.DarkSideMastery:
                     RemoveMasteryEffect(creature, effect);
                     break;
-                case 20:
+                case EffectTypes.Knockdown:
                     Knockdowns.OnRemove(creature);
                     break;
-                case 1:
-                case 3:
+                case EffectTypes.Haste:
+                case EffectTypes.Slow:
                     HasteSlow.OnRemove(creature, effect);
                     break;
-                case 46:
-                case 47:
-                case 63:
-                case 70:
-                case 71:
-                case 72:
-                case 73:
+                case EffectTypes.Silence:
+                case EffectTypes.Invisibility:
+                case EffectTypes.Sanctuary:
+                case EffectTypes.SeeInvisible:
+                case EffectTypes.Ultravision:
+                case EffectTypes.TrueSeeing:
+                case EffectTypes.Blindness:
                     RemovePerceptionEffect(creature, effect);
                     break;
             }
         }
         // These removals apply to any object, not only creatures.
-        if (effect.Type == 115)
+        if (effect.Type == EffectTypes.FactionModifierTsl)
         {
             RemoveFactionModifier(target, effect);
         }
-        if (effect.Type is 16 or 17)
+        if (effect.Type is EffectTypes.DamageImmunityIncrease or EffectTypes.DamageImmunityDecrease)
         {
             RecomputeDamageImmunity(target, effect);
         }
-        if (effect.Type == 30)
+        if (effect.Type == EffectTypes.Visual)
         {
             EndVisual(target, effect);
         }
-        if (effect.Type is 28 or 29)
+        if (effect.Type is EffectTypes.MovementSpeedIncrease or EffectTypes.MovementSpeedDecrease)
         {
             RemoveSpeedEffect(target);
         }
-        if (effect.Type == 60 && target is CreatureObject pushed)
+        if (effect.Type == EffectTypes.ForcePush && target is CreatureObject pushed)
         {
             RemoveForcePush(pushed);
         }
@@ -992,7 +992,7 @@ public sealed partial class GameWorld
         for (int index = effects.Length - 1; index >= 0; index--)
         {
             Effect effect = effects[index];
-            if (effect.DurationType is EffectDuration.Equipped or EffectDuration.Innate || effect.Type == 9)
+            if (effect.DurationType is EffectDuration.Equipped or EffectDuration.Innate || effect.Type == EffectTypes.CurrentState)
             {
                 continue;
             }
@@ -1046,7 +1046,7 @@ public sealed partial class GameWorld
             {
                 for (int index = 0; index < creature.Effects.Count; index++)
                 {
-                    if (creature.Effects[index].Type == 7)
+                    if (creature.Effects[index].Type == EffectTypes.Regenerate)
                     {
                         RegenerateTick(creature, creature.Effects[index]);
                     }
@@ -1062,7 +1062,7 @@ public sealed partial class GameWorld
     /// </summary>
     private void CatchUpPushAtStateEnd(CreatureObject creature, Effect state)
     {
-        if (state.Type != 8 || state.Ints[0] != 9 || !creature.ForcedDestination.HasValue
+        if (state.Type != EffectTypes.SetState || state.Ints[0] != 9 || !creature.ForcedDestination.HasValue
             || creature.ForcedSpeed != ForcePushSpeed)
         {
             return;
@@ -1126,7 +1126,7 @@ public sealed partial class GameWorld
         {
             Log($"[trace] effect regenerate {effect} on {creature}: {effect.Ints[0]} {(forcePoints ? "FP" : "HP")} after {elapsedMs} ms");
         }
-        Effect heal = new Effect(39) { Creator = effect.Creator };
+        Effect heal = new Effect(EffectTypes.Heal) { Creator = effect.Creator };
         heal.Ints[0] = effect.Ints[0];
         heal.Ints[1] = effect.Ints[4];
         heal.Ints[2] = 1;
@@ -1142,5 +1142,5 @@ public sealed partial class GameWorld
     /// <summary>
     /// A visual with a nonzero Ints[1] is a beam.
     /// </summary>
-    private static bool IsBeam(Effect effect) => effect.Type == 30 && effect.Ints[1] != 0;
+    private static bool IsBeam(Effect effect) => effect.Type == EffectTypes.Visual && effect.Ints[1] != 0;
 }

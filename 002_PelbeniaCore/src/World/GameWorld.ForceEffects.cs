@@ -599,7 +599,7 @@ public sealed partial class GameWorld
 		if (creature.HasFeat(FeatRegenerateVitalityPoints))
 			rate += 0.5;
 		foreach (Effect effect in creature.Effects)
-			if (effect.Type == 113)
+			if (effect.Type == EffectTypes.VitalityRegenModifier)
 				rate *= 2;
 		// The floor keeps a zero or missing timeperhp from dividing by zero. Example: timeperhp 6
 		// with a rate of 3 gives 0.5 per second.
@@ -699,7 +699,7 @@ public sealed partial class GameWorld
 		// Subtypes 18 and 19 map only when tsl is true.
 		return effect.Type switch
 		{
-			8 => effect.Ints[0] switch
+			EffectTypes.SetState => effect.Ints[0] switch
 			{
 				8 => 13,
 				7 => 15,
@@ -713,24 +713,24 @@ public sealed partial class GameWorld
 				18 when tsl => 26,
 				_ => -1,
 			},
-			11 => 4,
-			14 => 5,
-			17 => 6,
-			18 => 1,
-			19 => 20,
-			27 => 9,
-			29 => 8,
-			34 => 10,
-			35 => 2,
-			37 => 3,
-			49 => 7,
-			56 => 11,
-			93 => 12,
+			EffectTypes.AttackDecrease => 4,
+			EffectTypes.DamageDecrease => 5,
+			EffectTypes.DamageImmunityDecrease => 6,
+			EffectTypes.Entangle => 1,
+			EffectTypes.Death => 20,
+			EffectTypes.SavingThrowDecrease => 9,
+			EffectTypes.MovementSpeedDecrease => 8,
+			EffectTypes.ForceResistanceDecrease => 10,
+			EffectTypes.Poison => 2,
+			EffectTypes.AbilityDecrease => 3,
+			EffectTypes.ACDecrease => 7,
+			EffectTypes.SkillDecrease => 11,
+			EffectTypes.BlasterDeflectionDecrease => 12,
 			94 => 13,
-			95 => 14,
+			EffectTypes.DamageForcePoints => 14,
 			97 => 15,
-			99 => 16,
-			100 => 17,
+			EffectTypes.PsychicStatic => 16,
+			EffectTypes.LightsaberThrow => 17,
 			_ => -1,
 		};
 	}
@@ -741,7 +741,7 @@ public sealed partial class GameWorld
 		if (target is not CreatureObject creature || !creature.Effects.Exists(e => e.Type == EffectTypes.Immunity))
 			return false;
 		// These two types skip the table test, but their children are still checked below.
-		if (effect.Type != EffectTypes.Visual && effect.Type != 40)
+		if (effect.Type != EffectTypes.Visual && effect.Type != EffectTypes.Link)
 		{
 			int gameEffects = GameEffectsRow(effect, TslRules.Powers(Data));
 			if (gameEffects >= 0)

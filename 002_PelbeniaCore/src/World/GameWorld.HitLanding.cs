@@ -313,7 +313,7 @@ public sealed partial class GameWorld
         int extraAttacks = criticalStrike ? 5 : flurry && tsl ? (SpecialAttacks.Tier(feat) == 0 ? 2 : SpecialAttacks.Tier(feat) == 1 ? 1 : 0) : (SpecialAttacks.Tier(feat) == 0 ? 4 : SpecialAttacks.Tier(feat) == 1 ? 2 : 1);
         if (extraAttacks > 0)
         {
-            var newRound = new Effect(49) { Creator = attacker.Id };
+            var newRound = new Effect(EffectTypes.ACDecrease) { Creator = attacker.Id };
             newRound.Ints[0] = 0;
             newRound.Ints[1] = extraAttacks;
             newRound.Ints[2] = NumRaces;
@@ -324,7 +324,7 @@ public sealed partial class GameWorld
         {
             return false;
         }
-        var knockdown = new Effect(8) { Creator = attacker.Id, DurationType = EffectDuration.Temporary, Duration = 6f };
+        var knockdown = new Effect(EffectTypes.SetState) { Creator = attacker.Id, DurationType = EffectDuration.Temporary, Duration = 6f };
         knockdown.Ints[0] = 4;
         // The application is marked before the immunity check, so an immune target still counts as
         // sent.

@@ -154,7 +154,7 @@ public sealed partial class GameWorld
             // This looks for another AC effect of the same AC type with a positive amount and no
             // filters. At most one message is sent per applied effect. For example, acType 2 sends
             // string 1503.
-            if (ReferenceEquals(other, effect) || other.Type != 48 || other.Ints[0] != acType || other.Ints[1] <= 0
+            if (ReferenceEquals(other, effect) || other.Type != EffectTypes.ACIncrease || other.Ints[0] != acType || other.Ints[1] <= 0
                 || !UnfilteredAC(other))
             {
                 continue;
@@ -237,7 +237,7 @@ public sealed partial class GameWorld
                 amount = HookedAmount(amount, bonus ? 1 : -1);
                 if (amount != 0)
                 {
-                    Effect effect = Make(bonus ? 36 : 37);
+                    Effect effect = Make(bonus ? EffectTypes.AbilityIncrease : EffectTypes.AbilityDecrease);
                     // Subtypes outside 0 to 5 fall back to 0.
                     effect.Ints[0] = property.Subtype is >= 0 and <= 5 ? property.Subtype : 0;
                     effect.Ints[1] = amount;
@@ -253,7 +253,7 @@ public sealed partial class GameWorld
                 int amount = HookedAmount(Cost("iprp_bonuscost", property.CostValue, "value"), 1);
                 if (amount != 0)
                 {
-                    Effect effect = Make(48);
+                    Effect effect = Make(EffectTypes.ACIncrease);
                     // This falls back to 255 when the base item has no ac_enchant value.
                     effect.Ints[0] = item.BaseInt(Data, "ac_enchant") ?? 255;
                     effect.Ints[1] = amount;
@@ -328,7 +328,7 @@ public sealed partial class GameWorld
                 int amount = HookedAmount(-Cost("iprp_neg5cost", property.CostValue, "value"), -1);
                 if (amount != 0)
                 {
-                    Effect effect = Make(11);
+                    Effect effect = Make(EffectTypes.AttackDecrease);
                     effect.Ints[0] = amount;
                     effect.Ints[1] = HandCode(slot);
                     effect.Ints[2] = me;
@@ -363,7 +363,7 @@ public sealed partial class GameWorld
                 int amount = HookedAmount(-Cost("iprp_neg5cost", property.CostValue, "value"), -1);
                 if (amount != 0)
                 {
-                    Effect effect = Make(14);
+                    Effect effect = Make(EffectTypes.DamageDecrease);
                     effect.Ints[0] = amount;
                     effect.Ints[1] = ItemDamageType(item);
                     effect.Ints[2] = me;
@@ -375,7 +375,7 @@ public sealed partial class GameWorld
 
             case 16:
             {
-                Effect effect = Make(12);
+                Effect effect = Make(EffectTypes.DamageReduction);
                 // Unlike most cases, this effect is created even when the amount is 0. The same
                 // holds for cases 14, 17, 18 and 26 to 34.
                 effect.Ints[0] = HookedAmount(Cost("iprp_soakcost", property.CostValue, "amount"), 1);
@@ -386,16 +386,16 @@ public sealed partial class GameWorld
             }
 
             case 29:
-                Make(54).Ints[0] = LightVisualRow;
+                Make(EffectTypes.Light).Ints[0] = LightVisualRow;
                 break;
 
             case 9:
-                Make(83).Ints[0] = property.Subtype;
+                Make(EffectTypes.BonusFeat).Ints[0] = property.Subtype;
                 break;
 
             case 14:
             {
-                Effect effect = Make(16);
+                Effect effect = Make(EffectTypes.DamageImmunityIncrease);
                 effect.Ints[0] = DamageFlag(property.Subtype);
                 effect.Ints[1] = HookedAmount(OwnCost(property, "value"), 1);
                 break;
@@ -403,7 +403,7 @@ public sealed partial class GameWorld
 
             case 17:
             {
-                Effect effect = Make(2);
+                Effect effect = Make(EffectTypes.DamageResistance);
                 effect.Ints[0] = DamageFlag(property.Subtype);
                 effect.Ints[1] = HookedAmount(Cost("iprp_resistcost", property.CostValue, "amount"), 1);
                 effect.Ints[2] = 0;
@@ -412,7 +412,7 @@ public sealed partial class GameWorld
 
             case 18:
             {
-                Effect effect = Make(17);
+                Effect effect = Make(EffectTypes.DamageImmunityDecrease);
                 effect.Ints[0] = DamageFlag(property.Subtype);
                 effect.Ints[1] = HookedAmount(Cost("iprp_damvulcost", property.CostValue, "value"), 1);
                 break;
@@ -460,7 +460,7 @@ public sealed partial class GameWorld
                 int amount = HookedAmount(Cost("iprp_srcost", property.CostValue, "value"), 1);
                 if (amount != 0)
                 {
-                    Make(33).Ints[0] = amount;
+                    Make(EffectTypes.ForceResistanceIncrease).Ints[0] = amount;
                 }
                 break;
             }
@@ -471,7 +471,7 @@ public sealed partial class GameWorld
             case 34:
             {
                 bool bonus = property.Property is 26 or 27;
-                Effect effect = Make(bonus ? 26 : 27);
+                Effect effect = Make(bonus ? EffectTypes.SavingThrowIncrease : EffectTypes.SavingThrowDecrease);
                 effect.Ints[0] = HookedAmount(bonus ? Cost("iprp_bonuscost", property.CostValue, "value") : -Cost("iprp_neg5cost", property.CostValue, "value"), bonus ? 1 : -1);
                 // Subtypes outside 1 to 3 become 0.
                 effect.Ints[1] = property.Subtype is >= 1 and <= 3 ? property.Subtype : 0;
@@ -486,7 +486,7 @@ public sealed partial class GameWorld
                 int amount = HookedAmount(property.CostValue, 1);
                 if (amount != 0)
                 {
-                    Effect effect = Make(7);
+                    Effect effect = Make(EffectTypes.Regenerate);
                     effect.Ints[0] = amount;
                     effect.Ints[1] = 6000;
                     effect.Ints[4] = property.Property;
@@ -500,7 +500,7 @@ public sealed partial class GameWorld
                 int amount = HookedAmount(property.CostValue, 1);
                 if (amount != 0)
                 {
-                    Effect effect = Make(property.Property == 55 ? 92 : 93);
+                    Effect effect = Make(property.Property == 55 ? EffectTypes.BlasterDeflectionIncrease : EffectTypes.BlasterDeflectionDecrease);
                     effect.Ints[0] = property.Subtype;
                     effect.Ints[1] = amount;
                 }
@@ -508,11 +508,11 @@ public sealed partial class GameWorld
             }
 
             case 59:
-                Make(62).Ints[0] = property.Subtype;
+                Make(EffectTypes.Disguise).Ints[0] = property.Subtype;
                 break;
 
             case 47:
-                Make(72);
+                Make(EffectTypes.TrueSeeing);
                 break;
         }
 

@@ -27,7 +27,7 @@ public sealed partial class GameWorld
         {
             return;
         }
-        var increase = MasteryChild(mastery, 36);
+        var increase = MasteryChild(mastery, EffectTypes.AbilityIncrease);
         increase.Ints[0] = (int)raised;
         increase.Ints[1] = 3;
         // Both maxima are read before the raise so that the gain can be added to the current pool.
@@ -60,7 +60,7 @@ public sealed partial class GameWorld
                 // There is one attack effect per hand, marked 1 and 2 in Ints[5].
                 for (int hand = 0; hand < 2; hand++)
                 {
-                    Effect attack = MasteryChild(mastery, 13);
+                    Effect attack = MasteryChild(mastery, EffectTypes.DamageIncrease);
                     attack.Ints[0] = 8;
                     attack.Ints[1] = 3;
                     attack.Ints[2] = NumRaces;
@@ -77,14 +77,14 @@ public sealed partial class GameWorld
             case 5:
                 if (IsTsl)
                 {
-                    Effect increase = MasteryChild(mastery, 36);
+                    Effect increase = MasteryChild(mastery, EffectTypes.AbilityIncrease);
                     increase.Ints[0] = 1;
                     increase.Ints[1] = 3;
                     ApplyCore(creature, increase);
                 }
                 else
                 {
-                    Effect bonus = MasteryChild(mastery, 22);
+                    Effect bonus = MasteryChild(mastery, EffectTypes.Immunity);
                     bonus.Ints[0] = 2;
                     bonus.Ints[1] = NumRaces;
                     ApplyCore(creature, bonus);
@@ -132,7 +132,7 @@ public sealed partial class GameWorld
     {
         // Only a type 109 effect that recorded added force points lowers the maximum, and only by
         // that recorded amount.
-        if (mastery.Type == 109 && mastery.MasteryForcePointsAdded != 0)
+        if (mastery.Type == EffectTypes.DarkSideMastery && mastery.MasteryForcePointsAdded != 0)
         {
             creature.MaxForcePoints -= mastery.MasteryForcePointsAdded;
         }
@@ -162,7 +162,7 @@ public sealed partial class GameWorld
         {
             return;
         }
-        var hardness = new Effect(2) { Exposed = false };
+        var hardness = new Effect(EffectTypes.DamageResistance) { Exposed = false };
         hardness.Ints[0] = HardnessMask;
         hardness.Ints[1] = obj.Hardness;
         ApplyEffect(obj, hardness, EffectDuration.Permanent, 0);
@@ -397,7 +397,7 @@ public sealed partial class GameWorld
             {
                 Log($"[trace] {Time:0.00}s {placeable} breaks: it dies");
             }
-            var death = new Effect(19) { Creator = creator?.Id ?? Invalid };
+            var death = new Effect(EffectTypes.Death) { Creator = creator?.Id ?? Invalid };
             death.Ints[1] = 1;
             ApplyEffect(placeable, death, EffectDuration.Instant, 0);
         }
@@ -480,7 +480,7 @@ public sealed partial class GameWorld
             if (TransitionTarget(dying) is DoorObject other
                 && !other.IsDestroyedState && !ReferenceEquals(other, dying))
             {
-                var chained = new Effect(19) { Creator = creator?.Id ?? Invalid };
+                var chained = new Effect(EffectTypes.Death) { Creator = creator?.Id ?? Invalid };
                 ApplyEffect(other, chained, EffectDuration.Instant, 0);
             }
         }
@@ -702,19 +702,19 @@ public sealed partial class GameWorld
             case 5:
                 list.Add(OnHitInstantVisual(attacker, 95));
                 list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 8,
-                    OnHitPart(3, 0), OnHitPart(EffectTypes.Visual, 207), OnHitPart(67, 28)));
+                    OnHitPart(EffectTypes.Slow, 0), OnHitPart(EffectTypes.Visual, 207), OnHitPart(EffectTypes.Icon, 28)));
                 break;
             case 6:
                 list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 0, OnHitPart(EffectTypes.Visual, 91)));
                 list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 24,
-                    OnHitPart(37, property.Param1Value, 1), OnHitPart(67, 28)));
+                    OnHitPart(EffectTypes.AbilityDecrease, property.Param1Value, 1), OnHitPart(EffectTypes.Icon, 28)));
                 lines.Add(new HitFeedbackLine(OnHitDrainLine(target, property.Param1Value, seconds), false));
                 break;
             case 7:
                 {
                     list.Add(OnHitBundle(attacker, EffectDuration.Permanent, 0, 8,
-                        OnHitPart(35, property.Param1Value),
-                        OnHitPart(67, 23)));
+                        OnHitPart(EffectTypes.Poison, property.Param1Value),
+                        OnHitPart(EffectTypes.Icon, 23)));
                     break;
                 }
             case 8:
@@ -730,7 +730,7 @@ public sealed partial class GameWorld
                 break;
             case 11:
                 {
-                    list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 0, OnHitPart(60)));
+                    list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 0, OnHitPart(EffectTypes.ForcePush)));
                     break;
                 }
         }
@@ -741,7 +741,7 @@ public sealed partial class GameWorld
     /// </summary>
     private static Effect OnHitDeath(CreatureObject attacker)
     {
-        var death = new Effect(19) { Creator = attacker.Id, Subtype = 0 };
+        var death = new Effect(EffectTypes.Death) { Creator = attacker.Id, Subtype = 0 };
         death.Ints[1] = 1;
         return death;
     }
@@ -753,12 +753,12 @@ public sealed partial class GameWorld
     {
         // The layout is the state first, then one part per visual, then the icon last.
         var parts = new Effect[visuals.Length + 2];
-        parts[0] = OnHitPart(8, state);
+        parts[0] = OnHitPart(EffectTypes.SetState, state);
         for (int i = 0; i < visuals.Length; i++)
         {
             parts[i + 1] = OnHitPart(EffectTypes.Visual, visuals[i]);
         }
-        parts[^1] = OnHitPart(67, icon);
+        parts[^1] = OnHitPart(EffectTypes.Icon, icon);
         return OnHitBundle(attacker, EffectDuration.Temporary, seconds, 8, parts);
     }
 
@@ -787,7 +787,7 @@ public sealed partial class GameWorld
         Effect chain = parts[0];
         for (int i = 1; i < parts.Length; i++)
         {
-            chain = new Effect(40) { Child1 = chain, Child2 = parts[i] };
+            chain = new Effect(EffectTypes.Link) { Child1 = chain, Child2 = parts[i] };
         }
         chain.Creator = attacker.Id;
         chain.SpellId = attacker.Spell?.Spell ?? -1;

@@ -619,7 +619,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
         // Copied first, used up effects are removed from the live collection below.
         _temporaryHpScratch.Clear();
         foreach (var effect in target.Effects) {
-            if (effect.Type == 15) {
+            if (effect.Type == EffectTypes.TemporaryHitpoints) {
                 _temporaryHpScratch.Add(effect);
             }
         }
@@ -651,7 +651,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
         // The total is recounted from the effects left rather than decremented.
         int remaining = 0;
         foreach (var effect in target.Effects) {
-            if (effect.Type == 15) {
+            if (effect.Type == EffectTypes.TemporaryHitpoints) {
                 remaining += effect.Ints[0];
             }
         }
@@ -735,7 +735,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
         // Innate and equipped effects, listed script types and beams survive death. The list is
         // copied because removal changes the collection.
         foreach (var effect in target.Effects.Where(e => e.DurationType is not (EffectDuration.Innate or EffectDuration.Equipped) &&
-            !keep.Contains(e.ScriptType) && !IsBeam(e) && (e.Type != 30 || !Effect.IsBeamRow(e.Ints[0]))).ToList()) {
+            !keep.Contains(e.ScriptType) && !IsBeam(e) && (e.Type != EffectTypes.Visual || !Effect.IsBeamRow(e.Ints[0]))).ToList()) {
             RemoveEffectCore(target, effect);
         }
 
@@ -815,7 +815,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
         foreach (var member in down) {
             member.Position = SafeLocation(member.Position, member.Size, member, 5f);
             member.Placed();
-            ApplyEffect(member, new Effect(4), EffectDuration.Instant, 0f);
+            ApplyEffect(member, new Effect(EffectTypes.Resurrection), EffectDuration.Instant, 0f);
         }
 
         // Solo mode skips pulling the others in.

@@ -575,7 +575,7 @@ public sealed partial class GameWorld
     public Effect InvisibilityEffect(int kind, uint creator)
     {
         // Any kind other than 1, 2 or 4 gets the type-0 effect, not an invisibility.
-        if (kind is not (1 or 2 or 4)) return new Effect(0);
+        if (kind is not (1 or 2 or 4)) return new Effect(EffectTypes.Invalid);
         var effect = new Effect(EffectTypes.Invisibility) { Creator = creator };
         effect.Ints[0] = kind;
         effect.Ints[1] = NumRaces;

@@ -109,7 +109,7 @@ public sealed partial class GameWorld
         // A linked effect (type 40) stands for the effects it links.
         static IEnumerable<Effect> Parts(Effect linked)
         {
-            if (linked.Type != 40)
+            if (linked.Type != EffectTypes.Link)
                 return [linked];
 
             // Recursion flattens nested links, and OfType drops missing children. For example,
@@ -233,7 +233,7 @@ public sealed partial class GameWorld
         {
             if (effect.Type == EffectTypes.MovementSpeedIncrease)
                 factor += effect.Ints[0] / 100f;
-            else if (effect.Type == 29)
+            else if (effect.Type == EffectTypes.MovementSpeedDecrease)
                 factor -= effect.Ints[0] / 100f;
         }
 
@@ -368,7 +368,7 @@ public sealed partial class GameWorld
         for (int i = 0; i < creature.Effects.Count; i++)
         {
             Effect other = creature.Effects[i];
-            if (other.Type == 57 && other.DurationType == EffectDuration.Temporary)
+            if (other.Type == EffectTypes.ResurrectionRemoved && other.DurationType == EffectDuration.Temporary)
             {
                 RemoveEffect(creature, other.Id);
                 // Setting i to -1 lets the loop's increment restart the scan at 0, because
@@ -433,7 +433,7 @@ public sealed partial class GameWorld
         RemoveCurrentStates(creature);
 
         int state = setState.Ints[0];
-        Effect current = new Effect(9)
+        Effect current = new Effect(EffectTypes.CurrentState)
         {
             DurationType = EffectDuration.Innate,
             Creator = setState.Creator,
@@ -568,7 +568,7 @@ public sealed partial class GameWorld
     {
         for (int i = 0; i < creature.Effects.Count; i++)
         {
-            if (creature.Effects[i].Type == 9)
+            if (creature.Effects[i].Type == EffectTypes.CurrentState)
             {
                 RemoveEffect(creature, creature.Effects[i].Id);
                 // Restarts the scan from 0 after each removal, since the list has changed under
@@ -590,7 +590,7 @@ public sealed partial class GameWorld
         foreach (Effect setState in creature.Effects)
         {
             // Strict greater-than means that among equal states, the first in the list wins.
-            if (setState.Type == 8
+            if (setState.Type == EffectTypes.SetState
                 && (remainingState is null || setState.Ints[0] > remainingState.Ints[0]))
             {
                 remainingState = setState;
@@ -613,7 +613,7 @@ public sealed partial class GameWorld
         for (int i = 0; i < creature.Effects.Count; i++)
         {
             Effect effect = creature.Effects[i];
-            if (effect.Type == 8 && effect.Ints[0] is 18 or 19)
+            if (effect.Type == EffectTypes.SetState && effect.Ints[0] is 18 or 19)
             {
                 if (Trace)
                     Log($"[trace] {creature}: set-state {effect.Ints[0]} ends");
@@ -734,7 +734,7 @@ public sealed partial class GameWorld
         }
 
         // The pushed creature is held in set state 9 for as long as the push lasts.
-        Effect setState = new Effect(8)
+        Effect setState = new Effect(EffectTypes.SetState)
         {
             DurationType = EffectDuration.Temporary,
             Duration = effect.DurationType == EffectDuration.Temporary ? effect.Duration : 0,

@@ -410,7 +410,7 @@ public sealed partial class GameWorld
         damage.Ints[1] = 128;
         damage.Ints[6] = 1;
         onHit.Add(damage);
-        Effect sleep = new Effect(29)
+        Effect sleep = new Effect(EffectTypes.MovementSpeedDecrease)
         {
             Creator = attacker.Id,
             DurationType = EffectDuration.Temporary,
@@ -506,7 +506,7 @@ public sealed partial class GameWorld
         };
         mask.Ints[0] = 8001;
         onHit.Add(mask);
-        onHit.Add(new Effect(116)
+        onHit.Add(new Effect(EffectTypes.ShieldBreaker)
         {
             Creator = attacker.Id,
             DurationType = EffectDuration.Instant
@@ -519,7 +519,7 @@ public sealed partial class GameWorld
     /// </summary>
     private bool TryKnockdown(CreatureObject attacker, CreatureObject defender, int dc, int chance, List<Effect> onHit)
     {
-        Effect knockdown = new Effect(60)
+        Effect knockdown = new Effect(EffectTypes.ForcePush)
         {
             Creator = attacker.Id,
             DurationType = EffectDuration.Temporary,
@@ -557,10 +557,10 @@ public sealed partial class GameWorld
         List<Effect> effects = foe.Effects;
         // The walk starts at the first type-2 effect and stops at the first effect whose Type
         // exceeds 2. Type-2 effects that come later in the list are never reached.
-        for (int i = effects.FindIndex((Effect e) => e.Type == 2); i >= 0 && i < effects.Count && effects[i].Type <= 2; i++)
+        for (int i = effects.FindIndex((Effect e) => e.Type == EffectTypes.DamageResistance); i >= 0 && i < effects.Count && effects[i].Type <= EffectTypes.DamageResistance; i++)
         {
             Effect shield = effects[i];
-            if (shield.Type == 2 && shield.Ints[4] == 1)
+            if (shield.Type == EffectTypes.DamageResistance && shield.Ints[4] == 1)
             {
                 if (Trace)
                 {
