@@ -80,7 +80,7 @@ public sealed partial class GameWorld
             sneakRecord |= sneak.Sets;
 
             if (sneak.Immune)
-                sneakFeedback.Add(0x86);
+                sneakFeedback.Add(ImmunityTypes.SneakAttackFeedback);
 
             if (Trace && sneak.Path != SneakAttacks.SneakPath.None)
             {
@@ -155,7 +155,7 @@ public sealed partial class GameWorld
                     : 0;
 
                 outcomes.Add(new AttackOutcome(attackRoll.Result, damage,
-                    attackRoll.CriticalImmune ? new[] { ImmunityTypes.Feedback(31) } : Array.Empty<int>(), null,
+                    attackRoll.CriticalImmune ? new[] { ImmunityTypes.Feedback(ImmunityTypes.CriticalHit) } : Array.Empty<int>(), null,
                     null, damageLines is { Count: > 0 } ? damageLines : null, swingOffHand,
                     DeflectionBreakdown(target, attackRoll.Deflection), speechTree, attackRoll,
                     AttackBreakdowns(attackRoll, swingOffHand, speechTree?[14] ?? 0, speechTree, effect, damageParts),

@@ -688,7 +688,7 @@ public sealed partial class GameWorld
                 return ApplyPoison(target, effect);
             case EffectTypes.AbilityDecrease:
                 return target is not CreatureObject decreased
-                    || (!Refuses(decreased, effect, 19, 0) && effect.Ints[1] > 0 && !decreased.Plot);
+                    || (!Refuses(decreased, effect, ImmunityTypes.AbilityDecrease, 0) && effect.Ints[1] > 0 && !decreased.Plot);
             case EffectTypes.AbilityIncrease:
                 // While items load, 36 applies even to dead or downed creatures.
                 if (target is CreatureObject increased && (_loadingItems || (!increased.IsDead && !IsDowned(increased))))
@@ -700,12 +700,12 @@ public sealed partial class GameWorld
                 return target is CreatureObject && effect.Ints[1] >= 0;
             case EffectTypes.SkillDecrease:
                 return target is CreatureObject lowered && effect.Ints[1] >= 0 && !lowered.Plot
-                    && !Refuses(lowered, effect, 27, 0);
+                    && !Refuses(lowered, effect, ImmunityTypes.SkillDecrease, 0);
             case EffectTypes.SavingThrowDecrease:
-                return target is not CreatureObject slowed || (!slowed.Plot && !Refuses(slowed, effect, 25, 0));
+                return target is not CreatureObject slowed || (!slowed.Plot && !Refuses(slowed, effect, ImmunityTypes.SavingThrowDecrease, 0));
             case EffectTypes.DamageImmunityDecrease:
                 if (effect.Ints[1] < 0 || target is CreatureObject { Plot: true }
-                    || (target is CreatureObject weakened && Refuses(weakened, effect, 22, 0)))
+                    || (target is CreatureObject weakened && Refuses(weakened, effect, ImmunityTypes.DamageImmunityDecrease, 0)))
                 {
                     return false;
                 }
@@ -728,7 +728,7 @@ public sealed partial class GameWorld
                 return ApplyDisguiseEffect(target, effect);
             case EffectTypes.ACDecrease:
                 return target is not CreatureObject penalised
-                    || (!Refuses(penalised, effect, 23, 0) && effect.Ints[1] > 0 && !penalised.Plot);
+                    || (!Refuses(penalised, effect, ImmunityTypes.ACDecrease, 0) && effect.Ints[1] > 0 && !penalised.Plot);
             case EffectTypes.ACIncrease:
                 if (target is not CreatureObject armoured)
                 {
@@ -744,7 +744,7 @@ public sealed partial class GameWorld
                 return target is not CreatureObject || effect.Ints[0] >= 1;
             case EffectTypes.AttackDecrease:
                 return target is not CreatureObject hindered
-                    || (effect.Ints[0] >= 1 && !hindered.Plot && !Refuses(hindered, effect, 20, 0));
+                    || (effect.Ints[0] >= 1 && !hindered.Plot && !Refuses(hindered, effect, ImmunityTypes.AttackDecrease, 0));
             case EffectTypes.DamageImmunityIncrease:
                 if (effect.Ints[1] < 0)
                 {
@@ -753,7 +753,7 @@ public sealed partial class GameWorld
                 SetDamageImmunity(target, effect.Ints[0], DamageImmunityPercent(target, effect.Ints[0]) + effect.Ints[1]);
                 return true;
             case EffectTypes.DamageDecrease:
-                return target is not CreatureObject resisting || !Refuses(resisting, effect, 21, 0);
+                return target is not CreatureObject resisting || !Refuses(resisting, effect, ImmunityTypes.DamageDecrease, 0);
             case EffectTypes.Light:
                 if (target is CreatureObject)
                 {

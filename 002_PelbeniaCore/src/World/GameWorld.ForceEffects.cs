@@ -207,7 +207,7 @@ public sealed partial class GameWorld
 					// Example: 10 current, 5 temporary, a maximum of 20 and a heal of 3 gives 18;
 					// a heal of 10 stops at 20.
 					creature.CurrentForcePoints = Math.Min(creature.MaxForcePoints, creature.CurrentForcePoints + creature.TemporaryForcePoints + effect.Ints[0]);
-					SendFeedback(creature, HealLine(ForcePointsRegainedStrRef, creature, effect.Ints[0]), ImmunityTypes.IsCombatFeedback(228));
+					SendFeedback(creature, HealLine(ForcePointsRegainedStrRef, creature, effect.Ints[0]), ImmunityTypes.IsCombatFeedback(ImmunityTypes.ForcePointsRegainedFeedback));
 				}
 				return false;
 			// A resisted power shows its visual on the target, and a resisting creature blocks.
@@ -240,7 +240,7 @@ public sealed partial class GameWorld
 					return true;
 				// A refused effect, a negative amount or a plot creature drops the decrease
 				// instead of keeping it.
-				if (Refuses(creature, effect, 26, 0) || effect.Ints[0] < 0 || creature.Plot)
+				if (Refuses(creature, effect, ImmunityTypes.ForceResistanceDecrease, 0) || effect.Ints[0] < 0 || creature.Plot)
 					return false;
 				creature.ForceResistancePenalty = Math.Max(creature.ForceResistancePenalty, Math.Min(effect.Ints[0], 128));
 				return true;
@@ -752,7 +752,7 @@ public sealed partial class GameWorld
 				// 32. They are tested with no aggressor, so only immunities against every race and
 				// any group refuse.
 				if (allRow >= 0 && gameEffects < effectsTable.RowCount)
-					for (int type = 0; type <= 32; type++)
+					for (int type = 0; type <= ImmunityTypes.Last; type++)
 						if ((effectsTable.GetInt(gameEffects, allRow + type) ?? 0) != 0 && IsImmune(creature, type, (CreatureObject?)null))
 						{
 							ImmunityFeedback(ImmunityTypes.Feedback(type), creature, effect.Creator);

@@ -417,7 +417,7 @@ public sealed partial class GameWorld
         }
         if (roll.CriticalImmune && Trace)
         {
-            Log($"[trace] immune: {target} to {attacker}'s critical hit (feedback 0x{ImmunityTypes.Feedback(31):x}, sent at the hit)");
+            Log($"[trace] immune: {target} to {attacker}'s critical hit (feedback 0x{ImmunityTypes.Feedback(ImmunityTypes.CriticalHit):x}, sent at the hit)");
         }
     }
 

@@ -66,19 +66,19 @@ public sealed partial class GameWorld
     {
         ItemPropertyImmunity => property.Subtype switch
         {
-            0 => [30],
-            1 => [29, 19],
-            2 => [1],
-            3 => [2],
-            4 => [3],
-            5 => [4],
-            6 => [28],
-            7 => [6],
-            8 => [31],
-            9 => [32],
+            0 => [ImmunityTypes.SneakAttack],
+            1 => [ImmunityTypes.NegativeLevel, ImmunityTypes.AbilityDecrease],
+            2 => [ImmunityTypes.MindSpells],
+            3 => [ImmunityTypes.Poison],
+            4 => [ImmunityTypes.Disease],
+            5 => [ImmunityTypes.Fear],
+            6 => [ImmunityTypes.Knockdown],
+            7 => [ImmunityTypes.Paralysis],
+            8 => [ImmunityTypes.CriticalHit],
+            9 => [ImmunityTypes.Death],
             _ => [],
         },
-        50 => [6, 9, 10, 24],
+        50 => [ImmunityTypes.Paralysis, ImmunityTypes.Slow, ImmunityTypes.Entangle, ImmunityTypes.MovementSpeedDecrease],
         _ => [],
     };
 
@@ -88,7 +88,7 @@ public sealed partial class GameWorld
     {
         // Non-creature targets keep the effect but get nothing from it.
         if (target is not CreatureObject creature) return true;
-        if (Refuses(creature, effect, 10, 144) || creature.Plot) return false;
+        if (Refuses(creature, effect, ImmunityTypes.Entangle, 144) || creature.Plot) return false;
         ClearAllActions(creature);
         var attack = DerivedEffect(effect, EffectTypes.AttackDecrease, 2, 0);
         attack.Ints[2] = NumRaces;
@@ -107,7 +107,7 @@ public sealed partial class GameWorld
         // poison runs on it at a time.
         if (creature.Plot || creature.IsDead || creature.CurrentHitPoints < 1 && IsPartyMember(creature) || creature.Poisoned)
             return RemovePoisonLink(creature, effect);
-        if (Refuses(creature, effect, 2, 62)) return RemovePoisonLink(creature, effect);
+        if (Refuses(creature, effect, ImmunityTypes.Poison, 62)) return RemovePoisonLink(creature, effect);
 
         // A restored poison only marks the creature again.
         if (ReferenceEquals(effect, _restoring))

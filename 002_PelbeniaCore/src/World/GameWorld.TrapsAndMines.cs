@@ -72,7 +72,7 @@ public sealed partial class GameWorld
     {
         if (obj.Destroyed || !obj.TrapFlag) return;
         // Immunity is checked before force, so force never overrides it.
-        if (caller is CreatureObject creature && IsImmune(creature, 5, null))
+        if (caller is CreatureObject creature && IsImmune(creature, ImmunityTypes.Trap, null))
             return;
 
         // Without force, a caller with reputation 90 or more or a shared faction is spared.
@@ -542,7 +542,7 @@ public sealed partial class GameWorld
     /// </summary>
     public bool TrapAffects(TriggerObject trap, CreatureObject creature, bool force = false)
     {
-        if (IsImmune(creature, 5, null)) return false;
+        if (IsImmune(creature, ImmunityTypes.Trap, null)) return false;
         // The mine-immunity feat alone spares a creature. The point guard feat only spares party
         // members, and only when the leader has it.
         if (IsTsl && (creature.HasFeat(MineImmunityFeat) || IsPartyMember(creature) && Leader is { } point && point.HasFeat(PointGuardFeat)))

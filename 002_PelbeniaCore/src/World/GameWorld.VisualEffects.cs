@@ -251,7 +251,7 @@ public sealed partial class GameWorld
                 && effect.Subtype == 8
                 && Get(effect.Creator) is not null
                 && effect.SpellId != -1
-                && Refuses(creature, effect, 32, 127))
+                && Refuses(creature, effect, ImmunityTypes.Death, 127))
             {
                 return;
             }
@@ -314,7 +314,7 @@ public sealed partial class GameWorld
             // The cap can lower the value when current was already above max. For example, 14 with
             // max 12 gives a gain of 0 rather than -2.
             int gained = Math.Max(0, focused.CurrentForcePoints - before);
-            SendFeedback(focused, HealLine(ForcePointsRegainedStrRef, focused, gained), ImmunityTypes.IsCombatFeedback(228));
+            SendFeedback(focused, HealLine(ForcePointsRegainedStrRef, focused, gained), ImmunityTypes.IsCombatFeedback(ImmunityTypes.ForcePointsRegainedFeedback));
         }
         else if (target is CreatureObject creature && !creature.IsDead)
         {
@@ -673,23 +673,23 @@ public sealed partial class GameWorld
 
         var (refused, immunityStrRef) = effect.Ints[0] switch
         {
-            6 => (IsImmune(creature, 13, caster), 135),
+            6 => (IsImmune(creature, ImmunityTypes.Sleep, caster), 135),
             5 => (
                 !ignoreImmunity
-                    && (IsImmune(creature, 6, caster) || feats.Contains(100)),
+                    && (IsImmune(creature, ImmunityTypes.Paralysis, caster) || feats.Contains(100)),
                 130),
             4 => (
                 !ignoreImmunity
-                    && (IsImmune(creature, 12, caster) || feats.Contains(99)
+                    && (IsImmune(creature, ImmunityTypes.Stun, caster) || feats.Contains(99)
                         || feats.Contains(100)),
                 138),
-            1 => (IsImmune(creature, 16, caster), 137),
-            2 => (IsImmune(creature, 4, caster) | tslTutorial, 128),
+            1 => (IsImmune(creature, ImmunityTypes.Confused, caster), 137),
+            2 => (IsImmune(creature, ImmunityTypes.Fear, caster) | tslTutorial, 128),
             8 => (
                 !ignoreImmunity
                     && (feats.Contains(98) | tslTutorial),
                 227),
-            18 when TslRules.Powers(Data) => (IsImmune(creature, 1, caster), 132),
+            18 when TslRules.Powers(Data) => (IsImmune(creature, ImmunityTypes.MindSpells, caster), 132),
             _ => (false, 0),
         };
 
