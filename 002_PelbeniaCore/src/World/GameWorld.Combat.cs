@@ -399,7 +399,7 @@ public sealed partial class GameWorld
         bool party = creator is CreatureObject member && (member == Player || IsPartyMember(member));
         // TrapType keeps only the low byte of trapType, but the name and DC lookups use the full
         // value as the row. For example, 0x105 gives TrapType 5 and row 261.
-        TriggerObject trigger = MineTrigger(faction, creatorId, Area?.Id ?? 0x7F000000u, trapType & 0xFF, at, 2f, mine =>
+        TriggerObject trigger = MineTrigger(faction, creatorId, Area?.Id ?? Invalid, trapType & 0xFF, at, 2f, mine =>
         {
             mine.TrapDetectable = true;
             mine.TrapDisarmable = true;

@@ -39,7 +39,7 @@ public sealed partial class GameWorld
     /// <summary>
     /// Sets the value ReturnPostDialogLeader treats as nothing pending.
     /// </summary>
-    public void CancelPostDialogCharacterSwitch() => PostDialogLeader = 0x7F000000u;
+    public void CancelPostDialogCharacterSwitch() => PostDialogLeader = Invalid;
 
     public Func<bool>? PartySelectionShown
     {
@@ -138,10 +138,10 @@ public sealed partial class GameWorld
     /// </summary>
     private void ReturnPostDialogLeader()
     {
-        if (PostDialogLeader == 0x7F000000u)
+        if (PostDialogLeader == Invalid)
             return;
         uint id = PostDialogLeader;
-        PostDialogLeader = 0x7F000000u;
+        PostDialogLeader = Invalid;
         if (PartySelectionShown?.Invoke() == true)
             return;
         if (Get(id) is CreatureObject c && PartySlotOf(c) is { } slot
@@ -581,7 +581,7 @@ public sealed partial class GameWorld
         // Dialog state set here blocks further talk clicks until the queued start runs or a
         // refusal clears it.
         SetDialogState(true);
-        leader.Actions.AddLast(new StartConversationAction("", creature.Id, false, false, 1, 0x7F000000u));
+        leader.Actions.AddLast(new StartConversationAction("", creature.Id, false, false, 1, Invalid));
     }
 
     /// <summary>
@@ -624,7 +624,7 @@ public sealed partial class GameWorld
         }
         // The override lasts until the dialog state is next cleared.
         ConversationIgnoresStartRange = ignoreStartRange;
-        uint fromId = from?.Id ?? 0x7F000000u;
+        uint fromId = from?.Id ?? Invalid;
         to.DialogLastSpeaker = fromId;
         to.DialogListenPattern = -1;
         to.DialogResRef = resRef;
@@ -637,7 +637,7 @@ public sealed partial class GameWorld
         // speaker becomes the other party.
         if (LoadProgram(script) != null)
             RunScript(script, to.Id, new EventContext { LastSpeaker = fromId, ListenPatternNumber = -1 });
-        else BeginConversation(to, "", 0x7F000000u);
+        else BeginConversation(to, "", Invalid);
     }
 
     public bool BeginConversation(GameObject self, string resRef, uint other)
@@ -649,9 +649,9 @@ public sealed partial class GameWorld
         if (DialogState && !forced) return RefuseBegin(self, "dialog state set");
         // The value CancelPostDialogCharacterSwitch also uses falls back to the last speaker that
         // PostConversationEvent stored on self.
-        if (other == 0x7F000000u) other = self.DialogLastSpeaker;
+        if (other == Invalid) other = self.DialogLastSpeaker;
         var target = Get(other);
-        if (target is null) return RefuseBegin(self, other == 0x7F000000u
+        if (target is null) return RefuseBegin(self, other == Invalid
             ? "no other party and no last speaker" : $"other party {Describe(other)} doesn't exist");
 
         if (resRef.Length == 0) resRef = self.DialogResRef;

@@ -186,7 +186,7 @@ public sealed partial class GameWorld
             convo.EndForDestroyedOwner();
         // An EncounterId of 0x7F000000 takes no part in encounter bookkeeping; EncounterToldGone
         // stops a second report.
-        if (obj is CreatureObject deadOne && deadOne.EncounterId != 0x7F000000u && !deadOne.EncounterToldGone)
+        if (obj is CreatureObject deadOne && deadOne.EncounterId != Invalid && !deadOne.EncounterToldGone)
             EncounterSpawnGone(deadOne);
         // The object is only flagged; it stays in the table and in the tag lists.
         obj.Destroyed = true;
@@ -788,7 +788,7 @@ public sealed partial class GameWorld
     /// <param name="respawn"> <see langword="true"/> where the creature is respawned rather than dead.</param>
     internal void EncounterSpawnGone(CreatureObject creature, bool respawn = false)
     {
-        if (creature.EncounterId == 0x7F000000u || creature.EncounterToldGone)
+        if (creature.EncounterId == Invalid || creature.EncounterToldGone)
             return;
         // The mark is set before the lookup, so the creature is counted once even when its
         // encounter is already gone.

@@ -521,7 +521,7 @@ public sealed partial class GameWorld
         Defer(() => FireEvent(Module, "Mod_OnAcquirItem", new EventContext
         {
             ItemAcquired = item.Id,
-            ItemAcquiredFrom = from?.Id ?? 0x7F000000u,
+            ItemAcquiredFrom = from?.Id ?? Invalid,
         }));
     }
 

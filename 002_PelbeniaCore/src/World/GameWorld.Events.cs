@@ -540,7 +540,7 @@ public sealed partial class GameWorld
         Objects
             .Where(o => o.AreaId == area
                 && o.Kind is not (ObjectKind.Module or ObjectKind.Area)
-                && (o is not ItemObject item || item.Possessor == 0x7F000000u))
+                && (o is not ItemObject item || item.Possessor == Invalid))
             .OrderBy(o => o.Position.X)
             .ToList();
 

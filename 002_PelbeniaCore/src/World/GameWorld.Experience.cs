@@ -90,7 +90,7 @@ public sealed partial class GameWorld
 			// The hook sees the scaled amount. It gets a fixed subject id when there is no player,
 			// and its result replaces the award.
 			amount = RunRuleHook("XpAward", new RuleInputs().Int("amount", amount)
-				.Object("subject", Player?.Id ?? 0x7F000000u).Int("source", (int)source), amount);
+				.Object("subject", Player?.Id ?? Invalid).Int("source", (int)source), amount);
 			if (amount <= 0)
 			{
 				return;

@@ -384,7 +384,7 @@ public sealed partial class GameWorld
 
     /// <summary>Opens a Pazaak game against the given deck, the wager capped by the leader's gold.
     /// False when a game is already running.</summary>
-    public bool PlayPazaak(int deck, string endScript, int maxWager, bool tutorial = false, uint opponent = 0x7F000000u)
+    public bool PlayPazaak(int deck, string endScript, int maxWager, bool tutorial = false, uint opponent = Invalid)
     {
         if (Pazaak is not null)
         {
@@ -403,9 +403,9 @@ public sealed partial class GameWorld
         _pazaakEndScript = endScript ?? "";
         var random = PazaakRandom ?? (() => Random.Next(32768));
         var session = new PazaakSession(deck, Math.Max(0, wager), tutorial, opponent, Data.TryGet2DA("pazaakdecks"),
-            Party, random, EndPazaak, 0x7F000000u, Data.Install.Game, Data.Features.PazaakTslRules);
+            Party, random, EndPazaak, Invalid, Data.Install.Game, Data.Features.PazaakTslRules);
         // The player seat is resolved when asked, so it uses whoever is leader at that moment.
-        session.PlayerCreatureAtTable = s => s.PlayerCreature = Leader?.Id ?? 0x7F000000u;
+        session.PlayerCreatureAtTable = s => s.PlayerCreature = Leader?.Id ?? Invalid;
         Pazaak = session;
         if (Trace)
             Log($"[trace] PlayPazaak({deck}, \"{endScript}\", {maxWager}, {tutorial}) wager {wager}, opponent deck {string.Join(" ", session.Game.OpponentDeck)}");
@@ -438,7 +438,7 @@ public sealed partial class GameWorld
         if (Trace)
             Log($"[trace] pazaak ended: {(win ? "win" : "loss")}, wager {wager}, end script \"{_pazaakEndScript}\"");
         if (_pazaakEndScript.Length > 0)
-            RunScript(_pazaakEndScript, 0x7F000000u, null);
+            RunScript(_pazaakEndScript, Invalid, null);
         // PazaakEnded is raised last, after gold and the end script, as its summary says.
         if (session is not null)
             PazaakEnded?.Invoke(session);

@@ -559,7 +559,7 @@ public sealed partial class GameWorld
     {
         bool ranged = CombatRules.IsRanged(this, attacker);
         CombatRound round = attacker.Round;
-        int chosen = RunRuleHook("AttackAnimation", new RuleInputs().Object("attacker", attacker.Id).Object("target", target.Id).Object("weapon", CombatRules.HandAttackWeapon(this, attacker, false)?.Id ?? 0x7F000000u).Int("ranged", ranged ? 1 : 0).Int("engaged", animationId == 10109 ? 1 : 0).Int("feat", feat > 0 ? feat : -1).Int("onHand", round.OnHandAttacks).Int("offHand", round.OffHandAttacks).Int("swing", round.AttacksStarted).Int("round", RoundNumber(attacker)).Int("row", row).String("clip", CombatRules.AnimationName(this, row) ?? ""), row);
+        int chosen = RunRuleHook("AttackAnimation", new RuleInputs().Object("attacker", attacker.Id).Object("target", target.Id).Object("weapon", CombatRules.HandAttackWeapon(this, attacker, false)?.Id ?? Invalid).Int("ranged", ranged ? 1 : 0).Int("engaged", animationId == 10109 ? 1 : 0).Int("feat", feat > 0 ? feat : -1).Int("onHand", round.OnHandAttacks).Int("offHand", round.OffHandAttacks).Int("swing", round.AttacksStarted).Int("round", RoundNumber(attacker)).Int("row", row).String("clip", CombatRules.AnimationName(this, row) ?? ""), row);
         // A row from the hook is used only if it is in the table, names a clip the attacker has
         // and, for a ranged attacker, gives at least one shot time. Otherwise the engine's pair
         // stays unchanged.
@@ -590,7 +590,7 @@ public sealed partial class GameWorld
         {
             return roll;
         }
-        int chosen = RunRuleHook("AttackResult", new RuleInputs().Object("attacker", attacker.Id).Object("target", target.Id).Object("weapon", CombatRules.HandAttackWeapon(this, attacker, offHand)?.Id ?? 0x7F000000u).Int("offHand", offHand ? 1 : 0).Int("ranged", ranged ? 1 : 0).Int("roll", roll.Roll).Int("attack", roll.Modifier).Int("defense", roll.Defense).Int("feat", feat > 0 ? feat : -1).Int("index", index).Int("round", RoundNumber(attacker)).Int("result", roll.Result), roll.Result);
+        int chosen = RunRuleHook("AttackResult", new RuleInputs().Object("attacker", attacker.Id).Object("target", target.Id).Object("weapon", CombatRules.HandAttackWeapon(this, attacker, offHand)?.Id ?? Invalid).Int("offHand", offHand ? 1 : 0).Int("ranged", ranged ? 1 : 0).Int("roll", roll.Roll).Int("attack", roll.Modifier).Int("defense", roll.Defense).Int("feat", feat > 0 ? feat : -1).Int("index", index).Int("round", RoundNumber(attacker)).Int("result", roll.Result), roll.Result);
         // Only a verdict from 1 to 4 that differs from the roll replaces it. Any other hook answer
         // keeps the rolled result.
         return chosen is >= 1 and <= 4 && chosen != roll.Result ? roll with { Result = chosen } : roll;

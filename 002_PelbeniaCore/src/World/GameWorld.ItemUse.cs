@@ -41,7 +41,7 @@ public sealed partial class GameWorld
         if (ReferenceEquals(user, Leader) && !user.InCombat && user.Actions.Count > 0) ClearAllActions(user);
         // At most one CombatRoundAction sits in the list; further uses share it.
         if (!user.Actions.Any(a => a is CombatRoundAction)) user.Actions.AddLast(new CombatRoundAction());
-        if (Trace) Log($"[trace] {user}: item use scheduled: {item.TemplateResRef} spell {property.Subtype} at {Describe(target?.Id ?? 0x7F000000u)} ({point.X:0.00}, {point.Y:0.00}, {point.Z:0.00})");
+        if (Trace) Log($"[trace] {user}: item use scheduled: {item.TemplateResRef} spell {property.Subtype} at {Describe(target?.Id ?? Invalid)} ({point.X:0.00}, {point.Y:0.00}, {point.Z:0.00})");
         ForfeitOnItemUse(user, item, true);
         return 1;
     }
@@ -243,7 +243,7 @@ public sealed partial class GameWorld
         var caster = Get(spell.Caster);
         // A situated target records the raw caster id even when it resolves to nothing. Other
         // targets record only a creature caster.
-        target.LastSpellCaster = target is SituatedObject ? spell.Caster : caster is CreatureObject casterCreature ? casterCreature.Id : 0x7F000000u;
+        target.LastSpellCaster = target is SituatedObject ? spell.Caster : caster is CreatureObject casterCreature ? casterCreature.Id : Invalid;
         target.LastSpell = spell.Spell;
         target.LastSpellHarmful = spell.Harmful;
         if (Trace) Log($"[trace] spell {spell.Spell} cast at {target} by {Describe(spell.Caster)}{(spell.Harmful ? " (harmful)" : "")}");
@@ -562,7 +562,7 @@ public sealed partial class GameWorld
         if (Trace) Log($"[trace] OpenStore {store} for {customer?.ToString() ?? "nobody"} (+{store.BonusMarkUp}/{store.BonusMarkDown})");
         StoreRequested?.Invoke(store, customer);
         // The opener is captured now, not when the deferred call runs.
-        var opener = Leader?.Id ?? Player?.Id ?? 0x7F000000u;
+        var opener = Leader?.Id ?? Player?.Id ?? Invalid;
         Defer(() =>
         {
             if (store.Destroyed) return;

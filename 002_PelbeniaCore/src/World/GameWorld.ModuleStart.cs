@@ -480,8 +480,8 @@ public sealed partial class GameWorld
         if (spawned.Destroyed) return;
         FireFirstSpawn(spawned);
         // Outside TSL the first heartbeat runs only for party members or creatures whose
-        // EncounterId differs from 0x7F000000u.
-        if (!spawned.Destroyed && (IsTsl || IsPartyMember(spawned) || spawned.EncounterId != 0x7F000000u))
+        // EncounterId differs from Invalid.
+        if (!spawned.Destroyed && (IsTsl || IsPartyMember(spawned) || spawned.EncounterId != Invalid))
             RunFirstHeartbeat(spawned);
     }
 
@@ -567,7 +567,7 @@ public sealed partial class GameWorld
     {
         _playerStart = start;
         player.Position = Vector3.Zero;
-        player.AreaId = 0x7F000000u;
+        player.AreaId = Invalid;
         if (start.BuildFacing is { } built) player.Facing = built;
         if (Trace)
             Log($"[trace] {player} built at the origin in no area; stored start {start.Position}"
@@ -599,7 +599,7 @@ public sealed partial class GameWorld
         (Vector3 position, float facing) = start.Resolve(this, player);
         player.Position = position;
         player.Facing = facing;
-        player.AreaId = Area?.Id ?? 0x7F000000u;
+        player.AreaId = Area?.Id ?? Invalid;
         if (Trace) Log($"[trace] placement: {player} from its stored start {start.Position}"
             + (string.IsNullOrEmpty(start.WaypointTag) ? "" : $" (waypoint '{start.WaypointTag}')")
             + $" to {position} facing {facing:0.00}");

@@ -578,7 +578,7 @@ public sealed partial class GameWorld {
         creature.Position = walkmesh != null && walkmesh.HasRoomUnder(point)
             ? SafeLocation(point, creature.Size, creature, 20f, false)
             : Vector3.Zero;
-        creature.AreaId = Area?.Id ?? 0x7F000000u;
+        creature.AreaId = Area?.Id ?? Invalid;
         creature.Placed();
         creature.Facing = facing;
         if (Trace) Log($"[trace] {Time:0.000}s {creature}: live spawn moved to {creature.Position}");

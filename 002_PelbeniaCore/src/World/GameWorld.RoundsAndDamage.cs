@@ -478,7 +478,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
             // can neither heal nor go below the floor. The loss is then recomputed from the value
             // it kept.
             hitPoints = Math.Clamp(RunRuleHook("HitPointsAfterDamage", new RuleInputs()
-                .Object("target", target.Id).Object("source", source?.Id ?? 0x7F000000u)
+                .Object("target", target.Id).Object("source", source?.Id ?? Invalid)
                 .Int("damage", amount).Int("lost", absorbed).Int("hitPoints", hp).Int("minimum", floor), hitPoints),
                 floor, Math.Max(floor, hp));
             absorbed = Math.Max(0, hp - hitPoints);
@@ -507,7 +507,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
 
         // The player and the leader get no ScriptDamaged event.
         if (!target.IsPC && target != Leader) {
-            FireEvent(target, "ScriptDamaged", new EventContext { LastDamager = source?.Id ?? 0x7F000000u });
+            FireEvent(target, "ScriptDamaged", new EventContext { LastDamager = source?.Id ?? Invalid });
         }
 
         if (target.IsDead) {
@@ -518,7 +518,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
 
         if (EventHooked("Damaged")) {
             RaiseModEvent("Damaged", new RuleInputs()
-                .Object("target", target.Id).Object("source", source?.Id ?? 0x7F000000u)
+                .Object("target", target.Id).Object("source", source?.Id ?? Invalid)
                 .Int("damage", amount).Int("lost", absorbed).Int("hitPoints", target.CurrentHitPoints)
                 .Int("dead", target.IsDead ? 1 : 0));
         }
@@ -718,7 +718,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
     }
 
     private void KillAfterHold(CreatureObject target, GameObject? source, bool spectacular, bool noFade, bool deadThree) {
-        FireEvent(target, "ScriptDeath", new EventContext { LastKiller = source?.Id ?? 0x7F000000u });
+        FireEvent(target, "ScriptDeath", new EventContext { LastKiller = source?.Id ?? Invalid });
         if (deadThree) {
             target.DeathAnimationId = DeadThreeAnimation;
             target.PlayAnimation(CombatRules.Clip(this, target, DeadThreeAnimation), true, false, 1f, null, DeadThreeAnimation);

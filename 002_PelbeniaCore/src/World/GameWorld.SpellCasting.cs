@@ -136,7 +136,7 @@ public sealed partial class GameWorld
         if (caster.AttemptedSpellTarget == null) caster.AttemptedSpellTarget = cast.Target;
         // Adds a combat-round action only when none is queued, so there is never more than one.
         if (!caster.Actions.Any(a => a is CombatRoundAction)) caster.Actions.AddLast(new CombatRoundAction());
-        if (Trace) { Log($"[trace] {caster}: {(cast.Fake ? "fake " : "")}cast of spell {cast.Spell} scheduled (class slot {cast.ClassSlot}) at {Describe(cast.Target?.Id ?? 0x7F000000u)} ({cast.Point.X:0.00}, {cast.Point.Y:0.00}, {cast.Point.Z:0.00})"); }
+        if (Trace) { Log($"[trace] {caster}: {(cast.Fake ? "fake " : "")}cast of spell {cast.Spell} scheduled (class slot {cast.ClassSlot}) at {Describe(cast.Target?.Id ?? Invalid)} ({cast.Point.X:0.00}, {cast.Point.Y:0.00}, {cast.Point.Z:0.00})"); }
     }
 
     /// <summary>A scheduled action's turn: decides whether the spell will happen at all — still affordable

@@ -277,7 +277,7 @@ public sealed partial class GameWorld
         }
 
         // The same value serves as CreatorId's default and as the Possessor of an unheld item.
-        obj.BlastMine = 0x7F000000u;
+        obj.BlastMine = Invalid;
     }
 
     /// <summary>Next object with the given type bit inside a persistent encounter or trigger; only zone 0 is scanned.
