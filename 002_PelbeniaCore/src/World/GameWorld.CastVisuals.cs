@@ -856,7 +856,7 @@ public sealed partial class GameWorld
         }
         // Set before the equipment check, so it is updated even when no flight follows.
         thrower.ThrowingSaber = !CombatRules.KnowsPower(thrower, 162) && !CombatRules.KnowsPower(thrower, 163);
-        if (!thrower.Equipment.ContainsKey(4))
+        if (!thrower.Equipment.ContainsKey(InventorySlots.RightWeapon))
         {
             if (Trace)
             {

@@ -881,7 +881,7 @@ public sealed partial class GameWorld
             return;
         int conditions = Campaign.ForfeitConditions;
         int violation = 0;
-        bool rightHand = slot is 4 or 5;
+        bool rightHand = slot is InventorySlots.RightWeapon or InventorySlots.LeftWeapon;
         if (rightHand)
         {
             // The flags are checked in this order and the first match is the one reported.
@@ -896,7 +896,7 @@ public sealed partial class GameWorld
             else if ((conditions & ForfeitNoLightsaber) != 0 && CombatRules.IsLightsaber(item))
                 violation = ForfeitNoLightsaber;
         }
-        else if (slot == 1 && (conditions & 16) != 0)
+        else if (slot == InventorySlots.Body && (conditions & 16) != 0)
             violation = 16;
 
         if (violation != 0)

@@ -12,8 +12,10 @@ public sealed partial class GameWorld
     public bool AddEquipItemAction(CreatureObject creature, ItemObject item, int slot,
         bool toFront = false, bool noRound = false, bool instant = false, bool noCombatEntry = false)
     {
-        // For slots 0, 1, 4 and 5, an item already worn in any slot is refused; other slots go on.
-        if (slot is 0 or 1 or 4 or 5 && creature.Equipment.ContainsValue(item))
+        // For the head, body and weapon slots, an item already worn in any slot is refused; other
+        // slots go on.
+        if (slot is InventorySlots.Head or InventorySlots.Body or InventorySlots.RightWeapon or InventorySlots.LeftWeapon
+            && creature.Equipment.ContainsValue(item))
         {
             return false;
         }
@@ -23,7 +25,7 @@ public sealed partial class GameWorld
         }
         var combatEquip = creature.InCombat && creature.CombatStateMode == 1;
         // Slot 1 cannot change while fighting in weapon mode; the player gets feedback instead.
-        if (slot == 1 && combatEquip)
+        if (slot == InventorySlots.Body && combatEquip)
         {
             SendFeedback(creature, Data.Tlk.GetString(ArmourEquipInCombatStrRef), false);
             return false;
@@ -91,7 +93,7 @@ public sealed partial class GameWorld
     /// </summary>
     internal void EquipItemCombatEntry(CreatureObject creature, int slot, bool instant = false)
     {
-        if ((slot != 4 && slot != 5) || instant || DialogState)
+        if ((slot != InventorySlots.RightWeapon && slot != InventorySlots.LeftWeapon) || instant || DialogState)
         {
             return;
         }
@@ -106,7 +108,7 @@ public sealed partial class GameWorld
             return false;
         }
         var combatUnequip = creature.InCombat && creature.CombatStateMode == 1;
-        if (combatUnequip && ReferenceEquals(creature.Equipment.GetValueOrDefault(1), item))
+        if (combatUnequip && ReferenceEquals(creature.Equipment.GetValueOrDefault(InventorySlots.Body), item))
         {
             SendFeedback(creature, Data.Tlk.GetString(ArmourUnequipInCombatStrRef), false);
             return false;
@@ -212,7 +214,8 @@ public sealed partial class GameWorld
                 }
             }
         }
-        if (slot is 0 or 1 or 3 or 7 or 8 or 9 or 10
+        if (slot is InventorySlots.Head or InventorySlots.Body or InventorySlots.Hands or InventorySlots.LeftArm
+                or InventorySlots.RightArm or InventorySlots.Implant or InventorySlots.Belt
             && creature.Equipment.ContainsKey(slot) && ItemRules.AllowedSlots(this, item).Contains(slot))
         {
             SendFeedback(creature, Data.Tlk.GetString(EquippedItemSwappedOutStrRef), false);
@@ -269,13 +272,13 @@ public sealed partial class GameWorld
         var shieldInRight = false;
         // The left item moves only when the right hand is emptied and the left holds an item with
         // a nonzero weapontype.
-        if (ReferenceEquals(creature.Equipment.GetValueOrDefault(4), item)
-            && creature.Equipment.GetValueOrDefault(5) is { } offHand)
+        if (ReferenceEquals(creature.Equipment.GetValueOrDefault(InventorySlots.RightWeapon), item)
+            && creature.Equipment.GetValueOrDefault(InventorySlots.LeftWeapon) is { } offHand)
         {
             shieldInRight = offHand.BaseInt(Data, "weapontype").GetValueOrDefault() != 0;
         }
         // Captured before the unequip, which can change slot 5.
-        var shield = shieldInRight ? creature.Equipment[5] : null;
+        var shield = shieldInRight ? creature.Equipment[InventorySlots.LeftWeapon] : null;
         ItemRules.Unequip(this, creature, item, merge);
         if (!instant)
         {
@@ -286,7 +289,7 @@ public sealed partial class GameWorld
             Log($"[trace] unequip {creature.Tag} {item.TemplateResRef} at {Time:0.000}s");
         }
         // Moved only if it is still in slot 5 after the right hand's unequip.
-        if (shield != null && ReferenceEquals(creature.Equipment.GetValueOrDefault(5), shield))
+        if (shield != null && ReferenceEquals(creature.Equipment.GetValueOrDefault(InventorySlots.LeftWeapon), shield))
         {
             ItemRules.Unequip(this, creature, shield, true);
             if (!instant)
@@ -294,9 +297,9 @@ public sealed partial class GameWorld
                 PlayItemInventorySound(creature, shield);
             }
             // Combat entry follows only a successful equip into slot 4.
-            if (ItemRules.Equip(this, creature, shield, 4, true, false))
+            if (ItemRules.Equip(this, creature, shield, InventorySlots.RightWeapon, true, false))
             {
-                EquipItemCombatEntry(creature, 4, false);
+                EquipItemCombatEntry(creature, InventorySlots.RightWeapon, false);
             }
             if (Trace)
             {
@@ -659,7 +662,7 @@ public sealed partial class GameWorld
     /// </summary>
     internal void RecordHandChange(CreatureObject creature, int slot, ItemObject? removed, bool instant)
     {
-        var bit = slot == 4 ? 1 : 2;
+        var bit = slot == InventorySlots.RightWeapon ? 1 : 2;
         // An item being destroyed is recorded as if the hand had held nothing, and such a change
         // never plays a clip.
         var destroyed = removed != null && ReferenceEquals(removed, DestroyedHandItem);
@@ -767,8 +770,8 @@ public sealed partial class GameWorld
         {
             return false;
         }
-        var right = creature.Equipment.GetValueOrDefault(4);
-        var left = creature.Equipment.GetValueOrDefault(5);
+        var right = creature.Equipment.GetValueOrDefault(InventorySlots.RightWeapon);
+        var left = creature.Equipment.GetValueOrDefault(InventorySlots.LeftWeapon);
         // A hand counts as changed only if it was touched and now holds a different object than
         // before the batch.
         var rightChanged = (creature.HandClipChanged & 1) != 0 && !ReferenceEquals(right, creature.HandClipRightBefore);
@@ -806,14 +809,14 @@ public sealed partial class GameWorld
     {
         foreach (var scheduled in creature.ScheduledAttacks)
         {
-            if (scheduled.Equip is { Unequip: false, Slot: 4 or 5 })
+            if (scheduled.Equip is { Unequip: false, Slot: InventorySlots.RightWeapon or InventorySlots.LeftWeapon })
             {
                 return true;
             }
         }
         foreach (var action in creature.Actions)
         {
-            if (action is EquipItemAction { Slot: 4 or 5 })
+            if (action is EquipItemAction { Slot: InventorySlots.RightWeapon or InventorySlots.LeftWeapon })
             {
                 return true;
             }

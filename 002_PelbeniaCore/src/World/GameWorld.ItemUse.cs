@@ -285,7 +285,7 @@ public sealed partial class GameWorld
         // A nullable cache, where null means the table has not been looked up yet.
         _appearanceTable ??= Data.Resources.Contains(new ResourceId("appearance", ResourceType.TwoDA));
         if (_appearanceTable == false) return null;
-        (int, int)? rightHand = owner.Equipment.TryGetValue(1, out var held) ? (held.BaseItem, held.TextureVariation) : null;
+        (int, int)? rightHand = owner.Equipment.TryGetValue(InventorySlots.Body, out var held) ? (held.BaseItem, held.TextureVariation) : null;
         (int, int) key = (owner.AppearanceType, rightHand?.Item1 ?? -1);
         _bodyHooks ??= new Dictionary<(int, int), BodyHooks?>();
         // Null results are cached too, so a missing model is not retried.
@@ -449,7 +449,7 @@ public sealed partial class GameWorld
     {
         foreach (var slot in LightsaberRules.HandSlots)
             if (creature.Equipment.TryGetValue(slot, out var held))
-                SetBladePowered(creature, held, creature.InCombat, false, true, slot == 4);
+                SetBladePowered(creature, held, creature.InCombat, false, true, slot == InventorySlots.RightWeapon);
     }
 
     public void PowerOffForEquipScreen(CreatureObject creature, ItemObject removed)
