@@ -121,7 +121,7 @@ public sealed partial class GameWorld
         }
 
         ItemProperty cast = kit.Properties[propertyIndex];
-        if (cast.Property != 46 || !cast.Useable || !kit.IsInstalled(cast))
+        if (cast.Property != ItemPropertyRows.Trap || !cast.Useable || !kit.IsInstalled(cast))
         {
             return false;
         }

@@ -227,10 +227,10 @@ public sealed partial class GameWorld
 
         switch (property.Property)
         {
-            case 0:
-            case 19:
+            case ItemPropertyRows.Ability:
+            case ItemPropertyRows.DecreaseAbilityScore:
             {
-                bool bonus = property.Property == 0;
+                bool bonus = property.Property == ItemPropertyRows.Ability;
                 // The penalty table holds positive values, so they are negated. A cost entry of 3
                 // becomes -3.
                 int amount = bonus ? Cost("iprp_bonuscost", property.CostValue, "value") : -Cost("iprp_neg10cost", property.CostValue, "value");
@@ -245,10 +245,10 @@ public sealed partial class GameWorld
                 break;
             }
 
-            case 1:
-            case 2:
-            case 3:
-            case 4:
+            case ItemPropertyRows.Armor:
+            case ItemPropertyRows.ArmorAlignmentGroup:
+            case ItemPropertyRows.ArmorDamageType:
+            case ItemPropertyRows.ArmorRacialGroup:
             {
                 int amount = HookedAmount(Cost("iprp_bonuscost", property.CostValue, "value"), 1);
                 if (amount != 0)
@@ -257,10 +257,10 @@ public sealed partial class GameWorld
                     // This falls back to 255 when the base item has no ac_enchant value.
                     effect.Ints[0] = item.BaseInt(Data, "ac_enchant") ?? 255;
                     effect.Ints[1] = amount;
-                    effect.Ints[2] = property.Property == 4 ? property.Subtype : me;
-                    effect.Ints[5] = property.Property == 3 ? property.Subtype : 16391;
+                    effect.Ints[2] = property.Property == ItemPropertyRows.ArmorRacialGroup ? property.Subtype : me;
+                    effect.Ints[5] = property.Property == ItemPropertyRows.ArmorDamageType ? property.Subtype : 16391;
                     // Only subtypes 1 to 3 become an alignment filter for property 2.
-                    if (property.Property == 2 && property.Subtype is >= 1 and <= 3)
+                    if (property.Property == ItemPropertyRows.ArmorAlignmentGroup && property.Subtype is >= 1 and <= 3)
                     {
                         effect.Ints[4] = property.Subtype;
                     }
@@ -268,7 +268,7 @@ public sealed partial class GameWorld
                 break;
             }
 
-            case 20:
+            case ItemPropertyRows.DecreaseAC:
             {
                 int amount = HookedAmount(-Cost("iprp_neg5cost", property.CostValue, "value"), -1);
                 if (amount != 0)
@@ -282,18 +282,18 @@ public sealed partial class GameWorld
                 break;
             }
 
-            case 5:
-            case 6:
-            case 7:
-            case 38:
-            case 39:
-            case 40:
+            case ItemPropertyRows.Enhancement:
+            case ItemPropertyRows.EnhancementAlignmentGroup:
+            case ItemPropertyRows.EnhancementRacialGroup:
+            case ItemPropertyRows.AttackBonus:
+            case ItemPropertyRows.AttackBonusAlignmentGroup:
+            case ItemPropertyRows.AttackBonusRacialGroup:
             {
                 int amount = HookedAmount(Cost("iprp_meleecost", property.CostValue, "value"), 1);
                 if (amount != 0)
                 {
-                    bool vsRacial = property.Property is 7 or 40;
-                    bool vsAlignment = property.Property is 6 or 39;
+                    bool vsRacial = property.Property is ItemPropertyRows.EnhancementRacialGroup or ItemPropertyRows.AttackBonusRacialGroup;
+                    bool vsAlignment = property.Property is ItemPropertyRows.EnhancementAlignmentGroup or ItemPropertyRows.AttackBonusAlignmentGroup;
                     Effect effect = Make(EffectTypes.AttackIncrease);
                     effect.Ints[0] = amount;
                     effect.Ints[1] = HandCode(slot);
@@ -323,7 +323,7 @@ public sealed partial class GameWorld
                 break;
             }
 
-            case 8:
+            case ItemPropertyRows.AttackPenalty:
             {
                 int amount = HookedAmount(-Cost("iprp_neg5cost", property.CostValue, "value"), -1);
                 if (amount != 0)
@@ -337,18 +337,18 @@ public sealed partial class GameWorld
                 break;
             }
 
-            case 11:
-            case 12:
-            case 13:
+            case ItemPropertyRows.Damage:
+            case ItemPropertyRows.DamageAlignmentGroup:
+            case ItemPropertyRows.DamageRacialGroup:
             {
                 int amount = HookedAmount(property.CostValue, 1);
                 if (amount != 0)
                 {
                     Effect effect = Make(EffectTypes.DamageIncrease);
                     effect.Ints[0] = amount;
-                    effect.Ints[1] = DamageFlag(property.Property == 11 ? property.Subtype : property.Param1Value);
-                    effect.Ints[2] = property.Property == 13 ? property.Subtype : me;
-                    if (property.Property == 12)
+                    effect.Ints[1] = DamageFlag(property.Property == ItemPropertyRows.Damage ? property.Subtype : property.Param1Value);
+                    effect.Ints[2] = property.Property == ItemPropertyRows.DamageRacialGroup ? property.Subtype : me;
+                    if (property.Property == ItemPropertyRows.DamageAlignmentGroup)
                     {
                         AlignmentFilter(effect, property.Subtype);
                     }
@@ -358,7 +358,7 @@ public sealed partial class GameWorld
                 break;
             }
 
-            case 15:
+            case ItemPropertyRows.DamagePenalty:
             {
                 int amount = HookedAmount(-Cost("iprp_neg5cost", property.CostValue, "value"), -1);
                 if (amount != 0)
@@ -373,7 +373,7 @@ public sealed partial class GameWorld
                 break;
             }
 
-            case 16:
+            case ItemPropertyRows.DamageReduced:
             {
                 Effect effect = Make(EffectTypes.DamageReduction);
                 // Unlike most cases, this effect is created even when the amount is 0. The same
@@ -385,15 +385,15 @@ public sealed partial class GameWorld
                 break;
             }
 
-            case 29:
+            case ItemPropertyRows.Light:
                 Make(EffectTypes.Light).Ints[0] = LightVisualRow;
                 break;
 
-            case 9:
+            case ItemPropertyRows.BonusFeats:
                 Make(EffectTypes.BonusFeat).Ints[0] = property.Subtype;
                 break;
 
-            case 14:
+            case ItemPropertyRows.DamageImmunity:
             {
                 Effect effect = Make(EffectTypes.DamageImmunityIncrease);
                 effect.Ints[0] = DamageFlag(property.Subtype);
@@ -401,7 +401,7 @@ public sealed partial class GameWorld
                 break;
             }
 
-            case 17:
+            case ItemPropertyRows.DamageResist:
             {
                 Effect effect = Make(EffectTypes.DamageResistance);
                 effect.Ints[0] = DamageFlag(property.Subtype);
@@ -410,7 +410,7 @@ public sealed partial class GameWorld
                 break;
             }
 
-            case 18:
+            case ItemPropertyRows.DamageVulnerability:
             {
                 Effect effect = Make(EffectTypes.DamageImmunityDecrease);
                 effect.Ints[0] = DamageFlag(property.Subtype);
@@ -418,7 +418,7 @@ public sealed partial class GameWorld
                 break;
             }
 
-            case 36:
+            case ItemPropertyRows.Skill:
             {
                 int amount = HookedAmount(property.CostValue, 1);
                 if (amount != 0)
@@ -431,7 +431,7 @@ public sealed partial class GameWorld
                 break;
             }
 
-            case 21:
+            case ItemPropertyRows.DecreasedSkill:
             {
                 int amount = -Cost("iprp_neg10cost", property.CostValue, "value");
                 amount = HookedAmount(amount, -1);
@@ -445,8 +445,8 @@ public sealed partial class GameWorld
                 break;
             }
 
-            case 24:
-            case 50:
+            case ItemPropertyRows.Immunity:
+            case ItemPropertyRows.FreedomOfMovement:
             {
                 foreach (int immunity in ItemPropertyImmunities(property))
                 {
@@ -455,7 +455,7 @@ public sealed partial class GameWorld
                 break;
             }
 
-            case 25:
+            case ItemPropertyRows.ImprovedMagicResist:
             {
                 int amount = HookedAmount(Cost("iprp_srcost", property.CostValue, "value"), 1);
                 if (amount != 0)
@@ -465,12 +465,12 @@ public sealed partial class GameWorld
                 break;
             }
 
-            case 26:
-            case 27:
-            case 33:
-            case 34:
+            case ItemPropertyRows.ImprovedSavingThrows:
+            case ItemPropertyRows.ImprovedSavingThrowsSpecific:
+            case ItemPropertyRows.ReducedSavingThrows:
+            case ItemPropertyRows.ReducedSpecificSavingThrow:
             {
-                bool bonus = property.Property is 26 or 27;
+                bool bonus = property.Property is ItemPropertyRows.ImprovedSavingThrows or ItemPropertyRows.ImprovedSavingThrowsSpecific;
                 Effect effect = Make(bonus ? EffectTypes.SavingThrowIncrease : EffectTypes.SavingThrowDecrease);
                 effect.Ints[0] = HookedAmount(bonus ? Cost("iprp_bonuscost", property.CostValue, "value") : -Cost("iprp_neg5cost", property.CostValue, "value"), bonus ? 1 : -1);
                 // Subtypes outside 1 to 3 become 0.
@@ -480,8 +480,8 @@ public sealed partial class GameWorld
                 break;
             }
 
-            case 35:
-            case 54:
+            case ItemPropertyRows.Regeneration:
+            case ItemPropertyRows.RegenerationForcePoints:
             {
                 int amount = HookedAmount(property.CostValue, 1);
                 if (amount != 0)
@@ -494,24 +494,24 @@ public sealed partial class GameWorld
                 break;
             }
 
-            case 55:
-            case 56:
+            case ItemPropertyRows.BoltDeflectIncrease:
+            case ItemPropertyRows.BoltDeflectDecrease:
             {
                 int amount = HookedAmount(property.CostValue, 1);
                 if (amount != 0)
                 {
-                    Effect effect = Make(property.Property == 55 ? EffectTypes.BlasterDeflectionIncrease : EffectTypes.BlasterDeflectionDecrease);
+                    Effect effect = Make(property.Property == ItemPropertyRows.BoltDeflectIncrease ? EffectTypes.BlasterDeflectionIncrease : EffectTypes.BlasterDeflectionDecrease);
                     effect.Ints[0] = property.Subtype;
                     effect.Ints[1] = amount;
                 }
                 break;
             }
 
-            case 59:
+            case ItemPropertyRows.Disguise:
                 Make(EffectTypes.Disguise).Ints[0] = property.Subtype;
                 break;
 
-            case 47:
+            case ItemPropertyRows.TrueSeeing:
                 Make(EffectTypes.TrueSeeing);
                 break;
         }
@@ -658,21 +658,21 @@ public sealed partial class GameWorld
                 {
                     item.DoorCutting = true;
                 }
-                if (tsl && property.Property == 65 && item.IsInstalled(property))
+                if (tsl && property.Property == ItemPropertyRows.DoorSabering && item.IsInstalled(property))
                 {
                     item.DoorSabering = true;
                 }
-                if (tsl && property.Property == 66 && item.IsInstalled(property))
+                if (tsl && property.Property == ItemPropertyRows.SniperBonus && item.IsInstalled(property))
                 {
                     item.SniperBonus = true;
                 }
-                if (tsl && property.Property == 67 && item.IsInstalled(property))
+                if (tsl && property.Property == ItemPropertyRows.RapidShotBonus && item.IsInstalled(property))
                 {
                     item.RapidShotBonus = true;
                 }
                 // DexBonusMax is additive per property. RemoveItemProperties subtracts the same
                 // CostValue.
-                if (tsl && property.Property == 68 && item.IsInstalled(property))
+                if (tsl && property.Property == ItemPropertyRows.DexBonusMax && item.IsInstalled(property))
                 {
                     item.DexBonusMax += property.CostValue;
                 }
@@ -698,7 +698,7 @@ public sealed partial class GameWorld
         {
             foreach (ItemProperty property in item.Properties)
             {
-                if (property.Property == 68 && item.IsInstalled(property))
+                if (property.Property == ItemPropertyRows.DexBonusMax && item.IsInstalled(property))
                 {
                     item.DexBonusMax -= property.CostValue;
                 }

@@ -19,7 +19,7 @@ public sealed partial class GameWorld
         var property = item.Properties[propertyIndex];
         // This property goes to QueueSetMine instead of the scheduled-attack path. The forfeit
         // still runs whether or not it queued.
-        if (property.Property == 46)
+        if (property.Property == ItemPropertyRows.Trap)
         {
             bool queued = QueueSetMine(user, item, propertyIndex, target, point);
             ForfeitOnItemUse(user, item, true);

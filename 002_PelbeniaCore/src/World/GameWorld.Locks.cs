@@ -730,7 +730,7 @@ public sealed partial class GameWorld
     /// unlock property installed.</summary>
     public bool IsSecurityTool(ItemObject item) => !item.Destroyed
         && item.BaseInt(Data, "itemtype") == SecurityToolItemType
-        && item.HasInstalledProperty(37);
+        && item.HasInstalledProperty(ItemPropertyRows.ThievesTools);
 
     /// <summary>The security tools the leader can use on the target.</summary>
     public void SecurityTools(GameObject target, CreatureObject leader, List<ItemObject> into)

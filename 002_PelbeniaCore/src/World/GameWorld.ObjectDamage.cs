@@ -570,7 +570,7 @@ public sealed partial class GameWorld
         int tslLastSubtype = IsTsl ? 11 : OnHitInstantDeath;
         foreach (var property in weapon.Properties)
         {
-            if (property.Property != 32 || !weapon.IsInstalled(property)
+            if (property.Property != ItemPropertyRows.OnHit || !weapon.IsInstalled(property)
                 || property.Subtype < 0 || property.Subtype > tslLastSubtype)
             {
                 continue;

@@ -78,7 +78,7 @@ public sealed partial class GameWorld
             9 => [ImmunityTypes.Death],
             _ => [],
         },
-        50 => [ImmunityTypes.Paralysis, ImmunityTypes.Slow, ImmunityTypes.Entangle, ImmunityTypes.MovementSpeedDecrease],
+        ItemPropertyFreedomOfMovement => [ImmunityTypes.Paralysis, ImmunityTypes.Slow, ImmunityTypes.Entangle, ImmunityTypes.MovementSpeedDecrease],
         _ => [],
     };
 

@@ -152,7 +152,7 @@ public sealed partial class GameWorld
         {
             if (item.Destroyed || item.Plot || baseItems.GetInt(item.BaseItem, "itemtype") != 28) continue;
             // Only the first property with id 46 is considered.
-            int property = item.Properties.FindIndex(p => p.Property == 46);
+            int property = item.Properties.FindIndex(p => p.Property == ItemPropertyRows.Trap);
             if (property >= 0 && IsBlastRow(item.Properties[property].Subtype))
                 into.Add((item, property));
         }
