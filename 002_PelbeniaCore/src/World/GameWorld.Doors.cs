@@ -159,7 +159,7 @@ public sealed partial class GameWorld
     /// listed.</summary>
     public event System.Action<PlaceableObject, CreatureObject> ContainerOpened;
 
-    public void OpenContainer(PlaceableObject container, CreatureObject user, int group = 65535) {
+    public void OpenContainer(PlaceableObject container, CreatureObject user, int group = ActionQueue.NewGroup) {
         if (container.Locked) {
             if (UseKey(user, container.Template.KeyName, container.Template.AutoRemoveKey)) container.Locked = false;
             else {
@@ -210,7 +210,7 @@ public sealed partial class GameWorld
         // Both actions go to the front, so the wait added second runs before the open pass.
         user.Actions.AddFirst(open);
         user.Actions.AddFirst(new WaitAction(wait) {
-            GroupRequest = group == 65535 ? open.GroupId : group,
+            GroupRequest = group == ActionQueue.NewGroup ? open.GroupId : group,
         });
         if (Trace) Log($"[trace] {Time:0.00}s {container} starts opening for {user}: waits {wait:0.000} s (lid {lid:0.000} s, sound {sound:0.000} s)");
     }

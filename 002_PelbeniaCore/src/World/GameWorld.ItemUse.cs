@@ -138,7 +138,7 @@ public sealed partial class GameWorld
         // AddFirst pushes to the front, so the last action added runs first. The run order is the
         // MoveAction, then the object or point approach, then the turn, then the cast.
         user.Actions.AddFirst(new ItemCastAction(scheduled.Use with { Target = target }));
-        user.Actions.AddFirst(new FaceTowardAction(aim, target) { GroupRequest = 65534 });
+        user.Actions.AddFirst(new FaceTowardAction(aim, target) { GroupRequest = ActionQueue.JoinLastGroup });
         // Squared distances are compared against range squared. A self-target never approaches.
         if (target != user && Vector3.DistanceSquared(user.Position, aim) > range * range)
         {
@@ -146,10 +146,10 @@ public sealed partial class GameWorld
             var reach = new CastReach(true);
             if (target is not null)
             {
-                user.Actions.AddFirst(new MoveToObjectAction(target, true, range) { GroupRequest = 65534, ExactRange = true, CastApproach = true, RepushedSlots = (0, 1), CastReach = reach });
+                user.Actions.AddFirst(new MoveToObjectAction(target, true, range) { GroupRequest = ActionQueue.JoinLastGroup, ExactRange = true, CastApproach = true, RepushedSlots = (0, 1), CastReach = reach });
             }
-            else user.Actions.AddFirst(new MoveToPointCheckAction(aim, user.AreaId, true, range, true) { GroupRequest = 65534, CastReach = reach });
-            user.Actions.AddFirst(new MoveAction(aim, true, range, target) { GroupRequest = 65534, CastApproach = true, CastReach = reach });
+            else user.Actions.AddFirst(new MoveToPointCheckAction(aim, user.AreaId, true, range, true) { GroupRequest = ActionQueue.JoinLastGroup, CastReach = reach });
+            user.Actions.AddFirst(new MoveAction(aim, true, range, target) { GroupRequest = ActionQueue.JoinLastGroup, CastApproach = true, CastReach = reach });
             CastClosingStatus(user, Vector3.DistanceSquared(user.Position, aim));
         }
     }

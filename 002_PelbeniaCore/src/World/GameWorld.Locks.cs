@@ -488,7 +488,7 @@ public sealed partial class GameWorld
                 // unlocks it.
                 if (placeable.Template.HasInventory && (user.IsPC || user == Leader))
                 {
-                    OpenContainer(placeable, user, 65535);
+                    OpenContainer(placeable, user, ActionQueue.NewGroup);
                 }
                 break;
         }

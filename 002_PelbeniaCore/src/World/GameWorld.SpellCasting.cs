@@ -187,20 +187,20 @@ public sealed partial class GameWorld
         // check, face, then cast. The face and cast actions always run; the movers only run when
         // out of reach.
         caster.Actions.AddFirst(new CastSpellAction(cast));
-        caster.Actions.AddFirst(new FaceTowardAction(aim, target) { GroupRequest = 65534 });
+        caster.Actions.AddFirst(new FaceTowardAction(aim, target) { GroupRequest = ActionQueue.JoinLastGroup });
         // Squared distances are compared, so no square root is needed.
         if (Vector3.DistanceSquared(caster.Position, aim) > spellReach * spellReach)
         {
             // One CastReach instance is shared by all the movers of this approach.
             CastReach reach = new(true);
             if (target != null)
-            { caster.Actions.AddFirst(new MoveToObjectAction(target, true, spellReach, null) { GroupRequest = 65534, ExactRange = true, CastApproach = true, RepushedSlots = (0, 1), CastReach = reach }); }
-            else { caster.Actions.AddFirst(new MoveToPointCheckAction(aim, caster.AreaId, true, spellReach, true, true) { GroupRequest = 65534, CastReach = reach }); }
-            caster.Actions.AddFirst(new MoveAction(aim, true, spellReach, target, null, null, false, false) { GroupRequest = 65534, CastApproach = true, CastReach = reach });
+            { caster.Actions.AddFirst(new MoveToObjectAction(target, true, spellReach, null) { GroupRequest = ActionQueue.JoinLastGroup, ExactRange = true, CastApproach = true, RepushedSlots = (0, 1), CastReach = reach }); }
+            else { caster.Actions.AddFirst(new MoveToPointCheckAction(aim, caster.AreaId, true, spellReach, true, true) { GroupRequest = ActionQueue.JoinLastGroup, CastReach = reach }); }
+            caster.Actions.AddFirst(new MoveAction(aim, true, spellReach, target, null, null, false, false) { GroupRequest = ActionQueue.JoinLastGroup, CastApproach = true, CastReach = reach });
             CastClosingStatus(caster, Vector3.DistanceSquared(caster.Position, aim));
         }
         else if (hopDecision.Approach != null)
-        { caster.Actions.AddFirst(new PartyHealApproachAction(hopDecision.Approach, hopDecision.Chase) { GroupRequest = 65534 }); }
+        { caster.Actions.AddFirst(new PartyHealApproachAction(hopDecision.Approach, hopDecision.Chase) { GroupRequest = ActionQueue.JoinLastGroup }); }
         // With no target, the area itself stands as the attempted target.
         caster.AttemptedSpellTarget = target ?? Area;
         return true;

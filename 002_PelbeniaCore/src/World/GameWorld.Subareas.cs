@@ -278,7 +278,7 @@ public sealed partial class GameWorld {
     range = MathF.Max(range, ApproachPoint(self, target).Range);
     self.Actions.AddLast(new MoveAction(target.Position, run, range, target,
       forceTimeout, null, false, true));
-    self.Actions.AddLast(new MoveToObjectAction(target, run, range){GroupRequest = 65534});
+    self.Actions.AddLast(new MoveToObjectAction(target, run, range){GroupRequest = ActionQueue.JoinLastGroup});
   }
 
   /// <summary>The point to walk to, and the range at which an object stops being worth walking to.</summary>
