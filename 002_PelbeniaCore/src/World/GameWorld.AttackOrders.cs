@@ -49,7 +49,7 @@ public sealed partial class GameWorld {
 			var leader = Leader;
 			if (leader != null && getter.AreaId == leader.AreaId
 				&& Vector3.DistanceSquared(getter.Position, leader.Position) < CombatLogRangeSquared)
-				CombatFeedback(Data.Tlk.GetString(1407)
+				CombatFeedback(Data.Tlk.GetString(KilledXpStrRef)
 					.Replace("<CUSTOM0>", getter.Name).Replace("<CUSTOM1>", victim.Name).Replace("<CUSTOM2>", ((int)raw).ToString()), false);
 		}
 		RaiseFloatingText(victim, FloatingTextKind.Experience, give);

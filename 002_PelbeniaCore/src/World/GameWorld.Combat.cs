@@ -82,7 +82,7 @@ public sealed partial class GameWorld
 
         if (!CharacterRules.HasSkill(this, user, Skill.Demolitions))
         {
-            SendFeedback(user, Data.Tlk.GetString(1435), false);
+            SendFeedback(user, Data.Tlk.GetString(CannotUseSkillStrRef), false);
             return false;
         }
 
@@ -513,7 +513,7 @@ public sealed partial class GameWorld
             return;
         }
 
-        target.TemporaryName = result == 3 ? "*" + Data.Tlk.GetString(1519) + "*" : SecurityResultName(actionText, outcome);
+        target.TemporaryName = result == 3 ? "*" + Data.Tlk.GetString(SkillTooLowStrRef) + "*" : SecurityResultName(actionText, outcome);
         // The temporary name lasts 5 units of game Time.
         target.TemporaryNameUntil = Time + 5;
     }

@@ -387,8 +387,8 @@ public sealed partial class GameWorld
     public void ShowLocked(GameObject obj) {
         PlayObjectSound(obj, "locked");
         // The temporary name stays for 5 seconds of game time.
-        obj.TemporaryName = Data.Tlk.GetString(1439); obj.TemporaryNameUntil = Time + 5.0;
-        Feedback(Data.Tlk.GetString(1437));
+        obj.TemporaryName = Data.Tlk.GetString(LockedStrRef); obj.TemporaryNameUntil = Time + LockedNameSeconds;
+        Feedback(Data.Tlk.GetString(ObjectLockedStrRef));
     }
 
     public event System.Action<string, string, RoomLoopChange> RoomAnimationRequested;

@@ -159,7 +159,7 @@ public sealed partial class GameWorld
             {
                 continue;
             }
-            SendFeedback(creature, Data.Tlk.GetString((uint)(1501 + acType)));
+            SendFeedback(creature, Data.Tlk.GetString((uint)(ACStackingFirstStrRef + acType)));
             return;
         }
     }

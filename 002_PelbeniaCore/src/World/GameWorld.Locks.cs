@@ -148,7 +148,7 @@ public sealed partial class GameWorld
         // And only a skilled hand uses one at all.
         if (user is CreatureObject skillUser && !CharacterRules.HasSkill(this, skillUser, Skill.Security))
         {
-            SendFeedback(skillUser, Data.Tlk.GetString(1435), false);
+            SendFeedback(skillUser, Data.Tlk.GetString(CannotUseSkillStrRef), false);
             return false;
         }
         // Commandability is checked after the skill, so an unskilled creature gets feedback even
@@ -398,8 +398,8 @@ public sealed partial class GameWorld
         {
             return;
         }
-        target.TemporaryName = SecurityResultName(Data.Tlk.GetString(329), Data.Tlk.GetString(word));
-        target.TemporaryNameUntil = Time + 5;
+        target.TemporaryName = SecurityResultName(Data.Tlk.GetString(SecurityStrRef), Data.Tlk.GetString(word));
+        target.TemporaryNameUntil = Time + FeedbackTextSeconds;
     }
 
     /// <summary>The label "Action *Word*" with the word capitalized; a label longer than 20
@@ -421,7 +421,7 @@ public sealed partial class GameWorld
     /// skill and the DC.</summary>
     internal string SecurityRollLine(CreatureObject user, int roll, int skill, int dc, bool success)
     {
-        var prompt = Data.Tlk.GetString(329);
+        var prompt = Data.Tlk.GetString(SecurityStrRef);
         return Data.Tlk.GetString(1408).Replace("<CUSTOM0>", user.Name)
             .Replace("<CUSTOM1>", Data.Tlk.GetString(success ? 1392u : (uint)FailureStrRef))
             .Replace("<CUSTOM2>", prompt)

@@ -656,7 +656,7 @@ public sealed partial class GameWorld
 
     public event Action? PauseChanged;
 
-    public void Pause(PauseSource source, int reason = 1508)
+    public void Pause(PauseSource source, int reason = PausedStrRef)
     {
         // Repeating the same source and reason is a no-op and raises no event.
         if ((PausedBy & source) == source && PauseReason == reason)

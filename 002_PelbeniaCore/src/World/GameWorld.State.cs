@@ -188,7 +188,7 @@ public sealed partial class GameWorld
     private readonly List<CreatureObject> _partyScratch = new();
     private readonly List<CreatureObject> _partyRotated = new();
     private readonly Dictionary<int, CreatureObject> _pupObjects = new();
-    public int PauseReason { get; private set; } = 1508;
+    public int PauseReason { get; private set; } = PausedStrRef;
     public AutoPauseOptions AutoPause { get; set; } = new();
     public AutoPauseOverrides AutoPauseOverrides { get; set; } = new();
     private readonly List<PendingEffectEvent> _effectEvents = new();

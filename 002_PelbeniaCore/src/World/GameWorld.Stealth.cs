@@ -399,7 +399,7 @@ public sealed partial class GameWorld
             // Stealth can't start in combat; only the leader is told why.
             if (ReferenceEquals(creature, Leader))
             {
-                Feedback(Data.Tlk.GetString(1452), false);
+                Feedback(Data.Tlk.GetString(StealthInCombatStrRef), false);
             }
             return;
         }
@@ -429,7 +429,7 @@ public sealed partial class GameWorld
             // Only the leader is told the skill is missing.
             if (ReferenceEquals(user, Leader))
             {
-                Feedback(Data.Tlk.GetString(1435));
+                Feedback(Data.Tlk.GetString(CannotUseSkillStrRef));
             }
             return false;
         }
