@@ -405,9 +405,9 @@ public sealed partial class GameWorld
     /// <summary>The fury level of a spell row, 0 for a spell that is no fury.</summary>
     public static int FuryLevelOf(int spell) => spell switch
     {
-        164 or 271 => 7,
-        165 or 272 => 8,
-        166 or 273 => 9,
+        FurySpell or WookieeRage1Spell => 7,
+        ImprovedFurySpell or WookieeRage2Spell => 8,
+        MasterFurySpell or WookieeRage3Spell => 9,
         _ => 0,
     };
 

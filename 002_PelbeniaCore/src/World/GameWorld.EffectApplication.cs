@@ -206,9 +206,9 @@ public sealed partial class GameWorld
     /// <summary>The global number a confusion spell keeps set while it runs.</summary>
     public static string? ConfusionGlobal(int spell) => spell switch
     {
-        184 => "000_Beast_Conf_Active",
-        200 => "000_Human_Conf_Active",
-        269 => "000_Droid_Conf_Active",
+        BeastConfusionSpell => "000_Beast_Conf_Active",
+        ConfusionSpell => "000_Human_Conf_Active",
+        DroidConfusionSpell => "000_Droid_Conf_Active",
         _ => null
     };
 

@@ -572,7 +572,7 @@ public sealed partial class GameWorld
         // Row 2004 counts as speed blur even when the table is missing. Otherwise progfx_duration
         // must be 1601 or 1602.
         var result = row == ForceSpeedVisualRow
-            || index >= 0 && table!.GetInt(index, "progfx_duration") is (SpeedBlurProgFx or 1602);
+            || index >= 0 && table!.GetInt(index, "progfx_duration") is (SpeedBlurProgFx or SpeedBlurProgFxAlt);
         _speedBlurRows[row] = result;
         return result;
     }

@@ -682,7 +682,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
         target.DeathApplied = true;
         int animation = CurrentAnimationId(target);
         // Read before PowerDownOnDeath and the round reset can change the animation state.
-        bool deadThree = animation is 10117 or 10139 or DeadThreeFromKnockedBack ||
+        bool deadThree = animation is DeadThreeFromWhirlwind or DeadThreeFromProne or DeadThreeFromKnockedBack ||
             LoopTransitions.IsSetStateLoop(target.LoopAnimationId) || target.InPushFall(this);
         PowerDownOnDeath(target);
         target.DiedAt = Time;

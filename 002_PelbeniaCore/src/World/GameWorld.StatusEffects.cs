@@ -138,7 +138,7 @@ public sealed partial class GameWorld
         {
             // Only a save result of 1 against these two spells shows a Force-resisted effect. Any
             // nonzero save drops the poison.
-            if (save == 1 && effect.SpellId is 7 or PlagueSpell)
+            if (save == 1 && effect.SpellId is AfflictionSpell or PlagueSpell)
             {
                 var resisted = new Effect(EffectTypes.ForceResisted) { Creator = effect.Creator, SpellId = effect.SpellId };
                 resisted.Objects[0] = effect.Creator;
