@@ -318,13 +318,13 @@ public sealed partial class GameWorld
             newRound.Ints[1] = extraAttacks;
             newRound.Ints[2] = NumRaces;
             newRound.Ints[5] = 16391;
-            ApplyEffect(attacker, newRound, EffectDuration.Temporary, 3f, false);
+            ApplyEffect(attacker, newRound, EffectDuration.Temporary, SpecialAttackPenaltySeconds, false);
         }
         if (!criticalStrike || !CombatRules.Hits(outcome.Result) || target is not CreatureObject victim)
         {
             return false;
         }
-        var knockdown = new Effect(EffectTypes.SetState) { Creator = attacker.Id, DurationType = EffectDuration.Temporary, Duration = 6f };
+        var knockdown = new Effect(EffectTypes.SetState) { Creator = attacker.Id, DurationType = EffectDuration.Temporary, Duration = SpecialAttackStunSeconds };
         knockdown.Ints[0] = 4;
         // The application is marked before the immunity check, so an immune target still counts as
         // sent.
@@ -340,7 +340,7 @@ public sealed partial class GameWorld
             return false;
         }
         onHit.Add(knockdown);
-        LandState(4);
+        LandState(StateStunned);
         return true;
     }
 

@@ -567,7 +567,7 @@ public sealed partial class GameWorld
         int chance = 0;
         int rounds = 0;
         // In TSL, subtypes up to 11 are read. Otherwise they stop at OnHitInstantDeath.
-        int tslLastSubtype = IsTsl ? 11 : OnHitInstantDeath;
+        int tslLastSubtype = IsTsl ? OnHitKnockdown : OnHitInstantDeath;
         foreach (var property in weapon.Properties)
         {
             if (property.Property != ItemPropertyRows.OnHit || !weapon.IsInstalled(property)
@@ -579,7 +579,7 @@ public sealed partial class GameWorld
             OnHitRow row = OnHitRows[subtype];
             // These subtypes start at a certain chance, which the duration table below can still
             // override.
-            if (subtype is 6 or 7 or OnHitInstantDeath or 11)
+            if (subtype is OnHitAbilityDrain or OnHitItemPoison or OnHitInstantDeath or OnHitKnockdown)
             {
                 chance = 100;
             }
@@ -640,9 +640,9 @@ public sealed partial class GameWorld
     /// </summary>
     private static float OnHitSeconds(int subtype, int rounds) => subtype switch
     {
-        >= 0 and <= 5 => rounds * 3f,
-        6 => 30f,
-        11 => 0.1f,
+        >= 0 and <= 5 => rounds * OnHitRoundSeconds,
+        OnHitAbilityDrain => OnHitDrainSeconds,
+        OnHitKnockdown => OnHitKnockdownSeconds,
         _ => 0f
     };
 
@@ -671,7 +671,7 @@ public sealed partial class GameWorld
         }
         // This default is used when the cost table name, its file or the value at the cost value
         // is missing.
-        return 20;
+        return OnHitDefaultDc;
     }
 
     /// <summary>
@@ -683,41 +683,41 @@ public sealed partial class GameWorld
     {
         switch (property.Subtype)
         {
-            case 0:
+            case OnHitSleep:
                 list.Add(OnHitInstantVisual(attacker, 94));
                 list.Add(OnHitState(attacker, seconds, 6, 27, 7, 207));
                 break;
-            case 1:
+            case OnHitStun:
                 list.Add(OnHitState(attacker, seconds, 4, 29, 208, 207));
                 break;
-            case 2:
+            case OnHitParalyze:
                 list.Add(OnHitState(attacker, seconds, 5, 15, 232, 82, 207));
                 break;
-            case 3:
+            case OnHitConfusion:
                 list.Add(OnHitState(attacker, seconds, 1, 17, 208, 207));
                 break;
-            case 4:
+            case OnHitFear:
                 list.Add(OnHitState(attacker, seconds, 2, 6, 218, 207));
                 break;
-            case 5:
+            case OnHitSlow:
                 list.Add(OnHitInstantVisual(attacker, 95));
                 list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 8,
                     OnHitPart(EffectTypes.Slow, 0), OnHitPart(EffectTypes.Visual, 207), OnHitPart(EffectTypes.Icon, 28)));
                 break;
-            case 6:
+            case OnHitAbilityDrain:
                 list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 0, OnHitPart(EffectTypes.Visual, 91)));
                 list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 24,
                     OnHitPart(EffectTypes.AbilityDecrease, property.Param1Value, 1), OnHitPart(EffectTypes.Icon, 28)));
                 lines.Add(new HitFeedbackLine(OnHitDrainLine(target, property.Param1Value, seconds), false));
                 break;
-            case 7:
+            case OnHitItemPoison:
                 {
                     list.Add(OnHitBundle(attacker, EffectDuration.Permanent, 0, 8,
                         OnHitPart(EffectTypes.Poison, property.Param1Value),
                         OnHitPart(EffectTypes.Icon, 23)));
                     break;
                 }
-            case 8:
+            case OnHitSlayRace:
                 // A racial touch: a target of the property's race dies.
                 if (target.Race == property.Param1Value)
                 {
@@ -725,10 +725,10 @@ public sealed partial class GameWorld
                     list.Add(OnHitDeath(attacker));
                 }
                 break;
-            case 10:
+            case OnHitInstantDeath:
                 list.Add(OnHitDeath(attacker));
                 break;
-            case 11:
+            case OnHitKnockdown:
                 {
                     list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 0, OnHitPart(EffectTypes.ForcePush)));
                     break;

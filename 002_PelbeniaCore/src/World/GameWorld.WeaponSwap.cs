@@ -414,7 +414,7 @@ public sealed partial class GameWorld
         {
             Creator = attacker.Id,
             DurationType = EffectDuration.Temporary,
-            Duration = 6f
+            Duration = StrikeSlowSeconds
         };
         sleep.Ints[0] = 50;
         if (IsImmuneToEffect(foe, sleep))
@@ -523,7 +523,7 @@ public sealed partial class GameWorld
         {
             Creator = attacker.Id,
             DurationType = EffectDuration.Temporary,
-            Duration = 0.1f
+            Duration = OnHitKnockdownSeconds
         };
         MarkApplication();
         if (IsImmuneToEffect(defender, knockdown))
@@ -539,7 +539,7 @@ public sealed partial class GameWorld
             return false;
         }
         onHit.Add(knockdown);
-        LandState(14);
+        LandState(StateKnockedDown);
         return true;
     }
 
