@@ -860,11 +860,11 @@ public sealed partial class GameWorld
             return;
         int violation;
         // Only one violation is reported: flag 2 is checked first and wins over 128.
-        if ((Campaign.ForfeitConditions & 2) != 0)
-            violation = 2;
-        else if (fromBar && (Campaign.ForfeitConditions & 128) != 0
-            && item.BaseInt(Data, "itemtype") != 20)
-            violation = 128;
+        if ((Campaign.ForfeitConditions & ForfeitNoItems) != 0)
+            violation = ForfeitNoItems;
+        else if (fromBar && (Campaign.ForfeitConditions & ForfeitNoItemButShield) != 0
+            && item.BaseInt(Data, "itemtype") != ShieldItemType)
+            violation = ForfeitNoItemButShield;
         else
             return;
 
@@ -885,19 +885,19 @@ public sealed partial class GameWorld
         if (rightHand)
         {
             // The flags are checked in this order and the first match is the one reported.
-            if ((conditions & 4) != 0)
-                violation = 4;
-            else if ((conditions & 8) != 0
+            if ((conditions & ForfeitNoWeapons) != 0)
+                violation = ForfeitNoWeapons;
+            else if ((conditions & ForfeitDxunSwordOnly) != 0
                 && !item.Tag.Equals(ForfeitDxunSwordTag, StringComparison.OrdinalIgnoreCase))
-                violation = 8;
-            else if ((conditions & 32) != 0
+                violation = ForfeitDxunSwordOnly;
+            else if ((conditions & ForfeitNoRanged) != 0
                 && item.BaseInt(Data, "rangedweapon").GetValueOrDefault() != 0)
-                violation = 32;
+                violation = ForfeitNoRanged;
             else if ((conditions & ForfeitNoLightsaber) != 0 && CombatRules.IsLightsaber(item))
                 violation = ForfeitNoLightsaber;
         }
-        else if (slot == InventorySlots.Body && (conditions & 16) != 0)
-            violation = 16;
+        else if (slot == InventorySlots.Body && (conditions & ForfeitNoArmor) != 0)
+            violation = ForfeitNoArmor;
 
         if (violation != 0)
             ForfeitViolated(creature, violation, $"equipped {item.TemplateResRef} in slot {slot}");
@@ -905,8 +905,8 @@ public sealed partial class GameWorld
 
     private void ForfeitOnForcePower(CreatureObject caster, int spell)
     {
-        if (ForfeitArmed(caster) && (Campaign.ForfeitConditions & 1) != 0)
-            ForfeitViolated(caster, 1, $"ordered Force power {spell}");
+        if (ForfeitArmed(caster) && (Campaign.ForfeitConditions & ForfeitNoForcePowers) != 0)
+            ForfeitViolated(caster, ForfeitNoForcePowers, $"ordered Force power {spell}");
     }
 
     /// <summary>
