@@ -762,9 +762,9 @@ public sealed partial class GameWorld
                 // A restore that includes points rebuilds the maximum from the level rules plus
                 // 50, rather than adding 50 to the loaded maximum.
                 creature.MaxForcePoints = restored
-                    ? LevelRules.MaxForcePoints(Data, creature) + 50
-                    : creature.MaxForcePoints + 50;
-                mastery.MasteryForcePointsAdded = 50;
+                    ? LevelRules.MaxForcePoints(Data, creature) + DarkMasteryForcePoints
+                    : creature.MaxForcePoints + DarkMasteryForcePoints;
+                mastery.MasteryForcePointsAdded = DarkMasteryForcePoints;
             }
         }
         // while restoring the player or the loading player; live only a leader who is the player

@@ -18,9 +18,9 @@ public sealed partial class GameWorld
     {
         Ability? ability = group switch
         {
-            3 => Ability.Strength,
-            4 => IsTsl ? Ability.Wisdom : Ability.Charisma,
-            5 => Ability.Constitution,
+            GuardianClass => Ability.Strength,
+            ConsularClass => IsTsl ? Ability.Wisdom : Ability.Charisma,
+            SentinelClass => Ability.Constitution,
             _ => null
         };
         if (ability is not { } raised)
@@ -38,12 +38,12 @@ public sealed partial class GameWorld
         ApplyCore(creature, increase);
         // Group 4 raises force points and group 5 raises hit points. In the Charisma case the
         // force point gain may be zero. Group 3 adds nothing to either pool.
-        if (group == 4)
+        if (group == ConsularClass)
         {
             creature.CurrentForcePoints += LevelRules.MaxForcePoints(Data, creature) - forcePointsBefore;
             return;
         }
-        if (group == 5)
+        if (group == SentinelClass)
         {
             creature.CurrentHitPoints += LevelRules.MaxHitPoints(Data, creature) - hitPointsBefore;
         }
@@ -56,7 +56,7 @@ public sealed partial class GameWorld
     {
         switch (group)
         {
-            case 3:
+            case GuardianClass:
                 // There is one attack effect per hand, marked 1 and 2 in Ints[5].
                 for (int hand = 0; hand < 2; hand++)
                 {
@@ -68,13 +68,13 @@ public sealed partial class GameWorld
                     ApplyCore(creature, attack);
                 }
                 break;
-            case 4:
+            case ConsularClass:
                 if (addForcePoints)
                 {
-                    creature.CurrentForcePoints += 50;
+                    creature.CurrentForcePoints += DarkMasteryForcePoints;
                 }
                 break;
-            case 5:
+            case SentinelClass:
                 if (IsTsl)
                 {
                     Effect increase = MasteryChild(mastery, EffectTypes.AbilityIncrease);
@@ -104,10 +104,10 @@ public sealed partial class GameWorld
     /// </summary>
     internal static int MasteryGroup(bool tsl, int classId) => classId switch
     {
-        3 or 4 or 5 => classId,
-        11 or 14 when tsl => 3,
-        12 or 15 when tsl => 4,
-        13 or 16 when tsl => 5,
+        GuardianClass or ConsularClass or SentinelClass => classId,
+        WeaponMasterClass or MarauderClass when tsl => GuardianClass,
+        JediMasterClass or SithLordClass when tsl => ConsularClass,
+        WatchmanClass or AssassinClass when tsl => SentinelClass,
         _ => -1
     };
 
