@@ -780,7 +780,7 @@ public sealed partial class GameWorld
         if (slot < 0)
         {
             // Race 5 with no Jedi class falls back to using the item.
-            if (leader.Race == 5 && item is { Destroyed: false })
+            if (leader.Race == DroidRace && item is { Destroyed: false })
             {
                 return SendDroidItemUse(leader, item, target) != 0;
             }

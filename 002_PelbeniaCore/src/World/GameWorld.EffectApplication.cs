@@ -108,7 +108,7 @@ public sealed partial class GameWorld
         {
             // Rows 4 and 7 to 9 are the ones this method treats as its own. A row from a script or
             // a camera shot is left on.
-            if (VideoEffectRow is 4 or (>= 7 and <= 9))
+            if (VideoEffectRow is ForceSightVideoEffect or (>= FuryVideoEffectFirst and <= FuryVideoEffectLast))
             {
                 DisableVideoEffect();
             }
@@ -141,7 +141,7 @@ public sealed partial class GameWorld
         }
         if (hasRowFour)
         {
-            SwitchLeaderVideoEffect(4);
+            SwitchLeaderVideoEffect(ForceSightVideoEffect);
             return;
         }
         if (hasFury)
@@ -149,7 +149,7 @@ public sealed partial class GameWorld
             SwitchLeaderVideoEffect(leader.FuryLevel);
             return;
         }
-        if (VideoEffectRow is 4 or (>= 7 and <= 9))
+        if (VideoEffectRow is ForceSightVideoEffect or (>= FuryVideoEffectFirst and <= FuryVideoEffectLast))
         {
             DisableVideoEffect();
         }

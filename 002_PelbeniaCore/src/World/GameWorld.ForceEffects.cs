@@ -233,7 +233,7 @@ public sealed partial class GameWorld
 				if (effect.Ints[0] < 0)
 					return false;
 				// The largest increase holds, capped at 128.
-				creature.ForceResistance = Math.Max(creature.ForceResistance, Math.Min(effect.Ints[0], 128));
+				creature.ForceResistance = Math.Max(creature.ForceResistance, Math.Min(effect.Ints[0], ForceResistanceCap));
 				return true;
 			case EffectTypes.ForceResistanceDecrease:
 				if (creature == null)
@@ -242,7 +242,7 @@ public sealed partial class GameWorld
 				// instead of keeping it.
 				if (Refuses(creature, effect, ImmunityTypes.ForceResistanceDecrease, 0) || effect.Ints[0] < 0 || creature.Plot)
 					return false;
-				creature.ForceResistancePenalty = Math.Max(creature.ForceResistancePenalty, Math.Min(effect.Ints[0], 128));
+				creature.ForceResistancePenalty = Math.Max(creature.ForceResistancePenalty, Math.Min(effect.Ints[0], ForceResistanceCap));
 				return true;
 			case EffectTypes.BodyFuel:
 				if (creature != null)
@@ -279,7 +279,7 @@ public sealed partial class GameWorld
 
 	/// <summary>The bonus attacks effects contribute to a round's count, clamped to 0 through 2.</summary>
 	internal static int EffectAttacksForRound(CreatureObject creature)
-		=> Math.Clamp(creature.EffectAttacks, 0, 2);
+		=> Math.Clamp(creature.EffectAttacks, 0, MaxEffectAttacks);
 
 	/// <summary>The largest active Force resistance increase, capped at 128.</summary>
 	private static int LargestForceResistanceIncrease(CreatureObject creature)
@@ -287,7 +287,7 @@ public sealed partial class GameWorld
 		int largest = 0;
 		foreach (Effect effect in creature.Effects)
 			if (effect.Type == EffectTypes.ForceResistanceIncrease)
-				largest = Math.Max(largest, Math.Min(effect.Ints[0], 128));
+				largest = Math.Max(largest, Math.Min(effect.Ints[0], ForceResistanceCap));
 		return largest;
 	}
 
@@ -297,7 +297,7 @@ public sealed partial class GameWorld
 		// Scanning from the end makes the latest matching entry in the list win.
 		for (int index = creature.Effects.Count - 1; index >= 0; index--)
 			if (creature.Effects[index].Type == EffectTypes.ForceResistanceDecrease)
-				return Math.Min(creature.Effects[index].Ints[0], 128);
+				return Math.Min(creature.Effects[index].Ints[0], ForceResistanceCap);
 		return 0;
 	}
 
@@ -593,7 +593,7 @@ public sealed partial class GameWorld
 		if (skill != 0)
 		{
 			// Droids (race 5) count their Repair ranks, everyone else Treat Injury.
-			Skill scaled = creature.Race == 5 ? Skill.Repair : Skill.TreatInjury;
+			Skill scaled = creature.Race == DroidRace ? Skill.Repair : Skill.TreatInjury;
 			rate += CharacterRules.SkillRank(this, creature, scaled) * skill;
 		}
 		if (creature.HasFeat(FeatRegenerateVitalityPoints))
