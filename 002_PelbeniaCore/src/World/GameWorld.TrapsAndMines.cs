@@ -379,7 +379,7 @@ public sealed partial class GameWorld
         foreach (GameObject candidate in _objects.Values)
             if (candidate.AreaId == area && !candidate.Destroyed
                 && candidate.Kind is not (ObjectKind.Module or ObjectKind.Area)
-                && (candidate is not ItemObject { Possessor: not 0x7F000000 }))
+                && (candidate is not ItemObject { Possessor: not Invalid }))
                 list.Add(candidate);
         // Sorting by X is what the minX skip and the maxX early exit rely on.
         list.Sort(ByX);
