@@ -597,9 +597,9 @@ public sealed partial class GameWorld
         if (target is not CreatureObject creature) return true;
         creature.VisionFlags |= effect.Type switch
         {
-            EffectTypes.SeeInvisible => 1,
-            EffectTypes.Ultravision => 2,
-            _ => 4,
+            EffectTypes.SeeInvisible => VisionSeeInvisible,
+            EffectTypes.Ultravision => VisionUltravision,
+            _ => VisionTrueSeeing,
         };
         if (effect.Type != EffectTypes.SeeInvisible)
             for (int i = 0; i < creature.Effects.Count; i++)
@@ -671,17 +671,17 @@ public sealed partial class GameWorld
                 if (!HasEffect(creature, EffectTypes.Invisibility) && !HasEffect(creature, EffectTypes.Sanctuary)) _invisibleCreatures.Remove(creature.Id);
                 break;
             case EffectTypes.SeeInvisible:
-                if (!HasEffect(creature, EffectTypes.SeeInvisible)) creature.VisionFlags &= ~1;
+                if (!HasEffect(creature, EffectTypes.SeeInvisible)) creature.VisionFlags &= ~VisionSeeInvisible;
                 break;
             case EffectTypes.Ultravision:
-                if (!HasEffect(creature, EffectTypes.Ultravision)) creature.VisionFlags &= ~2;
+                if (!HasEffect(creature, EffectTypes.Ultravision)) creature.VisionFlags &= ~VisionUltravision;
                 ReapplyBlindness(creature);
                 break;
             case EffectTypes.TrueSeeing:
                 // The bit is recomputed from the effects left, so it can be set here as well as
                 // cleared.
-                if (HasEffect(creature, EffectTypes.TrueSeeing)) creature.VisionFlags |= 4;
-                else creature.VisionFlags &= ~4;
+                if (HasEffect(creature, EffectTypes.TrueSeeing)) creature.VisionFlags |= VisionTrueSeeing;
+                else creature.VisionFlags &= ~VisionTrueSeeing;
                 ReapplyBlindness(creature);
                 break;
             case EffectTypes.Blindness:
