@@ -123,7 +123,7 @@ public sealed partial class GameWorld
             if (!downed)                                                // only while the focus is really down
                 return false;
             _deadTargetRunning = true;
-            _deadTargetTimerEnds = Time + 1.5;
+            _deadTargetTimerEnds = Time + DeadTargetSeconds;
             if (Trace)
                 Log($"[trace] dead-target hold: {focus} from {Time:0.00} to {_deadTargetTimerEnds:0.00}");
             return true;
@@ -770,8 +770,8 @@ public sealed partial class GameWorld
         else
         {
             // The round is paused for 1000 and also shortened by 1000.
-            Pause(round, source, 1000f, false);
-            ShrinkRound(round, 1000f, false);
+            Pause(round, source, SpasmPauseMs, false);
+            ShrinkRound(round, SpasmPauseMs, false);
             if (Trace)
                 Log($"[trace] {Time:0.000}s {creature}: script damage spasm: paused 1000 by {source?.ToString() ?? "nothing"}");
         }

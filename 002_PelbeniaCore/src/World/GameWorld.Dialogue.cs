@@ -92,7 +92,7 @@ public sealed partial class GameWorld
                     member.Placed();
                 }
             }
-        RaiseFade(true, 0f, 0.75f, Vector3.Zero);
+        RaiseFade(true, 0f, SwapFadeSeconds, Vector3.Zero);
         SetDevicesActive(false);
         HoldFadeIn();
         if (IsDowned(player))
@@ -556,7 +556,7 @@ public sealed partial class GameWorld
             ReleaseConversationPlayerLocks(conversation);
             Conversation = null;
             // PlayerActivationHeld reports this 0.5 s hold while the game isn't paused.
-            Conversations.ActivationHeldUntil = Time + 0.5;
+            Conversations.ActivationHeldUntil = Time + PlayerActivationHoldSeconds;
             ReturnPostDialogLeader();
             SetDialogState(false);
             ReleaseContentPoses();

@@ -483,7 +483,7 @@ public sealed partial class GameWorld
             }
             else if (creature.Presentation.QueuedFlourishes.Count > 0 || creature.Animation is not null && !creature.AnimationLoops)
                 creature.Presentation.QueuedFlourishes.Enqueue((Time, WeaponFlourishId));
-            else StartQueuedClip(creature, WeaponFlourishId, 1.5f);
+            else StartQueuedClip(creature, WeaponFlourishId, FlourishSeconds);
         }
         // Downed creatures take the cooldown too and still return true.
         creature.WeaponSwapReadyMs = now + 1000;
@@ -536,7 +536,7 @@ public sealed partial class GameWorld
         var (queuedAt, id) = queue.Dequeue();
         // The clip gets the time left of its 1.5 s slot. Queued 0.5 s ago, it plays in 1.0 s at
         // rate 1.5. The 0.05 floor caps the rate at 30.
-        StartQueuedClip(creature, id, MathF.Max(0.05f, 1.5f - (float)(Time - queuedAt)));
+        StartQueuedClip(creature, id, MathF.Max(0.05f, FlourishSeconds - (float)(Time - queuedAt)));
     }
 
     private static void DropQueuedFlourishes(Queue<(double, int)> queue)

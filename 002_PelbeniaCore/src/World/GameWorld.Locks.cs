@@ -898,8 +898,8 @@ public sealed partial class GameWorld
             var creatureId = warped.Id;
             // The delayed call looks the creature up again by id. If that no longer yields a
             // creature, the first check cancels the transition.
-            After(0.5f, () => HandleTransitionEvent(exit, target, Get(creatureId), next));
-            RaiseFade(true, 0f, 0.5f, Vector3.Zero);
+            After(TransitionDelaySeconds, () => HandleTransitionEvent(exit, target, Get(creatureId), next));
+            RaiseFade(true, 0f, TransitionFadeSeconds, Vector3.Zero);
             SetTransitionPending(true, next);
             Unpause(PauseSource.Player);
             Log($"transition by {exit} to {target.Module}/{target.TargetTag} pending ({next})");

@@ -382,7 +382,7 @@ public sealed partial class GameWorld
                 {
                     // The opening waits one second. OpenBrokenContainer checks the container again
                     // when the wait ends.
-                    After(1f, () => OpenBrokenContainer(placeableWithInventory, breakerCharacter));
+                    After(BrokenContainerWindowDelay, () => OpenBrokenContainer(placeableWithInventory, breakerCharacter));
                 }
             }
             else if (Trace)
@@ -501,7 +501,7 @@ public sealed partial class GameWorld
             FireEvent(target, "OnDeath", new EventContext { LastKiller = killer });
         });
         // The destroy is posted two seconds on, which leaves time for the death clip and OnDeath.
-        PostDestroyEvent(target, 2f, killer);
+        PostDestroyEvent(target, ObjectDestroyDelay, killer);
     }
 
     /// <summary>
@@ -879,7 +879,7 @@ public sealed partial class GameWorld
                     {
                         Log($"[trace] {Time:0.00}s {creature} destroyed alive: fades after {sc.DelayUntilFade:0.##}s over 2s");
                     }
-                    CorpseFading?.Invoke(new CorpseFade(creature, Math.Max(0, sc.DelayUntilFade), 2f));
+                    CorpseFading?.Invoke(new CorpseFade(creature, Math.Max(0, sc.DelayUntilFade), CorpseFadeSeconds));
                 }
                 break;
             case PlaceableObject placeable:
@@ -953,7 +953,7 @@ public sealed partial class GameWorld
             {
                 Log($"[trace] {Time:0.00}s {bag} destroyed: its corpse {corpse} fades over 2s");
             }
-            CorpseFading?.Invoke(new CorpseFade(corpse, 0f, 2f));
+            CorpseFading?.Invoke(new CorpseFade(corpse, 0f, CorpseFadeSeconds));
         }
     }
 
@@ -976,14 +976,14 @@ public sealed partial class GameWorld
         if (scripted is { } s)
         {
             // NoFade removes the corpse at once, with no delay and no fade time.
-            CorpseFading?.Invoke(s.NoFade ? new CorpseFade(corpse, 0, 0) : new CorpseFade(corpse, Math.Max(0, s.DelayUntilFade), 2f));
+            CorpseFading?.Invoke(s.NoFade ? new CorpseFade(corpse, 0, 0) : new CorpseFade(corpse, Math.Max(0, s.DelayUntilFade), CorpseFadeSeconds));
             return;
         }
         var rows = Data.Get2DA("appearance")!;
         if (rows.GetFloat(corpse.AppearanceType, "fadedelayondeath") is { } fadeDelay)
         {
             // The table holds milliseconds, so 5000 means a five-second delay.
-            CorpseFading?.Invoke(new CorpseFade(corpse, Math.Max(0, fadeDelay) / 1000f, 2f));
+            CorpseFading?.Invoke(new CorpseFade(corpse, Math.Max(0, fadeDelay) / 1000f, CorpseFadeSeconds));
             return;
         }
         if (IsCorpseRow(rows.GetInt(corpse.AppearanceType, "body_bag") ?? 0))
@@ -1009,6 +1009,6 @@ public sealed partial class GameWorld
             Log($"[trace] {Time:0.00}s corpse {corpse} leaves the ring{(corpse.BodyBag != Invalid ? ", its bag shown" : "")}");
         }
         // The evicted corpse fades after one second, over two seconds.
-        CorpseFading?.Invoke(new CorpseFade(corpse, 1f, 2f));
+        CorpseFading?.Invoke(new CorpseFade(corpse, EvictedFadeDelay, CorpseFadeSeconds));
     }
 }

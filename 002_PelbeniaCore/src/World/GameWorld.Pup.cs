@@ -735,7 +735,7 @@ public sealed partial class GameWorld
         // that wait pause at once, since the window is now 0.
         if (AutoPauseDoorWindow > 0f && !IsPaused)
         {
-            AutoPauseDeferredFor = 1f;
+            AutoPauseDeferredFor = AutoPauseDeferSeconds;
             AutoPauseDoorWindow = 0f;
             DeferredAutoPause = trigger;
             if (Trace)
@@ -757,7 +757,7 @@ public sealed partial class GameWorld
         }
         if (trigger == AutoPauseTrigger.PartyKilled)
         {
-            _partyKilledPauseCooldown = 2f;
+            _partyKilledPauseCooldown = PartyKilledPauseCooldownSeconds;
         }
     }
 
@@ -780,7 +780,7 @@ public sealed partial class GameWorld
         {
             return;
         }
-        AutoPauseDoorWindow = 5f;
+        AutoPauseDoorWindow = AutoPauseDoorWindowSeconds;
         if (Trace)
         {
             Log($"[trace] {Time:0.00}s auto-pause door window armed " +

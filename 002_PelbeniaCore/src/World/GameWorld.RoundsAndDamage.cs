@@ -793,9 +793,9 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
         }
 
         // Once a second, a hostile that sees any party member holds the recovery off.
-        if ((_partyRecoveryCheckSeconds += dt) > 1f) {
-            float overshoot = _partyRecoveryCheckSeconds - 1f;
-            _partyRecoveryCheckSeconds = overshoot < MathF.Min(dt, 1f) ? overshoot : 0;
+        if ((_partyRecoveryCheckSeconds += dt) > PartyRecoveryCheckSeconds) {
+            float overshoot = _partyRecoveryCheckSeconds - PartyRecoveryCheckSeconds;
+            _partyRecoveryCheckSeconds = overshoot < MathF.Min(dt, PartyRecoveryCheckSeconds) ? overshoot : 0;
             // A creature counts as hostile at reputation 10 or less. Between checks the unseen
             // timer keeps counting.
             if (Objects.OfType<CreatureObject>().Any(c => !c.Destroyed && !c.IsDead && !members.Contains(c) &&
@@ -808,7 +808,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
         _partyUnseenSeconds += dt;
 
         // Recovery needs more than 5 s unseen.
-        if (_partyUnseenSeconds <= 5) {
+        if (_partyUnseenSeconds <= PartyRecoverySeconds) {
             return;
         }
 

@@ -99,7 +99,7 @@ public sealed partial class GameWorld
         // GameOverByEndGame is set only when no wipe has already been shown.
         if (!PartyIsWiped) GameOverByEndGame = true;
         _endRequest = true;
-        _endDelay = 5f;
+        _endDelay = EndGameDelaySeconds;
         _endToMenu = true;
         _gameOverFlag = true;
         Log("[game over] EndGame(TRUE): the main menu in 5 s after the box");
@@ -157,7 +157,7 @@ public sealed partial class GameWorld
         // Starting at 0.1 rather than 0 makes the fade read as running at once. A total length of
         // 0 is already exceeded, so StartScreenFade(-1, 0) never reads as running. For wait 2 and
         // run 1, the length is 3, and at 1/30 s steps the fade ends after about 87 counted steps.
-        _screenFadeElapsed = 0.1f;
+        _screenFadeElapsed = FadeStartElapsed;
         _screenFadeLength = Math.Max(0, wait) + Math.Max(0, run);
         // The authored wait frame is the next counted step, not the one the start came in on
         _screenFadeJustStarted = true;
@@ -350,7 +350,7 @@ public sealed partial class GameWorld
         if (AttackOrderTimerRunning && ShowTutorial(35)) return HudAttackGate.Dropped;
         if (ShowTutorial(AttackTutorial)) return HudAttackGate.AfterTutorial;
         EnterCombatMode(leader);
-        _attackOrderEnds = Time + 3;
+        _attackOrderEnds = Time + AttackOrderSeconds;
         return HudAttackGate.Send;
     }
 

@@ -822,7 +822,7 @@ public sealed partial class GameWorld
         if (DialogAmbientTrack.Length > 0)
         {
             DialogAmbientTrack = "";
-            DialogAmbientTrackFading?.Invoke(0.5f);
+            DialogAmbientTrackFading?.Invoke(DialogAmbientTrackFadeSeconds);
         }
         CreditsInProgress = false;
         CreditsEnded?.Invoke();
