@@ -227,8 +227,8 @@ public sealed partial class GameWorld {
 	}
 
 	private bool HeldOutOfJoin(CreatureObject member)
-		=>member.LocalBooleans.GetValueOrDefault(62)||member.LocalBooleans.GetValueOrDefault(61)
-			||PlayerRestrictModeFor(member)!=0||Party.AiStyle==2||member.IsDead||member.CurrentHitPoints<1;
+		=>member.LocalBooleans.GetValueOrDefault(AiOffBoolean)||member.LocalBooleans.GetValueOrDefault(SpectatorStateBoolean)
+			||PlayerRestrictModeFor(member)!=0||Party.AiStyle==PartyAiStylePassive||member.IsDead||member.CurrentHitPoints<1;
 
 	private void DirectAttackOrder(CreatureObject member,CreatureObject target)
 	{

@@ -160,7 +160,7 @@ public sealed partial class GameWorld
         // Example: base 20 with Examine gives 13. Base 3 with Examine would be -4 and becomes 1.
         int dc = Math.Max(1, baseDc + modifier);
         // A Disarm at this DC fails no matter the roll, unless it is automatic.
-        bool tooHard = kind == MineActionKind.Disarm && (tsl ? dc >= 66 : dc > 35);
+        bool tooHard = kind == MineActionKind.Disarm && (tsl ? dc >= TslImpossibleDisarmDC : dc > MaxDisarmDC);
         bool success = automatic || !tooHard && roll + rank >= dc;
 
         // For automatic results the DC slot in the feedback shows the rank for Flag, the roll for

@@ -154,7 +154,7 @@ public sealed partial class GameWorld
         Vector3 toward = end - source;
         // Extends the shot 1000 units past its miss point so the trace can find what stops it.
         // With a zero-length shot, the end point itself is the direction.
-        Vector3 direction = toward == Vector3.Zero ? end : source + Vector3.Normalize(toward) * 1000f;
+        Vector3 direction = toward == Vector3.Zero ? end : source + Vector3.Normalize(toward) * MissRayLength;
         if (ShotObstruction is not null)
         {
             _lastShotBlock = null;
@@ -181,7 +181,7 @@ public sealed partial class GameWorld
             float z = Math.Clamp(point.Z, ally.Position.Z, ally.Position.Z + ShotBodyHeight);
             Vector3 centreMass = new(ally.Position.X, ally.Position.Y, z);
             float distance = Vector3.Distance(point, centreMass);
-            if (distance > 1.5f)
+            if (distance > ShotNearMember)
             {
                 continue;
             }

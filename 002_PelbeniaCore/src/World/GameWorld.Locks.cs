@@ -339,7 +339,7 @@ public sealed partial class GameWorld
             ? SecurityResult.Success
             : user.InCombat
                 ? SecurityResult.FailedInCombat
-                : dc >= 60
+                : dc >= ImpossibleLockDC
                     ? SecurityResult.Impossible
                     : SecurityResult.SkillTooLow;
         if (result != SecurityResult.Impossible)

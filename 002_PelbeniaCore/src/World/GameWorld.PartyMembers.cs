@@ -365,7 +365,7 @@ public sealed partial class GameWorld {
 
     public void SetGold(CreatureObject creature, int amount) {
         var holder = IsPartyMember(creature) && Player is { } player ? player : creature;
-        holder.Gold = Math.Clamp(amount, 0, 999999999);
+        holder.Gold = Math.Clamp(amount, 0, MaxGold);
     }
 
     private static void ForgetSavedPartyCounters(CreatureObject member) {
@@ -385,11 +385,11 @@ public sealed partial class GameWorld {
     public int ChemicalsOf(CreatureObject creature) => CounterHolder(creature).Chemicals;
 
     public void SetItemComponents(CreatureObject creature, int value) {
-        CounterHolder(creature).Components = Math.Clamp(value, 0, 999999999);
+        CounterHolder(creature).Components = Math.Clamp(value, 0, MaxItemCounter);
     }
 
     public void SetItemChemicals(CreatureObject creature, int value) {
-        CounterHolder(creature).Chemicals = Math.Clamp(value, 0, 999999999);
+        CounterHolder(creature).Chemicals = Math.Clamp(value, 0, MaxItemCounter);
     }
 
     /// <summary>Adds components and returns the actual change, announcing a gain when asked.</summary>

@@ -824,7 +824,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
         }
 
         // Members far from the leader are brought back to it.
-        foreach (var member in members.Where(m => m != leader && Vector3.DistanceSquared(m.Position, leader.Position) > 40 * 40)) {
+        foreach (var member in members.Where(m => m != leader && Vector3.DistanceSquared(m.Position, leader.Position) > PartyRecoveryRegroupDistance * PartyRecoveryRegroupDistance)) {
             member.Position = Following.RecoveryPoint(leader, member);
             member.Placed();
         }

@@ -347,7 +347,7 @@ public sealed partial class GameWorld
     public HudAttackGate TryHudAttack(CreatureObject leader)
     {
         // While the 3 s attack timer runs, an allowed tutorial 35 drops the attack order.
-        if (AttackOrderTimerRunning && ShowTutorial(35)) return HudAttackGate.Dropped;
+        if (AttackOrderTimerRunning && ShowTutorial(AttackButtonMashTutorial)) return HudAttackGate.Dropped;
         if (ShowTutorial(AttackTutorial)) return HudAttackGate.AfterTutorial;
         EnterCombatMode(leader);
         _attackOrderEnds = Time + AttackOrderSeconds;

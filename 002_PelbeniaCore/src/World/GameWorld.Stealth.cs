@@ -541,7 +541,7 @@ public sealed partial class GameWorld
         int overlay = StealthLookRow;
         if (on)
         {
-            PlaySoundSet(creature, 21, SoundSetSource.Client);
+            PlaySoundSet(creature, StealthSoundSetIndex, SoundSetSource.Client);
             // Each look gets a fresh handle, stored with its row so it can be ended later.
             long handle = _nextEffectId++;
             creature.Presentation.StealthLooks.Add((handle, overlay));

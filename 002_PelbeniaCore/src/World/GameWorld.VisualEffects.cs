@@ -669,7 +669,7 @@ public sealed partial class GameWorld
 
         CreatureObject? caster = Get<CreatureObject>(effect.Creator);
         CreatureFeats feats = creature.AllFeats;
-        bool tslTutorial = IsTsl && feats.Contains(200);
+        bool tslTutorial = IsTsl && feats.Contains(MandalorianCourageFeat);
 
         var (refused, immunityStrRef) = effect.Ints[0] switch
         {
@@ -767,7 +767,7 @@ public sealed partial class GameWorld
     private Vector3 ForcePushDestination(CreatureObject creature, Vector2 away, bool ignoreLine)
     {
         Vector3 position = creature.Position;
-        Vector2 target = new Vector2(position.X, position.Y) + away * 5f;
+        Vector2 target = new Vector2(position.X, position.Y) + away * ForcePushDistance;
         // Without a walkmesh, or when the line is ignored, the push goes the full five metres at
         // the creature's current height.
         if (ignoreLine || Walkmesh == null)
