@@ -121,7 +121,7 @@ public sealed partial class GameWorld
 			{
 				// The feedback shows the award with the mentor bonus, not the player's share after
 				// percentxp and the multiclass penalty.
-				SendFeedback(player, Data.Tlk.GetString(42438u).Replace("<CUSTOM0>", amount.ToString(), StringComparison.Ordinal), false);
+				SendFeedback(player, Data.Tlk.GetString(XpReceivedStrRef).Replace("<CUSTOM0>", amount.ToString(), StringComparison.Ordinal), false);
 			}
 		}
 	}
@@ -994,7 +994,7 @@ public sealed partial class GameWorld
 	/// <summary>"Journal Updated: [name]" feedback plus the journal notifications.</summary>
 	private void SendJournalNotice(JournalEntry entry)
 	{
-		Feedback(Data.Tlk.GetString(32296u)
+		Feedback(Data.Tlk.GetString(JournalUpdatedStrRef)
 			+ " " + entry.Name, false);
 		Journal.SortResetPending = true;   // the journal re-sorts on its next open
 		NotifyJournal(NotificationType.Journal);

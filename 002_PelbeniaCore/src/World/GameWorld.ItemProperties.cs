@@ -136,7 +136,7 @@ public sealed partial class GameWorld
         }
         // Gains and losses use different strings. The amount is shown unsigned, so -250 appears as
         // "250" in the loss line.
-        uint strRef = change > 0 ? 1493u : 1494u;
+        uint strRef = change > 0 ? AcquiredCreditsStrRef : LostCreditsStrRef;
         SendFeedback(recipient, Data.Tlk.GetString(strRef).Replace("<CUSTOM0>", Math.Abs(change).ToString(), StringComparison.Ordinal));
     }
 

@@ -390,8 +390,8 @@ public sealed partial class GameWorld
         var strref = result switch
         {
             SecurityResult.FailedInCombat => (uint?)FailureStrRef,
-            SecurityResult.SkillTooLow => 1519u,
-            SecurityResult.Impossible => 1370u,
+            SecurityResult.SkillTooLow => (uint)SkillTooLowStrRef,
+            SecurityResult.Impossible => (uint)ImpossibleStrRef,
             _ => null
         };
         if (strref is not { } word)

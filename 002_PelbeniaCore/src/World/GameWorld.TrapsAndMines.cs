@@ -245,7 +245,7 @@ public sealed partial class GameWorld
         {
             // The tokens must be filled before SubstituteTokens reads them. Token 3 holds the
             // fixed 20 from the roll.
-            Campaign.CustomTokens[1] = Data.Tlk.GetString(unlocked ? 128534u : 128533u);
+            Campaign.CustomTokens[1] = Data.Tlk.GetString(unlocked ? BlastSucceededStrRef : BlastFailedStrRef);
             Campaign.CustomTokens[2] = roll.ToString();
             Campaign.CustomTokens[3] = "20";
             Campaign.CustomTokens[4] = rank.ToString();

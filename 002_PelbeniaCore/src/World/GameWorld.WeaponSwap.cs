@@ -83,7 +83,7 @@ public sealed partial class GameWorld
         {
             Name = template.Name,
             Template = template,
-            Description = Data.Tlk.GetString(38612u),
+            Description = Data.Tlk.GetString(BodyBagDescriptionStrRef),
             IsBodyBag = true,
             IsCorpse = corpse,
             Corpse = creatureSource?.Id ?? Invalid
