@@ -360,7 +360,7 @@ public sealed partial class GameWorld {
         var holder = IsPartyMember(creature) && Player is { } player ? player : creature;
         // The sum is taken in long so adding to a large balance can't overflow int. For example,
         // 999999000 + 5000 clamps to 999999999, and a large negative amount stops at 0.
-        holder.Gold = (int)Math.Clamp((long)holder.Gold + amount, 0L, 999999999L);
+        holder.Gold = (int)Math.Clamp((long)holder.Gold + amount, 0L, MaxGold);
     }
 
     public void SetGold(CreatureObject creature, int amount) {
@@ -397,7 +397,7 @@ public sealed partial class GameWorld {
         var before = ComponentsOf(creature);
         // The change reported is what actually landed after clamping. For example, 999999990 plus
         // 100 reports 9, and a negative amount reports a negative change, which gets no feedback.
-        SetItemComponents(creature, (int)Math.Min((long)before + amount, 999999999L));
+        SetItemComponents(creature, (int)Math.Min((long)before + amount, MaxItemCounter));
         var change = ComponentsOf(creature) - before;
         if (feedback) CounterFeedback(creature, AcquiredComponentsStrRef, change);
         return change;
@@ -406,7 +406,7 @@ public sealed partial class GameWorld {
     /// <summary>Adds chemicals and returns the actual change, announcing a gain when asked.</summary>
     public int AddItemChemicals(CreatureObject creature, int amount, bool feedback) {
         var before = ChemicalsOf(creature);
-        SetItemChemicals(creature, (int)Math.Min((long)before + amount, 999999999L));
+        SetItemChemicals(creature, (int)Math.Min((long)before + amount, MaxItemCounter));
         var change = ChemicalsOf(creature) - before;
         if (feedback) CounterFeedback(creature, AcquiredChemicalsStrRef, change);
         return change;

@@ -24,7 +24,7 @@ public sealed partial class GameWorld
         }
         // The count is capped at 8, so each step is at least dt / 8. A half-second frame runs at
         // most 8 updates of at least 0.0625 s each.
-        int subSteps = Math.Min(8, (int)MathF.Ceiling(dt / 0.033333335f - 0.001f));
+        int subSteps = Math.Min(MaxUpdatesPerFrame, (int)MathF.Ceiling(dt / 0.033333335f - 0.001f));
         float subDt = dt / subSteps;
         // Once an update ends the game, the remaining sub-steps are dropped.
         for (int i = 0; i < subSteps && !GameEnded; i++)

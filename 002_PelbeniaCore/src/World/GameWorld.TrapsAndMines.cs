@@ -198,7 +198,7 @@ public sealed partial class GameWorld
             uint setterId = setter.Id;
             // Strength is fixed by the row at setting time.
             int strength = MineStrength(trapType);
-            After(3f, () => BlastLock(obj, setterId, strength));
+            After(BlastDelay, () => BlastLock(obj, setterId, strength));
         }
     }
 
@@ -228,7 +228,7 @@ public sealed partial class GameWorld
             if (obj is DoorObject blasted)
             {
                 // The hole takes a second to blow before it opens.
-                After(1f, () =>
+                After(BlastOpenDelay, () =>
                 {
                     // The door may have been destroyed during the second's wait.
                     if (blasted.Destroyed) return;

@@ -45,7 +45,7 @@ public sealed partial class GameWorld
             // body_bag row.
             corpse = IsCorpseRow((sourceRow != 0) ? sourceRow : creatureRow);
             // Only equipment slots 0 to 13 are searched for droppable items.
-            for (int slot = 0; slot < 14; slot++)
+            for (int slot = 0; slot < BodyBagSlots; slot++)
             {
                 if (!foe.Equipment.TryGetValue(slot, out var worn) || worn == null || !worn.Dropable || worn.Destroyed)
                 {
@@ -60,7 +60,7 @@ public sealed partial class GameWorld
                 return null;
             }
             // Appearance falls back from the source row to the appearance row, then to 3.
-            appearance = bodyBag.GetInt(sourceRow, "appearance") ?? bodyBag.GetInt(creatureRow, "appearance") ?? 3;
+            appearance = bodyBag.GetInt(sourceRow, "appearance") ?? bodyBag.GetInt(creatureRow, "appearance") ?? BackpackAppearance;
         }
         else
         {
@@ -70,7 +70,7 @@ public sealed partial class GameWorld
             }
             sourceRow = container.Template.BodyBag;
             items.AddRange(Enumerable.Where(container.Inventory, (ItemObject i) => !i.Destroyed));
-            appearance = bodyBag.GetInt(sourceRow, "appearance") ?? 3;
+            appearance = bodyBag.GetInt(sourceRow, "appearance") ?? BackpackAppearance;
         }
         TwoDATable placeables = Data.Get2DA("placeables");
         int? nameStrref = bodyBag.GetInt(sourceRow, "name") ?? placeables.GetInt(appearance, "strref");
@@ -106,9 +106,9 @@ public sealed partial class GameWorld
         bag.OpenLockDiff = 1;
         bag.OpenLockDiffMod = 0;
         bag.Faction = 1;
-        bag.HitPoints = (bag.CurrentHitPoints = 15);
-        bag.Fortitude = 16;
-        bag.Hardness = ((appearance == RancorBagAppearance) ? 1 : 5);
+        bag.HitPoints = (bag.CurrentHitPoints = BodyBagHitPoints);
+        bag.Fortitude = BodyBagFortitude;
+        bag.Hardness = ((appearance == RancorBagAppearance) ? RancorBagHardness : BodyBagHardness);
         ApplyHardness(bag);
         bag.Model = placeables.GetString(appearance, "modelname") ?? "";
         bag.Position = source.Position;
