@@ -514,7 +514,7 @@ public sealed partial class GameWorld
         trap.KeyName = source.GetString("KeyName", "");
         trap.AutoRemoveKey = source.GetBool("AutoRemoveKey", false);
         trap.Faction = source.GetInt("Faction", 0);
-        trap.CreatorId = (uint)source.GetInteger("CreatorId", 0x7F000000L);
+        trap.CreatorId = (uint)source.GetInteger("CreatorId", Invalid);
         trap.SetByPlayerParty = source.GetBool("SetByPlayerParty", false);
         if (IsTsl) trap.OwnerDemolitions = source.GetInt("OwnerDemolitions", 0);
         TwoDATable? traps = Data.TryGet2DA("traps");
