@@ -483,7 +483,7 @@ public sealed partial class GameWorld
 		visualPart.Ints[0] = visual;
 		ApplyCore(creature, visualPart);
 		Effect resistance = ShieldPart(effect, creature, EffectTypes.DamageResistance);
-		resistance.Subtype = 8;
+		resistance.Subtype = Effect.SubtypeMagical;
 		// The resistance's damage types, resistance, amount and bypass flags from the row.
 		resistance.Ints[0] = Cell("damageflags");
 		resistance.Ints[1] = Cell("resistance");

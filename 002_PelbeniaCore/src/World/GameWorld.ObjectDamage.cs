@@ -701,18 +701,18 @@ public sealed partial class GameWorld
                 break;
             case OnHitSlow:
                 list.Add(OnHitInstantVisual(attacker, 95));
-                list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 8,
+                list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, Effect.SubtypeMagical,
                     OnHitPart(EffectTypes.Slow, 0), OnHitPart(EffectTypes.Visual, 207), OnHitPart(EffectTypes.Icon, 28)));
                 break;
             case OnHitAbilityDrain:
                 list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 0, OnHitPart(EffectTypes.Visual, 91)));
-                list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 24,
+                list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, Effect.SubtypeExtraordinary,
                     OnHitPart(EffectTypes.AbilityDecrease, property.Param1Value, 1), OnHitPart(EffectTypes.Icon, 28)));
                 lines.Add(new HitFeedbackLine(OnHitDrainLine(target, property.Param1Value, seconds), false));
                 break;
             case OnHitItemPoison:
                 {
-                    list.Add(OnHitBundle(attacker, EffectDuration.Permanent, 0, 8,
+                    list.Add(OnHitBundle(attacker, EffectDuration.Permanent, 0, Effect.SubtypeMagical,
                         OnHitPart(EffectTypes.Poison, property.Param1Value),
                         OnHitPart(EffectTypes.Icon, 23)));
                     break;
@@ -759,7 +759,7 @@ public sealed partial class GameWorld
             parts[i + 1] = OnHitPart(EffectTypes.Visual, visuals[i]);
         }
         parts[^1] = OnHitPart(EffectTypes.Icon, icon);
-        return OnHitBundle(attacker, EffectDuration.Temporary, seconds, 8, parts);
+        return OnHitBundle(attacker, EffectDuration.Temporary, seconds, Effect.SubtypeMagical, parts);
     }
 
     /// <summary>

@@ -248,7 +248,7 @@ public sealed partial class GameWorld
             if (!creature.Plot
                 && !creature.MinOneHP
                 && !creature.DeathApplied
-                && effect.Subtype == 8
+                && effect.Subtype == Effect.SubtypeMagical
                 && Get(effect.Creator) is not null
                 && effect.SpellId != -1
                 && Refuses(creature, effect, ImmunityTypes.Death, 127))
