@@ -942,8 +942,8 @@ public sealed partial class GameWorld
         // Only creatures get resistance and then immunity, in that order.
         if (target is CreatureObject victim)
         {
-            rolled = DoDamageResistance(victim, thrower, rolled, 1 << 12, false, null, -1, null);
-            rolled = DoDamageImmunity(victim, thrower, rolled, 1 << 12, false, null);
+            rolled = DoDamageResistance(victim, thrower, rolled, DamageTypes.Blaster, false, null, -1, null);
+            rolled = DoDamageImmunity(victim, thrower, rolled, DamageTypes.Blaster, false, null);
         }
         return rolled;
     }

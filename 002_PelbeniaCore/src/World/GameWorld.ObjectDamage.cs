@@ -255,7 +255,7 @@ public sealed partial class GameWorld
             amount = DoDamageResistance(target, creatorCreature, amount, damageType, false);
             // Reduction applies only to damage types that share a bit with 0x4007. Other types
             // skip it.
-            if ((damageType & 0x4007) != 0)
+            if ((damageType & DamageTypes.Physical) != 0)
             {
                 amount = DoDamageReduction(target, creatorCreature, amount, 0, false);
             }

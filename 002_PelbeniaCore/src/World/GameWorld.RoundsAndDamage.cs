@@ -431,7 +431,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
 
     public event Action<GameObject>? LeaderTargetChosen;
 
-    public void Damage(CreatureObject target, int amount, GameObject? source, bool fromEffect = false, bool hostile = true, bool logLine = true, int damageType = 8, int[]? hitDamage = null, int? scriptAmount = null, bool scriptReaction = false) {
+    public void Damage(CreatureObject target, int amount, GameObject? source, bool fromEffect = false, bool hostile = true, bool logLine = true, int damageType = DamageTypes.Universal, int[]? hitDamage = null, int? scriptAmount = null, bool scriptReaction = false) {
         // Negative damage is ignored. Zero damage goes on only when it comes from an effect, so
         // events still fire.
         if (target.IsDead || amount < 0 || amount == 0 && !fromEffect) {
