@@ -49,7 +49,7 @@ public sealed partial class GameWorld {
 			var leader = Leader;
 			if (leader != null && getter.AreaId == leader.AreaId
 				&& Vector3.DistanceSquared(getter.Position, leader.Position) < CombatLogRangeSquared)
-				CombatFeedback(Data.Tlk.GetString(1407)
+				CombatFeedback(Data.Tlk.GetString(KilledXpStrRef)
 					.Replace("<CUSTOM0>", getter.Name).Replace("<CUSTOM1>", victim.Name).Replace("<CUSTOM2>", ((int)raw).ToString()), false);
 		}
 		RaiseFloatingText(victim, FloatingTextKind.Experience, give);
@@ -147,7 +147,7 @@ public sealed partial class GameWorld {
 
 	private Effect BoltVisual(int row,GameObject creator)
 	{
-		var effect=new Effect(30){Creator=creator.Id};
+		var effect=new Effect(EffectTypes.Visual){Creator=creator.Id};
 		effect.Ints[0]=row;
 		return effect;
 	}
@@ -227,8 +227,8 @@ public sealed partial class GameWorld {
 	}
 
 	private bool HeldOutOfJoin(CreatureObject member)
-		=>member.LocalBooleans.GetValueOrDefault(62)||member.LocalBooleans.GetValueOrDefault(61)
-			||PlayerRestrictModeFor(member)!=0||Party.AiStyle==2||member.IsDead||member.CurrentHitPoints<1;
+		=>member.LocalBooleans.GetValueOrDefault(AiOffBoolean)||member.LocalBooleans.GetValueOrDefault(SpectatorStateBoolean)
+			||PlayerRestrictModeFor(member)!=0||Party.AiStyle==PartyAiStylePassive||member.IsDead||member.CurrentHitPoints<1;
 
 	private void DirectAttackOrder(CreatureObject member,CreatureObject target)
 	{

@@ -82,7 +82,7 @@ public sealed partial class GameWorld
 
         if (!CharacterRules.HasSkill(this, user, Skill.Demolitions))
         {
-            SendFeedback(user, Data.Tlk.GetString(1435), false);
+            SendFeedback(user, Data.Tlk.GetString(CannotUseSkillStrRef), false);
             return false;
         }
 
@@ -121,7 +121,7 @@ public sealed partial class GameWorld
         }
 
         ItemProperty cast = kit.Properties[propertyIndex];
-        if (cast.Property != 46 || !cast.Useable || !kit.IsInstalled(cast))
+        if (cast.Property != ItemPropertyRows.Trap || !cast.Useable || !kit.IsInstalled(cast))
         {
             return false;
         }
@@ -160,7 +160,7 @@ public sealed partial class GameWorld
         // Example: base 20 with Examine gives 13. Base 3 with Examine would be -4 and becomes 1.
         int dc = Math.Max(1, baseDc + modifier);
         // A Disarm at this DC fails no matter the roll, unless it is automatic.
-        bool tooHard = kind == MineActionKind.Disarm && (tsl ? dc >= 66 : dc > 35);
+        bool tooHard = kind == MineActionKind.Disarm && (tsl ? dc >= TslImpossibleDisarmDC : dc > MaxDisarmDC);
         bool success = automatic || !tooHard && roll + rank >= dc;
 
         // For automatic results the DC slot in the feedback shows the rank for Flag, the roll for
@@ -399,7 +399,7 @@ public sealed partial class GameWorld
         bool party = creator is CreatureObject member && (member == Player || IsPartyMember(member));
         // TrapType keeps only the low byte of trapType, but the name and DC lookups use the full
         // value as the row. For example, 0x105 gives TrapType 5 and row 261.
-        TriggerObject trigger = MineTrigger(faction, creatorId, Area?.Id ?? 0x7F000000u, trapType & 0xFF, at, 2f, mine =>
+        TriggerObject trigger = MineTrigger(faction, creatorId, Area?.Id ?? Invalid, trapType & 0xFF, at, 2f, mine =>
         {
             mine.TrapDetectable = true;
             mine.TrapDisarmable = true;
@@ -513,7 +513,7 @@ public sealed partial class GameWorld
             return;
         }
 
-        target.TemporaryName = result == 3 ? "*" + Data.Tlk.GetString(1519) + "*" : SecurityResultName(actionText, outcome);
+        target.TemporaryName = result == 3 ? "*" + Data.Tlk.GetString(SkillTooLowStrRef) + "*" : SecurityResultName(actionText, outcome);
         // The temporary name lasts 5 units of game Time.
         target.TemporaryNameUntil = Time + 5;
     }
@@ -623,7 +623,7 @@ public sealed partial class GameWorld
             return;
         }
 
-        var effect = new Effect(30) { Creator = leader.Id };
+        var effect = new Effect(EffectTypes.Visual) { Creator = leader.Id };
         effect.Ints[0] = row;
         if (Trace)
         {

@@ -405,9 +405,9 @@ public sealed partial class GameWorld
     /// <summary>The fury level of a spell row, 0 for a spell that is no fury.</summary>
     public static int FuryLevelOf(int spell) => spell switch
     {
-        164 or 271 => 7,
-        165 or 272 => 8,
-        166 or 273 => 9,
+        FurySpell or WookieeRage1Spell => 7,
+        ImprovedFurySpell or WookieeRage2Spell => 8,
+        MasterFurySpell or WookieeRage3Spell => 9,
         _ => 0,
     };
 
@@ -762,9 +762,9 @@ public sealed partial class GameWorld
                 // A restore that includes points rebuilds the maximum from the level rules plus
                 // 50, rather than adding 50 to the loaded maximum.
                 creature.MaxForcePoints = restored
-                    ? LevelRules.MaxForcePoints(Data, creature) + 50
-                    : creature.MaxForcePoints + 50;
-                mastery.MasteryForcePointsAdded = 50;
+                    ? LevelRules.MaxForcePoints(Data, creature) + DarkMasteryForcePoints
+                    : creature.MaxForcePoints + DarkMasteryForcePoints;
+                mastery.MasteryForcePointsAdded = DarkMasteryForcePoints;
             }
         }
         // while restoring the player or the loading player; live only a leader who is the player

@@ -186,7 +186,7 @@ public sealed partial class GameWorld
             convo.EndForDestroyedOwner();
         // An EncounterId of 0x7F000000 takes no part in encounter bookkeeping; EncounterToldGone
         // stops a second report.
-        if (obj is CreatureObject deadOne && deadOne.EncounterId != 0x7F000000u && !deadOne.EncounterToldGone)
+        if (obj is CreatureObject deadOne && deadOne.EncounterId != Invalid && !deadOne.EncounterToldGone)
             EncounterSpawnGone(deadOne);
         // The object is only flagged; it stays in the table and in the tag lists.
         obj.Destroyed = true;
@@ -788,7 +788,7 @@ public sealed partial class GameWorld
     /// <param name="respawn"> <see langword="true"/> where the creature is respawned rather than dead.</param>
     internal void EncounterSpawnGone(CreatureObject creature, bool respawn = false)
     {
-        if (creature.EncounterId == 0x7F000000u || creature.EncounterToldGone)
+        if (creature.EncounterId == Invalid || creature.EncounterToldGone)
             return;
         // The mark is set before the lookup, so the creature is counted once even when its
         // encounter is already gone.
@@ -860,11 +860,11 @@ public sealed partial class GameWorld
             return;
         int violation;
         // Only one violation is reported: flag 2 is checked first and wins over 128.
-        if ((Campaign.ForfeitConditions & 2) != 0)
-            violation = 2;
-        else if (fromBar && (Campaign.ForfeitConditions & 128) != 0
-            && item.BaseInt(Data, "itemtype") != 20)
-            violation = 128;
+        if ((Campaign.ForfeitConditions & ForfeitNoItems) != 0)
+            violation = ForfeitNoItems;
+        else if (fromBar && (Campaign.ForfeitConditions & ForfeitNoItemButShield) != 0
+            && item.BaseInt(Data, "itemtype") != ShieldItemType)
+            violation = ForfeitNoItemButShield;
         else
             return;
 
@@ -881,23 +881,23 @@ public sealed partial class GameWorld
             return;
         int conditions = Campaign.ForfeitConditions;
         int violation = 0;
-        bool rightHand = slot is 4 or 5;
+        bool rightHand = slot is InventorySlots.RightWeapon or InventorySlots.LeftWeapon;
         if (rightHand)
         {
             // The flags are checked in this order and the first match is the one reported.
-            if ((conditions & 4) != 0)
-                violation = 4;
-            else if ((conditions & 8) != 0
+            if ((conditions & ForfeitNoWeapons) != 0)
+                violation = ForfeitNoWeapons;
+            else if ((conditions & ForfeitDxunSwordOnly) != 0
                 && !item.Tag.Equals(ForfeitDxunSwordTag, StringComparison.OrdinalIgnoreCase))
-                violation = 8;
-            else if ((conditions & 32) != 0
+                violation = ForfeitDxunSwordOnly;
+            else if ((conditions & ForfeitNoRanged) != 0
                 && item.BaseInt(Data, "rangedweapon").GetValueOrDefault() != 0)
-                violation = 32;
+                violation = ForfeitNoRanged;
             else if ((conditions & ForfeitNoLightsaber) != 0 && CombatRules.IsLightsaber(item))
                 violation = ForfeitNoLightsaber;
         }
-        else if (slot == 1 && (conditions & 16) != 0)
-            violation = 16;
+        else if (slot == InventorySlots.Body && (conditions & ForfeitNoArmor) != 0)
+            violation = ForfeitNoArmor;
 
         if (violation != 0)
             ForfeitViolated(creature, violation, $"equipped {item.TemplateResRef} in slot {slot}");
@@ -905,8 +905,8 @@ public sealed partial class GameWorld
 
     private void ForfeitOnForcePower(CreatureObject caster, int spell)
     {
-        if (ForfeitArmed(caster) && (Campaign.ForfeitConditions & 1) != 0)
-            ForfeitViolated(caster, 1, $"ordered Force power {spell}");
+        if (ForfeitArmed(caster) && (Campaign.ForfeitConditions & ForfeitNoForcePowers) != 0)
+            ForfeitViolated(caster, ForfeitNoForcePowers, $"ordered Force power {spell}");
     }
 
     /// <summary>

@@ -207,7 +207,7 @@ public sealed partial class GameWorld
 					// Example: 10 current, 5 temporary, a maximum of 20 and a heal of 3 gives 18;
 					// a heal of 10 stops at 20.
 					creature.CurrentForcePoints = Math.Min(creature.MaxForcePoints, creature.CurrentForcePoints + creature.TemporaryForcePoints + effect.Ints[0]);
-					SendFeedback(creature, HealLine(ForcePointsRegainedStrRef, creature, effect.Ints[0]), ImmunityTypes.IsCombatFeedback(228));
+					SendFeedback(creature, HealLine(ForcePointsRegainedStrRef, creature, effect.Ints[0]), ImmunityTypes.IsCombatFeedback(ImmunityTypes.ForcePointsRegainedFeedback));
 				}
 				return false;
 			// A resisted power shows its visual on the target, and a resisting creature blocks.
@@ -233,16 +233,16 @@ public sealed partial class GameWorld
 				if (effect.Ints[0] < 0)
 					return false;
 				// The largest increase holds, capped at 128.
-				creature.ForceResistance = Math.Max(creature.ForceResistance, Math.Min(effect.Ints[0], 128));
+				creature.ForceResistance = Math.Max(creature.ForceResistance, Math.Min(effect.Ints[0], ForceResistanceCap));
 				return true;
 			case EffectTypes.ForceResistanceDecrease:
 				if (creature == null)
 					return true;
 				// A refused effect, a negative amount or a plot creature drops the decrease
 				// instead of keeping it.
-				if (Refuses(creature, effect, 26, 0) || effect.Ints[0] < 0 || creature.Plot)
+				if (Refuses(creature, effect, ImmunityTypes.ForceResistanceDecrease, 0) || effect.Ints[0] < 0 || creature.Plot)
 					return false;
-				creature.ForceResistancePenalty = Math.Max(creature.ForceResistancePenalty, Math.Min(effect.Ints[0], 128));
+				creature.ForceResistancePenalty = Math.Max(creature.ForceResistancePenalty, Math.Min(effect.Ints[0], ForceResistanceCap));
 				return true;
 			case EffectTypes.BodyFuel:
 				if (creature != null)
@@ -279,7 +279,7 @@ public sealed partial class GameWorld
 
 	/// <summary>The bonus attacks effects contribute to a round's count, clamped to 0 through 2.</summary>
 	internal static int EffectAttacksForRound(CreatureObject creature)
-		=> Math.Clamp(creature.EffectAttacks, 0, 2);
+		=> Math.Clamp(creature.EffectAttacks, 0, MaxEffectAttacks);
 
 	/// <summary>The largest active Force resistance increase, capped at 128.</summary>
 	private static int LargestForceResistanceIncrease(CreatureObject creature)
@@ -287,7 +287,7 @@ public sealed partial class GameWorld
 		int largest = 0;
 		foreach (Effect effect in creature.Effects)
 			if (effect.Type == EffectTypes.ForceResistanceIncrease)
-				largest = Math.Max(largest, Math.Min(effect.Ints[0], 128));
+				largest = Math.Max(largest, Math.Min(effect.Ints[0], ForceResistanceCap));
 		return largest;
 	}
 
@@ -297,7 +297,7 @@ public sealed partial class GameWorld
 		// Scanning from the end makes the latest matching entry in the list win.
 		for (int index = creature.Effects.Count - 1; index >= 0; index--)
 			if (creature.Effects[index].Type == EffectTypes.ForceResistanceDecrease)
-				return Math.Min(creature.Effects[index].Ints[0], 128);
+				return Math.Min(creature.Effects[index].Ints[0], ForceResistanceCap);
 		return 0;
 	}
 
@@ -483,7 +483,7 @@ public sealed partial class GameWorld
 		visualPart.Ints[0] = visual;
 		ApplyCore(creature, visualPart);
 		Effect resistance = ShieldPart(effect, creature, EffectTypes.DamageResistance);
-		resistance.Subtype = 8;
+		resistance.Subtype = Effect.SubtypeMagical;
 		// The resistance's damage types, resistance, amount and bypass flags from the row.
 		resistance.Ints[0] = Cell("damageflags");
 		resistance.Ints[1] = Cell("resistance");
@@ -593,13 +593,13 @@ public sealed partial class GameWorld
 		if (skill != 0)
 		{
 			// Droids (race 5) count their Repair ranks, everyone else Treat Injury.
-			Skill scaled = creature.Race == 5 ? Skill.Repair : Skill.TreatInjury;
+			Skill scaled = creature.Race == DroidRace ? Skill.Repair : Skill.TreatInjury;
 			rate += CharacterRules.SkillRank(this, creature, scaled) * skill;
 		}
 		if (creature.HasFeat(FeatRegenerateVitalityPoints))
 			rate += 0.5;
 		foreach (Effect effect in creature.Effects)
-			if (effect.Type == 113)
+			if (effect.Type == EffectTypes.VitalityRegenModifier)
 				rate *= 2;
 		// The floor keeps a zero or missing timeperhp from dividing by zero. Example: timeperhp 6
 		// with a rate of 3 gives 0.5 per second.
@@ -699,7 +699,7 @@ public sealed partial class GameWorld
 		// Subtypes 18 and 19 map only when tsl is true.
 		return effect.Type switch
 		{
-			8 => effect.Ints[0] switch
+			EffectTypes.SetState => effect.Ints[0] switch
 			{
 				8 => 13,
 				7 => 15,
@@ -713,24 +713,24 @@ public sealed partial class GameWorld
 				18 when tsl => 26,
 				_ => -1,
 			},
-			11 => 4,
-			14 => 5,
-			17 => 6,
-			18 => 1,
-			19 => 20,
-			27 => 9,
-			29 => 8,
-			34 => 10,
-			35 => 2,
-			37 => 3,
-			49 => 7,
-			56 => 11,
-			93 => 12,
+			EffectTypes.AttackDecrease => 4,
+			EffectTypes.DamageDecrease => 5,
+			EffectTypes.DamageImmunityDecrease => 6,
+			EffectTypes.Entangle => 1,
+			EffectTypes.Death => 20,
+			EffectTypes.SavingThrowDecrease => 9,
+			EffectTypes.MovementSpeedDecrease => 8,
+			EffectTypes.ForceResistanceDecrease => 10,
+			EffectTypes.Poison => 2,
+			EffectTypes.AbilityDecrease => 3,
+			EffectTypes.ACDecrease => 7,
+			EffectTypes.SkillDecrease => 11,
+			EffectTypes.BlasterDeflectionDecrease => 12,
 			94 => 13,
-			95 => 14,
+			EffectTypes.DamageForcePoints => 14,
 			97 => 15,
-			99 => 16,
-			100 => 17,
+			EffectTypes.PsychicStatic => 16,
+			EffectTypes.LightsaberThrow => 17,
 			_ => -1,
 		};
 	}
@@ -741,7 +741,7 @@ public sealed partial class GameWorld
 		if (target is not CreatureObject creature || !creature.Effects.Exists(e => e.Type == EffectTypes.Immunity))
 			return false;
 		// These two types skip the table test, but their children are still checked below.
-		if (effect.Type != EffectTypes.Visual && effect.Type != 40)
+		if (effect.Type != EffectTypes.Visual && effect.Type != EffectTypes.Link)
 		{
 			int gameEffects = GameEffectsRow(effect, TslRules.Powers(Data));
 			if (gameEffects >= 0)
@@ -752,7 +752,7 @@ public sealed partial class GameWorld
 				// 32. They are tested with no aggressor, so only immunities against every race and
 				// any group refuse.
 				if (allRow >= 0 && gameEffects < effectsTable.RowCount)
-					for (int type = 0; type <= 32; type++)
+					for (int type = 0; type <= ImmunityTypes.Last; type++)
 						if ((effectsTable.GetInt(gameEffects, allRow + type) ?? 0) != 0 && IsImmune(creature, type, (CreatureObject?)null))
 						{
 							ImmunityFeedback(ImmunityTypes.Feedback(type), creature, effect.Creator);

@@ -154,7 +154,7 @@ public sealed partial class GameWorld
         Vector3 toward = end - source;
         // Extends the shot 1000 units past its miss point so the trace can find what stops it.
         // With a zero-length shot, the end point itself is the direction.
-        Vector3 direction = toward == Vector3.Zero ? end : source + Vector3.Normalize(toward) * 1000f;
+        Vector3 direction = toward == Vector3.Zero ? end : source + Vector3.Normalize(toward) * MissRayLength;
         if (ShotObstruction is not null)
         {
             _lastShotBlock = null;
@@ -181,7 +181,7 @@ public sealed partial class GameWorld
             float z = Math.Clamp(point.Z, ally.Position.Z, ally.Position.Z + ShotBodyHeight);
             Vector3 centreMass = new(ally.Position.X, ally.Position.Y, z);
             float distance = Vector3.Distance(point, centreMass);
-            if (distance > 1.5f)
+            if (distance > ShotNearMember)
             {
                 continue;
             }
@@ -313,18 +313,18 @@ public sealed partial class GameWorld
         int extraAttacks = criticalStrike ? 5 : flurry && tsl ? (SpecialAttacks.Tier(feat) == 0 ? 2 : SpecialAttacks.Tier(feat) == 1 ? 1 : 0) : (SpecialAttacks.Tier(feat) == 0 ? 4 : SpecialAttacks.Tier(feat) == 1 ? 2 : 1);
         if (extraAttacks > 0)
         {
-            var newRound = new Effect(49) { Creator = attacker.Id };
+            var newRound = new Effect(EffectTypes.ACDecrease) { Creator = attacker.Id };
             newRound.Ints[0] = 0;
             newRound.Ints[1] = extraAttacks;
             newRound.Ints[2] = NumRaces;
             newRound.Ints[5] = 16391;
-            ApplyEffect(attacker, newRound, EffectDuration.Temporary, 3f, false);
+            ApplyEffect(attacker, newRound, EffectDuration.Temporary, SpecialAttackPenaltySeconds, false);
         }
         if (!criticalStrike || !CombatRules.Hits(outcome.Result) || target is not CreatureObject victim)
         {
             return false;
         }
-        var knockdown = new Effect(8) { Creator = attacker.Id, DurationType = EffectDuration.Temporary, Duration = 6f };
+        var knockdown = new Effect(EffectTypes.SetState) { Creator = attacker.Id, DurationType = EffectDuration.Temporary, Duration = SpecialAttackStunSeconds };
         knockdown.Ints[0] = 4;
         // The application is marked before the immunity check, so an immune target still counts as
         // sent.
@@ -340,7 +340,7 @@ public sealed partial class GameWorld
             return false;
         }
         onHit.Add(knockdown);
-        LandState(4);
+        LandState(StateStunned);
         return true;
     }
 
@@ -417,7 +417,7 @@ public sealed partial class GameWorld
         }
         if (roll.CriticalImmune && Trace)
         {
-            Log($"[trace] immune: {target} to {attacker}'s critical hit (feedback 0x{ImmunityTypes.Feedback(31):x}, sent at the hit)");
+            Log($"[trace] immune: {target} to {attacker}'s critical hit (feedback 0x{ImmunityTypes.Feedback(ImmunityTypes.CriticalHit):x}, sent at the hit)");
         }
     }
 
@@ -559,7 +559,7 @@ public sealed partial class GameWorld
     {
         bool ranged = CombatRules.IsRanged(this, attacker);
         CombatRound round = attacker.Round;
-        int chosen = RunRuleHook("AttackAnimation", new RuleInputs().Object("attacker", attacker.Id).Object("target", target.Id).Object("weapon", CombatRules.HandAttackWeapon(this, attacker, false)?.Id ?? 0x7F000000u).Int("ranged", ranged ? 1 : 0).Int("engaged", animationId == 10109 ? 1 : 0).Int("feat", feat > 0 ? feat : -1).Int("onHand", round.OnHandAttacks).Int("offHand", round.OffHandAttacks).Int("swing", round.AttacksStarted).Int("round", RoundNumber(attacker)).Int("row", row).String("clip", CombatRules.AnimationName(this, row) ?? ""), row);
+        int chosen = RunRuleHook("AttackAnimation", new RuleInputs().Object("attacker", attacker.Id).Object("target", target.Id).Object("weapon", CombatRules.HandAttackWeapon(this, attacker, false)?.Id ?? Invalid).Int("ranged", ranged ? 1 : 0).Int("engaged", animationId == 10109 ? 1 : 0).Int("feat", feat > 0 ? feat : -1).Int("onHand", round.OnHandAttacks).Int("offHand", round.OffHandAttacks).Int("swing", round.AttacksStarted).Int("round", RoundNumber(attacker)).Int("row", row).String("clip", CombatRules.AnimationName(this, row) ?? ""), row);
         // A row from the hook is used only if it is in the table, names a clip the attacker has
         // and, for a ranged attacker, gives at least one shot time. Otherwise the engine's pair
         // stays unchanged.
@@ -590,7 +590,7 @@ public sealed partial class GameWorld
         {
             return roll;
         }
-        int chosen = RunRuleHook("AttackResult", new RuleInputs().Object("attacker", attacker.Id).Object("target", target.Id).Object("weapon", CombatRules.HandAttackWeapon(this, attacker, offHand)?.Id ?? 0x7F000000u).Int("offHand", offHand ? 1 : 0).Int("ranged", ranged ? 1 : 0).Int("roll", roll.Roll).Int("attack", roll.Modifier).Int("defense", roll.Defense).Int("feat", feat > 0 ? feat : -1).Int("index", index).Int("round", RoundNumber(attacker)).Int("result", roll.Result), roll.Result);
+        int chosen = RunRuleHook("AttackResult", new RuleInputs().Object("attacker", attacker.Id).Object("target", target.Id).Object("weapon", CombatRules.HandAttackWeapon(this, attacker, offHand)?.Id ?? Invalid).Int("offHand", offHand ? 1 : 0).Int("ranged", ranged ? 1 : 0).Int("roll", roll.Roll).Int("attack", roll.Modifier).Int("defense", roll.Defense).Int("feat", feat > 0 ? feat : -1).Int("index", index).Int("round", RoundNumber(attacker)).Int("result", roll.Result), roll.Result);
         // Only a verdict from 1 to 4 that differs from the roll replaces it. Any other hook answer
         // keeps the rolled result.
         return chosen is >= 1 and <= 4 && chosen != roll.Result ? roll with { Result = chosen } : roll;

@@ -19,7 +19,7 @@ public sealed partial class GameWorld
         var property = item.Properties[propertyIndex];
         // This property goes to QueueSetMine instead of the scheduled-attack path. The forfeit
         // still runs whether or not it queued.
-        if (property.Property == 46)
+        if (property.Property == ItemPropertyRows.Trap)
         {
             bool queued = QueueSetMine(user, item, propertyIndex, target, point);
             ForfeitOnItemUse(user, item, true);
@@ -41,7 +41,7 @@ public sealed partial class GameWorld
         if (ReferenceEquals(user, Leader) && !user.InCombat && user.Actions.Count > 0) ClearAllActions(user);
         // At most one CombatRoundAction sits in the list; further uses share it.
         if (!user.Actions.Any(a => a is CombatRoundAction)) user.Actions.AddLast(new CombatRoundAction());
-        if (Trace) Log($"[trace] {user}: item use scheduled: {item.TemplateResRef} spell {property.Subtype} at {Describe(target?.Id ?? 0x7F000000u)} ({point.X:0.00}, {point.Y:0.00}, {point.Z:0.00})");
+        if (Trace) Log($"[trace] {user}: item use scheduled: {item.TemplateResRef} spell {property.Subtype} at {Describe(target?.Id ?? Invalid)} ({point.X:0.00}, {point.Y:0.00}, {point.Z:0.00})");
         ForfeitOnItemUse(user, item, true);
         return 1;
     }
@@ -138,7 +138,7 @@ public sealed partial class GameWorld
         // AddFirst pushes to the front, so the last action added runs first. The run order is the
         // MoveAction, then the object or point approach, then the turn, then the cast.
         user.Actions.AddFirst(new ItemCastAction(scheduled.Use with { Target = target }));
-        user.Actions.AddFirst(new FaceTowardAction(aim, target) { GroupRequest = 65534 });
+        user.Actions.AddFirst(new FaceTowardAction(aim, target) { GroupRequest = ActionQueue.JoinLastGroup });
         // Squared distances are compared against range squared. A self-target never approaches.
         if (target != user && Vector3.DistanceSquared(user.Position, aim) > range * range)
         {
@@ -146,10 +146,10 @@ public sealed partial class GameWorld
             var reach = new CastReach(true);
             if (target is not null)
             {
-                user.Actions.AddFirst(new MoveToObjectAction(target, true, range) { GroupRequest = 65534, ExactRange = true, CastApproach = true, RepushedSlots = (0, 1), CastReach = reach });
+                user.Actions.AddFirst(new MoveToObjectAction(target, true, range) { GroupRequest = ActionQueue.JoinLastGroup, ExactRange = true, CastApproach = true, RepushedSlots = (0, 1), CastReach = reach });
             }
-            else user.Actions.AddFirst(new MoveToPointCheckAction(aim, user.AreaId, true, range, true) { GroupRequest = 65534, CastReach = reach });
-            user.Actions.AddFirst(new MoveAction(aim, true, range, target) { GroupRequest = 65534, CastApproach = true, CastReach = reach });
+            else user.Actions.AddFirst(new MoveToPointCheckAction(aim, user.AreaId, true, range, true) { GroupRequest = ActionQueue.JoinLastGroup, CastReach = reach });
+            user.Actions.AddFirst(new MoveAction(aim, true, range, target) { GroupRequest = ActionQueue.JoinLastGroup, CastApproach = true, CastReach = reach });
             CastClosingStatus(user, Vector3.DistanceSquared(user.Position, aim));
         }
     }
@@ -243,7 +243,7 @@ public sealed partial class GameWorld
         var caster = Get(spell.Caster);
         // A situated target records the raw caster id even when it resolves to nothing. Other
         // targets record only a creature caster.
-        target.LastSpellCaster = target is SituatedObject ? spell.Caster : caster is CreatureObject casterCreature ? casterCreature.Id : 0x7F000000u;
+        target.LastSpellCaster = target is SituatedObject ? spell.Caster : caster is CreatureObject casterCreature ? casterCreature.Id : Invalid;
         target.LastSpell = spell.Spell;
         target.LastSpellHarmful = spell.Harmful;
         if (Trace) Log($"[trace] spell {spell.Spell} cast at {target} by {Describe(spell.Caster)}{(spell.Harmful ? " (harmful)" : "")}");
@@ -285,7 +285,7 @@ public sealed partial class GameWorld
         // A nullable cache, where null means the table has not been looked up yet.
         _appearanceTable ??= Data.Resources.Contains(new ResourceId("appearance", ResourceType.TwoDA));
         if (_appearanceTable == false) return null;
-        (int, int)? rightHand = owner.Equipment.TryGetValue(1, out var held) ? (held.BaseItem, held.TextureVariation) : null;
+        (int, int)? rightHand = owner.Equipment.TryGetValue(InventorySlots.Body, out var held) ? (held.BaseItem, held.TextureVariation) : null;
         (int, int) key = (owner.AppearanceType, rightHand?.Item1 ?? -1);
         _bodyHooks ??= new Dictionary<(int, int), BodyHooks?>();
         // Null results are cached too, so a missing model is not retried.
@@ -449,7 +449,7 @@ public sealed partial class GameWorld
     {
         foreach (var slot in LightsaberRules.HandSlots)
             if (creature.Equipment.TryGetValue(slot, out var held))
-                SetBladePowered(creature, held, creature.InCombat, false, true, slot == 4);
+                SetBladePowered(creature, held, creature.InCombat, false, true, slot == InventorySlots.RightWeapon);
     }
 
     public void PowerOffForEquipScreen(CreatureObject creature, ItemObject removed)
@@ -483,7 +483,7 @@ public sealed partial class GameWorld
             }
             else if (creature.Presentation.QueuedFlourishes.Count > 0 || creature.Animation is not null && !creature.AnimationLoops)
                 creature.Presentation.QueuedFlourishes.Enqueue((Time, WeaponFlourishId));
-            else StartQueuedClip(creature, WeaponFlourishId, 1.5f);
+            else StartQueuedClip(creature, WeaponFlourishId, FlourishSeconds);
         }
         // Downed creatures take the cooldown too and still return true.
         creature.WeaponSwapReadyMs = now + 1000;
@@ -536,7 +536,7 @@ public sealed partial class GameWorld
         var (queuedAt, id) = queue.Dequeue();
         // The clip gets the time left of its 1.5 s slot. Queued 0.5 s ago, it plays in 1.0 s at
         // rate 1.5. The 0.05 floor caps the rate at 30.
-        StartQueuedClip(creature, id, MathF.Max(0.05f, 1.5f - (float)(Time - queuedAt)));
+        StartQueuedClip(creature, id, MathF.Max(0.05f, FlourishSeconds - (float)(Time - queuedAt)));
     }
 
     private static void DropQueuedFlourishes(Queue<(double, int)> queue)
@@ -562,7 +562,7 @@ public sealed partial class GameWorld
         if (Trace) Log($"[trace] OpenStore {store} for {customer?.ToString() ?? "nobody"} (+{store.BonusMarkUp}/{store.BonusMarkDown})");
         StoreRequested?.Invoke(store, customer);
         // The opener is captured now, not when the deferred call runs.
-        var opener = Leader?.Id ?? Player?.Id ?? 0x7F000000u;
+        var opener = Leader?.Id ?? Player?.Id ?? Invalid;
         Defer(() =>
         {
             if (store.Destroyed) return;

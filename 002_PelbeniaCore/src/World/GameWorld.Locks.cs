@@ -148,7 +148,7 @@ public sealed partial class GameWorld
         // And only a skilled hand uses one at all.
         if (user is CreatureObject skillUser && !CharacterRules.HasSkill(this, skillUser, Skill.Security))
         {
-            SendFeedback(skillUser, Data.Tlk.GetString(1435), false);
+            SendFeedback(skillUser, Data.Tlk.GetString(CannotUseSkillStrRef), false);
             return false;
         }
         // Commandability is checked after the skill, so an unskilled creature gets feedback even
@@ -339,7 +339,7 @@ public sealed partial class GameWorld
             ? SecurityResult.Success
             : user.InCombat
                 ? SecurityResult.FailedInCombat
-                : dc >= 60
+                : dc >= ImpossibleLockDC
                     ? SecurityResult.Impossible
                     : SecurityResult.SkillTooLow;
         if (result != SecurityResult.Impossible)
@@ -390,16 +390,16 @@ public sealed partial class GameWorld
         var strref = result switch
         {
             SecurityResult.FailedInCombat => (uint?)FailureStrRef,
-            SecurityResult.SkillTooLow => 1519u,
-            SecurityResult.Impossible => 1370u,
+            SecurityResult.SkillTooLow => (uint)SkillTooLowStrRef,
+            SecurityResult.Impossible => (uint)ImpossibleStrRef,
             _ => null
         };
         if (strref is not { } word)
         {
             return;
         }
-        target.TemporaryName = SecurityResultName(Data.Tlk.GetString(329), Data.Tlk.GetString(word));
-        target.TemporaryNameUntil = Time + 5;
+        target.TemporaryName = SecurityResultName(Data.Tlk.GetString(SecurityStrRef), Data.Tlk.GetString(word));
+        target.TemporaryNameUntil = Time + FeedbackTextSeconds;
     }
 
     /// <summary>The label "Action *Word*" with the word capitalized; a label longer than 20
@@ -421,7 +421,7 @@ public sealed partial class GameWorld
     /// skill and the DC.</summary>
     internal string SecurityRollLine(CreatureObject user, int roll, int skill, int dc, bool success)
     {
-        var prompt = Data.Tlk.GetString(329);
+        var prompt = Data.Tlk.GetString(SecurityStrRef);
         return Data.Tlk.GetString(1408).Replace("<CUSTOM0>", user.Name)
             .Replace("<CUSTOM1>", Data.Tlk.GetString(success ? 1392u : (uint)FailureStrRef))
             .Replace("<CUSTOM2>", prompt)
@@ -488,7 +488,7 @@ public sealed partial class GameWorld
                 // unlocks it.
                 if (placeable.Template.HasInventory && (user.IsPC || user == Leader))
                 {
-                    OpenContainer(placeable, user, 65535);
+                    OpenContainer(placeable, user, ActionQueue.NewGroup);
                 }
                 break;
         }
@@ -730,7 +730,7 @@ public sealed partial class GameWorld
     /// unlock property installed.</summary>
     public bool IsSecurityTool(ItemObject item) => !item.Destroyed
         && item.BaseInt(Data, "itemtype") == SecurityToolItemType
-        && item.HasInstalledProperty(37);
+        && item.HasInstalledProperty(ItemPropertyRows.ThievesTools);
 
     /// <summary>The security tools the leader can use on the target.</summary>
     public void SecurityTools(GameObject target, CreatureObject leader, List<ItemObject> into)
@@ -898,8 +898,8 @@ public sealed partial class GameWorld
             var creatureId = warped.Id;
             // The delayed call looks the creature up again by id. If that no longer yields a
             // creature, the first check cancels the transition.
-            After(0.5f, () => HandleTransitionEvent(exit, target, Get(creatureId), next));
-            RaiseFade(true, 0f, 0.5f, Vector3.Zero);
+            After(TransitionDelaySeconds, () => HandleTransitionEvent(exit, target, Get(creatureId), next));
+            RaiseFade(true, 0f, TransitionFadeSeconds, Vector3.Zero);
             SetTransitionPending(true, next);
             Unpause(PauseSource.Player);
             Log($"transition by {exit} to {target.Module}/{target.TargetTag} pending ({next})");

@@ -18,16 +18,16 @@ public sealed partial class GameWorld
     {
         Ability? ability = group switch
         {
-            3 => Ability.Strength,
-            4 => IsTsl ? Ability.Wisdom : Ability.Charisma,
-            5 => Ability.Constitution,
+            GuardianClass => Ability.Strength,
+            ConsularClass => IsTsl ? Ability.Wisdom : Ability.Charisma,
+            SentinelClass => Ability.Constitution,
             _ => null
         };
         if (ability is not { } raised)
         {
             return;
         }
-        var increase = MasteryChild(mastery, 36);
+        var increase = MasteryChild(mastery, EffectTypes.AbilityIncrease);
         increase.Ints[0] = (int)raised;
         increase.Ints[1] = 3;
         // Both maxima are read before the raise so that the gain can be added to the current pool.
@@ -38,12 +38,12 @@ public sealed partial class GameWorld
         ApplyCore(creature, increase);
         // Group 4 raises force points and group 5 raises hit points. In the Charisma case the
         // force point gain may be zero. Group 3 adds nothing to either pool.
-        if (group == 4)
+        if (group == ConsularClass)
         {
             creature.CurrentForcePoints += LevelRules.MaxForcePoints(Data, creature) - forcePointsBefore;
             return;
         }
-        if (group == 5)
+        if (group == SentinelClass)
         {
             creature.CurrentHitPoints += LevelRules.MaxHitPoints(Data, creature) - hitPointsBefore;
         }
@@ -56,11 +56,11 @@ public sealed partial class GameWorld
     {
         switch (group)
         {
-            case 3:
+            case GuardianClass:
                 // There is one attack effect per hand, marked 1 and 2 in Ints[5].
                 for (int hand = 0; hand < 2; hand++)
                 {
-                    Effect attack = MasteryChild(mastery, 13);
+                    Effect attack = MasteryChild(mastery, EffectTypes.DamageIncrease);
                     attack.Ints[0] = 8;
                     attack.Ints[1] = 3;
                     attack.Ints[2] = NumRaces;
@@ -68,23 +68,23 @@ public sealed partial class GameWorld
                     ApplyCore(creature, attack);
                 }
                 break;
-            case 4:
+            case ConsularClass:
                 if (addForcePoints)
                 {
-                    creature.CurrentForcePoints += 50;
+                    creature.CurrentForcePoints += DarkMasteryForcePoints;
                 }
                 break;
-            case 5:
+            case SentinelClass:
                 if (IsTsl)
                 {
-                    Effect increase = MasteryChild(mastery, 36);
+                    Effect increase = MasteryChild(mastery, EffectTypes.AbilityIncrease);
                     increase.Ints[0] = 1;
                     increase.Ints[1] = 3;
                     ApplyCore(creature, increase);
                 }
                 else
                 {
-                    Effect bonus = MasteryChild(mastery, 22);
+                    Effect bonus = MasteryChild(mastery, EffectTypes.Immunity);
                     bonus.Ints[0] = 2;
                     bonus.Ints[1] = NumRaces;
                     ApplyCore(creature, bonus);
@@ -104,10 +104,10 @@ public sealed partial class GameWorld
     /// </summary>
     internal static int MasteryGroup(bool tsl, int classId) => classId switch
     {
-        3 or 4 or 5 => classId,
-        11 or 14 when tsl => 3,
-        12 or 15 when tsl => 4,
-        13 or 16 when tsl => 5,
+        GuardianClass or ConsularClass or SentinelClass => classId,
+        WeaponMasterClass or MarauderClass when tsl => GuardianClass,
+        JediMasterClass or SithLordClass when tsl => ConsularClass,
+        WatchmanClass or AssassinClass when tsl => SentinelClass,
         _ => -1
     };
 
@@ -132,7 +132,7 @@ public sealed partial class GameWorld
     {
         // Only a type 109 effect that recorded added force points lowers the maximum, and only by
         // that recorded amount.
-        if (mastery.Type == 109 && mastery.MasteryForcePointsAdded != 0)
+        if (mastery.Type == EffectTypes.DarkSideMastery && mastery.MasteryForcePointsAdded != 0)
         {
             creature.MaxForcePoints -= mastery.MasteryForcePointsAdded;
         }
@@ -162,7 +162,7 @@ public sealed partial class GameWorld
         {
             return;
         }
-        var hardness = new Effect(2) { Exposed = false };
+        var hardness = new Effect(EffectTypes.DamageResistance) { Exposed = false };
         hardness.Ints[0] = HardnessMask;
         hardness.Ints[1] = obj.Hardness;
         ApplyEffect(obj, hardness, EffectDuration.Permanent, 0);
@@ -255,7 +255,7 @@ public sealed partial class GameWorld
             amount = DoDamageResistance(target, creatorCreature, amount, damageType, false);
             // Reduction applies only to damage types that share a bit with 0x4007. Other types
             // skip it.
-            if ((damageType & 0x4007) != 0)
+            if ((damageType & DamageTypes.Physical) != 0)
             {
                 amount = DoDamageReduction(target, creatorCreature, amount, 0, false);
             }
@@ -382,7 +382,7 @@ public sealed partial class GameWorld
                 {
                     // The opening waits one second. OpenBrokenContainer checks the container again
                     // when the wait ends.
-                    After(1f, () => OpenBrokenContainer(placeableWithInventory, breakerCharacter));
+                    After(BrokenContainerWindowDelay, () => OpenBrokenContainer(placeableWithInventory, breakerCharacter));
                 }
             }
             else if (Trace)
@@ -397,7 +397,7 @@ public sealed partial class GameWorld
             {
                 Log($"[trace] {Time:0.00}s {placeable} breaks: it dies");
             }
-            var death = new Effect(19) { Creator = creator?.Id ?? Invalid };
+            var death = new Effect(EffectTypes.Death) { Creator = creator?.Id ?? Invalid };
             death.Ints[1] = 1;
             ApplyEffect(placeable, death, EffectDuration.Instant, 0);
         }
@@ -480,7 +480,7 @@ public sealed partial class GameWorld
             if (TransitionTarget(dying) is DoorObject other
                 && !other.IsDestroyedState && !ReferenceEquals(other, dying))
             {
-                var chained = new Effect(19) { Creator = creator?.Id ?? Invalid };
+                var chained = new Effect(EffectTypes.Death) { Creator = creator?.Id ?? Invalid };
                 ApplyEffect(other, chained, EffectDuration.Instant, 0);
             }
         }
@@ -501,7 +501,7 @@ public sealed partial class GameWorld
             FireEvent(target, "OnDeath", new EventContext { LastKiller = killer });
         });
         // The destroy is posted two seconds on, which leaves time for the death clip and OnDeath.
-        PostDestroyEvent(target, 2f, killer);
+        PostDestroyEvent(target, ObjectDestroyDelay, killer);
     }
 
     /// <summary>
@@ -567,10 +567,10 @@ public sealed partial class GameWorld
         int chance = 0;
         int rounds = 0;
         // In TSL, subtypes up to 11 are read. Otherwise they stop at OnHitInstantDeath.
-        int tslLastSubtype = IsTsl ? 11 : OnHitInstantDeath;
+        int tslLastSubtype = IsTsl ? OnHitKnockdown : OnHitInstantDeath;
         foreach (var property in weapon.Properties)
         {
-            if (property.Property != 32 || !weapon.IsInstalled(property)
+            if (property.Property != ItemPropertyRows.OnHit || !weapon.IsInstalled(property)
                 || property.Subtype < 0 || property.Subtype > tslLastSubtype)
             {
                 continue;
@@ -579,7 +579,7 @@ public sealed partial class GameWorld
             OnHitRow row = OnHitRows[subtype];
             // These subtypes start at a certain chance, which the duration table below can still
             // override.
-            if (subtype is 6 or 7 or OnHitInstantDeath or 11)
+            if (subtype is OnHitAbilityDrain or OnHitItemPoison or OnHitInstantDeath or OnHitKnockdown)
             {
                 chance = 100;
             }
@@ -640,9 +640,9 @@ public sealed partial class GameWorld
     /// </summary>
     private static float OnHitSeconds(int subtype, int rounds) => subtype switch
     {
-        >= 0 and <= 5 => rounds * 3f,
-        6 => 30f,
-        11 => 0.1f,
+        >= 0 and <= 5 => rounds * OnHitRoundSeconds,
+        OnHitAbilityDrain => OnHitDrainSeconds,
+        OnHitKnockdown => OnHitKnockdownSeconds,
         _ => 0f
     };
 
@@ -671,7 +671,7 @@ public sealed partial class GameWorld
         }
         // This default is used when the cost table name, its file or the value at the cost value
         // is missing.
-        return 20;
+        return OnHitDefaultDc;
     }
 
     /// <summary>
@@ -683,41 +683,41 @@ public sealed partial class GameWorld
     {
         switch (property.Subtype)
         {
-            case 0:
+            case OnHitSleep:
                 list.Add(OnHitInstantVisual(attacker, 94));
                 list.Add(OnHitState(attacker, seconds, 6, 27, 7, 207));
                 break;
-            case 1:
+            case OnHitStun:
                 list.Add(OnHitState(attacker, seconds, 4, 29, 208, 207));
                 break;
-            case 2:
+            case OnHitParalyze:
                 list.Add(OnHitState(attacker, seconds, 5, 15, 232, 82, 207));
                 break;
-            case 3:
+            case OnHitConfusion:
                 list.Add(OnHitState(attacker, seconds, 1, 17, 208, 207));
                 break;
-            case 4:
+            case OnHitFear:
                 list.Add(OnHitState(attacker, seconds, 2, 6, 218, 207));
                 break;
-            case 5:
+            case OnHitSlow:
                 list.Add(OnHitInstantVisual(attacker, 95));
-                list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 8,
-                    OnHitPart(3, 0), OnHitPart(EffectTypes.Visual, 207), OnHitPart(67, 28)));
+                list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, Effect.SubtypeMagical,
+                    OnHitPart(EffectTypes.Slow, 0), OnHitPart(EffectTypes.Visual, 207), OnHitPart(EffectTypes.Icon, 28)));
                 break;
-            case 6:
+            case OnHitAbilityDrain:
                 list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 0, OnHitPart(EffectTypes.Visual, 91)));
-                list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 24,
-                    OnHitPart(37, property.Param1Value, 1), OnHitPart(67, 28)));
+                list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, Effect.SubtypeExtraordinary,
+                    OnHitPart(EffectTypes.AbilityDecrease, property.Param1Value, 1), OnHitPart(EffectTypes.Icon, 28)));
                 lines.Add(new HitFeedbackLine(OnHitDrainLine(target, property.Param1Value, seconds), false));
                 break;
-            case 7:
+            case OnHitItemPoison:
                 {
-                    list.Add(OnHitBundle(attacker, EffectDuration.Permanent, 0, 8,
-                        OnHitPart(35, property.Param1Value),
-                        OnHitPart(67, 23)));
+                    list.Add(OnHitBundle(attacker, EffectDuration.Permanent, 0, Effect.SubtypeMagical,
+                        OnHitPart(EffectTypes.Poison, property.Param1Value),
+                        OnHitPart(EffectTypes.Icon, 23)));
                     break;
                 }
-            case 8:
+            case OnHitSlayRace:
                 // A racial touch: a target of the property's race dies.
                 if (target.Race == property.Param1Value)
                 {
@@ -725,12 +725,12 @@ public sealed partial class GameWorld
                     list.Add(OnHitDeath(attacker));
                 }
                 break;
-            case 10:
+            case OnHitInstantDeath:
                 list.Add(OnHitDeath(attacker));
                 break;
-            case 11:
+            case OnHitKnockdown:
                 {
-                    list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 0, OnHitPart(60)));
+                    list.Add(OnHitBundle(attacker, EffectDuration.Temporary, seconds, 0, OnHitPart(EffectTypes.ForcePush)));
                     break;
                 }
         }
@@ -741,7 +741,7 @@ public sealed partial class GameWorld
     /// </summary>
     private static Effect OnHitDeath(CreatureObject attacker)
     {
-        var death = new Effect(19) { Creator = attacker.Id, Subtype = 0 };
+        var death = new Effect(EffectTypes.Death) { Creator = attacker.Id, Subtype = 0 };
         death.Ints[1] = 1;
         return death;
     }
@@ -753,13 +753,13 @@ public sealed partial class GameWorld
     {
         // The layout is the state first, then one part per visual, then the icon last.
         var parts = new Effect[visuals.Length + 2];
-        parts[0] = OnHitPart(8, state);
+        parts[0] = OnHitPart(EffectTypes.SetState, state);
         for (int i = 0; i < visuals.Length; i++)
         {
             parts[i + 1] = OnHitPart(EffectTypes.Visual, visuals[i]);
         }
-        parts[^1] = OnHitPart(67, icon);
-        return OnHitBundle(attacker, EffectDuration.Temporary, seconds, 8, parts);
+        parts[^1] = OnHitPart(EffectTypes.Icon, icon);
+        return OnHitBundle(attacker, EffectDuration.Temporary, seconds, Effect.SubtypeMagical, parts);
     }
 
     /// <summary>
@@ -787,7 +787,7 @@ public sealed partial class GameWorld
         Effect chain = parts[0];
         for (int i = 1; i < parts.Length; i++)
         {
-            chain = new Effect(40) { Child1 = chain, Child2 = parts[i] };
+            chain = new Effect(EffectTypes.Link) { Child1 = chain, Child2 = parts[i] };
         }
         chain.Creator = attacker.Id;
         chain.SpellId = attacker.Spell?.Spell ?? -1;
@@ -879,7 +879,7 @@ public sealed partial class GameWorld
                     {
                         Log($"[trace] {Time:0.00}s {creature} destroyed alive: fades after {sc.DelayUntilFade:0.##}s over 2s");
                     }
-                    CorpseFading?.Invoke(new CorpseFade(creature, Math.Max(0, sc.DelayUntilFade), 2f));
+                    CorpseFading?.Invoke(new CorpseFade(creature, Math.Max(0, sc.DelayUntilFade), CorpseFadeSeconds));
                 }
                 break;
             case PlaceableObject placeable:
@@ -953,7 +953,7 @@ public sealed partial class GameWorld
             {
                 Log($"[trace] {Time:0.00}s {bag} destroyed: its corpse {corpse} fades over 2s");
             }
-            CorpseFading?.Invoke(new CorpseFade(corpse, 0f, 2f));
+            CorpseFading?.Invoke(new CorpseFade(corpse, 0f, CorpseFadeSeconds));
         }
     }
 
@@ -976,14 +976,14 @@ public sealed partial class GameWorld
         if (scripted is { } s)
         {
             // NoFade removes the corpse at once, with no delay and no fade time.
-            CorpseFading?.Invoke(s.NoFade ? new CorpseFade(corpse, 0, 0) : new CorpseFade(corpse, Math.Max(0, s.DelayUntilFade), 2f));
+            CorpseFading?.Invoke(s.NoFade ? new CorpseFade(corpse, 0, 0) : new CorpseFade(corpse, Math.Max(0, s.DelayUntilFade), CorpseFadeSeconds));
             return;
         }
         var rows = Data.Get2DA("appearance")!;
         if (rows.GetFloat(corpse.AppearanceType, "fadedelayondeath") is { } fadeDelay)
         {
             // The table holds milliseconds, so 5000 means a five-second delay.
-            CorpseFading?.Invoke(new CorpseFade(corpse, Math.Max(0, fadeDelay) / 1000f, 2f));
+            CorpseFading?.Invoke(new CorpseFade(corpse, Math.Max(0, fadeDelay) / 1000f, CorpseFadeSeconds));
             return;
         }
         if (IsCorpseRow(rows.GetInt(corpse.AppearanceType, "body_bag") ?? 0))
@@ -1009,6 +1009,6 @@ public sealed partial class GameWorld
             Log($"[trace] {Time:0.00}s corpse {corpse} leaves the ring{(corpse.BodyBag != Invalid ? ", its bag shown" : "")}");
         }
         // The evicted corpse fades after one second, over two seconds.
-        CorpseFading?.Invoke(new CorpseFade(corpse, 1f, 2f));
+        CorpseFading?.Invoke(new CorpseFade(corpse, EvictedFadeDelay, CorpseFadeSeconds));
     }
 }

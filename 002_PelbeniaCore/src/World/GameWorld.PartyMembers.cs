@@ -360,12 +360,12 @@ public sealed partial class GameWorld {
         var holder = IsPartyMember(creature) && Player is { } player ? player : creature;
         // The sum is taken in long so adding to a large balance can't overflow int. For example,
         // 999999000 + 5000 clamps to 999999999, and a large negative amount stops at 0.
-        holder.Gold = (int)Math.Clamp((long)holder.Gold + amount, 0L, 999999999L);
+        holder.Gold = (int)Math.Clamp((long)holder.Gold + amount, 0L, MaxGold);
     }
 
     public void SetGold(CreatureObject creature, int amount) {
         var holder = IsPartyMember(creature) && Player is { } player ? player : creature;
-        holder.Gold = Math.Clamp(amount, 0, 999999999);
+        holder.Gold = Math.Clamp(amount, 0, MaxGold);
     }
 
     private static void ForgetSavedPartyCounters(CreatureObject member) {
@@ -385,11 +385,11 @@ public sealed partial class GameWorld {
     public int ChemicalsOf(CreatureObject creature) => CounterHolder(creature).Chemicals;
 
     public void SetItemComponents(CreatureObject creature, int value) {
-        CounterHolder(creature).Components = Math.Clamp(value, 0, 999999999);
+        CounterHolder(creature).Components = Math.Clamp(value, 0, MaxItemCounter);
     }
 
     public void SetItemChemicals(CreatureObject creature, int value) {
-        CounterHolder(creature).Chemicals = Math.Clamp(value, 0, 999999999);
+        CounterHolder(creature).Chemicals = Math.Clamp(value, 0, MaxItemCounter);
     }
 
     /// <summary>Adds components and returns the actual change, announcing a gain when asked.</summary>
@@ -397,7 +397,7 @@ public sealed partial class GameWorld {
         var before = ComponentsOf(creature);
         // The change reported is what actually landed after clamping. For example, 999999990 plus
         // 100 reports 9, and a negative amount reports a negative change, which gets no feedback.
-        SetItemComponents(creature, (int)Math.Min((long)before + amount, 999999999L));
+        SetItemComponents(creature, (int)Math.Min((long)before + amount, MaxItemCounter));
         var change = ComponentsOf(creature) - before;
         if (feedback) CounterFeedback(creature, AcquiredComponentsStrRef, change);
         return change;
@@ -406,7 +406,7 @@ public sealed partial class GameWorld {
     /// <summary>Adds chemicals and returns the actual change, announcing a gain when asked.</summary>
     public int AddItemChemicals(CreatureObject creature, int amount, bool feedback) {
         var before = ChemicalsOf(creature);
-        SetItemChemicals(creature, (int)Math.Min((long)before + amount, 999999999L));
+        SetItemChemicals(creature, (int)Math.Min((long)before + amount, MaxItemCounter));
         var change = ChemicalsOf(creature) - before;
         if (feedback) CounterFeedback(creature, AcquiredChemicalsStrRef, change);
         return change;
@@ -578,7 +578,7 @@ public sealed partial class GameWorld {
         creature.Position = walkmesh != null && walkmesh.HasRoomUnder(point)
             ? SafeLocation(point, creature.Size, creature, 20f, false)
             : Vector3.Zero;
-        creature.AreaId = Area?.Id ?? 0x7F000000u;
+        creature.AreaId = Area?.Id ?? Invalid;
         creature.Placed();
         creature.Facing = facing;
         if (Trace) Log($"[trace] {Time:0.000}s {creature}: live spawn moved to {creature.Position}");

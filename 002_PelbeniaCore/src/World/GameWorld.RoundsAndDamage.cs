@@ -431,7 +431,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
 
     public event Action<GameObject>? LeaderTargetChosen;
 
-    public void Damage(CreatureObject target, int amount, GameObject? source, bool fromEffect = false, bool hostile = true, bool logLine = true, int damageType = 8, int[]? hitDamage = null, int? scriptAmount = null, bool scriptReaction = false) {
+    public void Damage(CreatureObject target, int amount, GameObject? source, bool fromEffect = false, bool hostile = true, bool logLine = true, int damageType = DamageTypes.Universal, int[]? hitDamage = null, int? scriptAmount = null, bool scriptReaction = false) {
         // Negative damage is ignored. Zero damage goes on only when it comes from an effect, so
         // events still fire.
         if (target.IsDead || amount < 0 || amount == 0 && !fromEffect) {
@@ -478,7 +478,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
             // can neither heal nor go below the floor. The loss is then recomputed from the value
             // it kept.
             hitPoints = Math.Clamp(RunRuleHook("HitPointsAfterDamage", new RuleInputs()
-                .Object("target", target.Id).Object("source", source?.Id ?? 0x7F000000u)
+                .Object("target", target.Id).Object("source", source?.Id ?? Invalid)
                 .Int("damage", amount).Int("lost", absorbed).Int("hitPoints", hp).Int("minimum", floor), hitPoints),
                 floor, Math.Max(floor, hp));
             absorbed = Math.Max(0, hp - hitPoints);
@@ -507,7 +507,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
 
         // The player and the leader get no ScriptDamaged event.
         if (!target.IsPC && target != Leader) {
-            FireEvent(target, "ScriptDamaged", new EventContext { LastDamager = source?.Id ?? 0x7F000000u });
+            FireEvent(target, "ScriptDamaged", new EventContext { LastDamager = source?.Id ?? Invalid });
         }
 
         if (target.IsDead) {
@@ -518,7 +518,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
 
         if (EventHooked("Damaged")) {
             RaiseModEvent("Damaged", new RuleInputs()
-                .Object("target", target.Id).Object("source", source?.Id ?? 0x7F000000u)
+                .Object("target", target.Id).Object("source", source?.Id ?? Invalid)
                 .Int("damage", amount).Int("lost", absorbed).Int("hitPoints", target.CurrentHitPoints)
                 .Int("dead", target.IsDead ? 1 : 0));
         }
@@ -619,7 +619,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
         // Copied first, used up effects are removed from the live collection below.
         _temporaryHpScratch.Clear();
         foreach (var effect in target.Effects) {
-            if (effect.Type == 15) {
+            if (effect.Type == EffectTypes.TemporaryHitpoints) {
                 _temporaryHpScratch.Add(effect);
             }
         }
@@ -651,7 +651,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
         // The total is recounted from the effects left rather than decremented.
         int remaining = 0;
         foreach (var effect in target.Effects) {
-            if (effect.Type == 15) {
+            if (effect.Type == EffectTypes.TemporaryHitpoints) {
                 remaining += effect.Ints[0];
             }
         }
@@ -682,7 +682,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
         target.DeathApplied = true;
         int animation = CurrentAnimationId(target);
         // Read before PowerDownOnDeath and the round reset can change the animation state.
-        bool deadThree = animation is 10117 or 10139 or DeadThreeFromKnockedBack ||
+        bool deadThree = animation is DeadThreeFromWhirlwind or DeadThreeFromProne or DeadThreeFromKnockedBack ||
             LoopTransitions.IsSetStateLoop(target.LoopAnimationId) || target.InPushFall(this);
         PowerDownOnDeath(target);
         target.DiedAt = Time;
@@ -718,7 +718,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
     }
 
     private void KillAfterHold(CreatureObject target, GameObject? source, bool spectacular, bool noFade, bool deadThree) {
-        FireEvent(target, "ScriptDeath", new EventContext { LastKiller = source?.Id ?? 0x7F000000u });
+        FireEvent(target, "ScriptDeath", new EventContext { LastKiller = source?.Id ?? Invalid });
         if (deadThree) {
             target.DeathAnimationId = DeadThreeAnimation;
             target.PlayAnimation(CombatRules.Clip(this, target, DeadThreeAnimation), true, false, 1f, null, DeadThreeAnimation);
@@ -735,7 +735,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
         // Innate and equipped effects, listed script types and beams survive death. The list is
         // copied because removal changes the collection.
         foreach (var effect in target.Effects.Where(e => e.DurationType is not (EffectDuration.Innate or EffectDuration.Equipped) &&
-            !keep.Contains(e.ScriptType) && !IsBeam(e) && (e.Type != 30 || !Effect.IsBeamRow(e.Ints[0]))).ToList()) {
+            !keep.Contains(e.ScriptType) && !IsBeam(e) && (e.Type != EffectTypes.Visual || !Effect.IsBeamRow(e.Ints[0]))).ToList()) {
             RemoveEffectCore(target, effect);
         }
 
@@ -793,9 +793,9 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
         }
 
         // Once a second, a hostile that sees any party member holds the recovery off.
-        if ((_partyRecoveryCheckSeconds += dt) > 1f) {
-            float overshoot = _partyRecoveryCheckSeconds - 1f;
-            _partyRecoveryCheckSeconds = overshoot < MathF.Min(dt, 1f) ? overshoot : 0;
+        if ((_partyRecoveryCheckSeconds += dt) > PartyRecoveryCheckSeconds) {
+            float overshoot = _partyRecoveryCheckSeconds - PartyRecoveryCheckSeconds;
+            _partyRecoveryCheckSeconds = overshoot < MathF.Min(dt, PartyRecoveryCheckSeconds) ? overshoot : 0;
             // A creature counts as hostile at reputation 10 or less. Between checks the unseen
             // timer keeps counting.
             if (Objects.OfType<CreatureObject>().Any(c => !c.Destroyed && !c.IsDead && !members.Contains(c) &&
@@ -808,14 +808,14 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
         _partyUnseenSeconds += dt;
 
         // Recovery needs more than 5 s unseen.
-        if (_partyUnseenSeconds <= 5) {
+        if (_partyUnseenSeconds <= PartyRecoverySeconds) {
             return;
         }
 
         foreach (var member in down) {
             member.Position = SafeLocation(member.Position, member.Size, member, 5f);
             member.Placed();
-            ApplyEffect(member, new Effect(4), EffectDuration.Instant, 0f);
+            ApplyEffect(member, new Effect(EffectTypes.Resurrection), EffectDuration.Instant, 0f);
         }
 
         // Solo mode skips pulling the others in.
@@ -824,7 +824,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
         }
 
         // Members far from the leader are brought back to it.
-        foreach (var member in members.Where(m => m != leader && Vector3.DistanceSquared(m.Position, leader.Position) > 40 * 40)) {
+        foreach (var member in members.Where(m => m != leader && Vector3.DistanceSquared(m.Position, leader.Position) > PartyRecoveryRegroupDistance * PartyRecoveryRegroupDistance)) {
             member.Position = Following.RecoveryPoint(leader, member);
             member.Placed();
         }

@@ -66,19 +66,19 @@ public sealed partial class GameWorld
     {
         ItemPropertyImmunity => property.Subtype switch
         {
-            0 => [30],
-            1 => [29, 19],
-            2 => [1],
-            3 => [2],
-            4 => [3],
-            5 => [4],
-            6 => [28],
-            7 => [6],
-            8 => [31],
-            9 => [32],
+            0 => [ImmunityTypes.SneakAttack],
+            1 => [ImmunityTypes.NegativeLevel, ImmunityTypes.AbilityDecrease],
+            2 => [ImmunityTypes.MindSpells],
+            3 => [ImmunityTypes.Poison],
+            4 => [ImmunityTypes.Disease],
+            5 => [ImmunityTypes.Fear],
+            6 => [ImmunityTypes.Knockdown],
+            7 => [ImmunityTypes.Paralysis],
+            8 => [ImmunityTypes.CriticalHit],
+            9 => [ImmunityTypes.Death],
             _ => [],
         },
-        50 => [6, 9, 10, 24],
+        ItemPropertyFreedomOfMovement => [ImmunityTypes.Paralysis, ImmunityTypes.Slow, ImmunityTypes.Entangle, ImmunityTypes.MovementSpeedDecrease],
         _ => [],
     };
 
@@ -88,7 +88,7 @@ public sealed partial class GameWorld
     {
         // Non-creature targets keep the effect but get nothing from it.
         if (target is not CreatureObject creature) return true;
-        if (Refuses(creature, effect, 10, 144) || creature.Plot) return false;
+        if (Refuses(creature, effect, ImmunityTypes.Entangle, 144) || creature.Plot) return false;
         ClearAllActions(creature);
         var attack = DerivedEffect(effect, EffectTypes.AttackDecrease, 2, 0);
         attack.Ints[2] = NumRaces;
@@ -107,7 +107,7 @@ public sealed partial class GameWorld
         // poison runs on it at a time.
         if (creature.Plot || creature.IsDead || creature.CurrentHitPoints < 1 && IsPartyMember(creature) || creature.Poisoned)
             return RemovePoisonLink(creature, effect);
-        if (Refuses(creature, effect, 2, 62)) return RemovePoisonLink(creature, effect);
+        if (Refuses(creature, effect, ImmunityTypes.Poison, 62)) return RemovePoisonLink(creature, effect);
 
         // A restored poison only marks the creature again.
         if (ReferenceEquals(effect, _restoring))
@@ -138,7 +138,7 @@ public sealed partial class GameWorld
         {
             // Only a save result of 1 against these two spells shows a Force-resisted effect. Any
             // nonzero save drops the poison.
-            if (save == 1 && effect.SpellId is 7 or PlagueSpell)
+            if (save == 1 && effect.SpellId is AfflictionSpell or PlagueSpell)
             {
                 var resisted = new Effect(EffectTypes.ForceResisted) { Creator = effect.Creator, SpellId = effect.SpellId };
                 resisted.Objects[0] = effect.Creator;
@@ -575,7 +575,7 @@ public sealed partial class GameWorld
     public Effect InvisibilityEffect(int kind, uint creator)
     {
         // Any kind other than 1, 2 or 4 gets the type-0 effect, not an invisibility.
-        if (kind is not (1 or 2 or 4)) return new Effect(0);
+        if (kind is not (1 or 2 or 4)) return new Effect(EffectTypes.Invalid);
         var effect = new Effect(EffectTypes.Invisibility) { Creator = creator };
         effect.Ints[0] = kind;
         effect.Ints[1] = NumRaces;
@@ -597,9 +597,9 @@ public sealed partial class GameWorld
         if (target is not CreatureObject creature) return true;
         creature.VisionFlags |= effect.Type switch
         {
-            EffectTypes.SeeInvisible => 1,
-            EffectTypes.Ultravision => 2,
-            _ => 4,
+            EffectTypes.SeeInvisible => VisionSeeInvisible,
+            EffectTypes.Ultravision => VisionUltravision,
+            _ => VisionTrueSeeing,
         };
         if (effect.Type != EffectTypes.SeeInvisible)
             for (int i = 0; i < creature.Effects.Count; i++)
@@ -671,17 +671,17 @@ public sealed partial class GameWorld
                 if (!HasEffect(creature, EffectTypes.Invisibility) && !HasEffect(creature, EffectTypes.Sanctuary)) _invisibleCreatures.Remove(creature.Id);
                 break;
             case EffectTypes.SeeInvisible:
-                if (!HasEffect(creature, EffectTypes.SeeInvisible)) creature.VisionFlags &= ~1;
+                if (!HasEffect(creature, EffectTypes.SeeInvisible)) creature.VisionFlags &= ~VisionSeeInvisible;
                 break;
             case EffectTypes.Ultravision:
-                if (!HasEffect(creature, EffectTypes.Ultravision)) creature.VisionFlags &= ~2;
+                if (!HasEffect(creature, EffectTypes.Ultravision)) creature.VisionFlags &= ~VisionUltravision;
                 ReapplyBlindness(creature);
                 break;
             case EffectTypes.TrueSeeing:
                 // The bit is recomputed from the effects left, so it can be set here as well as
                 // cleared.
-                if (HasEffect(creature, EffectTypes.TrueSeeing)) creature.VisionFlags |= 4;
-                else creature.VisionFlags &= ~4;
+                if (HasEffect(creature, EffectTypes.TrueSeeing)) creature.VisionFlags |= VisionTrueSeeing;
+                else creature.VisionFlags &= ~VisionTrueSeeing;
                 ReapplyBlindness(creature);
                 break;
             case EffectTypes.Blindness:

@@ -399,7 +399,7 @@ public sealed partial class GameWorld
             // Stealth can't start in combat; only the leader is told why.
             if (ReferenceEquals(creature, Leader))
             {
-                Feedback(Data.Tlk.GetString(1452), false);
+                Feedback(Data.Tlk.GetString(StealthInCombatStrRef), false);
             }
             return;
         }
@@ -429,7 +429,7 @@ public sealed partial class GameWorld
             // Only the leader is told the skill is missing.
             if (ReferenceEquals(user, Leader))
             {
-                Feedback(Data.Tlk.GetString(1435));
+                Feedback(Data.Tlk.GetString(CannotUseSkillStrRef));
             }
             return false;
         }
@@ -541,7 +541,7 @@ public sealed partial class GameWorld
         int overlay = StealthLookRow;
         if (on)
         {
-            PlaySoundSet(creature, 21, SoundSetSource.Client);
+            PlaySoundSet(creature, StealthSoundSetIndex, SoundSetSource.Client);
             // Each look gets a fresh handle, stored with its row so it can be ended later.
             long handle = _nextEffectId++;
             creature.Presentation.StealthLooks.Add((handle, overlay));
@@ -822,7 +822,7 @@ public sealed partial class GameWorld
         if (DialogAmbientTrack.Length > 0)
         {
             DialogAmbientTrack = "";
-            DialogAmbientTrackFading?.Invoke(0.5f);
+            DialogAmbientTrackFading?.Invoke(DialogAmbientTrackFadeSeconds);
         }
         CreditsInProgress = false;
         CreditsEnded?.Invoke();

@@ -72,7 +72,7 @@ public sealed partial class GameWorld
     {
         if (obj.Destroyed || !obj.TrapFlag) return;
         // Immunity is checked before force, so force never overrides it.
-        if (caller is CreatureObject creature && IsImmune(creature, 5, null))
+        if (caller is CreatureObject creature && IsImmune(creature, ImmunityTypes.Trap, null))
             return;
 
         // Without force, a caller with reputation 90 or more or a shared faction is spared.
@@ -152,7 +152,7 @@ public sealed partial class GameWorld
         {
             if (item.Destroyed || item.Plot || baseItems.GetInt(item.BaseItem, "itemtype") != 28) continue;
             // Only the first property with id 46 is considered.
-            int property = item.Properties.FindIndex(p => p.Property == 46);
+            int property = item.Properties.FindIndex(p => p.Property == ItemPropertyRows.Trap);
             if (property >= 0 && IsBlastRow(item.Properties[property].Subtype))
                 into.Add((item, property));
         }
@@ -198,7 +198,7 @@ public sealed partial class GameWorld
             uint setterId = setter.Id;
             // Strength is fixed by the row at setting time.
             int strength = MineStrength(trapType);
-            After(3f, () => BlastLock(obj, setterId, strength));
+            After(BlastDelay, () => BlastLock(obj, setterId, strength));
         }
     }
 
@@ -228,7 +228,7 @@ public sealed partial class GameWorld
             if (obj is DoorObject blasted)
             {
                 // The hole takes a second to blow before it opens.
-                After(1f, () =>
+                After(BlastOpenDelay, () =>
                 {
                     // The door may have been destroyed during the second's wait.
                     if (blasted.Destroyed) return;
@@ -245,7 +245,7 @@ public sealed partial class GameWorld
         {
             // The tokens must be filled before SubstituteTokens reads them. Token 3 holds the
             // fixed 20 from the roll.
-            Campaign.CustomTokens[1] = Data.Tlk.GetString(unlocked ? 128534u : 128533u);
+            Campaign.CustomTokens[1] = Data.Tlk.GetString(unlocked ? BlastSucceededStrRef : BlastFailedStrRef);
             Campaign.CustomTokens[2] = roll.ToString();
             Campaign.CustomTokens[3] = "20";
             Campaign.CustomTokens[4] = rank.ToString();
@@ -277,7 +277,7 @@ public sealed partial class GameWorld
         }
 
         // The same value serves as CreatorId's default and as the Possessor of an unheld item.
-        obj.BlastMine = 0x7F000000u;
+        obj.BlastMine = Invalid;
     }
 
     /// <summary>Next object with the given type bit inside a persistent encounter or trigger; only zone 0 is scanned.
@@ -379,7 +379,7 @@ public sealed partial class GameWorld
         foreach (GameObject candidate in _objects.Values)
             if (candidate.AreaId == area && !candidate.Destroyed
                 && candidate.Kind is not (ObjectKind.Module or ObjectKind.Area)
-                && (candidate is not ItemObject { Possessor: not 0x7F000000 }))
+                && (candidate is not ItemObject { Possessor: not Invalid }))
                 list.Add(candidate);
         // Sorting by X is what the minX skip and the maxX early exit rely on.
         list.Sort(ByX);
@@ -514,7 +514,7 @@ public sealed partial class GameWorld
         trap.KeyName = source.GetString("KeyName", "");
         trap.AutoRemoveKey = source.GetBool("AutoRemoveKey", false);
         trap.Faction = source.GetInt("Faction", 0);
-        trap.CreatorId = (uint)source.GetInteger("CreatorId", 0x7F000000L);
+        trap.CreatorId = (uint)source.GetInteger("CreatorId", Invalid);
         trap.SetByPlayerParty = source.GetBool("SetByPlayerParty", false);
         if (IsTsl) trap.OwnerDemolitions = source.GetInt("OwnerDemolitions", 0);
         TwoDATable? traps = Data.TryGet2DA("traps");
@@ -542,7 +542,7 @@ public sealed partial class GameWorld
     /// </summary>
     public bool TrapAffects(TriggerObject trap, CreatureObject creature, bool force = false)
     {
-        if (IsImmune(creature, 5, null)) return false;
+        if (IsImmune(creature, ImmunityTypes.Trap, null)) return false;
         // The mine-immunity feat alone spares a creature. The point guard feat only spares party
         // members, and only when the leader has it.
         if (IsTsl && (creature.HasFeat(MineImmunityFeat) || IsPartyMember(creature) && Leader is { } point && point.HasFeat(PointGuardFeat)))

@@ -109,7 +109,7 @@ public sealed partial class GameWorld
         // A linked effect (type 40) stands for the effects it links.
         static IEnumerable<Effect> Parts(Effect linked)
         {
-            if (linked.Type != 40)
+            if (linked.Type != EffectTypes.Link)
                 return [linked];
 
             // Recursion flattens nested links, and OfType drops missing children. For example,
@@ -233,7 +233,7 @@ public sealed partial class GameWorld
         {
             if (effect.Type == EffectTypes.MovementSpeedIncrease)
                 factor += effect.Ints[0] / 100f;
-            else if (effect.Type == 29)
+            else if (effect.Type == EffectTypes.MovementSpeedDecrease)
                 factor -= effect.Ints[0] / 100f;
         }
 
@@ -248,10 +248,10 @@ public sealed partial class GameWorld
             if (!creature.Plot
                 && !creature.MinOneHP
                 && !creature.DeathApplied
-                && effect.Subtype == 8
+                && effect.Subtype == Effect.SubtypeMagical
                 && Get(effect.Creator) is not null
                 && effect.SpellId != -1
-                && Refuses(creature, effect, 32, 127))
+                && Refuses(creature, effect, ImmunityTypes.Death, 127))
             {
                 return;
             }
@@ -314,7 +314,7 @@ public sealed partial class GameWorld
             // The cap can lower the value when current was already above max. For example, 14 with
             // max 12 gives a gain of 0 rather than -2.
             int gained = Math.Max(0, focused.CurrentForcePoints - before);
-            SendFeedback(focused, HealLine(ForcePointsRegainedStrRef, focused, gained), ImmunityTypes.IsCombatFeedback(228));
+            SendFeedback(focused, HealLine(ForcePointsRegainedStrRef, focused, gained), ImmunityTypes.IsCombatFeedback(ImmunityTypes.ForcePointsRegainedFeedback));
         }
         else if (target is CreatureObject creature && !creature.IsDead)
         {
@@ -368,7 +368,7 @@ public sealed partial class GameWorld
         for (int i = 0; i < creature.Effects.Count; i++)
         {
             Effect other = creature.Effects[i];
-            if (other.Type == 57 && other.DurationType == EffectDuration.Temporary)
+            if (other.Type == EffectTypes.ResurrectionRemoved && other.DurationType == EffectDuration.Temporary)
             {
                 RemoveEffect(creature, other.Id);
                 // Setting i to -1 lets the loop's increment restart the scan at 0, because
@@ -433,7 +433,7 @@ public sealed partial class GameWorld
         RemoveCurrentStates(creature);
 
         int state = setState.Ints[0];
-        Effect current = new Effect(9)
+        Effect current = new Effect(EffectTypes.CurrentState)
         {
             DurationType = EffectDuration.Innate,
             Creator = setState.Creator,
@@ -568,7 +568,7 @@ public sealed partial class GameWorld
     {
         for (int i = 0; i < creature.Effects.Count; i++)
         {
-            if (creature.Effects[i].Type == 9)
+            if (creature.Effects[i].Type == EffectTypes.CurrentState)
             {
                 RemoveEffect(creature, creature.Effects[i].Id);
                 // Restarts the scan from 0 after each removal, since the list has changed under
@@ -590,7 +590,7 @@ public sealed partial class GameWorld
         foreach (Effect setState in creature.Effects)
         {
             // Strict greater-than means that among equal states, the first in the list wins.
-            if (setState.Type == 8
+            if (setState.Type == EffectTypes.SetState
                 && (remainingState is null || setState.Ints[0] > remainingState.Ints[0]))
             {
                 remainingState = setState;
@@ -613,7 +613,7 @@ public sealed partial class GameWorld
         for (int i = 0; i < creature.Effects.Count; i++)
         {
             Effect effect = creature.Effects[i];
-            if (effect.Type == 8 && effect.Ints[0] is 18 or 19)
+            if (effect.Type == EffectTypes.SetState && effect.Ints[0] is 18 or 19)
             {
                 if (Trace)
                     Log($"[trace] {creature}: set-state {effect.Ints[0]} ends");
@@ -669,27 +669,27 @@ public sealed partial class GameWorld
 
         CreatureObject? caster = Get<CreatureObject>(effect.Creator);
         CreatureFeats feats = creature.AllFeats;
-        bool tslTutorial = IsTsl && feats.Contains(200);
+        bool tslTutorial = IsTsl && feats.Contains(MandalorianCourageFeat);
 
         var (refused, immunityStrRef) = effect.Ints[0] switch
         {
-            6 => (IsImmune(creature, 13, caster), 135),
+            6 => (IsImmune(creature, ImmunityTypes.Sleep, caster), 135),
             5 => (
                 !ignoreImmunity
-                    && (IsImmune(creature, 6, caster) || feats.Contains(100)),
+                    && (IsImmune(creature, ImmunityTypes.Paralysis, caster) || feats.Contains(100)),
                 130),
             4 => (
                 !ignoreImmunity
-                    && (IsImmune(creature, 12, caster) || feats.Contains(99)
+                    && (IsImmune(creature, ImmunityTypes.Stun, caster) || feats.Contains(99)
                         || feats.Contains(100)),
                 138),
-            1 => (IsImmune(creature, 16, caster), 137),
-            2 => (IsImmune(creature, 4, caster) | tslTutorial, 128),
+            1 => (IsImmune(creature, ImmunityTypes.Confused, caster), 137),
+            2 => (IsImmune(creature, ImmunityTypes.Fear, caster) | tslTutorial, 128),
             8 => (
                 !ignoreImmunity
                     && (feats.Contains(98) | tslTutorial),
                 227),
-            18 when TslRules.Powers(Data) => (IsImmune(creature, 1, caster), 132),
+            18 when TslRules.Powers(Data) => (IsImmune(creature, ImmunityTypes.MindSpells, caster), 132),
             _ => (false, 0),
         };
 
@@ -734,7 +734,7 @@ public sealed partial class GameWorld
         }
 
         // The pushed creature is held in set state 9 for as long as the push lasts.
-        Effect setState = new Effect(8)
+        Effect setState = new Effect(EffectTypes.SetState)
         {
             DurationType = EffectDuration.Temporary,
             Duration = effect.DurationType == EffectDuration.Temporary ? effect.Duration : 0,
@@ -767,7 +767,7 @@ public sealed partial class GameWorld
     private Vector3 ForcePushDestination(CreatureObject creature, Vector2 away, bool ignoreLine)
     {
         Vector3 position = creature.Position;
-        Vector2 target = new Vector2(position.X, position.Y) + away * 5f;
+        Vector2 target = new Vector2(position.X, position.Y) + away * ForcePushDistance;
         // Without a walkmesh, or when the line is ignored, the push goes the full five metres at
         // the creature's current height.
         if (ignoreLine || Walkmesh == null)

@@ -45,7 +45,7 @@ public sealed partial class GameWorld
             // body_bag row.
             corpse = IsCorpseRow((sourceRow != 0) ? sourceRow : creatureRow);
             // Only equipment slots 0 to 13 are searched for droppable items.
-            for (int slot = 0; slot < 14; slot++)
+            for (int slot = 0; slot < BodyBagSlots; slot++)
             {
                 if (!foe.Equipment.TryGetValue(slot, out var worn) || worn == null || !worn.Dropable || worn.Destroyed)
                 {
@@ -60,7 +60,7 @@ public sealed partial class GameWorld
                 return null;
             }
             // Appearance falls back from the source row to the appearance row, then to 3.
-            appearance = bodyBag.GetInt(sourceRow, "appearance") ?? bodyBag.GetInt(creatureRow, "appearance") ?? 3;
+            appearance = bodyBag.GetInt(sourceRow, "appearance") ?? bodyBag.GetInt(creatureRow, "appearance") ?? BackpackAppearance;
         }
         else
         {
@@ -70,7 +70,7 @@ public sealed partial class GameWorld
             }
             sourceRow = container.Template.BodyBag;
             items.AddRange(Enumerable.Where(container.Inventory, (ItemObject i) => !i.Destroyed));
-            appearance = bodyBag.GetInt(sourceRow, "appearance") ?? 3;
+            appearance = bodyBag.GetInt(sourceRow, "appearance") ?? BackpackAppearance;
         }
         TwoDATable placeables = Data.Get2DA("placeables");
         int? nameStrref = bodyBag.GetInt(sourceRow, "name") ?? placeables.GetInt(appearance, "strref");
@@ -83,7 +83,7 @@ public sealed partial class GameWorld
         {
             Name = template.Name,
             Template = template,
-            Description = Data.Tlk.GetString(38612u),
+            Description = Data.Tlk.GetString(BodyBagDescriptionStrRef),
             IsBodyBag = true,
             IsCorpse = corpse,
             Corpse = creatureSource?.Id ?? Invalid
@@ -106,9 +106,9 @@ public sealed partial class GameWorld
         bag.OpenLockDiff = 1;
         bag.OpenLockDiffMod = 0;
         bag.Faction = 1;
-        bag.HitPoints = (bag.CurrentHitPoints = 15);
-        bag.Fortitude = 16;
-        bag.Hardness = ((appearance == RancorBagAppearance) ? 1 : 5);
+        bag.HitPoints = (bag.CurrentHitPoints = BodyBagHitPoints);
+        bag.Fortitude = BodyBagFortitude;
+        bag.Hardness = ((appearance == RancorBagAppearance) ? RancorBagHardness : BodyBagHardness);
         ApplyHardness(bag);
         bag.Model = placeables.GetString(appearance, "modelname") ?? "";
         bag.Position = source.Position;
@@ -410,11 +410,11 @@ public sealed partial class GameWorld
         damage.Ints[1] = 128;
         damage.Ints[6] = 1;
         onHit.Add(damage);
-        Effect sleep = new Effect(29)
+        Effect sleep = new Effect(EffectTypes.MovementSpeedDecrease)
         {
             Creator = attacker.Id,
             DurationType = EffectDuration.Temporary,
-            Duration = 6f
+            Duration = StrikeSlowSeconds
         };
         sleep.Ints[0] = 50;
         if (IsImmuneToEffect(foe, sleep))
@@ -506,7 +506,7 @@ public sealed partial class GameWorld
         };
         mask.Ints[0] = 8001;
         onHit.Add(mask);
-        onHit.Add(new Effect(116)
+        onHit.Add(new Effect(EffectTypes.ShieldBreaker)
         {
             Creator = attacker.Id,
             DurationType = EffectDuration.Instant
@@ -519,11 +519,11 @@ public sealed partial class GameWorld
     /// </summary>
     private bool TryKnockdown(CreatureObject attacker, CreatureObject defender, int dc, int chance, List<Effect> onHit)
     {
-        Effect knockdown = new Effect(60)
+        Effect knockdown = new Effect(EffectTypes.ForcePush)
         {
             Creator = attacker.Id,
             DurationType = EffectDuration.Temporary,
-            Duration = 0.1f
+            Duration = OnHitKnockdownSeconds
         };
         MarkApplication();
         if (IsImmuneToEffect(defender, knockdown))
@@ -539,7 +539,7 @@ public sealed partial class GameWorld
             return false;
         }
         onHit.Add(knockdown);
-        LandState(14);
+        LandState(StateKnockedDown);
         return true;
     }
 
@@ -557,10 +557,10 @@ public sealed partial class GameWorld
         List<Effect> effects = foe.Effects;
         // The walk starts at the first type-2 effect and stops at the first effect whose Type
         // exceeds 2. Type-2 effects that come later in the list are never reached.
-        for (int i = effects.FindIndex((Effect e) => e.Type == 2); i >= 0 && i < effects.Count && effects[i].Type <= 2; i++)
+        for (int i = effects.FindIndex((Effect e) => e.Type == EffectTypes.DamageResistance); i >= 0 && i < effects.Count && effects[i].Type <= EffectTypes.DamageResistance; i++)
         {
             Effect shield = effects[i];
-            if (shield.Type == 2 && shield.Ints[4] == 1)
+            if (shield.Type == EffectTypes.DamageResistance && shield.Ints[4] == 1)
             {
                 if (Trace)
                 {
