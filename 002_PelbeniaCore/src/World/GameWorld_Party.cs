@@ -495,7 +495,7 @@ public sealed partial class GameWorld
     // ---------- the shared repository ----------
 
     /// <summary>Gets or creates the party's repository, owned by the leader.</summary>
-    public ItemRepository PartyRepository => _partyRepository ??= new ItemRepository(true) { Owner = Leader?.Id ?? 0x7F000000 };
+    public ItemRepository PartyRepository => _partyRepository ??= new ItemRepository(true) { Owner = Leader?.Id ?? Invalid };
 
     /// <summary>
     /// Party members keep their items in the shared repository, and so do the available NPCs while
@@ -547,7 +547,7 @@ public sealed partial class GameWorld
             {
                 continue;
             }
-            item.Possessor = 0x7F000000;
+            item.Possessor = Invalid;
             ItemRules.AddToParty(this, item, null, true, false, true, false, null);
         }
     }
@@ -598,11 +598,11 @@ public sealed partial class GameWorld
             {
                 continue;
             }
-            item.Possessor = 0x7F000000;
+            item.Possessor = Invalid;
             // The player becomes the possessor only when the item was actually added.
             if (ItemRules.AddToParty(this, item, null, false, false, true, false, null))
             {
-                item.Possessor = Player?.Id ?? 0x7F000000;
+                item.Possessor = Player?.Id ?? Invalid;
             }
         }
     }
@@ -654,7 +654,7 @@ public sealed partial class GameWorld
             }
         }
         PartyRepository.NewCount = PartyRepository.CountFlagged();
-        PartyRepository.Owner = (Leader ?? Player)?.Id ?? 0x7F000000;
+        PartyRepository.Owner = (Leader ?? Player)?.Id ?? Invalid;
         // Items are moved to the leader only when the leader is not the player.
         if (Leader is { } leader && leader != Player) // ownership of the items follows the leader
         {
