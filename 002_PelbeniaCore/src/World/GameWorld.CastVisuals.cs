@@ -679,7 +679,7 @@ public sealed partial class GameWorld
         {
             landing = victim.Position;
             var fail = effect.Copy();
-            fail.Type = EffectTypes.SetState;                      // create object
+            fail.Type = EffectTypes.SetState;                      // the Force Jump hold state on the victim
             Array.Clear(fail.Ints);
             fail.Ints[0] = 13;
             Array.Fill(fail.Objects, InvalidObjectId);

@@ -12,7 +12,7 @@ public sealed partial class GameWorld
     public bool AddEquipItemAction(CreatureObject creature, ItemObject item, int slot,
         bool toFront = false, bool noRound = false, bool instant = false, bool noCombatEntry = false)
     {
-        // For the head, body and weapon slots, an item already worn in any slot is refused; other
+        // For the head, body, right and left weapon slots, an item already worn in any slot is refused; other
         // slots go on.
         if (slot is InventorySlots.Head or InventorySlots.Body or InventorySlots.RightWeapon or InventorySlots.LeftWeapon
             && creature.Equipment.ContainsValue(item))

@@ -159,7 +159,7 @@ public sealed partial class GameWorld
             {
                 continue;
             }
-            SendFeedback(creature, Data.Tlk.GetString((uint)(ACStackingFirstStrRef + acType)));
+            SendFeedback(creature, Data.Tlk.GetString(ACStackingFirstStrRef + (uint)acType));
             return;
         }
     }
