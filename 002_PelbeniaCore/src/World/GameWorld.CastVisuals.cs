@@ -602,9 +602,9 @@ public sealed partial class GameWorld
         }
         // The landing spot is reserved only after every check has passed.
         JumpLandings.Reserve(attacker, victim, spot);
-        var stun = new Effect(EffectTypes.ForceJump) { Exposed = true, Subtype = 0 };
-        stun.Objects[0] = victim.Id;
-        ApplyEffect(attacker, stun, EffectDuration.Instant, 0f, false);
+        var jump = new Effect(EffectTypes.ForceJump) { Exposed = true, Subtype = 0 };
+        jump.Objects[0] = victim.Id;
+        ApplyEffect(attacker, jump, EffectDuration.Instant, 0f, false);
         var modifier = SpecialAttacks.Best(attacker, SpecialAttacks.ForceJump);
         // The best special attack from the Force Jump set wins; without one the base feat is used.
         int feat = modifier ?? ForceJumpFeat;

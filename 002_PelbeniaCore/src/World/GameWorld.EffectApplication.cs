@@ -119,13 +119,13 @@ public sealed partial class GameWorld
         {
             return;
         }
-        bool hasRowFour = false;
+        bool hasForceSight = false;
         bool hasFury = false;
         foreach (Effect effect in leader.Effects)
         {
             if (effect.Type == EffectTypes.ForceSight)
             {
-                hasRowFour = true;
+                hasForceSight = true;
             }
             else if (effect.Type == EffectTypes.Fury)
             {
@@ -134,12 +134,12 @@ public sealed partial class GameWorld
         }
         SpeedBlurPasses blur = SpeedBlurThisFrame(true, out float _, out bool _);
         // Speed-blur passes win over fury, but not over a type-114 effect.
-        if ((blur.Feedback || blur.MotionBlur) && !hasRowFour)
+        if ((blur.Feedback || blur.MotionBlur) && !hasForceSight)
         {
             DisableVideoEffect();
             return;
         }
-        if (hasRowFour)
+        if (hasForceSight)
         {
             SwitchLeaderVideoEffect(ForceSightVideoEffect);
             return;

@@ -872,8 +872,8 @@ public sealed partial class GameWorld
     }
 
     /// <summary>
-    /// A party member equipped an item: the campaign forfeit conditions on the right hand weapon slots
-    /// (any weapon, anything but the Dxun sword, a ranged weapon, a lightsaber) and on the left one.
+    /// A party member equipped an item: the campaign forfeit conditions on the two weapon slots
+    /// (any weapon, anything but the Dxun sword, a ranged weapon, a lightsaber) and on the body slot.
     /// </summary>
     internal void ForfeitOnEquip(CreatureObject creature, ItemObject item, int slot)
     {
@@ -881,8 +881,8 @@ public sealed partial class GameWorld
             return;
         int conditions = Campaign.ForfeitConditions;
         int violation = 0;
-        bool rightHand = slot is InventorySlots.RightWeapon or InventorySlots.LeftWeapon;
-        if (rightHand)
+        bool weaponSlot = slot is InventorySlots.RightWeapon or InventorySlots.LeftWeapon;
+        if (weaponSlot)
         {
             // The flags are checked in this order and the first match is the one reported.
             if ((conditions & ForfeitNoWeapons) != 0)

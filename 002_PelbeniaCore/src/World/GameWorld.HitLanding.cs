@@ -286,8 +286,8 @@ public sealed partial class GameWorld
     }
 
     /// <summary>
-    /// The special-attack switch: the knockdown chain, the extra attacks and the
-    /// critical-strike knockdown.
+    /// The special-attack switch: the knockdown chain, the attacker's AC penalty and the
+    /// critical-strike stun.
     /// </summary>
     private bool SpecialAttackSwitch(CreatureObject attacker, GameObject target, int feat, bool ranged, AttackOutcome outcome, List<Effect> onHit)
     {
@@ -308,38 +308,38 @@ public sealed partial class GameWorld
         {
             return false;
         }
-        // Critical and sniper strikes give 5 extra attacks. A TSL flurry gives 2, 1 or 0 by tier.
-        // Every other case gives 4, 2 or 1 by tier.
-        int extraAttacks = criticalStrike ? 5 : flurry && tsl ? (SpecialAttacks.Tier(feat) == 0 ? 2 : SpecialAttacks.Tier(feat) == 1 ? 1 : 0) : (SpecialAttacks.Tier(feat) == 0 ? 4 : SpecialAttacks.Tier(feat) == 1 ? 2 : 1);
-        if (extraAttacks > 0)
+        // Critical and sniper strikes cost 5 AC. A TSL flurry costs 2, 1 or 0 by tier.
+        // Every other case costs 4, 2 or 1 by tier.
+        int penalty = criticalStrike ? 5 : flurry && tsl ? (SpecialAttacks.Tier(feat) == 0 ? 2 : SpecialAttacks.Tier(feat) == 1 ? 1 : 0) : (SpecialAttacks.Tier(feat) == 0 ? 4 : SpecialAttacks.Tier(feat) == 1 ? 2 : 1);
+        if (penalty > 0)
         {
-            var newRound = new Effect(EffectTypes.ACDecrease) { Creator = attacker.Id };
-            newRound.Ints[0] = 0;
-            newRound.Ints[1] = extraAttacks;
-            newRound.Ints[2] = NumRaces;
-            newRound.Ints[5] = 16391;
-            ApplyEffect(attacker, newRound, EffectDuration.Temporary, SpecialAttackPenaltySeconds, false);
+            var acDecrease = new Effect(EffectTypes.ACDecrease) { Creator = attacker.Id };
+            acDecrease.Ints[0] = 0;
+            acDecrease.Ints[1] = penalty;
+            acDecrease.Ints[2] = NumRaces;
+            acDecrease.Ints[5] = 16391;
+            ApplyEffect(attacker, acDecrease, EffectDuration.Temporary, SpecialAttackPenaltySeconds, false);
         }
         if (!criticalStrike || !CombatRules.Hits(outcome.Result) || target is not CreatureObject victim)
         {
             return false;
         }
-        var knockdown = new Effect(EffectTypes.SetState) { Creator = attacker.Id, DurationType = EffectDuration.Temporary, Duration = SpecialAttackStunSeconds };
-        knockdown.Ints[0] = 4;
+        var stun = new Effect(EffectTypes.SetState) { Creator = attacker.Id, DurationType = EffectDuration.Temporary, Duration = SpecialAttackStunSeconds };
+        stun.Ints[0] = 4;
         // The application is marked before the immunity check, so an immune target still counts as
         // sent.
         MarkApplication();
-        if (IsImmuneToEffect(victim, knockdown))
+        if (IsImmuneToEffect(victim, stun))
         {
             return false;
         }
         int defense = LevelRules.Level(Data, attacker) + CharacterRules.Modifier(attacker, ranged ? Ability.Intelligence : Ability.Strength);
-        // Any nonzero save result counts as resisted, and no knockdown lands.
+        // Any nonzero save result counts as resisted, and no stun lands.
         if (RecordSave(SavingThrows.Roll(this, victim, 1, defense, 0, attacker, -1, ModRuleTerms.SaveSource.Attack)) != 0)
         {
             return false;
         }
-        onHit.Add(knockdown);
+        onHit.Add(stun);
         LandState(StateStunned);
         return true;
     }

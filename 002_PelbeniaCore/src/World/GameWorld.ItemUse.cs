@@ -279,19 +279,19 @@ public sealed partial class GameWorld
     }
 
     /// <summary>Which hand hooks a creature's body model draws, cached per appearance and
-    /// right-hand base item; null when there is no appearance table or no model.</summary>
+    /// armor base item; null when there is no appearance table or no model.</summary>
     private BodyHooks? HooksOf(CreatureObject owner)
     {
         // A nullable cache, where null means the table has not been looked up yet.
         _appearanceTable ??= Data.Resources.Contains(new ResourceId("appearance", ResourceType.TwoDA));
         if (_appearanceTable == false) return null;
-        (int, int)? rightHand = owner.Equipment.TryGetValue(InventorySlots.Body, out var held) ? (held.BaseItem, held.TextureVariation) : null;
-        (int, int) key = (owner.AppearanceType, rightHand?.Item1 ?? -1);
+        (int, int)? armor = owner.Equipment.TryGetValue(InventorySlots.Body, out var worn) ? (worn.BaseItem, worn.TextureVariation) : null;
+        (int, int) key = (owner.AppearanceType, armor?.Item1 ?? -1);
         _bodyHooks ??= new Dictionary<(int, int), BodyHooks?>();
         // Null results are cached too, so a missing model is not retried.
         if (_bodyHooks.TryGetValue(key, out var cached)) return cached;
         BodyHooks? hooks = null;
-        var appearance = ObjectAppearance.ForCreature(Data, owner.AppearanceType, owner.TextureVariation, rightHand, owner.DuplicatingHead, owner.UseBackupHead);
+        var appearance = ObjectAppearance.ForCreature(Data, owner.AppearanceType, owner.TextureVariation, armor, owner.DuplicatingHead, owner.UseBackupHead);
         if (appearance?.Model is { Length: > 0 } modelName && CachedModel(modelName) is { } model)
         {
             var supermodelHooks = false;

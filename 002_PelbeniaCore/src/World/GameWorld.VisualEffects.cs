@@ -452,7 +452,7 @@ public sealed partial class GameWorld
         Effect Hold() => DerivedEffect(setState, EffectTypes.AiRestriction);
 
 
-        // Stun-like states and case 15 depend on TslRules.Powers, while tslTutorial in
+        // Stun-like states and case 15 depend on TslRules.Powers, while mandalorianCourage in
         // StateRefused uses IsTsl.
         bool stunLike = state == 4 || (TslRules.Powers(Data) && state is 18 or 19);
         // Stun-like states return here and skip the per-state switch below.
@@ -669,7 +669,7 @@ public sealed partial class GameWorld
 
         CreatureObject? caster = Get<CreatureObject>(effect.Creator);
         CreatureFeats feats = creature.AllFeats;
-        bool tslTutorial = IsTsl && feats.Contains(MandalorianCourageFeat);
+        bool mandalorianCourage = IsTsl && feats.Contains(MandalorianCourageFeat);
 
         var (refused, immunityStrRef) = effect.Ints[0] switch
         {
@@ -684,10 +684,10 @@ public sealed partial class GameWorld
                         || feats.Contains(100)),
                 138),
             1 => (IsImmune(creature, ImmunityTypes.Confused, caster), 137),
-            2 => (IsImmune(creature, ImmunityTypes.Fear, caster) | tslTutorial, 128),
+            2 => (IsImmune(creature, ImmunityTypes.Fear, caster) | mandalorianCourage, 128),
             8 => (
                 !ignoreImmunity
-                    && (feats.Contains(98) | tslTutorial),
+                    && (feats.Contains(98) | mandalorianCourage),
                 227),
             18 when TslRules.Powers(Data) => (IsImmune(creature, ImmunityTypes.MindSpells, caster), 132),
             _ => (false, 0),

@@ -395,7 +395,7 @@ public sealed partial class GameWorld
     private void StrikeFeatEffects(CreatureObject attacker, GameObject target, AttackOutcome outcome, List<Effect> onHit)
     {
         // The highest strike feat decides the dice, and lower feats are then ignored. The damage
-        // effect is added on every unarmed hit against a creature, whatever the sleep outcome.
+        // effect is added on every unarmed hit against a creature, whatever the slow outcome.
         int strikeDice = (attacker.HasFeat(GravitonicStrikeFeat) ? 3 : (attacker.HasFeat(ElectricalStrikeFeat) ? 2 : (attacker.HasFeat(RepulsorStrikeFeat) ? 1 : 0)));
         if (strikeDice == 0 || !UnarmedAttack(attacker) || !CombatRules.Hits(outcome.Result) || target is not CreatureObject foe)
         {
@@ -410,29 +410,29 @@ public sealed partial class GameWorld
         damage.Ints[1] = 128;
         damage.Ints[6] = 1;
         onHit.Add(damage);
-        Effect sleep = new Effect(EffectTypes.MovementSpeedDecrease)
+        Effect slow = new Effect(EffectTypes.MovementSpeedDecrease)
         {
             Creator = attacker.Id,
             DurationType = EffectDuration.Temporary,
             Duration = StrikeSlowSeconds
         };
-        sleep.Ints[0] = 50;
-        if (IsImmuneToEffect(foe, sleep))
+        slow.Ints[0] = 50;
+        if (IsImmuneToEffect(foe, slow))
         {
             return;
         }
-        // Sleep chance is 5 + 5 per die: 10% with one die, 15% with two, 20% with three. The roll
+        // Slow chance is 5 + 5 per die: 10% with one die, 15% with two, 20% with three. The roll
         // is drawn only for targets that are not immune.
         if (Random.Next(100) >= 5 + 5 * strikeDice)
         {
             return;
         }
         // The save DC is attacker level plus 15, so a level-10 attacker sets DC 25. A save result
-        // of 0 lets the sleep through.
+        // of 0 lets the slow through.
         int dc = LevelRules.Level(Data, attacker) + 15;
         if (RecordSave(SavingThrows.Roll(this, foe, 1, dc, 0, attacker, -1, ModRuleTerms.SaveSource.Attack)) == 0)
         {
-            onHit.Add(sleep);
+            onHit.Add(slow);
         }
     }
 
