@@ -310,7 +310,8 @@ internal sealed partial class DevHost
         while (_main.SaveBusy)
             await _main.ToSignal(_main.GetTree(),SceneTree.SignalName.ProcessFrame);
         ConsoleLog.Print(failed ? "probe: failed; quitting" : "probe: done; quitting");
-        QuitWhenSaved(failed ? 1 : 0);
+        if(_main._link!=null) _main.LeaveToLauncher(_main._link,failed ? 1 : 0);
+        else QuitWhenSaved(failed ? 1 : 0);
     }
 
     private void QuitWhenSaved(int code)
@@ -354,7 +355,7 @@ internal sealed partial class DevHost
             }
             command.Run(line,reply);
         }
-        catch(Exception e) when(e is FormatException||e is ArgumentException||e is InvalidOperationException||e is IOException)
+        catch(Exception e)
         {
             reply.Fail(e.Message);
         }
