@@ -36,8 +36,8 @@ public sealed class AbilitiesScreen
 		_view = context.View("abchrgen", true);
 		foreach (var (ability, tag) in Rows)
 		{
-			CharGenContext.OnClick(_view, tag + "_MINUS_BTN", () => Change(false));
-			CharGenContext.OnClick(_view, tag + "_PLUS_BTN", () => Change(true));
+			CharGenContext.OnClick(_view, tag + "_MINUS_BTN", () => { Select(ability); Change(false); });
+			CharGenContext.OnClick(_view, tag + "_PLUS_BTN", () => Raise(ability));
 			CharGenContext.OnClick(_view, tag + "_POINTS_BTN", () => Select(ability));
 			CharGenContext.OnHover(_view, tag + "_POINTS_BTN", () => Select(ability));
 			CharGenContext.NotFocusable(_view, new[] { tag + "_MINUS_BTN", tag + "_PLUS_BTN" });
