@@ -36,8 +36,8 @@ public sealed class SkillsScreen
         _view = context.View("skchrgen", stretch: true);
         foreach (var (skill, button, shortName) in Rows)
         {
-            CharGenContext.OnClick(_view, shortName + "_MINUS_BTN", () => Change(false));
-            CharGenContext.OnClick(_view, shortName + "_PLUS_BTN", () => Change(true));
+            CharGenContext.OnClick(_view, shortName + "_MINUS_BTN", () => { Select(skill); Change(false); });
+            CharGenContext.OnClick(_view, shortName + "_PLUS_BTN", () => { Select(skill); Change(true); });
             CharGenContext.OnClick(_view, button + "_POINTS_BTN", () => Select(skill));
             CharGenContext.OnHover(_view, button + "_POINTS_BTN", () => Select(skill));
             // The [-]/[+] buttons click without taking focus.
