@@ -217,6 +217,11 @@ public partial class CharacterPreview : TextureRect
         // Without RaiseAlongHook, height is added along game-space z, the same axis CameraHeight
         // reads from the bone rest.
         Vector3 shift = RaiseAlongHook ? stance.Basis.Y.Normalized() * height : new Vector3(0f, 0f, height);
+        if (_camera.GetParent() != _gameSpace)
+        {
+            _camera.GetParent()?.RemoveChild(_camera);
+            _gameSpace.AddChild(_camera);
+        }
         _camera.Transform = new Transform3D(stance.Basis, stance.Origin + shift);
     }
 
