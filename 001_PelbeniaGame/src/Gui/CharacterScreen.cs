@@ -51,7 +51,7 @@ public sealed class CharacterScreen(GameWorld world, GuiResources gui,
             foreach (var prefix in ClassRowPrefixes)
             {
                 var box = view.Find($"{prefix}{row}");
-                if (box == null || box.TextSize == scale) continue;
+                if (box == null) continue;
 
                 var extent = box.Definition.Extent;
                 // Row n gets top + (n - 1) * 11 and a height of 11, so row 3 sits 22px below row
