@@ -244,7 +244,7 @@ public partial class ConfirmDialog : Node, IModalPrompt, IModalPadPrompt, IModal
         ((IModalPrompt)this).PromptCancel();
         return true;
       case Key.Enter:
-        Finish(true);
+        ((IModalPrompt)this).PromptAccept();
         return true;
       default:
         return false;
