@@ -857,12 +857,22 @@ public partial class GuiControlNode : GuiBlendedControl
     private Rect2 ThumbRect()
     {
         if (Definition.Thumb is not { } thumb || Resources.Texture(thumb.Image) is not { } art)
-            return new Rect2(_value * Size.X, 0f, 0f, Size.Y);
+            return SliderVertical
+                ? new Rect2(0f, (1f - _value) * Size.Y, Size.X, 0f)
+                : new Rect2(_value * Size.X, 0f, 0f, Size.Y);
         Vector2 size = art.GetSize() * Scale;
+        if (SliderVertical)
+            return new Rect2(new Vector2(Size.X - size.X, (1f - _value) * (Size.Y - size.Y)), size);
         // The thumb travels over the width minus its own, so at Value 1 its right edge meets the
         // control's: width 200, thumb 20 puts it at x 180.
         return new Rect2(new Vector2(_value * (Size.X - size.X), (Size.Y - size.Y) / 2f), size);
     }
+
+    /// <summary>A slider taller than it is wide runs vertically, its top step at the top.</summary>
+    private bool SliderVertical => Size.Y > Size.X;
+
+    /// <summary>The distance along the slider, in the direction its value grows.</summary>
+    private float SliderPosition(Vector2 at) => SliderVertical ? Size.Y - at.Y : at.X;
 
     /// <summary>A press beside the thumb steps towards it; a press on the thumb drags it.</summary>
     private void SliderInput(InputEvent @event)
@@ -873,11 +883,14 @@ public partial class GuiControlNode : GuiBlendedControl
                 if (press.ButtonIndex != MouseButtons.Primary)
                     return;
                 Rect2 thumb = ThumbRect();
-                // The press is compared against the thumb's horizontal span: left of it steps down
-                // one, right of it steps up one, on it starts a drag.
-                if (press.Position.X < thumb.Position.X)
+                // The press is compared against the thumb's span along the slider: below its value
+                // steps down one, beyond it steps up one, on it starts a drag.
+                float along = SliderPosition(press.Position);
+                float low = SliderVertical ? Size.Y - thumb.End.Y : thumb.Position.X;
+                float high = SliderVertical ? Size.Y - thumb.Position.Y : thumb.End.X;
+                if (along < low)
                     StepSlider(-1);
-                else if (press.Position.X > thumb.End.X)
+                else if (along > high)
                     StepSlider(1);
                 else
                     _dragging = true;
@@ -885,7 +898,7 @@ public partial class GuiControlNode : GuiBlendedControl
                 return;
 
             case InputEventMouseMotion motion when _dragging:
-                DragTo(motion.Position.X);
+                DragTo(SliderPosition(motion.Position));
                 AcceptEvent();
                 return;
 
@@ -894,7 +907,7 @@ public partial class GuiControlNode : GuiBlendedControl
             case InputEventMouseButton release when release.ButtonIndex == MouseButtons.Primary:
                 if (_dragging)
                 {
-                    DragTo(release.Position.X);
+                    DragTo(SliderPosition(release.Position));
                     _dragging = false;
                     // SliderReleased is raised only for a drag; StepSlider raises SliderChanged
                     // alone.
@@ -907,7 +920,7 @@ public partial class GuiControlNode : GuiBlendedControl
 
     private void DragTo(float x)
     {
-        int dragged = SliderRules.DragValue(x, 0f, Size.X, SliderMax);
+        int dragged = SliderRules.DragValue(x, 0f, SliderVertical ? Size.Y : Size.X, SliderMax);
         if (dragged == _sliderValue)
             return;
         SliderValue = dragged;
