@@ -623,6 +623,8 @@ public partial class GuiListBox : GuiControlNode, IUiProbeParts
                 || (WholeRowsOnly && rowTopY + RowHeight(_items[index]) > Size.Y + 0.5f))
             {
                 row.Visible = false;
+                // Once one row is hidden, every row after it is hidden too.
+                rowTopY = Math.Max(rowTopY, Size.Y);
                 continue;
             }
             row.Scale = Scale;
