@@ -69,7 +69,7 @@ public abstract class OptionsPanel
 
         var defaults = View.Find("BTN_DEFAULT");                // x_revert_default_button
         // Refresh runs after Default so the widgets show the restored values.
-        if (defaults is not null) defaults.Clicked += _ => { Default(); Refresh(); };
+        if (defaults is not null && existing is null) defaults.Clicked += _ => { Default(); Refresh(); };
 
         // Build runs last, so subclasses can rely on View, Host and the generic wiring being in
         // place.
