@@ -204,11 +204,15 @@ internal sealed class SaveLoadFlow(SaveLoadSession session, SaveLoadServices ser
             return;
         }
         ConsoleLog.Print($"saveload: save '{name}' into slot {slot}");
-        // The panel leaves the stack before Save runs. A failed save is only logged, and the panel
-        // stays closed.
+        // The panel leaves the stack before Save runs. A failed save is logged and shown in a box,
+        // and the panel stays closed.
         view.Leave();
         var error = Services.Save(name, slot);
-        if (error is not null) ConsoleLog.Print($"saveload: can't save: {error}");
+        if (error is not null)
+        {
+            ConsoleLog.Print($"saveload: can't save: {error}");
+            Box($"The game couldn't be saved.\n\n{error}", false);
+        }
     }
 
     private void LoadRow(SaveEntry row)
