@@ -81,7 +81,7 @@ internal sealed class OriginalPadHud : IDisposable
         var gui = view.Layout.Root.Extent;
         // Scale from the pc layout's root height to this one's; a 600-high pc root copied into a
         // 480-high root scales by 0.8.
-        float scale = gui.Height / pcView.Layout.Root.Extent.Height;
+        float scale = (float)gui.Height / pcView.Layout.Root.Extent.Height;
         foreach (var tag in PcGroupTags)
         {
             var controlNode = pcView.Find(tag);
