@@ -38,7 +38,7 @@ public static class PadDevices
         // The add is deferred to idle time rather than made on a root that may be busy adding
         // children. Always keeps the filter dropping events while the tree is paused.
         anyNode.GetTree().Root.CallDeferred(Node.MethodName.AddChild,
-            new PadDeviceFilter { Name = "PadDeviceFilter", ProcessMode = ProcessModeEnum.Always });
+            new PadDeviceFilter { Name = "PadDeviceFilter", ProcessMode = Node.ProcessModeEnum.Always });
     }
 }
 
