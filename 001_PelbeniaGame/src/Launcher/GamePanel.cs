@@ -429,6 +429,7 @@ internal sealed partial class GamePanel : Control
         _actionIcon.Visible = play;
         _cogShown = cog;
         _caption.Text = caption;
+        _caption.Visible = !string.IsNullOrEmpty(caption);
 
         // Captured before _enabled is overwritten: the art only needs re-tweening when enablement
         // actually flips, since ArtColour is the only art state that depends on it.
