@@ -77,7 +77,9 @@ internal sealed class LauncherArtCache
         var path = System.IO.Path.Combine(_directory, name);
         if (!System.IO.File.Exists(path))
             return null;
-        var image = Image.LoadFromFile(path);
+        Image image;
+        lock (_godotGate)
+            image = Image.LoadFromFile(path);
         return image is not null && !image.IsEmpty() ? ImageTexture.CreateFromImage(image) : null;
     }
 
