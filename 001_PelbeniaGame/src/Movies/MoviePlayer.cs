@@ -211,7 +211,10 @@ public partial class MoviePlayer : Node
         if (request.EvilEnding)
         {
             // A list started while the previous ending still plays replaces it.
-            _evilEnding?.QueueFree();
+            if (_evilEnding != null && GodotObject.IsInstanceValid(_evilEnding))
+            {
+                _evilEnding.QueueFree();
+            }
             var music = SoundStreams.From(_data.TryReadMusic("evil_ending"), false);
             if (music != null)
             {
