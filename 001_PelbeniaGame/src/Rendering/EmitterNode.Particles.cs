@@ -206,6 +206,7 @@ public partial class EmitterNode
         Vector3 minimum = new(float.MaxValue);
         Vector3 maximum = new(float.MinValue);
         float speed = 0;
+        float inheritedReach = 0;
         bool hasMotion = false;
         for (int i = 0; i < _particles.Count; i++)
         {
@@ -218,16 +219,18 @@ public partial class EmitterNode
             maximum = Vector3.Max(maximum, Vector3.Max(p.Position,
                 p.CastStart));
             speed = Math.Max(speed, p.Velocity.LengthSquared());
+            inheritedReach = Math.Max(inheritedReach, MathF.Abs(p.InheritedSpeed));
         }
         // With every particle stuck there is nothing to cast, so the caller drops the collider for
         // this frame.
         if (!hasMotion)
             return false;
 
-        // Padding covers one frame of the fastest particle plus one frame of gravity drop, with a
+        // Padding covers one frame of the fastest particle, the largest inherited step and one
+        // frame of gravity drop, with a
         // small constant so a box with no motion still has size. Example: speed 10, dt 0.1, mass 1
         // gives 1 + 0.0981 + 0.01, about 1.108.
-        float slack = MathF.Sqrt(speed) * dt +
+        float slack = MathF.Sqrt(speed) * dt + inheritedReach +
             MathF.Abs(mass) * 9.81f * dt * dt + 0.01f;
         Vector3 pad = new(slack);
         collider.Narrow(minimum - pad, maximum + pad);
