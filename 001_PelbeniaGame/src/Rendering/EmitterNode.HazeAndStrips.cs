@@ -46,6 +46,7 @@ public partial class EmitterNode : MultiMeshInstance3D
             var mesh = new ArrayMesh();
             mesh.AddSurfaceFromArrays(Mesh.PrimitiveType.Triangles, arrays);
             Multimesh.Mesh = mesh;
+            _groundMark = true;
         }
     }
 
@@ -605,7 +606,7 @@ public partial class EmitterNode : MultiMeshInstance3D
         if (_maskOnly) return;
         _ownMaterial = _colorOwn;
         _twoSidedMaterial = _colorTwoSided;
-        MaterialOverride = _appliedMaterial = _ownMaterial;
+        MaterialOverride = _appliedMaterial = _hazeDrawn ? HazeMaterial(lit) : _ownMaterial;
     }
 
     /// <summary>True while the emitter draws as the distortion-mask class instead of its color material.</summary>
