@@ -65,7 +65,7 @@ internal static class EmitterVisibility
                 // The matched count covers live emitters whose name matches this pattern, whether
                 // or not a later rule overrides it.
                 foreach (var emitter in Live)
-                    if (regex.IsMatch(emitter.Name)) matched++;
+                    if (GodotObject.IsInstanceValid(emitter) && regex.IsMatch(emitter.Name)) matched++;
                 return $"emitter {(hide ? "hide" : "show")} /{pattern}/: matched={matched} {Summary()}";
             default:
                 throw new ArgumentException("view.emitter [list|hide|show] [NAME_REGEX]");
