@@ -57,11 +57,11 @@ public static class InstanceUniformCensus
 
         // Nodes outside the tree still hold their entries, and the tree walk cannot see them.
         int orphans = 0;
-        foreach (int id in Godot.Node.GetOrphanNodeIds())
+        foreach (Godot.Variant id in (Godot.Collections.Array)Godot.Node.GetOrphanNodeIds())
         {
-            // Orphan ids come back as int and are widened to ulong here; a freed id gives null and
-            // fails the type test.
-            if (Godot.GodotObject.InstanceFromId((ulong)id) is Godot.GeometryInstance3D geometry && HoldsBlock(geometry)) orphans++;
+            // The typed array would read each id as a 32-bit int and cut it, so the ids are read
+            // untyped with all 64 bits; a freed id gives null and fails the type test.
+            if (Godot.GodotObject.InstanceFromId(id.AsUInt64()) is Godot.GeometryInstance3D geometry && HoldsBlock(geometry)) orphans++;
         }
 
         return new Census(InTree: inTree, Queued: queued, Orphans: orphans);
