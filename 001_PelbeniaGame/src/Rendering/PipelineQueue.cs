@@ -254,7 +254,7 @@ public sealed partial class PipelineQueue : Node
     const double MovieShaderLimitMs = 100;
     bool _movieShadersOff;
     bool _movieStandInsOff;
-    int _movieStandInFrame;
+    int _movieStandInFrame = -1;
     int _movieStandInCount;
     /// <summary>A frame after stand-ins under a movie that ends stand-ins under movies.</summary>
     const double MovieStandInLimitMs = 60.0;
@@ -383,6 +383,7 @@ public sealed partial class PipelineQueue : Node
         _standIns.ResetCounts();
         MainMs = MaxFrameMs = LongestFrameMs = 0;
         Frames = SlowFrames = InputHeldFrames = 0;
+        _movieStandInFrame = -1;
         Done = false;
         _journalLines = Journal?.Keys.Count ?? 0;
         _started = Stopwatch.GetTimestamp();
