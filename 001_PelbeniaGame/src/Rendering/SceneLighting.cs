@@ -619,7 +619,12 @@ public partial class SceneLighting : Node
         foreach (LitModel entry in _models.Values)
         {
             if (!entry.Root.Visible)
+            {
+                // Light changes seen while hidden are not kept, so the model is redone when shown.
+                if (_moved.Count > 0 || _changedLights.Count > 0)
+                    entry.Dirty = true;
                 continue;
+            }
             Vector3 position = ModelPosition(entry);
 
             if (!entry.Dirty && position == entry.Position && entry.Selection.Settled
