@@ -342,12 +342,15 @@ public readonly struct UiDraw
 
         // Glyph centred a little above the baseline, snapped to device pixels.
         float glyphTop = baseline - sizePx * 0.35f;
-        // The glyph must not be null here, because InlineGlyphFor and the draw below need a
-        // texture. A null glyph is only handled when measuring.
-        Texture2D glyphTexture = InlineGlyphFor(glyph, sizePx);
-        Vector2 glyphTopLeft = SnapScreen(new(originX + beforeW + gap, glyphTop - gSize.Y / 2f));
-        _item.DrawTextureRectRegion(glyphTexture, new Rect2(glyphTopLeft, gSize), GlyphShape(glyphTexture),
-            new Color(Colors.White, color.A));
+        // InlineGlyphFor and the draw below need a texture. A null glyph leaves its measured
+        // space empty.
+        if (glyph != null)
+        {
+            Texture2D glyphTexture = InlineGlyphFor(glyph, sizePx);
+            Vector2 glyphTopLeft = SnapScreen(new(originX + beforeW + gap, glyphTop - gSize.Y / 2f));
+            _item.DrawTextureRectRegion(glyphTexture, new Rect2(glyphTopLeft, gSize), GlyphShape(glyphTexture),
+                new Color(Colors.White, color.A));
+        }
 
         if (after.Length > 0)
             _item.DrawString(font, new Vector2(originX + beforeW + gap + gSize.X + gap, baseline),
