@@ -43,6 +43,7 @@ public partial class UiPartySwitcher : HBoxContainer
         _template = _others?.GetChildCount() > 0 ? _others.GetChild(0) as UiPortraitFrame : null;
         // Remembers the scene's size and bar width so turning Compact off can restore them.
         if (_shown is not null) (_shownSize, _shownBar) = (_shown.CustomMinimumSize, _shown.BarWidth);
+        if (_compact) { _compact = false; Compact = true; }
     }
 
     /// <summary>The leader's frame size while compact.</summary>
