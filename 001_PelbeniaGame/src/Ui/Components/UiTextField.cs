@@ -27,6 +27,9 @@ public partial class UiTextField : UiControl
 
     private string _text = "";
     private string _placeholder = "";
+    // Editor-only preview text; never exported, so it is not saved into the scene.
+    private string _sample = "";
+    private string Shown => _text.Length == 0 ? _sample : _text;
     /// <summary>
     /// Starts focused, so a freshly placed field shows its caret until something clears Focused.
     /// </summary>
@@ -51,7 +54,7 @@ public partial class UiTextField : UiControl
     public override void _Ready()
     {
         // Editor preview gets sample text so the field reads as a save-name prompt.
-        if (Engine.IsEditorHint() && _text.Length == 0) _text = "Save name";
+        if (Engine.IsEditorHint() && _text.Length == 0) _sample = "Save name";
     }
 
     public override void _Draw()
@@ -75,7 +78,7 @@ public partial class UiTextField : UiControl
 
         if (_multiline) { DrawWrapped(d, r, font, px, pad, maxW, text); return; }
 
-        bool placeholder = _text.Length == 0 && _placeholder.Length > 0;
+        bool placeholder = Shown.Length == 0 && _placeholder.Length > 0;
         if (placeholder)
         {
             Color dim = UiStyle.Color(UiColorRole.DisabledText);
@@ -86,17 +89,17 @@ public partial class UiTextField : UiControl
 
         Vector2 caretSize = font.GetStringSize("_", HorizontalAlignment.Left, -1, px);
         float caretW = _focused ? caretSize.X : 0f;
-        float textW = font.GetStringSize(_text, HorizontalAlignment.Left, -1, px).X;
+        float textW = font.GetStringSize(Shown, HorizontalAlignment.Left, -1, px).X;
         // Tail-scroll the visible window so the caret always stays inside the box.
         float offset = MathF.Min(0f, maxW - textW - caretW);
-        DrawString(font, new Vector2(x + offset, baselineY), _text, HorizontalAlignment.Left, -1, px, text);
+        DrawString(font, new Vector2(x + offset, baselineY), Shown, HorizontalAlignment.Left, -1, px, text);
         if (_focused) DrawString(font, new Vector2(x + offset + textW, baselineY), "_", HorizontalAlignment.Left, -1, px, UiStyle.Color(UiColorRole.FocusBorder));
     }
 
     private void DrawWrapped(UiDraw d, Rect2 r, Font font, int px, float pad, float room, Color textColor)
     {
-        bool placeholder = _text.Length == 0 && _placeholder.Length > 0;
-        string visible = placeholder ? _placeholder : _text;
+        bool placeholder = Shown.Length == 0 && _placeholder.Length > 0;
+        string visible = placeholder ? _placeholder : Shown;
         // The caret is appended only for measuring height, so wrapped text reserves room for it.
         string drawn = _focused && !placeholder ? visible + "_" : visible;
         float lineH = font.GetHeight(px);
