@@ -189,6 +189,11 @@ public partial class UiJournalScreen : Godot.Control, IUiMenuScreen
                 OpenQuestItems();
                 return true;
             case UiNavCommand.Tertiary: Swap(); return true;
+            case UiNavCommand.RightStickPress:
+                // The right stick press marks all read only while that prompt is offered. It is
+                // consumed either way.
+                if (_markIndex >= 0) MarkAllRead();
+                return true;
             case UiNavCommand.PrevMember:
             case UiNavCommand.NextMember:
                 _menu?.ChangeLeader(_menu.MemberFor(command), false);
@@ -197,11 +202,7 @@ public partial class UiJournalScreen : Godot.Control, IUiMenuScreen
                 GuiControlNode.PlaySound(1);
                 Sort();
                 return true;
-            case UiNavCommand.View:
-                // The controller View button marks all read only while that prompt is offered. It
-                // is consumed either way.
-                if (_markIndex >= 0) MarkAllRead();
-                return true;
+            case UiNavCommand.View: Swap(); return true;
             default: return false;
         }
     }
