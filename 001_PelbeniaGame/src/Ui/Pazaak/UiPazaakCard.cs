@@ -186,7 +186,7 @@ public partial class UiPazaakCard : UiControl
     {
         // Stopping the mouse lets the card receive its own clicks, hovering and drops at runtime;
         // in the editor the filter is left as set.
-        if (!Engine.IsEditorHint()) MouseFilter = MouseFilterEnum.Stop;
+        if (!Engine.IsEditorHint() && MouseFilter != MouseFilterEnum.Ignore) MouseFilter = MouseFilterEnum.Stop;
     }
 
     public override void _Notification(int what)
