@@ -75,7 +75,7 @@ public sealed partial class AreaLoader
         var textures = _builder.Materials.Textures;
         var glowAll = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // glowAll is filled by the planner and handed to the driver.
-        var planned = EmissiveLights.Plan(sources, name => textures.Get(name.ToLowerInvariant())?.Data, glowAll);
+        var planned = Pelbenia.Core.Lighting.EmissiveLights.Plan(sources, name => textures.Get(name.ToLowerInvariant())?.Data, glowAll);
         var castingPulses = new List<(EmissiveSource Source, GeometryInstance3D? Instance, TextureAnimation? Animation)>(planned.Count);
         foreach (var source in planned)
         {
@@ -101,7 +101,7 @@ public sealed partial class AreaLoader
         _glowingRoomNodes = new(planned.Select(p => p.Node));
         // The nodes the played clips pulse glow too.
         foreach (var (_, model, _, animations) in sources)
-            _glowingRoomNodes.UnionWith(EmissiveLights.KeyedPulses(model!, animations).Keys);
+            _glowingRoomNodes.UnionWith(Pelbenia.Core.Lighting.EmissiveLights.KeyedPulses(model!, animations).Keys);
         var driver = new EmissiveLightDriver(lighting, castingPulses, glowAll);
         return driver;
     }
