@@ -179,8 +179,8 @@ public sealed class Creature
         // new coat.
         _stealthMaterials = on ? materials : null;
         Visual.SetStealthDraw(on, materials);
-        // The head item is not switched here; it takes the coat only when it is set while stealth
-        // is on.
+        // The head item is switched with the weapons, so it never keeps a coat the body has dropped.
+        if (_headItem is not null) StealthDrawing.SetTree(_headItem.Root, on, materials);
         foreach (var weapon in _weapons) StealthDrawing.SetTree(weapon.Root, on, materials);
     }
 
@@ -429,12 +429,13 @@ public sealed class Creature
                 Visual.PlayOverlay(clip.Clip, loop, clip.PositionScale);
             return;
         }
-        // Any one-shot request first stops the layer, even when its serial was already played.
-        StopOverlay();
+        // A one-shot request with a new serial first stops the layer; a repeated serial leaves it
+        // running.
         // The same serial never replays, so a request repeated each frame plays the clip only
         // once.
         if (serial != _oneShotOverlaySerial)
         {
+            StopOverlay();
             _oneShotOverlaySerial = serial;
             if (TraceCore is { } traced && Traces(traced)) TraceOverlay(traced, clip.Clip, cutAfter);
             Visual.PlayOneShotOverlay(clip.Clip, clip.PositionScale, cutAfter);
