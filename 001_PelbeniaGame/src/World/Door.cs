@@ -22,7 +22,7 @@ public bool IsLocked=>Core.Locked;
 public int OpenSideFor(System.Numerics.Vector3 user)=>Core.OpenSideFor(user);
 
 private void OnChanged(DoorObject door)
-{if(_destroyed||door.IsDestroyedState)return;if(!door.TakeSnap())return;_after=null;_shown=(DoorState)door.OpenState;PlayHeld(RestLoop(_shown));}
+{if(_destroyed||door.IsDestroyedState||!Godot.GodotObject.IsInstanceValid(Visual))return;if(!door.TakeSnap())return;_after=null;_shown=(DoorState)door.OpenState;PlayHeld(RestLoop(_shown));}
 
 private static string RestLoop(DoorState state)=>state==DoorState.Open1?"opened1":state==DoorState.Open2?"opened2":"closed";
 
