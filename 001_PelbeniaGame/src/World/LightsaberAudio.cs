@@ -132,7 +132,7 @@ public partial class LightsaberAudio : Node
             // Removal is deferred to _gone because the dictionary cannot change while being
             // enumerated.
             if (item.Destroyed || item.Possessor != hum.Owner.Id) { _gone.Add(item); if (GodotObject.IsInstanceValid(hum.Player)) hum.Player.QueueFree(); continue; }
-            if (hum.Unheard) continue;
+            if (hum.Unheard) { if (poll && _area.World.HandItemHung(hum.Owner, item)) { hum.Unheard = false; Start(hum); } continue; }
             if (poll && !_area.World.HandItemHung(hum.Owner, item))
             {
                 // The blade left the hand: stop the sound but keep the hum.
