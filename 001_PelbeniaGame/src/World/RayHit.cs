@@ -58,7 +58,7 @@ public sealed class RayCaster
         if (caster is null)
         {
             // null: no node could be hosted under the host
-            return FallbackCast(host.GetWorld3D().DirectSpaceState, from, to, mask);
+            return host.GetWorld3D() is { } world ? FallbackCast(world.DirectSpaceState, from, to, mask) : null;
         }
         caster.Position = from;
         // TargetPosition is relative to the node, and TopLevel makes Position global, so the ray
