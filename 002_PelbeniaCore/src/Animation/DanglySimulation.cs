@@ -75,6 +75,7 @@ public sealed class DanglySimulation
 
     private Vector3 _previousPosition;
     private Quaternion _previousOrientation = Quaternion.Identity;
+    private bool _hasReference;
 
     private readonly int[] _moving;
     private readonly float[] _movingConstraints;
@@ -102,6 +103,7 @@ public sealed class DanglySimulation
         Settled = IsStill();
         _previousPosition = position;
         _previousOrientation = orientation;
+        _hasReference = true;
     }
 
     /// <summary>
@@ -119,12 +121,12 @@ public sealed class DanglySimulation
             return moved;
         }
 
-        // An orientation with zero X, Y and Z is the identity default, meaning no transform has
-        // been seen yet, so this step takes the current one as its reference and adds no motion.
-        if (_previousOrientation.X == 0 && _previousOrientation.Y == 0 &&
-            _previousOrientation.Z == 0) {
+        // When no transform has been seen yet, this step takes the current one as its reference
+        // and adds no motion.
+        if (!_hasReference) {
             _previousPosition = position;
             _previousOrientation = orientation;
+            _hasReference = true;
         }
 
         var moves = position != _previousPosition || orientation != _previousOrientation;
