@@ -55,7 +55,8 @@ public static class MineExplosion
     private static bool Rises(MdlNode node, HashSet<string> carriers)
     {
         if (carriers.Contains(node.Name) &&
-            node.GetController(MdlControllerType.Position) is { } position && Rises(position))
+            node.GetController(MdlControllerType.Position) is { } position &&
+            position.RowCount > 0 && Rises(position))
             return true;
 
         foreach (var child in node.Children)
