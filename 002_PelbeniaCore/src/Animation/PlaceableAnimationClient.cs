@@ -11,7 +11,7 @@ public sealed class PlaceableAnimationClient(
     IPlaceableAnimationPlayer player,
     Action<int>? started = null)
 {
-    private readonly Queue<int> _queue = new();
+    private readonly Queue<(int Row, int Id)> _queue = new();
     private bool _oneShot;
     private int _received;
 
@@ -42,8 +42,8 @@ public sealed class PlaceableAnimationClient(
 
         if (fireForget(id))
         {
-            // One-shots go into the queue by their row, not by id, and Update plays them in order.
-            if (AnimationIds.PlaceableRow(id) is { } row) _queue.Enqueue(row);
+            // One-shots go into the queue by their row, together with their id, and Update plays them in order.
+            if (AnimationIds.PlaceableRow(id) is { } row) _queue.Enqueue((row, id));
             return;
         }
 
@@ -63,7 +63,7 @@ public sealed class PlaceableAnimationClient(
             // row first when there is one for this direction.
             _queue.Clear();
             if (_received > 1 && AnimationIds.PlaceableTransitionRow(LastLoopingId, id) is { } row)
-                _queue.Enqueue(row);
+                _queue.Enqueue((row, AnimationIds.First + row));
 
             LastLoopingId = id;
         }
@@ -99,13 +99,13 @@ public sealed class PlaceableAnimationClient(
 
         while (_queue.Count > 0)
         {
-            var id = _queue.Dequeue();
+            var (id, animId) = _queue.Dequeue();
             var next = rowName(id);
             // Rows whose clip is missing are skipped without error, and the loop moves on to the
             // next queued row.
             if (next is null || !player.HasClip(next)) continue;
 
-            CurrentId = id;
+            CurrentId = animId;
             _oneShot = true;
             player.PlayOnce(next, PlaySpeed);
             started?.Invoke(id);
