@@ -152,6 +152,8 @@ public sealed class AreaMusic
             && CurrentBed is { } bed && string.Equals(bed, _tables.Bed(IsNight ? AmbientNight : AmbientDay), StringComparison.OrdinalIgnoreCase);
 
         IsNight = night;
+        // The new setting's bed gets its own try, even if the old one failed to start.
+        _ambientMissing = false;
 
         // The playing track fades and the new one is picked once it's out.
         if (musicChanges)
@@ -589,7 +591,7 @@ public sealed class AreaMusic
         }
 
         BackgroundOn = true;
-        if (output.MusicIdle)
+        if (output.MusicIdle && !BattleOn)
         {
             Play(Playing.Background);
         }
