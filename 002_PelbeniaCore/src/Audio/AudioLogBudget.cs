@@ -64,6 +64,11 @@ public sealed class AudioFaultEpisodes
             if (double.IsNaN(_activeSince))
             {
                 _activeSince = nowMs;
+                if (!InEpisode)
+                {
+                    Count = 0;
+                    Worst = 0;
+                }
             }
             _lastFault = nowMs;
             if (InEpisode)
