@@ -88,9 +88,8 @@ namespace Pelbenia.Core.Audio
                 if (r < 0) r += capacity;
                 var x = inline[r];
                 if (++_write == capacity) _write = 0;
-                // With the filter off the combs receive silence, so only the existing tail
-                // continues.
-                float fx = 0;
+                // With the filter off the combs receive the predelayed input unfiltered.
+                float fx = x;
                 if (_filterOn) { fx = _a0 * (x + 2 * _x1 + _x2) - _b1 * _y1 - _b2 * _y2; _x2 = _x1; _x1 = x; _y2 = _y1; _y1 = fx; }
                 var s0 = c0[p0]; var s1 = c1[p1]; var s2 = c2[p2]; var s3 = c3[p3];
                 c0[p0] = g0 * s0 + fx; c1[p1] = g1 * s1 + fx; c2[p2] = g2 * s2 + fx; c3[p3] = g3 * s3 + fx;
