@@ -178,9 +178,14 @@ public sealed class SoundModes
 
     public void Follow(PauseSource pausedBy)
     {
+        bool pausedBefore = Holds(_pauseOwner);
         // TutorialHold counts only when it is the sole pause source.
         Set(SoundMode.Paused, _pauseOwner, (pausedBy & PausedSources) != 0
             || pausedBy == PauseSource.TutorialHold);
+        if (!pausedBefore && Holds(_pauseOwner))
+        {
+            Release(_menuOwner);
+        }
         // This runs after Paused, so when both apply Menu ends up on top.
         Set(SoundMode.Menu, _menuOwner, (pausedBy & MenuSources) != 0);
     }
