@@ -108,10 +108,10 @@ public sealed class ErfFile : ArchiveFile {
         if (header[4] != (byte)'V' || header[5] != (byte)'1' || header[6] != (byte)'.' || header[7] != (byte)'0')
             throw new InvalidDataException("The nested archive isn't an ERF V1.0.");
 
-        // Header fields sit at 16 (entry count), 20 (key table) and 28 (resource table); 24 holds
+        // Header fields sit at 16 (entry count), 24 (key table) and 28 (resource table); 20 holds
         // the localized strings offset, which is skipped.
         var entryCount = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(16));
-        var keyTable = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(20));
+        var keyTable = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(24));
         var resourceTable = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(28));
         // Bounds are against the entry's size, so a nested table cannot reach into the bytes that
         // follow the entry in the container.
