@@ -15,11 +15,11 @@ public static class EmitterFrames
         {
             // The span is inclusive, so 4..7 gives 4 frames; Abs lets a reversed range such as
             // 7..4 draw over the same count.
-            int length = Math.Abs((int)(frameEnd - frameStart) + 1);
+            int length = Math.Abs((int)(frameEnd - frameStart)) + 1;
             // A length of 0 would make the modulo divide by zero, so the plain start frame is
             // kept.
             if (length != 0)
-                frame = (int)(rand % length + frameStart);
+                frame = (int)(rand % length + Math.Min(frameStart, frameEnd));
         }
 
         return frame;
@@ -86,8 +86,8 @@ public static class EmitterFrames
             {
                 if (forward && frame > maximumFrame)
                     frame = maximumFrame;
-                else if (!forward && frame < lastFrame)
-                    frame = lastFrame;
+                else if (!forward && frame < maximumFrame)
+                    frame = maximumFrame;
                 // The clock is rebuilt from the clamped frame so a held end frame keeps the gap
                 // check consistent.
                 frameTime = frame * frameLength;
