@@ -19,6 +19,7 @@ public sealed class MdlReader
     private readonly byte[] _mdl;
     private readonly byte[] _mdx;
     private Dictionary<uint, MdlNode> _nodesByOffset;
+    private readonly HashSet<uint> _ancestorOffsets = new();
     private string[] _names = Array.Empty<string>();
 
     /// <summary>TSL: the header's function pointers are set to this constant (4285200).</summary>
@@ -156,6 +157,8 @@ public sealed class MdlReader
         // overflowing the stack.
         if (depth > MaxDepth)
             throw new InvalidDataException("MDL node nesting is too deep (cyclic reference?).");
+        if (!_ancestorOffsets.Add(offset))
+            throw new InvalidDataException("MDL node lists itself or an ancestor as a child.");
 
         var flags = (MdlNodeFlags)U16(offset);
         int number = U16(offset + 2);
@@ -220,6 +223,7 @@ public sealed class MdlReader
             node.Children.Add(ReadNode(childOffset, node, depth + 1, geometry));
         }
 
+        _ancestorOffsets.Remove(offset);
         return node;
     }
 
