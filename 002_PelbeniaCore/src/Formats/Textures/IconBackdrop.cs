@@ -113,6 +113,7 @@ public static class IconBackdrop
             if (rgba[i * 4 + 3] < Solid)
             {
                 seen[i] = true;
+                reached[i] = Near(rgba[i * 4], rgba[i * 4 + 1], rgba[i * 4 + 2], matte);
                 open.Push(i);
             }
         while (open.TryPop(out int i))
