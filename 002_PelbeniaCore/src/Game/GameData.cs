@@ -475,9 +475,14 @@ public sealed class GameData
 
     private static void IndexLipArchive(Dictionary<string, LipEntry> index, string path)
     {
-        using var archive = ErfFile.Open(path);
-        foreach (var (id, offset, size) in archive.Entries)
-            if (id.Type == ResourceType.Lip) index.TryAdd(id.ResRef, new LipEntry(path, offset, size));
+        // One unreadable archive leaves only its own lines without lip sync.
+        try
+        {
+            using var archive = ErfFile.Open(path);
+            foreach (var (id, offset, size) in archive.Entries)
+                if (id.Type == ResourceType.Lip) index.TryAdd(id.ResRef, new LipEntry(path, offset, size));
+        }
+        catch (Exception e) when (e is InvalidDataException or IOException or UnauthorizedAccessException) { }
     }
 
     /// <summary>Where each file's bare name lives, for every folder given: a mod's own folders first, then the installation's.</summary>
