@@ -144,8 +144,8 @@ public sealed class ModuleArrival
         {
             LoadScreenUp = false;
             _output.HideLoadScreen();
-            // The world frame is due FramesBeforeWorld frames later.
-            _worldFrom = _framesDrawn() + FramesBeforeWorld;
+            // The world frame is due FramesBeforeWorld frames later, or at once when no frames are counted.
+            _worldFrom = _framesDrawn() + (_countsFrames ? FramesBeforeWorld : 0);
         }
         // The screen goes black before the audio and fade steps, including when an autosave holds
         // them, so the scene never shows unfaded.
