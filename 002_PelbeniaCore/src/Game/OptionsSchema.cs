@@ -442,7 +442,7 @@ public static class OptionsSchema
         ModernConversation, ConversationChoiceNumbers, ThrottleConversationSkip, ContainerEmptyMarker,
         CanopyGlass, Water, Weather, LightsaberBlades, FireEffects, Haze, HolsterWeapons,
         GrassDistance, AdditionalLighting, ShadowStyle, DatapadsReadOnLoot,
-        Interface, UiScale, TargetWidget, GlyphStyle, InterfaceFont, TextEncoding,
+        Interface, UiScale, TargetWidget, GlyphStyle, InterfaceFont, TextEncoding, InterfaceLanguage,
         PadInvertCameraY, DisableVerticalCamera, PadCameraSpeed, PadDeadZone, ControllerScheme, ControllerVibration,
         ScreenEdgeTurning, TargetRange, StoreConfirmations, SavesFolder,
         ShowFps, HideWeaponsWhenSeated, ChooseMedicalTarget, SpeakerSetup, MonoAudio,
