@@ -169,8 +169,13 @@ public sealed class GitPack
                     continue;
                 }
             }
+            else if (entry.Base >= 0 && _entries[entry.Base].Id == null)
+            {
+                waiting.Add(at);
+                continue;
+            }
             // The first pass runs in pack order, which is enough for offset deltas because their
-            // bases always come earlier.
+            // bases always come earlier, unless that base was itself put off.
             byte[] data = Content(at, held, uses);
             if (uses[at] > 0) // Only a base is kept; nothing else is asked for twice.
             {
@@ -191,7 +196,8 @@ public sealed class GitPack
             foreach (int at in waiting)
             {
                 Entry entry = _entries[at];
-                if (_byId.TryGetValue(entry.BaseId, out int found))
+                int found = entry.Base;
+                if (entry.Kind == OffsetDelta ? _entries[found].Id != null : _byId.TryGetValue(entry.BaseId!, out found))
                 {
                     entry.Base = found;
                     // No uses are tracked here, so nothing from these passes is kept and each base
