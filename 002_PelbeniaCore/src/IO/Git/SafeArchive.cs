@@ -130,8 +130,16 @@ internal sealed class GitAttributes(IReadOnlyList<(Regex Regex, bool CrlfIn)> ru
         bool anchored = pattern.Contains('/');
         StringBuilder re = new(anchored ? "^/" : "^");
         string pat = pattern.TrimStart('/');
-        foreach (char c in pat)
+        for (int i = 0; i < pat.Length; i++)
         {
+            char c = pat[i];
+            if (c == '*' && i + 1 < pat.Length && pat[i + 1] == '*')
+            {
+                bool dir = i + 2 < pat.Length && pat[i + 2] == '/';
+                re.Append(dir ? "(?:.*/)?" : ".*");
+                i += dir ? 2 : 1;
+                continue;
+            }
             re.Append(
                 c == '*' ? (anchored ? "[^/]*" : ".*")
                 : c == '?' ? "."
