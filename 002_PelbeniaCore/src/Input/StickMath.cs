@@ -62,7 +62,7 @@ public static class StickMath {
     /// The upward tilt from a down-positive reading, flipped when the Y axis is reversed.
     /// </summary>
     public static float TiltUp(float downPositive, bool reverseYAxis)
-        => reverseYAxis ? -downPositive : downPositive;
+        => reverseYAxis ? downPositive : -downPositive;
 
     /// <summary>The pad counterpart: the reading is negated to point up, unless the
     /// setting asks to invert it.</summary>
