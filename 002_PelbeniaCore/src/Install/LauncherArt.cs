@@ -41,7 +41,7 @@ public static class LauncherArt
     {
         if (game is GameKind.TSL)
         {
-            return new LauncherArtPiece("load_default", 224, 800, 1.3333334f, 3, 2, false, false, 1, null, 0);
+            return new LauncherArtPiece("load_default", 224, 800, 1.3333334f, 3, 2, false, false, 1, null, 800);
         }
 
         // Kotor 1's background is a still off its legal movie.
