@@ -51,6 +51,7 @@ public static class BakedLightEstimate
             var tri = scene.Lit[ti];
             var cross = Vector3.Cross(tri.B - tri.A, tri.C - tri.A);
             var area = cross.Length() * 0.5f;
+            if (area <= 0) continue; // a degenerate triangle has no normal and no area to sample
             var n = cross / (2f * area);
             var centroid = (tri.A + tri.B + tri.C) / 3f;
             var extent = MathF.Max(Vector3.Distance(centroid, tri.A),
