@@ -45,10 +45,10 @@ public static class LightSort
         // Type 0 goes after every type of 1 or above, including types above 2; types above 2 and
         // type 2 against each other fall through to the score.
         if (ta == 0 && tb >= 1) return 1;
-        if (ta == 1 && (tb == 0 || tb == 2)) return -1;
-        if (ta == 2 && tb == 0) return -1;
+        if (ta == 1 && tb != 1) return -1;
+        if (ta >= 1 && tb == 0) return -1;
         // Types other than 0, 1 and 2 go after type 1 here; against type 0 they were already
-        // placed ahead by the first rule.
+        // placed ahead by the rules above.
         if (ta is not 1 and not 2 && tb == 1) return 1;
 
         if (a.Score < b.Score) return -1;
