@@ -13,7 +13,7 @@ public static class ModCapabilities
     public const string TslInstall = "tsl-install";
     public const string EnglishInstall = "english-install";
 
-    private static readonly string[] Known = { TslInstall };
+    private static readonly string[] Known = { TslInstall, EnglishInstall };
 
     /// <summary>
     /// Matching uses string equality, so it is case-sensitive, and a null name matches nothing and
