@@ -239,15 +239,15 @@ public sealed class ModIndex
 
     /// <summary>The hooks that ran after the named script, in the order the mods were given.</summary>
     public IReadOnlyList<(string Script, string ModId, string FixId)> HooksOf(string script) =>
-        _hooks.GetValueOrDefault(script)!;
+        _hooks.TryGetValue(script, out var all) ? all : [];
 
     /// <summary>The scripts a rule application ran after, in the order the mods gave the hooks.</summary>
     public IReadOnlyList<(string Script, string ModId, string FixId)> RuleHooksOf(string rule) =>
-        _ruleHooks.GetValueOrDefault(rule)!;
+        _ruleHooks.TryGetValue(rule, out var all) ? all : [];
 
     /// <summary>The routines one script hands the choice to.</summary>
     public IReadOnlyList<(ModDrop Drop, string ModId, string FixId)> DropsOf(string script) =>
-        _drops.GetValueOrDefault(script)!;
+        _drops.TryGetValue(script, out var all) ? all : [];
 
     /// <summary>The whole-row changes aimed at a 2DA, in the order the mods were given.</summary>
     public IReadOnlyList<(ModTableEdit Rows, string ModId, string FixId)> RowsOf(ResourceId file) =>
@@ -272,8 +272,7 @@ public sealed class ModIndex
         _edits.TryGetValue(file, out var all) ? all : NoEdits;
 
     /// <summary>
-    /// HooksOf, RuleHooksOf and DropsOf have no empty fallback, so for an unknown name they return
-    /// null despite the non-null type.
+    /// HooksOf, RuleHooksOf and DropsOf return a new empty list for an unknown name.
     /// </summary>
     private static readonly IReadOnlyList<IndexedEdit> NoEdits = Array.Empty<IndexedEdit>();
 
