@@ -107,7 +107,7 @@ public sealed class InstallLayoutOutput : ITslPatchOutput
         string relative = Path.GetRelativePath(_base.RootPath, replaces);
         // A replaced file outside the base install is backed up under its bare name, so two such
         // files with the same name overwrite each other.
-        if (relative.StartsWith("..", StringComparison.Ordinal)) relative = Path.GetFileName(replaces);
+        if (relative.StartsWith("..", StringComparison.Ordinal) || Path.IsPathRooted(relative)) relative = Path.GetFileName(replaces);
 
         string destination = Path.Combine(_backup, relative);
         Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
