@@ -19,8 +19,8 @@ public sealed record TslrcmRow(
     public static string SteamPage(string itemId) => "steam://url/CommunityFilePage/" + itemId;
 
     /// <summary>
-    /// The itemId passed in is stored as given, while Subscribed is looked up across every known
-    /// TSLRCM id.
+    /// The itemId passed in is stored as given, and Subscribed is the snapshot item with that
+    /// same id.
     /// </summary>
     public static TslrcmRow For(
         InstallSource source,
@@ -32,7 +32,7 @@ public sealed record TslrcmRow(
         // Match on the id, not its position: the snapshot lists multiple ids in sighting
         // order, and "the first one found" would point a second TSLRCM at the first one's
         // folder.
-        WorkshopItem? item = workshop?.Items.FirstOrDefault(i => KnownWorkshopItems.Tslrcm.Ids.Contains(i.Id, StringComparer.Ordinal));
+        WorkshopItem? item = workshop?.Items.FirstOrDefault(i => string.Equals(i.Id, itemId, StringComparison.Ordinal));
         // Only a user-installed copy counts: shipped entries and workshop-backed entries are
         // skipped, so a workshop subscription never shows up here as a DeadlyStream install.
         ModEntry? managed = catalog.Entries.FirstOrDefault(e => !e.Shipped && !e.IsWorkshop && e.Id == KnownWorkshopItems.Tslrcm.StandsFor);
