@@ -290,7 +290,7 @@ public sealed record WeatherParticles
                 spawns.Add((home, vertical));
                 // Only the first height is summed, so meanFall divided by perHeight is the mean
                 // downward speed of one height's spawns.
-                if (home == heights[0]) meanFall += -vertical;
+                if (spawns.Count <= 2 * Math.Max(1, rand) * cone) meanFall += -vertical;
             }
         }
 
