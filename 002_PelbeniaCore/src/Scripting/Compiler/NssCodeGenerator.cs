@@ -39,7 +39,7 @@ public sealed class NssCodeGenerator
     /// These are keyed by the loop or switch statement, which is what each break and continue names
     /// as its target.
     /// </summary>
-    private readonly Dictionary<NssStmt, (Label Break, Label Continue)> _jumpTargets = new(ReferenceEqualityComparer.Instance);
+    private readonly Dictionary<NssStmt, (Label Break, Label Continue, int Depth)> _jumpTargets = new(ReferenceEqualityComparer.Instance);
     private readonly Dictionary<NssCaseLabel, Label> _caseLabels = new(ReferenceEqualityComparer.Instance);
 
     private string _file = "";
@@ -266,7 +266,7 @@ public sealed class NssCodeGenerator
                 var start = Here();
                 var end = new Label();
                 var loop = new Label();
-                _jumpTargets[each] = (Break: end, Continue: loop);
+                _jumpTargets[each] = (Break: end, Continue: loop, Depth: _depth);
                 EmitExpression(each.Condition);
                 Jump(NcsOpcode.JumpIfZero, end);
                 EmitStatement(each.Body);
@@ -281,7 +281,7 @@ public sealed class NssCodeGenerator
                 var start = Here();
                 var end = new Label();
                 var condition = new Label();
-                _jumpTargets[each] = (Break: end, Continue: condition);
+                _jumpTargets[each] = (Break: end, Continue: condition, Depth: _depth);
                 EmitStatement(each.Body);
                 Bind(condition);
                 EmitExpression(each.Condition);
@@ -306,12 +306,25 @@ public sealed class NssCodeGenerator
                 break;
 
             case NssBreakStmt each:
+            {
+                // Locals declared since the target began are dropped before jumping.
+                int depth = _depth;
+                if (_depth > _jumpTargets[each.Target].Depth)
+                    MoveSP(_depth - _jumpTargets[each.Target].Depth);
                 Jump(NcsOpcode.Jump, _jumpTargets[each.Target].Break);
+                _depth = depth;
                 break;
+            }
 
             case NssContinueStmt each:
+            {
+                int depth = _depth;
+                if (_depth > _jumpTargets[each.Target].Depth)
+                    MoveSP(_depth - _jumpTargets[each.Target].Depth);
                 Jump(NcsOpcode.Jump, _jumpTargets[each.Target].Continue);
+                _depth = depth;
                 break;
+            }
 
             case NssReturnStmt each:
                 EmitReturn(each);
@@ -390,7 +403,7 @@ public sealed class NssCodeGenerator
             ConstInt(1);
         Jump(NcsOpcode.JumpIfZero, end);
 
-        _jumpTargets[loop] = (Break: end, Continue: step);
+        _jumpTargets[loop] = (Break: end, Continue: step, Depth: _depth);
         EmitStatement(loop.Body);
 
         Bind(step);
@@ -411,8 +424,8 @@ public sealed class NssCodeGenerator
     {
         var end = new Label();
 
-        _jumpTargets[choice] = (Break: end, Continue: end);
         EmitExpression(choice.Selector);
+        _jumpTargets[choice] = (Break: end, Continue: end, Depth: _depth);
 
         foreach (NssCaseLabel label in choice.Labels)
             _caseLabels[label] = new Label();
@@ -490,7 +503,7 @@ public sealed class NssCodeGenerator
             {
                 NssVariable? variable = RootVariable(each.Target);
                 if (variable != null)
-                    ReadVariable(variable, 0, each.Target.Type.Size);
+                    ReadVariable(variable, Location(each.Target).Offset, each.Target.Type.Size);
                 else
                     EmitExpression(each.Target);
                 // Pulls a vector component, or a struct field, back above what was already pushed.
@@ -565,8 +578,8 @@ public sealed class NssCodeGenerator
 
             case NssMemberExpr each:
             {
-                var (variable, _, _) = Location(each.Target);
-                return (variable, each.Member.Offset, each.Member.Size);
+                var (variable, offset, _) = Location(each.Target);
+                return (variable, offset + each.Member.Offset, each.Member.Size);
             }
 
             default:
@@ -681,7 +694,8 @@ public sealed class NssCodeGenerator
 
             case NssBinaryOp.LogicalOr:
             {
-                // Unlike &&, the right operand is always evaluated before the two are combined.
+                // A non-zero left operand skips the right one: a second copy of it stands in, so
+                // the result is still 0 or 1.
                 var rightFalse = new Label();
                 var twoFalse = new Label();
 
@@ -689,8 +703,10 @@ public sealed class NssCodeGenerator
                 CopyTop(NcsOpcode.CopyTopSP, -4, 4);
                 Jump(NcsOpcode.JumpIfZero, rightFalse);
                 CopyTop(NcsOpcode.CopyTopSP, -4, 4);
-                Jump(NcsOpcode.JumpIfZero, twoFalse);
+                Jump(NcsOpcode.Jump, twoFalse);
 
+                // Only the left operand is below the right one here.
+                _depth -= 4;
                 Bind(rightFalse);
                 EmitExpression(binary.Right);
                 Bind(twoFalse);
