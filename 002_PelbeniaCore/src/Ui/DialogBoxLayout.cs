@@ -98,7 +98,7 @@ public static class DialogBoxLayout
             // a time.
             if (height > WidenOver && width < MaxWidth)
             {
-                width += WidenStep;
+                width = Math.Min(width + WidenStep, MaxWidth);
                 if (fits()) break;
             }
             // Each pass adds one line of text height, so a dialog at MaxHeight grows only by
