@@ -270,6 +270,14 @@ public sealed class OnScreenKeyboard
         // The double modulo wraps in both directions: -1 becomes 4, the function row, and 5
         // becomes 0.
         Row = ((target % Rows) + Rows) % Rows;
+
+        // A row the font emptied has no keys; keep stepping the same way.  The function row always
+        // has keys, so this ends.
+        while (!keys.Any(k => k.Covers(Row)))
+        {
+            Row = ((Row + Math.Sign(dy)) % Rows + Rows) % Rows;
+        }
+
         Cursor = Nearest(Row, _column);
     }
 
