@@ -129,8 +129,9 @@ public static class LinuxAppInstall
         if (IsInside(dst, src) || IsInside(src, dst)) return "The install folder can't be inside this folder, or hold it.";
         if (File.Exists(dst)) return "That's a file, not a folder.";
         if (!Directory.Exists(dst)) return null;
-        // Only Pelbenia.x86_64 (ExeName) marks a non-empty folder as a Pelbenia folder here.
+        // Pelbenia.x86_64 (ExeName) or pelbenia-launcher (LauncherExeName) marks a non-empty folder as a Pelbenia folder here.
         return Directory.EnumerateFileSystemEntries(dst).Any() && !File.Exists(Path.Combine(dst, ExeName))
+            && !File.Exists(Path.Combine(dst, LauncherExeName))
             ? "That folder already has other files in it. Choose an empty folder or a Pelbenia folder."
             : null;
     }
@@ -147,7 +148,7 @@ public static class LinuxAppInstall
         if (!SamePath(source, target))
         {
             // Everything in the target is deleted before copying, so files gone from the source
-            // don't linger. CheckTarget limited this to an empty folder or one holding ExeName.
+            // don't linger. CheckTarget limited this to an empty folder or one holding ExeName or LauncherExeName.
             if (Directory.Exists(target))
             {
                 foreach (var folder in Directory.GetDirectories(target)) Directory.Delete(folder, true);
