@@ -396,6 +396,11 @@ public sealed class AreaWeather
             _current = None;
             return;
         }
+        // Under a disabled room nothing is created; leaving it recreates them in RoomTest.
+        if (_inDisabledRoom)
+        {
+            return;
+        }
         if (type != _current)
         {
             if (_world!.Trace && EmitterType != None)
