@@ -134,7 +134,7 @@ public static class CameraCreatureTest
             return false;
         }
 
-        float z1 = MathF.Min(focus.Z, eye.Z), z2 = MathF.Max(focus.Z, eye.Z);
+        float z1 = focus.Z, z2 = eye.Z;
         var flat = new Vector2(focus.X, focus.Y);
         bool hit = false;
         for (int pass = 0; pass < MaxPasses; pass++)
@@ -171,7 +171,7 @@ public static class CameraCreatureTest
                 // the height along the line, minus the drop
                 float zf = d.LengthSquared() == 0f
                     ? result.Z
-                    : z1 + (z2 - z1) * (Vector2.DistanceSquared(a, flat) / d.LengthSquared()) - HeightDrop;
+                    : z1 + (z2 - z1) * (Vector2.Distance(a, flat) / Vector2.Distance(new Vector2(eye.X, eye.Y), flat)) - HeightDrop;
                 result = new Vector3(a, zf);
                 crossed = true;
                 hit = true;
