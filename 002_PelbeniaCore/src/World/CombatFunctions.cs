@@ -264,13 +264,6 @@ public static class CombatFunctions
         ReadOnlySpan<(int Type, int Value)> criteria,
         bool excludeSource = true)
     {
-        // A first criterion of type 4 ends the search before any scan, so the result is null
-        // whatever the other criteria say.
-        if (criteria[0].Type == 4)
-        {
-            return null;
-        }
-
         // nth of 1 or less selects index 0, the nearest; nth 3 selects index 2, the third nearest.
         var index = Math.Max(1, nth) - 1;
         var ranked = _nearestScratch ??= [];
@@ -403,8 +396,8 @@ public static class CombatFunctions
                 break;
             case 4: // CREATURE_TYPE_IS_ALIVE
                 // Dead and destroyed creatures were already skipped in the scan, so this criterion
-                // filters nothing more here.
-                matches = true; // dead creatures are never candidates
+                // with TRUE filters nothing more here.
+                matches = value != 0; // dead creatures are never candidates, so FALSE finds none
                 break;
             case 7: // CREATURE_TYPE_PERCEPTION
                 matches = PerceptionMatches(source, candidate, value);
