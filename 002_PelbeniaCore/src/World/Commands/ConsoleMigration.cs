@@ -261,8 +261,8 @@ static ConsoleMigration()
         {
             0 => null,
             1 => $"leader.cast {w[0]}",
-            2 => $"leader.cast {w[0]} {w[1]}",
-            _ => Tail($"{Quote(w[2])}.cast {w[0]} {w[1]}", w, skip: 3)
+            2 => $"leader.cast {w[0]} {Quote(w[1])}",
+            _ => Tail($"{Quote(w[2])}.cast {w[0]} {Quote(w[1])}", w, skip: 3)
         }));
     // The tag is the second word and is placed before .run. Any words after it are dropped.
     Add(new OldVerb("runscript", "runscript RESREF [TAG]", "TAG.run RESREF",
@@ -320,7 +320,7 @@ static ConsoleMigration()
         }));
     Add(new OldVerb("beam", "beam ROW SOURCE TARGET [SECONDS] [NODE]",
         "SOURCE.beam ROW TARGET [SECONDS] [NODE]",
-        w => w.Count >= 3 ? Tail($"{Quote(w[1])}.beam {w[0]} {w[2]}", w, skip: 3) : null));
+        w => w.Count >= 3 ? Tail($"{Quote(w[1])}.beam {w[0]} {Quote(w[2])}", w, skip: 3) : null));
     OnRoot("mines", "area.traps", "");
     OnRoot("revealmap", "area.revealmap", "[RADIUS X Y]");
     OnRoot("spawn", "area.spawn", "TEMPLATE [TAG [X Y]]", minArgs: 1);
