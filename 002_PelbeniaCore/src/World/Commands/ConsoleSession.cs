@@ -48,6 +48,8 @@ public sealed class ConsoleSession
     public void Open(GameWorld world, GameObject? hovered, bool inMiniGame)
     {
         // All state is set before Apply so the pause decision sees the new world and exemption.
+        if (Pausing && !ReferenceEquals(_world, world))
+            _world?.Unpause(PauseSource.Console);
         IsOpen = true;
         _world = world;
         _exempt = inMiniGame;
