@@ -224,16 +224,16 @@ public static class ConsoleSources
     }
 
     /// <summary>
-    /// Adds the whitespace-trimmed span, unless it is empty or starts inside a span
+    /// Adds the whitespace-trimmed span, unless it is empty or overlaps a span
     /// already found.
     /// </summary>
     private static void AddTrimmed(string line, int start, int end, int offset, int number, SpanKind kind, List<Span> spans)
     {
         while (start < end && char.IsWhiteSpace(line[start])) start++;
         while (end > start && char.IsWhiteSpace(line[end - 1])) end--;
-        // Only the start is checked against earlier spans, so a later span may still overlap the
-        // end of one.
-        if (end > start && !spans.Exists(s => s.Start <= offset + start && offset + start < s.Start + s.Length))
+        // The whole range is checked against earlier spans, so no later span overlaps any part of
+        // one.
+        if (end > start && !spans.Exists(s => s.Start < offset + end && offset + start < s.Start + s.Length))
             spans.Add(new Span(offset + start, end - start, number, kind));
     }
 
@@ -287,8 +287,8 @@ public static class ConsoleSources
             // is rewritten twice.
             spans.AddRange(FindBackticked(text)
                 .Where(b => !spans.Exists(s => s.Start < b.Start + b.Length && b.Start < s.Start + s.Length)));
-            spans.Sort((a, b) => a.Start.CompareTo(b.Start));
         }
+        spans.Sort((a, b) => a.Start.CompareTo(b.Start));
         var result = new StringBuilder(text);
         // Working from the last span backwards keeps earlier Start offsets valid while later text
         // changes length.
