@@ -2091,7 +2091,7 @@ public sealed class Conversation
         EndWaitsForVoice = false;
         foreach (var obj in new[] { _shotSpeaker, _shotListener, Speaker, Listener })
             if (obj is CreatureObject creature) _world.ClearHeadLook(creature);
-        foreach (var (who, _) in _previousAnimations) ResetParticipant(who);
+        foreach (var (who, _) in _nodeAnimations) ResetParticipant(who);
         ReturnToIdle(_pairSpeaker);
         ReturnToIdle(_pairListener);
         _loops.Clear();
