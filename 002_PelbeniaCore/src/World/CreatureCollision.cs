@@ -172,7 +172,9 @@ public static class CreatureCollision
         float sqrt = MathF.Sqrt(disc);
         // The start counts as inside only when it is more than Tolerance inside the surface; it
         // then clips at the exit point.
-        float t = ((Vector3.Dot(e, e) < (r - Tolerance) * (r - Tolerance) ? sqrt : -sqrt) - b) / (2 * a);
+        bool inside = Vector3.Dot(e, e) < (r - Tolerance) * (r - Tolerance);
+        float t = ((inside ? sqrt : -sqrt) - b) / (2 * a);
+        if (!inside && (t > 1 || (sqrt - b) / (2 * a) < 0)) return null;
         Vector3 clip = start + d * t, normal = clip - centre;
         return normal.LengthSquared() < 1e-12f ? null : (clip, Vector3.Normalize(normal));
     }
