@@ -138,6 +138,7 @@ namespace Pelbenia.Core.World
         {
             // An empty saved name keeps the template's name instead of blanking it.
             c.Name = Name.Length > 0 ? Name : c.Name;
+            c.AppearanceType = Appearance;
             c.Gender = Gender;
             c.PortraitId = PortraitId;
             Abilities.CopyTo(c.Abilities, 0);
