@@ -137,6 +137,7 @@ public static class EncounterRules
             if (entry.SingleSpawn && !entry.Used)
             {
                 result.Add(Pick(entry));
+                entry.Used = true;
                 i++;
                 continue;
             }
