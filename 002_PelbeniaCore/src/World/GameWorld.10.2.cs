@@ -297,7 +297,7 @@ public sealed partial class GameWorld
                 creature.ForceResistance = LargestForceResistanceIncrease(creature) - LastForceResistanceDecrease(creature);
                 break;
             case 34: // EffectNaturalForceResistancePenalty
-                creature.ForceResistancePenalty = LargestForceResistanceIncrease(creature);
+                creature.ForceResistancePenalty = LargestForceResistancePenalty(creature);
                 break;
             case 98: // EffectBodyFuel
                 creature.BodyFuel = false;
@@ -319,6 +319,16 @@ public sealed partial class GameWorld
         int result = 0;
         foreach (var effect in creature.Effects)
             if (effect.Type == (int)EffectType.ForceResistanceIncrease)
+                result = Math.Max(result, Math.Min(effect.Ints[0], 128));
+        return result;
+    }
+
+    /// <summary>The largest EffectNaturalForceResistancePenalty on a creature — the penalty is not stackable.</summary>
+    private static int LargestForceResistancePenalty(CreatureObject creature)
+    {
+        int result = 0;
+        foreach (var effect in creature.Effects)
+            if (effect.Type == 34)
                 result = Math.Max(result, Math.Min(effect.Ints[0], 128));
         return result;
     }
