@@ -400,6 +400,7 @@ public sealed partial class GameWorld
             }
             // A failed cast ends the action as done and flushes the caster's scheduled equips.
             FlushScheduledEquips(caster);
+            caster.ForcePointsPaid = false;
             return true;
         }
         TwoDATable spells = Data.Get2DA("spells");
