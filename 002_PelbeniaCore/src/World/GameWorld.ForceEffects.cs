@@ -263,10 +263,10 @@ public sealed partial class GameWorld
 		switch (effect.Type)
 		{
 			case EffectTypes.ForceResistanceIncrease:
-				creature.ForceResistance = LargestForceResistanceIncrease(creature) - LastForceResistanceDecrease(creature);
+				creature.ForceResistance = LargestForceResistanceIncrease(creature);
 				break;
 			case EffectTypes.ForceResistanceDecrease:
-				creature.ForceResistancePenalty = LargestForceResistanceIncrease(creature);
+				creature.ForceResistancePenalty = LargestForceResistanceDecrease(creature);
 				break;
 			case EffectTypes.BodyFuel:
 				creature.BodyFuel = false;
@@ -291,14 +291,14 @@ public sealed partial class GameWorld
 		return largest;
 	}
 
-	/// <summary>The most recently applied active Force resistance decrease, capped at 128.</summary>
-	private static int LastForceResistanceDecrease(CreatureObject creature)
+	/// <summary>The largest active Force resistance decrease, capped at 128, as the apply side keeps it.</summary>
+	private static int LargestForceResistanceDecrease(CreatureObject creature)
 	{
-		// Scanning from the end makes the latest matching entry in the list win.
-		for (int index = creature.Effects.Count - 1; index >= 0; index--)
-			if (creature.Effects[index].Type == EffectTypes.ForceResistanceDecrease)
-				return Math.Min(creature.Effects[index].Ints[0], ForceResistanceCap);
-		return 0;
+		int largest = 0;
+		foreach (Effect effect in creature.Effects)
+			if (effect.Type == EffectTypes.ForceResistanceDecrease)
+				largest = Math.Max(largest, Math.Min(effect.Ints[0], ForceResistanceCap));
+		return largest;
 	}
 
 	/// <summary>Body Fuel: a creature with the effect refills its Force points to the maximum at the end of each round.</summary>
