@@ -871,6 +871,11 @@ public sealed partial class GameWorld
         if (entering is not CreatureObject warped
             || Conversation is { Ended: false })
         {
+            if (TransitionPending)
+            {
+                // The fade raised for the pending transition is lowered with it.
+                RaiseFade(false, 0f, 0f, Vector3.Zero);
+            }
             SetTransitionPending(false, 0);
             return;
         }
