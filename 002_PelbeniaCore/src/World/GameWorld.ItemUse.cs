@@ -137,7 +137,7 @@ public sealed partial class GameWorld
         if (target is CreatureObject tc && tc != user) range += tc.CreaturePersonalSpace - 0.1f;
         // AddFirst pushes to the front, so the last action added runs first. The run order is the
         // MoveAction, then the object or point approach, then the turn, then the cast.
-        user.Actions.AddFirst(new ItemCastAction(scheduled.Use with { Target = target }));
+        user.Actions.AddFirst(new ItemCastAction(use with { Target = target }));
         user.Actions.AddFirst(new FaceTowardAction(aim, target) { GroupRequest = ActionQueue.JoinLastGroup });
         // Squared distances are compared against range squared. A self-target never approaches.
         if (target != user && Vector3.DistanceSquared(user.Position, aim) > range * range)
