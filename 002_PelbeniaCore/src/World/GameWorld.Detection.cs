@@ -349,7 +349,8 @@ public sealed partial class GameWorld
         bool plainTarget = !creature.StealthMode || leader.TrueSeeing;
         float distance = Vector3.Distance(leader.Position, creature.Position);
         // Feedback is off here; when it is due, this method shows it itself.
-        bool verdict = Spot(leader, creature, distance, PerceptionRanges(leader).primary, false, false);
+        bool verdict = Spot(leader, creature, distance, PerceptionRanges(leader).primary,
+            InvisibleFlag(leader, creature), false);
         // A missing entry reads as the default tuple, whose verdict is false. Only a verdict
         // already true for this same leader suppresses the breakdown, so it appears once when the
         // spot first succeeds.
