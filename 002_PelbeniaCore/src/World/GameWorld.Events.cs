@@ -129,12 +129,14 @@ public sealed partial class GameWorld
     private void RunDeferred()
     {
         // While a hold is on, nothing drains and queued actions stay queued.
-        if (_holdDeferred)
+        // A drain already under way takes any actions posted while it runs.
+        if (_holdDeferred || _drainingDeferred)
         {
             return;
         }
         var outer = CurrentScriptRun;
         CurrentScriptRun = 0L;
+        _drainingDeferred = true;
         try
         {
             var ran = 0;
@@ -151,6 +153,7 @@ public sealed partial class GameWorld
         }
         finally
         {
+            _drainingDeferred = false;
             CurrentScriptRun = outer;
         }
     }
@@ -594,6 +597,8 @@ public sealed partial class GameWorld
     public event Action<CreatureObject, GameObject, int, int>? Damaged;
     public event Action<CreatureObject, int>? Healed;
     public event Action<CreatureObject, GameObject, int>? AttackResolved;
+
+    private bool _drainingDeferred;
 
     /// <summary>The engine's sort: X ascending, object ID breaking ties.</summary>
     private static readonly Comparison<GameObject> ByX = (a, b) =>
