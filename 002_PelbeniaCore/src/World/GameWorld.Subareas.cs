@@ -78,7 +78,7 @@ public sealed partial class GameWorld {
       }
     }
     // Nothing held before or after, so no events and the repeat list is dropped.
-    if (old.Count == 0 && inside.Count == 0) {
+    if (old.Count == 0 && inside.Count == 0 && crossed.Count == 0) {
       creature.Subareas.Clear();
       creature.SubareaRepeats = null;
       return;
@@ -109,7 +109,7 @@ public sealed partial class GameWorld {
           changed = true;
           diff.Add((subarea, true));
         } else {
-          changed = !IsPartyMember(creature);
+          changed |= !IsPartyMember(creature);
         }
       }
     }
@@ -399,6 +399,9 @@ public sealed partial class GameWorld {
       } else if (walkable(b)) {
         point = b;
         best = distanceB;
+      } else if (walkable(a)) {
+        point = a;
+        best = distanceA;
       }
     }
     // Closed hooks are only tried for a state other than closed, and only when nearer than the
