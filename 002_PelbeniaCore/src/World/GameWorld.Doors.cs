@@ -88,7 +88,7 @@ public sealed partial class GameWorld
         float nearest = min.X - 3f;
         int start = creatures.FindIndex(c => c.Position.X >= nearest);
         var candidates = new System.Collections.Generic.List<CreatureObject>();
-        for (int i = System.Math.Max(start, 0); i < creatures.Count; i++) {
+        for (int i = start < 0 ? creatures.Count : start; i < creatures.Count; i++) {
             var creature = creatures[i];
             if (creature.Position.X >= max.X + 3f) break;
             if (creature.Position.Y > min.Y - 3f && creature.Position.Y < max.Y + 3f) candidates.Add(creature);
@@ -281,7 +281,7 @@ public sealed partial class GameWorld
         // TrueForAll is true on an empty inventory, so an empty container with DieWhenEmpty is
         // destroyed too; the destruction is deferred until after this close.
         if (container.Template.HasInventory && container.Template.DieWhenEmpty
-            && container.Inventory.TrueForAll(i => i.Destroyed))
+            && container.Inventory.TrueForAll(i => i is null || i.Destroyed))
             Defer(() => DestroyEvent(container));
     }
 
