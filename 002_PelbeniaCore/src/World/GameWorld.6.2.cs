@@ -500,7 +500,7 @@ public sealed partial class GameWorld
             {
                 // The X-axis gap is a cheap lower bound on the true distance, so it gives a sort
                 // key that allows stopping early.
-                ordered.Add((o, MathF.Abs(o.Position.X - self.Position.X), ordered.Count));
+                ordered.Add((o, MathF.Abs(o.Position.X - c.Position.X), ordered.Count));
             }
         }
 
@@ -517,11 +517,11 @@ public sealed partial class GameWorld
         bool cutsceneFrozen = AiIgnoresCutsceneFrozen;
         foreach ((CreatureObject o, float gap, _) in ordered)
         {
-            // Once the X-gap passes the best distance found so far, no later candidate can be
-            // nearer, so the scan stops.
-            if (gap > bestGap)
+            // Once the X-gap less both personal spaces passes the best distance found so far, this
+            // candidate cannot be nearer, so it is skipped.
+            if (gap - self.CreaturePersonalSpace - o.CreaturePersonalSpace > bestGap)
             {
-                break;
+                continue;
             }
 
             if (IsDeadOrDown(o)
