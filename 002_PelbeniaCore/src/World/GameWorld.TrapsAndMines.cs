@@ -59,7 +59,7 @@ public sealed partial class GameWorld
         // Only an absent script or "default" is replaced. A missing traps table leaves an empty
         // script.
         if (script is null || script.Equals("default", StringComparison.OrdinalIgnoreCase))
-            obj.Scripts["OnTrapTriggered"] = Data.TryGet2DA("traps")?.GetString(obj.TrapType, "minescript") ?? "";
+            obj.Scripts["OnTrapTriggered"] = Data.TryGet2DA("traps")?.GetString(obj.TrapType, "trapscript") ?? "";
     }
 
     public void PostObjectTrapEvent(SituatedObject obj, GameObject caller, bool force = false)
