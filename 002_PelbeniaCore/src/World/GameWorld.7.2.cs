@@ -751,10 +751,6 @@ public sealed partial class GameWorld
                 else if (effect.Type == 17) net -= effect.Ints[1];
             }
         }
-        // A removed type-17 effect that is still in the list has its amount taken off twice in
-        // total.
-        if (removed.Type == 17)
-            net -= 2 * removed.Ints[1];
         SetDamageImmunity(target, bit, net);
     }
 
