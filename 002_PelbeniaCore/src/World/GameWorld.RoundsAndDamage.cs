@@ -392,9 +392,9 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
         float distance = maxGap;
         bool cutsceneFrozen = AiIgnoresCutsceneFrozen;
         foreach ((CreatureObject enemy, float along, int _) in candidates) {
-            if (along > distance) {
-                // Every one further down the X order is further still.
-                break;
+            if (along - MathF.Abs(self.Position.X - from.Position.X) - self.CreaturePersonalSpace - enemy.CreaturePersonalSpace > distance) {
+                // This one cannot be within the best gap found.
+                continue;
             }
 
             if (IsDeadOrDown(enemy) || !self.Perception.TryGetValue(enemy.Id, out var state) || !state.Seen) {
@@ -568,7 +568,7 @@ public sealed partial class GameWorld : IScriptHost, IObjectSource
     public static int TotalDamageDealt(GameObject caller) {
         int length = 0;
         int[] damageDealt = caller.DamageDealtByType;
-        for (int i = 0; i < 15; i++) {
+        for (int i = 0; i < 14; i++) {
             if (damageDealt[i] > 0) {
                 length += damageDealt[i];
             }
