@@ -93,9 +93,9 @@ namespace Pelbenia.Core.World {
             if (target is not CreatureObject creature) return;
             var remaining = 1f;
             // The factor is rebuilt from every speed effect still on the creature: +50 and -30
-            // give 1.2.
+            // give 1.2. An increase holds its raised value (150 for +50), so the 100 comes off.
             foreach (var other in creature.Effects) {
-                if (other.Type == 28) remaining += other.Ints[0] / 100f;
+                if (other.Type == 28) remaining += (other.Ints[0] - 100) / 100f;
                 else if (other.Type == 29) remaining -= other.Ints[0] / 100f;
             }
             creature.MovementFactor = remaining;
