@@ -757,10 +757,10 @@ public sealed partial class GameWorld
 	{
 		if (!user.InCombat)
 			ClearActionsForCommand(user);
-		// A self-target uses the user's own position; otherwise the target's position is read.
+		// A self-target or no target uses the user's own position; otherwise the target's position is read.
 		int result = target == user
 			? UseItem(user, item, propertyIndex, user, user.Position)
-			: UseItem(user, item, propertyIndex, target, target.Position);
+			: UseItem(user, item, propertyIndex, target, target?.Position ?? user.Position);
 		if (result == 0)
 			CannotUseItemFeedback(user);
 		return result;
