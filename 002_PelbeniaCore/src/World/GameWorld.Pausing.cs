@@ -198,7 +198,7 @@ public sealed partial class GameWorld
     {
         // While a pause is deferred, a new door does not reopen the window, so the pending trigger
         // is not lost.
-        if (AutoPauseDeferredFor > 0f)
+        if (AutoPauseDeferredFor > 0f || DeferredAutoPause is not null)
         {
             return;
         }
@@ -219,7 +219,7 @@ public sealed partial class GameWorld
             return;
         }
 
-        if (AutoPauseDeferredFor > 0f)
+        if (AutoPauseDeferredFor > 0f || DeferredAutoPause is not null)
         {
             AutoPauseDeferredFor -= dt;
             if (AutoPauseDeferredFor > 0f)
