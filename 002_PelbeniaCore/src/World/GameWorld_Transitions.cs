@@ -788,7 +788,11 @@ public sealed partial class GameWorld
         if (entering is not CreatureObject crew || Conversation is { Ended: false })
         {
             // A non-creature, or an open conversation, cancels any pending transition and the
-            // queued re-run then does nothing.
+            // queued re-run then does nothing. A pending transition's fade is undone.
+            if (TransitionPending)
+            {
+                RaiseFade(false, 0f, 0f, Vector3.Zero);
+            }
             SetTransitionPending(false, 0);
             return;
         }
