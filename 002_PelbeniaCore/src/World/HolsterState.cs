@@ -158,7 +158,7 @@ public sealed class HolsterState
             case Phase.Sheathing:
                 // Any reason to hold the weapon aborts the sheath back into the hand, igniting the
                 // blade only for a pending deflection.
-                if (input.Combat || input.WeaponClip || input.Conversation || restAway
+                if (input.Combat || input.WeaponClip || restAway
                     || input.DrawClipTime is not null || input.ScriptPose
                     || input.EnemySeen || parrying)
                 {
@@ -177,7 +177,7 @@ public sealed class HolsterState
                 if (now - _since >= input.SheathSeconds) _phase = Phase.Holstered;
                 break;
             case Phase.InHand:
-                if (!(input.Combat || input.WeaponClip || input.Conversation || input.ReadyStance
+                if (!(input.Combat || input.WeaponClip || restAway
                       || input.DrawClipTime is not null || input.ScriptPose || input.EnemySeen || armingParry))
                 {
                     // Using an item skips the sheath animation and holsters at once.
