@@ -270,7 +270,7 @@ public static class IdleRules
     /// Whether the creature is humanoid (<see cref="VisualTurning.IsHumanoid"/>), which selects the seven-way draw.
     /// </param>
     public static int FidgetId(bool humanoid, int rand) => humanoid
-        ? rand % 7 switch
+        ? (rand % 7) switch
         {
             0 => HeadTurnLeft,
             1 => HeadTurnRight,
@@ -278,7 +278,7 @@ public static class IdleRules
             3 => PauseBored,
             _ => PauseFidget,
         }
-        : rand % 5 switch
+        : (rand % 5) switch
         {
             0 => HeadTurnLeft,
             1 => HeadTurnRight,
