@@ -275,7 +275,7 @@ public static class IdleRules
         // Humanoids split 7 ways, so PauseFidget takes 3 of 7 draws; others split 5 ways,
         // PauseFidget taking 3 of 5.
         return humanoid
-                   ? rand % 7 switch
+                   ? (rand % 7) switch
                    {
                        0 => HeadTurnLeft,
                        1 => HeadTurnRight,
@@ -283,7 +283,7 @@ public static class IdleRules
                        3 => PauseBored,
                        _ => PauseFidget
                    }
-                   : rand % 5 switch
+                   : (rand % 5) switch
                    {
                        0 => HeadTurnLeft,
                        1 => HeadTurnRight,
