@@ -307,7 +307,7 @@ public static class InventoryRules
             var hurt = ActionBar.Hurt(creature)
                 || party.Count > 1 && ActionBar.Hurt(party[1])
                 || party.Count > 2 && ActionBar.Hurt(party[2]);
-            return hurt ? (InventoryUseRule.None, 0)
+            return hurt ? (InventoryUseRule.Use, 0)
                 : (InventoryUseRule.Message, NobodyInjuredStrRef(world.Data.Install.Game));
         }
 
