@@ -267,7 +267,7 @@ public static class KeyboardSlide {
             // pushed out to it.
             line -= Vector2.DistanceSquared(end, fromFlat) >= Vector2.DistanceSquared(GameGeometry.Flat(bound), fromFlat)
                 ? footNormal * Vector3.Dot(line - bound, footNormal)
-                : footNormal * Vector3.Dot(bound - line, footNormal);
+                : footNormal * Vector3.Dot(line - bound, footNormal);
             float into = Vector2.Dot(end - fromFlat, new Vector2(footNormal.X, footNormal.Y));
             // For walkmesh blocks the slid end must not finish behind the origin's side of the
             // plane; it is moved back onto the plane through the origin.
