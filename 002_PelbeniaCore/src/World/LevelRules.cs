@@ -72,16 +72,16 @@ public static class LevelRules
     public static int AutoLevelTarget(GameData data, CreatureObject creature)
     {
         var thresholds = Thresholds(data);
-        int max = MaxLevel(data), level = TotalLevel(creature), owed = level + 1;
+        int max = MaxLevel(data), level = TotalLevel(creature), owed = level;
         // Experience is compared as unsigned, matching the uint thresholds.
         uint experience = (uint)creature.Experience;
-        // Checking starts at the next level, and owed never exceeds max inside the loop, so the
-        // index stays within the max + 1 entries. Example: at level 3 with 7000 XP and
-        // thresholds[4] = 6000 and thresholds[5] = 10000, owed stops at 5.
-        while (owed <= max && thresholds[owed] <= experience)
+        // Checking starts at the current level's threshold, and owed stays below max inside the
+        // loop, so the index stays within the max + 1 entries. Example: at level 3 with 7000 XP and
+        // thresholds[3] = 3000, thresholds[4] = 6000 and thresholds[5] = 10000, owed stops at 5.
+        while (owed < max && thresholds[owed] <= experience)
             owed++;
-        // When every threshold up to the cap is met, the loop leaves owed at max + 1, so the
-        // result is clamped back to max.
+        // When every threshold below the cap is met, the loop leaves owed at max; a level already
+        // above max is clamped back to max.
         return Math.Min(owed, max);
     }
 
@@ -104,7 +104,7 @@ public static class LevelRules
         var thresholds = Thresholds(data);
         int max = MaxLevel(data);
         uint xp = (uint)experience;
-        // Unlike AutoLevelTarget, this tests thresholds[level], the threshold of the current
+        // Like AutoLevelTarget, this tests thresholds[level], the threshold of the current
         // level, before stepping. Example: total 3, thresholds[3] = 3000 and thresholds[4] = 6000,
         // XP 4000 gives 4.
         while (level < max && thresholds[level] <= xp)
