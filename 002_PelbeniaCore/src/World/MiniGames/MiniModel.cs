@@ -164,7 +164,7 @@ public sealed class MiniModel
         if (name.Length == 0 || name.Equals("NULL", StringComparison.OrdinalIgnoreCase))
         {
             // An empty stack makes this do nothing, yet the call still returns true.
-            if (_layers.Count > 0) _layers.RemoveAt(_layers.Count - 1);
+            if (_layers.Count > 0) { var last = _layers[^1]; _layers.RemoveAt(_layers.Count - 1); Send(last.Clip.DoneEvent); }
             return true;
         }
 
