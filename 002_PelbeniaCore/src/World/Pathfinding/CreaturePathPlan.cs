@@ -204,7 +204,13 @@ public sealed partial class CreaturePathPlan
         /// The world's planning clock overrides the stopwatch when set; timestamps are scaled to
         /// microseconds.
         /// </summary>
-        public long Microseconds => world.PlanningClock?.Invoke() ?? Stopwatch.GetTimestamp() * 1_000_000L / Stopwatch.Frequency;
+        public long Microseconds => world.PlanningClock?.Invoke() ?? StopwatchMicroseconds();
+
+        private static long StopwatchMicroseconds()
+        {
+            long ticks = Stopwatch.GetTimestamp();
+            return ticks / Stopwatch.Frequency * 1_000_000L + ticks % Stopwatch.Frequency * 1_000_000L / Stopwatch.Frequency;
+        }
 
         public void Log(string message)
         {
