@@ -298,7 +298,7 @@ public sealed class PazaakSession {
         switch (State) {
             // Under TSL rules the opener alternates every set, starting with the player. Otherwise
             // the player always opens.
-            case 0: bool playerOpens = !Game.TslRules || _playerOpensNext; if (Game.TslRules) _playerOpensNext = !_playerOpensNext; SetOpener = playerOpens ? PazaakSide.Player : PazaakSide.Opponent; State = playerOpens ? 1 : 7;
+            case 0: bool playerOpens = !Game.TslRules || _playerOpensNext; if (Game.TslRules) _playerOpensNext = !_playerOpensNext; SetOpener = playerOpens ? PazaakSide.Player : PazaakSide.Opponent; State = playerOpens ? 1 : 6;
                 if (Tutorial && (_tutorialFlags & FirstSetFlag) == 0) { _tutorialFlags |= FirstSetFlag; ShowTutorial(new(new[] { 38631, 38632 }, PazaakTutorialKind.Pages)); }
                 return true;
             case 1:
