@@ -96,7 +96,7 @@ public sealed class PazaakSetupFocus {
     }
 
     public void MoveValue(int step) {
-        if (!Start() || Kind is not { } k) {
+        if (Start() || Kind is not { } k) {
             return;
         }
         if (_columns != null) {
@@ -116,7 +116,7 @@ public sealed class PazaakSetupFocus {
     }
 
     public void MoveSign(int step) {
-        if (!Start() || Kind is not { } k) {
+        if (Start() || Kind is not { } k) {
             return;
         }
         if (_columns != null) {
@@ -133,7 +133,7 @@ public sealed class PazaakSetupFocus {
     }
 
     public void MoveSlot(int step) {
-        if (!Start() || Slot is not { } slot) {
+        if (Start() || Slot is not { } slot) {
             return;
         }
         Set(SlotBase + ((slot + step) % Slots + Slots) % Slots);
