@@ -153,7 +153,7 @@ public sealed class PowerSelection
         // -1 means every pick is still learnable; one orphaned pick is removed per call, and the
         // recursion then checks the rest, so a whole chain of dependents unwinds.
         int unobtainable = _picked.FirstOrDefault(
-            p => !LevelRules.CanLearnPower(_session.Data, p, classes, q => _known.Contains(q) || _picked.Contains(q)), -1);
+            p => !LevelRules.CanLearnPower(_session.Data, p, classes, q => _known.Contains(q) || _granted.Contains(q) || _picked.Contains(q)), -1);
         if (unobtainable >= 0)
             Remove(unobtainable);
     }
@@ -168,7 +168,7 @@ public sealed class PowerSelection
         {
             if (_granted.Contains(power))
                 continue;
-            if (LevelRules.CanSelectPower(_session.Data, power, _session.Classes, _known, _picked))
+            if (LevelRules.CanSelectPower(_session.Data, power, _session.Classes, KnownOrGranted, _picked))
                 _selectable.Add(power);
         }
 
