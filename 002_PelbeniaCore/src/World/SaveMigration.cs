@@ -119,6 +119,7 @@ public static class SaveMigration
             }
 
             string target = Path.Combine(to, names[i]);
+            bool copied = false;
             try
             {
                 // Copying never overwrites. If the target name is already there from an earlier
@@ -137,6 +138,7 @@ public static class SaveMigration
                 // The source is deleted only after the copy and the renumber succeed. If the
                 // delete fails part way, the outcome is reported from whether the source still
                 // exists.
+                copied = true;
                 Directory.Delete(source, recursive: true);
                 results.Add(new Moved(source, target, null));
             }
@@ -144,7 +146,7 @@ public static class SaveMigration
                 or UnauthorizedAccessException or InvalidDataException)
             {
                 // A copy that failed half way must not be mistaken for a saved one.
-                if (Directory.Exists(target) && Directory.Exists(source))
+                if (!copied && Directory.Exists(target) && Directory.Exists(source))
                 {
                     try { Directory.Delete(target, recursive: true); }
                     catch (Exception cleanup) when (cleanup is IOException or UnauthorizedAccessException)
