@@ -137,7 +137,7 @@ public static class SavingThrows
         int increase = Side(IncreaseEffect);
         int decrease = Side(DecreaseEffect);
         if (world.IsTsl)
-            return Math.Min(EffectCapTsl, increase + SurvivalBand(world, saver)) - Math.Min(EffectCapTsl, decrease);
+            return Math.Min(EffectCapTsl, increase) - Math.Min(EffectCapTsl, decrease);
         // Each side is capped at 20 and so is the net, so a net from -20 to 20.
         return Math.Min(EffectCap, Math.Min(EffectCap, increase) - Math.Min(EffectCap, decrease));
 
