@@ -52,9 +52,9 @@ public sealed class SecurityAction : CreatureAction
             if (!world.InRangeOfObject(creature, target, 0f))
             {
                 var (spot, range) = world.ApproachPoint(creature, target);
-                // The retry is given property 0, so the property is not carried through the
+                // The retry is given the same property, so the property is carried through the
                 // approach.
-                creature.Actions.AddFirst(new SecurityAction(target, tool, 0) { GroupRequest = GroupId });
+                creature.Actions.AddFirst(new SecurityAction(target, tool, property) { GroupRequest = GroupId });
                 creature.Actions.AddFirst(new FaceTowardAction(target.Position, target) { GroupRequest = GroupId });
                 // Added last so it runs first: move, face, then the security attempt again.
                 creature.Actions.AddFirst(new MoveAction(spot, true, range, target) { GroupRequest = GroupId });
