@@ -62,7 +62,7 @@ public sealed class SetMineAction : CreatureAction
         var away = setter - point;
         var length = away.Length();
         var direction = length > 0 ? away / length : Vector3.UnitX;
-        return point - direction;
+        return point + direction;
     }
 
     public override bool Update(GameWorld world, CreatureObject creature, float dt)
