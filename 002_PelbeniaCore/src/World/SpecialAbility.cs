@@ -52,11 +52,11 @@ public static class SpecialAbilityRules
     /// <summary>The caster level a spell is cast at from a special ability, or 255 when none has one.</summary>
     public static int CasterLevel(CreatureObject creature, int spell)
     {
-        // The first entry for the spell wins, whether or not it has a use left, so duplicates at
-        // other caster levels are never reached.
+        // The first entry for the spell with a use left wins, so spent duplicates at other
+        // caster levels are skipped.
         foreach (SpecialAbility ability in creature.SpecialAbilities)
         {
-            if (ability.Spell == spell)
+            if (ability.Spell == spell && ability.Ready)
             {
                 return ability.CasterLevel;
             }
