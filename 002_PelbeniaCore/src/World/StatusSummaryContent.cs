@@ -1,3 +1,5 @@
+using System.Linq;
+
 namespace Pelbenia.Core.World;
 
 /// <summary>
@@ -10,7 +12,17 @@ public sealed record StatusSummaryContent(
     List<int> Icons,
     bool JournalRow,
     string CustomToken0,
-    int Visual = 0);
+    int Visual = 0) {
+    public bool Equals(StatusSummaryContent? other) =>
+        other is not null && Same(Sounds, other.Sounds) && Same(Rows, other.Rows) && Same(Icons, other.Icons) &&
+        JournalRow == other.JournalRow && CustomToken0 == other.CustomToken0 && Visual == other.Visual;
+
+    public override int GetHashCode() =>
+        HashCode.Combine(Sounds?.Count ?? 0, Rows?.Count ?? 0, Icons?.Count ?? 0, JournalRow, CustomToken0, Visual);
+
+    private static bool Same<T>(List<T>? a, List<T>? b) =>
+        ReferenceEquals(a, b) || (a is not null && b is not null && a.SequenceEqual(b));
+}
 
 /// <summary>
 /// The way the status summary's panel is laid out once a fresh one is built.
