@@ -234,9 +234,10 @@ public sealed class StoreSession
         }
         // The price is taken before the unit leaves the store or the seller.
         uint price = Price(item);
-        // Credits is the source of truth and is written back whole to the leader's gold.
-        if (Mode == StoreMode.Buy) { Credits -= (int)price; _world.SetGold(player, Credits); Buy(_world, Store, item, player); }
-        else { Credits += (int)price; _world.SetGold(player, Credits); Sell(_world, Store, item); }
+        // Credits is the source of truth and is written back whole to the gold it was read from.
+        var payer = Customer ?? player;
+        if (Mode == StoreMode.Buy) { Credits -= (int)price; _world.SetGold(payer, Credits); Buy(_world, Store, item, player); }
+        else { Credits += (int)price; _world.SetGold(payer, Credits); Sell(_world, Store, item); }
         // After an unequip the rows shift, so the selection goes back to row 0 instead of keeping
         // its index.
         Show(Mode, !unequipped);
