@@ -28,7 +28,7 @@ public static class TslRules
     /// <summary>How many of a creature's class slots are read: all of them
     /// with TSL's prestige classes, otherwise at most two.</summary>
     public static int ClassSlotsRead(GameData data, CreatureObject creature) =>
-        data.Features.TslPrestigeClasses ? creature.Classes.Count : Math.Min(2, creature.Classes.Count);
+        PrestigeClasses(data) ? creature.Classes.Count : Math.Min(2, creature.Classes.Count);
 
     /// <summary>Class ids 11 through 16 are the prestige classes.</summary>
     public static bool IsPrestigeClass(int classId) => classId >= 11 && classId <= 16;
