@@ -358,6 +358,8 @@ public sealed class UpgradeSession
     {
         // Every unit still in Taken sits in a slot, so destroying slot parts after the hand-back
         // spends them.
+        if (_pendingSlot >= 0) SetBit(Slots[_pendingSlot].Row, false);
+        _pendingSlot = -1;
         var result = ReturnItem();
         _world.Destroy(_backup);
         DestroySlotItems();
