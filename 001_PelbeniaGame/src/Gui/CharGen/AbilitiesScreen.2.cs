@@ -28,8 +28,8 @@ public sealed class AbilitiesScreen
 		_view = context.View("abchrgen", true);
 		foreach (var (ability, prefix) in Rows)
 		{
-			CharGenContext.OnClick(_view, $"{prefix}_MINUS_BTN", () => Change(false));
-			CharGenContext.OnClick(_view, $"{prefix}_PLUS_BTN", () => Change(true));
+			CharGenContext.OnClick(_view, $"{prefix}_MINUS_BTN", () => { Select(ability); Change(false); });
+			CharGenContext.OnClick(_view, $"{prefix}_PLUS_BTN", () => Raise(ability));
 			CharGenContext.OnClick(_view, $"{prefix}_POINTS_BTN", () => Select(ability));
 			CharGenContext.OnHover(_view, $"{prefix}_POINTS_BTN", () => Select(ability));
 			// Only the points buttons can take focus; the pad moves between abilities, not between
