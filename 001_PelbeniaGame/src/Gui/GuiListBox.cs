@@ -403,6 +403,8 @@ public partial class GuiListBox : GuiControlNode, IUiProbeParts
 			if (index >= _items.Count || index > lastRow || y >= Size.Y || (WholeRowsOnly && y + RowHeight(_items[index]) > Size.Y + 0.5f))
 			{
 				row.Visible = false;
+				// Once one row is hidden, every row after it is hidden too.
+				y = Math.Max(y, Size.Y);
 				continue;
 			}
 			row.Scale = Scale;
