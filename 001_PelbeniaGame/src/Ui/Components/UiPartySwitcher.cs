@@ -70,6 +70,7 @@ public partial class UiPartySwitcher : HBoxContainer {
         _template = _others?.GetChildCount() > 0 ? _others.GetChild(0) as UiPortraitFrame : null;
         // Kept so leaving compact mode restores the scene's frame size and bar width.
         if (_shown is { } shown) (_shownSize, _shownBar) = (shown.CustomMinimumSize, shown.BarWidth);
+        if (_compact) { _compact = false; Compact = true; }
     }
 
     /// The busy battle picker slims down to the focused hero alone, with a
