@@ -177,6 +177,8 @@ public sealed class AreaMusic
             && CurrentBed.Equals(_tables.Bed(IsNight ? AmbientNight : AmbientDay), StringComparison.OrdinalIgnoreCase);
 
         IsNight = night;
+        // The new half's bed gets its own try, even if the old one failed to start.
+        _ambientMissing = false;
         if (background)
         {
             FadeMusic();
@@ -598,7 +600,7 @@ public sealed class AreaMusic
             return;
         }
         BackgroundOn = true;
-        if (output.MusicIdle)
+        if (output.MusicIdle && !BattleOn)
         {
             Play(Playing.Background);
         }
