@@ -242,8 +242,8 @@ public sealed class SchroederReverb
             var tap = _write - _predelay; if (tap < 0) tap += inLen;
             var delayed = inBuf[tap];
             if (++_write == inLen) _write = 0;
-            // Damping low-pass on the predelayed input.
-            var filtered = 0f;
+            // Damping low-pass on the predelayed input; with no damping it passes unfiltered.
+            var filtered = delayed;
             if (_filterOn)
             {
                 filtered = _a0 * (delayed + 2 * _x1 + _x2) - _b1 * _y1 - _b2 * _y2;
