@@ -140,13 +140,17 @@ public sealed class SoundModes
 
     /// <summary>
     /// Each mode has its own private owner, so repeated calls are idempotent. Store, GalaxyMap and
-    /// Archetype turn on both modes, and whichever mode was pushed last becomes Current.
+    /// Archetype turn on both modes, and when both are on Menu sits above Paused.
     /// TutorialHold pauses only when it is the sole flag.
     /// </summary>
     public void Follow(PauseSource pausedBy)
     {
+        var pausedBefore = Holds(_pauseOwner);
         Set(SoundMode.Paused, _pauseOwner,
             (pausedBy & PausedSources) != 0 || pausedBy == PauseSource.TutorialHold);
+        // A pause that starts under a held Menu must not cover it: Menu is pushed again above it.
+        if (!pausedBefore && Holds(_pauseOwner))
+            Release(_menuOwner);
         Set(SoundMode.Menu, _menuOwner, (pausedBy & MenuSources) != 0);
     }
 
