@@ -183,6 +183,16 @@ public class AnimationTests {
     }
 
     [Fact]
+    public void ADanglyVertexLagsANodeThatIsNotTurned() {
+        var dangly = new DanglySimulation([Vector3.Zero, new(0, 0, -1)], [0, 51], displacement: 2, tightness: 1, period: 1);
+        var stepper = new DanglyStepper();
+        foreach (var (dt, x) in new[] { (1 / 60f, 0f), (1 / 60f, 0f), (1 / 30f, 0.5f) })
+            stepper.Advance(dangly, dt, new Vector3(x, 0, 0), Quaternion.Identity, null);
+
+        Assert.InRange(dangly.Positions[1].X, -0.5f, -0.4f);
+    }
+
+    [Fact]
     public void AHeadLooksWithinItsArc_AndFadesBackToTheClipsOnceStopped() {
         var look = new HeadLookController(arcH: 30, arcV: 120);
 
