@@ -62,6 +62,17 @@ public sealed class OptionsTests : IDisposable
     }
 
     [Fact]
+    public void TheInterfaceLanguageIsWrittenWithTheOtherOptions()
+    {
+        GameOptions options = Open();
+        options.Set(OptionsSchema.InterfaceLanguage, 2);
+
+        options.SaveOptions();
+
+        Assert.Equal(2, Open().Pelbenia.InterfaceLanguageChoice);
+    }
+
+    [Fact]
     public void ValuesAreKeptToTheirKind()
     {
         GameOptions options = Open();
