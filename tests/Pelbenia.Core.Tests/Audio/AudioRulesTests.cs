@@ -110,6 +110,50 @@ public class AmbientScaleRampTests {
     }
 }
 
+public class AreaMusicTests {
+    private sealed class Output : IAreaMusicOutput {
+        public List<string> Started { get; } = [];
+        public bool MusicIdle { get; set; } = true;
+        public bool PlayMusic(string resRef) { Started.Add(resRef); MusicIdle = false; return true; }
+        public void FadeOutMusic(float seconds) => MusicIdle = true;
+        public void PlayStinger(string resRef) { }
+        public bool AmbientIdle => true;
+        public bool PlayAmbient(string resRef, int volume) { Started.Add(resRef); return true; }
+        public void SetAmbientVolume(int volume) { }
+        public void FadeOutAmbient(float seconds) { }
+    }
+
+    private static AreaMusic Music(int ambientDay, int ambientNight) =>
+        new(new MusicTables(row => row > 0 ? $"mus{row}" : null, row => row > 0 ? $"bed{row}" : null, _ => []),
+            new GitAreaAudio(1, 2, 3, 5000, ambientDay, ambientNight, 50, 50), new Random(1));
+
+    [Fact]
+    public void ANightOnlyBedStartsAtNightfall() {
+        var music = Music(ambientDay: 0, ambientNight: 4);
+        var output = new Output();
+        music.Start(output);
+
+        music.SetNight(true);
+        music.Update(0.1f);
+
+        Assert.Contains("bed4", output.Started);
+    }
+
+    [Fact]
+    public void ANewDayTrackWaitsForTheBattleToEnd() {
+        var music = Music(ambientDay: 0, ambientNight: 0);
+        var output = new Output();
+        music.BattlePlay();
+        music.Start(output);
+        // The battle track has ended and waits its gap before it plays again.
+        output.MusicIdle = true;
+
+        music.BackgroundChangeDay(5);
+
+        Assert.Equal(["mus3"], output.Started);
+    }
+}
+
 public class EnvironmentReverbTests {
     [Theory]
     [InlineData(0x105, 5)]
