@@ -61,6 +61,30 @@ public class NssCompilerTests {
     }
 
     [Fact]
+    public void LoopsWithLocalsNestedFieldsAndOrRunAsWritten() {
+        var said = Run(Compile("""
+            struct Spot { int a; vector v; };
+            int Mark() { Say("right side"); return 1; }
+            void main() {
+                string s = "s";
+                int i;
+                for (i = 0; i < 5; i++) { int k = i; if (k == 1) continue; if (k == 3) break; s += "+"; }
+                while (TRUE) { int k = i; if (k == 3) break; }
+                Say(s);
+                struct Spot o;
+                o.a = 2; o.v = [3.0f, 4.0f, 5.0f];
+                o.v.y = 6.0f;
+                Say(o.a == 2 && o.v.x == 3.0f && o.v.y == 6.0f && o.v.z == 5.0f ? "fields" : "wrong fields");
+                if (TRUE || Mark()) Say("or");
+                int b = 5 || 0;
+                Say(b == 1 ? "one" : "not one");
+            }
+            """));
+
+        Assert.Equal(["s++", "fields", "or", "one"], said);
+    }
+
+    [Fact]
     public void FileWithoutAnEntryPointIsAnIncludeFile() {
         var result = Compile("int Helper() { return 1; }");
         Assert.Equal(NssOutcome.IncludeFile, result.Outcome);
