@@ -56,6 +56,13 @@ public class MenuAndInputTests
     }
 
     [Fact]
+    public void TheReversedMouseTiltsUpWhenMovedDown_AsThePadDoes()
+    {
+        Assert.Equal(3f, StickMath.TiltUp(3f, reverseYAxis: true));
+        Assert.Equal(-3f, StickMath.TiltUp(3f, reverseYAxis: false));
+    }
+
+    [Fact]
     public void BindableKeysAreFoundByIdAndByEitherName()
     {
         var table = new TwoDATable(["keyname", "keynamestrref", "bindable"], ["key25", "key0", "mouse1"],
