@@ -50,6 +50,16 @@ public sealed class ModCatalogTests : IDisposable {
     }
 
     [Fact]
+    public void AnEnglishInstallRequirementIsACapability_NotAMod() {
+        var player = Folder("player");
+        Write(player, "voices", requires: """, "requires": ["english-install"]""");
+
+        var catalog = ModCatalog.Load(null, player, GameKind.K1);
+
+        Assert.Equal([ModRequirement.OnCapability(ModCapabilities.EnglishInstall)], catalog.Entries.Single().Mod!.Requires);
+    }
+
+    [Fact]
     public void TheRunTakesTheSubmodsTheSettingsChose() {
         var player = Folder("player");
         Write(player, "base");
