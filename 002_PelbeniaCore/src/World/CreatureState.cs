@@ -162,6 +162,7 @@ public sealed class CreatureState
     {
         // An empty name keeps the creature's current name.
         c.Name = Name.Length > 0 ? Name : c.Name;
+        c.AppearanceType = Appearance;
         c.Gender = Gender;
         c.PortraitId = PortraitId;
         Abilities.CopyTo(c.Abilities, 0);
