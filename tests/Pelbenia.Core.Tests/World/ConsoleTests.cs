@@ -93,4 +93,18 @@ public class ConsoleTests
     [InlineData("x1", null)]
     public void ACheatNumber_IsScannedAsTheConsoleReadsIt(string text, int? value)
         => Assert.Equal(value, CheatConsole.ScanInt(text));
+
+    [Fact]
+    public void TheConsoleOpenedOverAnotherWorld_ReleasesThePauseItHeldOnTheFirst()
+    {
+        using var first = new WorldFixture();
+        using var second = new WorldFixture();
+        var session = new ConsoleSession();
+
+        session.Open(first.World, null, false);
+        session.Open(second.World, null, false);
+
+        Assert.False(first.World.IsPaused);
+        Assert.True(second.World.IsPaused);
+    }
 }
