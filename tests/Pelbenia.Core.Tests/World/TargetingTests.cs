@@ -35,4 +35,16 @@ public class TargetingTests
         var hold = Pass(dead, true);
         Assert.Equal((TargetPassOutcome.Hold, dead), (hold.Outcome, hold.Focus));
     }
+
+    [Fact]
+    public void TheNearestLivingCreature_IsFound_WhenIsAliveIsTheFirstCriterion()
+    {
+        using var fixture = new WorldFixture();
+        var enemy = fixture.Enemy();
+        enemy.Position = new Vector3(5f, 0f, 0f);
+
+        var nearest = CombatFunctions.NearestCreature(fixture.World, fixture.Player, fixture.Player.Position, 1, [(4, 1), (-1, -1), (-1, -1)]);
+
+        Assert.Same(enemy, nearest);
+    }
 }
