@@ -57,4 +57,16 @@ public sealed class EffectAndPartyTests : IDisposable
         Assert.DoesNotContain(companions[1], world.PartyMembers);
         Assert.Equal([0], world.Party.Members);
     }
+
+    [Fact]
+    public void ACarriedState_GivesTheRebuiltCreatureItsSavedAppearance()
+    {
+        var world = _fixture.World;
+        var npc = world.Add(id => new CreatureObject(id, "npc") { AppearanceType = 4 });
+        var rebuilt = world.Add(id => new CreatureObject(id, "npc"));
+
+        CreatureState.Of(npc).ApplyTo(world, rebuilt);
+
+        Assert.Equal(4, rebuilt.AppearanceType);
+    }
 }
