@@ -32,4 +32,14 @@ public class LevelAndReachTests {
         Assert.False(reach.SearchedInVain(from + new Vector3(1, 0, 0), aim));
         Assert.False(reach.SearchedInVain(from, aim + new Vector3(0, 1, 0)));
     }
+
+    [Fact]
+    public void AUniqueEncounterCreature_IsPickedOnce_EvenWhenTheWaveIsPaddedOut() {
+        var boss = new EncounterCreature("boss", 5f, true, EncounterRules.PointsFromCR(5f, EncounterRules.VanillaFractionalMins));
+        float pool = 20f;
+
+        var picks = EncounterRules.BuildSpawnList([boss], ref pool, 0f, 3, 3, 0, boss.Points, () => 0, EncounterRules.VanillaFractionalMins);
+
+        Assert.Single(picks);
+    }
 }
