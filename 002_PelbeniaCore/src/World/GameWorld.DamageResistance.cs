@@ -148,7 +148,6 @@ public sealed partial class GameWorld
                 if (e.Type == EffectTypes.DamageImmunityIncrease) percent += e.Ints[1];
                 else if (e.Type == EffectTypes.DamageImmunityDecrease) percent -= e.Ints[1];
             }
-        if (removed.Type == EffectTypes.DamageImmunityDecrease) percent -= 2 * removed.Ints[1];
         SetDamageImmunity(target, damageType, percent);
     }
 
