@@ -227,12 +227,13 @@ public sealed partial class GameWorld
             return;
 
         // Rebuilds the factor from 1 using every speed effect still on the creature. For example,
-        // +50 and -20 give 1.3. The result is assigned unclamped.
+        // +50 and -20 give 1.3. The result is assigned unclamped. An increase holds its written-back
+        // value (150 for +50), so the 100 comes off.
         float factor = 1;
         foreach (Effect effect in creature.Effects)
         {
             if (effect.Type == EffectTypes.MovementSpeedIncrease)
-                factor += effect.Ints[0] / 100f;
+                factor += (effect.Ints[0] - 100) / 100f;
             else if (effect.Type == EffectTypes.MovementSpeedDecrease)
                 factor -= effect.Ints[0] / 100f;
         }
