@@ -307,6 +307,7 @@ public sealed partial class GameWorld
         {
             if (Trace) Log($"[trace] {caster}: {(cast.Fake ? "fake " : "")}cast of spell {cast.Spell} fails at {action.ElapsedMs:0} ms: {failure}");
             FlushScheduledEquips(caster);
+            caster.ForcePointsPaid = false;
             return true;
         }
         Pelbenia.Core.Formats.TwoDA.TwoDATable spells = Data.Get2DA("spells");
