@@ -60,7 +60,7 @@ public sealed partial class GameWorld
         // The clear must come before UseItem, because UseItem appends the CombatRoundAction and a
         // later clear would remove it.
         if (!user.InCombat) ClearActionsForCommand(user);
-        var result = target == user ? UseItem(user, item, propertyIndex, user, user.Position) : UseItem(user, item, propertyIndex, target, target!.Position);
+        var result = target == user ? UseItem(user, item, propertyIndex, user, user.Position) : UseItem(user, item, propertyIndex, target, target?.Position ?? user.Position);
         if (result == 0) CannotUseItemFeedback(user);
         return result;
     }
