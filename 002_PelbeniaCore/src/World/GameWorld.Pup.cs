@@ -776,7 +776,7 @@ public sealed partial class GameWorld
     public void ArmAutoPauseDoorWindow()
     {
         // The window cannot be re-armed while a deferred pause is counting down.
-        if (AutoPauseDeferredFor > 0f)
+        if (AutoPauseDeferredFor > 0f || DeferredAutoPause is not null)
         {
             return;
         }
@@ -795,7 +795,7 @@ public sealed partial class GameWorld
         {
             return;
         }
-        if (AutoPauseDeferredFor > 0f)
+        if (AutoPauseDeferredFor > 0f || DeferredAutoPause is not null)
         {
             AutoPauseDeferredFor -= dt;
             if (AutoPauseDeferredFor > 0f)
