@@ -294,7 +294,7 @@ public sealed partial class GameWorld
             case 33: // EffectForceResistanceIncrease
                 // Recomputed from the effects still listed rather than by undoing the single
                 // value.
-                creature.ForceResistance = LargestForceResistanceIncrease(creature) - LastForceResistanceDecrease(creature);
+                creature.ForceResistance = LargestForceResistanceIncrease(creature);
                 break;
             case 34: // EffectNaturalForceResistancePenalty
                 creature.ForceResistancePenalty = LargestForceResistancePenalty(creature);
