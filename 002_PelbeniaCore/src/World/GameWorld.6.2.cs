@@ -717,7 +717,7 @@ public sealed partial class GameWorld
     {
         int total = 0;
         int[] byType = caller.DamageDealtByType;
-        for (int t = 0; t < 15; t++)
+        for (int t = 0; t < 14; t++)
         {
             if (byType[t] > 0)
             {
