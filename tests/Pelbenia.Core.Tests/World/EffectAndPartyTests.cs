@@ -39,6 +39,56 @@ public sealed class EffectAndPartyTests : IDisposable
     }
 
     [Fact]
+    public void ADamageImmunityDecreaseThatEnds_LeavesTheImmunityAtZero()
+    {
+        var world = _fixture.World;
+        var decrease = new Effect(EffectTypes.DamageImmunityDecrease);
+        decrease.Ints[0] = 1;
+        decrease.Ints[1] = 20;
+
+        world.ApplyEffect(_fixture.Player, decrease, EffectDuration.Permanent, 0f);
+        Assert.Equal(-20, GameWorld.DamageImmunityPercent(_fixture.Player, 1));
+
+        world.RemoveEffect(_fixture.Player, Assert.Single(_fixture.Player.Effects).Id);
+        Assert.Equal(0, GameWorld.DamageImmunityPercent(_fixture.Player, 1));
+    }
+
+    [Fact]
+    public void ASpeedDecreaseThatEnds_LeavesTheSpeedIncreaseAlone()
+    {
+        var world = _fixture.World;
+        var increase = new Effect(EffectTypes.MovementSpeedIncrease);
+        increase.Ints[0] = 20;
+        var decrease = new Effect(EffectTypes.MovementSpeedDecrease);
+        decrease.Ints[0] = 10;
+
+        world.ApplyEffect(_fixture.Player, increase, EffectDuration.Permanent, 0f);
+        world.ApplyEffect(_fixture.Player, decrease, EffectDuration.Permanent, 0f);
+        world.RemoveEffect(_fixture.Player, _fixture.Player.Effects.Single(e => e.Type == EffectTypes.MovementSpeedDecrease).Id);
+
+        Assert.Equal(1.2f, _fixture.Player.MovementFactor, 3);
+    }
+
+    [Fact]
+    public void AForceResistanceIncreaseThatEnds_TakesTheDecreaseOffOnlyOnce()
+    {
+        var world = _fixture.World;
+        Effect Make(int type, int amount)
+        {
+            var effect = new Effect(type);
+            effect.Ints[0] = amount;
+            return effect;
+        }
+
+        world.ApplyEffect(_fixture.Player, Make(EffectTypes.ForceResistanceIncrease, 20), EffectDuration.Permanent, 0f);
+        world.ApplyEffect(_fixture.Player, Make(EffectTypes.ForceResistanceDecrease, 5), EffectDuration.Permanent, 0f);
+        world.ApplyEffect(_fixture.Player, Make(EffectTypes.ForceResistanceIncrease, 10), EffectDuration.Permanent, 0f);
+        world.RemoveEffect(_fixture.Player, _fixture.Player.Effects.Single(e => e.Type == EffectTypes.ForceResistanceIncrease && e.Ints[0] == 10).Id);
+
+        Assert.Equal(15, _fixture.Player.TotalForceResistance);
+    }
+
+    [Fact]
     public void APartyTakesTwoCompanions_AndOneThatLeavesIsNoLongerAMember()
     {
         var world = _fixture.World;
