@@ -27,6 +27,21 @@ public sealed class FrameTests : IDisposable
     }
 
     [Fact]
+    public void AnActionPostedWhileTheQueueDrains_WaitsForThatDrain_InsteadOfStartingAnotherInside()
+    {
+        var world = _fixture.World;
+        var order = new List<string>();
+
+        world.Defer(() =>
+        {
+            world.Defer(() => order.Add("posted"));
+            order.Add("poster");
+        });
+
+        Assert.Equal(["poster", "posted"], order);
+    }
+
+    [Fact]
     public void APausedFrame_StopsTheClock_SoNothingWearsOff()
     {
         var world = _fixture.World;
