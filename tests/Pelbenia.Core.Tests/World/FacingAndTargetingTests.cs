@@ -84,6 +84,14 @@ public class FacingAndTargetingTests
         Assert.False(Targeting.BlocksSightLine(At(1f, 1f), null, leader));
     }
 
+    [Fact]
+    public void AWalkerToADoor_TakesTheFartherHook_WhenTheNearerIsOffTheFloor()
+    {
+        Vector3 far = new(0f, -2f, 0f), near = new(0f, 1f, 0f);
+
+        Assert.Equal(far, GameWorld.ChooseDoorUsePoint(new Vector3(0f, 3f, 0f), true, [far, near], [far, near], hook => hook == far));
+    }
+
     [Theory]
     [InlineData(MdlClassification.Placeable, true)]
     [InlineData(MdlClassification.Tile, false)]
