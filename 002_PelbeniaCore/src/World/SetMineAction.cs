@@ -56,16 +56,16 @@ public sealed class SetMineAction : CreatureAction
     private const float FaceEpsilonSquared = 1e-5f;
 
     /// <summary>
-    /// The stand point one unit from the targeted point, along the line through the setter.
+    /// The stand point one unit from the targeted point, along the line toward the setter.
     /// </summary>
     public static Vector3 PointStand(Vector3 setter, Vector3 point)
     {
-        // For setter (5,0,0) and point (1,0,0): away is (4,0,0), axis (1,0,0), stand (0,0,0). When
-        // the two coincide, UnitX is used and the stand point is the targeted point minus (1,0,0).
+        // For setter (5,0,0) and point (1,0,0): away is (4,0,0), axis (1,0,0), stand (2,0,0). When
+        // the two coincide, UnitX is used and the stand point is the targeted point plus (1,0,0).
         Vector3 away = setter - point;
         float length = away.Length();
         Vector3 axis = length > 0f ? away / length : Vector3.UnitX;
-        return point - axis;
+        return point + axis;
     }
 
     /// <summary>
