@@ -615,13 +615,13 @@ public sealed class StoreSession
         if (Mode == StoreMode.Buy)
         {
             Credits -= (int)price;
-            _world.SetGold(customer, Credits);
+            _world.SetGold(Customer ?? customer, Credits);
             Buy(_world, Store, item, customer);
         }
         else
         {
             Credits += (int)price;
-            _world.SetGold(customer, Credits);
+            _world.SetGold(Customer ?? customer, Credits);
             Sell(_world, Store, item);
         }
         // After unequipping, the rows shift, so the selection goes back to the first row instead
