@@ -154,4 +154,18 @@ public class PazaakTests
         game.DrawMain();
         Assert.Equal(2, game.Shuffles);
     }
+
+    [Fact]
+    public void TheDeckBuildersFocus_MovesAcrossValuesSignsAndSlots()
+    {
+        var focus = new PazaakSetupFocus(false);
+
+        focus.MoveValue(1);
+        Assert.Equal(1, focus.Focus);
+        focus.MoveSign(1);
+        Assert.Equal(7, focus.Focus);
+        focus.Switch();
+        focus.MoveSlot(2);
+        Assert.Equal(PazaakSetupFocus.SlotBase + 2, focus.Focus);
+    }
 }
