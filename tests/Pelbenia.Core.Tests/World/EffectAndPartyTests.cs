@@ -119,4 +119,24 @@ public sealed class EffectAndPartyTests : IDisposable
 
         Assert.Equal(4, rebuilt.AppearanceType);
     }
+
+    [Fact]
+    public void AStoreOpenedForACreatureOutsideTheParty_LeavesThePartysGoldAlone()
+    {
+        var world = _fixture.World;
+        _fixture.AddFile("baseitems.2da", System.Text.Encoding.ASCII.GetBytes("2DA V2.0\n\nlabel\n0 Item\n"));
+        _fixture.AddFile("dialog.tlk", Pelbenia.Core.Formats.Tlk.TlkFile.Write(0, []));
+        _fixture.Player.Gold = 100;
+        var customer = world.Add(id => new CreatureObject(id, "customer"));
+        customer.Gold = 500;
+        var store = world.Add(id => new StoreObject(id, "store"));
+        var item = world.Add(id => new ItemObject(id, "item"));
+        store.Inventory.Add(item);
+        var session = new StoreSession(world, store, customer);
+
+        Assert.True(session.Complete(item));
+
+        Assert.Equal(100, _fixture.Player.Gold);
+        Assert.Equal(session.Credits, customer.Gold);
+    }
 }
