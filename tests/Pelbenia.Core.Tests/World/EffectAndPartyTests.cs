@@ -139,4 +139,18 @@ public sealed class EffectAndPartyTests : IDisposable
         Assert.Equal(100, _fixture.Player.Gold);
         Assert.Equal(session.Credits, customer.Gold);
     }
+
+    [Fact]
+    public void ASpecialAbility_IsCastAtItsReadyEntrysLevel_AndThatUseIsSpent()
+    {
+        var abilities = _fixture.Player.SpecialAbilities;
+        abilities.Add(new SpecialAbility(5, 0, 3));
+        abilities.Add(new SpecialAbility(5, 1, 8));
+
+        int level = SpecialAbilityRules.CasterLevel(_fixture.Player, 5);
+
+        Assert.Equal(8, level);
+        Assert.True(SpecialAbilityRules.MarkUsed(_fixture.Player, 5, level));
+        Assert.False(SpecialAbilityRules.HasReady(_fixture.Player, 5));
+    }
 }
