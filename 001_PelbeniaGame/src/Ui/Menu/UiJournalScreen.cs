@@ -120,7 +120,7 @@ public partial class UiJournalScreen : Godot.Control, IUiMenuScreen
         _prompts.Clear();
         _prompts.Add(new Prompt(QuestItemsLabel(), PadButton.South, null, InputContexts.PCGUI, Key: "RETURN"));
         if (_markIndex >= 0) _prompts.Add(MarkAllReadPrompt);
-        _prompts.Add(new Prompt(_gui.String(CommonStrRefs.Close), PadButton.Select, "GUI", InputContexts.PCGUI));
+        _prompts.Add(new Prompt(_gui.String(CommonStrRefs.Close), PadButton.Start, "GUI", InputContexts.PCGUI));
         _menu.Shell.Prompts?.SetPrompts(_prompts);
     }
 
