@@ -26,9 +26,9 @@ public partial class UiInventoryScreen : Control, IUiMenuScreen
     private const int ComponentsStrRef = 48374;               // "Components"
     private const int FilterCaptionTsl = 48548;               // "ITEM FILTER" (TSL only)
 
-    // Y (or SPACE) flips every NEW row to seen.
+    // Select (or SPACE) flips every NEW row to seen.
     private static Prompt MarkAllSeenPrompt =>
-        new(Strings.T("menu.inventory.mark_all_seen"), PadButton.West, null, InputContexts.PCGUI, Key: "SPACE");
+        new(Strings.T("menu.inventory.mark_all_seen"), PadButton.Select, null, InputContexts.PCGUI, Key: "SPACE");
 
     private static readonly Prompt FilterPrompt = new("", PadButton.West, null, InputContexts.PCGUI, null);
 
@@ -419,7 +419,7 @@ public partial class UiInventoryScreen : Control, IUiMenuScreen
         // means hidden, and PromptActs and PromptPressed compare against this index.
         _markIndex = Shown is not null && InventoryScreenState.AnyNew(_world, Shown) ? _prompts.Count : -1;
         if (_markIndex >= 0) _prompts.Add(MarkAllSeenPrompt);
-        _prompts.Add(new Prompt(_gui.String(CommonStrRefs.Close), PadButton.Select, "GUI", InputContexts.PCGUI, null));
+        _prompts.Add(new Prompt(_gui.String(CommonStrRefs.Close), PadButton.Start, "GUI", InputContexts.PCGUI, null));
         _menu.Shell.Prompts?.SetPrompts(_prompts);
 
         // The party footer's swap prompt.
