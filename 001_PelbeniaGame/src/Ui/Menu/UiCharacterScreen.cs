@@ -485,7 +485,7 @@ public partial class UiCharacterScreen : Control, IUiMenuScreen
             _prompts.Add(new Prompt(_gui.String(ScriptsStrRef), PadButton.West, Context: InputContexts.PCGUI, Key: "X"));
         }
 
-        _prompts.Add(new Prompt(_gui.String(CommonStrRefs.Close), PadButton.Select, KeyAction: "GUI", Context: InputContexts.PCGUI));
+        _prompts.Add(new Prompt(_gui.String(CommonStrRefs.Close), PadButton.Start, KeyAction: "GUI", Context: InputContexts.PCGUI));
         _menu.Shell.Prompts?.SetPrompts(_prompts);
         _menu.Shell.Footer?.Party?.SetSwapPrompt(PelbeniaMenu.SwapPrompt, _menu.Glyphs);
     }
