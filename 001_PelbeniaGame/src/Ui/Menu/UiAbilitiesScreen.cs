@@ -445,7 +445,7 @@ public partial class UiAbilitiesScreen : Control, IUiMenuScreen
         // Prompts live on the menu shell, so nothing is shown before Opened supplies the menu.
         if (_menu == null) return;
         _prompts.Clear();
-        _prompts.Add(new Prompt(_gui.String(CommonStrRefs.Close), PadButton.LeftBumper, "GUI"));   // next char
+        _prompts.Add(new Prompt(_gui.String(CommonStrRefs.Close), PadButton.Start, "GUI"));
         _menu.Shell.Prompts?.SetPrompts(_prompts);
         _menu.Shell.Footer?.Party?.SetSwapPrompt(PelbeniaMenu.SwapPrompt, _menu.Glyphs);
     }
