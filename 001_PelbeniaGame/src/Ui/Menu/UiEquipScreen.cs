@@ -40,7 +40,7 @@ public partial class UiEquipScreen : Control, IUiMenuScreen
     private static readonly Rect2[] SetBadgeRects = [new Rect2(1548, 406, 48, 48), new Rect2(1548, 530, 48, 48)];
 
     // The swap button's prompt.
-    private static readonly Prompt SwapPrompt = new("", PadButton.South, null, InputContexts.PCGUI,
+    private static readonly Prompt SwapPrompt = new("", PadButton.West, null, InputContexts.PCGUI,
         null, MouseInput.Left);
 
     private bool Selecting => _selection != null;
