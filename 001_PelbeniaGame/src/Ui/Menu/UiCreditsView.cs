@@ -81,7 +81,7 @@ public partial class UiCreditsView : CreditsView
 
         _glyphs = new PromptGlyphs(gui.Data, InputMode.Instance);
         _prompt = new UiPromptBar { Name = "SkipPrompt", Vertical = false, Glyphs = _glyphs, Visible = false };
-        _prompt.SetPrompts([new Prompt(CoreStrings.T("menu.credits.hold_to_skip"), PadButton.Select, null,
+        _prompt.SetPrompts([new Prompt(CoreStrings.T("menu.credits.hold_to_skip"), PadButton.East, null,
             InputContexts.PCGUI, "ESC")]);
         _root.AddChild(_prompt);
         Measure();
