@@ -167,9 +167,9 @@ public partial class UiOnScreenKeyboard : UiControl, IUiProbeParts
 
     private static PadButton? ButtonOf(OnScreenKeyKind kind, bool random) => kind switch
     {
-        OnScreenKeyKind.Page => PadButton.West,
+        OnScreenKeyKind.Page => PadButton.RightTrigger,
         OnScreenKeyKind.Shift => PadButton.LeftStick,
-        OnScreenKeyKind.Delete => PadButton.East,
+        OnScreenKeyKind.Delete => PadButton.West,
         OnScreenKeyKind.Random => random ? null : PadButton.Start,
         _ => null,
     };
