@@ -106,8 +106,8 @@ public partial class UiDescriptionPanel : UiControl
             QueueRedraw();
         }
     }
-    // The prompt the touch mark draws — the scroll: the left stick, the mouse wheel.
-    private static readonly Prompt ScrollPrompt = new("", PadButton.LeftStickVertical, null, InputContexts.PCGUI, null, MouseInput.Wheel);
+    // The prompt the touch mark draws — the scroll: the right stick, the mouse wheel.
+    private static readonly Prompt ScrollPrompt = new("", PadButton.RightStickVertical, null, InputContexts.PCGUI, null, MouseInput.Wheel);
     private PromptGlyphs? _glyphs;
     private Action? _glyphsChanged;
     private string _text = "", _title = "";
