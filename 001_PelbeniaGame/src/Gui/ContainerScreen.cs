@@ -656,8 +656,8 @@ public partial class ContainerScreen : Node, IModalPrompt, IModalPadPrompt, IOri
         _modes.OffsetBottom = PelbeniaSwitchHeight;
         _modes.SetSegments( new[] { _gui.String( ContainerRules.OkStrRef( ContainerMode.Give ) ), _gui.String( ContainerRules.OkStrRef( ContainerMode.Take ) ) } );
         _modes.SetPrompts(
-            new Prompt( "", Pad: PadButton.LeftBumper, Key: "TAB", Context: InputContexts.PCGUI ),
-            new Prompt( "", Pad: PadButton.RightBumper, Context: InputContexts.PCGUI ) );
+            new Prompt( "", Pad: PadButton.LeftTrigger, Key: "TAB", Context: InputContexts.PCGUI ),
+            new Prompt( "", Pad: PadButton.RightTrigger, Context: InputContexts.PCGUI ) );
         _modes.ViewPressed += ModePressed;
         _content.AddChild( _modes );
 
