@@ -62,8 +62,8 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
         view.List.RowPressed += PelbeniaRowPressed;
         view.List.RowDoubleClicked += (index) => Request(index, fromButton: false);
         view.Modes.ViewPressed += ModePressed;
-        view.Modes.SetPrompts(new Prompt("", PadButton.LeftBumper, Context: InputContexts.PCGUI, Key: "TAB"),
-            new Prompt("", PadButton.RightBumper, Context: InputContexts.PCGUI));
+        view.Modes.SetPrompts(new Prompt("", PadButton.LeftTrigger, Context: InputContexts.PCGUI, Key: "TAB"),
+            new Prompt("", PadButton.RightTrigger, Context: InputContexts.PCGUI));
         view.Prompts.PromptPressed += HintPressed;
         view.Prompts.PromptHovered += (_) => GuiControlNode.PlaySound(1);
         // An empty or missing .gui label keeps the current default text.
@@ -79,8 +79,8 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
             filters[i] = PelbeniaStrings.Get(_world.Data.Install.Game, StoreRules.FilterStrRefs[i], (s) => _gui!.String((int)s));
         view.Filter.SetSegments(filters);
         view.Filter.Caption = prc ? _gui!.String(StoreRules.FilterCaptionStrRef) : "";
-        view.Filter.SetPrompts(new Prompt("", PadButton.DpadLeft, Context: InputContexts.PCGUI, Key: "LEFT"),
-            new Prompt("", PadButton.DpadRight, Context: InputContexts.PCGUI, Key: "RIGHT"));
+        view.Filter.SetPrompts(new Prompt("", PadButton.LeftBumper, Context: InputContexts.PCGUI, Key: "Q"),
+            new Prompt("", PadButton.RightBumper, Context: InputContexts.PCGUI, Key: "E"));
         view.Filter.ViewPressed += FilterPressed;
         return _pelbeniaView = view;
     }
