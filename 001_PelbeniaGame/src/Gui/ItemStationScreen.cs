@@ -786,8 +786,8 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
             case UiNavCommand.Back: Back(false); break;
             // Start closes an open upgrade panel.
             case UiNavCommand.Start when _tab == ItemStationTabs.Upgrade && Upgrade.Session != null && !Upgrade.Direct: ClosePressed(); break;
-            case UiNavCommand.PrevTab: StepTab(-1, false); break;
-            case UiNavCommand.NextTab: StepTab(1, false); break;
+            case UiNavCommand.PrevMember: StepTab(-1, false); break;
+            case UiNavCommand.NextMember: StepTab(1, false); break;
         }
     }
 
