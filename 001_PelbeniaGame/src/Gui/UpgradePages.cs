@@ -340,8 +340,8 @@ namespace Pelbenia.Game.Gui
                     { Disabled = !active }, () => Act(_m.SelectedSlot, click: true));
                 add(new Prompt(_m.AssembleLabel, PadButton.West, null, InputContexts.PCGUI, null, MouseInput.Left) { Disabled = _m.ConfirmPending }, Assemble);
                 // On a direct open the close takes Escape; otherwise it is on the
-                // Back button and the mouse.
-                add(new Prompt(_m.CloseLabel, _m.Direct ? PadButton.East : PadButton.Select, null, InputContexts.PCGUI, _m.Direct ? "ESC" : null, _m.Direct ? (MouseInput?)null : MouseInput.Left), () => ClosePressed?.Invoke());
+                // Start button and the mouse.
+                add(new Prompt(_m.CloseLabel, _m.Direct ? PadButton.East : PadButton.Start, null, InputContexts.PCGUI, _m.Direct ? "ESC" : null, _m.Direct ? (MouseInput?)null : MouseInput.Left), () => ClosePressed?.Invoke());
             }
             else
             {
