@@ -138,7 +138,7 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
         view.HandTitles[1].Text = Text(32329);
         view.FlipLegend.Text = Text(32331);
         // The buttons' prompts: each its own pad button and, where it has one, its key.
-        view.Play.SetPrompt(new Prompt(view.Play.Label, PadButton.South), _glyphs);
+        view.Play.SetPrompt(new Prompt(view.Play.Label, PadButton.Start), _glyphs);
         view.SetupQuit.SetPrompt(new Prompt("", PadButton.East, Key: "ESC"), _glyphs);
         view.Clear.SetPrompt(new Prompt("", PadButton.West, Key: "DELETE"), _glyphs);
         view.WagerConfirm.SetPrompt(new Prompt("", PadButton.South, Key: "RETURN"), _glyphs);
@@ -345,10 +345,10 @@ public partial class PazaakScreen : Node, IModalPrompt, IModalPadPrompt
             _hints.Add(new Prompt(_gui.String(32330), PadButton.South) // Play Card
                 { Disabled = !session.HandPlayable || card == null });
             if (session.ShowsFlipLegend)
-                _hints.Add(new Prompt(_gui.String(32331), PadButton.East)
+                _hints.Add(new Prompt(_gui.String(32331), PadButton.DpadVertical)
                     { Disabled = card is not { IsFlippable: true } });
             if (session.ShowsChangeLegend)
-                _hints.Add(new Prompt(view.ChangeLegend.Text, PadButton.North, Key: "TAB")
+                _hints.Add(new Prompt(view.ChangeLegend.Text, PadButton.RightBumper, Key: "TAB")
                     { Disabled = card is not { IsValueChange: true } });
         }
         _hints2.Clear();
