@@ -1318,10 +1318,10 @@ public sealed partial class OriginalPadHints
 		UiNavCommand.Secondary => PadButton.West,
 		UiNavCommand.Tertiary => PadButton.North,
 		UiNavCommand.Start => PadButton.Start,
-		UiNavCommand.PrevTab => PadButton.LeftBumper,
-		UiNavCommand.NextTab => PadButton.RightBumper,
-		UiNavCommand.PrevMember => PadButton.LeftTrigger,
-		_ => PadButton.RightTrigger,
+		UiNavCommand.PrevTab => PadButton.LeftTrigger,
+		UiNavCommand.NextTab => PadButton.RightTrigger,
+		UiNavCommand.PrevMember => PadButton.LeftBumper,
+		_ => PadButton.RightBumper,
 	};
 
 	/// <summary>
