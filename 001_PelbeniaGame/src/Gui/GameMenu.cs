@@ -248,7 +248,7 @@ public partial class GameMenu : Node, IOriginalPadHost
         if (OriginalPadShown && _top is { } top && _tabStrip is { } strip)
         {
             var hints = OriginalPadHints.For(top);
-            hints.SetEdges(strip, PadButton.LeftBumper, PadButton.RightBumper);
+            hints.SetEdges(strip, PadButton.LeftTrigger, PadButton.RightTrigger);
             hints.Refresh(false);
         }
         _padShown = focused;
