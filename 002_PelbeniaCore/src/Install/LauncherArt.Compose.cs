@@ -21,12 +21,12 @@ public sealed record LauncherArtPiece(
 {
     public const double MovieAt = 0.5;
     /// <summary>
-    /// Produces "tsl" or "k1", then ResRef and the folder key, then a fixed "v5" suffix. Changing
-    /// that suffix changes every cached file name, so images cached under the old name stop being
-    /// looked up.
+    /// Produces "tsl" or "k1", then ResRef and the folder key, then a "v" suffix with
+    /// <see cref="LauncherArt.Version"/>. Changing that suffix changes every cached file name, so
+    /// images cached under the old name stop being looked up.
     /// </summary>
     public string CacheName(Game.GameKind game, string folder)
-        => $"{(game == Game.GameKind.TSL ? "tsl" : "k1")}-{ResRef}-{LauncherPaths.FolderKey(folder)}-v{5}.png";
+        => $"{(game == Game.GameKind.TSL ? "tsl" : "k1")}-{ResRef}-{LauncherPaths.FolderKey(folder)}-v{LauncherArt.Version}.png";
 }
 
 /// <summary>Screen-blended glow stroke tracing a logo: a solid edge of width Solid,
