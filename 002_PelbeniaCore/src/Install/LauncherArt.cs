@@ -14,7 +14,7 @@ namespace Pelbenia.Core.Install;
 public static class LauncherArt
 {
     /// <summary>Bumped when a branding decision below changes, so every derivative regenerates.</summary>
-    public const int Version = 5;
+    public const int Version = 6;
 
     /// <summary>The last row of the legal screen's picture band.</summary>
     public const int LegalPictureBottom = 352;
