@@ -83,28 +83,28 @@ public sealed class AreaScreens
             Container = new ContainerScreen { Name = "Container" };
             // Draw order climbs with each screen built here, so a later screen draws over an
             // earlier one.
-            s.Host.AddChild(FrameOrder.Place(Container, 1350));
+            s.Host.AddChild(FrameOrder.Place(Container, FrameOrder.Container));
             Container.Initialize(world, s.Gui, s.Ui);
 
             Confirm = new ConfirmDialog { Name = "Confirm" };
-            s.Host.AddChild(FrameOrder.Place(Confirm, 1360));
+            s.Host.AddChild(FrameOrder.Place(Confirm, FrameOrder.Confirm));
 
             Party = new PartySelectionScreen { Name = "Party", AutoAccept = s.PartyAutoAccept };
-            s.Host.AddChild(FrameOrder.Place(Party, 1370));
+            s.Host.AddChild(FrameOrder.Place(Party, FrameOrder.Party));
             Party.Initialize(world, s.Gui, s.Ui, Confirm);
             // Confirm is initialised only after Party has been handed it, so Party's setup must
             // not rely on Confirm being initialised yet.
             Confirm.Initialize(s.Gui, s.Ui);
 
             SoloQuery = new SoloModeQuery { Name = "SoloModeQuery" };
-            s.Host.AddChild(FrameOrder.Place(SoloQuery, 1380));
+            s.Host.AddChild(FrameOrder.Place(SoloQuery, FrameOrder.SoloModeQuery));
             SoloQuery.Initialize(world, s.Gui, Confirm);
             SoloQuery.StealthToggleRequested = world.SendStealthToggle;
 
             // Child of the area node (not the UI root); ProcessModeEnum.Always keeps its own input live
             // while the tree is paused.
             tutorial = Tutorial = new TutorialWindow { Name = "Tutorial" };
-            loaded.Root.AddChild(FrameOrder.Place(tutorial, 1180));
+            loaded.Root.AddChild(FrameOrder.Place(tutorial, FrameOrder.Tutorial));
             // Keeps the tutorial's own input live while the tree is paused; it sits under the area
             // root, so it goes when the area is torn down.
             tutorial.ProcessMode = Node.ProcessModeEnum.Always;
@@ -112,43 +112,43 @@ public sealed class AreaScreens
             tutorial.AutoClose = s.TutorialAutoClose;
 
             var datapads = Datapads = new DatapadWindow { Name = "Datapads" };
-            loaded.Root.AddChild(FrameOrder.Place(datapads, 1190));
+            loaded.Root.AddChild(FrameOrder.Place(datapads, FrameOrder.Datapads));
             // Always, like the tutorial, so datapads can be read while paused.
             datapads.ProcessMode = Node.ProcessModeEnum.Always;
             datapads.Initialize(world, s.Gui, s.Ui);
 
             // A script-opened transmission / diary letter — the in-game reader.
             var scriptMessage = ScriptMessage = new ScriptMessageWindow { Name = "ScriptMessage" };
-            loaded.Root.AddChild(FrameOrder.Place(scriptMessage, 1195));
+            loaded.Root.AddChild(FrameOrder.Place(scriptMessage, FrameOrder.ScriptMessage));
             // Always, so a script can show a message while the tree is paused.
             scriptMessage.ProcessMode = Node.ProcessModeEnum.Always;
             scriptMessage.Initialize(world, s.Gui, s.Ui);
 
             var credits = Credits = new CreditsScreen { Name = "Credits" };
-            loaded.Root.AddChild(FrameOrder.Place(credits, 1200));
+            loaded.Root.AddChild(FrameOrder.Place(credits, FrameOrder.Credits));
             credits.Initialize(world, s.Gui, s.AreaAudio);
 
             // Built before the shops, which hand their lines to it.
             var bark = Bark = new BarkBubble { Name = "Bark", Mixer = s.Mixer };
-            s.Host.AddChild(FrameOrder.Place(bark, 1390));
+            s.Host.AddChild(FrameOrder.Place(bark, FrameOrder.Bark));
             bark.Initialize(world, s.Gui, s.Ui, loaded.Root);
 
             var store = Store = new StoreScreen { Name = "Store", Bark = bark };
-            s.Host.AddChild(FrameOrder.Place(store, 1400));
+            s.Host.AddChild(FrameOrder.Place(store, FrameOrder.Store));
             store.Initialize(world, s.Gui, s.Ui, Confirm);
 
             var upgrade = Upgrade = new UpgradeScreen { Name = "Upgrade" };
-            s.Host.AddChild(FrameOrder.Place(upgrade, 1410));
+            s.Host.AddChild(FrameOrder.Place(upgrade, FrameOrder.Upgrade));
             // The loader's model and body builders are handed in so this screen can show 3D
             // previews of items.
             upgrade.Initialize(world, s.Gui, s.Ui, Confirm, loaded.Loader.BuildItemModel, loaded.Loader.CreateBody);
 
             var matStation = ItemStation = new ItemStationScreen { Name = "ItemStation" };
-            s.Host.AddChild(FrameOrder.Place(matStation, 1420));
+            s.Host.AddChild(FrameOrder.Place(matStation, FrameOrder.ItemStation));
             matStation.Initialize(world, s.Gui, s.Ui, Confirm, loaded.Loader.BuildItemModel, loaded.Loader.CreateBody);
 
             var galaxyMap = GalaxyMap = new GalaxyMapScreen { Name = "GalaxyMap", Bark = bark };
-            s.Host.AddChild(FrameOrder.Place(galaxyMap, 1430));
+            s.Host.AddChild(FrameOrder.Place(galaxyMap, FrameOrder.GalaxyMap));
             galaxyMap.Initialize(world, s.Gui, s.Ui, data);
 
             var archetype = Archetype = new ArchetypeWindow { Name = "Archetype" };
@@ -156,12 +156,12 @@ public sealed class AreaScreens
             archetype.Initialize(world, s.Gui, s.Ui);
 
             var pazaak = Pazaak = new Gui.Pazaak.PazaakScreen { Name = "Pazaak" };
-            s.Host.AddChild(FrameOrder.Place(pazaak, 1440));
+            s.Host.AddChild(FrameOrder.Place(pazaak, FrameOrder.Pazaak));
             pazaak.Initialize(world, s.Gui, s.Ui, Confirm, name => data.TryReadSample(name), s.Mixer);
 
             // The pause screen sits under the fade rect.
             var pause = Pause = new PauseScreen { Name = "Pause" };
-            s.Host.AddChild(FrameOrder.Place(pause, 1450));
+            s.Host.AddChild(FrameOrder.Place(pause, FrameOrder.Pause));
             pause.Initialize(world, s.Gui, s.Ui);
             // A fade covers the pause screen; keep this after AddChild, once both nodes are in the
             // tree.
@@ -178,7 +178,7 @@ public sealed class AreaScreens
                 QuitToMainMenu = s.QuitToMainMenu,
                 ReportProblem = s.ReportProblem,
             };
-            s.Host.AddChild(FrameOrder.Place(menu, 1460));
+            s.Host.AddChild(FrameOrder.Place(menu, FrameOrder.Menu));
             menu.Initialize(world, s.Gui, s.Ui, loaded.Loader.CreatePreviewCreature, loaded.Loader.BuildModel);
             if (menu.OptionsHost is { } options)
             {
@@ -197,7 +197,7 @@ public sealed class AreaScreens
         using (Profiler.Scope("Load.Hud"))
         {
             var hud = HMain = Hud = new Hud { Name = "Hud" };
-            s.Host.AddChild(FrameOrder.Place(hud, 1470));
+            s.Host.AddChild(FrameOrder.Place(hud, FrameOrder.Hud));
 
             // The interaction controller goes in as a getter over the captured local, so the HUD
             // reads it when it needs it rather than at this call.
@@ -251,7 +251,7 @@ public sealed class AreaScreens
                 ShowIcon = HMain.ShowNotificationIcon,
                 AutoClose = s.SummaryAutoClose,
             };
-            s.Host.AddChild(FrameOrder.Place(summary, 1480));
+            s.Host.AddChild(FrameOrder.Place(summary, FrameOrder.StatusSummary));
             summary.Initialize(world, s.Gui, s.Ui);
 
             // Captured so the banner can measure the bark bubble each time and keep clear of it.
@@ -261,7 +261,7 @@ public sealed class AreaScreens
                 Name = "AreaTransition", BarkBottom = () => bark.Bottom, BarkRect = () => bark.ShownRect,
                 TopRowBump = () => _freed ? 0f : HMain.PelbeniaTopRowBump,
             };
-            s.Host.AddChild(FrameOrder.Place(transition, 1490));
+            s.Host.AddChild(FrameOrder.Place(transition, FrameOrder.AreaTransition));
             transition.Initialize(world, loaded, s.Gui, s.Ui, s.Camera, s.TransitPanelNormalView);
             // Kept under the fade rect like the pause screen, so a fade covers the banner.
             transition.PlaceUnder(s.FadeRect);

@@ -37,10 +37,10 @@ internal sealed class CameraRig
     {
         Free = new FreeCamera { Name = "FreeCamera", Near = 0.05f, Far = 1000f, Fov = 70f };
         Orbit = new OrbitCamera { Name = "OrbitCamera", Near = 0.1f, Far = 10000f, Fov = 60f, EdgePan = edgePan };
-        parent.AddChild(FrameOrder.Place(Free, 140));
-        parent.AddChild(FrameOrder.Place(Orbit, 3030));
+        parent.AddChild(FrameOrder.Place(Free, FrameOrder.FreeCamera));
+        parent.AddChild(FrameOrder.Place(Orbit, FrameOrder.OrbitCamera));
         FreeLook = new FreeLookCamera { Name = "FreeLookCamera", Near = 0.1f, Far = 10000f, Fov = 55f };
-        parent.AddChild(FrameOrder.Place(FreeLook, 3035));
+        parent.AddChild(FrameOrder.Place(FreeLook, FrameOrder.FreeLookCamera));
         SceneFog.MarkWorldCamera(Free); SceneFog.MarkWorldCamera(Orbit); SceneFog.MarkWorldCamera(FreeLook);
     }
 

@@ -368,9 +368,9 @@ public partial class Main : Node3D
         // The mixer is shared, so whichever of sounds or menu music starts first creates it.
         _mixer ??= LoadMixer();
         _guiSounds = new GuiSoundPlayer { Name = "GuiSounds" };
-        // The numbers passed to FrameOrder.Place set this node's order among the front-end nodes:
-        // sounds 180, tooltips 190, music 240, main menu 250, character creation 260.
-        AddChild(FrameOrder.Place(_guiSounds, 180));
+        // The slots passed to FrameOrder.Place set this node's order among the front-end nodes:
+        // sounds, tooltips, music, main menu, character creation.
+        AddChild(FrameOrder.Place(_guiSounds, FrameOrder.GuiSounds));
         _guiSounds.Initialize(_data, _mixer);
         StartTooltips();
     }
@@ -382,7 +382,7 @@ public partial class Main : Node3D
             return;
         }
         _tooltips = new TooltipLayer { Name = "Tooltips" };
-        AddChild(FrameOrder.Place(_tooltips, 190));
+        AddChild(FrameOrder.Place(_tooltips, FrameOrder.Tooltips));
         _tooltips.Initialize(_data, new GuiResources(_data, new UiIcons(_data.Resources)));
     }
 
@@ -396,7 +396,7 @@ public partial class Main : Node3D
         {
             _mixer ??= LoadMixer();
             _menuMusic = new MenuMusic { Name = "MenuMusic" };
-            AddChild(FrameOrder.Place(_menuMusic, 240));
+            AddChild(FrameOrder.Place(_menuMusic, FrameOrder.MenuMusic));
             _menuMusic.Initialize(_data, _mixer);
         }
         return _menuMusic;
@@ -423,7 +423,7 @@ public partial class Main : Node3D
         EnsureMenuMusic()?.Play(MenuTheme.MainMenu);
         var gui = new GuiResources(data, new UiIcons(data.Resources));
         _mainMenu = new MainMenu { Name = "MainMenu" };
-        AddChild(FrameOrder.Place(_mainMenu, 250));
+        AddChild(FrameOrder.Place(_mainMenu, FrameOrder.MainMenu));
         _mainMenu.Initialize(data, gui, _ui);
         // New game is deferred so the menu is not freed from inside its own signal handler.
         _mainMenu.NewGame += () => Callable.From(StartCharacterCreation).CallDeferred();
@@ -484,7 +484,7 @@ public partial class Main : Node3D
         PlayRunMods();
         var gui = new GuiResources(_data, new UiIcons(_data.Resources));
         _charGen = new CharacterGeneration { Name = "CharacterGeneration" };
-        AddChild(FrameOrder.Place(_charGen, 260));
+        AddChild(FrameOrder.Place(_charGen, FrameOrder.CharGen));
         var charGen = _charGen;
         charGen.Initialize(_data, gui, _ui, new Random(), EnsureMenuMusic());
         charGen.TutorialAutoClose = _autoDismissTutorial;

@@ -56,7 +56,7 @@ public partial class Main : Node3D
         creature.Visual.Name = "Player";
         // His first animation clip starts from rest.
         creature.Visual.FirstClipFromRest = true;
-        area.Root.AddChild(FrameOrder.Place(area.Loader.WrapForCulling(player, creature.Visual, null), 1090));
+        area.Root.AddChild(FrameOrder.Place(area.Loader.WrapForCulling(player, creature.Visual, null), FrameOrder.PlayerModel));
         var arrivalPoint = arrival is null ? null : Transitions.FindArrival(area.Git, arrival);
         System.Numerics.Vector3 entry = arrivalPoint?.Position ?? area.Module.EntryPosition;
         var direction = area.Module.EntryDirection;
@@ -84,7 +84,7 @@ public partial class Main : Node3D
             entry = area.World.SafeLocation(entry, player.Size, player);
         }
         _player = new PlayerController { Name = "PlayerController", ProcessMode = ProcessModeEnum.Pausable };
-        AddChild(FrameOrder.Place(_player, 1310));
+        AddChild(FrameOrder.Place(_player, FrameOrder.PlayerController));
 
         // The camera style comes from the area.
         CameraStyle style = CameraStyle.Load(area.World.Data, area.Area.CameraStyle);

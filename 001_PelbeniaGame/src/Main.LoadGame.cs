@@ -256,8 +256,8 @@ public partial class Main : Node3D
         if (_data == null || _ui == null) return false;
         var box = new ConfirmDialog { Name = "MainBox", ReturnCancels = returnCancels,
             BlocksInput = true };
-        // The fixed frame order 1360 sets where the box sits among the scene's layers.
-        AddChild(FrameOrder.Place(box, 1360));
+        // The fixed frame order slot sets where the box sits among the scene's layers.
+        AddChild(FrameOrder.Place(box, FrameOrder.Confirm));
         box.Initialize(new GuiResources(_data, new UiIcons(_data.Resources)), _ui);
         // Every box shown here counts toward ModsQuestionOpen, error boxes included, so LoadSave
         // refuses while any of them is open.

@@ -44,7 +44,7 @@ public partial class Main : Node3D
         var record = WorkshopRecord.Load(request.Paths.WorkshopFile);
         AddChild(FrameOrder.Place(new WorkshopDownloadNotice(library, workshop, watch, record,
             text => { _area?.World.Feedback(text); }),
-            298));
+            FrameOrder.Workshop));
         ConsoleLog.Print("workshop: watching " + string.Join(", ", watch)
             + " for downloads during play");
     }
@@ -195,7 +195,7 @@ public partial class Main : Node3D
         // caller then loads behind the clear colour.
         if (_loadResources == null) return null;
         _loadingScreen = new LoadingScreen { Name = "LoadingScreen", ProcessMode = ProcessModeEnum.Always };
-        AddChild(FrameOrder.Place(_loadingScreen, 270));
+        AddChild(FrameOrder.Place(_loadingScreen, FrameOrder.LoadingScreen));
         _loadingScreen.Initialize(_data!, _loadResources);
         // Each option has the form "<frames>,<text>"; only the first comma splits it, so "40,a,b"
         // gives frames 40 and text "a,b". A malformed value is ignored.

@@ -230,7 +230,7 @@ public partial class Main
             if (world.Music is { } areaMusic)
             {
                 _areaAudio = new AreaAudioPlayer { Name = "AreaAudio" };
-                AddChild(FrameOrder.Place(_areaAudio, 1300));
+                AddChild(FrameOrder.Place(_areaAudio, FrameOrder.AreaAudio));
                 _areaAudio.Initialize(_data, _mixer, areaMusic);
                 var areaAudio = _areaAudio;
                 world.DialogAmbientTrackChanged += areaAudio.PlayDialogTrack;
@@ -250,11 +250,11 @@ public partial class Main
                 Models = miniGame == null ? null : () => miniGame.PickParts,
                 Paused = () => world.IsPaused,
                 VideoColour = () => world.ActiveVideoEffect,
-            }, 3060));
+            }, FrameOrder.LensFlares));
             // Weather is drawn only if the world reports that it may draw.
             if (world.Weather.MayDraw)
                 loaded.Root.AddChild(FrameOrder.Place(new WeatherView(world, loaded.Area,
-                    loaded.Loader.BuildModel, r => loaded.Loader.Materials.Textures.Get(r)?.Texture), 3045));
+                    loaded.Loader.BuildModel, r => loaded.Loader.Materials.Textures.Get(r)?.Texture), FrameOrder.Weather));
             requestedScenario?.ApplyToArea(world);
             scope = Profiler.Scope("Load.StartModule");
             // StartModule is told to skip its normal setup when the objects come from a save or
@@ -310,23 +310,23 @@ public partial class Main
 
                 scope = Profiler.Scope("Load.Renderers");
                 _dialogue = new DialogueController { Name = "Dialogue" };
-                AddChild(FrameOrder.Place(_dialogue, 1320));
+                AddChild(FrameOrder.Place(_dialogue, FrameOrder.Dialogue));
                 var icons = new Rendering.UiIcons(_data.Resources);
                 var guiResources = new GuiResources(_data, icons);
                 _dialogue.Mixer = _mixer;
                 _dialogue.Initialize(world, _cameras.Orbit, _ui, loaded.Git.Cameras,
                     loaded.Loader.CreatureOf, loaded.Loader.PlaceableView, guiResources, loaded.PickBodies, loaded.RoomPick);
                 _bolts = new BoltRenderer { Name = "Bolts" };
-                AddChild(FrameOrder.Place(_bolts, 1330));
+                AddChild(FrameOrder.Place(_bolts, FrameOrder.Bolts));
                 _bolts.Initialize(loaded, _data, _mixer);
                 var lightsaberAudio = new LightsaberAudio { Name = "LightsaberAudio" };
-                loaded.Root.AddChild(FrameOrder.Place(lightsaberAudio, 1100));
+                loaded.Root.AddChild(FrameOrder.Place(lightsaberAudio, FrameOrder.LightsaberAudio));
                 lightsaberAudio.Initialize(loaded, _data, _mixer);
                 var projectiles = new ProjectileRenderer { Name = "Projectiles" };
-                loaded.Root.AddChild(FrameOrder.Place(projectiles, 1110));
+                loaded.Root.AddChild(FrameOrder.Place(projectiles, FrameOrder.Projectiles));
                 projectiles.Initialize(loaded, _data, _mixer);
                 var visualEffects = new VisualEffectRenderer { Name = "VisualEffects" };
-                loaded.Root.AddChild(FrameOrder.Place(visualEffects, 1120));
+                loaded.Root.AddChild(FrameOrder.Place(visualEffects, FrameOrder.VisualEffects));
                 visualEffects.Initialize(loaded, _data, _mixer, _cameras.Orbit);
                 // This is set before the remaining sound and culling setup. An exception after
                 // this point still leaves warmup eligible, but warmup itself sits inside the same
@@ -337,34 +337,34 @@ public partial class Main
                 if (_data!.Install.Game == GameKind.TSL) HologramDrawing.Prepare();
                 HologramDrawing.PrepareGhost();
                 var worldSounds = new WorldSounds { Name = "WorldSounds" };
-                loaded.Root.AddChild(FrameOrder.Place(worldSounds, 1130));
+                loaded.Root.AddChild(FrameOrder.Place(worldSounds, FrameOrder.WorldSounds));
                 worldSounds.Initialize(world, loaded.Root, _mixer, (obj, hook) => loaded.Loader.ObjectVisual(obj) is { } visual
                     && ModelBuilder.FindHook(visual, hook) is { } node ? node.GlobalPosition : null);
                 var soundSetSounds = new SoundSetPlayer { Name = "SoundSetLines" };
-                loaded.Root.AddChild(FrameOrder.Place(soundSetSounds, 1140));
+                loaded.Root.AddChild(FrameOrder.Place(soundSetSounds, FrameOrder.SoundSetLines));
                 soundSetSounds.Initialize(world, loaded.Root, _mixer);
                 var rollingSounds = new RollingSoundPlayer { Name = "RollingSounds" };
-                loaded.Root.AddChild(FrameOrder.Place(rollingSounds, 1150));
+                loaded.Root.AddChild(FrameOrder.Place(rollingSounds, FrameOrder.RollingSounds));
                 rollingSounds.Initialize(world, loaded.Root, _mixer);
                 var audioEnvironment = new AudioEnvironment { Name = "AudioEnvironment" };
-                loaded.Root.AddChild(FrameOrder.Place(audioEnvironment, 1160));
+                loaded.Root.AddChild(FrameOrder.Place(audioEnvironment, FrameOrder.AudioEnvironment));
                 audioEnvironment.Initialize(loaded, _mixer);
                 _roomCulling = new RoomCulling { Name = "RoomCulling" };
-                loaded.Root.AddChild(FrameOrder.Place(_roomCulling, 3000));
+                loaded.Root.AddChild(FrameOrder.Place(_roomCulling, FrameOrder.RoomCulling));
                 // The novis argument turns off visibility-based culling.
                 _roomCulling.Initialize(loaded, audioEnvironment, !_args.ContainsKey("novis"));
                 var grass = loaded.Grass;
                 if (grass is { })
                 {
                     _grass = new GrassView { Name = "Grass" };
-                    loaded.Root.AddChild(FrameOrder.Place(_grass, 3020));
+                    loaded.Root.AddChild(FrameOrder.Place(_grass, FrameOrder.Grass));
                     _grass.Initialize(grass, loaded.RoomNodes, world, loaded.Loader.Materials.Textures);
                     _grass.Enabled = GrassEnabled;
                     _grass.ReachSquared = GrassReachSquared;
                     _grass.SnapToGround = _data?.Options.Pelbenia.GrassDistanceHigh == true;
                 }
                 var soundObjects = new SoundObjectPlayer { Name = "SoundObjects" };
-                loaded.Root.AddChild(FrameOrder.Place(soundObjects, 1170));
+                loaded.Root.AddChild(FrameOrder.Place(soundObjects, FrameOrder.SoundObjects));
                 AudioListener.Chase = _cameras.Orbit;
                 AudioListener.FreeCameraLeans = () => _cameras.InFreeLook;
                 AudioListener.MicRange = () => world.Conversation?.MicRange;
@@ -378,7 +378,7 @@ public partial class Main
                 scope.Dispose();
                 scope = Profiler.Scope("Load.Interaction");
                 _interaction = new InteractionController { Name = "Interaction" };
-                AddChild(FrameOrder.Place(_interaction, 1340));
+                AddChild(FrameOrder.Place(_interaction, FrameOrder.Interaction));
                 _interaction.Initialize(loaded, _player, _cameras.Orbit, _ui, ShowMessage);
                 _interaction.Cursors = _cursors;
                 scope.Dispose();

@@ -290,7 +290,7 @@ public partial class Main : Node3D
 			ConsoleLog.Print(_args.ContainsKey("skipmovies") ? "movies: off (--skipmovies)" : "movies: off (check run; --movies plays them)");
 		}
 		_moviePlayer = new MoviePlayer { Name = "Movies" };
-		AddChild(FrameOrder.Place(_moviePlayer, 220));
+		AddChild(FrameOrder.Place(_moviePlayer, FrameOrder.Movies));
 		_moviePlayer.Initialize(_data, _movies, _mixer);
 		if (_args.TryGetValue("moviehold", out string hold))
 			_moviePlayer.HoldAt = double.Parse(hold, CultureInfo.InvariantCulture);
@@ -339,7 +339,7 @@ public partial class Main : Node3D
 	private void ShowStartupStill(Action then)
 	{
 		var still = new StartupStill { Name = "StartupStill" };
-		AddChild(FrameOrder.Place(still, 230));
+		AddChild(FrameOrder.Place(still, FrameOrder.StartupStill));
 		// Deferred so that the continuation does not run inside the still's own Finished signal.
 		still.Finished += () => Callable.From(then).CallDeferred();
 		still.Initialize(new GuiResources(_data, new UiIcons(_data.Resources)).Texture("legal"));

@@ -112,8 +112,8 @@ public partial class Main
         if (_report == null)
         {
             _report = new ProblemReportWindow();
-            // The window is placed at frame order 1500 and initialised once; later opens reuse it.
-            AddChild(FrameOrder.Place(_report, 1500));
+            // The window is placed at its frame order slot and initialised once; later opens reuse it.
+            AddChild(FrameOrder.Place(_report, FrameOrder.ProblemReport));
             _report.Initialize(_ui);
         }
 
@@ -222,7 +222,7 @@ public partial class Main
             _padRumble = new PadRumble { Name = "PadRumble" };
             _padRumble.Blocked = () => RumbleBlocked;
             _padRumble.Enabled = () => _data?.Options.Pelbenia.ControllerVibration == true;
-            AddChild(FrameOrder.Place(_padRumble, 280));
+            AddChild(FrameOrder.Place(_padRumble, FrameOrder.PadRumble));
         }
 
         // A mod switch replaces _data, so the patterns are reloaded whenever the data they came

@@ -204,7 +204,7 @@ public partial class Main : Node3D
             SceneFog.Override = fogForce != 0;
         }
         var ui = _ui = new CanvasLayer();
-        AddChild(FrameOrder.Place(ui, 150));
+        AddChild(FrameOrder.Place(ui, FrameOrder.UiLayer));
         // The fade overlay fills the viewport.
         _fadeRect = new ColorRect { Color = new Color(0, 0, 0, 0), MouseFilter = Control.MouseFilterEnum.Ignore };
         _fadeRect.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
@@ -321,7 +321,7 @@ public partial class Main : Node3D
             MovieFrameRoom = () => _moviePlayer?.MsUntilNextFrame,
             MovieNextStill = () => _moviePlayer?.NextPictureStill == true,
             MoviePictureMs = () => _moviePlayer?.MsPerPicture };
-        AddChild(FrameOrder.Place(_pipelineQueue, 297));
+        AddChild(FrameOrder.Place(_pipelineQueue, FrameOrder.PipelineQueue));
         _pipelineQueue.Start();
     }
     void FinishPipelineQueue(string why)

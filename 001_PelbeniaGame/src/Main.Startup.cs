@@ -37,8 +37,8 @@ namespace Pelbenia.Game
             QuitSignal.Install(GetTree(), QuitGame);
             PipelineRecorder.StartFromEnvironment(GetTree());
             // Engine-level prompt input + input-mode switching.
-            GetTree().Root.CallDeferred(Node.MethodName.AddChild, FrameOrder.Place(new ModalPromptInput(), 2000));
-            GetTree().Root.CallDeferred(Node.MethodName.AddChild, FrameOrder.Place(new Pelbenia.Game.Gui.Prompts.InputMode { Name = "InputMode" }, 2010));
+            GetTree().Root.CallDeferred(Node.MethodName.AddChild, FrameOrder.Place(new ModalPromptInput(), FrameOrder.ModalPromptInput));
+            GetTree().Root.CallDeferred(Node.MethodName.AddChild, FrameOrder.Place(new Pelbenia.Game.Gui.Prompts.InputMode { Name = "InputMode" }, FrameOrder.InputMode));
             foreach (var raw in OS.GetCmdlineUserArgs())
             {
                 // Switches arrive as "--name=value" or "--name"; leading dashes are dropped and
@@ -102,25 +102,25 @@ namespace Pelbenia.Game
             // Pacing is on for ordinary visible runs; hidden and check runs go unpaced unless
             // framepacing asks for it.
             _framePacer = new Pelbenia.Game.Gui.Options.FramePacer { Name = "FramePacer", Paced = (!IsCheckRun && !_args.ContainsKey("hidden")) || _args.ContainsKey("framepacing") };
-            AddChild(FrameOrder.Place(_framePacer, 290));
+            AddChild(FrameOrder.Place(_framePacer, FrameOrder.FramePacer));
             // The console reads world, options, language and movie state through lambdas, because
             // none of these exist yet; it sees them once the game is opened.
             var console = new Pelbenia.Game.Gui.CheatConsoleView(CheatConsole.Shared, () => _area?.World, () => _data?.Options, () => _data?.Tlk.LanguageId ?? 0,
                 () => _moviePlayer is { IsPlaying: true }) { Enabled = UsePlayerConsole };
             _cheatConsole = console;
-            AddChild(FrameOrder.Place(console, 295));
+            AddChild(FrameOrder.Place(console, FrameOrder.CheatConsole));
             CheatConsole.Shared.Log = ConsoleLog.Print;
             if (!WantsLauncher) Pelbenia.Core.Diagnostics.JitWarmup.Start(ConsoleLog.Print, WarmupPlan());
             _dev.StartProfiler();
             _dev.StartControl();
-            AddChild(FrameOrder.Place(new SoundModeGate { Name = "SoundModeGate" }, 100));
+            AddChild(FrameOrder.Place(new SoundModeGate { Name = "SoundModeGate" }, FrameOrder.SoundModeGate));
             AudioDelivery.BoostAudioThread();                                         // the mix callback on a realtime thread; no-op elsewhere
             SurroundRouting.Install();
             MasterLimiter.Install();
             if (AudioLog.Requested) AudioLog.Start(this, () => _area?.ModuleName, () => _mixer);
             // Muting bus 0 silences all output for mute, screenshot and probe runs. It is skipped
             // when the peak meter is requested, which needs audible levels.
-            if (AudioPeakMeter.Requested) AddChild(FrameOrder.Place(new AudioPeakMeter { Name = "AudioPeakMeter" }, 110));
+            if (AudioPeakMeter.Requested) AddChild(FrameOrder.Place(new AudioPeakMeter { Name = "AudioPeakMeter" }, FrameOrder.AudioPeakMeter));
             else if (_args.ContainsKey("mute") || _args.ContainsKey("screenshot") || _args.ContainsKey("probe")) AudioServer.SetBusMute(0, true);
             // Skipping the intro runs the clock eight times faster instead of cutting the logos. A
             // timescale value must parse as a positive invariant-culture number to apply.

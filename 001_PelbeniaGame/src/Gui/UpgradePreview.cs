@@ -75,7 +75,7 @@ public partial class UpgradePreview : TextureRect
         _viewport.AddChild(_gameSpace);
         _gameSpace.AddChild(_camera);
         // Lighting sits beside the camera in game space, not inside the scene's own root.
-        _gameSpace.AddChild(FrameOrder.Place(new SceneLighting { Name = "Lighting" }, 3005));
+        _gameSpace.AddChild(FrameOrder.Place(new SceneLighting { Name = "Lighting" }, FrameOrder.PreviewLighting));
         if (Scene is not null)
         {
             // The scene root is moved under the game-space rotation so its hooks line up with the

@@ -63,7 +63,7 @@ public static class WorkshopStartup
         var workshopNames = new WorkshopNames(names, checkRun && !args.ContainsKey("network"));
         var layer = new CanvasLayer { Name = "WorkshopWaitLayer", Layer = 50 };
         // Layer 50 and order 298 put the wait screen above the launcher's own nodes.
-        parent.AddChild(FrameOrder.Place(layer, 298));
+        parent.AddChild(FrameOrder.Place(layer, FrameOrder.Workshop));
         void Close() => layer.QueueFree();
         var screen = new WorkshopWaitScreen(library, snapshot, waitFor, names, (control, name) =>
             {

@@ -17,7 +17,7 @@ public partial class DanglyMeshUpdater : Node
         Name = nameof(DanglyMeshUpdater);
         // Pausable, so the wind stops moving meshes while the tree is paused.
         ProcessMode = ProcessModeEnum.Pausable;
-        FrameOrder.Place(this, 3080);
+        FrameOrder.Place(this, FrameOrder.DanglyMesh);
     }
 
     internal static void Ensure(Node from)

@@ -23,7 +23,7 @@ public partial class EmitterPass : Node
         Name = "EmitterPass";
         // Runs whatever the pause state; FrameOrder fixes where it ticks in the frame.
         ProcessMode = ProcessModeEnum.Always;
-        FrameOrder.Place(this, 3050);
+        FrameOrder.Place(this, FrameOrder.EmitterPass);
     }
 
     /// <summary>

@@ -104,7 +104,7 @@ public sealed class ScenePipeline
 		_objectMask = new(AmbientOcclusion, emissive: false, area) { Name = "AmbientOcclusionMaskObjects" };
 		// The two masks sit at 120 and 121, ahead of the WorldEnvironment at 130. The brightness
 		// overlay later goes to 160, after it.
-		host.AddChild(FrameOrder.Place(_objectMask, 120));
+		host.AddChild(FrameOrder.Place(_objectMask, FrameOrder.AmbientOcclusionMasks));
 		_lightMask = new(AmbientOcclusion, emissive: true, area) { Name = "AmbientOcclusionMaskEmissive" };
 		host.AddChild(FrameOrder.Place(_lightMask, 121));
 		// Effects at the same callback stage run in array order. The opaque capture precedes the
@@ -131,7 +131,7 @@ public sealed class ScenePipeline
 					GammaDecodePass.Shared,
 				},
 			},
-		}, 130));
+		}, FrameOrder.WorldEnvironment));
 	}
 
 	/// <summary>The options page's frame-buffer-effects toggle: Glow and the stealth image distortion together, the
@@ -245,7 +245,7 @@ public sealed class ScenePipeline
 			// The overlay takes the console toggle's state, since the toggle may have been set
 			// before the overlay existed.
 			Brightness = new() { Name = "BrightnessOverlay", Visible = !_brightnessCurveOff };
-			_host.AddChild(FrameOrder.Place(Brightness, 160));
+			_host.AddChild(FrameOrder.Place(Brightness, FrameOrder.Brightness));
 		}
 		Brightness.Apply(brightness);
 	}

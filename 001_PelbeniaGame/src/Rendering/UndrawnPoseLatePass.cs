@@ -37,8 +37,8 @@ public partial class UndrawnPoseLatePass : Node
         Name = "UndrawnPoseLatePass";
         //  Always, so the queued late gates still run while the tree is paused.
         ProcessMode = ProcessModeEnum.Always;
-        // 3040 sets where the late gates run relative to other placed nodes in the frame.
-        FrameOrder.Place<UndrawnPoseLatePass>(this, 3040);
+        // The slot sets where the late gates run relative to other placed nodes in the frame.
+        FrameOrder.Place<UndrawnPoseLatePass>(this, FrameOrder.UndrawnPoseLatePass);
     }
 
     /// <summary>Creates the single pass node if there is none (or it was freed) and adds it under the tree's root, deferred.</summary>

@@ -487,7 +487,7 @@ public sealed partial class AreaLoader
 
         // The root carries the game-to-scene rotation, so everything under it can be placed in
         // game coordinates.
-        var root = FrameOrder.Place(new Node3D { Name = areaName, Basis = GameSpace.RootRotation }, 1210);
+        var root = FrameOrder.Place(new Node3D { Name = areaName, Basis = GameSpace.RootRotation }, FrameOrder.AreaRoot);
         var lighting = new SceneLighting
         {
             Name = "Lighting",
@@ -495,15 +495,15 @@ public sealed partial class AreaLoader
             Ambient = area.DynamicAmbientColor,
             Paused = () => _world.IsPaused,
         };
-        root.AddChild(FrameOrder.Place(lighting, 3010));
-        root.AddChild(FrameOrder.Place(TextureAnimator.For(_builder.Materials, () => _world.IsPaused), 1000));
+        root.AddChild(FrameOrder.Place(lighting, FrameOrder.Lighting));
+        root.AddChild(FrameOrder.Place(TextureAnimator.For(_builder.Materials, () => _world.IsPaused), FrameOrder.TextureAnimator));
 
         var roomsNode = new Node3D { Name = "Rooms" };
         var objectsNode = new Node3D { Name = "Objects" };
-        root.AddChild(FrameOrder.Place(roomsNode, 1010));
-        root.AddChild(FrameOrder.Place(objectsNode, 1020));
+        root.AddChild(FrameOrder.Place(roomsNode, FrameOrder.Rooms));
+        root.AddChild(FrameOrder.Place(objectsNode, FrameOrder.Objects));
         if (BuildSun(area) is { } sun)
-            root.AddChild(FrameOrder.Place(sun, 1030));
+            root.AddChild(FrameOrder.Place(sun, FrameOrder.Sun));
 
         var phase = Profiler.Scope("Load.Area.Rooms");
         var walkmeshes = new List<BwmFile>();
@@ -625,10 +625,10 @@ public sealed partial class AreaLoader
         var cullLoops = StartRoomLoops(roomModels, roomNodes, footprintMeshes);
         HookRoomAnimations(layout, roomModels, roomNodes, footprintMeshes, cullLoops);
         using (Profiler.Scope("Load.Area.EmissiveLights"))
-            root.AddChild(FrameOrder.Place(_emissiveLights = BuildEmissiveLights(roomModels, footprintMeshes, cullLoops, lighting), 1040));
+            root.AddChild(FrameOrder.Place(_emissiveLights = BuildEmissiveLights(roomModels, footprintMeshes, cullLoops, lighting), FrameOrder.EmissiveLights));
         using (Profiler.Scope("Load.Area.RoomLamps"))
             root.AddChild(FrameOrder.Place(_roomLamps =
-                BuildRoomLamps(roomNodes, roomBoxes, layout, vis, lighting, RoomLampInputsFor(roomModels)), 1050));
+                BuildRoomLamps(roomNodes, roomBoxes, layout, vis, lighting, RoomLampInputsFor(roomModels)), FrameOrder.RoomLamps));
         // Once the room pass is over, animated reference instances hold their pose when not drawn.
         // Collection ends so later object builds don't add to the list.
         if (_builder.References is { } referenceBuilder)
@@ -674,7 +674,7 @@ public sealed partial class AreaLoader
         if (boot.LoadMiniGame() is { } game)
         {
             miniGame = new MiniGameView();
-            root.AddChild(FrameOrder.Place(miniGame, 1060));
+            root.AddChild(FrameOrder.Place(miniGame, FrameOrder.MiniGame));
             miniGame.Initialize(game, model => _builder.Build(model, null, false, false, true),
                 _builder.Materials.Blended);
         }
@@ -690,7 +690,7 @@ public sealed partial class AreaLoader
         }
         var debugLayer = WalkmeshDebug.Build(walkmeshes, _data.Get2DA("surfacemat"));
         debugLayer.Visible = false;
-        root.AddChild(FrameOrder.Place(debugLayer, 1070));
+        root.AddChild(FrameOrder.Place(debugLayer, FrameOrder.WalkmeshDebug));
         LightFieldView? lightField = null;
         using (Profiler.Scope("Load.Area.LightField.Join"))
         {
@@ -702,7 +702,7 @@ public sealed partial class AreaLoader
                 var result = lightFieldTask!.GetAwaiter().GetResult();
                 var wallTime = joinTimer.Elapsed.TotalMilliseconds;
                 lightField = new LightFieldView(result, wallTime);
-                root.AddChild(FrameOrder.Place(lightField, 1080));
+                root.AddChild(FrameOrder.Place(lightField, FrameOrder.LightField));
                 using (Profiler.Scope("Load.Area.ObjectLevels"))
                 {
                     // Objects built before the join queued their levels; they're applied now
