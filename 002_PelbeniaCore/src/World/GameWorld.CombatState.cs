@@ -800,15 +800,15 @@ public sealed partial class GameWorld
     {
         if (creature.IsDead || creature.DeathApplied)
             return;
-        if (creature.ServerAnimation == 10302)                          // already the current flinch
+        if (creature.ServerAnimation == HitVisualRules.DamageFlinch)                          // already the current flinch
         {
             if (Trace)
                 Log($"[trace] {Time:0.000}s {creature}: flinch not sent, the server animation is still 10302");
             return;
         }
         // Set before the clip check, so a repeat is suppressed even on a model without the clip.
-        creature.ServerAnimation = 10302;
-        string? clip = CombatRules.Clip(this, creature, 10302);
+        creature.ServerAnimation = HitVisualRules.DamageFlinch;
+        string? clip = CombatRules.Clip(this, creature, HitVisualRules.DamageFlinch);
         if (clip == null || !CreatureHasAnimation(creature, clip))
         {
             if (Trace)

@@ -80,7 +80,7 @@ public sealed partial class GameWorld
     /// the given duration, or after its own length.</summary>
     private void PlayFlinch(CreatureObject creature, string clip, float? duration)
     {
-        creature.PlayAnimation(clip, false, overlay: false, 1, duration, 10302);
+        creature.PlayAnimation(clip, false, overlay: false, 1, duration, HitVisualRules.DamageFlinch);
         // The cut applies only when the play actually took the clip as the creature's animation.
         float? stop = creature.Animation == clip ? CutFlinchOverlay(creature, clip, duration) : null;
         if (stop is { } capped) creature.CutOverlayAfter(capped);
@@ -513,7 +513,7 @@ public sealed partial class GameWorld
     {
         if (attack.Target is not CreatureObject victim
             || !HitVisualRules.FlinchesOnHit(this, victim, attack.SpecialAttack)) return;
-        string? clip = CombatRules.Clip(this, victim, 10302);
+        string? clip = CombatRules.Clip(this, victim, HitVisualRules.DamageFlinch);
         if (clip is null) return;
         // A side overlay is used only over a live victim's running non-looping clip that is not
         // itself an overlay. Otherwise the flinch replaces the body clip.
@@ -524,7 +524,7 @@ public sealed partial class GameWorld
         }
         else
         {
-            victim.PlayAnimation(clip, false, false, 1, null, 10302);
+            victim.PlayAnimation(clip, false, false, 1, null, HitVisualRules.DamageFlinch);
             if (Trace) Log($"[trace] {Time:0.00}s {victim} flinches: {clip}");
         }
     }

@@ -937,7 +937,7 @@ public sealed partial class GameWorld
         // mode until it runs out.
         if (user.InCombat && user.CombatMode && user.ItemUseTimerMs > 0)
         {
-            return 42409;
+            return InventoryRules.OneItemPerRoundStrRef;
         }
         if (IsTsl)
         {
@@ -960,7 +960,7 @@ public sealed partial class GameWorld
         ItemSpells.Consume(this, item, index);
         if (user.InCombat)
         {
-            user.ItemUseTimerMs = 3000;
+            user.ItemUseTimerMs = InventoryRules.ItemUseTimerMs;
         }
 
         SpellImpact(user, spellId, user, user.Position, item, null, 0);

@@ -37,7 +37,7 @@ public sealed partial class GameWorld
         }
         if (outcome.SneakAttack)
         {
-            builder.Append(tlk.GetString(1459)).Append(' ');
+            builder.Append(tlk.GetString(SneakAttacks.SummaryStrRef)).Append(' ');
         }
         if (outcome.CoupDeGrace)
         {

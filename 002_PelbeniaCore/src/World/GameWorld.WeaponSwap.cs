@@ -94,7 +94,7 @@ public sealed partial class GameWorld
             StringRef = (uint)((nameStrref is int v2 && v2 >= 0) ? v2 : (-1))
         }).Set("Description", GffFieldType.LocString, new LocString
         {
-            StringRef = 38612u
+            StringRef = BodyBagDescriptionStrRef
         }).Set("OpenLockDC", GffFieldType.Byte, (byte)18)
             .Set("Static", GffFieldType.Byte, (byte)0);
         // Bags dropped by creatures start hidden. CloseSoundRow gives the corpse sound only to
