@@ -66,7 +66,7 @@ public static class LoopTransitions
         public static bool IsTransitionLoop(int? id)
         {
             return id is (>= Knockdown and <= 10008)
-                or 10117 or 10139 or 10156 or 10400;
+                or WhirlwindLift or Prone or 10156 or KnockedBack;
         }
 
         /// <summary>The intro row leading from one pose into another, or none when the

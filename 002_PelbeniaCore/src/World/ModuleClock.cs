@@ -13,10 +13,7 @@ public sealed class ModuleClock
     public const int DefaultMinutesPerHour = 5;
     public const int DaysPerMonth = 28;
     public const int MonthsPerYear = 12;
-    /// <summary>
-    /// 12 months of 28 days; the literal 336 in FromCalendarDay and ToCalendarDay must agree with
-    /// this.
-    /// </summary>
+    /// <summary>12 months of 28 days.</summary>
     public const int DaysPerYear = 336;
     /// <summary>
     /// 140 is 5 months of 28 days, so day 140 opens month 6; FromCalendarDay adds it for a month
@@ -95,15 +92,15 @@ public sealed class ModuleClock
     public static long FromCalendarDay(int year, int month, int day)
     {
         // The year is multiplied in long, so 32000 * 336 cannot overflow int.
-        long n = (year > 32000 ? 1340 : year) * 336L;
+        long n = (year > 32000 ? 1340 : year) * (long)DaysPerYear;
         n += month >= 1 && month <= MonthsPerYear ? (month - 1) * DaysPerMonth : NewGameDay;
         if (day >= 1 && day <= DaysPerMonth) n += day - 1;
         return n;
     }
     public static (int Year, int Month, int Day) ToCalendarDay(long n)
     {
-        long year = n / 336L;
-        return ((int)(year > 32767L ? 1340L : year), (int)(n / 28L % 12L) + 1, (int)(n % 28L) + 1);
+        long year = n / DaysPerYear;
+        return ((int)(year > 32767L ? 1340L : year), (int)(n / DaysPerMonth % MonthsPerYear) + 1, (int)(n % DaysPerMonth) + 1);
     }
     /// <summary>
     /// Time of day to milliseconds inside the day; each hour is <paramref name="minutesPerHour"/> minutes.
