@@ -1214,8 +1214,8 @@ public partial class PelbeniaHud : UiRoot
 	    _pausePress.Alpha = alpha;
 	    _pauseForfeit.Alpha = alpha;
 	    var gmPlayerCanceled = PauseScreen.MiniGamePressStrRef(core);
-	    var molePause = gmPlayerCanceled == 136309;
-	    var guiPause = gmPlayerCanceled == 136318;
+	    var molePause = gmPlayerCanceled == PauseScreen.ForfeitStrRef;
+	    var guiPause = gmPlayerCanceled == PauseScreen.UnpauseMiniGameStrRef;
 	    // Rebuilds the lines only when the reason or the mini-game string ref changes; the pulse
 	    // alpha above still updates every frame.
 	    if (core.PauseReason == _pauseReasonShown && gmPlayerCanceled == _pauseMiniGameShown) return;
@@ -1232,12 +1232,12 @@ public partial class PelbeniaHud : UiRoot
 	    if (info.Length == 0 && AutoPauseOptions.ShowsPressLine(core.PauseReason)) info = _hud.PausePressText;
 	    var showPress = guiPause || info.Length > 0;
 	    _pausePress.Visible = showPress;
-	    if (guiPause) SetTokenLine(_pausePress, 136318, "<PauseMinigame>", UnpauseMiniGamePrompt);
+	    if (guiPause) SetTokenLine(_pausePress, PauseScreen.UnpauseMiniGameStrRef, "<PauseMinigame>", UnpauseMiniGamePrompt);
 	    else SetPauseLine(_pausePress, info);
 	    _pauseForfeit.Visible = molePause;
 	    if (molePause)
 	    {
-		    SetTokenLine(_pauseForfeit, 136309, "<CancleCombat>", ForfeitPrompt);
+		    SetTokenLine(_pauseForfeit, PauseScreen.ForfeitStrRef, "<CancleCombat>", ForfeitPrompt);
 		    _forfeitGlyph = _pauseForfeit.InlineGlyph != null ? _glyphs?.Resolve(ForfeitPrompt).File : null;
 	    }
 	    // Offsets for a layout with one line (17) or two lines (6 and the line below).

@@ -273,7 +273,7 @@ public static class ReportBuilder
     {
         var trimmed = (note ?? "").Trim();
         // Cuts at UTF-16 code units, so a surrogate pair at position 4000 can be split.
-        return trimmed.Length > 4000 ? trimmed[..4000] : trimmed;
+        return trimmed.Length > ReportLimits.NoteChars ? trimmed[..ReportLimits.NoteChars] : trimmed;
     }
 
     public static string FormatSize(long bytes) => bytes switch

@@ -200,7 +200,7 @@ public sealed class PowersScreen
             // The button reads as removing when the highlighted power is already chosen and as
             // selecting otherwise; the second string is appended to either.
             selectNode.Text = _context.String(highlighted >= 0 && step.RemoveLabel(highlighted)
-                ? 38456 : 38455) + " " + _context.String(LevelRules.PowerWord);
+                ? CharacterCreation.RemoveFeat : CharacterCreation.AddFeat) + " " + _context.String(LevelRules.PowerWord);
             selectNode.LooksDisabled = highlighted < 0 || !step.SelectLit(highlighted);
             // A button that reads disabled is drawn in dark blue.
             selectNode.TextColor = selectNode.LooksDisabled ? CharGenContext.DarkBlue : null;

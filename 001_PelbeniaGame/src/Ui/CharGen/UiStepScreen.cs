@@ -426,7 +426,7 @@ public partial class UiStepScreen : Control
             // The remove label applies only to a real entry. With no highlight the prompt reads as
             // add and is disabled.
             bool has = id >= 0 && stepForPrompt.RemoveLabel(id);
-            string label = Strings.T("chargen.step.add_remove", _host.Gui.String(has ? 38456 : 38455), _host.Gui.String(powerMode ? LevelRules.PowerWord : CharacterCreation.FeatWord));
+            string label = Strings.T("chargen.step.add_remove", _host.Gui.String(has ? CharacterCreation.RemoveFeat : CharacterCreation.AddFeat), _host.Gui.String(powerMode ? LevelRules.PowerWord : CharacterCreation.FeatWord));
             Add(new Prompt(label, PadButton.West, null, InputContexts.PCGUI,
                 powerMode ? null : "RETURN", MouseInput.Left)
                 { Disabled = id < 0 || !stepForPrompt.SelectLit(id) }, PressSelect);

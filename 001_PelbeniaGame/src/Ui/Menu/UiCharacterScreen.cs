@@ -439,7 +439,7 @@ public partial class UiCharacterScreen : Control, IUiMenuScreen
         var target = LevelRules.AutoLevelTarget(_world, leader);
         // The confirmation text fills CUSTOM0 with the current total level and CUSTOM1 with the
         // target; invariant culture keeps digits unlocalised.
-        var message = _gui.String(36811)
+        var message = _gui.String(CharacterScreen.AutoLevelQuestionStrRef)
             .Replace("<CUSTOM0>", levels.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal)
             .Replace("<CUSTOM1>", target.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal);
         var confirm = _owner.Confirm;

@@ -656,7 +656,7 @@ public partial class ProblemReportWindow : Node, IModalPrompt, IModalPadPrompt, 
     {
         if (Current != Step.Compose) return "the window isn't on its first step";
         // The limit is in UTF-16 units, so a cut can split a surrogate pair at the end.
-        _noteText = text.Length <= 4000 ? text : text[..4000];
+        _noteText = text.Length <= ReportLimits.NoteChars ? text : text[..ReportLimits.NoteChars];
         if (_note != null) _note.Text = _noteText;
         return null;
     }
