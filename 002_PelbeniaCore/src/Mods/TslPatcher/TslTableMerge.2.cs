@@ -181,10 +181,8 @@ public sealed class TslTableMerge : IDisposable
                 info($"{file}: already on TSL's rows (an earlier mod's table built on the merge)");
                 continue;
             }
-            // Copied into a local so the cell callback works from its own reference to this edit.
-            var edit0 = edit; // the enclosing foreach's variable, for the closure below
             table = ModTableMerge.Merge(edit, table, vanilla, foreign,
-                (column, cell) => AsWritten(edit0, column, cell),
+                (column, cell) => AsWritten(edit, column, cell),
                 line => info($"{file}: merge: " + line), null);
             info($"{file}: on TSL's rows ({table.RowCount} rows: the Feats and Powers merge, installer.md \"Policy for conflicts\" 6)");
         }
@@ -270,10 +268,10 @@ internal static class TslTlkPatcher
                 return false;
             }
             // The base text is kept with each replacement so the overlay records what it replaced.
-            var entry2 = new TlkOverlayEntry(strRef, entry.Text, entry.SoundResRef, entry.SoundLength, baseTable[(int)strRef].Text);
+            var overlay = new TlkOverlayEntry(strRef, entry.Text, entry.SoundResRef, entry.SoundLength, baseTable[(int)strRef].Text);
             // an entry replaced more than once keeps one row, the last replacement
-            if (replacedAt.TryGetValue(strRef, out var at)) replaced[at] = entry2;
-            else { replacedAt[strRef] = replaced.Count; replaced.Add(entry2); }
+            if (replacedAt.TryGetValue(strRef, out var at)) replaced[at] = overlay;
+            else { replacedAt[strRef] = replaced.Count; replaced.Add(overlay); }
             // A replaced strref maps to itself, so tokens that refer to it resolve unchanged.
             context.StrRefs[(int)strRef] = (int)strRef;
             context.Report.Count("tlk.replaced");
