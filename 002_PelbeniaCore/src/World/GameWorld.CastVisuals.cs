@@ -904,29 +904,29 @@ public sealed partial class GameWorld
         for (int leg = 1; leg <= 4; leg++)
         {
             bool carrying = leg <= 3 && Named(leg - 1);
-            GameObject? target2 = carrying ? Get(ids[leg - 1]) : thrower;
+            GameObject? legTarget = carrying ? Get(ids[leg - 1]) : thrower;
             // A target that no longer exists ends the chain with no return leg.
-            if (target2 is null)
+            if (legTarget is null)
             {
                 break;
             }
-            float tiles = Vector3.Distance(target2.Position, from.Position);
+            float tiles = Vector3.Distance(legTarget.Position, from.Position);
             long gap = speed > 0 ? (long)((double)tiles / speed * 2000) : 0;
-            PostSaberDeparture(target2, from, thrower, delay);
+            PostSaberDeparture(legTarget, from, thrower, delay);
             if (carrying)
             {
-                PostSaberArrival(target2, thrower, RollSaberThrowDamage(thrower, target2, dice), delay + gap);
+                PostSaberArrival(legTarget, thrower, RollSaberThrowDamage(thrower, legTarget, dice), delay + gap);
             }
             if (Trace)
             {
-                Log($"[trace] lightsaber throw leg {leg}: {from} → {target2} {tiles:0.00} m, departs {delay} ms, {gap} ms (speed {speed:0.###})");
+                Log($"[trace] lightsaber throw leg {leg}: {from} → {legTarget} {tiles:0.00} m, departs {delay} ms, {gap} ms (speed {speed:0.###})");
             }
             delay += gap;
             if (!carrying)
             {
                 break;
             }
-            from = target2;
+            from = legTarget;
         }
         return true;
     }

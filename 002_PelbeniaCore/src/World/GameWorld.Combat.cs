@@ -492,13 +492,13 @@ public sealed partial class GameWorld
         // rank -3 gives "-" and "3".
         string[] values = [user.Name, outcome, actionText, (roll + rank).ToString(), roll.ToString(), rank < 0 ? "-" : "+",
             Data.Tlk.GetString(324), Math.Abs(rank).ToString(), dc.ToString()];
-        string result0 = Data.Tlk.GetString(1408);
+        string message = Data.Tlk.GetString(1408);
         for (int i = 0; i < values.Length; i++)
         {
-            result0 = result0.Replace($"<CUSTOM{i}>", values[i], StringComparison.Ordinal);
+            message = message.Replace($"<CUSTOM{i}>", values[i], StringComparison.Ordinal);
         }
 
-        Feedback(result0, false);
+        Feedback(message, false);
 
         if (target is null)
         {

@@ -171,15 +171,15 @@ public sealed partial class GameWorld
 			}
 		}
 
-		float scale2 = 1f;
-		if (NpcSlotOf(creature) is int id2)
+		float factor = 1f;
+		if (NpcSlotOf(creature) is int npcSlot)
 		{
-			scale2 = PercentXP(id2) / 100f;
+			factor = PercentXP(npcSlot) / 100f;
 		}
-		scale2 *= PercentXP(GeneralXpRow) / 100f;
+		factor *= PercentXP(GeneralXpRow) / 100f;
 
-		float share2 = amount * scale2;
-		int shared = MulticlassExperience(creature, (int)MathF.Ceiling(share2));   // never a bare (int) cast: 0.999 → 0 and the share silently drops
+		float exactShare = amount * factor;
+		int shared = MulticlassExperience(creature, (int)MathF.Ceiling(exactShare));   // never a bare (int) cast: 0.999 → 0 and the share silently drops
 
 		SetExperience(creature, creature.Experience + shared);
 		if (LevelRules.IsPlayerCreated(creature))
@@ -445,17 +445,17 @@ public sealed partial class GameWorld
 			Campaign.Npcs.Remove(slot);
 			int? gainedXp = null;
 			int? storedGoodEvil = null;
-			int level2 = TemplateLevel(templateResRef);   // fallback when the template won't spawn
+			int level = TemplateLevel(templateResRef);   // fallback when the template won't spawn
 			// a temporary creature from the template: only its derived state (gained xp, alignment) is kept
 			var spawned = AreaPopulator.TemporaryCreature(this, templateResRef);
 			if (spawned is not null)
 			{
 				tag = spawned.Tag;
-				level2 = LevelRules.TotalLevel(spawned);
+				level = LevelRules.TotalLevel(spawned);
 				if (absorbTemplateInventory) AbsorbCreatureInventory(spawned);
 				if (IsTsl) // K1 touches neither xp nor alignment on a spawned join
 				{
-					AwardJoiningXp(slot, spawned, level2);
+					AwardJoiningXp(slot, spawned, level);
 					gainedXp = spawned.Experience;
 					RecomputeCompanionAlignment(spawned);
 					storedGoodEvil = spawned.GoodEvil;
@@ -466,7 +466,7 @@ public sealed partial class GameWorld
 			}
 			// Faction and movement rate 0 are stored so ApplyJoinedState stamps them later. In K1,
 			// Experience and GoodEvil stay null and are left untouched then.
-			Party.Available[slot] = new PartyNpc(slot, templateResRef) { JoiningXP = IsTsl ? 0 : JoiningXP(slot, level2), ItemsAbsorbed = true, Experience = gainedXp, GoodEvil = storedGoodEvil, MovementRate = 0, Faction = 0 };
+			Party.Available[slot] = new PartyNpc(slot, templateResRef) { JoiningXP = IsTsl ? 0 : JoiningXP(slot, level), ItemsAbsorbed = true, Experience = gainedXp, GoodEvil = storedGoodEvil, MovementRate = 0, Faction = 0 };
 		}
 		if (Data.Features.CompanionArchetypes)
 		{

@@ -229,10 +229,10 @@ public sealed partial class GameWorld
         }
         // Sorting by X fixes the order foes are handled in, whatever order Objects enumerates in.
         foes.Sort((CreatureObject a, CreatureObject b) => a.Position.X.CompareTo(b.Position.X));
-        foreach (CreatureObject foe2 in foes)
+        foreach (CreatureObject foe in foes)
         {
-            CancelCombat(foe2);
-            ClearEffects(foe2, keepOwn);
+            CancelCombat(foe);
+            ClearEffects(foe, keepOwn);
         }
         // The creature joins faction 5 only after its own and its foes' combat and effects are
         // cleared.
