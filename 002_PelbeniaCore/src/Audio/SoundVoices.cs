@@ -170,13 +170,13 @@ public sealed class SoundVoices
         int priority = _mixer.Group(group).Priority, handle = -1;
         // Steal only from a group whose priority value is strictly larger (and, when asked,
         // only looping voices).
-        for (int handle2 = 0; handle2 < pool.Length; handle2++)
+        for (int slot = 0; slot < pool.Length; slot++)
         {
             // The pool is full at this point (IndexOf found no null), so every slot holds a voice.
-            SoundVoice voice = pool[handle2]!;
+            SoundVoice voice = pool[slot]!;
             if (loopingOnly && !voice.Looping) continue;
             int p = _mixer.Group(voice.Group).Priority;
-            if (p > priority) { priority = p; handle = handle2; }
+            if (p > priority) { priority = p; handle = slot; }
         }
         // Stopping raises Stopped, so a holder's Lost handler runs before the new voice is taken.
         if (handle >= 0) Stop(pool[handle]!);

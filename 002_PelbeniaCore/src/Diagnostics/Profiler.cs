@@ -246,16 +246,16 @@ public static class Profiler
             Write($"[profile] GC frame {frameMs:0.0} ms{_gcThisFrame}");
         _jitSampler?.EndFrame(frameMs > SpikeMs && jitMs >= 0.5, _allFrames.Count, Write);
 
-        var now2 = _clock.Elapsed.TotalSeconds;
+        var elapsed = _clock.Elapsed.TotalSeconds;
         // A window closes on the first frame end at least 1 s after it opened, so it can run past
         // one second.
-        if (now2 - _windowStart >= 1)
+        if (elapsed - _windowStart >= 1)
         {
             _frameTimes.Sort();
             // For an even count this takes the upper middle value; with 4 sorted frames it takes
             // index 2.
             var median = _frameTimes[_frameTimes.Count / 2];
-            Write($"[profile] {now2:0.0}s {_windowFrames} frames, median {median:0.0} ms, max {_windowMaxFrame:0.0} ms, >33 {_windowSpikes33}, >50 {_windowSpikes50}, " +
+            Write($"[profile] {elapsed:0.0}s {_windowFrames} frames, median {median:0.0} ms, max {_windowMaxFrame:0.0} ms, >33 {_windowSpikes33}, >50 {_windowSpikes50}, " +
                   $"alloc {_windowAlloc / 1024} KB, GC total {_totalGen0}/{_totalGen1}/{_totalGen2} {EngineStats?.Invoke()}");
             // Average time per frame of each section over the window, with its worst single frame.
             Write("[profile]   avg/frame: " + Top(frameOnly: false, 12));
@@ -265,7 +265,7 @@ public static class Profiler
             if (_sampler != null && ++_samplerWindows % 5 == 0) // the sampler: more accurate but heavier - every 5 s
                 Write("[profile]   sampled types (5 s): " + _sampler.TakeTop(15));
             _frameTimes.Clear();
-            _windowStart = now2;
+            _windowStart = elapsed;
             _windowFrames = 0;
             _windowMaxFrame = 0;
             _windowSpikes33 = _windowSpikes50 = 0;

@@ -248,12 +248,12 @@ public static class InstallFileList
                 continue;
             }
 
-            var parts2 = line.Split('\t');
+            var columns = line.Split('\t');
             // The column line and blank lines fall through here. The column line's first word
             // "change" matches no change, and a blank line has one part.
-            if (parts2.Length >= 2)
+            if (columns.Length >= 2)
             {
-                var change = parts2[0] switch
+                var change = columns[0] switch
                 {
                     "changed" => InstallFileChange.Changed,
                     "added" => InstallFileChange.Added,
@@ -262,7 +262,7 @@ public static class InstallFileList
                 };
                 if (change is { } c)
                 {
-                    entries.Add(new InstallFileEntry(parts2[1], c, Size(parts2, 2), Size(parts2, 3)));
+                    entries.Add(new InstallFileEntry(columns[1], c, Size(columns, 2), Size(columns, 3)));
                 }
             }
         }

@@ -720,8 +720,8 @@ public static partial class ModReader
         var shownIf = edit.TryGetProperty("shownIf", out _) ? Text(edit, "shownIf", path) : null;
         // "script" is required; "shownIf" is optional and skipped when null. Each one given must
         // be from 1 to 16 characters.
-        foreach (var name2 in new[] { script, shownIf })
-            if (name2 is not null && (name2.Length == 0 || name2.Length > 16)) throw new InvalidDataException($"{path}: {@where}: \"{name2}\" isn't a script name.");
+        foreach (var scriptName in new[] { script, shownIf })
+            if (scriptName is not null && (scriptName.Length == 0 || scriptName.Length > 16)) throw new InvalidDataException($"{path}: {@where}: \"{scriptName}\" isn't a script name.");
         return new ModActionEntry(id, box, nameStrRef, name, icon, script, shownIf);
     }
 
@@ -1155,9 +1155,9 @@ public static partial class ModReader
         if (!TryParseGameFile(other, out var source) || source.Type != ResourceType.Mdl)
             throw new InvalidDataException($"{path}: {@where}: \"{from}\" isn't a .mdl file of the other game.");
         var clips = new List<string>();
-        foreach (var element2 in List(element.GetProperty("clips"), path, @where, "clips"))
+        foreach (var clip in List(element.GetProperty("clips"), path, @where, "clips"))
         {
-            var name = element2.ValueKind == JsonValueKind.String ? element2.GetString()! : "";
+            var name = clip.ValueKind == JsonValueKind.String ? clip.GetString()! : "";
             if (name.Length == 0) throw new InvalidDataException(path + ": " + @where + ": \"clips\" holds clip names.");
             // Clip names are kept once each, compared without regard to case.
             if (!clips.Contains(name, StringComparer.OrdinalIgnoreCase)) clips.Add(name);

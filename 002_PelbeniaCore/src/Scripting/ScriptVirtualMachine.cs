@@ -535,8 +535,8 @@ public sealed class ScriptVirtualMachine
         ScriptValue overflow = default;
         for (int index = count; index < supplied; index++)
         {
-            var popped2 = PopValue(in i);
-            if (index == count) overflow = popped2;
+            var extra = PopValue(in i);
+            if (index == count) overflow = extra;
         }
         for (int index = popped; index < count; index++)
         {

@@ -311,12 +311,12 @@ public sealed class UpdateFeed(Uri feedUrl, HttpClient? http = null, byte[]? pub
                 throw new InvalidDataException(what + ": bad setup url '" + url + "'");
         // The size must be a positive 64-bit integer. DownloadAsync depends on it both as the
         // progress total and as the exact length.
-        if (!root.TryGetProperty("size", out var size) || !size.TryGetInt64(out var size2) || size2 <= 0)
+        if (!root.TryGetProperty("size", out var sizeElement) || !sizeElement.TryGetInt64(out var size) || size <= 0)
             throw new InvalidDataException(what + ": missing or bad 'size'");
         var sha = RequiredString(root, "sha256").Trim().ToLowerInvariant();
         if (sha.Length != 64 || !sha.All(Uri.IsHexDigit))
             throw new InvalidDataException(what + ": bad sha256 '" + sha + "'");
-        return new(uri, size2, sha);
+        return new(uri, size, sha);
     }
 
     /// Does the running build update itself from a feed? A Windows build does unless it runs portable; a Linux

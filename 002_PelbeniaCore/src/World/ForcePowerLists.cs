@@ -149,15 +149,15 @@ public static class ForcePowerLists
                         && ((spells.GetInt(spell, "exclusion") ?? 0) & filter) is 0
                         && (!forms || !Forms.IsForm(spell))
                         && (!tsl || TslKeeps(world, creature, spell, beast))
-                        && spells.GetInt(spell, column) is { } value1)
-                        JoinFamily(families, value1,
-                            spells.GetInt(spell, "forcepriority") ?? value1, spell, tsl);
+                        && spells.GetInt(spell, column) is { } value)
+                        JoinFamily(families, value,
+                            spells.GetInt(spell, "forcepriority") ?? value, spell, tsl);
         // When BodyFuel is set, the cost is paid from hit points instead of force points.
         int points = Points(creature);
-        foreach ((int value2, int _, int spell1) in families)
+        foreach ((int _, int _, int spell) in families)
         {
-            int reason = CostReason(world, creature, spell1, points);
-            float minimum = MinimumRange(world, spells, spell1);
+            int reason = CostReason(world, creature, spell, points);
+            float minimum = MinimumRange(world, spells, spell);
             // The comparison is on squared distances, so the range is squared too. A
             // secondaryrange of 2 greys the power when the squared distance is 4 or less; a range
             // of 0 greys it only when the distance is exactly zero.
@@ -166,16 +166,16 @@ public static class ForcePowerLists
             // Forbidden gear overrides every earlier reason, including a too-close target. A
             // missing required item is reported only when nothing else has already greyed the
             // power.
-            if (((spells.GetInt(spell1, "forbiditemmask") ?? 0) & equippedMask) is not 0)
+            if (((spells.GetInt(spell, "forbiditemmask") ?? 0) & equippedMask) is not 0)
                 reason = RestrictedByArmor;
             else if (reason is 0)
-                if (spells.GetInt(spell1, "requireitemmask") is { } required and not 0
+                if (spells.GetInt(spell, "requireitemmask") is { } required and not 0
                     && (required & equippedMask) is 0)
                     reason = MissingItem;
-            string label = AbilityText.Text(world.Data, "spells", spell1, "name",
-                spells.GetString(spell1, "label") ?? "");
-            string icon = (AbilityText.PowerIcon(world.Data, spell1) ?? "").ToLowerInvariant();
-            boxes.Add(new ForcePowerEntry(spell1, label, icon, reason is 0, reason));
+            string label = AbilityText.Text(world.Data, "spells", spell, "name",
+                spells.GetString(spell, "label") ?? "");
+            string icon = (AbilityText.PowerIcon(world.Data, spell) ?? "").ToLowerInvariant();
+            boxes.Add(new ForcePowerEntry(spell, label, icon, reason is 0, reason));
         }
         return boxes;
     }
@@ -196,7 +196,7 @@ public static class ForcePowerLists
     {
         for (int i = 0; i < families.Count; i++)
         {
-            var (known, priority1, _) = families[i];
+            var (known, knownPriority, _) = families[i];
             // When merging, a power with value 17 replaces the value 16 family and 21 replaces 20,
             // whatever their priorities. Only that one pairing is checked, so a 17 added before
             // its 16 is not merged.
@@ -208,7 +208,7 @@ public static class ForcePowerLists
             }
             if (known == value)
             {
-                if (priority > priority1) families[i] = (value, priority, spell);
+                if (priority > knownPriority) families[i] = (value, priority, spell);
                 return;
             }
             // The list stays sorted by Value, so a new family goes in front of the first larger

@@ -149,20 +149,20 @@ public static class VisualTurning
             }
 
             float spend = MathF.Min(left, clock.SlotLeftMs);
-            float step1 = spend * clock.RadiansPerMs;
+            float arc = spend * clock.RadiansPerMs;
             clock.SlotLeftMs -= spend;
             left -= spend;
 
             // The test snaps on reaching or passing the target in this spend, or when a snapping
             // slot has run out, so float drift cannot leave it a hair short.
-            if (MathF.Cos(step1) <= dot || (clock.Snapping && clock.SlotLeftMs <= 1e-3f))
+            if (MathF.Cos(arc) <= dot || (clock.Snapping && clock.SlotLeftMs <= 1e-3f))
             {
                 clock.Reset();
 
                 return new TurnStep(GameGeometry.FacingOf(target), step, true);
             }
 
-            facing = Wrap(facing + step1 * step);
+            facing = Wrap(facing + arc * step);
         }
 
         return new TurnStep(facing, side, false);

@@ -134,14 +134,14 @@ public sealed class PartyArrangement
             _ => 3
         };
 
-        int at2 = at;
+        int current = at;
         // Walks at most one lap of the move table; meeting the start place again means no
         // available screen lies that way.
         for (int cell = 0; cell < shown.Length; cell++)
         {
-            at2 = RingMoves[at2][step];
-            if (at2 == at) break;
-            if (available(shown[at2])) return shown[at2];
+            current = RingMoves[current][step];
+            if (current == at) break;
+            if (available(shown[current])) return shown[current];
         }
 
         // When the table finds nothing, falls back to the nearest available place found among the

@@ -220,30 +220,30 @@ public sealed class PathWalker
         float remainingReference = referenceStep;
         while (_index < _points.Count)
         {
-            var target0 = _points[_index];
-            var delta = GameGeometry.Flat(target0) - GameGeometry.Flat(position);
-            float distance0 = delta.Length();
-            if (distance0 < 0.0001f)
+            var wayPoint = _points[_index];
+            var delta = GameGeometry.Flat(wayPoint) - GameGeometry.Flat(position);
+            float pointDistance = delta.Length();
+            if (pointDistance < 0.0001f)
             {
                 _index++;
                 continue;
             }
             // Direction is set before the `left <= 0` check so a step with no distance still
             // reports which way the walker faces.
-            direction = delta / distance0;
+            direction = delta / pointDistance;
             if (left <= 0)
             {
                 // nothing left to walk this frame; the direction is still reported
                 break;
             }
-            var piece = MathF.Min(left, distance0);
+            var piece = MathF.Min(left, pointDistance);
             var pieceEnd = GameGeometry.Flat(position) + direction * piece;
             // An object on the piece: tested again at the reference stride's end before it stops the walk.
             if (walkmesh is not null && ObjectOnPiece(walkmesh, mover, position, pieceEnd))
             {
                 // Unless the reference stride may run past the way point, the retest stops at the
                 // way point: a stride of 0.5 with 0.3 left to the point tests at 0.3, not 0.5.
-                var objectTest = ObjectTestEnd(GameGeometry.Flat(position), direction, piece, referencePastPoint ? remainingReference : MathF.Min(remainingReference, distance0));
+                var objectTest = ObjectTestEnd(GameGeometry.Flat(position), direction, piece, referencePastPoint ? remainingReference : MathF.Min(remainingReference, pointDistance));
                 // When the retest point equals the piece's end there is nothing further to test,
                 // so the first hit is taken as it stands.
                 if (objectTest == pieceEnd || ObjectOnPiece(walkmesh, mover, position, objectTest))
@@ -265,7 +265,7 @@ public sealed class PathWalker
             // Without a walkmesh the walker lands exactly on the piece's end, at the way point's
             // height.
             var arrived = walkmesh?.Move(position, pieceEnd - GameGeometry.Flat(position), mover.PersonalSpace)
-                ?? new Vector3(pieceEnd, target0.Z);
+                ?? new Vector3(pieceEnd, wayPoint.Z);
             if (walkmesh is not null
                 && Vector2.Dot(GameGeometry.Flat(arrived) - GameGeometry.Flat(position), direction) < piece / 2)
             {
@@ -282,7 +282,7 @@ public sealed class PathWalker
             if (GameGeometry.Flat(arrived) == GameGeometry.Flat(position))
             {
                 // stuck: a way point within the personal space is skipped, otherwise the walkmesh blocks the walk
-                if (distance0 <= mover.PersonalSpace + 0.05f && _index < _points.Count - 1)
+                if (pointDistance <= mover.PersonalSpace + 0.05f && _index < _points.Count - 1)
                 {
                     _index++;
                     continue;
@@ -315,9 +315,9 @@ public sealed class PathWalker
             }
             // Only a piece that reaches the way point advances the index; with a walkmesh the
             // height the walkmesh gave is kept, otherwise the way point's height is used.
-            if (piece >= distance0)
+            if (piece >= pointDistance)
             {
-                position = new Vector3(GameGeometry.Flat(position), walkmesh is null ? target0.Z : position.Z);
+                position = new Vector3(GameGeometry.Flat(position), walkmesh is null ? wayPoint.Z : position.Z);
                 _index++;
             }
         }

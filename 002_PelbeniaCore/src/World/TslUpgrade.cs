@@ -773,15 +773,15 @@ public sealed class TslUpgradeSession
             // Choosing (None) for an empty point changes nothing.
             return removed ? TslUpgradePick.Removed : TslUpgradePick.Unchanged;
         }
-        ItemObject kept2 = UpgradeRules.TakeOne(_world, candidate.Item);
-        Took(kept2);
-        slot.Item = kept2;
+        ItemObject unit = UpgradeRules.TakeOne(_world, candidate.Item);
+        Took(unit);
+        slot.Item = unit;
         slot.Row = candidate.Row;
-        slot.Template = kept2.Tag;
-        TslUpgradeRules.InstallProperties(Item, kept2, index);
+        slot.Template = unit.Tag;
+        TslUpgradeRules.InstallProperties(Item, unit, index);
         // The stored row is looked up again from the taken unit's tag. If no row names that
         // template, the value stored is -1.
-        Item.UpgradeSlots[index] = TslUpgradeRules.RowOfTag(_world.Data, kept2.Tag);
+        Item.UpgradeSlots[index] = TslUpgradeRules.RowOfTag(_world.Data, unit.Tag);
         return removed ? TslUpgradePick.Replaced : TslUpgradePick.Installed;
     }
 

@@ -158,13 +158,13 @@ public struct DistanceSpawn
 
             if (birthRate > 0)
             {
-                int emitted2 = EmitterDistance.Chord(
+                int births = EmitterDistance.Chord(
                     _stepPosition, target,
                     ref _remainder,
                     birthRate,
                     out var chordStart, out var direction);
                 // Particles beyond max are dropped, yet the remainder has already consumed them.
-                for (int k = 1; k <= emitted2 && placements.Count < max; k++)
+                for (int k = 1; k <= births && placements.Count < max; k++)
                     placements.Add(new(
                         EmitterDistance.Place(chordStart, direction, k, birthRate),
                         chordStart,
