@@ -253,8 +253,8 @@ public sealed partial class OriginalPadHints
 		if (!_coveredFills.TryGetValue(key.ToString(), out var entry))
 		{
 			var centres = new Dictionary<GuiRect, float>();
-			var texture2 = SlotCoveredFill(texture, area, border.FillStyle, covered, hinted, centres);
-			_coveredFills[key.ToString()] = entry = (texture2, centres);
+			var coveredFill = SlotCoveredFill(texture, area, border.FillStyle, covered, hinted, centres);
+			_coveredFills[key.ToString()] = entry = (coveredFill, centres);
 		}
 
 		foreach (var (rect, at) in entry.Centres)

@@ -323,22 +323,22 @@ public partial class GrassView : Node3D {
             firstBlade += face.Blades;
         }
         // positions go up as 12-byte vertices, the rest as 20-byte attributes (both checked in Take)
-        var count0 = firstBlade * 4;
+        var vertices = firstBlade * 4;
         var prepared = piece.Capacity * 4;
         // Zeroing runs to the full capacity, not just to the previous fill. It covers everything
         // past the new end, whatever the piece held before.
-        if (count0 < prepared) {
+        if (vertices < prepared) {
             // a pooled piece may hold more quads than this segment: collapse the unused ones so they
             // draw nothing instead of changing the index buffer.
-            Array.Clear(piece.Positions, count0, prepared - count0);
+            Array.Clear(piece.Positions, vertices, prepared - vertices);
         }
         // the quads a previous fill used past the new end are collapsed too, so upload over them as well.
-        var uploaded = Math.Max(count0, piece.Blades * 4);
+        var uploaded = Math.Max(vertices, piece.Blades * 4);
         piece.Blades = firstBlade;
         var rid = piece.Mesh.GetRid();
         if (uploaded > 0) {
             RenderingServer.MeshSurfaceUpdateVertexRegion(rid, 0, 0, MemoryMarshal.AsBytes<NVector3>(piece.Positions.AsSpan(0, uploaded)));
-            if (count0 > 0) { RenderingServer.MeshSurfaceUpdateAttributeRegion(rid, 0, 0, MemoryMarshal.AsBytes<Attribute>(piece.Attributes.AsSpan(0, count0))); }
+            if (vertices > 0) { RenderingServer.MeshSurfaceUpdateAttributeRegion(rid, 0, 0, MemoryMarshal.AsBytes<Attribute>(piece.Attributes.AsSpan(0, vertices))); }
         }
     }
 

@@ -135,13 +135,13 @@ public partial class UiCreditsPage : UiControl {
           var textW = font.GetStringSize(line.Text, fontSize: fpx).X;
           // This repeats the centring done by DrawMultilineString, so the underline and hit area
           // sit under the drawn text. For example, width 400 and textW 150 give an offset of 125.
-          var left0 = left + MathF.Round((width - textW) / 2);
+          var textLeft = left + MathF.Round((width - textW) / 2);
           // The hit rectangle is stored in reference (unscaled) units, like the positions in
           // _GuiInput, so every pixel value is divided by d.Scale. It is reset each draw, so a
           // link scrolled out of view stops being clickable.
-          _link = new Rect2(left0 / d.Scale, screenY / d.Scale, textW / d.Scale, lineH / d.Scale);
+          _link = new Rect2(textLeft / d.Scale, screenY / d.Scale, textW / d.Scale, lineH / d.Scale);
           var underY = baseline + MathF.Round(d.Px(4));
-          d.Line(new Vector2(left0, underY), new Vector2(left0 + textW, underY),
+          d.Line(new Vector2(textLeft, underY), new Vector2(textLeft + textW, underY),
             color, d.Stroke(1));
         }
       }
