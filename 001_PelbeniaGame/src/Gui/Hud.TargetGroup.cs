@@ -777,7 +777,7 @@ public partial class Hud : Node, IHudPadSource
         _world.BlastKits(target.Core, leader, _blastKits);
 
         // The entries name what is blasted: a door or anything else
-        string gun = _world.Data.Tlk.GetString((uint)(target.Core is DoorObject ? GameWorld.BlastDoorStrRef : GameWorld.BlastPlaceableStrRef));
+        string gun = _world.Data.Tlk.GetString(target.Core is DoorObject ? GameWorld.BlastDoorStrRef : GameWorld.BlastPlaceableStrRef);
 
         foreach (var (probe, property) in _blastKits)
         {

@@ -105,7 +105,7 @@ public sealed class PickRoom
     /// </remarks>
     public static PickRoom? Build(string name, MdlModel model, Vector3 roomPosition)
     {
-        (Matrix4x4 aabbWorld, MdlNode? aabb) = (default, (MdlNode?)null);
+        (Matrix4x4 aabbWorld, MdlNode? aabb) = (default, null);
         // Starts inverted, so a room where no mesh adds a point keeps min.X > max.X, and Build
         // returns null.
         Vector3 boxMin = new(float.MaxValue);
