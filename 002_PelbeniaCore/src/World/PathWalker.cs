@@ -492,7 +492,7 @@ public sealed class PathWalker
         }
         // A commandable walker blocked by a hostile creature gets no detour; other walkers run the
         // path-fail script and then still plan one.
-        switch (hostile && mover.Commandable ? DetourResult.Impossible : PwelleZour(world, mover, position, blocker, target, blockers))
+        switch (hostile && mover.Commandable ? DetourResult.Impossible : PlanDetour(world, mover, position, blocker, target, blockers))
         {
             case DetourResult.DestinationOccupied:
                 // An occupied destination clears the route, so the walker counts as finished.
@@ -570,7 +570,7 @@ public sealed class PathWalker
 
     /// <summary>Plans a way round `blocker` on the hexagon around it: both directions are scored (walkmesh, creatures, known
     /// mines) and the better one replaces the route between the crossings.</summary>
-    private DetourResult PwelleZour(GameWorld world, CreatureObject mover, Vector3 position, CreatureObject blocker,
+    private DetourResult PlanDetour(GameWorld world, CreatureObject mover, Vector3 position, CreatureObject blocker,
         GameObject? target, List<CreatureObject> blockers)
     {
         var walkmesh = world.Walkmesh;
