@@ -36,15 +36,15 @@ public sealed partial class GameWorld
         {
             // Matches a pending equip on the same slot or the same item. The entry keeps its place
             // in the round, so no further round time is taken.
-            var rattack = creature.ScheduledAttacks.FindIndex(
+            var pendingIndex = creature.ScheduledAttacks.FindIndex(
                 a => a.Equip is { Unequip: false } e && (e.Slot == slot || ReferenceEquals(e.Item, item)));
-            if (rattack >= 0)
+            if (pendingIndex >= 0)
             {
-                var ratt = creature.ScheduledAttacks[rattack];
+                var pending = creature.ScheduledAttacks[pendingIndex];
                 // with yields a new value, so it has to be written back into the list.
-                creature.ScheduledAttacks[rattack] = ratt with
+                creature.ScheduledAttacks[pendingIndex] = pending with
                 {
-                    Equip = ratt.Equip! with { Item = item, Slot = slot },
+                    Equip = pending.Equip! with { Item = item, Slot = slot },
                 };
                 return true;
             }

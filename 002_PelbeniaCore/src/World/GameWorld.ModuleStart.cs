@@ -22,13 +22,13 @@ public sealed partial class GameWorld
         // the second.
         for (int i = 1; i < members.Count; i++)
         {
-            CreatureObject romo = members[i];
-            Vector2 offset = Following.EntryOf(romo) is { } entry ? entry.Offset
+            CreatureObject member = members[i];
+            Vector2 offset = Following.EntryOf(member) is { } entry ? entry.Offset
                 : (i == 1 ? PartyFollowing.Slot1Offset : PartyFollowing.Slot2Offset);
             Vector3 spot = LeaderTrail.Offset(leader.Position, heading, offset);
-            romo.Position = SafeLocation(spot, romo.Size, romo, range: 10f);
-            romo.Placed();
-            romo.Facing = leader.Facing;
+            member.Position = SafeLocation(spot, member.Size, member, range: 10f);
+            member.Placed();
+            member.Facing = leader.Facing;
         }
         // Puppets go after members so they sit beside their owners' final spots.
         PlacePuppetsBesideOwners();

@@ -100,17 +100,17 @@ namespace Pelbenia.Core.World
             for (int k = 1; k < count; k++)
             {
                 var spot = spots[k];
-                bool naway = away[k];
+                bool spotAway = away[k];
                 float d = Vector3.DistanceSquared(spot, from);
                 int j = k - 1;
-                while (j >= 0 && (away[j] && !naway || away[j] == naway && Vector3.DistanceSquared(spots[j], from) > d))
+                while (j >= 0 && (away[j] && !spotAway || away[j] == spotAway && Vector3.DistanceSquared(spots[j], from) > d))
                 {
                     spots[j + 1] = spots[j];
                     away[j + 1] = away[j];
                     j--;
                 }
                 spots[j + 1] = spot;
-                away[j + 1] = naway;
+                away[j + 1] = spotAway;
             }
             return count;
         }
