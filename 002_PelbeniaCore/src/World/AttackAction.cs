@@ -10,7 +10,7 @@ namespace Pelbenia.Core.World;
 /// target; in range, the round's attack starts.</summary>
 public sealed class AttackAction(ScheduledAttack attack) : CreatureAction
 {
-    private ScheduledAttack bor = attack;
+    private ScheduledAttack _attack = attack;
 
     /// <summary>The spot the last step back opened from.</summary>
     private Vector3? _steppedBackFrom;
@@ -30,10 +30,10 @@ public sealed class AttackAction(ScheduledAttack attack) : CreatureAction
     public const string UnresolvedImmobileTag = "g_turretbl002";
 
     internal override int ActionId => 12;
-    internal override uint TargetObject => bor.Target.Id;
+    internal override uint TargetObject => _attack.Target.Id;
 
     /// <summary>The scheduled attack this action carries out.</summary>
-    public ScheduledAttack Attack => bor;
+    public ScheduledAttack Attack => _attack;
 
     /// <summary>The animation a re-fire carries over from the swing it repeats.</summary>
     internal int? CopyAnimation { get; init; }
@@ -43,21 +43,21 @@ public sealed class AttackAction(ScheduledAttack attack) : CreatureAction
     /// feat is set, else 1.
     /// </summary>
     internal override SavedAction Save(GameWorld world) => Node(ActionId,
-        ActionParameter.Int(bor.Cutscene ? 1 : 0),
-        ActionParameter.Object(bor.Target.Id),
-        ActionParameter.Int(bor.Feat >= 0 ? 11 : 1),
+        ActionParameter.Int(_attack.Cutscene ? 1 : 0),
+        ActionParameter.Object(_attack.Target.Id),
+        ActionParameter.Int(_attack.Feat >= 0 ? 11 : 1),
         ActionParameter.Int(CopyAnimation ?? Saved?.Int(3, 10000) ?? 10000),
         ActionParameter.Int(Saved?.Int(4, 1500) ?? 1500),
         ActionParameter.Int(Saved?.Int(5, 1) ?? 1),
-        ActionParameter.Int(bor.Feat >= 0 ? bor.Feat : Saved?.Int(6, 0) ?? 0),
-        ActionParameter.Int(bor.AnimationRow ?? Saved?.Int(7, 0) ?? 0),
-        ActionParameter.Int(bor.ForcedResult ?? Saved?.Int(8, 4) ?? 4),
-        ActionParameter.Int(bor.ForcedDamage ?? Saved?.Int(9, 0) ?? 0))
+        ActionParameter.Int(_attack.Feat >= 0 ? _attack.Feat : Saved?.Int(6, 0) ?? 0),
+        ActionParameter.Int(_attack.AnimationRow ?? Saved?.Int(7, 0) ?? 0),
+        ActionParameter.Int(_attack.ForcedResult ?? Saved?.Int(8, 4) ?? 4),
+        ActionParameter.Int(_attack.ForcedDamage ?? Saved?.Int(9, 0) ?? 0))
         ;
 
     public override bool Update(GameWorld world, CreatureObject creature, float dt)
     {
-        var target = bor.Target;
+        var target = _attack.Target;
         // Reset each tick; only a door target sets it again below, so a stale door radius never
         // survives a target change.
         creature.AttackApproachRadius = null;
@@ -75,13 +75,13 @@ public sealed class AttackAction(ScheduledAttack attack) : CreatureAction
             world.RequestIdle(creature, false);
             return true;
         }
-        if (!bor.Cutscene && target is CreatureObject perceptionTarget
+        if (!_attack.Cutscene && target is CreatureObject perceptionTarget
             && world.AttackRefusedByPerception(creature, perceptionTarget))
             return true;
         var approachAllowed = true;
         // Returns the decision when the target is unreachable; approachAllowed may come back false
         // even when it does not.
-        if (!bor.Cutscene && world.UnreachableTarget(creature, this, out approachAllowed) is { } achievable) return achievable;
+        if (!_attack.Cutscene && world.UnreachableTarget(creature, this, out approachAllowed) is { } achievable) return achievable;
 
         // Close toward the point the engagement reserved on a situated target.
         var engageAim = target is SituatedObject situatedTarget
@@ -108,7 +108,7 @@ public sealed class AttackAction(ScheduledAttack attack) : CreatureAction
         var standAt = Vector3.Zero;
         var standDistance = 0f;
         var stepBackStuck = false;
-        if (door != null && !_jumpFeat.HasValue && !bor.Cutscene)
+        if (door != null && !_jumpFeat.HasValue && !_attack.Cutscene)
         {
             // A door is struck from its stand point outside the use point.
             standAt = DoorStandPoint(world, creature, door, engageAim, max, out var doorClear);
@@ -135,7 +135,7 @@ public sealed class AttackAction(ScheduledAttack attack) : CreatureAction
         if (stepBackStuck && !beyondMax && world.Trace && TooCloseFor(distance, max))
             world.Log($"[trace] {world.Time:0.000}s {creature} is too close to {target} but its step back can't move it from ({standAt.X:0.00}, {standAt.Y:0.00}): stands");
 
-        if (tooClose && !_jumpFeat.HasValue && !bor.Cutscene && target is CreatureObject defender)
+        if (tooClose && !_jumpFeat.HasValue && !_attack.Cutscene && target is CreatureObject defender)
         {
             standAt = StepBackPoint(world, creature, defender, out var stepClear);
             if (!stepClear)
@@ -157,11 +157,11 @@ public sealed class AttackAction(ScheduledAttack attack) : CreatureAction
         // to the stand point rather than approaching the door.
         tooClose |= doorTooFar;
 
-        if (!_jumpFeat.HasValue && !bor.Cutscene && !swings)
+        if (!_jumpFeat.HasValue && !_attack.Cutscene && !swings)
         {
             // Once a jump feat is chosen, later ticks skip the approach and step-back logic
             // entirely.
-            if (approachAllowed && world.TryForceJump(creature, bor) is { } jumpFeat)
+            if (approachAllowed && world.TryForceJump(creature, _attack) is { } jumpFeat)
             {
                 _jumpFeat = jumpFeat;
             }
@@ -177,7 +177,7 @@ public sealed class AttackAction(ScheduledAttack attack) : CreatureAction
                     return false;
                 }
 
-                if (NoApproach(world, creature) && !bor.ApproachAllowed)
+                if (NoApproach(world, creature) && !_attack.ApproachAllowed)
                 {
                     // A creature that holds its ground only turns toward the target.
                     var toTarget = target.Position - creature.Position;
@@ -195,7 +195,7 @@ public sealed class AttackAction(ScheduledAttack attack) : CreatureAction
                     return false;
                 }
 
-                if (world.Trace && !_noApproachLogged && bor.ApproachAllowed && NoApproach(world, creature))
+                if (world.Trace && !_noApproachLogged && _attack.ApproachAllowed && NoApproach(world, creature))
                 {
                     _noApproachLogged = true;
                     world.Log($"[trace] {world.Time:0.000}s no approach lifted for the swap's step in (AI style {creature.AiStyle}): {creature} → {target} at {distance:0.00} m");
@@ -223,7 +223,7 @@ public sealed class AttackAction(ScheduledAttack attack) : CreatureAction
 
         // A chosen jump feat replaces the scheduled attack's feat on a copy; the ledger entry is
         // left as it was.
-        var scheduled = _jumpFeat is { } feat ? bor with { Feat = feat } : bor;
+        var scheduled = _jumpFeat is { } feat ? _attack with { Feat = feat } : _attack;
         return world.StartAttack(creature, scheduled, true);
     }
 
@@ -250,7 +250,7 @@ public sealed class AttackAction(ScheduledAttack attack) : CreatureAction
                 + (resolved ? "" : ": not resolved"));
         // Even unresolved, the attack starts, so an immobile attacker still swings instead of
         // trying to move.
-        return world.StartAttack(creature, bor, resolved);
+        return world.StartAttack(creature, _attack, resolved);
     }
 
     /// <summary>
@@ -270,7 +270,7 @@ public sealed class AttackAction(ScheduledAttack attack) : CreatureAction
         // This action is replaced, not kept. The retried copy sits behind the move, turn and
         // attack leg pushed in front of it.
         creature.Actions.Remove(this);
-        var retried = new AttackAction(bor)
+        var retried = new AttackAction(_attack)
         {
             GroupRequest = GroupId >= 0 ? GroupId : ActionQueue.NewGroup,
             CopyAnimation = engaged ? EngagedAttackAnimation : CopyAnimation ?? Saved?.Int(3, 10000),
@@ -394,7 +394,7 @@ public sealed class AttackAction(ScheduledAttack attack) : CreatureAction
             + $"{(run ? "runs" : "steps")} back to ({to.X:0.00}, {to.Y:0.00})");
 
         creature.Actions.Remove(this);
-        var retried = new AttackAction(bor)
+        var retried = new AttackAction(_attack)
         {
             GroupRequest = GroupId >= 0 ? GroupId : ActionQueue.NewGroup,
             CopyAnimation = CopyAnimation,
@@ -427,9 +427,9 @@ public sealed class AttackAction(ScheduledAttack attack) : CreatureAction
         // All conditions must hold: an abort within 8 ticks, a blocker that is live and not the
         // target, already tried as a target, a commandable non-leader creature, and none of flags
         // 60 to 62 set.
-        if (!bor.Cutscene && creature.LastApproachAbort is { } observed
+        if (!_attack.Cutscene && creature.LastApproachAbort is { } observed
             && now - observed.Tick <= 8 && observed.Blocker is { } blocker
-            && !ReferenceEquals(blocker, bor.Target) && !blocker.Destroyed && !blocker.IsDead
+            && !ReferenceEquals(blocker, _attack.Target) && !blocker.Destroyed && !blocker.IsDead
             && ReferenceEquals(creature.AttemptedAttackTarget, blocker)
             && creature.Commandable && !ReferenceEquals(creature, world.Leader)
             && !AiFlagsThatSkipPathBlocked.Any(flag => creature.LocalBooleans.TryGetValue(flag, out var on) && on))

@@ -12,14 +12,14 @@ public sealed partial class GameWorld
 {
     private readonly partial struct OnHitRow : IEquatable<OnHitRow>
     {
-        private readonly bool fsm;
-        private readonly int fsn, fso;
+        private readonly bool _timed;
+        private readonly int _saveKind, _saveType;
 
-        public OnHitRow(bool Timed, int SaveKind, int SaveType) => (fsm, fsn, fso) = (Timed, SaveKind, SaveType);
+        public OnHitRow(bool Timed, int SaveKind, int SaveType) => (_timed, _saveKind, _saveType) = (Timed, SaveKind, SaveType);
 
-        public bool Timed => fsm;
-        public int SaveKind => fsn;
-        public int SaveType => fso;
+        public bool Timed => _timed;
+        public int SaveKind => _saveKind;
+        public int SaveType => _saveType;
         /// <summary>
         /// Renders as "OnHitRow { Timed = …, SaveKind = …, SaveType = … }". There is a single space
         /// before the closing brace because PrintMembers always reports that it wrote members.
@@ -56,15 +56,15 @@ public sealed partial class GameWorld
         /// fields.
         /// </summary>
         public override int GetHashCode() =>
-            (EqualityComparer<bool>.Default.GetHashCode(fsm) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(fsn)) * -1521134295
-            + EqualityComparer<int>.Default.GetHashCode(fso);
+            (EqualityComparer<bool>.Default.GetHashCode(_timed) * -1521134295 + EqualityComparer<int>.Default.GetHashCode(_saveKind)) * -1521134295
+            + EqualityComparer<int>.Default.GetHashCode(_saveType);
 
         public override bool Equals(object? obj) => obj is OnHitRow other && Equals(other);
 
         public bool Equals(OnHitRow other) =>
-            EqualityComparer<bool>.Default.Equals(fsm, other.fsm)
-            && EqualityComparer<int>.Default.Equals(fsn, other.fsn)
-            && EqualityComparer<int>.Default.Equals(fso, other.fso);
+            EqualityComparer<bool>.Default.Equals(_timed, other._timed)
+            && EqualityComparer<int>.Default.Equals(_saveKind, other._saveKind)
+            && EqualityComparer<int>.Default.Equals(_saveType, other._saveType);
 
         /// <summary>
         /// Yields the three values in declaration order, so a positional pattern reads Timed,

@@ -4,33 +4,33 @@ namespace Pelbenia.Core.World;
 /// once no conversation, dialog or other message box is open.</summary>
 public sealed class StarMapLessons
 {
-    private GameWorld bnt;
+    private GameWorld _world;
     private int? _seen;                       // the state already reconciled, so that the work waits for it to change
     private readonly List<int> _pending = [];
-    public StarMapLessons(GameWorld world) { bnt = world; }
+    public StarMapLessons(GameWorld world) { _world = world; }
     public static string LessonText(int forms) => forms == 1 ? "You have learned a new form" : "You have learned new forms";
     public IReadOnlyList<int> PendingPopup => _pending;
     internal void Update()
     {
-        if (!FormLearning.K1Forms(bnt.Data))
+        if (!FormLearning.K1Forms(_world.Data))
             return;
-        int seen = bnt.Globals.GetNumber("K_STAR_MAP");
+        int seen = _world.Globals.GetNumber("K_STAR_MAP");
         // _seen moves only when Teach settles, so a player who does not yet exist is retried on
         // every update until the lesson can be taught.
         if (seen != _seen && Teach(seen))
             _seen = seen;
         // The popup waits while any conversation, dialog or message box is open, and keeps
         // collecting forms meanwhile, so several lessons can share one box.
-        if (_pending.Count > 0 && bnt.Conversation == null && !bnt.DialogState && !bnt.MessageBox.IsOpen)
+        if (_pending.Count > 0 && _world.Conversation == null && !_world.DialogState && !_world.MessageBox.IsOpen)
             ShowPopup();
     }
     private bool Teach(int starMap)
     {
-        var data = bnt.Data;
+        var data = _world.Data;
         int target = FormLearning.LessonsDue(data, starMap);
         if (target == 0)
             return true;                      // nothing taught at this map: settled
-        var player = bnt.Player;
+        var player = _world.Player;
         if (player == null || !LevelRules.IsMainCharacter(player))
             return false;                     // created later in a new game: retry once the player exists
         int given = FormLearning.LessonsGiven(data, player);
@@ -41,19 +41,19 @@ public sealed class StarMapLessons
             int form = FormLearning.LessonForm(data, player, i);
             // A missing or refused form stops the loop but still settles the map; later lessons at
             // this map are not retried.
-            if (form < 0 || !bnt.GrantSpell(player, form))
+            if (form < 0 || !_world.GrantSpell(player, form))
             {
-                bnt.Log($"[forms] Star Map {starMap}: no form lesson {i} for {player} (lesson class {FormLearning.LessonClass(data, player)})");
+                _world.Log($"[forms] Star Map {starMap}: no form lesson {i} for {player} (lesson class {FormLearning.LessonClass(data, player)})");
                 break;
             }
-            bnt.Log($"[forms] Star Map {starMap}: {player} learns form {form} (lesson {i})");
+            _world.Log($"[forms] Star Map {starMap}: {player} learns form {form} (lesson {i})");
             _pending.Add(form);
         }
         return true;
     }
     private void ShowPopup()
     {
-        var data = bnt.Data;
+        var data = _world.Data;
         var spells = data.Get2DA("spells");
         var text = new System.Text.StringBuilder(LessonText(_pending.Count)); // one blank line, then the names
         text.Append('\n');
@@ -69,6 +69,6 @@ public sealed class StarMapLessons
         // Cleared before showing, so a box that opens another update cannot announce the same
         // forms again.
         _pending.Clear();
-        bnt.MessageBox.ShowText(-1, text.ToString(), icon);
+        _world.MessageBox.ShowText(-1, text.ToString(), icon);
     }
 }
