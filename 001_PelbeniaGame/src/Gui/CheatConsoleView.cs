@@ -195,23 +195,23 @@ public partial class CheatConsoleView : CanvasLayer
     /// </summary>
     private sealed partial class Canvas : Control
     {
-        private readonly CheatConsoleView fci;
+        private readonly CheatConsoleView _owner;
         private Font _font = null!;
 
         public Canvas(CheatConsoleView owner)
         {
-            fci = owner;
+            _owner = owner;
         }
 
         public override void _Draw()
         {
             // The drawn state is recorded before the early return, so a hidden or too-small screen
             // is not redrawn every frame.
-            fci._drawnVersion = fci._console.Screen.Version;
-            fci._drawnOpen = fci._console.IsOpen;
-            fci._drawnCursor = fci._console.Cursor;
-            fci._drawnHidden = fci._hidden();
-            if (fci._drawnHidden || Size.X < 300 || Size.Y < 100)
+            _owner._drawnVersion = _owner._console.Screen.Version;
+            _owner._drawnOpen = _owner._console.IsOpen;
+            _owner._drawnCursor = _owner._console.Cursor;
+            _owner._drawnHidden = _owner._hidden();
+            if (_owner._drawnHidden || Size.X < 300 || Size.Y < 100)
             {
                 // Hidden, or too small to draw into.
                 return;
@@ -225,16 +225,16 @@ public partial class CheatConsoleView : CanvasLayer
                     "DejaVu Sans Mono", "Liberation Mono", "monospace"],
             };
             float ascent = _font.GetAscent(CheatConsoleView.FontSize);
-            foreach (CheatScreenText.Entry entry in fci._console.Screen.Entries)
+            foreach (CheatScreenText.Entry entry in _owner._console.Screen.Entries)
             {
                 DrawCells(entry.Column, entry.Row, entry.Text, Colors.White, ascent);
             }
 
-            if (fci._console.IsOpen)
+            if (_owner._console.IsOpen)
             {
                 // The cursor sits on row 0, two columns past its index, presumably after a
                 // two-character prompt.
-                DrawCells(fci._console.Cursor + 2, 0, "_",
+                DrawCells(_owner._console.Cursor + 2, 0, "_",
                     CheatConsoleView.CursorColor, ascent);
             }
         }

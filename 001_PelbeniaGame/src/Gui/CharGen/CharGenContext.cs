@@ -13,69 +13,69 @@ public sealed class CharGenContext
     public static readonly Color Red = new(0.74f, 0.11f, 0f);
     public static readonly Color DarkBlue = new(0f, 0.33f, 0.49f);
 
-    private readonly Core.Game.GameData bto;
-    private readonly GuiResources btp;
-    private readonly Control btq;
-    private readonly ConfirmDialog btr;
-    private readonly SkillInfoPopup bts;
-    private readonly IStepTutorials btt;
-    private readonly System.Random btu;
+    private readonly Core.Game.GameData _data;
+    private readonly GuiResources _gui;
+    private readonly Control _root;
+    private readonly ConfirmDialog _confirm;
+    private readonly SkillInfoPopup _skillInfo;
+    private readonly IStepTutorials _tutorials;
+    private readonly System.Random _random;
 
     public CharGenContext(Core.Game.GameData data, GuiResources gui, Control root,
                           ConfirmDialog confirm, SkillInfoPopup skillInfo,
                           IStepTutorials tutorials, System.Random random)
     {
-        bto = data;
-        btp = gui;
-        btq = root;
-        btr = confirm;
-        bts = skillInfo;
-        btt = tutorials;
-        btu = random;
+        _data = data;
+        _gui = gui;
+        _root = root;
+        _confirm = confirm;
+        _skillInfo = skillInfo;
+        _tutorials = tutorials;
+        _random = random;
         // The part models are loaded once per context and shared by every body and preview built
         // through it.
-        Models = World.AreaLoader.ModelsOnly(bto);
+        Models = World.AreaLoader.ModelsOnly(_data);
     }
 
-    public Core.Game.GameData Data => bto;
+    public Core.Game.GameData Data => _data;
 
-    public GuiResources Gui => btp;
+    public GuiResources Gui => _gui;
 
-    public Control Root => btq;
+    public Control Root => _root;
 
-    public ConfirmDialog Confirm => btr;
+    public ConfirmDialog Confirm => _confirm;
 
-    public SkillInfoPopup SkillInfo => bts;
+    public SkillInfoPopup SkillInfo => _skillInfo;
 
-    public IStepTutorials Tutorials => btt;
+    public IStepTutorials Tutorials => _tutorials;
 
     // A modal is mouse-only: the controller does not reach past it.
-    public bool ModalOpen => btr.IsOpen || bts.IsOpen || btt.IsShowing;
+    public bool ModalOpen => _confirm.IsOpen || _skillInfo.IsOpen || _tutorials.IsShowing;
 
     // Closes whatever is above the screen: the tip first.
     public void DismissTop()
     {
         // Dismissal short-circuits, so one call closes at most one layer: the tip, else the skill
         // popup, else the confirm dialog.
-        if (!btt.Dismiss() && !bts.Dismiss())
+        if (!_tutorials.Dismiss() && !_skillInfo.Dismiss())
         {
-            btr.Dismiss();
+            _confirm.Dismiss();
         }
     }
 
-    public System.Random Random => btu;
+    public System.Random Random => _random;
 
     public World.AreaLoader Models { get; }
 
     public string String(int strRef)
     {
-        return btp.String(strRef);
+        return _gui.String(strRef);
     }
 
     public GuiView View(string name, bool stretch = true)
     {
         // A missing GUI only warns and gives null, so every caller must allow for a null view.
-        GuiView view = GuiView.Create(btp, name);
+        GuiView view = GuiView.Create(_gui, name);
         if (view == null)
         {
             GD.PushWarning("character creation: GUI '" + name + "' not found");
@@ -84,7 +84,7 @@ public sealed class CharGenContext
         view.StretchBackground = stretch;
         // Views start hidden under the root; each screen makes its own visible when opened.
         view.Visible = false;
-        btq.AddChild(view);
+        _root.AddChild(view);
         return view;
     }
 
@@ -92,7 +92,7 @@ public sealed class CharGenContext
     {
         // The given reference is first mapped for the installed game, so callers pass the same
         // number whichever game is installed.
-        string text = String(Core.World.CharacterCreation.StrRef(bto.Install.Game, strRef));
+        string text = String(Core.World.CharacterCreation.StrRef(_data.Install.Game, strRef));
         if (custom0 != null)
         {
             // The placeholder is matched regardless of case.
@@ -100,14 +100,14 @@ public sealed class CharGenContext
                 System.StringComparison.OrdinalIgnoreCase);
         }
         // The callback runs whatever way the dialog is closed; its result is ignored.
-        btr.Show(text, false, _ => done?.Invoke());
+        _confirm.Show(text, false, _ => done?.Invoke());
     }
 
     public void ShowFeats(int heading, System.Collections.Generic.IEnumerable<int> feats,
                           System.Action done = null)
     {
-        bts.Show(String(heading), feats.Select(f => (
-            Icon(Core.World.AbilityText.FeatIcon(bto, f)),
+        _skillInfo.Show(String(heading), feats.Select(f => (
+            Icon(Core.World.AbilityText.FeatIcon(_data, f)),
             FeatName(f))), done);
     }
 
@@ -116,37 +116,37 @@ public sealed class CharGenContext
     {
         // Power headings resolve through PelbeniaStrings with the GUI string table as its lookup,
         // unlike feat headings, which go straight to String.
-        bts.Show(Core.Game.PelbeniaStrings.Get(bto, (uint)heading, r => String((int)r)),
+        _skillInfo.Show(Core.Game.PelbeniaStrings.Get(_data, (uint)heading, r => String((int)r)),
                  powers.Select(p => (
-            Icon(Core.World.AbilityText.PowerIcon(bto, p)),
+            Icon(Core.World.AbilityText.PowerIcon(_data, p)),
             PowerName(p))), done);
     }
 
     public Texture2D Icon(string resRef)
     {
         // A null or empty resref, or one with no texture, falls back to the "inone" icon.
-        return (resRef != null && resRef.Length > 0 ? btp.Texture(resRef) : null)
-               ?? btp.Texture("inone");
+        return (resRef != null && resRef.Length > 0 ? _gui.Texture(resRef) : null)
+               ?? _gui.Texture("inone");
     }
 
     public string FeatName(int feat)
     {
-        return Core.World.AbilityText.FeatName(bto, feat);
+        return Core.World.AbilityText.FeatName(_data, feat);
     }
 
     public string PowerName(int power)
     {
-        return Core.World.AbilityText.PowerName(bto, power);
+        return Core.World.AbilityText.PowerName(_data, power);
     }
 
     public string ClassName(int classId)
     {
-        return Core.World.AbilityText.ClassName(bto, classId);
+        return Core.World.AbilityText.ClassName(_data, classId);
     }
 
     public Texture2D Portrait(int portrait)
     {
-        return btp.Texture(Core.Game.ObjectAppearance.PortraitTexture(bto, portrait) ?? "");
+        return _gui.Texture(Core.Game.ObjectAppearance.PortraitTexture(_data, portrait) ?? "");
     }
 
     // The chosen body for its stand; a negative appearance or a missing
@@ -154,8 +154,8 @@ public sealed class CharGenContext
     public World.Creature Body(int appearance, int classId)
     {
         Core.Game.ObjectModel body = appearance >= 0
-            ? Core.Game.ObjectAppearance.ForCreatureBody(bto, appearance, 2,
-                Core.World.CharacterCreation.ClothedTextureVariation(bto.Install.Game, classId))
+            ? Core.Game.ObjectAppearance.ForCreatureBody(_data, appearance, 2,
+                Core.World.CharacterCreation.ClothedTextureVariation(_data.Install.Game, classId))
             : null;
         // A throwaway player creature object carries the appearance; the body model decides what
         // is drawn.

@@ -16,11 +16,11 @@ public sealed class InGameOptionsHub : OptionsHubPanel
     // The buttons we modify, in their original order; the quit button sits below the last of them.
     private static readonly string[] Column = ["BTN_LOADGAME", "BTN_SAVEGAME", "BTN_GAMEPLAY", "BTN_FEEDBACK", "BTN_AUTOPAUSE", "BTN_GRAPHICS", "BTN_SOUND"];
 
-    private readonly GameMenu brs;
+    private readonly GameMenu _menu;
 
     public InGameOptionsHub(GameMenu menu)
     {
-        brs = menu;
+        _menu = menu;
     }
 
     protected override string GuiName => "optionsingame";
@@ -115,7 +115,7 @@ public sealed class InGameOptionsHub : OptionsHubPanel
         Wire(report);
         Describe(report, () => Fit(() => OptionsHubs.ReportButtonDescription));
         // If the menu has no ReportProblem handler, the click does nothing.
-        report.Clicked += _ => brs.ReportProblem?.Invoke();
+        report.Clicked += _ => _menu.ReportProblem?.Invoke();
         return report;
     }
 
@@ -127,7 +127,7 @@ public sealed class InGameOptionsHub : OptionsHubPanel
     }
 
     // Confirms before quitting to the main menu.
-    private void Quit() => QuitGame(Options, Host.Confirm, Gui, brs.QuitToMainMenu);
+    private void Quit() => QuitGame(Options, Host.Confirm, Gui, _menu.QuitToMainMenu);
 
     // The quit confirmation, shared with GameMenu.
     internal static void QuitGame(GameOptions options, ConfirmDialog? confirm, GuiResources gui, Action? quit)
@@ -172,7 +172,7 @@ public sealed class InGameOptionsHub : OptionsHubPanel
         return true;
     }
 
-    public override void Back() => brs.Close();
+    public override void Back() => _menu.Close();
 
     /// <summary>Shows the page again when the menu returns to it.</summary>
     public void Reopened() => Opened();
