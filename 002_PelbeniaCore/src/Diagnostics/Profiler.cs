@@ -330,7 +330,7 @@ public static class Profiler
         var n = _allFrames.Count - SteadyFrom;
         if (n <= 0) return "window frames=0";
         var sb = new System.Text.StringBuilder(FormattableString.Invariant($"window frames={n}"));
-        static void Fhl(string name, List<double> all, System.Text.StringBuilder sb)
+        static void AppendQuantiles(string name, List<double> all, System.Text.StringBuilder sb)
         {
             if (all.Count <= SteadyFrom) return;
             var a = all.GetRange(SteadyFrom, all.Count - SteadyFrom).ToArray();
@@ -338,8 +338,8 @@ public static class Profiler
             static double Q(double q, double[] a) => a[Math.Min(a.Length - 1, (int)(q * a.Length))];
             sb.Append(FormattableString.Invariant($" {name}_median={Q(0.50, a):0.00} {name}_p95={Q(0.95, a):0.00}"));
         }
-        Fhl("frame", _allFrames, sb);
-        foreach (var series in _series) Fhl(series.Name.Replace(' ', '_'), series.Values, sb);
+        AppendQuantiles("frame", _allFrames, sb);
+        foreach (var series in _series) AppendQuantiles(series.Name.Replace(' ', '_'), series.Values, sb);
         return sb.ToString();
     }
 

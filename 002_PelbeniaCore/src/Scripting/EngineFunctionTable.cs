@@ -137,7 +137,7 @@ public sealed partial class EngineFunctionTable
         int count = function.Parameters.Count;
         var offsets = new int[count];
         var defaults = new ScriptValue[count][];
-        var dependssOnSelf = new bool[count];
+        var dependsOnSelf = new bool[count];
         var types = new NwType[count];
         bool actions = false;
         bool holdsReferences = false;
@@ -161,9 +161,9 @@ public sealed partial class EngineFunctionTable
             defaults[k] = DefaultValue(parameter, ScriptObjects.Invalid).ToArray();
             // Object defaults were built with the invalid object 0x7F000000 above; this flag tells
             // the caller which slots to overwrite with its own object at the call site.
-            dependssOnSelf[k] = parameter.Type == NwType.Object && parameter.Default?.Trim() == "OBJECT_SELF";
+            dependsOnSelf[k] = parameter.Type == NwType.Object && parameter.Default?.Trim() == "OBJECT_SELF";
         }
-        return new CallLayout { Function = function, Slots = slots, Offsets = offsets, Defaults = defaults, DefaultIsSelf = dependssOnSelf, Types = types, HasActions = actions, HoldsReferences = holdsReferences };
+        return new CallLayout { Function = function, Slots = slots, Offsets = offsets, Defaults = defaults, DefaultIsSelf = dependsOnSelf, Types = types, HasActions = actions, HoldsReferences = holdsReferences };
     }
 
     public static EngineFunctionTable Parse(string source)
