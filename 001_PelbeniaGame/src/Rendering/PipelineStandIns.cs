@@ -12,10 +12,10 @@ namespace Pelbenia.Game.Rendering;
 /// </summary>
 internal sealed class PipelineStandIns
 {
-    private const ulong Bones = 1ul << 10; // Mesh.ArrayFormat.FormatBones
-    private const ulong Weights = 1ul << 11; // Mesh.ArrayFormat.FormatWeights
-    private const ulong EightWeights = 1ul << 27; // Mesh.ArrayFormat.FlagUse8BoneWeights
-    private const ulong TwoD = 1ul << 25; // Mesh.ArrayFormat.FlagUse2DVertices
+    private const ulong Bones = (ulong)Mesh.ArrayFormat.FormatBones;
+    private const ulong Weights = (ulong)Mesh.ArrayFormat.FormatWeights;
+    private const ulong EightWeights = (ulong)Mesh.ArrayFormat.FlagUse8BoneWeights;
+    private const ulong TwoD = (ulong)Mesh.ArrayFormat.FlagUse2DVertices;
 
     /// <summary>The format bits handed on as surface flags: the custom formats and the flags from bit 25 to 27, plus bit 29.</summary>
     private const ulong PassedFlags = 0x2FFFE000ul;
