@@ -82,7 +82,7 @@ public partial class PauseScreen : Node
 
     public static bool PanelShown(GameWorld world)
         => (world.PausedBy & ShownFor) != PauseSource.None
-           && (world.PausedBy & (PauseSource)3396) == PauseSource.None
+           && (world.PausedBy & (PauseSource.Menu | PauseSource.Container | PauseSource.Store | PauseSource.Upgrade | PauseSource.GalaxyMap)) == PauseSource.None
            && !world.GameOver;
 
     public Func<bool> Replaced { get; set; } = () => false;
