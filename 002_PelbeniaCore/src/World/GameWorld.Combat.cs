@@ -68,7 +68,7 @@ public sealed partial class GameWorld
             }
 
             // Live party-set traps are capped at 15.
-            return mines < 15;
+            return mines < MaxPartyMines;
         }
     }
 
