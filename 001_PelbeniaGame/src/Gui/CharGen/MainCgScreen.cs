@@ -51,15 +51,15 @@ public sealed class MainCgScreen
 
         // Each panel is stored even when the view comes back null, so later lookups by
         // CharGenPanel never miss a key.
-        var qorc = _panels[CharGenPanel.QuickOrCustom] = context.View("qorcpnl", false);
-        CharGenContext.OnClick(qorc, "QUICK_CHAR_BTN", () => QuickChosen?.Invoke());
-        CharGenContext.OnClick(qorc, "CUST_CHAR_BTN", () => CustomChosen?.Invoke());
+        var quickOrCustom = _panels[CharGenPanel.QuickOrCustom] = context.View("qorcpnl", false);
+        CharGenContext.OnClick(quickOrCustom, "QUICK_CHAR_BTN", () => QuickChosen?.Invoke());
+        CharGenContext.OnClick(quickOrCustom, "CUST_CHAR_BTN", () => CustomChosen?.Invoke());
         // The chooser's pages describe themselves on hover.
-        CharGenContext.OnHover(qorc, "QUICK_CHAR_BTN", () =>
-            CharGenContext.SetDescription(qorc, "LB_DESC", context.String(241)));
-        CharGenContext.OnHover(qorc, "CUST_CHAR_BTN", () =>
-            CharGenContext.SetDescription(qorc, "LB_DESC", context.String(242)));
-        CharGenContext.OnClick(qorc, "BTN_BACK", () => QuickOrCustomBack?.Invoke());
+        CharGenContext.OnHover(quickOrCustom, "QUICK_CHAR_BTN", () =>
+            CharGenContext.SetDescription(quickOrCustom, "LB_DESC", context.String(241)));
+        CharGenContext.OnHover(quickOrCustom, "CUST_CHAR_BTN", () =>
+            CharGenContext.SetDescription(quickOrCustom, "LB_DESC", context.String(242)));
+        CharGenContext.OnClick(quickOrCustom, "BTN_BACK", () => QuickOrCustomBack?.Invoke());
 
         foreach (var (id, path, steps) in new[]
         {

@@ -33,7 +33,7 @@ public partial class UiCharGenMainScreen : Control
     UiText _name;
     readonly UiStatRow[] _abilities = new UiStatRow[6];
     UiStatRow _vitality, _defense, _fortitude, _reflex, _will;
-    Control _qorc, _steps;
+    Control _quickOrCustom, _steps;
     UiButton _quick, _custom, _stepTemplate;
     readonly List<UiButton> _stepButtons = [];
     UiDescriptionPanel _help;
@@ -45,14 +45,14 @@ public partial class UiCharGenMainScreen : Control
     int _shownAppearance = -2;
     /// <summary>
     /// -1 means neither Quick nor Custom has focus; 0 is Quick and 1 is Custom, matching the index
-    /// passed to PressQorc.
+    /// passed to PressQuickOrCustom.
     /// </summary>
-    int _qorcFocus = -1;
+    int _quickOrCustomFocus = -1;
     /// <summary>
-    /// Set only by HoverQorc, and cleared again inside SetQorcFocus, so it marks focus that the
+    /// Set only by HoverQuickOrCustom, and cleared again inside SetQuickOrCustomFocus, so it marks focus that the
     /// pointer gave and that _Process may take away.
     /// </summary>
-    bool _qorcFocusByPointer;
+    bool _quickOrCustomFocusByPointer;
     bool _pad;
     CharGenContext _context;
     CharGenSession _session;
@@ -75,17 +75,17 @@ public partial class UiCharGenMainScreen : Control
         _will = stats.Add("");
         _vitality = stats.Add("", true);
         _defense = stats.Add("");
-        _qorc = GetNode<Control>("Side/QuickOrCustom");
+        _quickOrCustom = GetNode<Control>("Side/QuickOrCustom");
         _quick = GetNode<UiButton>("Side/QuickOrCustom/Quick");
         _custom = GetNode<UiButton>("Side/QuickOrCustom/Custom");
         _help = GetNode<UiDescriptionPanel>("Side/QuickOrCustom/Help");
         _steps = GetNode<Control>("Side/Steps");
         _stepTemplate = GetNode<UiButton>("Side/Steps/Step");
         _stepTemplate.Visible = false;
-        _quick.Pressed += _ => PressQorc(0, true);
-        _custom.Pressed += _ => PressQorc(1, true);
-        _quick.Hovered += _ => HoverQorc(0);
-        _custom.Hovered += _ => HoverQorc(1);
+        _quick.Pressed += _ => PressQuickOrCustom(0, true);
+        _custom.Pressed += _ => PressQuickOrCustom(1, true);
+        _quick.Hovered += _ => HoverQuickOrCustom(0);
+        _custom.Hovered += _ => HoverQuickOrCustom(1);
     }
 
     internal void Build(CharGenContext context, CharGenSession session)
@@ -152,10 +152,10 @@ public partial class UiCharGenMainScreen : Control
             button.MouseFilter = pad ? MouseFilterEnum.Ignore : button.MouseFilter;
         if (_session?.Panel == CharGenPanel.QuickOrCustom)
         {
-            if (pad && _qorcFocus < 0)
-                SetQorcFocus(0, false);
-            else if (!pad && _qorcFocusByPointer && _qorcFocus >= 0 && !(_qorcFocus == 0 ? _quick : _custom).IsHovered)
-                SetQorcFocus(-1, false);
+            if (pad && _quickOrCustomFocus < 0)
+                SetQuickOrCustomFocus(0, false);
+            else if (!pad && _quickOrCustomFocusByPointer && _quickOrCustomFocus >= 0 && !(_quickOrCustomFocus == 0 ? _quick : _custom).IsHovered)
+                SetQuickOrCustomFocus(-1, false);
         }
         if (_session is not null) RefreshSteps();
     }
@@ -184,19 +184,19 @@ public partial class UiCharGenMainScreen : Control
                 CharacterScreen.SceneAnimationFor(50), "camerahook");
         }
 
-        bool qorc = _session.Panel == CharGenPanel.QuickOrCustom;
-        _qorc.Visible = qorc;
-        _steps.Visible = !qorc;
-        if (qorc)
+        bool onQuickOrCustom = _session.Panel == CharGenPanel.QuickOrCustom;
+        _quickOrCustom.Visible = onQuickOrCustom;
+        _steps.Visible = !onQuickOrCustom;
+        if (onQuickOrCustom)
         {
             // Cleared first so that outside pad mode, where no focus is set, no stale help text
             // from an earlier visit remains.
             _help.Text = "";
             // The focus goes to Quick in pad mode; otherwise both are cleared.
-            _qorcFocusByPointer = false;
-            _qorcFocus = -1;
-            // SetQorcFocus with -1 clears both buttons and leaves the help text empty.
-            SetQorcFocus(_pad ? 0 : -1, false);
+            _quickOrCustomFocusByPointer = false;
+            _quickOrCustomFocus = -1;
+            // SetQuickOrCustomFocus with -1 clears both buttons and leaves the help text empty.
+            SetQuickOrCustomFocus(_pad ? 0 : -1, false);
         }
         else
         {
@@ -251,21 +251,21 @@ public partial class UiCharGenMainScreen : Control
         }
     }
 
-    void HoverQorc(int index)
+    void HoverQuickOrCustom(int index)
     {
         if (_pad) return;
-        bool moved = _qorcFocus != index;
-        // SetQorcFocus clears _qorcFocusByPointer, so the flag has to be set after the call or the
+        bool moved = _quickOrCustomFocus != index;
+        // SetQuickOrCustomFocus clears _quickOrCustomFocusByPointer, so the flag has to be set after the call or the
         // hover focus would never be dropped when the pointer leaves.
-        SetQorcFocus(index, false);
-        _qorcFocusByPointer = true;
+        SetQuickOrCustomFocus(index, false);
+        _quickOrCustomFocusByPointer = true;
         if (moved) GuiControlNode.PlaySound(1);
     }
 
-    void SetQorcFocus(int index, bool sound)
+    void SetQuickOrCustomFocus(int index, bool sound)
     {
-        _qorcFocus = index;
-        _qorcFocusByPointer = false;
+        _quickOrCustomFocus = index;
+        _quickOrCustomFocusByPointer = false;
         _quick.Focused = index == 0;
         _custom.Focused = index == 1;
         if (index >= 0) _help.Text = HelpText(_context.String(index == 0 ? 241 : 242));
@@ -284,7 +284,7 @@ public partial class UiCharGenMainScreen : Control
         return text;
     }
 
-    void PressQorc(int index, bool sound)
+    void PressQuickOrCustom(int index, bool sound)
     {
         if (sound) GuiControlNode.PlaySound(0);
         if (index == 0) QuickChosen?.Invoke();
@@ -295,9 +295,9 @@ public partial class UiCharGenMainScreen : Control
     /// the hovered Quick/Custom button.</summary>
     public override void _Process(double delta)
     {
-        if (_qorcFocusByPointer && _qorcFocus >= 0 && !_pad
-            && !(_qorcFocus == 0 ? _quick : _custom).IsHovered)
-            SetQorcFocus(-1, false);
+        if (_quickOrCustomFocusByPointer && _quickOrCustomFocus >= 0 && !_pad
+            && !(_quickOrCustomFocus == 0 ? _quick : _custom).IsHovered)
+            SetQuickOrCustomFocus(-1, false);
     }
 
     /// <summary>Enter (and Space on Quick/Custom) presses, arrows move; a repeated
@@ -313,13 +313,13 @@ public partial class UiCharGenMainScreen : Control
                 case Key.Space or Key.Enter or Key.KpEnter when !key.Echo:
                     // The first press with nothing focused only focuses Quick, so a stray key
                     // cannot start a creation mode; the next press chooses.
-                    if (_qorcFocus < 0) SetQorcFocus(0, true);
-                    else PressQorc(_qorcFocus, true);
+                    if (_quickOrCustomFocus < 0) SetQuickOrCustomFocus(0, true);
+                    else PressQuickOrCustom(_quickOrCustomFocus, true);
                     return true;
                 case Key.Up or Key.Down:
                     // With two buttons, 1 - focus toggles between them, so Up and Down act the
                     // same; from no focus both land on Quick.
-                    SetQorcFocus(_qorcFocus < 0 ? 0 : 1 - _qorcFocus, true);
+                    SetQuickOrCustomFocus(_quickOrCustomFocus < 0 ? 0 : 1 - _quickOrCustomFocus, true);
                     return true;
             }
             return false;
@@ -344,11 +344,11 @@ public partial class UiCharGenMainScreen : Control
             switch (command)
             {
                 case UiNavCommand.Accept:
-                    if (_qorcFocus < 0) SetQorcFocus(0, true);
-                    else PressQorc(_qorcFocus, true);
+                    if (_quickOrCustomFocus < 0) SetQuickOrCustomFocus(0, true);
+                    else PressQuickOrCustom(_quickOrCustomFocus, true);
                     return true;
                 case UiNavCommand.Up or UiNavCommand.Down:
-                    SetQorcFocus(_qorcFocus < 0 ? 0 : 1 - _qorcFocus, true);
+                    SetQuickOrCustomFocus(_quickOrCustomFocus < 0 ? 0 : 1 - _quickOrCustomFocus, true);
                     return true;
             }
             return false;
@@ -384,7 +384,7 @@ public partial class UiCharGenMainScreen : Control
             .Append(" will=").Append(_will.Value);
         if (_session.Panel == CharGenPanel.QuickOrCustom)
         {
-            output.Append(" focus=").Append(_qorcFocus switch { 0 => "Quick", 1 => "Custom", _ => "-" })
+            output.Append(" focus=").Append(_quickOrCustomFocus switch { 0 => "Quick", 1 => "Custom", _ => "-" })
                 .Append(" help=\"").Append(_help.Text.Length > 40 ? _help.Text[..40] : _help.Text).Append('"');
             foreach (var (button, key) in new (UiButton, string)[] { (_quick, "quick"), (_custom, "custom") })
                 output.Append('\n').Append(key).Append('=').Append(Rect(button));
