@@ -68,17 +68,17 @@ public partial class StoreScreen : Node, IModalPrompt, IModalPadPrompt
         view.Prompts.PromptHovered += (_) => GuiControlNode.PlaySound(1);
         // An empty or missing .gui label keeps the current default text.
         string Text(string tag, string fallback) { var s = _view?.Find(tag)?.Text; return string.IsNullOrEmpty(s) ? fallback : s; }
-        var prc = _world!.Data.Install.Game == GameKind.TSL;
-        _creditsLabel = prc ? _gui!.String(StoreRules.CreditsStrRef) : Text("LBL_CREDITS", _creditsLabel);
-        _amountLabel = prc ? _gui!.String(StoreRules.InStockStrRef) : Text("LBL_STOCK", _amountLabel);
-        _closeLabel = prc ? _gui!.String(CommonStrRefs.Close) : Text("BTN_Cancel", _closeLabel);
-        _onHandLabel = prc ? _gui!.String(StoreRules.InInventoryStrRef) : null;
+        var tsl = _world!.Data.Install.Game == GameKind.TSL;
+        _creditsLabel = tsl ? _gui!.String(StoreRules.CreditsStrRef) : Text("LBL_CREDITS", _creditsLabel);
+        _amountLabel = tsl ? _gui!.String(StoreRules.InStockStrRef) : Text("LBL_STOCK", _amountLabel);
+        _closeLabel = tsl ? _gui!.String(CommonStrRefs.Close) : Text("BTN_Cancel", _closeLabel);
+        _onHandLabel = tsl ? _gui!.String(StoreRules.InInventoryStrRef) : null;
         _equippedText = _gui!.String(CommonStrRefs.Equipped);
         var filters = new string[StoreRules.FilterStrRefs.Length];
         for (var i = 0; i < filters.Length; i++)
             filters[i] = PelbeniaStrings.Get(_world.Data.Install.Game, StoreRules.FilterStrRefs[i], (s) => _gui!.String((int)s));
         view.Filter.SetSegments(filters);
-        view.Filter.Caption = prc ? _gui!.String(StoreRules.FilterCaptionStrRef) : "";
+        view.Filter.Caption = tsl ? _gui!.String(StoreRules.FilterCaptionStrRef) : "";
         view.Filter.SetPrompts(new Prompt("", PadButton.LeftBumper, Context: InputContexts.PCGUI, Key: "Q"),
             new Prompt("", PadButton.RightBumper, Context: InputContexts.PCGUI, Key: "E"));
         view.Filter.ViewPressed += FilterPressed;
