@@ -198,11 +198,11 @@ public partial class UiTabStrip : UiControl, IUiTooltipParts
         }
         if (ShowGlyphs && _glyphs is not null)
         {
-            int gexact = d.FontPx(GlyphSize);
+            int glyphPx = d.FontPx(GlyphSize);
             float gy = row.Position.Y + (row.Size.Y - GlyphSize) / 2f;
-            if (_glyphs.Texture(PrevTabPrompt, gexact) is { } prev)
+            if (_glyphs.Texture(PrevTabPrompt, glyphPx) is { } prev)
                 d.PixelTexture(d.Rect(new Rect2(row.Position.X - GlyphSlot, gy, GlyphSize, GlyphSize)), prev, Colors.White);
-            if (_glyphs.Texture(NextTabPrompt, gexact) is { } next)
+            if (_glyphs.Texture(NextTabPrompt, glyphPx) is { } next)
                 d.PixelTexture(d.Rect(new Rect2(row.End.X + GlyphSlot - GlyphSize, gy, GlyphSize, GlyphSize)), next, Colors.White);
         }
     }

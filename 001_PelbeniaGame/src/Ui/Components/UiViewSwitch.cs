@@ -340,14 +340,14 @@ public partial class UiViewSwitch : UiControl, IUiProbeParts
         // Prompt tokens flank the box.
         if (ShowGlyphs && _glyphs is not null)
         {
-            int gexact = c.FontPx(40);
+            int glyphPx = c.FontPx(40);
             // Centre the glyph tokens vertically on the box.
             float gy = box.Position.Y + (box.Size.Y - 40f) / 2f;
             // With PromptAtRight and no next prompt, the previous glyph moves to the right side of
             // the box.
-            if (_previous is not null && _glyphs.Texture(_previous, gexact) is { } gprev)
+            if (_previous is not null && _glyphs.Texture(_previous, glyphPx) is { } gprev)
                 c.PixelTexture(c.Rect(new Rect2(_promptAtRight && _next is null ? box.End.X + LeftSlot - 40f : box.Position.X - LeftSlot, gy, 40, 40)), gprev, Colors.White);
-            if (_next is not null && _glyphs.Texture(_next, gexact) is { } gnext)
+            if (_next is not null && _glyphs.Texture(_next, glyphPx) is { } gnext)
                 c.PixelTexture(c.Rect(new Rect2(box.End.X + RightSlot - 40f, gy, 40, 40)), gnext, Colors.White);
         }
     }
