@@ -1213,14 +1213,14 @@ public partial class PelbeniaHud : UiRoot
 	    _pauseReason.Alpha = alpha;
 	    _pausePress.Alpha = alpha;
 	    _pauseForfeit.Alpha = alpha;
-	    var gmPlayerCanceled = PauseScreen.MiniGamePressStrRef(core);
-	    var molePause = gmPlayerCanceled == PauseScreen.ForfeitStrRef;
-	    var guiPause = gmPlayerCanceled == PauseScreen.UnpauseMiniGameStrRef;
+	    var miniGamePress = PauseScreen.MiniGamePressStrRef(core);
+	    var forfeitPause = miniGamePress == PauseScreen.ForfeitStrRef;
+	    var guiPause = miniGamePress == PauseScreen.UnpauseMiniGameStrRef;
 	    // Rebuilds the lines only when the reason or the mini-game string ref changes; the pulse
 	    // alpha above still updates every frame.
-	    if (core.PauseReason == _pauseReasonShown && gmPlayerCanceled == _pauseMiniGameShown) return;
+	    if (core.PauseReason == _pauseReasonShown && miniGamePress == _pauseMiniGameShown) return;
 	    _pauseReasonShown = core.PauseReason;
-	    _pauseMiniGameShown = gmPlayerCanceled;
+	    _pauseMiniGameShown = miniGamePress;
 	    // The reason string may carry a second line after its first line break.
 	    var raw = _hud.Gui.String(core.PauseReason);
 	    var at = raw.IndexOf('\n');
@@ -1234,21 +1234,21 @@ public partial class PelbeniaHud : UiRoot
 	    _pausePress.Visible = showPress;
 	    if (guiPause) SetTokenLine(_pausePress, PauseScreen.UnpauseMiniGameStrRef, "<PauseMinigame>", UnpauseMiniGamePrompt);
 	    else SetPauseLine(_pausePress, info);
-	    _pauseForfeit.Visible = molePause;
-	    if (molePause)
+	    _pauseForfeit.Visible = forfeitPause;
+	    if (forfeitPause)
 	    {
 		    SetTokenLine(_pauseForfeit, PauseScreen.ForfeitStrRef, "<CancleCombat>", ForfeitPrompt);
 		    _forfeitGlyph = _pauseForfeit.InlineGlyph != null ? _glyphs?.Resolve(ForfeitPrompt).File : null;
 	    }
 	    // Offsets for a layout with one line (17) or two lines (6 and the line below).
-	    var reason = (showPress | molePause) ? 6f : 17f;
+	    var reason = (showPress | forfeitPause) ? 6f : 17f;
 	    _pauseReason.OffsetTop = reason;
 	    _pauseReason.OffsetBottom = reason + 30;
 	    var forfeit = showPress ? 60f : 36f;
 	    _pauseForfeit.OffsetTop = forfeit;
 	    _pauseForfeit.OffsetBottom = forfeit + 22;
 	    // The panel is 88 high only when both the press line and the forfeit line show.
-	    var height = molePause && showPress ? 88f : PausePanelHeight;
+	    var height = forfeitPause && showPress ? 88f : PausePanelHeight;
 	    if (_pausePanel.OffsetBottom - _pausePanel.OffsetTop != height) _pausePanel.OffsetBottom = _pausePanel.OffsetTop + height;
     }
 
