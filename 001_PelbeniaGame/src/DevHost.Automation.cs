@@ -201,7 +201,7 @@ internal sealed partial class DevHost
             ?.GetProperty("GodotObjectInstances", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
             ?.GetValue(null);
         if (tracker is not System.Collections.IEnumerable entries) return "unavailable";
-        var byClass = new Dictionary<string, (int all, int refishOnly)>();
+        var byClass = new Dictionary<string, (int all, int singleRef)>();
         foreach (var entry in entries)
         {
             var keyProp = entry.GetType().GetProperty("Key")?.GetValue(entry);
@@ -213,11 +213,11 @@ internal sealed partial class DevHost
             byClass.TryGetValue(name, out var t);
             // The second count is RefCounted objects whose only reference is held by one owner,
             // the ones that would be freed once that owner lets go.
-            byClass[name] = (t.all + 1, t.refishOnly + (go is Godot.RefCounted rc && rc.GetReferenceCount() == 1 ? 1 : 0));
+            byClass[name] = (t.all + 1, t.singleRef + (go is Godot.RefCounted rc && rc.GetReferenceCount() == 1 ? 1 : 0));
         }
-        // Only the 30 classes with the most instances are listed, as Class:all/refishOnly.
+        // Only the 30 classes with the most instances are listed, as Class:all/singleRef.
         return string.Join(' ', byClass.OrderByDescending(p => p.Value.all).Take(30).Select(
-            p => $"{p.Key}:{p.Value.all}/{p.Value.refishOnly}"));
+            p => $"{p.Key}:{p.Value.all}/{p.Value.singleRef}"));
     }
 
     private async Task ScreenshotCommand(string path, Rect2I? region, ControlReply reply)
