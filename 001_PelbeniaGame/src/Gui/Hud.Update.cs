@@ -325,9 +325,9 @@ public partial class Hud : Node, IHudPadSource
     {
         // The toggle button shows whenever a map exists and the option is on, even while the map
         // itself is disabled.
-        bool hueable = _world.Map != null && _world.Data.Options.Game.MiniMap;
-        bool shown = hueable && !_world.MapDisabled;
-        SetVisibleIfChanged("BTN_MINIMAP", hueable);
+        bool toggleShown = _world.Map != null && _world.Data.Options.Game.MiniMap;
+        bool shown = toggleShown && !_world.MapDisabled;
+        SetVisibleIfChanged("BTN_MINIMAP", toggleShown);
         SetVisibleIfChanged("LBL_MAPBORDER", shown);
         MinimapShown = shown;
         if (_minimap == null)
