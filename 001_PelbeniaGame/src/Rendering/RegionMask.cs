@@ -112,10 +112,10 @@ void fragment() {
         var region = MaterialFactory.RegionOf(material);
         var (kind, owner) = Classify(instance, areaRoot, region, lookup);
         // A blended surface is counted as blended, unless it is sky, water or an effect.
-        bool challenged = region.HasValue
+        bool blended = region.HasValue
             && region.Value.Blend != MeshBlendMode.Opaque
             && kind != Kind.Sky && kind != Kind.Water && kind != Kind.Effect;
-        if (challenged) kind = Kind.Blended;
+        if (blended) kind = Kind.Blended;
         int index = 0;
         if (owner != null && ObjectKind(owner) is { } ok)
         {
