@@ -17,7 +17,7 @@ public static class UiPazaakArt
     /// <summary>
     /// The media names for a face: its own file and the file to fall back to, if any.
     /// </summary>
-    public static (string File, string InconsistentFile) FilesOf(UiPazaakCardFace face) => face switch
+    public static (string File, string Fallback) FilesOf(UiPazaakCardFace face) => face switch
     {
         UiPazaakCardFace.Plus                         => ("card-plus", null),
         UiPazaakCardFace.Minus                        => ("card-minus", null),
@@ -34,27 +34,27 @@ public static class UiPazaakArt
     };
 
     /// <summary>The tint and face layers at <paramref name="pixelsTall"/> for the face's file, else for its fallback; both null when neither is found.</summary>
-    public static (Texture2D TwoKay, Texture2D TslUpdate) Card(UiPazaakCardFace face, int pixelsTall)
+    public static (Texture2D Tint, Texture2D Face) Card(UiPazaakCardFace face, int pixelsTall)
     {
         // The first value is the face's own file and the second is its fallback. A face outside
         // the switch gives two nulls and ends up with no layers.
-        var (twoKay, tslUpdate) = FilesOf(face);
+        var (file, fallback) = FilesOf(face);
         // The face's own file wins and the fallback is tried only if it finds nothing. The result
         // is never a null tuple, only a pair of nulls.
-        return Layers(twoKay, pixelsTall) ?? Layers(tslUpdate, pixelsTall) ?? (null, null);
+        return Layers(file, pixelsTall) ?? Layers(fallback, pixelsTall) ?? (null, null);
     }
 
-    private static (Texture2D TwoKay, Texture2D TslUpdate)? Layers(string file, int pixelsTall)
+    private static (Texture2D Tint, Texture2D Face)? Layers(string file, int pixelsTall)
     {
         // Faces with no fallback pass null here, so the chain moves on instead of looking up a
         // missing file.
         if (file is null) return null;
         // Both layers are scaled by the ratio of pixelsTall to the 176-unit view box height.
         var tint     = UiArt.Get(Folder, file + "-tint", pixelsTall, CardViewBox.Y);
-        var twoKay   = UiArt.Get(Folder, file, pixelsTall, CardViewBox.Y);
+        var face     = UiArt.Get(Folder, file, pixelsTall, CardViewBox.Y);
         // A file counts as found if either layer exists, so one element of the pair may still be
         // null.
-        return tint is null && twoKay is null ? null : (tint, twoKay);
+        return tint is null && face is null ? null : (tint, face);
     }
 
     /// <summary>The card-flip art at the given pixel size.</summary>
