@@ -206,10 +206,10 @@ public static class ObjectFieldShading
           fm = mix(fm, vec3(dot(fm, OBJECT_LUMA)), hue);
           // The field through the material (4.4); a tone/level mesh (a texture tone set) through 1: the original shows its raw
           // texture whatever its Ka (E = 1 saturates), and door panels with Ka 0 drew black on the field's mean (301NAR, 13.5).
-          vec3 fka = {{ToneParam}} > 1e-4 ? vec3(1.0) : mat_ambient;
-          vec3 fkd = {{ToneParam}} > 1e-4 ? vec3(1.0) : mat_diffuse;
-          vec3 cl = max(fm * fka + (fn - fm) * fkd, vec3(0.0)) + sh;
-          float ys = g * dot(fm * fka + shared_iso, OBJECT_LUMA);
+          vec3 field_ka = {{ToneParam}} > 1e-4 ? vec3(1.0) : mat_ambient;
+          vec3 field_kd = {{ToneParam}} > 1e-4 ? vec3(1.0) : mat_diffuse;
+          vec3 cl = max(fm * field_ka + (fn - fm) * field_kd, vec3(0.0)) + sh;
+          float ys = g * dot(fm * field_ka + shared_iso, OBJECT_LUMA);
           float yr = x * dot(min(e_self + amb + iso, vec3(1.0)), OBJECT_LUMA);
           vec3 fl;
           if (yr <= 1e-4)
