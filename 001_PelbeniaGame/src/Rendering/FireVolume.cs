@@ -672,12 +672,12 @@ vec4 jet(vec3 ro, vec3 rd, float scene, mat4 inv, float jitter) {
 void fragment() {
     {{AmbientOcclusionMask.DiscardInView}}
     if (fire_extra.y > 1.5) {
-        vec3 jro = CAMERA_POSITION_WORLD;
-        vec3 jrd = normalize((INV_VIEW_MATRIX * vec4(VERTEX, 1.0)).xyz - jro);
-        float jdepth = textureLod(depth_tex, SCREEN_UV, 0.0).r;
-        vec4 jv = INV_PROJECTION_MATRIX * vec4(SCREEN_UV * 2.0 - 1.0, jdepth, 1.0);
-        float jjitter = fract(52.9829189 * fract(dot(FRAGCOORD.xy, vec2(0.06711056, 0.00583715))));
-        vec4 j = jet(jro, jrd, length(jv.xyz / jv.w), inverse(MODEL_MATRIX), jjitter);
+        vec3 jet_ro = CAMERA_POSITION_WORLD;
+        vec3 jet_rd = normalize((INV_VIEW_MATRIX * vec4(VERTEX, 1.0)).xyz - jet_ro);
+        float jet_depth = textureLod(depth_tex, SCREEN_UV, 0.0).r;
+        vec4 jet_v = INV_PROJECTION_MATRIX * vec4(SCREEN_UV * 2.0 - 1.0, jet_depth, 1.0);
+        float jet_jitter = fract(52.9829189 * fract(dot(FRAGCOORD.xy, vec2(0.06711056, 0.00583715))));
+        vec4 j = jet(jet_ro, jet_rd, length(jet_v.xyz / jet_v.w), inverse(MODEL_MATRIX), jet_jitter);
         if (j.a <= 0.0 && dot(j.rgb, j.rgb) <= 0.0) discard;
         ALBEDO = j.rgb;
         ALPHA = j.a;
