@@ -790,9 +790,9 @@ void fragment() {
     vec3 pe = ro + rd * t1;
     if (soot > 0.0) {
         if (ends) {
-            float eny;
-            float esu;
-            se = body_at(pe, caps, mask, kw, upk, eny, esu);
+            float end_ny;
+            float end_su;
+            se = body_at(pe, caps, mask, kw, upk, end_ny, end_su);
         }
         vec3 sq = (pe - hit) * freq * 1.3 + seed;
         sq.y -= t * 1.9;
