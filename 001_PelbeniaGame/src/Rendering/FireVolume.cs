@@ -851,14 +851,14 @@ void fragment() {
             float lq = length(q);
             float side = mix(0.12 + 0.88 * upn * upn, 0.2 + 0.8 * upn, sw);
             {
-                float gmax = 1.0 - smoothstep(front - 0.35 * S, front, lq - 0.2 * S);
-                if (gmax <= 0.0) continue;
+                float gate_max = 1.0 - smoothstep(front - 0.35 * S, front, lq - 0.2 * S);
+                if (gate_max <= 0.0) continue;
                 if (sd > 0.0 && su > 0.0) {
-                    float spmax = mix(0.3, 1.0, gmax);
-                    float samax = max(shell * (mix(0.15, 0.45, sw) + 1.25) * spmax, 1e-3);
-                    float tamax = max(flen * side * spmax, 1e-3);
-                    float mamax = max(max(samax, tamax) + slen * (0.25 + 0.75 * upn), 1e-3);
-                    float most_here = max(max(1.0 - sd / samax, 1.0 - su / tamax), (1.0 - su / mamax) * smoky) - 1.5 * (1.0 - gmax);
+                    float spread_max = mix(0.3, 1.0, gate_max);
+                    float shell_reach_max = max(shell * (mix(0.15, 0.45, sw) + 1.25) * spread_max, 1e-3);
+                    float tongue_reach_max = max(flen * side * spread_max, 1e-3);
+                    float smoke_reach_max = max(max(shell_reach_max, tongue_reach_max) + slen * (0.25 + 0.75 * upn), 1e-3);
+                    float most_here = max(max(1.0 - sd / shell_reach_max, 1.0 - su / tongue_reach_max), (1.0 - su / smoke_reach_max) * smoky) - 1.5 * (1.0 - gate_max);
                     if (most_here <= 0.0) continue;
                 }
             }
@@ -874,26 +874,26 @@ void fragment() {
             // The shell round the body (patchy: the body shows through in places), and tongues licking up off the surfaces facing up (short on the sides).
             // (in the blaze, more of them and longer on the sides too)
             float spread = mix(0.3, 1.0, gate);
-            float sallow = shell * (mix(0.15, 0.45, sw) + 1.25 * smoothstep(0.25, 0.7, puff)) * spread;
+            float shell_reach = shell * (mix(0.15, 0.45, sw) + 1.25 * smoothstep(0.25, 0.7, puff)) * spread;
             // (Cost) The billow known, the most the shape could be with the tongues' fBm at 1: no flame there, no
             // fBm fetched (the step adds nothing, as below).
             if (sd > 0.0 && su > 0.0) {
-                float tmost = flen * side * spread;
-                float most_flame = max(1.0 - sd / max(sallow, 1e-3), 1.0 - su / max(tmost, 1e-3));
-                float most_smoke = (1.0 - su / max(max(sallow, tmost) + slen * (0.25 + 0.75 * upn) * smoothstep(0.25, 0.7, puff), 1e-3)) * smoky;
+                float tongue_most = flen * side * spread;
+                float most_flame = max(1.0 - sd / max(shell_reach, 1e-3), 1.0 - su / max(tongue_most, 1e-3));
+                float most_smoke = (1.0 - su / max(max(shell_reach, tongue_most) + slen * (0.25 + 0.75 * upn) * smoothstep(0.25, 0.7, puff), 1e-3)) * smoky;
                 if (max(most_flame, most_smoke) - 1.5 * (1.0 - gate) <= 0.0) continue;
             }
             tongue = fbm(vec3(q.x * freq * 1.8, q.y * freq * 0.55 - t * 3.6, q.z * freq * 1.8) + seed * 1.7 + (warp - 0.5) * 0.8);
             float lick = smoothstep(mix(0.32, 0.24, sw), 0.78, tongue);
-            float tallow = flen * side * lick * spread;
+            float tongue_reach = flen * side * lick * spread;
             // The shell round the body; the tongues off it, rising (their field reaching further up).
-            float flame = max(1.0 - sd / max(sallow, 1e-3), min(1.0 - su / max(tallow, 1e-3), 1.0));
+            float flame = max(1.0 - sd / max(shell_reach, 1e-3), min(1.0 - su / max(tongue_reach, 1e-3), 1.0));
             float rel = 1.0 - flame; // 0 on the body, 1 at the flame's edge
             // Ragged holes toward the edge: the billows' creases eat into its outer part.
             flame -= mix(0.2, 0.45, sw) * smoothstep(0.35, 0.95, rel) * (1.0 - smoothstep(0.2, 0.55, puff));
             // Smoke above, rising off the top in the blaze and as it cools.
-            float mallow = max(sallow, tallow) + slen * (0.25 + 0.75 * upn) * smoothstep(0.25, 0.7, puff);
-            float smoke = (1.0 - su / max(mallow, 1e-3)) * smoky;
+            float smoke_reach = max(shell_reach, tongue_reach) + slen * (0.25 + 0.75 * upn) * smoothstep(0.25, 0.7, puff);
+            float smoke = (1.0 - su / max(smoke_reach, 1e-3)) * smoky;
             shape = max(flame, smoke) - 1.5 * (1.0 - gate);
             // Hottest on the body (white-yellow in patches), orange out through the flame, red at its ragged
             // edge and tongue tips, dark in the smoke beyond; cooling with age.
