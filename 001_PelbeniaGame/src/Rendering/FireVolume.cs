@@ -780,7 +780,7 @@ void fragment() {
     if (t1 <= t0) discard;
     // The charred figure in the blaze: its strength now, and the ray's nearest pass to the body (the steps' least distance).
     float soot = body ? {{F(BodySoot)}} * sw * grow : 0.0;
-    float msd = 1e9;
+    float min_sd = 1e9;
     // Where the ray ends on the charred body (or just beside it), the soot veils the flames' glow over its last
     // stretch in front of it (BodySootVeil, out to BodySootVeilOut), so the figure reads through thick front
     // flames; patchy with the same noise as the figure.
@@ -836,7 +836,7 @@ void fragment() {
             float ny;
             float su; // the distance counted short upward: the tongues' and smoke's
             float sd = body_at(pw, caps, mask, kw, upk, ny, su);
-            msd = min(msd, sd);
+            min_sd = min(min_sd, sd);
             // Far outside the flames, a stride: su grows at most ~1.15 times as fast as the distance (its upward
             // shortening turns with the direction), so none lies within 0.8 (su - most).
             if (su > most) {
@@ -966,7 +966,7 @@ void fragment() {
         // The soot layer hugging the body: on it where the ray ends on it (its distance there), and a soft fringe
         // where the ray passes just outside it; it dims what lies behind (the creature), the flames before it
         // drawing over it. Patchy with the noise, so it reads as charred smoke, not a matte.
-        se = min(se, msd);
+        se = min(se, min_sd);
         occ *= 1.0 - soot * alive * mix({{F(BodySootFloor)}}, 1.0, pk) * (1.0 - smoothstep({{F(BodySootIn)}} * S, {{F(BodySootOut)}} * S, se));
     }
     ALBEDO = col;
