@@ -311,19 +311,19 @@ void main() {
     if (uvi.x >= render_size.x || uvi.y >= render_size.y)
         return;
     vec2 x = (vec2(uvi) + vec2(0.5)) / vec2(render_size);
-    vec4 vnzw = textureLod(neighbor_max, x + vec2(params.tile_size / 2) / vec2(render_size) + jitter_tile(uvi), 0.0) * vec4(render_size / 2., 1, 1) * params.motion_blur_intensity;
-    vec2 vn = vnzw.xy;
+    vec4 vn_sample = textureLod(neighbor_max, x + vec2(params.tile_size / 2) / vec2(render_size) + jitter_tile(uvi), 0.0) * vec4(render_size / 2., 1, 1) * params.motion_blur_intensity;
+    vec2 vn = vn_sample.xy;
     float vn_length = length(vn);
     if (vn_length < 0.5)
         return; // the frame stays as it is
     vec4 base_color = textureLod(color_sampler, x, 0.0);
-    vec4 vxzw = textureLod(velocity_sampler, x, 0.0) * vec4(render_size / 2., 1, 1) * params.motion_blur_intensity;
+    vec4 vx_sample = textureLod(velocity_sampler, x, 0.0) * vec4(render_size / 2., 1, 1) * params.motion_blur_intensity;
     vec2 wn = safenorm(vn);
-    vec2 vx = vxzw.xy;
+    vec2 vx = vx_sample.xy;
     float vx_length = max(0.5, length(vx));
     vec2 wx = safenorm(vx);
     float j = interleaved_gradient_noise(uvi) * 2. - 1.;
-    float zx = vxzw.w;
+    float zx = vx_sample.w;
     float weight = 1e-6;
     vec4 sum = base_color * weight;
     float nai_weight = 1e-6;
@@ -332,15 +332,15 @@ void main() {
         float t = mix(-1.0, 1.0, (i + j * params.maximum_jitter_value + 1.0) / (params.sample_count + 1.0));
         bool use_vn = ((i % 2) == 0);
         vec2 d = use_vn ? vn : vx;
-        float dz = use_vn ? vnzw.z : vxzw.z;
+        float dz = use_vn ? vn_sample.z : vx_sample.z;
         vec2 wd = use_vn ? wn : wx;
         float T = abs(t * vn_length);
         vec2 y = x + t * d / render_size;
         float wa = abs(dot(wx, wd));
-        vec4 vyzw = textureLod(velocity_sampler, y, 0.0) * vec4(render_size / 2, 1, 1) * params.motion_blur_intensity;
-        vec2 vy = vyzw.xy - dz * t;
+        vec4 vy_sample = textureLod(velocity_sampler, y, 0.0) * vec4(render_size / 2, 1, 1) * params.motion_blur_intensity;
+        vec2 vy = vy_sample.xy - dz * t;
         float vy_length = max(0.5, length(vy));
-        float zy = vyzw.w;
+        float zy = vy_sample.w;
         float f = z_compare(-zy, -zx, 20000);
         float b = z_compare(-zx, -zy, 20000);
         float wb = abs(dot(vy / vy_length, wd));
