@@ -326,8 +326,8 @@ void main() {
     float zx = vx_sample.w;
     float weight = 1e-6;
     vec4 sum = base_color * weight;
-    float nai_weight = 1e-6;
-    vec4 nai_sum = base_color * nai_weight;
+    float own_weight = 1e-6;
+    vec4 own_sum = base_color * own_weight;
     for (int i = 0; i < params.sample_count; i++) {
         float t = mix(-1.0, 1.0, (i + j * params.maximum_jitter_value + 1.0) / (params.sample_count + 1.0));
         bool use_vn = ((i % 2) == 0);
@@ -349,14 +349,14 @@ void main() {
             weight += ay;
             sum += textureLod(color_sampler, y, 0.0) * ay;
         }
-        float nai_ay = b * step(T, vx_length * wa) * 2;
-        nai_weight += nai_ay;
-        nai_sum += textureLod(color_sampler, y, 0.0) * nai_ay;
+        float own_ay = b * step(T, vx_length * wa) * 2;
+        own_weight += own_ay;
+        own_sum += textureLod(color_sampler, y, 0.0) * own_ay;
     }
     sum /= weight;
     weight /= params.sample_count / 2;
-    nai_sum /= nai_weight;
-    sum = mix(nai_sum, sum, weight);
+    own_sum /= own_weight;
+    sum = mix(own_sum, sum, weight);
     imageStore(output_color, uvi, vec4(sum.rgb, base_color.a));
 }";
 }
