@@ -28,7 +28,7 @@ public sealed class PlaceableAnimationClient(
     public float Speed { get; private set; } = 1f;
     public bool Busy => _queue.Count > 0 || _oneShot;
 
-    /// <summary>Animation row and playback speed (scalar).</summary>
+    /// <summary>Animation id and playback speed (scalar).</summary>
     public void Receive(int id, float speed)
     {
         // Counting stops at 2 because only "more than one received" matters, to hold back a
@@ -99,16 +99,16 @@ public sealed class PlaceableAnimationClient(
 
         while (_queue.Count > 0)
         {
-            var (id, animId) = _queue.Dequeue();
-            var next = rowName(id);
+            var (row, id) = _queue.Dequeue();
+            var next = rowName(row);
             // Rows whose clip is missing are skipped without error, and the loop moves on to the
             // next queued row.
             if (next is null || !player.HasClip(next)) continue;
 
-            CurrentId = animId;
+            CurrentId = id;
             _oneShot = true;
             player.PlayOnce(next, PlaySpeed);
-            started?.Invoke(id);
+            started?.Invoke(row);
             return;
         }
     }
