@@ -918,9 +918,9 @@ public partial class GuiControlNode : GuiBlendedControl
         }
     }
 
-    private void DragTo(float x)
+    private void DragTo(float along)
     {
-        int dragged = SliderRules.DragValue(x, 0f, SliderVertical ? Size.Y : Size.X, SliderMax);
+        int dragged = SliderRules.DragValue(along, 0f, SliderVertical ? Size.Y : Size.X, SliderMax);
         if (dragged == _sliderValue)
             return;
         SliderValue = dragged;
