@@ -552,7 +552,7 @@ public partial class EmitterNode
             yScale = Value(152);
             yStuck = Value(156);
         }
-        Vector3 x = default, y2 = default;
+        Vector3 right = default, up = default;
         for (int index = 0; index < total; index++)
         {
             Particle p = _particles[index];
@@ -588,12 +588,12 @@ public partial class EmitterNode
                 EmitterQuad.Axes(
                     _render, ref quad, p.Rotation, p.Stuck,
                     p.BirthX, p.BirthZ, p.Direction, _splat, camera.Y.Z,
-                    out x, out y2);
+                    out right, out up);
                 if (_groundMark)
-                    LayOnGround(p.Position, x, y2, size * globalScale,
+                    LayOnGround(p.Position, right, up, size * globalScale,
                         sizeY * globalScale);
-                Godot.Vector3 modelX = GodotVector(x) * (size * globalScale);
-                Godot.Vector3 modelY = GodotVector(y2) * (sizeY * globalScale);
+                Godot.Vector3 modelX = GodotVector(right) * (size * globalScale);
+                Godot.Vector3 modelY = GodotVector(up) * (sizeY * globalScale);
                 Godot.Vector3 sortOrigin = GodotVector(p.Position);
                 if (haze) HazeSample(p, globalScale);
                 Godot.Vector3 modelZ;
