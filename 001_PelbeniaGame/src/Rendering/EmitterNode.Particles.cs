@@ -163,7 +163,7 @@ public partial class EmitterNode
 
             // Gravity is applied after the move, so it takes effect from the next frame;
             // gravityLag already covers this frame's drop.
-            p.Velocity.Z -= dt * mass * 9.81f;
+            p.Velocity.Z -= dt * mass * EmitterMotion.Gravity;
 
             if (EmitterMotion.Collide(
                 ref p.Position, ref p.Velocity, p.CastStart,
@@ -231,7 +231,7 @@ public partial class EmitterNode
         // small constant so a box with no motion still has size. Example: speed 10, dt 0.1, mass 1
         // gives 1 + 0.0981 + 0.01, about 1.108.
         float slack = MathF.Sqrt(speed) * dt + inheritedReach +
-            MathF.Abs(mass) * 9.81f * dt * dt + 0.01f;
+            MathF.Abs(mass) * EmitterMotion.Gravity * dt * dt + 0.01f;
         Vector3 pad = new(slack);
         collider.Narrow(minimum - pad, maximum + pad);
         return true;
