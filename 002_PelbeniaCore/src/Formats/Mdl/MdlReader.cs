@@ -399,7 +399,7 @@ public sealed class MdlReader
         // otherwise positions fall back to the MDL vertex array and the other attributes stay
         // null.
         bool mdxDataPresent = mdxStride > 0 && vertexCount > 0
-            && (long)mdxDataOffset + (long)vertexCount * mdxStride <= _mdx.Length;
+            && mdxDataOffset + (long)vertexCount * mdxStride <= _mdx.Length;
 
         System.Numerics.Vector3[] positions;
         if (mdxDataPresent && mdxPosOffset >= 0)
@@ -627,7 +627,7 @@ public sealed class MdlReader
     private void CheckArray(uint offset, uint count, int elementSize)
     {
         // A zero count is accepted at any offset, since nothing is then read.
-        if (count > 0 && Abs(offset) + (long)count * elementSize > _mdl.Length)
+        if (count > 0 && Abs(offset) + count * elementSize > _mdl.Length)
             throw new InvalidDataException("MDL array extends past the end of the data.");
     }
     // Header positions are relative to the data after the 12 file-header bytes.
