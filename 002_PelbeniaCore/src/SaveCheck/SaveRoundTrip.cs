@@ -39,7 +39,7 @@ public static class SaveRoundTrip
         // The original's own timestamp; a save whose SAVENFO has none goes in without one.
         var info = session.Save.Info;
         // The stored value is read as signed and cast to ulong, so a negative value would wrap.
-        DateTime? timestamp = info.Contains("TIMESTAMP") ? SaveGameWriter.FromTimestamp((ulong)info.GetInteger("TIMESTAMP", 0)) : (DateTime?)null;
+        DateTime? timestamp = info.Contains("TIMESTAMP") ? SaveGameWriter.FromTimestamp((ulong)info.GetInteger("TIMESTAMP", 0)) : null;
         string folderName = Path.GetFileName(session.Folder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
         // A folder name starting with six digits of at least 2 gives the save number. Otherwise,
         // for example for a quick or auto save, SAVENFO's SAVENUMBER is used, or 0.
