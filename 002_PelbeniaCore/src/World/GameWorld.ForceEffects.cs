@@ -753,7 +753,7 @@ public sealed partial class GameWorld
 				// any group refuse.
 				if (allRow >= 0 && gameEffects < effectsTable.RowCount)
 					for (int type = 0; type <= ImmunityTypes.Last; type++)
-						if ((effectsTable.GetInt(gameEffects, allRow + type) ?? 0) != 0 && IsImmune(creature, type, (CreatureObject?)null))
+						if ((effectsTable.GetInt(gameEffects, allRow + type) ?? 0) != 0 && IsImmune(creature, type, null))
 						{
 							ImmunityFeedback(ImmunityTypes.Feedback(type), creature, effect.Creator);
 							return true;
