@@ -423,7 +423,7 @@ public sealed partial class GameWorld
     {
         var prompt = Data.Tlk.GetString(SecurityStrRef);
         return Data.Tlk.GetString(1408).Replace("<CUSTOM0>", user.Name)
-            .Replace("<CUSTOM1>", Data.Tlk.GetString(success ? 1392u : (uint)FailureStrRef))
+            .Replace("<CUSTOM1>", Data.Tlk.GetString(success ? 1392u : FailureStrRef))
             .Replace("<CUSTOM2>", prompt)
             .Replace("<CUSTOM3>", (roll + skill).ToString())
             .Replace("<CUSTOM4>", roll.ToString())
