@@ -814,7 +814,7 @@ public sealed partial class PartyFollowing(GameWorld world)
         // Each query then filters it for the mover.
         if (_candidatesStamp != _updateStamp || _candidatesAdded != world.ObjectsAdded)
         {
-            CreatureCollision.Blockers(world, (CreatureObject?)null, _candidates);
+            CreatureCollision.Blockers(world, null, _candidates);
             _candidatesStamp = _updateStamp;
             _candidatesAdded = world.ObjectsAdded;
         }
