@@ -375,7 +375,7 @@ public sealed class PazaakSession {
         (int strRef, string? sound) = setResult switch {
             PazaakSetResult.Player => (matchOver ? WinMatchStrRef : WinSetStrRef, matchOver ? WinMatchSound : WinSetSound),
             PazaakSetResult.Opponent => (matchOver ? LoseMatchStrRef : LoseSetStrRef, matchOver ? LoseMatchSound : LoseSetSound),
-            _ => (TieStrRef, (string?)null),
+            _ => (TieStrRef, null),
         };
         // The sound and text are only queued here. State 9 releases them on the next step, so they
         // show after this step's delay.
