@@ -273,7 +273,7 @@ public sealed class PazaakSession {
     /// RunTable applies it from the step's phase. Example: a 0.2 s delay set in a step at phase 1.0
     /// makes the next step due at 1.0 + 0.2 + 1/30.
     /// </summary>
-    private void SetDelay(double delay) { if (_stepTime is not { } phase) { _due = Time + delay + Frame; _delay = null; } else { _delay = delay; _delayStart = _stepTime!.Value; } }
+    private void SetDelay(double delay) { if (_stepTime is not { } phase) { _due = Time + delay + Frame; _delay = null; } else { _delay = delay; _delayStart = phase; } }
     /// <summary>
     /// While a prompt, tutorial or result box covers the table, _due falls behind. Moving it up to
     /// Now makes the table resume from the moment the cover closes, instead of running the skipped
