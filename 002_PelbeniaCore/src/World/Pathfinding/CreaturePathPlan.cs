@@ -83,7 +83,7 @@ public sealed partial class CreaturePathPlan
                 {
                     _objects.Add(placeable.Footprint);
                 }
-                else if (gameObject is DoorObject { Template.Static: true, Footprints: DoorWalkmeshes doorParts } door)
+                else if (gameObject is DoorObject { Template.Static: true, Footprints: DoorWalkmeshes doorParts })
                 {
                     // Static doors add all three footprints, closed and both open, so a connection
                     // is blocked whichever state the door is in.
