@@ -284,22 +284,22 @@ public sealed partial class GameWorld
     /// Objects without a known area take no part.</summary>
     public GameObject? ObjectInPersistent(bool first, uint persistent, int type, int zone)
     {
-        GameObject? object_ = Get(persistent);
+        GameObject? persistentObject = Get(persistent);
         // Checking Destroyed against false rejects both a missing object and a destroyed one.
-        if (object_?.Destroyed != false || object_.AreaId == 0 || Get(object_.AreaId) is not { Kind: ObjectKind.Area }) return null;
-        if (!PersistentRange(object_, out float minX, out float maxX) || zone != 0) return null;
+        if (persistentObject?.Destroyed != false || persistentObject.AreaId == 0 || Get(persistentObject.AreaId) is not { Kind: ObjectKind.Area }) return null;
+        if (!PersistentRange(persistentObject, out float minX, out float maxX) || zone != 0) return null;
 
         List<GameObject> scan;
         int index;
         if (first)
         {
-            scan = FillPersistentScanList(object_.AreaId);
+            scan = FillPersistentScanList(persistentObject.AreaId);
             index = 0;
             while (index < scan.Count && scan[index].Position.X < minX) index++;
             if (index == scan.Count)
             {
                 // Storing the list length makes later calls return null until a new first call.
-                _persistentCursors[object_.Id] = index;
+                _persistentCursors[persistentObject.Id] = index;
                 return null;
             }
         }
@@ -307,10 +307,10 @@ public sealed partial class GameWorld
         {
             // One list is shared by every persistent in the area, and a first call for any of them
             // refills it in place. Cursors are kept per persistent object.
-            scan = _persistentScanLists.TryGetValue(object_.AreaId, out List<GameObject>? cached)
-                ? cached : FillPersistentScanList(object_.AreaId);
+            scan = _persistentScanLists.TryGetValue(persistentObject.AreaId, out List<GameObject>? cached)
+                ? cached : FillPersistentScanList(persistentObject.AreaId);
             // Without a stored cursor, the scan starts at index 0 rather than at minX.
-            index = _persistentCursors.TryGetValue(object_.Id, out int cursor) ? cursor : 0;
+            index = _persistentCursors.TryGetValue(persistentObject.Id, out int cursor) ? cursor : 0;
             if (index >= scan.Count) return null;
         }
 
@@ -322,20 +322,20 @@ public sealed partial class GameWorld
             // cursor goes back to 0.
             if (candidate.Position.X > maxX)
             {
-                _persistentCursors[object_.Id] = 0;
+                _persistentCursors[persistentObject.Id] = 0;
                 return null;
             }
-            if (PersistentContains(object_, candidate.Position)
+            if (PersistentContains(persistentObject, candidate.Position)
                 && (candidate is not CreatureObject vetted
                     || !(IsPartyMember(vetted) ? vetted.CurrentHitPoints < 1 : vetted.IsDead)))
             {
                 // Resumes after the match on the next call.
-                _persistentCursors[object_.Id] = index + 1;
+                _persistentCursors[persistentObject.Id] = index + 1;
                 return candidate;
             }
         }
 
-        _persistentCursors[object_.Id] = scan.Count;
+        _persistentCursors[persistentObject.Id] = scan.Count;
         return null;
     }
 
