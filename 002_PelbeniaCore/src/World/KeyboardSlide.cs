@@ -415,20 +415,20 @@ public static class KeyboardSlide {
         float side = edgeBlocked ? Vector2.Dot(direction, inland) : 0;
         // The side is taken from the input's lean along the tangent only when it exceeds
         // HeadOnSine; otherwise from the slide's own sideways motion.
-        int first_side = MathF.Abs(side) >= HeadOnSine
+        int firstSide = MathF.Abs(side) >= HeadOnSine
             ? MathF.Sign(side)
             : 0;
 
-        switch (first_side)
+        switch (firstSide)
         {
             case 0 when !squareOn:
                 float flat = Vector2.Dot(step, inland);
-                first_side = MathF.Abs(flat) > 1e-5f ? MathF.Sign(flat) : 0;
+                firstSide = MathF.Abs(flat) > 1e-5f ? MathF.Sign(flat) : 0;
                 break;
         }
 
         // Leaning cases search both sides; a clear lean searches just that side.
-        bool lean = squareOn | headOn || first_side == 0 || !edgeBlocked;
+        bool lean = squareOn | headOn || firstSide == 0 || !edgeBlocked;
         int commit = committing ? (Vector2.Dot(memory.Committed, inland) >= 0 ? 1 : -1) : 0;
 
         // The same search already failed here with the same input: keep the bump.
@@ -467,22 +467,22 @@ public static class KeyboardSlide {
 
                 break;
             case 0 when lean:
-                int sideSense = first_side != 0 ? first_side : 1;
-                float short_ = SearchSide(leader, walkmesh, from, fromFlat, direction, inland,
+                int sideSense = firstSide != 0 ? firstSide : 1;
+                float shortBlocked = SearchSide(leader, walkmesh, from, fromFlat, direction, inland,
                     sideSense, reach, float.MaxValue, out Vector2 shortToward);
-                float long_ = SearchSide(leader, walkmesh, from, fromFlat, direction, inland,
-                    -sideSense, reach, short_ - OpeningStep, out Vector2 longToward);
+                float longBlocked = SearchSide(leader, walkmesh, from, fromFlat, direction, inland,
+                    -sideSense, reach, shortBlocked - OpeningStep, out Vector2 longToward);
 
-                switch (long_ < short_ - 0.025f)
+                switch (longBlocked < shortBlocked - 0.025f)
                 {
                     case true:
-                        bestBlocked = long_;
+                        bestBlocked = longBlocked;
                         best = -sideSense;
                         bestToward = longToward;
                         break;
 
-                    case false when short_ < float.MaxValue:
-                        bestBlocked = short_;
+                    case false when shortBlocked < float.MaxValue:
+                        bestBlocked = shortBlocked;
                         best = sideSense;
                         bestToward = shortToward;
                         break;
@@ -497,8 +497,8 @@ public static class KeyboardSlide {
                 break;
             default:
                 bestBlocked = SearchSide(leader, walkmesh, from, fromFlat, direction, inland,
-                    first_side, reach, float.MaxValue, out bestToward);
-                best = bestBlocked < float.MaxValue ? first_side : 0;
+                    firstSide, reach, float.MaxValue, out bestToward);
+                best = bestBlocked < float.MaxValue ? firstSide : 0;
                 break;
         }
 
