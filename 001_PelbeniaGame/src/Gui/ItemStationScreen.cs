@@ -282,10 +282,10 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
         // Only the "gui_invdrop" sound gets the drop effect; any other name, including none, plays
         // the add sound.
         GuiControlNode.PlaySound(result.Sound == "gui_invdrop" ? GuiInvDrop : GuiInvAdd);
-        var event_ = result.Mode == ItemCreationMode.Create ? $"created {result.Created?.Tag}" : $"broke down {result.BrokenDown?.Tag}";
+        var performed = result.Mode == ItemCreationMode.Create ? $"created {result.Created?.Tag}" : $"broke down {result.BrokenDown?.Tag}";
         // The format shows the counter change with its sign, for example +3 or -2, and a plain 0
         // for no change.
-        ConsoleLog.Print($"station: {event_} ({result.CounterChange:+0;-0;0}), counter {_creation?.Counter}");
+        ConsoleLog.Print($"station: {performed} ({result.CounterChange:+0;-0;0}), counter {_creation?.Counter}");
         Render();
     }
 
