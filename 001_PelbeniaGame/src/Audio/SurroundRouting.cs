@@ -93,15 +93,15 @@ public static class SurroundRouting
         // Master: every speaker passes through except the LFE.
         AddGains(AudioServer.GetBusIndex("Master"), [1, 1, 1, 0, 1, 1, 1, 1], 0);
         // Surround bed: a diffuse background covers every surround pair without crowding the front.
-        var rear = Pairs - 1;
+        var bedPairs = Pairs - 1;
         // Equal power across the rear pairs: with 3 rear pairs each gets 1/√3 ≈ 0.577, so total
         // power stays 1.
-        var diffuse = rear > 0 ? 1f / MathF.Sqrt(rear) : 1f;
+        var diffuse = bedPairs > 0 ? 1f / MathF.Sqrt(bedPairs) : 1f;
         AddGains(AddBus(BedBus), [diffuse, diffuse, 0, 0, diffuse, diffuse, diffuse, diffuse]);
         // Voice: the centre speaker alone, at full power.
         AddGains(AddBus(VoiceBus), [0, 0, MathF.Sqrt(2), 0, 0, 0, 0, 0]);
         Routed = true;
-        ConsoleLog.Print($"audio: speaker mode {mode}: surround routing (3D in their direction, voice centre, bed x{diffuse:0.###} on {rear} pairs, no LFE)");
+        ConsoleLog.Print($"audio: speaker mode {mode}: surround routing (3D in their direction, voice centre, bed x{diffuse:0.###} on {bedPairs} pairs, no LFE)");
     }
 
     /// <summary>One line for the debug console: the mode, whether the matrix is in place, and the
