@@ -14,7 +14,7 @@ public static class SurroundRouting
     public const string BedBus = "SurroundBed";
     public const string VoiceBus = "SurroundVoice";
 
-    /// <summary>Audible output pairs (front plus every surround pair). One until
+    /// <summary>Output channel pairs (front, centre/LFE, then every surround pair). One until
     /// <see cref="Install"/> has run.</summary>
     public static int Pairs { get; private set; } = 1;
     private static bool _surround, _installed;
@@ -60,7 +60,7 @@ public static class SurroundRouting
         if (_installed) return;
         _installed = true;
         var mode = _mode = AudioServer.GetSpeakerMode();
-        // Pairs counts audible speaker pairs; the LFE is not a pair.
+        // Pairs counts channel pairs; the centre and LFE make one.
         Pairs = mode switch
         {
             AudioServer.SpeakerMode.Surround31 => 2,
@@ -92,9 +92,9 @@ public static class SurroundRouting
         }
         // Master: every speaker passes through except the LFE.
         AddGains(AudioServer.GetBusIndex("Master"), [1, 1, 1, 0, 1, 1, 1, 1], 0);
-        // Surround bed: a diffuse background covers every surround pair without crowding the front.
+        // Surround bed: a diffuse background on the front pair and every surround pair.
         var bedPairs = Pairs - 1;
-        // Equal power across the rear pairs: with 3 rear pairs each gets 1/√3 ≈ 0.577, so total
+        // Equal power across those pairs: with 3 (7.1) each gets 1/√3 ≈ 0.577, so total
         // power stays 1.
         var diffuse = bedPairs > 0 ? 1f / MathF.Sqrt(bedPairs) : 1f;
         AddGains(AddBus(BedBus), [diffuse, diffuse, 0, 0, diffuse, diffuse, diffuse, diffuse]);
