@@ -117,8 +117,8 @@ public partial class FeatChainList : GuiControlNode
         }
         if (shown)
         {
-            // Arranging also puts the bar back in place and refreshes its range after it was
-            // hidden.
+            // Arranging also puts the bar back in place and sets its range, which shows it again
+            // when the rows pass one page.
             Arrange();
         }
         else
