@@ -12,8 +12,7 @@ namespace Pelbenia.Game.Gui
 {
     // Equip screen: an inventory slot grid that becomes an item picker when you commit to a slot.
     // Clicking a grid slot opens a picker list of the items that fit it.
-    // Clicking a picker row fills the description and the stat preview, Escape or Back puts the
-    // grid back.
+    // Clicking a picker row fills the description; Escape or Back puts the grid back.
     public sealed class EquipScreen : MenuScreen
     {
         private readonly GameWorld _world;
@@ -405,8 +404,7 @@ namespace Pelbenia.Game.Gui
             ShowCantEquip(null);
             SetMode(false);
             ShowSlotIcons();
-            // This runs after _selection is null, so the stats show the committed state rather
-            // than a row preview.
+            // This runs after any commit, so the stats show the equipment as it now is.
             RefreshStats();
             BuildList(keepScroll: false);
         }
