@@ -185,8 +185,8 @@ public partial class ItemStationScreen : Node, IModalPrompt, IModalPadPrompt, IU
         // The help is read afresh for each station.
         _helpLoaded = false;
         _help = null;
-        // Resetting to default makes Render rebuild the filter segments on the first draw, unless
-        // the first tab happens to equal the default.
+        // Resetting to default (None, which is never the first tab) makes Render rebuild the filter
+        // segments on the first draw.
         _filterTab = default;
         if (request.Offers(ItemStationTabs.Upgrade))
         {
