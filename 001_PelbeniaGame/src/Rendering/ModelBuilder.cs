@@ -1329,7 +1329,7 @@ public sealed class ModelBuilder
             (float)(Math.Floor(value / Step + 0.5) * Step);
 
         // The vertices are unindexed: three per face, in the same reversed winding as the drawn
-        // mesh. They come from the raw positions, snapped without GameSpace.V.
+        // mesh. They come from the raw positions, snapped; GameSpace.V would copy them unchanged.
         int[] indexArray = Indices(mesh, 0);
         var vertices = new GVector3[indexArray.Length];
         for (var i = 0; i < indexArray.Length; i++)
