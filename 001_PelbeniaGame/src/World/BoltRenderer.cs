@@ -402,8 +402,8 @@ public partial class BoltRenderer : Node3D
             global = model.Skeleton.GlobalTransform * model.Skeleton.GetBoneGlobalPose(aim.Bone).Origin;
         else if (aim.Node is { } node && GodotObject.IsInstanceValid(node) && node.IsInsideTree())
             global = node.GlobalPosition;
-        // Positions are measured in the area root's space and converted to game coordinates,
-        // matching Muzzle and the flight positions.
+        // Positions are measured in the area root's space, which is game space, matching Muzzle
+        // and the flight positions.
         if (global is { } g && GodotObject.IsInstanceValid(_area.Root))
             return GameSpace.N(_area.Root.ToLocal(g));
         // No node resolved: a point above the object.
