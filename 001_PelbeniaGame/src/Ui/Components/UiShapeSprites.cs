@@ -29,9 +29,9 @@ public static class UiShapeSprites
     private static readonly Vector2[] ArrowRounded = new Vector2[7 * 16];
 
     /// <summary>
-    /// Rounded rectangle with its fill and stroke packed into one RG sprite: red is
-    /// the stroke coverage and green is the fill. The control can therefore tint the
-    /// two parts differently while remaining a single element-sized texture draw.
+    /// Rounded rectangle with its stroke and fill packed side by side into one sprite,
+    /// each as white with alpha coverage. The control can therefore tint the
+    /// two parts differently while using a single element-sized texture.
     /// </summary>
     public static ImageTexture Box(int width, int height, float radius, int stroke)
     {
@@ -43,8 +43,8 @@ public static class UiShapeSprites
         if (Boxes.TryGetValue(key, out var cached)) return cached;
         if (Boxes.Count >= MaxCached) Boxes.Clear();
 
-        // The sprite is twice the requested width: the left half holds the fill-only mask and the
-        // right half the stroke mask, each RGBA8.
+        // The sprite is twice the requested width: the left half holds the stroke band and the
+        // right half the fill inside it, each RGBA8.
         var data = new byte[2 * width * height * 4];
         var half = new Vector2(width / 2f, height / 2f);
         for (int y = 0; y < height; y++)
@@ -63,8 +63,8 @@ public static class UiShapeSprites
                 // masks from one exact distance prevents the clamp-to-edge texel
                 // from leaking into an adjacent packed RowLayout cell.
                 float fill = Math.Clamp(0.5f - distance, 0f, 1f);
-                // Moving the edge inward by the stroke width makes the border mask the band inside
-                // the outline. Fill minus border leaves the interior, so the two halves never
+                // Moving the edge inward by the stroke width makes the border mask the interior
+                // inside the band. Fill minus border leaves the band, so the two halves never
                 // overlap.
                 float border = Math.Clamp(0.5f - (distance + key.Item4), 0f, 1f);
                 Put(data, (y * 2 * width + x) * 4, fill - border);
