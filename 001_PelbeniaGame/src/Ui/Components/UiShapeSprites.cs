@@ -62,13 +62,13 @@ public static class UiShapeSprites
                 // downsampling near the far end of a bar ladder. Computing both
                 // masks from one exact distance prevents the clamp-to-edge texel
                 // from leaking into an adjacent packed RowLayout cell.
-                float fill = Math.Clamp(0.5f - distance, 0f, 1f);
-                // Moving the edge inward by the stroke width makes the border mask the interior
-                // inside the band. Fill minus border leaves the band, so the two halves never
+                float shape = Math.Clamp(0.5f - distance, 0f, 1f);
+                // Moving the edge inward by the stroke width makes the inner mask the interior
+                // inside the band. Shape minus inner leaves the band, so the two halves never
                 // overlap.
-                float border = Math.Clamp(0.5f - (distance + key.Item4), 0f, 1f);
-                Put(data, (y * 2 * width + x) * 4, fill - border);
-                Put(data, (y * 2 * width + width + x) * 4, border);
+                float inner = Math.Clamp(0.5f - (distance + key.Item4), 0f, 1f);
+                Put(data, (y * 2 * width + x) * 4, shape - inner);
+                Put(data, (y * 2 * width + width + x) * 4, inner);
             }
         }
         return Cache(Boxes, key, data, 2 * width, height);
