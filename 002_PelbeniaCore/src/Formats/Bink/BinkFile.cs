@@ -108,11 +108,11 @@ public sealed class BinkFile : IDisposable
             // Table one holds a 16-bit flags word in the upper half of each entry. Table two holds
             // the sample rate then the channels, and table three the id. With 2 tracks, track 1's
             // rate is at byte 12 and its id at byte 20.
-            int flags = BinaryPrimitives.ReadUInt16LittleEndian(tables.AsSpan(i * 4 + 2));
+            int channels = BinaryPrimitives.ReadUInt16LittleEndian(tables.AsSpan(i * 4 + 2));
             int sampleRate = BinaryPrimitives.ReadUInt16LittleEndian(tables.AsSpan(trackCount * 4 + i * 4));
-            int channels = BinaryPrimitives.ReadUInt16LittleEndian(tables.AsSpan(trackCount * 4 + i * 4 + 2));
+            int flags = BinaryPrimitives.ReadUInt16LittleEndian(tables.AsSpan(trackCount * 4 + i * 4 + 2));
             int id = BinaryPrimitives.ReadInt32LittleEndian(tables.AsSpan(trackCount * 8 + i * 4));
-            tracks[i] = new BinkAudioTrack(id, flags, sampleRate, channels);
+            tracks[i] = new BinkAudioTrack(id, channels, sampleRate, flags);
         }
         AudioTracks = tracks;
 
