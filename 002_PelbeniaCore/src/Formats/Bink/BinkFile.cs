@@ -105,9 +105,10 @@ public sealed class BinkFile : IDisposable
         var tracks = new BinkAudioTrack[trackCount];
         for (int i = 0; i < trackCount; i++)
         {
-            // Table one holds a 16-bit flags word in the upper half of each entry. Table two holds
-            // the sample rate then the channels, and table three the id. With 2 tracks, track 1's
-            // rate is at byte 12 and its id at byte 20.
+            // Table one holds a 16-bit word in the upper half of each entry, kept as Channels (the
+            // decoder counts channels by the stereo flag). Table two holds the sample rate then the
+            // flags, and table three the id. With 2 tracks, track 1's rate is at byte 12 and its id
+            // at byte 20.
             int channels = BinaryPrimitives.ReadUInt16LittleEndian(tables.AsSpan(i * 4 + 2));
             int sampleRate = BinaryPrimitives.ReadUInt16LittleEndian(tables.AsSpan(trackCount * 4 + i * 4));
             int flags = BinaryPrimitives.ReadUInt16LittleEndian(tables.AsSpan(trackCount * 4 + i * 4 + 2));
