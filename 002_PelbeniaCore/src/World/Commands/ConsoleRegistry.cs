@@ -158,7 +158,8 @@ public sealed class ConsoleRegistry
 
     /// <summary>
     ///     Runs one console line. A line that doesn't parse or a command that fails answers an error;
-    ///     an empty line answers nothing.
+    ///     an empty line answers nothing, and a bare name that no root, handle or object answers to
+    ///     answers null (a quoted one only while no module is loaded).
     /// </summary>
     public ConsoleResult Execute(GameWorld? world, string line, ConsoleContext? context = null)
     {
