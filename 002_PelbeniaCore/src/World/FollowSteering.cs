@@ -51,7 +51,7 @@ internal static class FollowSteering
 	/// </summary>
 	public static float TurnCap(float distance, float off)
 	{
-		// A heading change near 0 or π puts no cap on speed.
+		// A heading change near 0 or π puts no cap on speed; callers ask only up to a quarter turn.
 		float factor = MathF.Abs(MathF.Sin(off));
 		return factor < 1e-4f
 			? float.PositiveInfinity
