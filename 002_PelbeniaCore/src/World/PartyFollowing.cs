@@ -1088,7 +1088,7 @@ public sealed partial class PartyFollowing(GameWorld world)
         if (entry is null || entry.Index <= 0 || GameGeometry.Distance2D(creature.Position, point) <= CheckPositionRadius) return;
         entry.State = 5;
         ArmStuck(creature, entry);
-        // A walk of under a metre with mines near means the mines held the member. Further walks
+        // A walk of under a second with mines near means the mines held the member. Further walks
         // wait a second and the member is pinned to the present surroundings.
         if (walked < 1.0)
         {
