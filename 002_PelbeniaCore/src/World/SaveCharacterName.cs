@@ -121,8 +121,8 @@ public static class SaveCharacterName
 
             var (controlledNp, trustParty) = ControlledNpc(folder);
 
-            // A controlled member means pc.utc may describe someone else, so that source is
-            // skipped.
+            // pc.utc, the player's own character, is written only while a member is controlled, so it
+            // is read only then.
             if (nested is not null && controlledNp != NoControlledNpc)
             {
                 // The save's own pc.utc.
