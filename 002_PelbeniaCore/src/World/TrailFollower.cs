@@ -100,8 +100,8 @@ internal sealed class TrailFollower(PartyFollowing following)
         // LaneWidth metres out.
         Vector2 n = new(d.Y, -d.X);
         Vector3 point = Following.FloorAt(q + new Vector3(n * (side * LaneWidth), 0f));
-        // Chaining to the previous lane point only applies while the previous entry is still held
-        // in the 256-slot ring, i.e. the entry is not the oldest one kept.
+        // Chaining to the previous lane point only applies to an entry written since the last reset
+        // that is not the oldest one kept in the 256-slot ring.
         bool chained = Trail.Sequence(i) > 0 && Trail.Sequence(i) > 255 - Trail.Count;
         Vector3 previous = default;
         // Recursion is limited to one level: the previous point is built unchained, so a long run
