@@ -227,9 +227,8 @@ public partial class EmitterNode
             return false;
 
         // Padding covers one frame of the fastest particle, the largest inherited step and one
-        // frame of gravity drop, with a
-        // small constant so a box with no motion still has size. Example: speed 10, dt 0.1, mass 1
-        // gives 1 + 0.0981 + 0.01, about 1.108.
+        // frame of gravity drop, with a small constant so a box with no motion still has size.
+        // Example: speed 10, dt 0.1, mass 1, no inherited step gives 1 + 0.0981 + 0.01, about 1.108.
         float slack = MathF.Sqrt(speed) * dt + inheritedReach +
             MathF.Abs(mass) * EmitterMotion.Gravity * dt * dt + 0.01f;
         Vector3 pad = new(slack);
