@@ -14,7 +14,7 @@ public static class SurroundRouting
     public const string BedBus = "SurroundBed";
     public const string VoiceBus = "SurroundVoice";
 
-    /// <summary>Audible output pairs (front plus every surround pair). One until
+    /// <summary>Output channel pairs (front, centre/LFE, then every surround pair). One until
     /// <see cref="Install"/> has run.</summary>
     public static int Pairs { get; private set; } = 1;
     private static bool _surround, _installed;
@@ -60,7 +60,7 @@ public static class SurroundRouting
         if (_installed) return;
         _installed = true;
         var mode = _mode = AudioServer.GetSpeakerMode();
-        // Pairs counts audible speaker pairs; the LFE is not a pair.
+        // Pairs counts channel pairs; the centre and LFE make one.
         Pairs = mode switch
         {
             AudioServer.SpeakerMode.Surround31 => 2,
@@ -92,16 +92,16 @@ public static class SurroundRouting
         }
         // Master: every speaker passes through except the LFE.
         AddGains(AudioServer.GetBusIndex("Master"), [1, 1, 1, 0, 1, 1, 1, 1], 0);
-        // Surround bed: a diffuse background covers every surround pair without crowding the front.
-        var rear = Pairs - 1;
-        // Equal power across the rear pairs: with 3 rear pairs each gets 1/√3 ≈ 0.577, so total
+        // Surround bed: a diffuse background on the front pair and every surround pair.
+        var bedPairs = Pairs - 1;
+        // Equal power across those pairs: with 3 (7.1) each gets 1/√3 ≈ 0.577, so total
         // power stays 1.
-        var diffuse = rear > 0 ? 1f / MathF.Sqrt(rear) : 1f;
+        var diffuse = bedPairs > 0 ? 1f / MathF.Sqrt(bedPairs) : 1f;
         AddGains(AddBus(BedBus), [diffuse, diffuse, 0, 0, diffuse, diffuse, diffuse, diffuse]);
         // Voice: the centre speaker alone, at full power.
         AddGains(AddBus(VoiceBus), [0, 0, MathF.Sqrt(2), 0, 0, 0, 0, 0]);
         Routed = true;
-        ConsoleLog.Print($"audio: speaker mode {mode}: surround routing (3D in their direction, voice centre, bed x{diffuse:0.###} on {rear} pairs, no LFE)");
+        ConsoleLog.Print($"audio: speaker mode {mode}: surround routing (3D in their direction, voice centre, bed x{diffuse:0.###} on {bedPairs} pairs, no LFE)");
     }
 
     /// <summary>One line for the debug console: the mode, whether the matrix is in place, and the

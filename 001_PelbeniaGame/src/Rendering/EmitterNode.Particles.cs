@@ -163,7 +163,7 @@ public partial class EmitterNode
 
             // Gravity is applied after the move, so it takes effect from the next frame;
             // gravityLag already covers this frame's drop.
-            p.Velocity.Z -= dt * mass * 9.81f;
+            p.Velocity.Z -= dt * mass * EmitterMotion.Gravity;
 
             if (EmitterMotion.Collide(
                 ref p.Position, ref p.Velocity, p.CastStart,
@@ -227,11 +227,10 @@ public partial class EmitterNode
             return false;
 
         // Padding covers one frame of the fastest particle, the largest inherited step and one
-        // frame of gravity drop, with a
-        // small constant so a box with no motion still has size. Example: speed 10, dt 0.1, mass 1
-        // gives 1 + 0.0981 + 0.01, about 1.108.
+        // frame of gravity drop, with a small constant so a box with no motion still has size.
+        // Example: speed 10, dt 0.1, mass 1, no inherited step gives 1 + 0.0981 + 0.01, about 1.108.
         float slack = MathF.Sqrt(speed) * dt + inheritedReach +
-            MathF.Abs(mass) * 9.81f * dt * dt + 0.01f;
+            MathF.Abs(mass) * EmitterMotion.Gravity * dt * dt + 0.01f;
         Vector3 pad = new(slack);
         collider.Narrow(minimum - pad, maximum + pad);
         return true;
@@ -552,7 +551,7 @@ public partial class EmitterNode
             yScale = Value(152);
             yStuck = Value(156);
         }
-        Vector3 x = default, y2 = default;
+        Vector3 right = default, up = default;
         for (int index = 0; index < total; index++)
         {
             Particle p = _particles[index];
@@ -588,12 +587,12 @@ public partial class EmitterNode
                 EmitterQuad.Axes(
                     _render, ref quad, p.Rotation, p.Stuck,
                     p.BirthX, p.BirthZ, p.Direction, _splat, camera.Y.Z,
-                    out x, out y2);
+                    out right, out up);
                 if (_groundMark)
-                    LayOnGround(p.Position, x, y2, size * globalScale,
+                    LayOnGround(p.Position, right, up, size * globalScale,
                         sizeY * globalScale);
-                Godot.Vector3 modelX = GodotVector(x) * (size * globalScale);
-                Godot.Vector3 modelY = GodotVector(y2) * (sizeY * globalScale);
+                Godot.Vector3 modelX = GodotVector(right) * (size * globalScale);
+                Godot.Vector3 modelY = GodotVector(up) * (sizeY * globalScale);
                 Godot.Vector3 sortOrigin = GodotVector(p.Position);
                 if (haze) HazeSample(p, globalScale);
                 Godot.Vector3 modelZ;
