@@ -387,7 +387,7 @@ public static class CreatureFieldShading
 global uniform vec4 {ReferenceParam};
 const vec3 CREATURE_LUMA = vec3(0.299, 0.587, 0.114);
 float creature_light_shadow(int slot) {{ return 1.0; }} // the light's shadow factor (plan section 7): 1 until Better shadows
-void creature_light(vec3 P, vec3 N, int slot, float row, float w, inout vec3 st, inout vec3 iso, inout vec3 sh, inout vec3 shiso, inout vec3 fx, inout vec3 fxc) {{
+void creature_light(vec3 P, vec3 N, int slot, float row, float w, inout vec3 st, inout vec3 iso, inout vec3 sh, inout vec3 sharedIso, inout vec3 fx, inout vec3 fxc) {{
     vec4 lp = table_pos(row);
     vec4 lc = table_col(row, w);
     float shadow = creature_light_shadow(slot);
@@ -401,9 +401,9 @@ void creature_light(vec3 P, vec3 N, int slot, float row, float w, inout vec3 st,
     st += t;
     iso += i;
     sh += s * t;
-    shiso += s * i;
+    sharedIso += s * i;
 }}
-vec3 creature_field_light(vec3 P, vec3 N, vec3 st, vec3 iso, vec3 sh, vec3 shiso, vec3 ambient) {{
+vec3 creature_field_light(vec3 P, vec3 N, vec3 st, vec3 iso, vec3 sh, vec3 sharedIso, vec3 ambient) {{
     vec4 k = {Param};
     float x = {ReferenceParam}.x;
     vec3 amb = ambient * mat_ambient;
@@ -418,7 +418,7 @@ vec3 creature_field_light(vec3 P, vec3 N, vec3 st, vec3 iso, vec3 sh, vec3 shiso
     fn = mix(fn, vec3(dot(fn, CREATURE_LUMA)), k.w);
     fm = mix(fm, vec3(dot(fm, CREATURE_LUMA)), k.w);
     vec3 cl = max(fm * mat_ambient + (fn - fm) * mat_diffuse, vec3(0.0)) + sh;
-    float ys = dot(fm * mat_ambient + shiso, CREATURE_LUMA);
+    float ys = dot(fm * mat_ambient + sharedIso, CREATURE_LUMA);
     float yr = x * dot(amb + iso, CREATURE_LUMA);
     vec3 fl;
     if (yr <= 1e-4)

@@ -156,7 +156,7 @@ public static class ObjectFieldShading
       // `shadow` is the light's own shadow factor (plan section 7): 1, or on a receiving door or placeable, for the shadow light
       // in the second (shadowed) evaluation, its darkening at full shadow (ShadowReceiverCode). It scales the light's term
       // and its part of the reference alike, so the band never pushes a shadow back up.
-      void object_light(vec3 P, vec3 N, float row, float w, float shadow, inout vec3 st, inout vec3 iso, inout vec3 sh, inout vec3 shiso, inout vec3 fx, inout vec3 fxc) {
+      void object_light(vec3 P, vec3 N, float row, float w, float shadow, inout vec3 st, inout vec3 iso, inout vec3 sh, inout vec3 sharedIso, inout vec3 fx, inout vec3 fxc) {
           vec4 lp = table_pos(row);
           vec4 lc = table_col(row, w);
           vec3 t = shadow * light_term(P, N, lp, lc);
@@ -169,7 +169,7 @@ public static class ObjectFieldShading
           st += t;
           iso += i;
           sh += s * t;
-          shiso += s * i;
+          sharedIso += s * i;
       }
       // X (ObjectLighting.Parameters.X): a door's self-lit mesh while X·t̄ stays under the limit (the one door rule), a plain door mesh 1.
       float object_x() {
@@ -183,7 +183,7 @@ public static class ObjectFieldShading
       // band's floor is reached and the texel never passes its raw value (the 13.5 harness); raw: not yet (a receiving mesh clamps per
       // pixel after the shadow's blend, ShadowReceiverCode).
       vec3 object_sat(vec3 v, float g, bool raw) { return raw ? g * v : g * clamp(v, 0.0, max(1.0, 1.0 / g)); }
-      vec3 object_field_lit_m(vec3 P, vec3 N, vec3 e_self, float g, vec3 st, vec3 iso, vec3 sh, vec3 shiso, vec3 fx, vec3 ambient, bool raw) {
+      vec3 object_field_lit_m(vec3 P, vec3 N, vec3 e_self, float g, vec3 st, vec3 iso, vec3 sh, vec3 sharedIso, vec3 fx, vec3 ambient, bool raw) {
           bool door = {{KindParam}} < 0.5;
           vec2 band = door ? {{BandParam}}.xy : {{BandParam}}.zw;
           float x = object_x();
@@ -209,7 +209,7 @@ public static class ObjectFieldShading
           vec3 fka = {{ToneParam}} > 1e-4 ? vec3(1.0) : mat_ambient;
           vec3 fkd = {{ToneParam}} > 1e-4 ? vec3(1.0) : mat_diffuse;
           vec3 cl = max(fm * fka + (fn - fm) * fkd, vec3(0.0)) + sh;
-          float ys = g * dot(fm * fka + shiso, OBJECT_LUMA);
+          float ys = g * dot(fm * fka + sharedIso, OBJECT_LUMA);
           float yr = x * dot(min(e_self + amb + iso, vec3(1.0)), OBJECT_LUMA);
           vec3 fl;
           if (yr <= 1e-4)
@@ -229,11 +229,11 @@ public static class ObjectFieldShading
           }
           return mix(fl, orig, b);
       }
-      vec3 object_field_lit(vec3 P, vec3 N, vec3 e_self, float g, vec3 st, vec3 iso, vec3 sh, vec3 shiso, vec3 fx, vec3 ambient) {
-          return object_field_lit_m(P, N, e_self, g, st, iso, sh, shiso, fx, ambient, false);
+      vec3 object_field_lit(vec3 P, vec3 N, vec3 e_self, float g, vec3 st, vec3 iso, vec3 sh, vec3 sharedIso, vec3 fx, vec3 ambient) {
+          return object_field_lit_m(P, N, e_self, g, st, iso, sh, sharedIso, fx, ambient, false);
       }
-      vec3 object_field_lit_u(vec3 P, vec3 N, vec3 e_self, float g, vec3 st, vec3 iso, vec3 sh, vec3 shiso, vec3 fx, vec3 ambient) {
-          return object_field_lit_m(P, N, e_self, g, st, iso, sh, shiso, fx, ambient, true);
+      vec3 object_field_lit_u(vec3 P, vec3 N, vec3 e_self, float g, vec3 st, vec3 iso, vec3 sh, vec3 sharedIso, vec3 fx, vec3 ambient) {
+          return object_field_lit_m(P, N, e_self, g, st, iso, sh, sharedIso, fx, ambient, true);
       }
       float object_split(vec3 c) {
           vec3 t = vec3({{Glsl(0.91764706f)}}, {{Glsl(0.84705883f)}}, {{Glsl(0.84705883f)}});
@@ -247,7 +247,7 @@ public static class ObjectFieldShading
   // lights go on top of the cap.
   internal static string OneDoorCode =>
     $$"""
-      vec3 object_one_plain(vec3 P, vec3 N, vec3 st, vec3 iso, vec3 sh, vec3 shiso, vec3 fx, vec3 ambient) {
+      vec3 object_one_plain(vec3 P, vec3 N, vec3 st, vec3 iso, vec3 sh, vec3 sharedIso, vec3 fx, vec3 ambient) {
           vec2 band = {{BandParam}}.xy;
           vec3 amb = ambient * mat_ambient;
           if ({{LightFieldView.SizeParam}}.w < 0.5)
@@ -257,7 +257,7 @@ public static class ObjectFieldShading
           fn = mix(fn, vec3(dot(fn, OBJECT_LUMA)), {{Param}}.z);
           fm = mix(fm, vec3(dot(fm, OBJECT_LUMA)), {{Param}}.z);
           vec3 cl = max(fm * mat_ambient + (fn - fm) * mat_diffuse, vec3(0.0)) + sh;
-          float ys = dot(fm * mat_ambient + shiso, OBJECT_LUMA);
+          float ys = dot(fm * mat_ambient + sharedIso, OBJECT_LUMA);
           float yr = dot(min(amb + iso, vec3(1.0)), OBJECT_LUMA);
           if (yr <= 1e-4)
               return cl + fx;
@@ -273,9 +273,9 @@ public static class ObjectFieldShading
       }
       // The one rule's cap's largest channel (a receiving mesh clamps per pixel at it).
       float object_one_max(vec3 e_self) { return 1.0 + max(e_self.r, max(e_self.g, e_self.b)) * (object_x() - 1.0); }
-      vec3 object_one_lit(vec3 P, vec3 N, vec3 e_self, vec3 st, vec3 iso, vec3 sh, vec3 shiso, vec3 fx, vec3 ambient, bool raw, out float s) {
+      vec3 object_one_lit(vec3 P, vec3 N, vec3 e_self, vec3 st, vec3 iso, vec3 sh, vec3 sharedIso, vec3 fx, vec3 ambient, bool raw, out float s) {
           float x = object_x();
-          vec3 pl = object_one_plain(P, N, st, iso, sh, shiso, fx, ambient);
+          vec3 pl = object_one_plain(P, N, st, iso, sh, sharedIso, fx, ambient);
           vec3 cap = vec3(1.0) + e_self * (x - 1.0);
           vec3 lc = clamp(e_self * x + pl, vec3(0.0), cap);
           vec3 v = clamp(e_self + pl, vec3(0.0), vec3(1.0));

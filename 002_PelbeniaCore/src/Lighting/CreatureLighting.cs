@@ -92,7 +92,7 @@ public static class CreatureLighting
 		Vector3 ambient, Vector3 ka, Vector3 kd, IReadOnlyList<Light> lights,
 		float share, float low, float high, float hue, float reference, float blend)
 	{
-		Vector3 st = Vector3.Zero, iso = Vector3.Zero, sh = Vector3.Zero, shiso = Vector3.Zero, fx = Vector3.Zero;
+		Vector3 st = Vector3.Zero, iso = Vector3.Zero, sh = Vector3.Zero, sharedIso = Vector3.Zero, fx = Vector3.Zero;
 		foreach (var light in lights)
 		{
 			Vector3 t = light.Shadow * Term(light, point, normal, ka, kd);
@@ -106,7 +106,7 @@ public static class CreatureLighting
 			st += t;
 			iso += i;
 			sh += s * t;
-			shiso += s * i;
+			sharedIso += s * i;
 		}
 		Vector3 amb = ambient * ka;
 		Vector3 original = amb + st;
@@ -118,7 +118,7 @@ public static class CreatureLighting
 		Vector3 fn = Desaturate(fieldNormal, hue), fm = Desaturate(fieldMean, hue);
 		Vector3 baked = Vector3.Max(fm * ka + (fn - fm) * kd, Vector3.Zero);
 		Vector3 cl = baked + sh;
-		float ys = Y(fm * ka + shiso);
+		float ys = Y(fm * ka + sharedIso);
 		float yr = reference * Y(amb + iso);
 		float ratio = 1f, scale = 1f;
 		Vector3 lit;

@@ -140,7 +140,7 @@ namespace Pelbenia.Core.Lighting
             Vector3 ambient, Vector3 ka, Vector3 kd, Vector3 selfIllum, float level, ObjectFieldKind kind,
             IReadOnlyList<CreatureLighting.Light> lights, Parameters p, float tone, float blend)
         {
-            Vector3 st = Vector3.Zero, iso = Vector3.Zero, sh = Vector3.Zero, shiso = Vector3.Zero, fx = Vector3.Zero;
+            Vector3 st = Vector3.Zero, iso = Vector3.Zero, sh = Vector3.Zero, sharedIso = Vector3.Zero, fx = Vector3.Zero;
             foreach (var light in lights)
             {
                 var t = light.Shadow * CreatureLighting.Term(light, point, normal, ka, kd);
@@ -154,7 +154,7 @@ namespace Pelbenia.Core.Lighting
                 st += t;
                 iso += i;
                 sh += s * t;
-                shiso += s * i;
+                sharedIso += s * i;
             }
             var x = p.X(kind, tone);
             var (low, high) = p.Band(kind);
@@ -173,7 +173,7 @@ namespace Pelbenia.Core.Lighting
             var fkd = toned ? Vector3.One : kd;
             var baked = Vector3.Max(fm * fka + (fn - fm) * fkd, Vector3.Zero);
             var cl = baked + sh;
-            var ys = level * CreatureLighting.Y(fm * fka + shiso);
+            var ys = level * CreatureLighting.Y(fm * fka + sharedIso);
             var yr = CreatureLighting.Y(reference);
             float ratio = 1f, scale = 1f;
             Vector3 lit, raw;
