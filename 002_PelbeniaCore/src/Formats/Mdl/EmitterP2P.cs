@@ -25,9 +25,9 @@ public static class EmitterP2P
     /// <summary>A cubic Bezier through four control points.</summary>
     public static Vector3 Bezier(Vector3 p0, Vector3 p1, Vector3 p2, Vector3 p3, float t)
     {
-        float omt = 1f - t;
-        return (p0 * (omt * omt * omt)) + (p1 * (3f * omt * omt * t))
-            + (p2 * (3f * omt * t * t)) + (p3 * (t * t * t));
+        float oneMinusT = 1f - t;
+        return (p0 * (oneMinusT * oneMinusT * oneMinusT)) + (p1 * (3f * oneMinusT * oneMinusT * t))
+            + (p2 * (3f * oneMinusT * t * t)) + (p3 * (t * t * t));
     }
 
     /// <summary>Where a Bezier P2P particle sits: its natural position blended toward the curve from
