@@ -80,14 +80,14 @@ public static class ConversationLayout
     /// </returns>
     public static (float X, float W) Column(int width, int height, float k, bool narrow = true)
     {
-        // A narrow column is capped to a 4:3 frame, so at 1920x1080 with k=1 natw is 1440 and x is
+        // A narrow column is capped to a 4:3 frame, so at 1920x1080 with k=1 frameWidth is 1440 and x is
         // 240+48=288.
-        float natw = narrow ? Math.Min(width, height * 4f / 3f) : width;
+        float frameWidth = narrow ? Math.Min(width, height * 4f / 3f) : width;
 
         // 96 is Margin taken off both sides; the width floors at zero when k is large against a
         // small window.
-        return ((width - natw) / 2f + Margin * k,
-                Math.Max(0f, natw - 96f * k));
+        return ((width - frameWidth) / 2f + Margin * k,
+                Math.Max(0f, frameWidth - 96f * k));
     }
 
     /// <summary>
