@@ -177,11 +177,11 @@ namespace Pelbenia.Core.World
             {
                 var spot = spots[k];
                 float d = distances[k];
-                bool naway = away[k];
+                bool spotAway = away[k];
                 int j = k - 1;
                 // Home-component spots sort ahead of away ones; within each group nearer first,
                 // ties kept in order.
-                while (j >= 0 && (away[j] && !naway || away[j] == naway && distances[j] > d))
+                while (j >= 0 && (away[j] && !spotAway || away[j] == spotAway && distances[j] > d))
                 {
                     spots[j + 1] = spots[j];
                     distances[j + 1] = distances[j];
@@ -190,7 +190,7 @@ namespace Pelbenia.Core.World
                 }
                 spots[j + 1] = spot;
                 distances[j + 1] = d;
-                away[j + 1] = naway;
+                away[j + 1] = spotAway;
             }
             return count;
         }
