@@ -119,7 +119,7 @@ public sealed record TslPatchBuild {
         foreach (var file in Directory.EnumerateFiles(source.DataFolder).OrderBy(f => Path.GetFileName(f).ToLowerInvariant(), StringComparer.Ordinal)) Hash(file, prefix + Path.GetFileName(file).ToLowerInvariant());
         // nwscript.nss is hashed only for a subfolder; at the root it is already among the
         // folder's files.
-        if (prefix.Length > 0 && PathUtil.ResolveCaseInsensitive(patchData, "nwscript.nss") is { } nsc && File.Exists(nsc)) Hash(nsc, "nwscript.nss");
+        if (prefix.Length > 0 && PathUtil.ResolveCaseInsensitive(patchData, "nwscript.nss") is { } nwscript && File.Exists(nwscript)) Hash(nwscript, "nwscript.nss");
 
         return Convert.ToHexString(sha.GetHashAndReset());
     }
