@@ -106,8 +106,8 @@ namespace Pelbenia.Core.World
                     hasStateText = true;
                     entry.Text = at.Text;
                     entry.End = at.End;
-                    if (Game != null && Table.EntryXp(Game, tag, state) is { } decree)
-                        entry.Xp = decree;
+                    if (Game != null && Table.EntryXp(Game, tag, state) is { } xp)
+                        entry.Xp = xp;
                 }
             }
             entry.ServerUnread = !suppressUnread;
