@@ -219,15 +219,15 @@ public sealed partial class GameWorld
             perceiver.StealthListenRoll = random.Next(10) + 11;
         }
         // Detect modes 1 and 2 roll 1..20; other modes roll 1..10.
-        bool ditto = GetDetectMode(perceiver) is 1 or 2;
-        perceiver.SpotRoll = ditto ? random.Next(20) + 1 : random.Next(10) + 1;
-        perceiver.ListenRoll = ditto ? random.Next(20) + 1 : random.Next(10) + 1;
+        bool rollsD20 = GetDetectMode(perceiver) is 1 or 2;
+        perceiver.SpotRoll = rollsD20 ? random.Next(20) + 1 : random.Next(10) + 1;
+        perceiver.ListenRoll = rollsD20 ? random.Next(20) + 1 : random.Next(10) + 1;
         perceiver.PerceptionRerollTime = Time;
         if (TraceDetection)
         {
             Log($"[trace] {Time:0.00}s perception rolls of {perceiver}: spot {perceiver.SpotRoll}, listen {perceiver.ListenRoll}" +
                 (perceiver.StealthMode ? $", stealth {perceiver.StealthSpotRoll}/{perceiver.StealthListenRoll}" : "") +
-                (ditto ? " (d20)" : " (d10)"));
+                (rollsD20 ? " (d20)" : " (d10)"));
         }
     }
 
