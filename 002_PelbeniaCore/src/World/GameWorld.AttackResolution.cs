@@ -566,12 +566,12 @@ public sealed partial class GameWorld
         }
 
         // A deflected bolt makes the defender react as it arrives.
-        if (ammunition != null && (path is BoltPath.DeflectAway or BoltPath.DeflectBack) && target is CreatureObject magBearer)
+        if (ammunition != null && (path is BoltPath.DeflectAway or BoltPath.DeflectBack) && target is CreatureObject defender)
         {
-            ScheduleDeflectReaction(magBearer, fired);
+            ScheduleDeflectReaction(defender, fired);
             // Records when the deflected bolt reaches the defender, which is now plus its
             // first-leg flight time.
-            magBearer.DeflectionArrivesAt = Time + fired.Seconds;
+            defender.DeflectionArrivesAt = Time + fired.Seconds;
         }
 
         if (outcome is { } landed)
