@@ -85,12 +85,12 @@ public static class GameText
                     i += 2;
                     continue;
                 }
-                var endImprisonment = text.IndexOf('>', i + 1);
+                var close = text.IndexOf('>', i + 1);
                 // Needs at least one character between the brackets; "<>" and an unclosed "<" are
                 // copied literally.
-                if (endImprisonment > i + 1)
+                if (close > i + 1)
                 {
-                    var name = text.Substring(i + 1, endImprisonment - i - 1);
+                    var name = text.Substring(i + 1, close - i - 1);
                     // A null callback or a null result keeps the token exactly as written,
                     // brackets included.
                     var value = token?.Invoke(name);
@@ -100,9 +100,9 @@ public static class GameText
                     }
                     else
                     {
-                        builder.Append(text, i, endImprisonment - i + 1);
+                        builder.Append(text, i, close - i + 1);
                     }
-                    i = endImprisonment + 1;
+                    i = close + 1;
                     continue;
                 }
                 builder.Append(symbol);
