@@ -167,8 +167,8 @@ public sealed class GridPlanner
         if (IsGoal(i, j, depth)) return true;
         // Cells still needed to reach the radius; it can be negative, so cells inside the radius
         // are never cut by the bound.
-        int lonely = manhattan - _radius;
-        if (remaining < lonely || _table.Prunes(i, j, g, remaining)) return false;
+        int needed = manhattan - _radius;
+        if (remaining < needed || _table.Prunes(i, j, g, remaining)) return false;
         // The cap sets a flag rather than returning, so this node and every ancestor stop at their
         // next successor check.
         if (++_expansions >= MaxExpansions) _abort = true;
