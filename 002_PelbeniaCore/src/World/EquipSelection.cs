@@ -67,7 +67,7 @@ public sealed class EquipSelection
         int leftSlot = EquipRules.LeftOfPair(Slot);
         // Only items leaving the first pair or a non-weapon slot are powered off; the second pair
         // skips it.
-        bool singlets = !InventorySlots.IsSecondSet(Slot);
+        bool powersOff = !InventorySlots.IsSecondSet(Slot);
         if (row.Item is null)
         {
             // Emptying a right hand also takes off the pair's left item; emptying a left hand
@@ -75,7 +75,7 @@ public sealed class EquipSelection
             var engagedLeft = Slot == rightSlot ? Creature.Equipment.GetValueOrDefault(leftSlot) : null;
             if (engagedLeft is not null)
             {
-                if (singlets)
+                if (powersOff)
                 {
                     world.PowerOffForEquipScreen(Creature, engagedLeft);
                     world.PowerOffForEquipScreen(Creature, current);
@@ -84,11 +84,11 @@ public sealed class EquipSelection
                 bool leftMoved = world.UnequipFromGui(Creature, engagedLeft, true);
                 return world.UnequipFromGui(Creature, current, false) || leftMoved;
             }
-            if (singlets)
+            if (powersOff)
                 world.PowerOffForEquipScreen(Creature, current);
             return world.UnequipFromGui(Creature, current, true);
         }
-        if (current is not null && singlets)
+        if (current is not null && powersOff)
             world.PowerOffForEquipScreen(Creature, current);
         ItemObject? extraEquipee = null;
         // A two-handed weapon for a right hand hands the left item to EquipFromGui, which takes it
@@ -99,7 +99,7 @@ public sealed class EquipSelection
             if (offSlot is not null)
             {
                 extraEquipee = offSlot;
-                if (singlets)
+                if (powersOff)
                     world.PowerOffForEquipScreen(Creature, offSlot);
             }
         }
