@@ -383,11 +383,11 @@ public static class OriginalSave
         var bits = table.GetList("BitArray");
         for (var i = 0; i < bits.Count; i++)
         {
-            var octet = bits[i].GetInteger("Variable", 0);
+            var flags = bits[i].GetInteger("Variable", 0);
             // Each list entry holds 32 flags, lowest bit first. For example, entry 1 bit 3 becomes
             // local boolean 35.
             for (var r = 0; r < 32; r++)
-                if ((octet & (1L << r)) != 0) result.LocalBooleans[i * 32 + r] = true;
+                if ((flags & (1L << r)) != 0) result.LocalBooleans[i * 32 + r] = true;
         }
         var bytes = table.GetList("ByteArray");
         for (var i = 0; i < bytes.Count; i++)
