@@ -46,7 +46,7 @@ public static class SneakAttacks
         if (target is not CreatureObject defender || Dice(attacker) == 0)
             return SneakPath.None;
         // Melee strikes always pass the range check; ranged strikes must be within RangedLimit.
-        bool wasSensored =
+        bool inRange =
             !ranged || Vector3.Distance(attacker.Position, defender.Position) <= RangedLimit;
 
         // Debilitated is tested before range, so a ranged strike from any distance sneaks against
@@ -54,7 +54,7 @@ public static class SneakAttacks
         if (CharacterRules.IsDebilitated(world, defender))
             return SneakPath.Debilitated;
         // A defender with no perception entry for the attacker counts as not having seen them.
-        if (!(defender.Perception.TryGetValue(attacker.Id, out var state) && state.Seen) && wasSensored)
+        if (!(defender.Perception.TryGetValue(attacker.Id, out var state) && state.Seen) && inRange)
             return SneakPath.Unseen;
 
         var delta = attacker.Position - defender.Position;
@@ -65,7 +65,7 @@ public static class SneakAttacks
         // 0.707 is about cos 45°, so the front arc covers about 45° on each side of the facing.
         if (Vector3.Dot(toward, front) >= FrontCosine)
             return SneakPath.None;
-        return !wasSensored ? SneakPath.None : SneakPath.Flanked;
+        return !inRange ? SneakPath.None : SneakPath.Flanked;
     }
 
     /// <param name="Sets">the strike is a sneak attack</param>
