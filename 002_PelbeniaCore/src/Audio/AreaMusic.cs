@@ -170,9 +170,9 @@ public sealed class AreaMusic
         // These checks run before IsNight flips: the music or bed is switched only when what is
         // playing is the old half's own entry, so a track or bed a script chose for the other half
         // is left playing.
-        string? album = CurrentTrack;
-        bool background = _output != null && album != null
-            && album.Equals(_tables.Track(IsNight ? NightTrack : DayTrack), StringComparison.OrdinalIgnoreCase);
+        string? track = CurrentTrack;
+        bool background = _output != null && track != null
+            && track.Equals(_tables.Track(IsNight ? NightTrack : DayTrack), StringComparison.OrdinalIgnoreCase);
         bool ambient = _output != null && _ambientPlaying && CurrentBed != null
             && CurrentBed.Equals(_tables.Bed(IsNight ? AmbientNight : AmbientDay), StringComparison.OrdinalIgnoreCase);
 
