@@ -271,8 +271,8 @@ public sealed class ScriptVirtualMachine
                         NcsOpcode.Subtract => a - b,
                         NcsOpcode.Multiply => a * b,
                         // division by zero is left to the general path, which reports it
-                        NcsOpcode.Divide => b == 0 ? (int?)null : (b == -1 ? -a : a / b),
-                        NcsOpcode.Modulus => b == 0 ? (int?)null : (b == -1 ? 0 : a % b),
+                        NcsOpcode.Divide => b == 0 ? null : (b == -1 ? -a : a / b),
+                        NcsOpcode.Modulus => b == 0 ? null : (b == -1 ? 0 : a % b),
                         _ => null,
                     };
                     if (value == null) goto general;
@@ -321,7 +321,7 @@ public sealed class ScriptVirtualMachine
                             NcsOpcode.Add => new ScriptValue(NwType.Float, 0, a + b),
                             NcsOpcode.Subtract => new ScriptValue(NwType.Float, 0, a - b),
                             NcsOpcode.Multiply => new ScriptValue(NwType.Float, 0, a * b),
-                            NcsOpcode.Divide => b != 0f ? new ScriptValue(NwType.Float, 0, a / b) : (ScriptValue?)null,
+                            NcsOpcode.Divide => b != 0f ? new ScriptValue(NwType.Float, 0, a / b) : null,
                             _ => null,
                         };
                         if (result == null) goto general;

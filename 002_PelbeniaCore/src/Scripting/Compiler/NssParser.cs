@@ -375,7 +375,7 @@ public sealed class NssParser
             NssTokenKind.ShiftLeftAssign => NssBinaryOp.ShiftLeft,
             NssTokenKind.ShiftRightAssign => NssBinaryOp.ShiftRight,
             NssTokenKind.UnsignedShiftRightAssign => NssBinaryOp.UnsignedShiftRight,
-            _ => (NssBinaryOp?)null,
+            _ => null,
         };
         if (compound == null && op.Kind != NssTokenKind.Assign)
             return left;
