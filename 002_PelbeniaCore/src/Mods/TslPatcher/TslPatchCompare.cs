@@ -498,7 +498,7 @@ public static class TslPatchCompare
             // position is a long, so an offset plus a length taken from the file cannot overflow
             // before the bounds checks.
             long position = offset;
-            for (int i = 0; i < (long)stringCount; i++)
+            for (int i = 0; i < stringCount; i++)
             {
                 if (position + 8 > d.Length)
                 {

@@ -43,8 +43,8 @@ internal static class TslTwoDAPatcher
         var registers = context.Section(file, "[2DAList] " + key);
         // A table is usually only ever worked on, never shipped whole.
         var (data, source) = context.State.Read("override", file) is { } made
-            ? ((byte[]?)made, "override")
-            : ((byte[]?)(context.DataFile(file) is { } in_ ? File.ReadAllBytes(in_) : null), "tslpatchdata");
+            ? (made, "override")
+            : (context.DataFile(file) is { } in_ ? File.ReadAllBytes(in_) : null, "tslpatchdata");
         if (data == null) throw new TslEditException("not in override or tslpatchdata");
         var source_table = TwoDATable.Read(data, context.Game);
         context.Report.Info($"{file}: from {source}");
