@@ -234,6 +234,6 @@ public static class ConversationLayout
             return (target, true);
         }
 
-        return ((float)(now * step), false);
+        return (now * step, false);
     }
 }

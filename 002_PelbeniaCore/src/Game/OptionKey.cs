@@ -211,7 +211,7 @@ public sealed record OptionKey(
 	/// <see cref="Read(string)"/> for a specific game — the Default an absent key takes depends on it.
 	/// </summary>
 	public double? Read(string text, GameKind game) => text is not null
-		? (double?)Normalize(Kind == OptionKind.Float ? IniFile.Atof(text) : IniFile.Atol(text))
+		? Normalize(Kind == OptionKind.Float ? IniFile.Atof(text) : IniFile.Atol(text))
 		: HasDefault ? DefaultFor(game) : null;
 
 	/// <summary>

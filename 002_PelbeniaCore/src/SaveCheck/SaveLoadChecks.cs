@@ -243,7 +243,7 @@ public static class SaveLoadChecks
 
         foreach (var e in pt.GetList("JNL_Entries"))
         {
-            Same(problems, "journal " + e.GetString("JNL_PlotID", "") + " state", (int?)e.GetInt("JNL_State", 0), session.Campaign.Journal.Find(e.GetString("JNL_PlotID", ""))?.State);
+            Same(problems, "journal " + e.GetString("JNL_PlotID", "") + " state", e.GetInt("JNL_State", 0), session.Campaign.Journal.Find(e.GetString("JNL_PlotID", ""))?.State);
         }
 
         // Global numbers are compared for manual saves only
