@@ -208,7 +208,7 @@ public static partial class WorldConsole
         var leader = world.Leader;
         // The leader line is omitted when there is no leader or when the inspected creature is the
         // leader itself, compared by reference.
-        return leader is null || (object)leader == c ? text :
+        return leader is null || leader == c ? text :
             $"{text}\n  leader: perceived {(c.Perception.TryGetValue(leader.Id, out var state) ? state.ToString() : "no")} " +
             $"at {Vector3.Distance(c.Position, leader.Position):0.0} m, sight line {world.LineOfSight(c, leader)}";
     }

@@ -260,7 +260,7 @@ public static partial class WorldConsole {
 				// Skip(1) leaves out the leader, which PartyMembers lists first, since its
 				// position is already in the header.
 				foreach (var m in c.World.PartyMembers.Skip(1))
-					sb.Append(' ').Append((object)m).Append(" <").Append(m.Position.X.ToString("0.00", Inv))
+					sb.Append(' ').Append(m).Append(" <").Append(m.Position.X.ToString("0.00", Inv))
 					  .Append(", ").Append(m.Position.Y.ToString("0.00", Inv)).Append('>');
 				return sb.ToString();
 			});

@@ -335,7 +335,7 @@ public static partial class WorldConsole
         {
             // The filter None is printed as "All". The cast to object lets both branches share a
             // type.
-            text.Append($"upgrade: items filter={(screen.Filter == UpgradeCategory.None ? "All" : (object)screen.Filter)} direct={screen.Direct} rows={screen.Rows.Count} selected={screen.SelectedRow}");
+            text.Append($"upgrade: items filter={(screen.Filter == UpgradeCategory.None ? "All" : screen.Filter)} direct={screen.Direct} rows={screen.Rows.Count} selected={screen.SelectedRow}");
             for (int i = 0; i < screen.Rows.Count; i++)
             {
                 var row = screen.Rows[i];
