@@ -21,14 +21,14 @@ public sealed class ActionBarMemory
                                => BehaviourKey(state),
         _ when entry.ModEntry is { } mod
                                => mod.Item1,
-        _                      => SpellKeys.GetOrAdd(entry.Spell, s => (object)s),
+        _                      => SpellKeys.GetOrAdd(entry.Spell, s => s),
     };
 
     /// <summary>
     /// Wrapped in a record so a behaviour style never equals a spell with the same number.
     /// </summary>
     public static object BehaviourKey(int style) =>
-        BehaviourKeys.GetOrAdd(style, s => (object)new BehaviourStyle(s));
+        BehaviourKeys.GetOrAdd(style, s => new BehaviourStyle(s));
 
     private static readonly ConcurrentDictionary<int, object> SpellKeys = new();
     private static readonly ConcurrentDictionary<int, object> BehaviourKeys = new();
@@ -90,7 +90,7 @@ public sealed class ActionBarMemory
         if (currentForm <= 0) return false;
         // Box 4 is the form box. The key comes from the same spell table as KeyOf, so the matching
         // entry is found again.
-        Choose(4, SpellKeys.GetOrAdd(currentForm, s => (object)s));
+        Choose(4, SpellKeys.GetOrAdd(currentForm, s => s));
         return true;
     }
 }

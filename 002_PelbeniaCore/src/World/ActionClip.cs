@@ -163,7 +163,7 @@ internal sealed class ActionClip
             UnlockDoor or UnlockContainer => ("gui_lockpick", LockpickSoundAt),
             DisableMine or DisableDoor or DisablePlaceable or RecoverMine => ("gui_minedisarm", MineSoundAt),
             SetMine => ("gui_minearm", MineSoundAt),
-            _ => ((string?)null, 0f)
+            _ => (null, 0f)
         };
 
         if (sound == null || elapsedMs < ReferenceFrameGrid.Ms(soundAt))
@@ -172,7 +172,7 @@ internal sealed class ActionClip
         _sounded = true;
 
         // Only the leader hears the cue.
-        if ((object)creature == world.Leader)
+        if (creature == world.Leader)
             world.PlayUiSound(sound);
     }
 

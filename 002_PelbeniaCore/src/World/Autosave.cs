@@ -54,7 +54,7 @@ public sealed class Autosave {
 
     /// <summary>The campaign's played seconds since its last autosave.</summary>
     public static double ElapsedSeconds(Campaign campaign)
-        => (double)campaign.PlayedSeconds - (double)campaign.LastAutosavePlayedSeconds;
+        => campaign.PlayedSeconds - campaign.LastAutosavePlayedSeconds;
 
     /// <summary>Ten minutes of gameplay since the last autosave.</summary>
     public static bool Due(Campaign campaign)
@@ -110,7 +110,7 @@ public sealed class Autosave {
     /// <summary>
     /// Played time is unsigned; values above int.MaxValue saturate instead of wrapping negative.
     /// </summary>
-    static int ClampPlayed(uint played) => (int)Math.Min(played, (uint)int.MaxValue);
+    static int ClampPlayed(uint played) => (int)Math.Min(played, int.MaxValue);
 
     /// <summary>
     /// A real autosave landed for <paramref name="key"/>: the force guard's clock starts.

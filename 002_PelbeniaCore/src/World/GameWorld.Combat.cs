@@ -487,7 +487,7 @@ public sealed partial class GameWorld
         }
 
         string actionText = Data.Tlk.GetString(action);
-        string outcome = Data.Tlk.GetString(result is 1 or 4 ? 1392u : (uint) FailureStrRef);
+        string outcome = Data.Tlk.GetString(result is 1 or 4 ? 1392u : FailureStrRef);
         // The sign is a separate value and the rank is shown as its absolute value. For example,
         // rank -3 gives "-" and "3".
         string[] values = [user.Name, outcome, actionText, (roll + rank).ToString(), roll.ToString(), rank < 0 ? "-" : "+",

@@ -373,7 +373,7 @@ public sealed partial class GameWorld
 	{
 		// ExperienceNeeded is unsigned, so it is capped at int.MaxValue before the cast. A level
 		// below 1 uses 0.
-		int threshold = totalLevel < 1 ? 0 : (int)Math.Min(LevelRules.ExperienceNeeded(Data, totalLevel - 1), (uint)int.MaxValue);
+		int threshold = totalLevel < 1 ? 0 : (int)Math.Min(LevelRules.ExperienceNeeded(Data, totalLevel - 1), int.MaxValue);
 		// The long multiply keeps a large pool times the row from overflowing. Example: pool 10000
 		// at row 80 gives 8000, and a 6000 threshold returns 0.
 		int award = (int)((long)Party.XpPool * PercentXP(slot) / 100L);

@@ -112,7 +112,7 @@ public sealed class ItemCastAction : CreatureAction
             return;
         }
         // Clamped at zero so a negative saved value still resumes from the clip's start.
-        ResumeMs = MathF.Max(0, (float)node.ExtraInt(ElapsedLabel));
+        ResumeMs = MathF.Max(0, node.ExtraInt(ElapsedLabel));
         Released = node.ExtraInt(ReleasedLabel) != 0;
     }
 

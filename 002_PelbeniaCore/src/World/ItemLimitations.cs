@@ -388,7 +388,7 @@ public static class ItemLimitations
     }
     private static uint AbilityRefusal(GameData data)
     {
-        return data.OtherGameStrRef(AbilityRefusalStrRef) ?? (uint)UseRefusedStrRef;
+        return data.OtherGameStrRef(AbilityRefusalStrRef) ?? UseRefusedStrRef;
     }
     private static bool HasInstalled(ItemObject item, int property)
     {

@@ -79,7 +79,7 @@ public static class ModTargetFeats
         "A dispatched feat used, in place of its attack", "user",
         HookParts.Object("user", null),
         HookParts.Object("target", null),
-        HookParts.Int("feat", (string?)null),
+        HookParts.Int("feat", null),
         HookParts.Int("source", HookParts.Values("feat-use-sources",
-            "FeatUse sources", (FromTargetBox, "target box"), (FromTalent, "talent script")), (string?)null));
+            "FeatUse sources", (FromTargetBox, "target box"), (FromTalent, "talent script")), null));
 }

@@ -341,7 +341,7 @@ public static class ModuleSave
             .Set("Gender", GffFieldType.Byte, (byte)c.Gender).Set("PortraitId", GffFieldType.Word, (ushort)c.PortraitId)
             .Set("TextureVar", GffFieldType.Byte, (byte)c.TextureVariation)
             .Set("GoodEvil", GffFieldType.Byte, (byte)c.GoodEvil).Set("SoundSetFile", GffFieldType.Word, (ushort)c.SoundSet)
-            .Set("SkillPoints", GffFieldType.Word, (ushort)c.SkillPoints).Set("AIState", GffFieldType.Word, (ushort)c.AiStyle)
+            .Set("SkillPoints", GffFieldType.Word, (ushort)c.SkillPoints).Set("AIState", GffFieldType.Word, c.AiStyle)
             .Set("NaturalAC", GffFieldType.Byte, (byte)c.NaturalArmor).Set("FactionID", GffFieldType.Word, (ushort)c.Faction)
             .Set("Conversation", GffFieldType.ResRef, c.Conversation)
             .Set("HitPoints", GffFieldType.Short, (short)c.BaseHitPoints).Set("CurrentHitPoints", GffFieldType.Short, (short)hitPoints)

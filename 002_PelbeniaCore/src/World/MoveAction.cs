@@ -982,7 +982,7 @@ public sealed class MoveAction : CreatureAction
         if (PathWalker.UseOldPlanner)
         {
             var planned = PathWalker.Plan(world, walkmesh, creature, creature.Position, _destination, _follow,
-                (IEnumerable<int>?)null, range);
+                null, range);
             _walker = planned == null ? null : new PathWalker(creature.Position, planned) { KeepsRoute = !AvoidsMines };
             if (planned != null) creature.LastBumped = null;
             return;

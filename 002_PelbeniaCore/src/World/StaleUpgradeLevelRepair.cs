@@ -62,8 +62,8 @@ public static class StaleUpgradeLevelRepair {
                     ? data.TryReadGff(tag, ResourceType.Uti)?.Root : null;
                 // A missing blueprint is cached as null so the lookup is not repeated.
                 levels[tag] = blueprint = uti is null ? null
-                    : ((int baseItem, int level)?)(uti.GetInt("BaseItem", 0),
-                                                   uti.GetInt("UpgradeLevel", 0));
+                    : (uti.GetInt("BaseItem", 0),
+                       uti.GetInt("UpgradeLevel", 0));
             }
             // A blueprint at level 0 or with a different base item leaves the instance alone.
             if (blueprint is (var baseItem, var level) && level > 0 && baseItem == s.GetInt("BaseItem", 0)) {

@@ -229,7 +229,7 @@ public sealed class GridPlanner
             int sq = i * i + j * j;
             // Scales the current cell toward the origin to 0.8333 of the radius; at (0, 12) with
             // radius 6, scale is 0.4166 and the target is (0, 4).
-            float scale = (float)_radius / MathF.Sqrt(sq) * JumpFraction;
+            float scale = _radius / MathF.Sqrt(sq) * JumpFraction;
             ni = (int)MathF.Truncate(i * scale);
             nj = (int)MathF.Truncate(j * scale);
             // The full jump is tried only from outside the radius; otherwise the bisection below
