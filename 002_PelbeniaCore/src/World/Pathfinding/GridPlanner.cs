@@ -167,8 +167,8 @@ public sealed class GridPlanner
         if (IsGoal(i, j, depth)) return true;
         // Cells still needed to reach the radius; it can be negative, so cells inside the radius
         // are never cut by the bound.
-        int lonely = manhattan - _radius;
-        if (remaining < lonely || _table.Prunes(i, j, g, remaining)) return false;
+        int needed = manhattan - _radius;
+        if (remaining < needed || _table.Prunes(i, j, g, remaining)) return false;
         // The cap sets a flag rather than returning, so this node and every ancestor stop at their
         // next successor check.
         if (++_expansions >= MaxExpansions) _abort = true;
@@ -229,7 +229,7 @@ public sealed class GridPlanner
             int sq = i * i + j * j;
             // Scales the current cell toward the origin to 0.8333 of the radius; at (0, 12) with
             // radius 6, scale is 0.4166 and the target is (0, 4).
-            float scale = (float)_radius / MathF.Sqrt(sq) * JumpFraction;
+            float scale = _radius / MathF.Sqrt(sq) * JumpFraction;
             ni = (int)MathF.Truncate(i * scale);
             nj = (int)MathF.Truncate(j * scale);
             // The full jump is tried only from outside the radius; otherwise the bisection below
