@@ -197,7 +197,7 @@ public partial class AmbientOcclusionPass : CompositorEffect
 
         if (size != _size || !_depth.IsValid) CreateTextures(size);
 
-        bool msaa = (long)buffers.GetMsaa3D() != 0;
+        bool msaa = buffers.GetMsaa3D() != 0;
         var depthSource = buffers.GetDepthLayer(0, msaa);
         var colourSource = buffers.GetColorLayer(0, msaa);
         var sceneUniform = scene.GetUniformBuffer();
@@ -273,7 +273,7 @@ public partial class AmbientOcclusionPass : CompositorEffect
 
         if (size != _size || !_depth.IsValid) CreateTextures(size);
 
-        bool msaa = (long)buffers.GetMsaa3D() != 0;
+        bool msaa = buffers.GetMsaa3D() != 0;
         var depthSource = buffers.GetDepthLayer(0, msaa);
         var colourSource = buffers.GetColorLayer(0);
         var sceneUniform = scene.GetUniformBuffer();

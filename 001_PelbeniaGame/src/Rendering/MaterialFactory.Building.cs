@@ -230,7 +230,7 @@ public sealed partial class MaterialFactory
         };
         // Without field shading, a tinted part whose tint isn't drawn by object lighting still
         // gets an untinted base key so the head can compensate.
-        ShaderKey? baseKey = objectKey ?? (headCompensates ? shaderKey with { Tint = false } : (ShaderKey?)null);
+        ShaderKey? baseKey = objectKey ?? (headCompensates ? shaderKey with { Tint = false } : null);
         bool objectMaterial = !canopy && baseKey.HasValue;
         var objectCompanion = new ObjectMaterial(null, shaderKey, baseKey, field == ObjectFieldKind.RoomPart);
         ShaderMaterial shader = new();

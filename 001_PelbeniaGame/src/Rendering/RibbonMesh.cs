@@ -218,5 +218,5 @@ public sealed class RibbonMesh
 
     /// <summary>Packs a colour as the attribute buffer's normalised bytes: red in the least significant byte.</summary>
     public static uint PackColor(byte r, byte g, byte b, byte a) =>
-        (uint)r | ((uint)g << 8) | ((uint)b << 16) | ((uint)a << 24);
+        r | ((uint)g << 8) | ((uint)b << 16) | ((uint)a << 24);
 }
