@@ -666,7 +666,7 @@ public partial class DialogueController : Node
 			if (!_startedClips.Contains(animation))
 			{
 				creature.Visual.Play(binding.Clip, animation.Loops, binding.PositionScale,
-					creature.CutscenePlaced ? 0f : (float?)null, true, false);
+					creature.CutscenePlaced ? 0f : null, true, false);
 			}
 			started.Add(animation);
 			scripted.Add(creature);
@@ -757,7 +757,7 @@ public partial class DialogueController : Node
 
 	private static void SetStuntPlaced(Creature creature, bool placed)
 	{
-		SetStuntPlaced((Node3D)creature.Visual, placed);
+		SetStuntPlaced(creature.Visual, placed);
 	}
 
 	private static void SetStuntPlaced(Node3D? visual, bool placed)
