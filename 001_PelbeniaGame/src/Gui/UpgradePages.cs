@@ -341,7 +341,7 @@ namespace Pelbenia.Game.Gui
                 add(new Prompt(_m.AssembleLabel, PadButton.West, null, InputContexts.PCGUI, null, MouseInput.Left) { Disabled = _m.ConfirmPending }, Assemble);
                 // On a direct open the close takes Escape; otherwise it is on the
                 // Start button and the mouse.
-                add(new Prompt(_m.CloseLabel, _m.Direct ? PadButton.East : PadButton.Start, null, InputContexts.PCGUI, _m.Direct ? "ESC" : null, _m.Direct ? (MouseInput?)null : MouseInput.Left), () => ClosePressed?.Invoke());
+                add(new Prompt(_m.CloseLabel, _m.Direct ? PadButton.East : PadButton.Start, null, InputContexts.PCGUI, _m.Direct ? "ESC" : null, _m.Direct ? null : MouseInput.Left), () => ClosePressed?.Invoke());
             }
             else
             {

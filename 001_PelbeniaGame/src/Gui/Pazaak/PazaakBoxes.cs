@@ -40,7 +40,7 @@ public sealed class PazaakBoxes
 				? ((PazaakPrompt, PazaakTutorialBox?, int, int)?)(session.Prompt, null, 0, -1)
 				: session.TutorialBox is { } box
 					? (PazaakPrompt.None, box, box.Page, -1)
-					: session.ResultStrRef < 0 ? null : ((PazaakPrompt, PazaakTutorialBox?, int, int)?)(PazaakPrompt.None, null, 0, session.ResultStrRef);
+					: session.ResultStrRef < 0 ? null : (PazaakPrompt.None, null, 0, session.ResultStrRef);
 		// The dialog may have been closed elsewhere while the wanted box is unchanged, so an equal
 		// but no longer open box is shown again rather than skipped.
 		if (wanted == _shown && (_shown == null || _confirm.IsOpen)) return;
