@@ -227,7 +227,7 @@ public sealed class AreaScreens
                 obj => obj is CreatureObject
                     ? loaded.Loader.ViewOf(obj)?.Visual.Visual is { } creatureVisual
                         ? Interactable.ReticlePoint(creatureVisual, true)
-                        : (Vector3?)null
+                        : null
                     : loaded.Loader.InteractableFor(obj)?.LookPoint(), s.Camera,
                 () => data.Options.Game.FloatingNumbers);
             // Read on every call, so the font follows the HUD's view setting when that setting

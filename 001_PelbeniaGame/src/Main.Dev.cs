@@ -226,7 +226,7 @@ public partial class Main
             ConsoleLog.Print("options: window full screen");
             // The windowed size is kept while full screen, so going back to windowed can restore
             // it. Null means there is no saved size.
-            WindowPreload.Save(graphics.WindowSize is { } saved ? new Vector2I(saved.Item1, saved.Item2) : (Vector2I?)null);
+            WindowPreload.Save(graphics.WindowSize is { } saved ? new Vector2I(saved.Item1, saved.Item2) : null);
             return;
         }
         if (graphics.WindowSize is not { } windowSize)

@@ -423,7 +423,7 @@ public sealed partial class LauncherScreen : Control
             // Steam is started again afterwards.
             SteamClient.ClosedWrite<SteamWrite> closed = SteamClient.WhileClosed(() => WriteSteamLaunchOptions(game, on, script, line, command), TimeSpan.FromSeconds(60));
             ConsoleLog.Print("launcher: Steam " + (closed.Closed ? "closed" : "didn't close"));
-            SteamWrite? write = closed.Closed ? closed.Result : (SteamWrite?)null;
+            SteamWrite? write = closed.Closed ? closed.Result : null;
             bool started = closed.Started;
             ConsoleLog.Print("launcher: Steam " + (started ? "started again" : "couldn't be started"));
             // The result is handed back to the main thread for the UI, and only if the screen
