@@ -161,25 +161,25 @@ public static class BakedLightEstimate
         }
 
         var count = samples.Count;
-        double sw = 0, hiddenW = 0, sdd = 0;
+        double sw = 0, hiddenW = 0, weightedTerms = 0;
         float maxTerm = 0;
         foreach (var x in samples)
         {
             sw += x.W;
             if (x.Hidden) hiddenW += x.W;
-            sdd += x.W * x.Term;
+            weightedTerms += x.W * x.Term;
             maxTerm = MathF.Max(maxTerm, x.Term);
         }
         // With no samples, or no weight, the result is Unclear and every statistic is NaN.
         if (count == 0 || sw <= 0) return new BakedLightResult(0, region, 0, 0, float.NaN, float.NaN, float.NaN,
             float.NaN, float.NaN, float.NaN, float.NaN, float.NaN, BakedVerdict.Unclear, hSun, hFill);
 
-        var yb = sdd / sw; // the weighted mean term
-        double swt = 0;
-        foreach (var x in samples) swt += x.W * (x.Term - yb) * (x.Term - yb);
+        var yb = weightedTerms / sw; // the weighted mean term
+        double weightedSquaredDeviations = 0;
+        foreach (var x in samples) weightedSquaredDeviations += x.W * (x.Term - yb) * (x.Term - yb);
         // This is the weighted standard deviation of the term. When it is small, the term barely
         // varies and its coefficient cannot be told apart from the intercept.
-        var spread = (float)Math.Sqrt(swt / sw);
+        var spread = (float)Math.Sqrt(weightedSquaredDeviations / sw);
         var hitFrac = (float)(hiddenW / sw);
 
         // Lightmap luminance against the light's term, with the other lights' terms as a second regressor only
