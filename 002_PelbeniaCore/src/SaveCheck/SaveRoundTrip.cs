@@ -68,16 +68,16 @@ public static class SaveRoundTrip
 
         var theirs = ErfWriter.Read(File.ReadAllBytes(PathUtil.FileIn(original, "SAVEGAME.sav")));
         var ours = ErfWriter.Read(saved.Files["SAVEGAME.sav"]);
-        var toc = new List<string>();
+        var keyDiffs = new List<string>();
         // Our "pelbenia" entry is left out before the key lists are compared, since the original
         // never has it; the list printed on a mismatch still shows it.
         if (!theirs.Select(Key).SequenceEqual(ours.Where(e => e.ResRef != "pelbenia").Select(Key)))
         {
-            toc.Add($"keys [{string.Join(", ", ours.Select(Key))}], the original [{string.Join(", ", theirs.Select(Key))}]");
+            keyDiffs.Add($"keys [{string.Join(", ", ours.Select(Key))}], the original [{string.Join(", ", theirs.Select(Key))}]");
         }
 
         // Effect ids from the module's next effect id on are the load's own.
-        diffs["SAVEGAME.sav"] = toc;
+        diffs["SAVEGAME.sav"] = keyDiffs;
         long NextEffectId(byte[] sav)
         {
             var part = ErfWriter.Read(sav).First(e => e.Type == ResourceType.Ifo);
