@@ -76,9 +76,9 @@ public sealed partial class GameWorld
 					demolitioner.IdleState.Interrupt();
 				}
 			}
-			if (action.ActionId == 40 && Get(action.TargetObject) is PlaceableObject ejected && ejected.PendingOpen)
+			if (action.ActionId == 40 && Get(action.TargetObject) is PlaceableObject pending && pending.PendingOpen)
 				// The container's pending open never completes once its action is cleared.
-				CancelContainerOpen(ejected);
+				CancelContainerOpen(pending);
 			if (action is AttackAction && obj is CreatureObject cancelled)
 			{
 				if (Trace && (cancelled.AttackTarget != null || cancelled.AttemptedAttackTarget != null))
