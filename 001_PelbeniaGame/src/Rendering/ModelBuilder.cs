@@ -724,14 +724,14 @@ public sealed class ModelBuilder
         foreach (var built in model.BuiltMeshes)
         {
             // Freed instances and nodes without a mesh are skipped, not removed.
-            if (!GodotObject.IsInstanceValid(built.Instance) || built.Node.Mesh is not { } meshToy)
+            if (!GodotObject.IsInstanceValid(built.Instance) || built.Node.Mesh is not { } mesh)
             {
                 continue;
             }
 
             // The same key inputs are passed as at build time except the texture. An instance
             // whose key still maps to the same cached mesh keeps it untouched.
-            var arrayMesh = GetMesh(built.Node, meshToy, textureOverride, false, model.EnvOverride, fog, built.AlphaOne, model.Shading, model.Tint, model.Field);
+            var arrayMesh = GetMesh(built.Node, mesh, textureOverride, false, model.EnvOverride, fog, built.AlphaOne, model.Shading, model.Tint, model.Field);
             if (!ReferenceEquals(built.Instance.Mesh, arrayMesh))
             {
                 built.Instance.Mesh = arrayMesh;
