@@ -79,7 +79,7 @@ public abstract partial class PannedPlayer3D : AudioStreamPlayer3D
 
     /// <summary>
     /// Place the player around the Godot listener from the channel gains, recording the
-    /// level and channels it was given. Held players play at unity.
+    /// level and channels it was given. Held players are silent.
     /// </summary>
     protected void Render(
         Transform3D godotListener, Transform3D axes, Vector3 listener, float left, float right)
