@@ -263,10 +263,10 @@ public sealed partial class GameWorld
 		switch (effect.Type)
 		{
 			case EffectTypes.ForceResistanceIncrease:
-				creature.ForceResistance = LargestForceResistanceIncrease(creature);
+				creature.ForceResistance = LargestForceResistance(creature, EffectTypes.ForceResistanceIncrease);
 				break;
 			case EffectTypes.ForceResistanceDecrease:
-				creature.ForceResistancePenalty = LargestForceResistanceDecrease(creature);
+				creature.ForceResistancePenalty = LargestForceResistance(creature, EffectTypes.ForceResistanceDecrease);
 				break;
 			case EffectTypes.BodyFuel:
 				creature.BodyFuel = false;
@@ -281,22 +281,12 @@ public sealed partial class GameWorld
 	internal static int EffectAttacksForRound(CreatureObject creature)
 		=> Math.Clamp(creature.EffectAttacks, 0, MaxEffectAttacks);
 
-	/// <summary>The largest active Force resistance increase, capped at 128.</summary>
-	private static int LargestForceResistanceIncrease(CreatureObject creature)
+	/// <summary>The largest active Force resistance effect of the type (an increase or a decrease), capped at 128, as the apply side keeps it.</summary>
+	private static int LargestForceResistance(CreatureObject creature, int type)
 	{
 		int largest = 0;
 		foreach (Effect effect in creature.Effects)
-			if (effect.Type == EffectTypes.ForceResistanceIncrease)
-				largest = Math.Max(largest, Math.Min(effect.Ints[0], ForceResistanceCap));
-		return largest;
-	}
-
-	/// <summary>The largest active Force resistance decrease, capped at 128, as the apply side keeps it.</summary>
-	private static int LargestForceResistanceDecrease(CreatureObject creature)
-	{
-		int largest = 0;
-		foreach (Effect effect in creature.Effects)
-			if (effect.Type == EffectTypes.ForceResistanceDecrease)
+			if (effect.Type == type)
 				largest = Math.Max(largest, Math.Min(effect.Ints[0], ForceResistanceCap));
 		return largest;
 	}
