@@ -306,25 +306,12 @@ public sealed class NssCodeGenerator
                 break;
 
             case NssBreakStmt each:
-            {
-                // Locals declared since the target began are dropped before jumping.
-                int depth = _depth;
-                if (_depth > _jumpTargets[each.Target].Depth)
-                    MoveSP(_depth - _jumpTargets[each.Target].Depth);
-                Jump(NcsOpcode.Jump, _jumpTargets[each.Target].Break);
-                _depth = depth;
+                JumpOut(each.Target, _jumpTargets[each.Target].Break);
                 break;
-            }
 
             case NssContinueStmt each:
-            {
-                int depth = _depth;
-                if (_depth > _jumpTargets[each.Target].Depth)
-                    MoveSP(_depth - _jumpTargets[each.Target].Depth);
-                Jump(NcsOpcode.Jump, _jumpTargets[each.Target].Continue);
-                _depth = depth;
+                JumpOut(each.Target, _jumpTargets[each.Target].Continue);
                 break;
-            }
 
             case NssReturnStmt each:
                 EmitReturn(each);
@@ -1057,6 +1044,17 @@ public sealed class NssCodeGenerator
         BinaryPrimitives.WriteInt32BigEndian(_code.AsSpan(_length), -bytes);
         _length += 4;
         _depth -= bytes;
+    }
+
+    /// <summary>A break or continue: locals declared since the target began are dropped before
+    /// jumping, and the code after the jump still sees them.</summary>
+    private void JumpOut(NssStmt target, Label label)
+    {
+        int depth = _depth;
+        if (_depth > _jumpTargets[target].Depth)
+            MoveSP(_depth - _jumpTargets[target].Depth);
+        Jump(NcsOpcode.Jump, label);
+        _depth = depth;
     }
 
     private void Step(NcsOpcode opcode, int offset)
