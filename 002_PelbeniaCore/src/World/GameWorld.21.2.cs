@@ -457,7 +457,7 @@ public sealed partial class GameWorld
     /// <summary>
     /// Queues an action on the world's deferred queue. Inside a rule frame it
     /// is held until the rule calculation closes; outside any script the queue
-    /// runs at once.
+    /// runs at once, or in the drain already under way.
     /// </summary>
     public void Defer(Action action)
     {
@@ -510,16 +510,22 @@ public sealed partial class GameWorld
     /// </summary>
     private void RunDeferred()
     {
-        // While a dialogue holds the queue, actions only accumulate.
-        if (_holdDeferred) { return; }
+        // While a dialogue holds the queue, actions only accumulate; a drain already under way
+        // takes any actions posted while it runs.
+        if (_holdDeferred || _drainingDeferred) { return; }
+        _drainingDeferred = true;
         int guard = 0;
-        while (_deferred.TryDequeue(out var action))
+        try
         {
-            // Bounded drain: a deferred step that keeps re-enqueueing itself
-            // stops the drain instead of hanging.
-            if (guard++ >= 10000) { break; }
-            action();
+            while (_deferred.TryDequeue(out var action))
+            {
+                // Bounded drain: a deferred step that keeps re-enqueueing itself
+                // stops the drain instead of hanging.
+                if (guard++ >= 10000) { break; }
+                action();
+            }
         }
+        finally { _drainingDeferred = false; }
     }
 
     internal DialogueEventHold HoldEventsForDialogue()

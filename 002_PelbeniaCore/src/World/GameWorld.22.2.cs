@@ -123,6 +123,8 @@ public sealed partial class GameWorld
     public event Action<CreatureObject, int>? Healed;
     public event Action<CreatureObject, GameObject, int>? AttackResolved;
 
+    private bool _drainingDeferred;
+
     private static readonly Comparison<GameObject> ByX = (a, b) =>
     {
         // Equal X positions are ordered by id so the sort is total and repeatable.
