@@ -452,9 +452,9 @@ public partial class Main
             case WorldPadAction.Pause:
                 return PauseKey("pad LB");
             case WorldPadAction.PrevLeader:
-                return ChangeCharKey();
-            case WorldPadAction.ChangeLeader:
                 return ChangeCharKey(back: true);
+            case WorldPadAction.ChangeLeader:
+                return ChangeCharKey();
             case WorldPadAction.Solo:
                 return PartyActiveKey();
             case WorldPadAction.Menu:
