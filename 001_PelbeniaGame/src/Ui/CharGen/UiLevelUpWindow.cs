@@ -356,8 +356,8 @@ public sealed partial class UiLevelUpWindow : Node, IUiStepHost {
 	}
 
 	private void PressBack(bool sound) {
-		if (_steps.IsOpen)
-			return; // The step screen handles its own cancel
+		if (_steps.IsOpen || !BackEnabled)
+			return; // The step screen handles its own cancel; a disabled Back, or no session, does nothing
 		if (sound)
 			GuiControlNode.PlaySound(GuiSound.Click);
 		BackChosen?.Invoke();
