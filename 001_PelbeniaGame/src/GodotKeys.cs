@@ -61,12 +61,13 @@ public sealed class GodotKeys
         return _byKey.TryGetValue((physical, loc), out var id) ? id : null;
     }
 
-    /// <summary>The Godot key bound to an id — for held-state polling, which has no event.</summary>
+    /// <summary>The Godot key bound to an id, without the side a modifier is bound to.</summary>
     public Key? KeyOf(int id) => _byId.TryGetValue(id, out var k) ? k.key : null;
 
-    /// <summary>Whether the bound key is physically down. Keyboard only; mouse ids are not keys.</summary>
+    /// <summary>Whether the bound key is physically down, on the bound side for a modifier. Keyboard
+    /// only; mouse ids are not keys.</summary>
     public bool IsHeld(int id)
-        => KeyOf(id) is { } key && HeldInput.KeyHeld(key);
+        => _byId.TryGetValue(id, out var k) && HeldInput.KeyHeld(k.key, k.loc);
 
     private static bool IsModifier(Key key)
         => key is Key.Shift or Key.Ctrl or Key.Alt;

@@ -20,12 +20,23 @@ public static class HeldInput
     static readonly HashSet<Key> FlushedKeys = new();
     static readonly HashSet<MouseButton> FlushedButtons = new();
 
+    // The sides of Shift, Ctrl and Alt seen down in key events, as the state reads only the key
+    // and not its side. A modifier of unknown side counts as left, as GodotKeys.IdOf counts it.
+    static readonly HashSet<(Key, KeyLocation)> SidesDown = new();
+
     // The text-entry line has the keyboard: held key checks answer up.
     public static bool TextFocus { get; set; }
 
     // Called for every input event; a key or button seen again ends its record.
     public static void OnEvent(InputEvent @event)
     {
+        if (@event is InputEventKey sided
+            && (sided.PhysicalKeycode != Key.None ? sided.PhysicalKeycode : sided.Keycode) is var modifier and (Key.Shift or Key.Ctrl or Key.Alt))
+        {
+            var side = (modifier, sided.Location == KeyLocation.Right ? KeyLocation.Right : KeyLocation.Left);
+            if (sided.Pressed) SidesDown.Add(side);
+            else SidesDown.Remove(side);
+        }
         // Echo events repeat a key that is still held and do not prove it was pressed again, so
         // only real press and release events end a record.
         if (FlushedKeys.Count > 0 && @event is InputEventKey key && !key.Echo)
@@ -35,8 +46,10 @@ public static class HeldInput
     }
 
     // Records every key and button the state reads as down, so each answers up until seen again.
+    // The sides seen down are forgotten, as their releases may not come.
     public static void Flush()
     {
+        SidesDown.Clear();
         _allKeys ??= System.Enum.GetValues<Key>();
         foreach (Key key in _allKeys)
             if (key != Key.None && Input.IsPhysicalKeyPressed(key))
@@ -46,18 +59,23 @@ public static class HeldInput
                 FlushedButtons.Add(button);
     }
 
-    public static bool KeyHeld(Key key)
+    // A side other than Unspecified asks for that side of a modifier, which must also have been
+    // seen down.
+    public static bool KeyHeld(Key key, KeyLocation side = KeyLocation.Unspecified)
     {
         if (TextFocus)
             return false;
         // Once Godot reads the key as up, the stale record is spent, and a later press counts
-        // normally.
+        // normally; so is a side whose release was never seen.
         if (!Input.IsPhysicalKeyPressed(key))
         {
             if (FlushedKeys.Count > 0)
                 FlushedKeys.Remove(key);
+            SidesDown.Remove((key, side));
             return false;
         }
+        if (side != KeyLocation.Unspecified && !SidesDown.Contains((key, side)))
+            return false;
         // Checking Count first skips the hash lookup in the usual case where nothing was flushed.
         return FlushedKeys.Count == 0 || !FlushedKeys.Contains(key);
     }
