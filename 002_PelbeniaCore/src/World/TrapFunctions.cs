@@ -16,19 +16,25 @@ public static class TrapFunctions
         // Every getter returns 0, -1, an empty string or the invalid id when the object is missing
         // or of the wrong kind. It never throws.
         registry.Register("GetTrapDisarmable", context =>
-            EngineResult.Of(TrapOf(world, context.GetObject(0))?.TrapDisarmable is true ? 1 : 0));
+            EngineResult.Of((TrapOf(world, context.GetObject(0))?.TrapDisarmable
+                ?? TrapTargetOf(world, context.GetObject(0))?.TrapDisarmable) is true ? 1 : 0));
         registry.Register("GetTrapDetectable", context =>
-            EngineResult.Of(TrapOf(world, context.GetObject(0))?.TrapDetectable is true ? 1 : 0));
+            EngineResult.Of((TrapOf(world, context.GetObject(0))?.TrapDetectable
+                ?? TrapTargetOf(world, context.GetObject(0))?.TrapDetectable) is true ? 1 : 0));
         // Only triggers track detectors. A door or placeable trap always reports 0 here.
         registry.Register("GetTrapDetectedBy", context
             => EngineResult.Of(world.Get<TriggerObject>(context.GetObject(0))?.DetectedBy
                 .Contains(context.GetObject(1)) == true ? 1 : 0));
+        // Only triggers keep a flagged state and a creator: a door or placeable trap reports 0 and
+        // the invalid id here.
         registry.Register("GetTrapFlagged", context =>
             EngineResult.Of(TrapOf(world, context.GetObject(0))?.Flagged == true ? 1 : 0));
         registry.Register("GetTrapBaseType", context =>
-            EngineResult.Of(TrapOf(world, context.GetObject(0))?.TrapType ?? -1));
+            EngineResult.Of(TrapOf(world, context.GetObject(0))?.TrapType
+                ?? TrapTargetOf(world, context.GetObject(0))?.TrapType ?? -1));
         registry.Register("GetTrapOneShot", context =>
-            EngineResult.Of(TrapOf(world, context.GetObject(0))?.TrapOneShot is true ? 1 : 0));
+            EngineResult.Of((TrapOf(world, context.GetObject(0))?.TrapOneShot
+                ?? TrapTargetOf(world, context.GetObject(0))?.TrapOneShot) is true ? 1 : 0));
         registry.Register("GetTrapCreator", context =>
             EngineResult.OfObject(TrapOf(world, context.GetObject(0))?.CreatorId ?? GameWorld.Invalid));
         // A trigger's key name takes precedence, even when it is empty. Doors and placeables give

@@ -53,6 +53,25 @@ public class RegistryFunctionTests
         Assert.False(rumble.IsActive(0));
     }
 
+    [Fact]
+    public void TrapGettersOnATrappedDoorOrPlaceable_ReadItsOwnTrap()
+    {
+        using var fixture = new WorldFixture("int GetTrapDisarmable(object oTrapObject);\nint GetTrapDetectable(object oTrapObject);\n"
+            + "int GetTrapBaseType(object oTrapObject);\nint GetTrapOneShot(object oTrapObject);\n"
+            + "void SetLocalNumber(object oObject, int nIndex, int nValue);\n");
+        var door = fixture.World.Add(id => new DoorObject(id, "door")
+            { TrapFlag = true, TrapType = 3, TrapDisarmable = true, TrapDetectable = true, TrapOneShot = true });
+        var placeable = fixture.World.Add(id => new PlaceableObject(id, "chest") { TrapFlag = true, TrapType = 5, TrapDetectable = true });
+        const string Script = "void main() { SetLocalNumber(OBJECT_SELF, 0, GetTrapDisarmable(OBJECT_SELF)); SetLocalNumber(OBJECT_SELF, 1, GetTrapDetectable(OBJECT_SELF));"
+            + " SetLocalNumber(OBJECT_SELF, 2, GetTrapBaseType(OBJECT_SELF)); SetLocalNumber(OBJECT_SELF, 3, GetTrapOneShot(OBJECT_SELF)); }";
+
+        fixture.Run(Script, door.Id);
+        fixture.Run(Script, placeable.Id, "chest");
+
+        Assert.Equal([1, 1, 3, 1], Enumerable.Range(0, 4).Select(i => door.LocalNumbers[i]));
+        Assert.Equal([0, 1, 5, 0], Enumerable.Range(0, 4).Select(i => placeable.LocalNumbers[i]));
+    }
+
     private static MdlNode Node(string name) => new() { Name = name, NodeNumber = 0, NameIndex = 0, Flags = MdlNodeFlags.Header };
 
     [Fact]
