@@ -734,7 +734,7 @@ public sealed partial class GameWorld {
     if (IsTsl) {
       user.SpellTarget = user;
     }
-    int i = item.Properties.FindIndex(p => p.Property == GameWorld.OnHitInstantDeath);
+    int i = item.Properties.FindIndex(p => p.Property == ItemPropertyRows.CastSpell);
     if (i < 0 || item.Destroyed) {
       ForfeitOnItemUse(user, item, loaded: false);
       return null;
