@@ -1,3 +1,4 @@
+using Pelbenia.Core.Formats.Gui;
 using Pelbenia.Core.World;
 using Xunit;
 
@@ -21,5 +22,14 @@ public class ChainNavigationTests {
         Assert.Equal((3, 2), (down, row));
         Assert.True(ChainNavigation.Step(Rows, 3, ChainStep.Down, out int wrapped, out _));
         Assert.Equal(1, wrapped);
+    }
+
+    [Fact]
+    public void APointBetweenTheSlotsOfARowHitsNoSlot() {
+        // A row 200 wide and 40 high: slots at 0, 80 and 160, each 40 wide.
+        Assert.Equal(0, ChainListLayout.HitSlot(20, 20, 200, 40, _ => true));
+        Assert.Equal(1, ChainListLayout.HitSlot(100, 20, 200, 40, _ => true));
+        Assert.Equal(-1, ChainListLayout.HitSlot(60, 20, 200, 40, _ => true));
+        Assert.Equal(-1, ChainListLayout.HitSlot(100, 20, 200, 40, slot => slot == 0));
     }
 }

@@ -252,7 +252,7 @@ public partial class FeatChainList : GuiControlNode
             ? _layout[slot] : (-10000, 40);
         int hit = ChainListLayout.HitSlot(guiAt.X - _list.Padding,
             guiAt.Y - top, RowWidth, height, candidate => chain[candidate] >= 0);
-        return chain[hit];
+        return hit < 0 ? -1 : chain[hit];
     }
 
     private (int Row, int Slot)? Find(int id) => ChainNavigation.Find(_rows, id);

@@ -63,7 +63,7 @@ public static class ChainListLayout
 
     /// <summary>
     /// The slot under a point local to a row, searching the slots in order
-    /// while they are filled; 0 when none is hit.
+    /// while they are filled; -1 when none is hit.
     /// </summary>
     public static int HitSlot(float x, float y, int width, int height, Func<int, bool> filled)
     {
@@ -78,7 +78,7 @@ public static class ChainListLayout
             }
         }
 
-        // A miss also yields slot 0, the same as hitting the first slot.
-        return 0;
+        // A miss yields -1, which no slot has, so callers can tell it from a hit on the first slot.
+        return -1;
     }
 }
