@@ -42,7 +42,8 @@ public sealed class AbilitiesTabSession
     /// <summary>
     ///     Opens the tab on the character: its feat chains, and its power
     ///     chains when its last class is a Jedi class. A character whose last
-    ///     class is not has no powers tab, and a Powers view falls back to Skills.
+    ///     class is not, or who knows no power chain, has no powers tab, and a
+    ///     Powers view falls back to Skills.
     /// </summary>
     public void Show(GameWorld world, CreatureObject creature)
     {
@@ -71,14 +72,11 @@ public sealed class AbilitiesTabSession
                 return;
             }
         }
-        else
-        {
-            // A Jedi with no known chains falls through without clearing PowersAvailable or the
-            // rows, so both keep their earlier values.
-            PowersAvailable = false;
-            if (View == AbilitiesView.Powers)
-                AbilitiesTabRules.RememberedView = AbilitiesView.Skills;
-        }
+
+        // A Jedi with no known chains falls through to here too, so its tab has no powers either.
+        PowersAvailable = false;
+        if (View == AbilitiesView.Powers)
+            AbilitiesTabRules.RememberedView = AbilitiesView.Skills;
     }
 
     /// <summary>

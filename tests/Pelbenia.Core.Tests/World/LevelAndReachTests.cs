@@ -1,4 +1,5 @@
 using System.Numerics;
+using System.Text;
 using Pelbenia.Core.World;
 using Xunit;
 
@@ -41,5 +42,27 @@ public class LevelAndReachTests {
         var picks = EncounterRules.BuildSpawnList([boss], ref pool, 0f, 3, 3, 0, boss.Points, () => 0, EncounterRules.VanillaFractionalMins);
 
         Assert.Single(picks);
+    }
+
+    [Fact]
+    public void AJediWhoKnowsNoPowerChain_HasNoPowersTab_AfterOneWhoDid() {
+        // One power, spell 0, which starts a chain of its own.
+        using var fixture = new WorldFixture(files: new Dictionary<string, byte[]> {
+            ["feat.2da"] = Encoding.ASCII.GetBytes("2DA V2.0\n\nlabel\n"),
+            ["spells.2da"] = Encoding.ASCII.GetBytes("2DA V2.0\n\nlabel name usertype forcehostile\n0 Push 100 1 1\n"),
+        });
+        var knows = fixture.World.Add(id => new CreatureObject(id, "knows"));
+        knows.Classes.Add((3, 1));
+        knows.KnownPowers[3] = [0];
+        var knowsNone = fixture.World.Add(id => new CreatureObject(id, "knowsnone"));
+        knowsNone.Classes.Add((3, 1));
+        var session = new AbilitiesTabSession();
+
+        session.Show(fixture.World, knows);
+        Assert.True(session.SetView(AbilitiesView.Powers));
+        session.Show(fixture.World, knowsNone);
+
+        Assert.False(session.PowersAvailable);
+        Assert.Equal(AbilitiesView.Skills, session.View);
     }
 }
