@@ -143,12 +143,8 @@ public static class CameraCreatureTest
             for (int i = 0; i < circles.Count; i++)
             {
                 var (centre, radius) = circles[i];
-                // Only circles holding the current eye are tested; others are left alone.
-                if (Vector2.DistanceSquared(centre, new Vector2(result.X, result.Y)) >= radius * radius)
-                {
-                    continue;
-                }
-
+                // Every circle is tested against the segment, so one lying between the focus and an
+                // eye outside it is crossed too.
                 var end = new Vector2(result.X, result.Y);
                 var d = end - flat;
                 if (EntryFraction(flat, d, centre, radius) is not { } e)

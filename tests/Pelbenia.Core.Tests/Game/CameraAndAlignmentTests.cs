@@ -1,5 +1,6 @@
 using System.Numerics;
 using Pelbenia.Core.Game;
+using Pelbenia.Core.World;
 using Xunit;
 
 namespace Pelbenia.Core.Tests.Game;
@@ -37,6 +38,16 @@ public class DeathCameraTests {
         Assert.True(walled.WallHit);
         Assert.True(walled.Eye.Y > -0.5f);
         Assert.True(Vector3.Distance(walled.LookPoint, walled.Eye) < Vector3.Distance(open.LookPoint, open.Eye));
+    }
+
+    [Fact]
+    public void ACreatureBetweenTheFocusAndAnEyeOutsideIt_BringsTheEyeInFrontOfIt() {
+        // The circle spans x 4 to 6 on the line from the focus at 0 to the eye at 10.
+        CameraCreatureTest.Circle[] circles = [new(new Vector2(5, 0), 1f)];
+
+        Assert.True(CameraCreatureTest.Clip(new Vector3(0, 0, 2), new Vector3(10, 0, 2), circles, out var eye));
+        Assert.Equal(4f - CameraCreatureTest.Inset, eye.X, 3);
+        Assert.Equal(2f - CameraCreatureTest.HeightDrop, eye.Z, 3);
     }
 }
 
