@@ -69,7 +69,7 @@ public sealed class GodotKeys
     public bool IsHeld(int id)
         => _byId.TryGetValue(id, out var k) && HeldInput.KeyHeld(k.key, k.loc);
 
-    private static bool IsModifier(Key key)
+    internal static bool IsModifier(Key key)
         => key is Key.Shift or Key.Ctrl or Key.Alt;
 
     /// <summary>

@@ -31,7 +31,8 @@ public static class HeldInput
     public static void OnEvent(InputEvent @event)
     {
         if (@event is InputEventKey sided
-            && (sided.PhysicalKeycode != Key.None ? sided.PhysicalKeycode : sided.Keycode) is var modifier and (Key.Shift or Key.Ctrl or Key.Alt))
+            && (sided.PhysicalKeycode != Key.None ? sided.PhysicalKeycode : sided.Keycode) is var modifier
+            && GodotKeys.IsModifier(modifier))
         {
             var side = (modifier, sided.Location == KeyLocation.Right ? KeyLocation.Right : KeyLocation.Left);
             if (sided.Pressed) SidesDown.Add(side);
