@@ -69,12 +69,12 @@ public partial class MineView : Node
         var shown = _core.TrapShown;
         if (_shown == shown)
         {
-            // Paused during a blend: restart the clip at position 0 so it holds at its first
+            // Paused during a blend: restart the clip with no cross-fade so it holds at its first
             // frame.
             if (paused && _blendLeft > 0f && _blendClip != null)
             {
                 _blendLeft = 0f;
-                _visual.Play(_blendClip.Clip, loop: true, positionScale: _blendClip.PositionScale, position: 0f);
+                _visual.Play(_blendClip.Clip, loop: true, positionScale: _blendClip.PositionScale, frameRate: 0f);
             }
             return;
         }
@@ -85,7 +85,7 @@ public partial class MineView : Node
         if (clip != null)
         {
             _visual.Play(clip.Clip, loop: true, positionScale: clip.PositionScale,
-                position: paused ? 0f : null);
+                frameRate: paused ? 0f : null);
             _blendClip = clip;
             _blendLeft = paused ? 0f : clip.Clip.TransitionTime;
         }
