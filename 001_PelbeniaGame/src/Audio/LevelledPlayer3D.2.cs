@@ -164,10 +164,10 @@ public partial class LevelledPlayer3D : PannedPlayer3D
             EmitSignal(SignalName.Finished);
             return;
         }
-        (float angle, float elevation) = Axes(listener, ear, Source);
+        (float angle, float elevation) = Axes(view, ear, Source);
         float level = ObstructionValue;
         (float Left, float Right) gains = SoundMixer.SampleChannelGains(Rules.SampleLaw, Gain, distance, FullVolumeDistance, SilentDistance, angle, elevation, level);
-        Render(view, listener, ear, gains.Left, gains.Right);
+        Render(listener, view, ear, gains.Left, gains.Right);
         if (ReverbSend == ReverbSendKind.None)
             return;
         // The reverb send uses gains as if unobstructed, so an obstructed sample still feeds the

@@ -190,7 +190,7 @@ public partial class LevelledPlayer3D : PannedPlayer3D
             return;
         }
 
-        (float azimuth, float drift) = Axes(listener, ear, Source);
+        (float azimuth, float drift) = Axes(view, ear, Source);
 
         // Read once, so that the gains and the reverb send decision use the same value.
         float obstruction = ObstructionValue;
@@ -198,7 +198,7 @@ public partial class LevelledPlayer3D : PannedPlayer3D
                                                                   distance, FullVolumeDistance, SilentDistance,
                                                                   azimuth, drift, obstruction);
 
-        Render(view, listener, ear, left, right);
+        Render(listener, view, ear, left, right);
 
         // The reverb send follows the unobstructed gains.
         if (ReverbSend != ReverbSendKind.None)

@@ -131,7 +131,7 @@ public partial class PositionalStreamPlayer : PannedPlayer3D
         var towards = toSource.LengthSquared() > 1e-8f
             ? GameSpace.ToGame(toSource.Normalized())
             : System.Numerics.Vector3.Zero;
-        var forward = GameSpace.ToGame((-listenerTransform.Basis.Z).Normalized());
+        var forward = GameSpace.ToGame((-transform.Basis.Z).Normalized());
         // Silent range keeps playing at zero gain so the stream position continues.
         bool silent = action == RangeAction.Silent;
         if (silent != _silent && Trace != null && !wake && Playing)
@@ -141,7 +141,7 @@ public partial class PositionalStreamPlayer : PannedPlayer3D
             ? (0f, 0f)
             : SoundMixer.StreamChannelGains(Gain, distance, FullVolumeDistance, SilentDistance,
                 towards, forward, ObstructionValue);
-        Render(transform, listenerTransform, listener, left, right);
+        Render(listenerTransform, transform, listener, left, right);
         ReverbVolume = silent || ReverbSend == ReverbSendKind.None ? 0f
             : SoundMixer.StreamLevel(Gain, distance, FullVolumeDistance, SilentDistance,
                 towards.X * forward.X + towards.Y * forward.Y, ObstructionValue);
