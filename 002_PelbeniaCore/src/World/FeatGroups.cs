@@ -80,8 +80,9 @@ public sealed class FeatGroups
   /// <summary>The groups in their declared order, ties in declaration order.</summary>
   public IReadOnlyList<FeatGroup> Groups { get; }
 
-  /// <summary>Only the groups that collect anything: the screen opens these after pass zero.</summary>
-  public IEnumerable<FeatGroup> WithPicks => Groups.Where(g => g.Picks > 0);
+  /// <summary>Only the groups that set picks, zero included, as the LevelUpPoints hook may raise them:
+  /// the screen opens these after pass zero.</summary>
+  public IEnumerable<FeatGroup> WithPicks => Groups.Where(g => g.Picks is not null);
 
   /// <summary>The group a feat belongs to, or null when it has none.</summary>
   public FeatGroup? GroupOf(int feat) =>

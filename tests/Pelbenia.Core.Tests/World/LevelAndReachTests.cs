@@ -1,5 +1,8 @@
 using System.Numerics;
 using System.Text;
+using Pelbenia.Core.Formats.Tlk;
+using Pelbenia.Core.Game;
+using Pelbenia.Core.Mods;
 using Pelbenia.Core.World;
 using Xunit;
 
@@ -64,5 +67,28 @@ public class LevelAndReachTests {
 
         Assert.False(session.PowersAvailable);
         Assert.Equal(AbilitiesView.Skills, session.View);
+    }
+
+    [Fact]
+    public void AGroupOfNoPicks_GetsThePicksTheLevelUpPointsHookRaises() {
+        using var fixture = new WorldFixture("int PelbeniaGetRuleInt(string sName);\nvoid PelbeniaSetRuleValue(int nValue);\n",
+            new Dictionary<string, byte[]> {
+                ["dialog.tlk"] = TlkFile.Write(0, []),
+                ["feat.2da"] = Encoding.ASCII.GetBytes("2DA V2.0\n\nlabel pelbenia_group\n0 Kata forms\n"),
+                ["classes.2da"] = Encoding.ASCII.GetBytes("2DA V2.0\n\nlabel\n0 Soldier\n"),
+                ["featgain.2da"] = Encoding.ASCII.GetBytes("2DA V2.0\n\nlabel\n"),
+            });
+        fixture.Run("void main() { PelbeniaSetRuleValue(PelbeniaGetRuleInt(\"kind\") == 5 ? 1 : 0); }", name: "points");
+        var fix = new ModFix("f", "f", "", ModSaveLevel.Any, []) {
+            FeatGroups = [new ModFeatGroup("forms", null, "Forms", 0, 0, true)],
+            RuleHooks = [new ModRuleHook("LevelUpPoints", "points")],
+        };
+        fixture.World.Data.Resources.Patcher = ModPatcher.ForMods(
+            [new Mod("m", [GameKind.K1], "1.0.0", "m", "", "/mods/m", [fix])], GameKind.K1, null);
+        fixture.Player.Classes.Add((0, 1));
+
+        var plan = LevelRules.Plan(fixture.World.Data, fixture.Player, fixture.World);
+
+        Assert.Equal(1, plan.GroupPicksOf(FeatGroups.Of(fixture.World.Data)!.Groups[0]));
     }
 }
